@@ -1,0 +1,37 @@
+using System.IO;
+
+namespace Allelin;
+
+/// <summary>
+/// Launch-time profile work: the firm profile check, then the standards start-up.
+/// </summary>
+static class ProfileLaunch
+{
+    /// <summary>Checks the firm profile, logs the outcome, and launches the standards.</summary>
+    public static void Run()
+    {
+        try
+        {
+            var placed = ProfileService.Default.LaunchCheck("auto");
+            // Outcomes other than Unreadable and Applied log nothing.
+            if (placed.Outcome == FirmOutcome.Unreadable)
+            {
+                System.Console.Error.WriteLine("[profile] Couldn't read the firm profile: " + placed.Text);
+            }
+            else if (placed.Outcome == FirmOutcome.Applied)
+            {
+                System.Console.Error.WriteLine("[profile] firm profile applied: " + placed.Text);
+            }
+        }
+        catch (System.Exception e) when (e is IOException or System.UnauthorizedAccessException
+                                              or System.Text.Json.JsonException)
+        {
+            // Launch proceeds regardless; the failure is only logged.
+            System.Console.Error.WriteLine($"[profile] {e.Message}");
+        }
+        // A delegate, so the edition is read each time it is asked for rather than fixed at
+        // launch. It is set before Launch so Launch already sees it.
+        Standards.IsPro = () => Edition.IsPro;
+        Standards.Launch();
+    }
+}
