@@ -1,0 +1,10 @@
+#!/usr/bin/env bash
+# Builds everything and runs every test: the README's one test command.
+# The tests run inside their own D-Bus session with an unlocked gnome-keyring (the Secret
+# Service) and under Xvfb (a display for GTK and WebKitGTK).
+set -euo pipefail
+cd "$(dirname "$0")"
+dotnet build tests/Allelin.Tests -nologo -v:q -clp:NoSummary
+exec dbus-run-session -- bash -c '
+  printf "" | gnome-keyring-daemon --unlock --components=secrets >/dev/null 2>&1 || true
+  xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/Allelin.Tests --no-build -nologo'
