@@ -4,7 +4,8 @@
 # Service) and under Xvfb (a display for GTK and WebKitGTK).
 set -euo pipefail
 cd "$(dirname "$0")"
-dotnet build tests/Allelin.Tests -nologo -v:q -clp:NoSummary
+(cd 001_Allelin/viewer && npm ci --omit=optional --no-audit --no-fund --loglevel=error && node build.mjs && node --test)
+dotnet build tests/Allelin.Tests -nologo -v:q -clp:"NoSummary;ErrorsOnly"
 exec dbus-run-session -- bash -c '
   printf "" | gnome-keyring-daemon --unlock --components=secrets >/dev/null 2>&1 || true
   xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/Allelin.Tests --no-build -nologo'

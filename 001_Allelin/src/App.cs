@@ -4,6 +4,7 @@ using Gtk;
 using System.Text.Json;
 using System.Linq;
 using WebKit;
+using Task = System.Threading.Tasks.Task;
 
 namespace Allelin;
 

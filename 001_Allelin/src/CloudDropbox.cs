@@ -158,7 +158,7 @@ internal sealed class CloudDropbox : ICloudClient
         var plan = CloudUploadRules.Plan(Provider, size);
 
         JsonDocument response;
-        if (plan.Mode == CloudUploadMode.Whole)
+        if (plan.Mode == CloudUploadMode.Simple)
         {
             // Not retried, because after a first attempt that landed, a second would meet the new
             // revision or the existing name and fail.

@@ -173,7 +173,7 @@ sealed class CloudGoogleDrive : ICloudClient
         var meta = Metadata(folder, name, replacing);
         var plan = CloudUploadRules.Plan(Provider, size);
         JsonDocument? doc = null;
-        if (plan.Mode == CloudUploadMode.Multipart)
+        if (plan.Mode == CloudUploadMode.Simple)
         {
             // The request is built inside a factory so each attempt gets a fresh body stream.
             doc = await _t.JsonAsync(() => {

@@ -320,7 +320,7 @@ internal sealed class CommandPalette
     {
         // The caption reads "title · count", except for Recently Run. The count uses invariant
         // digits.
-        var label = Chrome.Caption(PaletteText.KindTitle(row.Kind) + (row.Kind == PaletteKind.RecentlyRun ? "" : "  ·  " + row.Count.ToString(CultureInfo.InvariantCulture)));
+        var label = Chrome.Caption(PaletteText.KindTitle(row.Kind) + (row.Kind == PaletteKind.Recent ? "" : "  ·  " + row.Count.ToString(CultureInfo.InvariantCulture)));
         label.AddCssClass("rs-palette-caption");
         var made = ListBoxRow.New();
         made.SetChild(label);

@@ -22,39 +22,9 @@ internal sealed record TypedLengthMessage(bool? Ok, string Text, double? Metres)
     public bool ShouldBeep => Ok == false;
 }
 
-/// <summary>Where the page says it right-clicked, and on what.</summary>
-internal sealed record ContextRequest(
-    double X,
-    double Y,
-    IReadOnlyList<string> Ids,
-    string Text = "");
-
-/// <summary>What the file page reports after trying to write the export.</summary>
-internal sealed record SaveFailure(int Status, string Message);
-
-/// <summary>A request emitted by the page to follow a link. Carries the
-/// destination: an href, a page number, or an external file and its page.</summary>
-internal sealed record LinkTarget(
-    string Href,
-    int? Page,
-    string File = "",
-    int FilePage = 0);
-
 /// <summary>The overview map's rect on a page.</summary>
 internal sealed record ViewportRequest(int PageIndex, IReadOnlyList<double> Rect)
 {
     /// <summary>Four numbers and a non-negative page index.</summary>
     public bool Valid => Rect.Count == 4 && PageIndex >= 0;
-}
-
-/// <summary>One layer in the document's hierarchy sidebar.</summary>
-internal sealed record LayerInfo(
-    string Id,
-    string Name,
-    bool Visible,
-    string Kind,
-    int Depth)
-{
-    /// <summary>Whether the layer is a PDF.</summary>
-    public bool IsPdf => Kind == "pdf";
 }

@@ -61,34 +61,6 @@ namespace Allelin
                 styleCopied, selected.Count > 0 && EditOps.HasTool(Markup.Type(selected[0])));
     }
 
-    internal enum EditNeeds
-    {
-        /// <summary>
-        /// Also the fallback for any need the switches do not name.
-        /// </summary>
-        Selection,        // one or more on the current sheet
-        /// <summary>
-        /// Two or more selected.
-        /// </summary>
-        Two,              // arrange
-        /// <summary>
-        /// Three or more selected.
-        /// </summary>
-        Three,            // distribute
-        /// <summary>
-        /// At least one selected markup belongs to a group.
-        /// </summary>
-        Grouped,          // ungroup
-        /// <summary>
-        /// A selection and a style on the clipboard.
-        /// </summary>
-        CopiedStyle,      // paste style
-        /// <summary>
-        /// A selection whose first markup's type has a tool that creates it.
-        /// </summary>
-        ToolMarkup,       // set the tool's default from this markup
-    }
-
     // The commands themselves.
     internal static class EditOps
     {

@@ -6,5 +6,5 @@ internal sealed record FontEntry(string Value, string Title, FontEntryKind Kind)
     /// <summary>
     /// Only choices can be picked; the heading is the separator above the favourites.
     /// </summary>
-    public bool Selectable => Kind != FontEntryKind.Heading;
+    public bool Selectable => Kind != FontEntryKind.Header;
 }

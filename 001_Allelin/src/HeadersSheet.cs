@@ -253,7 +253,7 @@ internal sealed class HeadersSheet
 		var children = new List<Gtk.Widget> { FormGrid.Title("Headers & Footers") };
 		if (presets != null) children.Add(presets.Grid);
 		children.Add(bodyRow);
-		children.Add(FormGrid.ButtonRow(st, Array.Empty<Gtk.Widget>(), _cancel, _apply));
+		children.Add(FormGrid.ButtonRow(st, Array.Empty<Gtk.Widget>(), [_cancel, _apply]));
 		var shell = FormGrid.SheetContent(children.ToArray());
 		_dialog.SetTitle("Headers & Footers");
 		_dialog.AddCssClass(FormStyle.Sheet.CssClass);

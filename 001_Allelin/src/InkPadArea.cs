@@ -85,8 +85,7 @@ internal sealed class InkPadArea
         {
             cr.SetFontSize(12);
             cr.SetSourceRgb(0.62, 0.62, 0.62);
-            var ext = new TextExtents();
-            cr.TextExtents(Placeholder, ref ext);
+            cr.TextExtents(Placeholder, out var ext);
             // Centred horizontally by its advance, for example (300 − 60) / 2 = 120.
             cr.MoveTo((Pad.Width - ext.XAdvance) / 2, Pad.Height / 2.0 - 4);
             cr.ShowText(Placeholder);

@@ -151,8 +151,8 @@ sealed class IssueBulletinWindow
     letterView.SetHexpand(true);
     letterView.SetPolicy(PolicyType.Never, PolicyType.Automatic);
     letterView.AddCssClass("frame");
-    form.Row("Changes:", changesGroup, FormWidth.Full, table.List, expand: true);
-    form.Row("Letter:", letterView, FormWidth.Full, _letter, expand: true);
+    form.Row("Changes:", changesGroup, FormWidth.Full, table.List, tall: true);
+    form.Row("Letter:", letterView, FormWidth.Full, _letter, tall: true);
     changesGroup.SetValign(Align.Fill);
     letterView.SetValign(Align.Fill);
     // The follow-up options, all on by default, at their natural width.

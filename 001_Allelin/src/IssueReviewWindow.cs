@@ -4,6 +4,7 @@ using Gtk;
 using Adw;
 using Gdk;
 using GObject;
+using HeaderBar = Adw.HeaderBar;
 
 // Issue Review: how each sheet stands against the last recorded issue. It shows unresolved markups,
 // RFIs, changes without a cloud, the seal, findings and sign-off, and the sheets to open next.

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
+using TimeSpan = System.TimeSpan;
 
 namespace Allelin;
 

@@ -21,7 +21,7 @@ using Label = Gtk.Label;
 using ListItem = Gtk.ListItem;
 using Path = System.IO.Path;
 using Task = System.Threading.Tasks.Task;
-using Timeout = GLib.Timeout;
+using TimeSpan = System.TimeSpan;
 using TextDirection = Gtk.TextDirection;
 
 namespace Allelin;

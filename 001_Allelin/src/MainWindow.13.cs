@@ -8,7 +8,6 @@ using Gtk;
 using Cairo;
 using Pango;
 using ListBoxRow = Gtk.ListBoxRow;
-using Key = Gdk.Key;
 
 namespace Allelin;
 

@@ -7,11 +7,9 @@ using GObject;
 using Adw;
 using Cairo;
 using WebKit;
-using static Allelin.UiKit;
 using Application = Gtk.Application;
 using Window = Gtk.Window;
 using Action = System.Action;
-using Key = Gdk.Key;
 using Task = System.Threading.Tasks.Task;
 
 namespace Allelin;

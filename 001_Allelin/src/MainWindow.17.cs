@@ -373,6 +373,16 @@ internal sealed partial class MainWindow
         }
     }
 
+    // The fit chosen for a page link; the page shows the sheet that way.
+    private void ApplyFit(LinkDraft draft, int index)
+    {
+        draft.Fit = Links.Fits[Math.Clamp(index, 0, Links.Fits.Count - 1)].Fit;
+        RunScriptAsync(Links.GoToScript(draft.Sheet));
+    }
+
+    private Task<string?> ChoosePdfAsync(Gtk.Window owner) =>
+        Dialogs.OpenFileAsync(owner, LinkText.ChooseFileTitle, _path != null ? System.IO.Path.GetDirectoryName(_path) : null, Dialogs.PdfFilter());
+
     // Asks for the link's target and border; a pick hands the draft to the page until its reply comes
     // back, a save writes the link.
     private async Task ShowLinkDialogAsync(LinkDraft draft)
@@ -497,9 +507,21 @@ internal sealed partial class MainWindow
         var dialog = Adw.Dialog.New();
         var reply = new TaskCompletionSource<LinkDialogResult>();
         // Closing without a button gives Cancelled; a button's earlier result wins.
-        dialog.OnClosed += delegate { reply.TrySetResult(LinkDialogResult.Cancelled); };  // swipe/escape
-        pickRegion.OnClicked += delegate { reply.TrySetResult(LinkDialogResult.PickRegion); dialog.ForceClose(); };
-        pickView.OnClicked += delegate { reply.TrySetResult(LinkDialogResult.PickView); dialog.ForceClose(); };
+        dialog.OnClosed += delegate { reply.TrySetResult(LinkDialogResult.Cancel); };  // swipe/escape
+        // What was typed and chosen goes into the draft whenever the dialog hands it on.
+        void Keep()
+        {
+            if (Array.FindIndex(kind, k => k.GetActive()) is var active and >= 0) draft.Kind = Links.Kinds[active].Kind;
+            draft.Sheet = (int)sheet.GetSelected();
+            draft.Fit = Links.Fits[Math.Min((int)fit.GetSelected(), Links.Fits.Count - 1)].Fit;
+            draft.Url = url.GetText();
+            draft.File = file.GetText();
+            draft.FilePage = int.TryParse(filePage.GetText().Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p) ? p : 1;
+            draft.Border = Links.Borders[Math.Min((int)border.GetSelected(), Links.Borders.Count - 1)].Border;
+            draft.Colour = Hex(colour.GetRgba());
+        }
+        pickRegion.OnClicked += delegate { Keep(); reply.TrySetResult(LinkDialogResult.PickRegion); dialog.ForceClose(); };
+        pickView.OnClicked += delegate { Keep(); reply.TrySetResult(LinkDialogResult.PickView); dialog.ForceClose(); };
         browse.OnClicked += async delegate
         {
             // A cancelled file chooser leaves the file entry and the kind as they were.
@@ -556,8 +578,8 @@ internal sealed partial class MainWindow
         var save = Button.NewWithLabel(draft.ConfirmButton);
         save.AddCssClass("suggested-action");
         var cancel = Button.NewWithLabel("Cancel");
-        cancel.OnClicked += delegate { reply.TrySetResult(LinkDialogResult.Cancelled); dialog.ForceClose(); };
-        save.OnClicked += delegate { reply.TrySetResult(LinkDialogResult.Save); dialog.ForceClose(); };
+        cancel.OnClicked += delegate { reply.TrySetResult(LinkDialogResult.Cancel); dialog.ForceClose(); };
+        save.OnClicked += delegate { Keep(); reply.TrySetResult(LinkDialogResult.Save); dialog.ForceClose(); };
         dialog.SetTitle(draft.Title);
         dialog.AddCssClass(style.CssClass);
         dialog.SetChild(FormGrid.SheetContent(

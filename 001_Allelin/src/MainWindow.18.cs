@@ -12,6 +12,7 @@ using GLib;
 using GObject;
 using WebKit;
 using Task = System.Threading.Tasks.Task;
+using Box = Gtk.Box;
 using GLibMarkup = GLib.Markup;
 using Rect = Graphene.Rect;
 using TextWriter = System.IO.TextWriter;

@@ -14,6 +14,8 @@ using Gtk;
 using WebKit;
 using Action = System.Action;
 using Uri = System.Uri;
+using Task = System.Threading.Tasks.Task;
+using DateTime = System.DateTime;
 
 namespace Allelin;
 

@@ -298,12 +298,12 @@ internal sealed partial class MainWindow
         PageTools.Label(_model.RawLabelFor(index), index);
 
     private SheetScopeModel PageToolScope(bool offerThis = true, bool defaultAll = false,
-        string remembered = null, string keep = null, int? page = null)
+        string scopeOverride = null, string initialKey = null, int? targetPage = null)
     {
         // A page outside 0 to PageTotal-1, or none at all, falls back to the open page.
-        var here = page is >= 0 and var p && p < PageTotal ? p : _pageIndex;
+        var here = targetPage is >= 0 and var p && p < PageTotal ? p : _pageIndex;
         return new SheetScopeModel(here, PageTotal, SelectedSheets, PageToolLabel,
-            offerThis, defaultAll, remembered, keep);
+            offerThis, defaultAll, scopeOverride, initialKey);
     }
 
     /// <summary>The sheets a tool acts on: the selection when there is one, the open page
@@ -388,7 +388,7 @@ internal sealed partial class MainWindow
         var (_, frames) = await PreparePageToolAsync();
         if (_closed) return;
         var stored = PageToolsSettings.Shared.Get("sheetImagesOptions");
-        var scope = PageToolScope(defaultAll: true, remembered: PageTools.Str(stored?["scope"]));
+        var scope = PageToolScope(defaultAll: true, scopeOverride: PageTools.Str(stored?["scope"]));
         var answer = await ImagesSheet.AskAsync(Window, ImagesOptions.FromStored(stored), scope, frames,
             Path.GetDirectoryName(path),
             o => PageAsync("return await window.allelin.sheetImages.plan(o);", PageToolsPage.Options(o)));

@@ -16,14 +16,6 @@ using GLibList = GLib.List;
 using Object = GObject.Object;
 using Task = System.Threading.Tasks.Task;
 using Range = System.Range;
-using static Allelin.AutosaveSchema;
-using static Allelin.PresenceProtocol;
-using static Allelin.SyncProtocol;
-using static Allelin.ChangeIdList;
-using static Allelin.Cupanion;
-using static Allelin.ProgressText;
-using static Allelin.ReportFailure;
-using static Allelin.ProfileProperties;
 
 namespace Allelin;
 

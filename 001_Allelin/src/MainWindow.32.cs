@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Adw;
 using Gdk;
 using GLib;
-using Allelin.Interop;
 using Gtk;
 using Soup;
 using GtkWindow = Gtk.Window;

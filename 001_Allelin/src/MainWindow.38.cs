@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Allelin.Jobs;
 using GLib;
 using Gdk;
 using Gtk;

@@ -6,7 +6,6 @@ using GuiPath = System.IO.Path;
 using Gtk;
 using Process = System.Diagnostics.Process;
 using static Allelin.PageCalls;
-using static Allelin.GtkHelpers;
 
 namespace Allelin;
 

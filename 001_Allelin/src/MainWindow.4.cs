@@ -7,9 +7,6 @@ namespace Allelin;
 /// </summary>
 internal sealed partial class MainWindow
 {
-    /// <summary> The native window itself. </summary>
-    public Adw.ApplicationWindow Window { get; }
-
     private void OnPageMessage(string json, bool fromSecond = false)
     {
         // A null message or a closed window ends handling. A fromSecond of false means the primary

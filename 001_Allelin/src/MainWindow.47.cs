@@ -7,7 +7,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Gtk;
 using Adw;
-using Allelin.Util;
 
 namespace Allelin;
 
@@ -513,14 +512,6 @@ internal sealed partial class MainWindow
 		return dropDown;
 	}
 
-	// Every open document window, tabbed here or on its own.
-	private IEnumerable<MainWindow> OpenWindows()
-	{
-		// A window can appear both as a tab and in the app's window list; Distinct keeps one of
-		// each.
-		return _host.Tabs.Concat(_app.Windows).Where(w => !w._closed).Distinct();
-	}
-
 	internal static bool ShowsFile(MainWindow window, string file)
 	{
 		var path = window.DocumentPath;
@@ -587,14 +578,6 @@ internal sealed partial class MainWindow
 		button.SetSensitive(enabled);
 		button.OnClicked += (_, _) => run();
 		return button;
-	}
-
-	internal static void SetBadge(Label badge, string? text, string tip)
-	{
-		badge.SetLabel(text ?? "");
-		badge.SetTooltipText(tip);
-		// Only null hides the badge. An empty string still shows it.
-		badge.SetVisible(text != null);
 	}
 
 	// Keeps a tool preset past the Tool menu's cap and returns its key.

@@ -72,7 +72,9 @@ namespace Allelin {
             public Adw.Dialog dialog;
 
             internal SequenceRequest Request() =>
-                new SequenceRequest(name.GetText(), prefix.GetText(), start.GetText(), step.GetText(), padding.GetText(), (int)format.GetSelected(), (int)kind.GetSelected(), keep.GetActive());
+                new SequenceRequest(name.GetText(), prefix.GetText(), Number(start), Number(step), Number(padding), (int)format.GetSelected(), (int)kind.GetSelected(), keep.GetActive());
+
+            static int Number(Gtk.Entry field) => int.TryParse(field.GetText().Trim(), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
 
             internal void Update() {
                 SequenceDef def = Request().Def;

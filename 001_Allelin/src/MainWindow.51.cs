@@ -154,7 +154,7 @@ sealed partial class MainWindow
     /// Seeds a split pane from the tab's page. Null when the tab has no document, went stale or
     /// gave no data; false when the tab has unsaved sheets; otherwise whether the pane took the seed.
     /// </summary>
-    async Task<bool?> SeedSplitPaneAsync(MainWindow tab, WebKit.WebView pane2, Func<bool> stale)
+    async Task<bool?> SeedFromTab(MainWindow tab, WebKit.WebView pane2, Func<bool> stale)
     {
         if (!tab.DocumentUp)
             return null;

@@ -25,13 +25,11 @@ internal sealed partial class MainWindow
 {
     private enum FocusPane { Sidebar, Strip, Drawing, SecondDrawing, Properties, List }
 
-    private enum ListScope { File, Set }
-
     /// <summary>
     /// A failed page call becomes the empty result with the call's error as its reason. Only a
     /// successful call's value is parsed.
     /// </summary>
-    private async Task<TraceSheetResult> TraceSheetAsync(string body, JsonObject args)
+    private async Task<TraceSheetResult> TraceResultAsync(string body, JsonObject args)
     {
         PageCallResult run = await PageAsync(body, args);
         if (!run.Ok) return TraceSheetResult.None with { Reason = run.Error };

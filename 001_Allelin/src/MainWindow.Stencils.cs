@@ -13,7 +13,6 @@ internal sealed partial class MainWindow
     byte[] _stencilThumb;  // The markup's packet thumbnail as a PNG, or null
     string _stencilNote;   // A stencil state note for the band; null when none
     UiTimer _stencilNoteTimer;
-    string _stencilMineSent; // The library JSON the page last received
 
     internal string StencilName => _stencilName;
 

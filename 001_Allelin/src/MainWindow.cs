@@ -5,14 +5,7 @@ using System.Threading.Channels;
 
 using Adw;
 
-using Allelin.Engine;
-using Allelin.Engine.Batch;
-using Allelin.Engine.Progress;
-
-using Allelin.Engine.Geometry;
-using Allelin.Engine.Json;
-using Allelin.Engine.Revisions;
-using Allelin.Engine.Text;
+using Task = System.Threading.Tasks.Task;
 
 using Gdk;
 

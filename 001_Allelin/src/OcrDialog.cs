@@ -79,7 +79,7 @@ internal static class OcrDialog
                 return;
             }
             var scope = here.GetActive() ? OcrScope.Untexted
-                : every.GetActive() ? OcrScope.AllSheets : OcrScope.ThisSheet;
+                : every.GetActive() ? OcrScope.All : OcrScope.Current;
             // The choice is set before Close, so the null result from OnClosed is ignored.
             reply.TrySetResult(
                 new OcrChoice(scope, embed.GetActive(), keep.GetActive()));

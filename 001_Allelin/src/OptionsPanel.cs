@@ -1677,7 +1677,7 @@ internal sealed class OptionsPanel
         foreach (StampRow row in rows)
         {
             Gtk.ListBoxRow line = Gtk.ListBoxRow.New();
-            if (row.Kind == StampRowKind.Heading)
+            if (row.Kind == StampRowKind.Header)
             {
                 Gtk.Label heading = Gtk.Label.New(row.Title.ToUpperInvariant());
                 heading.AddCssClass("rs-font-heading");

@@ -131,7 +131,7 @@ internal sealed class OverlayPickPane
             // Widget pixels become image pixels by dividing by zoom: a press at x 300 with zoom
             // 0.5 lands at image x 600.
             var (press, marker) = _pick.Press(_index, new OverlayPoint(e.StartX / _zoom, e.StartY / _zoom), _zoom, alt);
-            if (press is OverlayPress.Added or OverlayPress.Grabbed)
+            if (press is OverlayPress.Placed or OverlayPress.Grabbed)
                 _dragging = marker;
             // A full pane only beeps. Nothing changed, so there is no redraw or count update.
             if (press == OverlayPress.Full)
@@ -313,7 +313,7 @@ internal sealed class OverlayPickPane
             cr.Stroke();
             // Badges number markers from 1 in list order.
             var text = (n + 1).ToString(CultureInfo.InvariantCulture);
-            cr.TextExtents(text, ref extents);
+            cr.TextExtents(text, out extents);
             // Extents and bearings centre the digits' ink on the badge rather than their origin.
             cr.MoveTo(badgeX - (extents.Width / 2 + extents.XBearing), badgeY - (extents.Height / 2 + extents.YBearing));
             cr.ShowText(text);

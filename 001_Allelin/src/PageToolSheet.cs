@@ -171,12 +171,12 @@ internal abstract class PageToolSheet<T> where T : class
         string title,
         string note,
         int width,
-        Gtk.Button ok,
+        Gtk.Button primary,
         IEnumerable<Gtk.Widget>? below = null,
         IEnumerable<Gtk.Widget>? leading = null,
         bool noteUnder = false)
     {
-        ok.AddCssClass("suggested-action");
+        primary.AddCssClass("suggested-action");
 
         List<Gtk.Widget> widgets =
         [
@@ -200,7 +200,7 @@ internal abstract class PageToolSheet<T> where T : class
 
         widgets.AddRange(below2);
         widgets.Add(
-            FormGrid.ButtonRow(FormStyle.Sheet, leading ?? [], CancelButton, ok));
+            FormGrid.ButtonRow(FormStyle.Sheet, leading ?? [], [CancelButton, primary]));
 
         Dialog.SetTitle(title);
         Dialog.AddCssClass(FormStyle.Sheet.CssClass);
@@ -208,7 +208,7 @@ internal abstract class PageToolSheet<T> where T : class
         Dialog.SetContentWidth(width);
         Dialog.SetFollowsContentSize(true);
         // Enter activates the suggested button.
-        Dialog.SetDefaultWidget(ok);
+        Dialog.SetDefaultWidget(primary);
     }
 
     /// <summary>Finish now, closing the dialog.</summary>

@@ -1,4 +1,3 @@
-using Allelin.Linux;
 
 namespace Allelin;
 

@@ -45,13 +45,13 @@ namespace Allelin
             // Answered before the crash hook, the signature key or GTK are set up.
             if (args.Contains("--version"))
             {
-                Console.WriteLine(Linux.UpdateFeed.VersionLine(Updater.CurrentVersion));
+                Console.WriteLine(UpdateFeed.VersionLine(Updater.CurrentVersion));
                 return 0;
             }
 
             // These modes return before the crash hook and GTK are set up.
-            if (Allelin.Linux.CloudSignDev.Requested(args))
-                return Allelin.Linux.CloudSignDev.Run(args, Console.Error, platformDetail: null);
+            if (CloudSignDev.Requested(args))
+                return CloudSignDev.Run(args, Console.Error, platformDetail: null);
 
             if (McpBridge.Requested(args))
                 return McpBridge.Run(McpPaths.ForCurrentUser(), McpApp.LaunchForBridge);
@@ -59,13 +59,13 @@ namespace Allelin
             // The crash hook: version, edition, platform and OS for every report.
             CrashLog.Install(MainWindow.CrashFolder, () =>
                 (Updater.CurrentVersion.ToString(),
-                 Linux.Edition.IsPro ? "editing" : "view only", "linux",
+                 Edition.IsPro ? "editing" : "view only", "linux",
                  RuntimeInformation.OSDescription.Trim() + " · " + RuntimeInformation.OSArchitecture.ToString()));
             // A throwing GTK callback is recorded instead of taking the process down.
             GLib.UnhandledException.SetHandler(e => CrashLog.RecordError("GTK callback", e));
 
             // The shared signature key's Linux provider, before any signature is verified.
-            Linux.SignatureVault.Provider = new LinuxSignatureKey();
+            SignatureVault.Provider = new LinuxSignatureKey();
 
             if (args.Contains("--welcome"))
             {
@@ -74,10 +74,10 @@ namespace Allelin
                 // development run.
                 args = args.Where(a => a != "--welcome").ToArray();
             }
-            if (Allelin.Linux.TourLaunch.Requested(args))
+            if (TourLaunch.Requested(args))
             {
                 Tour = true;
-                TourFile = Allelin.Linux.TourLaunch.File(args);
+                TourFile = TourLaunch.File(args);
                 // Both tokens off the forwarded list.
                 args = args.Where(a => a != "--tour" && a != TourFile).ToArray();
                 DevelopmentRun = true;

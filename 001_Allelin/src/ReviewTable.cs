@@ -80,7 +80,7 @@ internal sealed class ReviewTable
     private static Box Line() => Box.New(Orientation.Horizontal, 12);
 
     /// A cell label, optionally strong or muted.
-    public static Label Text(string text, int chars, bool strong = false, bool muted = false)
+    public static Label Text(string text, int chars = 0, bool highlight = false, bool muted = false)
     {
         var label = Label.New(text);
         label.SetXalign(0);
@@ -92,7 +92,7 @@ internal sealed class ReviewTable
             label.SetMaxWidthChars(chars);
         }
         else label.SetMaxWidthChars(120);
-        if (strong) label.AddCssClass("rs-review-strong");
+        if (highlight) label.AddCssClass("rs-review-strong");
         if (muted) label.AddCssClass("rs-review-muted");
         return label;
     }

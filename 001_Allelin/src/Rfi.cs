@@ -165,10 +165,10 @@ internal static class RfiText
     /// <summary>The log's statuses.</summary>
     public static readonly IReadOnlyList<string> Statuses = ["Open", "Answered", "Closed", "Void"];
     /// <summary>The RFI Log dialog's Include choices: RFIs, submittals, or both in one log.</summary>
-    public static readonly IReadOnlyList<(string Value, string Label)> Includes =
+    public static readonly IReadOnlyList<(string Kind, string Label)> Includes =
         [("rfi", "RFIs"), ("submittal", "Submittals"), ("all", "RFIs and Submittals")];
     /// <summary>The RFI Log's paper sizes.</summary>
-    public static readonly IReadOnlyList<(string Value, string Label)> PageSizes =
+    public static readonly IReadOnlyList<(string Size, string Label)> PageSizes =
         [("letter", "Letter"), ("a4", "A4"), ("tabloid", "Tabloid"), ("a3", "A3")];
 }
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Gtk;
-using Allelin.Platform;
 
 namespace Allelin;
 

@@ -197,7 +197,7 @@ internal static class SetCheck
             // go by.
             if (key.Length == 0) continue;
             var sheet = PageTools.Str(f["sheet"]);
-            var page = PageTools.Int(f["page"]);
+            var page = PageTools.Int(f["page"], 0);
             var name = PageTools.Str(f["sheetName"]);
             // The name falls back to the sheet number, then to the page counted from one. For
             // example, page 0 with no number shows as "Sheet 1".
@@ -231,7 +231,7 @@ internal static class SetCheck
         context.Remove(IssueKey);
         return new CheckReport(findings,
             Math.Max(1, PageTools.Int(summary["files"], 1)),
-            PageTools.Int(summary["sheets"]),
+            PageTools.Int(summary["sheets"], 0),
             PageTools.Str(summary["index"]),
             cancelled,
             context);

@@ -10,6 +10,8 @@ using GObject;
 using Pango;
 using Microsoft.Win32.SafeHandles;
 using Task = System.Threading.Tasks.Task;
+using Array = System.Array;
+using Box = Gtk.Box;
 
 namespace Allelin;
 

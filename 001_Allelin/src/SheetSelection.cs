@@ -5,11 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 /// <summary>
-/// Key maps key presses to these; StepFor turns the four Extend ones into steps for Extend.
-/// </summary>
-enum SheetSelectionKey { None, Collapse, SelectAll, Delete, ExtendPrevious, ExtendNext, ExtendFirst, ExtendLast }
-
-/// <summary>
 /// Which sheets are selected in the window's Sheets. Clicking one sheet selects just it;
 /// shift-clicking selects every sheet between the anchor and the clicked one, and
 /// ctrl-clicking adds or removes that sheet on its own, without losing the rest.
@@ -260,8 +255,3 @@ sealed class SheetSelection
         _ => 0
     };
 }
-
-/// <summary>
-/// Place falls back to the end for End, or for any place when no selected index is a sheet.
-/// </summary>
-enum SheetPastePlace { After, Before, End }

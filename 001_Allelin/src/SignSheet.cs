@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Allelin.Features;
 using Gtk;
 
 namespace Allelin;

@@ -207,7 +207,7 @@ internal static class SigningWizardText
 	public const string NotAnID = "That file has no digital ID that can sign. Check you chose the right one, and that it hasn't expired.";
 	public const string RemoveSaved = "Remove…";
 	public const string RemoveSavedTip = "Remove this digital ID from this computer";
-	public const string RemoveSavedBody = $@"{AppInfo.Name} forgets this digital ID and its password on this computer. The file you chose it from isn't changed. This can't be undone. Type DELETE to confirm.";
+	public const string RemoveSavedBody = $@"{Edition.ProName} forgets this digital ID and its password on this computer. The file you chose it from isn't changed. This can't be undone. Type DELETE to confirm.";
 	/// <summary>
 	/// This must match the word quoted in RemoveSavedBody and RemoveSavedField.
 	/// </summary>
@@ -309,7 +309,7 @@ internal static class SigningWizardText
 		=> $@"{name}{(issuer.Length == 0 ? "" : $", from {issuer}")}{(until is { } d ? $", valid until {Day(d)}" : "")}";
 
 	public static string TestFailed(string reason) => $@"The test signature didn't work. {reason}";
-	public static string TestPageLine(string name, string date) => $@"Signed by {name} on {date} with {AppInfo.Name}.";
+	public static string TestPageLine(string name, string date) => $@"Signed by {name} on {date} with {Edition.ProName}.";
 	/// <summary>
 	/// The time is shifted to local time before the day is taken, so a UTC time late in the day can
 	/// show as the next day. Invariant culture keeps the digits and separators fixed.

@@ -52,8 +52,8 @@ internal sealed class SiteItemSheet
         cancel.OnClicked += delegate { _dialog.Close(); };
 
         var grid = new FormGrid(style);
-        grid.Row("Note:", scroller, FormWidth.Natural, _note, keyboardTarget: true);
-        grid.Row("Status:", _status, FormWidth.Short, null, keyboardTarget: false);
+        grid.Row("Note:", scroller, FormWidth.Natural, _note, tall: true);
+        grid.Row("Status:", _status, FormWidth.Short, null, tall: false);
 
         var content = FormGrid.SheetContent(
             FormGrid.Head(heading, SitePhotosText.PhotosCount(photos), 60),

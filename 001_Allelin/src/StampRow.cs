@@ -4,5 +4,5 @@ namespace Allelin;
 internal sealed record StampRow(string Title, ToolPreset Entry, StampRowKind Kind, string Key = "")
 {
     /// Headings do not catch the pointer.
-    public bool Selectable => Kind != StampRowKind.Heading;
+    public bool Selectable => Kind != StampRowKind.Header;
 }

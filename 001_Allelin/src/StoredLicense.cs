@@ -4,7 +4,16 @@ using System.Text.Json;
 namespace Allelin;
 
 /// <summary>The license saved on this machine.</summary>
-sealed record StoredLicense(string Key, string InstanceId, string Licensee, DateTimeOffset CheckedAt);
+sealed record StoredLicense(string Key, string InstanceId, string Licensee, DateTimeOffset CheckedAt, int? ActivationLimit = null, int? ActivationUsage = null)
+{
+    public string Licensee { get; set; } = Licensee;
+    public int? ActivationLimit { get; set; } = ActivationLimit;
+    public int? ActivationUsage { get; set; } = ActivationUsage;
+
+    /// <summary>"3 of 5 seats in use", or empty while the server hasn't said.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string SeatsLine => ActivationLimit is > 0 && ActivationUsage is >= 0 ? $"{ActivationUsage} of {UpgradeCopy.Seats(ActivationLimit.Value)} in use" : "";
+}
 
 /// <summary>The saved license as JSON, passed through the data protector and
 /// written via a scratch file so a failed save leaves the previous one.</summary>

@@ -1,4 +1,3 @@
-using Allelin.Cloud;
 using System.Text.Json;
 
 namespace Allelin;

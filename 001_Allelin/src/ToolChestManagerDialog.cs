@@ -1055,21 +1055,19 @@ internal sealed class ToolChestManagerDialog
         cr.SetFontSize(s.FontSize);
         // Newlines are flattened because the preview draws one line only.
         var text = s.Text.Replace('\n', ' ');
-        var e = new Cairo.TextExtents();
-        cr.TextExtents(text, ref e);
+        cr.TextExtents(text, out var e);
         // Characters are dropped from the end, along with trailing spaces, and the result is
         // measured with "…" until it fits or one character remains. For example, "Cloud Markup" in
         // a narrow box might end up as "Cloud…".
         while (e.XAdvance > s.Width && text.Length > 1)
         {
             text = text[..^1].TrimEnd();
-            cr.TextExtents(text + "…", ref e);
+            cr.TextExtents(text + "…", out e);
         }
         // After shortening, e already holds the extents of the text with "…", so the alignment
         // below uses the width actually drawn.
         if (text != s.Text.Replace('\n', ' ')) text += "…";
-        var f = new Cairo.FontExtents();
-        cr.FontExtents(ref f);
+        cr.FontExtents(out var f);
         double x = s.Align == "center" ? s.X + (s.Width - e.XAdvance) / 2
             : s.Align == "right" ? s.X + s.Width - e.XAdvance : s.X;
         // Middle centers the ascent plus descent box. For example, Y 0, Height 20, ascent 10 and

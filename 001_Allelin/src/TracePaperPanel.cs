@@ -170,7 +170,7 @@ internal sealed class TracePaperPanel
         addRow.Append(_add);
         _addFolder.SetTooltipText(LayerFolders.NewTip("trace"));
         A11y.Label(_addFolder, "New Folder");
-        _addFolder.OnClicked += (_, __) => _ = AskNewFolderAsync();
+        _addFolder.OnClicked += (_, _) => _ = AskNewFolderAsync();
         _addFolder.SetVisible(false);
         addRow.Append(_addFolder);
         column.Append(addRow);
@@ -215,8 +215,8 @@ internal sealed class TracePaperPanel
         column.Append(_sheet);
         _up.OnClicked += (_, __) => WithActive(s => _run(TracePaper.Reorder(s.Id, "up")));
         _down.OnClicked += (_, __) => WithActive(s => _run(TracePaper.Reorder(s.Id, "down")));
-        _rename.OnClicked += (_, __) => WithActive(s => _ = AskRenameAsync(s));
-        _remove.OnClicked += (_, __) => WithActive(s => _ = RemoveSheetAsync(s));
+        _rename.OnClicked += (_, _) => WithActive(s => _ = AskRenameAsync(s));
+        _remove.OnClicked += (_, _) => WithActive(s => _ = RemoveSheetAsync(s));
 
         // The tint: one of the two is always on.
         var tintLine = Line();
@@ -521,12 +521,12 @@ internal sealed class TracePaperPanel
         ListBoxRow? self = null;
         var row = FolderGtk.FolderRow(f, "trace", CanEditNow, _collapsed.TryGetValue(f.Id, out var c) && c,
             new FolderGtk.Actions(
-                collapsed: () => ToggleCollapsed(f.Id),
-                toggleChildren: v => { if (!_syncing) _ = RunFolderAsync(LayerFolders.SetVisibleScript(f.Id, v)); },
+                Toggle: () => ToggleCollapsed(f.Id),
+                SetVisible: v => { if (!_syncing) _ = RunFolderAsync(LayerFolders.SetVisibleScript(f.Id, v)); },
                 // Clicking the lock flips the folder's own lock.
-                setLocked: () => { if (!_syncing) _ = RunFolderAsync(LayerFolders.SetLockedScript(f.Id, !f.Locked)); },
-                rename: () => _ = RenameFolderAsync(f),
-                popup: (x, y) =>
+                SetLocked: () => { if (!_syncing) _ = RunFolderAsync(LayerFolders.SetLockedScript(f.Id, !f.Locked)); },
+                Rename: () => _ = RenameFolderAsync(f),
+                Menu: (x, y) =>
                 {
                     if (self is null) return;
                     FolderGtk.Popup(self, FolderGtk.FolderMenu(f, CanEditNow,

@@ -2,12 +2,11 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Allelin.Platform;
 
 namespace Allelin;
 
 // A sheet command: its action id, its menu title and its tooltip.
-public sealed record TraceSheetCommand(string Id, string Title, string Detail);
+public sealed record TraceSheetCommand(string Id, string Title, string Tip);
 
 // The Sheet menu's commands for the trace sheet chosen in the Trace Paper
 // panel, with the texts and script calls they use.
@@ -262,7 +261,7 @@ internal static class TraceSheets {
         new() { ["id"] = id, ["over"] = overDrawing ? "drawing" : "blank" };
 
     // Removing the sheet after it has moved.
-    public static string RemoveAfterMove(string id) => TracePaper.RemoveScript(id, move: false);
+    public static string RemoveAfterMove(string id) => TracePaper.RemoveScript(id, keepMarkups: false);
 
     // reorder counts from the bottom, the stack's own order, while the panel's
     // rows run the other way.

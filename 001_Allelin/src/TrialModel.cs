@@ -1,8 +1,5 @@
 namespace Allelin;
 
-/// <summary>Where the one-time trial stands (§5.5).</summary>
-public enum TrialPhase { NotStarted, Active, Expired }
-
 /// <summary>
 /// The buy-once trial's state: what the recorded install date reduces to, and
 /// what the panel, the window titles and every purchase surface read.

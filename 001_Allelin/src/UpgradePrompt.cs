@@ -30,8 +30,8 @@ internal static class UpgradePrompt
         // The choices go to the dialog in reverse order, and the first choice is the default.
         string pick = await Dialogs.ChooseAsync(owner, "Allelin PDF", body,
             choices.Reverse().Select(c => (c.ToString(), UpgradeCopy.Title(c))).ToList(), choices[0].ToString());
-        // Any answer that is not an UpgradeChoice name becomes Mistake, which opens nothing.
-        var chosen = Enum.TryParse(pick, out UpgradeChoice c) ? c : UpgradeChoice.Mistake;
+        // Any answer that is not an UpgradeChoice name becomes NotNow, which opens nothing.
+        var chosen = Enum.TryParse(pick, out UpgradeChoice c) ? c : UpgradeChoice.NotNow;
         switch (chosen)
         {
             case UpgradeChoice.Buy: OpenBuy(where); break;

@@ -1,0 +1,58 @@
+// Saving: the document written with pdf-lib and sent to the program through the document
+// scheme's PUT, whose query names the kind (none for Save, ?autosave for the autosave copy).
+// The program answers 200 when the file is written, else a status with the reason as text.
+
+/** The bytes to write: the original document loaded and written again by pdf-lib, with the
+ *  model's markups (none yet: the markup tools add theirs here). A document pdf-lib can't load,
+ *  such as an encrypted one, is written back unchanged while there is nothing to add. */
+export async function writePdf(PDFDocument, original, model) {
+  try {
+    const pdf = await PDFDocument.load(original, { updateMetadata: false });
+    return await pdf.save();
+  } catch (error) {
+    if (model.markups.length === 0) return original;
+    throw error;
+  }
+}
+
+/** Writes the document and PUTs it; answers { ok, status, message, bytes }. */
+export async function putPdf({ PDFDocument, fetch, url, original, model }, query = "") {
+  try {
+    const bytes = await writePdf(PDFDocument, await original(), model);
+    const answer = await fetch(url + query, {
+      method: "PUT",
+      headers: { "Content-Type": "application/pdf" },
+      body: bytes,
+    });
+    const message = answer.ok ? "" : await answer.text();
+    return { ok: answer.ok, status: answer.status, message, bytes: bytes.length };
+  } catch (error) {
+    return { ok: false, status: 0, message: String((error && error.message) || error), bytes: 0 };
+  }
+}
+
+/** Save: the program hears "saved" or "saveFailed". */
+export async function save(io, post) {
+  const result = await putPdf(io);
+  if (result.ok) {
+    io.model.dirty = false;
+    post({ type: "saved", dirty: false, compacted: false, written: true });
+  } else {
+    post({ type: "saveFailed", status: result.status, message: result.message });
+  }
+  return result.ok;
+}
+
+/** The autosave copy: the program hears "autosaved" or "autosaveFailed"; the document stays
+ *  unsaved. */
+export async function autosave(io, post) {
+  const started = Date.now();
+  const result = await putPdf(io, "?autosave");
+  post(result.ok
+    ? { type: "autosaved", bytes: result.bytes, ms: Date.now() - started }
+    : { type: "autosaveFailed", status: result.status, message: result.message });
+  return result.ok;
+}
+
+/** What a Save would do, read before it (synchronously): nothing that needs the user's say. */
+export const savePlan = () => ({ reasons: [], certified: 0, updates: 0, overhead: 0 });

@@ -1,0 +1,209 @@
+// The viewer's runtime: window.allelin as the programs call it. It opens a document the program
+// serves (allelin-doc:// on Linux, https://allelin-doc.local/ on Windows; pdf.js reads it in
+// ranges, range.js), shows one sheet at a time on a canvas, follows the user's zoom and tells the program
+// through the bridge: "ready" once, "page" when a sheet is shown, "view" when the zoom changes.
+
+import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
+import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
+import { poster } from "./bridge.js";
+import { Model } from "./marks.js";
+import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
+import * as saving from "./save.js";
+import { probe, readRange } from "./range.js";
+
+pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
+const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
+
+const post = poster(window);
+const view = document.getElementById("view");
+const paper = document.getElementById("paper");
+const canvas = document.getElementById("sheet");
+const model = new Model();
+
+/** What the program reads back (window.allelin.state.*). */
+const state = {
+  url: null, name: "", doc: null, page: null,
+  pageIndex: 0, pageCount: 0, zoom: 1, fitZoom: 0,
+  /** "page" or "width" while the zoom follows the view's size, else null. */
+  fitting: "page",
+  autosaveSeconds: 0,
+  capabilities: {},
+};
+
+let opened = 0;        // counts opens, so a late answer to an older one is dropped
+let renderTask = null;
+let autosaveTimer = 0;
+
+/** pdf.js's range transport, fed by the page's own range reads. */
+class RangeTransport extends pdfjs.PDFDataRangeTransport {
+  constructor(url, source) {
+    super(source.length, source.initial);
+    this.url = url;
+  }
+
+  requestDataRange(begin, end) {
+    readRange(fetch, this.url, begin, end).then(
+      (data) => this.onDataRange(begin, data),
+      (error) => post({ type: "log", text: "range " + begin + "-" + end + ": " + error.message }));
+  }
+}
+
+const viewBox = () => ({ width: view.clientWidth, height: view.clientHeight });
+const sheetSize = (page) => {
+  const v = page.getViewport({ scale: 1 });
+  return { width: v.width, height: v.height };
+};
+
+async function open(url) {
+  const token = ++opened;
+  const previous = state.doc;
+  Object.assign(state, { url, doc: null, page: null, pageIndex: 0, pageCount: 0, fitting: "page" });
+  model.reset(0, null);
+  paper.hidden = true;
+  if (previous) previous.destroy();
+  let doc, labels;
+  try {
+    const source = await probe(fetch, url);
+    doc = await pdfjs.getDocument({
+      ...(source.whole ? { data: source.initial } : { range: new RangeTransport(url, source) }),
+      cMapUrl: vendor("cmaps/"), cMapPacked: true,
+      standardFontDataUrl: vendor("standard_fonts/"),
+      wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+      disableAutoFetch: true,
+    }).promise;
+    labels = await doc.getPageLabels().catch(() => null);
+  } catch (error) {
+    if (token === opened) post({ type: "openFailed", message: String((error && error.message) || error) });
+    return;
+  }
+  if (token !== opened) { doc.destroy(); return; }
+  state.doc = doc;
+  state.pageCount = doc.numPages;
+  model.reset(doc.numPages, labels);
+  await show(0);
+  post({ type: "markups", dirty: false, reason: "load" });
+}
+
+/** Shows sheet `index`, fitted while the view follows a fit, and says so. */
+async function show(index) {
+  const token = opened;
+  const page = await state.doc.getPage(index + 1);
+  if (token !== opened) return;
+  state.page = page;
+  state.pageIndex = index;
+  const box = viewBox(), size = sheetSize(page);
+  state.fitZoom = fitZoom(size, box);
+  if (state.fitting) state.zoom = state.fitting === "page" ? state.fitZoom : fitWidthZoom(size, box);
+  view.scrollTo(0, 0);
+  paper.hidden = false;
+  post({ type: "page", index, count: state.pageCount, label: model.pages[index].label });
+  await render();
+  post({ type: "view", zoom: state.zoom });
+}
+
+/** Draws the shown sheet at the current zoom. */
+async function render() {
+  const page = state.page;
+  if (!page) return;
+  if (renderTask) renderTask.cancel();
+  const cssScale = state.zoom * CSS_UNITS;
+  const scale = canvasScale(sheetSize(page), cssScale, window.devicePixelRatio || 1);
+  const viewport = page.getViewport({ scale });
+  const css = page.getViewport({ scale: cssScale });
+  canvas.width = Math.floor(viewport.width);
+  canvas.height = Math.floor(viewport.height);
+  canvas.style.width = Math.floor(css.width) + "px";
+  canvas.style.height = Math.floor(css.height) + "px";
+  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport });
+  try {
+    await task.promise;
+  } catch (error) {
+    if (!(error instanceof pdfjs.RenderingCancelledException)) post({ type: "log", text: "render: " + error });
+  } finally {
+    if (renderTask === task) renderTask = null;
+  }
+}
+
+/** Sets the zoom, keeping the point (clientX, clientY) of the view where it is. */
+async function zoomTo(zoom, fitting = null, at = null) {
+  if (!state.page) return;
+  const before = state.zoom;
+  state.fitting = fitting;
+  state.zoom = clampZoom(Number(zoom) || before);
+  const box = view.getBoundingClientRect();
+  const x = at ? at.x : box.left + view.clientWidth / 2, y = at ? at.y : box.top + view.clientHeight / 2;
+  const sheet = canvas.getBoundingClientRect();
+  const px = (x - sheet.left) / before, py = (y - sheet.top) / before;
+  const done = render();
+  const moved = canvas.getBoundingClientRect();
+  view.scrollLeft += moved.left + px * state.zoom - x;
+  view.scrollTop += moved.top + py * state.zoom - y;
+  post({ type: "view", zoom: state.zoom });
+  await done;
+}
+
+function fit() {
+  if (!state.page) return undefined;
+  state.fitZoom = fitZoom(sheetSize(state.page), viewBox());
+  return zoomTo(state.fitZoom, "page");
+}
+
+function fitWidth() {
+  return state.page ? zoomTo(fitWidthZoom(sheetSize(state.page), viewBox()), "width") : undefined;
+}
+
+function goTo(index) {
+  const i = sheetIndex(index, state.pageCount);
+  return i < 0 ? undefined : show(i);
+}
+
+const io = () => ({ PDFDocument, fetch, url: state.url, original: () => state.doc.getData(), model });
+
+function setAutosave(seconds) {
+  state.autosaveSeconds = Math.max(0, Number(seconds) || 0);
+  clearInterval(autosaveTimer);
+  if (state.autosaveSeconds > 0) {
+    autosaveTimer = setInterval(() => {
+      if (state.doc && model.dirty) saving.autosave(io(), post);
+    }, state.autosaveSeconds * 1000);
+  }
+}
+
+// A pinch, or the wheel with Ctrl, zooms about the pointer; the plain wheel scrolls.
+view.addEventListener("wheel", (e) => {
+  if (!e.ctrlKey || !state.page) return;
+  e.preventDefault();
+  zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+}, { passive: false });
+
+// A view that follows a fit follows the window's size too.
+new ResizeObserver(() => {
+  if (state.fitting === "page") fit();
+  else if (state.fitting === "width") fitWidth();
+}).observe(view);
+
+window.allelin = {
+  state,
+  model,
+  open,
+  goTo,
+  fit,
+  fitWidth,
+  /** Fits again when the view follows the fit, as after a panel opened beside it. */
+  keepFit: () => (state.fitting === "page" ? fit() : undefined),
+  zoomTo: (zoom) => zoomTo(zoom),
+  zoomBy: (factor) => zoomTo(state.zoom * factor),
+  setDocumentName: (name) => { state.name = String(name); document.title = state.name; },
+  setAuthor: (name) => { model.author = String(name); },
+  setAutosave,
+  /** The program offers model deltas and chunked loading; this page takes neither. */
+  setShellCapabilities: (offer) => {
+    state.capabilities = offer || {};
+    return JSON.stringify({ modelDeltas: false, chunkedLoad: false });
+  },
+  getModel: () => model.json(),
+  save: () => (state.doc ? saving.save(io(), post) : Promise.reject(new Error("No document is open."))),
+  savePlan: saving.savePlan,
+};
+
+post({ type: "ready" });
