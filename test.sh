@@ -7,5 +7,6 @@ cd "$(dirname "$0")"
 (cd 001_Allelin/viewer && npm ci --omit=optional --no-audit --no-fund --loglevel=error && node build.mjs && node --test)
 dotnet build tests/Allelin.Tests -nologo -v:q -clp:"NoSummary;ErrorsOnly"
 exec dbus-run-session -- bash -c '
-  printf "" | gnome-keyring-daemon --unlock --components=secrets >/dev/null 2>&1 || true
+  export XDG_DATA_HOME="$(mktemp -d)"
+  printf "\n" | gnome-keyring-daemon --unlock --components=secrets >/dev/null 2>&1 || true
   xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/Allelin.Tests --no-build -nologo'

@@ -573,7 +573,7 @@ internal sealed class App
         // nothing.
         if (welcomeNext)
         {
-            AppSettings.SetSession([]);
+            AppSettings.SetSession([], null);
             AppSettings.SetSessionSplits([]);
             return;
         }

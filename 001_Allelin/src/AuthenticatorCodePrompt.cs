@@ -25,10 +25,10 @@ internal static class AuthenticatorCodePrompt
             {
                 // Starts disabled because the entry is empty; enabled only at exactly six digits.
                 sign.Sensitive = false;
-                entry.OnChanged += (_, _) => sign.Sensitive = Digits(entry.Text).Length == 6;
+                entry.OnChanged += (_, _) => sign.Sensitive = Digits(entry.GetText()).Length == 6;
             });
         entry.GrabFocus();
-        return await ask ? Digits(entry.Text) : null;
+        return await ask ? Digits(entry.GetText()) : null;
     }
 
     /// <summary>Shows the prompt from the account's worker thread: asks the window, then waits for the

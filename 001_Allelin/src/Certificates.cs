@@ -55,9 +55,9 @@ internal static class SigningConfig
 	/// Sandbox only when the variable is exactly "1". It switches the signing, OAuth and account
 	/// hosts together.
 	/// </summary>
-	public static string CscBaseUrl => Sandbox ? "https://cs-try.ssl.com/csc/v0/" : "https://cs.ssl.com/csc/v0/";
-	public static string AuthorizeUrl => Sandbox ? "https://oauth-sandbox.ssl.com/oauth2/authorize" : "https://login.ssl.com/oauth2/authorize";
-	public static string TokenUrl => Sandbox ? "https://oauth-sandbox.ssl.com/oauth2/token" : "https://login.ssl.com/oauth2/token";
+	public static string CscBaseUrl => CloudConfig.Env("ALLELIN_CSC_HOST") is { } host ? host + "/csc/v0/" : Sandbox ? "https://cs-try.ssl.com/csc/v0/" : "https://cs.ssl.com/csc/v0/";
+	public static string AuthorizeUrl => CloudConfig.Env("ALLELIN_CSC_HOST") is { } host ? host + "/oauth2/authorize" : Sandbox ? "https://oauth-sandbox.ssl.com/oauth2/authorize" : "https://login.ssl.com/oauth2/authorize";
+	public static string TokenUrl => CloudConfig.Env("ALLELIN_CSC_HOST") is { } host ? host + "/oauth2/token" : Sandbox ? "https://oauth-sandbox.ssl.com/oauth2/token" : "https://login.ssl.com/oauth2/token";
 	public static readonly string? RevokeEndpoint;
 	/// <summary>
 	/// The environment wins over the built-in value. ?? replaces only an unset variable, so one set

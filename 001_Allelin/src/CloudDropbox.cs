@@ -11,8 +11,8 @@ internal sealed class CloudDropbox : ICloudClient
     /// RPC calls post JSON to this host. File transfers go to the content host, with their
     /// arguments in the Dropbox-API-Arg header.
     /// </summary>
-    const string Api = "https://api.dropboxapi.com/2/";
-    const string Content = "https://content.dropboxapi.com/2/";
+    static string Api => (CloudConfig.Env("ALLELIN_CLOUD_HOST") ?? "https://api.dropboxapi.com") + "/2/";
+    static string Content => (CloudConfig.Env("ALLELIN_CLOUD_HOST") ?? "https://content.dropboxapi.com") + "/2/";
 
     readonly CloudTransport _t;
 

@@ -8,8 +8,8 @@ namespace Allelin;
 /// to the resumable upload endpoint slice by slice.</summary>
 sealed class CloudGoogleDrive : ICloudClient
 {
-    const string Api = "https://www.googleapis.com/drive/v3/";
-    const string UploadApi = "https://www.googleapis.com/upload/drive/v3/files";
+    static string Api => (CloudConfig.Env("ALLELIN_CLOUD_HOST") ?? "https://www.googleapis.com") + "/drive/v3/";
+    static string UploadApi => (CloudConfig.Env("ALLELIN_CLOUD_HOST") ?? "https://www.googleapis.com") + "/upload/drive/v3/files";
     public const string FolderMime = "application/vnd.google-apps.folder";
     public const string SharedId = "sharedWithMe";
     const string FileFields = "id,name,mimeType,size,modifiedTime,headRevisionId,md5Checksum,driveId,capabilities/canAddChildren";

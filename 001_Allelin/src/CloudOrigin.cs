@@ -19,8 +19,7 @@ internal sealed record CloudOrigin(CloudProvider Provider, string AccountId, Clo
     public string FolderId => Folder.Id;
     public string ProviderName => CloudProviders.Name(Provider);
 
-    /// <summary>"Dropbox › Projects › A-101.pdf", for the tab's tooltip and the window's subtitle.</summary>
-    public string Where => string.Join(" › ", new[] { ProviderName }
-        .Concat((FolderItem is { } f ? f.Path.Append(f) : [Folder]).Select(c => c.Name).Where(n => n.Length > 0))
-        .Append(Name));
+    /// <summary>"Dropbox ▸ Projects ▸ A-101.pdf", for the tab's tooltip and the window's subtitle.</summary>
+    public string Where => CloudWords.Where(ProviderName,
+        [.. CloudFlows.FolderPath(Provider, FolderItem is { } f ? [.. f.Path, f] : [Folder]), Name], PendingUpload);
 }

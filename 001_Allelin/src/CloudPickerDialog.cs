@@ -8,6 +8,8 @@ using Gio;
 using GLib;
 using Gtk;
 using Pango;
+using Task = System.Threading.Tasks.Task;
+using Array = System.Array;
 
 /// <summary>The in-app file browser for Save To the Cloud and Open From the Cloud: every account in a left
 /// sidebar with its folder places beneath, the current folder in a list beside it — Name, Modified, Size — a
@@ -313,12 +315,12 @@ sealed class CloudPickerDialog
 			}
 			if (e.Keyval == Gdk.Constants.KEY_F5 || (ctrl && e.Keyval is ('r' or 'R')))
 			{
-				_ = _model.RefreshAsync();
+				_model.RefreshAsync();
 				return true;
 			}
 			if ((alt && e.Keyval == Gdk.Constants.KEY_Up) || (!typing && e.Keyval == Gdk.Constants.KEY_BackSpace))
 			{
-				_ = _model.UpAsync();
+				_model.UpAsync();
 				return true;
 			}
 			return false;
@@ -479,9 +481,9 @@ sealed class CloudPickerDialog
 			}
 		}
 		// Highlight the place the current path starts from.
-		if (_model.Account is { } current && _model.Crumbs.FirstOrDefault() is { } root)
+		if (_model.Account is { } current && _model.Crumbs.FirstOrDefault() is { } crumb)
 		{
-			var row = _placeRows.FindIndex(r => r.Item1.Key == current.Key && r.Item2?.Id == root.Id);
+			var row = _placeRows.FindIndex(r => r.Item1.Key == current.Key && r.Item2?.Id == crumb.Id);
 			// SelectRow only when the row differs, so an unchanged render doesn't emit
 			// row-selected again.
 			if (row >= 0 && _places.GetRowAtIndex(row) is { } target

@@ -108,14 +108,14 @@ static class CloudProviders
     /// switch; every other service keeps the address the table compiled (`ProcoreLogin` has
     /// the rule).
     public static string AuthorizeUrl(CloudProvider p) =>
-        p == CloudProvider.Procore ? ProcoreLogin + "/oauth/authorize" : Info(p).AuthorizeUrl;
+        p == CloudProvider.Procore ? ProcoreLogin + "/oauth/authorize" : CloudConfig.Env("ALLELIN_CLOUD_HOST") is { } host ? host + new Uri(Info(p).AuthorizeUrl).AbsolutePath : Info(p).AuthorizeUrl;
 
     /// <summary>
     /// The Procore row's compiled addresses are the production login ones. This override replaces
     /// them in either mode, so those row values are not what Procore signs in with.
     /// </summary>
     public static string TokenUrl(CloudProvider p) =>
-        p == CloudProvider.Procore ? ProcoreLogin + "/oauth/token" : Info(p).TokenUrl;
+        p == CloudProvider.Procore ? ProcoreLogin + "/oauth/token" : CloudConfig.Env("ALLELIN_CLOUD_HOST") is { } host ? host + new Uri(Info(p).TokenUrl).AbsolutePath : Info(p).TokenUrl;
 
     /// The table itself: one row per service.
     public static readonly IReadOnlyList<CloudProviderInfo> All = new[]

@@ -71,7 +71,7 @@ internal static class CloudSignIn
                     throw new CloudException(CloudErrorKind.Cancelled);
                 }
 
-                throw new CloudException(CloudErrorKind.SignInRefused,
+                throw new CloudException(CloudErrorKind.Refused,
                     CloudWords.SignInRefused(name, answer.Description is { Length: > 0 } d ? d : answer.Error ?? ""));
             }
 

@@ -60,7 +60,7 @@ internal sealed partial class CloudSigningSession(
         http ??= CloudHttp.Shared;
         // The token is asked of accounts on each request, not captured once here.
         var client = new CscClient(http, credential.Csc, ct => accounts.AccessTokenAsync(credential.AccountID, http, ct));
-        return new CloudSigningSession(credential, client, ask, files, info => Rfc3161.Fetch(http, "http://ts.ssl.com", info));
+        return new CloudSigningSession(credential, client, ask, files, info => Rfc3161.Fetch(http, CloudConfig.Env("ALLELIN_TIMESTAMP_HOST") ?? "http://ts.ssl.com", info));
     }
 
     /// Whether the batch is being signed under the one code AuthorizeBatch got.

@@ -111,7 +111,6 @@ internal sealed class CloudTransport(HttpClient http, Func<bool, CancellationTok
         404 or 410 => new CloudException(CloudErrorKind.NotFound, detail, (int)status),
         409 or 412 => new CloudException(CloudErrorKind.Conflict, detail, (int)status),
         413 => new CloudException(CloudErrorKind.TooLarge, detail, 413),
-        403 => new CloudException(CloudErrorKind.Refused, detail, 403),
         _ => new CloudException(CloudErrorKind.Http, detail, (int)status),
     };
 

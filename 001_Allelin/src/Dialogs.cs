@@ -98,7 +98,7 @@ internal static class Dialogs
         => OpenFilesAsync(parent, "Open PDF", folder, PdfFilter(), Filter("All files", "*"));
 
     /// <summary>Open either kind of document, PDF or picture, by name</summary>
-    public static Task<List<string>?> OpenDocumentFilesAsync(Gtk.Window parent, string? folder)
+    public static Task<List<string>?> OpenDocumentFilesAsync(Gtk.Window parent, string? folder = null)
     {
         // Each picture pattern is also given in upper case; a pattern such as "*.png" adds
         // "*.PNG".
@@ -152,7 +152,7 @@ internal static class Dialogs
 
     /// <summary>Ask for a folder; null when the person backs out</summary>
     public static async Task<string?> SelectFolderAsync(Gtk.Window parent, string title,
-        string? folder)
+        string? folder = null)
     {
         FileDialog dialog = MakeFileDialog(title, folder);
         try { return (await dialog.SelectFolderAsync(parent))?.GetPath(); }

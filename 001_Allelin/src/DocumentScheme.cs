@@ -428,6 +428,55 @@ internal static partial class DocumentScheme
         return buffer.ToArray();
     }
 
+    /// <summary>
+    /// A save: the body is written where this kind of PUT goes (the document, its crash draft,
+    /// a print or export copy) through SafeWriter, and the window is told. A failure writes
+    /// nothing, keeps its message for LastError, and answers why.
+    /// </summary>
+    private static async Task SaveAsync(URISchemeRequest request, string id, PutKind kind)
+    {
+        var url = Base + id;
+        if (Store.TargetOf(id, kind) is not var (target, raw))
+        {
+            SchemeResponse.Send(request, 404, "Not Found", Array.Empty<byte>(), "text/plain");
+            return;
+        }
+
+        try
+        {
+            var stream = request.GetHttpBody();
+            var body = stream == null ? Array.Empty<byte>() : ReadAll(stream);
+            if (kind == PutKind.Autosave) Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            // Off the main loop: the write verifies by reading back and may wait for a lock.
+            await Task.Run(() => SafeWriter.Write(target, new MemoryStream(body), backUp: kind is PutKind.Save or PutKind.Batch,
+                requirePdf: !raw));
+            LastErrors.Remove(id);
+            switch (kind)
+            {
+                case PutKind.Save or PutKind.Batch:
+                    // Reads now come from the file just written.
+                    Store.ReleaseSource(id);
+                    DocumentWritten?.Invoke(url, target);
+                    break;
+                case PutKind.Autosave:
+                    if (Store.PathOf(id) is { } document) AutosaveStore.Shared.Written(document);
+                    break;
+                default:
+                    CopyWritten?.Invoke(url, kind, target);
+                    break;
+            }
+
+            SchemeResponse.Send(request, 204, "No Content", Array.Empty<byte>(), "text/plain");
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or GLib.GException)
+        {
+            var message = SafeWriter.Describe(e, target);
+            LastErrors[id] = message;
+            SchemeResponse.Send(request, 500, "Internal Server Error", System.Text.Encoding.UTF8.GetBytes(message),
+                "text/plain; charset=utf-8", ReasonHeader(UsageStats.Reason(e)), CodeHeader(UsageStats.Code(e) ?? ""));
+        }
+    }
+
     // MARK: - Signing
 
     /// <summary>Set or clear who writes this document's signature.</summary>

@@ -48,17 +48,24 @@ namespace Allelin
         int Selected,
         bool AnyGrouped,
         bool StyleCopied,
-        bool FirstHasTool)
+        bool FirstHasTool,
+        string? ResetTool = null,
+        TextStyleState? TextStyle = null)
     {
         /// <summary>
         /// AnyGrouped is true when any selected markup has a non-empty group, not only the first.
         /// FirstHasTool looks only at selected[0]; an empty list gives false rather than indexing
         /// past the end.
         /// </summary>
+        /// The tool whose default look Reset acts on: the current tool when it makes markups, else
+        /// the first selected markup's.
         public static EditContext From(bool pro, bool ready, int selectedCount,
-            IReadOnlyList<JsonObject> selected, bool styleCopied)
+            IReadOnlyList<JsonObject> selected, bool styleCopied, string tool = "", TextStyleState? textStyle = null)
             => new(pro, ready, selectedCount, selected.Any(m => Markup.Group(m).Length > 0),
-                styleCopied, selected.Count > 0 && EditOps.HasTool(Markup.Type(selected[0])));
+                styleCopied, selected.Count > 0 && EditOps.HasTool(Markup.Type(selected[0])),
+                tool.Length > 0 && EditOps.HasTool(tool) ? tool
+                    : selected.Count > 0 && EditOps.HasTool(Markup.Type(selected[0])) ? Markup.Type(selected[0]) : null,
+                textStyle);
     }
 
     // The commands themselves.
@@ -207,6 +214,17 @@ namespace Allelin
             return tool?.Creates == true;
         }
 
+        // Whether a text style toggle shows as on.
+        public static bool Checked(EditCommand command, EditContext context)
+            => command.Needs == EditNeeds.TextStyle && command.Argument is string key && context.TextStyle?.On(key) == true;
+
+        // Whether any of the markups is a text box or a callout, which take the text commands.
+        public static bool HasTextBox(IEnumerable<JsonObject> markups)
+            => markups.Any(m => Markup.Type(m) is "text" or "callout" or "cloudCallout");
+
+        // Whether any of the markups is an RFI draft.
+        public static bool HasDraft(IEnumerable<JsonObject> markups) => markups.Any(RfiRules.IsDraft);
+
         // Whether a command applies: a Pro action, a drawing loaded, and a
         // selection that is what the command acts on.
         public static bool Enabled(EditCommand command, EditContext context)
@@ -217,6 +235,8 @@ namespace Allelin
                 EditNeeds.Grouped => context.AnyGrouped,
                 EditNeeds.CopiedStyle => context.Selected >= 1 && context.StyleCopied,
                 EditNeeds.ToolMarkup => context.Selected >= 1 && context.FirstHasTool,
+                EditNeeds.ToolToReset => context.ResetTool is not null,
+                EditNeeds.TextStyle => command.Argument is string key && context.TextStyle?.Can(key) == true,
                 _ => context.Selected >= 1,
             };
 

@@ -697,7 +697,7 @@ internal sealed class LayersPanel
         string key = layer?.Name ?? "";
         var dbl = GestureClick.New();
         // Only a real layer renames on double-click. The "No layer" row has no name to change.
-        dbl.OnPressed += (_, e) => { if (e.NPress == 2 && layer is not null) _ = RenameAsync(layer.Name); };
+        dbl.OnPressed += (gesture, e) => { if (e.NPress == 2 && layer is not null) _ = RenameAsync(layer.Name); };
         row.AddController(dbl);
         // a row menu = the Draw on This Layer / Move Selected Here / Hide / Lock / Rename / Delete actions, each the button does
         // (a pane popover). (SW ▸ Motion ▸ Pass 9: contextual popovers do NOT select the row.)

@@ -18,7 +18,7 @@ sealed class LemonSqueezyVerifier : ILicenseVerifier
     /// <summary>
     /// Each call appends its endpoint name, so the trailing slash is needed to form the full URL.
     /// </summary>
-    private const string Base = "https://api.lemonsqueezy.com/v1/licenses/";
+    private static string Base => Environment.GetEnvironmentVariable("ALLELIN_LICENSE_HOST") is { Length: > 0 } u ? u + "/v1/licenses/" : "https://api.lemonsqueezy.com/v1/licenses/";
     private const string Offline = "Couldn't reach the license server. Check your internet connection and try again.";
     private const string NotAllelinPro = "This license key isn't for Allelin PDF.";
 

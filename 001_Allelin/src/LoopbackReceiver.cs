@@ -171,7 +171,7 @@ internal sealed class LoopbackReceiver : IDisposable
             {
                 // Stopping the listener is how a wait that runs out ends,
                 // so it counts as that rather than as a failure.
-                answer.TrySetException(new CloudException(CloudErrorKind.Cancelled, cause: e));
+                answer.TrySetException(new CloudException(CloudErrorKind.Cancelled, inner: e));
                 break;
             }
 

@@ -389,7 +389,7 @@ internal sealed partial class MainForm : Form
         AppSettings.ListView = view.Name;
         // A view may mean every markup of the work rather than this document's.
         var scope = arrangement.WholeSet && _setFolder != null && Edition.IsPro
-            ? ListScope.Set : ListScope.Document;
+            ? ListScope.Set : ListScope.File;
         // Changing scope reloads the list itself. Only when the scope stays the same is an
         // explicit refresh needed.
         if (scope != _listScope) SetListScopeAsync(scope);

@@ -112,7 +112,7 @@ internal sealed partial class MainForm : Form
                 DefaultButton = delete,
                 Icon = TaskDialogIcon.Warning,
             };
-            var chosen = TaskDialog.ShowDialog(this, confirm, TaskDialogStartupLocation.CenterParent);
+            var chosen = TaskDialog.ShowDialog(this, confirm, TaskDialogStartupLocation.CenterOwner);
             // Cancel and closing the dialog both return here.
             if (chosen != delete) return;
         }
@@ -350,7 +350,7 @@ internal sealed partial class MainForm : Form
             Icon = icon,
         };
         page.Buttons.Add(TaskDialogButton.OK);
-        TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterParent);
+        TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterOwner);
     }
 
     // ── Autosave protocol (a PUT on the page's own url) ─────────────────

@@ -73,7 +73,7 @@ namespace Allelin
             file.DropDownItems.Add(Doc(Item("&Print…", Keys.Control | Keys.P,
                 (_, _) => Print())));
             file.DropDownItems.Add(new ToolStripSeparator());
-            file.DropDownItems.Add(Item("Op&tions…", Keys.Control | Keys.OemComma,
+            file.DropDownItems.Add(Item("Op&tions…", Keys.Control | Keys.Oemcomma,
                 (_, _) => SettingsForm.ShowShared(this)));
             file.DropDownItems.Add(new ToolStripSeparator());
             file.DropDownItems.Add(Item("&Close", Keys.Control | Keys.W, (_, _) => CloseTab()));

@@ -12,52 +12,7 @@ namespace Allelin;
 // inspector and markups list.
 sealed partial class MainForm : Form
 {
-    readonly DocumentStore _docs;
-    string? _docId;                                  // the document currently bound to the page
-    ToolStripMenuItem? _cutOutMenuItem;
-    private readonly MultiWindowContext _context;
-    readonly SplitContainer _docSplit;
-    readonly SplitContainer _rightSplit;
-    bool _laidOut;
-    string? _path;
-    bool _propertiesShown;
-    bool _listShown;
-    readonly PanelSlide _columnSlide;
-    PanelSlide _inspectorSectionSlide = null!;
-    PanelSlide _listSectionSlide = null!;
-    readonly Panel _inspector;
-
-    // The element ids whose properties the inspector shows.
-    IReadOnlyList<string> _selection = Array.Empty<string>();
-    readonly HashSet<PanelSide> _floating;
-    bool _movingPanels;
-    readonly Panel _listPanel;
-    readonly MarkupListModel _list;
-    readonly Dictionary<string, ToolStripMenuItem> _toolMenuItems = new();
-    ToolStripMenuItem? _revisionCloudMenuItem;
-    ToolStripMenuItem? _revisionScheduleMenuItem;
-    ToolStripMenuItem? _insertRevisionMenuItem;
-
-    // How the right column was last placed, so a settings change can tell what moved.
-    bool _propsFirstPlaced;
-    bool _propsDetachedPlaced;
-    bool _listDetachedPlaced;
-    string? _pitchPlaced;
-    ToolStripMenuItem? _detachPropertiesItem;
-    ToolStripMenuItem? _detachListItem;
-    ToolStripMenuItem? _detachListMoreItem;
-
-    enum ListScope { ThisFile, Set }
-    ListScope _listScope = ListScope.ThisFile;
-
-    // For each drawing this window has already read.
-    readonly SetModelCache _setCache;
-
-    // This window's current drawing in each folder, by path.
-    readonly Dictionary<string, string> _setDocIds = new(StringComparer.OrdinalIgnoreCase);
-    string? _setFolder;
-    List<SetFile> _setFiles = new();
-    bool RightHostShown { get; }
+    enum ListScope { File, Set }
 
     // Keeps the other windows in step when this one renames a drawing, and moves the
     // recent-files entries and autosave copies along with the files.

@@ -75,7 +75,7 @@ internal sealed partial class MainForm : Form {
                 Buttons = { replace, TaskDialogButton.Cancel },
                 DefaultButton = replace,
                 AllowCancel = true
-            }, TaskDialogStartupLocation.CenterParent) != replace || IsDisposed) return;
+            }, TaskDialogStartupLocation.CenterOwner) != replace || IsDisposed) return;
 
         // The real pass reuses the same query, replacement and options that the user confirmed.
         ReplaceResult done = await ReplaceCallAsync(query, with, options, dryRun: false);
@@ -195,7 +195,7 @@ internal sealed partial class MainForm : Form {
         SmoothingMode s = g.SmoothingMode; g.SmoothingMode = SmoothingMode.AntiAlias;
         // The stroke scales with the icon, with a minimum of 1. For example, a 12-wide box gives
         // stroke 1 and corners 4; a 24-wide box gives stroke 2 and corners 8.
-        float stroke = MathF.Max(1f, r.Width / 12f);
+        float stroke = Math.Max(1f, r.Width / 12f);
         float corner = 4f * stroke;
         // The half-pixel inset puts thin strokes on pixel centres so they render crisp.
         float left = r.X + 0.5f, top = r.Y + 0.5f;
@@ -213,7 +213,7 @@ internal sealed partial class MainForm : Form {
 
     static void DrawBubble(Graphics g, Rectangle r, Color colour) {
         SmoothingMode s = g.SmoothingMode; g.SmoothingMode = SmoothingMode.AntiAlias;
-        float stroke = MathF.Max(1f, r.Width / 13f);
+        float stroke = Math.Max(1f, r.Width / 13f);
         // The box leaves 3 strokes of height for the tail below it. A 13×10 icon gives stroke 1
         // and a box about 12×7.
         RectangleF box = new(r.X + 0.5f, r.Y + 0.5f, r.Width - 1f, r.Height - 3f * stroke);
@@ -274,7 +274,7 @@ internal sealed partial class MainForm : Form {
             };
             // The page may have become unready while the dialog was open, so readiness is checked
             // again before the script runs.
-            if (TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterParent) == renumber && _ready)
+            if (TaskDialog.ShowDialog(this, page, TaskDialogStartupLocation.CenterOwner) == renumber && _ready)
                 _ = ExecAsync(Sequences.GapRenumberScript(gap));
         });
     }

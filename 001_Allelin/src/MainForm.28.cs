@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.Json.Nodes;
-using Allelin.Licensing;
-using Allelin.Naming;
 
 namespace Allelin;
 
@@ -412,8 +410,6 @@ sealed partial class MainForm : Form
             }
         }
     }
-
-    sealed record SetRun(List<BatchResult> Results, JsonObject Errors, int ElapsedMs, string? Problem);
 
     /// <summary>Runs one set operation's batch with the progress window and returns its results,
     /// errors, time taken and problem, if any.</summary>

@@ -11,7 +11,7 @@ internal sealed partial class MainForm
 		var culture = System.Globalization.CultureInfo.CurrentCulture;
 		// Only the open-document scope rebuilds its caption from the row count and change total;
 		// other scopes keep the caption they were given and just gain the suffix.
-		var bare = _listScope == ListScope.OnOpenDocument
+		var bare = _listScope == ListScope.File
 			? MarkupList.Caption(_list.Rows.Count, _changeTotal, culture)
 			: normal;
 		return bare + HistoryRows.CaptionSuffix(since, culture);

@@ -34,7 +34,6 @@ internal sealed partial class MainForm : Form
 
     // ===== bookmarks ==================================================
 
-    readonly OutlineSession _outlineSession;
     IReadOnlyList<BookmarkRow> _bookmarks;
     readonly System.Windows.Forms.Panel _bookmarkPage;
     readonly System.Windows.Forms.TextBox _bookmarkFilter;
@@ -1043,8 +1042,6 @@ internal sealed partial class MainForm : Form
     /// are not the same thing.
     /// </summary>
     string _lastFill;
-    string _tool;
-    bool _sticky;
     readonly Dictionary<string, JsonObject> _sessionStyles;
 
     StyleView _shownStyle;

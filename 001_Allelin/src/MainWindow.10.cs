@@ -11,6 +11,14 @@ using Menu = Gio.Menu;
 namespace Allelin;
 internal sealed partial class MainWindow
 {
+    private FormGroup _positionGroup;
+    // Page features found when the page loads, and the tool-defaults row's buttons and notes.
+    private bool _hasExportMarkups, _hasExportTakeoff, _hasExportToolSet, _hasExportXlsx, _hasImportMarkups;
+    private Button _inspSetDefault, _inspResetDefault;
+    private UiTimer _toolDefaultsNoteTimer;
+    private UiTimer? _editTextNoteTimer;
+    private int _positionAsked;
+
     static IEnumerable<Menu> EditMarkupsSections()
     {
         foreach (var section in EditOps.MarkupsSections)

@@ -87,7 +87,7 @@ internal sealed partial class MainWindow
 			return;
 
 		await RunScriptAsync(ScaleRegions.Add(region, preset.ToScale(preset.Kind == "architectural" ? 16 : 2)) + " 0");
-		ScheduleModelRefresh(redraw: true);
+		ScheduleModelRefresh(true);
 	}
 
 	/// <summary>Right-click "Remove Scale for This Region": give the whole page back its own
@@ -98,7 +98,7 @@ internal sealed partial class MainWindow
 			return;
 
 		RunScriptAsync(ScaleRegions.Remove(_pageIndex) + " 0");
-		ScheduleModelRefresh(redraw: true);
+		ScheduleModelRefresh(true);
 	}
 
 	private async Task ExportMarkupsAsync()
@@ -211,7 +211,7 @@ internal sealed partial class MainWindow
 		scopeRow.SetHalign(Align.Start);
 		scopeRow.Append(scope);
 		scopeRow.Append(note);
-		var control = rows.Row("Markups:", scopeRow, FormWidth.Natural, labelTarget: scope);
+		var control = rows.Row("Markups:", scopeRow, FormWidth.Natural, labelFor: scope);
 		scopeRow.SetValign(Align.Start);
 		control.SetValign(Align.Start);
 		control.SetSizeRequest(style.LabelWidth, style.FieldHeight);
@@ -307,7 +307,7 @@ internal sealed partial class MainWindow
 				{
 					foreach (var path in opening)
 						if (!_closed)
-							OpenDocument(path, copy: false, markup: false, settable: true);
+							OpenDocument(path);
 					return false;
 				});
 				// Returning true accepts the drop, and returning false refuses it.

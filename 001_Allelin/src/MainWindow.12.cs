@@ -29,6 +29,18 @@ namespace Allelin;
 /// <summary>One document window: form data, the form field inspector, help and the markups' history.</summary>
 internal sealed partial class MainWindow
 {
+    // Form editing, the history rows, and the changes-since state.
+    private bool _formEditing;
+    private FormGroup _formGroup, _historyGroup;
+    private UiTimer _historyTimer;
+    private string? _historyId, _historyNote;
+    private bool _historyLoading;
+    private int _historyGeneration;
+    private DateTimeOffset? _changedSince, _haloSince;
+    private string? _changesPath;
+    private int _changeTotal;
+    private SimpleAction _modifiedByAction;
+
     private async Task ImportFormDataAsync()
     {
 

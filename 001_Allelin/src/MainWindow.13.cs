@@ -13,6 +13,17 @@ namespace Allelin;
 
 sealed partial class MainWindow
 {
+	// The inspector's scroller and content, its sections, and its colour rows.
+	private ScrolledWindow _inspScroll;
+	private Box _inspContent;
+	private FormGroup _measureGroup, _markupGroup, _columnsGroup, _organiseGroup, _peopleGroup, _styleGroup, _textGroup;
+	private ColorDialogButton _inspStroke, _inspFill, _inspHatchColour;
+	private CheckButton _inspFillOn;
+	// The inspector's calibrate button, the pen style on show, and the token of its latest fill.
+	private Button _inspCalibrateButton;
+	private JsonObject? _inspPenStyle;
+	private int _inspToken;
+
 	// --- Inspector -----------------------------------------------------
 
 	void BuildInspector()
@@ -121,7 +132,7 @@ sealed partial class MainWindow
 			AddReply(text, null);
 		};
 
-		_markupGroup = Group("", (Widget)_inspSubject, _inspStatus, _inspComments);
+		_markupGroup = Group("", _inspSubject, _inspStatus, _inspComments);
 		BuildPhotosGroup();
 		_organiseGroup = Group("", _inspLayer, _inspSpace, _inspLabel, _inspLocked);
 		_peopleGroup = Group("", _inspAuthor, _inspCreated, _inspModified, _inspReplies, _inspReplyEntry);
@@ -145,7 +156,7 @@ sealed partial class MainWindow
 		calibrate.SetValign(Align.Center);
 		calibrate.AddCssClass("flat");
 		// The activation task is not awaited; the click handler returns at once.
-		calibrate.OnClicked += (_, _) => _ = ActivateToolAsync("calibrate");
+		calibrate.OnClicked += (_, _) => _ = ActivateToolAsync("calibrate", false);
 		_inspScale.AddSuffix(calibrate);
 
 		// Depth: an entry and a unit dropdown. Enter, leaving a changed entry

@@ -6,9 +6,13 @@ using System.Text.Json.Nodes;
 using GLib;
 using Gtk;
 using Gdk;
+using Array = System.Array;
 
 internal sealed partial class MainWindow
 {
+    // True while the inspector puts values into its rows, so their handlers write nothing back.
+    private bool _inspLoading;
+    private Button _moonButton;
     /// <summary>Shows the active tool's defaults while nothing is selected.</summary>
     private void ShowToolDefaults()
     {
@@ -62,7 +66,7 @@ internal sealed partial class MainWindow
                     ShowStampPickRow(true);
                 }
                 // A measure tool with nothing selected previews what its next one'll look like.
-                var preview = ShowMeasureLooks(tool.Name, MeasureLooksStyle(), null, forDefaults: true);
+                var preview = ShowMeasureLooks(tool.Name, MeasureLooksStyle(), null, toolDefaults: true);
                 // Value, scale, depth and slope describe an existing measurement. Only the volume
                 // tool's depth row comes back, showing the default depth.
                 _inspValue.SetVisible(false);
@@ -162,7 +166,7 @@ internal sealed partial class MainWindow
             ShowLegendRows(single ? Legends.Definition(m) : null);
             ShowRevisionRows(tag);
 
-            ShowColumnRows(_selected, markup: type != "unknown" && type != "legend");
+            ShowColumnRows(_selected, show: type != "unknown" && type != "legend");
             // Depth only when every selected markup is a volume.
             ShowMeasurement(single && Measure.IsMeasureType(type) ? m : null,
                 _selected.All(Markup.IsVolume) ? _selected : null);
@@ -517,9 +521,9 @@ internal sealed partial class MainWindow
         {
             // Only the setting is written here. The action's state is set in QueueBandGlyphs once
             // the look is restyled, so the menu mark follows the applied look.
-            if (args.Parameter?.GetString(out _) is { } key) AppSettings.Theme = key;
+            if (args.Parameter?.GetString(out var _) is { } key) AppSettings.Theme = key;
         };
-        Register(theme, false);
+        Register(theme, false, []);
         // Custom-drawn glyphs redraw when the look's CSS is reapplied.
         Chrome.Restyled += QueueBandGlyphs;
         // Unsubscribed on close so the handler does not outlive the window.

@@ -11,11 +11,17 @@ using Application = Gtk.Application;
 using Window = Gtk.Window;
 using Action = System.Action;
 using Task = System.Threading.Tasks.Task;
+using File = System.IO.File;
+using Path = System.IO.Path;
 
 namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasBulletin, _hasBulletinSet, _hasIssueReview, _hasLayersPanel;
+    private IssueReviewWindow? _issueReview;
+    private bool _hasLayers;
+
     private void DrawMoon(Context cr, int width, int height)
     {
         // White is used when the theme colour can't be read.

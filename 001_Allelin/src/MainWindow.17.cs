@@ -10,6 +10,15 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasSpaces;
+    // The links the page offers, the link picked on the sheet, and a draft waiting for a pick.
+    private bool _hasLinks;
+    private JsonObject? _selectedLink;
+    private LinkDraft? _linkDraft;
+    private FormGroup _legendGroup, _linkGroup;
+    private FormAction _inspLegendColumnsRow;
+    private bool _hasInsertLegend, _hasRefreshLegend;
+
     // The checks in a fixed grid, filled row by row, `columns` to a row.
     internal static Grid CheckColumns(IReadOnlyList<CheckButton> boxes, int columns, FormStyle? style = null)
     {
@@ -93,7 +102,7 @@ internal sealed partial class MainWindow
         dialog.SetChild(FormGrid.SheetContent(
             FormGrid.Head(title, lead),
             form,
-            FormGrid.ButtonRow(style, extra: [], buttons: [cancel, confirm])));
+            FormGrid.ButtonRow(style, [], [cancel, confirm])));
         // The sheet sizes to its content.
         dialog.SetFollowsContentSize(true);
         // Enter activates the confirm button.
@@ -585,7 +594,7 @@ internal sealed partial class MainWindow
         dialog.SetChild(FormGrid.SheetContent(
             FormGrid.Head(draft.Title, "What happens when someone clicks the link."),
             grid,
-            FormGrid.ButtonRow(style, extra: [], buttons: [cancel, save])));
+            FormGrid.ButtonRow(style, [], [cancel, save])));
         dialog.SetFollowsContentSize(true);
         dialog.SetDefaultWidget(save);
         // The dialog is presented and the task returned at once. It completes when a button is

@@ -22,6 +22,12 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private ColorDialogButton _inspLinkColour;
+    private Button _inspLinkEdit, _inspLinkFollow, _inspLinkRemove;
+    private SimpleAction _viewAction;
+    // What the filter and views menus were last built from; null builds them again.
+    private string? _listFilterMenuKey, _listMenuViews;
+
     private void BuildLinkGroup()
     {
         // Wrap what the raw row keeps on one line each: an address or a note is neither
@@ -189,8 +195,8 @@ internal sealed partial class MainWindow
         _viewAction.OnActivate += (a, p) =>
         {
             // A missing parameter or a name that matches no stored view does nothing.
-            if (p.P0 == null) return;
-            var v = ListViews.Find(ListViews.Stored, p.P0.GetString(out _));
+            if (p.Parameter == null) return;
+            var v = ListViews.Find(ListViews.Stored, p.Parameter.GetString(out _));
             if (v != null) ApplyListView(v);
         };
         actions.AddAction(_viewAction);

@@ -16,6 +16,28 @@ namespace Allelin;
 /// </summary>
 sealed partial class MainWindow
 {
+    private Box _listHead;
+    private Box? _listHeadSlot;
+    private Label _listCaption;
+    private MenuButton _listMenu;
+    private MultiSelection _listSelection;
+    private ListView _listView;
+    private int _listWidth;
+    // The Markups List panel's widgets and actions, and what its menu was last built for.
+    private SimpleActionGroup _listActions;
+    private SimpleAction _sortAction, _groupHeadersAction;
+    private MenuButton _listFilterButton;
+    private MenuButton? _listViewsButton;
+    private PullDownGlyph _listFilterGlyph;
+    private Box _listEmpty;
+    private ScrolledWindow _listScroll;
+    private DrawingArea _listSizer;
+    private int _listViewportHeight;
+    private bool _listShowSheet, _listFitQueued, _pullDownsQueued;
+    private bool? _listMenuPro, _listMenuDetached;
+    private (bool menu, ListScope scope)? _listMenuScope;
+    private DateTimeOffset? _listMenuSince;
+
     /// <summary>
     /// The Markups List: a one-line head (caption, filter and view pull-downs, the
     /// actions menu, pop-out), the row filter, the single-column markup list with its
@@ -61,7 +83,7 @@ sealed partial class MainWindow
             VariantType.New("s"), Variant.NewString(_list.Sort));
         _sortAction.OnActivate += (_, e) =>
         {
-            if (e.Parameter?.GetString(out _) is { } id) SetListSort(id);
+            if (e.Parameter?.GetString(out var _) is { } id) SetListSort(id);
         };
         listActions.AddAction(_sortAction);
         _groupHeadersAction = SimpleAction.NewStateful("group-headers", null,

@@ -93,7 +93,7 @@ sealed partial class MainWindow
             {
                 var lines = new List<string>();
                 A11y.LabelTree(Window);
-                var audit = A11y.Audit(Window, ("Sheets strip", _filmstrip.Widget));
+                var audit = A11y.Audit(Window, [("Sheets strip", _filmstrip.Widget)]);
                 lines.AddRange(audit.Lines.Select(l => "[ax] " + l));
                 lines.AddRange(audit.Unlabeled.Select(u => "[ax] unlabeled: " + u));
                 lines.Add(AccessibleText.AuditSummary(audit.Elements, audit.Named,

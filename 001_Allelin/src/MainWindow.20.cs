@@ -14,6 +14,14 @@ namespace Allelin
 // The Markups Table docks below the stage in a Paned; a second copy sits in the Markups panel.
 internal sealed partial class MainWindow
 {
+	// The docked and popped-out Markups Tables and their head.
+	private MarkupsTableView _dockTable, _popTable;
+	private Label _tableCaption;
+	private MenuButton _tableFilterButton, _tableViewsButton;
+	private PullDownGlyph _tableFilterGlyph;
+	private bool _tablePlaced;
+	private Action? _tableSlideCancel;
+
 	private Widget WrapStageWithTable(Widget stage)
 	{
 		// A detached list and a visible table don't start together: the table starts hidden.

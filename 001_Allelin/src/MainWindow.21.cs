@@ -5,6 +5,9 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private Button _inspStraighten;
+    private IMcpWindow? _mcpWindow;
+
     private void AddListViewsButton(Box header)
     {
         _listViewsButton = MenuButton.New();
@@ -431,7 +434,7 @@ internal sealed partial class MainWindow
         return Markup.Style(_selected[0]);
     }
 
-    private bool ShowMeasureLooks(string type, JsonObject style, JsonObject markup, bool toolDefaults)
+    private bool ShowMeasureLooks(string type, JsonObject style, JsonObject markup, bool toolDefaults = false)
     {
         // Only a JSON boolean true counts. Strings, numbers or a missing key read as false.
         var dimension = style["dimension"] is JsonValue dimensionValue

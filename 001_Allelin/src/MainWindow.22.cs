@@ -206,7 +206,7 @@ internal sealed partial class MainWindow
             CrashLog.Trail.Record("menu", name);
             CountAction(name);
             // A missing or non-string parameter does nothing.
-            string? s = e.Parameter?.GetString(out _);
+            string? s = e.Parameter?.GetString(out var _);
             if (s is not null) run(s);
         };
         Register(action, document: false, System.Array.Empty<string>());
@@ -224,13 +224,13 @@ internal sealed partial class MainWindow
         Telemetry.Command(ShortcutBindings.CommandId(name), name, _contextMenuOpen ? "context" : null);
     }
 
-    private void Register(global::Gio.SimpleAction action, bool document, string[] accels)
+    private void Register(global::Gio.SimpleAction action, bool document = false, string[]? accels = null)
     {
         // Actions are keyed by name, so registering a name again replaces the entry. Its
         // accelerators are still added to _shortcuts alongside the earlier ones.
         _actions[action.GetName()!] = action;
         _actionGroup.AddAction(action);
-        foreach (var a in accels) _shortcuts.Add((a, action.GetName()!, document));
+        foreach (var a in accels ?? []) _shortcuts.Add((a, action.GetName()!, document));
         if (document) _documentActions.Add(action.GetName()!);
     }
 
@@ -346,7 +346,7 @@ internal sealed partial class MainWindow
         foreach (var tool in new[] { "tool", "pro-tool" })
         {
             var a = global::Gio.SimpleAction.NewStateful(tool, GLib.VariantType.New("s"), GLib.Variant.NewString("select"));
-            a.OnActivate += (_, e) => { if (e.Parameter?.GetString(out _) is { } name) ActivateToolAsync(name, false); };
+            a.OnActivate += (_, e) => { if (e.Parameter?.GetString(out var _) is { } name) ActivateToolAsync(name, false); };
             Register(a, document: true, System.Array.Empty<string>());
         }
         // Gated takes an Action without an argument, so this string action checks the edition

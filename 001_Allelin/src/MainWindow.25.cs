@@ -6,6 +6,15 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    // What the page offers for sheets, read when it is ready.
+    private bool _hasRotatePages, _hasMovePages, _hasDeletePages, _hasInsertPages, _hasExtractPages;
+    private bool _modifierClick;
+    private IReadOnlyList<int>? _dragSheets, _stripMenuSheets;
+    private Gtk.PopoverMenu? _stripMenu;
+    private const string RotateRightAccel = "<Control>r", RotateLeftAccel = "<Control>l";
+    // The window a sheet drag started in, so a drop in another window can take its sheets.
+    private static MainWindow? s_sheetDragFrom;
+
     private async Task<(int, string?)> CountOverlaySheetsAsync(string file, Func<string, string> urlFor)
     {
         var source = new JsonObject
@@ -186,15 +195,15 @@ internal sealed partial class MainWindow
 
     private void BuildPageActions()
     {
-        AddPageAction("rotate-right", SheetCommand.RotateRight, new[] { RotateRightAccel });
-        AddPageAction("rotate-left", SheetCommand.RotateLeft, new[] { RotateLeftAccel });
-        AddPageAction("move-up", SheetCommand.MoveUp, []);
-        AddPageAction("move-down", SheetCommand.MoveDown, []);
-        AddPageAction("move-to", SheetCommand.MoveTo, []);
-        AddPageAction("insert-pages", SheetCommand.InsertAfter, []);
-        AddPageAction("sheet-like-this", SheetCommand.LikeAfter, []);
-        AddPageAction("extract-sheets", SheetCommand.Extract, []);
-        AddPageAction("delete-sheets", SheetCommand.Delete, []);
+        SheetAction("rotate-right", SheetCommand.RotateRight, new[] { RotateRightAccel });
+        SheetAction("rotate-left", SheetCommand.RotateLeft, new[] { RotateLeftAccel });
+        SheetAction("move-up", SheetCommand.MoveUp, []);
+        SheetAction("move-down", SheetCommand.MoveDown, []);
+        SheetAction("move-to", SheetCommand.MoveTo, []);
+        SheetAction("insert-pages", SheetCommand.InsertAfter, []);
+        SheetAction("sheet-like-this", SheetCommand.LikeAfter, []);
+        SheetAction("extract-sheets", SheetCommand.Extract, []);
+        SheetAction("delete-sheets", SheetCommand.Delete, []);
         BuildSheetClipboardActions();
         UpdateSheetsMenus();
     }
@@ -405,7 +414,7 @@ internal sealed partial class MainWindow
             : _dragSheets == null ? default
             : Gdk.DragAction.Move;
         drop.OnLeave += (_, _) => MarkDropRow(-1, false);
-        drop.OnDrop += (_, e) =>
+        drop.OnDrop += (target, e) =>
         {
             if (SheetDragFromElsewhere())
             {

@@ -44,7 +44,7 @@ internal sealed partial class MainWindow
         var answer = await Dialogs.ChooseAsync(Window, PageOps.MoveToTitle(sel, SheetNameOf),
             PageOps.MoveToPrompt(sel.Count),
             [("cancel", "Cancel"), ("move", "Move")],
-            "move", extraChild: body);
+            "move", extra: body);
         // The window may have closed while the dialog was up. Every await below is followed by the
         // same check.
         if (answer != "move" || _closed) return;
@@ -170,7 +170,7 @@ internal sealed partial class MainWindow
             .ToList();
         if (missing.Count > 0 && _hasThumbnails) Call(ThumbnailRequest(missing));
 
-        ScheduleModelRefresh(preserveSelection: true);
+        ScheduleModelRefresh();
         SyncActionStates();
     }
 
@@ -188,7 +188,7 @@ internal sealed partial class MainWindow
         foreach (var (i, t) in moved) _thumbnails[i] = t;
         _filmstrip.RemapThumbnails(change.KeptPreviews.Select(k => (k.Position, k.PreviewIndex)));
         for (var i = 0; i < _sheetRows.Count; i++)
-            _sheetRows[i].Image.SetPaintable(_thumbnails.TryGetValue(i, out var t) ? t : null);
+            _sheetRows[i].Item1.SetPaintable(_thumbnails.TryGetValue(i, out var t) ? t : null);
         // The returned set holds new positions, which is the numbering the missing list is built
         // in.
         return [.. moved.Keys];
@@ -486,7 +486,7 @@ internal sealed partial class MainWindow
         // Returning no action while nothing is loaded, or outside Pro, refuses the drag before it
         // is dropped.
         drop.OnEnter += (_, _) => _loaded && Edition.IsPro ? DragAction.Copy : default;
-        drop.OnDrop += (_, e) =>
+        drop.OnDrop += (target, e) =>
         {
             if (!_loaded || !Edition.IsPro) return false;
             var files = ImagePagesFiles.Dropped(WelcomeWindow.FileListPaths(e.Value.GetBoxed()));

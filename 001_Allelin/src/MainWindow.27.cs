@@ -15,6 +15,13 @@ namespace Allelin;
 
 sealed partial class MainWindow
 {
+    private Button? _listPopOut, _propertiesPopOut;
+    private static bool s_popOutHintEnded;
+    // Ortho's base angle as the page reports it, and whether the page itself set Ortho.
+    private double _orthoAngle;
+    private bool _orthoFromPage;
+    private Button? _layersPopOut;
+
     void HookPen()
     {
         _options.FavouriteApply = ApplyPenFavourite;
@@ -40,7 +47,7 @@ sealed partial class MainWindow
     {
         var ortho = Gio.SimpleAction.NewStateful("ortho", null, GLib.Variant.NewBoolean(false));
         ortho.OnActivate += (_, _) => ToggleOrtho();
-        Register(ortho, true, "F8");
+        Register(ortho, true, ["F8"]);
         DocAction("ortho-angle", () => { if (Edition.IsPro) _ = AskOrthoAngleAsync(); });
         DocAction("ortho-pick", () => { if (Edition.IsPro) PickOrthoAngle(); });
         DocAction("ortho-reset", () => { if (Edition.IsPro) ResetOrthoAngle(); });
@@ -50,12 +57,12 @@ sealed partial class MainWindow
         step.OnActivate += (_, e) =>
         {
             if (!Edition.IsPro) return;
-            string text = e.Parameter?.GetString(out _);
+            string text = e.Parameter?.GetString(out var _);
             // A missing parameter or text that is not an integer leaves the step unchanged.
             if (text is not null && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int degrees))
                 AppSettings.OrthoStep = degrees;
         };
-        Register(step, true);
+        Register(step, true, []);
     }
 
     async Task AskOrthoAngleAsync()
@@ -377,7 +384,7 @@ sealed partial class MainWindow
         if (probe.NeedsChoice)
         {
             bool metric = System.Globalization.RegionInfo.CurrentRegion.IsMetric;
-            var picker = DropDown.NewFromStrings(probe.Pages.Select((p, i) => PlacePdf.PageName(p, i, metric)).ToArray());
+            var picker = DropDown.NewFromStrings(probe.Pages.Select((p, i) => PlacePdf.PageTitle(i, p, metric)).ToArray());
             A11y.Label(picker, "Page to place");
             var toggle = CheckButton.NewWithLabel("Match the sheet's scale");
             var note = SheetRows.Note(PlacePdf.ScaleNote(probe, 0), 48);

@@ -17,6 +17,13 @@ namespace Allelin;
 /// </summary>
 internal sealed partial class MainWindow
 {
+    private bool _hasRedactText, _hasRedactCount, _hasRedactApply, _hasRedactSearch, _markSearchOn, _redactBusy;
+    private Button _markSearchButton;
+    private RasterizeModel? _rasterizePicking;
+    private bool _rasterizeHint;
+    private PopoverMenu? _rasterizeHintMenu;
+    private UiTimer? _rasterizeHintTimer, _rasterizeNoteTimer;
+
     private async Task<System.Text.Json.Nodes.JsonObject> ReadRevuProfileAsync(string file)
     {
         var name = Path.GetFileName(file);
@@ -751,9 +758,9 @@ internal sealed partial class MainWindow
         var count = Redaction.Marks(_model.Markups).Count;
         var open = _loaded && _path != null;
         var licensed = Edition.IsPro;
-        enable("redact-text", Redaction.Enabled(RedactionItem.MarkText, open, licensed, _hasRedactText, _selectedText, count) && !_redactBusy);
-        enable("redact-area", Redaction.Enabled(RedactionItem.MarkArea, open, licensed, _hasRedactCount, _selectedText, count) && !_redactBusy);
-        enable("redact-apply", Redaction.Enabled(RedactionItem.Apply, open, licensed, _hasRedactApply, _selectedText, count) && !_redactBusy);
+        enable("redact-text", Redaction.Enabled(RedactionItem.MarkText, open, licensed, _hasRedactText, _selectedText.Length > 0, count) && !_redactBusy);
+        enable("redact-area", Redaction.Enabled(RedactionItem.MarkArea, open, licensed, _hasRedactCount, _selectedText.Length > 0, count) && !_redactBusy);
+        enable("redact-apply", Redaction.Enabled(RedactionItem.Apply, open, licensed, _hasRedactApply, _selectedText.Length > 0, count) && !_redactBusy);
         SyncMarkSearchButton();
         enable("redact-mark-search", _markSearchOn);
         var newApplyTitle = Redaction.ApplyMenuTitle(count);
@@ -770,7 +777,7 @@ internal sealed partial class MainWindow
     private void MarkSelectedTextForRedaction()
     {
         // Text marking needs selected text; the mark count doesn't matter here, so 0 is passed.
-        if (!Redaction.Enabled(RedactionItem.MarkText, _loaded, Edition.IsPro, _hasRedactText, _selectedText, 0))
+        if (!Redaction.Enabled(RedactionItem.MarkText, _loaded, Edition.IsPro, _hasRedactText, _selectedText.Length > 0, 0))
         {
             return;
         }

@@ -15,6 +15,7 @@ using Action = System.Action;
 using FilePath = System.IO.Path;
 using Menu = Gio.Menu;
 using Task = System.Threading.Tasks.Task;
+using Array = System.Array;
 
 namespace Allelin;
 

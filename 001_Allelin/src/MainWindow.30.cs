@@ -14,6 +14,9 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasInsertRevisionSchedule, _hasRevisions;
+    private FormGroup _redactGroup;
+
     // ── Apply Redactions… ────────────────────────────────────────────────────
     /// <summary>
     /// With the real PDFium bridge, removes what lies under every redaction
@@ -62,7 +65,7 @@ internal sealed partial class MainWindow
                 return;   // the document and its export target are untouched
             }
             // The bridge only learns where the bytes go.
-            DocumentScheme.SetExportTarget(url, copy, replace: false);
+            DocumentScheme.SetExportTarget(url, copy, false);
         }
 
         _redactBusy = true;
@@ -81,7 +84,7 @@ internal sealed partial class MainWindow
         // registration is keyed by the document URL and outlives this window. Leaving it set would
         // let a later save of the same document write into the copy.
         if (copy is not null)                 // the copy is already written (or not)
-            DocumentScheme.SetExportTarget(url, null, replace: false);   // a later save must not overwrite it
+            DocumentScheme.SetExportTarget(url, null, false);   // a later save must not overwrite it
         if (_closed) return;
         SyncActionStates();
         if (!result.Ok) {
@@ -406,7 +409,7 @@ internal sealed partial class MainWindow
         if (!report.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(report))
             report += ".pdf";
         var reportUrl = DocumentScheme.Register(report);
-        DocumentScheme.SetExportTarget(reportUrl, report, replace: false);
+        DocumentScheme.SetExportTarget(reportUrl, report, false);
         // The Excel copy beside the PDF; a stale one goes first.
         var xlsx = defaults.Xlsx ? ResubmittalReport.XlsxPathFor(report) : null;
         string xlsxUrl = null;

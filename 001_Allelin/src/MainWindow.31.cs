@@ -9,6 +9,13 @@ namespace Allelin;
 /// <summary>One open PDF: its chrome and the WebView rendering it.</summary>
 internal sealed partial class MainWindow
 {
+    private bool _filterPlaceQueued, _hasRfi, _hasRfiPdf, _hasRfiXlsx, _hasTagRevision;
+    private string? _rfiLogTarget;
+    private bool? _rfiLogWritten;
+    private FormGroup _revisionGroup;
+    private string? _rfiTool;
+    private bool _filterInline;
+
     private void BuildRevisionGroup()
     {
         _inspRevision.SetTooltipText("The revision this change belongs to (Markups ▸ Revision Schedule… lists them)");
@@ -376,7 +383,7 @@ internal sealed partial class MainWindow
             await Dialogs.InfoAsync(Window, "Couldn't export the RFI log", detail);
             return;
         }
-        Telemetry.Capture("export_completed", new() { ["export_kind"] = "rfiLogXlsx", ["file_count"] = 1 });
+        Telemetry.Capture("export_completed", new Dictionary<string, object?> { ["export_kind"] = "rfiLogXlsx", ["file_count"] = 1 });
     }
 
     private async Task ExportRfiLogPdfAsync(string path, string file, RfiExportOptions options)

@@ -8,6 +8,14 @@ namespace Allelin;
 
 sealed partial class MainWindow
 {
+    private ToggleButton _caseToggle, _wordToggle, _regexToggle, _markupsToggle, _thisFileToggle, _wholeSetToggle;
+    private Box _scopeBar, _searchToggleRow;
+    private ScrolledWindow _searchScroll;
+    private UiTimer _searchRefreshTimer;
+    private bool _searchRefreshPending, _sectionsQueued, _syncingSearchList, _syncingSearchToggles, _syncingSections;
+    private Button _replaceButton;
+    private bool _hasReplace, _hasSearchSet, _hasClearSearch, _hasGoToHit;
+
     Box BuildSearchPage()
     {
         // Our own debounce rather than SearchEntry's: its search-changed delay doesn't reschedule, so
@@ -313,7 +321,7 @@ sealed partial class MainWindow
         var options = _searchOptions;
         await InSetQueueAsync(async () =>
         {
-            await SetSearchAsync(query, run, options);
+            await SearchSetAsync(run, query, options);
             return 0;
         });
         // A newer run has already set the flag for itself. Only the run that is still current may

@@ -23,11 +23,20 @@ using EventArgs = System.EventArgs;
 using NumberStyles = System.Globalization.NumberStyles;
 using CultureInfo = System.Globalization.CultureInfo;
 using JsonSerializer = System.Text.Json.JsonSerializer;
+using Task = System.Threading.Tasks.Task;
 
 namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private Gtk.Button _countSelectAll;
+    private bool _hasRenumber, _hasSequences, _hasSetCheck, _hasSetCheckSet;
+    private uint _sectionScrollSource;
+    private int _sequenceAsk;
+    private SetCheckWindow? _setCheck;
+    private FormGroup _seqGroup, _countGroup;
+    private bool _hasCountSelectAll;
+
     /// <summary>Settles the inspector's sections: the organise and people groups follow the
     /// markup group, rows left empty by the selection hide unless the settings ask to show
     /// them, and each section heading learns how many of its rows are empty.</summary>

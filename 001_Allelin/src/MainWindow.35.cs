@@ -13,11 +13,19 @@ using WebKit;
 using Pango;
 using Task = System.Threading.Tasks.Task;
 using Env = System.Environment;
+using Array = System.Array;
 
 namespace Allelin;
 
 sealed partial class MainWindow
 {
+    private int _setLoadBase;
+    private (int done, int loaded)? _setLoading;
+    private ListScope _listScope;
+    private Gio.SimpleAction _scopeAction;
+    private (string Path, System.Action Run)? _afterOpen;
+    private string? _setOpsFolder;
+
     // Sequence-set scope in the Markups sidebar. Per window.
     enum ListScope { File, Set }
 
@@ -393,6 +401,50 @@ sealed partial class MainWindow
                 : show + "; 0");
         });
         if (!await OpenSetFileAsync(file)) _afterOpen = null;
+    }
+
+    /// <summary>Writes every file of the set, its markups drawn into its sheets, into an empty folder
+    /// outside the set; the set itself is not changed.</summary>
+    async Task FlattenSetAsync()
+    {
+        if (!await CanRunSetOpAsync()) return;
+        string? dest = await Dialogs.SelectFolderAsync(Window,
+            "Choose an empty folder for the flattened copies (every markup drawn into the sheets). The set's own files are not changed.",
+            System.IO.Path.GetDirectoryName(_setFolder!.TrimEnd('/', '\\')));
+        if (dest == null || _closed || _setFolder == null) return;
+        // Copies in the set's folder would replace or join the files being worked on.
+        if (AppSettings.SamePath(dest, _setFolder) || SetPaths.IsInside(_setFolder, dest))
+        {
+            await Dialogs.InfoAsync(Window, "Choose another folder",
+                "The flattened copies can't go into the set's own folder: they would replace the files you are working on.");
+            return;
+        }
+        var sources = new List<JsonObject>();
+        var urls = new List<string>();
+        try
+        {
+            foreach (var f in _setFiles)
+            {
+                var output = System.IO.Path.Combine(dest, SetPaths.Relative(_setFolder, f.Path));
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(output)!);
+                var url = DocumentScheme.Register(output);
+                DocumentScheme.SetExportTarget(url, output, false);
+                urls.Add(url);
+                sources.Add(SetBatch.FlattenFile(FileArg(f), url));
+            }
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            foreach (var url in urls) DocumentScheme.Unregister(url);
+            await ShowSetReportAsync(SetText.FailedTitle(SetOp.Flatten), e.Message);
+            return;
+        }
+        var run = await RunSetOpAsync(SetOp.Flatten,
+            "return await window.allelin.batch.runAll(files, 'flatten', args, { save: 'never' })", sources);
+        foreach (var url in urls) DocumentScheme.Unregister(url);
+        if (run == null || await ReportSetFailureAsync(SetOp.Flatten, run)) return;
+        var (title, body) = SetText.FlattenReport(run.Results, System.IO.Path.GetFileName(dest.TrimEnd('/', '\\')), run.Ms);
+        await ShowSetReportAsync(title, body);
     }
 
     // A pending jump after an open: any load clears it, and it runs only

@@ -148,7 +148,7 @@ internal sealed partial class MainWindow {
         // The target is registered as a document URL for the page to write to, and it is
         // unregistered once the run returns.
         string url = DocumentScheme.Register(target);
-        DocumentScheme.SetExportTarget(url, target, local: false);
+        DocumentScheme.SetExportTarget(url, target, false);
         var run = await RunSetOpAsync(SetOp.Summary, """
             window.allelin.batch.beginSummary();
             const results = JSON.parse(await window.allelin.batch.runAll(files, "summary", args, { save: "never" }));

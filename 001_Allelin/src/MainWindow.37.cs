@@ -16,11 +16,14 @@ using Directory = System.IO.Directory;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Window = Gtk.Window;
+using Task = System.Threading.Tasks.Task;
 
 namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private TaskCompletionSource<bool>? _loadWaiter;
+
     async Task<bool> OpenAndWaitAsync(string path)
     {
         // Continuations run asynchronously so that FinishLoadWait does not resume the awaiting
@@ -92,15 +95,15 @@ internal sealed partial class MainWindow
         }
 
         var plan = SlipPlan.For(SheetMatch.Parse(matched.Value), Path.GetFileName(file), _pageIndex, SheetLabelOrEmpty(_pageIndex), PageTotal);
-        // A plan of kind Ok is only reported. Nothing is replaced and no confirmation is asked.
-        if (plan.Kind == SlipResult.Ok)
+        // A plan of kind None is only reported. Nothing is replaced and no confirmation is asked.
+        if (plan.Kind == SlipKind.None)
         {
             await Dialogs.InfoAsync(Window, plan.Title, plan.Body);
             return;
         }
         if (!await Dialogs.ConfirmAsync(Window, plan.Title, plan.Body, "Replace")) return;
 
-        // Mapping is relied on to be non-null whenever the plan is not of kind Ok.
+        // Mapping is relied on to be non-null whenever the plan is not of kind None.
         await Call($"slipSheet({plan.Mapping!.ToJsonString()})");
     }
 
@@ -184,7 +187,7 @@ internal sealed partial class MainWindow
                         Console.Error.WriteLine($"[batch] {pair.Current}: {applied.Error}");
                     // A file is saved only when at least one sheet changed, so unchanged files
                     // keep their timestamps.
-                    if (replaced > 0) saved = await SaveAsync(showToast: false);
+                    if (replaced > 0) saved = await SaveAsync(false);
                 }
                 // Every pair is recorded, whether it was skipped, replaced or failed, so the
                 // summary covers the whole list.
@@ -237,8 +240,8 @@ internal sealed partial class MainWindow
             int? chosen = await AskCompareWithAsync(open);
             // Null means the question was cancelled.
             if (chosen is null || _closed) return;
-            // An answer of open.Count or more leaves file null, so the Open dialog is shown.
-            if (chosen < open.Count) file = open[chosen.Value];
+            // Answer 0 ("A file…", CompareWith.Titles) leaves file null, so the Open dialog is shown.
+            if (chosen > 0) file = open[chosen.Value - 1];
         }
         file ??= await Dialogs.OpenFileAsync(Window, "Compare With",
             _path is null ? null : Path.GetDirectoryName(_path), Dialogs.PdfFilter());
@@ -627,7 +630,7 @@ internal sealed partial class MainWindow
         {
             if (_setBusy || _setProgress is not null) return;
             // A failed or cancelled save stops the index before anything is read.
-            if (_dirty && !await SaveAsync(showToast: false)) return;
+            if (_dirty && !await SaveAsync(false)) return;
             await LoadSetModelsAsync();
             if (_closed) return;
         }

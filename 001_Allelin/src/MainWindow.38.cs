@@ -5,11 +5,23 @@ using Gdk;
 using Gtk;
 using WebKit;
 using ModifierType = global::Gdk.ModifierType;
+using DateTime = System.DateTime;
+using TimeSpan = System.TimeSpan;
 
 namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasPrintSet, _hasSheetIndex, _hasTransmittal, _renameEnding, _printDialogOpen;
+    private List<string>? _printSetCopies;
+
+    /// <summary>Removes the copies a print run composed and didn't send.</summary>
+    private static void DiscardPrintCopies(List<string>? copies)
+    {
+        foreach (var copy in copies ?? []) PrintComposer.TryDelete(copy);
+    }
+    private PopoverMenu? _sheetMenu;
+
     private async Task ApplySheetIndexAsync(SheetIndexChoice choice, IReadOnlyList<IndexSheet> sheets, bool set)
     {
         var rows = choice.Rows;
@@ -454,7 +466,7 @@ internal sealed partial class MainWindow
 
         var decision = SheetNaming.Decide(_renameShown, text);
         // Permission and page-label support are checked again at commit time.
-        if (decision.Kind == RenameKind.Unchanged || !Allowed(Command.RenameSheet) || !_hasSetPageLabel) return;
+        if (decision.Kind == RenameKind.None || !Allowed(Command.RenameSheet) || !_hasSetPageLabel) return;
         // Only a Set decision updates the row's label here.
         if (decision.Kind == RenameKind.Set && index < _sheetRows.Count)
             _sheetRows[index].name.SetLabel(decision.Label);

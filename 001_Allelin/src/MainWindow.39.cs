@@ -359,8 +359,8 @@ internal sealed partial class MainWindow
         string v1 = null, v2 = null;
         string ViewFrom(PaneViewSource source) => source switch
         {
-            PaneViewSource.First => v1,
-            PaneViewSource.Second => v2,
+            PaneViewSource.FromFirst => v1,
+            PaneViewSource.FromSecond => v2,
             _ => null,
         };
         // The views must be read from the live panes before CloseSplit tears them down. Pane 2 is
@@ -663,7 +663,7 @@ internal sealed partial class MainWindow
                 default: CloseSplit(); break;
             }
         };
-        Register(orientation);
+        Register(orientation, false, []);
         Action("split-toggle", ToggleSplit, "<Control>backslash");
         Toggle("split-sync", () => SetSplitSync(!_split.Sync));
         Toggle("split-sync-sheets", () => SetSplitSyncSheets(!_split.SyncSheets));

@@ -432,7 +432,7 @@ internal sealed partial class MainWindow
 
             // A chunked load doesn't fetch the model by itself; if none has arrived yet, it is
             // requested once, quietly, after a delay.
-            if (_chunkedLoad) { if (_model.Rev is null) GLib.Functions.TimeoutAdd(0, 2500, () => { if (!_closed && _loaded && _model.Rev is null) RequestModel(show: false); return false; }); }
+            if (_chunkedLoad) { if (_model.Rev is null) GLib.Functions.TimeoutAdd(0, 2500, () => { if (!_closed && _loaded && _model.Rev is null) RequestModel(false); return false; }); }
             else ScheduleModelRefresh(true);
 
             if (_restore is { } restore)

@@ -309,7 +309,7 @@ sealed partial class MainWindow
         InitToolKeys(web);
         web.AddCssClass("rs-drawing");
         var focus = Gtk.EventControllerFocus.New();
-        focus.OnEnter += (_, _) => SplitFocusChanged(pane2: true);
+        focus.OnEnter += (_, _) => SplitFocusChanged(second: true);
         web.AddController(focus);
         A11y.Label(web, "Drawing, second pane", "The second drawing of Split View");
         return web;
@@ -515,7 +515,7 @@ sealed partial class MainWindow
         ExecOn(_web2, WheelRules.Script(AppSettings.WheelMode));
         ExecOn(_web2, TouchRules.Script(AppSettings.TouchPlacing, AppSettings.TouchLoupePen));
         ExecOn(_web2, ToolOptions.Script());
-        OptionsRowMoved(secondOwns: true);
+        OptionsRowMoved(force: true);
         LoadSecondPane();
     }
 

@@ -14,6 +14,11 @@ namespace Allelin;
 /// <summary>The app window: header bar, toolbar, WebView and status bar.</summary>
 internal sealed partial class MainWindow
 {
+    // Stamp features of the page, the stamp picked, and the More menu's stamps popover.
+    private bool _hasStampLibrary, _hasRestamp;
+    private string? _stampKey;
+    private PopoverMenu? _moreStampsMenu;
+
     // ---------- split view ---------------------------------------------------
 
     /// <summary>

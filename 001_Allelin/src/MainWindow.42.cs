@@ -10,6 +10,7 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private FormGroup _stampGroup;
     /// A stamp picture fitted to the stamp size, as straight RGBA bytes with its
     /// width and height; null when it can't be read. Pictures without alpha
     /// come out opaque.

@@ -8,6 +8,15 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private MenuButton _chestButton;
+    // The tool's preset in use, and whether the tool stays after one markup.
+    private ToolPreset? _preset;
+    private bool _sticky;
+    // The Tool Chest button's popover and separator, and the toolbar fit.
+    private Popover _chestPopover;
+    private Separator _chestSeparator;
+    private bool _chestOnBar, _moreChest, _fitQueued, _fitting;
+
     // ---------------------------------------------------------------------
     // Toolbar and tools
     // ---------------------------------------------------------------------
@@ -306,12 +315,12 @@ internal sealed partial class MainWindow
         if (entries.Count == 0)
             foreach (var line in ToolChest.EmptyLines) use.AppendItem(Gio.MenuItem.New(Text(line), "win.none"));
         foreach (var (_, preset) in loose)
-            use.AppendItem(Item(Text(preset.Name), "chest-preset::" + PresetKey(preset)));
+            use.AppendItem(Item(Text(preset.Name), "chest-preset::" + MoreChestKey(preset)));
         foreach (var (set, presets) in sets)
         {
             var folder = Menu.New();
             foreach (var (_, preset) in presets)
-                folder.AppendItem(Item(Text(preset.Name), "chest-preset::" + PresetKey(preset)));
+                folder.AppendItem(Item(Text(preset.Name), "chest-preset::" + MoreChestKey(preset)));
             use.AppendSubmenu(Text(set), folder);
         }
         // the sync project's shared tools join the menu
@@ -319,7 +328,7 @@ internal sealed partial class MainWindow
         {
             var folder = Menu.New();
             foreach (var preset in _projectTools.Tools)
-                folder.AppendItem(Item(Text(ProjectTools.Label(preset)), "chest-preset::" + PresetKey(preset)));
+                folder.AppendItem(Item(Text(ProjectTools.Label(preset)), "chest-preset::" + MoreChestKey(preset)));
             use.AppendSubmenu("Project Tools", folder);
         }
         menu.AppendSection(null, use);
@@ -564,5 +573,79 @@ internal sealed partial class MainWindow
             run();
         };
         return button;
+    }
+
+    /// <summary>The style of the preset in use, which the tool's own look is read over.</summary>
+    private System.Text.Json.Nodes.JsonObject? PresetStyle => _preset?.Style;
+
+    private static bool IsShown(Widget widget) => widget.GetVisible();
+
+    private static Widget Swatch(ToolPreset preset) => ToolChestManagerDialog.Swatch(preset);
+
+    private bool CanImportToolSet => _loaded && _hasImportToolSet && Allowed(Command.ToolChest);
+
+    /// <summary>Sets the tool a saved preset names, with its style and options; a signature takes its own path.</summary>
+    private async Task UsePresetAsync(ToolPreset preset, bool sticky)
+    {
+        if (Signatures.IsSignature(preset))
+        {
+            await UseSignatureAsync(preset);
+            return;
+        }
+        if (!_pageReady || _closed || !EditionRules.ToolAllowed(preset.ToolName, Edition.IsPro)) return;
+        await RunScriptAsync(preset.ApplyScript(sticky));
+        if (preset.ToolName == "stamp") NoteStampChosen(preset);
+        _tool = preset.ToolName;
+        _preset = preset;
+        _sticky = sticky;
+        SyncToolButtons(); UpdateStyleStrip(); UpdateInspector(); SyncActionStates();
+    }
+
+    /// <summary>Saves the selected markup's look and tool as a Tool Chest entry, under a name asked for.</summary>
+    private async Task AddSelectionToToolChestAsync()
+    {
+        if (_selection.Length == 0 || !_hasPresetFrom || !Allowed(Command.AddToToolChest)) return;
+        string json = await ScriptStringAsync("JSON.stringify(window.allelin.presetFrom(" + Js(_selection[0]) + "))");
+        if (_closed) return;
+        if (ToolPreset.Parse(json) is not { } preset)
+        {
+            await Dialogs.InfoAsync(Window, "Add to Tool Chest", "This markup can't be saved as a tool.");
+            return;
+        }
+        // A cancelled prompt saves nothing.
+        if (await Dialogs.AskTextAsync(Window, "Add to Tool Chest", ToolChest.AddPrompt(preset), preset.Name, "Add") is not { } name
+            || _closed) return;
+        AppSettings.AddToolChestEntry(preset.WithName(name).Json);
+    }
+
+    /// <summary>Asks for tool set files, reads them through the page, and adds the tools after confirmation.</summary>
+    private async Task ImportToolSetAsync()
+    {
+        if (!CanImportToolSet) return;
+        List<string>? files = await Dialogs.OpenFilesAsync(Window,
+            "Choose a tool set exported from Revu's Tool Chest (.btx), a .zip containing one, or a Revu profile (.bpx) for its tool sets.",
+            _path != null ? System.IO.Path.GetDirectoryName(_path) : null,
+            Dialogs.Filter("Bluebeam tool sets", "*.btx", "*.BTX", "*.zip", "*.ZIP", "*.bpx", "*.BPX"),
+            Dialogs.Filter("XML", "*.xml", "*.XML"), Dialogs.Filter("All files", "*"));
+        if (files is not { Count: > 0 } || _closed) return;
+        // Files are read off the main loop; unreadable ones come back as errors shown with the rest.
+        var (sources, errors) = await Task.Run(() => ToolSetFiles.Read(files));
+        var import = new ToolSetImport();
+        foreach (var error in errors) import.AddError(error);
+        foreach (var (name, text) in sources)
+        {
+            if (_closed) return;
+            import.AddAnswer(name, await PageAsync("return await window.allelin.importToolSet(text, name);",
+                ToolChest.ImportArgs(text, name)));
+        }
+        if (_closed) return;
+        // Zero tools ends with an explanation and changes nothing in the Tool Chest.
+        if (import.ToolCount == 0)
+        {
+            await Dialogs.InfoAsync(Window, "Nothing to import", import.NothingBody);
+            return;
+        }
+        if (await Dialogs.ConfirmAsync(Window, import.ConfirmTitle, import.ConfirmBody, "Import") && !_closed)
+            AppSettings.AddToolChestEntries(import.Tools);
     }
 }

@@ -11,6 +11,11 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasTrace, _traceClipboardHasSheet;
+    private TracePaperPanel? _tracePanel;
+    private Box _visualBar;
+    private UiTimer? _thresholdRest;
+
     private Menu TraceMenu()
     {
         Menu menu = Gio.Menu.New();
@@ -351,7 +356,7 @@ internal sealed partial class MainWindow
             return;
         }
         // Index 0 is handled above. A larger index is clamped to the last window in the list.
-        await CopyTraceSheetAcrossAsync(id, windows[Math.Min(choice.Document, windows.Count - 1)], move, options);
+        await PasteTraceSheetAsync(id, windows[Math.Min(choice.Document, windows.Count - 1)], options, move);
     }
 
     private async Task CopyTraceSheetToFileAsync(string id, bool move, TraceCopyChoice choice)
@@ -371,8 +376,8 @@ internal sealed partial class MainWindow
             PageCallResult result = await target.TracePageCallAsync(
                 "return window.allelin.trace && window.allelin.trace.pages ? JSON.parse(window.allelin.trace.pages()) : [];", new());
             int count = result.Ok ? TracePageInfo.ParseList(result.Value).Count : 1;
-            await CopyTraceSheetAcrossAsync(id, target, move,
-                TraceSheets.Options([TraceSheets.SamePage(here, count)], choice.Fit, choice.RealSize));
+            await PasteTraceSheetAsync(id, target,
+                TraceSheets.Options([TraceSheets.SamePage(here, count)], choice.Fit, choice.RealSize), move);
         });
     }
 

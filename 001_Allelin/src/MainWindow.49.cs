@@ -257,7 +257,7 @@ internal sealed partial class MainWindow
                 return;
             }
             double pressure = 0;
-            if (!Stylus.GetAxis(Gdk.AxisUse.Pressure, ref pressure) || !(pressure > 0))
+            if (!Stylus.GetAxis(Gdk.AxisUse.Pressure, out pressure) || !(pressure > 0))
             {
                 return;
             }

@@ -565,6 +565,14 @@ internal sealed partial class MainWindow
         }
     }
 
+    /// <summary>Remembers that a report went out (so its crash isn't offered again), and how, for the usage statistics.</summary>
+    private static void NoteDelivery(string how, string refId, WrittenReport w, BugAppFacts app, BugReportState state)
+    {
+        state.LastSent = DateTime.UtcNow;
+        state.Save(BugStateFolder);
+        Telemetry.Capture("bug_report_sent", new Dictionary<string, object?> { ["how"] = how, ["kind"] = w.Draft.Kind, ["crash"] = w.Draft.Crash is not null });
+    }
+
     /// <summary>
     /// Offers a report for the latest crash unless asked never to, or the crash is not one to offer;
     /// the offer is recorded before it is asked.

@@ -12,13 +12,13 @@ namespace Allelin {
         private sealed partial class ResubmittalForm {
             internal async Task<ResubmittalSettings> AskAsync() {
                 // A cancelled sheet gives null, and no field is read then.
-                if (!await sheet.AskAsync(owner.Window, new Gtk.Widget[] { form.Grid })) return null;
-                Gtk.TextBuffer buffer = comments.GetBuffer();
+                if (!await Sheet.AskAsync(Owner.Window, new Gtk.Widget[] { Form.Grid })) return null;
+                Gtk.TextBuffer buffer = Comments.GetBuffer();
                 buffer.GetBounds(out TextIter start, out TextIter end);
                 return ResubmittalSettings.FromForm(
-                    project.GetText(), submission.GetText(), date.GetText(), firm.GetText(),
-                    (int)sens.GetSelected(), (int)dpi.GetSelected(), buffer.GetText(start, end, false),
-                    reviewer, xlsx.GetActive());
+                    Project.GetText(), Submission.GetText(), Date.GetText(), Firm.GetText(),
+                    (int)Sens.GetSelected(), (int)Dpi.GetSelected(), buffer.GetText(start, end, false),
+                    Reviewer, Xlsx.GetActive());
             }
         }
 
@@ -219,7 +219,7 @@ namespace Allelin {
                 foreach (Gtk.Widget w in paperRow) w.SetVisible(IsPicture() && pdf == null);
                 foreach (Gtk.Widget w in noteRow) w.SetVisible(IsPicture() && pdf != null);
                 // The page row is shown only for a PDF with more than one page.
-                foreach (Gtk.Widget w in pageRow) w.SetVisible(IsPicture() && pdf != null && pdf.Pages > 1);
+                foreach (Gtk.Widget w in pageRow) w.SetVisible(IsPicture() && pdf != null && pdf.PageCount > 1);
             }
 
             internal void UpdatePicture() {
@@ -286,9 +286,9 @@ namespace Allelin {
                 source = null;
                 if (newFile) {
                     fillingPages = true;
-                    pageList.SetModel(Gtk.StringList.New(Enumerable.Range(0, stamp.Pages).Select(i => Stamps.PageTitle(i, stamp.Pages)).ToArray()));
+                    pageList.SetModel(Gtk.StringList.New(Enumerable.Range(0, stamp.PageCount).Select(i => Stamps.PageTitle(i, stamp.PageCount)).ToArray()));
                     // The page is held within range: with 3 pages, page 5 becomes 2.
-                    pageList.SetSelected((uint)Math.Clamp(stamp.Page, 0, stamp.Pages - 1));
+                    pageList.SetSelected((uint)Math.Clamp(stamp.Page, 0, stamp.PageCount - 1));
                     fillingPages = false;
                     // A name is filled in only when empty, so a name the user typed is kept.
                     if (name.GetText().Trim().Length == 0) {

@@ -10,6 +10,14 @@ namespace Allelin;
 
 sealed partial class MainWindow
 {
+    private UiTimer? _compactNoteTimer;
+    private SavePlan? _compactPlan;
+    private CompareProgressMessage? _compareLastProgress;
+    private CompareProgressSheet? _compareProgress;
+    private bool _comparingDocuments, _hasCompareDocuments, _hasRemoveCompareClouds;
+    private Gtk.Button _cutoutAddButton, _cutoutRemoveButton;
+    private bool _hasCutOut;
+
     void BuildCutoutRows()
     {
         _cutoutAddButton = Button.NewWithLabel("Cut Out");
@@ -397,8 +405,8 @@ sealed partial class MainWindow
                 // Picking an open document passes a default preset with the single-sheet mode;
                 // otherwise null goes to Options.
                 var settings = picked != null ? CompareSettings.Default with { Sheets = CompareSettings.SingleSheetIndex } : null;
-                result = CompareDocs.Options((int)sheets.GetSelected(), (int)newer.GetSelected(), (int)sensitivity.GetSelected(),
-                    (int)size.GetSelected(), (int)colour.GetSelected(), cloud.GetActive(), settings);
+                result = (CompareDocs.Options((int)sheets.GetSelected(), (int)newer.GetSelected(), (int)sensitivity.GetSelected(),
+                    (int)size.GetSelected(), (int)colour.GetSelected(), cloud.GetActive(), settings), picked);
             }
             tcs.SetResult(result);
         };

@@ -271,7 +271,7 @@ internal sealed partial class MainWindow
     private readonly Paned _rightPaned = Paned.New(Orientation.Vertical);
     private readonly Paned _layersPaned = Paned.New(Orientation.Vertical);
     private bool _layingOut = true;
-    private readonly Dictionary<Widget, (bool, System.Action)> _slides = new();
+    private readonly Dictionary<Widget, (bool show, System.Action cancel)> _slides = new();
     private readonly Box _centre = Box.New(Orientation.Vertical, 0);
     private string _orthoPickNote = "";
     private PerspectiveGuides.State _guides = PerspectiveGuides.Off;
@@ -456,7 +456,7 @@ internal sealed partial class MainWindow
     private VisualSearchOptions _visualOptions = new(0.8, false, false, false);
     private ToggleButton[] _modeToggles = Array.Empty<ToggleButton>();
     private readonly Gtk.Button _pickSymbolButton = Gtk.Button.NewWithLabel("Pick Symbol…");
-    private readonly Scale _thresholdScale = A11y.Named(Scale.NewWithRange(Orientation.Horizontal, 60, 95, 1), "Match threshold", null);
+    private readonly Gtk.Scale _thresholdScale = A11y.Named(Gtk.Scale.NewWithRange(Orientation.Horizontal, 60, 95, 1), "Match threshold", null);
     /// <summary>
     /// Starts at 80 %, the value 0.8 from _visualOptions written as a percentage. The slider above
     /// runs from 60 to 95 in steps of 1.
@@ -468,6 +468,111 @@ internal sealed partial class MainWindow
     private readonly Gtk.Button _placeCountsButton = Gtk.Button.NewWithLabel("Place Counts");
     private readonly Gtk.Button _markRedactionButton = Gtk.Button.NewWithLabel("Mark for Redaction");
 
+    // ─── The state the window's parts share ───
+    private readonly App _app;
+    private TabHost _host;
+    private readonly WebKit.WebView _web;
+    /// <summary>The second pane's web view, while Split View is open.</summary>
+    private WebKit.WebView? _web2;
+    private MainWindow? _secondTab;
+    private bool _closed, _loaded, _pageReady, _dirty, _openError, _recoveredOpen;
+    private bool _awaitingPrimaryPage, _awaitingRecovery, _chunkedLoad, _pageEditingText, _keyboardNav;
+    private bool _presenting, _protectedShown;
+    private string? _path, _docUrl, _setFolder;
+    private int _pageIndex, _pageCount;
+    private (int Page, double Zoom)? _restore;
+    private JsonElement? _summary;
+    private CompareState? _compare;
+    private SlipBatch? _batch;
+    private SetProgressSheet? _setProgress;
+    private bool _setBusy, _docToolsBusy, _titleBlockBusy;
+    private IReadOnlyList<int>? _pendingSheetSelection;
+    private JsonObject? _slopeMarkup;
+    private CalloutContext? _contextCallout;
+    private CountContext? _contextCount;
+    private (double X, double Y) _contextPagePoint;
+    private PopoverMenu? _contextMenu, _fitBandMenu;
+    private bool _contextMenuOpen;
+
+    // What the page offers (detected once it is ready).
+    private bool _hasAutoLink, _hasClientCopy, _hasCompare, _hasCopyPages, _hasDetectRevisions, _hasDetectSheetNumbers,
+        _hasExports, _hasFlatten, _hasImportToolSet, _hasMarkupText, _hasPresentation, _hasPresetFrom, _hasProgram,
+        _hasSearch, _hasSetColumns, _hasSetPageLabel, _hasSlipSheet, _hasSnap, _hasThumbnails,
+        _hasUnflatten, _hasViewSync, _hasViewports;
+
+    // The menus, shortcuts and transient layers.
+    private PopoverMenuBar _menuBar;
+    private Menu? _textMarkupMenu;
+    private ShortcutController? _shortcutController;
+    private System.Action? _shortcutsChanged;
+    private ShortcutsOverlay? _shortcutsList;
+    private CommandPalette? _palette;
+
+    // The toolbar.
+    private Widget? _toolbarRow, _optionsRowWidget, _tabStripRow;
+    private Box? _toolbarBar;
+    private ScrolledWindow _toolbarScroller;
+    private Widget _toolbarSpacer;
+    private ToolbarView? _toolbarView;
+    private bool _toolbarVertical, _syncingToolbar, _stickyPress;
+    private MenuButton _moreButton, _zoomMenu;
+    private Gtk.Button _getProButton;
+    private Widget? _rovingStop;
+
+    // The status band.
+    private Box? _bandGroup;
+    private ScrolledWindow? _bandScroller;
+    private Gtk.Button _bandZoomIn, _bandZoomOut, _fitBandButton, _statusScale, _trialButton, _bandHelp;
+    private Gtk.Button? _snapButton;
+    private ToggleButton _paletteToggle, _sidebarToggle, _listToggle, _inspectorToggle, _layersToggle;
+    private Separator _paletteSeparator;
+    private BandRules.Plan _bandPlan;
+    private bool _bandCompact, _bandShort, _bandTerse, _bandFitQueued;
+    private int _bandMinimum;
+    private Widget? _bandRovingStop;
+
+    // The panels.
+    private bool _sheetsOn, _listOn, _inspectorOn, _layersOn, _searchOpen, _columnShown, _columnUnplaced, _layoutQueued, _ringsQueued;
+    private LayoutMode _layoutMode;
+    private long _firstResolved;
+    private LayersPanel? _layersPanel;
+    private ScrolledWindow _sheetScroll;
+    private bool _sheetsHadKeyboard, _thumbnailsRequested, _wheelHooked;
+    private int _chosenTab;
+    private FormGroup _spacesGroup;
+    private MenuButton _spaceChoices;
+    private Popover? _spacePopover;
+
+    // Split View.
+    private Gtk.Button _splitOffsetButton, _splitSyncButton, _splitSheetsButton;
+    private DrawingArea? _splitSyncArea, _splitSheetsArea;
+    private int _splitExtent, _secondLoad;
+    private bool _splitLaying, _secondTakesFocus;
+    private uint _splitTick, _sessionSplitSource;
+    private string? _secondRestoreView;
+    private DateTime _secondShownAt;
+
+    // Search.
+    private SearchMode _searchMode;
+    private int _searchRun, _visualRun;
+    private bool _setSearchRunning, _visualRunning, _syncingVisual;
+    private (int, double[])? _visualSource;
+
+    // Sizes and keys the parts share.
+    /// <summary>The split glyph's frame height, and the step (in pixels, or seconds for a plan) of a
+    /// short wait.</summary>
+    private const double ChevronInkHeight = 10;
+    /// <summary>How far past an edge a drag goes before it tears off or scrolls.</summary>
+    private const double TearOffDistance = 28;
+    internal const int BandGlyphGap = 8;
+    private const int RightColumnMaxWidth = 480;
+    private const uint KeyLeft = (uint)Gdk.Constants.KEY_Left, KeyRight = (uint)Gdk.Constants.KEY_Right,
+        KeyUp = (uint)Gdk.Constants.KEY_Up, KeyDown = (uint)Gdk.Constants.KEY_Down;
+
+    // Timers.
+    private readonly UiTimer _modelTimer;
+    private UiTimer? _drawingRingTimer, _secondRefitTimer, _secondReloadTimer, _splitRatioTimer, _textStyleNoteTimer, _thumbnailPriorityTimer;
+
     /// <param name="host">The window this joins. None makes one.</param>
     public MainWindow(App app, string? path, TabHost? host = null)
     {
@@ -477,7 +582,7 @@ internal sealed partial class MainWindow
         _host = host ?? new TabHost(app);
         // A one-shot timer: 300 ms after it starts it calls RequestModel(false) once and does not
         // repeat.
-        _modelTimer = new UiTimer(TimeSpan.FromMilliseconds(300), () => RequestModel(false), repeating: false);
+        _modelTimer = new UiTimer(TimeSpan.FromMilliseconds(300), () => RequestModel(false), repeat: false);
         // The lambda reads the fields each time the crash log calls it, so a report shows the
         // path, page count, markup count and dirty flag as they are then, not the values held
         // during construction.
@@ -539,7 +644,7 @@ internal sealed partial class MainWindow
         _web.LoadUri("allelin-res://app/viewer.html");
         // With a null path no document is opened here. A file given at startup opens with the lock
         // not forced off and the appearance reset.
-        if (path is not null) OpenDocument(path, fitWhenReady: false, forceUnlocked: false, resetAppearance: true);
+        if (path is not null) OpenDocument(path);
         // These run after the optional open, so title, toolbar, status bar, menus and action
         // states match either the opened document or the empty window.
         UpdateTitle();

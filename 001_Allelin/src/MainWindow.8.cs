@@ -17,6 +17,15 @@ namespace Allelin
     /// </summary>
     internal sealed partial class MainWindow
     {
+        private TaskCompletionSource<bool>? _saveWaiter;
+        private string? _picturePath;
+        private JsonObject? _pictureOpen;
+        private bool _closeConfirmed, _closeDiscarded, _keepAutosave, _saveAlertOpen;
+        private Gio.Menu? _panelsMenu;
+        // The page writes the document back through its allelin-doc:// address and answers with a
+        // saved or saveFailed message.
+        private const string SaveScript = "window.allelin.save(); 0";
+
         /// <summary>The open file this window is showing; null when nothing is opened.</summary>
         public string? DocumentPath => _path;
         /// <summary>True when nothing is open here, so a document can take this window.</summary>
@@ -430,7 +439,7 @@ namespace Allelin
             }
             // Marking the close as confirmed skips the save, sync and cloud prompts in CloseAsync.
             _closeConfirmed = true;
-            _app.WindowClosing(welcomeTakesOver: false);
+            _app.WindowClosing(welcomeNext: false);
             await CloseAsync();
         }
 
@@ -749,7 +758,7 @@ namespace Allelin
                     AutosaveStore.Shared.Remove(_path);
                 }
                 RememberFileState();
-                _app.WindowClosing(welcomeTakesOver: WelcomeTakesOver);
+                _app.WindowClosing(welcomeNext: WelcomeTakesOver);
                 // The size is remembered only when this is the window's one tab.
                 if (_host.Count == 1 && !Window.IsMaximized() && !Window.IsFullscreen())
                 {

@@ -10,6 +10,14 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private DocToolsProgressSheet? _docToolsProgress;
+    private bool _replacedByReduce, _editingHooked, _protractorShown, _triangleShown;
+    private string? _reduceWriteError;
+    private UiTimer? _fillNoteTimer;
+    private Gtk.PopoverMenu? _tabMenu;
+    private MainWindow? _tabMenuTarget;
+    private Gio.SimpleAction? _tabFolderAction, _tabOtherPaneAction, _tabMoveAction;
+
     // Sign the open document, then reopen it so the signed file is on screen.
     private async System.Threading.Tasks.Task SignDigitallyAsync()
     {
@@ -566,7 +574,7 @@ internal sealed partial class MainWindow
     private void HookFillGap()
     {
         _options.GapChanged = gap => AppSettings.FillGap = gap;
-        _options.LeaderClicked = () => AddLeader();
+        _options.LeaderClicked = () => AddLeader(null);
         AppSettings.FillGapChanged += OnFillGapChanged;
         // The settings event outlives this window, so the handler is removed on close and the
         // pending note timer is stopped.

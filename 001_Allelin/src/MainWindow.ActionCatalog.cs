@@ -511,7 +511,7 @@ internal sealed partial class MainWindow
         placement.OnActivate += (_, e) =>
         {
             // A parameter that isn't a string is ignored.
-            if (e.Parameter?.GetString(out _) is not { } value) return;
+            if (e.Parameter?.GetString(out var _) is not { } value) return;
             // Choosing bottom also puts the thumbnails at the bottom.
             if (value == "bottom") AppSettings.ThumbnailsPosition = "bottom";
             AppSettings.SheetsPlacement = value;
@@ -522,21 +522,21 @@ internal sealed partial class MainWindow
             Variant.NewString(ThumbnailsCheckedNow));
         strip.OnActivate += (_, e) =>
         {
-            if (e.Parameter?.GetString(out _) is { } value) ChooseThumbnails(value);
+            if (e.Parameter?.GetString(out var _) is { } value) ChooseThumbnails(value);
         };
         Register(strip);
         var toolbar = SimpleAction.NewStateful("toolbar-position", VariantType.New("s"),
             Variant.NewString(AppSettings.ToolbarPosition));
         toolbar.OnActivate += (_, e) =>
         {
-            if (e.Parameter?.GetString(out _) is { } value) AppSettings.ToolbarPosition = value;
+            if (e.Parameter?.GetString(out var _) is { } value) AppSettings.ToolbarPosition = value;
         };
         Register(toolbar);
         var layers = SimpleAction.NewStateful("overlay-panels", VariantType.New("s"),
             Variant.NewString(AppSettings.OverlayPanels));
         layers.OnActivate += (_, e) =>
         {
-            if (e.Parameter?.GetString(out _) is not { } value) return;
+            if (e.Parameter?.GetString(out var _) is not { } value) return;
             // Session pin state is cleared before the new mode is stored.
             PanelPins.Session.Clear();
             AppSettings.OverlayPanels = value;

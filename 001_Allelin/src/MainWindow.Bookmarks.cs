@@ -7,12 +7,22 @@ using Gtk;
 using GObject;
 using Pango;
 using static Allelin.Program;
-using static Allelin.Strings;
 
 namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private Button _bookmarkAddButton, _bookmarkChildButton, _bookmarkDeleteButton, _bookmarksEmptyAction;
+    private Box _bookmarksEmpty;
+    private ScrolledWindow _bookmarkScroll;
+    private TreeListModel? _bookmarkTreeModel;
+    private MultiSelection? _bookmarkSelection;
+    private List<OutlineNode>? _dragBookmarks;
+    private BookmarkWidgets? _dropRow;
+    private bool _bookmarkBinding, _bookmarkFiltering, _bookmarkKeyNav, _bookmarkRebuilding, _outlineRequested;
+    // What the page offers for the outline, read when it is ready.
+    private bool _hasOutline, _hasOutlineTree, _hasGoToOutline, _hasSetOutline, _hasBookmarkHere, _hasBookmarkMarkup, _hasSheetBookmarks;
+
     private Gtk.Widget BuildBookmarksPage()
     {
         // Edits are not sent when the page lacks setOutline. False tells the session nothing was

@@ -33,6 +33,21 @@ internal sealed partial class MainWindow
         _ => Array.Empty<Gtk.Widget>(),
     }).OfType<Gtk.Widget>();
 
+    // The room a utility that may leave the band takes while it is there.
+    private double BandMeasure(string key) =>
+        BandHideWidgets(key).Where(w => !_bandOwnerHidden.Contains(w)).Sum(w =>
+        {
+            w.Measure(Orientation.Horizontal, -1, out _, out var natural, out _, out _);
+            return natural > 0 ? natural + BandGlyphGap : 0;
+        });
+
+    // After a debug line, one more fit once the band has settled prints its final plan.
+    private bool OnBandLineTimeout()
+    {
+        if (!_closed) FitBand();
+        return false;
+    }
+
     internal bool BandCompact => _bandCompact;
     internal BandRules.Plan BandPlan => _bandPlan;
 

@@ -24,6 +24,8 @@ namespace Allelin;
 // written beside the document, and the text layer written into the PDF when asked for one.
 internal sealed partial class MainWindow
 {
+    private bool _ocrRunning, _ocrOverlay, _ocrAutoHooked;
+
     // A text field in the page takes the command before the markups do.
     private async System.Threading.Tasks.Task CopySelectionAsync(bool cut)
     {
@@ -312,7 +314,7 @@ internal sealed partial class MainWindow
                 return;
             }
             // wrote is true only when the save succeeds, and the summary and telemetry go by it.
-            wrote = await SaveAsync(asCopy: false);
+            wrote = await SaveAsync(false);
         }
 
         // Quiet runs send no telemetry and show no summary.

@@ -12,6 +12,12 @@ namespace Allelin;
 // The contextual options bar and everything that moves it.
 internal sealed partial class MainWindow
 {
+    private OptionsPanel _options;
+    // The tool options bar's scroller and its reveal.
+    private ScrolledWindow _optionsScroller;
+    private bool _optionsFitQueued, _optionsRevealPending;
+    private uint _optionsRevealSource;
+
     private Widget BuildOptionsRow()
     {
         _options = new OptionsPanel(OptionsPanel.Mode.Row, ApplyAndReflectStyle);
@@ -80,9 +86,9 @@ internal sealed partial class MainWindow
             var info = Tools.Find(_tool);
             var tools = AppSettings.ToolStyle(_tool);
             var pres = PresetStyle;
-            var style = Styles.Merge(Styles.ToolBase(_tool), tools, pres);
+            var toolStyle = Styles.Merge(Styles.ToolBase(_tool), tools, pres);
             var shown = visible
-                ? OptionsModel.For(_tool, activated: false)
+                ? OptionsModel.For(_tool, placed: false)
                     .Concat(OptionsBarRules.ToolGroups(_tool).Select(g => (Opt)g)).ToList()
                 : new List<Opt>();
 
@@ -91,7 +97,7 @@ internal sealed partial class MainWindow
 
             if (visible && _tool == "stencil") shown.Insert(0, Opt.Stencil);
 
-            return new OptionsView(info?.Title ?? _tool, shown, style, false, _tool == "stamp");
+            return new OptionsView(info?.Title ?? _tool, shown, toolStyle, false, _tool == "stamp");
         }
 
         // Loaded markups are used only when they are exactly the selection. For example, three
@@ -111,7 +117,7 @@ internal sealed partial class MainWindow
         ? _selected[0]["style"] as JsonObject
         : SummaryStyle();
         return new OptionsView(title,
-                        visible ? OptionsModel.For(shared, activated: true) : Array.Empty<Opt>(),
+                        visible ? OptionsModel.For(shared, placed: true) : Array.Empty<Opt>(),
                         style ?? new JsonObject(), true,
                         shared == "stamp");
     }

@@ -340,6 +340,13 @@ internal sealed partial class MainWindow
     // GLib's default idle priority.
     private const int IdlePriority = 200;
 
+    // A panel has come in: the layout and the band fit the room it left.
+    private void Settle()
+    {
+        QueueResolveLayout();
+        QueueFitBand();
+    }
+
     private void ApplyPanelSizes()
     {
         _layingOut = true;
@@ -379,7 +386,7 @@ internal sealed partial class MainWindow
     {
         ToggleRightSection(inspector: false);
         // The list's rows are rebuilt when it is switched on.
-        if (_listOn) ScheduleModelRefresh(rebuildRows: true);
+        if (_listOn) ScheduleModelRefresh(true);
     }
 
     // Whether a panel is switched on; a panel mid-slide counts as where it is headed.
@@ -569,7 +576,7 @@ internal sealed partial class MainWindow
         // The divider's position through a slide, clamped as GTK does, so the animation never
         // asks for a position the paned cannot return to: one that drifts past an end has the
         // divider stepping back to its settled spot once the animation hands over.
-        int Settled(double p) => (int)Math.Clamp(p, paned.GetMinPosition(), paned.GetMaxPosition());
+        int Settled(double p) => (int)Math.Clamp(p, paned.MinPosition, paned.MaxPosition);
     }
 
     // Every slide stops where it is: the notifications it forwarded would otherwise write

@@ -7,6 +7,10 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private Button _sheetBack, _sheetForward;
+    private bool _sheetEnding;
+    private uint _sheetMissSource, _sheetShakeSource;
+
     private void BuildSheetNav()
     {
         _statusSheet.SetTooltipText("Go to Sheet (Ctrl+Alt+G): click to type a sheet number or label");
@@ -176,6 +180,12 @@ internal sealed partial class MainWindow
         ddj(_snapButton, BandGlyphGap);
         ddj(_moonButton, BandGlyphGap);
         ddj(_bandHelp, BandGlyphGap);
+    }
+
+    // A glyph's gap from the item before it, set only when it changes.
+    private static void ddj(Widget glyph, int gap)
+    {
+        if (glyph.GetMarginStart() != gap) glyph.SetMarginStart(gap);
     }
 
     // The empty room on each side of what a widget visibly draws, by Pango's

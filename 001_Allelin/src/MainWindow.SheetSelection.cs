@@ -149,7 +149,7 @@ internal sealed partial class MainWindow
     {
         var style = Gio.SimpleAction.NewStateful("strip-style", GLib.VariantType.New("s"),
             GLib.Variant.NewString(SheetsStrip.Key(AppSettings.SheetsStripStyle)));
-        style.OnActivate += (_, e) =>
+        style.OnActivate += (action, e) =>
         {
             // The "strip-style::pictures" and "strip-style::names" menu items supply this string
             // parameter.

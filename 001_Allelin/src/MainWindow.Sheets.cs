@@ -13,6 +13,8 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasPrioritizeThumbnails;
+
     // The Set tab only applies inside a set and the Bookmarks tab only where `BookmarksTabAvailable`;
     // a tab that can't apply falls back to the first one.
     private int EffectiveTab(int tab)
@@ -29,7 +31,7 @@ internal sealed partial class MainWindow
     private void ShowSidebarTab(int tab)
     {
         // An unfinished sheet rename is committed before the tab changes.
-        EndSheetRename(save: true);
+        EndSheetRename(commit: true);
         _shownTab = tab;
         _sidebarStack.SetVisibleChildName(SidebarTabNames[tab]);
         // Only the Sheets and Search tabs are remembered. Set and Bookmarks depend on the open
@@ -58,7 +60,7 @@ internal sealed partial class MainWindow
         if (_sheetRows.Count != pages)
         {
             // The rename is committed before the editors it uses are cleared.
-            EndSheetRename(save: true);
+            EndSheetRename(commit: true);
             var child = _sheetList.GetFirstChild();
             while (child != null)
             {

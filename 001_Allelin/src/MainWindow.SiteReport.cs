@@ -8,6 +8,14 @@ namespace Allelin;
 /// status bar's snap button.</summary>
 internal sealed partial class MainWindow
 {
+    private bool _photoEditable, _siteItemOpen;
+    private int _photoLoad;
+    private string? _photoMarkupId, _siteReportTarget;
+    private PopoverMenu? _snapBandMenu;
+    private FormGroup _photosGroup;
+    private string? _photoRowsFor;
+    private bool _hasSiteItems, _hasSitePhotos, _hasSiteReport, _hasSiteVisits;
+
     /// <summary>The Site Item tool's prompt: Cancel / No Photos / Choose Photos…, then the item sheet (note and
     /// status), the photo size and the page's preparation of the pictures, in that order.</summary>
     private async Task OnSiteItemAtAsync(SiteItemAt at)
@@ -216,7 +224,7 @@ internal sealed partial class MainWindow
         // Returning 0 refuses the drag while the selected photos can't be edited.
         drop.OnEnter += (_, _) => _photoEditable ? Gdk.DragAction.Copy : 0;
         drop.OnMotion += (_, _) => _photoEditable ? Gdk.DragAction.Copy : 0;
-        drop.OnDrop += (_, e) =>
+        drop.OnDrop += (target, e) =>
         {
             if (!_photoEditable || _photoMarkupId is not { } id) return false;
             // Non-picture files in the drop are dropped silently; a drop with no pictures is
@@ -357,7 +365,7 @@ internal sealed partial class MainWindow
         paste.SetTooltipText("Attach the picture on the clipboard");
         add.SetSensitive(editable);
         paste.SetSensitive(editable);
-        add.OnClicked += (_, _) => _ = AddPictureAsync(id);
+        add.OnClicked += (_, _) => _ = AddPhotosFromFilesAsync(id);
         paste.OnClicked += (_, _) => _ = PastePhotoAsync(id);
         controls.Append(add);
         controls.Append(paste);
@@ -410,6 +418,39 @@ internal sealed partial class MainWindow
             return;
         }
         await AddPicturesAsync(id, paths);
+    }
+
+    /// <summary>A small icon button of a photo row.</summary>
+    private static Gtk.Button PhotoOrderButton(string icon, string tip, bool enabled, System.Action act)
+    {
+        var button = Gtk.Button.NewFromIconName(icon);
+        button.AddCssClass("flat");
+        button.SetTooltipText(tip);
+        A11y.Label(button, tip);
+        button.SetSensitive(enabled);
+        button.OnClicked += (_, _) => act();
+        return button;
+    }
+
+    /// <summary>One change to a markup's photos — a caption, a move, or a removal — then the rows read
+    /// again.</summary>
+    private async Task ReplacePhotoListAsync(string id, PhotoList list, string? photoRef, string? caption,
+        int from = -1, int to = -1, int remove = -1)
+    {
+        if (_closed || !_photoEditable) return;
+        PageCallResult done;
+        if (caption != null && list.Photos.FirstOrDefault(p => p.Ref == photoRef) is { } photo)
+            done = await PageAsync(SitePhotos.CaptionBody, new JsonObject { ["id"] = id, ["index"] = photo.Index, ["text"] = caption.Trim() });
+        else if (from >= 0 && to >= 0)
+            done = await PageAsync(SitePhotos.MoveBody, new JsonObject { ["id"] = id, ["from"] = from, ["to"] = to });
+        else if (remove >= 0)
+            done = await PageAsync(SitePhotos.RemoveBody, new JsonObject { ["id"] = id, ["index"] = remove });
+        else return;
+        if (_closed) return;
+        if (!done.Ok) Window.ErrorBell();
+        // The rows are read again, so they show what the page holds now.
+        _photoRowsFor = null;
+        await FillPhotoRowsAsync(id, _photoEditable);
     }
 
     /// <summary>The Site Visits entry on the Document menu, added only while Pro.</summary>

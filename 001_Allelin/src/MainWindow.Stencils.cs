@@ -100,7 +100,7 @@ internal sealed partial class MainWindow
     async Task OpenStencilPickerAsync()
     {
         // The tool is activated only if it isn't already current.
-        if (_tool != "stencil") await ActivateToolAsync("stencil");
+        if (_tool != "stencil") await ActivateToolAsync("stencil", false);
         // The window may have closed during the await.
         if (_closed) return;
         // Does nothing when the page lacks the stencil picker.

@@ -176,7 +176,7 @@ internal sealed partial class MainWindow
         try
         {
             // A missing attribute, or one whose type is not a string, yields null.
-            return model.GetItemAttributeValue(index, name, VariantType.New("s"))?.GetString(out _);
+            return model.GetItemAttributeValue(index, name, GLib.VariantType.New("s"))?.GetString(out _);
         }
         catch (Exception e) when (e is GLib.GException or InvalidOperationException)
         {

@@ -7,6 +7,10 @@ namespace Allelin {
 // The Markups list: the panel's content, filters and totals.
 internal sealed partial class MainWindow
 {
+	private string? _listPath;
+	private bool _listSyncing;
+	private int _totalsToken;
+
 	// A rounded swatch: the fill at 60% under a stroke in the pen's colour, else the theme's border.
 	private static void DrawSwatch(Cairo.Context cr, int width, int height, string stroke, string? fill)
 	{
@@ -362,7 +366,7 @@ internal sealed partial class MainWindow
 		// changed meanwhile.
 		if (choice != "save" || _closed || !_loaded || !Allowed(Command.EditListComments)) { return; }
 		// Only fields whose text differs from what the sheet opened with are sent.
-		var changes = fields.Select(f => (Key: f.Key, Value: f.Read())).Where(f => f.Value != f.Original).Select(f => (f.Key, f.Value)).ToList();
+		var changes = fields.Select(f => (Key: f.Key, Value: f.Read(), f.Original)).Where(f => f.Value != f.Original).Select(f => (f.Key, f.Value)).ToList();
 		if (changes.Count > 0) { await EditCellsAsync(row.Id, changes); }
 	}
 

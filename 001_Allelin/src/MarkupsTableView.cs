@@ -783,7 +783,7 @@ internal sealed class MarkupsTableView
             Gio.SimpleAction action = Gio.SimpleAction.New(name, GLib.VariantType.New("s"));
             action.OnActivate += (_, e) =>
             {
-                string? id = e.Parameter?.GetString(out _);
+                string? id = e.Parameter?.GetString(out var _);
                 if (id != null)
                     run(id);
             };

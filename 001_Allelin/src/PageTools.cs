@@ -8,31 +8,40 @@ namespace Allelin;
 /// shown name, a shortened path.</summary>
 internal static class PageTools
 {
-    /// <summary>A JSON value as text; "" when it is missing or not a string or number.</summary>
+    /// <summary>A JSON value as text; "" when it is missing or not a string, number or bool.</summary>
     public static string Str(JsonNode? node) => node is JsonValue v
-        ? v.TryGetValue<string>(out var s) ? s
-        : v.TryGetValue<double>(out var d) ? d.ToString(CultureInfo.InvariantCulture)
-        : v.TryGetValue<bool>(out var b) ? (b ? "true" : "false") : ""
+        ? v.GetValueKind() switch
+        {
+            JsonValueKind.String => v.GetValue<string>(),
+            JsonValueKind.Number => Number(v).ToString(CultureInfo.InvariantCulture),
+            JsonValueKind.True => "true",
+            JsonValueKind.False => "false",
+            _ => "",
+        }
         : "";
 
-    /// <summary>A JSON value as a whole number, or the fallback.</summary>
-    public static int Int(JsonNode? node, int fallback) => node is JsonValue v
-        ? v.TryGetValue<int>(out var i) ? i
-        : v.TryGetValue<double>(out var d) && double.IsFinite(d) ? (int)Math.Round(d)
-        : v.TryGetValue<string>(out var s) && int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out var p) ? p
-        : fallback
+    /// <summary>A JSON value as a whole number (rounded), or the fallback.</summary>
+    public static int Int(JsonNode? node, int fallback) =>
+        Num(node, double.NaN) is var d && double.IsFinite(d) && Math.Abs(d) <= int.MaxValue ? (int)Math.Round(d) : fallback;
+
+    /// <summary>A JSON value as a number (a number, or a string holding one), or the fallback.</summary>
+    public static double Num(JsonNode? node, double fallback) => node is JsonValue v
+        ? v.GetValueKind() switch
+        {
+            JsonValueKind.Number => Number(v),
+            JsonValueKind.String when double.TryParse(v.GetValue<string>(), NumberStyles.Float, CultureInfo.InvariantCulture, out var p)
+                && double.IsFinite(p) => p,
+            _ => fallback,
+        }
         : fallback;
 
-    /// <summary>A JSON value as a number, or the fallback.</summary>
-    public static double Num(JsonNode? node, double fallback) => node is JsonValue v
-        ? v.TryGetValue<double>(out var d) && double.IsFinite(d) ? d
-        : v.TryGetValue<string>(out var s) && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var p) ? p
-        : fallback
-        : fallback;
+    /// <summary>Reads a number however the node holds it (parsed, or set from an int or a double).</summary>
+    private static double Number(JsonValue v) => double.Parse(v.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture);
 
     /// <summary>A JSON value as true or false, or the fallback.</summary>
-    public static bool Bool(JsonNode? node, bool fallback) =>
-        node is JsonValue v && v.TryGetValue<bool>(out var b) ? b : fallback;
+    public static bool Bool(JsonNode? node, bool fallback) => node is JsonValue v
+        ? v.GetValueKind() switch { JsonValueKind.True => true, JsonValueKind.False => false, _ => fallback }
+        : fallback;
 
     /// <summary>A page reply as a node; null when it holds nothing.</summary>
     public static JsonNode? Node(JsonElement value) =>

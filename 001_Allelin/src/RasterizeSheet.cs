@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Adw;
 using Gio;
 using Gtk;
+using Task = System.Threading.Tasks.Task;
 
 namespace Allelin;
 
@@ -115,7 +116,7 @@ internal sealed class RasterizeSheet
                 + "searchable under the picture; markups, links, bookmarks and scales stay "
                 + "as they are. Layers in the rasterized area are merged as they are shown now.", 60),
             form.Grid,
-            FormGrid.ButtonRow(FormStyle.Sheet, [], _cancel, _ok));
+            FormGrid.ButtonRow(FormStyle.Sheet, [], [_cancel, _ok]));
         _dialog.SetTitle("Rasterize Sheets");
         _dialog.AddCssClass(FormStyle.Sheet.CssClass);
         _dialog.SetChild(content);

@@ -63,6 +63,22 @@ internal sealed class ReviewSheet
         return _done.Task;
     }
 
+    private Widget[] _content = [];
+
+    /// <summary>Raised once the sheet is answered: true for OK.</summary>
+    public event Action<bool, ReviewSheet>? Response;
+
+    public void SetBody(string text) => SetLead(text);
+
+    /// <summary>The blocks <see cref="Present"/> shows under the lead.</summary>
+    public void SetContent(params Widget[] blocks) => _content = blocks;
+
+    /// <summary>Shows the sheet with its content; the answer comes through <see cref="Response"/>.</summary>
+    public async void Present(Widget parent) => Response?.Invoke(await AskAsync(parent, _content), this);
+
+    /// <summary>Shows the sheet with these blocks; true for OK.</summary>
+    public Task<bool> PresentAsync(Widget parent, params Widget[] blocks) => AskAsync(parent, blocks);
+
     private void Finish(bool ok)
     {
         // The answer is set before the forced close, so the false from OnClosed can't replace it.

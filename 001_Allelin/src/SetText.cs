@@ -109,6 +109,9 @@ internal static class SetText
             : (title, body);
     }
 
+    public static (string Title, string Body) FlattenReport(IReadOnlyList<BatchResult> results, string folder, int ms)
+        => Report(results, "Set flattened", $"written to “{folder}”", ms);
+
     public static (string Title, string Body) StatusReport(IReadOnlyList<BatchResult> results, string status, int ms)
         => Report(results, $"Status set to {status}", "changed", ms);
 

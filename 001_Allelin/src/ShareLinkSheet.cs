@@ -8,6 +8,8 @@ using GObject;
 using Gtk;
 using Pango;
 using Task = System.Threading.Tasks.Task;
+using TimeSpan = System.TimeSpan;
+using Box = Gtk.Box;
 
 using System.Text.Json.Nodes;
 
@@ -165,10 +167,10 @@ internal sealed class ShareLinkSheet
     }
 
     private ShareLinkOptions Options => new(
-        ExactSharing: _scope.GetSelected() == 1,
-        AllowComments: _comments.GetActive(),
-        VerifyEmail: _email.GetActive(),
-        ExpiryOptionIndex: (int)_expires.GetSelected());
+        Sheet: _scope.GetSelected() == 1,
+        Comments: _comments.GetActive(),
+        RequireEmail: _email.GetActive(),
+        ExpiryIndex: (int)_expires.GetSelected());
 
     private async Task CreateAsync()
     {

@@ -104,6 +104,14 @@ static class SheetClipboard
         lock (Gate) return _current is not null && !(markupsOnClipboard && _markupsNewer);
     }
 
+    /// <summary>Forgets the copy and deletes the folder copies are carried in, as the app quits.</summary>
+    public static void Clear(string? root)
+    {
+        lock (Gate) { _current = null; _markupsNewer = false; }
+        try { Directory.Delete(Folder(root), recursive: true); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
     public static void TryDelete(string file)
     {
         // A file that can't be deleted is left in the temp folder. Only IO and access errors are

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using Gtk;
+using ModifierType = Gdk.ModifierType;
 using Pango;
 
 namespace Allelin;

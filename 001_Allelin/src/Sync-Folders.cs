@@ -7,7 +7,7 @@ namespace Allelin;
 internal sealed record SyncCloudFolder(CloudProvider Provider, string AccountId, CloudItem Folder, string RelativePath)
 {
     public string Key => SyncCloudFolders.Key(Provider, AccountId, Folder.Id);
-    public string Label => CloudWords.Where(CloudProviders.Name(Provider), CloudFlows.FolderPath(Provider, Folder.Path.Append(Folder).ToList()));
+    public string Label => CloudWords.Where(CloudProviders.Name(Provider), CloudFlows.FolderPath(Provider, Folder.Path.Append(Folder).ToList()), false);
 }
 
 // Cloud marker reads, kept as long as folder marker reads.

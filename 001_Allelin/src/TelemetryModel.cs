@@ -92,7 +92,7 @@ internal static class TelemetryModel
     /// as it's written. Null for a bare-key license, which has no account behind
     /// it: nothing to group on, and nothing to show.
     /// </summary>
-    public static (string Key, string Name)? Firm(string? email, string? licensee)
+    public static (string key, string name)? Firm(string? email, string? licensee)
     {
         var name = (licensee ?? "").Trim();
         var email2 = (email ?? "").Trim();

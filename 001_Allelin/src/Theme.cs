@@ -35,12 +35,12 @@ internal static class Theme
     public static IReadOnlyList<(string Name, string Hex)> Hot => BuiltInHot;
 
     /// <summary>"#RRGGBB" or "#RGB" (the # optional) as bytes; null for anything else.</summary>
-    public static (byte r, byte g, byte b)? Rgb(string? hex)
+    public static ThemeRgb? Rgb(string? hex)
     {
         var h = (hex ?? "").Trim().TrimStart('#');
         if (h.Length == 3) h = string.Concat(h.Select(c => new string(c, 2)));
         if (h.Length != 6 || !int.TryParse(h, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var v)) return null;
-        return ((byte)(v >> 16), (byte)(v >> 8), (byte)v);
+        return new ThemeRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v);
     }
 
     /// <summary>The design's ease, cubic-bezier(0.2, 0, 0, 1), at time 0..1.</summary>

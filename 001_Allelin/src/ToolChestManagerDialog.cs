@@ -201,7 +201,7 @@ internal sealed class ToolChestManagerDialog
         _setLabel.SetXalign(0);
         _type.AddCssClass("rs-form-sublabel");
         _setLabel.AddCssClass("rs-form-sublabel");
-        foreach (Widget stored in [_name, _subject, _comment])
+        foreach (Widget stored in new Widget[] { _name, _subject, _comment })
         {   // stored when the field loses focus, and before the list moves on — never per keystroke (undo)
             var leave = EventControllerFocus.New();
             leave.OnLeave += (_, _) => ApplyFields();
@@ -372,7 +372,7 @@ internal sealed class ToolChestManagerDialog
     }
 
     /// <summary>A tool's stroke/fill swatch from its preset, on a background that follows the dark or light theme.</summary>
-    private static Widget Swatch(ToolPreset preset)
+    internal static Widget Swatch(ToolPreset preset)
     {
         // In a dark theme the swatch sits on light grey (230); in a light theme it sits on dark
         // grey (36).

@@ -121,7 +121,7 @@ sealed partial class MainForm
 		};
 		// Every row height and margin is logical here, so after a DPI move the next refill is
 		// the whole re-layout.
-		_markupList.DpiChangedAfterParent += (_, _) => FillList();
+		DpiChanged += (_, _) => FillList();
 
 		_listTotals.Height = LogicalToDeviceUnits(22);
 		_listTotals.Padding = new(LogicalToDeviceUnits(10), 0, LogicalToDeviceUnits(10), 0);

@@ -30,7 +30,7 @@ internal sealed class UpdateVerificationException : Exception
 internal static class UpdateFeed
 {
     /// The feed's base address.
-    public static readonly Uri BaseUrl = new("https://updates.docreader.example/");
+    public static Uri BaseUrl => new(Environment.GetEnvironmentVariable("ALLELIN_UPDATE_HOST") is { Length: > 0 } u ? u : "https://updates.docreader.example/");
 
     /// The release-signing public key, base64 SubjectPublicKeyInfo (DER, NIST P-256) —
     /// what `openssl ec -pubout` prints. Empty means no production key yet, which makes

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
-using Allelin.Model;
-using Allelin.Rendering;
 namespace Allelin;
 /// <summary>The Welcome window (docs/welcome.md): drawn by hand, matching the macOS app pixel for
 /// pixel. Every colour resolves from <see cref="Chrome"/> at paint time, so the blue print follows
@@ -217,9 +215,8 @@ internal sealed class WelcomeForm : Form
         SendMessage(Handle, WmNcLButtonDown, HtCaption, IntPtr.Zero);
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    void OnDpiChanged(DpiChangedEventArgs e)
     {
-        base.OnDpiChanged(e);
         // Fonts are rebuilt for the new DPI. The cached icon is dropped so OnPaint reloads it at
         // the new pixel size.
         _fonts.Dispose();

@@ -624,7 +624,7 @@ internal sealed class WelcomeWindow
         AppSettings.SampleCardHidden = true;
         card.SetVisible(false);
         Act(drawing ? "sample_sheet" : "sample_set");
-        Telemetry.Capture("sample_opened", new() { ["which"] = drawing ? "sheet" : "set" });
+        Telemetry.Capture("sample_opened", new Dictionary<string, object?> { ["which"] = drawing ? "sheet" : "set" });
         Open([path], _window);
     }
 
@@ -1005,7 +1005,7 @@ internal sealed class WelcomeWindow
     }
 
     private static void Act(string action) =>
-        Telemetry.Capture("welcome_action", new() { ["action"] = action });
+        Telemetry.Capture("welcome_action", new Dictionary<string, object?> { ["action"] = action });
 
     private async Task OpenPdfAsync()
     {

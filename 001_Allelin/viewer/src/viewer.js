@@ -1,7 +1,8 @@
 // The viewer's runtime: window.allelin as the programs call it. It opens a document the program
-// serves (allelin-doc:// on Linux, https://allelin-doc.local/ on Windows; pdf.js reads it in
-// ranges, range.js), shows one sheet at a time on a canvas, follows the user's zoom and tells the program
-// through the bridge: "ready" once, "page" when a sheet is shown, "view" when the zoom changes.
+// serves (allelin-doc:// on Linux, https://allelin-doc.local/ on Windows; read in ranges, see
+// range.js), shows one sheet at a time on a canvas, follows the user's zoom, saves with pdf-lib
+// (save.js) and tells the program through the bridge: "ready" once, "page" when a sheet is shown,
+// "view" when the zoom changes, "markups" when a document has loaded.
 
 import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
 import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
@@ -97,8 +98,8 @@ async function show(index) {
   view.scrollTo(0, 0);
   paper.hidden = false;
   post({ type: "page", index, count: state.pageCount, label: model.pages[index].label });
-  await render();
   post({ type: "view", zoom: state.zoom });
+  await render();
 }
 
 /** Draws the shown sheet at the current zoom. */

@@ -47,7 +47,7 @@ public class KeyringFallbackTests : IDisposable
     [Fact]
     public void A_sync_servers_token_falls_back_to_its_file()
     {
-        var file = ((FileTokenStore)typeof(SyncTokens).GetField("Fallback", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).FilePath;
+        var file = SecretServiceFolder.FileOf(typeof(SyncTokens));
         File.Delete(file);
 
         SyncTokens.Set("sync-file.example.test", "token-f");
@@ -70,5 +70,22 @@ public class KeyringFallbackTests : IDisposable
         Assert.Equal(Convert.ToBase64String(key), File.ReadAllText(path).Trim());
         Assert.Equal(key, new LinuxSignatureKey().Key());
         File.Delete(path);
+    }
+
+    [Fact]
+    public void A_cloud_token_falls_back_to_its_file()
+    {
+        const string Key = "cloud:dropbox:account-under-test";
+        var file = SecretServiceFolder.FileOf(typeof(LinuxCloudTokenStore));
+        File.Delete(file);
+        var store = new LinuxCloudTokenStore();
+
+        store.Set(Key, "tokens-f");
+        Assert.Equal(OwnerOnly, File.GetUnixFileMode(file));
+        Assert.Equal("tokens-f", new LinuxCloudTokenStore().Get(Key));
+
+        store.Remove(Key);
+        Assert.Equal("", store.Get(Key));
+        Assert.False(File.Exists(file));
     }
 }

@@ -1,4 +1,3 @@
-using System.Reflection;
 using Allelin;
 using Xunit;
 
@@ -16,9 +15,6 @@ public class KeyringTests
     readonly string _licenseFile = Path.Combine(SecretServiceFolder.Path, "license.json");
 
     public KeyringTests() => SecretServiceFolder.Use();
-
-    static string SyncFile => ((FileTokenStore)typeof(SyncTokens)
-        .GetField("Fallback", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).FilePath;
 
     [Fact]
     public void The_licence_record_is_stored_looked_up_and_cleared_in_the_keyring()
@@ -57,7 +53,7 @@ public class KeyringTests
         SyncTokens.Set("https://sync-b.example.test", "token-b");
         Assert.Equal("token-a", SyncTokens.Get("https://sync-a.example.test"));
         Assert.Equal("token-b", SyncTokens.Get("sync-b.example.test/"));
-        Assert.False(File.Exists(SyncFile));
+        Assert.False(File.Exists(SecretServiceFolder.FileOf(typeof(SyncTokens))));
 
         SyncTokens.Remove("https://sync-a.example.test/");
         Assert.Null(SyncTokens.Get("sync-a.example.test"));
@@ -80,5 +76,21 @@ public class KeyringTests
         SyncTokens.LibSecret.TryClear("key", SignatureService, "account");
         Assert.True(SyncTokens.LibSecret.TryLookup("key", out var left, SignatureService, "account"));
         Assert.Null(left);
+    }
+
+    [Fact]
+    public void A_cloud_token_is_stored_looked_up_and_cleared_in_the_keyring()
+    {
+        const string Key = "cloud:dropbox:account-under-test";
+        var store = new LinuxCloudTokenStore();
+        store.Remove(Key);
+        var tokens = new CloudTokens("access-1", "refresh-1", null).ToJson();
+
+        store.Set(Key, tokens);
+        Assert.Equal(tokens, new LinuxCloudTokenStore().Get(Key));
+        Assert.False(File.Exists(SecretServiceFolder.FileOf(typeof(LinuxCloudTokenStore))));
+
+        store.Remove(Key);
+        Assert.Equal("", store.Get(Key));
     }
 }

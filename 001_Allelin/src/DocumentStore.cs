@@ -1,0 +1,111 @@
+namespace Allelin;
+
+/// <summary>
+/// The documents the document scheme serves, by id: the file a document saves to, the file its
+/// reads come from (a recovered copy or a converted picture until it is first saved), and where
+/// an export PUT writes.
+/// </summary>
+internal sealed class DocumentStore
+{
+    private sealed class Entry(string path, string source)
+    {
+        public string Path = path;
+        public string Source = source;
+        public string? Target;
+        public string? Export;
+        public bool Raw;
+        public bool Convert;
+    }
+
+    private readonly Dictionary<string, Entry> _entries = new(StringComparer.Ordinal);
+    private readonly object _gate = new();
+
+    private string Add(Entry entry)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        lock (_gate) _entries[id] = entry;
+        return id;
+    }
+
+    /// <summary>A document read from and saved to its own file.</summary>
+    public string Register(string path) => Add(new Entry(path, path));
+
+    /// <summary>A file an export writes; <paramref name="convert"/> when it is not a PDF.</summary>
+    public string RegisterExport(string path, bool convert) => Add(new Entry(path, path) { Export = path, Convert = convert });
+
+    /// <summary>A document that saves to its file but reads from a recovered copy.</summary>
+    public string RegisterRecovered(string path, string copy) => Add(new Entry(path, copy));
+
+    /// <summary>A picture opened as a document: read from its converted copy, saved as a PDF.</summary>
+    public string RegisterPicture(string path, string picture) => Add(new Entry(path, picture));
+
+    public void Unregister(string id)
+    {
+        lock (_gate) _entries.Remove(id);
+    }
+
+    /// <summary>The file the document saves to.</summary>
+    public string? PathOf(string id)
+    {
+        lock (_gate) return _entries.TryGetValue(id, out var e) ? e.Path : null;
+    }
+
+    /// <summary>The file reads are served from.</summary>
+    public string? SourceOf(string id)
+    {
+        lock (_gate) return _entries.TryGetValue(id, out var e) ? e.Source : null;
+    }
+
+    /// <summary>Once saved, reads come from the file the save wrote.</summary>
+    public void ReleaseSource(string id)
+    {
+        lock (_gate) if (_entries.TryGetValue(id, out var e)) e.Source = e.Target ?? e.Path;
+    }
+
+    /// <summary>Saves go to another file (Save As, a copy of a signed file); null sends them
+    /// back to the document's own.</summary>
+    public void SetTarget(string id, string? target)
+    {
+        lock (_gate) if (_entries.TryGetValue(id, out var e)) e.Target = target;
+    }
+
+    /// <summary>Where the next export PUT writes; raw writes the bytes as sent, not checked as a PDF.</summary>
+    public void SetExportTarget(string id, string target, bool raw)
+    {
+        lock (_gate)
+            if (_entries.TryGetValue(id, out var e))
+            {
+                e.Export = target;
+                e.Raw = raw;
+            }
+    }
+
+    /// <summary>Where a PUT of this kind writes, and whether it is written unchecked.</summary>
+    public (string Target, bool Raw)? TargetOf(string id, PutKind kind)
+    {
+        lock (_gate)
+        {
+            if (!_entries.TryGetValue(id, out var e)) return null;
+            return kind switch
+            {
+                PutKind.Autosave => (AutosaveStore.Shared.FallbackPath(e.Path), false),
+                PutKind.Print => (Exports.PrintCopyPath(e.Path), false),
+                PutKind.Export or PutKind.File => (e.Export ?? Exports.DefaultExportPath(e.Path), e.Raw || e.Convert),
+                _ => (e.Target ?? e.Path, false),
+            };
+        }
+    }
+
+    /// <summary>Follows files renamed or moved on disk.</summary>
+    public void Rebase(IEnumerable<RenameMove> moves)
+    {
+        lock (_gate)
+            foreach (var move in moves)
+                foreach (var e in _entries.Values)
+                {
+                    if (AppSettings.SamePath(e.Path, move.From)) e.Path = move.To;
+                    if (AppSettings.SamePath(e.Source, move.From)) e.Source = move.To;
+                    if (e.Export is { } x && AppSettings.SamePath(x, move.From)) e.Export = move.To;
+                }
+    }
+}

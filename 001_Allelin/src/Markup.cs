@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace Allelin;
+
+/// <summary>
+/// Reading a markup (or any object the page sends) as the page models it:
+/// <c>{ id, type, page, subject, group, locked, created, modified, style, columns, depth, depthUnit, bulges, … }</c>,
+/// and the put op that writes one back.
+/// </summary>
+internal static class Markup
+{
+    /// <summary>A string member; empty when it is missing or isn't a string.</summary>
+    public static string Text(JsonObject? o, string key) =>
+        o?[key] is JsonValue v && v.TryGetValue(out string? s) ? s : "";
+
+    public static string Id(JsonObject m) => Text(m, "id");
+
+    public static string Type(JsonObject m) => Text(m, "type");
+
+    public static string Subject(JsonObject m) => Text(m, "subject");
+
+    /// <summary>The group the markup belongs to; empty when it stands alone.</summary>
+    public static string Group(JsonObject m) => Text(m, "group");
+
+    /// <summary>Only a JSON true locks.</summary>
+    public static bool Locked(JsonObject m) => m["locked"] is JsonValue v && v.TryGetValue(out bool b) && b;
+
+    /// <summary>The sheet, counted from 0.</summary>
+    public static int Page(JsonObject m) =>
+        m["page"] is JsonValue v && v.TryGetValue(out double d) && double.IsFinite(d) ? Math.Max(0, (int)d) : 0;
+
+    /// <summary>When the markup was made or last changed, as the ISO text it carries; null when it doesn't.</summary>
+    public static string? Created(JsonObject m) => Text(m, "created") is { Length: > 0 } s ? s : null;
+
+    public static string? Modified(JsonObject m) => Text(m, "modified") is { Length: > 0 } s ? s : null;
+
+    /// <summary>The markup's style; an empty one when it has none.</summary>
+    public static JsonObject Style(JsonObject m) => m["style"] as JsonObject ?? new JsonObject();
+
+    /// <summary>The custom column values the markup carries, by column name.</summary>
+    public static JsonObject Columns(JsonObject m) => m["columns"] as JsonObject ?? new JsonObject();
+
+    /// <summary>A volume: a measured area with a depth.</summary>
+    public static bool IsVolume(JsonObject m) => Type(m) == "volume" || m["depth"] is JsonValue;
+
+    /// <summary>A volume's depth; 0 when none is given.</summary>
+    public static double Depth(JsonObject m) =>
+        m["depth"] is JsonValue v && v.TryGetValue(out double d) && double.IsFinite(d) ? d : 0;
+
+    public static string? DepthUnit(JsonObject m) => Text(m, "depthUnit") is { Length: > 0 } s ? s : null;
+
+    /// <summary>The arc bulge of each segment of a polyline (0: straight).</summary>
+    public static IReadOnlyList<double> Bulges(JsonObject m) =>
+        m["bulges"] is JsonArray a ? a.Select(n => n is JsonValue v && v.TryGetValue(out double d) ? d : 0).ToList() : [];
+
+    /// <summary>A time as the model writes it: UTC, to the millisecond.</summary>
+    public static string Iso(DateTimeOffset at) => at.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
+
+    /// <summary>The op that writes the markup back whole, stamped as modified at <paramref name="at"/>.</summary>
+    public static JsonObject Put(JsonObject m, DateTimeOffset at)
+    {
+        var markup = (JsonObject)m.DeepClone();
+        markup["modified"] = Iso(at);
+        return new JsonObject { ["op"] = "put", ["id"] = Id(m), ["markup"] = markup };
+    }
+}

@@ -1,0 +1,376 @@
+// .NET Framework 4.8 lacks some newer base-library members that the shared files call (PolySharp
+// brings only the language features). These are those members alone, written as C# extension
+// members over the same types, so the shared files build unchanged for the Windows program.
+using System.Formats.Asn1;
+using System.Security.Cryptography;
+
+namespace System.Security.Cryptography
+{
+    /// <summary>The signature encodings of .NET 5's <c>ECDsa.VerifyData</c> overloads.</summary>
+    public enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }
+}
+
+namespace System.Collections.Generic
+{
+    /// <summary>.NET 5's read-only set view. .NET Framework's HashSet doesn't implement the
+    /// interface, so here it is a read-only wrapper that a HashSet converts to.</summary>
+    public sealed class IReadOnlySet<T> : IReadOnlyCollection<T>
+    {
+        readonly HashSet<T> _set;
+        IReadOnlySet(HashSet<T> set) => _set = set;
+        public static implicit operator IReadOnlySet<T>(HashSet<T> set) => new(set);
+        public int Count => _set.Count;
+        public bool Contains(T item) => _set.Contains(item);
+        public IEnumerator<T> GetEnumerator() => _set.GetEnumerator();
+        Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => _set.GetEnumerator();
+    }
+}
+
+namespace System.Threading.Tasks
+{
+    /// <summary>.NET 5's non-generic completion source: a task that finishes with no value.</summary>
+    public class TaskCompletionSource
+    {
+        readonly TaskCompletionSource<bool> _inner = new();
+        public Task Task => _inner.Task;
+        public void SetResult() => _inner.SetResult(true);
+        public bool TrySetResult() => _inner.TrySetResult(true);
+        public void SetException(Exception e) => _inner.SetException(e);
+        public bool TrySetException(Exception e) => _inner.TrySetException(e);
+        public void SetCanceled() => _inner.SetCanceled();
+        public bool TrySetCanceled() => _inner.TrySetCanceled();
+    }
+}
+
+namespace Allelin
+{
+    static class Net48
+    {
+        extension(Math)
+        {
+            public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
+            public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
+            public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+            public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
+        }
+
+        extension(float)
+        {
+            public static bool IsFinite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
+        }
+
+        extension(double)
+        {
+            public static bool IsFinite(double d) => !double.IsNaN(d) && !double.IsInfinity(d);
+            public static double Truncate(double d) => Math.Truncate(d);
+        }
+
+        extension(char)
+        {
+            public static bool IsAsciiDigit(char c) => c is >= '0' and <= '9';
+            public static bool IsAsciiLetterOrDigit(char c) => c is >= '0' and <= '9' or >= 'a' and <= 'z' or >= 'A' and <= 'Z';
+        }
+
+        extension(string)
+        {
+            public static string Create(IFormatProvider provider, FormattableString text) => text.ToString(provider);
+            public static string Join(char separator, IEnumerable<string> values) => string.Join(separator.ToString(), values);
+        }
+
+        extension(string s)
+        {
+            public string Replace(string oldValue, string? newValue, StringComparison comparison)
+            {
+                if (comparison == StringComparison.Ordinal) return s.Replace(oldValue, newValue);
+                var text = new System.Text.StringBuilder();
+                int at = 0, found;
+                while ((found = s.IndexOf(oldValue, at, comparison)) >= 0)
+                {
+                    text.Append(s, at, found - at).Append(newValue);
+                    at = found + oldValue.Length;
+                }
+                return text.Append(s, at, s.Length - at).ToString();
+            }
+
+            public bool StartsWith(char c) => s.Length > 0 && s[0] == c;
+            public bool EndsWith(char c) => s.Length > 0 && s[s.Length - 1] == c;
+            public bool Contains(char c) => s.IndexOf(c) >= 0;
+            public string[] Split(string separator) => s.Split(new[] { separator }, StringSplitOptions.None);
+            public string[] Split(char separator, int count) => s.Split(new[] { separator }, count);
+            /// <summary>Honours <c>TrimEntries</c> (2), which .NET Framework doesn't know.</summary>
+            public string[] Split(char separator, StringSplitOptions options)
+            {
+                var parts = s.Split(new[] { separator });
+                if (((int)options & 2) != 0) parts = parts.Select(p => p.Trim()).ToArray();
+                return (options & StringSplitOptions.RemoveEmptyEntries) != 0 ? parts.Where(p => p.Length > 0).ToArray() : parts;
+            }
+        }
+
+        extension(StringSplitOptions)
+        {
+            public static StringSplitOptions TrimEntries => (StringSplitOptions)2;
+        }
+
+        public static void Deconstruct<TKey, TValue>(this KeyValuePair<TKey, TValue> pair, out TKey key, out TValue value)
+        {
+            key = pair.Key;
+            value = pair.Value;
+        }
+
+        public static TValue? GetValueOrDefault<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue> map, TKey key, TValue? fallback = default) =>
+            map.TryGetValue(key, out var value) ? value : fallback;
+
+        public static bool Remove<TKey, TValue>(this Dictionary<TKey, TValue> map, TKey key, out TValue value) =>
+            map.TryGetValue(key, out value!) && map.Remove(key);
+
+        public static bool TryAdd<TKey, TValue>(this Dictionary<TKey, TValue> map, TKey key, TValue value)
+        {
+            if (map.ContainsKey(key)) return false;
+            map.Add(key, value);
+            return true;
+        }
+
+        public static T MinBy<T, TKey>(this IEnumerable<T> items, Func<T, TKey> key)
+        {
+            using var e = items.GetEnumerator();
+            if (!e.MoveNext()) return default!;
+            T best = e.Current;
+            var least = key(best);
+            var order = Comparer<TKey>.Default;
+            while (e.MoveNext())
+                if (order.Compare(key(e.Current), least) < 0) least = key(best = e.Current);
+            return best;
+        }
+
+        extension(Task task)
+        {
+            public bool IsCompletedSuccessfully => task.Status == TaskStatus.RanToCompletion;
+        }
+
+        public static Task WaitForExitAsync(this System.Diagnostics.Process process, CancellationToken cancel = default)
+        {
+            var done = new TaskCompletionSource<bool>();
+            process.EnableRaisingEvents = true;
+            process.Exited += (_, _) => done.TrySetResult(true);
+            if (process.HasExited) done.TrySetResult(true);
+            cancel.Register(() => done.TrySetCanceled());
+            return done.Task;
+        }
+
+        extension(Path)
+        {
+            /// <summary>The path from a folder to a file inside it, or the path itself.</summary>
+            public static string GetRelativePath(string relativeTo, string path)
+            {
+                var folder = new Uri(Path.GetFullPath(relativeTo).TrimEnd('/', '\\') + Path.DirectorySeparatorChar);
+                var relative = Uri.UnescapeDataString(folder.MakeRelativeUri(new Uri(Path.GetFullPath(path))).ToString());
+                return relative.Length == 0 ? "." : relative.Replace('/', Path.DirectorySeparatorChar);
+            }
+        }
+
+        public static string ReplaceLineEndings(this string s, string replacement) =>
+            System.Text.RegularExpressions.Regex.Replace(s, "\r\n|[\r\n\f\u0085\u2028\u2029]", replacement);
+
+        extension(File)
+        {
+            public static Task<byte[]> ReadAllBytesAsync(string path, CancellationToken cancel = default) =>
+                Task.Run(() => File.ReadAllBytes(path), cancel);
+            public static Task WriteAllBytesAsync(string path, byte[] bytes, CancellationToken cancel = default) =>
+                Task.Run(() => File.WriteAllBytes(path, bytes), cancel);
+        }
+
+        public static IOrderedEnumerable<T> Order<T>(this IEnumerable<T> items) => items.OrderBy(x => x);
+        public static IOrderedEnumerable<T> Order<T>(this IEnumerable<T> items, IComparer<T> comparer) => items.OrderBy(x => x, comparer);
+
+        public static Span<byte> TrimStart(this Span<byte> span, byte value)
+        {
+            int i = 0;
+            while (i < span.Length && span[i] == value) i++;
+            return span.Slice(i);
+        }
+
+        public static Task<byte[]> ReadAsByteArrayAsync(this HttpContent content, CancellationToken ct) => content.ReadAsByteArrayAsync();
+        public static Task<string> ReadAsStringAsync(this HttpContent content, CancellationToken ct) => content.ReadAsStringAsync();
+        public static Task<Stream> ReadAsStreamAsync(this HttpContent content, CancellationToken ct) => content.ReadAsStreamAsync();
+        public static Task<string> ReadToEndAsync(this TextReader reader, CancellationToken ct) => reader.ReadToEndAsync();
+
+        public static async ValueTask WriteAsync(this Stream stream, ReadOnlyMemory<byte> data, CancellationToken ct = default)
+        {
+            var bytes = data.ToArray();
+            await stream.WriteAsync(bytes, 0, bytes.Length, ct).ConfigureAwait(false);
+        }
+
+        public static async ValueTask<int> ReadAsync(this Stream stream, Memory<byte> into, CancellationToken ct = default)
+        {
+            var bytes = new byte[into.Length];
+            int read = await stream.ReadAsync(bytes, 0, bytes.Length, ct).ConfigureAwait(false);
+            bytes.AsMemory(0, read).CopyTo(into);
+            return read;
+        }
+
+        /// <summary>Reads until <paramref name="minimum"/> bytes are in, or the stream ends.</summary>
+        public static int ReadAtLeast(this Stream stream, byte[] buffer, int minimum, bool throwOnEndOfStream = true)
+        {
+            int total = 0;
+            while (total < minimum)
+            {
+                int read = stream.Read(buffer, total, buffer.Length - total);
+                if (read == 0)
+                {
+                    if (throwOnEndOfStream) throw new EndOfStreamException();
+                    break;
+                }
+                total += read;
+            }
+            return total;
+        }
+
+        public static Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken ct)
+        {
+            ct.Register(listener.Stop);
+            return listener.AcceptTcpClientAsync();
+        }
+
+        /// <summary>.NET Framework's Kill ends the process alone; its children are left.</summary>
+        public static void Kill(this System.Diagnostics.Process process, bool entireProcessTree) => process.Kill();
+
+        extension(RandomNumberGenerator)
+        {
+            public static byte[] GetBytes(int count)
+            {
+                var bytes = new byte[count];
+                using var random = RandomNumberGenerator.Create();
+                random.GetBytes(bytes);
+                return bytes;
+            }
+        }
+
+        extension(File)
+        {
+            public static void Move(string from, string to, bool overwrite)
+            {
+                if (overwrite && File.Exists(to)) File.Delete(to);
+                File.Move(from, to);
+            }
+        }
+
+        extension(Environment)
+        {
+            /// <summary>Milliseconds on a clock that only goes forward.</summary>
+            public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
+
+            /// <summary>The program's own file (under Mono, not the mono launcher's).</summary>
+            public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
+        }
+
+        extension(OperatingSystem)
+        {
+            public static bool IsWindows() => Environment.OSVersion.Platform == PlatformID.Win32NT;
+        }
+
+        extension(Random)
+        {
+            public static Random Shared => SharedRandom;
+        }
+
+        static readonly Random SharedRandom = new();
+
+        extension(TimeZoneInfo zone)
+        {
+            /// <summary>Mono reads the IANA database; .NET Framework on Windows has Windows ids.</summary>
+            public bool HasIanaId => !OperatingSystem.IsWindows();
+        }
+
+        extension(TimeZoneInfo)
+        {
+            /// <summary>.NET Framework carries no Windows-to-IANA table, so no id converts.</summary>
+            public static bool TryConvertWindowsIdToIanaId(string windowsId, out string? ianaId)
+            {
+                ianaId = null;
+                return false;
+            }
+        }
+
+        extension(Convert)
+        {
+            public static string ToHexString(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "");
+            public static string ToHexString(byte[] bytes, int offset, int length) =>
+                BitConverter.ToString(bytes, offset, length).Replace("-", "");
+        }
+
+        extension(SHA256)
+        {
+            public static byte[] HashData(byte[] data)
+            {
+                using var sha = SHA256.Create();
+                return sha.ComputeHash(data);
+            }
+
+            public static byte[] HashData(Stream data)
+            {
+                using var sha = SHA256.Create();
+                return sha.ComputeHash(data);
+            }
+        }
+
+        extension(HMACSHA1)
+        {
+            public static byte[] HashData(byte[] key, ReadOnlySpan<byte> data)
+            {
+                using var hmac = new HMACSHA1(key);
+                return hmac.ComputeHash(data.ToArray());
+            }
+        }
+
+        extension(ECDsa key)
+        {
+            /// <summary>Reads an EC public key from its DER SubjectPublicKeyInfo.</summary>
+            public void ImportSubjectPublicKeyInfo(ReadOnlySpan<byte> der, out int bytesRead)
+            {
+                try
+                {
+                    var spki = new AsnReader(der.ToArray(), AsnEncodingRules.DER);
+                    var seq = spki.ReadSequence();
+                    var algorithm = seq.ReadSequence();
+                    algorithm.ReadObjectIdentifier();
+                    string curve = algorithm.ReadObjectIdentifier();
+                    byte[] point = seq.ReadBitString(out _);
+                    if (point.Length < 3 || point[0] != 4) throw new CryptographicException("Only uncompressed EC points are read.");
+                    int n = (point.Length - 1) / 2;
+                    key.ImportParameters(new ECParameters
+                    {
+                        Curve = ECCurve.CreateFromValue(curve),
+                        Q = new ECPoint { X = point.Skip(1).Take(n).ToArray(), Y = point.Skip(1 + n).ToArray() },
+                    });
+                    bytesRead = der.Length;
+                }
+                catch (AsnContentException e)
+                {
+                    throw new CryptographicException(e.Message, e);
+                }
+            }
+
+            public bool VerifyData(Stream data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
+            {
+                if (format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation) return key.VerifyData(data, signature, hash);
+                try
+                {
+                    var seq = new AsnReader(signature, AsnEncodingRules.DER).ReadSequence();
+                    int size = (key.KeySize + 7) / 8;
+                    byte[] fixedForm = new byte[2 * size];
+                    foreach (int half in new[] { 0, 1 })
+                    {
+                        byte[] part = seq.ReadIntegerBytes().ToArray().SkipWhile(b => b == 0).ToArray();
+                        if (part.Length > size) return false;
+                        Array.Copy(part, 0, fixedForm, half * size + size - part.Length, part.Length);
+                    }
+                    return key.VerifyData(data, fixedForm, hash);
+                }
+                catch (AsnContentException)
+                {
+                    return false;
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System.IO.Compression;
+using Allelin;
+using Stubs;
+using Xunit;
+
+namespace Allelin.Tests.Stubs;
+
+// The bug-report stand-in (stubs/BugReports), sent a bundle the program wrote and zipped.
+public class BugReportStubTests
+{
+    [Fact]
+    public async Task Bundle_is_uploaded_and_kept()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        await using var server = BugReportServer.Start(folder);
+        Environment.SetEnvironmentVariable("ALLELIN_BUGREPORT_HOST", server.Urls.First());
+        var draft = new BugReportDraft { Kind = "Bug", Title = "Stamp lands off the page", Happened = "It moved.", Email = "a@b.invalid" };
+        var report = BugReportBundle.Write(draft, new BugAppFacts("Allelin PDF", "1.0", "test", false, "linux", "Debian 13"),
+            Path.Combine(folder, "reports"), "report-1", DateTime.UtcNow);
+        var zip = Path.Combine(folder, "report-1.zip");
+        BugReportBundle.Zip(report, zip);
+
+        var reference = await BugReportBundle.UploadAsync(report, zip, "Allelin/1.0 (Debian 13; Allelin PDF)");
+
+        Assert.StartsWith("AR-", reference);
+        using var kept = ZipFile.OpenRead(Path.Combine(folder, reference + ".zip"));
+        Assert.Contains(kept.Entries, e => e.Name == "report.txt");
+        Assert.Contains("report-1", File.ReadAllText(Path.Combine(folder, reference + ".json")));
+    }
+}
