@@ -71,8 +71,8 @@ internal sealed partial class MainWindow
 		if (_closed || !region.Valid || !_hasViewports || !Allowed(Command.ScaleRegions))
 			return;
 
-		var (action, preset, _) = await AskScaleAsync(region.PageIndex, "Scale for This Region",
-			"Measurements that start inside the region you drew use this scale; the rest of the sheet keeps its own.", false);
+		var (action, preset, _) = await ShowScaleAsync(region.PageIndex, false, "Scale for This Region",
+			"Measurements that start inside the region you drew use this scale; the rest of the sheet keeps its own.");
 		// The window may have closed while the scale was being asked.
 		if (_closed)
 			return;

@@ -257,7 +257,7 @@ internal sealed partial class MainWindow
         var title = forList ? "List Markups Changed Since" : "Show Changes Since";
         // The dialog starts from the list's current time, or else the halo's, whichever is set for
         // this file.
-        var since = await AskSinceAsync(title, ChangedSince ?? HaloSince, lastRevision);
+        var since = await AskChangesSinceAsync(title, ChangedSince ?? HaloSince, lastRevision);
         if (since is null || _closed) return;
 
         if (forList) SetChangedFilter(since);

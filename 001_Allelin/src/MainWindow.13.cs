@@ -414,4 +414,14 @@ sealed partial class MainWindow
 			.Select(m => (JsonObject)m.DeepClone())
 			.ToList();
 	}
+
+	// The fill on or off and its colour; the colour's alpha goes as the fill's own opacity.
+	private void PatchFillAlpha()
+	{
+		if (_inspLoading) return;
+		var rgba = _inspFill.GetRgba();
+		ApplyStyle(_inspFillOn.GetActive()
+			? new JsonObject { ["fill"] = Hex(rgba), ["fillOpacity"] = Math.Round(rgba.Alpha, 2) }
+			: new JsonObject { ["fill"] = null });
+	}
 }

@@ -16,6 +16,7 @@ using Action = System.Action;
 using Uri = System.Uri;
 using Task = System.Threading.Tasks.Task;
 using DateTime = System.DateTime;
+using File = System.IO.File;
 
 namespace Allelin;
 

@@ -341,7 +341,7 @@ internal sealed partial class MainWindow
         // The page is captured before the dialog so the chosen scale goes to the sheet the prompt
         // was about.
         var page = _pageIndex;
-        var (action, preset, scope) = await AskScaleAsync(page, "This Sheet Has No Scale",
+        var (action, preset, scope) = await ShowScaleAsync(page, true, "This Sheet Has No Scale",
             "Pick the drawing's scale, or calibrate from a distance you know. Until then measurements use the default scale from Settings.");
         // The window may have closed while the dialog was open.
         if (_closed) return false;

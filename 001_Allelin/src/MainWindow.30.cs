@@ -460,10 +460,11 @@ internal sealed partial class MainWindow
     {
         var defaults = ResubmittalReport.Last;
         var form = new FormGrid(FormStyle.Sheet);
-        var project = form.Field("Project", defaults.Project, "Project name and address", FormWidth.Full);
-        var submission = form.Field("Submission", defaults.Submission, "Resubmittal 2 · Permit B-2026-0412", FormWidth.Full);
-        var date = form.Field("Date", ResubmittalReport.Today, "", FormWidth.Short);
-        var firm = form.Field("Prepared by", defaults.Firm, "Your firm", FormWidth.Full);
+        var fields = new ResubmittalForm { Form = form, Owner = this, Folder = folder };
+        var project = fields.AddEntry("Project", defaults.Project, "Project name and address", FormWidth.Full);
+        var submission = fields.AddEntry("Submission", defaults.Submission, "Resubmittal 2 · Permit B-2026-0412", FormWidth.Full);
+        var date = fields.AddEntry("Date", ResubmittalReport.Today, "", FormWidth.Short);
+        var firm = fields.AddEntry("Prepared by", defaults.Firm, "Your firm", FormWidth.Full);
         int sectionGap = FormStyle.Sheet.SectionSpacing - FormStyle.Sheet.RowSpacing;
         var sens = DropDown.NewFromStrings([.. CompareDocs.Sensitivities.Select(c => c.Title)]);
         sens.SetSelected((uint)defaults.SensitivityIndex);

@@ -35,6 +35,17 @@ internal sealed partial class MainWindow
     private int _sequenceAsk;
     private SetCheckWindow? _setCheck;
     private FormGroup _seqGroup, _countGroup;
+
+    /// <summary>A short field for a whole number, as the New Sequence form's start, step and padding.</summary>
+    private static Entry NumberEntry(int value)
+    {
+        var entry = Entry.New();
+        entry.SetText(value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        entry.SetInputPurpose(InputPurpose.Digits);
+        entry.SetWidthChars(6);
+        entry.SetActivatesDefault(true);
+        return entry;
+    }
     private bool _hasCountSelectAll;
 
     /// <summary>Settles the inspector's sections: the organise and people groups follow the
@@ -507,7 +518,7 @@ internal sealed partial class MainWindow
         if (_setCheck is { IsClosed: false } open) { open.Activate(); await open.RunAsync(); return; }
         var group = SimpleActionGroup.New();
         var export = SimpleAction.New("export", VariantType.New("s"));
-        export.OnActivate += (_, args) =>
+        export.OnActivate += (sender, args) =>
         {
             // Export needs a string format and an open window, and it exports that window's
             // current report.

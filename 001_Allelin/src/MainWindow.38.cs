@@ -212,7 +212,7 @@ internal sealed partial class MainWindow
             result = await dialog.ShowAsync(Window);
         }
         finally { _printDialogOpen = false; }
-        if (_closed || result is not { Action: PrintDialogAction.SendToPrinter or PrintDialogAction.SetPdf }) return;
+        if (_closed || result is not { Action: PrintDialogAction.PrintSet or PrintDialogAction.SetPdf }) return;
 
         await RunPrintSetAsync(model, result.Action == PrintDialogAction.SetPdf ? result.Path : null);
     }

@@ -18,6 +18,19 @@ sealed partial class MainWindow
     private Gtk.Button _cutoutAddButton, _cutoutRemoveButton;
     private bool _hasCutOut;
 
+    /// <summary>A dropdown of the choices with one selected (clamped into them), named for screen readers
+    /// and with its tip.</summary>
+    private static DropDown ComboRow(IEnumerable<string> items, int selected, string name, string? tip = null)
+    {
+        var list = items.ToArray();
+        var drop = DropDown.NewFromStrings(list);
+        drop.SetSelected((uint)Math.Clamp(selected, 0, Math.Max(0, list.Length - 1)));
+        drop.SetHalign(Align.Start);
+        if (tip != null) drop.SetTooltipText(tip);
+        A11y.Label(drop, name);
+        return drop;
+    }
+
     void BuildCutoutRows()
     {
         _cutoutAddButton = Button.NewWithLabel("Cut Out");

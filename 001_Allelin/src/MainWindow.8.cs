@@ -666,6 +666,19 @@ namespace Allelin
             }
         }
 
+        // What this save changed since the last, appended to the document's change log.
+        private async void AppendOpLogAsync()
+        {
+            var path = _path;
+            if (path == null || await ReadModelAsync() is not DocumentModel current || _closed) return;
+            var ops = _saveLog.Diff(current, AppSettings.Author, DateTimeOffset.Now);
+            try { await Task.Run(() => SaveLog.Append(path, ops)); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                if (Program.Debug) Console.Error.WriteLine($"[oplog] {SaveLog.LogPath(path)}: {e.Message}");
+            }
+        }
+
         private async Task SetLogBaselineAsync()
         {
             if (_model.Loading != null)

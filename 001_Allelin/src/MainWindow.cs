@@ -387,7 +387,7 @@ internal sealed partial class MainWindow
     {
         return A11y.Descendants(root).FirstOrDefault(w =>
             w.GetMapped() && w.GetSensitive()
-                          && (w is EntryRow or SpinRow or Gtk.Entry or Gtk.SpinButton));
+                          && (w is Adw.EntryRow or Adw.SpinRow or Gtk.Entry or Gtk.SpinButton));
     }
 
     /// The pane holding keyboard focus, if one is showing. While a detached

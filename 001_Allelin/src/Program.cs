@@ -51,7 +51,7 @@ namespace Allelin
 
             // These modes return before the crash hook and GTK are set up.
             if (CloudSignDev.Requested(args))
-                return CloudSignDev.Run(args, Console.Error, platformDetail: null);
+                return CloudSignDev.Run(args, Console.Error);
 
             if (McpBridge.Requested(args))
                 return McpBridge.Run(McpPaths.ForCurrentUser(), McpApp.LaunchForBridge);

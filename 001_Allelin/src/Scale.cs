@@ -7,7 +7,7 @@ namespace Allelin;
 /// 1:100), the precision lengths read to (a fraction's denominator for feet and inches, else
 /// decimals), and its name. The page takes it as <c>{ name, paper, paperUnit, world, worldUnit, precision }</c>.
 /// </summary>
-internal sealed record Scale(string Name, double Paper, string PaperUnit, double World, string WorldUnit, int Precision)
+internal sealed record Scale(string Name, double Paper, string PaperUnit, double World, string WorldUnit, double Precision)
 {
     /// <summary>How the scale is shown: its name.</summary>
     public string Label => Name;

@@ -7,5 +7,5 @@ namespace Allelin;
 internal sealed record ScalePreset(string Name, string Kind, double Paper, string PaperUnit, double World, string WorldUnit)
 {
     /// <summary>The preset as a page scale that reads lengths to the given precision, under the preset's name.</summary>
-    public Scale ToScale(int precision) => Measure.Custom(Paper, PaperUnit, World, WorldUnit, precision) with { Name = Name };
+    public Scale ToScale(double precision) => Measure.Custom(Paper, PaperUnit, World, WorldUnit, precision) with { Name = Name };
 }

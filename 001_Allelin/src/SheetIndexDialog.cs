@@ -151,7 +151,7 @@ internal sealed class SheetIndexDialog
         detect.SetHexpand(true); detect.SetHalign(Gtk.Align.Start);
         // Detect answers with a copy of the current rows and both check boxes, so the answer does
         // not change after it is given.
-        detect.OnClicked += (_, _) => Finish(new SheetIndexChoice(_rows.ToList(), _titles.GetActive(), _reorder.GetActive(), Detect: true));
+        detect.OnClicked += (_, _) => Finish(new SheetIndexChoice(_rows.ToList(), _titles.GetActive(), _reorder.GetActive(), ReadRevisions: true));
         detect.SetHexpand(false);
         var buttons = FormGrid.ButtonRow(style, [detect], [_cancel, _apply]);
 

@@ -66,7 +66,7 @@ internal sealed class SignSheet
         // Index 0 of the dropdown is "None", so the picture index is shifted by one. A missing
         // label gives -1, which selects "None". Example: pictures [A, B] with last "B" gives 1, so
         // 2 is selected.
-        var i = pictures.ToList().FindIndex(p => p.Label == last.Text("picture"));
+        var i = pictures.ToList().FindIndex(p => p.Label == Markup.Text(last, "picture"));
         _picture.SetSelected((uint)(i + 1));
 
         _lock.TooltipText = signed
@@ -87,7 +87,7 @@ internal sealed class SignSheet
         }
 
         Build();
-        FillIdentities(last.Text("identity"));
+        FillIdentities(Markup.Text(last, "identity"));
         // Closing cancels a sign-in still in progress. After Sign the result is already set, so
         // this null is ignored.
         _dialog.OnClosed += (_, _) => { _connecting?.Cancel(); _done.TrySetResult(null); };
@@ -109,9 +109,9 @@ internal sealed class SignSheet
         _reason.PlaceholderText = "e.g. I approve this document";
         _location.PlaceholderText = "e.g. Seattle, WA";
         _contact.PlaceholderText = "e.g. phone or email";
-        _reason.Text = _last.Text("reason");
-        _location.Text = _last.Text("location");
-        _contact.Text = _last.Text("contact");
+        _reason.SetText(Markup.Text(_last, "reason"));
+        _location.SetText(Markup.Text(_last, "location"));
+        _contact.SetText(Markup.Text(_last, "contact"));
         A11y.Label(_reason, "Reason");
         A11y.Label(_location, "Location");
         A11y.Label(_contact, "Contact");
@@ -364,7 +364,7 @@ internal sealed class SignSheet
             entry, "OK", "Cancel");
         entry.GrabFocus();
         // Returns null on Cancel; the text is read only after OK.
-        return await ask ? entry.Text : null;
+        return await ask ? entry.GetText() : null;
     }
 
     /// <summary>
@@ -391,8 +391,8 @@ internal sealed class SignSheet
         var pick = (int)_picture.GetSelected();
         // pick 0 is "None"; pick n maps to _pictures[n - 1], so pick 2 gives _pictures[1].
         string? box = placement == "box" && pick > 0 && pick <= _pictures.Count ? _pictures[pick - 1].Id : null;
-        string? existing = placement == "picture" && _selectedPicture != null ? _selectedPicture.Text("id") : null;
-        var options = new SignOptions(_reason.Text, _location.Text, _contact.Text,
+        string? existing = placement == "picture" && _selectedPicture != null ? Markup.Text(_selectedPicture, "id") : null;
+        var options = new SignOptions(_reason.GetText(), _location.GetText(), _contact.GetText(),
             _lock.Active, placement, _page, existing, box);
         var last = new JsonObject { ["identity"] = id.Name, ["reason"] = options.Reason, ["location"] = options.Location,
             ["contact"] = options.Contact, ["picture"] = pick > 0 && pick <= _pictures.Count ? _pictures[pick - 1].Label : "None" };

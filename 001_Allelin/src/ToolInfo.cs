@@ -8,6 +8,8 @@ internal sealed record ToolInfo(string Name, string Title, string Glyph, ToolGro
     public char Letter { get; init; }
     public bool Shift { get; init; }
     public bool Alt { get; init; }
+    /// <summary>Whether using it makes a markup (calibrating, say, makes none).</summary>
+    public bool Creates { get; init; } = true;
 
     /// <summary>The key as the tips show it: "R", "Shift+R"; "" for none.</summary>
     public string Key => Letter == 0 ? "" : (Shift ? "Shift+" : "") + (Alt ? "Alt+" : "") + char.ToUpperInvariant(Letter);

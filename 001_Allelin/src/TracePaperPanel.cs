@@ -79,7 +79,7 @@ internal sealed class TracePaperPanel
     // The trace tints.
     private readonly ToggleButton _white = ToggleButton.NewWithLabel("White");
     private readonly ToggleButton _yellow = ToggleButton.NewWithLabel("Yellow");
-    private readonly Scale _opacity = Scale.NewWithRange(Orientation.Horizontal, 10, 100, 1);
+    private readonly Gtk.Scale _opacity = Gtk.Scale.NewWithRange(Orientation.Horizontal, 10, 100, 1);
     private readonly Label _percent = Label.New("");
     private readonly CheckButton _dim = CheckButton.NewWithLabel("Dim the drawing");
     private readonly ToggleButton _adjust = ToggleButton.NewWithLabel("Move / Turn");
@@ -531,11 +531,11 @@ internal sealed class TracePaperPanel
                     if (self is null) return;
                     FolderGtk.Popup(self, FolderGtk.FolderMenu(f, CanEditNow,
                         rename: () => _ = RenameFolderAsync(f),
-                        setShown: v => _ = RunFolderAsync(LayerFolders.SetVisibleScript(f.Id, v)),
+                        setVisible: v => _ = RunFolderAsync(LayerFolders.SetVisibleScript(f.Id, v)),
                         setLocked: v => _ = RunFolderAsync(LayerFolders.SetLockedScript(f.Id, v)),
                         setSolo: v => _ = RunFolderAsync(LayerFolders.SetSoloScript(f.Id, v)),
-                        remove: () => _ = DeleteFolderAsync(f),
-                        add: () => _ = AskNewFolderAsync()), x, y);
+                        delete: () => _ = DeleteFolderAsync(f),
+                        newFolder: () => _ = AskNewFolderAsync()), x, y);
                 }), out var chev);
         self = row;
         _chevrons[f.Id] = chev;

@@ -66,7 +66,7 @@ public sealed partial class CloudSigningServer
             {
                 var form = await r.ReadFormAsync();
                 lock (_sads)
-                    if (!_codes.Remove(form["code"].ToString()) && form["grant_type"] != "refresh_token")
+                    if (form["grant_type"] == "refresh_token" ? form["refresh_token"] != "refresh-" + Token : !_codes.Remove(form["code"].ToString()))
                         return Error(400, "invalid_grant", "The code is not valid");
                 return Results.Json(new { access_token = Token, token_type = "Bearer", expires_in = 3600, refresh_token = "refresh-" + Token });
             });
@@ -108,7 +108,7 @@ public sealed partial class CloudSigningServer
         if (hashes != null && hashes.Count != count) return Error(400, "invalid_request", "numSignatures doesn't match the hashes");
         var sad = Convert.ToBase64String(RandomNumberGenerator.GetBytes(24));
         _sads[sad] = (count, hashes);
-        return Results.Json(new { SAD = sad, expiresIn = 300 });
+        return Results.Json(new JsonObject { ["SAD"] = sad, ["expiresIn"] = 300 });
     }
 
     IResult SignHash(JsonObject body)

@@ -16,7 +16,6 @@ public sealed partial class CloudSigningServer
     /// <summary>The authority's certificate (with its key) and the CA that issued it.</summary>
     readonly X509Certificate2 _tsa, _tsaCa;
     public X509Certificate2 TimestampCa => _tsaCa;
-    long _serial;
 
     void MapTimestamps(WebApplication app) => app.MapPost("/", async (HttpRequest r) =>
     {
@@ -25,7 +24,7 @@ public sealed partial class CloudSigningServer
         if (!Rfc3161TimestampRequest.TryDecode(body.ToArray(), out var request, out _))
             return Results.Bytes(Response(2, null), "application/timestamp-reply"); // rejection: badDataFormat
         var info = new Rfc3161TimestampTokenInfo(new Oid("1.3.6.1.4.1.99999.3161.1"), request!.HashAlgorithmId,
-            request.GetMessageHash(), BitConverter.GetBytes(Interlocked.Increment(ref _serial)).Reverse().SkipWhile(b => b == 0).Prepend((byte)0).ToArray(),
+            request.GetMessageHash(), Serial(),
             DateTimeOffset.UtcNow, accuracyInMicroseconds: 1_000_000, nonce: request.GetNonce());
         var cms = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
         var signer = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, _tsa)
@@ -38,6 +37,14 @@ public sealed partial class CloudSigningServer
         cms.ComputeSignature(signer, silent: true);
         return Results.Bytes(Response(0, cms.Encode()), "application/timestamp-reply");
     });
+
+    /// <summary>A positive serial number, unique in practice, in its shortest DER form.</summary>
+    static byte[] Serial()
+    {
+        var serial = RandomNumberGenerator.GetBytes(8);
+        serial[0] = (byte)(serial[0] & 0x7F | 0x40);
+        return serial;
+    }
 
     /// <summary>TimeStampResp: PKIStatusInfo, then the token when granted.</summary>
     static byte[] Response(int status, byte[]? token)
@@ -69,7 +76,7 @@ public sealed partial class CloudSigningServer
         caRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
         caRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
         using var ca = caRequest.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
-        using var key = RSA.Create(2048);
+        var key = RSA.Create(2048); // kept: the authority's certificate signs with it
         var request = new CertificateRequest("CN=Stand-in Time-Stamp Authority, O=Allelin stubs", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
         request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.8")], true));

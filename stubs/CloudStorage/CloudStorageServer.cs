@@ -29,7 +29,7 @@ public sealed partial class CloudStorageServer
 
     public CloudStorageServer(string root, int port = 0)
     {
-        Root = Path.GetFullPath(root);
+        Root = Directory.CreateDirectory(root).FullName;
         _tokens.Add(Token);
         App = Loopback.Start(port, app =>
         {

@@ -47,7 +47,8 @@ public sealed partial class CloudStorageServer
         if (tagged) item[".tag"] = "file";
         var info = new FileInfo(Full(rel));
         item["size"] = info.Length;
-        item["server_modified"] = item["client_modified"] = Time(info.LastWriteTimeUtc);
+        item["server_modified"] = Time(info.LastWriteTimeUtc);
+        item["client_modified"] = Time(info.LastWriteTimeUtc);
         item["rev"] = Rev(rel);
         return item;
     }
@@ -61,10 +62,11 @@ public sealed partial class CloudStorageServer
         var rel = Resolve(path);
         var mode = commit["mode"];
         var tag = mode is JsonObject o ? o[".tag"]?.ToString() : mode?.ToString() ?? "add";
-        if (rel != null && IsFolder(rel)) return Failed("path/conflict/folder");
-        if (rel != null && tag == "add") return Failed("path/conflict/file");
-        if (rel != null && tag == "update" && mode!["update"]?.ToString() != Rev(rel)) return Failed("path/conflict/file");
-        if (path.StartsWith("id:") && rel == null) return Failed("path/not_found");
+        IResult Refuse(string summary) { File.Delete(scratch); return Failed(summary); }
+        if (rel != null && IsFolder(rel)) return Refuse("path/conflict/folder");
+        if (rel != null && tag == "add") return Refuse("path/conflict/file");
+        if (rel != null && tag == "update" && mode!["update"]?.ToString() != Rev(rel)) return Refuse("path/conflict/file");
+        if (path.StartsWith("id:") && rel == null) return Refuse("path/not_found");
         rel ??= Place(path);
         Write(rel, scratch);
         return Results.Json(Metadata(rel, tagged: false));

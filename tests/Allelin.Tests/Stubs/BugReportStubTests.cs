@@ -6,6 +6,7 @@ using Xunit;
 namespace Allelin.Tests.Stubs;
 
 // The bug-report stand-in (stubs/BugReports), sent a bundle the program wrote and zipped.
+[Collection(StandIns.Name)]
 public class BugReportStubTests
 {
     [Fact]
@@ -13,7 +14,7 @@ public class BugReportStubTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         await using var server = BugReportServer.Start(folder);
-        Environment.SetEnvironmentVariable("ALLELIN_BUGREPORT_HOST", server.Urls.First());
+        using var bugreporthost = StandIns.Env("ALLELIN_BUGREPORT_HOST", server.Urls.First());
         var draft = new BugReportDraft { Kind = "Bug", Title = "Stamp lands off the page", Happened = "It moved.", Email = "a@b.invalid" };
         var report = BugReportBundle.Write(draft, new BugAppFacts("Allelin PDF", "1.0", "test", false, "linux", "Debian 13"),
             Path.Combine(folder, "reports"), "report-1", DateTime.UtcNow);

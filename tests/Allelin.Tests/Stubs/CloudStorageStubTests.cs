@@ -8,6 +8,7 @@ namespace Allelin.Tests.Stubs;
 
 // The cloud storage stand-in (stubs/CloudStorage): signed in through the program's own OAuth flow
 // and loopback receiver, then a file uploaded, listed and downloaded again by the program's client.
+[Collection(StandIns.Name)]
 public class CloudStorageStubTests
 {
     sealed class MemoryStore : ICloudTokenStore
@@ -19,22 +20,21 @@ public class CloudStorageStubTests
     }
 
     [Theory]
-    [InlineData(CloudProvider.Dropbox, 2_000)]
-    [InlineData(CloudProvider.Dropbox, 9 * 1024 * 1024)]
-    [InlineData(CloudProvider.GoogleDrive, 2_000)]
-    [InlineData(CloudProvider.GoogleDrive, 9 * 1024 * 1024)]
-    public async Task File_goes_up_is_listed_and_comes_back(CloudProvider provider, int size)
+    [InlineData("dropbox", 2_000)]
+    [InlineData("dropbox", 9 * 1024 * 1024)]
+    [InlineData("googledrive", 2_000)]
+    [InlineData("googledrive", 9 * 1024 * 1024)]
+    public async Task File_goes_up_is_listed_and_comes_back(string provider, int size)
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var server = new CloudStorageServer(Path.Combine(folder, "cloud"));
-        await using var _ = server.App;
-        Directory.CreateDirectory(server.Root);
-        Environment.SetEnvironmentVariable("ALLELIN_CLOUD_HOST", server.Url);
+        await using var app = server.App;
+        using var cloudhost = StandIns.Env("ALLELIN_CLOUD_HOST", server.Url);
         using var http = new HttpClient();
         var saved = new JsonArray();
         var accounts = new CloudAccounts(new MemoryStore(), () => saved, a => saved = a);
 
-        var account = await CloudSignIn.RunAsync(provider, accounts, url => _ = http.GetAsync(url), CancellationToken.None, http);
+        var account = await CloudSignIn.RunAsync(CloudProviders.Find(provider)!.Value, accounts, url => _ = http.GetAsync(url), CancellationToken.None, http);
         var client = CloudClients.For(accounts, account, http);
         var root = (await client.RootsAsync(CancellationToken.None))[0];
         var jobs = await client.NewFolderAsync(root, "Jobs", CancellationToken.None);

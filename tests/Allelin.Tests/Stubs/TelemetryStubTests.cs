@@ -5,6 +5,7 @@ using Xunit;
 namespace Allelin.Tests.Stubs;
 
 // The telemetry stand-in (stubs/Telemetry), fed by the program's telemetry through the PostHog client.
+[Collection(StandIns.Name)]
 public class TelemetryStubTests
 {
     [Fact]
@@ -12,9 +13,9 @@ public class TelemetryStubTests
     {
         var folder = Directory.CreateTempSubdirectory().FullName;
         var server = new TelemetryServer(folder);
-        await using var _ = server.App;
-        Environment.SetEnvironmentVariable("ALLELIN_TELEMETRY_HOST", server.Url);
-        Environment.SetEnvironmentVariable("ALLELIN_TELEMETRY", "on");
+        await using var app = server.App;
+        using var telemetryhost = StandIns.Env("ALLELIN_TELEMETRY_HOST", server.Url);
+        using var telemetry = StandIns.Env("ALLELIN_TELEMETRY", "on");
         AppSettings.UseFolderForTests(folder);
 
         Telemetry.Start(new TelemetryApp("linux", "Debian", "13", "1.0", "test", () => "free", () => null, true, () => null));

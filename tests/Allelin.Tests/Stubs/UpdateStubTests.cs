@@ -7,6 +7,7 @@ using Xunit;
 namespace Allelin.Tests.Stubs;
 
 // The update-feed stand-in (stubs/Updates), read the way Check for Updates reads it.
+[Collection(StandIns.Name)]
 public class UpdateStubTests
 {
     static readonly Version Current = UpdateFeed.Normalize(typeof(UpdateFeed).Assembly.GetName().Version!);
@@ -24,7 +25,7 @@ public class UpdateStubTests
         File.WriteAllText(Path.Combine(folder, $"allelin_{release}_amd64.deb"), "package " + release);
         File.WriteAllText(Path.Combine(folder, release + ".txt"), "Faster.");
         await using var server = UpdateServer.Start(folder);
-        Environment.SetEnvironmentVariable("ALLELIN_UPDATE_HOST", server.Urls.First(u => u.StartsWith("http:")));
+        using var updatehost = StandIns.Env("ALLELIN_UPDATE_HOST", server.Urls.First(u => u.StartsWith("http:")));
         using var http = Http();
 
         var feed = LinuxUpdateFeed.FeedUrl(Current, "free", "debian-13");
@@ -46,7 +47,7 @@ public class UpdateStubTests
         File.WriteAllText(Path.Combine(folder, "Allelin-99.1.zip.sig"),
             Convert.ToBase64String(key.SignData(zip, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)));
         await using var server = UpdateServer.Start(folder);
-        Environment.SetEnvironmentVariable("ALLELIN_UPDATE_HOST", server.Urls.First(u => u.StartsWith("http:")));
+        using var updatehost = StandIns.Env("ALLELIN_UPDATE_HOST", server.Urls.First(u => u.StartsWith("http:")));
         using var http = Http();
 
         var feed = UpdateFeed.FeedUrl(Current, "free", new Version(10, 0, 26100));

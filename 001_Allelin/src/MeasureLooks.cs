@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace Allelin;
+
+/// <summary>
+/// How a measurement looks: a plain line or a dimension (extension lines, with its ends), where
+/// its value sits, whether a radius shows as radius or diameter and how its points are picked, and
+/// which of those rows the inspector shows for a measurement type.
+/// </summary>
+internal static class MeasureLooks
+{
+    /// <summary>The look's title and whether it is a dimension.</summary>
+    public static readonly IReadOnlyList<(string, bool)> Looks = [("Line", false), ("Dimension", true)];
+
+    public static readonly IReadOnlyList<(string, string)> LabelPlaces = [("On the line", "on"), ("Above the line", "above")];
+
+    /// <summary>The title and whether it shows the diameter.</summary>
+    public static readonly IReadOnlyList<(string, bool)> RadiusShows = [("Radius", false), ("Diameter", true)];
+
+    public static readonly IReadOnlyList<(string, string)> RadiusPicks = [("Centre and point", "center"), ("Three points", "threePoint")];
+
+    /// <summary>Which rows show: Style, Text and Offset for lengths (Text and Offset only as a dimension), Show and Pick for a radius, Arcs for a length that has some.</summary>
+    public sealed record Rows(bool Style, bool Text, bool Offset, bool Show, bool Pick, bool Arcs)
+    {
+        public bool Any => Style || Text || Offset || Show || Pick || Arcs;
+    }
+
+    public static Rows RowsFor(string type, bool dimension, int arcs, bool toolDefaults)
+    {
+        bool length = type == "length";
+        bool radius = type == "radius";
+        return new Rows(length, length && dimension, length && dimension, radius, radius, length && !toolDefaults && arcs > 0);
+    }
+
+    public static int StyleIndex(bool dimension) => dimension ? 1 : 0;
+
+    /// <summary>A dimension takes ticks at both ends unless it has ends already; a plain line keeps its own.</summary>
+    public static JsonObject StylePatch(bool dimension, string lineStart, string lineEnd)
+    {
+        var patch = new JsonObject { ["dimension"] = dimension };
+        if (dimension)
+        {
+            patch["lineStart"] = lineStart is "" or "none" ? "slash" : lineStart;
+            patch["lineEnd"] = lineEnd is "" or "none" ? "slash" : lineEnd;
+        }
+        return patch;
+    }
+
+    public static int LabelPlaceIndex(string place) => Math.Max(0, LabelPlaces.ToList().FindIndex(p => p.Item2 == place));
+
+    public static JsonObject LabelPlacePatch(int index) => new() { ["labelPlace"] = LabelPlaces[Math.Clamp(index, 0, LabelPlaces.Count - 1)].Item2 };
+
+    public static JsonObject ShowPatch(int index) => new() { ["diameter"] = RadiusShows[Math.Clamp(index, 0, RadiusShows.Count - 1)].Item2 };
+
+    public static int RadiusPickIndex(string pick) => Math.Max(0, RadiusPicks.ToList().FindIndex(p => p.Item2 == pick));
+
+    public static JsonObject PickPatch(int index) => new() { ["radiusPick"] = RadiusPicks[Math.Clamp(index, 0, RadiusPicks.Count - 1)].Item2 };
+}
