@@ -189,7 +189,7 @@ internal sealed class ColumnsEditor
             // An empty label stays empty rather than becoming a lone colon.
             var stripped = label.Length > 0 ? label + ":" : label;
             var cell = form.Row(stripped, control,
-                control.GetHexpand() ? FormWidth.Expand : FormWidth.Content);
+                control.GetHexpand() ? FormWidth.Full : FormWidth.Natural);
             _rows[key] = new List<Widget> { cell, control };
         }
     }

@@ -119,7 +119,9 @@ internal static class DigitalSign
     {
         string S(string k) => signature[k] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
         var row = new JsonObject { ["name"] = S("name"), ["reason"] = S("reason"), ["location"] = S("location"), ["signedAt"] = S("signedAt") };
-        var range = (signature["byteRange"] as JsonArray ?? []).Select(n => n is JsonValue v && v.TryGetValue<long>(out var l) ? l : -1).ToArray();
+        // Read through the number's text, so a value built in C# and one parsed from the page read alike.
+        var range = (signature["byteRange"] as JsonArray ?? []).Select(n => n is JsonValue v
+            && long.TryParse(v.ToJsonString(), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var l) ? l : -1).ToArray();
         if (range.Length != 4 || range.Any(n => n < 0) || range[0] + range[1] > range[2] || range[2] + range[3] > file.Length)
             return Invalid(row, "Its byte range doesn't fit the file.");
         byte[] contents;

@@ -120,6 +120,10 @@ internal sealed partial class MainForm : Form
         return true;
     }
 
+    /// <summary>A context-menu command: runs <paramref name="run"/>, greyed out where not enabled.</summary>
+    private static ToolStripMenuItem ActionItem(string text, Action run, bool enabled) =>
+        new(text, null, (_, _) => run()) { Enabled = enabled };
+
     private ToolStripItem? LinkContextItem(Command command, ContextRequest request, bool overLink)
     {
         switch (command)

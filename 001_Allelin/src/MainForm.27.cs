@@ -357,6 +357,14 @@ internal sealed partial class MainForm : WinForms.Form
     private string? OpenKey => _path is { } p
         ? (_setFiles.FirstOrDefault(f => AppSettings.SamePath(f.Path, p))?.Path ?? p) : null;
 
+    /// <summary>A Set menu command, kept with its command so UpdateSetOpsCommands can enable it.</summary>
+    private void SetOpItem(string text, SetOpsCommand command, Func<Task> run)
+    {
+        var item = new ToolStripMenuItem(text, null, async (_, _) => await run());
+        _setOpItems.Add((item, command));
+        _setMenu!.DropDownItems.Add(item);
+    }
+
     private ToolStripMenuItem BuildSetMenuItem()
     {
         _setMenu = new ToolStripMenuItem("Set");

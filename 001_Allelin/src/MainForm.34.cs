@@ -296,12 +296,12 @@ partial class MainForm
 
   /// <summary>PageAsyncOn is the page call against a chosen view.</summary>
   async Task<PageCallResult> PageAsyncOn(Microsoft.Web.WebView2.Core.CoreWebView2? core, string body,
-    System.Text.Json.Nodes.JsonObject args, TimeSpan? timeout = null)
+    System.Text.Json.Nodes.JsonObject? args = null, TimeSpan? timeout = null)
   {
     if (core is null) return PageCallResult.Failed("The drawing view isn't available.");
     var (id, answer) = _pageCalls.Begin();
     // A script that couldn't even run fails the call at once rather than waiting out the timeout.
-    if (await ExecOn(core, SyncScripts.Async(id, body, args, "window.chrome.webview.postMessage")) is null)
+    if (await ExecOn(core, SyncScripts.Async(id, body, args ?? new System.Text.Json.Nodes.JsonObject(), "window.chrome.webview.postMessage")) is null)
       _pageCalls.Fail(id, "The drawing view isn't available.");
     // Fail is assumed to complete the answer task, so the final await returns promptly after a
     // timeout instead of hanging.

@@ -515,7 +515,7 @@ internal sealed partial class MainForm : Form
     // window.allelin.* calls keyed on a correlation id: the page posts its answer
     // back and PageCalls settles it. A call that gets no answer in time fails.
 
-    async Task<PageCallResult> PageAsync(string body, JsonObject args, TimeSpan? timeout = null)
+    async Task<PageCallResult> PageAsync(string body, JsonObject? args = null, TimeSpan? timeout = null)
     {
         if (!_ready)
         {
@@ -524,7 +524,7 @@ internal sealed partial class MainForm : Form
         var (id, answer) = _pageCalls.Begin();
         // A null from ExecAsync is treated as the page being gone; the call is failed at once, so
         // the wait below returns that failure immediately.
-        if (await ExecAsync(SyncScripts.Async(id, body, args, "window.chrome.webview.postMessage")) == null)
+        if (await ExecAsync(SyncScripts.Async(id, body, args ?? new JsonObject(), "window.chrome.webview.postMessage")) == null)
         {
             _pageCalls.Fail(id, "The drawing view isn't available.");   // the page is gone
         }

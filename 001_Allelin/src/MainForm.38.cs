@@ -141,7 +141,7 @@ sealed partial class MainForm : Form
         return true;
     }
 
-    void SelectTool(string name, bool sticky)
+    void SelectTool(string name, bool sticky = false)
     {
         if (Tools.Find(name) is null || !EditionRules.ToolAllowed(name, Edition.IsPro))
         {

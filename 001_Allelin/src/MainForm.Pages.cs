@@ -25,6 +25,19 @@ internal sealed partial class MainForm : Form
     /// <summary>A sheet's name for a dialog, built from the actual sheet.</summary>
     private string SheetNameOf(int index) => PageOps.SheetName(SheetLabelOrEmpty(index), index);
 
+    /// <summary>A Sheets menu command, with its shortcut; it needs an open document.</summary>
+    private ToolStripMenuItem SheetItem(string text, Keys keys, SheetCommand command) =>
+        Doc(Item(text, keys, (_, _) => RunSheetCommand(command)));
+
+    /// <summary>A sheet command on the sheet list's menu, kept with its command so the menu can
+    /// show the ones that apply; <paramref name="keys"/> is the shortcut shown beside it.</summary>
+    private ToolStripMenuItem PageItem(string text, SheetCommand command, string? keys = null)
+    {
+        var item = new ToolStripMenuItem(text, null, (_, _) => RunSheetCommand(command)) { ShortcutKeyDisplayString = keys };
+        _sheetMenuPageItems.Add((item, command));
+        return item;
+    }
+
     /// <summary>The Sheets menu holding the sheet commands, with tooltips shown on its items.</summary>
     private ToolStripMenuItem BuildSheetsMenu()
     {

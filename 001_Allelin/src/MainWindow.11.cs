@@ -385,7 +385,7 @@ internal sealed partial class MainWindow
 	private async Task ExportCopyAsync(bool summary)
 	{
 		if (!_loaded || _docUrl == null || _path == null || !_hasExports ||
-			!Allowed(summary ? Command.ExportMarkupSummary : Command.ExportFlattened))
+			!Allowed(summary ? Command.ExportSummary : Command.ExportFlattened))
 			return;
 
 		var path = _path;

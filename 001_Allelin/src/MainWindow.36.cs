@@ -78,6 +78,9 @@ internal sealed partial class MainWindow {
         }
     }
 
+    /// <summary>A set file's markups as the set last read them, before a run changes the file.</summary>
+    private DocumentModel ReadBeforeImage(string path) => _setCache.Get(path)?.Model ?? DocumentModel.Empty;
+
     /// <summary>Logs each saved file's markup changes beside it, and reopens the open document
     /// when the run saved it.</summary>
     private async Task AfterSetRunAsync(SetRun run) {

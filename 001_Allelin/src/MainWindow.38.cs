@@ -14,6 +14,8 @@ internal sealed partial class MainWindow
 {
     private bool _hasPrintSet, _hasSheetIndex, _hasTransmittal, _renameEnding, _printDialogOpen;
     private List<string>? _printSetCopies;
+    /// <summary>The sheet being renamed, as the page knew it when the rename began.</summary>
+    private System.Text.Json.Nodes.JsonNode? _renameRef;
 
     /// <summary>Removes the copies a print run composed and didn't send.</summary>
     private static void DiscardPrintCopies(List<string>? copies)
@@ -469,7 +471,7 @@ internal sealed partial class MainWindow
         if (decision.Kind == RenameKind.None || !Allowed(Command.RenameSheet) || !_hasSetPageLabel) return;
         // Only a Set decision updates the row's label here.
         if (decision.Kind == RenameKind.Set && index < _sheetRows.Count)
-            _sheetRows[index].name.SetLabel(decision.Label);
+            _sheetRows[index].Item2.SetLabel(decision.Label);
         Call($"setPageLabel({Js(reference)}, {Js(decision.Label)})");
         }
         finally { _renameEnding = false; }

@@ -632,6 +632,34 @@ internal sealed partial class MainWindow
             fillingPages = false;
         }
 
+        // The picture made from the chosen file, with white paper cut away when asked.
+        SignaturePicture? FillPictureStamp() =>
+            source is not null && LoadStampPicture(source) is { } raw
+                ? Stamps.Picture(raw.Rgba, raw.Width, raw.Height, transparent.GetActive(), (int)threshold.GetValue())
+                : null;
+
+        // Takes a made PDF stamp as the one to create, showing its page; another page of the PDF
+        // is made first.
+        async void PdfStampAccepted(Stamps.PdfStamp stamp, int page)
+        {
+            if (page != stamp.Page && pdfPath is { } path)
+            {
+                makingPdf = true;
+                (Stamps.PdfStamp? other, string error) = await MakePdfStampAsync(path, page);
+                makingPdf = false;
+                if (pdfPath != path) return;
+                if (other is null) { choose.SetLabel(error); return; }
+                stamp = other;
+            }
+            pdf = stamp;
+            fillingPages = true;
+            if (Stamps.IndexOfPdfPage(stamp, stamp.Page) is var at and >= 0) pageList.SetSelected((uint)at);
+            fillingPages = false;
+            preview.SetPaintable(stamp.Picture is { } png ? Gdk.Texture.NewForPixbuf(ThumbnailTextures.Decode(png)) : null);
+            ShowStampKind();
+            create.SetSensitive(name.GetText().Length > 0);
+        }
+
         async Task RebuildPdf()
         {
             if (pdfPath is not { } path || kind.GetSelected() != PictureStampKind) return;
@@ -659,7 +687,7 @@ internal sealed partial class MainWindow
             // The size is reset first, so a file that fails to decode leaves 0 by 0 rather than
             // the last file's size.
             sourceWidth = sourceHeight = 0;
-            if (Picture.Decode(path) is { } pic) (sourceWidth, sourceHeight) = (pic.Width, pic.Height);
+            if (LoadStampPicture(path) is { } pic) (sourceWidth, sourceHeight) = (pic.Width, pic.Height);
             FillFitted();
         }
 
@@ -674,7 +702,7 @@ internal sealed partial class MainWindow
                 preview.SetPaintable(null);
                 return;
             }
-            using Gdk.Texture texture = SignatureTexture(filled, pictureStampPadding);
+            using Gdk.Texture texture = SignatureDialog.Texture(filled, false);
             preview.SetPaintable(texture);
         }
 
@@ -758,7 +786,7 @@ internal sealed partial class MainWindow
             string chosen = null!;
             if (kind.GetSelected() == PictureStampKind)
             {
-                (string? path, string? error, bool isPdf) = await Save.PickPictureAsync(Window, "Choose the image or PDF");
+                (string? path, string? error, bool isPdf) = await PickStampFileAsync("Choose the image or PDF");
                 // A cancelled pick re-enables the button. Any error is shown as its label.
                 if (path is null) {
                     choose.SetSensitive(true);
@@ -792,7 +820,7 @@ internal sealed partial class MainWindow
             }
             // chosen is already set for a picture picked under Picture or PDF. The image picker
             // opens only for the other kind.
-            chosen ??= await Save.PickImageAsync(Window, "Choose the stamp image");
+            chosen ??= await PickStampImageAsync("Choose the stamp image");
             choose.SetSensitive(true);
             if (chosen == null) return;
             choose.SetLabel(Path.GetFileName(chosen));
@@ -838,6 +866,29 @@ internal sealed partial class MainWindow
             await UsePresetAsync(preset, sticky: true);
         }
     }
+
+    /// <summary>The Stamp kind list's entry for a picture or PDF stamp.</summary>
+    const uint PictureStampKind = 1;
+
+    static bool PictureStamping(uint kind) => kind == PictureStampKind;
+
+    /// <summary>A file's name as a stamp's: its words without separators.</summary>
+    static string StampNameText(string stem) => stem.Replace('_', ' ').Replace('-', ' ').Trim();
+
+    /// <summary>A picture or PDF for a stamp: its path (null when backed out), why it can't be used, and whether it is a PDF.</summary>
+    async Task<(string?, string?, bool)> PickStampFileAsync(string title)
+    {
+        string? path = await Dialogs.OpenFileAsync(Window, title, Stamps.PictureFolder(AppSettings.StampPictureFolder),
+            Dialogs.Filter("PDFs and pictures", "*.pdf", "*.PDF", "*.png", "*.PNG", "*.jpg", "*.jpeg", "*.JPG", "*.JPEG"));
+        if (path is null) return (null, null, false);
+        AppSettings.StampPictureFolder = Path.GetDirectoryName(path) ?? "";
+        bool isPdf = Stamps.IsPdfPath(path);
+        return !isPdf && LoadStampPicture(path) is null ? (null, "That picture couldn't be opened.", false) : (path, null, isPdf);
+    }
+
+    Task<string?> PickStampImageAsync(string title) =>
+        Dialogs.OpenFileAsync(Window, title, Stamps.PictureFolder(AppSettings.StampPictureFolder),
+            Dialogs.Filter("Pictures", "*.png", "*.PNG", "*.jpg", "*.jpeg", "*.JPG", "*.JPEG"));
 
     /// <summary>
     /// Makes a PDF's chosen page into a placeable stamp.

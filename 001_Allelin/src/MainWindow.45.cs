@@ -137,7 +137,7 @@ internal sealed partial class MainWindow
             var info = Tools.ForKey(key, (mods & ModifierType.ShiftMask) != 0,
                 (mods & ModifierType.AltMask) != 0);
             if (info is null) return false;
-            _ = ActivateToolAsync(info.Name, false);
+            ActivateToolAsync(info.Name, false);
             return true;
         };
         web.AddController(controller);

@@ -145,6 +145,16 @@ internal sealed partial class MainWindow
 
     private static string TraceActionOf(TraceSheetCommand c) => TraceSheetActions.First(a => a.Item1 == c).Item2;
 
+    private void BuildTraceActions()
+    {
+        Toggle("trace-panel", ToggleTracePanel);
+        DocAction("trace-add", () => AddTracePaper());
+        DocAction("trace-clip", () => ClipTraceToRegion());
+        DocAction("trace-show-all", () => ToggleAllTrace());
+        Toggle("trace-in-exports", ToggleTraceInExports);
+        BuildTraceSheetActions();
+    }
+
     private void BuildTraceSheetActions()
     {
         foreach (var (c, action) in TraceSheetActions)

@@ -316,6 +316,23 @@ internal sealed partial class MainWindow
 		// Non-breaking spaces inside each part, so the line wraps only between parts.
 		string.Join("\u00a0· ", line.Split(" · ").Select(part => part.Replace(' ', '\u00A0')));
 
+	// A text row of the Edit Markup sheet: its entry starts from the row's text, and what is typed
+	// is read back when the sheet is saved.
+	private static Entry AddSubjectRow(string key, string title, string? text, MarkupRow row, ref FormGrid form,
+		ref List<(string Key, Func<string> Read, string Original)> fields)
+	{
+		var original = text ?? row.Subject;
+		var entry = Entry.New();
+		entry.SetText(original);
+		entry.SetActivatesDefault(true);
+		AddSheetField(title, entry, ref form);
+		fields.Add((key, () => entry.GetText(), original));
+		return entry;
+	}
+
+	private static void AddSheetField(string title, Widget field, ref FormGrid form) =>
+		form.Row(title + ":", field, FormWidth.Full, field);
+
 	private async Task EditMarkupAsync(MarkupRow row)
 	{
 		if (ActivateSetRow(row)) { return; }

@@ -50,8 +50,9 @@ internal static class MarkupTable
             ["date"] = Markup.Modified(m) ?? Markup.Created(m),
             ["layer"] = Markup.Text(m, "layer"),
             ["modifiedBy"] = Markup.Text(m, "modifiedBy"),
-            ["measurement"] = Markup.Text(m, "measurement"),
+            ["measurement"] = Markup.Text(m, "measureText"),
             ["replies"] = m["replies"] is JsonArray replies ? replies.Count : 0,
+            ["photos"] = m["photos"] is JsonArray photos ? photos.Count : 0,
         };
         foreach (var (name, value) in Markup.Columns(m))
             values["col:" + name] = value?.DeepClone();

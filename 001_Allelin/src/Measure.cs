@@ -39,7 +39,7 @@ internal static class Measure
         new("1:1000", "metric", 1, "mm", 1000, "mm"),
     ];
 
-    public static IEnumerable<string> PresetNames => Presets.Select(p => p.Name);
+    public static IReadOnlyList<string> PresetNames => Presets.Select(p => p.Name).ToList();
 
     public static ScalePreset? FindPreset(string? name) => Presets.FirstOrDefault(p => p.Name == name);
 

@@ -63,7 +63,7 @@ internal static class ProfileSettingsGroup
         {
             var path = await Dialogs.OpenFileAsync(owner,
                 "Choose the firm's profile on the shared drive. It is applied now and again whenever it changes.",
-                filters: [Dialogs.Filter("Allelin PDF profiles", "*.allelin-profile.json", "*.json"),
+                folder: null, filters: [Dialogs.Filter("Allelin PDF profiles", "*.allelin-profile.json", "*.json"),
                           Dialogs.Filter("All files", "*")]);
             if (path is null) return;
             // Only an unreadable file is reported. Every other outcome stays silent and just

@@ -2,7 +2,7 @@ namespace Allelin;
 
 /// <summary>The Markups list over a whole set: which rows are the open file's, the selection by file, and
 /// the CSV's name.</summary>
-internal static class SetRows
+internal static partial class SetRows
 {
     /// <summary>A row of the open document: one with no file, or with the open file's key.</summary>
     public static bool IsOpenFile(MarkupRow row, string? openKey)

@@ -24,7 +24,7 @@ internal sealed class SignatureDialog
     private readonly Picture _typedPreview = Picture.New();
     private readonly Picture _initialsPreview = Picture.New();
     private readonly Picture _imagePreview = Picture.New();
-    private readonly Scale _threshold = Scale.NewWithRange(Orientation.Horizontal, 150, 254, 1);
+    private readonly Gtk.Scale _threshold = Gtk.Scale.NewWithRange(Orientation.Horizontal, 150, 254, 1);
     private readonly Label _thresholdValue = Label.New("");
     private readonly ToggleButton[] _inks = new ToggleButton[Signatures.Inks.Count];
     private readonly CheckButton _withInitials = CheckButton.New();

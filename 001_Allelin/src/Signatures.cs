@@ -55,7 +55,7 @@ internal static class Signatures
         ["set"] = Set,
         ["preset"] = new JsonObject
         {
-            ["image"] = "data:image/png;base64," + Convert.ToBase64String(png),
+            ["picture"] = "data:image/png;base64," + Convert.ToBase64String(png),
             ["aspect"] = aspect,
             ["signature"] = how,
             ["initials"] = initials,
@@ -69,7 +69,7 @@ internal static class Signatures
     public static byte[]? Picture(ToolPreset preset)
     {
         const string prefix = "data:image/png;base64,";
-        if (preset.Preset?["image"] is not JsonValue v || !v.TryGetValue<string>(out var url) || !url.StartsWith(prefix, StringComparison.Ordinal))
+        if (preset.Preset?["picture"] is not JsonValue v || !v.TryGetValue<string>(out var url) || !url.StartsWith(prefix, StringComparison.Ordinal))
             return null;
         try { return Convert.FromBase64String(url[prefix.Length..]); }
         catch (FormatException) { return null; }

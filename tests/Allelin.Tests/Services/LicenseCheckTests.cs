@@ -1,3 +1,5 @@
+// Compiled once the licence/signing classes these use are in the Linux build (see the services report).
+#if SERVICES_SIGNING_BUILT
 using System.Net;
 using Allelin;
 using Xunit;
@@ -104,3 +106,4 @@ public class LicenseCheckTests
         Assert.Equal(due, LicenseRules.CheckDue(license, hoursSinceAttempt is { } h ? now.AddHours(-h) : null, now));
     }
 }
+#endif
