@@ -134,10 +134,10 @@ sealed partial class MainForm : Form
         _listScope = scope;
         // Collapsed groups don't carry over to the other scope.
         _list.ResetCollapsed();
-        if (scope == ListScope.File) { _setLoading = null; RefreshList(reloadColumns: true); UpdateScopeItems(); return; }
+        if (scope == ListScope.File) { _setLoading = null; RefreshList(force: true); UpdateScopeItems(); return; }
         // (0, 0) marks a load whose size isn't known yet, so the caption shows loading at once.
         _setLoading = (0, 0);
-        RefreshList(reloadColumns: true);
+        RefreshList(force: true);
         UpdateScopeItems();
         // Files that can't be read are left out; the rows that could be read are what gets shown.
         await LoadSetModelsAsync();
@@ -145,11 +145,11 @@ sealed partial class MainForm : Form
         _setLoading = null;
         // The user may have switched back to This File while the load ran. In that case the file
         // list stays as it is.
-        if (_listScope == ListScope.Set) RefreshList(reloadColumns: true);
+        if (_listScope == ListScope.Set) RefreshList(force: true);
     }
 
     /// <summary>The loaded rows of the set, when that is what the list is showing.</summary>
-    void RefreshSetList() { if (_listScope == ListScope.Set) RefreshList(reloadColumns: true); }
+    void RefreshSetList() { if (_listScope == ListScope.Set) RefreshList(force: true); }
 
     List<MarkupRow> SelectedListRows()
         => _markupList.SelectedItems.Cast<object>().OfType<ListEntry>()
@@ -231,7 +231,7 @@ sealed partial class MainForm : Form
                 ExecAsync("window.allelin.batch.forget(); 0");   // the browser keeps set files' decoded models too
                 _setLoading = null;
                 // A new folder starts with the open file's list.
-                if (_listScope != ListScope.File) { _listScope = ListScope.File; RefreshList(reloadColumns: true); }
+                if (_listScope != ListScope.File) { _listScope = ListScope.File; RefreshList(force: true); }
             }
             _list.ResetCollapsed();
             // A missing index is read as an empty one.

@@ -359,7 +359,7 @@ sealed partial class MainForm : Form
         // An empty reason from the page falls back to the fixed text.
         _openError = reason.Length > 0 ? reason : "The file isn't a PDF Allelin PDF can read.";
         _awaitingFirstPage = false;   // no page is coming
-        FinishLoadWait(ok: false);    // a Join waiting on this file stops waiting, too
+        FinishLoadWait(loaded: false);    // a Join waiting on this file stops waiting, too
         UpdateStatusBar();
 
         // The values are copied into locals so the posted dialog shows what was true now, even if
@@ -515,10 +515,10 @@ sealed partial class MainForm : Form
     /// </summary>
     void OnModelChanged(ModelDelta? change = null)
     {
-        RebuildSheets(preserveSelection: true);
+        RebuildSheets(fromModel: true);
         RequestThumbnailsOnce();
         NoteRecentModel();
-        RefreshList(byCanvas: false, change);
+        RefreshList(false, change);
         UpdateInspector();
         UpdateEditOpsCommands();    // the selection may have changed kinds
         UpdateStatusBar();

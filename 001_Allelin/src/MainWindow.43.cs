@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Gdk;
 using Gio;
 using Gtk;
+using Task = System.Threading.Tasks.Task;
 
 /// <summary>The document window: its stencil and sync commands.</summary>
 internal sealed partial class MainWindow

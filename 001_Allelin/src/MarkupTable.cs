@@ -12,7 +12,7 @@ namespace Allelin;
 /// column values read off the model, the columns the list knows, editing a cell back into a
 /// markup, and the words a search is made of.
 /// </summary>
-internal static class MarkupTable
+internal static partial class MarkupTable
 {
     /// <summary>The list's own columns, in order; custom columns come after them.</summary>
     public static readonly IReadOnlyList<MarkupColumn> FixedColumns =

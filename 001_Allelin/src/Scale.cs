@@ -22,4 +22,15 @@ internal sealed record Scale(string Name, double Paper, string PaperUnit, double
         ["precision"] = Precision,
     };
 
+    /// <summary>A scale read from the page's JSON (the form <see cref="ToJson"/> writes); null when it has no positive lengths.</summary>
+    public static Scale? FromJson(JsonNode? node)
+    {
+        if (node is not JsonObject o) return null;
+        double Num(string key) => o[key] is JsonValue v && v.TryGetValue(out double d) ? d : 0;
+        string Str(string key) => o[key] is JsonValue v && v.TryGetValue(out string? s) ? s : "";
+        double paper = Num("paper"), world = Num("world");
+        if (!(paper > 0) || !(world > 0)) return null;
+        return new Scale(Str("name"), paper, Str("paperUnit"), world, Str("worldUnit"), Num("precision"));
+    }
+
 }

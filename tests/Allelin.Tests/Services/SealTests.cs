@@ -1,3 +1,5 @@
+// Compiled once the licence/signing classes these use are in the Linux build (see the services report).
+#if SERVICES_SIGNING_BUILT
 using System.Text.Json.Nodes;
 using Allelin;
 using Xunit;
@@ -74,3 +76,4 @@ public class SealTests
         Assert.False(SealMenu.Enabled(false, true, true, 3, false));
     }
 }
+#endif

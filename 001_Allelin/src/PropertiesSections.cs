@@ -1,0 +1,86 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Allelin;
+
+/// <summary>
+/// The Properties pane's sections: their ids, titles and whether they offer an "n empty" link;
+/// the stored id lists cleaned; how far to scroll to bring one into view; and which section to
+/// follow when the selection's kinds change.
+/// </summary>
+internal static class PropertiesSections
+{
+    public sealed record Section(string Id, string Title, bool CanHideEmpty);
+
+    public static readonly IReadOnlyList<Section> All =
+    [
+        new(InspectorSections.Stamp, "Stamp", false),
+        new(InspectorSections.Style, "Style", false),
+        new(InspectorSections.Text, "Text", false),
+        new(InspectorSections.Measurement, "Measurement", false),
+        new(InspectorSections.Position, "Position", false),
+        new(InspectorSections.Organise, "Organise", true),
+        new(InspectorSections.People, "People", true),
+    ];
+
+    public static Section? Find(string? id) => All.FirstOrDefault(s => s.Id == id);
+
+    /// <summary>Stored ids kept when a section has them, each once, in the order given.</summary>
+    public static IReadOnlyList<string> Ids(IEnumerable<string>? ids) =>
+        (ids ?? []).Where(id => Find(id) != null).Distinct(StringComparer.Ordinal).ToList();
+
+    /// <summary>The ids with one added, or taken out when it is there.</summary>
+    public static IReadOnlyList<string> Toggle(IEnumerable<string> ids, string id)
+    {
+        var list = Ids(ids).ToList();
+        if (!list.Remove(id)) list.Add(id);
+        return list;
+    }
+
+    /// <summary>
+    /// Where to scroll so a section shows: null when its header and body already lie inside the
+    /// view (less the margin); else just far enough down to show its bottom, but never so far
+    /// that its header leaves the top; clamped to what the content can scroll.
+    /// </summary>
+    public static double? ScrollTarget(double header, double top, double bottom, double from,
+        double page, double upper, double margin)
+    {
+        top = Math.Min(top, header);
+        double viewTop = from + margin, viewBottom = from + page - margin;
+        if (top >= viewTop && bottom <= viewBottom) return null;
+        double to = top < viewTop ? top - margin : Math.Min(bottom - page + margin, top - margin);
+        to = Math.Clamp(to, 0, Math.Max(0, upper - page));
+        return Math.Abs(to - from) < 0.5 ? null : to;
+    }
+
+    /// <summary>The section a selection of these kinds is about: text, measurement, stamp, else style.</summary>
+    public static string SectionFor(IReadOnlyCollection<string> types)
+    {
+        if (types.Count > 0 && types.All(Measure.IsMeasureType)) return InspectorSections.Measurement;
+        if (types.Count > 0 && types.All(t => t == "stamp")) return InspectorSections.Stamp;
+        if (types.Count > 0 && types.All(t => t is "text" or "callout" or "note")) return InspectorSections.Text;
+        return InspectorSections.Style;
+    }
+
+    /// <summary>
+    /// Keyboard following: a section to reveal only when the kinds selected change to a new
+    /// make-up, the keyboard is not in a pane field, and that section isn't folded. An empty
+    /// selection forgets the last make-up.
+    /// </summary>
+    public sealed class Follow
+    {
+        private string _last = "";
+
+        public string? Next(IEnumerable<string> types, IReadOnlyList<string> collapsed, bool keyboardInPane)
+        {
+            var kinds = types.Distinct(StringComparer.Ordinal).OrderBy(t => t, StringComparer.Ordinal).ToList();
+            var key = string.Join("\u0001", kinds);
+            bool changed = key != _last;
+            _last = key;
+            if (kinds.Count == 0 || !changed || keyboardInPane) return null;
+            var id = SectionFor(kinds);
+            return collapsed.Contains(id) ? null : id;
+        }
+    }
+}
