@@ -166,8 +166,27 @@ namespace Allelin
         /// Every command once, in menu order, for lookup by id; Find returns null for an id not
         /// listed here.
         /// </summary>
+        /// <summary>
+        /// Commands only the context menu offers, by id: resetting a tool's default, fitting a
+        /// text box to its text, accepting or discarding an RFI draft, and reshaping (warping).
+        /// </summary>
+        public static readonly IReadOnlyList<EditCommand> Extras = new[]
+        {
+            C("reset-tool-default", "Markups", "", "Reset Tool Default", ToolStyleFunction, null, EditNeeds.ToolToReset, special: true),
+            C("autosize-text", "Markups", "", "Fit Box to Text", "autosizeText", null, EditNeeds.TextBox),
+            C("accept-draft", "Markups", "", "Accept Draft", "acceptDraft", null, EditNeeds.Draft),
+            C("discard-draft", "Markups", "", "Discard Draft", "discardDraft", null, EditNeeds.Draft),
+            C("warp-perspective", "Markups", "", "Warp to Perspective", WarpFunction, "perspective", EditNeeds.Selection),
+            C("warp-reset", "Markups", "", "Remove Warp", WarpFunction, "none", EditNeeds.Selection),
+        };
+
+        /// <summary>The reshaping commands, a section of their own in the context menu; the page answers with a "warp" message.</summary>
+        public static readonly IReadOnlyList<string> WarpIds = ["warp-perspective", "warp-reset"];
+
+        public const string WarpFunction = "warpSelection";
+
         public static readonly IReadOnlyList<EditCommand> All =
-            Arrange.Concat(Arranging).Concat(Styling).Concat(Selecting).ToList();
+            Arrange.Concat(Arranging).Concat(Styling).Concat(Selecting).Concat(Extras).ToList();
 
         // The whole Markups menu: the sections in between the separators, in
         // order -- arranging, then styling.

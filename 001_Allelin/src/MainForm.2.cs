@@ -530,7 +530,7 @@ internal sealed partial class MainForm : Form
         string error = run.Error;
         if (error != null)
         {
-            ShowSetReport("Couldn't compare the sets", error, failed: true);
+            ShowSetReport("Couldn't compare the sets", error, warning: true);
             return;
         }
 

@@ -575,7 +575,7 @@ internal sealed partial class MainForm : Form
     private void ShowSheetIndexReport(IndexOutcome outcome, bool set, SheetIndexChoice choice) =>
         ShowSetReport(SheetIndexText.ReportTitle(outcome),
             SheetIndexText.ReportBody(outcome, set, choice.Titles, choice.Reorder),
-            hasError: !string.IsNullOrEmpty(outcome.Error));
+            warning: !string.IsNullOrEmpty(outcome.Error));
 
     /// <summary>
     /// The index the cover sheet lists: the set's stored one, else the open document's detected
@@ -658,7 +658,7 @@ internal sealed partial class MainForm : Form
             return;
         if (!result.Ok)
         {
-            ShowSetReport("Couldn't export the transmittal", result.Error + (string.IsNullOrEmpty(_copyError) ? "" : $" ({_copyError})"), hasError: true);
+            ShowSetReport("Couldn't export the transmittal", result.Error + (string.IsNullOrEmpty(_copyError) ? "" : $" ({_copyError})"), warning: true);
             return;
         }
 

@@ -43,7 +43,7 @@ sealed class MultiWindowContext : ApplicationContext
         return true;
     }
 
-    public void OpenWindow(string? path)
+    public void OpenWindow(string? path = null)
     {
         MainForm? host = path != null && AppSettings.OpenInTabs
             ? FrontDocumentWindow() : null;

@@ -15,13 +15,13 @@ internal static class PropertiesSections
 
     public static readonly IReadOnlyList<Section> All =
     [
-        new(InspectorSections.Stamp, "Stamp", false),
-        new(InspectorSections.Style, "Style", false),
-        new(InspectorSections.Text, "Text", false),
-        new(InspectorSections.Measurement, "Measurement", false),
-        new(InspectorSections.Position, "Position", false),
-        new(InspectorSections.Organise, "Organise", true),
-        new(InspectorSections.People, "People", true),
+        new("stamp", "Stamp", false),
+        new("style", "Style", false),
+        new("text", "Text", false),
+        new("measurement", "Measurement", false),
+        new("position", "Position", false),
+        new("organise", "Organise", true),
+        new("people", "People", true),
     ];
 
     public static Section? Find(string? id) => All.FirstOrDefault(s => s.Id == id);
@@ -57,10 +57,10 @@ internal static class PropertiesSections
     /// <summary>The section a selection of these kinds is about: text, measurement, stamp, else style.</summary>
     public static string SectionFor(IReadOnlyCollection<string> types)
     {
-        if (types.Count > 0 && types.All(Measure.IsMeasureType)) return InspectorSections.Measurement;
-        if (types.Count > 0 && types.All(t => t == "stamp")) return InspectorSections.Stamp;
-        if (types.Count > 0 && types.All(t => t is "text" or "callout" or "note")) return InspectorSections.Text;
-        return InspectorSections.Style;
+        if (types.Count > 0 && types.All(Measure.IsMeasureType)) return "measurement";
+        if (types.Count > 0 && types.All(t => t == "stamp")) return "stamp";
+        if (types.Count > 0 && types.All(t => t is "text" or "callout" or "note")) return "text";
+        return "style";
     }
 
     /// <summary>

@@ -544,7 +544,7 @@ internal sealed class SigningWizardDialog
             // Opens the folder holding the test file. When the path has no folder part, it opens
             // the path itself.
             if (_testPath is { } path) Action("Show the Test File", null,
-                () => Xdg.Open(Path.GetDirectoryName(path) ?? path));
+                () => Xdg.Open(System.IO.Path.GetDirectoryName(path) ?? path));
         }
         var useDefault = Gtk.CheckButton.NewWithLabel("Use this digital ID by default");
         useDefault.SetActive(_useByDefault);

@@ -255,7 +255,7 @@ sealed partial class MainForm
 
 	// The list is hidden when it is not shown or, attached, when its right host is hidden or
 	// collapsed; a hidden list skips its rebuilds.
-	bool ListHidden => !_listShown || !AppSettings.ListDetached && (!RightHostShown || PanelCollapsed());
+	bool ListHidden => !_listShown || !AppSettings.ListDetached && (!RightHostShown || PanelCollapsed(false));
 
 	// Refills the list from its source; a model change that can be patched in place redraws
 	// only the rows it touched.

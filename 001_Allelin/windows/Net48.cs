@@ -225,10 +225,14 @@ namespace Allelin
             return total;
         }
 
-        public static Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken ct)
+        /// <summary>Cancelling stops the listener, and the wait ends as cancelled, as in .NET.</summary>
+        public static async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(this System.Net.Sockets.TcpListener listener, CancellationToken ct)
         {
-            ct.Register(listener.Stop);
-            return listener.AcceptTcpClientAsync();
+            using (ct.Register(listener.Stop))
+            {
+                try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+                catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
+            }
         }
 
         /// <summary>.NET Framework's Kill ends the process alone; its children are left.</summary>
@@ -270,10 +274,11 @@ namespace Allelin
 
         extension(Random)
         {
-            public static Random Shared => SharedRandom;
+            /// <summary>One generator a thread, as .NET's shared one is safe across threads.</summary>
+            public static Random Shared => SharedRandom.Value;
         }
 
-        static readonly Random SharedRandom = new();
+        static readonly ThreadLocal<Random> SharedRandom = new(() => new Random(Guid.NewGuid().GetHashCode()));
 
         extension(TimeZoneInfo zone)
         {

@@ -1,5 +1,3 @@
-// Compiled once the licence/signing classes these use are in the Linux build (see the services report).
-#if SERVICES_SIGNING_BUILT
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
@@ -85,4 +83,3 @@ public class CscClientTests
         Assert.False(new CloudSigningSession(Credential(), Client(new Account()), _ => "1", files: 1).AuthorizeBatch());
     }
 }
-#endif

@@ -1,5 +1,3 @@
-// Compiled once the licence/signing classes these use are in the Linux build (see the services report).
-#if SERVICES_SIGNING_BUILT
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -137,4 +135,3 @@ public class DigitalSignTests
         Assert.Null(SignaturePixels.Trim(pixels, 3, 2, 16));
     }
 }
-#endif

@@ -1,5 +1,3 @@
-// Compiled once the licence/signing classes these use are in the Linux build (see the services report).
-#if SERVICES_SIGNING_BUILT
 using System.Net;
 using Allelin;
 using Xunit;
@@ -106,4 +104,3 @@ public class LicenseCheckTests
         Assert.Equal(due, LicenseRules.CheckDue(license, hoursSinceAttempt is { } h ? now.AddHours(-h) : null, now));
     }
 }
-#endif

@@ -1,5 +1,3 @@
-// Compiled once the licence/signing classes these use are in the Linux build (see the services report).
-#if SERVICES_SIGNING_BUILT
 using System.Text.Json.Nodes;
 using Allelin;
 using Xunit;
@@ -76,4 +74,3 @@ public class SealTests
         Assert.False(SealMenu.Enabled(false, true, true, 3, false));
     }
 }
-#endif
