@@ -362,7 +362,7 @@ internal sealed partial class MainWindow
 
         // Only the markups scope gets the two-part count; other scopes keep their own caption and
         // just get the suffix.
-        var scoped = _listScope == ListScope.Markups
+        var scoped = _listScope == ListScope.File
             ? MarkupList.Caption(_list.Rows.Count, _changeTotal, Culture)
             : normal;
 

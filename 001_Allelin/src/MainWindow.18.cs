@@ -523,7 +523,7 @@ internal sealed partial class MainWindow
         // The whole set is used only when the view saved it, a set folder is open and the edition
         // is Pro. Otherwise the scope is the document.
         var scope = a.WholeSet && _setFolder != null && Edition.IsPro
-            ? ListScope.Set : ListScope.Document;
+            ? ListScope.Set : ListScope.File;
         // A scope change goes through SetListScopeAsync. Otherwise the list is refreshed here.
         if (scope != _listScope) SetListScopeAsync(scope);
         else RefreshMarkupsList();

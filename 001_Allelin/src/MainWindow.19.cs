@@ -328,7 +328,7 @@ sealed partial class MainWindow
     /// </summary>
     int CaptionProbeExtra()
     {
-        if (_listScope != ListScope.Document) return 0;
+        if (_listScope != ListScope.File) return 0;
         if (ChangedSince.HasValue) return 0;
         var total = ListFilter.Total(_listUnfiltered.Count, _list.All.Count, _viewFilters);
         // Measures the caption as if one more markup were counted, so the head folds before a

@@ -16,6 +16,7 @@ using Action = System.Action;
 using Uri = System.Uri;
 using Task = System.Threading.Tasks.Task;
 using DateTime = System.DateTime;
+using TimeSpan = System.TimeSpan;
 using File = System.IO.File;
 
 namespace Allelin;
@@ -330,8 +331,8 @@ sealed partial class MainWindow
                 + "checkPath || undefined, checksum)"
                 + ": window.allelin.open(path, title);\n"
                 + "return await Promise.resolve(cb);",
-                new { path = openPath, title = time.ToString("F"),
-                      checkPath = openPath != autosave ? autosave : "", checksum = chk },
+                new JsonObject { ["path"] = openPath, ["title"] = time.ToString("F"),
+                      ["checkPath"] = openPath != autosave ? autosave : "", ["checksum"] = chk },
                 TimeSpan.FromSeconds(600));
             if (Program.Debug) Console.Error.WriteLine("[recovery] unsaved edits opened");
         }
@@ -344,6 +345,56 @@ sealed partial class MainWindow
             Call($"openEditedCheckFailed({Js($"Allelin could not read the unsaved copy of {path}")})");
             FinishRecovery(false);
         }
+    }
+
+    /// <summary>A still copy of the autosave to open, and its check code: the autosave can be
+    /// rewritten while the page reads. Without a copy, the autosave itself and an empty code.</summary>
+    async Task<(string, string)> AcquireRecoveryCheckerAsync(string autosave)
+    {
+        try
+        {
+            return await Task.Run(() =>
+            {
+                var copy = Path.Combine(Path.GetTempPath(), "allelin-recovery-" + Guid.NewGuid().ToString("N") + Path.GetExtension(autosave));
+                File.Copy(autosave, copy);
+                return (copy, RecoveryCheckCode.Of(copy));
+            });
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            if (Program.Debug) Console.Error.WriteLine($"[recovery] checker: {e.Message}");
+            return (autosave, "");
+        }
+    }
+
+    /// <summary>Offers the document's newer autosave back: Recover opens it in the document's
+    /// place as unsaved changes, Discard deletes it and opens the file as it is on disk.</summary>
+    async Task OpenQuietlyAsync(string function, string path, string autosave, DateTime time)
+    {
+        _awaitingRecovery = true;
+        CrashLog.Trail.Record("recovery", function);
+        var choice = await Dialogs.ChooseAsync(Window, SaveTexts.RecoverTitle(time, DateTime.Now),
+            SaveTexts.RecoverBody(Path.GetFileName(path)),
+            [("discard", SaveTexts.Discard), ("recover", SaveTexts.Recover)], "recover");
+        // Another document may have opened while the question was up.
+        if (_closed || _path != path) return;
+        var recover = choice == "recover" && File.Exists(autosave);
+        if (recover)
+        {
+            if (_docUrl != null) DocumentScheme.Unregister(_docUrl);
+            _docUrl = DocumentScheme.RegisterRecovered(path, autosave);
+        }
+        else AutosaveStore.Shared.Remove(path);
+        FinishRecovery(recover);
+    }
+
+    /// <summary>Ends the wait for recovery and opens the document: recovered, or as it is on disk.</summary>
+    void FinishRecovery(bool recovered)
+    {
+        _awaitingRecovery = false;
+        _recoveredOpen = recovered;
+        if (Program.Debug) Console.Error.WriteLine(recovered ? "[recovery] unsaved edits recovered" : "[recovery] opened as saved");
+        if (_pageReady) SendOpen();
     }
 
     void OnProtected(string message)

@@ -215,6 +215,8 @@ internal sealed partial class MainWindow
 
     private void HookMcpBand()
     {
+        // The band's text is shown in the sync band; the host may report from another thread.
+        void Refresh() => GLib.Functions.IdleAdd(0, () => { if (!_closed) UpdateSyncStatus(); return false; });
         McpApp.BandChanged += Refresh;
         // The event is static, so unhooking on close stops it calling into a closed window and
         // keeping it reachable.

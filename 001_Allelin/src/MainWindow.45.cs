@@ -108,6 +108,20 @@ internal sealed partial class MainWindow
         ToolPalette.Mirror(this);
     }
 
+    /// <summary>The touch screen preference (loupe, offset, loupe for a pen) to the page: on load and when it changes.</summary>
+    private void PushTouchPlacing()
+    {
+        if (_pageReady && !_closed) RunScriptAsync(TouchRules.Script(AppSettings.TouchPlacing, AppSettings.TouchLoupePen));
+    }
+
+    /// <summary>Fingers and pens on the page: the page tells them apart itself; the window keeps its touch preference current.</summary>
+    private void InstallStylus(WebView web)
+    {
+        AppSettings.TouchPlacingChanged += PushTouchPlacing;
+        // The event is static: a closed window must not stay hooked.
+        Closed += () => AppSettings.TouchPlacingChanged -= PushTouchPlacing;
+    }
+
     /// <summary>Capture-phase shortcuts for the one-key tools, so the plain keys work without the
     /// overlay taking focus; modified combinations keep reaching the menu.</summary>
     private void InitToolKeys(WebView web)

@@ -103,7 +103,7 @@ internal sealed partial class MainWindow
         internal async Task<BatchCompareSettings?> AskAsync()
         {
             return await Sheet.AskAsync(Owner.Window, new Gtk.Widget[] { Form.Grid })
-                ? BatchCompare.FromForm(Drops.Select(d => (int)d.GetSelected()).ToArray(), Cloud.GetActive(), Report.GetActive())
+                ? BatchCompareSettings.FromForm(Drops.Select(d => (int)d.GetSelected()).ToArray(), Cloud.GetActive(), Report.GetActive())
                 : null;
         }
     }

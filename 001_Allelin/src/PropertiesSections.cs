@@ -54,6 +54,7 @@ internal static class PropertiesSections
         return Math.Abs(to - from) < 0.5 ? null : to;
     }
 
+    // The ids are InspectorSections' (Stamp, Style, Text, Measurement, Position, Organise, People).
     /// <summary>The section a selection of these kinds is about: text, measurement, stamp, else style.</summary>
     public static string SectionFor(IReadOnlyCollection<string> types)
     {
