@@ -23,6 +23,9 @@ internal static class CrashLog
     private static readonly Dictionary<object, Func<string>> Documents = new(ReferenceEqualityComparer.Instance);
     private static readonly Queue<string> PageMessages = new();
 
+    /// <summary>Hears every exception recorded here (true for a crash); Telemetry's anonymous reports.</summary>
+    public static Action<Exception, bool>? Reported { get; set; }
+
     /// <summary>The last commands, tools and views, newest last.</summary>
     public static readonly CrashTrail Trail = new(Kept);
 
@@ -61,7 +64,11 @@ internal static class CrashLog
     /// <summary>A line the page logged.</summary>
     public static void NotePageLog(string text) => Append("page", text);
 
-    public static void RecordError(string where, Exception e) => Append(where, e.GetType().Name + ": " + e.Message);
+    public static void RecordError(string where, Exception e)
+    {
+        Append(where, e.GetType().Name + ": " + e.Message);
+        Reported?.Invoke(e, false);
+    }
 
     public static void RecordError(string where, string message) => Append(where, message);
 
@@ -118,5 +125,6 @@ internal static class CrashLog
             File.WriteAllText(System.IO.Path.Combine(folder, $"crash-{DateTime.UtcNow:yyyyMMdd-HHmmss}.txt"), b.ToString());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        if (e != null) Reported?.Invoke(e, true);
     }
 }

@@ -284,7 +284,7 @@ internal sealed partial class MainWindow
         DocAction("export-svg", Gated(Command.ExportCsv, () => ExportSvgAsync(false)));
         DocAction("export-svg-trace", Gated(Command.ExportCsv, () => ExportSvgAsync(true)));
         DocAction("print", () => PrintAsync(), "<Control>p");
-        Action("settings", () => SettingsWindow.ShowShared(Window, null), "<Control>comma");
+        Action("settings", () => SettingsWindow.ShowShared(Window), "<Control>comma");
         Action("connected-accounts", () => SettingsWindow.ShowShared(Window, "connected-accounts"));
         Action("ai-activity", () => McpApp.ShowActivity(Window));
         Action("close", () => CloseAsync(), "<Control>w");

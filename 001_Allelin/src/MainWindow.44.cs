@@ -16,6 +16,7 @@ using Action = System.Action;
 using Application = Gtk.Application;
 using Label = Gtk.Label;
 using Task = System.Threading.Tasks.Task;
+using TimeSpan = System.TimeSpan;
 using Window = Gtk.Window;
 using File = System.IO.File;
 

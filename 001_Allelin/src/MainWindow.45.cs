@@ -455,6 +455,15 @@ internal sealed partial class MainWindow
         return (_chestSeparator, _chestButton);
     }
 
+    /// <summary>With the other action states: the chest button says when the edition lacks the
+    /// Tool Chest (the chest is filled afresh each time it opens).</summary>
+    private void UpdateToolChestButton()
+    {
+        if (_chestButton == null) return;
+        _chestButton.SetTooltipText(Allowed(Command.ToolChest)
+            ? "Tool Chest: reusable markups" : "Tool Chest: reusable markups (Pro)");
+    }
+
     private void FillToolChest()
     {
         for (var child = _chestBox.GetFirstChild(); child is not null; child = _chestBox.GetFirstChild())

@@ -255,6 +255,37 @@ internal sealed partial class MainWindow
         if (_setFolder != null) await ReloadSetListAsync();
     }
 
+    // Compare Sets' options sheet, the choices last made filled in; null when it is dismissed.
+    private Task<BatchCompareSettings?> AskBatchCompareOptionsAsync(string previousName)
+    {
+        var last = BatchCompare.Last;
+        var sensitivity = ComboRow(CompareDocs.Sensitivities.Select(c => c.Title), last.SensitivityIndex, "Sensitivity",
+            "Higher finds fainter changes (and more noise)");
+        var dpi = ComboRow(BatchCompare.Resolutions.Select(r => r.Label), last.DpiIndex, "Resolution",
+            "Higher finds smaller changes and takes longer");
+        var colour = ComboRow(CompareDocs.Colours.Select(c => c.Item1), last.ColourIndex, "Cloud colour");
+        var dot = new CompareColourDot { Dot = Gtk.Box.New(Orientation.Horizontal, 0), Drop = colour };
+        dot.Dot.AddCssClass("rs-swatch-dot");
+        dot.Dot.SetValign(Align.Center);
+        dot.Update();
+        colour.OnNotify += dot.OnDropNotify;
+        var cloud = CheckButton.NewWithLabel("Cloud the changes on the open sheet");
+        cloud.SetActive(last.Cloud);
+        var report = CheckButton.NewWithLabel("Save a Compare Report");
+        report.SetActive(last.Report);
+        var form = new FormGrid(FormStyle.Sheet);
+        form.Row("Sensitivity:", sensitivity, FormWidth.Natural, sensitivity);
+        form.Row("Resolution:", dpi, FormWidth.Natural, dpi);
+        form.Row("Cloud colour:", FormGrid.Line(6, colour, dot.Dot), FormWidth.Natural, colour);
+        form.Value(cloud);
+        form.Value(report);
+        return new BatchCompareForm
+        {
+            Sheet = new ReviewSheet("Compare Sets", BatchCompare.SheetBody(previousName), "Compare", "Cancel", 60),
+            Owner = this, Form = form, Drops = [sensitivity, dpi, colour], Cloud = cloud, Report = report,
+        }.AskAsync();
+    }
+
     private OutlineTree _outline => _outlineSession.Tree;
 
     /// <summary>The bookmarks tab is offered once there are bookmarks or the outline has been edited.</summary>

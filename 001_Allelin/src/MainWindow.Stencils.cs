@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -106,5 +107,43 @@ internal sealed partial class MainWindow
         // Does nothing when the page lacks the stencil picker.
         await RunScriptAsync("if (window.allelin && window.allelin.stencils) window.allelin.stencils.showPicker(); 0");
         FocusDrawing();
+    }
+
+    /// A stencil pack from the picker: an export the page made, saved where the person says; or
+    /// an import asked for, read from the file they pick (the page parses it) and added to the
+    /// Tool Chest under the pack's name, leaving out stencils already there.
+    async Task OnStencilPackAsync(Stencils.Pack pack)
+    {
+        if (pack is null || _closed) return;
+        Gtk.FileFilter[] filters = [Dialogs.Filter("Stencil packs", "*.allelin-tools.json", "*.json"), Dialogs.Filter("All files", "*")];
+        string folder = _path != null ? System.IO.Path.GetDirectoryName(_path) : null;
+        try
+        {
+            if (pack.Action == "export")
+            {
+                var target = await Dialogs.SaveFileAsync(Window, "Export Stencil Pack", folder, pack.File, filters);
+                if (target == null || _closed) return;
+                await System.IO.File.WriteAllTextAsync(target, pack.Text);
+                ShowStencilNote(Stencils.Exported(pack.Count, System.IO.Path.GetFileName(target)));
+                return;
+            }
+            var file = await Dialogs.OpenFileAsync(Window, "Import Stencil Pack", folder, filters);
+            if (file == null || _closed) return;
+            var text = await System.IO.File.ReadAllTextAsync(file);
+            var (error, name, entries) = Stencils.ParseReadPack(await ScriptStringAsync(Stencils.ReadPackExpression(text)));
+            if (_closed) return;
+            if (error != null) { await Dialogs.InfoAsync(Window, "Import Stencil Pack", error); return; }
+            // Each stencil joins the pack's set unless it names one.
+            var named = entries.Select(e => JsonNode.Parse(e) is JsonObject o && !o.ContainsKey("set") && name.Length > 0
+                ? new JsonObject(o.Select(kv => KeyValuePair.Create(kv.Key, kv.Value?.DeepClone()))) { ["set"] = name }.ToJsonString() : e);
+            var fresh = Stencils.FreshEntries(AppSettings.ToolChestEntries, named);
+            AppSettings.AddToolChestEntries(fresh);
+            PushStencilsMine();
+            ShowStencilNote(Stencils.Imported(fresh.Count, name));
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        {
+            if (!_closed) await Dialogs.InfoAsync(Window, pack.Action == "export" ? "Export Stencil Pack" : "Import Stencil Pack", e.Message);
+        }
     }
 }

@@ -42,7 +42,8 @@ internal static class Markup
     public static JsonObject Style(JsonObject m) => m["style"] as JsonObject ?? new JsonObject();
 
     /// <summary>The custom column values the markup carries, by column name.</summary>
-    public static JsonObject Columns(JsonObject m) => m["columns"] as JsonObject ?? new JsonObject();
+    public static IReadOnlyDictionary<string, JsonNode?> Columns(JsonObject m) =>
+        m["columns"] is JsonObject o ? o.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal) : new Dictionary<string, JsonNode?>();
 
     /// <summary>A volume: a measured area with a depth.</summary>
     public static bool IsVolume(JsonObject m) => Type(m) == "volume" || m["depth"] is JsonValue;

@@ -44,7 +44,7 @@ internal static class McpApp
         {
             ShowNotice = ShowFirstConnectionNotice,
             UsageEvent = Telemetry.Capture,
-            UsageCount = (kind, name) => Telemetry.Count(kind, name, 1, persist: true)
+            UsageCount = (kind, name) => Telemetry.Count(kind, name, 1, firstUse: true)
         };
         host.BandChanged += () => BandChanged?.Invoke();
         if (!host.Start(out var disabled))

@@ -13,8 +13,15 @@ internal static class SheetIndexText
     public static string FirstSheet(string label, string title)
         => (label.Trim(), title.Trim()) switch { ({ Length: > 0 } l, { Length: > 0 } t) => l + " " + t, (var l, _) => l };
 
-    /// <summary>The welcome card's chip; null when the first sheet has no name worth showing.</summary>
-    public static string? CardChip(string? firstSheet) => string.IsNullOrWhiteSpace(firstSheet) ? null : firstSheet.Trim();
+    /// <summary>The welcome card's chip, the number over the title of what <see cref="FirstSheet"/> kept;
+    /// null when the first sheet has no name worth showing.</summary>
+    public static (string Number, string Title)? CardChip(string? firstSheet)
+    {
+        if (string.IsNullOrWhiteSpace(firstSheet)) return null;
+        var text = firstSheet.Trim();
+        var gap = text.IndexOf(' ');
+        return gap < 0 ? (text, "") : (text[..gap], text[(gap + 1)..].Trim());
+    }
 
     public static string FoundOn(int? page, Func<int, string> labelFor)
         => page is { } p ? "Sheet Index — read on " + labelFor(p) : "Sheet Index";

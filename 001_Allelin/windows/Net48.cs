@@ -97,6 +97,7 @@ namespace Allelin
             public bool Contains(char c) => s.IndexOf(c) >= 0;
             public string[] Split(string separator) => s.Split(new[] { separator }, StringSplitOptions.None);
             public string[] Split(char separator, int count) => s.Split(new[] { separator }, count);
+            public string[] Split(string separator, int count) => s.Split(new[] { separator }, count, StringSplitOptions.None);
             /// <summary>Honours <c>TrimEntries</c> (2), which .NET Framework doesn't know.</summary>
             public string[] Split(char separator, StringSplitOptions options)
             {
