@@ -6,6 +6,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 (cd 001_Allelin/viewer && npm ci --omit=optional --no-audit --no-fund --loglevel=error && node build.mjs && node --test)
 dotnet build tests/Allelin.Tests -nologo -v:q -clp:"NoSummary;ErrorsOnly"
+dotnet build tests/Allelin.Windows.Tests -nologo -v:q -clp:"NoSummary;ErrorsOnly"
+xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/Allelin.Windows.Tests --no-build -nologo
 exec dbus-run-session -- bash -c '
   export XDG_DATA_HOME="$(mktemp -d)"
   printf "\n" | gnome-keyring-daemon --unlock --components=secrets >/dev/null 2>&1 || true

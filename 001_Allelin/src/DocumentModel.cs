@@ -59,8 +59,33 @@ internal sealed class DocumentModel
     /// <summary>Whether the sheet has no scale of its own.</summary>
     public bool UsesDefaultScale(int index) => PageInfo(index)?["scales"] is not JsonArray { Count: > 0 };
 
+    /// <summary>The sheet's own scale: the first it holds.</summary>
+    public Scale ScaleFor(int index) =>
+        PageInfo(index)?["scales"] is JsonArray { Count: > 0 } scales && scales[0] is JsonObject o
+            ? new Scale(PageTools.Str(o["name"]), PageTools.Num(o["paper"], 1), PageTools.Str(o["paperUnit"]),
+                PageTools.Num(o["world"], 1), PageTools.Str(o["worldUnit"]), PageTools.Int(o["precision"], 0))
+            : throw new InvalidOperationException("The sheet has no scale of its own.");
+
+    /// <summary>The sheet's own scale, or the given one where it has none.</summary>
+    public Scale ScaleOrDefault(int index, Scale fallback) => UsesDefaultScale(index) ? fallback : ScaleFor(index);
+
     /// <summary>The sheet's scales as JSON text, "[]" when none; compared to spot a change.</summary>
     public string ScalesJson(int index) => PageInfo(index)?["scales"]?.ToJsonString() ?? "[]";
+
+    /// <summary>The document's custom columns, as the model names them under "columns".</summary>
+    public IReadOnlyList<ColumnDef> Columns { get; private set; } = [];
+
+    /// <summary>The document's numbering sequences by key, as sequence.list() last answered them.</summary>
+    public IReadOnlyDictionary<string, SequenceDef> Sequences { get; private set; } = new Dictionary<string, SequenceDef>();
+
+    /// <summary>Takes sequence.list()'s answer; true when the sequences differ from those held.</summary>
+    public bool SetSequences(string raw)
+    {
+        var list = Allelin.Sequences.ParseList(raw);
+        if (list.Count == Sequences.Count && list.All(kv => Sequences.TryGetValue(kv.Key, out var s) && s == kv.Value)) return false;
+        Sequences = list;
+        return true;
+    }
 
     public JsonObject? Find(string id) => _byId.TryGetValue(id, out var at) ? _markups[at] : null;
 
@@ -94,7 +119,7 @@ internal sealed class DocumentModel
     {
         var root = ParseObject(json);
         var model = new DocumentModel(Long(root["rev"]), LoadingOf(root), Text(root["loadingText"]),
-            Objects(root["pages"]), Objects(root["markups"]));
+            Objects(root["pages"]), Objects(root["markups"])) { Columns = CustomColumns.FromJson(root["columns"]) };
         return model;
     }
 
@@ -125,6 +150,7 @@ internal sealed class DocumentModel
         _byId = Index(_markups);
         var inPlace = root["pages"] is null;
         if (!inPlace) _pages = Objects(root["pages"]);
+        if (root.ContainsKey("columns")) Columns = CustomColumns.FromJson(root["columns"]);
         Rev = Long(root["rev"]) ?? Rev;
         if (root.ContainsKey("loading")) Loading = LoadingOf(root);
         if (root.ContainsKey("loadingText")) LoadingText = Text(root["loadingText"]);

@@ -183,6 +183,7 @@ internal sealed partial class MainWindow
                     var autosaveReason = SaveMessages.AutosaveFailed(root);
                     // Always written, not only in debug. The message is preferred, and the status
                     // is shown only when the message is empty.
+                    Console.Error.WriteLine("[autosave] failed: " + autosaveReason.Text);
                     Console.Error.WriteLine($"[autosave] failed: {(autosaveReason.Message.Length > 0 ? autosaveReason.Message : autosaveReason.Status.ToString())}");
                     break;
                 case "saveFailed":

@@ -10,7 +10,7 @@ internal sealed class ProfileLibrary(string directory)
     public string PathOf(string name) => Path.Combine(Directory, ProfileFile.FileName(name));
 
     /// <summary>Every profile that reads, by name; a file that doesn't read is left out.</summary>
-    public IReadOnlyList<ProfileEntry> Entries()
+    public List<ProfileEntry> Entries()
     {
         if (!System.IO.Directory.Exists(Directory)) return [];
         var entries = new List<ProfileEntry>();
