@@ -24,6 +24,15 @@ internal static class AccessibleText
     /// <summary>A hot-colour swatch.</summary>
     public static string Swatch(string colour) => $"{colour} colour";
 
+    /// <summary>A tile of the sheets strip: its label and title, and whether it is the sheet shown.</summary>
+    public static string Tile(StripSheet sheet, bool current) =>
+        string.Join(", ", new[] { sheet.Label, sheet.Title, current ? "current sheet" : "" }.Where(s => s.Length > 0));
+
+    /// <summary>A tile's description: where it stands among the sheets, and its markups.</summary>
+    public static string TileHelp(StripSheet sheet, int sheets) =>
+        string.Create(CultureInfo.CurrentCulture, $"Sheet {sheet.Index + 1} of {sheets}")
+        + (sheet.Count > 0 ? ", " + (sheet.Count == 1 ? "1 markup" : string.Create(CultureInfo.CurrentCulture, $"{sheet.Count} markups")) : "");
+
     /// <summary>A tool's button: its title and its key.</summary>
     public static string Tool(ToolInfo tool) => Button(tool.Title, tool.Key);
 

@@ -93,7 +93,7 @@ internal sealed class CloudAccountsPage : IDisposable
         // missed.
         if (added is not null) page.AccountAdded += added;
         dialog.Add(page.Page);
-        SettingsLook.Apply(page.Page, caption: true);
+        SettingsLook.Apply(page.Page, leadNote: true);
         var closed = new TaskCompletionSource();
         // Disposing on close unsubscribes from CloudAccounts and cancels any sign-in still
         // running.

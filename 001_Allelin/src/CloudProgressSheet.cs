@@ -30,7 +30,7 @@ internal sealed class CloudProgressSheet
         _label.SetText(first);
         _bar.SetHexpand(true);
         _cancel.SetTooltipText("Stop; what was downloaded stays");
-        A11y.Label(_cancel, "Cancel", hint: _cancel.GetTooltipText());
+        A11y.Label(_cancel, "Cancel", description: _cancel.GetTooltipText());
         A11y.Label(_bar, title);
         _cancel.OnClicked += (_, _) => Cancel();
 

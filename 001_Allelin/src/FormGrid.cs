@@ -329,11 +329,11 @@ internal sealed class FormGrid
     }
 
     // A button row: the left-hand widgets, a spacer, then the right-hand buttons at least 80 px wide.
-    public static Box ButtonRow(FormStyle style, System.Collections.Generic.IEnumerable<Widget> left, System.Collections.Generic.IEnumerable<Widget> right)
+    public static Box ButtonRow(FormStyle style, System.Collections.Generic.IEnumerable<Widget> leading, params System.Collections.Generic.IEnumerable<Widget> right)
     {
         Box row = Box.New(Orientation.Horizontal, style.ButtonSpacing);
         row.AddCssClass("rs-form-buttons");
-        foreach (Widget w in left)
+        foreach (Widget w in leading)
         {
             row.Append(w);
         }

@@ -46,10 +46,10 @@ internal sealed class FormGroup
 internal static class FormSheet
 {
     // A plain button; the main one wears the suggested-action colour
-    public static Gtk.Button Button(string words, bool main = false)
+    public static Gtk.Button Button(string words, bool main = false, bool primary = false)
     {
         var button = Gtk.Button.NewWithLabel(words);
-        if (main) button.AddCssClass("suggested-action");
+        if (main || primary) button.AddCssClass("suggested-action");
         return button;
     }
 

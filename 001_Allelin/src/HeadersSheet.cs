@@ -222,7 +222,7 @@ internal sealed class HeadersSheet
 				StandardsHeaders.Load(_spec, spec);
 				ShowSpec();
 				Changed();
-			}, extras: _zones
+			}, legends: false, lockOthers: _zones
 				.Cast<Gtk.Widget>()
 				.Concat(new Gtk.Widget[] { _insert, _size, _margin, _mode, _batesStart,
 					_batesDigits, _batesPrefix, _batesSuffix }));

@@ -274,6 +274,8 @@ sealed partial class MainWindow
 		if (!PresentationText.Active(m)) EndPresentation("page");
 	}
 
+	PrintComposer? _printComposer;
+
 	/// <summary>The host-side composer for the print dialog, kept for the window's lifetime.</summary>
 	PrintComposer Composer =>
 		_printComposer ??= new PrintComposer(options => PageAsync(
@@ -301,7 +303,7 @@ sealed partial class MainWindow
 				                              _app.Windows.Any(w => w.DocumentPath is { } d &&
 				                                                    AppSettings.SamePath(d, target)), path, PrintPreviewAsync);
 			var result = await dialog.ShowAsync(Window);
-			if (result is { Action: PrintResultAction.Print } printed)
+			if (result is { Action: PrintDialogAction.Print } printed)
 			{
 				// The window closed while the dialog was up, so the composed file is removed
 				// instead of printed.

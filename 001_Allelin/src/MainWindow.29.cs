@@ -20,7 +20,7 @@ internal sealed partial class MainWindow
     private bool _hasRedactText, _hasRedactCount, _hasRedactApply, _hasRedactSearch, _markSearchOn, _redactBusy;
     private Button _markSearchButton;
     private RasterizeModel? _rasterizePicking;
-    private bool _rasterizeHint;
+    private bool _rasterizeHint, _hasImportRevuProfile;
     private PopoverMenu? _rasterizeHintMenu;
     private UiTimer? _rasterizeHintTimer, _rasterizeNoteTimer;
 

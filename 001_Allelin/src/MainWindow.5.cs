@@ -12,6 +12,17 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _hasPresenceVisible, _hasPrintCopy, _hasApplyEdits, _hasDefaultScale,
+        _hasDefaultDepth, _hasTotals, _hasModelDelta, _pushedDeltas, _wasLoading;
+    /// <summary>Bumped by every model read and accepted push; an answer carrying an older one is stale.</summary>
+    private int _modelToken;
+    private ModelDelta _pendingPush;
+    /// <summary>The crash offer is made once a run, by the first window.</summary>
+    private static bool _crashChecked;
+    private string _clientCopyTarget;
+    /// <summary>How long after launch the cloud cache is pruned.</summary>
+    private const uint CloudPruneDelayMs = 10_000;
+
     // -- Feature detection ---------------------------------------------------
     /// <summary>
     /// Reads the loaded page's API surface. A build without one of these commands

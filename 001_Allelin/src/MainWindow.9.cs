@@ -11,7 +11,7 @@ namespace Allelin;
 internal sealed partial class MainWindow
 {
     private DocToolsProgressSheet? _docToolsProgress;
-    private bool _replacedByReduce, _editingHooked, _protractorShown, _triangleShown;
+    private bool _replacedByReduce, _editingHooked, _protractorShown, _triangleShown, _signing, _hasFillGap;
     private string? _reduceWriteError;
     private UiTimer? _fillNoteTimer;
     private Gtk.PopoverMenu? _tabMenu;

@@ -10,6 +10,7 @@ internal sealed partial class MainWindow
     private Button _sheetBack, _sheetForward;
     private bool _sheetEnding;
     private uint _sheetMissSource, _sheetShakeSource;
+    private const uint KeyEscape = (uint)Gdk.Constants.KEY_Escape;
 
     private void BuildSheetNav()
     {

@@ -10,6 +10,9 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _standardsInstalled;
+    private static DateTime _firmCheckedAt;
+
     /// Wires the standards engine to this window: the Pro check it relies on,
     /// the change event, and the firm check each time the window turns active.
     /// Runs once.

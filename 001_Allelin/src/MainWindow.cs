@@ -94,6 +94,26 @@ internal sealed partial class MainWindow
         }
     }
 
+    /// The Document menu's Detect Revisions… entry, behind the edition's gate.
+    private static Gio.Menu WithDetectRevisions(Gio.Menu document, bool pro)
+    {
+        AppendGated(document, pro, new[]
+        {
+            Section(new (string, string, string?)[] { ("Detect Revisions…", "detect-revisions", null) }),
+        });
+        return document;
+    }
+
+    /// Markups ▸ Flatten All, once confirmed: every markup becomes part of the drawing.
+    private async Task FlattenAllAsync()
+    {
+        if (!_loaded || !_hasFlatten) return;
+        if (await Dialogs.ConfirmAsync(Window, "Flatten all markups?",
+                "Markups become part of the drawing and lock. Markups ▸ Unflatten brings them back.", "Flatten")
+            && !_closed)
+            await Call("flatten()");
+    }
+
     /// The shortcuts window's name for a pane.
     private static string PaneName(FocusPane p)
     {

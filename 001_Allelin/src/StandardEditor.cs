@@ -64,7 +64,7 @@ internal static class StandardEditor
         {
             case StandardItem.ToolStyles:
             {
-                List<ToolInfo> tools = Tools.All.Where(t => OptionsModel.For(t.Name, autoEdge: true).Count > 0).ToList();
+                List<ToolInfo> tools = Tools.All.Where(t => OptionsModel.For(t.Name).Count > 0).ToList();
                 toolName = tool ?? tools.FirstOrDefault()?.Name ?? "cloud";
                 Gtk.DropDown picker = Drop(tools.Select(t => (StandardRules.ToolEntry(s, t.Name) != null ? "● " : "") + t.Title),
                     tools.FindIndex(t => t.Name == toolName));
@@ -136,7 +136,7 @@ internal static class StandardEditor
                 Gtk.CheckButton free = Gtk.CheckButton.NewWithLabel("Allow values not in the list");
                 // With no list yet, free values are allowed.
                 free.SetActive(list?.free ?? true);
-                g.Row("Values:", box, verticalCentre: true);
+                g.Row("Values:", box);
                 g.Value(free);
                 read = () =>
                 {
@@ -180,7 +180,7 @@ internal static class StandardEditor
                     colours = Theme.BuiltInHot.ToList();
                     Rebuild();
                 };
-                g.Row("Colours:", wells, verticalCentre: true);
+                g.Row("Colours:", wells);
                 g.Value(def);
                 // Names come from the list and hex values from the wells, paired by position.
                 read = () => new JsonObject { ["colours"] = new JsonArray(colours.Select((c, at) => (JsonNode)new JsonObject
@@ -360,7 +360,7 @@ internal static class StandardEditor
         g.Value(lockRow);
 
         // On cancel the working copy is discarded.
-        if (!await FormSheet.AskAsync(parent, StandardsText.EditTitle(kind), StandardsText.EditSubtitle(profile), g.Grid))
+        if (!await FormSheet.AskAsync(parent, StandardsText.EditTitle(kind), StandardsText.EditSubtitle(profile), g.Grid, "Save"))
         {
             return null;
         }

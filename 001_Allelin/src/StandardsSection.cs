@@ -118,8 +118,8 @@ internal sealed class StandardsSection {
 			var std = Std;
 			bool editing = _profile != null;
 			bool pro = Edition.IsPro;
-			_info.Label = StandardsText.SectionInfo(editing ? ProfileName : null, std)
-				+ (editing && Standards.SourceName == ProfileName && Standards.Installed != null ? " · in use here" : "");
+			_info.SetLabel(StandardsText.SectionInfo(editing ? ProfileName : null, std)
+				+ (editing && Standards.SourceName == ProfileName && Standards.Installed != null ? " · in use here" : ""));
 
 			foreach (var (group, items) in StandardItems.Groups) {
 				AddCaption(group.ToUpperInvariant());

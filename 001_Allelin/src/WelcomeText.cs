@@ -48,4 +48,9 @@ internal static class WelcomeText
 
     public static string NoPdfsTitle(string folder) =>
         string.Create(CultureInfo.CurrentCulture, $"“{System.IO.Path.GetFileName(folder.TrimEnd(System.IO.Path.DirectorySeparatorChar))}” has no PDFs");
+
+    /// <summary>Whether the welcome window comes up once a window closes: only when it was the last
+    /// one, the app isn't quitting, and the run isn't an automated one (a dump, a tour, a listing).</summary>
+    public static bool AfterLastClose(bool closingLastWindow, bool anotherWindowRemains, bool appIsEnding, bool automatedRun) =>
+        closingLastWindow && !anotherWindowRemains && !appIsEnding && !automatedRun;
 }
