@@ -1993,6 +1993,10 @@ internal static class AppSettings
     public static IReadOnlyDictionary<string, string> ShortcutOverrides =>
         _data.Shortcuts ?? new Dictionary<string, string>();
 
+    /// <summary>The key stored for a command in Keyboard Shortcuts ("" when it was taken away); null when
+    /// it keeps its own.</summary>
+    public static string? ShortcutOverride(string? id) => id != null && ShortcutOverrides.TryGetValue(id, out var key) ? key : null;
+
     public static string ShortcutsForeign => _data.ShortcutsForeign ?? "";
 
     /// <summary>Stores the shortcut overrides, and the foreign form when one is given.</summary>

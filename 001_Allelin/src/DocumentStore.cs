@@ -56,10 +56,16 @@ internal sealed class DocumentStore
         lock (_gate) return _entries.TryGetValue(id, out var e) ? e.Source : null;
     }
 
-    /// <summary>Once saved, reads come from the file the save wrote.</summary>
+    /// <summary>Once saved, the document is the file the save wrote (a Save As target included),
+    /// and reads come from it.</summary>
     public void ReleaseSource(string id)
     {
-        lock (_gate) if (_entries.TryGetValue(id, out var e)) e.Source = e.Target ?? e.Path;
+        lock (_gate)
+            if (_entries.TryGetValue(id, out var e))
+            {
+                e.Path = e.Source = e.Target ?? e.Path;
+                e.Target = null;
+            }
     }
 
     /// <summary>Saves go to another file (Save As, a copy of a signed file); null sends them

@@ -15,12 +15,23 @@ using GFile = Gio.File;
 using GLibList = GLib.List;
 using Object = GObject.Object;
 using Task = System.Threading.Tasks.Task;
+using TimeSpan = System.TimeSpan;
+using Variant = GLib.Variant;
 using Range = System.Range;
 
 namespace Allelin;
 
 sealed partial class MainWindow
 {
+	// The pop-out hint: its one widget, whether this window showed it, and the panel it sits on.
+	Box _popOutHint;
+	bool _popOutHintHere;
+	DetachedPanels.Section _popOutHintSection;
+	// What presenting changed, so ending it puts back only that.
+	bool _presentationPaletteWasOut, _presentationWentFullScreen, _endingPresentation;
+	SimpleAction _profileChooseAction;
+	bool _modifiedByBuilt;
+
 	/// <summary>
 	/// Put the hint on the right side: the side it asks the user to move the panel to - the inspector's
 	/// if that's the first panel, else the list's.
@@ -239,7 +250,7 @@ sealed partial class MainWindow
 		_presentationHidden.Clear();
 		ApplyOptionsRowShown();
 		_toolbarView?.SetRevealTopBars(true);
-		if (_presentationPaletteWasOut && !ToolPalette.IsOut) ToolPalette.Show(this, animate: false);
+		if (_presentationPaletteWasOut && !ToolPalette.IsOut) ToolPalette.Show(this, remember: false);
 		_presentationPaletteWasOut = false;
 		// Set around Unfullscreen so the fullscreen notify handler ignores the change this method
 		// causes. The finally clears it even if the call throws.
@@ -502,7 +513,7 @@ sealed partial class MainWindow
 		Action("profile-manage", () => ManageProfilesAsync());
 		_profileChooseAction = SimpleAction.NewStateful("profile-choose", VariantType.New("s"),
 			Variant.NewString(AppSettings.ActiveProfile));
-		_profileChooseAction.OnActivate += (_, args) =>
+		_profileChooseAction.OnActivate += (sender, args) =>
 		{
 			if (args.Parameter?.GetString(out _) is { } name) _ = ChooseProfileAsync(name);
 		};

@@ -22,6 +22,8 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    private bool _rulerShown;
+
     private void OnUiSettingsChanged()
     {
         if (_closed)
@@ -58,13 +60,13 @@ internal sealed partial class MainWindow
                 {
                     if (_slides.Remove(slide, out var running))
                     {
-                        running.Snap();
+                        running.cancel();
                     }
                 }
 
                 if (_slides.Remove(LayersSection, out var layersRunning))
                 {
-                    layersRunning.Snap();
+                    layersRunning.cancel();
                 }
                 _inspector.SetVisible(_inspectorOn);
                 _markupsPanel.SetVisible(_listOn);
@@ -631,6 +633,36 @@ internal sealed partial class MainWindow
         foreach (var url in urls)
         {
             DocumentScheme.Unregister(url);
+        }
+    }
+
+    /// <summary>Seals every file of the picked set in place as one set run; the verification page goes
+    /// in the set's folder.</summary>
+    private async Task SealSetFilesAsync(
+        SealPreset preset,
+        JsonObject resolved,
+        SealSheets sheets,
+        SigningIdentity identity,
+        SealSetChoices choices)
+    {
+        if (_setFolder is null || _setFiles.Count == 0)
+        {
+            return;
+        }
+        var files = _setFiles.Select(FileArg).ToList();
+        var verificationUrl = choices.Verification
+            ? DocumentScheme.Register(Path.Combine(_setFolder, SealText.VerificationCopyName(_setFolder)))
+            : null;
+        try
+        {
+            await SealRunAsync(preset, resolved, sheets, identity, files, verificationUrl, SealText.TheSet(files.Count), choices);
+        }
+        finally
+        {
+            if (verificationUrl is not null)
+            {
+                DocumentScheme.Unregister(verificationUrl);
+            }
         }
     }
 

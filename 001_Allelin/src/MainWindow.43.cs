@@ -11,6 +11,14 @@ using Task = System.Threading.Tasks.Task;
 /// <summary>The document window: its stencil and sync commands.</summary>
 internal sealed partial class MainWindow
 {
+    private bool _stencilHandAll;
+    /// <summary>The linked or cloud folder this document is in, and why it isn't connected yet.</summary>
+    private SyncFolders.Found? _syncFolder;
+    private SyncFolderWait? _syncFolderWait;
+    private SyncLink _syncLink;
+    private SyncStatus _syncStatus;
+    private bool _slipFromSync, _joinWhenReady;
+
     /// <summary>Saves the selection to My Stencils in the Tool
     /// Chest under a name the user gives.
     /// </summary>
@@ -695,6 +703,87 @@ internal sealed partial class MainWindow
         var chosen = (int)picker.GetSelected();
         return chosen >= 0 && chosen < projects.Count ? projects[chosen] : null;
     }
+    /// <summary>Links a job folder to a project on the joined server: the document's folder on disk
+    /// (or another one chosen), or for a cloud document a cloud folder above it. Everyone who has
+    /// joined and opens a PDF in it then syncs; the windows open in it connect now.
+    /// </summary>
+    private async Task LinkFolderAsync()
+    {
+        if (_path is not { } path)
+        {
+            return;
+        }
+        var server = AppSettings.SyncServerList.FirstOrDefault();
+        var token = server is null ? null : SyncTokens.Get(server);
+        if (server is null || token is null)
+        {
+            server = await JoinServerAsync();
+            token = server is null ? null : SyncTokens.Get(server);
+            if (server is null || token is null || _closed)
+            {
+                return;
+            }
+        }
+        SyncCloudFolder? cloud = null;
+        string? folder = null;
+        if (SyncCloudFolders.Origin(path) is { } origin)
+        {
+            var choices = SyncCloudFolders.Candidates(origin);
+            cloud = choices.Count > 0 ? await AskCloudFolderAsync(choices, _syncFolder?.Cloud)
+                : await PickGoogleLinkFolderAsync(origin);
+        }
+        else
+        {
+            folder = await Dialogs.SelectFolderAsync(Window, SyncFolderText.LinkButton, Path.GetDirectoryName(path));
+        }
+        if ((cloud is null && folder is null) || _closed)
+        {
+            return;
+        }
+        var projectsResult = await PageAsync(
+            "const r = await fetch(server + '/api/v1/projects', { headers: { Authorization: 'Bearer ' + token } }); if (!r.ok) throw new Error('projects failed: ' + r.status); return await r.json();",
+            SyncScripts.ProjectsArgs(server, token));
+        if (_closed)
+        {
+            return;
+        }
+        var projects = projectsResult.Ok ? SyncMessages.Projects(projectsResult.Value) : [];
+        if (projects.Count == 0)
+        {
+            await Dialogs.InfoAsync(Window, "Couldn't link the folder", projectsResult.Ok ? SyncText.NoProjects(server) : projectsResult.Error);
+            return;
+        }
+        var name = cloud?.Label ?? SyncFolderText.FolderName(folder!);
+        var project = await AskLinkProjectAsync(name, projects, folder is null ? null : SyncFolders.Read(folder), server);
+        if (project is null || _closed)
+        {
+            return;
+        }
+        var marker = ProjectMarker.For(server, project, AppSettings.Author);
+        try
+        {
+            if (cloud is null)
+            {
+                SyncFolders.Write(marker, folder!);
+            }
+            else if (SyncCloudFolders.Client(cloud.Provider, cloud.AccountId) is { } client)
+            {
+                await SyncCloudFolders.WriteAsync(client, cloud, marker, CancellationToken.None);
+            }
+            else
+            {
+                await Dialogs.InfoAsync(Window, "Couldn't link the folder", SyncCloudFolderText.SignedOut(CloudProviders.Name(cloud.Provider)));
+                return;
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or CloudException)
+        {
+            ReportFailure("sync", ex);
+            await Dialogs.InfoAsync(Window, "Couldn't link the folder", ex.Message);
+            return;
+        }
+        SyncFoldersJoined(server);
+    }
     /// <summary>Picks, in the browser, the Google Drive folder a
     /// cloud folder link tracks.
     /// </summary>
@@ -778,7 +867,7 @@ internal sealed partial class MainWindow
             }
             try
             {
-                await SyncCloudFolders.RemoveAsync(client, cloud);
+                await SyncCloudFolders.RemoveAsync(client, cloud, CancellationToken.None);
             }
             catch (CloudException ex)
             {

@@ -17,6 +17,15 @@ namespace Allelin;
 // a script patch on the selected markups, and the editor's sheet dialog stay native.
 internal sealed partial class MainWindow
 {
+	private List<ColumnDef> _columnRowDefs;
+	private bool _hasCheckFormula;
+	// Where a cloud document came from, and its upload after a save (one at a time, again once if asked meanwhile).
+	private CloudOrigin? _cloudOrigin;
+	private TaskCompletionSource<bool>? _cloudUpload;
+	private bool _cloudUploading, _cloudUploadAgain;
+	/// <summary>Quitting asked once about uploads still running, for every window.</summary>
+	private static bool _cloudQuitAnswered;
+
 	// Files above this size show a progress sheet while they download or upload.
 	private const long LargeCloudFile = 20_000_000;
 
@@ -51,11 +60,12 @@ internal sealed partial class MainWindow
 		Button fallback = null;
 		Button Clicked((string Response, string Label) item)
 		{
-			var button = FormButton.With(item.Label, () =>
+			var button = Button.NewWithLabel(item.Label);
+			button.OnClicked += (_, _) =>
 			{
 				reply.TrySetResult(item.Response);
 				dialog.Close();
-			});
+			};
 			// The suggested response is matched ordinally. If no button matches, the dialog has no
 			// default widget.
 			if (string.Equals(item.Response, suggested, StringComparison.Ordinal)) fallback = button;
@@ -186,7 +196,7 @@ internal sealed partial class MainWindow
 				formula.SetTooltipText(ColumnValues.FormulaTipFor(def));
 				return formula;
 			case "choice":
-				var combo = Combo(def.Name, "—");
+				var combo = Combo(def.Name, ["—"]);
 				OnInspector(combo, "selected", () =>
 				{
 					var items = combo.GetModel() as StringList;

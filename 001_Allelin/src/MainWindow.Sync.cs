@@ -15,6 +15,19 @@ namespace Allelin;
 
 internal sealed partial class MainWindow
 {
+    // The page's side of a change on disk (read the file again and merge) and of closing (leave the room).
+    private const string SyncFileChangedBody = "return await window.allelin.sync.fileChanged();";
+    private const string SyncClosingBody = "return await window.allelin.sync.closing();";
+    private SyncWriterState? _syncWriter;
+    private bool _syncUndoIssue, _syncSavingBehind;
+    private UiTimer _syncNoteTimer;
+    // The open file on disk: its path, its last stamp, the watcher and the timers that check it.
+    private string? _watchedPath;
+    private DiskStamp? _diskStamp;
+    private bool _fileWatchHooked, _fileChangeRunning, _fileChangeAgain;
+    private FileSystemWatcher? _fileWatcher;
+    private UiTimer? _fileCheckTimer, _fileSettleTimer;
+
     // ----- Joining a server
 
     // Connect this document: ask for a project and a path and upload the document when the
@@ -163,11 +176,11 @@ internal sealed partial class MainWindow
     {
         // A small sheet: the server's address and the invite code the server's admin sends,
         // with the name and email typed once.
-        var form = new FormGrid();
-        var server = form.LabeledEntry("Server", serverText, "https://sync.yourfirm.example:8787");
-        var code = form.LabeledEntry("Invite code", "", "J6GV-0WDS-ZJ3B");
-        var name = form.LabeledEntry("Your name", nameText);
-        var email = form.LabeledEntry("Email", placeholder: "you@yourfirm.example");
+        var form = new FormGrid(FormStyle.Sheet);
+        var server = LabeledEntry(form, "Server", serverText, "https://sync.yourfirm.example:8787");
+        var code = LabeledEntry(form, "Invite code", "", "J6GV-0WDS-ZJ3B");
+        var name = LabeledEntry(form, "Your name", nameText);
+        var email = LabeledEntry(form, "Email", placeholder: "you@yourfirm.example");
         var shown = FormSheet.AskAsync(Window, "Join a Sync Server",
             "Enter your office's sync server and the invite code you were given.\nSelf-hosted: the address your IT set up.\nHosted by Example Hosting: https://yourfirm.sync-hosting.example",
             form.Grid, "Join", "Cancel");
@@ -178,19 +191,30 @@ internal sealed partial class MainWindow
             : null;
     }
 
+    // A caption and its entry, one row of a sheet's form.
+    private static Gtk.Entry LabeledEntry(FormGrid form, string label, string text = "", string placeholder = "")
+    {
+        var entry = Gtk.Entry.New();
+        entry.SetText(text);
+        entry.SetPlaceholderText(placeholder);
+        entry.SetActivatesDefault(true);
+        form.Row(label + ":", entry, FormWidth.Wide, entry);
+        return entry;
+    }
+
     // A small sheet: picks the server project and the document's path inside it.
     // Confirmed: (project, path); canceled: null.
     private async Task<(SyncProject Project, string Path)?> AskProjectAsync(
         string fileName, IReadOnlyList<SyncProject> projects)
     {
-        var form = new FormGrid();
+        var form = new FormGrid(FormStyle.Sheet);
         var picker = Gtk.DropDown.NewFromStrings(
             projects.Select(p => p.Title).ToArray());
         var path = Gtk.Entry.New();
         path.SetText(fileName);
         path.SetActivatesDefault(true);
-        form.Row("Project:", picker, trailing: picker);
-        form.Row("Path:", path, trailing: path);
+        form.Row("Project:", picker, labelFor: picker);
+        form.Row("Path:", path, labelFor: path);
         if (!await FormSheet.AskAsync(Window, SyncText.ConnectTitle(fileName),
                 "Markups on this document will sync with everyone in the project. " +
                 "The path is where the sheet lives inside the project.",
@@ -214,7 +238,7 @@ internal sealed partial class MainWindow
         // The page reports back with this id; a JS error or the timeout fails the same id, so the
         // awaited answer always completes.
         var (id, answer) = _pageCalls.Begin();
-        try { await _web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args)); }
+        try { await _web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, "window.webkit.messageHandlers.allelin.postMessage")); }
         catch (GLib.GException e) { _pageCalls.Fail(id, e.Message); }
         // An answer arriving within the timeout wins; otherwise the call is failed here.
         if (await Task.WhenAny(answer, Task.Delay(timeout ?? PageCallTimeout)) != answer)

@@ -119,7 +119,7 @@ sealed class PresenceAvatars
             cr.SetSourceRgba(ir, ig, ib, person.TextAlpha);
             cr.SetFontSize(8);
             var ext = default(Cairo.TextExtents);
-            cr.TextExtents(person.Initials, ref ext);
+            cr.TextExtents(person.Initials, out ext);
             // Centres the ink of the initials on the circle using their bearings. The extra 0.5
             // nudges them down.
             cr.MoveTo(x - (ext.Width / 2 + ext.XBearing),
@@ -133,7 +133,7 @@ sealed class PresenceAvatars
             var text = Presence.ExtraText(extra);
             cr.SetFontSize(9.5);
             var tExt = default(Cairo.TextExtents);
-            cr.TextExtents(text, ref tExt);
+            cr.TextExtents(text, out tExt);
             const double pillH = diameter - 2;
             // The pill is the text advance plus 5 px of padding each side.
             var pillW = tExt.XAdvance + 10;

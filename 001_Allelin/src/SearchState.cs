@@ -133,12 +133,12 @@ internal sealed class SearchState
     public int? ReturnTarget(string text, SearchOptions options, SearchScope scope) =>
         Shown && !IsVisual && Done && text == Query && options == Options && scope == Scope ? Step(1) : null;
 
-    /// <summary>The list: a heading per file (a set search, or hits in other files), a heading per
+    /// <summary>The list: a heading per file (a set search, or hits outside the open file), a heading per
     /// sheet, and the hits beneath.</summary>
     public List<SearchRow> Rows(string? openKey)
     {
         var rows = new List<SearchRow>();
-        var headings = Scope == SearchScope.Set || _files.Count > 1;
+        var headings = Scope == SearchScope.Set || _files.Any(f => f.Length > 0 && (openKey is null || !SetPaths.Comparer.Equals(f, openKey)));
         var index = 0;
         foreach (var file in _files)
         {
