@@ -82,8 +82,8 @@ internal sealed class CloudTransport(HttpClient http, Func<bool, CancellationTok
         var scratch = destination + ".part";
         try
         {
-            await using (var target = new FileStream(scratch, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
-            await using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            using (var target = new FileStream(scratch, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
+            using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
             {
                 var buffer = new byte[81920];
                 long done = 0;
@@ -102,7 +102,7 @@ internal sealed class CloudTransport(HttpClient http, Func<bool, CancellationTok
         finally { try { File.Delete(scratch); } catch (IOException) { } }
     }
 
-    static bool Transient(HttpStatusCode s) => (int)s >= 500 || s is HttpStatusCode.TooManyRequests or HttpStatusCode.RequestTimeout;
+    static bool Transient(HttpStatusCode s) => (int)s >= 500 || (int)s == 429 || s == HttpStatusCode.RequestTimeout;
 
     static Task Backoff(int attempt, CancellationToken ct) => Task.Delay(TimeSpan.FromMilliseconds(500 * (1 << (attempt - 1))), ct);
 

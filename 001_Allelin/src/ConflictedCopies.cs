@@ -7,10 +7,9 @@ namespace Allelin;
 /// ("A-101 (conflicted copy 2024-05-01).pdf", "A-101 (Ana's conflicted copy).pdf",
 /// "A-101-LAPTOP.pdf"), which sync never merges.
 /// </summary>
-internal static partial class ConflictedCopies
+internal static class ConflictedCopies
 {
-    [GeneratedRegex(@"\(.*conflict.*\)|\bconflict(ed)? copy\b", RegexOptions.IgnoreCase)]
-    private static partial Regex Marker();
+    private static readonly Regex Marker = new(@"\(.*conflict.*\)|\bconflict(ed)? copy\b", RegexOptions.IgnoreCase);
 
     /// <summary>The conflicted copies of <paramref name="document"/> in its folder, sorted; a copy named for
     /// this computer (<paramref name="machine"/>) counts too.</summary>
@@ -27,7 +26,7 @@ internal static partial class ConflictedCopies
                 .Where(f =>
                 {
                     var rest = Path.GetFileNameWithoutExtension(f)[stem.Length..];
-                    return Marker().IsMatch(rest)
+                    return Marker.IsMatch(rest)
                         || (machine.Length > 0 && rest.TrimStart(' ', '-', '_').Equals(machine, StringComparison.OrdinalIgnoreCase));
                 })
                 .Order(StringComparer.Ordinal).ToList();

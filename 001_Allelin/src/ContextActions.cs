@@ -1,15 +1,5 @@
   using System.Collections.Generic;
   using System.IO;
-  using Adw;
-  using Gdk;
-  using GLib;
-  using Gtk;
-  using Cairo;
-  using Context = Cairo.Context;
-  using Pango;
-  using PangoCairo;
-  using Secret;
-  using Monitor = Gdk.Monitor;
 
   namespace Allelin;
 

@@ -468,9 +468,10 @@ internal static partial class DocumentScheme
 
             SchemeResponse.Send(request, 204, "No Content", Array.Empty<byte>(), "text/plain");
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or GLib.GException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or GLib.GException)
         {
-            var message = SafeWriter.Describe(e, target);
+            // A body that isn't a whole PDF is refused in words of its own (as the Windows program shows them).
+            var message = e is InvalidDataException ? e.Message : SafeWriter.Describe(e, target);
             LastErrors[id] = message;
             SchemeResponse.Send(request, 500, "Internal Server Error", System.Text.Encoding.UTF8.GetBytes(message),
                 "text/plain; charset=utf-8", ReasonHeader(UsageStats.Reason(e)), CodeHeader(UsageStats.Code(e) ?? ""));

@@ -16,6 +16,8 @@ internal sealed partial class MainWindow
         _hasDefaultDepth, _hasTotals, _hasModelDelta, _pushedDeltas, _wasLoading;
     /// <summary>Bumped by every model read and accepted push; an answer carrying an older one is stale.</summary>
     private int _modelToken;
+    /// <summary>The token of the last whole read, whose answer is parsed whole, never as a delta.</summary>
+    private int _wholeToken = -1;
     private ModelDelta _pendingPush;
     /// <summary>The crash offer is made once a run, by the first window.</summary>
     private static bool _crashChecked;
@@ -221,6 +223,7 @@ internal sealed partial class MainWindow
         if (!_loaded) return;
         // Every new request, like every accepted push, makes all earlier answers stale.
         int token = ++_modelToken;
+        if (whole) _wholeToken = token;
         string call = "window.allelin." + ModelPush.ReadCall(_model.Rev, whole, _hasModelDelta, _pushedDeltas);
         // The script's own value is 0. The model comes back through the allelin message handler
         // as a 'shellModel' message carrying this token.
@@ -238,9 +241,9 @@ internal sealed partial class MainWindow
         ModelDelta delta = null;
         try
         {
-            // With a known revision the answer is read as a delta against it. Without one it is
-            // parsed as the whole model.
-            if (_model.Rev.HasValue)
+            // With a known revision the answer is read as a delta against it. Without one, or
+            // for a whole read, it is parsed as the whole model.
+            if (_model.Rev.HasValue && token != _wholeToken)
             {
                 delta = _model.ApplyDelta(json);
                 if (delta is null)

@@ -302,6 +302,33 @@ internal sealed partial class MainWindow
 			if (!_closed) await OpenCloudFileAsync(accounts, cache, pick.Account, item);
 	}
 
+	/// <summary>Save to Cloud: the document, saved first when it has changes, goes up as a file in the
+	/// folder picked (replacing one of the same name there).</summary>
+	private async Task SaveToCloudAsync()
+	{
+		if (!CloudReady(out var accounts, out _) || _path is not { } path) return;
+		if (_dirty && !await SaveAsync()) return;
+		var pick = await CloudPickerDialog.RunAsync(Window, Window, CloudPickerMode.Save, Path.GetFileName(path));
+		if (pick is null || _closed) return;
+		var name = pick.Name.Trim().Length > 0 ? pick.Name.Trim() : Path.GetFileName(path);
+		var provider = pick.Account.ProviderName;
+		ShowCloudNote(CloudWords.Uploading(provider, 0, null));
+		try
+		{
+			await CloudFlows.ClientFor(accounts, pick.Account).UploadAsync(path, pick.Folder, name,
+				pick.Listing.FirstOrDefault(item => item.Name == name), null, CancellationToken.None);
+			ShowCloudNote("");
+			Telemetry.Count("cloud", "saved_" + pick.Account.ProviderId, 1, true);
+		}
+		catch (Exception error)
+		{
+			var failure = CloudException.From(error);
+			ShowCloudNote("");
+			if (failure.Kind != CloudErrorKind.Cancelled)
+				await Dialogs.InfoAsync(Window, CloudWords.UploadFailed(provider), failure.Message);
+		}
+	}
+
 	// One cloud file downloaded and opened here (when this window is empty) or in a new one;
 	// a file already open just brings its window forward.
 	private async Task OpenCloudFileAsync(CloudAccounts accounts, CloudCache cache, CloudAccount account, CloudItem item)

@@ -304,9 +304,9 @@ internal sealed partial class MainWindow
         try
         {
             var source = ThumbnailTextures.Decode(bytes);
-            var (width, height) = SignaturePixels.FitInto(source.GetWidth(), source.GetHeight(), 28, 28);
+            var (_, _, width, height) = FilmstripLayout.FitPixels(28, 28, source.GetWidth(), source.GetHeight(), upscale: true);
             // ScaleSimple can return null. The unscaled source is used then, and width and height
-            // still come from FitInto.
+            // still come from FitPixels.
             var scaled = source.ScaleSimple(width, height, InterpType.Hyper) ?? source;
             var canvas = Pixbuf.New(Colorspace.Rgb, true, 8, 32, 32) ?? throw new InvalidOperationException("no pixbuf");
             // uint.MaxValue fills every RGBA byte with 0xFF, so the canvas is opaque white.

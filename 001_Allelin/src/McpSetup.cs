@@ -2,9 +2,6 @@ using System.Text.Json.Nodes;
 
 namespace Allelin;
 
-/// <summary>One assistant's setup: its name, where the lines go, and the lines.</summary>
-internal sealed record McpSnippet(string Title, string Hint, string Text);
-
 /// <summary>
 /// The lines that connect an assistant to Allelin PDF: each starts this executable with
 /// <c>--mcp</c> (<see cref="McpBridge"/>), which speaks MCP on its standard streams.
@@ -12,6 +9,9 @@ internal sealed record McpSnippet(string Title, string Hint, string Text);
 internal static class McpSetup
 {
     public const string ServerName = "allelin";
+
+    /// <summary>One assistant's setup: its name, where the lines go, and the lines.</summary>
+    internal sealed record McpSnippet(string Title, string Hint, string Text);
 
     /// <param name="tryIt">Adds first a command that sends one request and prints the answer.</param>
     public static IReadOnlyList<McpSnippet> Snippets(string executable, bool tryIt)

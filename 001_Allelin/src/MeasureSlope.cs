@@ -16,8 +16,8 @@ internal static partial class MeasureSlope
     /// <summary>A segment as the table shows it: its plan length, its slope text ("" flat) and its 3D length.</summary>
     public sealed record Segment(string Plan, string Slope, string Length3D);
 
-    [GeneratedRegex(@"^(\d+(\.\d+)?\s*:\s*\d+(\.\d+)?|-?\d+(\.\d+)?\s*%|-?\d+(\.\d+)?\s*°|-?\d+(\.\d+)?\s*(mm|cm|m|ft|in|')?(\s*-?\s*\d+(\.\d+)?(\s+\d+/\d+)?\s*(""|in))?|-?\d+(\.\d+)?\s*(""|in))$", RegexOptions.IgnoreCase)]
-    private static partial Regex SlopeOrRise();
+    private static Regex SlopeOrRise() => SlopeOrRisePattern;
+    static readonly Regex SlopeOrRisePattern = new(@"^(\d+(\.\d+)?\s*:\s*\d+(\.\d+)?|-?\d+(\.\d+)?\s*%|-?\d+(\.\d+)?\s*°|-?\d+(\.\d+)?\s*(mm|cm|m|ft|in|')?(\s*-?\s*\d+(\.\d+)?(\s+\d+/\d+)?\s*(""|in))?|-?\d+(\.\d+)?\s*(""|in))$", RegexOptions.IgnoreCase);
 
     /// <summary>Whether the text is a slope, a rise, or blank (flat).</summary>
     public static bool Valid(string? text)

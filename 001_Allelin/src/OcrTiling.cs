@@ -7,8 +7,9 @@ internal static class OcrTiling
     public static List<OcrTile> Tiles((double X, double Y, double Width, double Height) area, int max, int overlap)
     {
         var tiles = new List<OcrTile>();
-        int x0 = (int)Math.Floor(area.X), y0 = (int)Math.Floor(area.Y);
-        int x1 = (int)Math.Ceiling(area.X + area.Width), y1 = (int)Math.Ceiling(area.Y + area.Height);
+        // Whole pixels, nearest: 792 points at 300 dpi is 3300 pixels, not 3300.0000000000005 rounded up.
+        int x0 = (int)Math.Round(area.X), y0 = (int)Math.Round(area.Y);
+        int x1 = (int)Math.Round(area.X + area.Width), y1 = (int)Math.Round(area.Y + area.Height);
         if (x1 <= x0 || y1 <= y0) return tiles;
         foreach (var (y, h) in Spans(y0, y1, max, overlap))
             foreach (var (x, w) in Spans(x0, x1, max, overlap))

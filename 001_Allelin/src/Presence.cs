@@ -35,7 +35,7 @@ internal static class Presence
             int? page = c.TryGetProperty("page", out var p) && p.TryGetInt32(out var n) && n >= 0 ? n : null;
             var person = new Collaborator(client, Str("name") is { Length: > 0 } name ? name : "Someone", colour, idle, page);
             if (c.TryGetProperty("selection", out var s) && s.ValueKind == JsonValueKind.Array)
-                Selections.AddOrUpdate(person, s.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList());
+                Selections.Add(person, s.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList());
             people.Add(person);
         }
         return people;

@@ -1,6 +1,3 @@
-using Adw;
-using Gtk;
-
 namespace Allelin;
 
 /// <summary>A set of files printed together.</summary>

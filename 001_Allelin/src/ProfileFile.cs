@@ -61,7 +61,7 @@ internal static class ProfileFile
 
     /// <summary>Every group, whether the profile carries it, and a short count of what it holds.</summary>
     public static IReadOnlyList<Content> Contents(JsonObject profile) =>
-        Enum.GetValues<ProfileGroup>().Select(group =>
+        ((ProfileGroup[])Enum.GetValues(typeof(ProfileGroup))).Select(group =>
         {
             var node = profile[Key(group)];
             var count = node switch { JsonArray a => a.Count, JsonObject o => o.Count, null => 0, _ => 1 };

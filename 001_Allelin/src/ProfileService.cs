@@ -107,7 +107,7 @@ internal sealed class ProfileService(ProfileLibrary library)
         }
         if (Take(ProfileGroup.Shortcuts) && profile["shortcuts"] is JsonObject keys)
         {
-            var overrides = options.MergeShortcuts ? AppSettings.ShortcutOverrides.ToDictionary() : new Dictionary<string, string>();
+            var overrides = options.MergeShortcuts ? AppSettings.ShortcutOverrides.ToDictionary(p => p.Key, p => p.Value) : new Dictionary<string, string>();
             foreach (var (command, key) in keys)
                 if (key is JsonValue v && v.TryGetValue(out string? k)) overrides[command] = k;
             AppSettings.SetShortcuts(overrides);
@@ -138,7 +138,7 @@ internal sealed class ProfileService(ProfileLibrary library)
             try { Library.Save(PreviousSettings, Capture(PreviousSettings, AppSettings.ProfileFirm, true, [], true)); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
-        Import(profile, new ProfileOptions(Enum.GetValues<ProfileGroup>().ToHashSet(), ToolMode.Replace, false, false, false));
+        Import(profile, new ProfileOptions(((ProfileGroup[])Enum.GetValues(typeof(ProfileGroup))).ToHashSet(), ToolMode.Replace, false, false, false));
         AppSettings.ProfileFirm = ProfileFile.Firm(profile);
         AppSettings.ActiveProfile = name;
     }
@@ -188,7 +188,7 @@ internal sealed class ProfileService(ProfileLibrary library)
         var revision = ProfileFile.Revision(profile);
         if (mode != "force" && revision <= AppSettings.FirmProfileApplied)
             return new FirmResult(FirmOutcome.UpToDate, ProfileFile.Name(profile));
-        Import(profile, new ProfileOptions(Enum.GetValues<ProfileGroup>().ToHashSet(), ToolMode.UpdateSets, true, true, true));
+        Import(profile, new ProfileOptions(((ProfileGroup[])Enum.GetValues(typeof(ProfileGroup))).ToHashSet(), ToolMode.UpdateSets, true, true, true));
         AppSettings.FirmProfileApplied = revision;
         if (ProfileFile.Firm(profile) is { Length: > 0 } firm) AppSettings.ProfileFirm = firm;
         return new FirmResult(FirmOutcome.Applied, ProfileFile.Name(profile));

@@ -44,8 +44,8 @@ internal static partial class ResubmittalReport
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
     }
 
-    [GeneratedRegex(@"/Contents\s*(?:\(((?:\\.|[^\\)])*)\)|<([0-9A-Fa-f\s]*)>)")]
-    private static partial Regex Contents();
+    private static Regex Contents() => ContentsPattern;
+    static readonly Regex ContentsPattern = new(@"/Contents\s*(?:\(((?:\\.|[^\\)])*)\)|<([0-9A-Fa-f\s]*)>)");
 
     public static string ResultBody(ResubmittalResult r, string previous, string report, string? xlsx)
     {

@@ -51,8 +51,8 @@ internal static partial class SheetSets
         return string.Join(' ', name.Split([' ', '_', '-', '.'], StringSplitOptions.RemoveEmptyEntries));
     }
 
-    [GeneratedRegex(@"(\s*\([^)]*\)|[\s_\-.]+(rev(ision)?|r)[\s_\-.]*[0-9a-z]{1,4})+$")]
-    private static partial Regex Suffix();
+    private static Regex Suffix() => SuffixPattern;
+    static readonly Regex SuffixPattern = new(@"(\s*\([^)]*\)|[\s_\-.]+(rev(ision)?|r)[\s_\-.]*[0-9a-z]{1,4})+$");
 
     /// <summary>Each file of the set with the newer file of the same name, each newer file used once; a
     /// newer file that is the set's file itself is no newer issue.</summary>

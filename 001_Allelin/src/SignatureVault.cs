@@ -7,7 +7,7 @@ namespace Allelin;
 
 /// <summary>
 /// Signature pictures in the Tool Chest are kept sealed in the settings file: each entry that
-/// carries a signature is stored as <c>sealed:v1:</c> and the AES-GCM sealing of its JSON, with the
+/// carries a signature is stored as <c>sealed:v1:</c> and its JSON encrypted (AES) and authenticated (HMAC-SHA256), with the
 /// key the platform's <see cref="Provider"/> keeps (the keyring on Linux). Other entries stay plain.
 /// </summary>
 internal static class SignatureVault
@@ -56,16 +56,29 @@ internal static class SignatureVault
     public static List<string> SealAll(IEnumerable<string> entries) =>
         entries.Select(e => !e.StartsWith(Prefix, StringComparison.Ordinal) && IsSignature(e) && Seal(e) is { } s ? s : e).ToList();
 
+    // The key gives two: one encrypts (AES-CBC), the other authenticates what was encrypted (HMAC-SHA256).
+    static (byte[] Encrypt, byte[] Mac) Keys(byte[] key)
+    {
+        using var derive = new HMACSHA256(key);
+        return (derive.ComputeHash(Encoding.ASCII.GetBytes("encrypt")), derive.ComputeHash(Encoding.ASCII.GetBytes("mac")));
+    }
+
     static string? Seal(string entry)
     {
         if (Key() is not { } key) return null;
-        var plain = Encoding.UTF8.GetBytes(entry);
-        var nonce = RandomNumberGenerator.GetBytes(AesGcm.NonceByteSizes.MaxSize);
-        var tag = new byte[AesGcm.TagByteSizes.MaxSize];
-        var cipher = new byte[plain.Length];
-        using var aes = new AesGcm(key, tag.Length);
-        aes.Encrypt(nonce, plain, cipher, tag);
-        return Prefix + Convert.ToBase64String([.. nonce, .. tag, .. cipher]);
+        var (encrypt, mac) = Keys(key);
+        using var aes = Aes.Create();
+        aes.Key = encrypt;
+        aes.GenerateIV();
+        byte[] cipher;
+        using (var encryptor = aes.CreateEncryptor())
+        {
+            var plain = Encoding.UTF8.GetBytes(entry);
+            cipher = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+        }
+        byte[] body = [.. aes.IV, .. cipher];
+        using var hmac = new HMACSHA256(mac);
+        return Prefix + Convert.ToBase64String([.. hmac.ComputeHash(body), .. body]);
     }
 
     static string? Open(string sealedEntry)
@@ -73,15 +86,29 @@ internal static class SignatureVault
         if (Key() is not { } key) return null;
         try
         {
-            var all = Convert.FromBase64String(sealedEntry[Prefix.Length..]);
-            int n = AesGcm.NonceByteSizes.MaxSize, t = AesGcm.TagByteSizes.MaxSize;
-            if (all.Length < n + t) return null;
-            var plain = new byte[all.Length - n - t];
-            using var aes = new AesGcm(key, t);
-            aes.Decrypt(all.AsSpan(0, n), all.AsSpan(n + t), all.AsSpan(n, t), plain);
-            return Encoding.UTF8.GetString(plain);
+            var all = Convert.FromBase64String(sealedEntry.Substring(Prefix.Length));
+            if (all.Length < 32 + 16 + 16) return null;
+            var (encrypt, mac) = Keys(key);
+            var body = all.Skip(32).ToArray();
+            using (var hmac = new HMACSHA256(mac))
+            {
+                if (!Same(hmac.ComputeHash(body), all.Take(32).ToArray())) return null;
+            }
+            using var aes = Aes.Create();
+            aes.Key = encrypt;
+            aes.IV = body.Take(16).ToArray();
+            using var decryptor = aes.CreateDecryptor();
+            return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(body, 16, body.Length - 16));
         }
         catch (Exception e) when (e is FormatException or CryptographicException or ArgumentException) { return null; }
+    }
+
+    // Compares in the same time whatever bytes differ.
+    static bool Same(byte[] a, byte[] b)
+    {
+        var differ = a.Length ^ b.Length;
+        for (var i = 0; i < Math.Min(a.Length, b.Length); i++) differ |= a[i] ^ b[i];
+        return differ == 0;
     }
 
     /// <summary>The question asked before entries leave this computer with their signature pictures, or null when none has one.</summary>

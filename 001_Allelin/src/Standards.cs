@@ -100,7 +100,7 @@ internal static class Standards
             chest.AddRange(stamps.Where(s => names.Add(ProfileFile.Str(s, "name"))));
             target.ToolChest = chest;
         }
-        return Enum.GetValues<StandardItem>().Where(i => StandardRules.IsLocked(std, i)).Select(StandardItems.Title).ToList();
+        return ((StandardItem[])Enum.GetValues(typeof(StandardItem))).Where(i => StandardRules.IsLocked(std, i)).Select(StandardItems.Title).ToList();
     }
 
     /// <summary>Writes a standard into a profile file (null takes it out); the installed copy follows
@@ -192,11 +192,11 @@ internal static class Standards
 
     public static ScalePreset? PresetFor(JsonObject scale) => Measure.FindPreset(Scale.FromJson(scale)?.Name);
 
-    public static IReadOnlyList<JsonObject> HeaderPresets => Entries(StandardItem.Headers, "presets");
+    public static List<JsonObject> HeaderPresets => Entries(StandardItem.Headers, "presets");
 
-    public static IReadOnlyList<JsonObject> LegendTemplates => Entries(StandardItem.Legends, "templates");
+    public static List<JsonObject> LegendTemplates => Entries(StandardItem.Legends, "templates");
 
-    static IReadOnlyList<JsonObject> Entries(StandardItem item, string key) =>
+    static List<JsonObject> Entries(StandardItem item, string key) =>
         (StandardRules.Item(Current, item)?[key] as JsonArray)?.OfType<JsonObject>().ToList() ?? [];
 
     /// <summary>The welcome window's line, or null with no standards in force.</summary>

@@ -19,7 +19,7 @@ internal static class StandardsPresets
     public static DropDown Make(List<System.Text.Json.Nodes.JsonObject> presets,
                                 bool locked,
                                 System.Action<System.Text.Json.Nodes.JsonObject> choose,
-                                bool legends, IEnumerable<Widget> lockOthers)
+                                bool legends, params IEnumerable<Widget> lockOthers)
     {
         // No picker and no call to choose; the caller must cope with a null control.
         if (presets.Count == 0)

@@ -32,7 +32,7 @@ internal static class StandardsText
     public static string SettingsValue(JsonObject? current, string source)
     {
         if (current == null) return "None";
-        var items = Enum.GetValues<StandardItem>().Where(i => i == StandardItem.ToolStyles
+        var items = ((StandardItem[])Enum.GetValues(typeof(StandardItem))).Where(i => i == StandardItem.ToolStyles
             ? StandardRules.StyledTools(current).Count > 0 : StandardRules.Item(current, i) != null).ToList();
         var locked = items.Count(i => StandardRules.IsLocked(current, i));
         return $"From “{source}”: {items.Count} items, {locked} locked";

@@ -29,7 +29,7 @@ internal static class SyncCloudFolders
     folder.Id is not "shared" and not "sharedWithMe" &&
     !(p == CloudProvider.OneDrive && folder.Id == CloudIds.Join("me", "root")) &&
     !(p == CloudProvider.GoogleDrive && folder.Id == "root") &&
-    (folder.CanUpload || folder.Kind is CloudRootKind.Personal or CloudRootKind.Library or CloudRootKind.Company);
+    (folder.CanUpload || folder.Kind is CloudRootKind.Drive or CloudRootKind.Company);
 
   /// <summary>
   /// A sheet's folder-relative path, its folders' names then its name joined with "/",

@@ -8,7 +8,7 @@ namespace Allelin;
 /// the page can draw over it (window.allelin.markupTextSelection), and the menu a right-click on it
 /// shows.
 /// </summary>
-internal static partial class TextSelection
+internal static class TextSelection
 {
     /// <summary>The markups drawn over selected text: the page's type and the menu's label (each ends in " Text").</summary>
     public static readonly IReadOnlyList<(string Type, string Label)> MarkupTypes =
@@ -18,7 +18,7 @@ internal static partial class TextSelection
     public const int LabelLength = 24;
 
     /// <summary>The search the selection starts: its words on one line, spaces collapsed.</summary>
-    public static string SearchQuery(string? text) => Spaces().Replace(text ?? "", " ").Trim();
+    public static string SearchQuery(string? text) => Spaces.Replace(text ?? "", " ").Trim();
 
     /// <summary>"Search for “ground floor”", cut short with "…"; the mnemonic character in the text is
     /// doubled, so it shows as itself.</summary>
@@ -73,6 +73,5 @@ internal static partial class TextSelection
         _ => "",
     };
 
-    [GeneratedRegex(@"\s+")]
-    private static partial Regex Spaces();
+    private static readonly Regex Spaces = new(@"\s+", RegexOptions.CultureInvariant);
 }

@@ -39,7 +39,7 @@ internal sealed class TourGuide
     private static readonly Dictionary<string, (string, string, string)> Empties = new(StringComparer.Ordinal)
     {
         ["bookmarks"] = ("No bookmarks yet", "A bookmark goes back to a sheet and view in one click.", "Add Bookmark"),
-        ["layers"] = ("No markup layers yet", "New Layer adds one; what you draw next goes on it", "New Layer"),
+        ["layers"] = ("No markup layers yet", "New Layer adds one; what you draw next goes on it.", "New Layer"),
     };
 
     /// <summary>The steps the edition can show, in order.</summary>

@@ -3,6 +3,7 @@
 // members over the same types, so the shared files build unchanged for the Windows program.
 using System.Formats.Asn1;
 using System.Security.Cryptography;
+using System.Text;
 
 namespace System.Security.Cryptography
 {
@@ -21,8 +22,55 @@ namespace System.Collections.Generic
         public static implicit operator IReadOnlySet<T>(HashSet<T> set) => new(set);
         public int Count => _set.Count;
         public bool Contains(T item) => _set.Contains(item);
+        public bool SetEquals(IEnumerable<T> other) => _set.SetEquals(other);
         public IEnumerator<T> GetEnumerator() => _set.GetEnumerator();
         Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => _set.GetEnumerator();
+    }
+}
+
+namespace System.Collections.Generic
+{
+    /// <summary>.NET 5's comparer by reference (.NET Framework holds only an internal one).</summary>
+    public sealed class ReferenceEqualityComparer : IEqualityComparer<object?>
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object? o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
+    }
+}
+
+namespace System
+{
+    /// <summary>.NET 6's date without a time: the members the shared files call.</summary>
+    public readonly struct DateOnly : IComparable<DateOnly>, IEquatable<DateOnly>
+    {
+        readonly DateTime _day;
+        public DateOnly(int year, int month, int day) => _day = new DateTime(year, month, day);
+        DateOnly(DateTime day) => _day = day.Date;
+        public int Year => _day.Year;
+        public int Month => _day.Month;
+        public int Day => _day.Day;
+        public static DateOnly FromDateTime(DateTime time) => new(time);
+        public DateTime ToDateTime(TimeSpan time) => _day + time;
+        public DateOnly AddDays(int days) => new(_day.AddDays(days));
+        public static bool TryParseExact(string text, string format, IFormatProvider provider, Globalization.DateTimeStyles style, out DateOnly date)
+        {
+            bool ok = DateTime.TryParseExact(text, format, provider, style, out var time);
+            date = new(time);
+            return ok;
+        }
+        public string ToString(string format, IFormatProvider provider) => _day.ToString(format, provider);
+        public override string ToString() => _day.ToString("d");
+        public int CompareTo(DateOnly other) => _day.CompareTo(other._day);
+        public bool Equals(DateOnly other) => _day == other._day;
+        public override bool Equals(object? o) => o is DateOnly d && Equals(d);
+        public override int GetHashCode() => _day.GetHashCode();
+        public static bool operator ==(DateOnly a, DateOnly b) => a._day == b._day;
+        public static bool operator !=(DateOnly a, DateOnly b) => a._day != b._day;
+        public static bool operator <(DateOnly a, DateOnly b) => a._day < b._day;
+        public static bool operator >(DateOnly a, DateOnly b) => a._day > b._day;
+        public static bool operator <=(DateOnly a, DateOnly b) => a._day <= b._day;
+        public static bool operator >=(DateOnly a, DateOnly b) => a._day >= b._day;
     }
 }
 
@@ -68,6 +116,7 @@ namespace Allelin
         extension(char)
         {
             public static bool IsAsciiDigit(char c) => c is >= '0' and <= '9';
+            public static bool IsAsciiLetter(char c) => c is >= 'a' and <= 'z' or >= 'A' and <= 'Z';
             public static bool IsAsciiLetterOrDigit(char c) => c is >= '0' and <= '9' or >= 'a' and <= 'z' or >= 'A' and <= 'Z';
         }
 
@@ -180,6 +229,28 @@ namespace Allelin
                 Task.Run(() => File.WriteAllBytes(path, bytes), cancel);
         }
 
+        public static IOrderedEnumerable<T> OrderDescending<T>(this IEnumerable<T> items) => items.OrderByDescending(x => x);
+        public static IEnumerable<T> TakeLast<T>(this IEnumerable<T> items, int count)
+        {
+            var all = items.ToList();
+            return all.Skip(Math.Max(0, all.Count - count));
+        }
+
+        extension(Encoding)
+        {
+            public static Encoding Latin1 => Encoding.GetEncoding(28591);
+        }
+
+        extension(Enum)
+        {
+            public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
+        }
+
+        extension(HttpMethod)
+        {
+            public static HttpMethod Patch => new("PATCH");
+        }
+
         public static IOrderedEnumerable<T> Order<T>(this IEnumerable<T> items) => items.OrderBy(x => x);
         public static IOrderedEnumerable<T> Order<T>(this IEnumerable<T> items, IComparer<T> comparer) => items.OrderBy(x => x, comparer);
 
@@ -271,6 +342,8 @@ namespace Allelin
         extension(OperatingSystem)
         {
             public static bool IsWindows() => Environment.OSVersion.Platform == PlatformID.Win32NT;
+            public static bool IsLinux() => Environment.OSVersion.Platform == PlatformID.Unix && !Directory.Exists("/System/Library");
+            public static bool IsMacOS() => Environment.OSVersion.Platform == PlatformID.Unix && Directory.Exists("/System/Library");
         }
 
         extension(Random)
@@ -299,6 +372,13 @@ namespace Allelin
 
         extension(Convert)
         {
+            public static byte[] FromHexString(string hex)
+            {
+                if (hex.Length % 2 != 0) throw new FormatException("The hex text has an odd length.");
+                var bytes = new byte[hex.Length / 2];
+                for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(hex.Substring(2 * i, 2), 16);
+                return bytes;
+            }
             public static string ToHexString(byte[] bytes) => BitConverter.ToString(bytes).Replace("-", "");
             public static string ToHexString(byte[] bytes, int offset, int length) =>
                 BitConverter.ToString(bytes, offset, length).Replace("-", "");

@@ -35,6 +35,20 @@ public class DocumentTests
         Assert.Equal(new Dictionary<int, int> { [0] = 1, [1] = 2 }, model.CountsByPage());
     }
 
+    [Fact]
+    public void Custom_columns_ride_with_the_model_and_sequences_count_as_changed_only_when_they_are()
+    {
+        var model = DocumentModel.Parse("""{"rev":1,"columns":[{"key":"c1","name":"Cost","type":"number","unit":"$"}]}""");
+        Assert.Equal(["Cost"], model.Columns.Select(c => c.Name));
+        model.ApplyDelta("""{"rev":2,"base":1,"columns":[]}""");
+        Assert.Empty(model.Columns);
+
+        const string list = """[{"key":"d","name":"Doors","prefix":"D-","start":1,"next":4}]""";
+        Assert.True(model.SetSequences(list));
+        Assert.False(model.SetSequences(list));   // the same answer doesn't rebuild the inspector
+        Assert.Equal(4, model.Sequences["d"].Next);
+    }
+
     [Theory]
     [InlineData("""{"rev":6,"base":3,"changed":[]}""")]   // against another revision
     [InlineData("""{"whole":true}""")]                     // the page can't say what moved

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Allelin.Tests.Docs;
@@ -72,5 +73,27 @@ public class PrintTests
         Assert.Equal((595.28, 841.89), (info.DefaultWidth, info.DefaultHeight));
         Assert.True(info.CanDuplex);
         Assert.Equal("na_arch-d_24x36in", PrintPaper.OfferedName(PrintPaper.Find("archD"), info));
+    }
+
+    [Fact]
+    public async Task The_print_copy_the_page_puts_is_taken_by_the_waiting_compose_and_moved_aside()
+    {
+        var landed = Path.Combine(Path.GetTempPath(), $"allelin-print-test-{Guid.NewGuid():N}.pdf");
+        PrintComposer composer = null!;
+        composer = new PrintComposer(_ =>
+        {
+            File.WriteAllText(landed, "%PDF-");
+            Assert.True(composer.OnCopy(landed));   // the scheme's ?print PUT, written while the compose waits
+            return Task.FromResult(new PageCallResult(true, default, ""));
+        });
+
+        var composed = await composer.ComposeAsync(new JsonObject());
+
+        Assert.True(composed.Ok);
+        Assert.True(File.Exists(composed.Path) && !File.Exists(landed));   // the next print can't overwrite it
+        PrintComposer.TryDelete(composed.Path);
+        Assert.False(composer.OnCopy(landed));   // no compose waiting: the window opens the copy instead
+        var failed = await new PrintComposer(_ => Task.FromResult(new PageCallResult(false, default, "no pages"))).ComposeAsync(new JsonObject());
+        Assert.Equal((false, "no pages"), (failed.Ok, failed.Error));
     }
 }

@@ -25,9 +25,37 @@ public class McpHostTests
 
     sealed class Shell : IMcpShell
     {
-        public IReadOnlyList<IMcpWindow> Windows => [];
+        public List<IMcpWindow> Open { get; } = [];
+        public (bool Allow, bool Draft) Answer { get; init; }
+        public McpApprovalRequest? Asked { get; private set; }
+        public IReadOnlyList<IMcpWindow> Windows => Open;
         public IMcpHiddenPage CreateHiddenPage() => throw new InvalidOperationException();
-        public IMcpApproval ShowApproval(McpApprovalRequest request, Action<bool, bool> answer) => throw new InvalidOperationException();
+        public IMcpApproval ShowApproval(McpApprovalRequest request, Action<bool, bool> answer)
+        {
+            Asked = request;
+            answer(Answer.Allow, Answer.Draft);
+            return null!;
+        }
+    }
+
+    sealed class Window(string path) : IMcpWindow
+    {
+        public List<(string Body, JsonObject Args)> Calls { get; } = [];
+        public string FilePath => path;
+        public string SetFolder => "";
+        public int Sheets => 3;
+        public int Markups => 0;
+        public bool IsReady => true;
+        public Task<bool> WhenReadyAsync() => Task.FromResult(true);
+        public string RegisterFile(string file) => "allelin-doc://1";
+        public string RegisterExport(string file) => "";
+        public void UnregisterExport(string url) { }
+        public void SetWritable(bool on) { }
+        public Task<PageCallResult> CallAsync(string body, JsonObject args, TimeSpan timeout)
+        {
+            Calls.Add((body, args));
+            return Task.FromResult(new PageCallResult(true, JsonDocument.Parse("true").RootElement, ""));
+        }
     }
 
     [Fact]
@@ -101,5 +129,31 @@ public class McpHostTests
         Assert.Equal(McpReadKind.TooLong, (await reader.ReadAsync(default)).Kind);
         Assert.Equal((McpReadKind.Line, "{\"id\":1}"), await reader.ReadAsync(default));
         Assert.Equal(McpReadKind.Eof, (await reader.ReadAsync(default)).Kind);
+    }
+
+    [Theory]
+    [InlineData(true, false, false, "Added 1 markups.")]
+    [InlineData(true, true, false, "Added 1 markups as drafts.")]
+    [InlineData(false, false, true, "didn't allow")]
+    public async Task Proposed_markups_reach_the_page_only_once_the_person_allows_them(bool allow, bool draft, bool refused, string says)
+    {
+        var window = new Window("/plans/A-101.pdf");
+        var shell = new Shell { Answer = (allow, draft) };
+        shell.Open.Add(window);
+        using var host = new McpHost(new Settings { Mode = "write" }, shell, new McpPaths(Path.Combine(Path.GetTempPath(), "mcp-" + Guid.NewGuid().ToString("N")[..8])), null);
+        var session = new McpHost.Session(Stream.Null, "1") { Client = "Claude" };
+        var call = JsonNode.Parse("""
+            {"jsonrpc":"2.0","id":4,"method":"tools/call","params":{"name":"add_markups","arguments":{
+              "document":"/plans/A-101.pdf","markups":[{"sheet":2,"type":"text","text":"Check the beam"}]}}}
+            """)!.AsObject();
+
+        var result = (await host.HandleAsync(session, call))!["result"]!;
+
+        Assert.Equal(refused, result["isError"]!.GetValue<bool>());
+        Assert.Contains(says, result["content"]![0]!["text"]!.GetValue<string>());
+        Assert.Equal(("Claude", "A-101.pdf", "Sheet 2", "text: Check the beam"),
+            (shell.Asked!.Client, shell.Asked.Document, shell.Asked.Changes[0].Sheet, shell.Asked.Changes[0].Text));
+        Assert.Equal(refused ? 0 : 1, window.Calls.Count);
+        if (!refused) Assert.Equal(draft, window.Calls[0].Args["draft"]!.GetValue<bool>());
     }
 }

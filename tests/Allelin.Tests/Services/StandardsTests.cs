@@ -65,4 +65,33 @@ public class StandardsTests
         Assert.Equal([0, 2], plan.Pages);
         Assert.Equal("1:100", plan.Scale!["name"]!.GetValue<string>());
     }
+
+    [Theory]
+    [InlineData(false, "Door", true)]
+    [InlineData(false, "door", true)]
+    [InlineData(false, "Window", false)]
+    [InlineData(false, "", true)]
+    [InlineData(true, "Window", true)]
+    public void A_closed_subject_list_takes_only_its_own_subjects(bool free, string subject, bool allowed)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "allelin-standards-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var was = Standards.IsPro;
+        try
+        {
+            AppSettings.UseFolderForTests(folder);
+            Standards.Launch();
+            Standards.IsPro = () => true;
+            var std = StandardRules.WithItem(null, StandardItem.Subjects, StandardRules.ListItem("Door\nWall\n\nDoor", free), true);
+            Standards.Install(new JsonObject { ["kind"] = ProfileFile.Kind, ["name"] = "Acme", ["standards"] = std }, new Target());
+            Assert.Equal(["Door", "Wall"], Standards.SubjectValues);
+            Assert.Equal(allowed, Standards.SubjectAllowed(subject));
+        }
+        finally
+        {
+            Standards.IsPro = was;
+            Directory.Delete(folder, recursive: true);
+            Standards.Launch();
+        }
+    }
 }

@@ -36,4 +36,41 @@ public class SettingsStoreTests
         }
         finally { Directory.Delete(folder, recursive: true); }
     }
+
+    [Fact]
+    public void An_unreadable_settings_json_is_set_aside_and_the_last_good_save_read_instead()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "allelin-settings-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            AppSettings.UseFolderForTests(folder);
+            AppSettings.AddRecent("/plans/a.pdf");
+            // The second save keeps the first as settings.json.bak.
+            AppSettings.AddRecent("/plans/b.pdf");
+            File.WriteAllText(Path.Combine(folder, "settings.json"), "{ not json");
+
+            AppSettings.ReloadForTests();
+            Assert.Equal(["/plans/a.pdf"], AppSettings.RecentFiles);
+            Assert.Single(Directory.GetFiles(folder, "settings.json.corrupt-*"));
+        }
+        finally { Directory.Delete(folder, recursive: true); }
+    }
+
+    [Fact]
+    public void Changed_shortcuts_are_kept_in_the_catalog_s_form_and_fixed_keys_are_not()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "allelin-settings-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try
+        {
+            AppSettings.UseFolderForTests(folder);
+            AppSettings.SetShortcuts(new Dictionary<string, string> { ["file.save"] = "Ctrl+Alt+Shift+S", ["edit.copy"] = "ctrl+k" });
+
+            AppSettings.ReloadForTests();
+            Assert.Equal(new Dictionary<string, string> { ["file.save"] = "ctrl+alt+shift+s" }, AppSettings.ShortcutOverrides);
+            Assert.Equal("Ctrl+Shift+Alt+S", KeyCatalog.Shared.Effective(KeyCatalog.Shared.Command("file.save")!, AppSettings.ShortcutOverrides)!.Display);
+        }
+        finally { Directory.Delete(folder, recursive: true); }
+    }
 }
