@@ -18,6 +18,9 @@ static class Program
     [DllImport("kernel32.dll")]
     static extern bool AttachConsole(int dwProcessId);
 
+    /// <summary>The debug switch, on when ALLELIN_DEBUG is "1".</summary>
+    public static readonly bool Debug = Environment.GetEnvironmentVariable("ALLELIN_DEBUG") == "1";
+
     /// <summary>True when the run is an <c>--axdump</c> dev run.</summary>
     public static bool AxDump { get; private set; }
 

@@ -27,6 +27,7 @@ internal sealed record SignaturePicture(byte[] Pixels, int Width, int Height)
         return new SignaturePicture(pixels, w, h);
     }
 
+#if !NETFRAMEWORK // GDK's encoder: the Linux program's (the Windows one calls no ToPng)
     /// <summary>The picture as PNG bytes, trimmed to its ink first unless it already is.</summary>
     public byte[] ToPng(bool alreadyTrimmed = false)
     {
@@ -40,4 +41,5 @@ internal sealed record SignaturePicture(byte[] Pixels, int Width, int Height)
             System.Runtime.InteropServices.Marshal.Copy(bytes.GetRegion(1, 0, (nuint)size), png, 0, size);
         return png;
     }
+#endif
 }

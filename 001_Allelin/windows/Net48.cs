@@ -39,6 +39,14 @@ namespace System.Collections.Generic
     }
 }
 
+namespace System.Collections.Generic
+{
+    public static class KeyValuePair
+    {
+        public static KeyValuePair<TKey, TValue> Create<TKey, TValue>(TKey key, TValue value) => new(key, value);
+    }
+}
+
 namespace System
 {
     /// <summary>.NET 6's date without a time: the members the shared files call.</summary>
@@ -234,6 +242,44 @@ namespace Allelin
         {
             var all = items.ToList();
             return all.Skip(Math.Max(0, all.Count - count));
+        }
+
+        public static T FirstOrDefault<T>(this IEnumerable<T> items, Func<T, bool> match, T fallback)
+        {
+            foreach (var item in items) if (match(item)) return item;
+            return fallback;
+        }
+
+        public static T LastOrDefault<T>(this IEnumerable<T> items, Func<T, bool> match, T fallback)
+        {
+            T found = fallback;
+            foreach (var item in items) if (match(item)) found = item;
+            return found;
+        }
+
+        public static int Count(this System.Text.RegularExpressions.MatchCollection matches, Func<System.Text.RegularExpressions.Match, bool> match) =>
+            matches.Cast<System.Text.RegularExpressions.Match>().Count(match);
+
+        /// <summary>The task's own outcome, or a timeout once <paramref name="limit"/> passes.</summary>
+        public static async Task<T> WaitAsync<T>(this Task<T> task, TimeSpan limit)
+        {
+            if (await Task.WhenAny(task, Task.Delay(limit)).ConfigureAwait(false) != task) throw new TimeoutException();
+            return await task.ConfigureAwait(false);
+        }
+
+        public static void AddOrUpdate<TKey, TValue>(this System.Runtime.CompilerServices.ConditionalWeakTable<TKey, TValue> table, TKey key, TValue value)
+            where TKey : class where TValue : class
+        {
+            table.Remove(key);
+            table.Add(key, value);
+        }
+
+        public static int IndexOf(this string s, char c, StringComparison comparison) => s.IndexOf(c.ToString(), comparison);
+
+        extension(int)
+        {
+            public static bool TryParse(ReadOnlySpan<char> text, System.Globalization.NumberStyles style, IFormatProvider provider, out int value) =>
+                int.TryParse(text.ToString(), style, provider, out value);
         }
 
         extension(Encoding)
