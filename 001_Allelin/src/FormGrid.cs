@@ -277,6 +277,15 @@ internal sealed class FormGrid
     }
 
     // A note standing beside a field, on its baseline.
+    /// <summary>A control beside one of a group's radios changed: that radio is chosen. True while
+    /// the control isn't showing yet, when the change is the form being built, not the user's.</summary>
+    public static bool RadioBeside(CheckButton[] radios, int index, Widget beside)
+    {
+        if (!beside.GetMapped()) return true;
+        if (!radios[index].GetActive()) radios[index].SetActive(true);
+        return false;
+    }
+
     public static Label NoteBeside(string text = "")
     {
         Label l = Gtk.Label.New(text);

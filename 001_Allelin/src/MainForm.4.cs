@@ -47,7 +47,7 @@ sealed partial class MainForm : Form
                 break;
 
             case "selection":
-                OnSelection(PageMessage.Selection(m));
+                OnSelection(SelectionChanged.Parse(m));
                 break;
 
             case "markups":

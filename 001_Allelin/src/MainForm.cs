@@ -118,7 +118,7 @@ internal sealed partial class MainForm : Form
     // ===== document repair ========================================
 
     System.Windows.Forms.ToolStripMenuItem _compactItem;
-    CompactPlan _compactPlan;
+    SavePlan? _compactPlan;
     string _compactNote;
     System.Windows.Forms.Timer _compactNoteTimer;
 
@@ -231,7 +231,7 @@ internal sealed partial class MainForm : Form
 
     // The selection the boxes refer to.
     List<string> _positionIds;
-    SelectionGeometry _positionGeometry;
+    PositionFields.Recorded? _positionGeometry;
 
     // Which selection has been asked about already.
     int _positionAsked;

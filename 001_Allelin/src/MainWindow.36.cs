@@ -116,7 +116,7 @@ internal sealed partial class MainWindow {
         if (_path != null && saved.Any(p => AppSettings.SamePath(p, _path))) {
             // The open file changed on disk: reopen it.
             RememberFileState();
-            OpenDocument(_path, reveal: true, selectSidebar: false, markDirty: true);
+            OpenDocument(_path, reopen: true);
         }
     }
 
@@ -467,7 +467,7 @@ internal sealed partial class MainWindow {
         if (other != null) { other.Present(); return false; }
         if (!await SaveBeforeSwitchingAsync()) return false;
         RememberFileState();
-        OpenDocument(path, reveal: false, selectSidebar: true, markDirty: true);
+        OpenDocument(path, here: true);
         return true;
     }
 

@@ -31,8 +31,7 @@ internal sealed partial class MainWindow
         var waiter = _loadWaiter = new TaskCompletionSource<bool>(
             TaskCreationOptions.RunContinuationsAsynchronously);
         RememberFileState();
-        OpenDocument(path, updateRecents: false, updateSession: true,
-            applySidecar: false);
+        OpenDocument(path, here: true, offerRecovery: false);
         Task first = await Task.WhenAny(waiter.Task, Task.Delay(LoadTimeout));
         // A later call may have put its own waiter in place; clear the field only while it still
         // holds this call's waiter.

@@ -170,6 +170,9 @@ sealed partial class MainWindow
         return entries;
     }
 
+    // A saved override is in the catalog's form ("Ctrl+Shift+K"); menu accelerators are GTK's.
+    static string? NativeAccelerator(string spec) => KeySpec.Parse(spec)?.GtkAccel;
+
     // Every titled item under the menu bar's submenus — resolved from the menu model, so the
     // palette never drifts from what the bar shows
     IEnumerable<PaletteMenuItem> PaletteMenuItems()

@@ -10,7 +10,7 @@ internal sealed partial class MainWindow
     private Button _sheetBack, _sheetForward;
     private bool _sheetEnding;
     private uint _sheetMissSource, _sheetShakeSource;
-    private const uint KeyEscape = (uint)Gdk.Constants.KEY_Escape;
+    private const uint KeyEscape = (uint)Gdk.Constants.KEY_Escape, KeyF2 = (uint)Gdk.Constants.KEY_F2;
 
     private void BuildSheetNav()
     {

@@ -40,6 +40,17 @@ internal sealed partial class MainWindow
         await Dialogs.InfoAsync(Window, "The tour can't start", started.Error);
     }
 
+    /// <summary>Each tip shows once, and none while tips are off.</summary>
+    private void ShowTipOnce(string id)
+    {
+        if (!AppSettings.ShowTips || AppSettings.TipsSeen.Contains(id) || TourGuide.Shared.Tip(id) is not { } tip) return;
+        TipsState.MarkSeen(id);
+        Call($"window.allelin.tips && window.allelin.tips.show({Js(id)}, {Js(tip.Title)}, {Js(tip.Body)})");
+    }
+
+    /// <summary>A tool picked: the tip on making a markup's look the tool's default.</summary>
+    private void ToolPickedForTips() => ShowTipOnce("setDefault");
+
     /// <summary>The page's "tipWanted" (a tip about to show), "tourEvent" (a tour step shown) and
     /// "tipDone" (a tip, or the tour, closed).</summary>
     private void OnTipMessage(string type, JsonElement m)
@@ -48,10 +59,7 @@ internal sealed partial class MainWindow
         switch (type)
         {
             case "tipWanted":
-                // Each tip shows once, and none while tips are off.
-                if (!AppSettings.ShowTips || AppSettings.TipsSeen.Contains(id) || TourGuide.Shared.Tip(id) is not { } tip) return;
-                TipsState.MarkSeen(id);
-                Call($"tips && window.allelin.tips.show({Js(id)}, {Js(tip.Title)}, {Js(tip.Body)})");
+                ShowTipOnce(id);
                 break;
             case "tourEvent":
                 CrashLog.Trail.Record("tour", id);

@@ -47,6 +47,13 @@ namespace System.Collections.Generic
     }
 }
 
+namespace System.IO
+{
+    /// <summary>.NET 7's Unix permission bits (the octal values, as Mono.Posix's).</summary>
+    [Flags]
+    public enum UnixFileMode { None = 0 }
+}
+
 namespace System
 {
     /// <summary>.NET 6's date without a time: the members the shared files call.</summary>
@@ -272,6 +279,45 @@ namespace Allelin
         {
             table.Remove(key);
             table.Add(key, value);
+        }
+
+        extension(System.Diagnostics.ProcessStartInfo info)
+        {
+            /// <summary>The arguments one by one; each added one is quoted into <c>Arguments</c>.</summary>
+            public System.Collections.ObjectModel.Collection<string> ArgumentList => ArgumentLists.GetValue(info, i => new QuotedArguments(i));
+        }
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Diagnostics.ProcessStartInfo, QuotedArguments> ArgumentLists = new();
+
+        sealed class QuotedArguments(System.Diagnostics.ProcessStartInfo info) : System.Collections.ObjectModel.Collection<string>
+        {
+            protected override void InsertItem(int index, string item)
+            {
+                base.InsertItem(index, item);
+                info.Arguments = string.Join(" ", this.Select(Quote));
+            }
+
+            /// <summary>Quoted the way the C runtime (and Mono) split a command line back.</summary>
+            static string Quote(string arg)
+            {
+                if (arg.Length > 0 && arg.IndexOfAny(new[] { ' ', '\t', '"' }) < 0) return arg;
+                var text = new StringBuilder("\"");
+                int slashes = 0;
+                foreach (char c in arg)
+                {
+                    if (c == '\\') { slashes++; continue; }
+                    text.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+                    slashes = 0;
+                }
+                return text.Append('\\', slashes * 2).Append('"').ToString();
+            }
+        }
+
+        extension(File)
+        {
+            public static UnixFileMode GetUnixFileMode(string path) => (UnixFileMode)new Mono.Unix.UnixFileInfo(path).FileAccessPermissions;
+            public static void SetUnixFileMode(string path, UnixFileMode mode) =>
+                new Mono.Unix.UnixFileInfo(path).FileAccessPermissions = (Mono.Unix.FileAccessPermissions)mode;
         }
 
         public static int IndexOf(this string s, char c, StringComparison comparison) => s.IndexOf(c.ToString(), comparison);
