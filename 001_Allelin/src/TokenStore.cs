@@ -85,9 +85,8 @@ sealed class FileTokenStore
 
             // An empty value would read back as "no token" from Get's null check - harmless,
             // but a record with nothing in it shouldn't be kept.
-            return (new Dictionary<string, string>(
-                document.Where(t => t.Key.Length > 0 && !string.IsNullOrEmpty(t.Value)),
-                StringComparer.Ordinal), null);
+            return (document.Where(t => t.Key.Length > 0 && !string.IsNullOrEmpty(t.Value))
+                .ToDictionary(t => t.Key, t => t.Value, StringComparer.Ordinal), null);
         }
         catch (Exception failure)
         {

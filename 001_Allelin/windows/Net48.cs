@@ -47,6 +47,28 @@ namespace System.Collections.Generic
     }
 }
 
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>What C# needs of this type to slice arrays with a range (<c>a[1..^1]</c>), which
+    /// .NET Framework's lacks; it stands in for that one in this program's code, so the identity
+    /// hash it also offers is forwarded to the framework's.</summary>
+    static class RuntimeHelpers
+    {
+        public static T[] GetSubArray<T>(T[] array, Range range)
+        {
+            var (offset, length) = range.GetOffsetAndLength(array.Length);
+            var slice = new T[length];
+            Array.Copy(array, offset, slice, 0, length);
+            return slice;
+        }
+
+        public static new int GetHashCode(object? o) => IdentityHash(o);
+
+        static readonly Func<object?, int> IdentityHash = (Func<object?, int>)Delegate.CreateDelegate(typeof(Func<object?, int>),
+            typeof(object).Assembly.GetType("System.Runtime.CompilerServices.RuntimeHelpers")!.GetMethod("GetHashCode", new[] { typeof(object) })!);
+    }
+}
+
 namespace System.IO
 {
     /// <summary>.NET 7's Unix permission bits (the octal values, as Mono.Posix's).</summary>
@@ -429,6 +451,15 @@ namespace Allelin
 
             /// <summary>The program's own file (under Mono, not the mono launcher's).</summary>
             public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
+        }
+
+        extension(HttpRequestException e)
+        {
+            /// <summary>.NET Framework's exception carries no status; its message ends in it
+            /// ("Response status code does not indicate success: 404 (Not Found).").</summary>
+            public System.Net.HttpStatusCode? StatusCode =>
+                System.Text.RegularExpressions.Regex.Match(e.Message, @"success: (\d{3})") is { Success: true } m
+                    ? (System.Net.HttpStatusCode)int.Parse(m.Groups[1].Value) : null;
         }
 
         extension(OperatingSystem)
