@@ -180,7 +180,7 @@ sealed partial class MainWindow
 		// remaining look rows, and value and scale last. Fewer than five look rows just shortens
 		// the first run.
 		_measureGroup = Group("",
-			[.. bandRows.Take(5).Cast<object>(), _countGroup, _inspDepthRow, BuildSlopeRow(), _inspSlopeSegments,
+			[.. bandRows.Take(5).Cast<object>(), (Widget)_countGroup, _inspDepthRow, BuildSlopeRow(), _inspSlopeSegments,
 			_inspCutouts, _inspCutoutEdges, .. bandRows.Skip(5), _inspValue, _inspScale]);
 
 		var content = Box.New(Orientation.Vertical, 0);
