@@ -2125,7 +2125,7 @@ internal static class AppSettings
             // On Windows this is the roaming application data folder with "Allelin". Elsewhere .NET
             // maps ApplicationData to the XDG config folder, under "allelin".
             return Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                 OperatingSystem.IsWindows() ? DataFolderName : "allelin");
         }
     }

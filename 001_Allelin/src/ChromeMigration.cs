@@ -18,7 +18,7 @@ internal static class ChromeMigration
     public static void Migrate(string? folder)
     {
         // The folder AppSettings uses, worked out here so its settings aren't loaded before the move.
-        folder ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        folder ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             OperatingSystem.IsWindows() ? AppSettings.DataFolderName : "allelin");
         var file = Path.Combine(folder, "settings.json");
         try

@@ -11,7 +11,7 @@ internal sealed class DetachedPanelForm : SlimPanelForm
     MainForm _owner;
     Control _content;
     bool _placed;
-    readonly GlyphButton _dock = new(Glyph.Popout) { Size = new Size(22, 22) };
+    readonly GlyphButton _dock = new(GlyphButton.Glyph.PopOut) { Size = new Size(22, 22) };
     readonly ToolTip _dockTip = Chrome.NewToolTip();
 
     public DetachedPanelForm(ColumnSection section) : base(DetachedPanelRules.Title(section), true)

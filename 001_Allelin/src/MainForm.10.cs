@@ -332,7 +332,7 @@ internal sealed partial class MainForm : Form
         // A single workbook spanning the set is only possible when the list is scoped to a set
         // that has a folder.
         var singleDoc = _listScope == ListScope.Set && _setFolder is not null;
-        var choices = ExcelText.TakeoffChoices(singleDoc, sheet: false);
+        var choices = ExcelText.TakeoffChoices(singleDoc, asWorkbook: false);
         var chosen = ExcelOptionsDialog.Ask(this, null, false, null, "Group columns by:",
             choices, ExcelText.TakeoffIndex(AppSettings.TakeoffBy, singleDoc, false),
             "Export Take-off Summary",
@@ -409,7 +409,7 @@ internal sealed partial class MainForm : Form
         // Refresh the list for the export to read.
         RefreshList(true);
         var singleDoc = _listScope == ListScope.Set && _setFolder is not null;
-        var summaryChoices = ExcelText.TakeoffChoices(singleDoc, sheet: true);
+        var summaryChoices = ExcelText.TakeoffChoices(singleDoc, asWorkbook: true);
         var chosen = ExcelOptionsDialog.Ask(this,
             _list.Grouped && AppSettings.XlsxSheetPerGroup, _list.Grouped,
             ExcelText.SheetPerGroupTip(_list.Sort),

@@ -180,7 +180,7 @@ internal sealed partial class MainForm : Form
         var (scale, scope) = choice.Value;
         // "This sheet" is always applied locally. Wider scopes go page-side when the page supports
         // them, and otherwise fall back to one setScale call per sheet.
-        if (scope != ScaleScope.ThisSheet && ScaleScopes.Supports(scope, HasPageFunction))
+        if (scope != ScaleScope.Sheet && ScaleScopes.Supports(scope, HasPageFunction))
         {
             _ = ExecAsync(ScaleScopes.SetScale(scope, page, scale) + " 0");
             return;

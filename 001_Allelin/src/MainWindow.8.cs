@@ -344,7 +344,7 @@ namespace Allelin
             var options = _pictureOpen != null
                 ? ", " + _pictureOpen.ToJsonString()
                 : _recoveredOpen ? ", { recovered: true }" : "";
-            _ = RunScriptAsync(OcrPreloadScript()
+            _ = RunScriptAsync(OcrPreloadScript() + "; "
                 + "if (typeof window.allelin.setDocumentName === 'function') window.allelin.setDocumentName(" + Js(DisplayName) + "); "
                 + "window.allelin.open(" + Js(_docUrl) + options + "); 0");
             _web.GrabFocus();

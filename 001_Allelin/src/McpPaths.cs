@@ -14,6 +14,6 @@ internal sealed record McpPaths(string Folder)
 
     public static McpPaths ForCurrentUser() => new(
         Environment.GetEnvironmentVariable("ALLELIN_MCP_DIR") is { Length: > 0 } dir ? dir
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             OperatingSystem.IsWindows() ? AppSettings.DataFolderName : "allelin", "mcp"));
 }

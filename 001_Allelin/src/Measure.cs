@@ -52,6 +52,9 @@ internal static class Measure
     public static bool IsMeasureType(string type) =>
         type is "length" or "area" or "perimeter" or "volume" or "count" or "angle" or "radius";
 
+    /// <summary>The units a calibration's real distance can be given in.</summary>
+    public static readonly IReadOnlyList<string> LengthUnits = ["ft", "in", "m", "cm", "mm"];
+
     /// <summary>The units a volume's depth can be given in.</summary>
     public static readonly IReadOnlyList<string> DepthUnits = ["ft", "in", "yd", "m", "cm", "mm"];
 

@@ -1,6 +1,7 @@
 // The document model the program reads through window.allelin.getModel() and writes the author
-// into (window.allelin.model.author): the sheets of the open document, the markups drawn on them,
-// the model's revision and whether anything is unsaved. The markup tools add to `markups`.
+// into (window.allelin.model.author): the sheets of the open document, the markups drawn on them
+// and whether anything is unsaved. The markup tools add to `markups`. It keeps no revision: the
+// program reads it whole (DocumentModel.Parse), as a page without getModelDelta is read.
 
 export class Model {
   constructor() {
@@ -8,20 +9,19 @@ export class Model {
     this.reset(0, null);
   }
 
-  /** A freshly opened document: one entry per sheet, labelled by the PDF's page labels or by
-   *  its number where the PDF has none; no markups, nothing unsaved. */
+  /** A freshly opened document: one entry per sheet, with the PDF's page label ("" where it
+   *  has none; the program then names the sheet by its number); no markups, nothing unsaved. */
   reset(count, labels) {
     this.pages = Array.from({ length: count }, (_, i) => ({
       index: i,
-      label: (labels && labels[i]) || String(i + 1),
+      label: (labels && labels[i]) || "",
     }));
     this.markups = [];
-    this.rev = 0;
     this.dirty = false;
   }
 
   /** The model as the program parses it (a JSON string). */
   json() {
-    return JSON.stringify({ rev: this.rev, dirty: this.dirty, pages: this.pages, markups: this.markups });
+    return JSON.stringify({ dirty: this.dirty, pages: this.pages, markups: this.markups });
   }
 }

@@ -54,5 +54,6 @@ export async function autosave(io, post) {
   return result.ok;
 }
 
-/** What a Save would do, read before it (synchronously): nothing that needs the user's say. */
-export const savePlan = () => ({ reasons: [], certified: 0, updates: 0, overhead: 0 });
+/** What a Save would do, read before it (synchronously), as SavePlan reads it: nothing that
+ *  needs the user's say, and nothing to compact (this page has no compact). */
+export const savePlan = () => ({ ok: false, updates: 0, overhead: 0, reasons: [], certified: 0, certifiedMessage: "" });

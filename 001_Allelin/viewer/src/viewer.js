@@ -97,7 +97,7 @@ async function show(index) {
   if (state.fitting) state.zoom = state.fitting === "page" ? state.fitZoom : fitWidthZoom(size, box);
   view.scrollTo(0, 0);
   paper.hidden = false;
-  post({ type: "page", index, count: state.pageCount, label: model.pages[index].label });
+  post({ type: "page", index, count: state.pageCount, label: model.pages[index].label || String(index + 1) });
   post({ type: "view", zoom: state.zoom });
   await render();
 }

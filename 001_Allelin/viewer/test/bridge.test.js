@@ -12,11 +12,11 @@ test("messages go to WebKit's handler on Linux, WebView2's channel on Windows, n
   assert.deepEqual(got, [["webkit", { type: "ready" }], ["webview", { type: "ready" }]]);
 });
 
-test("the model names each sheet by the PDF's page label, else its number", () => {
+test("the model names each sheet by the PDF's page label, else leaves it to the program", () => {
   const model = new Model();
   model.reset(3, ["A-101", "", "A-103"]);
   assert.deepEqual(JSON.parse(model.json()), {
-    rev: 0, dirty: false, markups: [],
-    pages: [{ index: 0, label: "A-101" }, { index: 1, label: "2" }, { index: 2, label: "A-103" }],
+    dirty: false, markups: [],
+    pages: [{ index: 0, label: "A-101" }, { index: 1, label: "" }, { index: 2, label: "A-103" }],
   });
 });

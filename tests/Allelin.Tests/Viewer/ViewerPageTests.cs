@@ -7,69 +7,48 @@ using Xunit;
 namespace Allelin.Tests.Viewer;
 
 /// <summary>The viewer page the Linux program embeds, in its web view on the real WebKitGTK,
-/// served by ResourceScheme's resources and reading and saving its document through
-/// DocumentScheme.</summary>
+/// served by ResourceScheme and reading and saving its document through DocumentScheme.</summary>
 public class ViewerPageTests
 {
-    // The WebKit tests' own page holds allelin-res:// on the shared context, so the embedded page
-    // is served here under a scheme of its own, the way ResourceScheme.Serve answers.
-    private const string PageScheme = "allelin-viewer";
-    private static bool _registered;
-
-    private static void Register()
-    {
-        if (_registered) return;
-        _registered = true;
-        var context = WebContext.GetDefault();
-        context.RegisterUriScheme(PageScheme, request =>
-        {
-            var path = ResourceScheme.PathOf(ResourceScheme.Base + request.GetUri()[(PageScheme + "://app/").Length..]);
-            if (path is null || ResourceScheme.Bytes(path) is not { } bytes)
-                SchemeResponse.Send(request, 404, "Not Found", [], "text/plain");
-            else
-                SchemeResponse.Send(request, 200, "OK", bytes, ResourceScheme.ContentType(path));
-        });
-        context.RegisterUriScheme(DocumentScheme.Scheme, DocumentScheme.Serve);
-        var security = context.GetSecurityManager();
-        foreach (var scheme in new[] { PageScheme, DocumentScheme.Scheme })
-        {
-            security.RegisterUriSchemeAsSecure(scheme);
-            security.RegisterUriSchemeAsCorsEnabled(scheme);
-        }
-    }
-
     [Fact]
     public Task OpensADrawingShowsItsSheetsAndSavesAPdfThatOpensAgain() => Gui.Run(async () =>
     {
-        Register();
-        var path = Path.Combine(Path.GetTempPath(), $"allelin-viewer-{Guid.NewGuid():N}.pdf");
+        // A folder of its own: Save leaves the backup beside the file.
+        var folder = Directory.CreateTempSubdirectory("allelin-viewer-");
+        var path = Path.Combine(folder.FullName, "drawing.pdf");
         File.WriteAllBytes(path, Drawing(3));
         var url = DocumentScheme.Register(path);
         try
         {
             using var page = new Page();
-            page.Web.LoadUri(PageScheme + "://app/viewer.html");
+            page.Web.LoadUri(ResourceScheme.ViewerUrl);
             await WaitForAsync(page, "ready");
 
             var open = $"window.allelin.open({JsonSerializer.Serialize(url)}); 0";
             await page.Web.EvaluateJavascriptAsync(open);
+            // Each answer is read by the window's own readers, as OnPageMessage reads it.
             var shown = await WaitForAsync(page, "page", "openFailed");
-            Assert.Equal("page", shown.GetProperty("type").GetString());
-            Assert.Equal(3, shown.GetProperty("count").GetInt32());
-            Assert.Equal(0, shown.GetProperty("index").GetInt32());
+            Assert.Equal("page", PageMessage.Type(shown));
+            Assert.Equal(new PageShown(0, 3, "1"), PageMessage.Page(shown));
+            var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+            Assert.Equal((3, null, "2"), (model.PageCount, model.Rev, model.LabelFor(1)));
+            var plan = SavePlan.Parse(JsonDocument.Parse(
+                (await page.Web.EvaluateJavascriptAsync("JSON.stringify(window.allelin.savePlan())")).ToString()!).RootElement);
+            Assert.False(SignedSave.NeedsAsk(plan));
 
             await page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
             var saved = await WaitForAsync(page, "saved", "saveFailed");
-            Assert.True(saved.GetProperty("type").GetString() == "saved", saved.ToString());
+            Assert.True(PageMessage.Type(saved) == "saved", saved.ToString());
+            Assert.Equal(new SaveMessages.SavedMessage(false, false, true), SaveMessages.Saved(saved));
             Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 5));
 
             await page.Web.EvaluateJavascriptAsync(open);
-            Assert.Equal(3, (await WaitForAsync(page, "page", "openFailed")).GetProperty("count").GetInt32());
+            Assert.Equal(3, PageMessage.Page(await WaitForAsync(page, "page", "openFailed")).Count);
         }
         finally
         {
             DocumentScheme.Unregister(url);
-            File.Delete(path);
+            folder.Delete(true);
         }
     });
 
@@ -84,14 +63,15 @@ public class ViewerPageTests
         }
     }
 
-    /// <summary>A drawing of the given number of 17 x 11 in sheets: a border and a diagonal.</summary>
+    /// <summary>A drawing of the given number of 17 x 11 in sheets: a border and a diagonal, each
+    /// sheet padded past the page's first 64 KiB read so the document is read in ranges.</summary>
     private static byte[] Drawing(int sheets)
     {
         var kids = string.Join(" ", Enumerable.Range(0, sheets).Select(i => $"{3 + 2 * i} 0 R"));
         var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{kids}] /Count {sheets} >>" };
         for (var i = 0; i < sheets; i++)
         {
-            var content = "4 w 36 36 1152 720 re S 100 100 m 1124 692 l S";
+            var content = "4 w 36 36 1152 720 re S 100 100 m 1124 692 l S" + new string(' ', 40000);
             objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Contents {4 + 2 * i} 0 R >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
         }

@@ -1,4 +1,3 @@
-using System.Text;
 using System.Threading.Channels;
 using Allelin;
 using WebKit;
@@ -7,25 +6,11 @@ namespace Allelin.Tests.WebKitTests;
 
 /// <summary>
 /// One GTK thread for the WebKit tests: GTK and WebKit start on it, its GLib main loop runs, and
-/// work handed to it runs there, its awaits coming back to it.
+/// work handed to it runs there, its awaits coming back to it. The program's schemes are
+/// registered on it as App does: the embedded viewer page and the documents.
 /// </summary>
 internal static class Gui
 {
-    public const string Viewer = "allelin-res://app/viewer.html";
-
-    /// <summary>The pages the test scheme serves, by their path under allelin-res://app/.</summary>
-    private static readonly Dictionary<string, string> Pages = new()
-    {
-        ["viewer.html"] = """
-            <!doctype html><meta charset="utf-8"><title>viewer</title><script>
-            window.webkit.messageHandlers.allelin.postMessage({ type: "ready", text: "Grüße", n: [1, 2.5] });
-            </script>
-            """,
-    };
-
-    /// <summary>Every path the test scheme was asked for.</summary>
-    public static readonly List<string> Requested = [];
-
     private static readonly Lazy<SynchronizationContext> Context = new(Start);
 
     private static SynchronizationContext Start()
@@ -34,7 +19,7 @@ internal static class Gui
         var thread = new Thread(() =>
         {
             WebKit.Module.Initialize();
-            Register();
+            ResourceScheme.Register();
             var loop = GLib.MainLoop.New(null, false);
             GLib.Functions.IdleAdd(0, () =>
             {
@@ -45,30 +30,6 @@ internal static class Gui
         }) { IsBackground = true, Name = "gtk" };
         thread.Start();
         return ready.Task.Result;
-    }
-
-    /// <summary>The viewer's scheme, registered as ResourceScheme.Register does, answered as
-    /// ResourceScheme.Serve does: a known path gets its page, any other a 404.</summary>
-    private static void Register()
-    {
-        var context = WebContext.GetDefault();
-        context.RegisterUriScheme("allelin-res", Serve);
-        var security = context.GetSecurityManager();
-        security.RegisterUriSchemeAsSecure("allelin-res");
-        security.RegisterUriSchemeAsCorsEnabled("allelin-res");
-    }
-
-    private static void Serve(URISchemeRequest request)
-    {
-        var path = request.GetUri()["allelin-res://app/".Length..];
-        lock (Requested)
-            Requested.Add(path);
-        if (!Pages.TryGetValue(path, out var page))
-        {
-            SchemeResponse.Send(request, 404, "Not Found", [], "text/plain");
-            return;
-        }
-        SchemeResponse.Send(request, 200, "OK", Encoding.UTF8.GetBytes(page), "text/html; charset=utf-8");
     }
 
     /// <summary>Runs work on the GTK thread.</summary>

@@ -12,7 +12,7 @@ public class WebViewTests
     public Task SchemeServesThePageAndAnswers404ForAnUnknownPath() => Gui.Run(async () =>
     {
         using var page = new Page();
-        page.Web.LoadUri(Gui.Viewer);
+        page.Web.LoadUri(ResourceScheme.ViewerUrl);
         Assert.Contains("\"ready\"", await page.NextAsync());
 
         await page.Web.EvaluateJavascriptAsync("""
@@ -30,7 +30,12 @@ public class WebViewTests
     public Task PostedMessageReachesTheHandlerAsJson() => Gui.Run(async () =>
     {
         using var page = new Page();
-        page.Web.LoadUri(Gui.Viewer);
+        page.Web.LoadUri(ResourceScheme.ViewerUrl);
+        await page.NextAsync();
+
+        await page.Web.EvaluateJavascriptAsync("""
+            window.webkit.messageHandlers.allelin.postMessage({ type: "ready", text: "Grüße", n: [1, 2.5] }); 0
+            """);
         var json = await page.NextAsync();
         Assert.True(JsonNode.DeepEquals(JsonNode.Parse("""{"type":"ready","text":"Grüße","n":[1,2.5]}"""),
             JsonNode.Parse(json)), json);
@@ -40,12 +45,12 @@ public class WebViewTests
     public Task EvaluateReturnsAStringAndRaisesForAScriptError() => Gui.Run(async () =>
     {
         using var page = new Page();
-        page.Web.LoadUri(Gui.Viewer);
+        page.Web.LoadUri(ResourceScheme.ViewerUrl);
         await page.NextAsync();
 
         var title = await page.Web.EvaluateJavascriptAsync("document.title + '!'");
         Assert.True(title.IsString());
-        Assert.Equal("viewer!", title.ToString());
+        Assert.Equal("Allelin PDF!", title.ToString());
         Assert.False((await page.Web.EvaluateJavascriptAsync("1 + 1")).IsString());
         var error = await Assert.ThrowsAsync<GLib.GException>(() => page.Web.EvaluateJavascriptAsync("throw new Error('boom')"));
         Assert.Contains("boom", error.Message);
@@ -57,39 +62,18 @@ public class WebViewTests
         var decided = new TaskCompletionSource<string>();
         using var page = new Page(web => web.OnDecidePolicy += (_, e) =>
         {
-            var used = Decide(e.Decision, e.DecisionType);
+            var used = MainWindow.DecidePolicy(e.Decision, e.DecisionType);
             if (e.Decision is NavigationPolicyDecision nav && nav.GetNavigationAction().GetRequest().GetUri() is { } uri
-                && !uri.StartsWith(Gui.Viewer, StringComparison.Ordinal))
+                && !uri.StartsWith(ResourceScheme.ViewerUrl, StringComparison.Ordinal))
                 decided.TrySetResult(uri);
             return used;
         });
-        page.Web.LoadUri(Gui.Viewer);
+        page.Web.LoadUri(ResourceScheme.ViewerUrl);
         await page.NextAsync();
 
         page.Web.LoadUri("allelin-res://app/other.html");
         Assert.Equal("allelin-res://app/other.html", await decided.Task.WaitAsync(TimeSpan.FromSeconds(30)));
         await Task.Delay(500);
-        Assert.Equal(Gui.Viewer, (await page.Web.EvaluateJavascriptAsync("location.href")).ToString());
-        lock (Gui.Requested)
-            Assert.DoesNotContain("other.html", Gui.Requested);
+        Assert.Equal(ResourceScheme.ViewerUrl, (await page.Web.EvaluateJavascriptAsync("location.href")).ToString());
     });
-
-    /// <summary>The rule of MainWindow.DecidePolicy (MainWindow.8.cs), without its hand-over of a
-    /// clicked web link to the browser; the test calls MainWindow.DecidePolicy once MainWindow
-    /// builds.</summary>
-    private static bool Decide(PolicyDecision decision, PolicyDecisionType type)
-    {
-        if (type == PolicyDecisionType.Response)
-            return false;
-        if (decision is not NavigationPolicyDecision nav)
-            return false;
-        var uri = nav.GetNavigationAction().GetRequest().GetUri() ?? "";
-        if (type == PolicyDecisionType.NavigationAction && uri.StartsWith(Gui.Viewer, StringComparison.Ordinal))
-        {
-            decision.Use();
-            return true;
-        }
-        decision.Ignore();
-        return true;
-    }
 }
