@@ -49,11 +49,18 @@ internal abstract class AskSheet : SheetForm
         return field;
     }
 
+    /// <summary>Puts the buttons under the fields; a dialog its caller shows itself calls it last.</summary>
+    protected void EndRows()
+    {
+        if (Buttons.Parent != null) return;
+        _layout.Controls.Add(Buttons);
+        _layout.SetColumnSpan(Buttons, 2);
+    }
+
     /// <summary>Shows the question; true when the user took the action.</summary>
     protected bool AskOver(IWin32Window owner)
     {
-        _layout.Controls.Add(Buttons);
-        _layout.SetColumnSpan(Buttons, 2);
+        EndRows();
         return ShowDialog(owner) == DialogResult.OK;
     }
 

@@ -98,6 +98,6 @@ internal sealed class ImagePagesDialog : PageToolDialog
               : _fit.SelectedIndex == 1 ? "current" : "picture",
         Orientation = ImagePagesOptions.Orientations[Math.Max(0, _orientation.SelectedIndex)].Key,
         Dpi = (int)_dpi.Value,
-        Position = _position.SelectedIndex == 1 ? ImagePosition.End : ImagePosition.Start,
+        Position = _position.SelectedIndex == 1 ? ImagePosition.End : ImagePosition.After,
     };
 }

@@ -94,7 +94,7 @@ internal sealed class ImportProfileDialog : SheetForm
 
             // Every row needs a third control to keep the grid's three columns aligned; groups
             // without a mode, or absent from the profile, get an empty label.
-            Control choice = item.Group == ProfileGroup.Tools && item.Available ? _toolMode
+            Control choice = item.Group == ProfileGroup.ToolSets && item.Available ? _toolMode
                 : item.Group == ProfileGroup.Columns && item.Available ? _columnMode
                 : item.Group == ProfileGroup.Shortcuts && item.Available ? _shortcutMode
                 : item.Group == ProfileGroup.Views && item.Available ? _viewMode

@@ -205,7 +205,7 @@ internal sealed partial class MainForm : Form
         for (int half = 0; half < 2; half++)
         {
             FlowLayoutPanel row = new() { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
-            foreach (LegendChoice choice in Legends.Columns.Skip(half * 3).Take(3))
+            foreach (var choice in Legends.Columns.Skip(half * 3).Take(3))
             {
                 CheckBox box = new() { Text = choice.Title, Tag = choice.Key, AutoSize = true };
                 // A tick IS the edit.

@@ -34,9 +34,6 @@ internal sealed partial class MainForm : Form
     /// <summary>A logical-pixel length expressed in device pixels.</summary>
     private int Dev(int v) => LogicalToDeviceUnits(v);
 
-    /// <summary>A logical-pixel length in device pixels (the list and band drawing's name for it).</summary>
-    private int Px(int v) => LogicalToDeviceUnits(v);
-
     /// <summary>Watches mouse-button presses anywhere in this window so a click leaves
     /// keyboard-navigation mode and the focus rings are redrawn.</summary>
     private sealed class ClickFilter : IMessageFilter

@@ -434,7 +434,7 @@ internal sealed partial class MainForm : Form
     readonly System.Windows.Forms.Panel _listPanel;
     readonly System.Windows.Forms.ToolStrip _listBar;
     readonly CaptionItem _listCaption;
-    System.Windows.Forms.ToolStripDropDownButton _listMenuButton;
+    FlatPullDownButton _listMenuButton;
     readonly List<(System.Windows.Forms.ToolStripMenuItem Item, string Key)> _sortItems;
     System.Windows.Forms.ToolStripMenuItem _groupHeadersItem;
     System.Windows.Forms.ToolStripMenuItem _customColumnsItem;

@@ -1,7 +1,8 @@
 namespace Allelin;
 
-/// <summary>The Markups List: a list box whose caret (the row the keyboard acts on) can be set
-/// apart from the selection, and is kept in view.</summary>
+/// <summary>The Markups List: an owner-drawn list box of markup rows under group headers. A click
+/// on a header says so (<see cref="HeaderClicked"/>) and selects nothing; the caret (the row the
+/// keyboard acts on) can be set apart from the selection, and is kept in view.</summary>
 internal sealed class MarkupListBox : ListBox
 {
     private int _caret = -1;
@@ -9,8 +10,27 @@ internal sealed class MarkupListBox : ListBox
     public MarkupListBox()
     {
         SelectionMode = SelectionMode.MultiExtended;
+        DrawMode = DrawMode.OwnerDrawVariable;
         IntegralHeight = false;
         BorderStyle = BorderStyle.None;
+    }
+
+    /// <summary>Whether a row is a group header.</summary>
+    public Func<int, bool> IsHeader { get; set; } = _ => false;
+
+    /// <summary>A header was clicked: its row and the point in the list.</summary>
+    public event Action<int, Point>? HeaderClicked;
+
+    protected override void OnMouseDown(MouseEventArgs e)
+    {
+        int row = IndexFromPoint(e.Location);
+        if (e.Button == MouseButtons.Left && row >= 0 && IsHeader(row) && GetItemRectangle(row).Contains(e.Location))
+        {
+            Focus();
+            HeaderClicked?.Invoke(row, e.Location);
+            return;
+        }
+        base.OnMouseDown(e);
     }
 
     /// <summary>The keyboard's row; -1 for none.</summary>

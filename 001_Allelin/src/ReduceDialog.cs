@@ -67,7 +67,7 @@ internal sealed class ReduceDialog : SheetForm
     private void BuildControls(string? documentPath)
     {
         foreach (var preset in ReduceOptions.PicturePresets)
-            _pictures.Items.Add(preset.Title);
+            _pictures.Items.Add(preset.Label);
         foreach (int dpi in ReduceOptions.CustomDpis)
             _dpi.Items.Add(ReduceOptions.DpiTitle(dpi));
         foreach (int quality in ReduceOptions.CustomQualities)

@@ -111,7 +111,7 @@ internal sealed class RenameFilesDialog : SheetForm
             string after = row.Status == RenameStatus.NoNumber ? "—" : SetPaths.Relative(_setFolder, row.To);
             var item = new ListViewItem(new[] { SetPaths.Relative(_setFolder, row.From), after, RenameFiles.StatusText(row) })
             { ForeColor = row.Status == RenameStatus.Conflict ? Color.Firebrick : row.Status == RenameStatus.Rename ? SystemColors.WindowText : SystemColors.GrayText,
-              ToolTipText = row.Reason.Length > 0 ? row.Reason : after };
+              ToolTipText = row.Status is RenameStatus.Rename or RenameStatus.Same ? after : RenameFiles.StatusText(row) };
             _list.Items.Add(item);
         }
         _list.EndUpdate();

@@ -8,7 +8,7 @@ namespace Allelin;
 /// </summary>
 internal sealed class SplitDialog : PageToolDialog
 {
-    private readonly ComboBox _mode = Popup("Split by", SplitOptions.Modes.Select(m => m.Title), 0);
+    private readonly ComboBox _mode = Popup("Split by", SplitOptions.Modes.Select(m => m.Item1), 0);
     private readonly TextBox _ranges = new() { PlaceholderText = "1-3, 4-6, 7-", AccessibleName = "Sheet ranges" };
     private readonly TextBox _every = new() { AccessibleName = "Sheets per file" };
     private readonly TextBox _base = new() { AccessibleName = "File names start with" };

@@ -11,7 +11,7 @@ namespace Allelin.Tests.Start;
 /// run, no licence) and a D-Bus session of its own (so no two runs share the application id), on
 /// the test run's display.
 /// </summary>
-public class ProgramStartTests
+public partial class ProgramStartTests
 {
     [Fact]
     public async Task VersionPrintsTheVersionLine()
@@ -45,13 +45,6 @@ public class ProgramStartTests
     {
         using var run = new Run("--welcome");
         await run.WaitForAsync(() => X11.WindowNames().Contains("Welcome to Allelin PDF"));
-    }
-
-    [Fact]
-    public async Task TourRunsTheWalkthroughOnTheFileGiven()
-    {
-        using var run = new Run("--tour", Drawing(2));
-        await run.WaitForAsync(() => run.Err.Contains("[tour] step 1: sheets"));
     }
 
     [Fact]
@@ -89,7 +82,7 @@ public class ProgramStartTests
     }
 
     /// <summary>A drawing of this many sheets, in a folder of its own.</summary>
-    private static string Drawing(int sheets)
+    internal static string Drawing(int sheets)
     {
         var kids = string.Join(" ", Enumerable.Range(0, sheets).Select(i => $"{3 + 2 * i} 0 R"));
         var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{kids}] /Count {sheets} >>" };
@@ -116,7 +109,7 @@ public class ProgramStartTests
     }
 
     /// <summary>One run of the program: <c>dbus-run-session -- dotnet Allelin.dll …</c>.</summary>
-    private sealed class Run : IDisposable
+    internal sealed class Run : IDisposable
     {
         /// <summary>The program's own build output (the copy beside the tests runs on the tests'
         /// frameworks, which lend it assemblies the program alone doesn't have): bin/Allelin/debug

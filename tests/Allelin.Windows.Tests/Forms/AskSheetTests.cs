@@ -87,4 +87,40 @@ public class AskSheetTests
 
         Assert.Equal(new Dictionary<string, string> { ["subject"] = "Cloud", ["comments"] = "a\nb\nc" }, answer);
     }
+
+    [Fact]
+    public void Stamp_all_moves_a_library_stamp_off_the_selected_stamps_own_place()
+    {
+        var stamps = new[]
+        {
+            new StampAllDialog.StampChoice("Selected stamp", StampAllOptions.SourceFor("m1"), true),
+            new StampAllDialog.StampChoice("APPROVED", StampAllOptions.SourceForEntry("{}"), false),
+        };
+        var scope = new SheetScopeModel(0, 3, new int[0], i => "A-10" + i, false, true, null, null);
+        using var dialog = new StampAllDialog(stamps, null, StampAllOptions.FromStored(null, true), scope);
+        var lists = All<ComboBox>(dialog).ToList();
+        Assert.Equal(0, dialog.Options.Position);
+
+        lists.Single(l => l.AccessibleName == "Stamp").SelectedIndex = 1;
+
+        Assert.Equal(stamps[1], dialog.Stamp);
+        Assert.Equal(1, dialog.Options.Position);
+        Assert.True(lists.Single(l => l.AccessibleName == "Margin").Enabled);
+    }
+
+    [Theory]
+    [InlineData("Choose Region…", "PickRegion", "https://a.example")]
+    [InlineData("Cancel", "Cancel", "")]
+    public void A_link_draft_takes_the_fields_unless_cancelled(string button, string result, string url)
+    {
+        var draft = new LinkDraft { Kind = Links.Kind.Url };
+        var answer = WithDialog<LinkDialogResult, LinkForm>(() => LinkForm.Ask(null!, draft, new[] { "A-101" }, 1, null), dialog =>
+        {
+            All<TextBox>(dialog).Single(b => b.AccessibleName == "Address").Text = "https://a.example";
+            All<Button>(dialog).Single(b => b.Text == button).PerformClick();
+        });
+
+        Assert.Equal(result, answer.ToString());
+        Assert.Equal(url, draft.Url);
+    }
 }
