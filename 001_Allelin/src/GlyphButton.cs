@@ -21,6 +21,20 @@ internal sealed class GlyphButton : Control
         AccessibleName = glyph switch { Glyph.Close => "Close", Glyph.PopOut => "Pop Out", _ => null };
     }
 
+    /// <summary>A pin that is in (its pane docked): drawn in the accent.</summary>
+    public bool On
+    {
+        get => _on;
+        set
+        {
+            if (_on == value) return;
+            _on = value;
+            AccessibleDescription = value ? "On" : null;
+            Invalidate();
+        }
+    }
+    private bool _on;
+
     /// <summary>The colour behind the button; the pane's colour when unset.</summary>
     public Func<Color>? Backdrop { get; set; }
 
@@ -35,7 +49,7 @@ internal sealed class GlyphButton : Control
         g.SmoothingMode = SmoothingMode.AntiAlias;
         if (_hot) Chrome.FillRounded(g, Chrome.Alpha(Chrome.Text, 0.12), new RectangleF(0, 0, Width - 1, Height - 1), 4);
         float s = Math.Min(Width, Height), cx = Width / 2f, cy = Height / 2f, r = s * 0.22f;
-        using var pen = new Pen(_hot ? Chrome.Text : Chrome.TextMuted, Math.Max(1.2f, s / 14f)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
+        using var pen = new Pen(_on ? Chrome.Accent : _hot ? Chrome.Text : Chrome.TextMuted, Math.Max(1.2f, s / 14f)) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         switch (_glyph)
         {
             case Glyph.Close:

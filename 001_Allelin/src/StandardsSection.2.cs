@@ -155,7 +155,7 @@ internal sealed class StandardsSection : Panel
             _info.Text = StandardsText.SectionInfo(have ? ProfileName : null, std)
                 + (have && Standards.SourceName == ProfileName && Standards.Installed != null ? " · in use here" : "");
 
-            foreach ((string group, StandardItem[] items) in StandardItems.Groups)
+            foreach ((string group, IReadOnlyList<StandardItem> items) in StandardItems.Groups)
             {
                 AddRow(null, null, group.ToUpperInvariant(), "", null); // a group header row: just the group's name in the grid
                 foreach (StandardItem item in items)
@@ -163,7 +163,7 @@ internal sealed class StandardsSection : Panel
                     if (item == StandardItem.ToolStyles)
                     {
                         // Tool styles are one row, with its own lock box, per styled tool.
-                        List<string> toolNames = StandardRules.StyledTools(std);
+                        IReadOnlyList<string> toolNames = StandardRules.StyledTools(std);
                         if (toolNames.Count == 0)
                             AddRow(StandardItem.ToolStyles, null, "  No tool styles", "", null);
                         foreach (string toolName in toolNames)

@@ -453,6 +453,18 @@ namespace Allelin
             public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
         }
 
+        extension(System.Net.HttpStatusCode)
+        {
+            public static System.Net.HttpStatusCode PermanentRedirect => (System.Net.HttpStatusCode)308;
+        }
+
+        extension(System.Net.Sockets.NetworkStream stream)
+        {
+            /// <summary>The stream's socket, which .NET Framework keeps protected.</summary>
+            public System.Net.Sockets.Socket Socket => (System.Net.Sockets.Socket)typeof(System.Net.Sockets.NetworkStream)
+                .GetProperty("Socket", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.GetValue(stream)!;
+        }
+
         extension(HttpRequestException e)
         {
             /// <summary>.NET Framework's exception carries no status; its message ends in it

@@ -2,7 +2,7 @@
 // serves (allelin-doc:// on Linux, https://allelin-doc.local/ on Windows; read in ranges, see
 // range.js), shows one sheet at a time on a canvas, follows the user's zoom, saves with pdf-lib
 // (save.js) and tells the program through the bridge: "ready" once, "page" when a sheet is shown,
-// "view" when the zoom changes, "markups" when a document has loaded.
+// "view" when the zoom changes, "markups" when a document has loaded. The tour and tips: tour.js.
 
 import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
 import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
@@ -11,6 +11,7 @@ import { Model } from "./marks.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
+import { domCard, guide } from "./tour.js";
 
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
@@ -205,6 +206,7 @@ window.allelin = {
   getModel: () => model.json(),
   save: () => (state.doc ? saving.save(io(), post) : Promise.reject(new Error("No document is open."))),
   savePlan: saving.savePlan,
+  ...guide(post, domCard(document)),
 };
 
 post({ type: "ready" });
