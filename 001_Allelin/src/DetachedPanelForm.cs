@@ -23,13 +23,13 @@ internal sealed class DetachedPanelForm : SlimPanelForm
         int fresh = LogicalToDeviceUnits(DetachedPanelRules.ClampWidth(AppSettings.PropertiesWidth));
         int freshH = LogicalToDeviceUnits(section == ColumnSection.Properties ? 520 : 460);
         // A remembered frame is used only when it lands on screen.
-        if (AppSettings.PanelFrame(section) is var f && DetachedPanelRules.OnScreen((f.Left, f.Top),
+        if (AppSettings.PanelFrame(section) is { } f && DetachedPanelRules.OnScreen((f.X, f.Y),
             Screen.AllScreens.Select(s => (s.WorkingArea.X, s.WorkingArea.Y, s.WorkingArea.Width, s.WorkingArea.Height))))
         {
             // The remembered size is raised to the minimum, so a frame saved under a smaller DPI
             // or older limits still fits the content.
             Size = new Size(Math.Max(MinimumSize.Width, f.Width), Math.Max(MinimumSize.Height, f.Height));
-            Location = new Point(f.Left, f.Top);
+            Location = new Point(f.X, f.Y);
             _placed = true;
         }
         else Size = new Size(fresh, freshH);
