@@ -201,6 +201,12 @@ internal static class AppSettings
         set { _data.SampleCardHidden = value; SaveQuiet(); }
     }
 
+    public static bool BetaCardHidden
+    {
+        get => _data.BetaCardHidden;
+        set { _data.BetaCardHidden = value; SaveQuiet(); }
+    }
+
     public static bool Snap
     {
         get => _data.Snap;
@@ -1671,6 +1677,7 @@ internal static class AppSettings
         public bool ShareUsageStatistics { get; set; } = true;
         public bool ShowWelcomeAtLaunch { get; set; } = true;
         public bool SampleCardHidden { get; set; }
+        public bool BetaCardHidden { get; set; }
         public System.Collections.Generic.Dictionary<string, string> ToolDefaults { get; set; } = new();
         public bool Snap { get; set; } = true;
         public bool FormHighlight { get; set; }

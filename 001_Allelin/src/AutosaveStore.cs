@@ -26,6 +26,13 @@ internal sealed class AutosaveStore(string folder)
 
     private static string NotePath(string copy) => copy + ".json";
 
+    /// <summary>Writes a draft (at its <see cref="FallbackPath"/>) as the document scheme does: a whole PDF, no backup.</summary>
+    public void Write(string copy, byte[] body)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+        SafeWriter.Write(copy, new MemoryStream(body), backUp: false);
+    }
+
     /// <summary>Notes which document a freshly written draft belongs to.</summary>
     public void Written(string document)
     {

@@ -10,6 +10,9 @@ internal static class BookmarkText
     /// <summary>The question asked before bookmarks are made from the sheet labels.</summary>
     public sealed record LabelsQuestion(string Title, string Body, string Replace, string Cancel, string AddAfter);
 
+    /// <summary>Bookmarks can be edited in the paid edition, where the page can write the outline.</summary>
+    public static bool CanEdit(Func<string, bool> pageHas, bool pro) => pro && pageHas("setOutline");
+
     public static string DeleteItem(int count) =>
         count <= 1 ? "Delete Bookmark" : string.Create(CultureInfo.InvariantCulture, $"Delete {count} Bookmarks");
 

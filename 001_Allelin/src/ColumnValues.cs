@@ -23,6 +23,13 @@ internal static class ColumnValues
             : v.ToJsonString()
             : "";
 
+    /// <summary>Stores a column's value as text; "" takes the column off the markup.</summary>
+    public static void Set(JsonObject markup, string key, string value)
+    {
+        if (markup["columns"] is not JsonObject columns) markup["columns"] = columns = new JsonObject();
+        if (value.Length == 0) columns.Remove(key); else columns[key] = value;
+    }
+
     /// <summary>The value as the page shows it (a formula's result, a number with its unit); the stored one when the page gave none.</summary>
     public static string Shown(JsonObject markup, string key) =>
         markup["columnText"] is JsonObject shown && shown[key] is JsonValue v && v.TryGetValue(out string? s)

@@ -20,6 +20,11 @@ internal static class Cutouts
 
     public static bool IncludeEdges(JsonObject area) => area["includeHolePerimeter"] is JsonValue v && v.TryGetValue<bool>(out var on) && on;
 
+    /// <summary>Takes every cut-out off the area.</summary>
+    public static void Remove(JsonObject area) => (area["geometry"] as JsonObject)?.Remove("holes");
+
+    public static void SetIncludeEdges(JsonObject area, bool on) => area["includeHolePerimeter"] = on;
+
     /// <summary>The "cutout" message: { ok, reason }.</summary>
     public static CutoutResult Parse(JsonElement m) => new(PageMessage.Bool(m, "ok"), PageMessage.Str(m, "reason"));
 

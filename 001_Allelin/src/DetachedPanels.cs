@@ -44,9 +44,7 @@ internal static class DetachedPanels
 
     /// The menu label: what it would do next.
     public static string MenuTitle(Section s) => PopOutRules.MenuTitle(Column(s), IsDetached(s));
-    public static string MenuTip(Section s) =>
-        IsDetached(s) ? $"Put {Name(s)} back in the window's right column"
-                      : $"Float {Name(s)} in a window of its own (for a large monitor)";
+    public static string MenuTip(Section s) => DetachedPanelRules.MenuTip(Column(s), IsDetached(s));
 
     public static void SetDetached(Section s, bool on)
     {
@@ -145,7 +143,7 @@ internal static class DetachedPanels
         var column = Column(s);
         var min = (Width: DetachedPanelRules.MinWidthFor(column), Height: 200);
         // The Properties panel's own 220 to 640 width is kept.
-        var size = (Width: s == Section.List ? 1100 : Math.Clamp(AppSettings.PropertiesWidth, 220, 640),
+        var size = (Width: s == Section.List ? 1100 : DetachedPanelRules.ClampWidth(AppSettings.PropertiesWidth),
                     Height: DetachedPanelRules.DefaultHeight(column));
         // With no known monitor the unfitted default size is used.
         if (MonitorSize(near) is { } screen) size = DetachedPanelRules.FitToScreen(size, screen, min);

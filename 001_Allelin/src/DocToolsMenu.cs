@@ -11,4 +11,7 @@ internal static class DocToolsMenu
             DocToolsItem.RemoveHeaders => loaded,
             _ => loaded && saved,
         };
+
+    /// <summary>Why the tools are off outside the paid edition; none otherwise.</summary>
+    public static string? Tooltip(bool pro) => EditOps.Tooltip(pro);
 }

@@ -87,6 +87,9 @@ internal sealed class DocumentModel
         return true;
     }
 
+    /// <summary>The markups on one sheet.</summary>
+    public IReadOnlyList<JsonObject> OnPage(int page) => _markups.Where(m => Markup.Page(m) == page).ToList();
+
     public JsonObject? Find(string id) => _byId.TryGetValue(id, out var at) ? _markups[at] : null;
 
     /// <summary>How many markups each sheet holds.</summary>

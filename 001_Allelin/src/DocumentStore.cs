@@ -76,7 +76,7 @@ internal sealed class DocumentStore
     }
 
     /// <summary>Where the next export PUT writes; raw writes the bytes as sent, not checked as a PDF.</summary>
-    public void SetExportTarget(string id, string target, bool raw)
+    public void SetExportTarget(string id, string? target, bool raw = false)
     {
         lock (_gate)
             if (_entries.TryGetValue(id, out var e))
@@ -101,6 +101,27 @@ internal sealed class DocumentStore
             };
         }
     }
+
+    /// <summary>Where a PUT of this kind writes (<see cref="TargetOf"/> without the raw flag).</summary>
+    public string? PutTargetOf(string id, PutKind kind) => TargetOf(id, kind)?.Target;
+
+    /// <summary>Where a save of the document writes.</summary>
+    public string? SaveTargetOf(string id) => PutTargetOf(id, PutKind.Save);
+
+    /// <summary>Whether an export PUT is written as sent, not checked as a PDF.</summary>
+    public bool ExportIsRaw(string id) => TargetOf(id, PutKind.Export)?.Raw == true;
+
+    /// <summary>A save to another file went through: the document is that file now.</summary>
+    public void CommitTarget(string id) => ReleaseSource(id);
+
+    /// <summary>A save through <see cref="SafeWriter"/>: a whole PDF, the old file backed up.</summary>
+    public static void Save(string target, Stream body) => SafeWriter.Write(target, body, backUp: true);
+
+    /// <summary>A print or export copy; <paramref name="requirePdf"/> refuses a body that is not a whole PDF.</summary>
+    public static void WriteCopy(string target, Stream body, bool requirePdf) => SafeWriter.Write(target, body, backUp: false, requirePdf);
+
+    /// <summary>A file written as sent (a raw export, a file the page made).</summary>
+    public static void WriteFile(string target, Stream body) => WriteCopy(target, body, false);
 
     /// <summary>Follows files renamed or moved on disk.</summary>
     public void Rebase(IEnumerable<RenameMove> moves)

@@ -21,6 +21,14 @@ internal static class FormFiles
     public static string DefaultName(string? path) =>
         path is null ? "Form data" : Path.GetFileNameWithoutExtension(path) + " form data";
 
+    /// <summary>A Windows save dialog's filter, one entry per format in <see cref="Formats"/>' order.</summary>
+    public static string SaveFilter => string.Join("|", Formats.Select(f => $"{f.Title} (*{f.Extension})|*{f.Extension}"));
+
+    /// <summary>The format a chosen name's extension names; else the one at the (zero-based) filter index, JSON past the ends.</summary>
+    public static Format FormatFor(string path, int filterIndex) =>
+        Formats.FirstOrDefault(f => string.Equals(Path.GetExtension(path), f.Extension, StringComparison.OrdinalIgnoreCase))
+        ?? (filterIndex >= 0 && filterIndex < Formats.Count ? Formats[filterIndex] : Json);
+
     public static string Renamed(string name, Format format) => name + format.Extension;
 
     /// <summary>The chosen path with the format's extension, added when it was typed without it.</summary>

@@ -19,6 +19,11 @@ internal static class FormMenu
     public static bool Enabled(FormItem item, bool loaded, bool pro, bool available, int fields) =>
         loaded && available && (item == FormItem.Highlight || fields > 0);
 
+    /// <summary>Why an item is off: the drawing view can't do it, or the form has no fields; none when it is on.</summary>
+    public static string? Tooltip(FormItem item, bool pro, bool available = true, int fields = 1) =>
+        !available ? "The drawing view can't do this yet"
+        : item != FormItem.Highlight && fields == 0 ? "This document has no form fields" : null;
+
     /// <summary>While a field is typed into, undo, delete and selection belong to the field, not the markups.</summary>
     public static bool StandsAside(Command command, bool typing) =>
         typing && command is Command.Undo or Command.Redo or Command.Delete or Command.SelectAll or Command.Deselect or Command.Duplicate;

@@ -24,6 +24,9 @@ internal sealed record ImportReport(int? Count, string Name, string? Error)
     private static int CountOf(JsonElement v) =>
         v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) ? n : RfiRules.Int(v, "count");
 
+    /// <summary>How many markups were added; 0 when the import failed.</summary>
+    public int Added => Count ?? 0;
+
     public string Title => Count is null ? "Couldn't import markups" : "Markups imported";
 
     public string Body

@@ -48,12 +48,10 @@ sealed class InspectorSections
 
   /// <summary>The empty link's caption: how many rows it will show, or 'Hide empty'
   /// while they are showing.</summary>
-  public static string EmptyLinkText(int count, bool showing) =>
-    showing ? "Hide empty" : $"{count} empty";
+  public static string EmptyLinkText(int count, bool showing) => PropertiesSections.EmptyLinkText(count, showing);
 
   /// <summary>The empty link's tooltip: what a click does.</summary>
-  public static string EmptyLinkTip(bool showing) =>
-    showing ? "Leave out the rows with nothing in them" : "Show the rows with nothing in them (to fill one in)";
+  public static string EmptyLinkTip(bool showing) => PropertiesSections.EmptyLinkTip(showing);
 
   /// <summary>Raised when one of a section's groups is shown or hidden.</summary>
   public event Action? Changed;

@@ -52,6 +52,34 @@ internal sealed record KeySpec(string Key, bool Ctrl, bool Alt, bool Shift)
         [">"] = ".", ["?"] = "/", ["|"] = "\\", ["~"] = "`",
     };
 
+    // Windows Forms' names (of its Keys) that differ from the catalog's word, the name it takes first;
+    // letters, digits ("D1", "NumPad1"), F-keys and the other named keys are the word itself.
+    private static readonly (string Word, string[] Names)[] WinForms =
+    [
+        ("backspace", ["Back"]), ("enter", ["Return", "Enter"]), ("pageup", ["PageUp", "Prior"]),
+        ("pagedown", ["PageDown", "Next"]), ("=", ["Oemplus"]), ("-", ["OemMinus", "Subtract"]), ("+", ["Add"]),
+        (",", ["Oemcomma"]), (".", ["OemPeriod", "Decimal"]), ("/", ["OemQuestion", "Oem2", "Divide"]),
+        ("\\", ["OemPipe", "Oem5", "OemBackslash", "Oem102"]), (";", ["OemSemicolon", "Oem1"]),
+        ("'", ["OemQuotes", "Oem7"]), ("`", ["Oemtilde", "Oem3"]), ("[", ["OemOpenBrackets", "Oem4"]),
+        ("]", ["OemCloseBrackets", "Oem6"]),
+    ];
+
+    /// <summary>A Windows Forms key name ("A", "D1", "OemOpenBrackets", "F5") with its modifiers; null
+    /// for a key the catalog cannot name (a modifier alone…).</summary>
+    public static KeySpec? FromWinForms(string name, bool ctrl, bool alt, bool shift)
+    {
+        var word = WinForms.FirstOrDefault(w => w.Names.Contains(name)).Word
+            ?? (name.Length == 2 && name[0] == 'D' && char.IsAsciiDigit(name[1]) ? name[1..]
+            : name.StartsWith("NumPad", StringComparison.Ordinal) ? name[6..] : Word(name));
+        return word is { Length: > 0 } ? new KeySpec(word, ctrl, alt, shift) : null;
+    }
+
+    /// <summary>The key's name in Windows Forms' Keys ("A", "D1", "Oemplus", "PageUp"); a key it has
+    /// no name for gives a name Keys doesn't parse.</summary>
+    public string WinFormsKeyName =>
+        WinForms.FirstOrDefault(w => w.Word == Key).Names?[0]
+        ?? (IsDigit ? "D" + Key : char.ToUpperInvariant(Key[0]) + Key[1..]);
+
     /// <summary>The chord or null: "" and anything with an unknown key give null.</summary>
     public static KeySpec? Parse(string? spec)
     {

@@ -21,6 +21,11 @@ internal static class KeyText
         return KeySpec.FromGtk(rest, ctrl, alt, shift)?.Display ?? accel;
     }
 
+    /// <summary>"Ctrl+Shift+]" → "Ctrl", "Shift", "]" (the key as the catalog writes it); text that is not a chord is one part.</summary>
+    public static IReadOnlyList<string> Parts(string keys) => KeySpec.Parse(keys) is { } k
+        ? new[] { k.Ctrl ? "Ctrl" : null, k.Shift ? "Shift" : null, k.Alt ? "Alt" : null, k.Key }.OfType<string>().ToList()
+        : [keys];
+
     /// <summary>"Ctrl+Shift+S" → "Control Shift S"; text that is not a chord is said as written.</summary>
     public static string Spoken(string keys) => KeySpec.Parse(keys)?.Spoken ?? keys;
 }

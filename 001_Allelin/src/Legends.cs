@@ -54,6 +54,9 @@ internal static class Legends
     /// <summary>A frozen legend (or a revision schedule) can be recomputed by whoever may edit it.</summary>
     public static bool CanRefresh(JsonObject definition, bool editable) => editable && (!IsLive(definition) || IsRevisionSchedule(definition));
 
+    /// <summary>Writes a legend patch into the markup's legend definition.</summary>
+    public static void Edit(JsonObject markup, JsonObject patch) => Markup.PatchInto(markup, "legend", patch);
+
     public static JsonObject TitlePatch(string title) => new() { ["title"] = title.Trim() };
 
     public static JsonObject GroupPatch(int index) => new() { ["groupBy"] = Groups[Math.Clamp(index, 0, Groups.Count - 1)].Key };

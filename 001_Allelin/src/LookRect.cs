@@ -14,6 +14,9 @@ internal readonly record struct LookRect(double X, double Y, double Width, doubl
         return new LookRect(x, y, Math.Max(Right, o.Right) - x, Math.Max(Bottom, o.Bottom) - y);
     }
 
+    /// <summary>Moved by dx across and dy down.</summary>
+    public LookRect Offset(double dx, double dy) => this with { X = X + dx, Y = Y + dy };
+
     /// <summary>Grown by dx each side and dy above and below.</summary>
     public LookRect Inflate(double dx, double dy) => new(X - dx, Y - dy, Width + dx * 2, Height + dy * 2);
 }

@@ -166,7 +166,7 @@ internal sealed partial class MainForm : Form
             _positionShown[key] = texts[key];
             box.Enabled = PositionFields.Editable(editable, geometry);
         }
-        var scaled = PositionFields.ScaledText(geometry);
+        var scaled = PositionFields.ScaledLabel(geometry);
         _positionScaled.Text = scaled ?? "";
         _positionScaled.Visible = scaled is not null;
     }

@@ -76,7 +76,7 @@ internal sealed partial class MainForm : Form
     private void ExportCopy(bool summary)
     {
         var action = summary ? "exportSummary" : "exportFlattened";
-        if (_path == null || _docId == null || !Allowed(summary ? Command.SummaryPdf : Command.Flatten) || !HasPageFunction(action)) return;
+        if (_path == null || _docId == null || !Allowed(summary ? Command.ExportSummary : Command.ExportFlattened) || !HasPageFunction(action)) return;
         using var dialog = new SaveFileDialog
         {
             Title = summary ? "Export Markups Summary PDF" : "Export Flattened Copy",

@@ -132,7 +132,7 @@
                 }
                 else if (newMarkup)
                 {
-                    _inspectorTitle.Text = (Tools.Find(_tool)?.Label ?? _tool) + " tool";
+                    _inspectorTitle.Text = (Tools.Find(_tool)?.Title ?? _tool) + " tool";
                     _inspectorHint.Text = "Style for new markups";
                 }
                 else
@@ -214,17 +214,15 @@
                     if (first != null)
                     {
                         _authorLabel.Text = Markup.Author(first);
-                        _createdLabel.Text = Markup.Created(first)?
-                            .ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? "";
-                        _modifiedLabel.Text = Markup.Modified(first)?
-                            .ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? "";
+                        _createdLabel.Text = MarkupTable.FormatDate(Markup.Created(first), System.Globalization.CultureInfo.CurrentCulture);
+                        _modifiedLabel.Text = MarkupTable.FormatDate(Markup.Modified(first), System.Globalization.CultureInfo.CurrentCulture);
                         _repliesLabel.Text = Replies.Text(first, System.Globalization.CultureInfo.CurrentCulture);
                     }
                 }
                 var volumes = markups.Where(Markup.IsVolume).ToList();
                 _depthBox.Text = !hasSelection
-                    ? Measure.DepthText(AppSettings.VolumeDepth, null)
-                    : Common(volumes, m => Measure.DepthText(Markup.Depth(m), null)) ?? "";
+                    ? Measure.DepthText(AppSettings.VolumeDepth)
+                    : Common(volumes, m => Measure.DepthText(Markup.Depth(m))) ?? "";
                 // With no selection the saved default unit is used. Otherwise the unit shared by
                 // the selected volumes is used, with each missing unit counting as the default. A
                 // mixed set falls back to the default.

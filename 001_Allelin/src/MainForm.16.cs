@@ -259,7 +259,7 @@ internal sealed partial class MainForm : Form
         _legendTitleBox.Text = Legends.TitleOf(legend);
         _legendGroupBox.SelectedIndex = Legends.GroupOf(legend);
         _legendScopeBox.SelectedIndex = Legends.ScopeOf(legend);
-        IReadOnlyList<string> ticked = Legends.ColumnsOf(legend);
+        var ticked = Legends.ColumnsOf(legend);
         foreach (CheckBox box in _legendColumnBoxes)
             box.Checked = ticked.Contains((string)box.Tag!);
         // `NumericUpDown.Value` throws if the stored size falls outside the control's Minimum and
@@ -600,7 +600,7 @@ internal sealed partial class MainForm : Form
                 return;
             // Each patch carries both properties: a border change sends the colour shown, and a
             // colour change sends the link's current border.
-            UpdateSelectedLink(Links.BorderPatch(Links.Borders[_linkBorderBox.SelectedIndex].Value, _linkColourShown));
+            UpdateSelectedLink(Links.BorderPatch(Links.Borders[_linkBorderBox.SelectedIndex].Border, _linkColourShown));
         };
         _linkColourButton.Click += (_, _) =>
         {

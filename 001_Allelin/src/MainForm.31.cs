@@ -22,7 +22,7 @@ internal sealed partial class MainForm
             dialog = d.Result;
         }
         finally { _printDialogOpen = false; }
-        if (dialog is not { Action: PrintDialogAction.SetPages or PrintDialogAction.SetPdf } || IsDisposed) return;
+        if (dialog is not { Action: PrintDialogAction.PrintSet or PrintDialogAction.SetPdf } || IsDisposed) return;
         await RunPrintSetAsync(model, dialog.Action == PrintDialogAction.SetPdf ? dialog.Path : null);
     }
 

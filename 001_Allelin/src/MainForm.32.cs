@@ -418,7 +418,7 @@ internal sealed partial class MainForm : Form
             Chrome.FillRounded(g, Color.White, new RectangleF(0, 0, width, height), LogicalToDeviceUnits(2));
             // Two pixels are taken off each dimension, leaving a margin inside the white rounded
             // background.
-            var (fitWidth, fitHeight) = SignaturePixels.FitInto(picture.Width, picture.Height, width - 2, height - 2);
+            var (_, _, fitWidth, fitHeight) = FilmstripLayout.FitPixels(width - 2, height - 2, picture.Width, picture.Height, upscale: true);
             g.DrawImage(picture, (width - fitWidth) / 2f, (height - fitHeight) / 2f, fitWidth, fitHeight);
             // The bitmap is kept so the next fill can dispose of it. On failure nothing is added.
             _signatureImages.Add(bitmap);

@@ -264,8 +264,8 @@ internal sealed partial class MainForm : Form
             Text = "Markups ▸ Apply Redactions… removes what lies under the marks and paints their areas.",
             Tag = Chrome.MutedTag,
         };
-        // The redaction properties start as empty text, 0, and black.
-        _redactShown = new RedactionProperties("", 0, Redaction.Black.Hex);
+        // The redaction properties start as empty text and the first colour, black.
+        _redactShown = new RedactionProperties("", 0);
         _propsFirstPlaced = true;
         _pitchPlaced = "comfortable";
         _search = new SearchState();

@@ -141,7 +141,7 @@ internal sealed partial class MainForm
         _printDialogOpen = true;
         try
         {
-        var model = new PrintModel(BuildPrintContext(_path), PrintStore.Get, selectedSheets: null,
+        var model = new PrintModel(BuildPrintContext(_path), PrintStore.Get, null,
             lastPrinter: PrintStore.LastPrinter);
         using var dialog = new PrintDialog(model, Composer.ComposeAsync, PrintProgressAsync,
             path => AppSettings.SamePath(path, _path) || _context.WindowFor(path) != null, _path,
@@ -149,7 +149,7 @@ internal sealed partial class MainForm
         // Cancel, or an OK that carries no result, prints nothing. Printing is fire-and-forget,
         // and only starts if the window survived the modal dialog.
         if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Result is not { } result) return;
-        if (result.Action == PrintAction.Print && !IsDisposed)
+        if (result.Action == PrintDialogAction.Print && !IsDisposed)
             _ = PrintCopyAsync(result.Path, model, Path.GetFileNameWithoutExtension(_path));
         }
         finally { _printDialogOpen = false; }
@@ -303,7 +303,7 @@ internal sealed partial class MainForm
                 var file = Path.Combine(Path.GetTempPath(),
                     "Allelin PDF print page " + Guid.NewGuid().ToString("N") + ".png");
                 await File.WriteAllBytesAsync(file, image.Png);
-                pictures.Add(new PrintPicture(file, image.Width, image.Height));
+                pictures.Add(new PrintPicture(file, image.PaperWidth, image.PaperHeight));
             }
             // The job runs off the UI thread, and its return value is the error text, with null
             // meaning printed.

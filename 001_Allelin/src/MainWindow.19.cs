@@ -24,8 +24,6 @@ sealed partial class MainWindow
     private MultiSelection _listSelection;
     private ListView _listView;
     private int _listWidth;
-    // The list width from which the filter field sits inline in the caption bar.
-    private const int InlineFilterWidth = 360;
     // The Markups List panel's widgets and actions, and what its menu was last built for.
     private SimpleActionGroup _listActions;
     private SimpleAction _sortAction, _groupHeadersAction;

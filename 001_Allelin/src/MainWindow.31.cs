@@ -557,7 +557,7 @@ internal sealed partial class MainWindow
     private int LayersHeightAt(int position, int total) => Math.Max(120, total - position - 1);
 
     private int InspectorHeightAt(int position, int total) // the Properties height for a given splitter position
-        => Math.Max(120, InspectorFirst ? position : total - position - 1);
+        => (int)RightColumnRules.PropertiesHeight(InspectorFirst, total, 1, position);
 
     // MARK: Markups list: search toolbar and inline filter ---------
 
@@ -573,8 +573,8 @@ internal sealed partial class MainWindow
     private void PlaceListFilter()
     {
         // A head slot forces the inline field even when the list is narrower than
-        // InlineFilterWidth.
-        var wantInline = _listWidth >= InlineFilterWidth || _listHeadSlot != null;
+        // FilterInline's width.
+        var wantInline = RightColumnRules.FilterInline(_listWidth) || _listHeadSlot != null;
         // An unchanged placement moves nothing, so repeated requests keep focus and the caret.
         if (wantInline == _filterInline) return;
         _filterInline = wantInline;

@@ -567,7 +567,7 @@ internal sealed partial class MainWindow
     internal const int BandGlyphGap = 8;
     /// <summary>The glyphs' stroke, and a new markup's line width.</summary>
     private const double ChevronStroke = 1.5;
-    private const int RightColumnMaxWidth = 480;
+    private const int RightColumnMaxWidth = RightColumnRules.MaxWidth;
     private const uint KeyLeft = (uint)Gdk.Constants.KEY_Left, KeyRight = (uint)Gdk.Constants.KEY_Right,
         KeyUp = (uint)Gdk.Constants.KEY_Up, KeyDown = (uint)Gdk.Constants.KEY_Down;
 

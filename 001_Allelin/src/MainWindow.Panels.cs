@@ -287,7 +287,7 @@ internal sealed partial class MainWindow
             }
             // The saved width always stays between 220, the inspector's minimum width, and the
             // column's maximum.
-            AppSettings.PropertiesWidth = Math.Clamp(width, 220, RightColumnMaxWidth);
+            AppSettings.PropertiesWidth = RightColumnRules.ClampWidth(width);
         };
         _rightPaned.OnNotify += (_, e) =>
         {
@@ -518,7 +518,7 @@ internal sealed partial class MainWindow
     }
 
     // The docked column's width: the saved width, within the column's limits.
-    private static int RightColumnWidth => Math.Clamp(AppSettings.PropertiesWidth, 220, RightColumnMaxWidth);
+    private static int RightColumnWidth => RightColumnRules.ClampWidth(AppSettings.PropertiesWidth);
 
     // Every panel of the window, with where its slide animates: the divider of the paned that
     // carries it moves to the width or height the panel is given.

@@ -48,6 +48,21 @@ internal static class Measure
         new(string.Create(CultureInfo.InvariantCulture, $"{paper:0.####} {paperUnit} = {world:0.####} {worldUnit}"),
             paper, paperUnit, world, worldUnit, precision);
 
+    /// <summary>The basis scale with its world side in <paramref name="unit"/>: the same ratio, precision kept.</summary>
+    public static Scale ForUnit(string unit, Scale basis) => basis.WorldUnit == unit ? basis
+        : Custom(basis.Paper, basis.PaperUnit, basis.World * Inches(basis.WorldUnit) / Inches(unit), unit, basis.Precision);
+
+    /// <summary>The scale that makes <paramref name="points"/> on paper (1/72") read as <paramref name="length"/>
+    /// <paramref name="unit"/>: the basis's paper length and precision kept, its world length set.</summary>
+    public static Scale Calibrate(double points, double length, string unit, Scale basis) =>
+        Custom(basis.Paper, basis.PaperUnit, length * basis.Paper * Inches(basis.PaperUnit) / (points / 72), unit, basis.Precision);
+
+    // Inches per unit of the length and depth units (in, and anything unknown, 1).
+    private static double Inches(string unit) => unit switch
+    {
+        "ft" => 12, "yd" => 36, "m" => 1000 / 25.4, "cm" => 10 / 25.4, "mm" => 1 / 25.4, "pt" => 1 / 72.0, _ => 1,
+    };
+
     /// <summary>The markup types that measure.</summary>
     public static bool IsMeasureType(string type) =>
         type is "length" or "area" or "perimeter" or "volume" or "count" or "angle" or "radius";

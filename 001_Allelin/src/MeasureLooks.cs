@@ -13,19 +13,22 @@ namespace Allelin;
 internal static class MeasureLooks
 {
     /// <summary>The look's title and whether it is a dimension.</summary>
-    public static readonly IReadOnlyList<(string, bool)> Looks = [("Line", false), ("Dimension", true)];
+    public static readonly IReadOnlyList<(string Name, bool Dim)> Looks = [("Line", false), ("Dimension", true)];
 
-    public static readonly IReadOnlyList<(string, string)> LabelPlaces = [("On the line", "on"), ("Above the line", "above")];
+    public static readonly IReadOnlyList<(string Name, string Key)> LabelPlaces = [("On the line", "on"), ("Above the line", "above")];
 
     /// <summary>The title and whether it shows the diameter.</summary>
-    public static readonly IReadOnlyList<(string, bool)> RadiusShows = [("Radius", false), ("Diameter", true)];
+    public static readonly IReadOnlyList<(string Name, bool Diameter)> RadiusShows = [("Radius", false), ("Diameter", true)];
 
-    public static readonly IReadOnlyList<(string, string)> RadiusPicks = [("Centre and point", "center"), ("Three points", "threePoint")];
+    public static readonly IReadOnlyList<(string Name, string Key)> RadiusPicks = [("Centre and point", "center"), ("Three points", "threePoint")];
 
     /// <summary>Which rows show: Style, Text and Offset for lengths (Text and Offset only as a dimension), Show and Pick for a radius, Arcs for a length that has some.</summary>
     public sealed record Rows(bool Style, bool Text, bool Offset, bool Show, bool Pick, bool Arcs)
     {
         public bool Any => Style || Text || Offset || Show || Pick || Arcs;
+
+        /// <summary>A dimension's start and end: shown with its text and offset.</summary>
+        public bool Ends => Offset;
     }
 
     public static Rows RowsFor(string type, bool dimension, int arcs, bool toolDefaults)
@@ -48,6 +51,18 @@ internal static class MeasureLooks
         }
         return patch;
     }
+
+    /// <summary>The line endings a dimension can take, as the options bar names them.</summary>
+    public static readonly IReadOnlyList<(string Name, string Key)> Endings = [.. OptionsModel.LineEndNames.Zip(OptionsModel.LineEndValues, (n, k) => (n, k))];
+
+    /// <summary>An ending's place in <see cref="Endings"/>; none (0) when it is missing or unknown.</summary>
+    public static int EndingIndex(string key) => Math.Max(0, Endings.ToList().FindIndex(e => e.Key == key));
+
+    /// <summary>Sets one end (<paramref name="side"/>: lineStart or lineEnd).</summary>
+    public static JsonObject EndPatch(string side, int index) => new() { [side] = Endings[Math.Clamp(index, 0, Endings.Count - 1)].Key };
+
+    /// <summary>Makes every arc segment straight again: the geometry's bulges go.</summary>
+    public static void Straighten(JsonObject m) => (m["geometry"] as JsonObject)?.Remove("bulges");
 
     public static int LabelPlaceIndex(string place) => Math.Max(0, LabelPlaces.ToList().FindIndex(p => p.Item2 == place));
 

@@ -65,6 +65,29 @@ internal static partial class MeasureSlope
         ["rise"] = null,
     };
 
+    /// <summary>Gives the whole run one slope or rise as typed (blank: flat); any per-segment slopes go.</summary>
+    public static void Set(JsonObject m, string text) =>
+        Apply(m, new JsonObject { ["slope"] = text.Trim() is { Length: > 0 } t ? t : null, ["rise"] = null, ["slopes"] = null });
+
+    /// <summary>Gives one segment its slope ("" flat), the others keeping theirs.</summary>
+    public static void SetSegment(JsonObject m, int index, string text)
+    {
+        var texts = SegmentTexts(m);
+        texts[index] = text;
+        Apply(m, SegmentsPatch(texts));
+    }
+
+    /// <summary>Gives every segment the same slope ("" flat).</summary>
+    public static void ApplyToAll(JsonObject m, string text) =>
+        Apply(m, SegmentsPatch(Enumerable.Repeat(text, Segments(m).Count).ToList()));
+
+    // A patch written onto the markup: a null member goes.
+    private static void Apply(JsonObject m, JsonObject patch)
+    {
+        foreach (var kv in patch.ToList())
+            if (kv.Value is null) m.Remove(kv.Key); else m[kv.Key] = kv.Value.DeepClone();
+    }
+
     /// <summary>The line under the table: the run's true 3D length; "" when the page gave none.</summary>
     public static string TotalLine(JsonObject m) =>
         Markup.Text(m, "length3dText") is { Length: > 0 } total ? "3D total " + total : "";

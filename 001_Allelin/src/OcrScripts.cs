@@ -11,7 +11,7 @@ internal static class OcrScripts
     private static readonly JsonSerializerOptions Camel = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     /// <summary>What ocr.candidates(s, i) takes: the scope, and the sheet for the current one.</summary>
-    public static JsonObject CandidatesArgs(OcrScope scope, int? index) => new()
+    public static JsonObject CandidatesArgs(OcrScope scope, int? index = null) => new()
     {
         ["s"] = scope switch { OcrScope.Untexted => "untexted", OcrScope.Current => "current", _ => "all" },
         ["i"] = index,

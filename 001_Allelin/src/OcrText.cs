@@ -8,6 +8,10 @@ internal static class OcrText
 {
     public static string Untexted(int sheets) => sheets == 0 ? "Sheets without text (none found)" : $"The {SetText.Plural(sheets, "sheet")} without text";
 
+    /// <summary>The View menu's Show Recognized Text: what it shows, and, without a license, that reading new text needs one.</summary>
+    public static string ShowTip(bool pro) => "Shows where Recognize Text (OCR) found words on the sheets"
+        + (pro ? "" : ". Recognizing text needs a license; text read before still shows.");
+
     public static string ThisSheet(string label) => "This sheet (" + label + ")";
 
     public static string AllSheets(int sheets) => $"Every sheet ({sheets.ToString(CultureInfo.InvariantCulture)}), replacing text already recognized";

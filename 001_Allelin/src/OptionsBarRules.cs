@@ -53,6 +53,20 @@ internal static class OptionsBarRules
         _ => [],
     };
 
+    /// <summary>What the bar shows, as the Linux row works it out: with nothing selected the tool's groups
+    /// (a stamp not yet placed has no size) and its own; else the groups of the type the selection shares,
+    /// titled by its subject, its tool or its count. A restricted edition shows none.</summary>
+    public static OptionsState StateFor(string tool, IReadOnlyList<(string Type, string Subject)> selected, bool restricted)
+    {
+        if (selected.Count == 0)
+            return new(Tools.Find(tool)?.Title ?? tool,
+                restricted ? [] : [.. For(tool).Where(g => tool != "stamp" || g != OptionGroup.Size), .. ToolGroups(tool)], tool == "stamp");
+        string shared = selected.Count == 1 ? selected[0].Type : OptionsModel.SharedType(selected.Select(t => t.Type));
+        string title = selected.Count != 1 ? $"{selected.Count} markups"
+            : selected[0].Subject is { Length: > 0 } subject ? subject : Tools.Find(shared)?.Title ?? shared;
+        return new(title, restricted ? [] : [.. For(shared)], shared == "stamp", Selection: true);
+    }
+
     /// <summary>What setStyle is told along with a patch from the bar: it edits the selection as one undo step.</summary>
     public static JsonObject EditOptions() => new() { ["record"] = true };
 

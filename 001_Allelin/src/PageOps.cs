@@ -44,6 +44,17 @@ internal static class PageOps
         _ => "Move " + Sheets(count) + " To…",
     };
 
+    /// <summary>The page function a sheet command needs (Extract and any other: extractPages).</summary>
+    public static string FunctionFor(SheetCommand command) => command switch
+    {
+        SheetCommand.RotateRight or SheetCommand.RotateLeft => "rotatePages",
+        SheetCommand.MoveUp or SheetCommand.MoveDown or SheetCommand.MoveTo => "movePages",
+        SheetCommand.Delete => "deletePages",
+        SheetCommand.InsertAfter or SheetCommand.LikeAfter or SheetCommand.PasteAfter or SheetCommand.PasteBefore => "insertPages",
+        SheetCommand.CopySheets or SheetCommand.PasteNew => "copyPages",
+        _ => "extractPages",
+    };
+
     public static string ExtractTitle(int count) => "Extract " + Sheets(count) + "…";
     public static string DeleteTitle(int count) => "Delete " + Sheets(count);
     public static string ExtractContextTitle(int count) => count == 1 ? "Extract This Sheet…" : ExtractTitle(count);

@@ -37,6 +37,13 @@ internal static class PanelLayout
     /// <summary>The right column holds the Properties or the Markups List.</summary>
     public static bool RightOpen(bool inspector, bool list) => inspector || list;
 
+    /// <summary>How far a floating panel slides to leave: its width (at least 120) and its divider.</summary>
+    public static int SlideDistance(int width) => Math.Max(120, width) + 1;
+
+    /// <summary>The tip of the "Automatically" choice.</summary>
+    public static string AutomaticTip(int below) =>
+        $"Overlay the drawing when the window is {OverlayBelow(below)} pixels wide or narrower";
+
     public static string PinName(bool floating) => floating ? "Dock Panel" : "Float Panel";
 
     public static string PinTip(bool floating) => floating

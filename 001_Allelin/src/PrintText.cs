@@ -32,6 +32,10 @@ internal static class PrintText
             : null;
     }
 
+    /// <summary>Why the printer wasn't driven, and what happens instead (the copy opens in a print window).</summary>
+    public static string WindowsFallbackBody(string printer, string reason) =>
+        printer + " didn't take the sheets (" + reason + ").\nThe print copy opens in a print window instead; print it from there.";
+
     public static string SentBody(string title, string printer, string summary, string lpMessage) =>
         "\"" + title + "\" went to " + printer + (summary.Length > 0 ? " (" + summary + ")" : "") + "."
         + (lpMessage.Length > 0 ? "\n" + lpMessage : "");

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json.Nodes;
 
 namespace Allelin;
 
@@ -25,6 +26,42 @@ internal static class PropertiesSections
     ];
 
     public static Section? Find(string? id) => All.FirstOrDefault(s => s.Id == id);
+
+    /// <summary>The empty link's caption: how many rows it will show, or 'Hide empty' while they are showing.</summary>
+    public static string EmptyLinkText(int count, bool showing) => showing ? "Hide empty" : $"{count} empty";
+
+    /// <summary>The empty link's tooltip: what a click does.</summary>
+    public static string EmptyLinkTip(bool showing) =>
+        showing ? "Leave out the rows with nothing in them" : "Show the rows with nothing in them (to fill one in)";
+
+    /// <summary>What a section shows: its caption while any row is, its rows unless folded, its empty
+    /// rows only when asked, and its 'n empty' link.</summary>
+    public sealed record Outcome(bool CaptionVisible, bool Folded, int EmptyCount, bool ShowingEmpty,
+        bool LinkVisible, string LinkText, string LinkTip, HashSet<string> HiddenRows);
+
+    /// <summary>
+    /// A section's outcome for the rows (by key) its own rules left visible and the markups selected.
+    /// A row is empty as MainWindow's pane counts it: layer, space or label blank on every selected
+    /// markup (only the layer when all are redaction marks); replies none on the one selected.
+    /// </summary>
+    public static Outcome Evaluate(Section section, HashSet<string> rows, IReadOnlyList<string> collapsed,
+        IReadOnlyList<string> showEmpty, IReadOnlyList<JsonObject> selected)
+    {
+        bool marks = selected.Count > 0 && selected.All(Redaction.IsMark);
+        bool Empty(string key) => key switch
+        {
+            "layer" or "space" or "label" => selected.Count > 0 && (key == "layer" || !marks)
+                && selected.All(m => PageTools.Str(m[key]).Trim().Length == 0),
+            "replies" => selected.Count == 1 && selected[0]["replies"] is not JsonArray { Count: > 0 },
+            _ => false,
+        };
+        var empty = rows.Where(Empty).ToList();
+        bool folded = collapsed.Contains(section.Id), showing = showEmpty.Contains(section.Id);
+        var hidden = new HashSet<string>(folded ? rows : showing ? Enumerable.Empty<string>() : empty, StringComparer.Ordinal);
+        return new(rows.Count > 0, folded, empty.Count, showing,
+            section.CanHideEmpty && !folded && (showing || empty.Count > 0),
+            EmptyLinkText(empty.Count, showing), EmptyLinkTip(showing), hidden);
+    }
 
     /// <summary>Stored ids kept when a section has them, each once, in the order given.</summary>
     public static IReadOnlyList<string> Ids(IEnumerable<string>? ids) =>

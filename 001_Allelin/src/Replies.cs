@@ -15,6 +15,13 @@ internal static class Replies
         ["contents"] = text.Trim(),
     };
 
+    /// <summary>Adds a reply (<see cref="New"/>) under the markup, after any it has.</summary>
+    public static void Append(JsonObject markup, JsonObject reply)
+    {
+        if (markup["replies"] is not JsonArray replies) markup["replies"] = replies = new JsonArray();
+        replies.Add(reply.DeepClone());
+    }
+
     /// <summary>"None", or how many there are and who wrote the last one when.</summary>
     public static string Text(JsonObject markup, CultureInfo culture)
     {

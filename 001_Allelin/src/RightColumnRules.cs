@@ -28,6 +28,29 @@ internal static class RightColumnRules
     /// <summary>A Markups list row's height in pixels.</summary>
     public static double ListRowHeight(string? pitch) => IsCompact(pitch) ? 24 : 32;
 
+    /// <summary>The gap between Properties rows: the pane's row spacing (4), 1 pixel when compact.</summary>
+    public static double PropertiesRowGap(string? pitch) => IsCompact(pitch) ? 1 : 4;
+
+    /// <summary>The column's widest.</summary>
+    public const int MaxWidth = 480;
+
+    /// <summary>The column's width: 220, the inspector's minimum, to the widest.</summary>
+    public static int ClampWidth(int width) => Math.Clamp(width, 220, MaxWidth);
+
+    /// <summary>The Markups list's filter field sits inline in the caption bar from this list width.</summary>
+    public static bool FilterInline(double listWidth) => listWidth >= 360;
+
+    /// <summary>The Properties card's height for a divider at <paramref name="distance"/> from the top.</summary>
+    public static double PropertiesHeight(bool propertiesFirst, double total, double divider, double distance)
+        => Math.Max(MinCard, propertiesFirst ? distance : total - distance - divider);
+
+    /// <summary>The divider giving the Properties card its stored height, kept as the Layers card's is.</summary>
+    public static double DividerDistance(bool propertiesFirst, double total, double divider, double propertiesHeight)
+    {
+        var height = ClampLayersHeight(propertiesHeight, total, true, divider);
+        return propertiesFirst ? height : LayersDividerDistance(total, divider, height);
+    }
+
     public static ColumnPlan Plan(bool inspectorOn, bool listOn, bool propertiesDetached, bool listDetached,
         string? order, bool layersOn, bool layersDetached)
         => new(inspectorOn && !propertiesDetached, listOn && !listDetached, layersOn && !layersDetached, PropertiesOnTop(order));
@@ -35,11 +58,11 @@ internal static class RightColumnRules
     /// <summary>The Layers card's height in a pane of <paramref name="total"/> pixels: the stored height, kept
     /// at least <see cref="MinCard"/> and, when <paramref name="sharesColumn"/>, leaving a card's minimum
     /// above it. A pane too small for both gives each half.</summary>
-    public static double ClampLayersHeight(double stored, double total, bool sharesColumn)
+    public static double ClampLayersHeight(double stored, double total, bool sharesColumn, double divider = 1)
     {
         if (total <= 0) return Math.Max(MinCard, stored);
-        var most = sharesColumn ? total - MinCard - 1 : total;
-        if (most < MinCard) return Math.Max(0, sharesColumn ? (total - 1) / 2 : total);
+        var most = sharesColumn ? total - MinCard - divider : total;
+        if (most < MinCard) return Math.Max(0, sharesColumn ? (total - divider) / 2 : total);
         return Math.Clamp(stored, MinCard, most);
     }
 

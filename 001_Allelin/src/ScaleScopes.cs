@@ -61,6 +61,11 @@ internal static class ScaleScopes
         $"{JsonSerializer.Serialize(points.Select(p => new[] { p.Item1, p.Item2 }))}, " +
         $"{length.ToString("R", CultureInfo.InvariantCulture)}, {JsonSerializer.Serialize(unit)}, {JsonSerializer.Serialize(Name(scope))});";
 
+    /// <summary>Whether the page can put a scale on the scope's sheets itself (<see cref="SetScale"/>):
+    /// the same-size sheets need its sameSizeSheets.</summary>
+    public static bool Supports(ScaleScope scope, Func<string, bool> pageHas) =>
+        scope != ScaleScope.SameSize || pageHas("sameSizeSheets");
+
     private static string Name(ScaleScope scope) => scope switch
     {
         ScaleScope.SameSize => "sameSize",

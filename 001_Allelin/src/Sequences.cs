@@ -183,6 +183,10 @@ internal static class Sequences
     public static List<string> WithSequence(IReadOnlyList<JsonObject> selected)
         => selected.Where(m => m["sequence"] is JsonObject).Select(Markup.Id).Where(i => i.Length > 0).ToList();
 
+    /// <summary>Sets one member of the box's sequence object.</summary>
+    public static void SetField(JsonObject markup, string key, JsonNode? value) =>
+        Markup.PatchInto(markup, "sequence", new JsonObject { [key] = value?.DeepClone() });
+
     public static JsonObject PrefixPatch(string text) => new() { ["prefix"] = text };
 
     public static JsonObject SuffixPatch(string text) => new() { ["suffix"] = text };

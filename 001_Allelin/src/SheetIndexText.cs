@@ -7,6 +7,14 @@ internal static class SheetIndexText
     /// <summary>A sheet with its title in the status band: "A-101 · Ground Floor Plan".</summary>
     public static string Band(string label, string title) => label + " · " + title;
 
+    /// <summary>The status bar's label cell: the sheet's label with its title; empty when the label is just
+    /// the sheet's number and there is no title.</summary>
+    public static string StatusLabel(string label, string number, string title)
+    {
+        string page = label.Length > 0 ? label : number;
+        return title.Length > 0 ? Band(page, title) : page != number ? page : "";
+    }
+
     public static string Tooltip(string label, string title) => label + " — " + title;
 
     /// <summary>What a document's card remembers of its first sheet: "A-001 Cover", or just the number.</summary>

@@ -15,6 +15,13 @@ internal static class SignedSave
     /// <summary>Saves to the copy target the scheme was given, leaving the signed file as it is.</summary>
     public const string SaveCopyLinux = "window.allelin.save({ signed: 'copy' }); 0";
 
+    /// <summary>The same two saves on Windows, where a save the page refuses is posted back as shellSaveFailed.</summary>
+    public static string SaveAnywayWindows => Reported("{ signed: 'anyway' }");
+    public static string SaveCopyWindows => Reported("{ signed: 'copy' }");
+
+    private static string Reported(string options) =>
+        $"Promise.resolve(window.allelin.save({options})).catch(function (e) {{ window.chrome.webview.postMessage({{ type: 'shellSaveFailed', text: String(e && e.message || e) }}); }}); 0";
+
     public static SavePlan? ParsePlan(JsonElement value) => SavePlan.Parse(value);
 
     /// <summary>Whether the plan asks before saving.</summary>

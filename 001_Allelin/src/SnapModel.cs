@@ -38,6 +38,22 @@ internal static class SnapModel
     /// <summary>The band shows the button only where snapping can be used.</summary>
     public static bool BandVisible(bool pro) => pro;
 
+    /// <summary>A Snap menu, as the Linux one lists it: the master toggle (key "", the status band's menu only),
+    /// the sources, then the hint; outside the paid edition nothing takes a click.</summary>
+    public static IReadOnlyList<(SnapItemKind Kind, string Title, string Key, bool Checked, bool Enabled, string Tip, string Keys)> Items(
+        bool master, bool snap, IReadOnlyDictionary<string, bool> sources, bool pro)
+    {
+        var tip = pro ? "" : "Buy Allelin PDF to use this";
+        var items = new List<(SnapItemKind Kind, string Title, string Key, bool Checked, bool Enabled, string Tip, string Keys)>();
+        if (master) items.AddRange([(SnapItemKind.Master, "Snap", "", snap, pro, tip, "Ctrl+Alt+N"), (SnapItemKind.Separator, "", "", false, false, "", "")]);
+        items.AddRange(Sources.Select(s => (SnapItemKind.Source, s.Title, s.Key, Normalize(sources)[s.Key], pro, tip, "")));
+        items.AddRange([(SnapItemKind.Separator, "", "", false, false, "", ""), (SnapItemKind.Hint, "Hold Ctrl to Draw Free", "", false, false, "", "")]);
+        return items;
+    }
+
+    /// <summary>The script that sets snapping and its sources.</summary>
+    public static string Script(bool snap, IReadOnlyDictionary<string, bool> sources) => "window.allelin." + Call(snap, sources);
+
     /// <summary>The call (under window.allelin) that sets snapping and its sources.</summary>
     public static string Call(bool snap, IReadOnlyDictionary<string, bool> sources)
     {

@@ -9,6 +9,9 @@ internal static class SplitText
         open ? "Close Split View"
         : orientation == SplitOrientation.Horizontal ? "Split View (Top and Bottom)" : "Split View (Side by Side)";
 
+    /// <summary>A toggle's state as announced: "on" or "off".</summary>
+    public static string Value(bool on) => on ? "on" : "off";
+
     /// <summary>"Offset 12, −4" (page units, rounded); "" with none.</summary>
     public static string Offset(double x, double y)
     {

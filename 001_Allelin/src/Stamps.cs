@@ -232,6 +232,9 @@ internal static class Stamps
 
     public static JsonObject TitlePatch(string title) => new() { ["title"] = title };
 
+    /// <summary>Writes a stamp patch into the markup's stamp.</summary>
+    public static void Edit(JsonObject markup, JsonObject patch) => Markup.PatchInto(markup, "stamp", patch);
+
     public static JsonObject SubtitlePatch(string subtitle) => new() { ["subtitle"] = subtitle.Trim() };
 
     public static JsonObject ShapePatch(int index) => new() { ["shape"] = Shapes[Math.Clamp(index, 0, Shapes.Count - 1)].Id };

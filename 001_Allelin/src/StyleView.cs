@@ -71,6 +71,27 @@ internal sealed record StyleView
         };
     }
 
+    /// <summary>The style object again (what <see cref="From"/> reads): unset colours, hatch, count size,
+    /// line height and a bold never given stay out.</summary>
+    public JsonObject ToJson()
+    {
+        var o = new JsonObject
+        {
+            ["width"] = Width, ["opacity"] = Opacity, ["fontSize"] = FontSize, ["align"] = Align, ["valign"] = Valign,
+            ["margin"] = Margin, ["border"] = Border, ["cloudIntensity"] = CloudIntensity, ["italic"] = Italic,
+            ["underline"] = Underline, ["strike"] = Strike, ["hatchScale"] = HatchScale, ["hatchAngle"] = HatchAngle,
+            ["hatchWidth"] = HatchWidth, ["countShape"] = CountShape, ["countNumbers"] = CountNumbers,
+        };
+        if (Stroke != null) o["stroke"] = Stroke;
+        if (Fill != null) o["fill"] = Fill;
+        if (BoldGiven) o["bold"] = Bold;
+        if (Hatch != null) o["hatch"] = Hatch;
+        if (HatchColor != null) o["hatchColor"] = HatchColor;
+        if (CountSize is { } size) o["countSize"] = size;
+        if (LineHeight is { } height) o["lineHeight"] = height;
+        return o;
+    }
+
     // Blank text counts as unset.
     private static string? Text(JsonObject s, string key) =>
         s[key] is JsonValue v && v.TryGetValue(out string? t) && !string.IsNullOrWhiteSpace(t) ? t : null;

@@ -56,7 +56,10 @@ internal static class Styles
 
     /// <summary>A colour value as "#RRGGBB"; null when the node holds none that reads.</summary>
     public static string? Colour(JsonNode? node) =>
-        Text(node) is { Length: > 0 } s && Rgb(s) is var (r, g, b) ? $"#{r:X2}{g:X2}{b:X2}" : null;
+        Text(node) is { Length: > 0 } s && Rgb(s) is var (r, g, b) ? Hex(r, g, b) : null;
+
+    /// <summary>Three components as "#RRGGBB".</summary>
+    public static string Hex(int r, int g, int b) => $"#{r:X2}{g:X2}{b:X2}";
 
     /// <summary>A string value; empty for anything else.</summary>
     public static string Text(JsonNode? node) => node is JsonValue v && v.TryGetValue(out string? s) ? s : "";

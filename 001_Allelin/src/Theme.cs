@@ -24,6 +24,9 @@ internal static class Theme
 
     public static ThemePalette For(bool dark) => dark ? Dark : Light;
 
+    /// <summary>Dark when the Theme setting says so ("light", "dark"), else as the system is (asked only then).</summary>
+    public static bool IsDark(string? theme, Func<bool> systemDark) => theme switch { "light" => false, "dark" => true, _ => systemDark() };
+
     /// <summary>The hot colours the program starts with; #FFD426 is the highlighter.</summary>
     public static readonly IReadOnlyList<(string Name, string Hex)> BuiltInHot =
     [

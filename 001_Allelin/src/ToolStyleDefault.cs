@@ -43,6 +43,10 @@ internal static class ToolStyleDefault
         return merged;
     }
 
+    /// <summary>The tool's look for this session: merged as the stored one is, so an earlier session edit
+    /// doesn't hide the new look.</summary>
+    public static JsonObject ForSession(JsonObject? current, JsonObject style) => ForStorage(current, style);
+
     /// <summary>What Reset stores: the firm standard's look for the tool when it has one, else nothing.</summary>
     public static JsonObject? ResetStorage(JsonObject? standardEntry) =>
         standardEntry?["style"] is JsonObject style ? (JsonObject)style.DeepClone() : null;

@@ -72,6 +72,17 @@ internal static class Tools
         return _all.FirstOrDefault(t => t.Letter != 0 && t.Letter == k && t.Shift == shift && t.Alt == alt);
     }
 
+    /// <summary>A key chord as Windows Forms names its key ("A"), for <see cref="ForShortcut"/>.</summary>
+    public static KeySpec? Combo(bool shift, bool alt, string keyName) => KeySpec.FromWinForms(keyName, false, alt, shift);
+
+    /// <summary>The tool a chord without Ctrl picks; null when none has it.</summary>
+    public static ToolInfo? ForShortcut(KeySpec? chord) =>
+        chord is { Ctrl: false, Key.Length: 1 } k ? ForKey(k.Key[0], k.Shift, k.Alt) : null;
+
+    /// <summary>The one-key tools for the page: catalog key ("shift+r") to tool name.</summary>
+    public static IReadOnlyDictionary<string, string> PageKeyMap() => _all.Where(t => t.Letter != 0)
+        .ToDictionary(t => (t.Alt ? "alt+" : "") + (t.Shift ? "shift+" : "") + t.Letter, t => t.Name, StringComparer.Ordinal);
+
     /// <summary>Replaces keys from the shortcut settings: tool name to catalog key ("shift+r"; empty: none).</summary>
     public static void SetKeys(IReadOnlyDictionary<string, string> keys) =>
         _all = Defaults.Select(t => keys.TryGetValue(t.Name, out var spec) ? WithKey(t, spec) : t).ToList();

@@ -40,6 +40,10 @@ internal static class UpgradeCopy
         "This frees this computer's seat" + (limit is > 0 ? $" (the key allows {Seats(limit.Value)})" : "") +
         " so the key can be used on another computer. Allelin PDF becomes view-only here until a key is entered again.";
 
+    /// <summary>The deactivation's words for the stored key's activation limit.</summary>
+    public static string DeactivateDetail => DeactivateDetailFor(Edition.License?.ActivationLimit);
+    public static string DeactivateOffline => DeactivateOfflineFor(Edition.License?.ActivationLimit);
+
     public static string DeactivateOfflineFor(int? limit) =>
         "Couldn't reach the license server, so this computer still holds one of the key's " +
         (limit is > 0 ? Seats(limit.Value) : "seats") + ". Connect to the internet and try again.";

@@ -15,7 +15,20 @@ internal static class WelcomeLayout
     public static readonly LookRect Profile = new(30, 442, 240, 20);
     /// <summary>The right panel: the recent cards and their caption.</summary>
     public static readonly LookRect Panel = new(300, 0, 460, 480);
-    public static readonly LookRect Caption = new(320, 24, 200, 16);
+    /// <summary>The recents' caption, within the panel (offset by the cards above it).</summary>
+    public static readonly LookRect Caption = new(20, 24, 200, 16);
+
+    /// <summary>The beta card at the panel's top: pill and headline, detail, then its links.</summary>
+    public static readonly LookRect BetaCard = new(320, 20, 420, 80);
+
+    /// <summary>The sample card: below the beta card when that shows, else in its place.</summary>
+    public static LookRect SampleCard(bool beta) => new(320, beta ? BetaCard.Bottom + 8 : BetaCard.Y, 420, 60);
+
+    /// <summary>How far the cards shown push the caption and the recents down.</summary>
+    public static double Shift(bool beta, bool sample) => (beta ? BetaCard.Height + 8 : 0) + (sample ? SampleCard(false).Height + 8 : 0);
+
+    /// <summary>The recents' height: from under the caption to the footer's divider.</summary>
+    public static double GridHeightFor(bool beta, bool sample) => Panel.Bottom - 49 - 40 - Shift(beta, sample);
 
     /// <summary>Where the blueprint's glow centres, behind the icon.</summary>
     public static readonly (double X, double Y) GlowCenter = (62, 72);

@@ -8,6 +8,18 @@ internal static class WelcomeText
     /// <summary>The bundled user guide, the first found.</summary>
     public static readonly IReadOnlyList<string> UserGuideFiles = ["docs/user-guide.pdf", "docs/user-guide.html"];
 
+    /// <summary>The bundled release notes (also the beta card's What's new).</summary>
+    public static readonly IReadOnlyList<string> ReleaseNotesFiles = ["docs/release-notes.html"];
+    public static IReadOnlyList<string> WhatsNewFiles => ReleaseNotesFiles;
+
+    /// <summary>The beta card's guide: the beta guide, else the user guide.</summary>
+    public static readonly IReadOnlyList<string> BetaGuideFiles = ["docs/beta-guide.html", .. UserGuideFiles];
+
+    /// <summary>The beta card shows until it is dismissed ("Don't show again").</summary>
+    public static bool ShowsBetaCard(bool hidden) => !hidden;
+
+    public const string BetaDetail = "Tell us what works and what doesn't: Report a Bug sends it straight to us.";
+
     /// <summary>Whether the Welcome window opens a launch with nothing to reopen.</summary>
     public static bool ShowWelcomeAtLaunch(bool forced, bool setting) => forced || setting;
 
@@ -21,7 +33,7 @@ internal static class WelcomeText
     /// <summary>The bundled release notes, or else the web page.</summary>
     public static string ReleaseNotesTarget(string baseDirectory, string? bundled)
     {
-        var path = bundled ?? System.IO.Path.Combine(baseDirectory, "docs", "release-notes.html");
+        var path = bundled ?? System.IO.Path.Combine(baseDirectory, ReleaseNotesFiles[0]);
         return File.Exists(path) ? path : "https://www.product.example/release-notes";
     }
 
