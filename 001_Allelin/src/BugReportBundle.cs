@@ -21,6 +21,17 @@ internal static class BugReportBundle
 
     public static string ReportsFolder() => Path.Combine(Xdg.DataFolder, "reports");
 
+    /// <summary>The saved reports, newest first: each one's subject line (its folder name when it has
+    /// no report.txt) and its folder.</summary>
+    public static IReadOnlyList<(string Title, string Folder)> Previous(string reportsFolder)
+    {
+        if (!Directory.Exists(reportsFolder)) return [];
+        return Directory.GetDirectories(reportsFolder).OrderByDescending(Path.GetFileName, StringComparer.Ordinal)
+            .Select(folder => (File.Exists(Path.Combine(folder, "report.txt")) && File.ReadLines(Path.Combine(folder, "report.txt")).FirstOrDefault() is { Length: > 0 } subject
+                ? subject : Path.GetFileName(folder), folder))
+            .ToList();
+    }
+
     public static string NewId(DateTime now) =>
         now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + "-" + Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(2)).ToLowerInvariant();
 

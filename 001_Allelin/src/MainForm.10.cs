@@ -62,11 +62,11 @@ internal sealed partial class MainForm : Form
         var tips = new ToolTip();
         foreach (var field in PositionFields.Fields)
         {
-            var (key, label, name) = field;
+            var (key, label) = field;
             var box = new TextBox { Width = LogicalToDeviceUnits(64) };
             _positionBoxes[key] = box;
             tips.SetToolTip(box, PositionFields.Tooltip(field));
-            A11y.Name(box, name, PositionFields.Tooltip(field));
+            A11y.Name(box, label, PositionFields.Tooltip(field));
             box.KeyDown += (_, e) =>
             {
                 // SuppressKeyPress stops the default beep and keeps the key from reaching the text

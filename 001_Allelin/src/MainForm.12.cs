@@ -172,7 +172,7 @@ partial class MainForm
         state.Email = draft.Email;
         state.Save(BugStateFolder);
         var app = AppFacts();
-        var id = BugReportBundle.NewId(DateTime.Now, null);
+        var id = BugReportBundle.NewId(DateTime.Now);
         if (draft.Diagnostics != null)
             draft.Diagnostics = BugReportDiagnostics.Build(id, await DiagnosticsFactsAsync(app, crash));
         WrittenReport written;
@@ -259,7 +259,7 @@ partial class MainForm
             var tmp = Path.Combine(Path.GetTempPath(), "allelin-report-" + w.Id + ".zip");
             try {
                 BugReportBundle.Zip(w, tmp);
-                var reference = await BugReportBundle.UploadAsync(w, tmp, $"Allelin/{app.Version} ({app.Os}; {app.AppName})", null);
+                var reference = await BugReportBundle.UploadAsync(w, tmp, $"Allelin/{app.Version} ({app.Os}; {app.AppName})");
                 // Null means the upload failed and falls through to email. An empty reference
                 // means it was sent without one and is recorded as null.
                 if (reference != null) {
@@ -308,6 +308,14 @@ partial class MainForm
             Reveal(attached ?? w.Folder);
     }
 
+    /// <summary>Notes when the report went out and how.</summary>
+    static void RecordDelivery(BugReportState state, WrittenReport w, BugAppFacts app, string how, string? reference)
+    {
+        state.LastSent = DateTime.UtcNow;
+        state.Save(BugStateFolder);
+        Telemetry.Capture("bug_report_sent", new Dictionary<string, object?> { ["how"] = how, ["kind"] = w.Draft.Kind, ["crash"] = w.Draft.Crash is not null });
+    }
+
     // ---- native crash handler ----
     // Native exceptions (SEHException, AccessViolation) can't be caught in managed
     // code, so the crash is read back from the Windows event log on a later launch.
@@ -337,7 +345,7 @@ partial class MainForm
                 // 0x400003E8 gives 1000. The time is made UTC to match the UtcNow comparisons in
                 // the report state.
                 return new($"Windows Event Log, {entry.Source} {entry.InstanceId & 0xffff}",
-                    entry.TimeGenerated.ToUniversalTime(), entry.Message);
+                    entry.TimeGenerated.ToUniversalTime());
             }
         } catch (Exception ex) when (ex is InvalidOperationException or System.Security.SecurityException or ArgumentException or System.ComponentModel.Win32Exception or IOException) {
             // The event log can be missing or blocked.

@@ -225,6 +225,41 @@ internal sealed partial class MainForm : Form
 		_inspectorSections.Add((header, []));
 	}
 
+	/// <summary>The redaction marks' rows: the text painted over each area and its colour.</summary>
+	private void BuildRedactionRows()
+	{
+		_redactColourBox.Items.AddRange(Redaction.Colours.Select(c => (object)c.Name).ToArray());
+		_redactColourBox.DrawItem += (_, e) =>
+		{
+			e.DrawBackground();
+			if (e.Index < 0) return;
+			var colour = Redaction.Colours[e.Index];
+			var swatch = new System.Drawing.Rectangle(e.Bounds.X + 2, e.Bounds.Y + 2, e.Bounds.Height - 4, e.Bounds.Height - 4);
+			using (var fill = new System.Drawing.SolidBrush(System.Drawing.ColorTranslator.FromHtml(colour.Hex)))
+				e.Graphics.FillRectangle(fill, swatch);
+			TextRenderer.DrawText(e.Graphics, colour.Name, e.Font, new System.Drawing.Point(swatch.Right + 4, e.Bounds.Y + 1), e.ForeColor);
+		};
+		var tips = new ToolTip();
+		tips.SetToolTip(_redactTextBox, "Written in the middle of each area when the redactions are applied (leave empty for none)");
+		tips.SetToolTip(_redactColourBox, "The colour the area is painted when the redactions are applied");
+		AddSection("Redaction");
+		AddRow("Overlay:", _redactTextBox);
+		AddRow("Colour:", _redactColourBox);
+		AddRow("", _redactNote);
+		// While the inspector fills its rows from a selection, the shown values are not sent back
+		// as a style edit to the marks.
+		_redactTextBox.Leave += (_, _) =>
+		{
+			if (!_syncingInspector && _redactTextBox.Text.Trim() != _redactShown.OverlayText)
+				ApplyStyle(RedactionProperties.OverlayPatch(_redactTextBox.Text));
+		};
+		_redactColourBox.SelectedIndexChanged += (_, _) =>
+		{
+			if (!_syncingInspector && _redactColourBox.SelectedIndex >= 0)
+				ApplyStyle(RedactionProperties.ColourPatch(_redactColourBox.SelectedIndex));
+		};
+	}
+
 	private void AddRow(string label, Control control)
 	{
 		var cap = RowLabel(label);
@@ -248,10 +283,13 @@ internal sealed partial class MainForm : Form
 		A11y.NameField(control, label);
 	}
 
+	/// <summary>The panes' field height in logical units, as the Linux program's FormStyle.Pane has it.</summary>
+	private const int PaneFieldHeight = 22;
+
 	private Label RowLabel(string label)
 	{
 		FormGridStyle style = FormGridStyle.Pane;
-		var text = FormGridLayout.LabelText(style, label);
+		var text = label;
 		Label cap = new()
 		{
 			Text = text,
@@ -261,7 +299,7 @@ internal sealed partial class MainForm : Form
 			TextAlign = System.Drawing.ContentAlignment.MiddleRight,
 			Anchor = AnchorStyles.Top | AnchorStyles.Left,
 			Tag = Chrome.MutedTag,
-			Size = new System.Drawing.Size(LogicalToDeviceUnits((int)style.LabelWidth), LogicalToDeviceUnits((int)style.FieldHeight)),
+			Size = new System.Drawing.Size(LogicalToDeviceUnits((int)style.LabelWidth), LogicalToDeviceUnits(PaneFieldHeight)),
 		};
 		// AutoEllipsis can cut a long label short, so the tooltip carries the full text; an empty
 		// label gets no tooltip.
@@ -286,5 +324,64 @@ internal sealed partial class MainForm : Form
 		foreach (var r in _columnRows) ApplyRowMargins(r.Control, r.Label);
 		// Passing true forces a layout pass at once, so the new margins show.
 		_inspectorGrid.ResumeLayout(true);
+	}
+
+	/// <summary>A Properties section's caption: a click folds or unfolds the section, and its link
+	/// shows or hides the section's empty rows. It only reports the clicks; the pane applies each
+	/// section's <see cref="PropertiesSections.Outcome"/> through <see cref="Apply"/>.</summary>
+	private sealed class SectionHeader : FlowLayoutPanel
+	{
+		private readonly CaptionLabel _caption;
+		private readonly LinkLabel _emptyLink;
+		private readonly ToolTip _tips = new();
+		private bool _folded;
+
+		public SectionHeader(PropertiesSections.Section section)
+		{
+			Section = section;
+			Name = section.Id;
+			AutoSize = true;
+			WrapContents = false;
+			Margin = new Padding(0, LogicalToDeviceUnits(9), 0, 0);
+			_caption = new CaptionLabel
+			{
+				AutoSize = true,
+				Font = Chrome.CaptionFont,
+				Tag = Chrome.CaptionTag,
+				UseMnemonic = false,
+				Cursor = Cursors.Hand,
+				Margin = new Padding(0, 0, 3, 0),
+			};
+			_caption.Click += (_, _) => Toggled?.Invoke();
+			_emptyLink = new LinkLabel { AutoSize = true, Visible = false, Margin = new Padding(6, 0, 0, 0) };
+			_emptyLink.LinkClicked += (_, _) => EmptyToggled?.Invoke();
+			Controls.Add(_caption);
+			Controls.Add(_emptyLink);
+			AccessibleRole = AccessibleRole.OutlineButton;
+			ShowCaption();
+		}
+
+		public PropertiesSections.Section Section { get; }
+
+		/// <summary>The caption was clicked: fold or unfold the section.</summary>
+		public event Action? Toggled;
+
+		/// <summary>The empty-rows link was clicked.</summary>
+		public event Action? EmptyToggled;
+
+		public void Apply(PropertiesSections.Outcome outcome)
+		{
+			_folded = outcome.Folded;
+			ShowCaption();
+			_emptyLink.Visible = outcome.LinkVisible;
+			_emptyLink.Text = outcome.LinkText;
+			_tips.SetToolTip(_emptyLink, outcome.LinkTip);
+		}
+
+		private void ShowCaption()
+		{
+			_caption.Text = (_folded ? "▸ " : "▾ ") + Theme.Caption(Section.Title);
+			AccessibleName = Section.Title + (_folded ? ", folded" : ", unfolded");
+		}
 	}
 }

@@ -408,10 +408,28 @@
             });
         }
 
+        /// <summary>Shows the redaction rows for a selection of marks (or, with none selected and
+        /// the Redaction tool armed, for the tool's own settings), and hides them otherwise.</summary>
+        private void ShowRedactionRows(List<System.Text.Json.Nodes.JsonObject> markups, bool editable, bool locked)
+        {
+            bool allMarks = markups.Count > 0 && markups.All(Redaction.IsMark);
+            bool toolDefaults = _selection.Count == 0 && editable && _tool == Redaction.MarkType;
+            foreach (var row in new Control[] { _redactTextBox, _redactColourBox, _redactNote })
+                ShowRow(row, allMarks || toolDefaults);
+            if (!allMarks && !toolDefaults) return;
+            _redactShown = RedactionProperties.From(allMarks
+                ? markups[0]["style"] as System.Text.Json.Nodes.JsonObject
+                : _sessionStyles.GetValueOrDefault(Redaction.MarkType));
+            _redactTextBox.Text = _redactShown.OverlayText;
+            _redactColourBox.SelectedIndex = _redactShown.ColourIndex;
+            _redactTextBox.ReadOnly = !editable || locked;
+            _redactColourBox.Enabled = editable && !locked;
+        }
+
         private void BuildRevisionRows()
         {
             _revShapeBox.Items.AddRange(
-                Revisions.Shapes.Select(s => (object)s.Label).ToArray());
+                Revisions.Shapes.Select(s => (object)s.Item2).ToArray());
             _revisionBox.DropDownWidth = LogicalToDeviceUnits(320);
             new ToolTip().SetToolTip(_revisionBox,
                 "The revision this change belongs to (Markups ▸ Revision Schedule… lists them)");

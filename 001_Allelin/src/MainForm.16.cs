@@ -309,14 +309,26 @@ internal sealed partial class MainForm : Form
     private ToolStripItem[] BuildLicenseItems(ToolStripMenuItem help)
     {
         ToolStripMenuItem buy = new("&Buy Allelin PDF…", null, (_, _) => UpgradePrompt.OpenBuy());
-        ToolStripMenuItem enterKey = new("&Enter License Key…", null, EnterLicenseKey);
-        ToolStripMenuItem deactivate = new("&Deactivate This Device…", null, EnterLicenseKey);
+        // The licence window holds both the key entry and Deactivate.
+        ToolStripMenuItem enterKey = new("&Enter License Key…", null, (_, _) => LicenseForm.ShowShared(this));
+        ToolStripMenuItem deactivate = new("&Deactivate This Device…", null, (_, _) => LicenseForm.ShowShared(this));
         ToolStripMenuItem license = new("Allelin PDF &License…", null, (_, _) => UpgradePrompt.OpenPdfLicense(this));
         LicenseMenuItemsChanged();
         // The entries are refreshed each time Help opens, so they follow the current licence
         // state.
         help.DropDownOpening += (_, _) => LicenseMenuItemsChanged();
         return new ToolStripItem[] { buy, enterKey, deactivate, license };
+
+        // Buy, Enter and Deactivate by licence state (none in a developer build); Enter and
+        // Deactivate exclude each other, both keyed on whether a licence is held.
+        void LicenseMenuItemsChanged()
+        {
+            var dev = Edition.DeveloperBuild;
+            var licensed = Edition.License != null;
+            buy.Visible = !dev && !Edition.IsLicensed && LicenseConfig.CheckoutOpen;
+            enterKey.Visible = !dev && !licensed;
+            deactivate.Visible = !dev && licensed;
+        }
     }
 
     // -- Link & Navigation ---------------------------------------------------

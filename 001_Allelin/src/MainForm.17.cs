@@ -195,6 +195,7 @@ internal sealed partial class MainForm : Form
 
     private void FillListFilterMenu()
     {
+        var arrangement = _viewFilters;
         ToolStripMenuItem Sub(string title, bool on, IEnumerable<ToolStripItem> children)
         {
             var item = new ToolStripMenuItem(title) { Checked = on };
@@ -221,7 +222,6 @@ internal sealed partial class MainForm : Form
 
         var items = _listFilterButton!.DropDownItems;
         items.Clear();
-        var arrangement = _viewFilters;
 
         items.Add(Sub("Status", arrangement.Statuses.Count > 0,
             ListFilter.StatusChoices(ProfileStatuses.Current, _listUnfiltered).Select(s =>
@@ -272,7 +272,7 @@ internal sealed partial class MainForm : Form
             Enabled = _ready && _docId != null && _path != null,
             ToolTipText = "List only the markups created or modified after a time",
         };
-        when.Click += (_, _) => PickChangedSince();
+        when.Click += (_, _) => AskChangesSinceAsync(true);
         items.Add(when);
 
         items.Add(new ToolStripSeparator());

@@ -306,6 +306,34 @@ internal sealed partial class MainForm : Form
         WhenShown(() => OfferRecovery(id, path, autosave, time));
     }
 
+    /// <summary>Offers the document's newer autosave back: Recover opens it in the document's
+    /// place as unsaved changes, Discard deletes it and opens the file as it is on disk.</summary>
+    private void OfferRecovery(string? id, string? path, string autosave, DateTime time)
+    {
+        if (IsDisposed || id == null || path == null) return;
+        TaskDialogButton recover = new(SaveTexts.Recover), discard = new(SaveTexts.Discard);
+        var choice = TaskDialog.ShowDialog(this, new TaskDialogPage
+        {
+            Caption = Edition.DisplayName,
+            Heading = SaveTexts.RecoverTitle(time, DateTime.Now),
+            Text = SaveTexts.RecoverBody(Path.GetFileName(path)),
+            Buttons = { discard, recover },
+            DefaultButton = recover,
+        }, TaskDialogStartupLocation.CenterOwner);
+        // Another document may have opened while the question was up.
+        if (IsDisposed || _docId != id) return;
+        var recovered = choice == recover && File.Exists(autosave);
+        if (recovered)
+        {
+            _docs.Unregister(id);
+            _docId = _docs.RegisterRecovered(path, autosave);
+        }
+        else AutosaveStore.Shared.Remove(path);
+        _awaitingRecovery = false;
+        _recoveredOpen = recovered;
+        SendOpen();
+    }
+
     // A dialog before the window is visible has nothing to hang off.
     private void WhenShown(Action action)
     {
@@ -505,9 +533,7 @@ internal sealed partial class MainForm : Form
             report = dialog.FileName;
             // Registered so the page can write the report through a document URL.
             reportId = _docs.Register(report);
-            // overwritePrompt is false because the SaveFileDialog above has already asked about
-            // replacing.
-            _docs.SetExportTarget(reportId, report, overwritePrompt: false);
+            _docs.SetExportTarget(reportId, report);
         }
 
         var files = inSet.Select(p => SetBatch.FileArg(DocUrl(p), p)).ToList();
@@ -539,7 +565,7 @@ internal sealed partial class MainForm : Form
         {
             ShowSetReport("Compare Sets stopped",
                 BatchCompare.StoppedText(result, report == null ? null : Path.GetFileName(report)),
-                failed: false);
+                warning: false);
             return;
         }
         // Clouds are drawn on the open drawing only when the result has regions in it.
@@ -554,7 +580,7 @@ internal sealed partial class MainForm : Form
         ShowSetReport(BatchCompare.ResultTitle(result),
             BatchCompare.ResultBody(result, previousName,
                 report == null ? null : Path.GetFileName(report)),
-            failed: false);
+            warning: false);
         if (_setFolder != null) await ReloadSetListAsync();
     }
 }

@@ -301,7 +301,7 @@ namespace Allelin
                 status.DropDownItems.Add(new ToolStripMenuItem(name, null,
                     (_, _) => SetStatusAsync(_selection, value)));
             }
-            markups.DropDownItems.Add(status);
+            markups.DropDownItems.Add(_statusMenu = status);
             markups.DropDownItems.Add(Gate(Sel(Item("&Reply…", Keys.None,
                 (_, _) => ReplyAsync())), Command.Reply));
             markups.DropDownItems.Add(new ToolStripSeparator());
@@ -351,6 +351,161 @@ namespace Allelin
             foreach (ToolStripMenuItem top in new[] { file, edit, view, tools, markups })
                 top.DropDown.ShowItemToolTips = true;
             return menu;
+        }
+
+        private void AddSearchMenuItems(ToolStripMenuItem edit)
+        {
+            _findNextItem = Doc(Item("Find &Next", Keys.Control | Keys.G, (_, _) => FindStep(1)));
+            _findPreviousItem = Doc(Item("Find Pre&vious", Keys.Control | Keys.Shift | Keys.G, (_, _) => FindStep(-1)));
+            edit.DropDownItems.Add(_findNextItem);
+            edit.DropDownItems.Add(_findPreviousItem);
+            // Replace asks for the Pro level itself.
+            edit.DropDownItems.Add(_replaceMenuItem = Doc(Feature(Item("&Replace in Markups…", Keys.None,
+                (_, _) => _ = ReplaceInMarkupsAsync()), "replaceInMarkups")));
+        }
+
+        /// <summary>Find Next/Previous walks the hits; with none to step to, Find Next goes to a
+        /// sheet and Find Previous beeps.</summary>
+        private void FindStep(int delta)
+        {
+            if (_search.Shown && _search.Step(delta) is int hit) JumpToHit(hit);
+            else if (delta > 0) AskGoToSheet();
+            else System.Media.SystemSounds.Beep.Play();
+        }
+
+        /// <summary>A step lands on the hit: in the open file the page goes to it, in another file
+        /// of the set that file is opened first and the hit shown when it arrives.</summary>
+        private void JumpToHit(int index)
+        {
+            if (index < 0 || index >= _search.Hits.Count) return;
+            _search.Jump(index);
+            ShowSearchResults();
+            var hit = _search.Hits[index];
+            if (hit.Key.Length == 0 || (OpenKey ?? _path) is { } open && SetPaths.Comparer.Equals(hit.Key, open))
+            {
+                if (HasPageFunction("goToHit")) Call("goToHit", hit.ToJson());
+                else Call("goTo", hit.Page);
+            }
+            else _ = OpenHitInOtherFileAsync(hit);
+        }
+
+        // ===== Redaction: marks over text or areas, then applied to the file or a copy =====
+
+        private bool _redactBusy;
+
+        private void AddRedactionEditItem(ToolStripMenuItem edit)
+        {
+            var item = Gate(Doc(Feature(Item("Mark Text for Re&daction", Keys.None,
+                (_, _) => MarkSelectedTextForRedaction()), "redact.markText")), Command.Redaction);
+            _redactMenuItems[RedactionItem.MarkText] = item;
+            edit.DropDownItems.Add(item);
+        }
+
+        private void AddRedactionMarkupItems(ToolStripMenuItem markups)
+        {
+            var area = Gate(Doc(Feature(Item("Mark Area for Re&daction", Keys.None,
+                (_, _) => _ = MarkAreaForRedactionAsync()), "redact.markArea")), Command.Redaction);
+            var apply = Gate(Doc(Feature(Item(Redaction.ApplyMenuTitle(0), Keys.None,
+                (_, _) => _ = ApplyRedactionsAsync()), "redact.apply")), Command.Redaction);
+            _redactMenuItems[RedactionItem.MarkArea] = area;
+            _redactMenuItems[RedactionItem.Apply] = apply;
+            markups.DropDownItems.Add(area);
+            markups.DropDownItems.Add(apply);
+            markups.DropDownItems.Add(new ToolStripSeparator());
+        }
+
+        /// <summary>The mark style the redaction rows show: overlay text and fill colour.</summary>
+        private System.Text.Json.Nodes.JsonObject RedactStyle() => Redaction.MarkStyle(Styles.Merge(
+            RedactionProperties.OverlayPatch(_redactShown.OverlayText), RedactionProperties.ColourPatch(_redactShown.ColourIndex)));
+
+        private async Task MarkAreaForRedactionAsync()
+        {
+            if (_docId == null || _redactBusy || !Allowed(Command.Redaction) || !HasPageFunction("redact.markArea")) return;
+            // The selection is cleared before the area tool starts.
+            if (_selection.Count > 0) Call("select", new System.Text.Json.Nodes.JsonArray());
+            await ExecAsync(Redaction.MarkAreaScript(RedactStyle()));
+        }
+
+        /// <summary>Removes what lies under every mark and paints the areas, in the open file or in
+        /// a copy under a new name.</summary>
+        private async Task ApplyRedactionsAsync()
+        {
+            if (_docId is not { } docId || _path is not { } path || _redactBusy
+                || !Allowed(Command.Redaction) || !HasPageFunction("redact.apply")) return;
+            var marks = Redaction.Marks(_model.Markups);
+            if (marks.Count == 0) return;
+            var plan = ReplacePlan.For(path, SafeWriter.WasBackedUp(path));
+            var counted = await PageAsync(
+                "return JSON.stringify({ files: JSON.parse(window.allelin.redact.embeddedFiles()), " +
+                "searches: JSON.parse(window.allelin.redact.searches()) });");
+            var extras = counted.Ok ? RedactionExtras.Parse(counted.Value) : RedactionExtras.None;
+            if (IsDisposed) return;
+            var copyButton = new TaskDialogButton("Save as a New File…");
+            var replaceButton = new TaskDialogButton(plan.Label);
+            var page = new TaskDialogPage
+            {
+                Caption = Edition.DisplayName,
+                Heading = Redaction.ConfirmTitle(marks.Count, Redaction.SheetCount(marks)),
+                Text = Redaction.ConfirmText(extras),
+                Icon = TaskDialogIcon.Warning,
+                AllowCancel = true,
+                Verification = new TaskDialogVerificationCheckBox("Also remove document metadata (title, author, keywords, XMP)"),
+            };
+            page.Buttons.Add(copyButton);
+            page.Buttons.Add(replaceButton);
+            page.Buttons.Add(TaskDialogButton.Cancel);
+            page.DefaultButton = copyButton;
+            var answer = TaskDialog.ShowDialog(this, page);
+            if ((answer != copyButton && answer != replaceButton) || IsDisposed) return;
+            var choice = new RedactionChoice(answer == replaceButton, page.Verification.Checked);
+
+            string? copy = null;
+            if (!choice.Replace)
+            {
+                using var dialog = new SaveFileDialog
+                {
+                    Title = "Save the redacted copy",
+                    Filter = "PDF documents (*.pdf)|*.pdf",
+                    FileName = Redaction.CopyName(path),
+                    InitialDirectory = Path.GetDirectoryName(path) ?? "",
+                    OverwritePrompt = true,
+                };
+                if (dialog.ShowDialog(this) != DialogResult.OK || IsDisposed || _docId != docId) return;
+                copy = Redaction.WithPdfExtension(dialog.FileName);
+                // The redacted bytes never land on the document or on a file open in a window.
+                if (Redaction.CopyNameProblem(copy, path, p => _context.WindowFor(p) != null) is { } problem)
+                {
+                    MessageBox.Show(this, "Choose another name\n\n" + problem, Edition.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return;
+                }
+                _docs.SetExportTarget(docId, copy, false);
+            }
+            _redactBusy = true;
+            UseWaitCursor = true;
+            UpdateRedactionCommands();
+            PageCallResult result;
+            try
+            {
+                result = await PageAsync("return await window.allelin.redact.apply(o);", Redaction.ApplyArgs(choice), Redaction.ApplyTimeout);
+            }
+            finally
+            {
+                _redactBusy = false;
+                // A later save must not write into the copy.
+                if (copy != null) _docs.SetExportTarget(docId, null, false);
+            }
+            if (IsDisposed) return;
+            UseWaitCursor = false;
+            UpdateRedactionCommands();
+            if (!result.Ok)
+            {
+                MessageBox.Show(this, "The redactions couldn't be applied\n\n" + Redaction.FailedBody(result.Error),
+                    Edition.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            MessageBox.Show(this, Redaction.SummaryTitle(choice) + "\n\n" + Redaction.SummaryBody(RedactionReport.Parse(result.Value), choice, plan),
+                Edition.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+            if (copy != null && File.Exists(copy)) Reveal(copy);
         }
     }
 }

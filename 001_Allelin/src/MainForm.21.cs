@@ -62,6 +62,37 @@ sealed partial class MainForm : Form
         return item;
     }
 
+    /// <summary>Find Next/Previous step through a shown text search; Find Next also goes to a sheet.</summary>
+    private void UpdateSearchCommands()
+    {
+        bool open = _ready && _docId is not null;
+        _findNextItem.Enabled = open;
+        _findPreviousItem.Enabled = open && _search.Shown && _search.Hits.Count > 0;
+    }
+
+    /// <summary>F3 and Shift+F3 step through the hits as Find Next and Find Previous do.</summary>
+    private bool TrySearchKey(Keys keys)
+    {
+        if (keys != Keys.F3 && keys != (Keys.F3 | Keys.Shift)) return false;
+        if (_ready && _docId is not null) FindStep(keys == Keys.F3 ? 1 : -1);
+        return true;
+    }
+
+    /// <summary>Marking text needs selected text and applying needs a mark, and nothing runs while
+    /// a redaction applies; the Apply item names the count.</summary>
+    private void UpdateRedactionCommands()
+    {
+        var marks = Redaction.Marks(_model.Markups).Count;
+        bool open = _ready && _docId is not null;
+        foreach (var entry in _redactMenuItems)
+        {
+            var function = entry.Key switch { RedactionItem.MarkText => "redact.markText", RedactionItem.MarkArea => "redact.markArea", _ => "redact.apply" };
+            entry.Value.Enabled = !_redactBusy && Redaction.Enabled(entry.Key, open, Allowed(Command.Redaction),
+                HasPageFunction(function), _selectedText.Length > 0, marks);
+        }
+        if (_redactMenuItems.TryGetValue(RedactionItem.Apply, out var apply)) apply.Text = Redaction.ApplyMenuTitle(marks);
+    }
+
     /// <returns>Whether this edition may use the command.</returns>
     private static bool Allowed(Command command) => EditionRules.Allowed(command, Edition.IsPro);
 

@@ -182,14 +182,14 @@ sealed partial class MainForm : Form
             return;
 
         using var form = new RevisionScheduleForm(new RevisionActions(
-            load: LoadRevisionsAsync,
-            add: async entry => await RunRevisionAsync("addRevision", entry),
-            renumber: async (from, to) => await RunRevisionAsync("renumberRevision", from, to) == "true",
-            update: async (number, field, value) =>
+            Load: LoadRevisionsAsync,
+            Add: async entry => await RunRevisionAsync("addRevision", entry),
+            Renumber: async (from, to) => await RunRevisionAsync("renumberRevision", from, to) == "true",
+            Update: async (number, field, value) =>
                 await RunRevisionAsync("updateRevision", number, new JsonObject { [field] = value }),
-            remove: async number => await RunRevisionAsync("removeRevision", number),
-            setCurrent: async number => await RunRevisionAsync("setCurrentRevision", number),
-            insert: InsertRevisionSchedule));
+            Remove: async number => await RunRevisionAsync("removeRevision", number),
+            SetCurrent: async number => await RunRevisionAsync("setCurrentRevision", number),
+            InsertTable: () => { InsertRevisionSchedule(); return Task.CompletedTask; }));
         form.ShowDialog(this);
     }
 

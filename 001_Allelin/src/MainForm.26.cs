@@ -16,7 +16,7 @@ internal sealed partial class MainForm : Form {
         List<TextHit> same = _search.HitsOf(hit.Key);
         // Unsaved markups are saved before another file replaces this one; if the save fails or is
         // declined, the hit is not opened.
-        if (_dirty && !await SaveAsync(newDocId: null)) return;   // keep our unsaved markups
+        if (_dirty && !await SaveAsync()) return;   // keep our unsaved markups
         // The hit list is captured now, before the open replaces the current file's state. The
         // follow-up is keyed to the target file so it runs only once that file has loaded.
         _afterOpen = (hit.Key, () => _ = ExecAsync(SearchScripts.ShowAfterOpen(same, hit)));

@@ -140,7 +140,7 @@ internal sealed partial class MainForm : WinForms.Form
             ? (selected.Count == _selection.Count ? selected : null)
             : [];
         var named = any || toolDefaults;
-        var text = hit != null && named ? Sequences.TextRows(hit, _tool) : new TextRowSet(false, false, false);
+        (bool Spacing, bool Numbered, bool Details) text = hit != null && named ? Sequences.TextRows(hit, _tool) : (false, false, false);
         // Text boxes always get the spacing row, even when TextRows does not ask for it.
         ShowRow(_spacingBox, named && (textBox || text.Spacing));
         ShowRow(_numberedBox, text.Numbered);
@@ -363,6 +363,42 @@ internal sealed partial class MainForm : WinForms.Form
         var item = new ToolStripMenuItem(text, null, async (_, _) => await run());
         _setOpItems.Add((item, command));
         _setMenu!.DropDownItems.Add(item);
+    }
+
+    /// <summary>Renames the set's files from their title blocks: a preview, then one batch.</summary>
+    private async Task RenameFilesFromSheetsAsync()
+    {
+        if (!CanRunSetOp()) return;
+        // Unsaved edits are saved first, so none is left behind under the old path.
+        if (_dirty && !await SaveAsync()) return;
+        await LoadSetModelsAsync();
+        // The set may have closed or changed while its models loaded.
+        if (IsDisposed || _setFolder is not { } folder) return;
+        var sources = _setFiles.Select(
+            f => _setCache.Get(f.Path) is { } m ? RenameFiles.Source(m) : new RenameSource(f.Path)).ToList();
+        using var dialog = new RenameFilesDialog(sources, folder);
+        if (dialog.ShowDialog(this) != DialogResult.OK || dialog.Result is not { } result) return;
+        await RunRenameAsync(folder, false, result.Rows, result.Pattern);
+    }
+
+    /// <summary>Reverts the folder's most recent rename.</summary>
+    private async Task UndoRenameAsync()
+    {
+        if (!CanRunSetOp() || _setFolder is not { } folder) return;
+        if (_dirty && !await SaveAsync()) return;
+        await RunRenameAsync(folder, true, [], "");
+    }
+
+    /// <summary>Renames off the UI thread, then has every window follow the moves, and reports
+    /// the count and any file left as it was.</summary>
+    private async Task RunRenameAsync(string folder, bool undo, IReadOnlyList<RenameRow> rows, string pattern)
+    {
+        var outcome = await InSetQueueAsync(() => Task.Run(() => undo
+            ? RenameFiles.Undo(folder) : RenameFiles.Apply(folder, rows, pattern, DateTimeOffset.UtcNow)));
+        if (IsDisposed || outcome == null) return;
+        FollowRenames(folder, outcome.Files);
+        var (summary, detail) = RenameFiles.Report(outcome, undo);
+        ShowSetReport(summary, detail);
     }
 
     private ToolStripMenuItem BuildSetMenuItem()

@@ -237,7 +237,7 @@ sealed partial class MainForm : Form
             // A missing index is read as an empty one.
             var index = (SetIndex.Read(_setFolder) ?? new SetIndex("", "", 0, [])).Counts(
                 _setFolder, _setFiles, FileStamp.Of);
-            _setCounts = new(index.ByPath, SetPaths.Comparer);
+            _setCounts = index.ByPath.ToDictionary(kv => kv.Key, kv => kv.Value, SetPaths.Comparer);
             ShowSetCounts();
             // The recents entry gets a total only when the counts cover every file.
             if (index.All) RecentsStore.Shared.NoteSetMarkups(_setFolder, index.Total);
@@ -262,6 +262,17 @@ sealed partial class MainForm : Form
         _setCache.Clear();
         _setLoading = null;
         ResetSearchForNewPage();
+    }
+
+    // A new page holds none of the text indexes the last one was given.
+    void ResetSearchForNewPage() => _searchIndexes.Clear();
+
+    // A saved file's text index is stale, here and in the page.
+    void NoteSearchFileSaved(string key)
+    {
+        if (!_searchIndexes.Has(key)) return;
+        _searchIndexes.Forget(key);
+        _ = ExecAsync(SearchScripts.ForgetScript(key));
     }
 
     // A saved set file's cached rows are dropped, and reloaded when the list shows the set.
@@ -377,7 +388,7 @@ sealed partial class MainForm : Form
         });
         if (IsDisposed) return;
         var counts = all.Counts(folder, files, FileStamp.Of);
-        _setCounts = new(counts.ByPath, SetPaths.Comparer);
+        _setCounts = counts.ByPath.ToDictionary(kv => kv.Key, kv => kv.Value, SetPaths.Comparer);
         ShowSetCounts();                       // the counts read what this load just settled
         if (counts.All) RecentsStore.Shared.NoteSetMarkups(folder, counts.Total);
     }

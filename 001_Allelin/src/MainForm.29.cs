@@ -16,6 +16,9 @@ namespace Allelin
 {
     internal sealed partial class MainForm : Form
     {
+        /// <summary>A set file's markups as last read, the left side of its save log's diff.</summary>
+        private DocumentModel CachedEntries(string path) => _setCache.Get(path)?.Model ?? DocumentModel.Empty;
+
         /// <summary>Refreshes a file's Set section after its files changed.</summary>
         private async Task AfterSetRunAsync(SetRun run)
         {
@@ -444,7 +447,8 @@ namespace Allelin
                     // taller than the well.
                     var rect = new Rectangle(offsetX, offsetY + (slot.Height - height) / 2, drawWidth, drawHeight);
                     g.FillRectangle(Brushes.White, rect);
-                    ThumbnailPainter.Draw(g, full, rect);
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.DrawImage(full, rect);
                     using var border = new Pen(Color.FromArgb(96, 128, 128, 128));
                     // One pixel is taken off the width and height so the border falls inside the
                     // sheet's rectangle.

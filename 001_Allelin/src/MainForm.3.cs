@@ -30,7 +30,7 @@ internal sealed partial class MainForm : Form
         }, pro, can && sel));
         menu.Items.Add(Item(
             "Rename Bookmark",
-            delegate { BeginRenaming(); },
+            delegate { if (SelectedBookmark is { } node) BeginRename(node); },
             pro,
             can && sel && _bookmarkFilter.Text.Length == 0));
         menu.Items.Add(Item(BookmarkText.DeleteItem(1), delegate { DeleteBookmark(); }, pro, can && sel));
@@ -40,6 +40,16 @@ internal sealed partial class MainForm : Form
             delegate { BookmarksFromSheetLabelsAsync(); },
             pro,
             can && HasPageFunction("sheetBookmarks")));
+    }
+
+    /// <summary>A bookmark menu item, enabled only with a license and when it can act now.</summary>
+    private static ToolStripMenuItem Item(string text, EventHandler onClick, bool pro, bool enabled) =>
+        new(text, null, onClick) { Enabled = pro && enabled };
+
+    /// <summary>Follows the selected bookmark, as a click on it does.</summary>
+    private void GoToBookmark()
+    {
+        if (SelectedBookmark is { } node) FollowBookmark(node.Row);
     }
 
     private void ShowBookmarkMoreMenu()

@@ -63,7 +63,7 @@ internal sealed partial class MainForm : Form
         var waiter = _loadWaiter = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         RememberFileState();
         AppSettings.AddRecent(path);
-        LoadDocument(path, restoreView: false);
+        LoadDocument(path, offerRecovery: false);
         ShowCurrentSetFile();
 
         var finished = await Task.WhenAny(waiter.Task, Task.Delay(LoadTimeout));
@@ -149,7 +149,7 @@ internal sealed partial class MainForm : Form
         // with OK.
         switch (plan.Kind)
         {
-            case SlipPlanKind.Problem:
+            case SlipKind.None:
                 MessageBox.Show(this, $"{plan.Title}\n\n{plan.Body}", Edition.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             default:
@@ -643,7 +643,7 @@ internal sealed partial class MainForm : Form
         // The target is served under its own id and marked as the export destination. The id is
         // unregistered once the call returns, whatever the result.
         var id = _docs.Register(target);
-        _docs.SetExportTarget(id, target, print: false);
+        _docs.SetExportTarget(id, target, false);
         // Reset so only an error from this export is added to the failure message.
         _copyError = null;
         var options = TransmittalBatch.Options(folder, TransmittalBatch.Today(DateTime.Now), sheets, index);

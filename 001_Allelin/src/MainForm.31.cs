@@ -384,7 +384,7 @@ internal sealed partial class MainForm
             foreach (var tip in tips)
                 if (tip.GetToolTip(control) is { Length: > 0 } text && ShortcutTips.Retip(text, names) is var retipped && retipped != text) tip.SetToolTip(control, retipped);
         foreach (var control in A11y.Descendants(form))
-            if (control is Button or CheckBox && control.AccessibleDescription is { Length: > 0 } hint
+            if (control is System.Windows.Forms.Button or CheckBox && control.AccessibleDescription is { Length: > 0 } hint
                 && ShortcutTips.Retip(hint, names) is var retippedHint && retippedHint != hint) control.AccessibleDescription = retippedHint;
     }
 }

@@ -192,6 +192,90 @@ internal sealed partial class MainForm : Form
         _searchResults.ForeColor = Chrome.Text;
     }
 
+    /// <summary>The search tab: the field and its hit count, the mode chips and visual search's
+    /// row, the option chips with Replace, the scope chips, the hits and the status line.</summary>
+    private void BuildSearch()
+    {
+        _searchBold = new Font(_searchResults.Font, FontStyle.Bold);
+        _searchSmall = new Font(_searchResults.Font.FontFamily, _searchResults.Font.SizeInPoints * 0.9f);
+        _searchCountFont = new Font(_searchResults.Font.FontFamily, _searchResults.Font.SizeInPoints * 0.9f);
+        _searchCount.Font = _searchCountFont;
+        _searchCount.Width = Dev(56);
+        _searchField.Height = _searchBox.PreferredHeight + Dev(4);
+        _searchField.Controls.Add(_searchBox);
+        _searchField.Controls.Add(_searchCount);
+        _searchBox.KeyDown += (_, e) =>
+        {
+            if (e.KeyCode == Keys.Enter)
+            {
+                e.SuppressKeyPress = true;
+                // Return steps to the next hit while the listed search still matches the field.
+                if (_search.ReturnTarget(_searchBox.Text.Trim(), _searchOptions, SearchScopeNow) is int next) JumpToHit(next);
+                else RunSearch();
+            }
+            else if (e.KeyCode == Keys.Escape) { e.SuppressKeyPress = true; _searchBox.Text = ""; ClearSearch(); }
+            else if (e.KeyCode is Keys.Down or Keys.Up && _search.Shown && _search.Hits.Count > 0)
+            {
+                e.SuppressKeyPress = true;
+                FindStep(e.KeyCode == Keys.Down ? 1 : -1);
+            }
+        };
+        // Emptying the field clears the results, but only when there is something to clear.
+        _searchBox.TextChanged += (_, _) =>
+        {
+            if (_searchBox.Text.Trim().Length == 0 && (_search.Shown || _searchedText.Length > 0)) ClearSearch();
+        };
+        BuildVisualSearch();
+
+        SearchChip OptionChip(string text, bool on, string name)
+        {
+            var chip = new SearchChip(text, on, AccessibleRole.CheckButton, name, name)
+            { Size = new Size(Dev(30), Dev(22)), Margin = new Padding(0, 0, Dev(2), 0), Dock = DockStyle.Left };
+            chip.Activated += (_, _) =>
+            {
+                chip.Checked = !chip.Checked;
+                _searchOptions = new SearchOptions(_caseChip.Checked, _wordChip.Checked, _regexChip.Checked, _markupsChip.Checked);
+                AppSettings.SearchToggles = _searchOptions.ToSetting();
+                if (_search.Shown) RunSearch();
+            };
+            return chip;
+        }
+        _caseChip = OptionChip("Aa", _searchOptions.MatchCase, "Match Case");
+        _wordChip = OptionChip("W", _searchOptions.WholeWord, "Whole Word");
+        _regexChip = OptionChip(".*", _searchOptions.Regex, "Regular Expression");
+        _markupsChip = OptionChip("💬", _searchOptions.Markups, "Search Markups (subjects, comments, replies, columns, stamps)");
+        _replaceButton.Click += (_, _) => _ = ReplaceInMarkupsAsync();
+        _searchTips.SetToolTip(_replaceButton, "Replace text in this file's markups (subjects, comments, replies)");
+        _searchOptionsBar.Height = Dev(26);
+        // Docked left, so the last added sits first.
+        _searchOptionsBar.Controls.AddRange(new Control[] { _replaceButton, _markupsChip, _regexChip, _wordChip, _caseChip });
+
+        _thisFileChip = new SearchChip("This File", true, AccessibleRole.RadioButton, "This File", "List the open file's markups, or every file of the set's")
+        { Size = new Size(Dev(90), Dev(22)), Dock = DockStyle.Left };
+        _wholeSetChip = new SearchChip("Whole Set", false, AccessibleRole.RadioButton, "Whole Set", "List the open file's markups, or every file of the set's")
+        { Size = new Size(Dev(90), Dev(22)), Dock = DockStyle.Left };
+        _thisFileChip.Activated += (_, _) => _ = SetListScopeAsync(ListScope.File);
+        _wholeSetChip.Activated += (_, _) => _ = SetListScopeAsync(ListScope.Set);
+        _searchScopeBar.Height = Dev(26);
+        _searchScopeBar.Controls.AddRange(new Control[] { _wholeSetChip, _thisFileChip });
+
+        _searchResults.DrawMode = DrawMode.OwnerDrawVariable;
+        _searchResults.MeasureItem += MeasureSearchItem;
+        _searchResults.DrawItem += DrawSearchItem;
+        _searchResults.AccessibleName = "Search results";
+        // A hit row goes to its hit; a bookmark row to its sheet.
+        _searchResults.SelectedIndexChanged += (_, _) =>
+        {
+            if (_syncingSearchList || _searchResults.SelectedItem is not SearchListItem { Selectable: true } item) return;
+            if (item.Kind == SearchItemKind.Hit) JumpToHit(item.HitIndex);
+            else if (item.Page >= 0) GoToSheet(item.Page);
+        };
+        // Fill first, then the top rows from the bottom up, so the field sits at the top.
+        _searchPage.Controls.AddRange(new Control[] { _searchResults, _searchStatus, _visualBar, _searchScopeBar,
+            _searchOptionsBar, _searchModeBar, _searchField });
+        ShowSearchResults();
+    }
+
     /// <summary>Brings the sidebar back and puts search in it, whatever had last been chosen.</summary>
     private void ShowSearch()
     {

@@ -304,9 +304,19 @@ internal sealed partial class MainForm : Form
         var remove = new Button { Text = "✕", AutoSize = true, Enabled = editable && Allowed(Command.Spaces), AccessibleName = "Delete space" };
         new ToolTip().SetToolTip(remove, "Delete this space (markups in it lose its name)");
         remove.Click += (_, _) => RemoveSpace(space);
-        row.Controls.AddRange(swatch, name, remove);
+        row.Controls.AddRange(new Control[] { swatch, name, remove });
         return row;
     }
+
+    // A name typed empty, or as it was, changes nothing; an empty one puts the old name back.
+    private void CommitSpaceName(SpaceInfo space, TextBox name)
+    {
+        var clean = Spaces.CleanName(name.Text);
+        if (clean == null) { name.Text = space.Name; return; }
+        if (clean != space.Name) _ = ExecAsync(Spaces.RenameScript(space.Id, clean));
+    }
+
+    private void RemoveSpace(SpaceInfo space) => _ = ExecAsync(Spaces.RemoveScript(space.Id));
 
     // The markup's Space value, set with this editor; its dropdown lists this sheet's spaces
     private void AddSpaceRow()

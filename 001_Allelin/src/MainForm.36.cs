@@ -740,6 +740,13 @@ internal sealed partial class MainForm : Form
         UpdateTextCommands();
     }
 
+    void MarkSelectedTextForRedaction()
+    {
+        if (_docId == null || _redactBusy || _selectedText.Length == 0 || !Allowed(Command.Redaction)
+            || !HasPageFunction("redact.markText")) return;
+        _ = ExecAsync(Redaction.MarkTextScript(RedactStyle()));
+    }
+
     void UpdateTextCommands()
     {
         if (_searchTextMenuItem == null)

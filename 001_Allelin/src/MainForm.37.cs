@@ -535,7 +535,7 @@ internal sealed partial class MainForm : Form
     {
         List<ToolStripItem> left = _toolbar.Items.Cast<ToolStripItem>()
             .Where(i => i.Alignment == ToolStripItemAlignment.Left).ToList();
-        bool[] shown = ToolbarOverflow.ShownSeparators(left
+        IReadOnlyList<bool> shown = ToolbarOverflow.ShownSeparators(left
             .Select(i => (separator: i is ToolStripSeparator, available: i.Available)).ToList());
         for (int i = 0; i < left.Count; i++)
         {

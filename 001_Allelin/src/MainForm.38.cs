@@ -100,7 +100,7 @@ sealed partial class MainForm : Form
         // four separators, the overflow button and padding, or what the band layout needs with its
         // groups at their minimum; the surrounding chrome is then added to that floor.
         var minimum = Math.Max(desired + 4 * SeparatorWidth + ItemWidth(_moreButton) + _toolbar.Padding.Horizontal,
-            (int)BandRules.MinimumWidth(BandFixedWidth(), BandGroupWidth(minimum: true))) + chrome;
+            (int)BandRules.MinimumWidth(BandFixedWidth(), BandGroupWidth(compact: true))) + chrome;
         var screenArea = (IsHandleCreated ? Screen.FromControl(this) : Screen.PrimaryScreen)?.WorkingArea ?? new Rectangle(0, 0, 1024, 768);
         // Clamped to the working area so a wide toolbar can never demand a minimum larger than the
         // screen; 640 logical pixels is the floor otherwise.

@@ -22,7 +22,7 @@ internal sealed partial class MainForm : Form {
     /// opening it; the null-forgiving operator means a missing method fails here, at type load.
     /// </summary>
     private static readonly MethodInfo DropDownOpening = typeof(ToolStripDropDownItem).GetMethod(
-        "OnDropDownOpening", BindingFlags.Instance | BindingFlags.NonPublic, [typeof(EventArgs)])!;
+        "OnDropDownOpening", BindingFlags.Instance | BindingFlags.NonPublic, null, [typeof(EventArgs)], null)!;
     private static readonly TimeSpan SaveTimeout = TimeSpan.FromMinutes(3);
     private static readonly string[] AlignNames = ["Left", "Center", "Right"];
     private static readonly string[] ValignNames = ["Top", "Middle", "Bottom"];

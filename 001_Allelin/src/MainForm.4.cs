@@ -852,4 +852,20 @@ sealed partial class MainForm : Form
         MessageBox.Show(this, Cutouts.RefusedText(result.Reason),
             "Couldn't cut out", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
+
+    /// <summary>Asks the page which redaction functions it has; each one it has joins the page
+    /// functions, and the commands follow.</summary>
+    private async Task DetectRedactionFeaturesAsync()
+    {
+        // A JSON array of four booleans in this order: markText, count, apply, markSearch.
+        var raw = Js.DecodeString(await ExecAsync(
+            "JSON.stringify(['markText', 'count', 'apply', 'markSearch'].map(function (k) { return !!(window.allelin && window.allelin.redact && typeof window.allelin.redact[k] === 'function'); }))")) ?? "[]";
+        var (text, count, apply) = Redaction.ParseDetect(raw);
+        if (text) _pageFunctions.Add("redact.markText");
+        if (count) _pageFunctions.Add("redact.count");
+        if (apply) _pageFunctions.Add("redact.apply");
+        // Marking search results also needs text marking, so it is never on without it.
+        _hasMarkSearch = text && Redaction.ParseHasMarkSearch(raw);
+        UpdateCommands();
+    }
 }

@@ -123,7 +123,7 @@ internal sealed partial class MainForm : Form
         var openKey = OpenKey;
         Dictionary<string, string> urls = files.ToDictionary(f => f.Path, f => DocUrl(f.Path), SetPaths.Comparer);
         (JsonArray fileArgs, Dictionary<string, string> indexes, _) =
-            await Task.Run(() => PrepareSetSearch(folder, files, openKey, urls));
+            await Task.Run(() => TextIndexCache.Files(files, folder, openKey, f => urls[f.Path], _searchIndexes, null, null));
         // A newer search or a closed form makes this result stale; skip the page call.
         if (IsDisposed || run != _searchRun)
         {

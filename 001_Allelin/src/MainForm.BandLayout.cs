@@ -339,8 +339,8 @@ partial class MainForm
             var sheetText = sheetItems.Select(i => (double)i.Width).ToArray();
             var plan = BandRules.Fit(new BandRules.Inputs(
                 _statusBar.ClientSize.Width / scale, BandFixedWidth() / scale,
-                presence / scale, rightText / scale, sheetText.Sum() / scale,
-                BandGroupWidth(false) / scale, BandGroupWidth(true) / scale));
+                presence / scale, rightText / scale, 0, 0, sheetText.Sum() / scale, 0,
+                [BandGroupWidth(false) / scale, BandGroupWidth(true) / scale], []));
             // Visibility is set only when it differs, since each set queues another layout.
             if (_presenceAvatars.HasPeople && _presenceAvatars.Visible != plan.Presence)
                 _presenceAvatars.Visible = plan.Presence;

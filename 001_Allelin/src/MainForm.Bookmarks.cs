@@ -245,6 +245,15 @@ sealed partial class MainForm : Form
         return null;
     }
 
+    /// <summary>The tree node showing the outline node, searched from one root down.</summary>
+    static TreeNode? LocateNode(TreeNode at, OutlineNode node)
+    {
+        if (ReferenceEquals(at.Tag, node)) return at;
+        foreach (TreeNode child in at.Nodes)
+            if (LocateNode(child, node) is { } found) return found;
+        return null;
+    }
+
     void RebuildBookmarkTree(OutlineNode? select = null)
     {
         var tree = _bookmarkList;

@@ -26,6 +26,23 @@ internal sealed partial class MainForm
 		FormClosed += (_, _) => _historyTimer.Dispose();
 	}
 
+	/// <summary>Loads the open markup's history from the page; an answer that arrives after
+	/// another load started, or for another markup, is dropped.</summary>
+	private async Task LoadHistoryAsync()
+	{
+		var id = _historyId;
+		if (id is null || IsDisposed) return;
+		var generation = ++_historyGeneration;
+		var answer = HistoryEvents.Parse(await PageAsync(
+			"return window.allelin.history ? await window.allelin.history.events(id) : null;", HistoryEvents.Args(id)));
+		if (IsDisposed || generation != _historyGeneration || id != _historyId) return;
+		// A page without a history API answers null, which gives an empty list.
+		_historyEvents = answer?.Events.ToList() ?? [];
+		_historyNote = answer?.Error is { Length: > 0 } error ? HistoryText.ServerUnavailable(error) : null;
+		_historyLoading = false;
+		RenderHistory();
+	}
+
 	private void ShowHistoryRows(JsonObject? markup)
 	{
 		var id = markup is null ? null : Markup.Id(markup);

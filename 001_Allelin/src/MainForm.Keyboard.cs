@@ -218,11 +218,11 @@ sealed partial class MainForm
     {
         // KeyCode strips the modifier bits, so the key name comes from the Keys enum's own name,
         // e.g. OemMinus.
-        return Combo(
+        return KeySpec.FromWinForms(
+            (keys & Keys.KeyCode).ToString(),
             (keys & Keys.Control) != 0,
-            (keys & Keys.Shift) != 0,
             (keys & Keys.Alt) != 0,
-            (keys & Keys.KeyCode).ToString());
+            (keys & Keys.Shift) != 0)?.Display ?? "";
     }
 
     /// <summary>
@@ -270,7 +270,7 @@ sealed partial class MainForm
         // Clicking a strip takes focus from the control that had it;
         // it is given back after the click, to the WebView itself when
         // the drawing had it.
-        foreach (var bar in new[] { _toolbar, _statusBar })
+        foreach (var bar in new ToolStrip[] { _toolbar, _statusBar })
         {
             // Nothing is recorded when the strip already had focus, since there is nothing to give
             // back.

@@ -17,7 +17,7 @@ internal sealed partial class MainForm
         _modeChips = VisualSearch.ModeNames.Select((name, i) => new SearchChip(
             name, false, AccessibleRole.RadioButton, name, i == 2 ? "Find a symbol boxed on the sheet" : name)
         {
-            Size = new Size(Scale(72), Scale(22)), Margin = new Padding(0, 0, Scale(2), 0)
+            Size = new Size(Dev(72), Dev(22)), Margin = new Padding(0, 0, Dev(2), 0)
         }).ToArray();
         for (var i = 0; i < _modeChips.Length; i++)
         {
@@ -28,11 +28,11 @@ internal sealed partial class MainForm
         }
         foreach (var chip in _modeChips) _searchModeBar.Controls.Add(chip);
         _searchModeBar.AccessibleName = "Search for";
-        _searchModeBar.Padding = new Padding(Scale(6), Scale(2), Scale(6), 0);
-        _searchModeBar.Height = Scale(26);
+        _searchModeBar.Padding = new Padding(Dev(6), Dev(2), Dev(6), 0);
+        _searchModeBar.Height = Dev(26);
 
-        _thresholdSlider.Width = Scale(110);
-        _thresholdSlider.Height = Scale(26);
+        _thresholdSlider.Width = Dev(110);
+        _thresholdSlider.Height = Dev(26);
         _thresholdSlider.AccessibleName = "Match threshold";
         foreach (var (control, tip) in new (Control, string)[]
         {
@@ -59,8 +59,8 @@ internal sealed partial class MainForm
 
         _visualBar.Controls.AddRange([_pickSymbolButton, _thresholdSlider, _thresholdLabel,
             _rotationsCheck, _sizesCheck, _allSheetsCheck, _placeCountsButton, _markRedactionButton]);
-        _visualBar.Padding = new Padding(Scale(6), Scale(2), Scale(6), Scale(2));
-        _visualBar.Height = Scale(92);
+        _visualBar.Padding = new Padding(Dev(6), Dev(2), Dev(6), Dev(2));
+        _visualBar.Height = Dev(92);
         // Decided edition rules apply from the first frame.
         SyncVisualSearch();
     }
@@ -235,5 +235,164 @@ internal sealed partial class MainForm
             ? "Looking for the symbol…"
             : VisualSearch.Progress(PageMessage.Int(m, "done"), PageMessage.Int(m, "total")));
         UpdateSearchStatus();
+    }
+
+    // ===== Find: the text search the field runs, listed in the search panel =====
+
+    /// <summary>A fresh search of the field's text in the open file, or with a set open and listed
+    /// the whole set; the hits are listed in the panel.</summary>
+    private void RunSearch()
+    {
+        var query = _searchBox.Text.Trim();
+        _searchedText = query;
+        if (query.Length == 0) { ClearSearch(); return; }
+        var scope = SearchScopeNow;
+        // A set scope that isn't available here falls back to searching the open file.
+        if (scope == SearchScope.Set && !(EditionRules.Allowed(EditionFeature.WholeSetSearch, Edition.IsPro)
+                && _ready && HasPageFunction("searchSet")))
+            scope = SearchScope.File;
+        // The page drops the set search still in flight before a new one begins.
+        if (_setSearchRunning) Call("cancelSearch", []);
+        _searchRun++;
+        _search.Begin(query, _searchOptions, scope);
+        RefreshModelSearch();
+        if (!HasPageFunction("search"))
+        {
+            // Nothing to match against: an empty, completed search shows the status text.
+            _search.Finish();
+            ShowSearchResults();
+            return;
+        }
+        if (scope == SearchScope.Set)
+        {
+            _setSearchRunning = true;
+            var run = _searchRun;
+            var options = _searchOptions;
+            _ = InSetQueueAsync(() => SearchSetAsync(run, query, options));
+        }
+        else
+            Call("search", query, _searchOptions.ToJson(_searchMode));
+        ShowSearchResults();
+    }
+
+    private void ClearSearch()
+    {
+        if (_setSearchRunning) Call("cancelSearch", []);
+        _setSearchRunning = false;
+        // Bumped here too, so a set search finishing after the clear leaves the flag alone.
+        _searchRun++;
+        _searchedText = "";
+        _modelHits = [];
+        var hadHighlights = _search.Shown;
+        _search.Clear();
+        if (hadHighlights && HasPageFunction("clearSearch")) Call("clearSearch", []);
+        ShowSearchResults();
+    }
+
+    /// <summary>A finished load runs the field's search again; a set search keeps its results.</summary>
+    private void RerunSearchAfterLoad()
+    {
+        if (_search.Shown && _search.Scope == SearchScope.Set && _setFolder != null) return;
+        if (_searchBox.Text.Trim().Length > 0) RunSearch();
+    }
+
+    private void ResetSearchForNewDocument()
+    {
+        if (_search.Shown && _search.Scope == SearchScope.Set && _setFolder != null) return;
+        _search.Clear();
+        _searchedText = "";
+        _modelHits = [];
+        ShowSearchResults();
+    }
+
+    private void OnSearchResults(SearchBatch batch)
+    {
+        if (_search.Accept(batch, OpenKey ?? _path ?? "", Path.GetFileName(_path ?? "")))
+            ShowSearchResults();
+    }
+
+    private void OnSearchProgress(SearchProgressMessage progress)
+    {
+        if (_search.Accept(progress)) UpdateSearchStatus();
+    }
+
+    private void OnSearchIndex(SearchIndexMessage message)
+    {
+        if (!message.Valid) return;
+        _searchIndexes.Note(message.Key, message.Stamp);
+        var (key, stamp, index) = (message.Key, message.Stamp, message.Index);
+        // Cache writes run one at a time, in arrival order, off the UI thread.
+        _searchIndexWrites = _searchIndexWrites.ContinueWith(_ => TextIndexCache.Write(key, stamp, index), TaskScheduler.Default);
+    }
+
+    /// <summary>The bookmarks whose titles hold the searched text, listed after the text hits.</summary>
+    private void RefreshModelSearch()
+    {
+        var query = _searchedText;
+        _modelHits = query.Length == 0 || _search.IsVisual ? [] :
+            [.. _bookmarks.Where(b => b.Title.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                .Select(b => new SearchListItem { Kind = SearchItemKind.ModelHit, Title = b.Title, Page = b.Page ?? -1, Bookmark = b })];
+        if (_search.Shown) ShowSearchResults();
+    }
+
+    /// <summary>The panel's list, rebuilt from the search state and the model hits.</summary>
+    private void ShowSearchResults()
+    {
+        _syncingSearchList = true;
+        try
+        {
+            _searchItems.Clear();
+            var selected = -1;
+            if (_search.Shown)
+            {
+                foreach (var row in _search.Rows(OpenKey ?? _path))
+                {
+                    if (row.Kind == SearchRowKind.Hit && _search.Selected == row.Hit) selected = _searchItems.Count;
+                    _searchItems.Add(row.Kind switch
+                    {
+                        SearchRowKind.Hit => new SearchListItem { Kind = SearchItemKind.Hit, HitIndex = row.Hit, Hit = _search.Hits[row.Hit], Page = _search.Hits[row.Hit].Page },
+                        SearchRowKind.File => new SearchListItem { Kind = SearchItemKind.FileHeader, Title = row.Title, Count = row.Count,
+                            Open = OpenKey != null && SetPaths.Comparer.Equals(row.Key, OpenKey) },
+                        _ => new SearchListItem { Kind = SearchItemKind.SheetHeader, Title = row.Title, Count = row.Count },
+                    });
+                }
+                if (_modelHits.Count > 0)
+                {
+                    _searchItems.Add(new SearchListItem { Kind = SearchItemKind.ModelHeader, Title = "Bookmarks", Count = _modelHits.Count });
+                    _searchItems.AddRange(_modelHits);
+                }
+            }
+            _searchResults.BeginUpdate();
+            _searchResults.Items.Clear();
+            _searchResults.Items.AddRange([.. _searchItems]);
+            _searchResults.SelectedIndex = selected;
+            _searchResults.EndUpdate();
+        }
+        finally { _syncingSearchList = false; }
+        SyncVisualSearch();
+        UpdateSearchStatus();
+    }
+
+    private void UpdateSearchStatus()
+    {
+        _searchCount.Text = _search.CountText;
+        _searchCount.Visible = _searchCount.Text.Length > 0;
+        _searchStatus.Text = _ready && !HasPageFunction("search")
+            ? "Text search needs search() in the document layer, which this version doesn't have yet."
+            : _search.StatusText;
+    }
+
+    /// <summary>The scope chips follow the list's scope; they show only with a set open.</summary>
+    private void SyncSearchScope()
+    {
+        var setOpen = _setFolder != null && _setFiles.Count > 0;
+        _searchScopeBar.Visible = setOpen && _searchMode != SearchMode.Visual;
+        _thisFileChip.Checked = _listScope == ListScope.File || !setOpen;
+        _wholeSetChip.Checked = setOpen && _listScope == ListScope.Set;
+        _wholeSetChip.Enabled = Edition.IsPro && _ready;
+        _searchTips.SetToolTip(_wholeSetChip, Edition.IsPro
+            ? "List the open file's markups, or every file of the set's"
+            : "Buy Allelin PDF to use this. After the free trial, Allelin PDF without a license opens, searches and prints drawings.");
+        SyncVisualSearch();
     }
 }

@@ -323,7 +323,7 @@ internal sealed partial class MainForm : Form
     readonly System.Windows.Forms.Button _replyButton;
     readonly Dictionary<System.Windows.Forms.Control, System.Windows.Forms.Label> _rowLabels;
     readonly Dictionary<System.Windows.Forms.Control, bool> _rowShown;
-    readonly List<(System.Windows.Forms.Control Heading, List<System.Windows.Forms.Control> Rows)> _inspectorSections;
+    readonly List<(System.Windows.Forms.Control Header, List<System.Windows.Forms.Control> Body)> _inspectorSections;
     readonly Dictionary<System.Windows.Forms.Control, string> _rowKeys;
     readonly System.Windows.Forms.Label _layerLabel;
     readonly List<System.Drawing.Image> _inspectorSwatches;

@@ -550,4 +550,20 @@ internal sealed partial class MainForm
         if (AppSettings.ListShowModifiedBy != _modifiedByBuilt)
         { _modifiedByBuilt = AppSettings.ListShowModifiedBy; RefreshList(true, null); }
     }
+
+    /// The Markups menu's Set Status, refilled when the profile's status names change.
+    private ToolStripMenuItem? _statusMenu;
+
+    /// The status choices follow the profile's names: the inspector's box and the Markups menu's
+    /// Set Status. UpdateInspector picks the selection again afterwards.
+    private void RebuildStatusLists()
+    {
+        _syncingInspector = true;
+        try { _statusBox.Items.Clear(); _statusBox.Items.AddRange(StatusNames); }
+        finally { _syncingInspector = false; }
+        if (_statusMenu == null) return;
+        _statusMenu.DropDownItems.Clear();
+        foreach (string name in StatusNames)
+            _statusMenu.DropDownItems.Add(new ToolStripMenuItem(name, null, (_, _) => SetStatusAsync(_selection, name)));
+    }
 }
