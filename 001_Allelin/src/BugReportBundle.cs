@@ -19,7 +19,11 @@ internal static class BugReportBundle
 
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(2) };
 
+#if NETFRAMEWORK // the Windows program keeps its data under its app data folder
+    public static string ReportsFolder() => Path.Combine(AppSettings.AppDataFolder, "reports");
+#else
     public static string ReportsFolder() => Path.Combine(Xdg.DataFolder, "reports");
+#endif
 
     /// <summary>The saved reports, newest first: each one's subject line (its folder name when it has
     /// no report.txt) and its folder.</summary>

@@ -31,7 +31,11 @@ internal static class CloudCms
         var cms = new SignedCms(new ContentInfo(data), detached: true);
         // EndCertOnly embeds just the leaf. The chain's other certificates are added by hand
         // below.
+#if NETFRAMEWORK // net462's CmsSigner signs with the leaf's own key: the Windows program signs with local IDs only
+        var info = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, leaf)
+#else
         var info = new CmsSigner(SubjectIdentifierType.IssuerAndSerialNumber, leaf, key)
+#endif
         {
             DigestAlgorithm = new Oid("2.16.840.1.101.3.4.2.1"), // SHA-256
             IncludeOption = X509IncludeOption.EndCertOnly,
@@ -50,6 +54,9 @@ internal static class CloudCms
         cms.ComputeSignature(info, silent: true);
         var bare = cms.Encode();
 
+#if NETFRAMEWORK // nor can it add an unsigned attribute after signing
+        return bare;
+#else
         if (timestamp is null)
             return bare;
 
@@ -67,5 +74,6 @@ internal static class CloudCms
 
         // A receipt that doesn't fit the reserved space is dropped: sign without it.
         return timestamped.Length <= ContentsBudget ? timestamped : bare;
+#endif
     }
 }

@@ -50,7 +50,7 @@ internal static class DigitalSign
             chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllFlags;
             chain.Build(certificate);
             var intermediates = new X509Certificate2Collection();
-            foreach (var element in chain.ChainElements.Skip(1)) intermediates.Add(element.Certificate);
+            foreach (var element in chain.ChainElements.Cast<X509ChainElement>().Skip(1)) intermediates.Add(element.Certificate);
             return CloudCms.Create(data, certificate, intermediates, key);
         }
     }

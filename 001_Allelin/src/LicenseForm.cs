@@ -136,6 +136,40 @@ sealed partial class LicenseForm : SheetForm
         _message.Visible = !Edition.DeveloperBuild && text.Length > 0;
     }
 
+    /// <summary>Checks the typed key with the license server; one check at a time, cancelled when
+    /// the form closes. A refused key stays in the box for correcting.</summary>
+    private async Task ActivateAsync()
+    {
+        if (_checking is not null) return;
+        var cts = _checking = new CancellationTokenSource();
+        _activate.Enabled = _keyBox.Enabled = false;
+        ShowMessage("Checking…");
+        try
+        {
+            var result = await Edition.ActivateAsync(_keyBox.Text.Trim(), cts.Token);
+            if (IsDisposed) return;
+            if (result is LicenseResult.Valid) _keyBox.Text = "";
+            ShowMessage(result switch
+            {
+                LicenseResult.Invalid i => i.Reason,
+                LicenseResult.Unavailable u => u.Reason,
+                _ => "",
+            });
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            if (!IsDisposed) ShowMessage("The license couldn't be saved: " + ex.Message);
+        }
+        finally
+        {
+            _checking = null;
+            cts.Dispose();
+            if (!IsDisposed) _activate.Enabled = _keyBox.Enabled = true;
+        }
+        if (!IsDisposed) Sync();
+    }
+
     private async Task CheckAgainAsync()
     {
         _check.Enabled = false;

@@ -30,8 +30,8 @@ internal sealed partial class MainForm
             // right.
             var (cx, cy, u) = (collapser.X + collapser.Width / 2f, collapser.Y + collapser.Height / 2f, collapser.Width / 4f);
             g.DrawLines(ink, open                                   // a chevron
-                ? [new(cx - u * 1.4f, cy - u * 0.7f), new(cx, cy + u * 0.7f), new(cx + u * 1.4f, cy - u * 0.7f)]
-                : [new(cx - u * 0.7f, cy - u * 1.4f), new(cx + u * 0.7f, cy), new(cx - u * 0.7f, cy + u * 1.4f)]);
+                ? new PointF[] { new(cx - u * 1.4f, cy - u * 0.7f), new(cx, cy + u * 0.7f), new(cx + u * 1.4f, cy - u * 0.7f) }
+                : new PointF[] { new(cx - u * 0.7f, cy - u * 1.4f), new(cx + u * 0.7f, cy), new(cx - u * 0.7f, cy + u * 1.4f) });
         }
         g.SmoothingMode = mode;
         Chrome.DrawCaption(g, g0.Title, Chrome.CaptionFont, title, Chrome.TextMuted, true, DeviceDpi, ContentAlignment.MiddleLeft);

@@ -114,7 +114,7 @@ internal sealed partial class MainForm : Form
         if (!MeasureSlope.Valid(text)) { System.Media.SystemSounds.Beep.Play(); return; }
         // Clearing Modified before the edit stops the Leave handler from committing the same text
         // a second time when focus moves.
-        if (index >= 0 && index < _slopeCells.Count) _slopeCells[index].cell.Modified = false;
+        if (index >= 0 && index < _slopeCells.Count) _slopeCells[index].Fall.Modified = false;
         EditMarkupsAsync(_selection.ToList(),
             m => { if (index < 0) MeasureSlope.ApplyToAll(m, text); else MeasureSlope.SetSegment(m, index, text); });
     }

@@ -420,7 +420,7 @@ internal sealed partial class MainForm : Form
         _selectionDot = new BandDot();
         _bandFitMenu = new ContextMenuStrip();
         _bandCells = new Dictionary<string, ToolStripItem>(StringComparer.Ordinal);
-        _bandPlan = new BandRules.Plan(true, true, false, 0d);
+        _bandPlan = new BandRules.Plan(true, true, 0d, true, false, 0, 0, 0d);
         _pageCalls = new PageCalls();
         _syncStatusLabel = new ToolStripStatusLabel { Visible = false };
         _syncNoticesShown = new HashSet<string>();

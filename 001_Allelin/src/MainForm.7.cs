@@ -733,7 +733,7 @@ internal sealed partial class MainForm : Form
 
         SigningIdentity identity;
         SignOptions options;
-        using (var form = new SignDigitallyForm(DigitalSign.Identities(), prepared,
+        using (var form = new SignDigitallyForm(DigitalSign.Identities(SavedDigitalIds.Listed()), prepared,
             board["signed"] is JsonValue v && v.TryGetValue<bool>(out var signed) && signed,
             AppSettings.DigitalSignOptions, chest, _pageIndex))
         {

@@ -17,11 +17,14 @@ internal static class PaletteCatalog
     {
         foreach (var item in items)
         {
-            if (item.Action is not { Length: > 0 } action || action is "win.command-palette" or "win.tool" or "win.pro-tool") continue;
+            if (item.Run is null && (item.Action is not { Length: > 0 } action || action is "win.command-palette" or "win.tool" or "win.pro-tool")) continue;
             var parts = item.Title.Split(Separator).Select(ShortcutCatalog.CleanTitle).ToArray();
-            yield return new PaletteEntry(PaletteKind.Menu, string.Join("/", parts), parts[^1], string.Join(Separator, parts[..^1]), Activate(action))
+            yield return new PaletteEntry(PaletteKind.Menu, item.Id ?? string.Join("/", parts), parts[^1], string.Join(Separator, parts[..^1]), item.Run ?? Activate(item.Action!))
             {
-                Keys = item.Accel is { Length: > 0 } accel ? KeyText.FromGtk(accel) : "",
+                // The Windows items' keys are already as the menu shows them.
+                Keys = item.Accel is { Length: > 0 } accel ? item.Run != null ? accel : KeyText.FromGtk(accel) : "",
+                Enabled = item.Enabled,
+                Checked = item.Checked,
                 Glyph = Glyph(parts[0]),
             };
         }
@@ -79,8 +82,10 @@ internal static class PaletteCatalog
     /// inside the window's action group once the palette has closed.</summary>
     private static Action Activate(string action) => () =>
     {
+#if !NETFRAMEWORK // the Windows program's menu items carry their own Run
         if (Gio.Application.GetDefault() is Gtk.Application app && app.GetActiveWindow() is { } window)
             (window.GetFocus() ?? window).ActivateAction(action, null);
+#endif
     };
 
     private static string Glyph(string menu) => menu switch

@@ -29,6 +29,7 @@ internal static class Rfc3161
         return nonce;
     }
 
+#if !NETFRAMEWORK // net462's Pkcs has no Rfc3161TimestampRequest: the Windows program asks for no receipt
     /// The request for info's signature.
     public static Rfc3161TimestampRequest Request(SignerInfo info, byte[]? nonce = null) =>
         Rfc3161TimestampRequest.CreateFromSignerInfo(
@@ -70,4 +71,5 @@ internal static class Rfc3161
         // A non-success status yields null rather than an exception, so Fetch returns null.
         return response.IsSuccessStatusCode ? await response.Content.ReadAsByteArrayAsync(limit.Token).ConfigureAwait(false) : null;
     }
+#endif
 }

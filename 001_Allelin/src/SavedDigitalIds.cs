@@ -12,7 +12,14 @@ internal static class SavedDigitalIds
     const string Service = "com.eldenor.Allelin.digitalid";
     const string Attribute = "id";
 
+#if NETFRAMEWORK // The Windows program: under its app data folder, the passwords in a file sealed with DPAPI.
+    static string Folder => Path.Combine(AppSettings.AppDataFolder, "digital-ids");
+
+    static readonly FileTokenStore Passwords = new(Path.Combine(Folder, "passwords.json"),
+        new Edition.DpapiProtector(System.Text.Encoding.UTF8.GetBytes(Service)), key: id => id);
+#else
     static string Folder => Path.Combine(Xdg.DataFolder, "digital-ids");
+#endif
 
     static List<SavedDigitalId> Entries => SavedDigitalId.Parse(AppSettings.SavedDigitalIds);
 
@@ -41,15 +48,26 @@ internal static class SavedDigitalIds
     public static SigningIdentity Import(string path, string password, X509Certificate2 certificate)
     {
         var entry = SavedDigitalId.Of(certificate, path);
+#if NETFRAMEWORK
+        Directory.CreateDirectory(Folder);
+        File.Copy(path, Path.Combine(Folder, entry.Id + ".p12"), overwrite: true);
+#else
         Xdg.EnsurePrivateFolder(Folder);
         File.Copy(path, Path.Combine(Folder, entry.Id + ".p12"), overwrite: true);
         Xdg.RestrictFile(Path.Combine(Folder, entry.Id + ".p12"));
+#endif
         AppSettings.SavedDigitalIds = SavedDigitalId.Serialize(SavedDigitalId.With(Entries, entry));
         Remember(entry.Id, entry.Name, password);
         return SigningIdentity.Of(certificate, entry.FileName) with { Name = entry.Name };
     }
 
     /// <summary>The remembered password: whether passwords can be remembered here, whether one is, and it.</summary>
+#if NETFRAMEWORK
+    public static (bool Remember, bool Stored, string? Password) StoredPassword(string id) =>
+        Passwords.Get(id) is { } password ? (true, true, password) : (true, false, null);
+
+    public static void Remember(string id, string name, string password) => Passwords.Set(id, password);
+#else
     public static (bool Remember, bool Stored, string? Password) StoredPassword(string id) =>
         SyncTokens.LibSecret.TryLookup(id, out var password, Service, Attribute)
             ? (true, password != null, password)
@@ -57,6 +75,7 @@ internal static class SavedDigitalIds
 
     public static void Remember(string id, string name, string password) =>
         SyncTokens.LibSecret.TryStore(id, password, Service, Attribute, "Allelin PDF digital ID · " + name);
+#endif
 
     /// <summary>The kept file opened with its password; a refusal in the file's words otherwise.</summary>
     public static SigningIdentity Open(SavedDigitalId entry, string password)
@@ -70,7 +89,11 @@ internal static class SavedDigitalIds
     public static void Remove(SavedDigitalId entry)
     {
         AppSettings.SavedDigitalIds = SavedDigitalId.Serialize(SavedDigitalId.Without(Entries, entry.Id));
+#if NETFRAMEWORK
+        Passwords.Remove(entry.Id);
+#else
         SyncTokens.LibSecret.TryClear(entry.Id, Service, Attribute);
+#endif
         try { File.Delete(Path.Combine(Folder, entry.Id + ".p12")); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
     }

@@ -111,6 +111,35 @@ namespace System
     }
 }
 
+namespace System.Text
+{
+    /// <summary>.NET Core's Unicode scalar value: what the shared files read of it.</summary>
+    public readonly struct Rune(int value)
+    {
+        public int Value => value;
+    }
+}
+
+namespace System.Net.Sockets
+{
+    /// <summary>.NET Core's Unix-domain socket address: Mono.Posix's under the newer name.</summary>
+    public sealed class UnixDomainSocketEndPoint(string path) : Mono.Unix.UnixEndPoint(path);
+}
+
+namespace System.IO
+{
+    /// <summary>.NET Core's casing choice for <see cref="EnumerationOptions"/>.</summary>
+    public enum MatchCasing { PlatformDefault, CaseSensitive, CaseInsensitive }
+
+    /// <summary>.NET Core's enumeration options: the ones the shared files set.</summary>
+    public sealed class EnumerationOptions
+    {
+        public bool RecurseSubdirectories { get; set; }
+        public MatchCasing MatchCasing { get; set; }
+        public bool IgnoreInaccessible { get; set; } = true;
+    }
+}
+
 namespace System.Threading.Tasks
 {
     /// <summary>.NET 5's non-generic completion source: a task that finishes with no value.</summary>
@@ -418,6 +447,61 @@ namespace Allelin
             {
                 try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
                 catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
+            }
+        }
+
+        /// <summary>.NET Core's scalar values of a string; a lone surrogate reads as U+FFFD, as there.</summary>
+        public static IEnumerable<Rune> EnumerateRunes(this string s)
+        {
+            for (int i = 0; i < s.Length; i++)
+            {
+                if (char.IsSurrogatePair(s, i)) { yield return new Rune(char.ConvertToUtf32(s[i], s[i + 1])); i++; }
+                else yield return new Rune(char.IsSurrogate(s[i]) ? 0xFFFD : s[i]);
+            }
+        }
+
+        /// <summary>.NET 6's cancellable accept. Cancelling leaves the listener open, as in .NET; the
+        /// listener's Dispose ends a waiting accept.</summary>
+        public static Task<System.Net.Sockets.Socket> AcceptAsync(this System.Net.Sockets.Socket socket, CancellationToken ct) =>
+            ct.IsCancellationRequested ? Task.FromCanceled<System.Net.Sockets.Socket>(ct)
+                : Task<System.Net.Sockets.Socket>.Factory.FromAsync(socket.BeginAccept, socket.EndAccept, null);
+
+        /// <summary>.NET 6's link target (through Mono.Posix): null when the path is no link.</summary>
+        public static FileSystemInfo? ResolveLinkTarget(this DirectoryInfo info, bool returnFinalTarget)
+        {
+            // Without its ending separator, so the link itself is asked about and not its target.
+            var path = info.FullName.Length > 1 ? info.FullName.TrimEnd(Path.DirectorySeparatorChar) : info.FullName;
+            var link = new Mono.Unix.UnixSymbolicLinkInfo(path);
+            if (!link.Exists || !link.IsSymbolicLink) return null;
+            return new DirectoryInfo(returnFinalTarget ? Mono.Unix.UnixPath.GetCompleteRealPath(path) : link.GetContents().FullName);
+        }
+
+        extension(Directory)
+        {
+            /// <summary>.NET Core's enumeration with options: the files under path whose names match
+            /// pattern (<c>*</c> and <c>?</c>), in the casing and depth the options ask.</summary>
+            public static IEnumerable<string> EnumerateFiles(string path, string pattern, EnumerationOptions options)
+            {
+                var name = new System.Text.RegularExpressions.Regex(
+                    "^" + System.Text.RegularExpressions.Regex.Escape(pattern).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
+                    options.MatchCasing == MatchCasing.CaseSensitive ? System.Text.RegularExpressions.RegexOptions.None : System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var found = new List<string>();
+                var pending = new Stack<string>();
+                pending.Push(path);
+                while (pending.Count > 0)
+                {
+                    var folder = pending.Pop();
+                    string[] files, folders;
+                    try
+                    {
+                        files = Directory.GetFiles(folder);
+                        folders = options.RecurseSubdirectories ? Directory.GetDirectories(folder) : [];
+                    }
+                    catch (Exception e) when (options.IgnoreInaccessible && folder != path && e is UnauthorizedAccessException or System.Security.SecurityException) { continue; }
+                    found.AddRange(files.Where(f => name.IsMatch(Path.GetFileName(f))));
+                    foreach (var inner in folders) pending.Push(inner);
+                }
+                return found;
             }
         }
 
