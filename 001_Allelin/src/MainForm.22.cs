@@ -63,6 +63,11 @@ internal sealed partial class MainForm : Form
                 : "";
     }
 
+    /// <summary>The Overlay Pages dialog closed: the page stops a preview still running and lets
+    /// go of the sources it read, as the Linux window's release does.</summary>
+    private void ShowOverlayNoOverlap() =>
+        _ = ExecAsync("if (window.allelin && window.allelin.overlayPages) { window.allelin.overlayPages.cancel(); window.allelin.overlayPages.release(); } 0");
+
     /// <summary>Opens the overlay dialog and runs what it hands back, in the background. The dialog creates
     /// nothing until it is confirmed, so cancelling leaves no trace: no window, no rendered sheet.</summary>
     private async Task OverlayPagesAsync(IReadOnlyList<OverlaySource>? sources)
