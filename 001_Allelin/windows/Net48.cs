@@ -156,10 +156,27 @@ namespace System.Threading.Tasks
     }
 }
 
+namespace System
+{
+    /// <summary>.NET Core's GC memory figures: here only the memory the machine has.</summary>
+    public readonly struct GCMemoryInfo
+    {
+        public GCMemoryInfo(long total) => TotalAvailableMemoryBytes = total;
+        public long TotalAvailableMemoryBytes { get; }
+    }
+}
+
 namespace Allelin
 {
     static class Net48
     {
+        extension(GC)
+        {
+            /// <summary>The machine's physical memory, as Visual Basic's runtime reports it.</summary>
+            public static GCMemoryInfo GetGCMemoryInfo() =>
+                new((long)new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory);
+        }
+
         extension(Math)
         {
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
