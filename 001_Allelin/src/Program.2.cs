@@ -15,8 +15,15 @@ static class Program
     [DllImport("user32.dll")]
     static extern bool AllowSetForegroundWindow(int dwProcessId);
 
-    [DllImport("kernel32.dll")]
-    static extern bool AttachConsole(int dwProcessId);
+    [DllImport("kernel32.dll", EntryPoint = "AttachConsole")]
+    static extern bool AttachConsoleNative(int dwProcessId);
+
+    // Under Mono there is no kernel32: the output already goes to the launching shell.
+    static bool AttachConsole(int dwProcessId)
+    {
+        try { return AttachConsoleNative(dwProcessId); }
+        catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { return false; }
+    }
 
     /// <summary>The debug switch, on when ALLELIN_DEBUG is "1".</summary>
     public static readonly bool Debug = Environment.GetEnvironmentVariable("ALLELIN_DEBUG") == "1";
