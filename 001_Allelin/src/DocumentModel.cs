@@ -59,12 +59,12 @@ internal sealed class DocumentModel
     /// <summary>Whether the sheet has no scale of its own.</summary>
     public bool UsesDefaultScale(int index) => PageInfo(index)?["scales"] is not JsonArray { Count: > 0 };
 
-    /// <summary>The sheet's own scale: the first it holds.</summary>
+    /// <summary>The sheet's scale: the first it holds, else the default scale.</summary>
     public Scale ScaleFor(int index) =>
         PageInfo(index)?["scales"] is JsonArray { Count: > 0 } scales && scales[0] is JsonObject o
             ? new Scale(PageTools.Str(o["name"]), PageTools.Num(o["paper"], 1), PageTools.Str(o["paperUnit"]),
                 PageTools.Num(o["world"], 1), PageTools.Str(o["worldUnit"]), PageTools.Int(o["precision"], 0))
-            : throw new InvalidOperationException("The sheet has no scale of its own.");
+            : AppSettings.DefaultScaleValue;
 
     /// <summary>The sheet's own scale, or the given one where it has none.</summary>
     public Scale ScaleOrDefault(int index, Scale fallback) => UsesDefaultScale(index) ? fallback : ScaleFor(index);

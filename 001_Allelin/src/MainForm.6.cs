@@ -522,13 +522,14 @@ internal sealed partial class MainForm : Form
         ApplyToolShortcuts();
         MainMenuStrip = BuildMenu();
         BuildToolChest();
+        // The inspector's lists are filled before the toolbar shows the tool's style in them.
+        BuildInspector();
         BuildToolbar();
         BuildStatusBar();
         BuildInvertBandButton();
         BuildSnapBandButton();
         BuildSplitBand();
         BuildSidebar();
-        BuildInspector();
         BuildMarkupsList();
         BuildOptionsBar();
 
