@@ -225,8 +225,6 @@ internal sealed partial class MainForm : Form
         {
             if (_searchBox.Text.Trim().Length == 0 && (_search.Shown || _searchedText.Length > 0)) ClearSearch();
         };
-        BuildVisualSearch();
-
         SearchChip OptionChip(string text, bool on, string name)
         {
             var chip = new SearchChip(text, on, AccessibleRole.CheckButton, name, name)
@@ -249,6 +247,8 @@ internal sealed partial class MainForm : Form
         _searchOptionsBar.Height = Dev(26);
         // Docked left, so the last added sits first.
         _searchOptionsBar.Controls.AddRange(new Control[] { _replaceButton, _markupsChip, _regexChip, _wordChip, _caseChip });
+        // The mode chips hide the Markups chip, so they come after it.
+        BuildVisualSearch();
 
         _thisFileChip = new SearchChip("This File", true, AccessibleRole.RadioButton, "This File", "List the open file's markups, or every file of the set's")
         { Size = new Size(Dev(90), Dev(22)), Dock = DockStyle.Left };

@@ -100,8 +100,8 @@ partial class MainForm
             _compareDot, _compareStatus, _statusSpring, _trialButton,
             _syncStatusLabel, _selectionDot, _selectionStatus, _presenceAvatars, _shortcutsBandButton,
         ]);
-        // The keys are the ids BandRules uses. Every id in GroupCells and GroupWells must have an
-        // entry here, or the lookups below throw KeyNotFoundException.
+        // The keys are the ids BandRules uses; an id with no cell here (layers, which this window
+        // keeps in the View menu) is left out of the band.
         var cells = new Dictionary<string, ToolStripItem>(StringComparer.Ordinal)
         {
             ["undo"] = _undoButton, ["redo"] = _redoButton,
@@ -111,7 +111,7 @@ partial class MainForm
         };
         // The cells are added after the text items, so the toolbar group always sits at the band's
         // right end, in GroupCells order.
-        foreach (var id in BandRules.GroupCells)
+        foreach (var id in BandRules.GroupCells.Where(cells.ContainsKey))
         {
             _bandCells[id] = cells[id];
             _statusBar.Items.Add(cells[id]);
@@ -119,7 +119,7 @@ partial class MainForm
         // Each well is one rounded group of cells. Its items come from the same dictionary, so a
         // well and _bandCells always share instances.
         foreach (var well in BandRules.GroupWells)
-            _statusBar.Wells.Add(well.Select(id => cells[id]).ToArray());
+            _statusBar.Wells.Add(well.Where(cells.ContainsKey).Select(id => cells[id]).ToArray());
         // The renderer tells a toolbar cell from band text by membership in this set.
         _statusRenderer.Cells = _bandCells.Values.ToHashSet();
         _statusBar.SizeChanged += (_, _) => BandLayout();
@@ -180,7 +180,7 @@ partial class MainForm
         var gap = LogicalToDeviceUnits(4);
         for (var group = 0; group < BandRules.GroupWells.Count; group++)
         {
-            var well = BandRules.GroupWells[group];
+            var well = BandRules.GroupWells[group].Where(_bandCells.ContainsKey).ToList();
             for (var slot = 0; slot < well.Count; slot++)
             {
                 var item = _bandCells[well[slot]];

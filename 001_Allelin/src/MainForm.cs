@@ -1096,15 +1096,28 @@ internal sealed partial class MainForm : Form
     /// or zero when that thread owns none. It has to be called on the UI thread to see this form's
     /// focus.
     /// </summary>
-    [DllImport("user32.dll")]
-    static extern nint GetFocus();
+    [DllImport("user32.dll", EntryPoint = "GetFocus")]
+    static extern nint GetFocusNative();
+
+    // Under Mono there is no user32: no window reports the focus, and a cue banner is not shown.
+    static nint GetFocus()
+    {
+        try { return GetFocusNative(); }
+        catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { return 0; }
+    }
 
     /// <summary>
     /// With CharSet.Unicode the string is passed as a UTF-16 pointer, and that pointer is only
     /// valid for the length of the call.
     /// </summary>
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    static extern nint SendMessage(nint window, int message, nint wParam, string lParam);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "SendMessage")]
+    static extern nint SendMessageNative(nint window, int message, nint wParam, string lParam);
+
+    static nint SendMessage(nint window, int message, nint wParam, string lParam)
+    {
+        try { return SendMessageNative(window, message, wParam, lParam); }
+        catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException) { return 0; }
+    }
 
     /// <summary>
     /// Returns an HRESULT, where zero means success. The size is the byte size of the value, which
