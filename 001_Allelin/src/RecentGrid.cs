@@ -115,7 +115,8 @@ internal sealed class RecentGrid : ScrollableControl
             default: return;
         }
         e.Handled = true;
-        AccessibleDescription = RecentCard.AccessibleName(_items[_focus], _items[_focus].Exists);
+        // Opening or removing may have emptied the list in the meantime.
+        AccessibleDescription = _focus < _items.Count ? RecentCard.AccessibleName(_items[_focus], _items[_focus].Exists) : null;
         Invalidate();
     }
 

@@ -207,12 +207,17 @@ internal sealed class WelcomeForm : Form
     {
         base.OnMouseDown(e);
         if (e.Button != MouseButtons.Left) return;
-        // The system move loop starts only once the mouse capture is released, so capture is let
-        // go first.
-        ReleaseCapture();
-        // Posting a non-client left press on the caption hit area makes Windows drag the window as
-        // if its title bar had been grabbed.
-        SendMessage(Handle, WmNcLButtonDown, HtCaption, IntPtr.Zero);
+        try
+        {
+            // The system move loop starts only once the mouse capture is released, so capture is
+            // let go first.
+            ReleaseCapture();
+            // Posting a non-client left press on the caption hit area makes Windows drag the
+            // window as if its title bar had been grabbed.
+            SendMessage(Handle, WmNcLButtonDown, HtCaption, IntPtr.Zero);
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
+        { /* no user32 (Mono): the window stays where it is */ }
     }
 
     void OnDpiChanged(DpiChangedEventArgs e)

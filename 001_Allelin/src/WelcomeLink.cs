@@ -57,7 +57,7 @@ internal sealed class WelcomeLink : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         Graphics g = e.Graphics;
-        g.Clear(Parent?.BackColor ?? Chrome.Canvas);
+        g.Clear(BackColor);   // the card or panel it sits on (the window sets it)
         var flags = TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix;
         int x = 0;
         if (_glyph != null)

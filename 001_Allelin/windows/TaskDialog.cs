@@ -121,7 +121,13 @@ namespace System.Windows.Forms
                     form.Close();
                 };
                 row.Controls.Add(control);
-                if (button == page.DefaultButton) form.AcceptButton = control;
+                // The default button also takes the focus, so that Enter presses it and not the
+                // first button in the tab order.
+                if (button == page.DefaultButton)
+                {
+                    form.AcceptButton = control;
+                    form.Shown += (_, _) => control.Focus();
+                }
             }
             layout.Controls.Add(row, 0, 1);
             layout.SetColumnSpan(row, 2);

@@ -1,0 +1,62 @@
+using System.Windows.Forms;
+using Allelin;
+using Xunit;
+
+namespace Allelin.Windows.Tests.Forms;
+
+// The upgrade prompt: its Enter License Key choice opens the license window; while activation is
+// closed, the trial-ended notice offers only OK (the default) and Learn More.
+public class UpgradePromptTests
+{
+    static IEnumerable<T> All<T>(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
+
+    static void WhenAsked(Form owner, Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.Visible && f.Text == "Allelin PDF") is not { } dialog) return;
+            timer.Stop();
+            timer.Dispose();
+            act(dialog);
+        };
+        timer.Start();
+    }
+
+    [Fact]
+    public void Enter_license_key_opens_the_license_window()
+    {
+        using var owner = new Form();
+        owner.Show();
+        WhenAsked(owner, dialog => All<Button>(dialog).Single(b => b.Text == "Enter License Key…").PerformClick());
+
+        UpgradePrompt.Show(owner);
+
+        var license = Application.OpenForms.OfType<LicenseForm>().SingleOrDefault();
+        Assert.NotNull(license);
+        license!.Close();
+    }
+
+    [Fact]
+    public void The_trial_ended_notice_offers_no_purchase_while_activation_is_closed()
+    {
+        using var owner = new Form();
+        owner.Show();
+        string[] buttons = [];
+        string? focused = null;
+        WhenAsked(owner, dialog =>
+        {
+            buttons = All<Button>(dialog).Select(b => b.Text).OrderBy(t => t).ToArray();
+            focused = All<Button>(dialog).SingleOrDefault(b => b.Focused)?.Text;
+            ((IButtonControl)dialog.AcceptButton).PerformClick();
+        });
+
+        UpgradePrompt.ShowTrialEnded(owner);
+
+        Assert.False(LicenseConfig.ActivationOpen);
+        Assert.Equal(new[] { "Learn More", "OK" }, buttons);
+        Assert.Equal("OK", focused);
+        Assert.Empty(Application.OpenForms.OfType<LicenseForm>());
+    }
+}
