@@ -583,9 +583,9 @@ internal sealed partial class MainForm : Form
         AddRow("Options:", _formOptionsLabel);
         AddRow("Flags:", _formFlagsLabel);
         AddRow("Sheet:", _formSheetLabel);
-        // The bold font is created here and owned by the form, so it is disposed when the form
-        // closes.
-        FormClosed += (_, _) => { _formValueFont?.Dispose(); };
+        // The bold font is created here and owned by the form, so it is disposed with the form,
+        // once the controls using it are gone.
+        Disposed += (_, _) => { _formValueFont?.Dispose(); };
     }
 
     // The value labels of the form field rows.

@@ -174,6 +174,10 @@ internal sealed partial class MainForm : Form
 		FormClosed += (_, _) =>
 		{
 			AppSettings.SectionsChanged -= OnSectionsChanged;
+		};
+		// Disposed once the controls that use them are gone.
+		Disposed += (_, _) =>
+		{
 			_inspectorTitle.Font.Dispose();
 			_inspector.Font.Dispose();
 			foreach (var swatch in _inspectorSwatches) swatch.Dispose();

@@ -122,7 +122,7 @@ internal sealed partial class MainForm : WinForms.Form
             if (!_syncingInspector) ApplyStyle(Counts.NumbersPatch(_countNumbersBox.Checked));
         };
         _countSelectAllButton.Click += (_, _) => SelectEveryPointOfCount();
-        FormClosed += (_, _) => _countTotalLabel.Font.Dispose();
+        Disposed += (_, _) => _countTotalLabel.Font.Dispose();
     }
 
     private IEnumerable<WinForms.Control> SequenceDetailRows() =>

@@ -677,8 +677,11 @@ internal sealed partial class MainForm : Form
             FinishSave(false);
             FinishLoadWait(false);
             _pageCalls.FailAll("The window closed.");
-            // The images, the font and the thumbnails are GDI resources owned by this form and are
-            // released explicitly here.
+        };
+        // The images, the font and the thumbnails are GDI resources owned by this form and are
+        // released explicitly once the controls that show them are disposed.
+        Disposed += (_, _) =>
+        {
             DisposeSwatches();
             _toolGlyphFont.Dispose();
             DisposeChestImages();

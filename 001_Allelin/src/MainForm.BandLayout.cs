@@ -131,8 +131,8 @@ partial class MainForm
             if (!IsDisposed) { SizeStatusBar(); BandLayout(); }
         }));
         // The fonts are replaced on every DPI change, so only the latest ones are still alive to
-        // dispose here.
-        FormClosed += (_, _) =>
+        // dispose here, after the band's items that use them.
+        Disposed += (_, _) =>
         {
             _bandFont?.Dispose();
             _bandStrongFont?.Dispose();

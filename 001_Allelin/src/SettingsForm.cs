@@ -16,7 +16,7 @@ internal sealed class SettingsForm : Form
         ["Reopen documents from last session"] = v => AppSettings.ReopenDocuments = v,
         ["Open documents in tabs"] = v => AppSettings.OpenInTabs = v,
         ["Automatically check for updates"] = v => AppSettings.AutoCheckUpdates = v,
-        ["Share usage statistics"] = v => AppSettings.ShareUsageStatistics = v,
+        ["Share usage statistics"] = v => { AppSettings.ShareUsageStatistics = v; Telemetry.SettingChanged(v); },
         ["Check spelling while typing"] = v => AppSettings.CheckSpelling = v,
         ["Recognize shapes when the pen holds still"] = v => AppSettings.PenShapes = v,
         ["Drawing tools stay on after each markup"] = v => AppSettings.ToolsStayOn = v,

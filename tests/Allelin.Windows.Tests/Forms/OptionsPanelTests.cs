@@ -5,8 +5,9 @@ using Xunit;
 
 namespace Allelin.Windows.Tests.Forms;
 
-// The tool options row: it shows the groups the state names, sends a change as a style patch,
-// and sends nothing while it is only being shown a style.
+// The tool options row: it shows the groups the state names, sends a change as a style patch
+// (the fill gap goes to its setting instead), and sends nothing while it is only being shown a
+// style or when a colour choice is cancelled.
 public class OptionsPanelTests
 {
     [Fact]
@@ -35,5 +36,30 @@ public class OptionsPanelTests
 
         Assert.False(panel.Controls.OfType<ComboBox>().Single(c => c.AccessibleName == "Size").Enabled);
         Assert.True(panel.Controls.OfType<ComboBox>().Single(c => c.AccessibleName == "Width").Enabled);
+    }
+
+    [Fact]
+    public void The_fill_gap_goes_to_the_setting_and_a_cancelled_colour_sends_nothing()
+    {
+        using var form = new Form();
+        var panel = new OptionsPanel(OptionsPanel.PanelMode.Row);
+        form.Controls.Add(panel);
+        var patches = new List<string>();
+        var gaps = new List<double>();
+        panel.PatchRequested += p => patches.Add(p.ToJsonString());
+        panel.GapRequested += gaps.Add;
+        panel.SetState(new OptionsState("Area", new[] { OptionGroup.Colour, OptionGroup.Gap }));
+        string? picked = null;
+        panel.PickColour = _ => picked;
+        form.Show();
+        var colour = panel.Controls.OfType<Button>().Single(b => b.AccessibleName == "Colour");
+
+        panel.Controls.OfType<ComboBox>().Single(c => c.AccessibleName == "Fill gap").SelectedIndex = 2;
+        colour.PerformClick();
+        picked = "#FF0000";
+        colour.PerformClick();
+
+        Assert.Equal(new[] { DynamicFillRules.FromStep(2) }, gaps);
+        Assert.Equal(new[] { """{"color":"#FF0000"}""" }, patches);
     }
 }

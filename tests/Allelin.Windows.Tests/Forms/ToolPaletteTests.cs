@@ -1,0 +1,56 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Allelin;
+using Xunit;
+
+namespace Allelin.Windows.Tests.Forms;
+
+// The Tool Palette pops out of a main window into its slim window with every listed tool, each
+// checked as the window's tool is, and Escape puts it back; whether it is out is a setting.
+public class ToolPaletteTests
+{
+    static ToolPaletteTests()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "allelin-palette-out-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        AppSettings.UseFolderForTests(folder);
+    }
+
+    [Fact]
+    public void The_palette_pops_out_with_the_windows_tools_and_Escape_puts_it_back()
+    {
+        using var context = new MultiWindowContext();
+        var window = new MainForm(context, null);
+        window.Show();
+        Assert.False(ToolPalette.IsOut);
+
+        ToolPalette.Toggle(window);
+        var palette = (SlimPanelForm)Application.OpenForms.Cast<Form>().Single(f => f.GetType().Name == "PaletteForm");
+        var tools = All<CheckBox>(palette).Where(b => b.Appearance == Appearance.Button).ToList();
+        Assert.True(ToolPalette.IsOut && palette.Visible);
+        Assert.Equal(Tools.Listed.Select(t => t.Title), tools.Select(b => b.AccessibleName));
+        Assert.Equal(new[] { window.PaletteState.Tool }, tools.Where(b => b.Checked).Select(b => Tools.Listed.Single(t => t.Title == b.AccessibleName).Name));
+
+        var msg = new Message();
+        typeof(SlimPanelForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(palette, [msg, Keys.Escape]);
+
+        Assert.False(ToolPalette.IsOut);
+        Assert.False(palette.Visible);
+        Assert.Empty(Close(window));
+    }
+
+    static IEnumerable<T> All<T>(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
+
+    /// <summary>Closes the window; what its close threw (Windows Forms hands it to ThreadException).</summary>
+    static List<Exception> Close(MainForm window)
+    {
+        var thrown = new List<Exception>();
+        void Note(object _, System.Threading.ThreadExceptionEventArgs e) => thrown.Add(e.Exception);
+        Application.ThreadException += Note;
+        try { window.Close(); }
+        finally { Application.ThreadException -= Note; }
+        return thrown;
+    }
+}
