@@ -55,6 +55,10 @@ internal abstract class AskSheet : SheetForm
         if (Buttons.Parent != null) return;
         _layout.Controls.Add(Buttons);
         _layout.SetColumnSpan(Buttons, 2);
+        // Mono's table sizes its columns without the rows that span both, so the widest of those
+        // sets its least width.
+        _layout.MinimumSize = new Size(_layout.Padding.Horizontal + _layout.Controls.Cast<Control>()
+            .Where(c => _layout.GetColumnSpan(c) > 1).Max(c => c.GetPreferredSize(Size.Empty).Width + c.Margin.Horizontal), 0);
     }
 
     /// <summary>Shows the question; true when the user took the action.</summary>

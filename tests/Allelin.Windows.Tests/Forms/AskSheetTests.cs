@@ -5,10 +5,11 @@ using Xunit;
 namespace Allelin.Windows.Tests.Forms;
 
 // The small questions: a set operation's choices come back by index, held to their lists; Changes
-// Since gives the last revision when that is chosen and there is one, else the time shown.
+// Since gives the last revision when that is chosen and there is one, else the time shown; each
+// question gives back what its fields say, and its rows and buttons fit in it under Mono.
 public class AskSheetTests
 {
-    static T WithDialog<T, TForm>(Func<T> ask, Action<TForm> act) where TForm : Form
+    internal static T WithDialog<T, TForm>(Func<T> ask, Action<TForm> act) where TForm : Form
     {
         using var timer = new System.Windows.Forms.Timer { Interval = 50 };
         timer.Tick += (_, _) =>
@@ -21,10 +22,10 @@ public class AskSheetTests
         return ask();
     }
 
-    static IEnumerable<T> All<T>(Control root) =>
+    internal static IEnumerable<T> All<T>(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
 
-    static void Accept(Form dialog) => ((IButtonControl)dialog.AcceptButton).PerformClick();
+    internal static void Accept(Form dialog) => ((IButtonControl)dialog.AcceptButton).PerformClick();
 
     [Fact]
     public void A_set_choice_comes_back_by_index_held_to_its_list()
@@ -122,5 +123,193 @@ public class AskSheetTests
 
         Assert.Equal(result, answer.ToString());
         Assert.Equal(url, draft.Url);
+    }
+
+    [Fact]
+    public void Bookmarks_from_labels_can_go_after_the_old_ones_and_every_button_shows()
+    {
+        var question = BookmarkText.FromLabelsQuestion(3, 5)!;
+        bool fits = false;
+        var answer = WithDialog<LabelsChoice, LabelsDialog>(() => LabelsDialog.Ask(null!, question), dialog =>
+        {
+            // Mono's table leaves rows spanning both columns out of its width: the buttons wrapped out of sight.
+            fits = All<Button>(dialog).All(b => dialog.ClientRectangle.Contains(dialog.RectangleToClient(b.RectangleToScreen(b.ClientRectangle))));
+            All<Button>(dialog).Single(b => b.Text == question.AddAfter).PerformClick();
+        });
+
+        Assert.True(fits);
+        Assert.Equal(LabelsChoice.AddAfter, answer);
+    }
+
+    [Fact]
+    public void A_distance_that_isnt_one_is_asked_again()
+    {
+        int step = 0;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var shown = Application.OpenForms.Cast<Form>().Where(f => f.Visible).ToList();
+            if (step != 1 && shown.OfType<CalibrateDialog>().FirstOrDefault() is { } dialog)
+            {
+                All<TextBox>(dialog).Single().Text = step++ == 0 ? "abc" : "3.5";
+                Accept(dialog);
+            }
+            else if (step == 1 && shown.FirstOrDefault(f => f is not CalibrateDialog) is { } message)
+            {
+                step = 2;
+                message.Close();
+            }
+        };
+        timer.Start();
+        var answer = CalibrateDialog.Ask(null!, "m", new[] { new ScaleScopeChoice(ScaleScope.Sheet, "This sheet", true) });
+        timer.Stop();
+
+        Assert.Equal((3.5, "m", ScaleScope.Sheet), answer);
+    }
+
+    [Fact]
+    public void A_scale_starts_on_the_default_for_a_custom_one_and_keeps_its_precision()
+    {
+        var current = Measure.Custom(1, "in", 7, "ft", 0.1);
+        var fallback = Measure.Presets[2].ToScale(0.01);
+        var scopes = new[] { new ScaleScopeChoice(ScaleScope.Sheet, "This sheet", true), new ScaleScopeChoice(ScaleScope.All, "All sheets", true) };
+        string shown = "";
+        var answer = WithDialog<(Scale, ScaleScope)?, SetScaleForm>(() => SetScaleForm.Ask(null!, current, fallback, scopes), dialog =>
+        {
+            var preset = All<ComboBox>(dialog).Single(c => c.AccessibleName == "Scale");
+            shown = (string)preset.SelectedItem;
+            preset.SelectedIndex = 4;
+            All<ComboBox>(dialog).Single(c => c.AccessibleName == "Apply to").SelectedIndex = 1;
+            Accept(dialog);
+        });
+
+        Assert.Equal(fallback.Name, shown);
+        Assert.Equal((Measure.Presets[4].ToScale(0.1), ScaleScope.All), answer);
+    }
+
+    [Theory]
+    [InlineData("Calibrate Instead…", false, true)]
+    [InlineData("Set Scale", true, false)]
+    public void Before_measuring_the_scale_or_calibrating_instead(string button, bool scaled, bool calibrates)
+    {
+        var scale = Measure.Presets[2].ToScale(0.01);
+        bool calibrate = false;
+        var answer = WithDialog<(Scale, ScaleScope)?, SetScaleForm>(
+            () => SetScaleForm.AskForMeasuring(null!, scale, scale, new[] { new ScaleScopeChoice(ScaleScope.Sheet, "This sheet", true) }, out calibrate),
+            dialog => All<Button>(dialog).Single(b => b.Text == button).PerformClick());
+
+        Assert.Equal(scaled ? (scale, ScaleScope.Sheet) : null, answer);
+        Assert.Equal(calibrates, calibrate);
+    }
+
+    [Theory]
+    [InlineData(false, true, true)]
+    [InlineData(null, true, false)]
+    public void An_excel_export_gives_the_grouping_and_a_sheet_per_group_only_when_offered(bool? offered, bool tick, bool perGroup)
+    {
+        var choices = ExcelText.TakeoffChoices(false, true);
+        var answer = WithDialog<(bool, int)?, ExcelOptionsDialog>(
+            () => ExcelOptionsDialog.Ask(null!, offered, true, null, "Take-off sheet by:", choices, 0, "Export Markups to Excel", ""), dialog =>
+            {
+                All<CheckBox>(dialog).SingleOrDefault()?.Checked = tick;
+                All<ComboBox>(dialog).Single().SelectedIndex = 2;
+                Accept(dialog);
+            });
+
+        Assert.Equal((perGroup, 2), answer);
+    }
+
+    [Theory]
+    [InlineData(0, 1, false)]
+    [InlineData(4, 0, true)]
+    public void Export_markups_offers_the_selected_ones_only_when_some_are(int selected, int format, bool selectedOnly)
+    {
+        int offered = 0;
+        var answer = WithDialog<ExportMarkupsDialog.Choice?, ExportMarkupsDialog>(() => ExportMarkupsDialog.Ask(null!, 10, selected), dialog =>
+        {
+            offered = All<ComboBox>(dialog).Single(c => c.AccessibleName == "Markups").Items.Count;
+            All<ComboBox>(dialog).Single(c => c.AccessibleName == "Format").SelectedIndex = format;
+            Accept(dialog);
+        });
+
+        Assert.Equal(selected > 0 ? 2 : 1, offered);
+        Assert.Equal(new ExportMarkupsDialog.Choice(format == 1 ? MarkupFormat.Json : MarkupFormat.Bax, selectedOnly), answer);
+    }
+
+    [Theory]
+    [InlineData(" Outlets ", "Outlets")]
+    [InlineData("  ", null)]
+    public void A_sequence_needs_a_name(string name, string? made)
+    {
+        var answer = WithDialog<SequenceRequest?, SequenceDialog>(() => SequenceDialog.Ask(null!), dialog =>
+        {
+            All<TextBox>(dialog).Single(b => b.AccessibleName == "Name").Text = name;
+            All<NumericUpDown>(dialog).Single(b => b.AccessibleName == "Start at").Value = 5;
+            Accept(dialog);
+        });
+
+        Assert.Equal(made, answer?.Name);
+        if (made != null) Assert.Equal((5, "D-"), (answer!.Start, answer.Prefix));
+    }
+
+    [Fact]
+    public void A_legend_takes_its_trimmed_title_and_the_ticked_columns()
+    {
+        var answer = WithDialog<LegendSettings?, LegendDialog>(() => LegendDialog.Ask(null!, LegendSettings.Default), dialog =>
+        {
+            All<TextBox>(dialog).Single().Text = " Doors ";
+            All<CheckBox>(dialog).Single(c => c.Text == "Count").Checked = false;
+            All<CheckBox>(dialog).Single(c => c.Text == "Comments").Checked = true;
+            All<ComboBox>(dialog).Single(c => c.AccessibleName == "Group by").SelectedIndex = 3;
+            Accept(dialog);
+        });
+
+        Assert.Equal(("Doors", 3, 0), (answer!.Title, answer.GroupIndex, answer.ScopeIndex));
+        Assert.Equal(new[] { "swatch", "length", "area", "comments" }, answer.Columns);
+    }
+
+    [Fact]
+    public void Compare_sets_holds_remembered_choices_to_their_lists()
+    {
+        var answer = WithDialog<BatchCompareSettings?, BatchCompareOptionsDialog>(
+            () => BatchCompareOptionsDialog.Ask(null!, "Rev 1", new BatchCompareSettings(99, -1, 1, true, true)), dialog =>
+            {
+                All<CheckBox>(dialog).Single(c => c.Text == "Save a Compare Report").Checked = false;
+                Accept(dialog);
+            });
+
+        Assert.Equal(new BatchCompareSettings(CompareDocs.Sensitivities.Count - 1, 0, 1, true, false), answer);
+    }
+
+    [Fact]
+    public void The_small_questions_give_back_their_fields()
+    {
+        var projects = new[] { new SyncProject("p1", "Tower"), new SyncProject("p2", "Annex") };
+        var connect = WithDialog<(SyncProject, string)?, ConnectDocumentDialog>(() => ConnectDocumentDialog.Ask(null!, "a.pdf", projects, "a.pdf"), dialog =>
+        {
+            All<ComboBox>(dialog).Single().SelectedIndex = 1;
+            All<TextBox>(dialog).Single().Text = "Level 2/a.pdf";
+            Accept(dialog);
+        });
+        var join = WithDialog<JoinServerDialog.Answer?, JoinServerDialog>(() => JoinServerDialog.Ask(null!, "https://s.example", "Ann"), dialog =>
+        {
+            All<TextBox>(dialog).Single(b => b.AccessibleName == "Invitation code").Text = "K7Q2";
+            Accept(dialog);
+        });
+        var move = WithDialog<int?, MoveToDialog>(() => MoveToDialog.Ask(null!, "Move A-101", "Move before:", new[] { "A-101", "A-102", "At the end" }, 0), dialog =>
+        {
+            All<ComboBox>(dialog).Single().SelectedIndex = 2;
+            Accept(dialog);
+        });
+        var revision = WithDialog<System.Text.Json.Nodes.JsonObject?, RevisionEntryForm>(() => RevisionEntryForm.Ask(null!, "New Revision", "", "3", "Add"), dialog =>
+        {
+            All<TextBox>(dialog).Single(b => b.AccessibleName == "Description").Text = "Issued for tender";
+            Accept(dialog);
+        });
+
+        Assert.Equal((projects[1], "Level 2/a.pdf"), connect);
+        Assert.Equal(new JoinServerDialog.Answer("https://s.example", "K7Q2", "Ann", ""), join);
+        Assert.Equal(2, move);
+        Assert.Equal(Revisions.Entry("3", Revisions.Today(), "Issued for tender").ToJsonString(), revision!.ToJsonString());
     }
 }
