@@ -130,10 +130,11 @@ internal abstract class PageToolDialog : Form
         Tips.SetToolTip(label, folder ?? "");
     }
 
-    /// <summary>Asks for a folder, starting at <paramref name="current"/>; null when cancelled.</summary>
+    /// <summary>Asks for a folder, starting at <paramref name="current"/>; null when cancelled
+    /// (or when OK was pressed with no folder chosen, which Mono's dialog allows).</summary>
     protected string? AskFolder(string description, string? current)
     {
         using var dialog = new FolderBrowserDialog { Description = description, SelectedPath = current ?? "" };
-        return dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
+        return dialog.ShowDialog(this) == DialogResult.OK && dialog.SelectedPath.Length > 0 ? dialog.SelectedPath : null;
     }
 }

@@ -16,7 +16,7 @@ internal sealed class PicturePrintJob(IReadOnlyList<PrintPicture> pictures, Prin
     {
         if (string.IsNullOrEmpty(printer)) return false;
         try { return new PrinterSettings { PrinterName = printer }.IsValid; }
-        catch (Exception ex) when (ex is InvalidPrinterException or Win32Exception) { return false; }
+        catch (Exception ex) when (ex is InvalidPrinterException or Win32Exception or NullReferenceException) { return false; }
     }
 
     public string? Run()
@@ -55,7 +55,7 @@ internal sealed class PicturePrintJob(IReadOnlyList<PrintPicture> pictures, Prin
             document.Print();
             return null;
         }
-        catch (Exception ex) when (ex is InvalidPrinterException or Win32Exception or IOException
+        catch (Exception ex) when (ex is InvalidPrinterException or Win32Exception or NullReferenceException or IOException
                                        or OutOfMemoryException or ArgumentException or InvalidOperationException)
         { return ex.Message; }
     }

@@ -105,7 +105,7 @@ internal sealed class PrintModel
     {
         if (string.IsNullOrWhiteSpace(text)) return Enumerable.Range(0, Math.Max(0, Math.Min(count, 100000))).ToList();
         var sheets = new List<int>();
-        foreach (var raw in text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var raw in text.Split(',', ';').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
             var labelled = labels?.FirstOrDefault(l => string.Equals(l.Value, raw, StringComparison.OrdinalIgnoreCase));
             if (labelled is { Value: not null } hit) { sheets.Add(hit.Key); continue; }

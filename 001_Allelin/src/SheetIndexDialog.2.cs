@@ -99,7 +99,7 @@ internal sealed class SheetIndexDialog : PageToolDialog
             var cells = _grid.Rows[i].Cells;
             cells[4].Value = SheetIndexText.MatchCell(r, _sheets, _set);
             // An unused row is quiet; a used row that matches no sheet is shown as an error.
-            cells[4].Style.ForeColor = !r.Use ? SystemColors.GrayText : r.Match is null ? Color.Firebrick : SystemColors.ControlText;
+            cells[4].Style.ForeColor = !r.Use ? SystemColors.GrayText : r.Match.Count == 0 ? Color.Firebrick : SystemColors.ControlText;
             for (var c = 1; c <= 3; c++) cells[c].ReadOnly = !r.Use;
         }
         _loading = false;

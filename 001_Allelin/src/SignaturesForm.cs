@@ -33,7 +33,8 @@ internal sealed class SignaturesForm : Form
                 list.Controls.Add(header);
                 // The details can be selected and copied, as the Linux sheet's can.
                 var details = new TextBox { Text = string.Join(Environment.NewLine, signature.Lines), ReadOnly = true, Multiline = true, BorderStyle = BorderStyle.None, Width = 490, Margin = new Padding(28, 0, 0, 8), ForeColor = SystemColors.GrayText, BackColor = SystemColors.Control };
-                details.Height = (details.Font.Height + 2) * Math.Max(1, signature.Lines.Count());
+                // As tall as its lines once wrapped to the box's width, so none is cut off.
+                details.Height = TextRenderer.MeasureText(details.Text, details.Font, new Size(details.Width, 0), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height + 4;
                 list.Controls.Add(details);
             }
             list.Height = Math.Min(440, list.Controls.Cast<Control>().Sum(c => c.Height + c.Margin.Vertical) + 4);

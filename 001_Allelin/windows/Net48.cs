@@ -696,3 +696,14 @@ namespace Allelin
         }
     }
 }
+
+namespace Allelin
+{
+    /// <summary>.NET 9's PKCS #12 loader, as the Windows program calls it: Microsoft.Bcl.Cryptography's
+    /// copy hands Mono a rebuilt file that Mono's reader refuses, so the file goes to the certificate.</summary>
+    static class X509CertificateLoader
+    {
+        public static System.Security.Cryptography.X509Certificates.X509Certificate2 LoadPkcs12FromFile(string path, string? password,
+            System.Security.Cryptography.X509Certificates.X509KeyStorageFlags flags) => new(path, password, flags);
+    }
+}

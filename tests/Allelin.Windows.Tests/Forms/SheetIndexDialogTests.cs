@@ -5,7 +5,8 @@ using Xunit;
 namespace Allelin.Windows.Tests.Forms;
 
 // Sheet Index: a cell edited in the table reaches the rows handed back, and Read Revisions… hands
-// them back with the request to read the revisions instead of applying the index.
+// them back with the request to read the revisions instead of applying the index; a used row that
+// matches no sheet is shown as an error, an unused one quietly.
 public class SheetIndexDialogTests
 {
     static Control? Find(Control root, Func<Control, bool> match) =>
@@ -35,5 +36,29 @@ public class SheetIndexDialogTests
         Assert.Equal(readRevisions, choice!.ReadRevisions);
         Assert.Equal([false, true], choice.Rows.Select(r => r.Use));
         Assert.Equal("North Elevation", choice.Rows[1].Title);
+    }
+
+    [Theory]
+    [InlineData(true, "A-101", "ControlText")]
+    [InlineData(true, "A-999", "Firebrick")]
+    [InlineData(false, "A-999", "GrayText")]
+    public void A_used_row_that_matches_no_sheet_is_shown_as_an_error(bool use, string number, string colour)
+    {
+        IndexRow[] rows = [new(use, number, "Plan", "", [])];
+        IndexSheet[] sheets = [new("k", "a.pdf", 0, "A-101", "")];
+        string? shown = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.OfType<SheetIndexDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
+            timer.Stop();
+            var grid = (DataGridView)Find(dialog, c => c is DataGridView)!;
+            shown = grid.Rows[0].Cells[4].Style.ForeColor.Name;
+            dialog.Close();
+        };
+        timer.Start();
+        SheetIndexDialog.Ask(null!, rows, sheets, false, "sheet 1");
+
+        Assert.Equal(colour, shown);
     }
 }
