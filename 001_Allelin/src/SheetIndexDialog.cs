@@ -261,7 +261,7 @@ internal sealed class SheetIndexDialog
             // Clear both state classes first, so a row that changes state never carries both.
             match.RemoveCssClass("error"); match.RemoveCssClass("rs-dim");
             if (!r.Use) match.AddCssClass("rs-dim");
-            else if (r.Match is null) match.AddCssClass("error");
+            else if (r.Match.Count == 0) match.AddCssClass("error");
             // Only the entries follow Use. The check button stays sensitive, so an unused row can
             // be turned back on.
             _cells[i].Number.SetSensitive(r.Use);

@@ -52,9 +52,8 @@ public class SheetIndexDialogTests
         {
             if (Application.OpenForms.OfType<SheetIndexDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
             timer.Stop();
-            var grid = (DataGridView)Find(dialog, c => c is DataGridView)!;
-            shown = grid.Rows[0].Cells[4].Style.ForeColor.Name;
-            dialog.Close();
+            try { shown = ((DataGridView)Find(dialog, c => c is DataGridView)!).Rows[0].Cells[4].Style.ForeColor.Name; }
+            finally { dialog.Close(); }
         };
         timer.Start();
         SheetIndexDialog.Ask(null!, rows, sheets, false, "sheet 1");
