@@ -101,6 +101,8 @@ internal abstract class PageToolDialog : Form
             AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Dock = DockStyle.Fill,
         };
         _note.MaximumSize = new Size(Dp(_width) - Padding.Horizontal, 0);
+        // Mono's wrapping label reports one line's height to the layout, so it is given its wrapped height.
+        _note.MinimumSize = new Size(0, _note.GetPreferredSize(new Size(_note.MaximumSize.Width, 0)).Height);
         _note.Margin = new Padding(0, 0, 0, Dp(8));
         content.Controls.Add(_note);
         content.Controls.Add(_rows);
