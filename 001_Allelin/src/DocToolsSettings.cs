@@ -11,10 +11,10 @@ internal sealed class DocToolsSettings
 
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
-    private readonly string _path;
-    private JsonObject? _data;
+    // The same store as the page tools', in a file of its own.
+    private readonly PageToolsSettings _store;
 
-    public DocToolsSettings(string path) => _path = path;
+    public DocToolsSettings(string path) => _store = new(path);
 
     public CombineOptions Combine
     {
@@ -30,14 +30,14 @@ internal sealed class DocToolsSettings
 
     public HeadersSpec Headers
     {
-        get => HeadersSpec.FromStored(Data["headers"] as JsonObject);
+        get => HeadersSpec.FromStored(_store.Get("headers"));
         set => Write("headers", value.ToStored());
     }
 
     public JsonObject? Rasterize
     {
-        get => Data["rasterize"]?.DeepClone() as JsonObject;
-        set => Write("rasterize", value?.DeepClone());
+        get => _store.Get("rasterize");
+        set => Write("rasterize", value);
     }
 
     public ClientCopyOptions ClientCopy
@@ -48,38 +48,15 @@ internal sealed class DocToolsSettings
 
     public string ProgramFirmTable
     {
-        get => PageTools.Str(Data["programFirmTable"]);
+        get => PageTools.Str(_store.Node("programFirmTable"));
         set => Write("programFirmTable", value);
     }
 
     private T? Read<T>(string key) where T : class
     {
-        try { return Data[key]?.Deserialize<T>(Json); }
+        try { return _store.Node(key)?.Deserialize<T>(Json); }
         catch (Exception e) when (e is JsonException or NotSupportedException or InvalidOperationException) { return null; }
     }
 
-    private void Write(string key, JsonNode? value)
-    {
-        Data[key] = value;
-        try
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, Data.ToJsonString());
-        }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
-        {
-            Console.Error.WriteLine("[doctools] settings: " + e.Message);
-        }
-    }
-
-    private JsonObject Data
-    {
-        get
-        {
-            if (_data is not null) return _data;
-            try { _data = File.Exists(_path) ? JsonNode.Parse(File.ReadAllText(_path)) as JsonObject : null; }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
-            return _data ??= [];
-        }
-    }
+    private void Write(string key, JsonNode? value) => _store.Set(key, value);
 }

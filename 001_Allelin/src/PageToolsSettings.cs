@@ -15,12 +15,15 @@ internal sealed class PageToolsSettings
     public PageToolsSettings(string path) => _path = path;
 
     /// <summary>A copy of what the tool last kept, or null.</summary>
-    public JsonObject? Get(string key) => Data[key]?.DeepClone() as JsonObject;
+    public JsonObject? Get(string key) => Node(key) as JsonObject;
+
+    /// <summary>A copy of the value kept under the key, or null.</summary>
+    public JsonNode? Node(string key) => Data[key]?.DeepClone();
 
     /// <summary>Keeps the tool's choices; a failed write only loses them.</summary>
-    public void Set(string key, JsonObject value)
+    public void Set(string key, JsonNode? value)
     {
-        Data[key] = value.DeepClone();
+        Data[key] = value?.DeepClone();
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
@@ -28,7 +31,7 @@ internal sealed class PageToolsSettings
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
-            Console.Error.WriteLine("[pagetools] settings: " + e.Message);
+            Console.Error.WriteLine("[" + Path.GetFileNameWithoutExtension(_path) + "] settings: " + e.Message);
         }
     }
 
