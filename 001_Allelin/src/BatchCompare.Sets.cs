@@ -12,9 +12,6 @@ internal static partial class BatchCompare
         set => AppSettings.BatchCompareOptions = value;
     }
 
-    /// <summary>The options sheet's drop-downs (sensitivity, resolution, colour) and switches, as settings.</summary>
-    public static BatchCompareSettings FromForm(int[] drops, bool cloud, bool report) => BatchCompareSettings.FromForm(drops, cloud, report);
-
     public static string ReportFileName(string current) => current + " compare report.pdf";
 
     public static string SheetBody(string previous)

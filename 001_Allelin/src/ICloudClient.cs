@@ -3,7 +3,6 @@ namespace Allelin;
 /// <summary>One cloud storage service, as the picker, the flows and the linked folders use it.</summary>
 internal interface ICloudClient
 {
-    CloudProvider Provider { get; }
     Task<IReadOnlyList<CloudItem>> RootsAsync(CancellationToken ct);
     Task<IReadOnlyList<CloudItem>> ListAsync(CloudItem folder, CancellationToken ct);
     Task<CloudItem> DownloadAsync(CloudItem item, string destination, IProgress<CloudProgress>? progress, CancellationToken ct);

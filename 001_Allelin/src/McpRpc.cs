@@ -16,7 +16,7 @@ internal static class McpRpc
     /// <summary>The protocol revision answered when the client names none.</summary>
     public const string Protocol = "2025-06-18";
 
-    public const int ParseError = -32700, InvalidRequest = -32600, MethodNotFound = -32601, InvalidParams = -32602;
+    public const int ParseError = -32700, InvalidRequest = -32600, MethodNotFound = -32601;
 
     /// <summary>A line longer than this (bytes) is dropped whole.</summary>
     public const int MaxLine = 8 * 1024 * 1024;

@@ -9,13 +9,11 @@ namespace Allelin;
 internal sealed class PrintModel
 {
     private readonly Func<string, PrintChoices> _choicesFor;
-    private readonly Func<string, Task<bool>>? _printAnyway;
 
     public PrintModel(PrintContext context, Func<string, PrintChoices> choicesFor, Func<string, Task<bool>>? printAnyway, string? lastPrinter)
     {
         Context = context;
         _choicesFor = choicesFor;
-        _printAnyway = printAnyway;
         Printer = context.Printers.Contains(lastPrinter ?? "") ? lastPrinter!
             : context.Printers.Contains(context.DefaultPrinter ?? "") ? context.DefaultPrinter
             : context.Printers.FirstOrDefault() ?? "";

@@ -36,7 +36,7 @@ internal static class PropertiesSections
 
     /// <summary>What a section shows: its caption while any row is, its rows unless folded, its empty
     /// rows only when asked, and its 'n empty' link.</summary>
-    public sealed record Outcome(bool CaptionVisible, bool Folded, int EmptyCount, bool ShowingEmpty,
+    public sealed record Outcome(bool CaptionVisible, bool Folded, int EmptyCount,
         bool LinkVisible, string LinkText, string LinkTip, HashSet<string> HiddenRows);
 
     /// <summary>
@@ -58,7 +58,7 @@ internal static class PropertiesSections
         var empty = rows.Where(Empty).ToList();
         bool folded = collapsed.Contains(section.Id), showing = showEmpty.Contains(section.Id);
         var hidden = new HashSet<string>(folded ? rows : showing ? Enumerable.Empty<string>() : empty, StringComparer.Ordinal);
-        return new(rows.Count > 0, folded, empty.Count, showing,
+        return new(rows.Count > 0, folded, empty.Count,
             section.CanHideEmpty && !folded && (showing || empty.Count > 0),
             EmptyLinkText(empty.Count, showing), EmptyLinkTip(showing), hidden);
     }

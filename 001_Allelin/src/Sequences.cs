@@ -57,7 +57,7 @@ internal static class Sequences
                 var key = Markup.Text(o, "key");
                 if (key.Length == 0) continue;
                 var start = PageTools.Int(o["start"], 1);
-                list[key] = new SequenceDef(key, Markup.Text(o, "name"), Markup.Text(o, "prefix"), Markup.Text(o, "suffix"), start,
+                list[key] = new SequenceDef(Markup.Text(o, "name"), Markup.Text(o, "prefix"), Markup.Text(o, "suffix"), start,
                     PageTools.Int(o["step"], 1), Math.Clamp(PageTools.Int(o["padding"], 0), 0, 9),
                     Markup.Text(o, "format") is { Length: > 0 } f ? f : "1", PageTools.Int(o["next"], start));
             }
@@ -119,7 +119,7 @@ internal static class Sequences
     }
 
     public static SequenceDef Build(SequenceRequest r)
-        => new("", r.Name.Trim(), r.Prefix, "", r.Start, r.Step == 0 ? 1 : r.Step, Math.Clamp(r.Padding, 0, 9), FormatId(r.Format), r.Start);
+        => new(r.Name.Trim(), r.Prefix, "", r.Start, r.Step == 0 ? 1 : r.Step, Math.Clamp(r.Padding, 0, 9), FormatId(r.Format), r.Start);
 
     /// <summary>The first <paramref name="count"/> values from <paramref name="from"/>: "D-01, D-02, D-03 …".</summary>
     public static string Preview(SequenceDef def, int from, int count)

@@ -4,12 +4,10 @@ namespace Allelin;
 /// hand, and whether a stop was asked for (the label then says so until the operation ends).</summary>
 internal sealed class SetProgressModel
 {
-    private readonly SetOp _op;
     private string _file = "";
 
     public SetProgressModel(SetOp op, int total)
     {
-        _op = op;
         Total = Math.Max(1, total);
     }
 

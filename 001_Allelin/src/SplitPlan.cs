@@ -8,7 +8,7 @@ namespace Allelin;
 /// the sheets it holds.</summary>
 internal sealed class SplitPlan
 {
-    public sealed record File(string Name, string SheetsText, int Sheets);
+    public sealed record File(string Name, string SheetsText);
 
     public static readonly SplitPlan Empty = new([]);
 
@@ -16,7 +16,7 @@ internal sealed class SplitPlan
 
     private SplitPlan(IReadOnlyList<File> files) => Files = files;
 
-    /// <summary>Reads [{name, sheets, count}] or {files: [...]}; names are kept inside the folder.</summary>
+    /// <summary>Reads [{name, sheets}] or {files: [...]}; names are kept inside the folder.</summary>
     public static SplitPlan Parse(JsonElement value)
     {
         var node = PageTools.Node(value);
@@ -25,7 +25,7 @@ internal sealed class SplitPlan
         foreach (var entry in list.OfType<JsonObject>())
         {
             var name = Path.GetFileName(PageTools.Str(entry["name"]));
-            if (name.Length > 0) files.Add(new(name, PageTools.Str(entry["sheets"]), PageTools.Int(entry["count"], 0)));
+            if (name.Length > 0) files.Add(new(name, PageTools.Str(entry["sheets"])));
         }
         return files.Count == 0 ? Empty : new SplitPlan(files);
     }

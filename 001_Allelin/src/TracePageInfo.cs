@@ -2,9 +2,9 @@ using System.Text.Json;
 
 namespace Allelin;
 
-/// <summary>One page of a document as window.allelin.trace.pages() lists it for Copy/Move Sheet To: its
-/// index and the title it is offered under.</summary>
-internal sealed record TracePageInfo(int Page, string Title)
+/// <summary>One page of a document as window.allelin.trace.pages() lists it for Copy/Move Sheet To: the
+/// title it is offered under.</summary>
+internal sealed record TracePageInfo(string Title)
 {
     /// <summary>Reads [{page, title}] (or that as a JSON string); a page without a title is offered as its
     /// one-based number. Anything else is an empty list.</summary>
@@ -22,7 +22,7 @@ internal sealed record TracePageInfo(int Page, string Title)
             if (e.ValueKind != JsonValueKind.Object) continue;
             var page = e.TryGetProperty("page", out var p) && p.TryGetInt32(out var i) ? i : pages.Count;
             var title = PageMessage.Str(e, "title");
-            pages.Add(new TracePageInfo(page, title.Length > 0 ? title : (page + 1).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            pages.Add(new TracePageInfo(title.Length > 0 ? title : (page + 1).ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
         return pages;
     }

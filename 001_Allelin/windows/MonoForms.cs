@@ -11,21 +11,20 @@ namespace System.Windows.Forms
 
     public class DpiChangedEventArgs : System.ComponentModel.CancelEventArgs
     {
-        public int DeviceDpiOld { get; } = Allelin.MonoForms.DeviceDpi;
         public int DeviceDpiNew { get; } = Allelin.MonoForms.DeviceDpi;
     }
 }
 
 namespace System.Windows.Forms
 {
-    public enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+    public enum HighDpiMode { PerMonitorV2 }
 }
 
 namespace System.Windows.Forms.Automation
 {
-    public enum AutomationNotificationKind { ItemAdded, ItemRemoved, ActionCompleted, ActionAborted, Other }
+    public enum AutomationNotificationKind { Other }
 
-    public enum AutomationNotificationProcessing { ImportantAll, ImportantMostRecent, All, MostRecent, CurrentThenMostRecent }
+    public enum AutomationNotificationProcessing { MostRecent }
 }
 
 namespace Allelin

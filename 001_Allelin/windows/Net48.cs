@@ -88,8 +88,6 @@ namespace System
         public int Month => _day.Month;
         public int Day => _day.Day;
         public static DateOnly FromDateTime(DateTime time) => new(time);
-        public DateTime ToDateTime(TimeSpan time) => _day + time;
-        public DateOnly AddDays(int days) => new(_day.AddDays(days));
         public static bool TryParseExact(string text, string format, IFormatProvider provider, Globalization.DateTimeStyles style, out DateOnly date)
         {
             bool ok = DateTime.TryParseExact(text, format, provider, style, out var time);
@@ -147,12 +145,7 @@ namespace System.Threading.Tasks
     {
         readonly TaskCompletionSource<bool> _inner = new();
         public Task Task => _inner.Task;
-        public void SetResult() => _inner.SetResult(true);
         public bool TrySetResult() => _inner.TrySetResult(true);
-        public void SetException(Exception e) => _inner.SetException(e);
-        public bool TrySetException(Exception e) => _inner.TrySetException(e);
-        public void SetCanceled() => _inner.SetCanceled();
-        public bool TrySetCanceled() => _inner.TrySetCanceled();
     }
 }
 
@@ -180,8 +173,6 @@ namespace Allelin
         extension(Math)
         {
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-            public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
-            public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
             public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
         }
 
@@ -342,13 +333,6 @@ namespace Allelin
             return await task.ConfigureAwait(false);
         }
 
-        public static void AddOrUpdate<TKey, TValue>(this System.Runtime.CompilerServices.ConditionalWeakTable<TKey, TValue> table, TKey key, TValue value)
-            where TKey : class where TValue : class
-        {
-            table.Remove(key);
-            table.Add(key, value);
-        }
-
         extension(System.Diagnostics.ProcessStartInfo info)
         {
             /// <summary>The arguments one by one; each added one is quoted into <c>Arguments</c>.</summary>
@@ -399,11 +383,6 @@ namespace Allelin
         extension(Encoding)
         {
             public static Encoding Latin1 => Encoding.GetEncoding(28591);
-        }
-
-        extension(Enum)
-        {
-            public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
         }
 
         extension(HttpMethod)

@@ -4,9 +4,9 @@
 // returns the button clicked, or Cancel when the dialog is closed otherwise.
 namespace System.Windows.Forms
 {
-    public enum TaskDialogIcon { None, Information, Warning, Error, ShieldSuccessGreenBar }
+    public enum TaskDialogIcon { Information, Warning, Error, ShieldSuccessGreenBar }
 
-    public enum TaskDialogStartupLocation { CenterScreen, CenterOwner }
+    public enum TaskDialogStartupLocation { CenterOwner }
 
     public class TaskDialogButton
     {
@@ -25,9 +25,6 @@ namespace System.Windows.Forms
 
         public static TaskDialogButton OK => new("OK");
         public static TaskDialogButton Cancel => new("Cancel");
-        public static TaskDialogButton Yes => new("Yes");
-        public static TaskDialogButton No => new("No");
-        public static TaskDialogButton Close => new("Close");
 
         // The standard buttons are made afresh on each read, and one equals another by its text,
         // as the framework's do.
@@ -69,10 +66,6 @@ namespace System.Windows.Forms
 
     public static class TaskDialog
     {
-        public static TaskDialogButton ShowDialog(TaskDialogPage page,
-            TaskDialogStartupLocation startupLocation = TaskDialogStartupLocation.CenterOwner) =>
-            ShowDialog(null, page, startupLocation);
-
         public static TaskDialogButton ShowDialog(IWin32Window? owner, TaskDialogPage page,
             TaskDialogStartupLocation startupLocation = TaskDialogStartupLocation.CenterOwner)
         {

@@ -6,7 +6,5 @@ namespace Secret
     [Flags]
     public enum SchemaFlags : uint
     {
-        None = 0,
-        DontMatchName = 2
     }
 }

@@ -6,9 +6,5 @@ namespace Secret
     [Flags]
     public enum SearchFlags : uint
     {
-        None = 0,
-        All = 2,
-        Unlock = 4,
-        LoadSecrets = 8
     }
 }

@@ -122,8 +122,6 @@ public sealed partial class CloudStorageServer
 
     bool IsFolder(string rel) => Directory.Exists(Full(rel));
 
-    bool Exists(string rel) => IsFolder(rel) || File.Exists(Full(rel));
-
     IEnumerable<string> Children(string rel) => Directory.EnumerateFileSystemEntries(Full(rel))
         .Select(e => Join(rel, Path.GetFileName(e))).OrderBy(c => IsFolder(c) ? 0 : 1).ThenBy(c => c, StringComparer.OrdinalIgnoreCase);
 

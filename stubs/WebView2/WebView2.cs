@@ -34,21 +34,18 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class WebView2RuntimeNotFoundException : Exception
     {
-        public WebView2RuntimeNotFoundException(string message) : base(message) { }
     }
 
     public enum CoreWebView2WebResourceContext { All }
 
     [Flags]
-    public enum CoreWebView2WebResourceRequestSourceKinds { None = 0, Document = 1, SharedWorker = 2, ServiceWorker = 4, All = -1 }
+    public enum CoreWebView2WebResourceRequestSourceKinds { All = -1 }
 
     public enum CoreWebView2PreferredColorScheme { Auto, Light, Dark }
 
     public enum CoreWebView2ProcessFailedKind
     {
-        BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive, FrameRenderProcessExited,
-        UtilityProcessExited, SandboxHelperProcessExited, GpuProcessExited, PpapiPluginProcessExited,
-        PpapiBrokerProcessExited, UnknownProcessExited,
+        BrowserProcessExited, RenderProcessExited, RenderProcessUnresponsive,
     }
 
     public class CoreWebView2Environment
@@ -131,7 +128,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         public string Source { get; } = "";
         public string WebMessageAsJson { get; } = "null";
-        public string TryGetWebMessageAsString() => WebMessageAsJson;
     }
 
     public class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -142,7 +138,6 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
-        public bool IsSuccess { get; } = true;
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -183,7 +178,5 @@ namespace Microsoft.Web.WebView2.Core
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string script) => Task.FromResult("1");
         /// <summary>No page runs a script: the JSON answer is always "null".</summary>
         public Task<string> ExecuteScriptAsync(string script) => Task.FromResult("null");
-        public void PostWebMessageAsJson(string json) { }
-        public void PostWebMessageAsString(string text) { }
     }
 }

@@ -18,11 +18,6 @@ namespace Secret.Internal
     {
         internal ValueOwnedHandle() : base(true) { }
 
-        public ValueOwnedHandle(IntPtr ptr) : base(true)
-        {
-            SetHandle(ptr);
-        }
-
         protected override bool ReleaseHandle()
         {
             GObject.Internal.Functions.BoxedFree(Value.GetGType(), handle);

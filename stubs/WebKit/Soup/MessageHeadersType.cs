@@ -3,7 +3,5 @@ namespace Soup;
 
 public enum MessageHeadersType
 {
-    Request = 0,
     Response = 1,
-    Multipart = 2,
 }

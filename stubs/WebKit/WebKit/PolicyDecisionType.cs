@@ -4,6 +4,5 @@ namespace WebKit;
 public enum PolicyDecisionType
 {
     NavigationAction = 0,
-    NewWindowAction = 1,
     Response = 2,
 }

@@ -26,18 +26,9 @@ public class FormTrackerTests
 
         form.Reset();
         Assert.Equal(0, form.Fields);
-        Assert.Equal("Form: 1 field", new FormTrackerProbe(1).Text);
-    }
-
-    sealed class FormTrackerProbe
-    {
-        public string Text { get; }
-        public FormTrackerProbe(int fields)
-        {
-            var t = new FormTracker();
-            t.Apply(new FormMessage("parsed", fields));
-            Text = t.StatusText;
-        }
+        var one = new FormTracker();
+        one.Apply(new FormMessage("parsed", 1));
+        Assert.Equal("Form: 1 field", one.StatusText);
     }
 
     [Fact]

@@ -6,24 +6,17 @@ namespace Allelin.Tests.Services;
 
 // Profiles: the setup captured into a profile file, read back and taken in on another seat; the
 // firm profile applied when its revision is newer.
-[Collection("Settings folder")]
+[Collection(SettingsFolder.Name)]
 public class ProfileServiceTests
 {
     const string Cloud = """{"type":"cloud","name":"Red cloud","set":"Review","style":{"stroke":"#E00000"}}""";
     const string Stamp = """{"type":"stamp","name":"APPROVED"}""";
 
-    static void WithSettings(Action<string> test)
+    static void WithSettings(Action<string> test) => SettingsFolder.Use(folder =>
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-profiles-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
-        {
-            AppSettings.UseFolderForTests(folder);
-            Standards.Launch();
-            test(folder);
-        }
-        finally { Directory.Delete(folder, recursive: true); }
-    }
+        Standards.Launch();
+        test(folder);
+    });
 
     [Fact]
     public void A_captured_profile_is_written_read_back_and_imported_by_group()

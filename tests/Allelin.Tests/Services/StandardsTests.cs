@@ -6,7 +6,7 @@ namespace Allelin.Tests.Services;
 
 // Firm standards: a profile's standard installed on this computer, its locked tool styles written
 // over stored looks, and nothing enforced without a licence.
-[Collection("Settings folder")]
+[Collection(SettingsFolder.Name)]
 public class StandardsTests
 {
     sealed class Target : IStandardsTarget
@@ -20,19 +20,30 @@ public class StandardsTests
         public List<JsonObject> ToolChest { get; set; } = [];
     }
 
+    /// <summary>Runs the test on settings of its own, licensed or not, and puts the standards back after.</summary>
+    static void Licensed(bool pro, Action test) => SettingsFolder.Use(_ =>
+    {
+        var was = Standards.IsPro;
+        try
+        {
+            Standards.Launch();
+            Standards.IsPro = () => pro;
+            test();
+        }
+        finally
+        {
+            Standards.IsPro = was;
+            Standards.Launch();
+        }
+    });
+
     [Theory]
     [InlineData(true, """{"stroke":"#0000FF","width":3}""")]
     [InlineData(false, """{"stroke":"#00FF00","width":3}""")]
     public void A_locked_tool_style_is_enforced_on_stored_json_only_when_licensed(bool pro, string expected)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-standards-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var was = Standards.IsPro;
-        try
+        Licensed(pro, () =>
         {
-            AppSettings.UseFolderForTests(folder);
-            Standards.Launch();
-            Standards.IsPro = () => pro;
             var std = StandardRules.WithToolStyle(null, "cloud", new JsonObject { ["stroke"] = "#0000FF" }, locked: true);
             std = StandardRules.WithLock(std, StandardItem.Stamps, true);
             var profile = new JsonObject { ["kind"] = ProfileFile.Kind, ["name"] = "Acme", ["standards"] = std };
@@ -45,13 +56,7 @@ public class StandardsTests
             Assert.Equal("Acme", Standards.SourceName);
             Assert.Equal(expected, Standards.EnforceStoredJson("cloud", """{"stroke":"#00FF00","width":3}"""));
             Assert.Equal(pro, Standards.IsLocked(StandardItem.Stamps));
-        }
-        finally
-        {
-            Standards.IsPro = was;
-            Directory.Delete(folder, recursive: true);
-            Standards.Launch();
-        }
+        });
     }
 
     [Fact]
@@ -74,24 +79,12 @@ public class StandardsTests
     [InlineData(true, "Window", true)]
     public void A_closed_subject_list_takes_only_its_own_subjects(bool free, string subject, bool allowed)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-standards-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var was = Standards.IsPro;
-        try
+        Licensed(true, () =>
         {
-            AppSettings.UseFolderForTests(folder);
-            Standards.Launch();
-            Standards.IsPro = () => true;
             var std = StandardRules.WithItem(null, StandardItem.Subjects, StandardRules.ListItem("Door\nWall\n\nDoor", free), true);
             Standards.Install(new JsonObject { ["kind"] = ProfileFile.Kind, ["name"] = "Acme", ["standards"] = std }, new Target());
             Assert.Equal(["Door", "Wall"], Standards.SubjectValues);
             Assert.Equal(allowed, Standards.SubjectAllowed(subject));
-        }
-        finally
-        {
-            Standards.IsPro = was;
-            Directory.Delete(folder, recursive: true);
-            Standards.Launch();
-        }
+        });
     }
 }

@@ -3,13 +3,6 @@ using Xunit;
 
 namespace Allelin.Tests.Shell;
 
-// The settings store is one static file for the whole process: its tests run alone, after the others.
-[CollectionDefinition(Name, DisableParallelization = true)]
-public class SettingsFolder
-{
-    public const string Name = "Settings folder";
-}
-
 // settings.json across runs: what one run records is what the next one reads back.
 [Collection(SettingsFolder.Name)]
 public class SettingsStoreTests
@@ -17,11 +10,8 @@ public class SettingsStoreTests
     [Fact]
     public void Recents_and_the_session_are_kept_in_settings_json_for_the_next_run()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-settings-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
+        SettingsFolder.Use(folder =>
         {
-            AppSettings.UseFolderForTests(folder);
             AppSettings.AddRecent("/plans/a.pdf");
             AppSettings.AddRecent("/plans/b.pdf");
             AppSettings.AddRecent("/plans/a.pdf");
@@ -33,18 +23,14 @@ public class SettingsStoreTests
             Assert.Equal(["/plans/a.pdf", "/plans/b.pdf"], AppSettings.RecentFiles);
             Assert.Equal(["/plans/a.pdf", "/plans/b.pdf"], AppSettings.SessionFiles);
             Assert.Equal("/plans/b.pdf", AppSettings.SessionFront);
-        }
-        finally { Directory.Delete(folder, recursive: true); }
+        });
     }
 
     [Fact]
     public void An_unreadable_settings_json_is_set_aside_and_the_last_good_save_read_instead()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-settings-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
+        SettingsFolder.Use(folder =>
         {
-            AppSettings.UseFolderForTests(folder);
             AppSettings.AddRecent("/plans/a.pdf");
             // The second save keeps the first as settings.json.bak.
             AppSettings.AddRecent("/plans/b.pdf");
@@ -53,24 +39,19 @@ public class SettingsStoreTests
             AppSettings.ReloadForTests();
             Assert.Equal(["/plans/a.pdf"], AppSettings.RecentFiles);
             Assert.Single(Directory.GetFiles(folder, "settings.json.corrupt-*"));
-        }
-        finally { Directory.Delete(folder, recursive: true); }
+        });
     }
 
     [Fact]
     public void Changed_shortcuts_are_kept_in_the_catalog_s_form_and_fixed_keys_are_not()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-settings-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        try
+        SettingsFolder.Use(_ =>
         {
-            AppSettings.UseFolderForTests(folder);
             AppSettings.SetShortcuts(new Dictionary<string, string> { ["file.save"] = "Ctrl+Alt+Shift+S", ["edit.copy"] = "ctrl+k" });
 
             AppSettings.ReloadForTests();
             Assert.Equal(new Dictionary<string, string> { ["file.save"] = "ctrl+alt+shift+s" }, AppSettings.ShortcutOverrides);
             Assert.Equal("Ctrl+Shift+Alt+S", KeyCatalog.Shared.Effective(KeyCatalog.Shared.Command("file.save")!, AppSettings.ShortcutOverrides)!.Display);
-        }
-        finally { Directory.Delete(folder, recursive: true); }
+        });
     }
 }

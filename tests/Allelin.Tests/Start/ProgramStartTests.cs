@@ -84,27 +84,8 @@ public partial class ProgramStartTests
     /// <summary>A drawing of this many sheets, in a folder of its own.</summary>
     internal static string Drawing(int sheets)
     {
-        var kids = string.Join(" ", Enumerable.Range(0, sheets).Select(i => $"{3 + 2 * i} 0 R"));
-        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{kids}] /Count {sheets} >>" };
-        for (var i = 0; i < sheets; i++)
-        {
-            const string content = "4 w 36 36 1152 720 re S 100 100 m 1124 692 l S";
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Contents {4 + 2 * i} 0 R >>");
-            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
-        }
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         var path = Path.Combine(Directory.CreateTempSubdirectory("allelin-start-pdf-").FullName, "drawing.pdf");
-        File.WriteAllBytes(path, Encoding.ASCII.GetBytes(pdf.ToString()));
+        File.WriteAllBytes(path, TestPdf.Drawing(sheets));
         return path;
     }
 

@@ -16,7 +16,8 @@ public class ViewerPageTests
         // A folder of its own: Save leaves the backup beside the file.
         var folder = Directory.CreateTempSubdirectory("allelin-viewer-");
         var path = Path.Combine(folder.FullName, "drawing.pdf");
-        File.WriteAllBytes(path, Drawing(3));
+        // Each sheet padded past the page's first 64 KiB read, so the document is read in ranges.
+        File.WriteAllBytes(path, TestPdf.Drawing(3, padding: 40000));
         var url = DocumentScheme.Register(path);
         try
         {
@@ -61,32 +62,5 @@ public class ViewerPageTests
             if (message.TryGetProperty("type", out var type) && types.Contains(type.GetString()))
                 return message;
         }
-    }
-
-    /// <summary>A drawing of the given number of 17 x 11 in sheets: a border and a diagonal, each
-    /// sheet padded past the page's first 64 KiB read so the document is read in ranges.</summary>
-    private static byte[] Drawing(int sheets)
-    {
-        var kids = string.Join(" ", Enumerable.Range(0, sheets).Select(i => $"{3 + 2 * i} 0 R"));
-        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [{kids}] /Count {sheets} >>" };
-        for (var i = 0; i < sheets; i++)
-        {
-            var content = "4 w 36 36 1152 720 re S 100 100 m 1124 692 l S" + new string(' ', 40000);
-            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Contents {4 + 2 * i} 0 R >>");
-            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
-        }
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Count; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets)
-            pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,24 +10,6 @@ namespace Allelin.Windows.Tests.Forms;
 // question gives back what its fields say, and its rows and buttons fit in it under Mono.
 public class AskSheetTests
 {
-    internal static T WithDialog<T, TForm>(Func<T> ask, Action<TForm> act) where TForm : Form
-    {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<TForm>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            act(dialog);
-        };
-        timer.Start();
-        return ask();
-    }
-
-    internal static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
-    internal static void Accept(Form dialog) => ((IButtonControl)dialog.AcceptButton).PerformClick();
-
     [Fact]
     public void A_set_choice_comes_back_by_index_held_to_its_list()
     {

@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -10,9 +11,6 @@ namespace Allelin.Windows.Tests.Forms;
 // holds only what was chosen (the retaken whole-screen picture, the document when it may go).
 public class BugReportFormTests
 {
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
     static byte[] Png(int width, int height)
     {
         using var bitmap = new Bitmap(width, height);

@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
-using static Allelin.Windows.Tests.Forms.AskSheetTests;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 

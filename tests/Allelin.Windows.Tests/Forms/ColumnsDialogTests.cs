@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,22 +9,6 @@ namespace Allelin.Windows.Tests.Forms;
 // after its place, and Cancel gives nothing back.
 public class ColumnsDialogTests
 {
-    static T WithDialog<T>(Func<T> ask, Action<ColumnsDialog> act)
-    {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<ColumnsDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            act(dialog);
-        };
-        timer.Start();
-        return ask();
-    }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
     static readonly ColumnDef[] Columns =
         [new("c1", "Room", "text", null, "", "", null), new("c2", "Cost", "number", null, "", "$", 2)];
 
@@ -32,7 +17,7 @@ public class ColumnsDialogTests
     [Fact]
     public void A_column_left_without_a_name_is_named_after_its_place()
     {
-        var edited = WithDialog(() => ColumnsDialog.Ask(null!, Columns, NoCheck), dialog =>
+        var edited = WithDialog(() => ColumnsDialog.Ask(null!, Columns, NoCheck), (ColumnsDialog dialog) =>
         {
             All<TextBox>(dialog).First(t => t.AccessibleName == "Name").Text = "  ";
             ((IButtonControl)dialog.AcceptButton).PerformClick();
@@ -45,5 +30,5 @@ public class ColumnsDialogTests
     [Fact]
     public void Cancel_gives_nothing_back()
         => Assert.Null(WithDialog(() => ColumnsDialog.Ask(null!, Columns, NoCheck),
-            dialog => ((IButtonControl)dialog.CancelButton).PerformClick()));
+            (ColumnsDialog dialog) => ((IButtonControl)dialog.CancelButton).PerformClick()));
 }

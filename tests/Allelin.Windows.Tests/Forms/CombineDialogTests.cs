@@ -14,7 +14,7 @@ public class CombineDialogTests
 
     public CombineDialogTests()
     {
-        AppSettings.UseFolderForTests(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelin-doctools-tests")).FullName);
+        FreshSettings("allelin-doctools");
         foreach (var name in Set) File.WriteAllText(Path.Combine(Folder, name), "%PDF-1.7");
     }
 

@@ -1,7 +1,7 @@
-using System.Reflection;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,12 +9,7 @@ namespace Allelin.Windows.Tests.Forms;
 // among the recent ones; an entry that can't run now stays, and nothing runs.
 public class CommandPaletteFormTests
 {
-    static CommandPaletteFormTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-palette-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static CommandPaletteFormTests() => FreshSettings("allelin-palette");
 
     [Theory]
     [InlineData(true, 1)]
@@ -33,8 +28,7 @@ public class CommandPaletteFormTests
         CommandPaletteForm.Toggle(owner, () => catalog, _ => null, "print");
         var palette = CommandPaletteForm.For(owner)!;
 
-        typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(palette, [new KeyEventArgs(Keys.Enter)]);
+        Raise(palette, "OnKeyDown", new KeyEventArgs(Keys.Enter));
         for (int i = 0; i < 20; i++) Application.DoEvents();
 
         Assert.Equal(runs, ran);

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,34 +9,17 @@ namespace Allelin.Windows.Tests.Forms;
 // what is chosen when Compare is pressed; Cancel gives nothing.
 public class CompareOptionsDialogTests
 {
-    /// <summary>Runs <paramref name="act"/> on the dialog once it is up, from the dialog's own loop.</summary>
-    static T WithDialog<T>(Func<T> ask, Action<Form> act)
-    {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<CompareOptionsDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            act(dialog);
-        };
-        timer.Start();
-        return ask();
-    }
-
-    static ComboBox Box(Control root, string name) =>
-        root.Controls.Cast<Control>().Select(c => c is ComboBox b && b.AccessibleName == name ? b : Box(c, name)).FirstOrDefault(b => b != null)!;
-
     [Fact]
     public void Compare_gives_back_the_choices_held_to_their_lists()
     {
         var last = new CompareSettings(Sheets: 99, NewerIndex: 1, SensitivityIndex: -3, SizeIndex: 2, ColourIndex: 0, Cloud: false);
         string[] shown = [];
-        var answer = WithDialog(() => CompareOptionsDialog.Ask(null!, "A-101 rev 2.pdf", "A-101 rev 1.pdf", last), dialog =>
+        var answer = WithDialog(() => CompareOptionsDialog.Ask(null!, "A-101 rev 2.pdf", "A-101 rev 1.pdf", last), (CompareOptionsDialog dialog) =>
         {
             shown = new[] { "Sheets to compare", "This document is", "Sensitivity", "Ignore changes smaller than" }
-                .Select(n => Box(dialog, n).SelectedIndex.ToString()).ToArray();
-            Box(dialog, "Cloud colour").SelectedIndex = 1;
-            ((IButtonControl)((Form)dialog).AcceptButton).PerformClick();
+                .Select(n => Named<ComboBox>(dialog, n).SelectedIndex.ToString()).ToArray();
+            Named<ComboBox>(dialog, "Cloud colour").SelectedIndex = 1;
+            Accept(dialog);
         });
 
         // Out-of-range remembered choices land on the nearest end of their lists.
@@ -48,7 +32,7 @@ public class CompareOptionsDialogTests
     public void Cancel_gives_nothing()
     {
         var answer = WithDialog(() => CompareOptionsDialog.Ask(null!, "a.pdf", "b.pdf", CompareSettings.Default),
-            dialog => ((IButtonControl)dialog.CancelButton).PerformClick());
+            (CompareOptionsDialog dialog) => ((IButtonControl)dialog.CancelButton).PerformClick());
         Assert.Null(answer);
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,12 +9,7 @@ namespace Allelin.Windows.Tests.Forms;
 // when that place is on a screen; otherwise it takes the fresh size.
 public class DetachedPanelFormTests
 {
-    static DetachedPanelFormTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-detached-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static DetachedPanelFormTests() => FreshSettings("allelin-detached");
 
     [Theory]
     [InlineData(10, 20, 100, 700, 10, 20, 220, 700)]

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,12 +9,7 @@ namespace Allelin.Windows.Tests.Forms;
 // window docks the inspector back into the window's column.
 public class DetachedPanelsTests
 {
-    static DetachedPanelsTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-popout-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static DetachedPanelsTests() => FreshSettings("allelin-popout");
 
     [Fact]
     public void A_popped_out_inspector_docks_back_when_its_window_is_closed()
@@ -35,16 +31,5 @@ public class DetachedPanelsTests
         Assert.False(popped.Visible);
         Assert.IsType<SplitterPanel>(inspector.Parent);
         Assert.Empty(Close(window));
-    }
-
-    /// <summary>Closes the window; what its close threw (Windows Forms hands it to ThreadException).</summary>
-    static List<Exception> Close(MainForm window)
-    {
-        var thrown = new List<Exception>();
-        void Note(object _, System.Threading.ThreadExceptionEventArgs e) => thrown.Add(e.Exception);
-        Application.ThreadException += Note;
-        try { window.Close(); }
-        finally { Application.ThreadException -= Note; }
-        return thrown;
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,20 +9,9 @@ namespace Allelin.Windows.Tests.Forms;
 // it was read as, an unticked one is left out); a failed read offers nothing to apply.
 public class DetectRevisionsDialogTests
 {
-    static void OnUp(Action<DetectRevisionsDialog, DataGridView> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            // The read answers at once, so the table is filled by the time the dialog shows.
-            if (Application.OpenForms.OfType<DetectRevisionsDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            var grid = dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<DataGridView>().First();
-            timer.Stop();
-            timer.Dispose();
-            act(dialog, grid);
-        };
-        timer.Start();
-    }
+    // The read answers at once, so the table is filled by the time the dialog shows.
+    static void OnUp(Action<DetectRevisionsDialog, DataGridView> act) =>
+        Upon(f => f is DetectRevisionsDialog, dialog => act((DetectRevisionsDialog)dialog, All<DataGridView>(dialog).First()));
 
     [Fact]
     public void Apply_sends_the_edited_revisions()

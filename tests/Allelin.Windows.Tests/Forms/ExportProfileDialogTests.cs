@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -11,25 +12,16 @@ public class ExportProfileDialogTests
     [Fact]
     public void A_blank_name_exports_as_My_Profile_with_the_chosen_contents()
     {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        var choice = WithDialog(() => ExportProfileDialog.Ask(null!, "Office", ""), (ExportProfileDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<ExportProfileDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
             var boxes = All<TextBox>(dialog).ToList();
             boxes[0].Text = "  ";
             boxes[1].Text = " Acme ";
             All<CheckBox>(dialog).Single(b => b.Text.StartsWith("Include signatures")).Checked = true;
             All<CheckBox>(dialog).Single(b => b.Text.StartsWith("Include the office standards")).Checked = false;
-            ((IButtonControl)dialog.AcceptButton).PerformClick();
-        };
-        timer.Start();
-
-        var choice = ExportProfileDialog.Ask(null!, "Office", "");
+            Accept(dialog);
+        });
 
         Assert.Equal(new ExportProfileDialog.Choice("My Profile", "Acme", true, false), choice);
     }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -34,8 +35,7 @@ public class FilmstripTests
         int? got = null;
         strip.SheetChosen += i => got = i;
 
-        typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-            .Invoke(strip, new object[] { new KeyEventArgs(key) });
+        Raise(strip, "OnKeyDown", new KeyEventArgs(key));
 
         Assert.Equal(chosen, got);
     }

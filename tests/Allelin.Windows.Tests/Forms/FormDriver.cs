@@ -1,4 +1,6 @@
+using System.Reflection;
 using System.Windows.Forms;
+using Allelin;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,9 +11,11 @@ internal static class FormDriver
     public static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
+    public static IEnumerable<T> All<T>(Control root) => All(root).OfType<T>();
+
     /// <summary>The control spoken by <paramref name="name"/>, or showing it as its text.</summary>
     public static T Named<T>(Control root, string name) where T : Control =>
-        All(root).OfType<T>().First(c => c.AccessibleName == name || c.Text == name);
+        All<T>(root).First(c => c.AccessibleName == name || c.Text == name);
 
     /// <summary>Runs the message loop until <paramref name="done"/> holds, or for the time given.</summary>
     public static void Pump(Func<bool>? done = null, int ms = 2000)
@@ -37,6 +41,38 @@ internal static class FormDriver
         };
         timer.Start();
         return timer;
+    }
+
+    /// <summary>Asks with <paramref name="ask"/>, acting on its <typeparamref name="TForm"/> once that is up.</summary>
+    public static T WithDialog<T, TForm>(Func<T> ask, Action<TForm> act) where TForm : Form
+    {
+        using var watch = Upon(f => f is TForm, f => act((TForm)f));
+        return ask();
+    }
+
+    public static void Accept(Form dialog) => ((IButtonControl)dialog.AcceptButton).PerformClick();
+
+    /// <summary>Calls the control's protected event method <paramref name="method"/> (OnKeyDown…) with <paramref name="e"/>.</summary>
+    public static void Raise(Control control, string method, EventArgs e) =>
+        control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, [e]);
+
+    /// <summary>Keeps the settings in a new folder under the temporary one, named from <paramref name="name"/>.</summary>
+    public static void FreshSettings(string name)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        AppSettings.UseFolderForTests(folder);
+    }
+
+    /// <summary>Closes the window; what its close threw (Windows Forms hands it to ThreadException).</summary>
+    public static List<Exception> Close(MainForm window)
+    {
+        var thrown = new List<Exception>();
+        void Note(object _, System.Threading.ThreadExceptionEventArgs e) => thrown.Add(e.Exception);
+        Application.ThreadException += Note;
+        try { window.Close(); }
+        finally { Application.ThreadException -= Note; }
+        return thrown;
     }
 
     /// <summary>Should a question go unanswered, every window but <paramref name="keep"/> is closed

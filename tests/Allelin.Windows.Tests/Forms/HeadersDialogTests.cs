@@ -12,8 +12,7 @@ namespace Allelin.Windows.Tests.Forms;
 // hold Apply back; the preview is the page's picture of the first sheet.
 public class HeadersDialogTests
 {
-    public HeadersDialogTests() =>
-        AppSettings.UseFolderForTests(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelin-doctools-tests")).FullName);
+    public HeadersDialogTests() => FreshSettings("allelin-doctools");
 
     static Task<PageCallResult> NoPreview(System.Text.Json.Nodes.JsonObject spec) => Task.FromResult(PageCallResult.Failed("no page"));
 

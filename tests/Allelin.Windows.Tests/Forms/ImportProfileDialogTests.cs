@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -19,11 +20,8 @@ public class ImportProfileDialogTests
             ["views"] = new JsonArray(new JsonObject()),
         };
         bool[] enabled = [];
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        var options = WithDialog(() => ImportProfileDialog.Ask(null!, profile), (ImportProfileDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<ImportProfileDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
             var boxes = All<CheckBox>(dialog).ToList();
             enabled = boxes.Select(b => b.Enabled).ToArray();
             boxes.Single(b => b.Text == ProfileGroups.Title(ProfileGroup.Columns)).Checked = false;
@@ -31,11 +29,8 @@ public class ImportProfileDialogTests
             var modes = All<ComboBox>(dialog).ToList();
             modes[0].SelectedIndex = 1;
             modes[2].SelectedIndex = 0;
-            ((IButtonControl)dialog.AcceptButton).PerformClick();
-        };
-        timer.Start();
-
-        var options = ImportProfileDialog.Ask(null!, profile);
+            Accept(dialog);
+        });
 
         Assert.Equal(3, enabled.Count(e => e));
         Assert.NotNull(options);
@@ -44,7 +39,4 @@ public class ImportProfileDialogTests
         Assert.True(options.MergeColumns);
         Assert.False(options.MergeView);
     }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,9 +9,6 @@ namespace Allelin.Windows.Tests.Forms;
 // while activation is closed, gets the closed answer and stays in the box. No key passes.
 public class LicenseFormTests
 {
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
     [Theory]
     [InlineData("   ", "Enter your license key.")]
     [InlineData("abcd-1234-efgh", "Allelin PDF purchasing opens soon. An app update will let you activate a license.")]
@@ -25,7 +23,7 @@ public class LicenseFormTests
             var message = All<Label>(form).Last(l => l.Parent is TableLayoutPanel);
 
             ((IButtonControl)form.AcceptButton).PerformClick();
-            for (int i = 0; i < 300 && (message.Text is "" or "Checking…" || !key.Enabled); i++) { Application.DoEvents(); Thread.Sleep(10); }
+            Pump(() => message.Text is not ("" or "Checking…") && key.Enabled, 3000);
 
             Assert.Equal(answer, message.Text);
             Assert.True(message.Visible);

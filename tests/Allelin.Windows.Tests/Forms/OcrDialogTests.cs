@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,26 +9,13 @@ namespace Allelin.Windows.Tests.Forms;
 // corrections are kept and no text layer is written unless asked; Cancel gives nothing.
 public class OcrDialogTests
 {
-    static T WithDialog<T>(Func<T> ask, Action<Form> act)
-    {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<OcrDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            act(dialog);
-        };
-        timer.Start();
-        return ask();
-    }
-
     [Theory]
     [InlineData(3, "Untexted")]
     [InlineData(0, "Current")]
     public void Recognize_starts_on_the_untexted_sheets_when_there_are_any(int untexted, string expected)
     {
         var choice = WithDialog(() => OcrDialog.Ask(null!, "A-101", 5, untexted, "body"),
-            dialog => ((IButtonControl)dialog.AcceptButton).PerformClick());
+            (OcrDialog dialog) => ((IButtonControl)dialog.AcceptButton).PerformClick());
         Assert.Equal(new OcrChoice((OcrScope)Enum.Parse(typeof(OcrScope), expected), Embed: false, Keep: true), choice);
     }
 
@@ -35,7 +23,7 @@ public class OcrDialogTests
     public void Cancel_gives_nothing()
     {
         var choice = WithDialog(() => OcrDialog.Ask(null!, "A-101", 5, 2, "body"),
-            dialog => ((IButtonControl)dialog.CancelButton).PerformClick());
+            (OcrDialog dialog) => ((IButtonControl)dialog.CancelButton).PerformClick());
         Assert.Null(choice);
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -15,11 +16,8 @@ public class OcrProgressDialogTests
         int cancels = 0;
         string? reading = null, afterStop = null;
         using var dialog = new OcrProgressDialog(() => cancels++);
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        Upon(f => f == dialog, _ =>
         {
-            if (!dialog.Visible) return;
-            timer.Stop();
             var line = dialog.Controls[0].Controls.OfType<Label>().First();
             dialog.Update(1, 4, "Reading A-101");
             reading = line.Text;
@@ -28,8 +26,7 @@ public class OcrProgressDialogTests
             dialog.Update(2, 4, "Reading A-102");
             afterStop = line.Text;
             run.SetResult(true);
-        };
-        timer.Start();
+        });
         dialog.Run(null!, run.Task);
 
         Assert.Equal("Reading A-101", reading);

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -17,20 +18,10 @@ public class OverlayPagesDialogTests
             file => "doc:" + file, _ => Task.FromResult((3, (string?)null)), _ => Task.FromResult(PageCallResult.Failed("unused")),
             _ => Task.FromResult(new PageCallResult(true, JsonDocument.Parse("{\"label\":\"Overlay of A-101 and A-102\"}").RootElement.Clone(), "")),
             askSavePath, released);
-        using var timer = new System.Windows.Forms.Timer { Interval = 300 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.OfType<OverlayPagesDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            act(dialog);
-        };
-        timer.Start();
+        // Acts once the first preview, which names the overlay, is in.
+        using var watch = Upon(f => f is OverlayPagesDialog && All<Label>(f).Any(l => l.Text.StartsWith("Overlay of")), f => act((OverlayPagesDialog)f));
         return OverlayPagesDialog.Ask(null!, host, [new(null, 0, "#e53935"), new(null, 1, "#1e88e5")]);
     }
-
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-    static T Find<T>(Form dialog, Func<T, bool> match) where T : Control => All(dialog).OfType<T>().First(match);
 
     [Fact]
     public void Save_as_pdf_asks_where_and_hands_back_the_sheets()
@@ -39,8 +30,8 @@ public class OverlayPagesDialogTests
         var releases = 0;
         var choice = Ask((_, name) => { suggested = name; return "/tmp/overlay.pdf"; }, dialog =>
         {
-            Find<Button>(dialog, b => b.Text == "+ Add Sheet").PerformClick();
-            Find<RadioButton>(dialog, b => b.Text == "Save as PDF…").Checked = true;
+            All<Button>(dialog).First(b => b.Text == "+ Add Sheet").PerformClick();
+            All<RadioButton>(dialog).First(b => b.Text == "Save as PDF…").Checked = true;
             ((IButtonControl)dialog.AcceptButton).PerformClick();
         }, () => releases++);
 
@@ -58,10 +49,10 @@ public class OverlayPagesDialogTests
         string? alignment = null;
         var choice = Ask((_, _) => null, dialog =>
         {
-            var align = Find<ComboBox>(dialog, c => c.AccessibleName == "Alignment");
+            var align = All<ComboBox>(dialog).First(c => c.AccessibleName == "Alignment");
             align.SelectedIndex = align.Items.Count - 1;
             alignment = align.Text;
-            Find<RadioButton>(dialog, b => b.Text == "Save as PDF…").Checked = true;
+            All<RadioButton>(dialog).First(b => b.Text == "Save as PDF…").Checked = true;
             ((IButtonControl)dialog.AcceptButton).PerformClick();
             open = dialog.Visible;
             ((IButtonControl)dialog.CancelButton).PerformClick();

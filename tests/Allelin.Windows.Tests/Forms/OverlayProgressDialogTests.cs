@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -15,11 +16,8 @@ public class OverlayProgressDialogTests
         int cancels = 0;
         string? shown = null, afterStop = null;
         using var dialog = new OverlayProgressDialog(new OverlayProgressMessage("Sheet 1", 1, 4), () => { cancels++; return Task.CompletedTask; });
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        Upon(f => f == dialog, _ =>
         {
-            if (!dialog.Visible) return;
-            timer.Stop();
             var line = dialog.Controls[0].Controls.OfType<Label>().First();
             dialog.Update(new OverlayProgressMessage("Sheet 2", 2, 4));
             shown = line.Text;
@@ -27,8 +25,7 @@ public class OverlayProgressDialogTests
             dialog.Update(new OverlayProgressMessage("Sheet 3", 3, 4));
             afterStop = line.Text;
             run.SetResult(true);
-        };
-        timer.Start();
+        });
         dialog.Run(null!, run.Task);
 
         Assert.Equal("Sheet 2", shown);

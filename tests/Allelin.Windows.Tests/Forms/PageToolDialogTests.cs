@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,9 +10,6 @@ namespace Allelin.Windows.Tests.Forms;
 public class PageToolDialogTests
 {
     static readonly IReadOnlyList<Paper> Papers = [new("letter", "Letter", 612, 792), new("archD", "ARCH D", 1728, 2592)];
-
-    static T Find<T>(Control root, string name) where T : Control =>
-        root.Controls.Cast<Control>().Select(c => c is T t && c.AccessibleName == name ? t : Find<T>(c, name)).FirstOrDefault(c => c != null)!;
 
     [Theory]
     [InlineData("archD", true, "archD", true)]
@@ -28,7 +26,7 @@ public class PageToolDialogTests
         Assert.Equal(portrait, options.Portrait);
         Assert.Equal(BlankPosition.After, options.Position);
         Assert.Equal(1, options.Count); // the count starts at one each time
-        Assert.Equal(orientationEnabled, Find<ComboBox>(dialog, "Orientation").Enabled);
+        Assert.Equal(orientationEnabled, Named<ComboBox>(dialog, "Orientation").Enabled);
     }
 
     [Fact]
@@ -37,7 +35,7 @@ public class PageToolDialogTests
         var scope = new SheetScopeModel(0, 12, [3], i => "A-" + (101 + i), offerThis: true, defaultAll: false, remembered: null, initialKey: null);
         using var dialog = new ResizeDialog(new ResizeOptions { Paper = "letter", Orientation = 7, Keep = true }, Papers, scope);
         dialog.Show();
-        var area = Find<ComboBox>(dialog, "Apply to");
+        var area = Named<ComboBox>(dialog, "Apply to");
 
         area.SelectedIndex = scope.IndexOf(SheetScopeKind.Selected); // one sheet selected: not offered
         Assert.Equal(SheetScopeKind.This, dialog.Scope);

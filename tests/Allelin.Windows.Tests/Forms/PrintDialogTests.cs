@@ -11,8 +11,7 @@ namespace Allelin.Windows.Tests.Forms;
 // without a copy composed here; a printer's own papers and two-sided printing follow the printer.
 public class PrintDialogTests
 {
-    public PrintDialogTests() =>
-        AppSettings.UseFolderForTests(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelin-doctools-tests")).FullName);
+    public PrintDialogTests() => FreshSettings("allelin-doctools");
 
     static readonly PrinterInfo Plotter = new("Plotter", [new PrinterPaper("US Letter", 612, 792), new PrinterPaper("Sheet 11x17", 792, 1224)],
         612, 792, 18, CanDuplex: true);

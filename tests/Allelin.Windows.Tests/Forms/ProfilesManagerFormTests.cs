@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,12 +10,7 @@ namespace Allelin.Windows.Tests.Forms;
 // the profile to the name typed; the list shows the library as it then is. Both need Pro.
 public class ProfilesManagerFormTests
 {
-    static ProfilesManagerFormTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-profiles-form-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static ProfilesManagerFormTests() => FreshSettings("allelin-profiles-form");
 
     [Fact]
     public void Duplicate_and_rename_change_the_library_the_list_shows()
@@ -40,15 +36,11 @@ public class ProfilesManagerFormTests
             All<Button>(form).Single(b => b.Text == "Duplicate").PerformClick();
             Assert.Equal(new[] { name, name + " copy" }, Names());
 
-            using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (_, _) =>
+            using var rename = Upon(f => f is InputDialog, dialog =>
             {
-                if (Application.OpenForms.OfType<InputDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-                timer.Stop();
                 All<TextBox>(dialog).Single().Text = " " + name + " B ";
-                ((IButtonControl)dialog.AcceptButton).PerformClick();
-            };
-            timer.Start();
+                Accept(dialog);
+            });
             All<Button>(form).Single(b => b.Text == "Rename…").PerformClick();
 
             Assert.Equal(new[] { name + " B", name + " copy" }, Names());
@@ -61,7 +53,4 @@ public class ProfilesManagerFormTests
             foreach (var left in new[] { name, name + " B", name + " copy" }) File.Delete(library.PathOf(left));
         }
     }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
 }

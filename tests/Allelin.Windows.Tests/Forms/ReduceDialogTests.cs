@@ -11,8 +11,7 @@ namespace Allelin.Windows.Tests.Forms;
 // can be written, and the sheet closes only when the write went through.
 public class ReduceDialogTests
 {
-    public ReduceDialogTests() =>
-        AppSettings.UseFolderForTests(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "allelin-doctools-tests")).FullName);
+    public ReduceDialogTests() => FreshSettings("allelin-doctools");
 
     static PageCallResult Checked(long size) =>
         new(true, JsonDocument.Parse($"{{\"size\":{size},\"pictures\":3}}").RootElement.Clone(), "");

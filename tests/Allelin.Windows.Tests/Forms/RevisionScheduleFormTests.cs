@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -30,15 +31,11 @@ public class RevisionScheduleFormTests
             () => Task.CompletedTask);
         using var form = new RevisionScheduleForm(actions);
         var grid = form.Controls.OfType<DataGridView>().First();
-        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (_, _) =>
+        using var watch = Upon(f => f == form && grid.Rows.Count > 0, _ =>
         {
-            if (!form.Visible || grid.Rows.Count == 0) return;
-            timer.Stop();
             act(form, grid);
             form.Close();
-        };
-        timer.Start();
+        });
         form.ShowDialog();
     }
 
@@ -50,10 +47,6 @@ public class RevisionScheduleFormTests
         grid.EndEdit();
         Application.DoEvents();
     }
-
-    static Button Button(Form form, string text) =>
-        form.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).SelectMany(c => c.Controls.Cast<Control>())
-            .OfType<Button>().First(b => b.Text == text);
 
     static string Numbers(DataGridView grid) => string.Join(",", grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[1].Value));
 
@@ -80,22 +73,18 @@ public class RevisionScheduleFormTests
     public void Add_takes_the_entry_and_a_row_not_in_the_schedule_is_not_an_entry()
     {
         bool? removeOnOrphan = null, currentOnOrphan = null;
-        using var entry = new System.Windows.Forms.Timer { Interval = 50 };
-        entry.Tick += (_, _) =>
+        using var entry = Upon(f => f is RevisionEntryForm, ask =>
         {
-            if (Application.OpenForms.OfType<RevisionEntryForm>().FirstOrDefault() is not { Visible: true } ask) return;
-            entry.Stop();
             var boxes = ask.Controls[0].Controls.OfType<TextBox>().ToList();
             boxes[2].Text = "Addendum";
-            ((IButtonControl)ask.AcceptButton).PerformClick();
-        };
-        entry.Start();
+            Accept(ask);
+        });
         Show((form, grid) =>
         {
             grid.CurrentCell = grid.Rows[2].Cells[1];
-            removeOnOrphan = Button(form, "Remove").Enabled;
-            currentOnOrphan = Button(form, "Set Current").Enabled;
-            Button(form, "Add…").PerformClick();
+            removeOnOrphan = Named<Button>(form, "Remove").Enabled;
+            currentOnOrphan = Named<Button>(form, "Set Current").Enabled;
+            Named<Button>(form, "Add…").PerformClick();
         });
 
         Assert.False(removeOnOrphan);

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,12 +9,7 @@ namespace Allelin.Windows.Tests.Forms;
 // the main window that asked for it last.
 public class SettingsFormTests
 {
-    static SettingsFormTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-settings-form-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static SettingsFormTests() => FreshSettings("allelin-settings-form");
 
     static SettingsForm Shown() => Application.OpenForms.OfType<SettingsForm>().Single();
 

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,9 +10,6 @@ namespace Allelin.Windows.Tests.Forms;
 // matches no sheet is shown as an error, an unused one quietly.
 public class SheetIndexDialogTests
 {
-    static Control? Find(Control root, Func<Control, bool> match) =>
-        root.Controls.Cast<Control>().Select(c => match(c) ? c : Find(c, match)).FirstOrDefault(c => c != null);
-
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
@@ -19,19 +17,14 @@ public class SheetIndexDialogTests
     {
         IndexRow[] rows = [new(true, "A-101", "Plan", "1", []), new(true, "A-102", "Elevations", "2", [])];
         IndexSheet[] sheets = [new("k", "a.pdf", 0, "A-101", ""), new("k", "a.pdf", 1, "A-102", "")];
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        var choice = WithDialog(() => SheetIndexDialog.Ask(null!, rows, sheets, false, "sheet 1"), (SheetIndexDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<SheetIndexDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            var grid = (DataGridView)Find(dialog, c => c is DataGridView)!;
+            var grid = All<DataGridView>(dialog).First();
             grid.Rows[1].Cells[2].Value = "North Elevation";
             grid.Rows[0].Cells[0].Value = false;
-            var button = readRevisions ? (Button)Find(dialog, c => c.Text == "Read Revisions…")! : (Button)dialog.AcceptButton;
+            var button = readRevisions ? (Button)All(dialog).First(c => c.Text == "Read Revisions…") : (Button)dialog.AcceptButton;
             button.PerformClick();
-        };
-        timer.Start();
-        var choice = SheetIndexDialog.Ask(null!, rows, sheets, false, "sheet 1");
+        });
 
         Assert.Equal(readRevisions, choice!.ReadRevisions);
         Assert.Equal([false, true], choice.Rows.Select(r => r.Use));
@@ -47,16 +40,11 @@ public class SheetIndexDialogTests
         IndexRow[] rows = [new(use, number, "Plan", "", [])];
         IndexSheet[] sheets = [new("k", "a.pdf", 0, "A-101", "")];
         string? shown = null;
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        WithDialog(() => SheetIndexDialog.Ask(null!, rows, sheets, false, "sheet 1"), (SheetIndexDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<SheetIndexDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
-            try { shown = ((DataGridView)Find(dialog, c => c is DataGridView)!).Rows[0].Cells[4].Style.ForeColor.Name; }
+            try { shown = All<DataGridView>(dialog).First().Rows[0].Cells[4].Style.ForeColor.Name; }
             finally { dialog.Close(); }
-        };
-        timer.Start();
-        SheetIndexDialog.Ask(null!, rows, sheets, false, "sheet 1");
+        });
 
         Assert.Equal(colour, shown);
     }

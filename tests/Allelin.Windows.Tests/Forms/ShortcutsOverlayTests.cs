@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -30,19 +31,5 @@ public class ShortcutsOverlayTests
         Assert.DoesNotContain("Open", shown);
         Assert.Null(ShortcutsOverlay.For(window));
         Assert.Empty(Close(window));
-    }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
-    /// <summary>Closes the window; what its close threw (Windows Forms hands it to ThreadException).</summary>
-    static List<Exception> Close(MainForm window)
-    {
-        var thrown = new List<Exception>();
-        void Note(object _, System.Threading.ThreadExceptionEventArgs e) => thrown.Add(e.Exception);
-        Application.ThreadException += Note;
-        try { window.Close(); }
-        finally { Application.ThreadException -= Note; }
-        return thrown;
     }
 }

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -19,21 +20,15 @@ public class SignDigitallyFormTests
     {
         var form = new SignDigitallyForm(ids, selectedPicture, false, new JsonObject { ["reason"] = "Approved", ["picture"] = "Ada" },
             [("Ada", "chest-1"), ("Plain", null)], 2);
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        using var watch = Upon(f => f == form, _ =>
         {
-            if (!form.Visible) return;
-            timer.Stop();
             act(form);
-            ((IButtonControl)form.AcceptButton).PerformClick();
+            Accept(form);
             if (form.Visible) form.Close();
-        };
-        timer.Start();
+        });
         form.ShowDialog();
         return form;
     }
-
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     static string WritePfx()
     {
@@ -52,8 +47,8 @@ public class SignDigitallyFormTests
         var id = SigningIdentity.Of(new X509Certificate2(path, "test", X509KeyStorageFlags.Exportable));
         using var form = Signed([id], new JsonObject { ["id"] = "sheet-7" }, f =>
         {
-            All(f).OfType<ComboBox>().First(c => c.AccessibleName == "Appearance").SelectedIndex = appearance;
-            All(f).OfType<TextBox>().First(c => c.AccessibleName == "Location").Text = "Site";
+            All<ComboBox>(f).First(c => c.AccessibleName == "Appearance").SelectedIndex = appearance;
+            All<TextBox>(f).First(c => c.AccessibleName == "Location").Text = "Site";
         });
 
         Assert.Equal(DialogResult.OK, form.DialogResult);
@@ -65,9 +60,7 @@ public class SignDigitallyFormTests
     [Fact]
     public void A_saved_id_is_opened_with_its_remembered_password()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-sign-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
+        FreshSettings("allelin-sign");
         var path = WritePfx();
         SavedDigitalIds.Import(path, "test", DigitalSign.LoadPfx(path, "test"));
         var listed = DigitalSign.Identities(SavedDigitalIds.Listed());

@@ -1,7 +1,7 @@
-using System.Reflection;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -11,24 +11,15 @@ public class SignatureDialogTests
 {
     static List<System.Text.Json.Nodes.JsonObject>? Ask(Action<Form> act)
     {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        return WithDialog(() => SignatureDialog.Ask(null!, "Ada Architect"), (SignatureDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<SignatureDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
             act(dialog);
-            ((IButtonControl)dialog.AcceptButton).PerformClick();
+            Accept(dialog);
             if (dialog.Visible) dialog.Close();
-        };
-        timer.Start();
-        return SignatureDialog.Ask(null!, "Ada Architect");
+        });
     }
 
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-    static void Mouse(Control pad, string what, int x, int y) =>
-        typeof(Control).GetMethod(what, BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(pad, [new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)]);
+    static void Mouse(Control pad, string what, int x, int y) => Raise(pad, what, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
 
     [Fact]
     public void A_drawn_signature_is_saved_once_there_is_ink()
@@ -53,8 +44,8 @@ public class SignatureDialogTests
     {
         var entries = Ask(dialog =>
         {
-            All(dialog).OfType<RadioButton>().First(b => b.Text == "Type").Checked = true;
-            All(dialog).OfType<CheckBox>().First().Checked = true;
+            All<RadioButton>(dialog).First(b => b.Text == "Type").Checked = true;
+            All<CheckBox>(dialog).First().Checked = true;
         });
 
         Assert.Equal(["Ada Architect", "Ada Architect (initials)"], entries!.Select(e => (string?)e["name"]));

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -12,11 +13,8 @@ public class StampDialogTests
     public void A_stamp_needs_a_title_and_comes_back_with_its_fields()
     {
         bool openWithoutTitle = false;
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        var answer = WithDialog(() => StampDialog.Ask(null!), (StampDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<StampDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
             var create = (IButtonControl)dialog.AcceptButton;
             All<TextBox>(dialog).First().Text = "   ";
             create.PerformClick();
@@ -27,17 +25,11 @@ public class StampDialogTests
             lists[0].SelectedIndex = 0;
             lists[1].SelectedIndex = 2;
             create.PerformClick();
-        };
-        timer.Start();
-
-        var answer = StampDialog.Ask(null!);
+        });
 
         Assert.True(openWithoutTitle);
         Assert.Equal("CHECKED", answer.Title);
         Assert.Equal(new[] { Stamps.Fields[1].Id }, answer.Fields);
         Assert.Equal((0, 2), (answer.Shape, answer.Colour));
     }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
 }

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -12,27 +13,20 @@ public class StandardEditDialogTests
 {
     static JsonObject? Edit(string kind, string? tool, JsonObject? std, Action<Form> act)
     {
-        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
+        return WithDialog(() => StandardEditDialog.Ask(null, (StandardItem)Enum.Parse(typeof(StandardItem), kind), tool, std, "Office"), (StandardEditDialog dialog) =>
         {
-            if (Application.OpenForms.OfType<StandardEditDialog>().FirstOrDefault() is not { Visible: true } dialog) return;
-            timer.Stop();
             act(dialog);
-            ((IButtonControl)dialog.AcceptButton).PerformClick();
-        };
-        timer.Start();
-        return StandardEditDialog.Ask(null, (StandardItem)Enum.Parse(typeof(StandardItem), kind), tool, std, "Office");
+            Accept(dialog);
+        });
     }
-
-    static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     [Fact]
     public void An_item_is_written_locked_beside_the_rest()
     {
         var std = Edit("Author", null, new JsonObject { ["subjects"] = new JsonObject { ["values"] = new JsonArray("Fire") } }, dialog =>
         {
-            All(dialog).OfType<ComboBox>().First().SelectedIndex = 1;
-            All(dialog).OfType<CheckBox>().First(c => c.Text == "Locked").Checked = true;
+            All<ComboBox>(dialog).First().SelectedIndex = 1;
+            All<CheckBox>(dialog).First(c => c.Text == "Locked").Checked = true;
         });
 
         Assert.Equal("""{"subjects":{"values":["Fire"]},"author":{"rule":"initials","locked":true}}""", std!.ToJsonString());
@@ -43,9 +37,9 @@ public class StandardEditDialogTests
     {
         var std = Edit("ToolStyles", "cloud", null, dialog =>
         {
-            var width = All(All(dialog).OfType<OptionsPanel>().First()).OfType<ComboBox>().First(c => c.Visible);
+            var width = All<ComboBox>(All<OptionsPanel>(dialog).First()).First(c => c.Visible);
             width.SelectedIndex = width.Items.Count - 1;
-            var tools = All(dialog).OfType<ComboBox>().First();
+            var tools = All<ComboBox>(dialog).First();
             tools.SelectedIndex = (tools.SelectedIndex + 1) % tools.Items.Count;
         });
 

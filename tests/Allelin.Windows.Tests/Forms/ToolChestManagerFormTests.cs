@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Allelin;
 using Xunit;
 using Task = System.Threading.Tasks.Task;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -10,12 +11,7 @@ namespace Allelin.Windows.Tests.Forms;
 // field is left, and a duplicate goes in right after its tool, both kept in the settings.
 public class ToolChestManagerFormTests
 {
-    static ToolChestManagerFormTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-chest-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static ToolChestManagerFormTests() => FreshSettings("allelin-chest");
 
     [Fact]
     public void An_edited_tool_is_stored_and_its_duplicate_follows_it()
@@ -46,7 +42,4 @@ public class ToolChestManagerFormTests
         Assert.Equal("    Cloud B copy", list.SelectedItem);
         form.Close();
     }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
 }

@@ -2,6 +2,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -9,12 +10,7 @@ namespace Allelin.Windows.Tests.Forms;
 // checked as the window's tool is, and Escape puts it back; whether it is out is a setting.
 public class ToolPaletteTests
 {
-    static ToolPaletteTests()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-palette-out-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
-    }
+    static ToolPaletteTests() => FreshSettings("allelin-palette-out");
 
     [Fact]
     public void The_palette_pops_out_with_the_windows_tools_and_Escape_puts_it_back()
@@ -38,19 +34,5 @@ public class ToolPaletteTests
         Assert.False(ToolPalette.IsOut);
         Assert.False(palette.Visible);
         Assert.Empty(Close(window));
-    }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
-    /// <summary>Closes the window; what its close threw (Windows Forms hands it to ThreadException).</summary>
-    static List<Exception> Close(MainForm window)
-    {
-        var thrown = new List<Exception>();
-        void Note(object _, System.Threading.ThreadExceptionEventArgs e) => thrown.Add(e.Exception);
-        Application.ThreadException += Note;
-        try { window.Close(); }
-        finally { Application.ThreadException -= Note; }
-        return thrown;
     }
 }

@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -8,28 +9,12 @@ namespace Allelin.Windows.Tests.Forms;
 // closed, the trial-ended notice offers only OK (the default) and Learn More.
 public class UpgradePromptTests
 {
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
-    static void WhenAsked(Form owner, Action<Form> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.Visible && f.Text == "Allelin PDF") is not { } dialog) return;
-            timer.Stop();
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
-    }
-
     [Fact]
     public void Enter_license_key_opens_the_license_window()
     {
         using var owner = new Form();
         owner.Show();
-        WhenAsked(owner, dialog => All<Button>(dialog).Single(b => b.Text == "Enter License Key…").PerformClick());
+        Upon(f => f != owner && f.Text == "Allelin PDF", dialog => All<Button>(dialog).Single(b => b.Text == "Enter License Key…").PerformClick());
 
         UpgradePrompt.Show(owner);
 
@@ -45,7 +30,7 @@ public class UpgradePromptTests
         owner.Show();
         string[] buttons = [];
         string? focused = null;
-        WhenAsked(owner, dialog =>
+        Upon(f => f != owner && f.Text == "Allelin PDF", dialog =>
         {
             buttons = All<Button>(dialog).Select(b => b.Text).OrderBy(t => t).ToArray();
             focused = All<Button>(dialog).SingleOrDefault(b => b.Focused)?.Text;

@@ -1,7 +1,7 @@
-using System.Reflection;
 using System.Windows.Forms;
 using Allelin;
 using Xunit;
+using static Allelin.Windows.Tests.Forms.FormDriver;
 
 namespace Allelin.Windows.Tests.Forms;
 
@@ -12,42 +12,15 @@ public class WelcomeFormTests
 {
     public WelcomeFormTests()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "allelin-welcome-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        AppSettings.UseFolderForTests(folder);
+        FreshSettings("allelin-welcome");
         RecentsStore.DevelopmentRun = true;   // the recents stay in memory
     }
-
-    static IEnumerable<T> All<T>(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => (c is T t ? new[] { t } : []).Concat(All<T>(c)));
-
-    static void Pump(Func<bool>? until = null)
-    {
-        for (int i = 0; i < 200 && !(until?.Invoke() ?? i >= 20); i++) { Application.DoEvents(); Thread.Sleep(10); }
-    }
-
-    /// <summary>Acts on the first other visible form once it is up (a task dialog, from its own loop).</summary>
-    static void WhenDialog(Form welcome, Action<Form> act)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 50 };
-        timer.Tick += (_, _) =>
-        {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != welcome && f.Visible) is not { } dialog) return;
-            timer.Stop();
-            timer.Dispose();
-            act(dialog);
-        };
-        timer.Start();
-    }
-
-    static void Raise(Control control, string method, EventArgs e) =>
-        control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, new object[] { e });
 
     static WelcomeForm Open()
     {
         var form = new WelcomeForm(new MultiWindowContext());
         form.ShowCentered();
-        Pump();
+        Pump(ms: 200);
         return form;
     }
 
@@ -61,7 +34,7 @@ public class WelcomeFormTests
         using var form = Open();
         var grid = All<RecentGrid>(form).Single();
         string heading = "";
-        WhenDialog(form, dialog =>
+        Upon(f => f != form, dialog =>
         {
             heading = All<Label>(dialog).First().Text;
             All<Button>(dialog).Single(b => b.Text == pressed).PerformClick();
@@ -69,7 +42,7 @@ public class WelcomeFormTests
 
         grid.Focus();
         Raise(grid, "OnKeyDown", new KeyEventArgs(Keys.Enter));   // the newest recent has the focus
-        Pump();
+        Pump(ms: 200);
 
         Assert.Contains(Path.GetFileNameWithoutExtension(gone), heading);
         Assert.Equal(kept, RecentsStore.Shared.ShownItems.Any(i => i.Path == gone));
@@ -84,7 +57,7 @@ public class WelcomeFormTests
         File.WriteAllText(Path.Combine(folder, "notes.txt"), "not a drawing");
         using var form = Open();
         string heading = "";
-        WhenDialog(form, dialog =>
+        Upon(f => f != form, dialog =>
         {
             heading = All<Label>(dialog).First().Text;
             All<Button>(dialog).Single(b => b.Text == "OK").PerformClick();
@@ -105,7 +78,7 @@ public class WelcomeFormTests
         var where = form.Location;
 
         Raise(form, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 120, 40, 0));
-        Pump();
+        Pump(ms: 200);
 
         Assert.Equal(where, form.Location);
         form.Close();
@@ -120,7 +93,7 @@ public class WelcomeFormTests
         int height = grid.Height;
 
         All<CheckBox>(form).Single(c => c.Text == "Don’t show again").Checked = true;
-        Pump();
+        Pump(ms: 200);
 
         Assert.True(AppSettings.BetaCardHidden);
         Assert.All(All<WelcomeLink>(form).Where(l => l.Text is "Beta guide" or "Report a Bug…" or "What’s new"), l => Assert.False(l.Visible));
