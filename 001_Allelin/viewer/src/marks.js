@@ -1,11 +1,34 @@
-// The document model the program reads through window.allelin.getModel() and writes the author
-// into (window.allelin.model.author): the sheets of the open document, the markups drawn on them
-// and whether anything is unsaved. The markup tools add to `markups`. It keeps no revision: the
-// program reads it whole (DocumentModel.Parse), as a page without getModelDelta is read.
+// The document model the program reads through window.allelin.getModel() (DocumentModel.Parse)
+// and getModelDelta(rev) (DocumentModel.ApplyDelta): the sheets of the open document, the markups
+// drawn on them, the markup layers, the selection, the history of changes and whether anything is
+// unsaved. Every area makes, finds and changes markups through it.
+//
+// A markup, as the program reads it (Markup.cs, MarkupRow, Styles, Counts, CalloutLeaders…):
+//   { id, type, page, subject, author, created, modified, layer, group, locked, contents,
+//     status?, columns?: { name: value }, style: { stroke, color, fill, width, opacity, dash,
+//     lineStart, lineEnd, cloud, hatch, hatchColor, font, fontSize, align, valign, margin, border,
+//     rotation, … }, geometry: { … } }
+// `type` is the tool's name (Tools.cs: "rect", "pen", "length"…), `page` counts from 0, times are
+// ISO text in UTC to the millisecond, and the markups' order is their stacking order (last on top).
+// Geometry is in the sheet's PDF space (points, y up), so the annotations Save writes take it as it
+// is: `rect: [x0, y0, x1, y1]` for the boxed markups (text, rectangle, ellipse, stamp…),
+// `points: [[x, y], …]` for the drawn ones (line, arrow, polyline, polygon, pen, measures, count),
+// and what a kind adds (`bulges`, `holes`, a callout's `cloud`…).
+
+/** A new markup id: 32 hex digits, as the program makes them (Guid "N"). */
+export const newId = () => (globalThis.crypto && crypto.randomUUID
+  ? crypto.randomUUID().replace(/-/g, "")
+  : Array.from({ length: 32 }, () => Math.floor(Math.random() * 16).toString(16)).join(""));
+
+/** A time as the model writes it: UTC, to the millisecond (Markup.Iso). */
+export const iso = (at = new Date()) => new Date(at).toISOString();
+
+const clone = (value) => (value === undefined ? undefined : JSON.parse(JSON.stringify(value)));
 
 export class Model {
   constructor() {
     this.author = "";
+    this.listeners = new Set();
     this.reset(0, null);
   }
 
@@ -17,11 +40,215 @@ export class Model {
       label: (labels && labels[i]) || "",
     }));
     this.markups = [];
+    this.byId = new Map();
+    /** Markup layers: { id, name, visible, locked, folder? }; `layer` is the one new markups go on. */
+    this.layers = [];
+    this.layer = "";
+    /** The document's custom columns, as the program reads them under "columns". */
+    this.columns = [];
+    this.selection = [];
     this.dirty = false;
+    /** The revision: it moves on with every change; `changedAt` keeps when each id last changed. */
+    this.rev = 0;
+    this.changedAt = new Map();
+    this.removedAt = new Map();
+    this.pagesRev = 0;
+    this.done = [];
+    this.undone = [];
+    this.open = null;
+  }
+
+  /** Hears every change: fn({ reason, ids, rev }) after a change, fn({ reason: "selection" })
+   *  after the selection moves. Answers the function that stops it. */
+  on(fn) {
+    this.listeners.add(fn);
+    return () => this.listeners.delete(fn);
+  }
+
+  emit(event) {
+    for (const fn of this.listeners) fn(event);
+  }
+
+  get(id) {
+    return this.byId.get(String(id)) || null;
+  }
+
+  /** The markups of one sheet, bottom first. */
+  onPage(page) {
+    return this.markups.filter((m) => m.page === page);
+  }
+
+  /** The selected markups, in stacking order. */
+  selected() {
+    const ids = new Set(this.selection);
+    return this.markups.filter((m) => ids.has(m.id));
+  }
+
+  /** A new markup of a tool on a sheet, by the model's author, on the current layer. */
+  make(type, page, geometry, style = {}, extra = {}) {
+    const at = iso();
+    return {
+      id: newId(), type, page, subject: extra.subject || "", author: this.author,
+      created: at, modified: at, layer: this.layer, group: "", locked: false, contents: "",
+      style: clone(style) || {}, geometry: clone(geometry) || {}, ...extra,
+    };
+  }
+
+  /**
+   * One undoable change: `fn` adds, writes and removes markups through put/remove/restack; what
+   * each touched markup was before is kept, so undo puts it back. Answers fn's answer. A change
+   * that touched nothing leaves no history and says nothing.
+   */
+  change(reason, fn) {
+    if (this.open) return fn();
+    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers) };
+    this.open = step;
+    let answer;
+    try {
+      answer = fn();
+    } finally {
+      this.open = null;
+    }
+    if (step.before.size === 0 && !step.restacked && JSON.stringify(step.layers) === JSON.stringify(this.layers)) return answer;
+    step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
+    step.afterOrder = this.markups.map((m) => m.id);
+    step.afterLayers = clone(this.layers);
+    this.done.push(step);
+    this.undone = [];
+    this.changed(reason, [...step.before.keys()]);
+    return answer;
+  }
+
+  /** Notes what a change touched: revision, dirty, the program told. */
+  changed(reason, ids) {
+    this.rev++;
+    for (const id of ids) {
+      if (this.byId.has(id)) { this.changedAt.set(id, this.rev); this.removedAt.delete(id); }
+      else { this.removedAt.set(id, this.rev); this.changedAt.delete(id); }
+    }
+    this.dirty = true;
+    const gone = new Set(ids.filter((id) => !this.byId.has(id)));
+    if (gone.size && this.selection.some((id) => gone.has(id))) this.select(this.selection.filter((id) => !gone.has(id)));
+    this.emit({ reason, ids, rev: this.rev });
+  }
+
+  touch(id) {
+    if (this.open && !this.open.before.has(id)) this.open.before.set(id, clone(this.get(id)));
+  }
+
+  /** Adds or replaces a markup (its place in the stack kept); stamps it modified unless told not. */
+  put(markup, stamp = true) {
+    return this.change("edit", () => {
+      const m = clone(markup);
+      if (!m.id) m.id = newId();
+      if (stamp) m.modified = iso();
+      this.touch(m.id);
+      const old = this.byId.get(m.id);
+      if (old) this.markups[this.markups.indexOf(old)] = m;
+      else this.markups.push(m);
+      this.byId.set(m.id, m);
+      return m;
+    });
+  }
+
+  /** Changes a markup in place through `fn(markup)`; stamped modified. */
+  update(id, fn) {
+    const m = this.get(id);
+    if (!m) return null;
+    const copy = clone(m);
+    fn(copy);
+    return this.put(copy);
+  }
+
+  remove(ids) {
+    return this.change("delete", () => {
+      for (const id of [].concat(ids)) {
+        const m = this.get(id);
+        if (!m) continue;
+        this.touch(m.id);
+        this.markups.splice(this.markups.indexOf(m), 1);
+        this.byId.delete(m.id);
+      }
+    });
+  }
+
+  /** Puts the markups in a new stacking order (ids; any left out keep their places after). */
+  restack(ids) {
+    return this.change("arrange", () => {
+      const wanted = ids.map((id) => this.get(id)).filter(Boolean);
+      const rest = this.markups.filter((m) => !wanted.includes(m));
+      const next = [...wanted, ...rest];
+      if (next.every((m, i) => m === this.markups[i])) return;
+      this.markups = next;
+      this.open.restacked = true;
+      for (const m of wanted) this.touch(m.id);
+    });
+  }
+
+  /** The program's edits (applyEdits/applyOps): [{ op: "put", id?, markup } | { op: "delete", id }]. */
+  applyOps(ops) {
+    return this.change("edit", () => {
+      for (const op of ops || []) {
+        if (op.op === "put" && op.markup) this.put({ ...op.markup, id: op.markup.id || op.id }, false);
+        else if (op.op === "delete") this.remove(op.id);
+      }
+    });
+  }
+
+  select(ids) {
+    const next = [...new Set([].concat(ids || []).map(String))].filter((id) => this.byId.has(id));
+    if (next.length === this.selection.length && next.every((id, i) => id === this.selection[i])) return;
+    this.selection = next;
+    this.emit({ reason: "selection", ids: next });
+  }
+
+  canUndo() { return this.done.length > 0; }
+  canRedo() { return this.undone.length > 0; }
+
+  undo() { return this.step(this.done, this.undone, "before", "order", "layers"); }
+  redo() { return this.step(this.undone, this.done, "after", "afterOrder", "afterLayers"); }
+
+  step(from, to, side, order, layers) {
+    const s = from.pop();
+    if (!s) return false;
+    for (const [id, m] of s[side]) {
+      if (m) this.byId.set(id, clone(m));
+      else this.byId.delete(id);
+    }
+    const placed = s[order].filter((id) => this.byId.has(id));
+    const seen = new Set(placed);
+    const rest = this.markups.filter((m) => !seen.has(m.id) && this.byId.has(m.id)).map((m) => m.id);
+    this.markups = [...placed, ...rest, ...[...this.byId.keys()].filter((id) => !seen.has(id) && !rest.includes(id))]
+      .map((id) => this.byId.get(id));
+    this.layers = clone(s[layers]);
+    to.push(s);
+    this.changed(side === "before" ? "undo" : "redo", [...s.before.keys()]);
+    return true;
   }
 
   /** The model as the program parses it (a JSON string). */
   json() {
-    return JSON.stringify({ dirty: this.dirty, pages: this.pages, markups: this.markups });
+    return JSON.stringify({ rev: this.rev, dirty: this.dirty, pages: this.pages, markups: this.markups, columns: this.columns });
+  }
+
+  /** What changed since revision `since` ({ rev, base, changed, removed, pages? }); the whole
+   *  model since -1 (the program then knows no revision); `{ whole: true }` for a revision this
+   *  model never had. */
+  delta(since) {
+    const base = Number(since);
+    if (base === -1) return this.json();
+    if (!(Number.isInteger(base) && base >= 0 && base <= this.rev)) return JSON.stringify({ whole: true, rev: this.rev });
+    const changed = this.markups.filter((m) => (this.changedAt.get(m.id) || 0) > base);
+    const removed = [...this.removedAt].filter(([, rev]) => rev > base).map(([id]) => id);
+    const delta = { rev: this.rev, base, changed, removed };
+    if (this.pagesRev > base) delta.pages = this.pages;
+    return JSON.stringify(delta);
+  }
+
+  /** The sheets changed (inserted, moved, removed): from now on deltas carry them. */
+  pagesChanged() {
+    this.pagesRev = ++this.rev;
+    this.dirty = true;
+    this.emit({ reason: "pages", ids: [], rev: this.rev });
   }
 }

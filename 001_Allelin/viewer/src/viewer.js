@@ -2,7 +2,9 @@
 // serves (allelin-doc:// on Linux, https://allelin-doc.local/ on Windows; read in ranges, see
 // range.js), shows one sheet at a time on a canvas, follows the user's zoom, saves with pdf-lib
 // (save.js) and tells the program through the bridge: "ready" once, "page" when a sheet is shown,
-// "view" when the zoom changes, "markups" when a document has loaded. The tour and tips: tour.js.
+// "view" when the zoom changes, "markups" when the model changes (marks.js) and "selection" when
+// the selection does. The tour and tips: tour.js. Each area's module answers `api(ctx)`: the
+// functions it adds to window.allelin (a nested object for a dotted name), joined below.
 
 import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
 import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
@@ -12,6 +14,15 @@ import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } 
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
 import { domCard, guide } from "./tour.js";
+import * as tools from "./tools.js";
+import * as edits from "./edits.js";
+import * as layers from "./layers.js";
+import * as pen from "./pen.js";
+import * as stencils from "./stencils.js";
+import * as stamps from "./stamps.js";
+import * as drafting from "./drafting.js";
+import * as guides from "./guides.js";
+import * as annots from "./annots.js";
 
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
@@ -28,6 +39,8 @@ const state = {
   pageIndex: 0, pageCount: 0, zoom: 1, fitZoom: 0,
   /** "page" or "width" while the zoom follows the view's size, else null. */
   fitting: "page",
+  /** The shown sheet's pdf.js viewport at the zoom, in CSS pixels. */
+  viewport: null,
   autosaveSeconds: 0,
   capabilities: {},
 };
@@ -35,6 +48,48 @@ const state = {
 let opened = 0;        // counts opens, so a late answer to an older one is dropped
 let renderTask = null;
 let autosaveTimer = 0;
+let pushDeltas = false; // the program took pushed model deltas (setShellCapabilities)
+let pushedRev = null;   // the revision the last push (or load) left the program at
+
+/** Named events between the areas: "open" (doc) once a document has loaded, before the program
+ *  hears of it; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
+ *  mapping PDF space to the sheet's CSS pixels. */
+const events = {
+  lists: new Map(),
+  on(name, fn) {
+    if (!this.lists.has(name)) this.lists.set(name, []);
+    this.lists.get(name).push(fn);
+  },
+  async emit(name, data) {
+    for (const fn of this.lists.get(name) || []) await fn(data);
+  },
+};
+
+/** What the areas share: the model, the bridge, the view's state and its mapping, and the hooks
+ *  one area fills for the others. */
+const ctx = {
+  model, post, state, events, pdfjs, PDFDocument, paper, canvas, view,
+  /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
+  toolStyles: new Map(),
+  /** Pointer work of a tool another area owns: name → { down(pt, e), move(pt, e), up(pt, e), cancel() }. */
+  toolHandlers: new Map(),
+  /** Each drawn point passes these in order: fn(pt, { tool, start, last, event }) → pt (ortho, snap). */
+  pointerFilters: [],
+  /** Whether a markup shows (its layer shown, markups shown); the layers area narrows it. */
+  visible: () => true,
+  /** Draws the markups again (the tools area sets it). */
+  redraw: () => {},
+  /** The shown sheet's PDF point under a pointer event (clientX, clientY). */
+  toPdf(e) {
+    const box = canvas.getBoundingClientRect();
+    const [x, y] = state.viewport.convertToPdfPoint(e.clientX - box.left, e.clientY - box.top);
+    return [x, y];
+  },
+  /** A PDF point of the shown sheet as CSS pixels from the sheet's top left. */
+  toView([x, y]) {
+    return state.viewport.convertToViewportPoint(x, y);
+  },
+};
 
 /** pdf.js's range transport, fed by the page's own range reads. */
 class RangeTransport extends pdfjs.PDFDataRangeTransport {
@@ -82,8 +137,12 @@ async function open(url) {
   state.doc = doc;
   state.pageCount = doc.numPages;
   model.reset(doc.numPages, labels);
+  await events.emit("open", doc);
+  if (token !== opened) return;
+  model.dirty = false;
   await show(0);
-  post({ type: "markups", dirty: false, reason: "load" });
+  pushedRev = model.rev;
+  post({ type: "markups", dirty: false, reason: "load", ...(pushDeltas ? { delta: JSON.parse(model.json()) } : {}) });
 }
 
 /** Shows sheet `index`, fitted while the view follows a fit, and says so. */
@@ -111,12 +170,13 @@ async function render() {
   const cssScale = state.zoom * CSS_UNITS;
   const scale = canvasScale(sheetSize(page), cssScale, window.devicePixelRatio || 1);
   const viewport = page.getViewport({ scale });
-  const css = page.getViewport({ scale: cssScale });
+  const css = state.viewport = page.getViewport({ scale: cssScale });
   canvas.width = Math.floor(viewport.width);
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
   const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport });
+  events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
   } catch (error) {
@@ -184,6 +244,32 @@ new ResizeObserver(() => {
   else if (state.fitting === "width") fitWidth();
 }).observe(view);
 
+// The program hears of each change of the model: the reason, whether it is unsaved, and, when it
+// took pushed deltas, what changed since the last push; and of each change of the selection.
+model.on((event) => {
+  if (event.reason === "selection") {
+    post({ type: "selection", ids: model.selection, ...(selectionSummary ? { summary: selectionSummary() } : {}) });
+    return;
+  }
+  const message = { type: "markups", reason: event.reason, dirty: model.dirty };
+  if (pushDeltas && pushedRev !== null) message.delta = JSON.parse(model.delta(pushedRev));
+  pushedRev = model.rev;
+  post(message);
+});
+
+/** The selection's summary the program reads (style, measure…); the tools area sets it. */
+let selectionSummary = null;
+ctx.setSelectionSummary = (fn) => { selectionSummary = fn; };
+
+/** Lays an area's functions into window.allelin, nested objects merged. */
+function join(target, source) {
+  for (const [key, value] of Object.entries(source)) {
+    if (value && typeof value === "object" && !Array.isArray(value) && target[key] && typeof target[key] === "object") join(target[key], value);
+    else target[key] = value;
+  }
+  return target;
+}
+
 window.allelin = {
   state,
   model,
@@ -198,15 +284,23 @@ window.allelin = {
   setDocumentName: (name) => { state.name = String(name); document.title = state.name; },
   setAuthor: (name) => { model.author = String(name); },
   setAutosave,
-  /** The program offers model deltas and chunked loading; this page takes neither. */
+  /** The program offers model deltas and chunked loading; this page pushes deltas and loads a
+   *  document whole. */
   setShellCapabilities: (offer) => {
     state.capabilities = offer || {};
-    return JSON.stringify({ modelDeltas: false, chunkedLoad: false });
+    pushDeltas = !!state.capabilities.modelDeltas;
+    return JSON.stringify({ modelDeltas: pushDeltas, chunkedLoad: false });
   },
   getModel: () => model.json(),
+  getModelDelta: (rev) => model.delta(rev),
+  applyEdits: (ops) => model.applyOps(ops),
+  applyOps: (ops) => model.applyOps(ops),
+  undo: () => model.undo(),
+  redo: () => model.redo(),
   save: () => (state.doc ? saving.save(io(), post) : Promise.reject(new Error("No document is open."))),
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
+for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });

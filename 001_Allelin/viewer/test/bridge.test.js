@@ -16,7 +16,7 @@ test("the model names each sheet by the PDF's page label, else leaves it to the 
   const model = new Model();
   model.reset(3, ["A-101", "", "A-103"]);
   assert.deepEqual(JSON.parse(model.json()), {
-    dirty: false, markups: [],
+    rev: 0, dirty: false, markups: [], columns: [],
     pages: [{ index: 0, label: "A-101" }, { index: 1, label: "" }, { index: 2, label: "A-103" }],
   });
 });

@@ -32,7 +32,7 @@ public class ViewerPageTests
             Assert.Equal("page", PageMessage.Type(shown));
             Assert.Equal(new PageShown(0, 3, "1"), PageMessage.Page(shown));
             var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
-            Assert.Equal((3, null, "2"), (model.PageCount, model.Rev, model.LabelFor(1)));
+            Assert.Equal((3, 0L, "2"), (model.PageCount, model.Rev, model.LabelFor(1)));
             var plan = SavePlan.Parse(JsonDocument.Parse(
                 (await page.Web.EvaluateJavascriptAsync("JSON.stringify(window.allelin.savePlan())")).ToString()!).RootElement);
             Assert.False(SignedSave.NeedsAsk(plan));

@@ -1,0 +1,67 @@
+// A markup's geometry, in the sheet's PDF space (see marks.js): its points, its bounds, and the
+// same markup with every point moved by a function (moving, resizing, rotating, flipping).
+
+const isPair = (a) => Array.isArray(a) && a.length === 2 && a.every((n) => typeof n === "number");
+const isRect = (a) => Array.isArray(a) && a.length === 4 && a.every((n) => typeof n === "number");
+
+/** Every [x, y] of a geometry (a rect gives its two corners), the `bulges` left out. */
+export function points(geometry) {
+  const out = [];
+  const walk = (node, key) => {
+    if (key === "bulges" || node == null) return;
+    if (isPair(node)) out.push(node);
+    else if (key === "rect" && isRect(node)) out.push([node[0], node[1]], [node[2], node[3]]);
+    else if (Array.isArray(node)) node.forEach((n) => walk(n));
+    else if (typeof node === "object") for (const k of Object.keys(node)) walk(node[k], k);
+  };
+  walk(geometry || {});
+  return out;
+}
+
+/** [x0, y0, x1, y1] round a markup's geometry (grown by half its line), null when it has none. */
+export function bounds(markup) {
+  const list = points(markup.geometry);
+  if (list.length === 0) return null;
+  const half = (Number(markup.style && markup.style.width) || 0) / 2;
+  let x0 = Infinity, y0 = Infinity, x1 = -Infinity, y1 = -Infinity;
+  for (const [x, y] of list) {
+    x0 = Math.min(x0, x); y0 = Math.min(y0, y); x1 = Math.max(x1, x); y1 = Math.max(y1, y);
+  }
+  return [x0 - half, y0 - half, x1 + half, y1 + half];
+}
+
+/** The box round several bounds; null for none. */
+export function union(boxes) {
+  const list = boxes.filter(Boolean);
+  if (list.length === 0) return null;
+  return [Math.min(...list.map((b) => b[0])), Math.min(...list.map((b) => b[1])),
+    Math.max(...list.map((b) => b[2])), Math.max(...list.map((b) => b[3]))];
+}
+
+/** A copy of the geometry with every point through fn([x, y]) → [x, y]; a rect stays ordered. */
+export function mapGeometry(geometry, fn) {
+  const walk = (node, key) => {
+    if (key === "bulges" || node == null) return node;
+    if (isPair(node)) return fn(node);
+    if (key === "rect" && isRect(node)) {
+      const [a, b] = [fn([node[0], node[1]]), fn([node[2], node[3]])];
+      return [Math.min(a[0], b[0]), Math.min(a[1], b[1]), Math.max(a[0], b[0]), Math.max(a[1], b[1])];
+    }
+    if (Array.isArray(node)) return node.map((n) => walk(n));
+    if (typeof node === "object") return Object.fromEntries(Object.keys(node).map((k) => [k, walk(node[k], k)]));
+    return node;
+  };
+  return walk(geometry || {});
+}
+
+/** Moves a geometry by (dx, dy). */
+export const translate = (geometry, dx, dy) => mapGeometry(geometry, ([x, y]) => [x + dx, y + dy]);
+
+/** Scales a geometry about (ox, oy). */
+export const scale = (geometry, sx, sy, ox, oy) => mapGeometry(geometry, ([x, y]) => [ox + (x - ox) * sx, oy + (y - oy) * sy]);
+
+/** Turns a geometry by `degrees` (counter-clockwise, as PDF space turns) about (ox, oy). */
+export function rotate(geometry, degrees, ox, oy) {
+  const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a);
+  return mapGeometry(geometry, ([x, y]) => [ox + (x - ox) * c - (y - oy) * s, oy + (x - ox) * s + (y - oy) * c]);
+}
