@@ -2,17 +2,25 @@
 // scheme's PUT, whose query names the kind (none for Save, ?autosave for the autosave copy).
 // The program answers 200 when the file is written, else a status with the reason as text.
 
+import { writeMarkups } from "./annots.js";
+
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
- *  model's markups (none yet: the markup tools add theirs here). A document pdf-lib can't load,
- *  such as an encrypted one, is written back unchanged while there is nothing to add. */
+ *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
+ *  sheets of), such as an encrypted one, is written back unchanged while it has no markups, and
+ *  can't take any. */
 export async function writePdf(PDFDocument, original, model) {
+  let pdf;
   try {
-    const pdf = await PDFDocument.load(original, { updateMetadata: false });
-    return await pdf.save();
+    pdf = await PDFDocument.load(original, { updateMetadata: false });
+    pdf.getPages();
   } catch (error) {
     if (model.markups.length === 0) return original;
-    throw error;
+    // pdf-lib's own words for an encrypted one tell of its options (its error classes don't
+    // survive instanceof).
+    throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: markups can't be written into it.") : error;
   }
+  writeMarkups(pdf, model);
+  return await pdf.save();
 }
 
 /** Writes the document and PUTs it; answers { ok, status, message, bytes }. */

@@ -175,7 +175,7 @@ async function render() {
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
-  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport });
+  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE });
   events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
