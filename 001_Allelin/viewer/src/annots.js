@@ -8,9 +8,8 @@
 // annotation dictionaries with pdf-lib would need the whole document at each open, where a large
 // drawing is read in ranges; pdf.js reads an embedded file (getAttachments) from the few objects
 // it sits in. The file names each markup's annotation by pdf.js's id of its object, which the
-// canvas leaves out. A later Save takes out the annotations whose /NM is a markup of the file it
-// finds, whatever their numbers became, and writes the markups again; other programs'
-// annotations stay as they are.
+// canvas leaves out. A later Save takes out the annotations whose /NM is a markup's id, whatever
+// their numbers became, and writes the markups again; other programs' annotations stay as they are.
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
@@ -57,11 +56,12 @@ function load(model, doc, kept) {
 }
 
 /** Writes the model's markups into a document pdf-lib loaded: the annotations an earlier Save
- *  wrote go, each markup becomes an annotation again, and the kept file is written anew (none
+ *  wrote go (those of the kept file's markups, and of the model's, should pages have come without
+ *  the file), each markup becomes an annotation again, and the kept file is written anew (none
  *  when the model has nothing to keep). */
 export function writeMarkups(pdf, model) {
   const before = takeKept(pdf);
-  if (before) dropAnnots(pdf, new Set(Object.keys(before.annots)));
+  dropAnnots(pdf, new Set([...Object.keys(before ? before.annots : {}), ...model.markups.map((m) => m.id)]));
   if (!model.markups.length && !model.layers.length && !model.columns.length) return;
   const pages = pdf.getPages();
   const annots = {};

@@ -80,7 +80,7 @@ test("each markup becomes a standard annotation other readers draw, and opens ag
   assert.equal(await drawn(doc), 0);
 });
 
-test("saving again replaces what the last Save wrote: nothing doubled, a deleted markup gone, none left for none", async () => {
+test("saving again replaces what Save wrote: nothing doubled, even from copied sheets, a deleted markup gone, none left for none", async () => {
   const model = marked();
   const first = await writePdf(PDFDocument, await (await drawing()).save(), model);
   const [gone, kept] = model.markups;
@@ -90,6 +90,11 @@ test("saving again replaces what the last Save wrote: nothing doubled, a deleted
   const { doc, model: back } = await reopen(second);
   assert.equal((await (await doc.getPage(1)).getAnnotations()).length, model.markups.length);
   assert.deepEqual(back.markups, model.markups);
+  // Sheets copied into a new document leave the kept file behind, not their annotations.
+  const copy = await PDFDocument.create();
+  for (const sheet of await copy.copyPages(await PDFDocument.load(second), [0])) copy.addPage(sheet);
+  const copied = await open(await writePdf(PDFDocument, await copy.save(), model));
+  assert.equal((await (await copied.getPage(1)).getAnnotations()).length, model.markups.length);
   model.remove(model.markups.map((m) => m.id));
   model.layers = [];
   const third = await open(await writePdf(PDFDocument, second, model));
