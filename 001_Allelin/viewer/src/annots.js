@@ -153,7 +153,8 @@ function keep(pdf, data) {
   list.insert(at, key);
 }
 
-// The annotation each tool's markup becomes; a tool not named here by its geometry.
+// The annotation each tool's markup becomes; a tool not named here by its geometry, as is a boxed
+// kind without a box.
 const SUBTYPES = {
   rect: "Square", redact: "Square", ellipse: "Circle",
   line: "Line", arrow: "Line", length: "Line", radius: "Line",
@@ -193,7 +194,7 @@ function annotation(context, markup, pageRef) {
   let subtype = SUBTYPES[m.type] || (g.rect ? "Square" : "PolyLine");
   const corners = outline(g);
   if (subtype === "Line" && corners.length !== 2) subtype = "PolyLine";
-  if ((subtype === "Square" || subtype === "Circle") && !g.rect) subtype = "Polygon";
+  if (["Square", "Circle", "FreeText", "Stamp"].includes(subtype) && !g.rect) subtype = "Polygon";
   const width = Number.isFinite(+style.width) ? +style.width : 1;
   const dash = Array.isArray(style.dash) && style.dash.length ? style.dash : undefined;
   const look = {
@@ -276,7 +277,7 @@ const DRAW = {
   },
   FreeText(sketch, m, corners, dict, look) {
     const g = m.geometry, style = m.style;
-    const box = g.rect || [corners[0][0], corners[0][1], corners[0][0], corners[0][1]];
+    const box = g.rect;
     const callout = m.type === "callout" || m.type === "cloudCallout";
     const font = fontOf(style), size = +style.fontSize || 12, ink = colour(style.color) || [0, 0, 0];
     dict.DA = PDFString.of(`/F1 ${num(size)} Tf ${ink.map(num).join(" ")} rg`);
@@ -298,7 +299,7 @@ const DRAW = {
     });
   },
   Stamp(sketch, m, corners, dict, look) {
-    const box = m.geometry.rect || [...corners[0], ...corners[0]];
+    const box = m.geometry.rect;
     const words = m.contents || m.subject || "";
     sketch.rect(box).stroke();
     const font = StandardFontEmbedder.for(StandardFonts.HelveticaBold);
