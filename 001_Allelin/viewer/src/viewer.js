@@ -23,6 +23,8 @@ import * as stamps from "./stamps.js";
 import * as drafting from "./drafting.js";
 import * as guides from "./guides.js";
 import * as annots from "./annots.js";
+import * as search from "./search.js";
+import * as sync from "./sync.js";
 
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
@@ -301,6 +303,6 @@ window.allelin = {
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
-for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots]) join(window.allelin, area.api(ctx));
+for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
