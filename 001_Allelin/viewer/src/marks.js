@@ -245,10 +245,23 @@ export class Model {
     return JSON.stringify(delta);
   }
 
-  /** The sheets changed (inserted, moved, removed): from now on deltas carry them. */
-  pagesChanged() {
-    this.pagesRev = ++this.rev;
-    this.dirty = true;
-    this.emit({ reason: "pages", ids: [], rev: this.rev });
+  /**
+   * The document's sheets changed: `order` gives, for each new sheet, the old sheet it was (-1 for
+   * a new one). Each markup follows its sheet (to the first place it went), the markups of a
+   * removed sheet go with it, and the sheets take their new labels. The history is cleared, since
+   * its steps name sheets that have moved. From now on deltas carry the sheets.
+   */
+  reorderPages(order, labels) {
+    const moved = [], gone = [];
+    for (const m of [...this.markups]) {
+      const to = order.indexOf(m.page);
+      if (to < 0) { this.markups.splice(this.markups.indexOf(m), 1); this.byId.delete(m.id); gone.push(m.id); }
+      else if (to !== m.page) { m.page = to; moved.push(m.id); }
+    }
+    this.pages = order.map((_, i) => ({ index: i, label: (labels && labels[i]) || "" }));
+    this.done = [];
+    this.undone = [];
+    this.pagesRev = this.rev + 1;
+    this.changed("pages", [...moved, ...gone]);
   }
 }

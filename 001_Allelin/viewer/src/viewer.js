@@ -71,6 +71,10 @@ const events = {
  *  one area fills for the others. */
 const ctx = {
   model, post, state, events, pdfjs, PDFDocument, paper, canvas, view,
+  /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
+  goTo: (index) => goTo(index),
+  render: () => render(),
+  replaceDocument: (...args) => replaceDocument(...args),
   /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
   toolStyles: new Map(),
   /** Pointer work of a tool another area owns: name → { down(pt, e), move(pt, e), up(pt, e), cancel() }. */
@@ -219,6 +223,30 @@ function fitWidth() {
 function goTo(index) {
   const i = sheetIndex(index, state.pageCount);
   return i < 0 ? undefined : show(i);
+}
+
+/**
+ * The document after a change of its sheets, as `bytes` written by pdf-lib: `order` gives, for
+ * each new sheet, the old sheet it was (-1 for a new one). The markups follow their sheets, the
+ * view shows `current` (else the sheet shown before, where it went), and the program hears
+ * "pages" ({ count, current, reason, order }). Save then writes these bytes.
+ */
+async function replaceDocument(bytes, order, reason, current = null) {
+  const token = ++opened;
+  const doc = await pdfjs.getDocument({
+    data: bytes.slice(), cMapUrl: vendor("cmaps/"), cMapPacked: true,
+    standardFontDataUrl: vendor("standard_fonts/"), wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+  }).promise;
+  const labels = await doc.getPageLabels().catch(() => null);
+  if (token !== opened) { doc.destroy(); return; }
+  const previous = state.doc, was = state.pageIndex;
+  state.doc = doc;
+  state.pageCount = doc.numPages;
+  model.reorderPages(order, labels);
+  if (previous) previous.destroy();
+  const at = current ?? Math.max(0, order.indexOf(was));
+  await show(sheetIndex(at, state.pageCount));
+  post({ type: "pages", count: state.pageCount, current: state.pageIndex, reason, order });
 }
 
 const io = () => ({ PDFDocument, fetch, url: state.url, original: () => state.doc.getData(), model });

@@ -1,0 +1,49 @@
+import { test } from "node:test";
+import assert from "node:assert/strict";
+import { Model } from "../src/marks.js";
+
+function drawn(pages = 2) {
+  const model = new Model();
+  model.reset(pages, null);
+  const a = model.put(model.make("rect", 0, { rect: [0, 0, 10, 10] }));
+  const b = model.put(model.make("line", 1, { points: [[0, 0], [5, 5]] }));
+  return { model, a, b };
+}
+
+test("one change is one undo step, and redo puts it back, order and all", () => {
+  const { model, a, b } = drawn();
+  model.change("edit", () => {
+    model.update(a.id, (m) => { m.style.stroke = "#00FF00"; });
+    model.remove(b.id);
+  });
+  model.restack([a.id]);
+  assert.equal(model.done.length, 3);
+  model.undo();
+  model.undo();
+  assert.deepEqual(model.markups.map((m) => [m.id, m.style.stroke]), [[a.id, undefined], [b.id, undefined]]);
+  model.redo();
+  assert.deepEqual(model.markups.map((m) => [m.id, m.style.stroke]), [[a.id, "#00FF00"]]);
+  model.put(model.make("pen", 0, {}));
+  assert.equal(model.canRedo(), false);
+});
+
+test("a delta names what changed and went since a revision; an unknown one asks for the whole", () => {
+  const { model, a, b } = drawn();
+  const since = model.rev;
+  model.update(a.id, (m) => { m.contents = "x"; });
+  model.remove(b.id);
+  const delta = JSON.parse(model.delta(since));
+  assert.deepEqual([delta.base, delta.changed.map((m) => m.contents), delta.removed, "pages" in delta], [since, ["x"], [b.id], false]);
+  assert.equal(JSON.parse(model.delta(-1)).markups.length, 1);
+  assert.equal(JSON.parse(model.delta(model.rev + 5)).whole, true);
+});
+
+test("sheets moved and removed take their markups along, and deltas carry the sheets from then", () => {
+  const { model, a, b } = drawn(3);
+  const since = model.rev;
+  model.reorderPages([1, -1, 2], ["B", "", "C"]);
+  assert.deepEqual(model.markups.map((m) => [m.id, m.page]), [[b.id, 0]]);
+  assert.equal(model.get(a.id), null);
+  const delta = JSON.parse(model.delta(since));
+  assert.deepEqual([delta.removed, delta.pages.map((p) => p.label), model.canUndo()], [[a.id], ["B", "", "C"], false]);
+});
