@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace Allelin;
 
@@ -110,7 +111,8 @@ internal static class BugReportBundle
             zip.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
             content.Add(zip, "bundle", Path.GetFileName(zipPath));
             using var request = new HttpRequestMessage(HttpMethod.Post, BugReportConfig.UploadUrl) { Content = content };
-            request.Headers.UserAgent.TryParseAdd(userAgent);
+            // A header is ASCII: the system line's " · ", or any other character past it, goes as "; ".
+            request.Headers.UserAgent.TryParseAdd(Regex.Replace(userAgent, @"\s*[^\x00-\x7F]+\s*", "; "));
             using var response = await Http.SendAsync(request).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) return null;
             try
