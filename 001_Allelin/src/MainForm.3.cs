@@ -452,6 +452,7 @@ internal sealed partial class MainForm : Form
             _docs.CommitTarget(id);
             _path = target;
             AppSettings.AddRecent(target);
+            RecentsStore.Shared.NoteOpened(target);
             UpdateTitle();
         }
         return env.CreateWebResourceResponse(null, 200, "OK", Cors + "\r\nContent-Length: 0");

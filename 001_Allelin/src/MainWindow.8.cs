@@ -594,6 +594,7 @@ namespace Allelin
                     _picturePath = null;
                     _pictureOpen = null;
                     AppSettings.AddRecent(savedPath);
+                    RecentsStore.Shared.NoteOpened(savedPath);
                     _app.RefreshMenus();
                 }
             }
