@@ -223,6 +223,8 @@ namespace Allelin
             ToolStripMenuItem tools = new ToolStripMenuItem("&Tools");
             foreach (var tool in Tools.All)
             {
+                // AddRevisionToolItem and AddLinkToolItems place these.
+                if (tool.Name is "revcloud" or "link" or "space") continue;
                 // Calibrate starts a new group; pan and snapshot close theirs.
                 if (tool.Name == "calibrate")
                     tools.DropDownItems.Add(new ToolStripSeparator());
@@ -231,8 +233,7 @@ namespace Allelin
                 string name = tool.Name;
                 var item = Doc(Item(tool.MenuText, Keys.None, (_, _) => SelectTool(name)));
                 item.ShortcutKeyDisplayString = tool.Key;
-                // Items are keyed by tool name. A repeated name replaces the earlier entry here,
-                // though both items stay in the menu.
+                // Items are keyed by tool name.
                 _toolMenuItems[name] = item;
                 tools.DropDownItems.Add(item);
                 // the Stamp tool is followed by its stamp, sequence and signature items
