@@ -16,13 +16,15 @@ test("one change is one undo step, and redo puts it back, order and all", () => 
     model.update(a.id, (m) => { m.style.stroke = "#00FF00"; });
     model.remove(b.id);
   });
-  model.restack([a.id]);
   assert.equal(model.done.length, 3);
-  model.undo();
   model.undo();
   assert.deepEqual(model.markups.map((m) => [m.id, m.style.stroke]), [[a.id, undefined], [b.id, undefined]]);
   model.redo();
   assert.deepEqual(model.markups.map((m) => [m.id, m.style.stroke]), [[a.id, "#00FF00"]]);
+  model.undo();
+  model.restack([b.id]);
+  model.undo();
+  assert.deepEqual(model.markups.map((m) => m.id), [a.id, b.id]);
   model.put(model.make("pen", 0, {}));
   assert.equal(model.canRedo(), false);
 });
