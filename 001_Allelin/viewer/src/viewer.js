@@ -25,6 +25,14 @@ import * as guides from "./guides.js";
 import * as annots from "./annots.js";
 import * as search from "./search.js";
 import * as sync from "./sync.js";
+import * as sheets from "./sheets.js";
+import * as doctools from "./doctools.js";
+import * as outline from "./outline.js";
+import * as protect from "./protect.js";
+import * as measure from "./measure.js";
+import * as review from "./review.js";
+import * as findings from "./findings.js";
+import * as panes from "./panes.js";
 
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
@@ -331,6 +339,7 @@ window.allelin = {
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
-for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync]) join(window.allelin, area.api(ctx));
+for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
+  sheets, doctools, outline, protect, measure, review, findings, panes]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
