@@ -45,7 +45,7 @@ internal sealed partial class MainWindow
     {
         if (!AppSettings.ShowTips || AppSettings.TipsSeen.Contains(id) || TourGuide.Shared.Tip(id) is not { } tip) return;
         TipsState.MarkSeen(id);
-        Call($"window.allelin.tips && window.allelin.tips.show({Js(id)}, {Js(tip.Title)}, {Js(tip.Body)})");
+        Call($"tips && window.allelin.tips.show({Js(id)}, {Js(tip.Title)}, {Js(tip.Body)})");
     }
 
     /// <summary>A tool picked: the tip on making a markup's look the tool's default.</summary>
