@@ -65,7 +65,7 @@ internal static class VisualSearch
 
     /// <summary>The hits handed to an acting mode (stamp, align, export).</summary>
     public static JsonObject HitsArgs(IReadOnlyList<TextHit> hits)
-        => new() { ["hits"] = new JsonArray([.. hits.Where(h => h.IsVisual).Select(h => (JsonNode)h.ToJson())]) };
+        => new() { ["h"] = new JsonArray([.. hits.Where(h => h.IsVisual).Select(h => (JsonNode)h.ToJson())]) };
 
     public static string Progress(int done, int total)
         => total > 0 ? $"Looking on sheet {Math.Min(done + 1, total)} of {total}…" : "Looking for the symbol…";

@@ -1,0 +1,184 @@
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Allelin.Tests.WebKitTests;
+using Xunit;
+
+namespace Allelin.Tests.Viewer;
+
+/// <summary>The viewer page's search in the Linux program's web view: text found on the sheets of the
+/// open file and across a set, and a symbol boxed on a sheet found again, counted and marked.</summary>
+public class SearchPageTests
+{
+    private const string Post = "window.webkit.messageHandlers.allelin.postMessage";
+
+    [Fact]
+    public Task FindsTextInTheFileAndAcrossTheSetAndKeepsTheOtherFilesIndex() => Gui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("allelin-search-");
+        var open = Path.Combine(folder.FullName, "a.pdf");
+        var other = Path.Combine(folder.FullName, "b.pdf");
+        File.WriteAllBytes(open, Pdf([["DOOR HARDWARE", "EXIT"], ["SEE DOOR SCHEDULE", "INDOOR UNIT"]]));
+        File.WriteAllBytes(other, Pdf([["DOOR 12"]]));
+        string openUrl = DocumentScheme.Register(open), otherUrl = DocumentScheme.Register(other);
+        try
+        {
+            using var page = await OpenAsync(openUrl);
+            var options = new SearchOptions(WholeWord: true);
+            await page.Web.EvaluateJavascriptAsync(Js.Statement("search", "door", options.ToJson(SearchMode.Text)) + " 0");
+            var search = new SearchState();
+            search.Begin("door", options, SearchScope.File);
+            Assert.True(search.Accept(PageMessage.SearchResults(await WaitForAsync(page, "searchResults")), open, "a.pdf"));
+            Assert.Equal([0, 1], search.Hits.Select(h => h.Page));
+            Assert.Equal(("SEE ", "DOOR", " SCHEDULE"), SearchText.Split(search.Hits[1]));
+
+            await page.Web.EvaluateJavascriptAsync(Js.Call("goToHit", search.Hits[1].ToJson()) + "; 0");
+            Assert.Equal(1, PageMessage.Page(await WaitForAsync(page, "page")).Index);
+
+            // The whole set: the other file is read, its index handed to the program to keep.
+            var set = new[] { new SetFile(open, "a", folder.FullName), new SetFile(other, "b", folder.FullName) };
+            var cache = Path.Combine(folder.FullName, "cache");
+            var urls = new Dictionary<string, string> { [open] = openUrl, [other] = otherUrl };
+            var memory = new TextIndexMemory();
+            async Task<(List<SearchBatch>, SearchIndexMessage?, SearchProgressMessage?)> SetAsync()
+            {
+                var (files, _, _) = TextIndexCache.Files(set, folder.FullName, open, f => urls[f.Path], memory, _ => "v1", cache);
+                var (batches, index, progress) = (new List<SearchBatch>(), (SearchIndexMessage?)null, (SearchProgressMessage?)null);
+                await CallAsync(page, "return await window.allelin.searchSet(files, q, o, openKey)",
+                    SearchScripts.SetArgs(files, "door", options, open, SearchMode.Text), m =>
+                    {
+                        if (PageMessage.Type(m) == "searchIndex") index = SearchIndexMessage.Parse(m);
+                        else if (PageMessage.Type(m) == "searchResults") batches.Add(PageMessage.SearchResults(m));
+                        else if (PageMessage.Type(m) == "searchProgress") progress = SearchProgressMessage.Parse(m);
+                    });
+                return (batches, index, progress);
+            }
+            var (first, kept, done) = await SetAsync();
+            Assert.Equal([(open, 2), (other, 1)], first.Select(b => (b.Key, b.Hits.Count)));
+            Assert.True(kept is { Valid: true, Stamp: "v1" } && kept.Key == other);
+            Assert.Equal((2, 2, true), (done!.Done, done.Total, done.Finished));
+
+            // Forgotten by the page and gone from its address, the file is searched in the index kept.
+            TextIndexCache.Write(kept!.Key, kept.Stamp, kept.Index, cache);
+            await page.Web.EvaluateJavascriptAsync(SearchScripts.ForgetScript(other));
+            DocumentScheme.Unregister(otherUrl);
+            var (again, none, _) = await SetAsync();
+            Assert.Equal(["DOOR 12"], again[1].Hits.Select(h => h.Text));
+            Assert.Null(none);
+        }
+        finally
+        {
+            DocumentScheme.Unregister(openUrl);
+            folder.Delete(true);
+        }
+    });
+
+    [Fact]
+    public Task FindsABoxedSymbolOnEverySheetAndCountsAndMarksIt() => Gui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("allelin-visual-");
+        var path = Path.Combine(folder.FullName, "valves.pdf");
+        File.WriteAllBytes(path, Pdf([], [[(200, 400), (600, 400), (900, 200)], [(500, 500)]]));
+        var url = DocumentScheme.Register(path);
+        try
+        {
+            using var page = await OpenAsync(url);
+            var options = new VisualSearchOptions(0.8, false, false, true);
+            JsonElement? picked = null;
+            var pick = CallAsync(page, "return await window.allelin.visualSearch.pick(o)", VisualSearch.PickArgs(options), m => { if (PageMessage.Type(m) == "visualSearchPicked") picked = m.Clone(); });
+            // The user drags a box round the first symbol, as the pointer would.
+            await page.Web.EvaluateJavascriptAsync("""
+                (() => {
+                  const v = window.allelin.state.viewport, c = document.getElementById('sheet').getBoundingClientRect();
+                  const [x0, y0] = v.convertToViewportPoint(185, 445), [x1, y1] = v.convertToViewportPoint(235, 385);
+                  const fire = (type, x, y) => document.elementFromPoint(c.left + x0 + 1, c.top + y0 + 1)
+                    .dispatchEvent(new PointerEvent(type, { bubbles: true, clientX: c.left + x, clientY: c.top + y, pointerId: 1 }));
+                  fire('pointerdown', x0, y0); fire('pointermove', x1, y1); fire('pointerup', x1, y1);
+                })(); 0
+                """);
+            var found = VisualSearch.Result(await pick);
+            Assert.Equal("visualSearchPicked", PageMessage.Type(picked!.Value));
+            Assert.Equal([0, 0, 0, 1], found!.Hits.Select(h => h.Page));
+            Assert.True(found.Hits.All(h => h.IsVisual && h.Raw!["score"]!.GetValue<double>() >= 0.8));
+            Assert.Equal(0, VisualSearch.Source(await CallAsync(page, "return window.allelin.visualSearch.last()", new JsonObject()))!.Value.Item1);
+
+            await CallAsync(page, "return window.allelin.visualSearch.placeCounts(h, null)", VisualSearch.HitsArgs(found.Hits));
+            await CallAsync(page, "return window.allelin.visualSearch.markForRedaction(h, null)", VisualSearch.HitsArgs(found.Hits));
+            var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+            Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == "count").Select(m => Counts.TotalOf([m])));
+            var marks = Redaction.Marks(model.Markups);
+            Assert.Equal((4, 2), (marks.Count, Redaction.SheetCount(marks)));
+        }
+        finally
+        {
+            DocumentScheme.Unregister(url);
+            folder.Delete(true);
+        }
+    });
+
+    private static async Task<Page> OpenAsync(string url)
+    {
+        var page = new Page();
+        page.Web.LoadUri(ResourceScheme.ViewerUrl);
+        await WaitForAsync(page, "ready");
+        await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
+        await WaitForAsync(page, "page");
+        return page;
+    }
+
+    /// <summary>A page call as the program's PageAsync makes it (SyncScripts.Async), its answer read by
+    /// PageCalls; the messages on the way handed to <paramref name="seen"/>.</summary>
+    private static async Task<JsonElement> CallAsync(Page page, string body, JsonObject args, Action<JsonElement>? seen = null)
+    {
+        var calls = new PageCalls();
+        var (id, answer) = calls.Begin();
+        await page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, Post));
+        for (var m = await WaitForAsync(page); !(PageMessage.Type(m) == "shellAsync" && calls.Complete(m)); m = await WaitForAsync(page))
+            seen?.Invoke(m);
+        var result = await answer;
+        Assert.True(result.Ok, result.Error);
+        return result.Value;
+    }
+
+    private static async Task<JsonElement> WaitForAsync(Page page, params string[] types)
+    {
+        while (true)
+        {
+            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
+            if (types.Length == 0 || types.Contains(PageMessage.Type(message))) return message;
+        }
+    }
+
+    /// <summary>A drawing of 17 x 11 in sheets, each with its lines of text (Helvetica) down its top left,
+    /// and a valve symbol (a bow tie with a stem) at each point given for it.</summary>
+    private static byte[] Pdf(string[][] lines, (int X, int Y)[][]? symbols = null)
+    {
+        var sheets = Enumerable.Range(0, Math.Max(lines.Length, symbols?.Length ?? 0)).Select(i => lines.ElementAtOrDefault(i) ?? []).ToList();
+        var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>",
+            $"<< /Type /Pages /Kids [{string.Join(" ", sheets.Select((_, i) => $"{4 + 2 * i} 0 R"))}] /Count {sheets.Count} >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+        for (var i = 0; i < sheets.Count; i++)
+        {
+            var content = new StringBuilder("36 36 1152 720 re S 150 150 m 190 190 l S ");
+            foreach (var (line, k) in sheets[i].Select((l, k) => (l, k)))
+                content.Append(CultureInfo.InvariantCulture, $"BT /F1 14 Tf 72 {700 - 24 * k} Td ({line}) Tj ET ");
+            foreach (var (x, y) in symbols?.ElementAtOrDefault(i) ?? [])
+                content.Append(CultureInfo.InvariantCulture, $"{x - 15} {y - 10} m {x + 15} {y + 10} l {x + 15} {y - 10} l {x - 15} {y + 10} l h S {x} {y} m {x} {y + 30} l {x + 12} {y + 30} l S ");
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Resources << /Font << /F1 3 0 R >> >> /Contents {5 + 2 * i} 0 R >>");
+            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+        }
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        foreach (var (o, i) in objects.Select((o, i) => (o, i)))
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append(CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{o}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append(CultureInfo.InvariantCulture, $"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append(CultureInfo.InvariantCulture, $"{offset:D10} 00000 n \n");
+        pdf.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+}
