@@ -4,12 +4,19 @@
 // how long it is, a snippet, the boxes it covers), the markups' words matched the same way, and
 // the index a set file's text is kept in between searches.
 
-/** A run: { s, x, y, w, h, a }: its string, where its baseline starts, its length along the
- *  baseline, its size across it, and the baseline's angle (radians), in the sheet's PDF space. */
-export function runFromItem(item) {
+/** A run: { s, x, y, w, h, a, f? }: its string, where its baseline starts, its length along the
+ *  baseline, its size across it, and the baseline's angle (radians), in the sheet's PDF space; and
+ *  its font's family when it is not a sans-serif (pdf.js's text styles name it). */
+export function runFromItem(item, styles = {}) {
   const [a, b, c, d, e, f] = item.transform;
-  return { s: item.str, x: e, y: f, w: item.width, h: Math.hypot(c, d) || item.height || 0, a: Math.atan2(b, a) };
+  const family = styles[item.fontName] && styles[item.fontName].fontFamily;
+  return { s: item.str, x: e, y: f, w: item.width, h: Math.hypot(c, d) || item.height || 0, a: Math.atan2(b, a),
+    ...(family && family !== "sans-serif" ? { f: family } : {}) };
 }
+
+/** How far along a run its first i characters reach, as a share of it: here each character
+ *  alike; the page measures them in the run's font. */
+export const evenShare = (run, i) => i / run.s.length;
 
 const turn = (a) => Math.atan2(Math.sin(a), Math.cos(a));
 
@@ -77,13 +84,13 @@ export function hitWords(text, start, end) {
   return { text: line, start: at, length, snippet };
 }
 
-/** The boxes [x0, y0, x1, y1] the characters start..end cover: each run's share of them, taken in
- *  proportion to its length, round its baseline. */
-export function rectsFor(spans, start, end) {
+/** The boxes [x0, y0, x1, y1] the characters start..end cover: each run's part of them, by the
+ *  share of the run its characters reach, round its baseline. */
+export function rectsFor(spans, start, end, share = evenShare) {
   const rects = [];
   for (const { start: s, end: e, run } of spans) {
     if (e <= start || s >= end) continue;
-    const n = e - s, f0 = (Math.max(start, s) - s) / n, f1 = (Math.min(end, e) - s) / n;
+    const f0 = share(run, Math.max(start, s) - s), f1 = share(run, Math.min(end, e) - s);
     const cos = Math.cos(run.a), sin = Math.sin(run.a);
     const xs = [], ys = [];
     for (const along of [run.w * f0, run.w * f1])
@@ -97,12 +104,12 @@ export function rectsFor(spans, start, end) {
 }
 
 /** The text hits of the sheets ([{ page, sheet, runs }]) for an expression, sheet by sheet. */
-export function textHits(pages, re, wholeWord) {
+export function textHits(pages, re, wholeWord, share) {
   const hits = [];
   for (const { page, sheet, runs } of pages) {
     const { text, spans } = pageText(runs);
     for (const [start, end] of matches(text, re, wholeWord))
-      hits.push({ kind: "text", page, sheet, ...hitWords(text, start, end), rects: rectsFor(spans, start, end) });
+      hits.push({ kind: "text", page, sheet, ...hitWords(text, start, end), rects: rectsFor(spans, start, end, share) });
   }
   return hits;
 }
@@ -132,10 +139,10 @@ export function markupFields(m) {
 
 /** The hits of the sheets ([{ page, sheet, runs, notes }]) in the panel's order, sheet by sheet,
  *  the text's before the markups': the text's unless the options say `text: false`, the notes'
- *  when they say `markups`. */
-export function findHits(pages, re, o = {}) {
+ *  when they say `markups`; text boxes by `share` (see evenShare). */
+export function findHits(pages, re, o = {}, share = evenShare) {
   const hits = [
-    ...(o.text !== false ? textHits(pages, re, o.wholeWord) : []),
+    ...(o.text !== false ? textHits(pages, re, o.wholeWord, share) : []),
     ...(o.markups ? noteHits(pages.flatMap((p) => p.notes || []), re, o.wholeWord) : []),
   ];
   return hits.map((h, i) => [h, i])
@@ -151,7 +158,7 @@ export function makeIndex(pages) {
     v: 1,
     pages: pages.map((p) => ({
       label: p.sheet,
-      runs: p.runs.map((r) => [r.s, r1(r.x), r1(r.y), r1(r.w), r1(r.h), Math.round(r.a * 1000) / 1000]),
+      runs: p.runs.map((r) => [r.s, r1(r.x), r1(r.y), r1(r.w), r1(r.h), Math.round(r.a * 1000) / 1000, ...(r.f ? [r.f] : [])]),
       notes: p.notes.map((n) => [n.fields[0], n.author, ...n.rects[0].map(r1)]),
     })),
   };
@@ -164,7 +171,7 @@ export function readIndex(index) {
   return o.pages.map((p, page) => ({
     page,
     sheet: p.label || "",
-    runs: p.runs.map(([s, x, y, w, h, a]) => ({ s, x, y, w, h, a })),
+    runs: p.runs.map(([s, x, y, w, h, a, f]) => ({ s, x, y, w, h, a, ...(f ? { f } : {}) })),
     notes: p.notes.map(([text, author, ...rect]) => ({ page, sheet: p.label || "", author, fields: [text], rects: [rect] })),
   }));
 }

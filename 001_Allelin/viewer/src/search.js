@@ -17,6 +17,17 @@ const SVG = "http://www.w3.org/2000/svg";
 const SYMBOL_PIXELS = 32;
 const MAX_PIXELS = 1 << 24;
 
+/** How far along a run its first i characters reach, measured in its font's family (the generic
+ *  ones through the faces of the PDF's standard fonts, or faces sized like them). */
+const meter = document.createElement("canvas").getContext("2d");
+const FACES = { "sans-serif": "Helvetica, Arial, sans-serif", serif: "'Times New Roman', Times, serif",
+  monospace: "'Courier New', Courier, monospace" };
+function measured(run, i) {
+  meter.font = `100px ${FACES[run.f || "sans-serif"] || run.f + ", sans-serif"}`;
+  const whole = meter.measureText(run.s).width;
+  return whole > 0 ? meter.measureText(run.s.slice(0, i)).width / whole : i / run.s.length;
+}
+
 const message = (error) => String((error && error.message) || error);
 const r2 = (n) => Math.round(n * 100) / 100;
 
@@ -35,7 +46,7 @@ async function readSheets(pdfjs, doc, labels, notes) {
     const annots = notes ? await page.getAnnotations() : [];
     sheets.push({
       page: i, sheet, viewport: page.getViewport({ scale: 1 }),
-      runs: text.items.filter((item) => item.str).map(runFromItem),
+      runs: text.items.filter((item) => item.str).map((item) => runFromItem(item, text.styles)),
       notes: annots.filter((a) => a.contentsObj && a.contentsObj.str && a.rect && a.annotationType !== pdfjs.AnnotationType.POPUP)
         .map((a) => ({ page: i, sheet, author: (a.titleObj && a.titleObj.str) || "", fields: [a.contentsObj.str], rects: [a.rect] })),
     });
@@ -315,7 +326,7 @@ export function api(ctx) {
       const run = ++textRun, query = String(q ?? "");
       let hits = [], error = "";
       try {
-        hits = findHits(await openSheets(), matcher(query, o), o);
+        hits = findHits(await openSheets(), matcher(query, o), o, measured);
       } catch (e) {
         error = message(e);
       }
@@ -351,7 +362,7 @@ export function api(ctx) {
         let hits = [], error = "";
         const open = file.key === openKey && state.doc;
         try {
-          hits = findHits(open ? await openSheets() : await fileSheets(file), re, o);
+          hits = findHits(open ? await openSheets() : await fileSheets(file), re, o, measured);
         } catch (e) {
           error = message(e);
         }

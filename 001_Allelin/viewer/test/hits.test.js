@@ -50,10 +50,11 @@ test("hits follow the options, sheet by sheet, each with its line, place, snippe
 });
 
 test("a file's text index, kept as JSON, finds what its sheets find", () => {
-  const sheets = [{ page: 0, sheet: "S1", runs: [run("Exit sign", 10.1, 20, { w: 54, a: 0.5 })],
+  const sheets = [{ page: 0, sheet: "S1", runs: [{ ...run("Exit sign", 10.1, 20, { w: 54, a: 0.5 }), f: "serif" }],
     notes: [{ page: 0, sheet: "S1", author: "Bo", fields: ["exit here"], rects: [[1, 2, 3, 4]] }] }];
   const kept = readIndex(JSON.stringify(makeIndex(sheets)));
   const o = { markups: true };
   assert.deepEqual(findHits(kept, matcher("exit"), o), findHits(sheets, matcher("exit"), o).map((h) => (h.kind === "markup" ? { ...h, id: "", subject: "" } : h)));
+  assert.equal(kept[0].runs[0].f, "serif");
   assert.throws(() => readIndex("{}"), /Not a text index/);
 });
