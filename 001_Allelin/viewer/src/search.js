@@ -335,9 +335,11 @@ export function api(ctx) {
       post({ type: "searchResults", query, key: "", file: "", hits, ...(error ? { error } : {}) });
     },
 
-    /** Takes the highlights away and drops a search of the open document still running. */
+    /** Takes the highlights away, drops a search of the open document still running, and gives
+     *  up a pick waiting for its box. */
     clearSearch() {
       textRun++;
+      if (endPick) endPick(null);
       highlight([]);
     },
 
