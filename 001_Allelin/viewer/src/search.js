@@ -11,7 +11,6 @@ import { bounds } from "./geometry.js";
 import { findHits, markupFields, matcher, makeIndex, readIndex, runFromItem } from "./hits.js";
 import { crop, findAll, ink, variants } from "./visual.js";
 
-const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
 const SVG = "http://www.w3.org/2000/svg";
 /** How wide a symbol is looked at, in pixels: the sheets are rendered to give it this. */
 const SYMBOL_PIXELS = 32;
@@ -64,7 +63,7 @@ function ocrRuns(words, viewport) {
 }
 
 export function api(ctx) {
-  const { state, model, post, pdfjs, paper, canvas, view } = ctx;
+  const { state, model, post, pdfjs, paper, canvas, view, pdfOptions } = ctx;
   /** The open document's hits highlighted, and the one last gone to. */
   let shown = [], current = null;
   /** Each kind of search counts its runs, so a newer (or a cancel) outdates an older. */
@@ -143,7 +142,7 @@ export function api(ctx) {
     if (!hit || !state.doc) return;
     current = hit;
     if (hit.kind === "markup" && hit.id && model.get(hit.id)) model.select([hit.id]);
-    if (hit.page !== state.pageIndex) await window.allelin.goTo(hit.page);
+    if (hit.page !== state.pageIndex) await ctx.goTo(hit.page);
     draw();
     reveal(hit);
   }
@@ -177,9 +176,7 @@ export function api(ctx) {
     const answer = await fetch(file.url);
     if (!answer.ok) throw new Error(`The file couldn't be read (HTTP ${answer.status}).`);
     const doc = await pdfjs.getDocument({
-      data: new Uint8Array(await answer.arrayBuffer()),
-      cMapUrl: vendor("cmaps/"), cMapPacked: true, standardFontDataUrl: vendor("standard_fonts/"),
-      wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+      data: new Uint8Array(await answer.arrayBuffer()), ...pdfOptions,
     }).promise;
     let index;
     try {

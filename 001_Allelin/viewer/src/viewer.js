@@ -36,6 +36,12 @@ import * as panes from "./panes.js";
 
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
+/** What pdf.js needs beside a document's bytes to read and draw it: its fonts, maps and decoders. */
+const pdfOptions = {
+  cMapUrl: vendor("cmaps/"), cMapPacked: true,
+  standardFontDataUrl: vendor("standard_fonts/"),
+  wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+};
 
 const post = poster(window);
 const view = document.getElementById("view");
@@ -78,7 +84,7 @@ const events = {
 /** What the areas share: the model, the bridge, the view's state and its mapping, and the hooks
  *  one area fills for the others. */
 const ctx = {
-  model, post, state, events, pdfjs, PDFDocument, paper, canvas, view,
+  model, post, state, events, pdfjs, PDFDocument, paper, canvas, view, pdfOptions,
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
   render: () => render(),
@@ -137,9 +143,7 @@ async function open(url) {
     const source = await probe(fetch, url);
     doc = await pdfjs.getDocument({
       ...(source.whole ? { data: source.initial } : { range: new RangeTransport(url, source) }),
-      cMapUrl: vendor("cmaps/"), cMapPacked: true,
-      standardFontDataUrl: vendor("standard_fonts/"),
-      wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+      ...pdfOptions,
       disableAutoFetch: true,
     }).promise;
     labels = await doc.getPageLabels().catch(() => null);
@@ -241,10 +245,7 @@ function goTo(index) {
  */
 async function replaceDocument(bytes, order, reason, current = null) {
   const token = ++opened;
-  const doc = await pdfjs.getDocument({
-    data: bytes.slice(), cMapUrl: vendor("cmaps/"), cMapPacked: true,
-    standardFontDataUrl: vendor("standard_fonts/"), wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
-  }).promise;
+  const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions }).promise;
   const labels = await doc.getPageLabels().catch(() => null);
   if (token !== opened) { doc.destroy(); return; }
   const previous = state.doc, was = state.pageIndex;
