@@ -11,10 +11,12 @@
 // canvas leaves out. A later Save takes out the annotations whose /NM is a markup's id, whatever
 // their numbers became, and writes the markups again; other programs' annotations stay as they are.
 
+import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, words } from "./overlay.js";
+
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
-const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFString, StandardFontEmbedder, StandardFonts } = lib;
+const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFString, StandardFontEmbedder } = lib;
 
 /** The embedded file that keeps the markups. */
 export const FILE = "allelin-markups.json";
@@ -153,27 +155,16 @@ function keep(pdf, data) {
   list.insert(at, key);
 }
 
-// The annotation each tool's markup becomes; a tool not named here by its geometry, as is a boxed
-// kind without a box.
-const SUBTYPES = {
-  rect: "Square", redact: "Square", ellipse: "Circle",
-  line: "Line", arrow: "Line", length: "Line", radius: "Line",
-  polyline: "PolyLine", perimeter: "PolyLine", angle: "PolyLine",
-  polygon: "Polygon", cloud: "Polygon", revcloud: "Polygon", area: "Polygon", volume: "Polygon",
-  pen: "Ink", highlight: "Ink", count: "Ink",
-  text: "FreeText", callout: "FreeText", cloudCallout: "FreeText",
-  stamp: "Stamp", stencil: "Stamp",
-};
-const INTENTS = { arrow: "LineArrow", length: "LineDimension", perimeter: "PolyLineDimension", area: "PolygonDimension", volume: "PolygonDimension" };
+// The annotation each way overlay.js draws a markup becomes (a line of more than two points is a
+// PolyLine), the intent a measure's annotation carries, and the kinds that are measures.
+const SUBTYPES = { ellipse: "Circle", text: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", box: "Square", closed: "Polygon", line: "Line" };
+const INTENTS = { arrow: "LineArrow", length: "LineDimension", perimeter: "PolygonDimension", area: "PolygonDimension", volume: "PolygonDimension" };
 const MEASURES = new Set(["length", "area", "perimeter", "volume", "angle", "radius"]);
 const ENDINGS = ["none", "openArrow", "closedArrow", "circle", "square", "slash", "butt"];
+const RED = "#E00000";
 
-const isPair = (a) => Array.isArray(a) && a.length === 2 && a.every((n) => typeof n === "number");
-/** A shape's corners: its points, else its rect's. */
-const outline = (g) => (Array.isArray(g.points) && g.points.length ? g.points
-  : g.rect ? [[g.rect[0], g.rect[1]], [g.rect[2], g.rect[1]], [g.rect[2], g.rect[3]], [g.rect[0], g.rect[3]]] : []);
-/** A pen's strokes: one list of points, or a list of them. */
-const strokes = (points) => (!Array.isArray(points) || !points.length ? [] : isPair(points[0]) ? [points] : points);
+const number = (value, fallback) => (typeof value === "number" && Number.isFinite(value) ? value : fallback);
+const pdfEnding = (key) => (ENDINGS.includes(key) ? key[0].toUpperCase() + key.slice(1) : "None");
 
 /** "#RRGGBB" or "#RGB" as PDF's three components; null for none. */
 function colour(value) {
@@ -187,35 +178,38 @@ function date(iso) {
   return iso && !Number.isNaN(at.getTime()) ? PDFString.fromDate(at) : undefined;
 }
 
-/** One markup as an annotation dictionary, its appearance registered. */
+/** One markup as an annotation dictionary, its appearance (drawn as overlay.js draws it)
+ *  registered. */
 function annotation(context, markup, pageRef) {
   const m = { ...markup, geometry: markup.geometry || {}, style: markup.style || {} };
-  const g = m.geometry, style = m.style;
-  let subtype = SUBTYPES[m.type] || (g.rect ? "Square" : "PolyLine");
-  const corners = outline(g);
-  if (subtype === "Line" && corners.length !== 2) subtype = "PolyLine";
-  if (["Square", "Circle", "FreeText", "Stamp"].includes(subtype) && !g.rect) subtype = "Polygon";
-  const width = Number.isFinite(+style.width) ? +style.width : 1;
-  const dash = Array.isArray(style.dash) && style.dash.length ? style.dash : undefined;
+  const g = m.geometry, style = m.style, shape = shapeOf(m);
+  const points = Array.isArray(g.points) ? g.points : [];
+  const subtype = shape === "line" && points.length !== 2 ? "PolyLine" : SUBTYPES[shape];
+  const lettered = shape === "text" || shape === "stamp";
+  const width = number(style.width, 2);
+  const dash = Array.isArray(style.dash) && style.dash.some((d) => d > 0) ? style.dash : undefined;
   const look = {
-    stroke: colour(style.stroke || style.color), fill: style.fill === "none" ? null : colour(style.fill),
-    width, dash, opacity: Number.isFinite(+style.opacity) ? +style.opacity : 1, multiply: m.type === "highlight",
+    stroke: colour(style.stroke === undefined ? (lettered ? style.color : RED) : style.stroke),
+    fill: colour(style.fill === undefined && m.type === "redact" ? "#000000" : style.fill),
+    width, dash, opacity: Math.max(0, Math.min(1, number(style.opacity, 1))),
+    multiply: style.blend === "multiply" || m.type === "highlight",
   };
   const dict = {
     Type: "Annot", Subtype: subtype, P: pageRef, F: m.locked ? 4 | 128 : 4, NM: text(m.id),
     T: text(m.author), Subj: text(m.subject), Contents: text(m.contents),
     M: date(m.modified), CreationDate: date(m.created),
-    C: look.stroke || undefined, CA: look.opacity < 1 ? look.opacity : undefined,
-    BS: { Type: "Border", W: width, S: dash ? "D" : "S", D: dash },
+    C: look.stroke || undefined, IC: look.fill || undefined, CA: look.opacity < 1 ? look.opacity : undefined,
+    BS: { Type: "Border", W: width, S: dash ? "D" : "S", D: dash }, IT: INTENTS[m.type],
   };
   const sketch = new Sketch(look);
-  DRAW[subtype](sketch, m, corners, dict, look);
-  if (MEASURES.has(m.type) && m.contents && corners.length) {
+  if (boxed(m)) sketch.turn(number(style.rotation, 0), g.rect);
+  DRAW[shape](sketch, m, dict);
+  if (MEASURES.has(m.type) && m.contents && points.length) {
     // The measure's text over a line's middle, else in the middle of its points.
-    const [x, y] = [0, 1].map((k) => corners.reduce((s, p) => s + p[k], 0) / corners.length);
+    const [x, y] = [0, 1].map((k) => points.reduce((s, p) => s + p[k], 0) / points.length);
     const over = subtype === "Line" ? width + 2 : 0;
     sketch.write(m.contents, [x, y + over, x, y + over], {
-      font: "Helvetica", size: +style.fontSize || 10, color: look.stroke, align: "center", valign: over ? "bottom" : "middle", margin: 0,
+      align: "center", valign: over ? "bottom" : "middle", margin: 0, fontSize: number(style.fontSize, 10), color: style.stroke,
     });
   }
   const rect = sketch.bounds(width / 2 + 1);
@@ -224,110 +218,91 @@ function annotation(context, markup, pageRef) {
   return context.obj(dict);
 }
 
-// Each subtype's keys and drawing.
+const cloudy = (m) => (m.style.cloud === undefined ? m.type === "cloud" || m.type === "revcloud" : !!m.style.cloud);
+const cornersOf = ([x0, y0, x1, y1]) => [[x0, y0], [x1, y0], [x1, y1], [x0, y1]];
+
+// Each of overlay.js's shapes: its annotation's own keys, and its drawing.
 const DRAW = {
-  Square(sketch, m, corners, dict, look) {
-    const g = m.geometry;
-    dict.IC = look.fill || undefined;
-    if (cloudy(m)) return cloud(sketch, corners, dict, look);
-    sketch.rect(g.rect).paint();
+  line(sketch, m, dict) {
+    const points = m.geometry.points || [];
+    const [start, end] = [m.style.lineStart, m.style.lineEnd === undefined && m.type === "arrow" ? "openArrow" : m.style.lineEnd];
+    if (dict.Subtype === "Line") dict.L = points.flat();
+    else dict.Vertices = points.flat();
+    dict.LE = [pdfEnding(start), pdfEnding(end)];
+    dict.Cap = MEASURES.has(m.type) || undefined;
+    sketch.poly(points).stroke();
+    if (points.length > 1) sketch.ending(start, points[0], points[1]).ending(end, points.at(-1), points.at(-2));
   },
-  Circle(sketch, m, corners, dict, look) {
-    dict.IC = look.fill || undefined;
+  closed(sketch, m, dict) {
+    const points = m.geometry.points || [];
+    dict.Vertices = points.flat();
+    if (cloudy(m)) return sketch.cloud(points, m.style, dict);
+    sketch.poly(points, true);
+    for (const hole of m.geometry.holes || []) sketch.poly(hole, true);
+    return sketch.paint(true);
+  },
+  ink(sketch, m, dict) {
+    const points = m.geometry.points || [];
+    dict.InkList = [points.flat()];
+    sketch.svg(inkPath(points)).stroke();
+  },
+  count(sketch, m, dict) {
+    const r = number(m.style.countSize, Math.max(4, sketch.look.width * 2));
+    const dots = (m.geometry.points || []).map(([x, y]) => Array.from({ length: 12 }, (_, i) => [x + r * Math.cos(i * Math.PI / 6), y + r * Math.sin(i * Math.PI / 6)]));
+    dict.InkList = dots.map((dot) => dot.flat());
+    sketch.add("q", ...sketch.rgb(colour(m.style.color || m.style.stroke), "rg"));
+    for (const dot of dots) sketch.poly(dot, true);
+    sketch.add("f Q");
+  },
+  box(sketch, m, dict) {
+    const rect = m.geometry.rect;
+    if (cloudy(m)) sketch.cloud(cornersOf(rect), m.style, dict);
+    else sketch.poly(cornersOf(rect), true).paint(false, m.type !== "redact" || !!m.style.stroke);
+    sketch.write(words(m), rect, { color: "#FFFFFF", align: "center", valign: "middle", ...m.style });
+  },
+  ellipse(sketch, m) {
     sketch.ellipse(m.geometry.rect).paint();
   },
-  Line(sketch, m, corners, dict) {
-    const [a, b] = corners;
-    const [start, end] = ends(m);
-    dict.L = [...a, ...b];
-    dict.LE = [pdfEnding(start), pdfEnding(end)];
-    dict.IT = INTENTS[m.type];
-    dict.Cap = MEASURES.has(m.type) || undefined;
-    sketch.poly(corners).stroke();
-    sketch.ending(start, a, b).ending(end, b, a);
-  },
-  PolyLine(sketch, m, corners, dict) {
-    const [start, end] = ends(m);
-    dict.Vertices = corners.flat();
-    dict.LE = [pdfEnding(start), pdfEnding(end)];
-    dict.IT = INTENTS[m.type];
-    sketch.poly(corners).stroke();
-    if (corners.length > 1) sketch.ending(start, corners[0], corners[1]).ending(end, corners.at(-1), corners.at(-2));
-  },
-  Polygon(sketch, m, corners, dict, look) {
-    dict.Vertices = corners.flat();
-    dict.IC = look.fill || undefined;
-    dict.IT = INTENTS[m.type];
-    if (cloudy(m)) return cloud(sketch, corners, dict, look);
-    sketch.poly(corners, true);
-    for (const hole of m.geometry.holes || []) sketch.poly(hole, true);
-    sketch.paint(true);
-  },
-  Ink(sketch, m, corners, dict, look) {
-    const lines = m.type === "count" ? (m.geometry.points || []).map((p) => circle(p, look.width + 3)) : strokes(m.geometry.points);
-    dict.InkList = lines.map((line) => line.flat());
-    if (m.type !== "count") {
-      sketch.add("1 J 1 j");
-      for (const line of lines) sketch.poly(line);
-      return sketch.stroke();
-    }
-    sketch.add("q", ...sketch.rgb(look.stroke, "rg"));
-    for (const line of lines) sketch.poly(line, true);
-    return sketch.add("f Q");
-  },
-  FreeText(sketch, m, corners, dict, look) {
-    const g = m.geometry, style = m.style;
-    const box = g.rect;
-    const callout = m.type === "callout" || m.type === "cloudCallout";
-    const font = fontOf(style), size = +style.fontSize || 12, ink = colour(style.color) || [0, 0, 0];
-    dict.DA = PDFString.of(`/F1 ${num(size)} Tf ${ink.map(num).join(" ")} rg`);
+  text(sketch, m, dict) {
+    const g = m.geometry, style = m.style, callout = m.type === "callout";
+    const ink = colour(style.color) || [0, 0, 0];
+    dict.DA = PDFString.of(`/F1 ${num(number(style.fontSize, 12))} Tf ${ink.map(num).join(" ")} rg`);
     dict.Q = Math.max(0, ["left", "center", "right"].indexOf(style.align));
-    if (look.fill) sketch.add("q", ...sketch.rgb(look.fill, "rg")).rect(box).add("f Q");
-    if (Array.isArray(g.cloud) && g.cloud.length >= 3) cloud(sketch, g.cloud, dict, look);
-    else if (callout || style.border) sketch.rect(box).stroke();
-    const leader = callout ? strokes(g.points)[0] : null;
-    if (leader && leader.length > 1) {
-      const tip = style.lineStart || "openArrow";
+    const leaders = Array.isArray(g.leaders) ? g.leaders : [];
+    if (leaders.length) {
       dict.IT = "FreeTextCallout";
-      dict.CL = leader.slice(0, 3).flat();
-      dict.LE = pdfEnding(tip);
-      sketch.poly(leader).stroke();
-      sketch.ending(tip, leader[0], leader[1]);
+      dict.CL = leaders[0].flat();
+      dict.LE = pdfEnding(style.lineEnd || "openArrow");
     }
-    sketch.write(m.contents || "", box, {
-      font, size, color: ink, align: style.align, valign: style.valign, margin: Number.isFinite(+style.margin) ? +style.margin : 4, clip: true,
-    });
+    for (const leader of leaders) sketch.poly(leader).stroke().ending(style.lineEnd || "openArrow", leader[0], leader[1] || leader[0]);
+    if (Array.isArray(g.cloud) && g.cloud.length > 2) sketch.cloud(g.cloud, style, dict);
+    else if (cloudy(m)) sketch.cloud(cornersOf(g.rect), style, dict);
+    else sketch.poly(cornersOf(g.rect), true).paint(false, style.border !== false && (callout || style.border === true));
+    sketch.write(words(m), g.rect, style);
   },
-  Stamp(sketch, m, corners, dict, look) {
-    const box = m.geometry.rect;
-    const words = m.contents || m.subject || "";
-    sketch.rect(box).stroke();
-    const font = StandardFontEmbedder.for(StandardFonts.HelveticaBold);
-    const across = font.widthOfTextAtSize(words, 1) || 1;
-    const size = Math.max(1, Math.min((box[3] - box[1]) * 0.6, (box[2] - box[0] - 8) / across));
-    sketch.write(words, box, { font: StandardFonts.HelveticaBold, size, color: look.stroke, align: "center", valign: "middle", margin: 0 });
+  stamp(sketch, m) {
+    const [x0, y0, x1, y1] = m.geometry.rect, stamp = m.stamp || {};
+    const shape = stamp.shape || "rounded", w = x1 - x0, h = y1 - y0;
+    if (shape === "oval") sketch.ellipse(m.geometry.rect).stroke();
+    else if (shape !== "none") {
+      const r = shape === "rounded" ? Math.min(w, h) / 6 : 0;
+      for (const inset of shape === "double" ? [0, Math.min(w, h) / 12] : [0]) sketch.roundRect([x0 + inset, y0 + inset, x1 - inset, y1 - inset], r).stroke();
+    }
+    sketch.write(words(m), m.geometry.rect, { bold: true, align: "center", valign: "middle", fontSize: 14, ...m.style, color: m.style.color || stamp.colour });
   },
 };
 
-const cloudy = (m) => m.type === "cloud" || m.type === "revcloud" || m.style.cloud === true;
+// The standard fonts by family, plain, bold, italic and both, as the program writes any other
+// font: Helvetica.
+const FONTS = {
+  Helvetica: ["Helvetica", "Helvetica-Bold", "Helvetica-Oblique", "Helvetica-BoldOblique"],
+  Times: ["Times-Roman", "Times-Bold", "Times-Italic", "Times-BoldItalic"],
+  Courier: ["Courier", "Courier-Bold", "Courier-Oblique", "Courier-BoldOblique"],
+};
 
-function cloud(sketch, corners, dict, look) {
-  dict.BE = { S: "C", I: 1 };
-  if (dict.Subtype === "Polygon") dict.IT = "PolygonCloud";
-  sketch.scallops(corners, 4 + 2 * look.width).paint();
-}
-
-/** A markup's line endings by style, an arrow ending in an open arrow where it names none. */
-const ends = (m) => [m.style.lineStart || "none", m.style.lineEnd || (m.type === "arrow" ? "openArrow" : "none")];
-const pdfEnding = (key) => (ENDINGS.includes(key) ? key[0].toUpperCase() + key.slice(1) : "None");
-
-/** A circle as a closed list of points. */
-const circle = ([x, y], r) => Array.from({ length: 12 }, (_, i) => [x + r * Math.cos(i * Math.PI / 6), y + r * Math.sin(i * Math.PI / 6)]);
-
-/** The standard font a text style names; Helvetica for any other, as the program writes it. */
 function fontOf(style) {
-  const known = Object.values(StandardFonts).filter((f) => f !== "Symbol" && f !== "ZapfDingbats");
-  return known.includes(style.font) ? style.font : StandardFonts.Helvetica;
+  const family = Object.values(FONTS).find((faces) => faces.includes(style.font)) || FONTS.Helvetica;
+  return family[(style.bold ? 1 : 0) + (style.italic ? 2 : 0)];
 }
 
 /** An appearance stream's content, in the page's space, and the box round all it draws. */
@@ -337,6 +312,14 @@ class Sketch {
     this.ops = [];
     this.box = [Infinity, Infinity, -Infinity, -Infinity];
     this.resources = {};
+    this.matrix = null;
+  }
+
+  /** Turns what is drawn by `degrees` about the box's centre, as overlay.js turns a box. */
+  turn(degrees, [x0, y0, x1, y1]) {
+    if (!degrees) return;
+    const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a), cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
+    this.matrix = [c, s, -s, c, cx - c * cx + s * cy, cy - s * cx - c * cy];
   }
 
   add(...parts) {
@@ -345,7 +328,9 @@ class Sketch {
   }
 
   pt([x, y]) {
-    this.box = [Math.min(this.box[0], x), Math.min(this.box[1], y), Math.max(this.box[2], x), Math.max(this.box[3], y)];
+    const [a, b, c, d, e, f] = this.matrix || [1, 0, 0, 1, 0, 0];
+    const [u, v] = [a * x + c * y + e, b * x + d * y + f];
+    this.box = [Math.min(this.box[0], u), Math.min(this.box[1], v), Math.max(this.box[2], u), Math.max(this.box[3], v)];
     return `${num(x)} ${num(y)}`;
   }
 
@@ -359,10 +344,6 @@ class Sketch {
     return this;
   }
 
-  rect([x0, y0, x1, y1]) {
-    return this.poly([[x0, y0], [x1, y0], [x1, y1], [x0, y1]], true);
-  }
-
   ellipse([x0, y0, x1, y1]) {
     const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2, rx = (x1 - x0) / 2, ry = (y1 - y0) / 2, k = 0.5523;
     const at = (u, v) => this.pt([cx + u * rx, cy + v * ry]);
@@ -371,25 +352,76 @@ class Sketch {
       .add(at(-1, -k), at(-k, -1), at(0, -1), "c").add(at(k, -1), at(1, -k), at(1, 0), "c h");
   }
 
-  /** A cloud round a closed outline: arcs of about `r` bulging outward along each side. */
-  scallops(corners, r) {
-    const area = corners.reduce((s, [x, y], i) => { const [u, v] = corners[(i + 1) % corners.length]; return s + x * v - u * y; }, 0);
-    const out = area >= 0 ? 1 : -1;
-    this.add(this.pt(corners[0]), "m");
-    corners.forEach((a, i) => {
-      const b = corners[(i + 1) % corners.length];
-      const len = Math.hypot(b[0] - a[0], b[1] - a[1]);
-      if (!len) return;
-      const n = Math.max(1, Math.round(len / (2 * r)));
-      const [ux, uy] = [out * (b[1] - a[1]) / len, -out * (b[0] - a[0]) / len];
-      const h = (len / n / 2) * 4 / 3;
-      for (let k = 0; k < n; k++) {
-        const p = [a[0] + (b[0] - a[0]) * k / n, a[1] + (b[1] - a[1]) * k / n];
-        const q = [a[0] + (b[0] - a[0]) * (k + 1) / n, a[1] + (b[1] - a[1]) * (k + 1) / n];
-        this.add(this.pt([p[0] + ux * h, p[1] + uy * h]), this.pt([q[0] + ux * h, q[1] + uy * h]), this.pt(q), "c");
-      }
-    });
-    return this.add("h");
+  roundRect([x0, y0, x1, y1], r) {
+    const arc = (x, y) => `A${r} ${r} 0 0 1 ${x} ${y}`;
+    return this.svg(`M${x0 + r} ${y0}L${x1 - r} ${y0}${arc(x1, y0 + r)}L${x1} ${y1 - r}${arc(x1 - r, y1)}`
+      + `L${x0 + r} ${y1}${arc(x0, y1 - r)}L${x0} ${y0 + r}${arc(x0 + r, y0)}Z`);
+  }
+
+  /** A cloud round a closed outline, as overlay.js scallops it. */
+  cloud(points, style, dict) {
+    dict.BE = { S: "C", I: number(style.cloudIntensity, 1) };
+    if (dict.Subtype === "Polygon") dict.IT = "PolygonCloud";
+    return this.svg(cloudPath(points, scallop(style))).paint();
+  }
+
+  /** SVG path data as overlay.js writes it (M L H V Q C A Z, and l) as PDF's path operators. */
+  svg(d) {
+    const tokens = d.match(/[A-Za-z]|-?(?:\d+\.?\d*|\.\d+)(?:e[-+]?\d+)?/g) || [];
+    let i = 0, op = "", at = [0, 0], start = at;
+    const next = () => Number(tokens[i++]);
+    const pair = () => [next(), next()];
+    while (i < tokens.length) {
+      if (/[A-Za-z]/.test(tokens[i])) op = tokens[i++];
+      if (op === "M") { at = start = pair(); this.add(this.pt(at), "m"); op = "L"; }
+      else if (op === "L" || op === "l" || op === "H" || op === "V") {
+        const to = op === "L" ? pair() : op === "l" ? pair().map((n, k) => n + at[k]) : op === "H" ? [next(), at[1]] : [at[0], next()];
+        this.add(this.pt(at = to), "l");
+      } else if (op === "Q") {
+        const [c, to] = [pair(), pair()];
+        this.curve([0, 1].map((k) => at[k] + (2 / 3) * (c[k] - at[k])), [0, 1].map((k) => to[k] + (2 / 3) * (c[k] - to[k])), at = to);
+      } else if (op === "C") this.curve(pair(), pair(), at = pair());
+      else if (op === "A") {
+        const [rx, ry, turn, large, sweep] = [next(), next(), next(), next(), next()], to = pair();
+        this.arc(at, to, rx, ry, turn, large, sweep);
+        at = to;
+      } else if (op === "Z" || op === "z") { this.add("h"); at = start; }
+      else i++;
+    }
+    return this;
+  }
+
+  curve(c1, c2, to) {
+    return this.add(this.pt(c1), this.pt(c2), this.pt(to), "c");
+  }
+
+  /** An SVG elliptical arc from `from` to `to` as cubic curves, a quarter turn at most each
+   *  (the centre found as the SVG specification's appendix on arcs does). */
+  arc(from, to, rx, ry, turn, large, sweep) {
+    rx = Math.abs(rx); ry = Math.abs(ry);
+    if (!rx || !ry) return this.add(this.pt(to), "l");
+    const phi = (turn * Math.PI) / 180, cos = Math.cos(phi), sin = Math.sin(phi);
+    const dx = (from[0] - to[0]) / 2, dy = (from[1] - to[1]) / 2;
+    const x1 = cos * dx + sin * dy, y1 = -sin * dx + cos * dy;
+    const grow = Math.sqrt(Math.max(1, (x1 * x1) / (rx * rx) + (y1 * y1) / (ry * ry)));
+    rx *= grow; ry *= grow;
+    const spare = rx * rx * ry * ry - rx * rx * y1 * y1 - ry * ry * x1 * x1;
+    const k = (large === sweep ? -1 : 1) * Math.sqrt(Math.max(0, spare / (rx * rx * y1 * y1 + ry * ry * x1 * x1)));
+    const cx1 = (k * rx * y1) / ry, cy1 = (-k * ry * x1) / rx;
+    const cx = cos * cx1 - sin * cy1 + (from[0] + to[0]) / 2, cy = sin * cx1 + cos * cy1 + (from[1] + to[1]) / 2;
+    const angle = (ux, uy, vx, vy) => Math.atan2(ux * vy - uy * vx, ux * vx + uy * vy);
+    const a0 = angle(1, 0, (x1 - cx1) / rx, (y1 - cy1) / ry);
+    let span = angle((x1 - cx1) / rx, (y1 - cy1) / ry, (-x1 - cx1) / rx, (-y1 - cy1) / ry);
+    if (!sweep && span > 0) span -= 2 * Math.PI;
+    if (sweep && span < 0) span += 2 * Math.PI;
+    const n = Math.ceil(Math.abs(span) / (Math.PI / 2) - 1e-9) || 1, step = span / n, t = (4 / 3) * Math.tan(step / 4);
+    const point = (a) => [cx + rx * Math.cos(a) * cos - ry * Math.sin(a) * sin, cy + rx * Math.cos(a) * sin + ry * Math.sin(a) * cos];
+    const slope = (a) => [-rx * Math.sin(a) * cos - ry * Math.cos(a) * sin, -rx * Math.sin(a) * sin + ry * Math.cos(a) * cos];
+    for (let s = 0; s < n; s++) {
+      const a = a0 + s * step, b = a + step, [p, q, u, v] = [point(a), point(b), slope(a), slope(b)];
+      this.curve([p[0] + t * u[0], p[1] + t * u[1]], [q[0] - t * v[0], q[1] - t * v[1]], q);
+    }
+    return this;
   }
 
   /** Strokes the path (a path with nothing to stroke with is dropped). */
@@ -397,48 +429,43 @@ class Sketch {
     return this.add(this.look.stroke ? "S" : "n");
   }
 
-  /** Fills and strokes the path as the look has it, by the even-odd rule when it has `holes`. */
-  paint(holes = false) {
-    const { fill, stroke } = this.look;
+  /** Fills and strokes the path as the look has it (unless not `lined`), by the even-odd rule
+   *  when it has `holes`. */
+  paint(holes = false, lined = true) {
+    const fill = this.look.fill, stroke = lined && this.look.stroke;
     const op = fill && stroke ? "B" : fill ? "f" : stroke ? "S" : "n";
     return this.add(holes && fill ? op + "*" : op);
   }
 
-  /** A line ending at `tip`, the line coming from `from`. */
-  ending(key, tip, from) {
-    const s = 3 * this.look.width + 4;
-    let dx = tip[0] - from[0], dy = tip[1] - from[1];
-    const len = Math.hypot(dx, dy) || 1;
-    dx /= len; dy /= len;
-    const at = (back, side) => [tip[0] - dx * back - dy * side, tip[1] - dy * back + dx * side];
-    const c = Math.cos(Math.PI / 6), sn = Math.sin(Math.PI / 6);
-    if (key === "openArrow") this.poly([at(s, s / 2), tip, at(s, -s / 2)]).stroke();
-    else if (key === "closedArrow") this.add("q", ...this.rgb(this.look.fill || this.look.stroke, "rg")).poly([at(s, s / 2), tip, at(s, -s / 2)], true).add(this.look.stroke ? "b Q" : "f Q");
-    else if (key === "circle") this.poly(circle(tip, s / 2), true).paint();
-    else if (key === "square") this.poly([at(-s / 2, -s / 2), at(-s / 2, s / 2), at(s / 2, s / 2), at(s / 2, -s / 2)], true).paint();
-    else if (key === "slash") this.poly([at(-sn * s / 2, c * s / 2), at(sn * s / 2, -c * s / 2)]).stroke();
-    else if (key === "butt") this.poly([at(0, s / 2), at(0, -s / 2)]).stroke();
-    return this;
+  /** A line ending at `tip`, the line coming from `from`, as overlay.js draws it: undashed, a
+   *  closed one filled with the line's colour. */
+  ending(kind, tip, from) {
+    const end = lineEnd(kind, tip, from, this.look.width);
+    if (!end) return this;
+    this.add("q [] 0 d", ...(end.filled ? this.rgb(this.look.stroke, "rg") : [])).svg(end.d);
+    return this.add(end.filled && this.look.stroke ? "b Q" : this.look.stroke ? "S Q" : "n Q");
   }
 
-  /** Text in a standard font, wrapped to the box (less its margin), aligned in it; a box of no
-   *  width (a point) leaves the lines as they are. */
-  write(words, [x0, y0, x1, y1], { font, size, color, align, valign, margin, clip }) {
+  /** A markup's words in its style's standard font, laid out in a box as overlay.js lays them
+   *  (margin, line height, alignment), wrapped at spaces; a box of no width (a point) keeps the
+   *  lines as they are. */
+  write(words, [x0, y0, x1, y1], style) {
     if (!words) return this;
-    const face = StandardFontEmbedder.for(font);
+    const font = fontOf(style), face = StandardFontEmbedder.for(font);
+    const size = number(style.fontSize, 12), margin = number(style.margin, 4), lead = size * (number(style.lineHeight, 0) > 0 ? style.lineHeight : 1.2);
     const plain = [...words].map((ch) => (ch === "\n" || face.encoding.canEncodeUnicodeCodePoint(ch.codePointAt(0)) ? ch : "?")).join("");
     const lines = wrap(face, size, plain, x1 > x0 ? x1 - x0 - 2 * margin : Infinity);
-    const ascent = face.font.Ascender / 1000 * size, descent = -face.font.Descender / 1000 * size, lead = size * 1.2;
-    const first = valign === "bottom" ? y0 + margin + descent + (lines.length - 1) * lead
-      : valign === "middle" ? (y0 + y1) / 2 + (lines.length * lead) / 2 - ascent
+    const ascent = face.font.Ascender / 1000 * size, descent = -face.font.Descender / 1000 * size;
+    const first = style.valign === "bottom" ? y0 + margin + descent + (lines.length - 1) * lead
+      : style.valign === "middle" ? (y0 + y1) / 2 + (lines.length * lead) / 2 - ascent
         : y1 - margin - ascent;
     this.resources.Font = { F1: { Type: "Font", Subtype: "Type1", BaseFont: font, Encoding: "WinAnsiEncoding" } };
     this.add("q");
-    if (clip) this.add(`${num(x0)} ${num(y0)} ${num(x1 - x0)} ${num(y1 - y0)} re W n`);
-    this.add("BT", `/F1 ${num(size)} Tf`, ...this.rgb(color || [0, 0, 0], "rg"));
+    if (x1 > x0) this.add(`${num(x0)} ${num(y0)} ${num(x1 - x0)} ${num(y1 - y0)} re W n`);
+    this.add("BT", `/F1 ${num(size)} Tf`, ...this.rgb(colour(style.color) || [0, 0, 0], "rg"));
     lines.forEach((line, i) => {
       const w = face.widthOfTextAtSize(line, size), y = first - i * lead;
-      const x = align === "center" ? (x0 + x1 - w) / 2 : align === "right" ? x1 - margin - w : x0 + margin;
+      const x = style.align === "center" ? (x0 + x1 - w) / 2 : style.align === "right" ? x1 - margin - w : x0 + margin;
       this.pt([x, y - descent]);
       this.pt([x + w, y + ascent]);
       this.add(`1 0 0 1 ${num(x)} ${num(y)} Tm`, face.encodeText(line).toString(), "Tj");
@@ -452,12 +479,13 @@ class Sketch {
     return Number.isFinite(x0) ? [x0 - pad, y0 - pad, x1 + pad, y1 + pad] : [0, 0, 0, 0];
   }
 
-  /** The appearance stream: a form over `rect` drawn in page space, with the look's line and
-   *  opacity. */
+  /** The appearance stream: a form over `rect` drawn in page space, with the look's line,
+   *  opacity and blend, turned as the markup is. */
   form(context, rect) {
     const { stroke, fill, width, dash, opacity, multiply } = this.look;
-    const head = [...this.rgb(stroke, "RG"), ...this.rgb(fill, "rg"), num(width), "w"];
+    const head = [...this.rgb(stroke, "RG"), ...this.rgb(fill, "rg"), num(width), "w 1 j", dash ? "0 J" : "1 J"];
     if (dash) head.push(`[${dash.map(num).join(" ")}] 0 d`);
+    if (this.matrix) head.push(...this.matrix.map(num), "cm");
     if (opacity < 1 || multiply) {
       this.resources.ExtGState = { G: { CA: opacity, ca: opacity, BM: multiply ? "Multiply" : undefined } };
       head.push("/G gs");
