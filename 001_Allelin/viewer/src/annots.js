@@ -50,10 +50,7 @@ async function readKept(doc) {
 /** Lays the kept markups, layers and columns into a model just reset for the document, and tells
  *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
 function load(model, doc, kept) {
-  model.markups = kept.markups.filter((m) => m.page < doc.numPages);
-  model.byId = new Map(model.markups.map((m) => [m.id, m]));
-  model.layers = kept.layers;
-  model.columns = kept.columns;
+  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns);
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
 }
 
@@ -62,8 +59,7 @@ function load(model, doc, kept) {
  *  the file), each markup becomes an annotation again, and the kept file is written anew (none
  *  when the model has nothing to keep). */
 export function writeMarkups(pdf, model) {
-  const before = takeKept(pdf);
-  dropAnnots(pdf, new Set([...Object.keys(before ? before.annots : {}), ...model.markups.map((m) => m.id)]));
+  stripMarkups(pdf, model);
   if (!model.markups.length && !model.layers.length && !model.columns.length) return;
   const pages = pdf.getPages();
   const annots = {};
@@ -74,6 +70,13 @@ export function writeMarkups(pdf, model) {
     annots[markup.id] = ref.objectNumber + "R";
   }
   keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots });
+}
+
+/** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept
+ *  file, and the annotations of its markups and of the model's. */
+export function stripMarkups(pdf, model) {
+  const before = takeKept(pdf);
+  dropAnnots(pdf, new Set([...Object.keys(before ? before.annots : {}), ...model.markups.map((m) => m.id)]));
 }
 
 /** Takes the kept file out of the document's embedded files; answers its JSON, null if none. */

@@ -58,6 +58,15 @@ export class Model {
     this.open = null;
   }
 
+  /** Lays a saved document's markups, layers and columns into the model just reset for it: no
+   *  history, nothing unsaved, nobody told (the load's own message follows). */
+  load(markups, layers, columns) {
+    this.markups = markups;
+    this.byId = new Map(markups.map((m) => [m.id, m]));
+    this.layers = layers || [];
+    this.columns = columns || [];
+  }
+
   /** Hears every change: fn({ reason, ids, rev }) after a change, fn({ reason: "selection" })
    *  after the selection moves. Answers the function that stops it. */
   on(fn) {

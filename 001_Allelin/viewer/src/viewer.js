@@ -7,9 +7,10 @@
 // functions it adds to window.allelin (a nested object for a dotted name), joined below.
 
 import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
-import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
+import * as pdflib from "./vendor/pdf-lib/pdf-lib.esm.js";
 import { poster } from "./bridge.js";
 import { Model } from "./marks.js";
+import { stripMarkups } from "./annots.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
@@ -34,6 +35,7 @@ import * as review from "./review.js";
 import * as findings from "./findings.js";
 import * as panes from "./panes.js";
 
+const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
 /** What pdf.js needs beside a document's bytes to read and draw it: its fonts, maps and decoders. */
@@ -84,11 +86,19 @@ const events = {
 /** What the areas share: the model, the bridge, the view's state and its mapping, and the hooks
  *  one area fills for the others. */
 const ctx = {
-  model, post, state, events, pdfjs, PDFDocument, paper, canvas, view, pdfOptions,
+  model, post, state, events, pdfjs, pdflib, PDFDocument, paper, canvas, view, pdfOptions,
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
   render: () => render(),
   replaceDocument: (...args) => replaceDocument(...args),
+  /** The open document loaded by pdf-lib for a change of its sheets, without what Save wrote for
+   *  the markups (the model keeps them, and Save writes them again), so the sheets that come back
+   *  draw none of them under the overlay. */
+  async editable() {
+    const pdf = await PDFDocument.load(await state.doc.getData(), { updateMetadata: false });
+    stripMarkups(pdf, model);
+    return pdf;
+  },
   /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
   toolStyles: new Map(),
   /** Pointer work of a tool another area owns: name → { down(pt, e), move(pt, e), up(pt, e), cancel() }. */
