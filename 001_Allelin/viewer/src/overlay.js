@@ -301,7 +301,7 @@ export function markupSvg(m, view, options = {}) {
   const parts = [];
   const draw = (d, filled, lined = true) => {
     parts.push(`<path${attrs({ d, fill: filled, ...(lined ? line : { stroke: "none" }) })}/>`);
-    if (hatch && filled !== "none") parts.push(`<path${attrs({ d, fill: `url(#${hatchId})`, stroke: "none" })}/>`);
+    if (hatch) parts.push(`<path${attrs({ d, fill: `url(#${hatchId})`, stroke: "none" })}/>`);
   };
   const ends = (points) => {
     if (points.length < 2) return;
