@@ -403,15 +403,16 @@ export function handles([x0, y0, x1, y1]) {
 }
 
 /**
- * The whole overlay's SVG: the markups in stacking order, then the selection's outlines and
- * handles, the box being dragged out and any guide lines (all in view space).
- * scene: { markups, view, selected: Set, editing: id, handles: [x0, y0, x1, y1] | null,
+ * What the overlay draws over the markups, in view space: the drafts (markups being drawn, in PDF
+ * space like the others), the selection's outlines and handles, the box being dragged out and any
+ * guide line.
+ * scene: { markups, drafts, view, selected: Set, editing: id, handles: [x0, y0, x1, y1] | null,
  *          band: [x0, y0, x1, y1] | null, guide: [[x, y], …] | null }
  */
-export function sceneSvg(scene) {
+export function chromeSvg(scene) {
   const { view } = scene;
   const toView = mapper(view.transform);
-  const out = scene.markups.map((m) => markupSvg(m, view, { text: m.id !== scene.editing }));
+  const out = (scene.drafts || []).map((m) => markupSvg(m, view, { text: m.id !== scene.editing }));
   for (const m of scene.markups) {
     if (!scene.selected.has(m.id)) continue;
     const points = outlinePoints(m).map(toView);
@@ -440,10 +441,15 @@ export function sceneSvg(scene) {
   return out.join("");
 }
 
-/** The SVG element over the sheet, sized to the viewport; draws a scene into it. */
+/** The SVG element over the sheet, sized to the viewport: the markups in one group, drawn again
+ *  only when one of them, the view or the box being typed into changes, and what goes over
+ *  them (chromeSvg) in another, drawn every time. */
 export class Overlay {
   constructor(svg) {
     this.svg = svg;
+    svg.innerHTML = "<g></g><g></g>";
+    [this.base, this.top] = svg.children;
+    this.drawn = null;
   }
 
   /** Takes the shown sheet's viewport: the SVG is the canvas's size. */
@@ -453,6 +459,18 @@ export class Overlay {
   }
 
   draw(scene) {
-    this.svg.innerHTML = scene ? sceneSvg(scene) : "";
+    if (!scene) {
+      this.base.innerHTML = this.top.innerHTML = "";
+      this.drawn = null;
+      return;
+    }
+    const drawn = { markups: scene.markups, transform: scene.view.transform.join(), editing: scene.editing };
+    const last = this.drawn;
+    if (!last || last.transform !== drawn.transform || last.editing !== drawn.editing
+      || last.markups.length !== drawn.markups.length || last.markups.some((m, i) => m !== drawn.markups[i])) {
+      this.base.innerHTML = scene.markups.map((m) => markupSvg(m, scene.view, { text: m.id !== scene.editing })).join("");
+      this.drawn = drawn;
+    }
+    this.top.innerHTML = chromeSvg(scene);
   }
 }

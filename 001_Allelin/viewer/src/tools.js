@@ -203,9 +203,8 @@ export function api(ctx) {
   const pageMarkups = () => model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
 
   function shownMarkups() {
-    let list = model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
-    if (preview) list = list.map((m) => (preview.has(m.id) ? preview.get(m.id) : m)).filter(Boolean);
-    return [...list, ...drafts, ...(editor && editor.fresh ? [editor.fresh] : [])];
+    const list = model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
+    return preview ? list.map((m) => (preview.has(m.id) ? preview.get(m.id) : m)).filter(Boolean) : list;
   }
 
   /** The view box round the selection's markups on this sheet, for the handles; null without. */
@@ -222,8 +221,8 @@ export function api(ctx) {
     if (!shown || !state.page) { overlay.draw(null); return; }
     const markups = shownMarkups();
     overlay.draw({
-      markups, view: shown, selected: new Set(model.selection), editing: editor && editor.id,
-      handles: handleBox(markups), band, guide,
+      markups, drafts: [...drafts, ...(editor && editor.fresh ? [editor.fresh] : [])], view: shown,
+      selected: new Set(model.selection), editing: editor && editor.id, handles: handleBox(markups), band, guide,
     });
   }
   ctx.redraw = redraw;
@@ -367,6 +366,7 @@ export function api(ctx) {
   svg.addEventListener("contextmenu", (e) => {
     e.preventDefault();
     if (!shown || !state.page) return;
+    if (gesture && gesture.kind === "points") { finishPoints(); return; }
     cancel();
     const p = pointOf(e, false);
     const m = topAt(p);
@@ -400,6 +400,10 @@ export function api(ctx) {
       return;
     }
     const m = topAt(p);
+    if (!m && e.pointerType === "touch") {
+      gesture = { kind: "pan", x: e.clientX, y: e.clientY, left: view.scrollLeft, top: view.scrollTop };
+      return;
+    }
     if (!m) {
       gesture = { kind: "band", from: viewPoint(e), add: e.shiftKey || e.ctrlKey || e.metaKey };
       return;
@@ -694,7 +698,7 @@ export function api(ctx) {
   function placeEditor() {
     const m = editor.fresh || model.get(editor.id);
     if (!m || !shown) return;
-    const b = viewBox(m, shown);
+    const b = editor.box = viewBox(m, shown);
     const area = editor.area;
     area.style.cssText = textCss(m.style, shown.scale);
     Object.assign(area.style, {
@@ -720,6 +724,9 @@ export function api(ctx) {
       if (key) { e.preventDefault(); toggleTextStyle(key); }
     });
     area.addEventListener("blur", () => closeEditor(true));
+    area.addEventListener("input", () => {
+      if (!editor.box.rotation && area.scrollHeight > area.clientHeight) area.style.height = area.scrollHeight + 2 + "px";
+    });
     post({ type: "editing", id: m.id, active: true, typing: true });
     post({ type: "editText", note: "Type the text: Esc or a click outside the box ends it." });
     redraw();
@@ -730,13 +737,16 @@ export function api(ctx) {
   /** Ends typing: the text kept (or a fresh markup left out when nothing was typed), or dropped. */
   function closeEditor(keep) {
     if (!editor) return;
-    const { id, area, fresh, before } = editor;
+    const { id, area, fresh, before, box } = editor;
     editor = null;
     const text = area.value;
+    const grown = parseFloat(area.style.height) - box.height > 0.5
+      ? rectOf(toPdf([box.x, box.y]), toPdf([box.x + box.width, box.y + parseFloat(area.style.height)])) : null;
     area.remove();
     post({ type: "editing", id, active: false, typing: false });
-    if (keep && fresh && text.trim()) placed({ ...fresh, contents: text });
-    else if (keep && !fresh && text !== before && model.get(id)) model.update(id, (m) => { m.contents = text; });
+    const withText = (m) => ({ ...m, contents: text, geometry: grown ? { ...m.geometry, rect: grown } : m.geometry });
+    if (keep && fresh && text.trim()) placed(withText(fresh));
+    else if (keep && !fresh && (text !== before || grown) && model.get(id)) model.put(withText(model.get(id)));
     redraw();
     textStyleSay();
   }
