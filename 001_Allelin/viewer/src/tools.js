@@ -188,7 +188,7 @@ export function api(ctx) {
   let preview = null;         // id → markup (or null: gone) shown instead of the model's while dragging
   let drafts = [];            // markups drawn but not yet in the model
   let band = null, guide = null;
-  let editor = null;          // { id, area, fresh, before }
+  let editor = null;          // { id, area, fresh, before, box }
   let leaderFor = null;       // the callout a new leader is being placed for
   let loupe = null;
   let switching = false;      // setTool is ending the drawing under way
@@ -203,7 +203,7 @@ export function api(ctx) {
   const pageMarkups = () => model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
 
   function shownMarkups() {
-    const list = model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
+    const list = pageMarkups();
     return preview ? list.map((m) => (preview.has(m.id) ? preview.get(m.id) : m)).filter(Boolean) : list;
   }
 
@@ -498,15 +498,14 @@ export function api(ctx) {
     const options = tool.options || {};
     const extra = { subject: TITLES[name] || name };
     if (options.preset && typeof options.preset.contents === "string") extra.contents = options.preset.contents;
-    const m = model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
-    return m;
+    return model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
   }
 
   function drawDown(e) {
     const kind = GESTURES[tool.name];
     if (kind === "points") { pointsDown(e); return; }
     const p = pointOf(e);
-    gesture = { kind, start: p, last: p, points: [p], pointer: e.pointerType };
+    gesture = { kind, start: p, last: p, points: [p] };
     if (kind === "eraser") eraseAlong(p);
     else showDraft();
   }
@@ -590,7 +589,6 @@ export function api(ctx) {
     if (readOnly) return;
     const p = pointOf(e);
     if (!gesture) {
-      svg.setPointerCapture(e.pointerId);
       gesture = { kind: "points", start: p, last: p, fixed: [p], hover: p, pressed: true, from: viewPoint(e) };
     } else {
       gesture.fixed.push(p);
@@ -638,11 +636,15 @@ export function api(ctx) {
       if (!runs) continue;
       g.result.push([m, runs]);
       preview.set(m.id, runs.length ? { ...m, geometry: { ...m.geometry, points: runs[0] } } : null);
-      for (const run of runs.slice(1)) drafts.push({ ...model.make(m.type, m.page, { ...m.geometry, points: run }, m.style, { subject: m.subject }), layer: m.layer });
+      drafts.push(...runs.slice(1).map((run, i) => piece(m, run, m.id + "-" + i)));
     }
     guide = g.path.map(toView);
     redraw();
   }
+
+  /** What is left of a stroke past the first run the eraser left: the stroke again, with those
+   *  points (a new id when it joins the model). */
+  const piece = (m, run, id) => ({ ...m, id, geometry: { ...m.geometry, points: run } });
 
   function eraseDone(g) {
     const result = g.result || [];
@@ -654,7 +656,7 @@ export function api(ctx) {
         for (const [m, runs] of result) {
           if (runs.length === 0) { model.remove(m.id); continue; }
           model.put({ ...m, geometry: { ...m.geometry, points: runs[0] } });
-          for (const run of runs.slice(1)) model.put({ ...model.make(m.type, m.page, { ...m.geometry, points: run }, m.style, { subject: m.subject }), layer: m.layer });
+          for (const run of runs.slice(1)) model.put(piece(m, run, ""));
         }
       });
     }
@@ -816,12 +818,12 @@ export function api(ctx) {
    */
   function setStyle(patch) {
     if (!patch || typeof patch !== "object") return;
-    const fresh = editor && editor.fresh;
-    const targets = readOnly ? [] : (editor && !fresh ? [model.get(editor.id)].filter(Boolean) : model.selected()).filter((m) => !locked(m));
-    if (fresh) fresh.style = { ...fresh.style, ...patch };
+    const typing = editor && !editor.fresh ? model.get(editor.id) : null;
+    const targets = readOnly ? [] : (typing ? [typing] : model.selected()).filter((m) => !locked(m));
+    if (editor && editor.fresh) editor.fresh.style = { ...editor.fresh.style, ...patch };
     if (targets.length) {
       model.change("style", () => { for (const m of targets) model.put({ ...m, style: { ...m.style, ...patch } }); });
-    } else if (!fresh && !model.selection.length) {
+    } else if (!typing && !model.selection.length) {
       if (!staged) queueMicrotask(() => {
         ctx.toolStyles.set(tool.name, { ...(ctx.toolStyles.get(tool.name) || {}), ...staged });
         staged = null;
