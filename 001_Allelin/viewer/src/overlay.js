@@ -407,7 +407,7 @@ export function handles([x0, y0, x1, y1]) {
  * space like the others), the selection's outlines and handles, the box being dragged out and any
  * guide line.
  * scene: { markups, drafts, view, selected: Set, editing: id, handles: [x0, y0, x1, y1] | null,
- *          band: [x0, y0, x1, y1] | null, guide: [[x, y], …] | null }
+ *          vertices: [[x, y], …] | null, band: [x0, y0, x1, y1] | null, guide: [[x, y], …] | null }
  */
 export function chromeSvg(scene) {
   const { view } = scene;
@@ -438,6 +438,7 @@ export function chromeSvg(scene) {
         : `<rect class="handle"${attrs({ "data-handle": h.name, x: fixed(h.x - 4), y: fixed(h.y - 4), width: 8, height: 8 })}/>`);
     }
   }
+  (scene.vertices || []).forEach(([x, y], i) => out.push(`<circle class="handle vertex"${attrs({ "data-handle": "v" + i, cx: fixed(x), cy: fixed(y), r: 4 })}/>`));
   return out.join("");
 }
 

@@ -207,12 +207,25 @@ export function api(ctx) {
     return preview ? list.map((m) => (preview.has(m.id) ? preview.get(m.id) : m)).filter(Boolean) : list;
   }
 
-  /** The view box round the selection's markups on this sheet, for the handles; null without. */
+  /** The selection's markups on this sheet that handles can change. */
+  function handled(list) {
+    if (tool.name !== "select" || readOnly || editor || (gesture && gesture.kind === "band")) return [];
+    return list.filter((m) => model.selection.includes(m.id) && !locked(m));
+  }
+
+  /** The view box round the selection, for the handles; none for a lone line, which has its
+   *  ends to drag. */
   function handleBox(list) {
-    if (tool.name !== "select" || readOnly || editor) return null;
-    const chosen = list.filter((m) => model.selection.includes(m.id) && !locked(m));
-    if (chosen.length === 0 || (gesture && gesture.kind === "band")) return null;
+    const chosen = handled(list);
+    if (chosen.length === 0 || (chosen.length === 1 && (vertices(chosen) || []).length === 2)) return null;
     return around(chosen.flatMap((m) => outlinePoints(m).map(toView)));
+  }
+
+  /** The corners of a lone drawn shape (not ink, not a box), for dragging one by one. */
+  function vertices(chosen) {
+    const m = chosen.length === 1 ? chosen[0] : null;
+    const points = m && !boxed(m) && m.type !== "pen" && m.type !== "highlight" && (m.geometry || {}).points;
+    return Array.isArray(points) ? points.map(toView) : null;
   }
 
   /** Draws the markups again: the shown sheet's, with the selection, the drawing under way and
@@ -222,7 +235,8 @@ export function api(ctx) {
     const markups = shownMarkups();
     overlay.draw({
       markups, drafts: [...drafts, ...(editor && editor.fresh ? [editor.fresh] : [])], view: shown,
-      selected: new Set(model.selection), editing: editor && editor.id, handles: handleBox(markups), band, guide,
+      selected: new Set(model.selection), editing: editor && editor.id, handles: handleBox(markups),
+      vertices: vertices(handled(markups)), band, guide,
     });
   }
   ctx.redraw = redraw;
@@ -335,7 +349,7 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "handler") { const p = pointOf(e); g.handler.move(p, e); g.last = p; }
     else if (g.kind === "pan") { view.scrollLeft = g.left - (e.clientX - g.x); view.scrollTop = g.top - (e.clientY - g.y); }
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn") dragSelection(e);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dragSelection(e);
     else if (g.kind === "band") { band = [g.from[0], g.from[1], ...viewPoint(e)]; redraw(); }
     else drawMove(e);
   });
@@ -347,7 +361,7 @@ export function api(ctx) {
     if (g.kind === "points") { pointsUp(e); return; }
     gesture = null;
     if (g.kind === "handler") g.handler.up(pointOf(e), e);
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn") dropSelection(g.kind);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dropSelection(g.kind);
     else if (g.kind === "band") bandUp(e, g);
     else if (g.kind !== "pan") drawUp(e, g);
   };
@@ -393,6 +407,12 @@ export function api(ctx) {
     const handle = e.target && e.target.getAttribute && e.target.getAttribute("data-handle");
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
+    if (handle && handle[0] === "v") {
+      const [m] = movable(), index = Number(handle.slice(1)), points = m.geometry.points;
+      const near = points[index - 1] || points[index + 1];
+      gesture = { kind: "vertex", index, from: viewPoint(e), start: near, last: near, originals: [m] };
+      return;
+    }
     if (handle) {
       const list = movable();
       const b = around(list.flatMap((m) => outlinePoints(m).map(toView)));
@@ -420,6 +440,11 @@ export function api(ctx) {
   /** The moved, resized or turned copies of the dragged markups, for the pointer at `at` (CSS px). */
   function dragged(g, at, e) {
     const v = mapper(shown.transform);
+    if (g.kind === "vertex") {
+      const [m] = g.originals, points = m.geometry.points.slice();
+      points[g.index] = pointOf(e);
+      return [{ ...m, geometry: { ...m.geometry, points } }];
+    }
     if (g.kind === "move") {
       const a = toPdf(g.from), b = toPdf(at);
       return g.originals.map((m) => ({ ...m, geometry: translate(m.geometry, b[0] - a[0], b[1] - a[1]) }));
@@ -462,8 +487,7 @@ export function api(ctx) {
     const g = gesture, at = viewPoint(e);
     if (!g.moved && Math.hypot(at[0] - g.from[0], at[1] - g.from[1]) < CLICK) return;
     g.moved = true;
-    g.result = dragged(g, at, e);
-    preview = new Map(g.result.map((m) => [m.id, m]));
+    preview = new Map(dragged(g, at, e).map((m) => [m.id, m]));
     redraw();
   }
 
