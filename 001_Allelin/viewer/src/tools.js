@@ -221,10 +221,13 @@ export function api(ctx) {
     return around(chosen.flatMap((m) => outlinePoints(m).map(toView)));
   }
 
-  /** The corners of a lone drawn shape (not ink, not a box), for dragging one by one. */
+  /** The points of a lone markup to drag one by one: a drawn shape's corners (not ink's), a
+   *  callout's leader tips. */
   function vertices(chosen) {
     const m = chosen.length === 1 ? chosen[0] : null;
-    const points = m && !boxed(m) && m.type !== "pen" && m.type !== "highlight" && (m.geometry || {}).points;
+    const g = (m && m.geometry) || {};
+    if (m && m.type === "callout" && Array.isArray(g.leaders)) return g.leaders.map((l) => toView(l[0]));
+    const points = m && !boxed(m) && m.type !== "pen" && m.type !== "highlight" && g.points;
     return Array.isArray(points) ? points.map(toView) : null;
   }
 
@@ -408,8 +411,9 @@ export function api(ctx) {
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
     if (handle && handle[0] === "v") {
-      const [m] = movable(), index = Number(handle.slice(1)), points = m.geometry.points;
-      const near = points[index - 1] || points[index + 1];
+      const [m] = movable(), index = Number(handle.slice(1));
+      const points = m.type === "callout" ? m.geometry.leaders.map((l) => l[1]).slice(index, index + 1) : m.geometry.points;
+      const near = m.type === "callout" ? points[0] : points[index - 1] || points[index + 1];
       gesture = { kind: "vertex", index, from: viewPoint(e), start: near, last: near, originals: [m] };
       return;
     }
@@ -441,8 +445,13 @@ export function api(ctx) {
   function dragged(g, at, e) {
     const v = mapper(shown.transform);
     if (g.kind === "vertex") {
-      const [m] = g.originals, points = m.geometry.points.slice();
-      points[g.index] = pointOf(e);
+      const [m] = g.originals, p = pointOf(e);
+      if (m.type === "callout") {
+        const leaders = m.geometry.leaders.map((l, i) => (i === g.index ? [p, kneeFor(m.geometry.rect, p)] : l));
+        return [{ ...m, geometry: { ...m.geometry, leaders } }];
+      }
+      const points = m.geometry.points.slice();
+      points[g.index] = p;
       return [{ ...m, geometry: { ...m.geometry, points } }];
     }
     if (g.kind === "move") {
