@@ -1,17 +1,17 @@
-// Drawing the markups: an SVG laid over the sheet's canvas, the same size as it, redrawn whole
-// from the model (tools.js asks). Shapes are drawn in the sheet's PDF space under the shown
+// Drawing the markups: an SVG laid over the sheet's canvas, the same size as it, drawn from the
+// model when tools.js asks. Shapes are drawn in the sheet's PDF space under the shown
 // viewport's matrix, so their lines scale with the zoom as they print; a markup's text is laid out
 // in CSS pixels (upright on the screen) in a box of its own. Every style key the options row and
 // the inspector set is drawn: stroke, color, fill, width, opacity, dash, lineStart/lineEnd, cloud
 // (scalloped edges; cloudIntensity for a cloud callout), hatch (+ hatchScale, hatchAngle,
 // hatchWidth, hatchColor), font, fontSize, bold, italic, underline, strike, align, valign, margin,
 // lineHeight, border, blend and rotation (degrees counter-clockwise, as PDF space turns, about the
-// box's centre). Also here: where a markup lies (its corners, its box) and whether a point hits it.
+// box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
 
 const RED = "#E00000";
 
 /** Markup types whose points close into a shape. */
-export const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
 /** Markup types that carry text in a box. */
 export const TEXT = new Set(["text", "callout"]);
 
@@ -57,7 +57,7 @@ export function outline(style = {}, fallback = RED) {
 }
 
 /** The box's four corners [x, y], turned by `degrees` about its centre. */
-export function corners(rect, degrees = 0) {
+function corners(rect, degrees = 0) {
   const [x0, y0, x1, y1] = rect;
   const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
   const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a);
@@ -66,13 +66,13 @@ export function corners(rect, degrees = 0) {
 }
 
 /** Points round an ellipse inscribed in a box, counter-clockwise. */
-export function ellipsePoints([x0, y0, x1, y1], n = 48) {
+function ellipsePoints([x0, y0, x1, y1], n = 48) {
   const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2, rx = Math.abs(x1 - x0) / 2, ry = Math.abs(y1 - y0) / 2;
   return Array.from({ length: n }, (_, i) => [cx + rx * Math.cos((2 * Math.PI * i) / n), cy + ry * Math.sin((2 * Math.PI * i) / n)]);
 }
 
 /** Twice the signed area of a closed point list: positive when it runs counter-clockwise (y up). */
-export function signedArea(points) {
+function signedArea(points) {
   let sum = 0;
   points.forEach(([x, y], i) => {
     const [u, v] = points[(i + 1) % points.length];
@@ -104,7 +104,7 @@ export function cloudPath(points, arc) {
 }
 
 /** A cloud's scallop length for a markup: from its line width, times a cloud callout's intensity. */
-export const scallop = (style = {}) => (8 + 2 * num(style.width, 2)) * Math.max(0.5, num(style.cloudIntensity, 1));
+const scallop = (style = {}) => (8 + 2 * num(style.width, 2)) * Math.max(0.5, num(style.cloudIntensity, 1));
 
 /**
  * A line end at `tip`, the line coming from `from`: { d, filled } in the same space, sized from the
@@ -129,7 +129,7 @@ export function lineEnd(kind, tip, from, width) {
 }
 
 /** A smooth path through ink points (midpoint quadratics); a lone point draws as a dot. */
-export function inkPath(points) {
+function inkPath(points) {
   if (points.length === 0) return "";
   if (points.length === 1) return `M${pair(points[0])}l0 0`;
   let d = "M" + pair(points[0]);
@@ -164,7 +164,7 @@ export function hatchPattern(id, style = {}) {
 
 /** The CSS font family for a style's font: the PDF standard fonts by their families, an
  *  installed family as itself. */
-export function fontFamily(font) {
+function fontFamily(font) {
   const families = {
     "Helvetica": "Helvetica, Arial, sans-serif",
     "Times-Roman": "'Times New Roman', Times, serif",
@@ -219,14 +219,6 @@ export function outlinePoints(m) {
   for (const key of ["points", "cloud"]) if (Array.isArray(g[key])) list.push(...g[key]);
   if (Array.isArray(g.leaders)) for (const leader of g.leaders) list.push(...leader);
   return list;
-}
-
-/** The markup's box in PDF space, grown by half its line. */
-export function box(m) {
-  const b = around(outlinePoints(m));
-  if (!b) return null;
-  const half = num((m.style || {}).width, 0) / 2;
-  return [b[0] - half, b[1] - half, b[2] + half, b[3] + half];
 }
 
 /** The distance from p to the segment a–b. */
@@ -396,7 +388,7 @@ function textSvg(m, view) {
 }
 
 /** Handles round a view box: eight for resizing (named by compass point) and one for turning. */
-export function handles([x0, y0, x1, y1]) {
+function handles([x0, y0, x1, y1]) {
   const mx = (x0 + x1) / 2, my = (y0 + y1) / 2;
   return [["nw", x0, y0], ["n", mx, y0], ["ne", x1, y0], ["e", x1, my], ["se", x1, y1], ["s", mx, y1], ["sw", x0, y1], ["w", x0, my], ["turn", mx, y0 - 24]]
     .map(([name, x, y]) => ({ name, x, y }));
@@ -409,7 +401,7 @@ export function handles([x0, y0, x1, y1]) {
  * scene: { markups, drafts, view, selected: Set, editing: id, handles: [x0, y0, x1, y1] | null,
  *          vertices: [[x, y], …] | null, band: [x0, y0, x1, y1] | null, guide: [[x, y], …] | null }
  */
-export function chromeSvg(scene) {
+function chromeSvg(scene) {
   const { view } = scene;
   const toView = mapper(view.transform);
   const out = (scene.drafts || []).map((m) => markupSvg(m, view, { text: m.id !== scene.editing }));

@@ -6,7 +6,7 @@
 // colours. It draws through overlay.js and tells the program "tool", "editing", "context",
 // "editText", "textStyle" and "shellToolKey"; the selection's summary rides on "selection".
 
-import { Overlay, TEXT, around, boxed, corners, hit, mapper, outlinePoints, segmentDistance, textCss, viewBox } from "./overlay.js";
+import { Overlay, TEXT, around, boxed, hit, mapper, outlinePoints, segmentDistance, textCss, viewBox } from "./overlay.js";
 import { mapGeometry, translate } from "./geometry.js";
 
 /** Each drawing tool's title (Tools.cs): the subject of the markups it makes. */

@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { box, cloudPath, hatchPattern, hit, inside, lineEnd, markupSvg, outline, paint, shapeOf, textCss, words } from "../src/overlay.js";
+import { cloudPath, hatchPattern, hit, inside, lineEnd, markupSvg, outline, paint, shapeOf, textCss, words } from "../src/overlay.js";
 
 // Where an SVG arc (small, radius r) from a to b bulges furthest, for its sweep flag (y up).
 function bulge(a, b, r, sweep) {
@@ -59,7 +59,6 @@ test("a point hits boxes inside (turned with them), ellipses inside, lines and l
   assert.ok(!hit({ ...polygon, type: "polyline" }, [8, 4], 0), "an open polyline is hit only on its path");
   const callout = { type: "callout", style: { width: 1 }, geometry: { rect: [50, 50, 90, 60], leaders: [[[0, 0], [50, 55]]] } };
   assert.ok(hit(callout, [25, 27.5], 1));
-  assert.deepEqual(box(callout), [-0.5, -0.5, 90.5, 60.5]);
 });
 
 test("a style becomes the outline, paint, text layout and hatch the SVG draws", () => {
