@@ -10,14 +10,14 @@ import { Overlay, TEXT, around, boxed, hit, mapper, outlinePoints, segmentDistan
 import { mapGeometry, translate } from "./geometry.js";
 
 /** Each drawing tool's title (Tools.cs): the subject of the markups it makes. */
-export const TITLES = {
+const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
 };
 
 /** How each tool is worked with the pointer. */
-export const GESTURES = {
+const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
@@ -50,10 +50,10 @@ export function toolBase(tool) {
 const distance = (a, b) => Math.hypot(a[0] - b[0], a[1] - b[1]);
 
 /** A box [x0, y0, x1, y1] from two corners. */
-export const rectOf = (a, b) => [Math.min(a[0], b[0]), Math.min(a[1], b[1]), Math.max(a[0], b[0]), Math.max(a[1], b[1])];
+const rectOf = (a, b) => [Math.min(a[0], b[0]), Math.min(a[1], b[1]), Math.max(a[0], b[0]), Math.max(a[1], b[1])];
 
 /** The size (points) a text box takes when placed with a click: one line of its text. */
-export const clickBox = (style) => [144, (Number(style.fontSize) || 12) * 1.2 + 2 * (Number(style.margin) || 4) + 2];
+const clickBox = (style) => [144, (Number(style.fontSize) || 12) * 1.2 + 2 * (Number(style.margin) || 4) + 2];
 
 /**
  * The geometry a finished gesture gives a tool, from its points in PDF space (the first where
@@ -97,7 +97,7 @@ export function kneeFor(rect, to) {
 }
 
 /** The points that make a closed tool's shape from a dragged box: its four corners. */
-export const boxPoints = (a, b) => {
+const boxPoints = (a, b) => {
   const [x0, y0, x1, y1] = rectOf(a, b);
   return [[x0, y0], [x1, y0], [x1, y1], [x0, y1]];
 };
