@@ -11,6 +11,7 @@
 // canvas leaves out. A later Save takes out the annotations whose /NM is a markup's id, whatever
 // their numbers became, and writes the markups again; other programs' annotations stay as they are.
 
+import { corners } from "./geometry.js";
 import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, words } from "./overlay.js";
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
@@ -222,7 +223,6 @@ function annotation(context, markup, pageRef) {
 }
 
 const cloudy = (m) => (m.style.cloud === undefined ? m.type === "cloud" || m.type === "revcloud" : !!m.style.cloud);
-const cornersOf = ([x0, y0, x1, y1]) => [[x0, y0], [x1, y0], [x1, y1], [x0, y1]];
 
 // Each of overlay.js's shapes: its annotation's own keys, and its drawing.
 const DRAW = {
@@ -259,8 +259,8 @@ const DRAW = {
   },
   box(sketch, m, dict) {
     const rect = m.geometry.rect;
-    if (cloudy(m)) sketch.cloud(cornersOf(rect), m.style, dict);
-    else sketch.poly(cornersOf(rect), true).paint(false, m.type !== "redact" || !!m.style.stroke);
+    if (cloudy(m)) sketch.cloud(corners(rect), m.style, dict);
+    else sketch.poly(corners(rect), true).paint(false, m.type !== "redact" || !!m.style.stroke);
     sketch.write(words(m), rect, { color: "#FFFFFF", align: "center", valign: "middle", ...m.style });
   },
   ellipse(sketch, m) {
@@ -279,8 +279,8 @@ const DRAW = {
     }
     for (const leader of leaders) sketch.poly(leader).stroke().ending(style.lineEnd || "openArrow", leader[0], leader[1] || leader[0]);
     if (Array.isArray(g.cloud) && g.cloud.length > 2) sketch.cloud(g.cloud, style, dict);
-    else if (cloudy(m)) sketch.cloud(cornersOf(g.rect), style, dict);
-    else sketch.poly(cornersOf(g.rect), true).paint(false, style.border !== false && (callout || style.border === true));
+    else if (cloudy(m)) sketch.cloud(corners(g.rect), style, dict);
+    else sketch.poly(corners(g.rect), true).paint(false, style.border !== false && (callout || style.border === true));
     sketch.write(words(m), g.rect, style);
   },
   stamp(sketch, m) {

@@ -18,9 +18,21 @@ export function points(geometry) {
   return out;
 }
 
-/** [x0, y0, x1, y1] round a markup's geometry (grown by half its line), null when it has none. */
+/** The box's four corners [x, y], turned by `degrees` (counter-clockwise) about its centre. */
+export function corners(rect, degrees = 0) {
+  const [x0, y0, x1, y1] = rect;
+  const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
+  const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a);
+  return [[x0, y0], [x1, y0], [x1, y1], [x0, y1]]
+    .map(([x, y]) => [cx + (x - cx) * c - (y - cy) * s, cy + (x - cx) * s + (y - cy) * c]);
+}
+
+/** [x0, y0, x1, y1] round a markup's geometry (a turned box by its turned corners; grown by half
+ *  its line), null when it has none. */
 export function bounds(markup) {
-  const list = points(markup.geometry);
+  const g = markup.geometry || {};
+  const turn = Number(markup.style && markup.style.rotation) || 0;
+  const list = turn && isRect(g.rect) ? [...corners(g.rect, turn), ...points({ ...g, rect: undefined })] : points(g);
   if (list.length === 0) return null;
   const half = (Number(markup.style && markup.style.width) || 0) / 2;
   let x0 = Infinity, y0 = Infinity, x1 = -Infinity, y1 = -Infinity;

@@ -8,6 +8,8 @@
 // lineHeight, border, blend and rotation (degrees counter-clockwise, as PDF space turns, about the
 // box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
 
+import { corners } from "./geometry.js";
+
 const RED = "#E00000";
 
 /** Markup types whose points close into a shape. */
@@ -56,15 +58,6 @@ export function outline(style = {}, fallback = RED) {
   };
 }
 
-/** The box's four corners [x, y], turned by `degrees` about its centre. */
-function corners(rect, degrees = 0) {
-  const [x0, y0, x1, y1] = rect;
-  const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
-  const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a);
-  return [[x0, y0], [x1, y0], [x1, y1], [x0, y1]]
-    .map(([x, y]) => [cx + (x - cx) * c - (y - cy) * s, cy + (x - cx) * s + (y - cy) * c]);
-}
-
 /** Points round an ellipse inscribed in a box, counter-clockwise. */
 function ellipsePoints([x0, y0, x1, y1], n = 48) {
   const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2, rx = Math.abs(x1 - x0) / 2, ry = Math.abs(y1 - y0) / 2;
@@ -104,7 +97,7 @@ export function cloudPath(points, arc) {
 }
 
 /** A cloud's scallop length for a markup: from its line width, times a cloud callout's intensity. */
-const scallop = (style = {}) => (8 + 2 * num(style.width, 2)) * Math.max(0.5, num(style.cloudIntensity, 1));
+export const scallop = (style = {}) => (8 + 2 * num(style.width, 2)) * Math.max(0.5, num(style.cloudIntensity, 1));
 
 /**
  * A line end at `tip`, the line coming from `from`: { d, filled } in the same space, sized from the
@@ -129,7 +122,7 @@ export function lineEnd(kind, tip, from, width) {
 }
 
 /** A smooth path through ink points (midpoint quadratics); a lone point draws as a dot. */
-function inkPath(points) {
+export function inkPath(points) {
   if (points.length === 0) return "";
   if (points.length === 1) return `M${pair(points[0])}l0 0`;
   let d = "M" + pair(points[0]);

@@ -252,7 +252,7 @@ export function api(ctx) {
     post({ type: "textStyle", ...textStyleState(targets, !!editor, note) });
   }
 
-  ctx.setSelectionSummary(() => summary(model.selected()));
+  ctx.addSummary(() => summary(model.selected()));
   model.on((event) => {
     redraw();
     if (event.reason === "selection") textStyleSay();
@@ -816,12 +816,8 @@ export function api(ctx) {
   // With the wheel set to zoom, a plain wheel zooms as the wheel with Ctrl does.
   view.addEventListener("wheel", (e) => {
     if (wheel !== "zoom" || e.ctrlKey || !state.page) return;
-    e.preventDefault();
     e.stopImmediatePropagation();
-    view.dispatchEvent(new WheelEvent("wheel", {
-      deltaX: e.deltaX, deltaY: e.deltaY, deltaMode: e.deltaMode, clientX: e.clientX, clientY: e.clientY,
-      ctrlKey: true, bubbles: true, cancelable: true,
-    }));
+    ctx.wheelZoom(e);
   }, { passive: false, capture: true });
 
   // ---- the api -------------------------------------------------------------------------

@@ -280,11 +280,16 @@ function setAutosave(seconds) {
   }
 }
 
+/** Zooms for a wheel event, about the pointer. */
+function wheelZoom(e) {
+  e.preventDefault();
+  return zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+}
+ctx.wheelZoom = wheelZoom;
+
 // A pinch, or the wheel with Ctrl, zooms about the pointer; the plain wheel scrolls.
 view.addEventListener("wheel", (e) => {
-  if (!e.ctrlKey || !state.page) return;
-  e.preventDefault();
-  zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+  if (e.ctrlKey && state.page) wheelZoom(e);
 }, { passive: false });
 
 // A view that follows a fit follows the window's size too.
@@ -297,7 +302,7 @@ new ResizeObserver(() => {
 // took pushed deltas, what changed since the last push; and of each change of the selection.
 model.on((event) => {
   if (event.reason === "selection") {
-    post({ type: "selection", ids: model.selection, ...(selectionSummary ? { summary: selectionSummary() } : {}) });
+    post({ type: "selection", ids: model.selection, ...(summaryParts.length ? { summary: selectionSummary() } : {}) });
     return;
   }
   const message = { type: "markups", reason: event.reason, dirty: model.dirty };
@@ -306,9 +311,11 @@ model.on((event) => {
   post(message);
 });
 
-/** The selection's summary the program reads (style, measure…); the tools area sets it. */
-let selectionSummary = null;
-ctx.setSelectionSummary = (fn) => { selectionSummary = fn; };
+/** The selection's summary the program reads: each area adds its part (the tools area the type
+ *  and style, measuring the measure…), fn() → an object of fields, the parts laid together. */
+const summaryParts = [];
+ctx.addSummary = (fn) => summaryParts.push(fn);
+const selectionSummary = () => Object.assign({}, ...summaryParts.map((fn) => fn()));
 
 /** Lays an area's functions into window.allelin, nested objects merged. */
 function join(target, source) {
