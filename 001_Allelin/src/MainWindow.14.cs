@@ -411,7 +411,7 @@ internal sealed partial class MainWindow
         // ParseDepth may change the unit through ref, and a null result ends the commit.
         if (Measure.ParseDepth(_inspDepth.GetText(), ref unit) is not double depth) return;
         if (_selection.Length != 0)
-            PatchSelection(new JsonObject { ["depth"] = depth, ["depthUnit"] = unit }, "measure");
+            PatchSelection(new JsonObject { ["depth"] = depth, ["depthUnit"] = unit });
         // Only a positive depth becomes the default for new volumes. Zero or a negative depth is
         // still written to the selection.
         if (depth > 0) AppSettings.SetVolumeDepth(depth, unit);

@@ -52,6 +52,7 @@ async function readKept(doc) {
  *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
 function load(model, doc, kept) {
   model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns);
+  (kept.sheets || []).forEach((sheet, i) => { if (model.pages[i]) Object.assign(model.pages[i], sheet); });
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
 }
 
@@ -61,7 +62,10 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  if (!model.markups.length && !model.layers.length && !model.columns.length) return;
+  // The sheets' scales and scale regions (measure.js) are kept with them.
+  const sheets = model.pages.map(({ scales, viewports }) => ({ scales, viewports }));
+  const scaled = sheets.some((s) => s.scales || s.viewports);
+  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled) return;
   const pages = pdf.getPages();
   const annots = {};
   for (const markup of model.markups) {
@@ -70,7 +74,7 @@ export function writeMarkups(pdf, model) {
     page.node.addAnnot(ref);
     annots[markup.id] = ref.objectNumber + "R";
   }
-  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots });
+  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}) });
 }
 
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept

@@ -9,6 +9,7 @@
 // box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
 
 import { corners } from "./geometry.js";
+import { MEASURES, circleOf, dimensionLine, labelPoint } from "./measure.js";
 
 const RED = "#E00000";
 
@@ -300,9 +301,20 @@ export function markupSvg(m, view, options = {}) {
   if (shape === "ink") {
     parts.push(`<path${attrs({ d: inkPath(g.points || []), fill: "none", ...line, "stroke-linecap": "round" })}/>`);
   } else if (shape === "line") {
-    const points = g.points || [];
+    const dimension = dimensionLine(m);
+    const points = dimension || g.points || [];
+    if (dimension) {
+      // Extension lines from the measured points to 3 points past the dimension line.
+      const d = g.points.map((p, i) => {
+        const q = dimension[i], l = Math.hypot(q[0] - p[0], q[1] - p[1]) || 1;
+        return `M${pair(p)}L${pair([q[0] + ((q[0] - p[0]) * 3) / l, q[1] + ((q[1] - p[1]) * 3) / l])}`;
+      }).join("");
+      parts.push(`<path${attrs({ d, fill: "none", ...line, "stroke-width": fixed(Math.max(0.5, width / 2)) })}/>`);
+    }
     parts.push(`<path${attrs({ d: points.length ? "M" + points.map(pair).join("L") : "", fill: "none", ...line })}/>`);
     ends(points);
+    const circle = m.type === "radius" && circleOf(m);
+    if (circle) parts.push(`<circle${attrs({ cx: fixed(circle.centre[0]), cy: fixed(circle.centre[1]), r: fixed(circle.r), fill: "none", ...line })}/>`);
   } else if (shape === "closed") {
     draw(closedPath(g.points || [], style, cloud), fill);
   } else if (shape === "count") {
@@ -327,6 +339,7 @@ export function markupSvg(m, view, options = {}) {
     if (shape === "stamp") parts.push(stampSvg(m, line));
     if (options.text !== false) text = textSvg(m, view);
   }
+  if (MEASURES.has(m.type) && options.text !== false) text = measureSvg(m, view);
   const [cx, cy] = Array.isArray(g.rect) ? [(g.rect[0] + g.rect[2]) / 2, (g.rect[1] + g.rect[3]) / 2] : [0, 0];
   const body = `<g${attrs({ transform: rotation ? `rotate(${fixed(rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>${parts.join("")}</g>`;
   const blend = style.blend === "multiply" || m.type === "highlight" ? "mix-blend-mode:multiply" : undefined;
@@ -378,6 +391,20 @@ function textSvg(m, view) {
   const cx = b.x + b.width / 2, cy = b.y + b.height / 2;
   return `<foreignObject${attrs({ x: fixed(b.x), y: fixed(b.y), width: fixed(b.width), height: fixed(b.height), transform: b.rotation ? `rotate(${fixed(b.rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>`
     + `<div xmlns="http://www.w3.org/1999/xhtml"${attrs({ style: textCss(style, view.scale) })}>${escape(text)}</div></foreignObject>`;
+}
+
+/** A measure's value, upright on the screen where labelPoint puts it (above a length's line when
+ *  style.labelPlace is "above"), in its colour over a white rim; "" without one. */
+function measureSvg(m, view) {
+  const at = m.contents && labelPoint(m);
+  if (!at) return "";
+  const style = m.style || {}, size = num(style.fontSize, 10) * view.scale;
+  const [x, y] = mapper(view.transform)(at);
+  const colour = paint(style.color) !== "none" ? paint(style.color) : paint(style.stroke === undefined ? RED : style.stroke);
+  const above = style.labelPlace === "above" && m.type === "length" ? size * 0.8 : 0;
+  return `<text${attrs({ x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
+    fill: colour === "none" ? "#000000" : colour, stroke: "#FFFFFF", "stroke-width": fixed(size / 4), "paint-order": "stroke",
+    "text-anchor": "middle", "dominant-baseline": "middle" })}>${escape(m.contents)}</text>`;
 }
 
 /** Handles round a view box: eight for resizing (named by compass point) and one for turning. */

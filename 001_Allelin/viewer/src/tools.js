@@ -14,6 +14,7 @@ const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
+  length: "Length", area: "Area", perimeter: "Perimeter", volume: "Volume", count: "Count", angle: "Angle", radius: "Radius",
 };
 
 /** How each tool is worked with the pointer. */
@@ -21,13 +22,21 @@ const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
+  length: "points", area: "points", perimeter: "points", volume: "points", count: "points", angle: "points", radius: "points",
   pen: "free", highlight: "free",
   callout: "callout", cloudCallout: "callout",
   eraser: "eraser",
 };
 
 /** Point tools whose points close into a shape. */
-const CLOSING = new Set(["polygon", "cloud", "revcloud"]);
+const CLOSING = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+
+/** The points a point tool ends at by itself: an angle's three, a radius's centre and point (or
+ *  three on its arc: style.radiusPick "threePoint"); the others end with a double-click or Enter. */
+const ending = (tool, style = {}) => (tool === "angle" ? 3 : tool === "radius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
+
+/** The fewest points a point tool makes its markup from: a count's one, a closed shape's three. */
+const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "count" ? 1 : CLOSING.has(tool) ? 3 : 2);
 
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
@@ -75,7 +84,7 @@ export function geometryFor(tool, points, style = {}, least = 2) {
   if (gesture === "free") return { points };
   if (gesture === "points") {
     const kept = points.filter((p, i) => i === 0 || distance(p, points[i - 1]) >= least);
-    return kept.length >= (CLOSING.has(tool) ? 3 : 2) ? { points: kept } : null;
+    return kept.length >= fewest(tool, style) ? { points: kept } : null;
   }
   if (gesture === "callout") {
     const [w, h] = clickBox(style);
@@ -496,7 +505,7 @@ export function api(ctx) {
     const g = gesture, at = viewPoint(e);
     if (!g.moved && Math.hypot(at[0] - g.from[0], at[1] - g.from[1]) < CLICK) return;
     g.moved = true;
-    preview = new Map(dragged(g, at, e).map((m) => [m.id, m]));
+    preview = new Map(dragged(g, at, e).map((m) => [m.id, ctx.measured ? ctx.measured(m) : m]));
     redraw();
   }
 
@@ -526,12 +535,14 @@ export function api(ctx) {
 
   // ---- drawing -------------------------------------------------------------------------
 
-  /** The markup a tool makes from a geometry, in the tool's look, by the model's author. */
+  /** The markup a tool makes from a geometry, in the tool's look, by the model's author; a
+   *  measure with its value (the measuring area's ctx.measured). */
   function make(name, geometry) {
     const options = tool.options || {};
     const extra = { subject: TITLES[name] || name };
     if (options.preset && typeof options.preset.contents === "string") extra.contents = options.preset.contents;
-    return model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
+    const m = model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
+    return ctx.measured ? ctx.measured(m) : m;
   }
 
   function drawDown(e) {
@@ -628,6 +639,7 @@ export function api(ctx) {
       gesture.last = p;
       gesture.pressed = true;
     }
+    if (gesture.fixed.length >= ending(tool.name, look(tool.name))) { finishPoints(); return; }
     showDraft();
   }
 
@@ -643,7 +655,8 @@ export function api(ctx) {
     } else {
       g.fixed.push(p);
       g.last = p;
-      showDraft();
+      if (g.fixed.length >= ending(tool.name, look(tool.name))) finishPoints();
+      else showDraft();
     }
   }
 

@@ -1,0 +1,200 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Allelin.Tests.WebKitTests;
+using Xunit;
+
+namespace Allelin.Tests.Viewer;
+
+/// <summary>Measuring on the viewer page in the Linux program's web view: scales set, calibrated
+/// and given to regions with the programs' own scripts, the measuring tools worked with the
+/// pointer, and what the window reads back through its own parsers.</summary>
+public class MeasurePageTests
+{
+    private const string Pointer = """
+        window.at = (type, [x, y]) => {
+          const box = document.getElementById('sheet').getBoundingClientRect();
+          const init = { clientX: box.left + x * box.width, clientY: box.top + y * box.height, pointerId: 1, pointerType: 'mouse',
+            isPrimary: true, button: 0, buttons: type === 'pointerup' ? 0 : 1, bubbles: true, cancelable: true };
+          document.getElementById('marks').dispatchEvent(new PointerEvent(type, init));
+        };
+        window.drag = (...points) => { at('pointerdown', points[0]); points.slice(1).forEach(p => at('pointermove', p)); at('pointerup', points[points.length - 1]); };
+        window.enter = () => document.body.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter', bubbles: true }));
+        0
+        """;
+
+    private static readonly Scale Eighth = Measure.FindPreset("1/8\" = 1'-0\"")!.ToScale(16);
+
+    [Fact]
+    public Task ASetScaleMeasuresTheSheetsLengthsAndAreasAndTheirTotals() => WithDrawing(2, async page =>
+    {
+        await Run(page, Js.Statement("setTool", "length") + "drag([0.2, 0.5], [0.5, 0.5]); enter(); 0");
+        await Run(page, Js.Statement("setTool", "area") + "drag([0.6, 0.2], [0.8, 0.6]); 0");
+        Assert.Equal("2", await Text(page, ScaleScopes.SameSizeScript(0)));
+        await Run(page, ScaleScopes.SetScale(ScaleScope.All, 0, Eighth) + " 0");
+        await WaitForAsync(page, "measure");
+
+        var model = await Model(page);
+        Assert.Equal((false, Eighth.Name, Eighth.Name), (model.UsesDefaultScale(0), model.ScaleFor(0).Name, model.ScaleFor(1).Name));
+        var length = model.Markups.Single(m => Markup.Type(m) == "length");
+        var area = model.Markups.Single(m => Markup.Type(m) == "area");
+        var unit = "";
+        Assert.Equal(Span(length) / 9, Measure.ParseLength(Markup.MeasureText(length, model), ref unit)!.Value, 1.0 / 16);
+        Assert.Equal("ft", unit);
+        var corners = area["geometry"]!["points"]!.AsArray().Select(p => p!.AsArray().Select(n => n!.GetValue<double>()).ToArray()).ToArray();
+        var sqft = Math.Round(Math.Abs((corners[2][0] - corners[0][0]) * (corners[2][1] - corners[0][1])) / 81, 9);
+        Assert.Equal(sqft.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " sq ft", Markup.Contents(area));
+        Assert.Equal(Markup.Contents(area), MarkupTable.Row(area, model).Text("measurement", System.Globalization.CultureInfo.InvariantCulture));
+
+        await Drain(page);
+        await Run(page, Js.Statement("select", new[] { Markup.Id(length) }) + " 0");
+        var summary = SelectionSummary.Parse((await WaitForAsync(page, "selection")).GetProperty("summary"))!;
+        Assert.Equal(Markup.Contents(length), summary.Measure);
+        IReadOnlyList<IReadOnlyList<string>> sets = [[Markup.Id(length), Markup.Id(area)]];
+        var totals = MeasureTotals.ParseBatch(await Text(page, MeasureTotals.BatchScript(sets)), 1)!.Single();
+        Assert.Equal(["length", "area"], totals.Select(t => t.Kind));
+        Assert.Equal(("sq ft", sqft), (totals[1].Unit, Math.Round(totals[1].Value, 9)));
+    });
+
+    [Fact]
+    public Task CalibratingFromADrawnKnownLengthGivesTheSheetThatScale() => WithDrawing(1, async page =>
+    {
+        await Run(page, Js.Statement("setTool", "calibrate") + "drag([0.1, 0.3], [0.6, 0.3]); 0");
+        var request = PageMessage.Calibrate(await WaitForAsync(page, "calibrate"));
+        Assert.Equal(2, request.Points.Count);
+        await Run(page, ScaleScopes.CalibrateFrom(request.PageIndex, request.Points, 40, "ft", ScaleScope.Sheet) + " 0");
+        await WaitForAsync(page, "measure");
+        var expected = Measure.Calibrate(request.PointsLength, 40, "ft", Measure.Presets[2].ToScale(16));
+        Assert.Equal(expected.Name, (await Model(page)).ScaleFor(0).Name);
+
+        await Run(page, Js.Statement("setTool", "length") + "drag([0.1, 0.6], [0.6, 0.6]); enter(); 0");
+        var unit = "ft";
+        Assert.Equal(40, Measure.ParseLength(Markup.Contents(Assert.Single((await Model(page)).Markups)), ref unit)!.Value, 0.5);
+    });
+
+    [Fact]
+    public Task AScaleRegionMeasuresWhatStartsInItUntilItIsRemoved() => WithDrawing(1, async page =>
+    {
+        await Run(page, Js.Statement("setTool", "viewport") + "drag([0.1, 0.1], [0.5, 0.5]); 0");
+        var region = PageMessage.Viewport(await WaitForAsync(page, "viewport"));
+        Assert.True(region.Valid);
+        var tenFeet = Measure.FindPreset("1\" = 10'")!.ToScale(16);
+        await Run(page, ScaleRegions.Add(region, tenFeet) + Js.Statement("setTool", "radius") + "drag([0.2, 0.2], [0.3, 0.2]); 0");
+        var model = await Model(page);
+        Assert.Equal(tenFeet.Name, Markup.ScaleOf(Assert.Single(model.Markups), model).Name);
+        Assert.StartsWith("R ", Markup.Contents(model.Markups[0]));
+
+        await Run(page, ScaleRegions.Remove(0) + " 0");
+        model = await Model(page);
+        Assert.True(model.UsesDefaultScale(0));
+        Assert.Null(model.Markups[0]["scale"]);
+    });
+
+    [Fact]
+    public Task TheScaleRulerShowsTakesItsPrefsAndHoldsALineToIt() => WithDrawing(1, async page =>
+    {
+        await Run(page, ScaleRuler.PrefsScript(false, 12.345) + "; " + ScaleRuler.ToggleScript + "; 0");
+        var shown = await WaitForAsync(page, "ruler");
+        Assert.True(ScaleRuler.ParseOn(shown));
+        Assert.Equal(12.35, ScaleRuler.ParseLength(shown));
+        await Run(page, ScaleRuler.ConstrainScript + "; 0");
+        Assert.True(ScaleRuler.ParseConstrain(await WaitForAsync(page, "ruler")));
+
+        await Run(page, Js.Statement("setTool", "line") + "drag([0.2, 0.8], [0.4, 0.55]); 0");
+        var p = Assert.Single((await Model(page)).Markups)["geometry"]!["points"]!.AsArray();
+        double X(int i) => p[i]![0]!.GetValue<double>();
+        double Y(int i) => p[i]![1]!.GetValue<double>();
+        Assert.Equal(X(1) - X(0), Y(1) - Y(0), 0.01);
+    });
+
+    [Fact]
+    public Task AVolumeTakesTheDefaultDepthAndMeasuresSurviveSaveAndReopen() => WithDrawing(1, async page =>
+    {
+        await Run(page, $"window.allelin.setDefaultDepth(6, 'in'); " + Js.Statement("setScale", 0, Eighth.ToJson()) + " 0");
+        await Run(page, Js.Statement("setTool", "volume") + "drag([0.3, 0.3], [0.6, 0.6]); 0");
+        var before = await Model(page);
+        var volume = Assert.Single(before.Markups);
+        Assert.Equal((6, "in"), (Markup.Depth(volume), Markup.DepthUnit(volume)));
+        Assert.EndsWith(" cu ft", Markup.Contents(volume));
+
+        await Run(page, "window.allelin.save(); 0");
+        Assert.Equal("saved", PageMessage.Type(await WaitForAsync(page, "saved", "saveFailed")));
+        await Drain(page);
+        await Run(page, "window.allelin.open(window.allelin.state.url); 0");
+        await WaitForAsync(page, "page");
+        var after = await Model(page);
+        Assert.Equal(Eighth.Name, after.ScaleFor(0).Name);
+        Assert.Equal(Markup.Contents(volume), Markup.Contents(Assert.Single(after.Markups)));
+    });
+
+    [Fact]
+    public Task APictureTakesTheSheetsScaleFromTwoPointsAndTheirDistance() => WithDrawing(1, async page =>
+    {
+        var at = DateTimeOffset.UtcNow;
+        var photo = new JsonObject
+        {
+            ["id"] = "p1", ["type"] = "placed", ["page"] = 0, ["created"] = Markup.Iso(at), ["modified"] = Markup.Iso(at),
+            ["style"] = new JsonObject(), ["geometry"] = new JsonObject { ["rect"] = new JsonArray(122.4, 79.2, 612, 396) },
+        };
+        Assert.True(PictureScale.Scalable([photo]));
+        await Run(page, Js.Statement("applyEdits", new JsonArray(Markup.Put(photo, at))) + Js.Statement("setScale", 0, Eighth.ToJson())
+            + Js.Statement(PictureScale.Function, "p1") + "drag([0.1, 0.8], [0.3, 0.8]); 0");
+        var request = PageMessage.Calibrate(await WaitForAsync(page, "calibrate"));
+        await Run(page, ScaleScopes.CalibrateFrom(request.PageIndex, request.Points, 30, "ft", ScaleScope.Sheet) + " 0");
+        var rect = Assert.Single((await Model(page)).Markups)["geometry"]!["rect"]!.AsArray().Select(n => n!.GetValue<double>()).ToArray();
+        Assert.Equal((612 - 122.4) * 30 * 9 / request.PointsLength, rect[2] - rect[0], 0.01);
+        Assert.True((await Model(page)).UsesDefaultScale(0) == false);
+    });
+
+    private static double Span(JsonObject m)
+    {
+        var p = m["geometry"]!["points"]!.AsArray();
+        return Math.Sqrt(Math.Pow(p[1]![0]!.GetValue<double>() - p[0]![0]!.GetValue<double>(), 2) + Math.Pow(p[1]![1]!.GetValue<double>() - p[0]![1]!.GetValue<double>(), 2));
+    }
+
+    /// <summary>Passes over the messages the page has posted so far.</summary>
+    private static async Task Drain(Page page)
+    {
+        await Run(page, "window.webkit.messageHandlers.allelin.postMessage({ type: 'drained' }); 0");
+        await WaitForAsync(page, "drained");
+    }
+
+    private static async Task<DocumentModel> Model(Page page) => DocumentModel.Parse(await Text(page, "window.allelin.getModel()"));
+
+    private static async Task<string> Text(Page page, string script) => (await page.Web.EvaluateJavascriptAsync(script)).ToString()!;
+
+    private static async Task Run(Page page, string script) => await page.Web.EvaluateJavascriptAsync(script);
+
+    /// <summary>The page with a drawing of these many sheets open and the pointer helpers in it.</summary>
+    private static Task WithDrawing(int sheets, Func<Page, Task> body) => Gui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("allelin-measure-");
+        var path = Path.Combine(folder.FullName, "drawing.pdf");
+        File.WriteAllBytes(path, TestPdf.Drawing(sheets));
+        var url = DocumentScheme.Register(path);
+        try
+        {
+            using var page = new Page();
+            page.Web.LoadUri(ResourceScheme.ViewerUrl);
+            await WaitForAsync(page, "ready");
+            await Run(page, Js.Statement("open", url) + " 0");
+            await WaitForAsync(page, "page");
+            await Run(page, Pointer);
+            await body(page);
+        }
+        finally
+        {
+            DocumentScheme.Unregister(url);
+            folder.Delete(true);
+        }
+    });
+
+    private static async Task<JsonElement> WaitForAsync(Page page, params string[] types)
+    {
+        while (true)
+        {
+            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
+            if (message.TryGetProperty("type", out var type) && types.Contains(type.GetString()))
+                return message;
+        }
+    }
+}
