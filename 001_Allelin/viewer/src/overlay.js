@@ -394,15 +394,16 @@ function textSvg(m, view) {
 }
 
 /** A measure's value, upright on the screen where labelPoint puts it (above a length's line when
- *  style.labelPlace is "above"), in its colour over a white rim; "" without one. */
+ *  style.labelPlace is "above"), in its colour over a white rim, never smaller than 10 CSS px so
+ *  it reads when zoomed out; Select drags it (tools.js). "" without one. */
 function measureSvg(m, view) {
   const at = m.contents && labelPoint(m);
   if (!at) return "";
-  const style = m.style || {}, size = num(style.fontSize, 10) * view.scale;
+  const style = m.style || {}, size = Math.max(10, num(style.fontSize, 10) * view.scale);
   const [x, y] = mapper(view.transform)(at);
   const colour = paint(style.color) !== "none" ? paint(style.color) : paint(style.stroke === undefined ? RED : style.stroke);
   const above = style.labelPlace === "above" && m.type === "length" ? size * 0.8 : 0;
-  return `<text${attrs({ x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
+  return `<text${attrs({ "data-label": m.id, style: "pointer-events:all;cursor:move", x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
     fill: colour === "none" ? "#000000" : colour, stroke: "#FFFFFF", "stroke-width": fixed(size / 4), "paint-order": "stroke",
     "text-anchor": "middle", "dominant-baseline": "middle" })}>${escape(m.contents)}</text>`;
 }

@@ -361,7 +361,7 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "handler") { const p = pointOf(e); g.handler.move(p, e); g.last = p; }
     else if (g.kind === "pan") { view.scrollLeft = g.left - (e.clientX - g.x); view.scrollTop = g.top - (e.clientY - g.y); }
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dragSelection(e);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex" || g.kind === "label") dragSelection(e);
     else if (g.kind === "band") { band = [g.from[0], g.from[1], ...viewPoint(e)]; redraw(); }
     else drawMove(e);
   });
@@ -373,7 +373,7 @@ export function api(ctx) {
     if (g.kind === "points") { pointsUp(e); return; }
     gesture = null;
     if (g.kind === "handler") g.handler.up(pointOf(e), e);
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dropSelection(g.kind);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex" || g.kind === "label") dropSelection(g.kind);
     else if (g.kind === "band") bandUp(e, g);
     else if (g.kind !== "pan") drawUp(e, g);
   };
@@ -419,6 +419,13 @@ export function api(ctx) {
     const handle = e.target && e.target.getAttribute && e.target.getAttribute("data-handle");
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
+    // A measure's value is dragged on its own (style.labelOffset).
+    const label = e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"));
+    if (label && !handle) {
+      model.select([label.id]);
+      if (!readOnly && !locked(label)) gesture = { kind: "label", from: viewPoint(e), originals: [label] };
+      return;
+    }
     if (handle && handle[0] === "v") {
       const [m] = movable(), index = Number(handle.slice(1));
       const points = m.type === "callout" ? m.geometry.leaders.map((l) => l[1]).slice(index, index + 1) : m.geometry.points;
@@ -462,6 +469,11 @@ export function api(ctx) {
       const points = m.geometry.points.slice();
       points[g.index] = p;
       return [{ ...m, geometry: { ...m.geometry, points } }];
+    }
+    if (g.kind === "label") {
+      const [m] = g.originals, a = toPdf(g.from), b = toPdf(at), [x, y] = (m.style || {}).labelOffset || [0, 0];
+      const labelOffset = [x + b[0] - a[0], y + b[1] - a[1]].map((n) => Math.round(n * 100) / 100);
+      return [{ ...m, style: { ...m.style, labelOffset } }];
     }
     if (g.kind === "move") {
       const a = toPdf(g.from), b = toPdf(at);

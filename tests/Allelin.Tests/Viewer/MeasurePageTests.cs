@@ -107,6 +107,22 @@ public class MeasurePageTests
     });
 
     [Fact]
+    public Task AMeasuresValueIsDraggedFromItsPlaceAndKeepsWhereItLanded() => WithDrawing(1, async page =>
+    {
+        await Run(page, Js.Statement("setTool", "perimeter") + "drag([0.2, 0.2], [0.5, 0.6]);" + """
+            const label = document.querySelector('#marks text[data-label]'), box = label.getBoundingClientRect();
+            const init = (dx, buttons) => ({ clientX: box.left + box.width / 2 + dx, clientY: box.top + box.height / 2, pointerId: 1, button: 0, buttons, bubbles: true });
+            label.dispatchEvent(new PointerEvent('pointerdown', init(0, 1)));
+            document.getElementById('marks').dispatchEvent(new PointerEvent('pointermove', init(40, 1)));
+            document.getElementById('marks').dispatchEvent(new PointerEvent('pointerup', init(40, 0)));
+            0
+            """);
+        var m = Assert.Single((await Model(page)).Markups);
+        Assert.True(MeasureLabels.Moved(m));
+        Assert.True(Markup.Style(m)["labelOffset"]![0]!.GetValue<double>() > 0);
+    });
+
+    [Fact]
     public Task AVolumeTakesTheDefaultDepthAndMeasuresSurviveSaveAndReopen() => WithDrawing(1, async page =>
     {
         await Run(page, $"window.allelin.setDefaultDepth(6, 'in'); " + Js.Statement("setScale", 0, Eighth.ToJson()) + " 0");
