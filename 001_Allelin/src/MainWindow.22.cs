@@ -31,7 +31,7 @@ internal sealed partial class MainWindow
                 ["slope"] = s.Length > 0 ? s : null,
                 ["rise"] = null,
                 ["slopes"] = null,
-            }, "measure");
+            });
         };
         _slopeGrid.SetRowSpacing(4);
         _slopeGrid.SetColumnSpacing(6);
@@ -127,7 +127,7 @@ internal sealed partial class MainWindow
         else if (index < texts.Count) texts[index] = text.Trim();
         else return;
         // The patch is always built from the full list of segment texts, not just the edited one.
-        PatchSelection(MeasureSlope.SegmentsPatch(texts), "measure");
+        PatchSelection(MeasureSlope.SegmentsPatch(texts));
     }
 
     private bool ShowSlopeRow(IReadOnlyList<JsonObject> selected)
@@ -367,7 +367,6 @@ internal sealed partial class MainWindow
         BuildExcelActions();
         BuildSnapActions();
         BuildEditOpsActions();
-        // Locking patches with a null kind, unlike the slope edits, which pass "measure".
         DocAction("lock", Gated(Command.Lock, () => PatchSelection(new JsonObject { ["locked"] = true }, null)));
         DocAction("unlock", Gated(Command.Unlock, () => PatchSelection(new JsonObject { ["locked"] = false }, null)));
         DocAction("flatten-selected", Gated(Command.FlattenSelected, () => Call("flatten(" + Js(_selection) + ")")));

@@ -123,9 +123,10 @@ export function angleAt([a, v, b]) {
 
 /**
  * What a measure markup measures in a scale: { kind, value, unit, text }, kind being its type;
- * null for a markup that doesn't measure or can't yet (too few points). A volume's depth is in its
- * own unit (depth, depthUnit); a perimeter takes its holes' edges when asked
- * (measure.includeHolePerimeter); an area leaves its holes out.
+ * null for a markup that doesn't measure or can't yet (too few points). A length or perimeter
+ * measures up its slope (slope or rise for the whole run, slopes one a segment) and adds its
+ * segments ({ plan, length3d }) and whether it is sloped; its text is the plan length, then the
+ * true one. A volume's depth is in its own unit (depth, depthUnit); an area leaves its holes out.
  */
 export function measureOf(m, scale) {
   if (!MEASURES.has(m.type)) return null;
@@ -135,16 +136,18 @@ export function measureOf(m, scale) {
   const area = () => (polygonArea(points) - holes.reduce((s, h) => s + polygonArea(h), 0)) * k * k;
   const fixed = (n) => n.toFixed(IMPERIAL.has(unit) ? 2 : decimals(scale));
   switch (m.type) {
-    case "length": {
-      if (points.length < 2) return null;
-      const value = runLength(points, g.bulges) * k;
-      return { kind: "length", value, unit, text: lengthText(value, scale) };
-    }
-    case "perimeter": {
-      if (points.length < 3) return null;
-      const rims = (m.measure || {}).includeHolePerimeter ? holes.reduce((s, h) => s + runLength(h, [], true), 0) : 0;
-      const value = (runLength(points, g.bulges, true) + rims) * k;
-      return { kind: "perimeter", value, unit, text: lengthText(value, scale) };
+    case "length": case "perimeter": {
+      const closed = m.type === "perimeter";
+      if (points.length < (closed ? 3 : 2)) return null;
+      const n = closed ? points.length : points.length - 1;
+      const plans = Array.from({ length: n }, (_, i) => runLength([points[i], points[(i + 1) % points.length]], [(g.bulges || [])[i]]) * k);
+      const plan = plans.reduce((a, b) => a + b, 0);
+      const slopes = Array.isArray(m.slopes) ? m.slopes : null, whole = String(m.slope || m.rise || "");
+      const segments = plans.map((l, i) => ({ plan: l, length3d: slopes ? trueLength(slopes[i], l, scale) : trueLength(whole, l, scale, plan) }));
+      const value = segments.reduce((a, s) => a + s.length3d, 0);
+      const sloped = segments.some((s) => s.length3d !== s.plan);
+      const text = lengthText(plan, scale) + (sloped ? ` (3D ${lengthText(value, scale)})` : "");
+      return { kind: m.type, value, unit, text, segments, sloped };
     }
     case "area": {
       if (points.length < 3) return null;
@@ -177,6 +180,44 @@ export function measureOf(m, scale) {
 }
 
 const upTo1 = (n) => String(Number(n.toFixed(1)));
+
+const FEET_INCHES = /^\s*(?:(\d+(?:\.\d+)?)\s*')?\s*-?\s*(?:(\d+(?:\.\d+)?(?:\s+\d+\/\d+)?|\d+\/\d+)\s*")?\s*$/;
+const NUMBER_UNIT = /^\s*(\d+(?:\.\d+)?(?:\s+\d+\/\d+)?|\d+\/\d+|\.\d+)\s*([a-zA-Z]+)?\s*$/;
+const fraction = (t) => t.trim().split(/\s+/).reduce((sum, part) => {
+  const [top, bottom] = part.split("/").map(Number);
+  return sum + (bottom === undefined ? top : top / bottom);
+}, 0);
+
+/** A typed length as Measure.ParseLength reads it ("12.5", "3 m", "6\"", "12'-6 1/2\"", feet and
+ *  inches as feet): { value, unit }, the unit `unit` unless one is typed; null when it doesn't read. */
+export function parseLength(text, unit) {
+  const t = String(text).trim().replace(/’/g, "'").replace(/”/g, '"').replace(/''/g, '"');
+  if (!t) return null;
+  const feet = FEET_INCHES.exec(t);
+  if (feet && (feet[1] || feet[2])) {
+    const inch = feet[2] ? fraction(feet[2]) : 0;
+    return feet[1] ? { value: Number(feet[1]) + inch / 12, unit: "ft" } : { value: inch, unit: "in" };
+  }
+  const plain = NUMBER_UNIT.exec(t);
+  if (!plain) return null;
+  const typed = (plain[2] || "").toLowerCase();
+  return { value: fraction(plain[1]), unit: typed ? ({ feet: "ft", foot: "ft", inch: "in", inches: "in", yard: "yd", yards: "yd" })[typed] || typed : unit };
+}
+
+/**
+ * A plan length's true length (world units) up the slope typed for it (MeasureSlope): a ratio
+ * ("1:12"), a grade ("8 %"), an angle ("4.5°") or a rise ("3'-6\"", "1.2 m"; a rise typed for a
+ * whole run of `run` is shared along it). Flat when blank or unreadable.
+ */
+export function trueLength(text, plan, scale, run = plan) {
+  const t = String(text || "").trim();
+  const ratio = /^(\d+(?:\.\d+)?)\s*:\s*(\d+(?:\.\d+)?)$/.exec(t), grade = /^(-?\d+(?:\.\d+)?)\s*%$/.exec(t), angle = /^(-?\d+(?:\.\d+)?)\s*°$/.exec(t);
+  const r = ratio ? Number(ratio[1]) / Number(ratio[2]) : grade ? Number(grade[1]) / 100 : angle ? Math.tan((Number(angle[1]) * Math.PI) / 180) : null;
+  if (r !== null) return Number.isFinite(r) ? plan * Math.sqrt(1 + r * r) : plan;
+  const rise = parseLength(t.replace(/^-/, ""), scale.worldUnit);
+  if (!rise || !(run > 0)) return plan;
+  return Math.hypot(plan, ((rise.value * inches(rise.unit)) / inches(scale.worldUnit)) * (plan / run));
+}
 
 /** A two-point length drawn as a dimension (style.dimension): its line stood off the measured
  *  points by style.dimOffset (points, negative: the other side); null otherwise. */
@@ -277,8 +318,13 @@ export function api(ctx) {
     const region = regionAt(m.page, startOf(m));
     if (region) m.scale = { ...region.scale };
     if (m.type === "volume" && m.depth === undefined && depth.depth > 0) Object.assign(m, { depth: depth.depth, depthUnit: depth.unit });
-    const value = measureOf(m, scaleOf(m));
+    const scale = scaleOf(m), value = measureOf(m, scale);
     m.contents = m.measureText = value ? value.text : "";
+    // A run's segments and its true length up its slope (MeasureSlope reads them).
+    if (value && value.segments) {
+      m.slopeSegments = value.segments.map((s) => ({ plan: lengthText(s.plan, scale), length3d: lengthText(s.length3d, scale) }));
+      m.length3dText = value.sloped ? lengthText(value.value, scale) : "";
+    }
     return m;
   }
   ctx.measured = measured;

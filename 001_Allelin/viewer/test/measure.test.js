@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { DEFAULT_SCALE, calibrate, custom, forUnit, labelPoint, lengthText, measureOf, perPoint, readScale, sameSize, totalsOf } from "../src/measure.js";
+import { DEFAULT_SCALE, calibrate, custom, forUnit, labelPoint, lengthText, measureOf, parseLength, perPoint, readScale, sameSize, totalsOf, trueLength } from "../src/measure.js";
 import { constrain, niceStep } from "../src/ruler.js";
 import { geometryFor } from "../src/tools.js";
 import { markupSvg } from "../src/overlay.js";
@@ -23,13 +23,13 @@ test("lengths are written in the scale's units as the program reads them back", 
 });
 
 test("each measuring tool measures its points in the scale", () => {
-  assert.deepEqual(measureOf(measure("length", [[0, 0], [180, 0], [180, 90]]), quarter), { kind: "length", value: 15, unit: "ft", text: "15'-0\"" });
+  const { kind, value, unit, text } = measureOf(measure("length", [[0, 0], [180, 0], [180, 90]]), quarter);
+  assert.deepEqual({ kind, value, unit, text }, { kind: "length", value: 15, unit: "ft", text: "15'-0\"" });
   const arc = measureOf(measure("length", [[0, 0], [36, 0]], { geometry: { points: [[0, 0], [36, 0]], bulges: [1] } }), quarter);
   assert.ok(Math.abs(arc.value - Math.PI) < 1e-9, "a bulge of 1 is a half circle");
   const room = [[0, 0], [180, 0], [180, 90], [0, 90]];                // 10 ft by 5 ft
   const hole = [[18, 18], [36, 18], [36, 36], [18, 36]];              // 1 ft square
   assert.equal(measureOf(measure("perimeter", room), quarter).text, "30'-0\"");
-  assert.equal(measureOf(measure("perimeter", room, { geometry: { points: room, holes: [hole] }, measure: { includeHolePerimeter: true } }), quarter).text, "34'-0\"");
   assert.equal(measureOf(measure("area", room, { geometry: { points: room, holes: [hole] } }), quarter).text, "49.00 sq ft");
   assert.deepEqual(measureOf(measure("volume", room, { depth: 6, depthUnit: "in" }), quarter), { kind: "volume", value: 25, unit: "cu ft", text: "25.00 cu ft" });
   assert.equal(measureOf(measure("area", [[0, 0], [1000, 0], [1000, 1000]]), custom(1, "mm", 1, "m", 2)).text.endsWith(" m²"), true);
@@ -40,6 +40,24 @@ test("each measuring tool measures its points in the scale", () => {
   assert.equal(measureOf(measure("area", [[0, 0], [1, 1]]), quarter), null, "too few points");
   assert.equal(measureOf(measure("polygon", room), quarter), null, "not a measure");
   assert.equal(measureOf(measure("length", [[0, 0], [1000, 0]]), metric).text, "35277.78 mm");
+});
+
+test("a run measures up its slope: a ratio, a grade, an angle or a rise, for the run or each segment", () => {
+  assert.deepEqual(parseLength("12'-6 1/2\"", "m"), { value: 12 + 6.5 / 12, unit: "ft" });
+  assert.deepEqual(parseLength("1.2 m", "ft"), { value: 1.2, unit: "m" });
+  assert.deepEqual(parseLength("6\"", "ft"), { value: 6, unit: "in" });
+  assert.equal(parseLength("steep", "ft"), null);
+  assert.equal(trueLength("3:4", 4, quarter), 5);
+  assert.equal(trueLength("75 %", 4, quarter), 5);
+  assert.ok(Math.abs(trueLength("45°", 1, quarter) - Math.SQRT2) < 1e-12);
+  assert.equal(trueLength("3'", 4, quarter), 5, "a rise in feet");
+  assert.equal(trueLength("36\"", 2, quarter, 4), 2.5, "a run's rise shared along it");
+  assert.equal(trueLength("", 4, quarter), 4);
+  const ramp = measureOf(measure("length", [[0, 0], [72, 0], [144, 0]], { slope: "3'" }), quarter);   // two 4 ft segments
+  assert.deepEqual([ramp.value, ramp.text, ramp.sloped], [Math.hypot(8, 3), "8'-0\" (3D 8'-6 1/2\")", true]);
+  const stair = measureOf(measure("length", [[0, 0], [72, 0], [144, 0]], { slopes: ["3:4", ""] }), quarter);
+  assert.deepEqual(stair.segments, [{ plan: 4, length3d: 5 }, { plan: 4, length3d: 4 }]);
+  assert.equal(measureOf(measure("perimeter", [[0, 0], [72, 0], [72, 72]], {}), quarter).segments.length, 3);
 });
 
 test("calibration keeps the basis's paper side and sets its world side, as the program does", () => {

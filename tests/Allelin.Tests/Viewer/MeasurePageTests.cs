@@ -72,6 +72,21 @@ public class MeasurePageTests
     });
 
     [Fact]
+    public Task ARunMeasuresUpTheSlopeGivenItAndShowsItsSegments() => WithDrawing(1, async page =>
+    {
+        await Run(page, Js.Statement("setTool", "length") + "drag([0.2, 0.5], [0.4, 0.5]); at('pointerdown', [0.4, 0.3]); at('pointerup', [0.4, 0.3]); enter(); 0");
+        var run = Assert.Single((await Model(page)).Markups);
+        Assert.Equal(2, MeasureSlope.Segments(run).Count);
+        Assert.Equal("", MeasureSlope.TotalLine(run));
+        MeasureSlope.Set(run, "1:12");
+        await Run(page, Js.Statement("applyEdits", new JsonArray(Markup.Put(run, DateTimeOffset.UtcNow))) + " 0");
+        var sloped = Assert.Single((await Model(page)).Markups);
+        Assert.Equal("1:12", MeasureSlope.Text(sloped));
+        Assert.StartsWith("3D total ", MeasureSlope.TotalLine(sloped));
+        Assert.Contains("(3D ", Markup.Contents(sloped));
+    });
+
+    [Fact]
     public Task AScaleRegionMeasuresWhatStartsInItUntilItIsRemoved() => WithDrawing(1, async page =>
     {
         await Run(page, Js.Statement("setTool", "viewport") + "drag([0.1, 0.1], [0.5, 0.5]); 0");
