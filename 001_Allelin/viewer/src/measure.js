@@ -13,7 +13,7 @@ import { ruler } from "./ruler.js";
 
 /** Inches in one of each length unit; anything unknown counts as inches (Measure.Inches). */
 const INCHES = { ft: 12, yd: 36, m: 1000 / 25.4, cm: 10 / 25.4, mm: 1 / 25.4, pt: 1 / 72 };
-export const inches = (unit) => INCHES[unit] ?? 1;
+const inches = (unit) => INCHES[unit] ?? 1;
 
 /** The markup types that measure (Measure.IsMeasureType). */
 export const MEASURES = new Set(["length", "area", "perimeter", "volume", "count", "angle", "radius"]);
@@ -72,14 +72,14 @@ export function lengthText(value, scale) {
 }
 
 /** A squared and a cubed unit as the program writes them ("sq ft", "m²"; "cu ft", "m³"). */
-export const areaUnit = (unit) => ({ ft: "sq ft", in: "sq in", yd: "sq yd" })[unit] || unit + "²";
-export const volumeUnit = (unit) => ({ ft: "cu ft", in: "cu in", yd: "cu yd" })[unit] || unit + "³";
+const areaUnit = (unit) => ({ ft: "sq ft", in: "sq in", yd: "sq yd" })[unit] || unit + "²";
+const volumeUnit = (unit) => ({ ft: "cu ft", in: "cu in", yd: "cu yd" })[unit] || unit + "³";
 
 const dist = (a, b) => Math.hypot(b[0] - a[0], b[1] - a[1]);
 
 /** A run's length: each segment straight, or the arc its bulge gives (tan of a quarter of the
  *  arc's angle, as a polyline's bulges are kept). */
-export function runLength(points, bulges = [], closed = false) {
+function runLength(points, bulges = [], closed = false) {
   let total = 0;
   const n = closed ? points.length : points.length - 1;
   for (let i = 0; i < n; i++) {
@@ -92,7 +92,7 @@ export function runLength(points, bulges = [], closed = false) {
 }
 
 /** The area a closed point list holds (points²). */
-export function polygonArea(points) {
+function polygonArea(points) {
   let sum = 0;
   points.forEach(([x, y], i) => {
     const [u, v] = points[(i + 1) % points.length];
@@ -116,7 +116,7 @@ export function circleOf(m) {
 }
 
 /** The angle at the middle of three points, in degrees (0 to 180). */
-export function angleAt([a, v, b]) {
+function angleAt([a, v, b]) {
   const turn = Math.abs(Math.atan2(a[1] - v[1], a[0] - v[0]) - Math.atan2(b[1] - v[1], b[0] - v[0])) * 180 / Math.PI;
   return turn > 180 ? 360 - turn : turn;
 }
@@ -238,7 +238,10 @@ export function labelPoint(m) {
   if (!points.length) return null;
   let at;
   if (m.type === "angle" && points.length > 1) at = points[1];
-  else if (m.type === "count") at = [points[0][0], points[0][1] + (Number((m.style || {}).countSize) || 6) + 8];
+  else if (m.type === "count") {
+    const style = m.style || {}, r = Number(style.countSize) || Math.max(4, 2 * (Number(style.width) || 2));
+    at = [points[0][0], points[0][1] + r + 8];
+  }
   else if (m.type === "radius" && points.length === 3) at = (circleOf(m) || { centre: points[0] }).centre;
   else if (["area", "perimeter", "volume"].includes(m.type) && points.length > 2) at = middleOf(points);
   else at = halfway(points);

@@ -6,7 +6,9 @@
 // (scalloped edges; cloudIntensity for a cloud callout), hatch (+ hatchScale, hatchAngle,
 // hatchWidth, hatchColor), font, fontSize, bold, italic, underline, strike, align, valign, margin,
 // lineHeight, border, blend and rotation (degrees counter-clockwise, as PDF space turns, about the
-// box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
+// box's centre); for a measure, its value where measure.js places it (labelOffset, labelPlace),
+// a length as a dimension (dimension, dimOffset) and a radius's circle. Also here: where a markup
+// lies on the sheet and whether a point hits it.
 
 import { corners } from "./geometry.js";
 import { MEASURES, circleOf, dimensionLine, labelPoint } from "./measure.js";
