@@ -111,7 +111,8 @@ export function matched(markups, what, isLocked) {
 
 /** A markup turned `degrees` clockwise (as the sheet shows it) about (px, py): { geometry, style }.
  *  A boxed markup's `rect` is its box before its own turn: the box keeps its size, its middle
- *  goes round, and style.rotation (degrees clockwise) takes the turn. */
+ *  goes round, and style.rotation (degrees counter-clockwise, as the overlay draws it) takes the
+ *  turn. */
 export function turned(m, degrees, px, py) {
   const geometry = rotate(m.geometry, -degrees, px, py), style = { ...m.style };
   const r = m.geometry.rect;
@@ -119,7 +120,7 @@ export function turned(m, degrees, px, py) {
     const [cx, cy] = rotate({ at: [(r[0] + r[2]) / 2, (r[1] + r[3]) / 2] }, -degrees, px, py).at;
     const [w, h] = [(r[2] - r[0]) / 2, (r[3] - r[1]) / 2];
     geometry.rect = [cx - w, cy - h, cx + w, cy + h];
-    style.rotation = turn((Number(style.rotation) || 0) + degrees);
+    style.rotation = turn((Number(style.rotation) || 0) - degrees);
   }
   return { geometry, style };
 }

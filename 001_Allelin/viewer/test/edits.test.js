@@ -49,9 +49,9 @@ test("match size scales the others to the first about their top left; a side of 
 
 test("rotate turns points clockwise as shown; a box keeps its size, its middle goes round and its own turn adds up", () => {
   close(turned(line("l", [[10, 0], [20, 0]]), 90, 0, 0).geometry.points.flat(), [0, -10, 0, -20]);
-  const box = turned(rect("r", [0, 0, 40, 20], { style: { rotation: 300 } }), 90, 0, 0);
+  const box = turned(rect("r", [0, 0, 40, 20], { style: { rotation: 60 } }), 90, 0, 0);
   close(box.geometry.rect, [-10, -30, 30, -10]);
-  assert.equal(box.style.rotation, 30);
+  assert.equal(box.style.rotation, 330);
   const flip = flipped(rect("r", [0, 0, 10, 10], { style: { rotation: 30 } }), "horizontal", 20, 0);
   assert.deepEqual([flip.geometry.rect, flip.style.rotation], [[30, 0, 40, 10], 330]);
   assert.deepEqual(flipped(line("l", [[0, 1], [0, 5]]), "vertical", 0, 0).geometry.points, [[0, -1], [0, -5]]);
