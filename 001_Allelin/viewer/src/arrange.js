@@ -162,8 +162,9 @@ export function homography(from, to) {
 
 /**
  * Warp to Perspective: the pen strokes and lines among `markups` reshaped as one, their box seen
- * in one-point perspective toward the vanishing point `vp` (the box's edge nearer to it shrinks
- * toward it along the lines from the far corners). Answers { ok, reason, geometries: id → geometry }.
+ * in one-point perspective toward the vanishing point `vp`: the box's edge facing the point (above
+ * or below it first, else beside it) shrinks toward it along the lines from the far corners.
+ * Answers { ok, reason, geometries: id → geometry }.
  */
 export function warped(markups, vp, isLocked) {
   const list = markups.filter((m) => WARPED.has(m.type) && !isLocked(m));
@@ -171,13 +172,16 @@ export function warped(markups, vp, isLocked) {
   if (!vp) return { ok: false, reason: "show a perspective guide first, its vanishing point sets the warp" };
   const b = union(list.map(box));
   if (!(b[2] > b[0] && b[3] > b[1])) return { ok: false, reason: "the selection is too flat to warp" };
-  const above = vp[1] > b[3];
-  if (!above && !(vp[1] < b[1])) return { ok: false, reason: "the vanishing point must lie above or below the selection" };
-  const [far, near] = above ? [b[1], b[3]] : [b[3], b[1]];
-  const k = (near - far) / (vp[1] - far);
-  const toward = (x) => x + k * (vp[0] - x);
-  const from = [[b[0], far], [b[2], far], [b[2], near], [b[0], near]];
-  const to = [[b[0], far], [b[2], far], [toward(b[2]), near], [toward(b[0]), near]];
-  const map = homography(from, to);
+  // [axis the box recedes along (0: x, 1: y), its far edge, its near edge]
+  const side = [[vp[1] > b[3], 1, b[1], b[3]], [vp[1] < b[1], 1, b[3], b[1]], [vp[0] > b[2], 0, b[0], b[2]],
+    [vp[0] < b[0], 0, b[2], b[0]]].find((s) => s[0]);
+  if (!side) return { ok: false, reason: "the vanishing point must lie outside the selection" };
+  const [, axis, far, near] = side, across = 1 - axis;
+  const k = (near - far) / (vp[axis] - far);
+  const at = (along, over) => (axis === 1 ? [over, along] : [along, over]);
+  const toward = (c) => c + k * (vp[across] - c);
+  const [lo, hi] = [b[across], b[across + 2]];
+  const map = homography([at(far, lo), at(far, hi), at(near, hi), at(near, lo)],
+    [at(far, lo), at(far, hi), at(near, toward(hi)), at(near, toward(lo))]);
   return { ok: true, reason: "", geometries: new Map(list.map((m) => [m.id, mapGeometry(m.geometry, map)])) };
 }

@@ -67,8 +67,10 @@ test("warp maps the strokes' box to a perspective toward the vanishing point, an
   close(done.geometries.get("b").points.flat(), [25, 100, 75, 100]);
   close(done.geometries.get("a").points.flat(), [0, 0, 100, 0]);
   assert.equal(done.geometries.has("r"), false);
-  assert.deepEqual([warped([ms[2]], [0, 0], none).reason, warped(ms, null, none).ok, warped(ms, [50, 50], none).ok],
-    ["select pen strokes or lines first", false, false]);
+  // Beside the box: its right edge shrinks toward the point.
+  close(warped(ms, [200, 50], none).geometries.get("a").points.flat(), [0, 0, 100, 25]);
+  assert.deepEqual([warped([ms[2]], [0, 0], none).reason, warped(ms, null, none).ok, warped(ms, [50, 50], none).reason],
+    ["select pen strokes or lines first", false, "the vanishing point must lie outside the selection"]);
 });
 
 test("a markup is locked by itself or by its locked layer", () => {
