@@ -7,9 +7,10 @@
 // functions it adds to window.allelin (a nested object for a dotted name), joined below.
 
 import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
-import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
+import * as pdflib from "./vendor/pdf-lib/pdf-lib.esm.js";
 import { poster } from "./bridge.js";
 import { Model } from "./marks.js";
+import { stripMarkups } from "./annots.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
@@ -34,8 +35,15 @@ import * as review from "./review.js";
 import * as findings from "./findings.js";
 import * as panes from "./panes.js";
 
+const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
+/** What pdf.js needs beside a document's bytes to read and draw it: its fonts, maps and decoders. */
+const pdfOptions = {
+  cMapUrl: vendor("cmaps/"), cMapPacked: true,
+  standardFontDataUrl: vendor("standard_fonts/"),
+  wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+};
 
 const post = poster(window);
 const view = document.getElementById("view");
@@ -78,11 +86,19 @@ const events = {
 /** What the areas share: the model, the bridge, the view's state and its mapping, and the hooks
  *  one area fills for the others. */
 const ctx = {
-  model, post, state, events, pdfjs, PDFDocument, paper, canvas, view,
+  model, post, state, events, pdfjs, pdflib, PDFDocument, paper, canvas, view, pdfOptions,
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
   render: () => render(),
   replaceDocument: (...args) => replaceDocument(...args),
+  /** The open document loaded by pdf-lib for a change of its sheets, without what Save wrote for
+   *  the markups (the model keeps them, and Save writes them again), so the sheets that come back
+   *  draw none of them under the overlay. */
+  async editable() {
+    const pdf = await PDFDocument.load(await state.doc.getData(), { updateMetadata: false });
+    stripMarkups(pdf, model);
+    return pdf;
+  },
   /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
   toolStyles: new Map(),
   /** Pointer work of a tool another area owns: name → { down(pt, e), move(pt, e), up(pt, e), cancel() }. */
@@ -137,9 +153,7 @@ async function open(url) {
     const source = await probe(fetch, url);
     doc = await pdfjs.getDocument({
       ...(source.whole ? { data: source.initial } : { range: new RangeTransport(url, source) }),
-      cMapUrl: vendor("cmaps/"), cMapPacked: true,
-      standardFontDataUrl: vendor("standard_fonts/"),
-      wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+      ...pdfOptions,
       disableAutoFetch: true,
     }).promise;
     labels = await doc.getPageLabels().catch(() => null);
@@ -189,7 +203,7 @@ async function render() {
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
-  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport });
+  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE });
   events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
@@ -241,10 +255,7 @@ function goTo(index) {
  */
 async function replaceDocument(bytes, order, reason, current = null) {
   const token = ++opened;
-  const doc = await pdfjs.getDocument({
-    data: bytes.slice(), cMapUrl: vendor("cmaps/"), cMapPacked: true,
-    standardFontDataUrl: vendor("standard_fonts/"), wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
-  }).promise;
+  const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions }).promise;
   const labels = await doc.getPageLabels().catch(() => null);
   if (token !== opened) { doc.destroy(); return; }
   const previous = state.doc, was = state.pageIndex;
