@@ -5,7 +5,7 @@
 import { bounds } from "./geometry.js";
 import { iso } from "./marks.js";
 
-const FIELDS = ["subject", "contents", "status", "layer", "group", "locked"];
+const FIELDS = ["subject", "contents", "status", "layer"];
 const text = (v) => (v === undefined || v === null ? "" : typeof v === "string" ? v : JSON.stringify(v));
 
 /** What a markup's file says of its past: made (when, by whom), its replies, and a later change
@@ -19,8 +19,8 @@ export function fromFile(m) {
 }
 
 /** The events of one change of a markup from `before` to `after` (either null when it was made
- *  or deleted): each field, style key and column that changed with its old and new text, and
- *  "moved" when its geometry did. */
+ *  or deleted): each field, style key and column that changed with its old and new text; "moved"
+ *  when its geometry did, "grouped" or "ungrouped", "locked" or "unlocked", "replied". */
 export function changes(before, after, at, author) {
   const event = (action, field = "", from = "", to = "") => ({ at, author, action, field, from, to });
   if (!before) return after ? [event("created")] : [];
@@ -33,6 +33,8 @@ export function changes(before, after, at, author) {
       if (text(a[key]) !== text(b[key])) out.push(event("edited", group + "." + key, text(a[key]), text(b[key])));
   }
   if (text(before.geometry) !== text(after.geometry)) out.push(event("moved"));
+  if ((before.group || "") !== (after.group || "")) out.push(event(after.group ? "grouped" : "ungrouped"));
+  if (!!before.locked !== !!after.locked) out.push(event(after.locked ? "locked" : "unlocked"));
   if (text(before.replies) !== text(after.replies)) {
     const last = (after.replies || [])[(after.replies || []).length - 1];
     if (last) out.push(event("replied", "", "", last.contents || ""));
@@ -52,13 +54,13 @@ export function api(ctx) {
   let log = new Map(), file = new Map(), loading = false, since = null;
   // The shading: an SVG over the sheet, passing the pointer through.
   const svg = document.createElementNS("http://www.w3.org/2000/svg", "svg");
-  svg.style.cssText = "position:absolute;pointer-events:none;overflow:visible";
-  svg.hidden = true;
+  svg.style.cssText = "position:absolute;pointer-events:none;overflow:visible;display:none";
   ctx.paper.appendChild(svg);
 
   function shade() {
-    svg.hidden = !since || !state.viewport;
-    if (svg.hidden) return;
+    const shown = !!since && !!state.viewport;
+    svg.style.display = shown ? "" : "none";
+    if (!shown) return;
     Object.assign(svg.style, { left: ctx.canvas.offsetLeft + "px", top: ctx.canvas.offsetTop + "px", width: ctx.canvas.style.width, height: ctx.canvas.style.height });
     svg.replaceChildren(...changedSince(model.onPage(state.pageIndex), since).filter(ctx.visible).map((m) => {
       const b = bounds(m);

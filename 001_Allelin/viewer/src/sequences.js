@@ -122,7 +122,13 @@ export function api(ctx) {
   const { model } = ctx;
   /** Sequences started or set this session: key → settings with the next value. */
   const kept = new Map();
-  ctx.events.on("open", () => kept.clear());
+  let opened = false;
+  ctx.events.on("open", () => { kept.clear(); opened = true; });
+  // A document that comes with numbered boxes: the program reads their sequences once it shows.
+  ctx.events.on("shown", () => {
+    if (opened && model.markups.some((m) => m.sequence)) ctx.post({ type: "markups", reason: "sequences", dirty: model.dirty });
+    opened = false;
+  });
 
   const find = (key) => list(model.markups, kept).find((s) => s.key === key);
   const number = (m, s) => { m.sequence = s; m.contents = label(s); };
@@ -149,7 +155,7 @@ export function api(ctx) {
     for (const message of gaps(model.markups, gone)) ctx.post(message);
     const stale = event.ids.map((id) => model.get(id)).filter((m) => m && m.sequence
       && JSON.stringify(m.sequence) !== JSON.stringify((step.before.get(m.id) || {}).sequence) && m.contents !== label(m.sequence));
-    if (stale.length) model.change("sequence", () => stale.forEach((m) => model.update(m.id, (c) => { c.contents = label(c.sequence); })));
+    if (stale.length) model.change("sequences", () => stale.forEach((m) => model.update(m.id, (c) => { c.contents = label(c.sequence); })));
   });
 
   return {
@@ -160,22 +166,25 @@ export function api(ctx) {
         const boxes = ordered(ids.map((id) => model.get(id)).filter((m) => m && NUMBERED.has(m.type)), "placed");
         const numbered = boxes.find((m) => m.sequence);
         const settings = numbered ? numbered.sequence : [...kept.values()].pop() || { name: "" };
-        model.change("sequence", () => {
+        model.change("sequences", () => {
           for (const m of boxes.filter((b) => !b.sequence)) model.update(m.id, (c) => number(c, take(settings)));
         });
       },
       /** Takes the numbers off the boxes; their text stays. */
       detach(ids) {
-        model.change("sequence", () => {
+        model.change("sequences", () => {
           for (const id of ids) if (model.get(id) && model.get(id).sequence) model.update(id, (c) => { delete c.sequence; });
         });
       },
       /** The document's sequences (JSON text). */
       list: () => JSON.stringify(list(model.markups, kept)),
-      /** Sets the value the next box of a sequence takes. */
+      /** Sets the value the next box of a sequence takes; the program hears of it as of a change
+       *  of the sequences (a "markups" message it reads the list again on). */
       set(key, { next }) {
         const def = find(key);
-        if (def && Number.isInteger(next)) kept.set(key, { ...def, next });
+        if (!def || !Number.isInteger(next)) return;
+        kept.set(key, { ...def, next });
+        ctx.post({ type: "markups", reason: "sequences", dirty: model.dirty });
       },
       /** The ids of a sequence's boxes in the order of their values (JSON text). */
       members: (key) => JSON.stringify(members(model.markups, key).map((m) => m.id)),
@@ -183,7 +192,7 @@ export function api(ctx) {
     /** Numbers boxes again in order (see renumbered); the sequence's next value follows its last. */
     renumber(o) {
       const values = renumbered(model.markups, o || {});
-      model.change("renumber", () => {
+      model.change("sequences", () => {
         for (const [id, value] of values) model.update(id, (c) => number(c, { ...c.sequence, value }));
       });
       for (const key of new Set([...values.keys()].map((id) => model.get(id).sequence.key))) {

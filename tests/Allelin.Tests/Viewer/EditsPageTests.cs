@@ -221,7 +221,7 @@ public class EditsPageTests
     private static Task Put(Page page, params string[] markups) =>
         Eval(page, "window.allelin.applyEdits([" + string.Join(",", markups.Select(m => "{ op: 'put', markup: " + m + " }")) + "]); 0");
 
-    private static Task Select(Page page, params string[] ids) => Eval(page, $"window.allelin.model.select({JsonSerializer.Serialize(ids)}); 0");
+    private static Task Select(Page page, params string[] ids) => Eval(page, $"window.allelin.select({JsonSerializer.Serialize(ids)}); 0");
 
     private static async Task<string[]> Selected(Page page) =>
         JsonSerializer.Deserialize<string[]>(await Eval(page, "JSON.stringify(window.allelin.model.selection)"))!;
