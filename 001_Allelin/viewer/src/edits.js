@@ -8,7 +8,6 @@
 import { mapGeometry, translate, union } from "./geometry.js";
 import { TOOLS, aligned, box, distributed, flipped, locked, lookOf, matched, stacked, turned, warped } from "./arrange.js";
 import { inMarkup, pattern } from "./replace.js";
-import { NUMBERED } from "./sequences.js";
 import * as history from "./history.js";
 import * as sequences from "./sequences.js";
 import * as clipboard from "./clipboard.js";
@@ -148,7 +147,7 @@ export function api(ctx) {
       if (m.sequence) {
         const { value, key, ...settings } = m.sequence;
         preset.sequence = settings;
-      } else if (NUMBERED.has(m.type) || m.type === "cloudCallout") {
+      } else if (sequences.NUMBERED.has(m.type) || m.type === "cloudCallout") {
         if (m.contents) preset.contents = m.contents;
       }
       return { name: m.subject || "", type: m.type, style: lookOf(m.style), preset };
