@@ -1,0 +1,183 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Allelin.Tests.WebKitTests;
+using Xunit;
+
+namespace Allelin.Tests.Viewer;
+
+/// <summary>The viewer page's stamps, stencils, drafting aids and perspective guides, in the Linux
+/// program's web view, called with the program's own scripts and read with its own parsers.</summary>
+public class StencilsPageTests
+{
+    [Fact]
+    public Task TheLibraryListsStampsAndUpdateFieldsFillsThemAgain() => Sheet.Run(async s =>
+    {
+        Stamps.SetLibrary(await s.Text("window.allelin.stampLibrary()"));
+        Assert.Equal("APPROVED", Stamps.Library[0].Name);
+        Assert.All(Stamps.Library, p => Assert.Equal("stamp", p.ToolName));
+
+        var stamp = JsonNode.Parse("""{ "id": "s1", "type": "stamp", "page": 0, "geometry": { "rect": [100, 100, 200, 140] }, "stamp": { "title": "CHECKED", "subtitle": "by {author}", "fields": ["page"] } }""")!.AsObject();
+        await s.Run("window.allelin.setAuthor('Ada'); " + Js.Call("applyEdits", new JsonArray(Markup.Put(stamp, DateTimeOffset.Now))));
+        await s.Select("s1");
+        await s.Run("window.allelin.restamp()");
+        var placed = (await s.Model()).Markups.Single();
+        Assert.True(Stamps.CanRestamp(Stamps.Template(placed)!, true));
+        Assert.Equal("CHECKED\nby Ada\nPage: 1", Markup.Contents(placed));
+    });
+
+    [Fact]
+    public Task APageOfAPdfBecomesAStamp() => Sheet.Run(async s =>
+    {
+        var path = Path.Combine(s.Folder, "details.pdf");
+        File.WriteAllBytes(path, TestPdf.Drawing(2));
+        var url = DocumentScheme.Register(path);
+        try
+        {
+            var answer = await s.Async("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 2, "Details"));
+            Assert.True(answer.Ok, answer.Error);
+            var made = Stamps.ParsePdfStamp(answer.Value)!;
+            Assert.Equal((2, 2, "Details"), (made.Page, made.PageCount, made.Entry.Name));
+            Assert.True(Stamps.IsPdf(made.Entry) && Stamps.IsPicture(made.Entry));
+            Assert.Equal(0x89, made.Picture![0]);
+        }
+        finally { DocumentScheme.Unregister(url); }
+    });
+
+    [Fact]
+    public Task ThePickerTellsTheStencilChosenWithItsRecentAndHand() => Sheet.Run(async s =>
+    {
+        await s.Run(string.Join("; ", Stencils.SetRecentScript(["lib:Window"]), Stencils.SetHandScript(true), Stencils.ShowPickerScript));
+        await s.Run("[...document.querySelectorAll('.stencil-picker nav button')].find(b => b.textContent === 'Doors & Windows').click(); " +
+            "document.querySelector('.stencil-picker [data-key=\"lib:Single Door\"]').click()");
+        var chosen = Stencils.Parse(await s.Next("stencil"))!;
+        Assert.Equal(("Single Door", "Doors & Windows", true), (chosen.Name, chosen.Category, chosen.Hand));
+        Assert.Equal(["lib:Single Door", "lib:Window"], chosen.Recent);
+        Assert.Equal(0x89, Stencils.ThumbBytes(chosen.Thumb)![0]);
+    });
+
+    [Fact]
+    public Task TheSelectionBecomesAStencilForMyStencils() => Sheet.Run(async s =>
+    {
+        var rect = JsonNode.Parse("""{ "id": "r1", "type": "rect", "page": 0, "style": { "stroke": "#00FF00", "width": 2 }, "geometry": { "rect": [100, 100, 154, 127] } }""")!.AsObject();
+        await s.Run(Js.Call("applyEdits", new JsonArray(Markup.Put(rect, DateTimeOffset.Now))));
+        await s.Select("r1");
+        var (error, entry) = Stencils.ParseSaved(await s.Text(Stencils.FromSelectionExpression("Post")), "Post");
+        Assert.Null(error);
+        var saved = ToolPreset.Parse(entry)!;
+        Assert.Equal(("stencil", "Post", Stencils.MySet), (saved.ToolName, saved.Name, saved.Set));
+        // 54 by 27 points at the default scale, 1/4" = 1'-0": 3 by 1.5 feet.
+        Assert.Equal("[914.4,457.2]", saved.Preset!["size"]!.ToJsonString());
+    });
+
+    [Fact]
+    public Task AStencilSetExportsAsAPackThatReadsBack() => Sheet.Run(async s =>
+    {
+        var post = """{ "type": "stencil", "name": "Post", "set": "Site", "preset": { "art": "M0 0 H100 V100 H0 Z", "size": [100, 100] } }""";
+        await s.Run(Stencils.SetMineScript(Stencils.MineJson([post])) + "; " + Stencils.ShowPickerScript);
+        await s.Run("[...document.querySelectorAll('.stencil-picker nav button')].find(b => b.textContent === 'Site').click(); " +
+            "[...document.querySelectorAll('.stencil-picker footer button')].find(b => b.textContent.startsWith('Export')).click()");
+        var pack = Stencils.ParsePack(await s.Next("stencilPack"))!;
+        Assert.Equal(("export", "Site", 1, "Site.allelin-tools.json"), (pack.Action, pack.Name, pack.Count, pack.File));
+        var (error, name, entries) = Stencils.ParseReadPack(await s.Text(Stencils.ReadPackExpression(pack.Text)));
+        Assert.Equal((null, "Site"), (error, name));
+        Assert.Empty(Stencils.FreshEntries([post], entries));
+        Assert.Equal(Stencils.NotAPack, Stencils.ParseReadPack(await s.Text(Stencils.ReadPackExpression("{}"))).Error);
+    });
+
+    [Fact]
+    public Task TheDraftingAidsShowAndKeepTheirSettings() => Sheet.Run(async s =>
+    {
+        await s.Run(DraftingAids.PrefsScript("""{ "triangle": { "kind": "30", "size": 144 } }"""));
+        await s.Run(DraftingAids.TriangleScript);
+        var shown = await s.Next(DraftingAids.Message);
+        Assert.True(DraftingAids.ParseTriangle(shown));
+        Assert.False(DraftingAids.ParseProtractor(shown));
+        var prefs = JsonNode.Parse(DraftingAids.ParsePrefs(shown)!)!;
+        Assert.Equal(("30", 144), (prefs["triangle"]!["kind"]!.GetValue<string>(), prefs["triangle"]!["size"]!.GetValue<int>()));
+        Assert.Equal(2, await s.Count(".drafting polygon"));
+        await s.Run(DraftingAids.TriangleScript);
+        Assert.False(DraftingAids.ParseTriangle(await s.Next(DraftingAids.Message)));
+    });
+
+    [Fact]
+    public Task GuidesShowHoldAndCopyOntoTheSheet() => Sheet.Run(async s =>
+    {
+        await s.Run(PerspectiveGuides.SetScript("2pt"));
+        Assert.Equal(new PerspectiveGuides.State("2pt", true, true), PerspectiveGuides.Parse(await s.Next(PerspectiveGuides.Message)));
+        await s.Run(PerspectiveGuides.KeepScript);
+        Assert.False(PerspectiveGuides.Parse(await s.Next(PerspectiveGuides.Message)).Hold);
+        await s.Run(PerspectiveGuides.AddMarkupsScript);
+        var lines = (await s.Model()).Markups;
+        Assert.True(lines.Count > 20);
+        Assert.All(lines, m => Assert.Equal("line", Markup.Type(m)));
+        await s.Run(PerspectiveGuides.SetScript("2pt"));
+        Assert.Null(PerspectiveGuides.Parse(await s.Next(PerspectiveGuides.Message)).Shown);
+    });
+
+    /// <summary>The page with a drawing open, in a folder of its own.</summary>
+    private sealed class Sheet(Page page, string folder)
+    {
+        public string Folder => folder;
+
+        public static Task Run(Func<Sheet, Task> work) => Gui.Run(async () =>
+        {
+            var folder = Directory.CreateTempSubdirectory("allelin-stencils-");
+            var path = Path.Combine(folder.FullName, "drawing.pdf");
+            File.WriteAllBytes(path, TestPdf.Drawing(1));
+            var url = DocumentScheme.Register(path);
+            try
+            {
+                using var page = new Page();
+                page.Web.SetSizeRequest(1200, 800);
+                page.Web.LoadUri(ResourceScheme.ViewerUrl);
+                var sheet = new Sheet(page, folder.FullName);
+                await sheet.Next("ready");
+                await sheet.Run(Js.Call("open", url));
+                await sheet.Next("markups");
+                await work(sheet);
+            }
+            finally
+            {
+                DocumentScheme.Unregister(url);
+                folder.Delete(true);
+            }
+        });
+
+        public async Task Run(string script) => await page.Web.EvaluateJavascriptAsync(script + "; 0");
+
+        /// <summary>A script's answer as ScriptStringAsync reads it: a string, else "".</summary>
+        public async Task<string> Text(string script)
+        {
+            var value = await page.Web.EvaluateJavascriptAsync(script);
+            return value.IsString() ? value.ToString()! : "";
+        }
+
+        public async Task<int> Count(string selector) =>
+            int.Parse(await Text($"String(document.querySelectorAll({JsonSerializer.Serialize(selector)}).length)"));
+
+        public Task Select(params string[] ids) => Run("window.allelin.model.select(" + JsonSerializer.Serialize(ids) + ")");
+
+        public async Task<DocumentModel> Model() => DocumentModel.Parse(await Text("window.allelin.getModel()"));
+
+        /// <summary>A PageAsync call, answered as the window's PageCalls reads it.</summary>
+        public async Task<PageCallResult> Async(string body, JsonObject args)
+        {
+            var calls = new PageCalls();
+            var (id, answer) = calls.Begin();
+            await Run(SyncScripts.Async(id, body, args, "window.webkit.messageHandlers.allelin.postMessage"));
+            calls.Complete(await Next("shellAsync"));
+            return await answer;
+        }
+
+        /// <summary>The next message of one of these types; the others on the way are passed over.</summary>
+        public async Task<JsonElement> Next(params string[] types)
+        {
+            while (true)
+            {
+                var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
+                if (message.TryGetProperty("type", out var type) && types.Contains(type.GetString()))
+                    return message;
+            }
+        }
+    }
+}
