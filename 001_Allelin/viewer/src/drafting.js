@@ -102,10 +102,12 @@ export function api(ctx) {
     return t;
   };
 
-  /** Where an aid goes when it has no place on the shown sheet yet: the middle of what is in view. */
-  function middle() {
+  /** Where an aid goes when it has no place on the shown sheet yet: about the middle of what is
+   *  in view, the protractor to the left of the set square. */
+  function middle(aid) {
     const v = ctx.view.getBoundingClientRect();
-    return ctx.toPdf({ clientX: v.left + v.width / 2, clientY: v.top + v.height / 2 });
+    const [x, y] = ctx.toPdf({ clientX: v.left + v.width / 2, clientY: v.top + v.height / 2 });
+    return aid === "protractor" ? [x - prefs.protractor.radius * 1.2, y] : [x + prefs.triangle.size * 0.1, y - prefs.triangle.size / 3];
   }
 
   function triangle() {
@@ -184,7 +186,7 @@ export function api(ctx) {
     layer.fit();
     paints = [];
     if (!state.page || !state.viewport) return;
-    for (const aid of Object.keys(shown)) if (shown[aid] && !prefs[aid].at) prefs[aid].at = middle();
+    for (const aid of Object.keys(shown)) if (shown[aid] && !prefs[aid].at) prefs[aid].at = middle(aid);
     if (shown.triangle) paints.push(triangle());
     if (shown.protractor) paints.push(protractor());
     paint();

@@ -10,6 +10,8 @@
 // `stamp` = its template and the `values` its fields were filled with when placed (restamp fills
 // them again); for a picture, `picture` (and `pdf` for a PDF page). Its contents are its lines.
 
+const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
+
 /** The fields a stamp can carry, as Stamps.Fields names them. */
 export const FIELDS = { date: "Date", time: "Time", author: "Author", file: "File", sheet: "Sheet", page: "Page" };
 
@@ -109,6 +111,10 @@ export function api(ctx) {
     return out;
   }
 
+  /** What the overlay writes in a text stamp's box: its lines, from its template and the values
+   *  its fields were filled with, so an edited title or subtitle shows at once. */
+  ctx.stampLines = (m) => stampLines(m.stamp || {});
+
   // The stamp the tool was put up with (setTool's preset), else the library's first.
   ctx.toolHandlers.set("stamp", {
     down(pt) { from = pt; },
@@ -129,7 +135,8 @@ export function api(ctx) {
     const answer = await fetch(url);
     if (!answer.ok) throw new Error(`That PDF couldn't be read (HTTP ${answer.status}).`);
     const bytes = new Uint8Array(await answer.arrayBuffer());
-    const doc = await ctx.pdfjs.getDocument({ data: bytes.slice(), isEvalSupported: false }).promise;
+    const doc = await ctx.pdfjs.getDocument({ data: bytes.slice(), cMapUrl: vendor("cmaps/"), cMapPacked: true,
+      standardFontDataUrl: vendor("standard_fonts/"), wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/") }).promise;
     try {
       const pages = doc.numPages;
       const number = Math.min(Math.max(1, Math.floor(Number(options.page)) || 1), pages);

@@ -277,7 +277,8 @@ export function readPack(text) {
 export const remember = (recent, key) => [key, ...recent.filter((k) => k !== key)].slice(0, RECENT);
 
 const CSS = `
-.stencil-picker { position: fixed; left: 16px; top: 16px; width: 440px; max-height: calc(100% - 32px); display: flex; flex-direction: column; background: #fff; border-radius: 8px; box-shadow: 0 2px 8px rgba(0, 0, 0, 0.5); font: 13px sans-serif; z-index: 10; }
+.stencil-picker { position: fixed; width: 440px; display: flex; flex-direction: column; background: #fff; border-radius: 8px; box-shadow: 0 2px 8px rgba(0, 0, 0, 0.5); font: 13px sans-serif; z-index: 10; }
+.stencil-picker[hidden] { display: none; }
 .stencil-picker header, .stencil-picker footer { display: flex; gap: 8px; align-items: center; padding: 8px 10px; }
 .stencil-picker h2 { margin: 0; font-size: 14px; flex: 1; }
 .stencil-picker .lists { display: flex; min-height: 0; flex: 1; border-block: 1px solid #ddd; }
@@ -375,8 +376,9 @@ export function api(ctx) {
   });
   ctx.paper.addEventListener("pointerleave", () => { pointer = null; paintGhost(); });
 
-  // While the tool is up: R turns the stencil, F flips it, [ and ] step through its category.
-  document.addEventListener("keydown", (e) => {
+  // While the tool is up, R turns the stencil, F flips it, [ and ] step through its category:
+  // taken before the page's other keys see them.
+  window.addEventListener("keydown", (e) => {
     if (!taken() || !current() || e.ctrlKey || e.altKey || e.metaKey || (e.target && e.target.closest && e.target.closest("input"))) return;
     const key = e.key.toLowerCase();
     if (key === "r") {
@@ -391,8 +393,9 @@ export function api(ctx) {
       choose(list[(at + (key === "]" ? 1 : -1) + list.length) % list.length]);
     } else return;
     e.preventDefault();
+    e.stopPropagation();
     paintGhost();
-  });
+  }, true);
 
   ctx.toolHandlers.set("stencil", {
     down() { pressed = !!current(); },
@@ -462,6 +465,8 @@ export function api(ctx) {
       document.body.appendChild(box);
       picker = { box, nav, grid, search, handBox, exportButton };
     }
+    const view = ctx.view.getBoundingClientRect();
+    Object.assign(picker.box.style, { left: view.left + 16 + "px", top: view.top + 16 + "px", maxHeight: view.height - 32 + "px" });
     picker.box.hidden = false;
     render();
     picker.search.focus();

@@ -53,6 +53,8 @@ public class StencilsPageTests
         Assert.Equal(("Single Door", "Doors & Windows", true), (chosen.Name, chosen.Category, chosen.Hand));
         Assert.Equal(["lib:Single Door", "lib:Window"], chosen.Recent);
         Assert.Equal(0x89, Stencils.ThumbBytes(chosen.Thumb)![0]);
+        // Chosen, the picker is out of the way.
+        Assert.Equal("0", await s.Text("String(document.querySelector('.stencil-picker').getClientRects().length)"));
     });
 
     [Fact]
