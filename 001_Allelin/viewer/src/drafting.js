@@ -88,7 +88,7 @@ export function api(ctx) {
   const layer = overSheet(ctx, "drafting"), el = layer.el;
   let prefs = JSON.parse(JSON.stringify(DEFAULTS));
   const shown = { triangle: false, protractor: false };
-  const stroke = { key: "", edge: null };
+  const stroke = { key: "", start: null, edge: null };
   let paints = [];
 
   const say = () => ctx.post({ type: "drafting", triangle: shown.triangle, protractor: shown.protractor, prefs: JSON.stringify(prefs) });
@@ -201,8 +201,9 @@ export function api(ctx) {
   // A line-like stroke that starts on an edge keeps to it.
   ctx.pointerFilters.push((pt, info) => {
     if (!info || !LINEAR.has(info.tool) || !state.viewport || !(shown.triangle || shown.protractor)) return pt;
-    const from = info.start || pt, at = from.join(",");
-    if (stroke.key !== at) Object.assign(stroke, { key: at, edge: onEdge(from, edges(prefs, shown), 10 / state.viewport.scale) });
+    // The last point may come without its stroke's start: it is that stroke's.
+    const from = info.start || (info.event && info.event.type === "pointerup" && stroke.start) || pt, at = from.join(",");
+    if (stroke.key !== at) Object.assign(stroke, { key: at, start: from, edge: onEdge(from, edges(prefs, shown), 10 / state.viewport.scale) });
     return stroke.edge ? along(pt, stroke.edge) : pt;
   });
 

@@ -370,9 +370,8 @@ export function api(ctx) {
 
   ctx.events.on("shown", paintGhost);
   ctx.paper.addEventListener("pointermove", (e) => {
-    if (!taken() || !current() || !state.viewport) return;
-    pointer = ctx.toPdf(e);
-    paintGhost();
+    pointer = taken() && current() && state.viewport ? ctx.toPdf(e) : null;
+    if (pointer || ghost.svg.firstChild) paintGhost();
   });
   ctx.paper.addEventListener("pointerleave", () => { pointer = null; paintGhost(); });
 

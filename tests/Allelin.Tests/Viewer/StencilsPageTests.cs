@@ -26,6 +26,19 @@ public class StencilsPageTests
     });
 
     [Fact]
+    public Task AStampIsPlacedFromItsToolEntryAndItsFieldsFilledAgain() => Sheet.Run(async s =>
+    {
+        var checkedStamp = Stamps.NewEntry("CHECKED", "by {author}", ["page"], "box", "#1565C0")!;
+        await s.Run("window.allelin.setAuthor('Ada'); " + checkedStamp.ApplyScript());
+        await s.Click(0.5, 0.5);
+        var placed = (await s.Model()).Markups.Single();
+        Assert.Equal(("stamp", "CHECKED\nby Ada\nPage: 1"), (Markup.Type(placed), Markup.Contents(placed)));
+        Assert.True(Stamps.CanRestamp(Stamps.Template(placed)!, true));
+        await s.Run("window.allelin.setAuthor('Grace'); " + Js.Call("select", new JsonArray(Markup.Id(placed))) + "; window.allelin.restamp()");
+        Assert.Equal("CHECKED\nby Grace\nPage: 1", Markup.Contents((await s.Model()).Markups.Single()));
+    });
+
+    [Fact]
     public Task APageOfAPdfBecomesAStamp() => Sheet.Run(async s =>
     {
         var path = Path.Combine(s.Folder, "details.pdf");
@@ -55,6 +68,21 @@ public class StencilsPageTests
         Assert.Equal(0x89, Stencils.ThumbBytes(chosen.Thumb)![0]);
         // Chosen, the picker is out of the way.
         Assert.Equal("0", await s.Text("String(document.querySelector('.stencil-picker').getClientRects().length)"));
+    });
+
+    [Fact]
+    public Task AStencilIsPlacedAtItsRealSizeAndDrawnByHand() => Sheet.Run(async s =>
+    {
+        await s.Run(Js.Call("setTool", "stencil", new JsonObject { ["sticky"] = false }) + "; " + Stencils.ShowPickerScript);
+        await s.Run("[...document.querySelectorAll('.stencil-picker nav button')].find(b => b.textContent === 'Doors & Windows').click(); " +
+            "document.querySelector('.stencil-picker [data-key=\"lib:Single Door\"]').click()");
+        await s.Click(0.5, 0.5);
+        var placed = (await s.Model()).Markups.Single();
+        // 900 mm at the default scale, 1/4" = 1'-0".
+        Assert.Equal("2.95 × 2.95 ft", Stencils.RealSize(placed));
+        Assert.Equal(new Stencils.HandState(true, 1, 0, true), Stencils.PlacedHand([placed]));
+        await s.Run(Stencils.SetPlacedHandScript(true, [Markup.Id(placed)]));
+        Assert.True(Stencils.PlacedHand((await s.Model()).Markups).All);
     });
 
     [Fact]
@@ -157,7 +185,15 @@ public class StencilsPageTests
         public async Task<int> Count(string selector) =>
             int.Parse(await Text($"String(document.querySelectorAll({JsonSerializer.Serialize(selector)}).length)"));
 
-        public Task Select(params string[] ids) => Run("window.allelin.model.select(" + JsonSerializer.Serialize(ids) + ")");
+        public Task Select(params string[] ids) => Run(Js.Call("select", new JsonArray(ids.Select(id => (JsonNode)id).ToArray())));
+
+        /// <summary>A click on the sheet at a fraction of its width and height from its top left.</summary>
+        public Task Click(double x, double y) => Run($$"""
+            (() => { const c = document.getElementById('sheet').getBoundingClientRect(), x = c.left + c.width * {{x}}, y = c.top + c.height * {{y}};
+              const at = document.elementFromPoint(x, y);
+              for (const type of ['pointerdown', 'pointerup'])
+                at.dispatchEvent(new PointerEvent(type, { clientX: x, clientY: y, bubbles: true, pointerId: 1, pointerType: 'mouse', button: 0, isPrimary: true })); })()
+            """);
 
         public async Task<DocumentModel> Model() => DocumentModel.Parse(await Text("window.allelin.getModel()"));
 
