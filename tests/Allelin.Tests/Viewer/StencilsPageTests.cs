@@ -134,6 +134,13 @@ public class StencilsPageTests
     {
         await s.Run(PerspectiveGuides.SetScript("2pt"));
         Assert.Equal(new PerspectiveGuides.State("2pt", true, true), PerspectiveGuides.Parse(await s.Next(PerspectiveGuides.Message)));
+        // A line drawn while the guides hold runs toward the right vanishing point, 90% across
+        // the sheet and 45% up (PDF space runs up).
+        await s.Run(Js.Call("setTool", "line", new JsonObject { ["sticky"] = false }));
+        await s.Drag(0.4, 0.3, 0.6, 0.35);
+        var held = (await s.Model()).Markups.Single()["geometry"]!["points"]!.AsArray().Select(p => (p![0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToArray();
+        Assert.Equal((1224 * 0.9 - held[0].Item1) / (792 * 0.55 - held[0].Item2), (held[1].Item1 - held[0].Item1) / (held[1].Item2 - held[0].Item2), 6);
+        await s.Run(Js.Call("setTool", "select"));
         await s.Run(PerspectiveGuides.KeepScript);
         Assert.False(PerspectiveGuides.Parse(await s.Next(PerspectiveGuides.Message)).Hold);
         await s.Run(PerspectiveGuides.AddMarkupsScript);
@@ -188,11 +195,14 @@ public class StencilsPageTests
         public Task Select(params string[] ids) => Run(Js.Call("select", new JsonArray(ids.Select(id => (JsonNode)id).ToArray())));
 
         /// <summary>A click on the sheet at a fraction of its width and height from its top left.</summary>
-        public Task Click(double x, double y) => Run($$"""
-            (() => { const c = document.getElementById('sheet').getBoundingClientRect(), x = c.left + c.width * {{x}}, y = c.top + c.height * {{y}};
-              const at = document.elementFromPoint(x, y);
-              for (const type of ['pointerdown', 'pointerup'])
-                at.dispatchEvent(new PointerEvent(type, { clientX: x, clientY: y, bubbles: true, pointerId: 1, pointerType: 'mouse', button: 0, isPrimary: true })); })()
+        public Task Click(double x, double y) => Drag(x, y, x, y);
+
+        /// <summary>A drag across the sheet, from and to fractions of its width and height.</summary>
+        public Task Drag(double x0, double y0, double x1, double y1) => Run($$"""
+            (() => { const c = document.getElementById('sheet').getBoundingClientRect(), at = (x, y) => [c.left + c.width * x, c.top + c.height * y];
+              const target = document.elementFromPoint(...at({{x0}}, {{y0}}));
+              for (const [type, [x, y]] of [['pointerdown', at({{x0}}, {{y0}})], ['pointermove', at({{x1}}, {{y1}})], ['pointerup', at({{x1}}, {{y1}})]])
+                target.dispatchEvent(new PointerEvent(type, { clientX: x, clientY: y, bubbles: true, pointerId: 1, pointerType: 'mouse', button: 0, isPrimary: true })); })()
             """);
 
         public async Task<DocumentModel> Model() => DocumentModel.Parse(await Text("window.allelin.getModel()"));
