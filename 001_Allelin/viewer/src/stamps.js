@@ -87,7 +87,7 @@ export function api(ctx) {
 
   /** The markups a stamp puts down, from `from` to `to` (the same point for a click). */
   function made(p, to) {
-    const page = state.pageIndex, look = ctx.toolStyles.get("stamp") || {};
+    const page = state.pageIndex, look = ctx.toolLook("stamp");
     const opacity = look.opacity ?? 1;
     if (p.stamp) {
       const colour = p.stamp.colour || look.stroke || "#D32F2F";

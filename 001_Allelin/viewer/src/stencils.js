@@ -359,7 +359,7 @@ export function api(ctx) {
 
   function place(at) {
     const page = state.pageIndex, scale = scaleHere();
-    const style = { stroke: "#000000", width: 1, opacity: 1, ...(ctx.toolStyles.get("stencil") || {}), ...(chosen.style || {}) };
+    const style = { ...ctx.toolLook("stencil"), ...(chosen.style || {}) };
     const { art, size } = chosen.preset;
     model.put(model.make("stencil", page, { paths: lines(at) }, style, {
       subject: chosen.name,
