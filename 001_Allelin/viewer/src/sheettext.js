@@ -1,0 +1,129 @@
+// The drawing's own text, laid over the sheet by pdf.js's text layer so that it can be selected
+// as text is: the program hears the selection ("textSelection", TextSelection.cs), what is
+// copied from it ("copyText"), and markupTextSelection draws a highlight, underline or strikeout
+// markup over it. Such a markup keeps the selection's boxes as `geometry.quads`, each four
+// corners in PDF space in QuadPoints order (top left, top right, bottom left, bottom right, as
+// the sheet reads on screen).
+
+import { bounds } from "./geometry.js";
+
+const TYPES = new Set(["highlight", "underline", "strikeout"]);
+
+const STYLE = `
+.sheetText { position: absolute; overflow: clip; line-height: 1; text-align: initial; z-index: 1; pointer-events: none;
+  -webkit-text-size-adjust: none; text-size-adjust: none; transform-origin: 0 0;
+  --min-font-size: 1; --text-scale-factor: calc(var(--total-scale-factor) * var(--min-font-size));
+  --min-font-size-inv: calc(1 / var(--min-font-size)); --scale-round-x: 1px; --scale-round-y: 1px; }
+.sheetText :is(span, br) { color: transparent; position: absolute; white-space: pre; cursor: text; transform-origin: 0% 0%;
+  --font-height: 0; font-size: calc(var(--text-scale-factor) * var(--font-height));
+  --scale-x: 1; --rotate: 0deg; transform: rotate(var(--rotate)) scaleX(var(--scale-x)) scale(var(--min-font-size-inv)); }
+.sheetText.live span { pointer-events: auto; }
+.sheetText ::selection { background: rgba(0, 90, 255, 0.3); }
+.sheetText br::selection { background: transparent; }
+`;
+
+/** Boxes of selected text (client rects: left, top, right, bottom) joined into one a line: those
+ *  that share most of their height and touch or overlap along it; slivers left out. */
+export function lineBoxes(rects) {
+  const lines = [];
+  for (const r of rects) {
+    if (r.right - r.left < 0.5 || r.bottom - r.top < 0.5) continue;
+    const line = lines.find((l) => {
+      const shared = Math.min(l.bottom, r.bottom) - Math.max(l.top, r.top);
+      const height = Math.min(l.bottom - l.top, r.bottom - r.top);
+      return shared > 0.5 * height && r.left <= l.right + height && r.right >= l.left - height;
+    });
+    if (line) {
+      Object.assign(line, { left: Math.min(line.left, r.left), top: Math.min(line.top, r.top), right: Math.max(line.right, r.right), bottom: Math.max(line.bottom, r.bottom) });
+    } else lines.push({ left: r.left, top: r.top, right: r.right, bottom: r.bottom });
+  }
+  return lines;
+}
+
+export function api(ctx) {
+  const style = document.createElement("style");
+  style.textContent = STYLE;
+  document.head.append(style);
+  const layer = document.createElement("div");
+  layer.className = "sheetText";
+  const contents = new Map();   // sheet index → its text content, for the open document
+  let task = null, told = "", boxes = [];
+
+  const inLayer = (node) => !!node && layer.contains(node);
+  /** The selected text of the drawing ("" when the selection is elsewhere or none). */
+  const selected = () => {
+    const s = document.getSelection();
+    return s && s.rangeCount && inLayer(s.anchorNode) && inLayer(s.focusNode) ? s.toString() : "";
+  };
+  ctx.selectedText = selected;
+
+  ctx.events.on("open", () => { contents.clear(); layer.replaceChildren(); });
+  ctx.events.on("shown", async ({ index, page, viewport }) => {
+    if (task) task.cancel();
+    if (!contents.has(index)) contents.set(index, page.getTextContent());
+    const content = await contents.get(index);
+    if (ctx.state.pageIndex !== index) return;
+    layer.replaceChildren();
+    boxes = [];
+    layer.style.setProperty("--total-scale-factor", viewport.scale);
+    ctx.paper.style.position ||= "relative";
+    layer.style.left = ctx.canvas.offsetLeft + "px";
+    layer.style.top = ctx.canvas.offsetTop + "px";
+    ctx.paper.append(layer);
+    const mine = task = new ctx.pdfjs.TextLayer({ textContentSource: content, container: layer, viewport });
+    await mine.render().catch(() => {});
+    if (task !== mine) return;
+    task = null;
+    const base = layer.getBoundingClientRect();
+    boxes = [...layer.querySelectorAll("span")].map((span) => {
+      const r = span.getBoundingClientRect();
+      return [r.left - base.left, r.top - base.top, r.right - base.left, r.bottom - base.top];
+    });
+  });
+
+  // The text takes the pointer (to be selected) under the Select tool, over text where no
+  // markup lies; elsewhere the pointer goes to the markups under it.
+  ctx.paper.addEventListener("pointermove", (e) => {
+    if (e.buttons || !ctx.state.viewport) return;
+    const base = layer.getBoundingClientRect();
+    const x = e.clientX - base.left, y = e.clientY - base.top;
+    const tool = ctx.tool ? ctx.tool.name : "select";
+    let live = tool === "select" && boxes.some(([l, t, r, b]) => x >= l && x <= r && y >= t && y <= b);
+    if (live) {
+      const [px, py] = ctx.toPdf(e);
+      live = !ctx.model.onPage(ctx.state.pageIndex).some((m) => {
+        const b = ctx.visible(m) && bounds(m);
+        return b && px >= b[0] && px <= b[2] && py >= b[1] && py <= b[3];
+      });
+    }
+    layer.classList.toggle("live", live);
+  });
+
+  document.addEventListener("selectionchange", () => {
+    const text = selected();
+    if (text === told) return;
+    told = text;
+    ctx.post({ type: "textSelection", text });
+  });
+  document.addEventListener("copy", () => {
+    const text = selected();
+    if (text) ctx.post({ type: "copyText", text });
+  });
+
+  return {
+    /** Draws a text markup of `type` over the selected text of the drawing, in `style`; the
+     *  selection goes. Answers the markup's id, or null with nothing selected. */
+    markupTextSelection(type, markupStyle) {
+      const s = document.getSelection();
+      if (!TYPES.has(type) || !selected()) return null;
+      const rects = [];
+      for (let i = 0; i < s.rangeCount; i++) rects.push(...s.getRangeAt(i).getClientRects());
+      const at = (x, y) => ctx.toPdf({ clientX: x, clientY: y });
+      const quads = lineBoxes(rects).map((r) => [at(r.left, r.top), at(r.right, r.top), at(r.left, r.bottom), at(r.right, r.bottom)]);
+      if (!quads.length) return null;
+      const made = ctx.model.put(ctx.model.make(type, ctx.state.pageIndex, { quads }, markupStyle || {}));
+      s.removeAllRanges();
+      return made.id;
+    },
+  };
+}
