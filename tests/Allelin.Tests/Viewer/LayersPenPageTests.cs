@@ -1,0 +1,178 @@
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Allelin.Tests.WebKitTests;
+using Xunit;
+
+namespace Allelin.Tests.Viewer;
+
+/// <summary>The viewer page's markup layers and folders, the drawing's own layers and text,
+/// Ortho and cut-outs, in the Linux program's web view, called and read as the window does.</summary>
+public class LayersPenPageTests
+{
+    [Fact]
+    public Task ANewLayerTakesWhatIsDrawnItsMarkupsFollowARenameAndUndoBringsADeletedOneBack() => WithSheet(async page =>
+    {
+        var added = LayerResult.Parse(await Eval(page, MarkupLayers.AddScript("  Site   notes ")));
+        Assert.Equal((true, "Site notes"), (added.Ok, added.Name));
+        var layers = PageMessage.Layers(await Until(page, "layers", m => PageMessage.Layers(m).Any(l => l.Name == "Site notes")));
+        Assert.Equal("Site notes", MarkupLayers.CurrentName(layers));
+
+        await Eval(page, "window.allelin.model.put(window.allelin.model.make('rect', 0, { rect: [300, 300, 400, 400] })).id");
+        Assert.Equal("Site notes", Markup.Layer((await Model(page)).Markups[0]));
+        Assert.Equal("Notes", LayerResult.Parse(await Eval(page, MarkupLayers.RenameScript("Site notes", "Notes"))).Name);
+        Assert.Equal("Notes", Markup.Layer((await Model(page)).Markups[0]));
+
+        Assert.Equal(1, LayerResult.Parse(await Eval(page, MarkupLayers.RemoveScript("Notes", true))).Deleted);
+        Assert.Empty((await Model(page)).Markups);
+        await Eval(page, "window.allelin.undo(); 0");
+        Assert.Equal("Notes", Markup.Layer((await Model(page)).Markups[0]));
+        Assert.Equal(1, PageMessage.ParseLayers(await Eval(page, "window.allelin.getLayers()")).Single(l => l.Name == "Notes").Count);
+    });
+
+    [Fact]
+    public Task SelectedMarkupsMoveToALayerAndTheLayersMenuShowsAndHidesTheDrawingsOwnAndTheMarkups() => WithSheet(async page =>
+    {
+        var id = await Eval(page, "window.allelin.model.put(window.allelin.model.make('rect', 0, { rect: [300, 300, 400, 400] })).id");
+        await Eval(page, MarkupLayers.AddScript("Site"));
+        await Eval(page, $"window.allelin.model.select([{Js.Arg(id)}]); 0");
+        var moved = LayerResult.Parse(await Eval(page, MarkupLayers.MoveSelectionScript("Site")));
+        Assert.Equal((1, 1), (moved.Moved, moved.Selected));
+        Assert.Equal("Moved 1 markup to “Site”.", MarkupLayers.MoveNote("Site", moved));
+
+        await Eval(page, MarkupLayers.SetVisibleScript("Site", false));
+        var hidden = PageMessage.Layers(await Until(page, "layers", m => PageMessage.Layers(m).Any(l => l.Name == "Site" && !l.Visible)));
+        Assert.Equal("Site, 1 markup, hidden, new markups go here", MarkupLayers.RowName(MarkupLayers.Rows(hidden).Single()));
+
+        var all = PageMessage.ParseLayers(await Eval(page, "window.allelin.getLayers()"));
+        var walls = Layers.Ordered(all)[0];
+        Assert.Equal((true, "Walls", true), (walls.IsPdf, walls.Name, walls.Visible));
+        await Eval(page, $"window.allelin.setLayerVisible({Js.Arg(walls.Id)}, false); window.allelin.setLayerVisible({Js.Arg(all.Single(l => l.Name == "Site").Id)}, true); 0");
+        all = PageMessage.ParseLayers(await Eval(page, "window.allelin.getLayers()"));
+        Assert.Equal((false, true), (all.Single(l => l.IsPdf).Visible, all.Single(l => l.Name == "Site").Visible));
+    });
+
+    [Fact]
+    public Task AFolderHoldsALayerAndHidesIt() => WithSheet(async page =>
+    {
+        await Eval(page, MarkupLayers.AddScript("Site"));
+        Assert.Equal("Folder 1", LayerFolders.Suggested(await Eval(page, LayerFolders.SuggestScript("markup"))));
+        var folder = LayerResult.Parse(await Eval(page, LayerFolders.AddScript("markup", "Phase 1")));
+        var state = LayerFolderState.Parse(await Until(page, "layers", m => LayerFolderState.Parse(m, "markup").Folders.Count == 1), "markup");
+        var id = state.Folders[0].Id;
+        Assert.Equal(folder.Name, state.Folders[0].Name);
+
+        await Eval(page, LayerFolders.MoveScript("markup", new FolderRow("layer", "Site", 0, null!), new FolderDrop(id, null)));
+        await Eval(page, LayerFolders.SetVisibleScript(id, false));
+        var message = await Until(page, "layers", m => LayerFolderState.Parse(m, "markup").Folders.Any(f => !f.Visible));
+        var layers = PageMessage.Layers(message);
+        var rows = LayerFolders.MarkupRows(MarkupLayers.Rows(layers), LayerFolderState.Parse(message, "markup"));
+        Assert.Equal(["none:", "folder:" + id, "layer:Site"], rows.Select(r => r.Type + ":" + r.Key));
+        Assert.Equal((id, 1), (rows[2].Folder, rows[2].Depth));
+        Assert.Equal(id, layers.Single(l => l.Name == "Site").HiddenBy);
+        Assert.Equal("Folder Phase 1, 1 layer, hidden", LayerFolders.RowName("markup", LayerFolderState.Parse(message, "markup").Folders[0]));
+    });
+
+    [Fact]
+    public Task SelectedDrawingTextIsToldCopiedAndHighlighted() => WithSheet(async page =>
+    {
+        await Eval(page, """
+            (async () => {
+              while (!document.querySelector('.sheetText span')) await new Promise(r => setTimeout(r, 50));
+              const range = document.createRange();
+              range.selectNodeContents(document.querySelector('.sheetText span'));
+              getSelection().addRange(range);
+            })(); 0
+            """);
+        Assert.Equal("Ground floor", PageMessage.TextSelection(await Until(page, "textSelection", m => PageMessage.TextSelection(m).Length > 0)));
+        await Eval(page, "document.dispatchEvent(new ClipboardEvent('copy')); 0");
+        Assert.Equal("Ground floor", DraftingAids.ParseCopyText(await Until(page, "copyText", _ => true)));
+
+        await Eval(page, TextSelection.MarkupScript("highlight", new JsonObject { ["color"] = "#FFEB3B" })!);
+        var mark = (await Model(page)).Markups.Single();
+        Assert.Equal(("highlight", "#FFEB3B"), (Markup.Text(mark, "type"), mark["style"]!["color"]!.GetValue<string>()));
+        // Over the text's line: from x 200, between the baseline at y 600 and the cap height.
+        var quad = mark["geometry"]!["quads"]!.AsArray().Single()!.AsArray().Select(p => (p![0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToList();
+        Assert.InRange(quad[0].Item1, 195, 205);
+        Assert.InRange(quad[0].Item2, 630, 660);
+        Assert.InRange(quad[3].Item2, 580, 600);
+        Assert.Equal("", PageMessage.TextSelection(await Until(page, "textSelection", _ => true)));
+    });
+
+    [Fact]
+    public Task OrthosAngleIsSaidBackAndACutOutWantsOneArea() => WithSheet(async page =>
+    {
+        await Eval(page, PenRules.OrthoAngleScript(200));
+        Assert.Equal<(double, bool)?>((20d, false), PenRules.OrthoAngleFrom(await Until(page, "orthoAngle", _ => true)));
+
+        await Eval(page, Cutouts.ToolScript);
+        var refused = Cutouts.Parse(await Until(page, "cutout", _ => true));
+        Assert.Equal("Select one area measurement first.", Cutouts.RefusedText(refused.Reason));
+    });
+
+    /// <summary>A 17 × 11 in sheet: a border and a diagonal on the drawing's own layer "Walls",
+    /// and "Ground floor" in 48 pt Helvetica from (200, 600).</summary>
+    private static byte[] Sheet()
+    {
+        const string content = "/OC /W BDC 4 w 36 36 1152 720 re S 100 100 m 1124 692 l S EMC BT /F1 48 Tf 200 600 Td (Ground floor) Tj ET";
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R /OCProperties << /OCGs [5 0 R] /D << /Order [5 0 R] >> >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Resources << /Font << /F1 6 0 R >> /Properties << /W 5 0 R >> >> /Contents 4 0 R >>",
+            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+            "<< /Type /OCG /Name (Walls) >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+        ];
+        var pdf = new StringBuilder("%PDF-1.5\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    /// <summary>The page with the sheet open in it, for the body.</summary>
+    private static Task WithSheet(Func<Page, Task> body) => Gui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("allelin-layers-");
+        var path = Path.Combine(folder.FullName, "sheet.pdf");
+        File.WriteAllBytes(path, Sheet());
+        var url = DocumentScheme.Register(path);
+        try
+        {
+            using var page = new Page();
+            page.Web.LoadUri(ResourceScheme.ViewerUrl);
+            await Until(page, "ready", _ => true);
+            await Eval(page, $"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
+            await Until(page, "markups", _ => true);
+            await body(page);
+        }
+        finally
+        {
+            DocumentScheme.Unregister(url);
+            folder.Delete(true);
+        }
+    });
+
+    private static async Task<string> Eval(Page page, string script) =>
+        (await page.Web.EvaluateJavascriptAsync(script)).ToString() ?? "";
+
+    private static async Task<DocumentModel> Model(Page page) => DocumentModel.Parse(await Eval(page, "window.allelin.getModel()"));
+
+    /// <summary>The next message of a type that passes the test; the others on the way are passed over.</summary>
+    private static async Task<JsonElement> Until(Page page, string type, Func<JsonElement, bool> test)
+    {
+        while (true)
+        {
+            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
+            if (PageMessage.Type(message) == type && test(message)) return message;
+        }
+    }
+}
