@@ -179,8 +179,7 @@ export function api(ctx) {
       else {
         const points = simplify(outline(found.region, w, h), 1)
           .map(([x, y]) => state.viewport.convertToPdfPoint(x / perCss, y / perCss));
-        const style = ctx.toolStyles.get(type) || {};
-        const made = ctx.model.put(ctx.model.make(type, state.pageIndex, { points }, style));
+        const made = ctx.model.put(ctx.model.make(type, state.pageIndex, { points }, ctx.toolLook(type)));
         answer = { ok: true, id: made.id };
       }
     }

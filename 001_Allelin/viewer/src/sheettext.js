@@ -14,10 +14,12 @@ const STYLE = `
   -webkit-text-size-adjust: none; text-size-adjust: none; transform-origin: 0 0;
   --min-font-size: 1; --text-scale-factor: calc(var(--total-scale-factor) * var(--min-font-size));
   --min-font-size-inv: calc(1 / var(--min-font-size)); --scale-round-x: 1px; --scale-round-y: 1px; }
-.sheetText :is(span, br) { color: transparent; position: absolute; white-space: pre; cursor: text; transform-origin: 0% 0%;
+.sheetText :is(span, br) { color: transparent; position: absolute; z-index: 1; white-space: pre; cursor: text; transform-origin: 0% 0%;
   --font-height: 0; font-size: calc(var(--text-scale-factor) * var(--font-height));
   --scale-x: 1; --rotate: 0deg; transform: rotate(var(--rotate)) scaleX(var(--scale-x)) scale(var(--min-font-size-inv)); }
-.sheetText.live span { pointer-events: auto; }
+.sheetText:is(.live, .selecting) span { pointer-events: auto; }
+.sheetText .endOfContent { display: block; position: absolute; inset: 100% 0 0; z-index: 0; cursor: default; user-select: none; }
+.sheetText.selecting .endOfContent { top: 0; pointer-events: auto; }
 .sheetText ::selection { background: rgba(0, 90, 255, 0.3); }
 .sheetText br::selection { background: transparent; }
 `;
@@ -46,8 +48,12 @@ export function api(ctx) {
   document.head.append(style);
   const layer = document.createElement("div");
   layer.className = "sheetText";
+  // While text is being selected this covers the sheet, just after the text the selection ends
+  // in, so that dragging past the text keeps the selection to it (as pdf.js's viewer does).
+  const end = document.createElement("div");
+  end.className = "endOfContent";
   const contents = new Map();   // sheet index → its text content, for the open document
-  let task = null, told = "", boxes = [];
+  let task = null, told = "", boxes = [], shownTurn = 0;
 
   const inLayer = (node) => !!node && layer.contains(node);
   /** The selected text of the drawing ("" when the selection is elsewhere or none). */
@@ -59,10 +65,12 @@ export function api(ctx) {
 
   ctx.events.on("open", () => { contents.clear(); layer.replaceChildren(); });
   ctx.events.on("shown", async ({ index, page, viewport }) => {
+    const turn = ++shownTurn;
     if (task) task.cancel();
+    task = null;
     if (!contents.has(index)) contents.set(index, page.getTextContent());
     const content = await contents.get(index);
-    if (ctx.state.pageIndex !== index) return;
+    if (turn !== shownTurn) return;
     layer.replaceChildren();
     boxes = [];
     layer.style.setProperty("--total-scale-factor", viewport.scale);
@@ -74,6 +82,7 @@ export function api(ctx) {
     await mine.render().catch(() => {});
     if (task !== mine) return;
     task = null;
+    layer.append(end);
     const base = layer.getBoundingClientRect();
     boxes = [...layer.querySelectorAll("span")].map((span) => {
       const r = span.getBoundingClientRect();
@@ -99,7 +108,19 @@ export function api(ctx) {
     layer.classList.toggle("live", live);
   });
 
+  layer.addEventListener("pointerdown", () => layer.classList.add("selecting"));
+  document.addEventListener("pointerup", () => {
+    layer.classList.remove("selecting");
+    layer.append(end);
+  });
   document.addEventListener("selectionchange", () => {
+    const s = document.getSelection();
+    if (layer.classList.contains("selecting") && s.rangeCount && inLayer(s.focusNode)) {
+      const focus = s.focusNode.nodeType === Node.TEXT_NODE ? s.focusNode.parentNode : s.focusNode;
+      const back = s.anchorNode === s.focusNode ? s.focusOffset < s.anchorOffset
+        : !!(s.anchorNode.compareDocumentPosition(s.focusNode) & Node.DOCUMENT_POSITION_PRECEDING);
+      if (focus !== end && focus.parentNode === layer) focus[back ? "before" : "after"](end);
+    }
     const text = selected();
     if (text === told) return;
     told = text;
