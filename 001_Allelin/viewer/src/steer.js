@@ -7,11 +7,18 @@
 // "typedLength" message).
 
 const ORTHO_TOOLS = new Set(["pen", "line", "arrow", "polyline", "polygon", "length", "area", "perimeter"]);
+/** The tools a typed length sets the next segment of. */
+const LENGTH_TOOLS = new Set(["line", "arrow", "polyline", "polygon", "cloud", "revcloud", "length", "area", "perimeter", "volume"]);
+/** Of those, the ones drawn by a drag from their first point (the rest point by point). */
+const DRAGGED = new Set(["pen", "line", "arrow"]);
 const FREEHAND = new Set(["pen", "highlight", "eraser"]);
 const CLOSED = new Set(["polygon", "area", "perimeter", "volume", "cloud", "revcloud"]);
 const STEPS = [15, 30, 45, 90];
 const SNAP_PX = 10;
 const PICK_PX = 8;
+
+/** The point a drawn point is held from: a dragged tool's first, else the last one placed. */
+const anchorOf = (tool, start, last) => (DRAGGED.has(tool) ? start : last || start);
 
 /** Degrees folded into [0, 180): a line either way round has the one direction. */
 export const normalAngle = (degrees) => ((degrees % 180) + 180) % 180;
@@ -248,9 +255,9 @@ export function api(ctx) {
     ctx.paper.append(label);
   };
 
-  // Ortho: the point turned to the nearest step from the last one placed (a pen stroke's first).
+  // Ortho: the point turned to the nearest step from the one it is held from.
   ctx.pointerFilters.push((pt, { tool, start, last }) => {
-    const anchor = tool === "pen" ? start : last || start;
+    const anchor = anchorOf(tool, start, last);
     if (!ortho.on || !ORTHO_TOOLS.has(tool) || !anchor) return pt;
     return toPdf(orthoPoint(toView(anchor), toView(pt), ortho.step, ortho.angle));
   });
@@ -265,11 +272,11 @@ export function api(ctx) {
     return to;
   });
 
-  // A typed length: the point held at that length from the last one, along the pointer, until
-  // a point is placed there.
+  // A typed length: the point held at that length from the one before, along the pointer,
+  // until a point is placed there.
   ctx.pointerFilters.push((pt, { tool, start, last }) => {
-    const anchor = last || start;
-    if (!anchor || FREEHAND.has(tool)) {
+    const anchor = anchorOf(tool, start, last);
+    if (!anchor || !LENGTH_TOOLS.has(tool)) {
       drawingNow = null;
       held = null;
       show("");
