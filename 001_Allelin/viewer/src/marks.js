@@ -58,6 +58,15 @@ export class Model {
     this.open = null;
   }
 
+  /** Lays a saved document's markups, layers and columns into the model just reset for it: no
+   *  history, nothing unsaved, nobody told (the load's own message follows). */
+  load(markups, layers, columns) {
+    this.markups = markups;
+    this.byId = new Map(markups.map((m) => [m.id, m]));
+    this.layers = layers || [];
+    this.columns = columns || [];
+  }
+
   /** Hears every change: fn({ reason, ids, rev }) after a change, fn({ reason: "selection" })
    *  after the selection moves. Answers the function that stops it. */
   on(fn) {
@@ -245,10 +254,23 @@ export class Model {
     return JSON.stringify(delta);
   }
 
-  /** The sheets changed (inserted, moved, removed): from now on deltas carry them. */
-  pagesChanged() {
-    this.pagesRev = ++this.rev;
-    this.dirty = true;
-    this.emit({ reason: "pages", ids: [], rev: this.rev });
+  /**
+   * The document's sheets changed: `order` gives, for each new sheet, the old sheet it was (-1 for
+   * a new one). Each markup follows its sheet (to the first place it went), the markups of a
+   * removed sheet go with it, and the sheets take their new labels. The history is cleared, since
+   * its steps name sheets that have moved. From now on deltas carry the sheets.
+   */
+  reorderPages(order, labels) {
+    const moved = [], gone = [];
+    for (const m of [...this.markups]) {
+      const to = order.indexOf(m.page);
+      if (to < 0) { this.markups.splice(this.markups.indexOf(m), 1); this.byId.delete(m.id); gone.push(m.id); }
+      else if (to !== m.page) { m.page = to; moved.push(m.id); }
+    }
+    this.pages = order.map((_, i) => ({ index: i, label: (labels && labels[i]) || "" }));
+    this.done = [];
+    this.undone = [];
+    this.pagesRev = this.rev + 1;
+    this.changed("pages", [...moved, ...gone]);
   }
 }
