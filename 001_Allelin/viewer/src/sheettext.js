@@ -1,11 +1,12 @@
 // The drawing's own text, laid over the sheet by pdf.js's text layer so that it can be selected
 // as text is: the program hears the selection ("textSelection", TextSelection.cs), what is
-// copied from it ("copyText"), and markupTextSelection draws a highlight, underline or strikeout
-// markup over it. Such a markup keeps the selection's boxes as `geometry.quads`, each four
-// corners in PDF space in QuadPoints order (top left, top right, bottom left, bottom right, as
-// the sheet reads on screen).
+// copied from it ("copyText"), and markupTextSelection draws highlight, underline or strikeout
+// markups over it, one a line of the selection (grouped when several): a highlight as an ink
+// stroke along the line as wide as the line is high, an underline along its foot, a strikeout
+// through its middle.
 
 import { bounds } from "./geometry.js";
+import { newId } from "./marks.js";
 
 const TYPES = new Set(["highlight", "underline", "strikeout"]);
 
@@ -132,19 +133,27 @@ export function api(ctx) {
   });
 
   return {
-    /** Draws a text markup of `type` over the selected text of the drawing, in `style`; the
-     *  selection goes. Answers the markup's id, or null with nothing selected. */
+    /** Draws text markups of `type` over the selected text of the drawing, in `style`, as one
+     *  step; the selection goes. Answers the markups' ids (none with nothing selected). */
     markupTextSelection(type, markupStyle) {
       const s = document.getSelection();
-      if (!TYPES.has(type) || !selected()) return null;
+      if (!TYPES.has(type) || !selected()) return [];
       const rects = [];
       for (let i = 0; i < s.rangeCount; i++) rects.push(...s.getRangeAt(i).getClientRects());
       const at = (x, y) => ctx.toPdf({ clientX: x, clientY: y });
-      const quads = lineBoxes(rects).map((r) => [at(r.left, r.top), at(r.right, r.top), at(r.left, r.bottom), at(r.right, r.bottom)]);
-      if (!quads.length) return null;
-      const made = ctx.model.put(ctx.model.make(type, ctx.state.pageIndex, { quads }, markupStyle || {}));
+      const lines = lineBoxes(rects);
+      const group = lines.length > 1 ? newId() : "";
+      const made = ctx.model.change("edit", () => lines.map((r) => {
+        const high = Math.hypot(...[0, 1].map((i) => at(r.left, r.top)[i] - at(r.left, r.bottom)[i]));
+        const style = { ...(markupStyle || {}) };
+        let y = r.bottom, inset = 0;
+        if (type === "highlight") { y = (r.top + r.bottom) / 2; inset = Math.min((r.bottom - r.top) / 2, (r.right - r.left) / 2); style.width = high; }
+        else if (type === "strikeout") y = (r.top + r.bottom) / 2;
+        const points = [at(r.left + inset, y), at(r.right - inset, y)];
+        return ctx.model.put({ ...ctx.model.make(type, ctx.state.pageIndex, { points }, style), group });
+      }));
       s.removeAllRanges();
-      return made.id;
+      return made.map((m) => m.id);
     },
   };
 }
