@@ -233,11 +233,15 @@ export function api(ctx) {
     up() {},
     cancel: stop,
   });
+  // Enter ends the cut-out, Escape gives it up; another tool put up leaves it.
   window.addEventListener("keydown", (e) => {
-    if (!cutting || e.key !== "Enter") return;
+    if (!cutting || (e.key !== "Enter" && e.key !== "Escape")) return;
     e.preventDefault();
-    if (cutting.points.length >= 3) finish(); else { stop(); refuse("small"); }
+    if (e.key === "Escape") stop();
+    else if (cutting.points.length >= 3) finish();
+    else { stop(); refuse("small"); }
   }, true);
+  ctx.paper.addEventListener("pointerdown", () => { if (cutting && ctx.tool.name !== "cutout") stop(); }, true);
 
   return {
     /** The widest gap (pt) a Dynamic Fill takes as closed. */

@@ -392,9 +392,9 @@ export function api(ctx) {
       if (pdf) {
         pdf.visible = !!visible;
         ctx.optionalContent.setVisibility(pdf.ocg, !!visible);
-        // The sheet drawn again with the drawing's layers as set (viewer.js's render, once it
-        // takes ctx.optionalContent).
-        if (ctx.render) ctx.render();
+        // The sheet drawn again with the drawing's layers as set (viewer.js's render takes
+        // ctx.optionalContent).
+        ctx.render();
       } else layers.setVisible(id, !!visible, true);
       report();
       ctx.redraw();
