@@ -40,7 +40,10 @@ public class LayersPenPageTests
         Assert.Equal((1, 1), (moved.Moved, moved.Selected));
         Assert.Equal("Moved 1 markup to “Site”.", MarkupLayers.MoveNote("Site", moved));
 
+        var drawn = $"document.querySelector('#marks [data-id=\"{id}\"]') !== null";
+        Assert.Equal("true", await Eval(page, drawn));
         await Eval(page, MarkupLayers.SetVisibleScript("Site", false));
+        Assert.Equal("false", await Eval(page, drawn));
         var hidden = PageMessage.Layers(await Until(page, "layers", m => PageMessage.Layers(m).Any(l => l.Name == "Site" && !l.Visible)));
         Assert.Equal("Site, 1 markup, hidden, new markups go here", MarkupLayers.RowName(MarkupLayers.Rows(hidden).Single()));
 
@@ -91,12 +94,62 @@ public class LayersPenPageTests
         await Eval(page, TextSelection.MarkupScript("highlight", new JsonObject { ["color"] = "#FFEB3B" })!);
         var mark = (await Model(page)).Markups.Single();
         Assert.Equal(("highlight", "#FFEB3B"), (Markup.Text(mark, "type"), mark["style"]!["color"]!.GetValue<string>()));
-        // Over the text's line: from x 200, between the baseline at y 600 and the cap height.
-        var quad = mark["geometry"]!["quads"]!.AsArray().Single()!.AsArray().Select(p => (p![0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToList();
-        Assert.InRange(quad[0].Item1, 195, 205);
-        Assert.InRange(quad[0].Item2, 630, 660);
-        Assert.InRange(quad[3].Item2, 580, 600);
+        // A stroke along the text's line (from x 200, between its foot under the baseline at y 600
+        // and its top), as wide as the line is high, its round ends inside it.
+        var points = Points(mark);
+        Assert.Equal(2, points.Count);
+        Assert.InRange(points[0].X, 215, 235);
+        Assert.InRange(points[0].Y, 600, 625);
+        Assert.InRange(mark["style"]!["width"]!.GetValue<double>(), 40, 56);
         Assert.Equal("", PageMessage.TextSelection(await Until(page, "textSelection", _ => true)));
+    });
+
+    [Fact]
+    public Task OrthoTakesItsAngleFromALineOfTheDrawingAndHoldsADrawnLineToIt() => WithSheet(async page =>
+    {
+        await Eval(page, string.Join(" ", PenRules.OrthoScript(true), PenRules.OrthoStepScript(45), PenRules.OrthoPickScript()).Replace("; 0 ", "; "));
+        Assert.Equal("orthopick", PageMessage.Str(await Until(page, "tool", _ => true), "name"));
+        // The middle of the sheet is on its diagonal, from (100, 100) to (1124, 692).
+        await Eval(page, "click([612, 396]); 0");
+        var (angle, picked) = PenRules.OrthoAngleFrom(await Until(page, "orthoAngle", _ => true))!.Value;
+        Assert.True(picked);
+        Assert.InRange(angle, 30, 30.1);
+
+        await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); at('pointermove', [617, 348]); click([617, 348]); type('\\n'); 0");
+        var points = Points((await Model(page)).Markups.Single());
+        Assert.InRange(Math.Atan2(points[1].Y - points[0].Y, points[1].X - points[0].X) * 180 / Math.PI, angle - 0.01, angle + 0.01);
+    });
+
+    [Fact]
+    public Task SnapTakesTheDrawingsCornerAndATypedLengthTheLinesLength() => WithSheet(async page =>
+    {
+        await Eval(page, SnapModel.Script(true, SnapModel.Normalize(null)));
+        await Task.Delay(500);
+        await Eval(page, "window.allelin.setTool('polyline'); click([40, 40]); at('pointermove', [600, 45]); 0");
+        await Eval(page, "type('1//2\\n'); 0");
+        Assert.True(PageMessage.TypedLength(await Until(page, "typedLength", m => m.TryGetProperty("ok", out _))).ShouldBeep);
+        await Eval(page, "type('10 in\\n'); 0");
+        var typed = PageMessage.TypedLength(await Until(page, "typedLength", m => m.TryGetProperty("ok", out _)));
+        Assert.Equal((true, "10 in"), (typed.Ok, typed.Text));
+        Assert.InRange(typed.Metres!.Value, 0.2539, 0.2541);
+
+        await Eval(page, "click([600, 45]); type('\\n'); 0");
+        var points = Points((await Model(page)).Markups.Single());
+        Assert.Equal((36d, 36d), points[0]);
+        Assert.InRange(points[1].X - points[0].X, 719.99, 720.01);
+        Assert.InRange(points[1].Y, 35.99, 36.01);
+    });
+
+    [Fact]
+    public Task ACutOutDrawnInsideTheSelectedAreaBecomesItsHole() => WithSheet(async page =>
+    {
+        var id = await Eval(page, "window.allelin.model.put(window.allelin.model.make('area', 0, { points: [[100, 100], [600, 100], [600, 500], [100, 500]] })).id");
+        await Eval(page, $"window.allelin.model.select([{Js.Arg(id)}]); {Cutouts.ToolScript}");
+        Assert.Equal("cutout", PageMessage.Str(await Until(page, "tool", _ => true), "name"));
+        await Eval(page, "[[200, 200], [300, 200], [300, 300], [200, 200]].forEach(click); 0");
+        Assert.True(Cutouts.Parse(await Until(page, "cutout", _ => true)).Ok);
+        var area = (await Model(page)).Find(id)!;
+        Assert.Equal((1, "1 cut-out"), (Cutouts.Count(area), Cutouts.CountText(Cutouts.Count(area))));
     });
 
     [Fact]
@@ -109,6 +162,22 @@ public class LayersPenPageTests
         var refused = Cutouts.Parse(await Until(page, "cutout", _ => true));
         Assert.Equal("Select one area measurement first.", Cutouts.RefusedText(refused.Reason));
     });
+
+    // Pointer work on the overlay at PDF points of the sheet, and keys typed.
+    private const string Pointer = """
+        window.at = (type, [x, y]) => {
+          const [vx, vy] = window.allelin.state.viewport.convertToViewportPoint(x, y);
+          const box = document.getElementById('sheet').getBoundingClientRect();
+          document.getElementById('marks').dispatchEvent(new PointerEvent(type, { clientX: box.left + vx, clientY: box.top + vy,
+            pointerId: 1, pointerType: 'mouse', isPrimary: true, button: 0, buttons: type === 'pointerup' ? 0 : 1, bubbles: true, cancelable: true }));
+        };
+        window.click = (p) => { at('pointerdown', p); at('pointerup', p); };
+        window.type = (keys) => [...keys].forEach(k => document.dispatchEvent(new KeyboardEvent('keydown', { key: k === '\n' ? 'Enter' : k, bubbles: true, cancelable: true })));
+        0
+        """;
+
+    private static List<(double X, double Y)> Points(JsonObject markup) =>
+        markup["geometry"]!["points"]!.AsArray().Select(p => (p![0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToList();
 
     /// <summary>A 17 × 11 in sheet: a border and a diagonal on the drawing's own layer "Walls",
     /// and "Ground floor" in 48 pt Helvetica from (200, 600).</summary>
@@ -152,6 +221,7 @@ public class LayersPenPageTests
             await Until(page, "ready", _ => true);
             await Eval(page, $"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
             await Until(page, "markups", _ => true);
+            await Eval(page, Pointer);
             await body(page);
         }
         finally
