@@ -363,11 +363,17 @@ export function api(ctx) {
     told = text;
     ctx.post({ type: "layers", ...message });
   };
-  /** A panel call: its LayerResult as JSON text, the program told, the markups drawn again. */
-  const call = (fn) => (...args) => {
-    const result = fn(...args);
+  /** After a change of what shows: the hidden markups out of the selection, the program told,
+   *  the markups drawn again. */
+  const shown = () => {
+    ctx.model.select(ctx.model.selection.filter((id) => layers.shows(ctx.model.get(id))));
     report();
     ctx.redraw();
+  };
+  /** A panel call, answering its LayerResult as JSON text. */
+  const call = (fn) => (...args) => {
+    const result = fn(...args);
+    shown();
     return JSON.stringify(result);
   };
 
@@ -396,13 +402,12 @@ export function api(ctx) {
         // ctx.optionalContent).
         ctx.render();
       } else layers.setVisible(id, !!visible, true);
-      report();
-      ctx.redraw();
+      shown();
     },
     /** Shows or hides every markup (View ▸ Show Markups). */
     setMarkupsVisible(visible) {
       layers.markupsShown = !!visible;
-      ctx.redraw();
+      shown();
     },
     layers: {
       add: call((name) => layers.add(name)),

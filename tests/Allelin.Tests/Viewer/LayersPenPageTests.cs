@@ -44,6 +44,7 @@ public class LayersPenPageTests
         Assert.Equal("true", await Eval(page, drawn));
         await Eval(page, MarkupLayers.SetVisibleScript("Site", false));
         Assert.Equal("false", await Eval(page, drawn));
+        Assert.Equal("[]", await Eval(page, "JSON.stringify(window.allelin.model.selection)"));
         var hidden = PageMessage.Layers(await Until(page, "layers", m => PageMessage.Layers(m).Any(l => l.Name == "Site" && !l.Visible)));
         Assert.Equal("Site, 1 markup, hidden, new markups go here", MarkupLayers.RowName(MarkupLayers.Rows(hidden).Single()));
 
