@@ -195,7 +195,6 @@ export function api(ctx) {
       cutting.svg = document.createElementNS(SVG, "svg");
       cutting.svg.style.cssText = "position:absolute;overflow:visible;pointer-events:none;z-index:5;left:0;top:0";
       cutting.svg.innerHTML = '<polyline fill="rgba(255,255,255,0.4)" stroke="#d32f2f" stroke-width="1.5" stroke-dasharray="4 3"/>';
-      ctx.paper.style.position ||= "relative";
       ctx.paper.append(cutting.svg);
     }
     const box = ctx.canvas.getBoundingClientRect(), paper = ctx.paper.getBoundingClientRect();

@@ -75,7 +75,6 @@ export function api(ctx) {
     layer.replaceChildren();
     boxes = [];
     layer.style.setProperty("--total-scale-factor", viewport.scale);
-    ctx.paper.style.position ||= "relative";
     layer.style.left = ctx.canvas.offsetLeft + "px";
     layer.style.top = ctx.canvas.offsetTop + "px";
     ctx.paper.append(layer);

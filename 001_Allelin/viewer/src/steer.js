@@ -230,7 +230,6 @@ export function api(ctx) {
     if (!marker) {
       marker = document.createElement("div");
       marker.style.cssText = "position:absolute;width:9px;height:9px;margin:-5px 0 0 -5px;border:1.5px solid #0a84ff;pointer-events:none;z-index:5";
-      ctx.paper.style.position ||= "relative";
     }
     if (!p) { marker.remove(); return; }
     const [x, y] = toView(p);
