@@ -41,7 +41,8 @@ export class Model {
     }));
     this.markups = [];
     this.byId = new Map();
-    /** Markup layers: { id, name, visible, locked, folder? }; `layer` is the one new markups go on. */
+    /** Markup layers: { id, name, locked, folder? } (which are shown is the layers area's view
+     *  state); `layer` is the name of the one new markups go on, as a markup's `layer` names it. */
     this.layers = [];
     this.layer = "";
     /** The document's custom columns, as the program reads them under "columns". */

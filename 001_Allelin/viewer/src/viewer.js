@@ -107,6 +107,8 @@ const ctx = {
   toolHandlers: new Map(),
   /** Each drawn point passes these in order: fn(pt, { tool, start, last, event }) → pt (ortho, snap). */
   pointerFilters: [],
+  /** The drawing's own layers' visibility (a pdf.js OptionalContentConfig), set by the layers area. */
+  optionalContent: null,
   /** Whether a markup shows (its layer shown, markups shown); the layers area narrows it. */
   visible: () => true,
   /** Draws the markups again (the tools area sets it). */
@@ -205,7 +207,11 @@ async function render() {
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
-  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE });
+  const task = renderTask = page.render({
+    canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE,
+    // The drawing's own layers as the Layers panel shows them (layers.js).
+    ...(ctx.optionalContent ? { optionalContentConfigPromise: Promise.resolve(ctx.optionalContent) } : {}),
+  });
   events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
