@@ -6,18 +6,18 @@
 // colours. It draws through overlay.js and tells the program "tool", "editing", "context",
 // "editText", "textStyle" and "shellToolKey"; the selection's summary rides on "selection".
 
-import { Overlay, TEXT, around, boxed, corners, hit, mapper, outlinePoints, segmentDistance, textCss, viewBox } from "./overlay.js";
+import { Overlay, TEXT, around, boxed, hit, mapper, outlinePoints, segmentDistance, textCss, viewBox } from "./overlay.js";
 import { mapGeometry, translate } from "./geometry.js";
 
 /** Each drawing tool's title (Tools.cs): the subject of the markups it makes. */
-export const TITLES = {
+const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
 };
 
 /** How each tool is worked with the pointer. */
-export const GESTURES = {
+const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
@@ -50,10 +50,10 @@ export function toolBase(tool) {
 const distance = (a, b) => Math.hypot(a[0] - b[0], a[1] - b[1]);
 
 /** A box [x0, y0, x1, y1] from two corners. */
-export const rectOf = (a, b) => [Math.min(a[0], b[0]), Math.min(a[1], b[1]), Math.max(a[0], b[0]), Math.max(a[1], b[1])];
+const rectOf = (a, b) => [Math.min(a[0], b[0]), Math.min(a[1], b[1]), Math.max(a[0], b[0]), Math.max(a[1], b[1])];
 
 /** The size (points) a text box takes when placed with a click: one line of its text. */
-export const clickBox = (style) => [144, (Number(style.fontSize) || 12) * 1.2 + 2 * (Number(style.margin) || 4) + 2];
+const clickBox = (style) => [144, (Number(style.fontSize) || 12) * 1.2 + 2 * (Number(style.margin) || 4) + 2];
 
 /**
  * The geometry a finished gesture gives a tool, from its points in PDF space (the first where
@@ -97,7 +97,7 @@ export function kneeFor(rect, to) {
 }
 
 /** The points that make a closed tool's shape from a dragged box: its four corners. */
-export const boxPoints = (a, b) => {
+const boxPoints = (a, b) => {
   const [x0, y0, x1, y1] = rectOf(a, b);
   return [[x0, y0], [x1, y0], [x1, y1], [x0, y1]];
 };
@@ -188,7 +188,7 @@ export function api(ctx) {
   let preview = null;         // id → markup (or null: gone) shown instead of the model's while dragging
   let drafts = [];            // markups drawn but not yet in the model
   let band = null, guide = null;
-  let editor = null;          // { id, area, fresh, before }
+  let editor = null;          // { id, area, fresh, before, box }
   let leaderFor = null;       // the callout a new leader is being placed for
   let loupe = null;
   let switching = false;      // setTool is ending the drawing under way
@@ -203,17 +203,32 @@ export function api(ctx) {
   const pageMarkups = () => model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
 
   function shownMarkups() {
-    let list = model.onPage(state.pageIndex).filter((m) => ctx.visible(m));
-    if (preview) list = list.map((m) => (preview.has(m.id) ? preview.get(m.id) : m)).filter(Boolean);
-    return [...list, ...drafts, ...(editor && editor.fresh ? [editor.fresh] : [])];
+    const list = pageMarkups();
+    return preview ? list.map((m) => (preview.has(m.id) ? preview.get(m.id) : m)).filter(Boolean) : list;
   }
 
-  /** The view box round the selection's markups on this sheet, for the handles; null without. */
+  /** The selection's markups on this sheet that handles can change. */
+  function handled(list) {
+    if (tool.name !== "select" || readOnly || editor || (gesture && gesture.kind === "band")) return [];
+    return list.filter((m) => model.selection.includes(m.id) && !locked(m));
+  }
+
+  /** The view box round the selection, for the handles; none for a lone line, which has its
+   *  ends to drag. */
   function handleBox(list) {
-    if (tool.name !== "select" || readOnly || editor) return null;
-    const chosen = list.filter((m) => model.selection.includes(m.id) && !locked(m));
-    if (chosen.length === 0 || (gesture && gesture.kind === "band")) return null;
+    const chosen = handled(list);
+    if (chosen.length === 0 || (chosen.length === 1 && (vertices(chosen) || []).length === 2)) return null;
     return around(chosen.flatMap((m) => outlinePoints(m).map(toView)));
+  }
+
+  /** The points of a lone markup to drag one by one: a drawn shape's corners (not ink's), a
+   *  callout's leader tips. */
+  function vertices(chosen) {
+    const m = chosen.length === 1 ? chosen[0] : null;
+    const g = (m && m.geometry) || {};
+    if (m && m.type === "callout" && Array.isArray(g.leaders)) return g.leaders.map((l) => toView(l[0]));
+    const points = m && !boxed(m) && m.type !== "pen" && m.type !== "highlight" && g.points;
+    return Array.isArray(points) ? points.map(toView) : null;
   }
 
   /** Draws the markups again: the shown sheet's, with the selection, the drawing under way and
@@ -222,8 +237,9 @@ export function api(ctx) {
     if (!shown || !state.page) { overlay.draw(null); return; }
     const markups = shownMarkups();
     overlay.draw({
-      markups, view: shown, selected: new Set(model.selection), editing: editor && editor.id,
-      handles: handleBox(markups), band, guide,
+      markups, drafts: [...drafts, ...(editor && editor.fresh ? [editor.fresh] : [])], view: shown,
+      selected: new Set(model.selection), editing: editor && editor.id, handles: handleBox(markups),
+      vertices: vertices(handled(markups)), band, guide,
     });
   }
   ctx.redraw = redraw;
@@ -236,7 +252,7 @@ export function api(ctx) {
     post({ type: "textStyle", ...textStyleState(targets, !!editor, note) });
   }
 
-  ctx.setSelectionSummary(() => summary(model.selected()));
+  ctx.addSummary(() => summary(model.selected()));
   model.on((event) => {
     redraw();
     if (event.reason === "selection") textStyleSay();
@@ -336,7 +352,7 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "handler") { const p = pointOf(e); g.handler.move(p, e); g.last = p; }
     else if (g.kind === "pan") { view.scrollLeft = g.left - (e.clientX - g.x); view.scrollTop = g.top - (e.clientY - g.y); }
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn") dragSelection(e);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dragSelection(e);
     else if (g.kind === "band") { band = [g.from[0], g.from[1], ...viewPoint(e)]; redraw(); }
     else drawMove(e);
   });
@@ -348,7 +364,7 @@ export function api(ctx) {
     if (g.kind === "points") { pointsUp(e); return; }
     gesture = null;
     if (g.kind === "handler") g.handler.up(pointOf(e), e);
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn") dropSelection(g.kind);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dropSelection(g.kind);
     else if (g.kind === "band") bandUp(e, g);
     else if (g.kind !== "pan") drawUp(e, g);
   };
@@ -367,6 +383,7 @@ export function api(ctx) {
   svg.addEventListener("contextmenu", (e) => {
     e.preventDefault();
     if (!shown || !state.page) return;
+    if (gesture && gesture.kind === "points") { finishPoints(); return; }
     cancel();
     const p = pointOf(e, false);
     const m = topAt(p);
@@ -393,6 +410,13 @@ export function api(ctx) {
     const handle = e.target && e.target.getAttribute && e.target.getAttribute("data-handle");
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
+    if (handle && handle[0] === "v") {
+      const [m] = movable(), index = Number(handle.slice(1));
+      const points = m.type === "callout" ? m.geometry.leaders.map((l) => l[1]).slice(index, index + 1) : m.geometry.points;
+      const near = m.type === "callout" ? points[0] : points[index - 1] || points[index + 1];
+      gesture = { kind: "vertex", index, from: viewPoint(e), start: near, last: near, originals: [m] };
+      return;
+    }
     if (handle) {
       const list = movable();
       const b = around(list.flatMap((m) => outlinePoints(m).map(toView)));
@@ -400,6 +424,10 @@ export function api(ctx) {
       return;
     }
     const m = topAt(p);
+    if (!m && e.pointerType === "touch") {
+      gesture = { kind: "pan", x: e.clientX, y: e.clientY, left: view.scrollLeft, top: view.scrollTop };
+      return;
+    }
     if (!m) {
       gesture = { kind: "band", from: viewPoint(e), add: e.shiftKey || e.ctrlKey || e.metaKey };
       return;
@@ -416,6 +444,16 @@ export function api(ctx) {
   /** The moved, resized or turned copies of the dragged markups, for the pointer at `at` (CSS px). */
   function dragged(g, at, e) {
     const v = mapper(shown.transform);
+    if (g.kind === "vertex") {
+      const [m] = g.originals, p = pointOf(e);
+      if (m.type === "callout") {
+        const leaders = m.geometry.leaders.map((l, i) => (i === g.index ? [p, kneeFor(m.geometry.rect, p)] : l));
+        return [{ ...m, geometry: { ...m.geometry, leaders } }];
+      }
+      const points = m.geometry.points.slice();
+      points[g.index] = p;
+      return [{ ...m, geometry: { ...m.geometry, points } }];
+    }
     if (g.kind === "move") {
       const a = toPdf(g.from), b = toPdf(at);
       return g.originals.map((m) => ({ ...m, geometry: translate(m.geometry, b[0] - a[0], b[1] - a[1]) }));
@@ -458,8 +496,7 @@ export function api(ctx) {
     const g = gesture, at = viewPoint(e);
     if (!g.moved && Math.hypot(at[0] - g.from[0], at[1] - g.from[1]) < CLICK) return;
     g.moved = true;
-    g.result = dragged(g, at, e);
-    preview = new Map(g.result.map((m) => [m.id, m]));
+    preview = new Map(dragged(g, at, e).map((m) => [m.id, m]));
     redraw();
   }
 
@@ -494,15 +531,14 @@ export function api(ctx) {
     const options = tool.options || {};
     const extra = { subject: TITLES[name] || name };
     if (options.preset && typeof options.preset.contents === "string") extra.contents = options.preset.contents;
-    const m = model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
-    return m;
+    return model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
   }
 
   function drawDown(e) {
     const kind = GESTURES[tool.name];
     if (kind === "points") { pointsDown(e); return; }
     const p = pointOf(e);
-    gesture = { kind, start: p, last: p, points: [p], pointer: e.pointerType };
+    gesture = { kind, start: p, last: p, points: [p] };
     if (kind === "eraser") eraseAlong(p);
     else showDraft();
   }
@@ -586,7 +622,6 @@ export function api(ctx) {
     if (readOnly) return;
     const p = pointOf(e);
     if (!gesture) {
-      svg.setPointerCapture(e.pointerId);
       gesture = { kind: "points", start: p, last: p, fixed: [p], hover: p, pressed: true, from: viewPoint(e) };
     } else {
       gesture.fixed.push(p);
@@ -634,11 +669,15 @@ export function api(ctx) {
       if (!runs) continue;
       g.result.push([m, runs]);
       preview.set(m.id, runs.length ? { ...m, geometry: { ...m.geometry, points: runs[0] } } : null);
-      for (const run of runs.slice(1)) drafts.push({ ...model.make(m.type, m.page, { ...m.geometry, points: run }, m.style, { subject: m.subject }), layer: m.layer });
+      drafts.push(...runs.slice(1).map((run, i) => piece(m, run, m.id + "-" + i)));
     }
     guide = g.path.map(toView);
     redraw();
   }
+
+  /** What is left of a stroke past the first run the eraser left: the stroke again, with those
+   *  points (a new id when it joins the model). */
+  const piece = (m, run, id) => ({ ...m, id, geometry: { ...m.geometry, points: run } });
 
   function eraseDone(g) {
     const result = g.result || [];
@@ -650,7 +689,7 @@ export function api(ctx) {
         for (const [m, runs] of result) {
           if (runs.length === 0) { model.remove(m.id); continue; }
           model.put({ ...m, geometry: { ...m.geometry, points: runs[0] } });
-          for (const run of runs.slice(1)) model.put({ ...model.make(m.type, m.page, { ...m.geometry, points: run }, m.style, { subject: m.subject }), layer: m.layer });
+          for (const run of runs.slice(1)) model.put(piece(m, run, ""));
         }
       });
     }
@@ -694,7 +733,7 @@ export function api(ctx) {
   function placeEditor() {
     const m = editor.fresh || model.get(editor.id);
     if (!m || !shown) return;
-    const b = viewBox(m, shown);
+    const b = editor.box = viewBox(m, shown);
     const area = editor.area;
     area.style.cssText = textCss(m.style, shown.scale);
     Object.assign(area.style, {
@@ -720,6 +759,9 @@ export function api(ctx) {
       if (key) { e.preventDefault(); toggleTextStyle(key); }
     });
     area.addEventListener("blur", () => closeEditor(true));
+    area.addEventListener("input", () => {
+      if (!editor.box.rotation && area.scrollHeight > area.clientHeight) area.style.height = area.scrollHeight + 2 + "px";
+    });
     post({ type: "editing", id: m.id, active: true, typing: true });
     post({ type: "editText", note: "Type the text: Esc or a click outside the box ends it." });
     redraw();
@@ -730,13 +772,16 @@ export function api(ctx) {
   /** Ends typing: the text kept (or a fresh markup left out when nothing was typed), or dropped. */
   function closeEditor(keep) {
     if (!editor) return;
-    const { id, area, fresh, before } = editor;
+    const { id, area, fresh, before, box } = editor;
     editor = null;
     const text = area.value;
+    const grown = parseFloat(area.style.height) - box.height > 0.5
+      ? rectOf(toPdf([box.x, box.y]), toPdf([box.x + box.width, box.y + parseFloat(area.style.height)])) : null;
     area.remove();
     post({ type: "editing", id, active: false, typing: false });
-    if (keep && fresh && text.trim()) placed({ ...fresh, contents: text });
-    else if (keep && !fresh && text !== before && model.get(id)) model.update(id, (m) => { m.contents = text; });
+    const withText = (m) => ({ ...m, contents: text, geometry: grown ? { ...m.geometry, rect: grown } : m.geometry });
+    if (keep && fresh && text.trim()) placed(withText(fresh));
+    else if (keep && !fresh && (text !== before || grown) && model.get(id)) model.put(withText(model.get(id)));
     redraw();
     textStyleSay();
   }
@@ -771,12 +816,8 @@ export function api(ctx) {
   // With the wheel set to zoom, a plain wheel zooms as the wheel with Ctrl does.
   view.addEventListener("wheel", (e) => {
     if (wheel !== "zoom" || e.ctrlKey || !state.page) return;
-    e.preventDefault();
     e.stopImmediatePropagation();
-    view.dispatchEvent(new WheelEvent("wheel", {
-      deltaX: e.deltaX, deltaY: e.deltaY, deltaMode: e.deltaMode, clientX: e.clientX, clientY: e.clientY,
-      ctrlKey: true, bubbles: true, cancelable: true,
-    }));
+    ctx.wheelZoom(e);
   }, { passive: false, capture: true });
 
   // ---- the api -------------------------------------------------------------------------
@@ -806,12 +847,12 @@ export function api(ctx) {
    */
   function setStyle(patch) {
     if (!patch || typeof patch !== "object") return;
-    const fresh = editor && editor.fresh;
-    const targets = readOnly ? [] : (editor && !fresh ? [model.get(editor.id)].filter(Boolean) : model.selected()).filter((m) => !locked(m));
-    if (fresh) fresh.style = { ...fresh.style, ...patch };
+    const typing = editor && !editor.fresh ? model.get(editor.id) : null;
+    const targets = readOnly ? [] : (typing ? [typing] : model.selected()).filter((m) => !locked(m));
+    if (editor && editor.fresh) editor.fresh.style = { ...editor.fresh.style, ...patch };
     if (targets.length) {
       model.change("style", () => { for (const m of targets) model.put({ ...m, style: { ...m.style, ...patch } }); });
-    } else if (!fresh && !model.selection.length) {
+    } else if (!typing && !model.selection.length) {
       if (!staged) queueMicrotask(() => {
         ctx.toolStyles.set(tool.name, { ...(ctx.toolStyles.get(tool.name) || {}), ...staged });
         staged = null;
