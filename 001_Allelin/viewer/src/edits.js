@@ -12,6 +12,7 @@ import * as history from "./history.js";
 import * as sequences from "./sequences.js";
 import * as clipboard from "./clipboard.js";
 import { newId } from "./marks.js";
+import { clean } from "./layers.js";
 
 const clone = (v) => JSON.parse(JSON.stringify(v));
 
@@ -175,14 +176,14 @@ export function api(ctx) {
       },
     },
     /** The document's markup layer names, for Move to Layer (JSON text). */
-    markupLayers: () => JSON.stringify(model.layers.filter((l) => l.kind !== "pdf" && !l.trace).map((l) => l.name)),
-    /** Moves the selected unlocked markups onto a layer by name (a new name makes the layer; an
-     *  empty one puts them on none). */
+    markupLayers: () => JSON.stringify(model.layers.map((l) => l.name)),
+    /** Moves the selected unlocked markups onto a layer by name, cleaned as the layers area cleans
+     *  names (a new name makes the layer; an empty one puts them on none). */
     moveToLayer(name) {
-      const layer = String(name || "").trim();
+      const layer = clean(name) || "";
       const list = chosen().filter((m) => !isLocked(m) && m.layer !== layer);
       model.change("layer", () => {
-        if (layer && !model.layers.some((l) => l.name === layer)) model.layers.push({ id: layer, name: layer, visible: true, locked: false });
+        if (layer && !model.layers.some((l) => l.name === layer)) model.layers.push({ id: newId(), name: layer, locked: false });
         list.forEach((m) => model.update(m.id, (c) => { c.layer = layer; }));
       });
     },
