@@ -197,6 +197,9 @@ export function api(ctx) {
 
   ctx.events.on("shown", draw);
   ctx.events.on("open", () => { guides.clear(); });
+  /** The shown perspective guide's first vanishing point in PDF space (Warp to Perspective); null
+   *  with no guide or a grid. */
+  ctx.vanishingPoint = () => (kind && !GRID_ANGLES[kind] && state.page ? guide().points[0] : null);
 
   // A held stroke keeps to the guide's lines: a line to the direction nearest the pointer, a pen
   // stroke to the one it first sets off in. Shift held as it starts leaves it free.

@@ -129,6 +129,23 @@ export class Model {
     return answer;
   }
 
+  /** Writes through `fn` into the step just made, as part of it (undone with it): a change that
+   *  follows from another, such as a numbered box's text after its settings. */
+  amend(fn) {
+    const step = this.done[this.done.length - 1];
+    if (!step || this.open) return this.change("edit", fn);
+    this.open = step;
+    try {
+      fn();
+    } finally {
+      this.open = null;
+    }
+    const was = step.after;
+    step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
+    step.afterOrder = this.markups.map((m) => m.id);
+    this.changed(step.reason, [...step.after.keys()].filter((id) => JSON.stringify(step.after.get(id)) !== JSON.stringify(was.get(id))));
+  }
+
   /** Notes what a change touched: revision, dirty, the program told. */
   changed(reason, ids) {
     this.rev++;

@@ -155,7 +155,7 @@ export function api(ctx) {
     for (const message of gaps(model.markups, gone)) ctx.post(message);
     const stale = event.ids.map((id) => model.get(id)).filter((m) => m && m.sequence
       && JSON.stringify(m.sequence) !== JSON.stringify((step.before.get(m.id) || {}).sequence) && m.contents !== label(m.sequence));
-    if (stale.length) model.change("sequences", () => stale.forEach((m) => model.update(m.id, (c) => { c.contents = label(c.sequence); })));
+    if (stale.length) model.amend(() => stale.forEach((m) => model.update(m.id, (c) => { c.contents = label(c.sequence); })));
   });
 
   return {

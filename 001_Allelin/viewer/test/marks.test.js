@@ -49,3 +49,12 @@ test("sheets moved and removed take their markups along, and deltas carry the sh
   const delta = JSON.parse(model.delta(since));
   assert.deepEqual([delta.removed, delta.pages.map((p) => p.label), model.canUndo()], [[a.id], ["B", "", "C"], false]);
 });
+
+test("an amend joins the step just made: one undo takes both back", () => {
+  const { model, a } = drawn();
+  model.update(a.id, (m) => { m.sequence = { prefix: "D-" }; });
+  model.amend(() => model.update(a.id, (m) => { m.contents = "D-1"; }));
+  assert.equal(model.get(a.id).contents, "D-1");
+  model.undo();
+  assert.deepEqual([model.get(a.id).sequence, model.get(a.id).contents], [undefined, ""]);
+});
