@@ -1,4 +1,421 @@
-// (being written)
+// The document's sheets: their thumbnails for the strip and the sheets list, and every change of
+// them the sheet commands and sheet tools make (delete, move, turn, insert from a PDF, paste,
+// blank sheets, pictures, a sheet like another, crop, resize, labels), each written with pdf-lib
+// (sheetops.js) and taken by the page through ctx.replaceDocument, which tells the program
+// ("pages"); Extract and Copy Sheets write their own PDF; stamps put on many sheets at once; the
+// crop box drawn on the sheet ("cropDrawn"); the sizes the tools' dialogs offer.
+
+import * as ops from "./sheetops.js";
+import { ThumbnailQueue, thumbnailScale } from "./thumbnails.js";
+import { writePdf } from "./save.js";
+import { mapGeometry } from "./geometry.js";
+
+/** A sheet whose small drawing takes longer than this (ms) is slow to draw: most of the time
+ *  goes on reading its content, whatever the size it is drawn at. */
+const SLOW_MS = 2000;
+
+/** The bytes at a URL the program serves (a PDF, a picture). */
+async function fetchBytes(url) {
+  const answer = await fetch(url);
+  if (!answer.ok) throw new Error((await answer.text()) || `A file couldn't be read (HTTP ${answer.status}).`);
+  return new Uint8Array(await answer.arrayBuffer());
+}
+
+/** Writes a PDF where the program said (an export target on the document scheme). */
+async function putPdf(url, bytes) {
+  const answer = await fetch(url + "?export", { method: "PUT", headers: { "Content-Type": "application/pdf" }, body: bytes });
+  if (!answer.ok) throw new Error((await answer.text()) || `The PDF couldn't be written (HTTP ${answer.status}).`);
+}
+
+/** A canvas made smaller to `pixels` in halving steps, so fine lines stay. */
+function shrink(canvas, [w, h]) {
+  let from = canvas;
+  while (from.width !== w || from.height !== h) {
+    const to = document.createElement("canvas");
+    to.width = Math.max(w, Math.ceil(from.width / 2));
+    to.height = Math.max(h, Math.ceil(from.height / 2));
+    const g = to.getContext("2d");
+    g.imageSmoothingQuality = "high";
+    g.drawImage(from, 0, 0, to.width, to.height);
+    from = to;
+  }
+  return from;
+}
+
 export function api(ctx) {
-  return {};
+  const { model, post, state, events } = ctx;
+  const queue = new ThumbnailQueue();
+  let known = null;       // the document the frames, the queue and the slow sheets belong to
+  let frames = [];        // each sheet's shown part: { box, rotation }
+  let slow = new Set();
+  let drawing = false;
+  let stripSize = null;   // the strip's last size, for sheets whose picture changed in place
+  let work = Promise.resolve();
+
+  // A new document (opened, or its sheets changed): its sheets are read again.
+  events.on("shown", () => {
+    if (state.doc === known) return;
+    known = state.doc;
+    queue.clear();
+    slow = new Set();
+    frames = [];
+    readFrames(known);
+  });
+
+  async function readFrames(doc) {
+    for (let i = 0; i < doc.numPages && doc === known; i++) {
+      const page = await doc.getPage(i + 1).catch(() => null);
+      if (page && doc === known) frames[i] = { box: page.view, rotation: page.rotate };
+    }
+  }
+
+  // ---- thumbnails ----------------------------------------------------------------------------
+
+  async function drawThumbnails() {
+    if (drawing) return;
+    drawing = true;
+    try {
+      for (let next = queue.take(); next; next = queue.take()) await drawThumbnail(next.index, next.size);
+    } finally {
+      drawing = false;
+    }
+  }
+
+  async function drawThumbnail(index, size) {
+    const doc = state.doc;
+    if (!doc || index >= doc.numPages) return;
+    const started = performance.now();
+    try {
+      const page = await doc.getPage(index + 1);
+      const { scale, pixels } = thumbnailScale(ops.seenSize(page.view, page.rotate), size);
+      const viewport = page.getViewport({ scale });
+      const canvas = document.createElement("canvas");
+      canvas.width = Math.ceil(viewport.width);
+      canvas.height = Math.ceil(viewport.height);
+      await page.render({ canvasContext: canvas.getContext("2d"), viewport }).promise;
+      if (doc !== state.doc) return;
+      post({ type: "thumbnail", index, image: shrink(canvas, pixels).toDataURL("image/png") });
+    } catch (error) {
+      if (doc === state.doc) post({ type: "log", text: `thumbnail ${index + 1}: ${(error && error.message) || error}` });
+      return;
+    }
+    if (performance.now() - started > SLOW_MS && !slow.has(index)) {
+      slow.add(index);
+      post({ type: "slowSheet", page: index });
+    }
+  }
+
+  // ---- changes of the sheets ----------------------------------------------------------------
+
+  /** Runs page work one at a time, in the order asked. */
+  function serial(fn) {
+    const run = work.then(() => {
+      if (!state.doc) throw new Error("No document is open.");
+      return fn();
+    });
+    work = run.catch(() => {});
+    return run;
+  }
+
+  /**
+   * One change of the sheets: `write(bytes, labels)` answers the new document ({ bytes, order })
+   * and what else comes of it: `current` (the sheet to show), `changed` (sheets drawn anew in
+   * place), `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the
+   * model's sheet takes, as a pasted sheet's title). The sheets keep their own fields.
+   */
+  function change(reason, write) {
+    return serial(async () => {
+      const before = model.pages.map((p) => ({ ...p }));
+      const result = await write(await state.doc.getData(), before.map((p) => p.label));
+      if (result.moved) moveMarkups(result.moved);
+      await ctx.replaceDocument(result.bytes, result.order, reason, result.current ?? null);
+      keepFields(before, result.order, result.fields || []);
+      if (result.changed && stripSize) {
+        queue.ask(result.changed, stripSize);
+        drawThumbnails();
+      }
+    });
+  }
+
+  /** The model's sheets take the fields their old sheets had besides index and label (a title,
+   *  scales…), and those given; the program hears of it. */
+  function keepFields(before, order, given) {
+    let any = false;
+    order.forEach((from, i) => {
+      const { index, label, ...fields } = { ...(from >= 0 ? before[from] : {}), ...(given[i] || {}) };
+      if (Object.keys(fields).length === 0) return;
+      Object.assign(model.pages[i], fields);
+      any = true;
+    });
+    if (!any) return;
+    model.pagesRev = model.rev + 1;
+    model.changed("pages", []);
+  }
+
+  /** The markups of resized sheets go where their content went. */
+  function moveMarkups(moved) {
+    const list = model.markups.filter((m) => moved.has(m.page));
+    if (list.length === 0) return;
+    model.change("resize", () => {
+      for (const m of list) {
+        const [s, , , , e, f] = moved.get(m.page);
+        model.put({ ...m, geometry: mapGeometry(m.geometry, ([x, y]) => [s * x + e, s * y + f]) });
+      }
+    });
+  }
+
+  const count = () => state.pageCount;
+  const seenOf = (page) => ops.seenSize(ops.boxesOf(page).shown, page.getRotation().angle);
+
+  /** The page labels a PDF has, each as it travels (ownLabel). */
+  async function labelsOf(bytes) {
+    const doc = await ctx.pdfjs.getDocument({ data: bytes.slice() }).promise;
+    try {
+      return ((await doc.getPageLabels()) || []).map(ops.ownLabel);
+    } finally {
+      doc.destroy();
+    }
+  }
+
+  /** The document's sheets as a PDF with their markups (Save's writing), some sheets only. */
+  async function sheetsPdf(sheets) {
+    const whole = await writePdf(ctx.PDFDocument, await state.doc.getData(), model);
+    return ops.sheetsOnly(whole, model.pages.map((p) => p.label), sheets);
+  }
+
+  // ---- stamps on many sheets --------------------------------------------------------------
+
+  const measurer = document.createElement("canvas").getContext("2d");
+  const measure = (text, size, bold) => {
+    measurer.font = `${bold ? "bold " : ""}${size}px Helvetica, Arial, sans-serif`;
+    return measurer.measureText(text).width;
+  };
+
+  /** A stamp of the library (a tool entry's preset) made for a sheet, at the origin, as the stamp
+   *  tool makes it (stamps.js). */
+  async function stampFor(preset, page) {
+    const stamps = await import("./stamps.js");
+    if (!stamps.stampLines) throw new Error("Stamps aren't available on this page.");
+    const look = ctx.toolStyles.get("stamp") || {};
+    const opacity = look.opacity ?? 1;
+    if (preset.stamp) {
+      const colour = preset.stamp.colour || look.stroke || "#D32F2F";
+      const values = stamps.fieldValues(new Date(), {
+        author: model.author, file: state.name, sheet: model.pages[page].label || String(page + 1), page: page + 1,
+      });
+      const stamp = { ...preset.stamp, values };
+      const lines = stamps.stampLines(stamp), size = look.fontSize || stamps.TITLE_SIZE;
+      const [w, h] = stamps.stampBox(lines, size, measure);
+      return model.make("stamp", page, { rect: [0, 0, w, h] }, { stroke: colour, color: colour, width: 2, opacity, fontSize: size },
+        { subject: stamp.title, contents: lines.join("\n"), stamp });
+    }
+    const w = stamps.PICTURE_WIDTH, aspect = Number(preset.aspect) || 1;
+    return model.make("stamp", page, { rect: [0, 0, w, w / aspect] }, { opacity },
+      { subject: preset.signature ? "Signature" : "Stamp", picture: preset.picture, ...(preset.pdf ? { pdf: preset.pdf } : {}) });
+  }
+
+  /** A copy of a placed stamp for another sheet. */
+  function copyFor(markup, page) {
+    const { id, page: from, created, modified, author, group, type, style, geometry, ...rest } = JSON.parse(JSON.stringify(markup));
+    return model.make(type, page, geometry, style, rest);
+  }
+
+  // ---- the crop box drawn on the sheet ------------------------------------------------------
+
+  let cropBack = "select", cropFrom = null, band = null;
+  const setTool = (name) => window.allelin.setTool(name);
+
+  function showBand(a, b) {
+    if (!band) {
+      band = document.createElement("div");
+      band.style.cssText = "position:fixed;border:1px dashed #1a73e8;background:rgba(26,115,232,0.08);pointer-events:none";
+      document.body.append(band);
+    }
+    const sheet = ctx.canvas.getBoundingClientRect();
+    const [ax, ay] = ctx.toView(a), [bx, by] = ctx.toView(b);
+    Object.assign(band.style, {
+      left: sheet.left + Math.min(ax, bx) + "px", top: sheet.top + Math.min(ay, by) + "px",
+      width: Math.abs(bx - ax) + "px", height: Math.abs(by - ay) + "px",
+    });
+  }
+
+  function hideBand() {
+    if (band) band.remove();
+    band = null;
+  }
+
+  // The crop tool: a box dragged on the sheet goes to the program, which asks how to crop with it.
+  ctx.toolHandlers.set("crop", {
+    down(pt) { cropFrom = pt; },
+    move(pt) { if (cropFrom) showBand(cropFrom, pt); },
+    up(pt) {
+      const from = cropFrom;
+      cropFrom = null;
+      hideBand();
+      if (!from || Math.abs(pt[0] - from[0]) < 4 || Math.abs(pt[1] - from[1]) < 4) return;
+      post({ type: "cropDrawn", page: state.pageIndex, rect: { x0: from[0], y0: from[1], x1: pt[0], y1: pt[1] } });
+      setTool(cropBack);
+    },
+    cancel() { cropFrom = null; hideBand(); },
+  });
+
+  return {
+    /** Asks for sheets' thumbnails at a size (see thumbnails.js); each comes as "thumbnail". */
+    requestThumbnails(indexes, width, options) {
+      const size = { ...(options || {}), width: Number(width) || 0 };
+      if (size.height > 0) stripSize = size;
+      queue.ask([].concat(indexes ?? []), size);
+      drawThumbnails();
+    },
+    /** The sheets in view come first. */
+    prioritizeThumbnails: (indexes) => queue.prioritize([].concat(indexes ?? [])),
+    /** The strip shows names only: no thumbnail is drawn any more. */
+    stopPreviewRefresh: () => { stripSize = null; queue.clear(); },
+
+    /** The papers the sheet tools offer: [{ key, title, width, height }] in points. */
+    paperSizes: () => ops.PAPERS.map((p) => ({ ...p })),
+    /** Each sheet's shown size, turned as shown: [{ width, height }] (null while not yet read). */
+    pageFrames: () => Array.from({ length: count() }, (_, i) => {
+      const f = frames[i];
+      if (!f) return null;
+      const [width, height] = ops.seenSize(f.box, f.rotation);
+      return { width, height };
+    }),
+
+    deletePages: (indexes) => change("delete", async (bytes, labels) => {
+      const gone = ops.sheetsOf(indexes, count()), was = state.pageIndex;
+      if (gone.length >= count()) throw new Error("A document needs at least one sheet.");
+      const result = await ops.deleteSheets(bytes, labels, gone);
+      const at = result.order.indexOf(was);
+      return { ...result, current: at >= 0 ? at : Math.min(gone[0], result.order.length - 1) };
+    }),
+    movePages: (indexes, to) => change("move", (bytes, labels) => ops.moveSheets(bytes, labels, ops.sheetsOf(indexes, count()), to)),
+    rotatePages: (indexes, degrees) => change("rotate", async (bytes, labels) => {
+      const sheets = ops.sheetsOf(indexes, count());
+      return { ...(await ops.rotateSheets(bytes, labels, sheets, degrees)), changed: sheets };
+    }),
+
+    /** Inserts every sheet of the PDF at `source` at a place; a paste brings the copied sheets'
+     *  labels and titles along (opts). */
+    insertPages: (source, at, opts = {}) => change("insert", async (bytes, labels) => {
+      const place = ops.placeOf(at, count());
+      const data = await fetchBytes(source);
+      const own = Array.isArray(opts && opts.labels) ? opts.labels : await labelsOf(data);
+      const result = await ops.insertSheets(bytes, labels, place, ops.copiedFrom(data, own));
+      const titles = (opts && opts.titles) || [];
+      const fields = result.order.map((from, i) => (from < 0 && titles[i - place] ? { title: titles[i - place] } : null));
+      return { ...result, current: place, fields };
+    }),
+    /** Blank sheets: { at, count, size ("same": the open sheet's, or a paper), portrait, paper
+     *  (the ruling) }. */
+    insertBlankPage: (o = {}) => change("insert", async (bytes, labels) => {
+      const at = ops.placeOf(o.at, count()), here = state.pageIndex;
+      const many = Math.min(50, Math.max(1, Math.trunc(Number(o.count)) || 1));
+      const result = await ops.insertSheets(bytes, labels, at, (pdf, pages) => {
+        const size = o.size && o.size !== "same" ? ops.paperSize({ paper: o.size }, !!o.portrait) : seenOf(pages[here]);
+        return Array.from({ length: many }, () => ({ page: ops.blankPage(pdf, size, o.paper) }));
+      });
+      return { ...result, current: at };
+    }),
+    /** A blank sheet like the one it follows ({ after }). */
+    insertSheetLike: (o = {}) => change("insert", async (bytes, labels) => {
+      const after = ops.sheetOf(o.after, count());
+      const result = await ops.insertSheets(bytes, labels, after + 1, (pdf, pages) => [{ page: ops.likePage(pdf, pages[after]) }]);
+      return { ...result, current: after + 1 };
+    }),
+    /** A sheet per picture ([{ url, name, dpi }]), named after it: { fit ("picture", "current" or
+     *  a paper), orientation, dpi (for a picture that gives none), after (a sheet) or end }. */
+    insertImagePages: (images, o = {}) => change("insert", async (bytes, labels) => {
+      const here = o.after != null ? ops.sheetOf(o.after, count()) : state.pageIndex;
+      const at = o.end || o.after == null ? count() : here + 1;
+      const pictures = await Promise.all([].concat(images ?? []).map(async (item) => ({
+        data: await fetchBytes(item.url), name: item.name || "", dpi: Number(item.dpi) || Number(o.dpi) || 150,
+      })));
+      if (pictures.length === 0) throw new Error("No pictures were given.");
+      const result = await ops.insertSheets(bytes, labels, at, async (pdf, pages) => {
+        const out = [];
+        for (const p of pictures) {
+          const sheet = (pw, ph) => {
+            if (o.fit === "current") return seenOf(pages[here]);
+            if (!o.fit || o.fit === "picture") return null;
+            return ops.paperSize({ paper: o.fit }, o.orientation === "portrait" ? true : o.orientation === "landscape" ? false : ph >= pw);
+          };
+          out.push({ page: await ops.picturePage(pdf, p.data, p.dpi, sheet), label: p.name });
+        }
+        return out;
+      });
+      return { ...result, current: at };
+    }),
+
+    /** How far a drawn box ({ x0, y0, x1, y1 } in PDF space) sits inside the sheet's shown part,
+     *  as seen: { top, bottom, left, right } in points. */
+    async cropMargins(page, rect) {
+      const p = await state.doc.getPage(ops.sheetOf(page, count()) + 1);
+      return ops.marginsOf(p.view, rect || {}, p.rotate);
+    },
+    /** Crops sheets: { how: "margins" | "size" | "reset", … } (see sheetops.cropBox). */
+    cropPages: (pages, spec = {}) => change("crop", async (bytes, labels) => {
+      const sheets = ops.sheetsOf(pages, count());
+      return { ...(await ops.cropSheets(bytes, labels, sheets, spec)), changed: sheets };
+    }),
+    /** Puts sheets on a paper: { paper, width, height, orientation, keep, topLeft }. */
+    resizePages: (pages, spec = {}) => change("resize", async (bytes, labels) => {
+      const sheets = ops.sheetsOf(pages, count());
+      return { ...(await ops.resizeSheets(bytes, labels, sheets, spec)), changed: sheets };
+    }),
+    /** Starts drawing a crop box, or stops it when it is under way; then `back` is the tool. */
+    drawCropBox(back) {
+      if (ctx.tool && ctx.tool.name === "crop") { setTool(cropBack); return; }
+      cropBack = back && back !== "crop" ? String(back) : "select";
+      setTool("crop");
+    },
+
+    /** Gives a sheet ({ index, id } or a number) a label of its own; "" takes it away. */
+    setPageLabel: (ref, label) => change("label", (bytes, labels) => ops.labelSheet(bytes, labels, ops.sheetOf(ref, count()), label))
+      .catch((error) => post({ type: "log", text: "label: " + ((error && error.message) || error) })),
+
+    /** Writes some sheets (with their markups) as a PDF of their own to the document's export
+     *  target. */
+    extractPages: (indexes) => serial(async () => {
+      const sheets = ops.sheetsOf(indexes, count());
+      await putPdf(state.url, await sheetsPdf(sheets));
+      return { pages: sheets.length };
+    }),
+    /** Copy Sheets: the sheets as a PDF written to `opts.url`; answers how many, with their labels
+     *  and titles, for the paste. */
+    copyPages: (indexes, opts = {}) => serial(async () => {
+      const sheets = ops.sheetsOf(indexes, count());
+      await putPdf(opts.url, await sheetsPdf(sheets));
+      return {
+        pages: sheets.length,
+        labels: sheets.map((i) => ops.ownLabel(model.pages[i].label, i)),
+        titles: sheets.map((i) => model.pages[i].title || null),
+      };
+    }),
+
+    /** Puts a stamp on many sheets, as one step: the selected stamp ({ id }; its own sheet left
+     *  out) or one of the library ({ markup: entry }), at { pages, position, margin }. */
+    stampToSheets: (source = {}, options = {}) => serial(async () => {
+      const original = source.id ? model.get(source.id) : null;
+      if (source.id && !original) throw new Error("The stamp is no longer there.");
+      const preset = source.markup && source.markup.preset;
+      if (!original && !preset) throw new Error("No stamp was chosen.");
+      const made = [];
+      for (const i of ops.sheetsOf(options.pages, count())) {
+        if (original && i === original.page) continue;
+        const page = await state.doc.getPage(i + 1);
+        const m = original ? copyFor(original, i) : await stampFor(preset, i);
+        if (!(original && options.position === "same")) {
+          const [x0, y0, x1, y1] = m.geometry.rect;
+          m.geometry = { rect: ops.stampRect(page.view, page.rotate, [x1 - x0, y1 - y0], options.position, Number(options.margin) || 0) };
+        }
+        made.push(m);
+      }
+      if (made.length) model.change("stamp", () => made.forEach((m) => model.put(m, false)));
+      return { added: made.length };
+    }),
+
+    /** Shows the sheet's top left corner. */
+    sheetCorner: () => ctx.view.scrollTo(0, 0),
+  };
 }
