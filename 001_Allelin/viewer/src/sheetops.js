@@ -269,17 +269,24 @@ export const copiedFrom = (bytes, labels) => async (pdf) => {
   return pages.map((page, i) => ({ page, label: labels[i] ?? null }));
 };
 
-/** A blank page of the seen size [w, h], ruled as `ruling` ("plain", "grid", "lined", "dots"). */
+/** Whether a sheet's size is metric (a whole number of millimetres, not of half inches). */
+export function metric([w]) {
+  const mm = (w / 72) * 25.4;
+  return Math.abs(mm - Math.round(mm)) < 0.2 && Math.abs(w / 72 - Math.round((w / 72) * 2) / 2) > 0.02;
+}
+
+/** A blank page of the seen size [w, h], ruled as `ruling` ("plain", "grid", "lined", "dots"):
+ *  in quarter inches, or in 5 mm on a metric sheet. */
 export function blankPage(pdf, [w, h], ruling) {
   const page = PDFPage.create(pdf);
   page.setSize(w, h);
   const line = (a, b, extra = {}) => page.drawLine({ start: { x: a[0], y: a[1] }, end: { x: b[0], y: b[1] }, thickness: 0.5, color: rgb(0.68, 0.8, 0.93), ...extra });
-  const step = 18;
+  const step = metric([w, h]) ? (5 * 72) / 25.4 : 18;
   if (ruling === "grid") {
     for (let x = step; x < w; x += step) line([x, 0], [x, h]);
     for (let y = step; y < h; y += step) line([0, y], [w, y]);
   } else if (ruling === "lined") {
-    for (let y = h - 72; y > 36; y -= 24) line([36, y], [w - 36, y]);
+    for (let y = h - 4 * step; y > 2 * step; y -= step * 4 / 3) line([2 * step, y], [w - 2 * step, y]);
   } else if (ruling === "dots") {
     // A dash of no length with round ends is a dot: one row is one line.
     for (let y = step; y < h; y += step) line([step, y], [w, y], { thickness: 1.5, color: rgb(0.55, 0.55, 0.55), dashArray: [0, step], lineCap: LineCapStyle.Round });

@@ -152,14 +152,17 @@ export function api(ctx) {
     model.changed("pages", []);
   }
 
-  /** The markups of resized sheets go where their content went. */
+  /** The markups of resized sheets go where their content went, their lines and text scaled
+   *  with it. */
   function moveMarkups(moved) {
     const list = model.markups.filter((m) => moved.has(m.page));
     if (list.length === 0) return;
     model.change("resize", () => {
       for (const m of list) {
         const [s, , , , e, f] = moved.get(m.page);
-        model.put({ ...m, geometry: mapGeometry(m.geometry, ([x, y]) => [s * x + e, s * y + f]) });
+        const style = { ...m.style };
+        for (const key of ["width", "fontSize"]) if (typeof style[key] === "number") style[key] *= s;
+        model.put({ ...m, style, geometry: mapGeometry(m.geometry, ([x, y]) => [s * x + e, s * y + f]) });
       }
     });
   }

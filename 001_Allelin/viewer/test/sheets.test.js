@@ -79,6 +79,8 @@ test("margins, crops, corners and a new paper follow the sheet as it is seen, ho
   assert.deepEqual(ops.resizeLayout(box, 90, [400, 300], true, true), { media: [0, 0, 300, 400], matrix: [1, 0, 0, 1, 0, 0] });
   assert.deepEqual(ops.paperSize({ paper: "tabloid" }, false), [1224, 792]);
   assert.throws(() => ops.paperSize({ paper: "napkin" }), /no paper called "napkin"/);
+  // Blank sheets are ruled in millimetres on A sizes only.
+  assert.deepEqual(["a4", "a1", "letter", "archD"].map((key) => ops.metric(ops.paperSize({ paper: key }))), [true, true, false, false]);
 });
 
 test("turned, cropped and resized sheets are written so, their annotations moved with their content", async () => {
