@@ -186,14 +186,17 @@ export function boxesOf(page) {
   return { media, shown: [Math.max(media[0], crop[0]), Math.max(media[1], crop[1]), Math.min(media[2], crop[2]), Math.min(media[3], crop[3])] };
 }
 
-/** Loads a document for writing; an encrypted one can't be. */
-export async function load(bytes) {
+/** A document pdf-lib is loading, once loaded; an encrypted one can't be. */
+export async function loaded(loading) {
   try {
-    return await PDFDocument.load(bytes, { updateMetadata: false });
+    return await loading;
   } catch (error) {
     throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: its sheets can't be changed.") : error;
   }
 }
+
+/** Loads a document for writing. */
+export const load = (bytes) => loaded(PDFDocument.load(bytes, { updateMetadata: false }));
 
 const save = (pdf) => pdf.save({ addDefaultPage: false, updateFieldAppearances: false });
 
@@ -223,11 +226,11 @@ function writeLabels(pdf, labels) {
 }
 
 /**
- * The document `bytes` (sheets labelled `labels`) written again with the sheets `build(pdf,
- * pages)` answers, in order: { page, from: old index or -1, label?: its own text or null }.
+ * The document `pdf` (loaded by pdf-lib, its sheets labelled `labels`) written again with the
+ * sheets `build(pdf, pages)` answers, in order: { page, from: old index or -1, label?: its own
+ * text or null }.
  */
-export async function compose(bytes, labels, build) {
-  const pdf = await load(bytes);
+export async function compose(pdf, labels, build) {
   const sheets = await build(pdf, pdf.getPages());
   if (sheets.length === 0) throw new Error("A document needs at least one sheet.");
   arrange(pdf, sheets.map((s) => s.page));
@@ -238,33 +241,32 @@ export async function compose(bytes, labels, build) {
 const kept = (pages) => pages.map((page, from) => ({ page, from }));
 
 /** Deletes sheets. */
-export const deleteSheets = (bytes, labels, gone) =>
-  compose(bytes, labels, (pdf, pages) => kept(pages).filter((s) => !gone.includes(s.from)));
+export const deleteSheets = (pdf, labels, gone) =>
+  compose(pdf, labels, (pdf, pages) => kept(pages).filter((s) => !gone.includes(s.from)));
 
 /** Moves sheets (see moveOrder). */
-export const moveSheets = (bytes, labels, moved, to) =>
-  compose(bytes, labels, (pdf, pages) => moveOrder(pages.length, moved, to).map((from) => ({ page: pages[from], from })));
+export const moveSheets = (pdf, labels, moved, to) =>
+  compose(pdf, labels, (pdf, pages) => moveOrder(pages.length, moved, to).map((from) => ({ page: pages[from], from })));
 
 /** Turns sheets by a multiple of 90 degrees (clockwise as seen). */
-export const rotateSheets = (bytes, labels, sheets, by) => compose(bytes, labels, (pdf, pages) => {
+export const rotateSheets = (pdf, labels, sheets, by) => compose(pdf, labels, (pdf, pages) => {
   for (const i of sheets) pages[i].setRotation(degrees(turn(pages[i].getRotation().angle + Number(by))));
   return kept(pages);
 });
 
 /** Gives one sheet a label of its own ("" takes it away). */
-export const labelSheet = (bytes, labels, sheet, label) => compose(bytes, labels, (pdf, pages) =>
+export const labelSheet = (pdf, labels, sheet, label) => compose(pdf, labels, (pdf, pages) =>
   kept(pages).map((s) => (s.from === sheet ? { ...s, label: String(label || "").trim() || null } : s)));
 
 /** Puts new sheets at a place: `make(pdf, pages)` answers them as { page, label }. */
-export const insertSheets = (bytes, labels, at, make) => compose(bytes, labels, async (pdf, pages) => {
+export const insertSheets = (pdf, labels, at, make) => compose(pdf, labels, async (pdf, pages) => {
   const fresh = (await make(pdf, pages)).map((s) => ({ ...s, from: -1, label: s.label || null }));
   const old = kept(pages);
   return [...old.slice(0, at), ...fresh, ...old.slice(at)];
 });
 
-/** The sheets of another document (its bytes, its labels), copied in. */
-export const copiedFrom = (bytes, labels) => async (pdf) => {
-  const source = await load(bytes);
+/** The sheets of another document (loaded, with its labels), copied in. */
+export const copiedFrom = (source, labels) => async (pdf) => {
   const pages = await pdf.copyPages(source, source.getPageIndices());
   return pages.map((page, i) => ({ page, label: labels[i] ?? null }));
 };
@@ -322,7 +324,7 @@ export async function picturePage(pdf, bytes, dpi, sheet) {
 }
 
 /** Crops sheets (see cropBox). */
-export const cropSheets = (bytes, labels, sheets, spec) => compose(bytes, labels, (pdf, pages) => {
+export const cropSheets = (pdf, labels, sheets, spec) => compose(pdf, labels, (pdf, pages) => {
   for (const i of sheets) {
     const { media, shown } = boxesOf(pages[i]);
     pages[i].setCropBox(...toBox(cropBox(shown, media, spec, pages[i].getRotation().angle, i)));
@@ -332,9 +334,9 @@ export const cropSheets = (bytes, labels, sheets, spec) => compose(bytes, labels
 
 /** Puts sheets on a paper (see resizeLayout): their content and annotations moved with them.
  *  Answers the matrix each sheet's content took too (`moved`: sheet → matrix). */
-export async function resizeSheets(bytes, labels, sheets, spec) {
+export async function resizeSheets(pdf, labels, sheets, spec) {
   const moved = new Map();
-  const result = await compose(bytes, labels, (pdf, pages) => {
+  const result = await compose(pdf, labels, (_, pages) => {
     for (const i of sheets) {
       const page = pages[i], rotation = page.getRotation().angle;
       const { shown } = boxesOf(page);
@@ -376,9 +378,8 @@ function mapPairs(array, s, e, f) {
   });
 }
 
-/** A document of some sheets only (Extract, Copy Sheets), with their labels. */
-export async function sheetsOnly(bytes, labels, sheets) {
-  const source = await load(bytes);
+/** A document of some sheets of `source` only (Extract, Copy Sheets), with their labels. */
+export async function sheetsOnly(source, labels, sheets) {
   const pdf = await PDFDocument.create();
   for (const page of await pdf.copyPages(source, sheets)) pdf.addPage(page);
   writeLabels(pdf, sheets.map((i) => ownLabel(labels[i], i)));

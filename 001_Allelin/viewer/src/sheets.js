@@ -118,7 +118,8 @@ export function api(ctx) {
   }
 
   /**
-   * One change of the sheets: `write(bytes, labels)` answers the new document ({ bytes, order })
+   * One change of the sheets: `write(pdf, labels)` answers, from the document as pdf-lib loaded it
+   * without Save's annotations (ctx.editable), the new document ({ bytes, order })
    * and what else comes of it: `current` (the sheet to show), `changed` (sheets drawn anew in
    * place), `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the
    * model's sheet takes, as a pasted sheet's title). The sheets keep their own fields.
@@ -126,7 +127,7 @@ export function api(ctx) {
   function change(reason, write) {
     return serial(async () => {
       const before = model.pages.map((p) => ({ ...p }));
-      const result = await write(await state.doc.getData(), before.map((p) => p.label));
+      const result = await write(await ops.loaded(ctx.editable()), before.map((p) => p.label));
       if (result.moved) moveMarkups(result.moved);
       await ctx.replaceDocument(result.bytes, result.order, reason, result.current ?? null);
       keepFields(before, result.order, result.fields || []);
@@ -172,7 +173,7 @@ export function api(ctx) {
 
   /** The page labels a PDF has, each as it travels (ownLabel). */
   async function labelsOf(bytes) {
-    const doc = await ctx.pdfjs.getDocument({ data: bytes.slice() }).promise;
+    const doc = await ctx.pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions }).promise;
     try {
       return ((await doc.getPageLabels()) || []).map(ops.ownLabel);
     } finally {
@@ -183,7 +184,7 @@ export function api(ctx) {
   /** The document's sheets as a PDF with their markups (Save's writing), some sheets only. */
   async function sheetsPdf(sheets) {
     const whole = await writePdf(ctx.PDFDocument, await state.doc.getData(), model);
-    return ops.sheetsOnly(whole, model.pages.map((p) => p.label), sheets);
+    return ops.sheetsOnly(await ops.load(whole), model.pages.map((p) => p.label), sheets);
   }
 
   // ---- stamps on many sheets --------------------------------------------------------------
@@ -285,57 +286,57 @@ export function api(ctx) {
       return { width, height };
     }),
 
-    deletePages: (indexes) => change("delete", async (bytes, labels) => {
+    deletePages: (indexes) => change("delete", async (pdf, labels) => {
       const gone = ops.sheetsOf(indexes, count()), was = state.pageIndex;
       if (gone.length >= count()) throw new Error("A document needs at least one sheet.");
-      const result = await ops.deleteSheets(bytes, labels, gone);
+      const result = await ops.deleteSheets(pdf, labels, gone);
       const at = result.order.indexOf(was);
       return { ...result, current: at >= 0 ? at : Math.min(gone[0], result.order.length - 1) };
     }),
-    movePages: (indexes, to) => change("move", (bytes, labels) => ops.moveSheets(bytes, labels, ops.sheetsOf(indexes, count()), to)),
-    rotatePages: (indexes, degrees) => change("rotate", async (bytes, labels) => {
+    movePages: (indexes, to) => change("move", (pdf, labels) => ops.moveSheets(pdf, labels, ops.sheetsOf(indexes, count()), to)),
+    rotatePages: (indexes, degrees) => change("rotate", async (pdf, labels) => {
       const sheets = ops.sheetsOf(indexes, count());
-      return { ...(await ops.rotateSheets(bytes, labels, sheets, degrees)), changed: sheets };
+      return { ...(await ops.rotateSheets(pdf, labels, sheets, degrees)), changed: sheets };
     }),
 
     /** Inserts every sheet of the PDF at `source` at a place; a paste brings the copied sheets'
      *  labels and titles along (opts). */
-    insertPages: (source, at, opts = {}) => change("insert", async (bytes, labels) => {
+    insertPages: (source, at, opts = {}) => change("insert", async (pdf, labels) => {
       const place = ops.placeOf(at, count());
       const data = await fetchBytes(source);
       const own = Array.isArray(opts && opts.labels) ? opts.labels : await labelsOf(data);
-      const result = await ops.insertSheets(bytes, labels, place, ops.copiedFrom(data, own));
+      const result = await ops.insertSheets(pdf, labels, place, ops.copiedFrom(await ops.load(data), own));
       const titles = (opts && opts.titles) || [];
       const fields = result.order.map((from, i) => (from < 0 && titles[i - place] ? { title: titles[i - place] } : null));
       return { ...result, current: place, fields };
     }),
     /** Blank sheets: { at, count, size ("same": the open sheet's, or a paper), portrait, paper
      *  (the ruling) }. */
-    insertBlankPage: (o = {}) => change("insert", async (bytes, labels) => {
+    insertBlankPage: (o = {}) => change("insert", async (pdf, labels) => {
       const at = ops.placeOf(o.at, count()), here = state.pageIndex;
       const many = Math.min(50, Math.max(1, Math.trunc(Number(o.count)) || 1));
-      const result = await ops.insertSheets(bytes, labels, at, (pdf, pages) => {
+      const result = await ops.insertSheets(pdf, labels, at, (pdf, pages) => {
         const size = o.size && o.size !== "same" ? ops.paperSize({ paper: o.size }, !!o.portrait) : seenOf(pages[here]);
         return Array.from({ length: many }, () => ({ page: ops.blankPage(pdf, size, o.paper) }));
       });
       return { ...result, current: at };
     }),
     /** A blank sheet like the one it follows ({ after }). */
-    insertSheetLike: (o = {}) => change("insert", async (bytes, labels) => {
+    insertSheetLike: (o = {}) => change("insert", async (pdf, labels) => {
       const after = ops.sheetOf(o.after, count());
-      const result = await ops.insertSheets(bytes, labels, after + 1, (pdf, pages) => [{ page: ops.likePage(pdf, pages[after]) }]);
+      const result = await ops.insertSheets(pdf, labels, after + 1, (pdf, pages) => [{ page: ops.likePage(pdf, pages[after]) }]);
       return { ...result, current: after + 1 };
     }),
     /** A sheet per picture ([{ url, name, dpi }]), named after it: { fit ("picture", "current" or
      *  a paper), orientation, dpi (for a picture that gives none), after (a sheet) or end }. */
-    insertImagePages: (images, o = {}) => change("insert", async (bytes, labels) => {
+    insertImagePages: (images, o = {}) => change("insert", async (pdf, labels) => {
       const here = o.after != null ? ops.sheetOf(o.after, count()) : state.pageIndex;
       const at = o.end || o.after == null ? count() : here + 1;
       const pictures = await Promise.all([].concat(images ?? []).map(async (item) => ({
         data: await fetchBytes(item.url), name: item.name || "", dpi: Number(item.dpi) || Number(o.dpi) || 150,
       })));
       if (pictures.length === 0) throw new Error("No pictures were given.");
-      const result = await ops.insertSheets(bytes, labels, at, async (pdf, pages) => {
+      const result = await ops.insertSheets(pdf, labels, at, async (pdf, pages) => {
         const out = [];
         for (const p of pictures) {
           const sheet = (pw, ph) => {
@@ -357,14 +358,14 @@ export function api(ctx) {
       return ops.marginsOf(p.view, rect || {}, p.rotate);
     },
     /** Crops sheets: { how: "margins" | "size" | "reset", … } (see sheetops.cropBox). */
-    cropPages: (pages, spec = {}) => change("crop", async (bytes, labels) => {
+    cropPages: (pages, spec = {}) => change("crop", async (pdf, labels) => {
       const sheets = ops.sheetsOf(pages, count());
-      return { ...(await ops.cropSheets(bytes, labels, sheets, spec)), changed: sheets };
+      return { ...(await ops.cropSheets(pdf, labels, sheets, spec)), changed: sheets };
     }),
     /** Puts sheets on a paper: { paper, width, height, orientation, keep, topLeft }. */
-    resizePages: (pages, spec = {}) => change("resize", async (bytes, labels) => {
+    resizePages: (pages, spec = {}) => change("resize", async (pdf, labels) => {
       const sheets = ops.sheetsOf(pages, count());
-      return { ...(await ops.resizeSheets(bytes, labels, sheets, spec)), changed: sheets };
+      return { ...(await ops.resizeSheets(pdf, labels, sheets, spec)), changed: sheets };
     }),
     /** Starts drawing a crop box, or stops it when it is under way; then `back` is the tool. */
     drawCropBox(back) {
@@ -374,7 +375,7 @@ export function api(ctx) {
     },
 
     /** Gives a sheet ({ index, id } or a number) a label of its own; "" takes it away. */
-    setPageLabel: (ref, label) => change("label", (bytes, labels) => ops.labelSheet(bytes, labels, ops.sheetOf(ref, count()), label))
+    setPageLabel: (ref, label) => change("label", (pdf, labels) => ops.labelSheet(pdf, labels, ops.sheetOf(ref, count()), label))
       .catch((error) => post({ type: "log", text: "label: " + ((error && error.message) || error) })),
 
     /** Writes some sheets (with their markups) as a PDF of their own to the document's export

@@ -9,7 +9,7 @@ async function drawing(count, setUp = () => {}) {
   const pdf = await PDFDocument.create();
   for (let i = 0; i < count; i++) pdf.addPage([100 + i, 50]).drawLine({ start: { x: 0, y: 0 }, end: { x: 100, y: 50 } });
   setUp(pdf);
-  return pdf.save();
+  return ops.load(await pdf.save());
 }
 
 const reread = (bytes) => PDFDocument.load(bytes);
@@ -49,7 +49,7 @@ test("labels of their own go with their sheets, numbered sheets take their new p
   assert.deepEqual(moved.order, [3, 0, 1, 2]);
   assert.deepEqual(await widths(moved.bytes), [103, 100, 101, 102]);
   assert.deepEqual(await labelsOf(moved.bytes), [[0, "A-103", null, null], [1, null, "D", 2], [2, "A-101", null, null], [3, null, "D", 4]]);
-  const relabelled = await ops.labelSheet(moved.bytes, ["A-103", "2", "A-101", "4"], 2, "");
+  const relabelled = await ops.labelSheet(await ops.load(moved.bytes), ["A-103", "2", "A-101", "4"], 2, "");
   assert.deepEqual(await labelsOf(relabelled.bytes), [[0, "A-103", null, null], [1, null, "D", 2]]);
   // With no label of its own left, the document keeps none.
   const gone = await ops.deleteSheets(await drawing(3), ["1", "X", "3"], [1]);
@@ -84,15 +84,15 @@ test("margins, crops, corners and a new paper follow the sheet as it is seen, ho
 });
 
 test("turned, cropped and resized sheets are written so, their annotations moved with their content", async () => {
-  const bytes = await drawing(2, (pdf) => {
+  const sheets = () => drawing(2, (pdf) => {
     pdf.getPage(1).setRotation(degrees(270));
     pdf.getPage(1).node.set(PDFName.of("Annots"), pdf.context.obj([pdf.context.obj({ Type: "Annot", Subtype: "Square", Rect: [10, 10, 20, 20] })]));
   });
-  const turned = await ops.rotateSheets(bytes, [], [0, 1], 90);
+  const turned = await ops.rotateSheets(await sheets(), [], [0, 1], 90);
   assert.deepEqual((await reread(turned.bytes)).getPages().map((p) => p.getRotation().angle), [90, 0]);
-  const cropped = await ops.cropSheets(bytes, [], [0], { how: "margins", top: 5, bottom: 5, left: 10, right: 0 });
+  const cropped = await ops.cropSheets(await sheets(), [], [0], { how: "margins", top: 5, bottom: 5, left: 10, right: 0 });
   assert.deepEqual((await reread(cropped.bytes)).getPage(0).getCropBox(), { x: 10, y: 5, width: 90, height: 40 });
-  const resized = await ops.resizeSheets(bytes, [], [1], { paper: "letter", orientation: "same", keep: false });
+  const resized = await ops.resizeSheets(await sheets(), [], [1], { paper: "letter", orientation: "same", keep: false });
   const page = (await reread(resized.bytes)).getPage(1);
   const [s, , , , e, f] = resized.moved.get(1);
   // Turned, the sheet is seen upright (50 × 101): it becomes a portrait letter.
@@ -102,19 +102,18 @@ test("turned, cropped and resized sheets are written so, their annotations moved
 });
 
 test("new sheets: another PDF's, blank ones, one like a sheet, pictures; some sheets on their own", async () => {
-  const other = await drawing(2);
-  const inserted = await ops.insertSheets(await drawing(2), [], 1, ops.copiedFrom(other, [null, "B-2"]));
+  const inserted = await ops.insertSheets(await drawing(2), [], 1, ops.copiedFrom(await drawing(2), [null, "B-2"]));
   assert.deepEqual(inserted.order, [0, -1, -1, 1]);
   assert.deepEqual(await widths(inserted.bytes), [100, 100, 101, 101]);
   assert.deepEqual(await labelsOf(inserted.bytes), [[0, null, "D", 1], [2, "B-2", null, null], [3, null, "D", 4]]);
-  const turned = await drawing(1, (pdf) => pdf.getPage(0).setRotation(degrees(90)));
-  const blank = await ops.insertSheets(turned, [], 1, (pdf, pages) => [
+  const turned = () => drawing(1, (pdf) => pdf.getPage(0).setRotation(degrees(90)));
+  const blank = await ops.insertSheets(await turned(), [], 1, (pdf, pages) => [
     { page: ops.blankPage(pdf, [612, 792], "grid") }, { page: ops.likePage(pdf, pages[0]) }]);
-  const sheets = (await reread(blank.bytes)).getPages();
-  assert.deepEqual(sheets.map((p) => [p.getWidth(), p.getHeight(), p.getRotation().angle]), [[100, 50, 90], [612, 792, 0], [100, 50, 90]]);
+  const pages = (await reread(blank.bytes)).getPages();
+  assert.deepEqual(pages.map((p) => [p.getWidth(), p.getHeight(), p.getRotation().angle]), [[100, 50, 90], [612, 792, 0], [100, 50, 90]]);
   // A 1 × 1 pixel PNG at 72 dpi is a point square: on its own sheet, or centred on a paper.
   const png = Uint8Array.from(atob("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="), (c) => c.charCodeAt(0));
-  const pictures = await ops.insertSheets(turned, [], 0, async (pdf) => [
+  const pictures = await ops.insertSheets(await turned(), [], 0, async (pdf) => [
     { page: await ops.picturePage(pdf, png, 72, () => null), label: "photo" },
     { page: await ops.picturePage(pdf, png, 72, () => [612, 792]) }]);
   assert.deepEqual((await reread(pictures.bytes)).getPages().map((p) => p.getWidth()), [1, 612, 100]);
