@@ -45,21 +45,23 @@ function shrink(canvas, [w, h]) {
 export function api(ctx) {
   const { model, post, state, events } = ctx;
   const queue = new ThumbnailQueue();
-  let known = null;       // the document the frames, the queue and the slow sheets belong to
+  let known = null;       // the document the frames and the slow sheets belong to
   let frames = [];        // each sheet's shown part: { box, rotation }
   let slow = new Set();
   let drawing = false;
   let stripSize = null;   // the strip's last size, for sheets whose picture changed in place
   let work = Promise.resolve();
 
-  // A new document (opened, or its sheets changed): its sheets are read again.
+  // A new document (opened, or after a change of its sheets): its sheets are read again. The
+  // sheets still waiting for a thumbnail stay asked for: each is drawn from the document shown
+  // when its turn comes, and the program may ask before the document is first drawn.
   events.on("shown", () => {
     if (state.doc === known) return;
     known = state.doc;
-    queue.clear();
     slow = new Set();
     frames = [];
     readFrames(known);
+    drawThumbnails();
   });
 
   async function readFrames(doc) {
@@ -75,7 +77,11 @@ export function api(ctx) {
     if (drawing) return;
     drawing = true;
     try {
-      for (let next = queue.take(); next; next = queue.take()) await drawThumbnail(next.index, next.size);
+      while (state.doc) {
+        const next = queue.take();
+        if (!next) break;
+        await drawThumbnail(next.index, next.size);
+      }
     } finally {
       drawing = false;
     }

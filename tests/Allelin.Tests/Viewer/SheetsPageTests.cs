@@ -17,11 +17,12 @@ public class SheetsPageTests
     public Task ThumbnailsComeInTheStripsOrderAndATurnedSheetsComesAgain() => Gui.Run(async () =>
     {
         using var viewer = await Viewer.OpenAsync();
-        await viewer.Page.Web.EvaluateJavascriptAsync($"window.allelin.requestThumbnails([0, 1, 2, 3], 159, {ThumbnailSizes.OptionsJson(72, 1)}); window.allelin.prioritizeThumbnails([3]); 0");
+        // Asked for as the document opens again, before it is drawn.
+        await viewer.Page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(viewer.Url)}); window.allelin.requestThumbnails([0, 1, 2, 3], 159, {ThumbnailSizes.OptionsJson(72, 1)}); window.allelin.prioritizeThumbnails([3]); 0");
         var thumbs = new List<SheetThumbnail>();
         for (var i = 0; i < 4; i++) thumbs.Add(PageMessage.Thumbnail(await viewer.NextAsync("thumbnail")));
-        Assert.Equal(new[] { 0, 3, 1, 2 }, thumbs.Select(t => t.Index));
-        var picture = ThumbnailTextures.Decode(thumbs[1].Image!);
+        Assert.Equal(new[] { 3, 0, 1, 2 }, thumbs.Select(t => t.Index));
+        var picture = ThumbnailTextures.Decode(thumbs[0].Image!);
         Assert.Equal((111, 72), (picture.GetWidth(), picture.GetHeight()));
 
         var turned = await viewer.ChangeAsync("return await window.allelin.rotatePages(indexes, degrees);", PageOps.RotateArgs([1], true));
