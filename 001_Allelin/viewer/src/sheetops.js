@@ -306,7 +306,28 @@ export function likePage(pdf, other) {
   return page;
 }
 
-/** A sheet holding a picture (JPEG or PNG bytes) at `dpi`: `sheet(w, h)` answers, for the
+/** The resolution a picture's file gives (a PNG's pHYs, a JPEG's JFIF density), in dots per
+ *  inch; null when it gives none. */
+export function pictureDpi(bytes) {
+  const view = new DataView(bytes.buffer, bytes.byteOffset, bytes.byteLength);
+  const text = (at, n) => String.fromCharCode(...bytes.subarray(at, at + n));
+  if (bytes[0] === 0x89 && text(1, 3) === "PNG") {
+    for (let at = 8; at + 8 <= bytes.length; at += 12 + view.getUint32(at)) {
+      const type = text(at + 4, 4);
+      if (type === "IDAT") break;
+      if (type === "pHYs" && bytes[at + 16] === 1) return Math.round(view.getUint32(at + 8) * 0.0254);
+    }
+  } else if (bytes[0] === 0xff && bytes[1] === 0xd8) {
+    for (let at = 2; at + 4 <= bytes.length && bytes[at] === 0xff && bytes[at + 1] !== 0xda; at += 2 + view.getUint16(at + 2)) {
+      if (bytes[at + 1] !== 0xe0 || text(at + 4, 5) !== "JFIF\0") continue;
+      const units = bytes[at + 11], density = view.getUint16(at + 12);
+      if (density > 1 && (units === 1 || units === 2)) return units === 1 ? density : Math.round(density * 2.54);
+    }
+  }
+  return null;
+}
+
+/** A sheet holding a picture (JPEG or PNG bytes) at `dpi` (its file's own, else this): `sheet(w, h)` answers, for the
  *  picture's size in points, the sheet [w, h] it is fitted into, centred (never enlarged), or null
  *  for a sheet of the picture's own size. */
 export async function picturePage(pdf, bytes, dpi, sheet) {
@@ -314,12 +335,16 @@ export async function picturePage(pdf, bytes, dpi, sheet) {
   const png = bytes[0] === 0x89 && bytes[1] === 0x50;
   if (!jpeg && !png) throw new Error("A picture is neither a JPEG nor a PNG.");
   const image = jpeg ? await pdf.embedJpg(bytes) : await pdf.embedPng(bytes);
-  const pw = (image.width * 72) / dpi, ph = (image.height * 72) / dpi;
+  const own = pictureDpi(bytes) || dpi;
+  const pw = (image.width * 72) / own, ph = (image.height * 72) / own;
   const [w, h] = sheet(pw, ph) || [pw, ph];
   const s = Math.min(1, w / pw, h / ph);
   const page = PDFPage.create(pdf);
   page.setSize(w, h);
-  page.drawImage(image, { x: (w - pw * s) / 2, y: (h - ph * s) / 2, width: pw * s, height: ph * s });
+  const place = { x: (w - pw * s) / 2, y: (h - ph * s) / 2, width: pw * s, height: ph * s };
+  // A PNG's transparency shows white.
+  if (png) page.drawRectangle({ ...place, color: rgb(1, 1, 1) });
+  page.drawImage(image, place);
   return page;
 }
 

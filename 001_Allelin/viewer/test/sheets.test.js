@@ -119,6 +119,14 @@ test("new sheets: another PDF's, blank ones, one like a sheet, pictures; some sh
   assert.deepEqual((await reread(pictures.bytes)).getPages().map((p) => p.getWidth()), [1, 612, 100]);
   assert.deepEqual(await labelsOf(pictures.bytes), [[0, "photo", null, null], [1, null, "D", 2]]);
   await assert.rejects(ops.picturePage(await PDFDocument.create(), new Uint8Array([1, 2, 3]), 72, () => null), /neither a JPEG nor a PNG/);
+  // A file that gives its resolution is placed at it: a 2 × 1 PNG at 144 dpi, a JPEG pixel at 300.
+  const bytes = (base64) => Uint8Array.from(atob(base64), (c) => c.charCodeAt(0));
+  const dense = bytes("iVBORw0KGgoAAAANSUhEUgAAAAIAAAABAQMAAADO7O3JAAAAA1BMVEX/AAAZ4gk3AAAACXBIWXMAABYlAAAWJQFJUiTwAAAACklEQVQI12NgAAAAAgAB4iG8MwAAAABJRU5ErkJggg==");
+  const jpeg = bytes("/9j/4AAQSkZJRgABAQEBLAEsAAD/2wBDAAMCAgICAgMCAgIDAwMDBAYEBAQEBAgGBgUGCQgKCgkICQkKDA8MCgsOCwkJDRENDg8QEBEQCgwSExIQEw8QEBD/wAALCAABAAEBAREA/8QAFAABAAAAAAAAAAAAAAAAAAAACf/EABQQAQAAAAAAAAAAAAAAAAAAAAD/2gAIAQEAAD8AVN//2Q==");
+  assert.deepEqual([dense, jpeg, png].map(ops.pictureDpi), [144, 300, null]);
+  const pdf = await PDFDocument.create();
+  assert.deepEqual((await ops.picturePage(pdf, dense, 72, () => null)).getSize(), { width: 1, height: 0.5 });
+  assert.deepEqual((await ops.picturePage(pdf, jpeg, 72, () => null)).getSize(), { width: 0.24, height: 0.24 });
   const some = await ops.sheetsOnly(await drawing(3), ["1", "S-2", "3"], [1, 2]);
   assert.deepEqual([await widths(some), await labelsOf(some)], [[101, 102], [[0, "S-2", null, null], [1, null, "D", 2]]]);
 });
