@@ -403,10 +403,19 @@ function mapPairs(array, s, e, f) {
   });
 }
 
-/** A document of some sheets of `source` only (Extract, Copy Sheets), with their labels. */
-export async function sheetsOnly(source, labels, sheets) {
+/** A document of some sheets of `source` only (Extract, Copy Sheets), with their labels. The
+ *  annotations Save wrote for the markups `ids` lose their names, so they stay the sheets' own
+ *  wherever the sheets go (a later Save takes out only the annotations of its model's markups). */
+export async function sheetsOnly(source, labels, sheets, ids = new Set()) {
   const pdf = await PDFDocument.create();
-  for (const page of await pdf.copyPages(source, sheets)) pdf.addPage(page);
+  for (const page of await pdf.copyPages(source, sheets)) {
+    const annots = page.node.Annots();
+    for (let i = 0; annots && i < annots.size(); i++) {
+      const annot = annots.lookup(i), nm = annot && annot.lookup && annot.lookup(PDFName.of("NM"));
+      if (nm && nm.decodeText && ids.has(nm.decodeText())) annot.delete(PDFName.of("NM"));
+    }
+    pdf.addPage(page);
+  }
   writeLabels(pdf, sheets.map((i) => ownLabel(labels[i], i)));
   return save(pdf);
 }

@@ -124,11 +124,11 @@ export function api(ctx) {
   }
 
   /**
-   * One change of the sheets: `write(pdf, labels)` answers, from the document as pdf-lib loaded it
-   * without Save's annotations (ctx.editable), the new document ({ bytes, order })
-   * and what else comes of it: `current` (the sheet to show), `changed` (sheets drawn anew in
-   * place), `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the
-   * model's sheet takes, as a pasted sheet's title). The sheets keep their own fields.
+   * One change of the sheets: `write(pdf, labels)` answers, from the document as pdf-lib loaded
+   * it without Save's annotations (ctx.editable), the new document ({ bytes, order }) and what
+   * else comes of it: `current` (the sheet to show), `changed` (sheets drawn anew in place),
+   * `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the model's
+   * sheet takes, as a pasted sheet's title). The sheets keep their own fields.
    */
   function change(reason, write) {
     return serial(async () => {
@@ -190,7 +190,7 @@ export function api(ctx) {
   /** The document's sheets as a PDF with their markups (Save's writing), some sheets only. */
   async function sheetsPdf(sheets) {
     const whole = await writePdf(ctx.PDFDocument, await state.doc.getData(), model);
-    return ops.sheetsOnly(await ops.load(whole), model.pages.map((p) => p.label), sheets);
+    return ops.sheetsOnly(await ops.load(whole), model.pages.map((p) => p.label), sheets, new Set(model.markups.map((m) => m.id)));
   }
 
   // ---- stamps on many sheets --------------------------------------------------------------

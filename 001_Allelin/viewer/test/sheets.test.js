@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { PDFDocument, PDFName, degrees } from "pdf-lib";
+import { PDFDocument, PDFHexString, PDFName, degrees } from "pdf-lib";
 import * as ops from "../src/sheetops.js";
 import { ThumbnailQueue, thumbnailScale } from "../src/thumbnails.js";
 
@@ -127,8 +127,13 @@ test("new sheets: another PDF's, blank ones, one like a sheet, pictures; some sh
   const pdf = await PDFDocument.create();
   assert.deepEqual((await ops.picturePage(pdf, dense, 72, () => null)).getSize(), { width: 1, height: 0.5 });
   assert.deepEqual((await ops.picturePage(pdf, jpeg, 72, () => null)).getSize(), { width: 0.24, height: 0.24 });
-  const some = await ops.sheetsOnly(await drawing(3), ["1", "S-2", "3"], [1, 2]);
+  // A markup's annotation loses its name; another program's keeps it.
+  const marked = await drawing(3, (pdf) => pdf.getPage(1).node.set(PDFName.of("Annots"), pdf.context.obj(["m1", "theirs"].map((nm) =>
+    pdf.context.obj({ Type: "Annot", Subtype: "Square", Rect: [0, 0, 9, 9], NM: PDFHexString.fromText(nm) })))));
+  const some = await ops.sheetsOnly(marked, ["1", "S-2", "3"], [1, 2], new Set(["m1"]));
   assert.deepEqual([await widths(some), await labelsOf(some)], [[101, 102], [[0, "S-2", null, null], [1, null, "D", 2]]]);
+  const annots = (await reread(some)).getPage(0).node.Annots();
+  assert.deepEqual([0, 1].map((i) => annots.lookup(i).lookup(PDFName.of("NM"))?.decodeText()), [undefined, "theirs"]);
 });
 
 test("thumbnails: the sheets in view first, each at the size it was last asked at", () => {
