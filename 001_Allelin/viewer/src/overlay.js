@@ -1,17 +1,19 @@
-// Drawing the markups: an SVG laid over the sheet's canvas, the same size as it, redrawn whole
-// from the model (tools.js asks). Shapes are drawn in the sheet's PDF space under the shown
+// Drawing the markups: an SVG laid over the sheet's canvas, the same size as it, drawn from the
+// model when tools.js asks. Shapes are drawn in the sheet's PDF space under the shown
 // viewport's matrix, so their lines scale with the zoom as they print; a markup's text is laid out
 // in CSS pixels (upright on the screen) in a box of its own. Every style key the options row and
 // the inspector set is drawn: stroke, color, fill, width, opacity, dash, lineStart/lineEnd, cloud
 // (scalloped edges; cloudIntensity for a cloud callout), hatch (+ hatchScale, hatchAngle,
 // hatchWidth, hatchColor), font, fontSize, bold, italic, underline, strike, align, valign, margin,
 // lineHeight, border, blend and rotation (degrees counter-clockwise, as PDF space turns, about the
-// box's centre). Also here: where a markup lies (its corners, its box) and whether a point hits it.
+// box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
+
+import { corners } from "./geometry.js";
 
 const RED = "#E00000";
 
 /** Markup types whose points close into a shape. */
-export const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
 /** Markup types that carry text in a box. */
 export const TEXT = new Set(["text", "callout"]);
 
@@ -56,23 +58,14 @@ export function outline(style = {}, fallback = RED) {
   };
 }
 
-/** The box's four corners [x, y], turned by `degrees` about its centre. */
-export function corners(rect, degrees = 0) {
-  const [x0, y0, x1, y1] = rect;
-  const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
-  const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a);
-  return [[x0, y0], [x1, y0], [x1, y1], [x0, y1]]
-    .map(([x, y]) => [cx + (x - cx) * c - (y - cy) * s, cy + (x - cx) * s + (y - cy) * c]);
-}
-
 /** Points round an ellipse inscribed in a box, counter-clockwise. */
-export function ellipsePoints([x0, y0, x1, y1], n = 48) {
+function ellipsePoints([x0, y0, x1, y1], n = 48) {
   const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2, rx = Math.abs(x1 - x0) / 2, ry = Math.abs(y1 - y0) / 2;
   return Array.from({ length: n }, (_, i) => [cx + rx * Math.cos((2 * Math.PI * i) / n), cy + ry * Math.sin((2 * Math.PI * i) / n)]);
 }
 
 /** Twice the signed area of a closed point list: positive when it runs counter-clockwise (y up). */
-export function signedArea(points) {
+function signedArea(points) {
   let sum = 0;
   points.forEach(([x, y], i) => {
     const [u, v] = points[(i + 1) % points.length];
@@ -164,7 +157,7 @@ export function hatchPattern(id, style = {}) {
 
 /** The CSS font family for a style's font: the PDF standard fonts by their families, an
  *  installed family as itself. */
-export function fontFamily(font) {
+function fontFamily(font) {
   const families = {
     "Helvetica": "Helvetica, Arial, sans-serif",
     "Times-Roman": "'Times New Roman', Times, serif",
@@ -219,14 +212,6 @@ export function outlinePoints(m) {
   for (const key of ["points", "cloud"]) if (Array.isArray(g[key])) list.push(...g[key]);
   if (Array.isArray(g.leaders)) for (const leader of g.leaders) list.push(...leader);
   return list;
-}
-
-/** The markup's box in PDF space, grown by half its line. */
-export function box(m) {
-  const b = around(outlinePoints(m));
-  if (!b) return null;
-  const half = num((m.style || {}).width, 0) / 2;
-  return [b[0] - half, b[1] - half, b[2] + half, b[3] + half];
 }
 
 /** The distance from p to the segment a–b. */
@@ -301,7 +286,7 @@ export function markupSvg(m, view, options = {}) {
   const parts = [];
   const draw = (d, filled, lined = true) => {
     parts.push(`<path${attrs({ d, fill: filled, ...(lined ? line : { stroke: "none" }) })}/>`);
-    if (hatch && filled !== "none") parts.push(`<path${attrs({ d, fill: `url(#${hatchId})`, stroke: "none" })}/>`);
+    if (hatch) parts.push(`<path${attrs({ d, fill: `url(#${hatchId})`, stroke: "none" })}/>`);
   };
   const ends = (points) => {
     if (points.length < 2) return;
@@ -396,22 +381,23 @@ function textSvg(m, view) {
 }
 
 /** Handles round a view box: eight for resizing (named by compass point) and one for turning. */
-export function handles([x0, y0, x1, y1]) {
+function handles([x0, y0, x1, y1]) {
   const mx = (x0 + x1) / 2, my = (y0 + y1) / 2;
   return [["nw", x0, y0], ["n", mx, y0], ["ne", x1, y0], ["e", x1, my], ["se", x1, y1], ["s", mx, y1], ["sw", x0, y1], ["w", x0, my], ["turn", mx, y0 - 24]]
     .map(([name, x, y]) => ({ name, x, y }));
 }
 
 /**
- * The whole overlay's SVG: the markups in stacking order, then the selection's outlines and
- * handles, the box being dragged out and any guide lines (all in view space).
- * scene: { markups, view, selected: Set, editing: id, handles: [x0, y0, x1, y1] | null,
- *          band: [x0, y0, x1, y1] | null, guide: [[x, y], …] | null }
+ * What the overlay draws over the markups, in view space: the drafts (markups being drawn, in PDF
+ * space like the others), the selection's outlines and handles, the box being dragged out and any
+ * guide line.
+ * scene: { markups, drafts, view, selected: Set, editing: id, handles: [x0, y0, x1, y1] | null,
+ *          vertices: [[x, y], …] | null, band: [x0, y0, x1, y1] | null, guide: [[x, y], …] | null }
  */
-export function sceneSvg(scene) {
+function chromeSvg(scene) {
   const { view } = scene;
   const toView = mapper(view.transform);
-  const out = scene.markups.map((m) => markupSvg(m, view, { text: m.id !== scene.editing }));
+  const out = (scene.drafts || []).map((m) => markupSvg(m, view, { text: m.id !== scene.editing }));
   for (const m of scene.markups) {
     if (!scene.selected.has(m.id)) continue;
     const points = outlinePoints(m).map(toView);
@@ -437,13 +423,19 @@ export function sceneSvg(scene) {
         : `<rect class="handle"${attrs({ "data-handle": h.name, x: fixed(h.x - 4), y: fixed(h.y - 4), width: 8, height: 8 })}/>`);
     }
   }
+  (scene.vertices || []).forEach(([x, y], i) => out.push(`<circle class="handle vertex"${attrs({ "data-handle": "v" + i, cx: fixed(x), cy: fixed(y), r: 4 })}/>`));
   return out.join("");
 }
 
-/** The SVG element over the sheet, sized to the viewport; draws a scene into it. */
+/** The SVG element over the sheet, sized to the viewport: the markups in one group, drawn again
+ *  only when one of them, the view or the box being typed into changes, and what goes over
+ *  them (chromeSvg) in another, drawn every time. */
 export class Overlay {
   constructor(svg) {
     this.svg = svg;
+    svg.innerHTML = "<g></g><g></g>";
+    [this.base, this.top] = svg.children;
+    this.drawn = null;
   }
 
   /** Takes the shown sheet's viewport: the SVG is the canvas's size. */
@@ -453,6 +445,18 @@ export class Overlay {
   }
 
   draw(scene) {
-    this.svg.innerHTML = scene ? sceneSvg(scene) : "";
+    if (!scene) {
+      this.base.innerHTML = this.top.innerHTML = "";
+      this.drawn = null;
+      return;
+    }
+    const drawn = { markups: scene.markups, transform: scene.view.transform.join(), editing: scene.editing };
+    const last = this.drawn;
+    if (!last || last.transform !== drawn.transform || last.editing !== drawn.editing
+      || last.markups.length !== drawn.markups.length || last.markups.some((m, i) => m !== drawn.markups[i])) {
+      this.base.innerHTML = scene.markups.map((m) => markupSvg(m, scene.view, { text: m.id !== scene.editing })).join("");
+      this.drawn = drawn;
+    }
+    this.top.innerHTML = chromeSvg(scene);
   }
 }

@@ -34,6 +34,8 @@ import * as measure from "./measure.js";
 import * as review from "./review.js";
 import * as findings from "./findings.js";
 import * as panes from "./panes.js";
+import * as spaces from "./spaces.js";
+import * as forms from "./forms.js";
 
 const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
@@ -105,6 +107,8 @@ const ctx = {
   toolHandlers: new Map(),
   /** Each drawn point passes these in order: fn(pt, { tool, start, last, event }) → pt (ortho, snap). */
   pointerFilters: [],
+  /** The drawing's own layers' visibility (a pdf.js OptionalContentConfig), set by the layers area. */
+  optionalContent: null,
   /** Whether a markup shows (its layer shown, markups shown); the layers area narrows it. */
   visible: () => true,
   /** Draws the markups again (the tools area sets it). */
@@ -203,7 +207,11 @@ async function render() {
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
-  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE });
+  const task = renderTask = page.render({
+    canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE,
+    // The drawing's own layers as the Layers panel shows them (layers.js).
+    ...(ctx.optionalContent ? { optionalContentConfigPromise: Promise.resolve(ctx.optionalContent) } : {}),
+  });
   events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
@@ -280,11 +288,16 @@ function setAutosave(seconds) {
   }
 }
 
+/** Zooms for a wheel event, about the pointer. */
+function wheelZoom(e) {
+  e.preventDefault();
+  return zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+}
+ctx.wheelZoom = wheelZoom;
+
 // A pinch, or the wheel with Ctrl, zooms about the pointer; the plain wheel scrolls.
 view.addEventListener("wheel", (e) => {
-  if (!e.ctrlKey || !state.page) return;
-  e.preventDefault();
-  zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+  if (e.ctrlKey && state.page) wheelZoom(e);
 }, { passive: false });
 
 // A view that follows a fit follows the window's size too.
@@ -297,7 +310,7 @@ new ResizeObserver(() => {
 // took pushed deltas, what changed since the last push; and of each change of the selection.
 model.on((event) => {
   if (event.reason === "selection") {
-    post({ type: "selection", ids: model.selection, ...(selectionSummary ? { summary: selectionSummary() } : {}) });
+    post({ type: "selection", ids: model.selection, ...(summaryParts.length ? { summary: selectionSummary() } : {}) });
     return;
   }
   const message = { type: "markups", reason: event.reason, dirty: model.dirty };
@@ -306,9 +319,11 @@ model.on((event) => {
   post(message);
 });
 
-/** The selection's summary the program reads (style, measure…); the tools area sets it. */
-let selectionSummary = null;
-ctx.setSelectionSummary = (fn) => { selectionSummary = fn; };
+/** The selection's summary the program reads: each area adds its part (the tools area the type
+ *  and style, measuring the measure…), fn() → an object of fields, the parts laid together. */
+const summaryParts = [];
+ctx.addSummary = (fn) => summaryParts.push(fn);
+const selectionSummary = () => Object.assign({}, ...summaryParts.map((fn) => fn()));
 
 /** Lays an area's functions into window.allelin, nested objects merged. */
 function join(target, source) {
@@ -351,6 +366,6 @@ window.allelin = {
   ...guide(post, domCard(document)),
 };
 for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes]) join(window.allelin, area.api(ctx));
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
