@@ -55,14 +55,15 @@ export function api(ctx) {
   // A new document (opened, or after a change of its sheets): its sheets are read again. The
   // sheets still waiting for a thumbnail stay asked for: each is drawn from the document shown
   // when its turn comes, and the program may ask before the document is first drawn.
-  events.on("shown", () => {
+  function follow() {
     if (state.doc === known) return;
     known = state.doc;
     slow = new Set();
     frames = [];
-    readFrames(known);
+    if (known) readFrames(known);
     drawThumbnails();
-  });
+  }
+  events.on("shown", follow);
 
   async function readFrames(doc) {
     for (let i = 0; i < doc.numPages && doc === known; i++) {
@@ -285,12 +286,15 @@ export function api(ctx) {
     /** The papers the sheet tools offer: [{ key, title, width, height }] in points. */
     paperSizes: () => ops.PAPERS.map((p) => ({ ...p })),
     /** Each sheet's shown size, turned as shown: [{ width, height }] (null while not yet read). */
-    pageFrames: () => Array.from({ length: count() }, (_, i) => {
-      const f = frames[i];
-      if (!f) return null;
-      const [width, height] = ops.seenSize(f.box, f.rotation);
-      return { width, height };
-    }),
+    pageFrames() {
+      follow();
+      return Array.from({ length: count() }, (_, i) => {
+        const f = frames[i];
+        if (!f) return null;
+        const [width, height] = ops.seenSize(f.box, f.rotation);
+        return { width, height };
+      });
+    },
 
     deletePages: (indexes) => change("delete", async (pdf, labels) => {
       const gone = ops.sheetsOf(indexes, count()), was = state.pageIndex;
