@@ -142,14 +142,27 @@ public class SheetsPageTests
     public Task ADrawnBoxCropsTheSheetsToIt() => Gui.Run(async () =>
     {
         using var viewer = await Viewer.OpenAsync();
-        var rect = new JsonObject { ["x0"] = 100, ["y0"] = 50, ["x1"] = 700, ["y1"] = 450 };
-        var measured = await viewer.CallAsync("return window.allelin.cropMargins(page, rect);", PageToolsPage.CropMarginsArgs(0, rect));
+        await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin." + PageToolsPage.DrawCropCall("pan") + "; 0");
+        Assert.Equal("crop", PageMessage.Str(await viewer.NextAsync("tool"), "name"));
+        // Dragged on the overlay from PDF point (100, 450) to (700, 50).
+        await viewer.Page.Web.EvaluateJavascriptAsync("""
+            const at = (type, [x, y]) => {
+              const [vx, vy] = window.allelin.state.viewport.convertToViewportPoint(x, y);
+              const box = document.getElementById('sheet').getBoundingClientRect();
+              document.getElementById('marks').dispatchEvent(new PointerEvent(type, { clientX: box.left + vx, clientY: box.top + vy,
+                pointerId: 1, pointerType: 'mouse', isPrimary: true, button: 0, buttons: type === 'pointerup' ? 0 : 1, bubbles: true }));
+            };
+            at('pointerdown', [100, 450]); at('pointermove', [400, 250]); at('pointerup', [700, 50]); 0
+            """);
+        var drawn = CropDrawn.Parse(await viewer.NextAsync("cropDrawn"))!;
+        Assert.Equal("pan", PageMessage.Str(await viewer.NextAsync("tool"), "name"));
+        var measured = await viewer.CallAsync("return window.allelin.cropMargins(page, rect);", PageToolsPage.CropMarginsArgs(drawn.Page, drawn.Rect));
         var model = CropModel.From(null, PageTools.Node(measured.Value) as JsonObject, ("in", "all"), null);
-        Assert.Equal((100d, 342d), (model.Left!.Value, model.Top!.Value));
+        Assert.Equal((100d, 342d), (Math.Round(model.Left!.Value), Math.Round(model.Top!.Value)));
         var cropped = await viewer.ChangeAsync("return await window.allelin.cropPages(pages, spec);", PageToolsPage.PagesSpec([0, 2], model.Spec()));
         Assert.True(cropped.InPlace);
         var (_, frames) = await viewer.ReopenAsync(4);
-        Assert.Equal(new[] { (600, 400), (Landscape, Short), (600, 400) }, frames.Take(3).Select(f => ((int)f.Width, (int)f.Height)));
+        Assert.Equal(new[] { (600, 400), (Landscape, Short), (600, 400) }, frames.Take(3).Select(f => ((int)Math.Round(f.Width), (int)Math.Round(f.Height))));
     });
 
     [Fact]
@@ -182,6 +195,14 @@ public class SheetsPageTests
         var placed = model.OnPage(3).Single();
         // Bottom right, half an inch in.
         Assert.Equal("[1044,36,1188,86]", placed["geometry"]!["rect"]!.ToJsonString());
+
+        // One of the library's, made for its sheet.
+        var library = JsonNode.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.stampLibrary()")).ToString()!)!;
+        answer = await viewer.CallAsync("return await window.allelin.stampToSheets(source, options);",
+            PageToolsPage.StampAllArgs(StampAllOptions.SourceForEntry(library[0]!.ToJsonString()), options.ToPage([2])));
+        Assert.Equal(1, StampAllOptions.Added(answer.Value));
+        model = DocumentModel.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        Assert.Equal(("stamp", "APPROVED"), (Markup.Type(model.OnPage(2)[^1]), PageTools.Str(model.OnPage(2)[^1]["subject"])));
     });
 
     /// <summary>The page with a four-sheet drawing open, called as the window calls it.</summary>
