@@ -232,8 +232,17 @@ export class Model {
   canUndo() { return this.done.length > 0; }
   canRedo() { return this.undone.length > 0; }
 
-  undo() { return this.step(this.done, this.undone, "before", "order", "layers"); }
-  redo() { return this.step(this.undone, this.done, "after", "afterOrder", "afterLayers"); }
+  /** Undoes the last step; a change of the sheets goes through `sheetsBack(step, side)`, which
+   *  brings that side's document back (the page sets it). */
+  undo() {
+    const s = this.done[this.done.length - 1];
+    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers");
+  }
+
+  redo() {
+    const s = this.undone[this.undone.length - 1];
+    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers");
+  }
 
   step(from, to, side, order, layers) {
     const s = from.pop();
@@ -274,21 +283,56 @@ export class Model {
 
   /**
    * The document's sheets changed: `order` gives, for each new sheet, the old sheet it was (-1 for
-   * a new one). Each markup follows its sheet (to the first place it went), the markups of a
-   * removed sheet go with it, and the sheets take their new labels. The history is cleared, since
-   * its steps name sheets that have moved. From now on deltas carry the sheets.
+   * a new one). `adjust()` first writes what the change does to markups besides (as sheets
+   * resized); then each markup follows its sheet (to the first place it went), the markups of a
+   * removed sheet go with it, and each sheet keeps its fields (title, scales…) with the new
+   * label, a new sheet taking those `fields[i]` gives. One undo step: the sheets and markups
+   * before and after, to which `extra` (the documents' bytes) is added. From now on deltas carry
+   * the sheets.
    */
-  reorderPages(order, labels) {
-    const moved = [], gone = [];
-    for (const m of [...this.markups]) {
-      const to = order.indexOf(m.page);
-      if (to < 0) { this.markups.splice(this.markups.indexOf(m), 1); this.byId.delete(m.id); gone.push(m.id); }
-      else if (to !== m.page) { m.page = to; moved.push(m.id); }
+  reorderPages(order, labels, fields = [], adjust = null, extra = {}) {
+    const snapshot = () => ({ markups: clone(this.markups), pages: clone(this.pages) });
+    const step = { reason: "pages", before: new Map(), sheets: { order, before: { ...snapshot(), ...extra.before } } };
+    this.open = step;
+    try {
+      if (adjust) adjust();
+      for (const m of [...this.markups]) {
+        const to = order.indexOf(m.page);
+        if (to === m.page) continue;
+        this.touch(m.id);
+        if (to < 0) { this.markups.splice(this.markups.indexOf(m), 1); this.byId.delete(m.id); }
+        else m.page = to;
+      }
+    } finally {
+      this.open = null;
     }
-    this.pages = order.map((_, i) => ({ index: i, label: (labels && labels[i]) || "" }));
-    this.done = [];
+    const old = step.sheets.before.pages;
+    this.pages = order.map((from, i) => ({ ...(from >= 0 ? old[from] : {}), ...(fields[i] || {}), index: i, label: (labels && labels[i]) || "" }));
+    step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
+    step.sheets.after = { ...snapshot(), ...extra.after };
+    this.done.push(step);
     this.undone = [];
     this.pagesRev = this.rev + 1;
-    this.changed("pages", [...moved, ...gone]);
+    this.changed("pages", [...step.before.keys()]);
+  }
+
+  /** Brings a change of the sheets back (undo: "before") or again (redo: "after"); the page
+   *  replaces it to bring that side's document back first. */
+  sheetsBack(step, side) {
+    this.restoreSheets(step, side);
+    return true;
+  }
+
+  /** Undoes or redoes a change of the sheets (`side` "before" or "after"), once the document
+   *  of that side is back: the sheets and markups as they were then. */
+  restoreSheets(step, side) {
+    const snap = step.sheets[side];
+    this.markups = clone(snap.markups);
+    this.byId = new Map(this.markups.map((m) => [m.id, m]));
+    this.pages = clone(snap.pages);
+    (side === "before" ? this.done : this.undone).pop();
+    (side === "before" ? this.undone : this.done).push(step);
+    this.pagesRev = this.rev + 1;
+    this.changed(side === "before" ? "undo" : "redo", [...step.before.keys()]);
   }
 }

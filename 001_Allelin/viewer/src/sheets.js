@@ -133,11 +133,11 @@ export function api(ctx) {
    */
   function change(reason, write) {
     return serial(async () => {
-      const before = model.pages.map((p) => ({ ...p }));
-      const result = await write(await ops.loaded(ctx.editable()), before.map((p) => p.label));
-      if (result.moved) moveMarkups(result.moved);
-      await ctx.replaceDocument(result.bytes, result.order, reason, result.current ?? null);
-      keepFields(before, result.order, result.fields || []);
+      const result = await write(await ops.loaded(ctx.editable()), model.pages.map((p) => p.label));
+      await ctx.replaceDocument(result.bytes, result.order, reason, {
+        current: result.current ?? null, fields: result.fields || [],
+        adjust: result.moved ? () => moveMarkups(result.moved) : null,
+      });
       if (result.changed && stripSize) {
         queue.ask(result.changed, stripSize);
         drawThumbnails();
@@ -145,27 +145,12 @@ export function api(ctx) {
     });
   }
 
-  /** The model's sheets take the fields their old sheets had besides index and label (a title,
-   *  scales…), and those given; the program hears of it. */
-  function keepFields(before, order, given) {
-    let any = false;
-    order.forEach((from, i) => {
-      const { index, label, ...fields } = { ...(from >= 0 ? before[from] : {}), ...(given[i] || {}) };
-      if (Object.keys(fields).length === 0) return;
-      Object.assign(model.pages[i], fields);
-      any = true;
-    });
-    if (!any) return;
-    model.pagesRev = model.rev + 1;
-    model.changed("pages", []);
-  }
-
   /** The markups of resized sheets go where their content went, their lines and text scaled
    *  with it. */
   function moveMarkups(moved) {
     const list = model.markups.filter((m) => moved.has(m.page));
     if (list.length === 0) return;
-    model.change("resize", () => {
+    model.change("resize", () => {   // inside the sheets' own step (Model.reorderPages)
       for (const m of list) {
         const [s, , , , e, f] = moved.get(m.page);
         const style = { ...m.style };

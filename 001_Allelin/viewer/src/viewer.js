@@ -257,24 +257,49 @@ function goTo(index) {
 
 /**
  * The document after a change of its sheets, as `bytes` written by pdf-lib: `order` gives, for
- * each new sheet, the old sheet it was (-1 for a new one). The markups follow their sheets, the
- * view shows `current` (else the sheet shown before, where it went), and the program hears
- * "pages" ({ count, current, reason, order }). Save then writes these bytes.
+ * each new sheet, the old sheet it was (-1 for a new one). `adjust()` writes what the change does
+ * to markups besides; the markups follow their sheets, new sheets take `fields[i]`, the view shows
+ * `current` (else the sheet shown before, where it went), and the program hears "pages"
+ * ({ count, current, reason, order }). One undo step, which brings the document before back. Save
+ * then writes these bytes.
  */
-async function replaceDocument(bytes, order, reason, current = null) {
+async function replaceDocument(bytes, order, reason, { current = null, fields = [], adjust = null } = {}) {
+  const before = await state.doc.getData();
+  const doc = await swapDocument(bytes);
+  if (!doc) return;
+  model.reorderPages(order, doc.labels, fields, adjust, { before: { bytes: before, current: state.pageIndex }, after: { bytes } });
+  await showAfter(order, reason, current ?? Math.max(0, order.indexOf(state.pageIndex)));
+}
+
+/** Loads a document's bytes in place of the open one's; null when another open came first. */
+async function swapDocument(bytes) {
   const token = ++opened;
   const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions }).promise;
-  const labels = await doc.getPageLabels().catch(() => null);
-  if (token !== opened) { doc.destroy(); return; }
-  const previous = state.doc, was = state.pageIndex;
+  doc.labels = await doc.getPageLabels().catch(() => null);
+  if (token !== opened) { doc.destroy(); return null; }
+  const previous = state.doc;
   state.doc = doc;
   state.pageCount = doc.numPages;
-  model.reorderPages(order, labels);
   if (previous) previous.destroy();
-  const at = current ?? Math.max(0, order.indexOf(was));
-  await show(sheetIndex(at, state.pageCount));
+  return doc;
+}
+
+async function showAfter(order, reason, current) {
+  await show(sheetIndex(current, state.pageCount));
   post({ type: "pages", count: state.pageCount, current: state.pageIndex, reason, order });
 }
+
+// Undo and redo of a change of the sheets: that side's document comes back, then its sheets and
+// markups; the program hears "pages" with the order from the other side's sheets.
+model.sheetsBack = async (step, side) => {
+  const { order, before, after } = step.sheets;
+  if (!(await swapDocument((side === "before" ? before : after).bytes))) return false;
+  const was = state.pageIndex;
+  model.restoreSheets(step, side);
+  const back = side === "before" ? before.pages.map((_, old) => order.indexOf(old)) : order;
+  await showAfter(back, side === "before" ? "undo" : "redo", side === "before" ? before.current : Math.max(0, order.indexOf(was)));
+  return true;
+};
 
 const io = () => ({ PDFDocument, fetch, url: state.url, original: () => state.doc.getData(), model });
 

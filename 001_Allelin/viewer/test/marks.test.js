@@ -40,14 +40,17 @@ test("a delta names what changed and went since a revision; an unknown one asks 
   assert.equal(JSON.parse(model.delta(model.rev + 5)).whole, true);
 });
 
-test("sheets moved and removed take their markups along, and deltas carry the sheets from then", () => {
+test("sheets moved and removed take their markups and fields along, deltas carry the sheets, and undo brings them back", () => {
   const { model, a, b } = drawn(3);
+  model.pages[1].title = "Plan";
   const since = model.rev;
-  model.reorderPages([1, -1, 2], ["B", "", "C"]);
+  model.reorderPages([1, -1, 2], ["B", "", "C"], [{}, { title: "New" }]);
   assert.deepEqual(model.markups.map((m) => [m.id, m.page]), [[b.id, 0]]);
   assert.equal(model.get(a.id), null);
   const delta = JSON.parse(model.delta(since));
-  assert.deepEqual([delta.removed, delta.pages.map((p) => p.label), model.canUndo()], [[a.id], ["B", "", "C"], false]);
+  assert.deepEqual([delta.removed, delta.pages.map((p) => [p.label, p.title])], [[a.id], [["B", "Plan"], ["", "New"], ["C", undefined]]]);
+  model.undo();
+  assert.deepEqual([model.markups.map((m) => [m.id, m.page]), model.pages.map((p) => p.title)], [[[a.id, 0], [b.id, 1]], [undefined, "Plan", undefined]]);
 });
 
 test("an amend joins the step just made: one undo takes both back", () => {

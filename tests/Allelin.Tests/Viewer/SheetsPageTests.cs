@@ -47,6 +47,12 @@ public class SheetsPageTests
         using var viewer = await Viewer.OpenAsync();
         var deleted = await viewer.ChangeAsync("return await window.allelin.deletePages(indexes);", PageOps.RefArgs(viewer.Refs(1, 2)));
         Assert.Equal(("delete", 2, "0,3"), (deleted.Reason, deleted.Count, string.Join(",", deleted.Order)));
+        // Edit > Undo brings them back, as the Delete dialog says; Redo takes them out again.
+        await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.undo(); 0");
+        var back = PageOps.Parse(await viewer.NextAsync("pages"));
+        Assert.Equal(("undo", 4, "0,-1,-1,1"), (back.Reason, back.Count, string.Join(",", back.Order)));
+        await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.redo(); 0");
+        Assert.Equal(2, PageOps.Parse(await viewer.NextAsync("pages")).Count);
         var refused = await viewer.CallAsync("return await window.allelin.deletePages(indexes);", PageOps.RefArgs(viewer.Refs(0, 1)));
         Assert.Equal((false, "A document needs at least one sheet."), (refused.Ok, refused.Error));
         await viewer.ReopenAsync(2);
