@@ -9,6 +9,7 @@
 // box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
 
 import { corners } from "./geometry.js";
+import { TITLE_SIZE, stampLines } from "./stamps.js";
 
 const RED = "#E00000";
 
@@ -29,7 +30,8 @@ export function paint(value) {
   return typeof value === "string" && /^#([0-9a-f]{3}|[0-9a-f]{6})$/i.test(value.trim()) ? value.trim() : "none";
 }
 
-/** How a markup is drawn: "ellipse", "text", "stamp", "count", "ink", "box", "closed" or "line". */
+/** How a markup is drawn: "ellipse", "text", "stamp", "count", "ink", "paths" (a stencil's open
+ *  lines), "box", "closed" or "line". */
 export function shapeOf(m) {
   const g = m.geometry || {};
   if (m.type === "ellipse") return "ellipse";
@@ -37,6 +39,7 @@ export function shapeOf(m) {
   if (m.type === "stamp") return "stamp";
   if (m.type === "count") return "count";
   if (m.type === "pen" || m.type === "highlight") return "ink";
+  if (Array.isArray(g.paths)) return "paths";
   if (Array.isArray(g.rect) && !Array.isArray(g.points)) return "box";
   return CLOSED.has(m.type) ? "closed" : "line";
 }
@@ -204,13 +207,13 @@ export function around(points) {
 }
 
 /** Every point a markup covers in PDF space: a box's turned corners, a cloud callout's cloud, the
- *  points, the leaders. */
+ *  points, the leaders, a stencil's paths. */
 export function outlinePoints(m) {
   const g = m.geometry || {};
   const list = [];
   if (Array.isArray(g.rect)) list.push(...corners(g.rect, turn(m)));
   for (const key of ["points", "cloud"]) if (Array.isArray(g[key])) list.push(...g[key]);
-  if (Array.isArray(g.leaders)) for (const leader of g.leaders) list.push(...leader);
+  for (const key of ["leaders", "paths"]) if (Array.isArray(g[key])) for (const run of g[key]) list.push(...run);
   return list;
 }
 
@@ -238,13 +241,15 @@ const nearPath = (p, points, closed, reach) => points.some((a, i) => {
 
 /**
  * Whether the PDF point p hits the markup, `tolerance` points of slack: a box, an ellipse, a
- * text box or a closed shape anywhere inside; a line, ink or a leader near its path.
+ * text box or a closed shape anywhere inside; a line, ink, a leader or a stencil's line near its
+ * path.
  */
 export function hit(m, p, tolerance = 3) {
   const g = m.geometry || {}, style = m.style || {};
   const reach = tolerance + num(style.width, 2) / 2;
   const shape = shapeOf(m);
   if (Array.isArray(g.leaders) && g.leaders.some((leader) => nearPath(p, leader, false, reach))) return true;
+  if (shape === "paths") return g.paths.some((run) => nearPath(p, run, false, reach));
   if (Array.isArray(g.rect)) {
     const [x0, y0, x1, y1] = g.rect;
     const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
@@ -299,6 +304,8 @@ export function markupSvg(m, view, options = {}) {
   let text = "";
   if (shape === "ink") {
     parts.push(`<path${attrs({ d: inkPath(g.points || []), fill: "none", ...line, "stroke-linecap": "round" })}/>`);
+  } else if (shape === "paths") {
+    parts.push(`<path${attrs({ d: g.paths.filter((run) => run.length).map((run) => "M" + run.map(pair).join("L")).join(""), fill: "none", ...line })}/>`);
   } else if (shape === "line") {
     const points = g.points || [];
     parts.push(`<path${attrs({ d: points.length ? "M" + points.map(pair).join("L") : "", fill: "none", ...line })}/>`);
@@ -335,11 +342,12 @@ export function markupSvg(m, view, options = {}) {
     + `<g transform="matrix(${view.transform.map(fixed).join(" ")})">${body}</g>${text}</g>`;
 }
 
-/** A stamp's border in its shape ("box", "rounded", "double", "oval", "none"), in PDF space. */
+/** A stamp's border in its shape ("box", "rounded", "double", "oval", "none"), or its picture (a
+ *  PDF stamp's too), in PDF space. */
 function stampSvg(m, line) {
   const [x0, y0, x1, y1] = m.geometry.rect;
   const stamp = m.stamp || {};
-  if (stamp.picture) return `<image${attrs({ href: stamp.picture, x: fixed(x0), y: fixed(y0), width: fixed(x1 - x0), height: fixed(y1 - y0), transform: `matrix(1 0 0 -1 0 ${fixed(y0 + y1)})`, preserveAspectRatio: "xMidYMid meet" })}/>`;
+  if (m.picture) return `<image${attrs({ href: m.picture, x: fixed(x0), y: fixed(y0), width: fixed(x1 - x0), height: fixed(y1 - y0), transform: `matrix(1 0 0 -1 0 ${fixed(y0 + y1)})`, preserveAspectRatio: "xMidYMid meet" })}/>`;
   const shape = stamp.shape || "rounded";
   if (shape === "none") return "";
   const w = x1 - x0, h = y1 - y0, box = { fill: "none", ...line, "stroke-dasharray": undefined };
@@ -349,13 +357,21 @@ function stampSvg(m, line) {
   return shape === "double" ? rect(0) + rect(Math.min(w, h) / 12) : rect(0);
 }
 
-/** The words a markup shows in its box: a text box's or callout's contents, a stamp's title and
- *  subtitle, a redaction's overlay text. */
+/** A text stamp's lines as they are drawn: { text, fontSize, bold, lineHeight }, the title bold
+ *  at the stamp's size, the subtitle and the fields (filled in) at half of it, 7 points at least. */
+export function stampRuns(m) {
+  const style = m.style || {}, size = num(style.fontSize, TITLE_SIZE);
+  return stampLines(m.stamp || {}).map((text, i) => (i
+    ? { text, fontSize: Math.max(7, size / 2), bold: false, lineHeight: 1.25 }
+    : { text, fontSize: size, bold: style.bold !== false, lineHeight: 1.2 }));
+}
+
+/** The words a markup shows in its box: a text box's or callout's contents, a text stamp's
+ *  lines, a redaction's overlay text. */
 export function words(m) {
   if (m.type === "stamp") {
-    const stamp = m.stamp || {};
-    if (stamp.picture) return "";
-    return [stamp.title, stamp.subtitle, ...(Array.isArray(stamp.lines) ? stamp.lines : [])].filter(Boolean).join("\n") || m.contents || "";
+    if (m.picture) return "";
+    return m.stamp ? stampLines(m.stamp).join("\n") : m.contents || "";
   }
   if (m.type === "redact") return (m.style || {}).overlayText || "";
   return TEXT.has(m.type) ? m.contents || "" : "";
@@ -376,8 +392,10 @@ function textSvg(m, view) {
     : m.type === "redact" ? { color: "#FFFFFF", align: "center", valign: "middle", ...m.style } : m.style || {};
   const b = viewBox(m, view);
   const cx = b.x + b.width / 2, cy = b.y + b.height / 2;
+  const body = m.type === "stamp" && m.stamp ? stampRuns(m).map((r) => `<div${attrs({ style: `font-size:${fixed(r.fontSize * view.scale)}px;`
+    + `font-weight:${r.bold ? "bold" : "normal"};line-height:${r.lineHeight}` })}>${escape(r.text)}</div>`).join("") : escape(text);
   return `<foreignObject${attrs({ x: fixed(b.x), y: fixed(b.y), width: fixed(b.width), height: fixed(b.height), transform: b.rotation ? `rotate(${fixed(b.rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>`
-    + `<div xmlns="http://www.w3.org/1999/xhtml"${attrs({ style: textCss(style, view.scale) })}>${escape(text)}</div></foreignObject>`;
+    + `<div xmlns="http://www.w3.org/1999/xhtml"${attrs({ style: textCss(style, view.scale) })}>${body}</div></foreignObject>`;
 }
 
 /** Handles round a view box: eight for resizing (named by compass point) and one for turning. */

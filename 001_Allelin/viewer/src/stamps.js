@@ -111,10 +111,6 @@ export function api(ctx) {
     return out;
   }
 
-  /** What the overlay writes in a text stamp's box: its lines, from its template and the values
-   *  its fields were filled with, so an edited title or subtitle shows at once. */
-  ctx.stampLines = (m) => stampLines(m.stamp || {});
-
   // The stamp the tool was put up with (setTool's preset), else the library's first.
   ctx.toolHandlers.set("stamp", {
     down(pt) { from = pt; },

@@ -275,12 +275,13 @@ export function api(ctx) {
   // ---- the pointer ----------------------------------------------------------------------
 
   /** A pointer event's point in PDF space: lifted above a finger when placing is offset, then
-   *  through the areas' filters (ortho, snap) when it is a drawn point. */
-  function pointOf(e, drawn = true) {
+   *  through the areas' filters (ortho, snap) when it is a drawn point of gesture `g` (the one
+   *  under way unless told: the one just ended, on pointerup). */
+  function pointOf(e, drawn = true, g = gesture) {
     const lift = e.pointerType === "touch" && touch.mode === "offset" ? TOUCH_OFFSET : 0;
     let p = ctx.toPdf({ clientX: e.clientX, clientY: e.clientY - lift });
     if (!drawn) return p;
-    const start = gesture && gesture.start, last = gesture && gesture.last;
+    const start = g && g.start, last = g && g.last;
     for (const filter of ctx.pointerFilters) p = filter(p, { tool: tool.name, start, last, event: e }) || p;
     return p;
   }
@@ -363,7 +364,7 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "points") { pointsUp(e); return; }
     gesture = null;
-    if (g.kind === "handler") g.handler.up(pointOf(e), e);
+    if (g.kind === "handler") g.handler.up(pointOf(e, true, g), e);
     else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dropSelection(g.kind);
     else if (g.kind === "band") bandUp(e, g);
     else if (g.kind !== "pan") drawUp(e, g);
@@ -569,7 +570,7 @@ export function api(ctx) {
 
   function drawUp(e, g) {
     if (g.kind === "eraser") { eraseDone(g); return; }
-    const p = g.kind === "free" ? g.last : pointOf(e);
+    const p = g.kind === "free" ? g.last : pointOf(e, true, g);
     const points = g.kind === "free" ? g.points : [g.start, p];
     finishDraw(points);
   }

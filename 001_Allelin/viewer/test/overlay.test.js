@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { cloudPath, hatchPattern, hit, inside, lineEnd, markupSvg, outline, paint, shapeOf, textCss, words } from "../src/overlay.js";
+import { cloudPath, hatchPattern, hit, inside, lineEnd, markupSvg, outline, outlinePoints, paint, shapeOf, textCss, words } from "../src/overlay.js";
 
 // Where an SVG arc (small, radius r) from a to b bulges furthest, for its sweep flag (y up).
 function bulge(a, b, r, sweep) {
@@ -97,4 +97,21 @@ test("each kind of markup draws in its shape with its look", () => {
   assert.equal(shapeOf({ type: "area", geometry: { points: [] } }), "closed");
   assert.equal(words({ type: "stamp", stamp: { title: "APPROVED", subtitle: "J. Doe" } }), "APPROVED\nJ. Doe");
   assert.equal(words({ type: "redact", style: { overlayText: "X" } }), "X");
+});
+
+test("stencils draw their open lines; stamps their filled-in lines, title large, or their picture", () => {
+  const view = { transform: [1, 0, 0, -1, 0, 800], scale: 1 };
+  const stencil = { id: "s", type: "stencil", style: { stroke: "#0000ff", width: 1, dash: [4, 2] }, geometry: { paths: [[[0, 0], [10, 0]], [[0, 20], [0, 30], [5, 30]]] } };
+  const drawn = markupSvg(stencil, view);
+  for (const part of ['d="M0 0L10 0M0 20L0 30L5 30"', 'fill="none"', 'stroke="#0000ff"', 'stroke-dasharray="4 2"']) assert.ok(drawn.includes(part), part);
+  assert.ok(hit(stencil, [5, 0.4], 0) && hit(stencil, [2.5, 30], 0) && !hit(stencil, [5, 20], 0), "a stencil is hit on its lines only");
+  assert.equal(outlinePoints(stencil).length, 5);
+  const stamp = { id: "t", type: "stamp", style: { fontSize: 20, color: "#2E7D32" }, geometry: { rect: [0, 0, 200, 60] },
+    stamp: { title: "APPROVED", subtitle: "by {author}", fields: ["page"], values: { author: "Ada", page: "2" } } };
+  const text = markupSvg(stamp, view);
+  for (const part of [">APPROVED<", "font-size:20px;font-weight:bold", ">by Ada<", "font-size:10px;font-weight:normal", ">Page: 2<"]) assert.ok(text.includes(part), part);
+  assert.ok(!text.includes("{author}"));
+  assert.ok(markupSvg({ ...stamp, style: { fontSize: 10 } }, view).includes("font-size:7px"), "the small lines stay legible");
+  const picture = markupSvg({ id: "p", type: "stamp", style: {}, geometry: { rect: [0, 0, 100, 50] }, picture: "data:image/png;base64,AA==" }, view);
+  assert.ok(picture.includes('<image href="data:image/png;base64,AA=="') && !picture.includes("foreignObject"));
 });
