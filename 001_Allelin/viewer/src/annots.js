@@ -1,5 +1,6 @@
 // Markups kept in the PDF. Save writes each markup as a standard annotation with an appearance
-// stream of its own (Square, Circle, Line, PolyLine, Polygon, Ink, FreeText, Stamp), so other PDF
+// stream of its own (Square, Circle, Line, PolyLine, Polygon, Ink, FreeText, Stamp; a stamp's
+// picture as an image, a PDF stamp's page as a form, so it stays drawn in lines), so other PDF
 // readers show it, and keeps the markups whole, with the layers and custom columns, in one JSON
 // file embedded in the PDF. Opening the file reads that file back into the model, and keeps the
 // sheet's canvas from drawing those annotations under the markups the page draws itself.
@@ -12,12 +13,12 @@
 // their numbers became, and writes the markups again; other programs' annotations stay as they are.
 
 import { corners } from "./geometry.js";
-import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, words } from "./overlay.js";
+import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, stampRuns, words } from "./overlay.js";
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
-const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFString, StandardFontEmbedder } = lib;
+const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFRef, PDFStream, PDFString, StandardFontEmbedder } = lib;
 
 /** The embedded file that keeps the markups. */
 export const FILE = "allelin-markups.json";
@@ -59,15 +60,20 @@ function load(model, doc, kept) {
  *  wrote go (those of the kept file's markups, and of the model's, should pages have come without
  *  the file), each markup becomes an annotation again, and the kept file is written anew (none
  *  when the model has nothing to keep). */
-export function writeMarkups(pdf, model) {
+export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
   if (!model.markups.length && !model.layers.length && !model.columns.length) return;
   const pages = pdf.getPages();
+  const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
   for (const markup of model.markups) {
     const page = pages[markup.page];
-    const ref = pdf.context.register(annotation(pdf.context, markup, page.ref));
-    page.node.addAnnot(ref);
+    const ref = pdf.context.register(annotation(pdf.context, markup, page.ref, pictures));
+    // Added to the list as it is: pdf-lib's addAnnot would wrap the sheet's content in one more
+    // q … Q at each Save.
+    const list = page.node.Annots();
+    if (list) list.push(ref);
+    else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
   keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots });
@@ -115,7 +121,8 @@ function take(context, node) {
   return null;
 }
 
-/** Takes every annotation whose /NM is one of `ids` off its page, with its appearance. */
+/** Takes every annotation whose /NM is one of `ids` off its page, with its appearance and what
+ *  the appearance draws (a stamp's picture or page). */
 function dropAnnots(pdf, ids) {
   const { context } = pdf;
   for (const page of pdf.getPages()) {
@@ -125,11 +132,63 @@ function dropAnnots(pdf, ids) {
       const nm = annot instanceof PDFDict && annot.lookup(name("NM"));
       if (!(nm && nm.decodeText && ids.has(nm.decodeText()))) continue;
       const ap = annot.lookupMaybe(name("AP"), PDFDict);
-      if (ap) context.delete(ap.get(name("N")));
+      if (ap) dropTree(context, ap.get(name("N")));
       context.delete(list.get(i));
       list.remove(i);
     }
   }
+}
+
+/** Deletes an object and every object it leads to: an appearance Save wrote, whose objects were
+ *  all written for it alone. */
+function dropTree(context, ref, seen = new Set()) {
+  if (!(ref instanceof PDFRef) || seen.has(ref)) return;
+  seen.add(ref);
+  const walk = (object) => {
+    if (object instanceof PDFRef) dropTree(context, object, seen);
+    else if (object instanceof PDFStream) walk(object.dict);
+    else if (object instanceof PDFDict) for (const value of object.values()) walk(value);
+    else if (object instanceof PDFArray) object.asArray().forEach(walk);
+  };
+  const object = context.lookup(ref);
+  context.delete(ref);
+  walk(object);
+}
+
+/** Each picture and PDF page the stamps show, embedded once: its data → { ref, size, unit }, the
+ *  size in its own units (an image's pixels, a page's points), `unit` when it draws in a unit
+ *  square (an image). */
+async function embedPictures(pdf, markups) {
+  const made = new Map();
+  for (const m of markups) {
+    const page = m.type === "stamp" && m.pdf && m.pdf.data, data = page || (m.type === "stamp" && m.picture);
+    if (!data || made.has(data)) continue;
+    if (page) made.set(data, await embedPage(pdf, page));
+    else {
+      const image = await pdf.embedPng(data);
+      made.set(data, { ref: image.ref, size: [image.width, image.height], unit: true });
+    }
+  }
+  return made;
+}
+
+/** The first page of a PDF (base64) as a form in the document, drawn in its own lines: its content
+ *  and a copy of its resources, nothing else of that PDF. */
+async function embedPage(pdf, data) {
+  const source = await lib.PDFDocument.load(data, { ignoreEncryption: true, updateMetadata: false });
+  const page = source.getPage(0);
+  const { x, y, width, height } = page.getCropBox();
+  const contents = page.node.Contents();
+  const parts = (contents instanceof PDFArray ? contents.asArray().map((ref) => source.context.lookup(ref)) : contents ? [contents] : [])
+    .map((stream) => lib.decodePDFRawStream(stream).decode());
+  const content = new Uint8Array(parts.reduce((n, part) => n + part.length + 1, 0));
+  parts.reduce((at, part) => { content.set(part, at); content[at + part.length] = 10; return at + part.length + 1; }, 0);
+  const copy = lib.PDFObjectCopier.for(source.context, pdf.context).copy;
+  const form = pdf.context.flateStream(content, {
+    Type: "XObject", Subtype: "Form", BBox: [x, y, x + width, y + height], Matrix: [1, 0, 0, 1, -x, -y],
+    Resources: copy(page.node.Resources() || source.context.obj({})),
+  });
+  return { ref: pdf.context.register(form), size: [width, height], unit: false };
 }
 
 /** Embeds the kept file, in the root of the embedded files' name tree (a kid of its own when the
@@ -161,7 +220,7 @@ function keep(pdf, data) {
 
 // The annotation each way overlay.js draws a markup becomes (a line of more than two points is a
 // PolyLine), the intent a measure's annotation carries, and the kinds that are measures.
-const SUBTYPES = { ellipse: "Circle", text: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", box: "Square", closed: "Polygon", line: "Line" };
+const SUBTYPES = { ellipse: "Circle", text: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", paths: "Ink", box: "Square", closed: "Polygon", line: "Line" };
 const INTENTS = { arrow: "LineArrow", length: "LineDimension", perimeter: "PolygonDimension", area: "PolygonDimension", volume: "PolygonDimension" };
 const MEASURES = new Set(["length", "area", "perimeter", "volume", "angle", "radius"]);
 const ENDINGS = ["none", "openArrow", "closedArrow", "circle", "square", "slash", "butt"];
@@ -183,8 +242,8 @@ function date(iso) {
 }
 
 /** One markup as an annotation dictionary, its appearance (drawn as overlay.js draws it)
- *  registered. */
-function annotation(context, markup, pageRef) {
+ *  registered; `pictures` holds the stamps' pictures embedded (embedPictures). */
+function annotation(context, markup, pageRef, pictures) {
   const m = { ...markup, geometry: markup.geometry || {}, style: markup.style || {} };
   const g = m.geometry, style = m.style, shape = shapeOf(m);
   const points = Array.isArray(g.points) ? g.points : [];
@@ -207,7 +266,7 @@ function annotation(context, markup, pageRef) {
   };
   const sketch = new Sketch(look);
   if (boxed(m)) sketch.turn(number(style.rotation, 0), g.rect);
-  DRAW[shape](sketch, m, dict);
+  DRAW[shape](sketch, m, dict, pictures);
   if (MEASURES.has(m.type) && m.contents && points.length) {
     // The measure's text over a line's middle, else in the middle of its points.
     const [x, y] = [0, 1].map((k) => points.reduce((s, p) => s + p[k], 0) / points.length);
@@ -249,6 +308,12 @@ const DRAW = {
     dict.InkList = [points.flat()];
     sketch.svg(inkPath(points)).stroke();
   },
+  paths(sketch, m, dict) {
+    const paths = m.geometry.paths.filter((run) => run.length);
+    dict.InkList = paths.map((run) => run.flat());
+    for (const run of paths) sketch.poly(run);
+    sketch.stroke();
+  },
   count(sketch, m, dict) {
     const r = number(m.style.countSize, Math.max(4, sketch.look.width * 2));
     const dots = (m.geometry.points || []).map(([x, y]) => Array.from({ length: 12 }, (_, i) => [x + r * Math.cos(i * Math.PI / 6), y + r * Math.sin(i * Math.PI / 6)]));
@@ -283,7 +348,9 @@ const DRAW = {
     else sketch.poly(corners(g.rect), true).paint(false, style.border !== false && (callout || style.border === true));
     sketch.write(words(m), g.rect, style);
   },
-  stamp(sketch, m) {
+  stamp(sketch, m, dict, pictures) {
+    const picture = pictures.get((m.pdf && m.pdf.data) || m.picture);
+    if (picture) return sketch.place(picture, m.geometry.rect);
     const [x0, y0, x1, y1] = m.geometry.rect, stamp = m.stamp || {};
     const shape = stamp.shape || "rounded", w = x1 - x0, h = y1 - y0;
     if (shape === "oval") sketch.ellipse(m.geometry.rect).stroke();
@@ -291,7 +358,7 @@ const DRAW = {
       const r = shape === "rounded" ? Math.min(w, h) / 6 : 0;
       for (const inset of shape === "double" ? [0, Math.min(w, h) / 12] : [0]) sketch.roundRect([x0 + inset, y0 + inset, x1 - inset, y1 - inset], r).stroke();
     }
-    sketch.write(words(m), m.geometry.rect, { bold: true, align: "center", valign: "middle", fontSize: 14, ...m.style, color: m.style.color || stamp.colour });
+    sketch.write(m.stamp ? stampRuns(m) : words(m), m.geometry.rect, { bold: true, align: "center", valign: "middle", fontSize: 14, ...m.style, color: m.style.color || stamp.colour });
   },
 };
 
@@ -451,29 +518,55 @@ class Sketch {
 
   /** A markup's words in its style's standard font, laid out in a box as overlay.js lays them
    *  (margin, line height, alignment), wrapped at spaces; a box of no width (a point) keeps the
-   *  lines as they are. */
+   *  lines as they are. `words` is text, or runs of it each with its own look over the style's
+   *  ({ text, fontSize, bold, lineHeight }: a stamp's lines). */
   write(words, [x0, y0, x1, y1], style) {
-    if (!words) return this;
-    const font = fontOf(style), face = StandardFontEmbedder.for(font);
-    const size = number(style.fontSize, 12), margin = number(style.margin, 4), lead = size * (number(style.lineHeight, 0) > 0 ? style.lineHeight : 1.2);
-    const plain = [...words].map((ch) => (ch === "\n" || face.encoding.canEncodeUnicodeCodePoint(ch.codePointAt(0)) ? ch : "?")).join("");
-    const lines = wrap(face, size, plain, x1 > x0 ? x1 - x0 - 2 * margin : Infinity);
-    const ascent = face.font.Ascender / 1000 * size, descent = -face.font.Descender / 1000 * size;
-    const first = style.valign === "bottom" ? y0 + margin + descent + (lines.length - 1) * lead
-      : style.valign === "middle" ? (y0 + y1) / 2 + (lines.length * lead) / 2 - ascent
-        : y1 - margin - ascent;
-    this.resources.Font = { F1: { Type: "Font", Subtype: "Type1", BaseFont: font, Encoding: "WinAnsiEncoding" } };
+    const runs = typeof words === "string" ? [{ text: words }] : words;
+    if (!runs.some((run) => run.text)) return this;
+    const margin = number(style.margin, 4);
+    const lines = runs.flatMap((run) => {
+      const look = { ...style, ...run }, font = fontOf(look), face = StandardFontEmbedder.for(font), key = this.font(font);
+      const size = number(look.fontSize, 12), lead = size * (number(look.lineHeight, 0) > 0 ? look.lineHeight : 1.2);
+      const ascent = face.font.Ascender / 1000 * size, descent = -face.font.Descender / 1000 * size;
+      const plain = [...run.text].map((ch) => (ch === "\n" || face.encoding.canEncodeUnicodeCodePoint(ch.codePointAt(0)) ? ch : "?")).join("");
+      return wrap(face, size, plain, x1 > x0 ? x1 - x0 - 2 * margin : Infinity).map((line) => ({ line, face, key, size, lead, ascent, descent }));
+    });
+    const height = lines.reduce((sum, l) => sum + l.lead, 0), last = lines.at(-1);
+    const top = style.valign === "bottom" ? y0 + margin + last.descent + last.ascent + height - last.lead
+      : style.valign === "middle" ? (y0 + y1) / 2 + height / 2
+        : y1 - margin;
     this.add("q");
     if (x1 > x0) this.add(`${num(x0)} ${num(y0)} ${num(x1 - x0)} ${num(y1 - y0)} re W n`);
-    this.add("BT", `/F1 ${num(size)} Tf`, ...this.rgb(colour(style.color) || [0, 0, 0], "rg"));
-    lines.forEach((line, i) => {
-      const w = face.widthOfTextAtSize(line, size), y = first - i * lead;
+    this.add("BT", ...this.rgb(colour(style.color) || [0, 0, 0], "rg"));
+    let above = 0;
+    for (const { line, face, key, size, lead, ascent, descent } of lines) {
+      const w = face.widthOfTextAtSize(line, size), y = top - above - ascent;
       const x = style.align === "center" ? (x0 + x1 - w) / 2 : style.align === "right" ? x1 - margin - w : x0 + margin;
+      above += lead;
       this.pt([x, y - descent]);
       this.pt([x + w, y + ascent]);
-      this.add(`1 0 0 1 ${num(x)} ${num(y)} Tm`, face.encodeText(line).toString(), "Tj");
-    });
+      this.add(`/${key} ${num(size)} Tf`, `1 0 0 1 ${num(x)} ${num(y)} Tm`, face.encodeText(line).toString(), "Tj");
+    }
     return this.add("ET", "Q");
+  }
+
+  /** The name a standard font goes by in the appearance's resources, added there the first time. */
+  font(base) {
+    const fonts = this.resources.Font ??= {};
+    const key = Object.keys(fonts).find((k) => fonts[k].BaseFont === base) || "F" + (Object.keys(fonts).length + 1);
+    fonts[key] = { Type: "Font", Subtype: "Type1", BaseFont: base, Encoding: "WinAnsiEncoding" };
+    return key;
+  }
+
+  /** A picture embedded (embedPictures) drawn in a box as overlay.js draws it: its shape kept,
+   *  as large as the box takes, in the middle. */
+  place({ ref, size: [w, h], unit }, [x0, y0, x1, y1]) {
+    const k = Math.min((x1 - x0) / w, (y1 - y0) / h), x = (x0 + x1 - w * k) / 2, y = (y0 + y1 - h * k) / 2;
+    const xobjects = this.resources.XObject ??= {};
+    const key = "P" + (Object.keys(xobjects).length + 1);
+    xobjects[key] = ref;
+    for (const corner of corners([x, y, x + w * k, y + h * k])) this.pt(corner);
+    return this.add("q", unit ? `${num(w * k)} 0 0 ${num(h * k)}` : `${num(k)} 0 0 ${num(k)}`, num(x), num(y), "cm", `/${key} Do`, "Q");
   }
 
   /** [x0, y0, x1, y1] round all drawn, grown by `pad`. */

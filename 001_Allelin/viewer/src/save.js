@@ -19,7 +19,7 @@ export async function writePdf(PDFDocument, original, model) {
     // survive instanceof).
     throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: markups can't be written into it.") : error;
   }
-  writeMarkups(pdf, model);
+  await writeMarkups(pdf, model);
   return await pdf.save();
 }
 

@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { PDFDocument, PDFHexString, PDFName, PDFString } from "pdf-lib";
+import { PDFDocument, PDFHexString, PDFName, PDFString, decodePDFRawStream } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { writePdf } from "../src/save.js";
 import { FILE, api } from "../src/annots.js";
@@ -123,6 +123,44 @@ test("another program's annotations and embedded files stay, and the canvas stil
   assert.deepEqual(Object.keys(await doc.getAttachments()).sort(), [FILE, "notes.txt"]);
   assert.deepEqual(back.markups, model.markups);
   assert.equal(await drawn(doc), 1);
+});
+
+test("stamps draw their lines, picture or page, a stencil its lines as ink; they open again, and saving again leaves nothing behind", async () => {
+  const model = new Model();
+  model.reset(1, null);
+  const sheet = await PDFDocument.create();
+  sheet.addPage([200, 100]).drawRectangle({ x: 20, y: 20, width: 160, height: 60, borderWidth: 2 });
+  const put = (type, geometry, style, extra) => model.put(model.make(type, 0, geometry, style, extra));
+  put("stamp", { rect: [100, 600, 300, 660] }, { stroke: "#2E7D32", fontSize: 20 },
+    { stamp: { title: "APPROVED", subtitle: "by {author}", fields: [], shape: "box", values: { author: "Ann" } } });
+  put("stamp", { rect: [400, 600, 500, 700] }, { opacity: 0.8 },
+    { picture: "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==" });
+  put("stamp", { rect: [600, 600, 800, 700] }, {}, { picture: "data:image/png;base64,", pdf: { data: await sheet.saveAsBase64(), page: 1, width: 200, height: 100 } });
+  put("stencil", { paths: [[[100, 300], [200, 300]], [[100, 350], [150, 400], [200, 350]]] }, { stroke: "#0000FF", width: 1 },
+    { stencil: { key: "lib:Chair", name: "Chair", art: "M0 0 H450", size: [450, 500], hand: false }, stencilText: "1.48 × 1.64 ft" });
+  const first = await writePdf(PDFDocument, await (await drawing()).save(), model);
+  const { doc, model: back } = await reopen(first);
+  const annots = await (await doc.getPage(1)).getAnnotations();
+  assert.deepEqual(annots.map((a) => a.subtype), ["Stamp", "Stamp", "Stamp", "Ink"]);
+  assert.deepEqual(annots[3].inkLists.map((l) => [...l]), [[100, 300, 200, 300], [100, 350, 150, 400, 200, 350]]);
+  assert.deepEqual(back.markups, model.markups);
+  const appearance = (i) => {
+    const ap = pdf.context.lookup(pdf.getPage(0).node.Annots().get(i)).lookup(PDFName.of("AP")).lookup(PDFName.of("N"));
+    return [new TextDecoder().decode(decodePDFRawStream(ap).decode()), ap.dict.lookup(PDFName.of("Resources"))];
+  };
+  const pdf = await PDFDocument.load(first);
+  const [text, fonts] = appearance(0);
+  assert.match(text, /\/F1 20 Tf .*<415050524F564544> Tj[^]*\/F2 10 Tf .*<627920416E6E> Tj/, "APPROVED bold and large, then \"by Ann\"");
+  assert.deepEqual(["F1", "F2"].map((f) => fonts.lookup(PDFName.of("Font")).lookup(PDFName.of(f)).lookup(PDFName.of("BaseFont")).asString()), ["/Helvetica-Bold", "/Helvetica"]);
+  for (const [i, subtype] of [[1, "/Image"], [2, "/Form"]]) {
+    const [drawn, resources] = appearance(i);
+    assert.match(drawn, /\/P1 Do/);
+    assert.equal(resources.lookup(PDFName.of("XObject")).lookup(PDFName.of("P1")).dict.lookup(PDFName.of("Subtype")).asString(), subtype);
+  }
+  assert.match(appearance(1)[0], /^q 100 0 0 100 400 600 cm \/P1 Do Q$/m, "the picture fills its box, its shape kept");
+  assert.match(appearance(2)[0], /^q 1 0 0 1 600 600 cm \/P1 Do Q$/m, "the page drawn at its size");
+  const count = async (bytes) => (await PDFDocument.load(bytes)).context.enumerateIndirectObjects().length;
+  assert.equal(await count(await writePdf(PDFDocument, first, model)), await count(first));
 });
 
 test("an encrypted document is written back as it was without markups, and refuses them with a reason", async () => {

@@ -57,6 +57,33 @@ public class StencilsPageTests
     });
 
     [Fact]
+    public Task PlacedPictureAndPdfStampsAndAStencilAreSavedAsAnnotationsAndOpenAgain() => Sheet.Run(async s =>
+    {
+        var path = Path.Combine(s.Folder, "details.pdf");
+        File.WriteAllBytes(path, TestPdf.Drawing(1));
+        var url = DocumentScheme.Register(path);
+        try
+        {
+            var made = Stamps.ParsePdfStamp((await s.Async("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 1, "Details"))).Value)!;
+            var post = ToolPreset.Parse("""{ "type": "stencil", "name": "Post", "preset": { "art": "M0 0 H100 V100 H0 Z", "size": [100, 100] } }""")!;
+            foreach (var (entry, x) in new[] { (Stamps.PictureEntry("Logo", made.Picture!, 1.5)!, 0.25), (made.Entry, 0.5), (post, 0.75) })
+            {
+                await s.Run(entry.ApplyScript());
+                await s.Click(x, 0.5);
+            }
+            var placed = (await s.Model()).Markups;
+            await s.Run("window.allelin.save()");
+            Assert.Equal("saved", PageMessage.Type(await s.Next("saved", "saveFailed")));
+            await s.Run("window.allelin.open(window.allelin.state.url)");
+            await s.Next("markups");
+            Assert.Equal(placed.Select(m => m.ToJsonString()), (await s.Model()).Markups.Select(m => m.ToJsonString()));
+            var annots = await s.Async("return (await (await window.allelin.state.doc.getPage(1)).getAnnotations()).map(a => a.subtype).join()", new JsonObject());
+            Assert.Equal("Stamp,Stamp,Ink", annots.Value.GetString());
+        }
+        finally { DocumentScheme.Unregister(url); }
+    });
+
+    [Fact]
     public Task ThePickerTellsTheStencilChosenWithItsRecentAndHand() => Sheet.Run(async s =>
     {
         await s.Run(string.Join("; ", Stencils.SetRecentScript(["lib:Window"]), Stencils.SetHandScript(true), Stencils.ShowPickerScript));
