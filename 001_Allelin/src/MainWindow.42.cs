@@ -98,7 +98,7 @@ internal sealed partial class MainWindow
     {
         _stampGroup.SetVisible(stamp != null);
         ShowStampPickRow(false);
-        foreach (var row in new FormRowBase[] { _inspStampTitle, _inspStampSubtitle, _inspStampShape })
+        foreach (var row in new FormRowBase[] { _inspStampTitle, _inspStampSubtitle, _inspStampShape, _inspRestamp })
             row.SetVisible(stamp != null);
         if (stamp == null) return;
         _inspStampTitle.SetText(Stamps.TitleOf(stamp));

@@ -201,8 +201,7 @@ export function api(ctx) {
   // A line-like stroke that starts on an edge keeps to it.
   ctx.pointerFilters.push((pt, info) => {
     if (!info || !LINEAR.has(info.tool) || !state.viewport || !(shown.triangle || shown.protractor)) return pt;
-    // The last point may come without its stroke's start: it is that stroke's.
-    const from = info.start || (info.event && info.event.type === "pointerup" && stroke.start) || pt, at = from.join(",");
+    const from = info.start || pt, at = from.join(",");
     if (stroke.key !== at) Object.assign(stroke, { key: at, start: from, edge: onEdge(from, edges(prefs, shown), 10 / state.viewport.scale) });
     return stroke.edge ? along(pt, stroke.edge) : pt;
   });

@@ -205,8 +205,7 @@ export function api(ctx) {
   // stroke to the one it first sets off in. Shift held as it starts leaves it free.
   ctx.pointerFilters.push((pt, info) => {
     if (!kind || !hold || !info || !HELD.has(info.tool) || !state.page) return pt;
-    // The last point may come without its stroke's start: it is that stroke's.
-    const from = info.start || (info.event && info.event.type === "pointerup" && stroke.start) || pt, at = from.join(",");
+    const from = info.start || pt, at = from.join(",");
     if (stroke.key !== at) Object.assign(stroke, { key: at, start: from, free: !!(info.event && info.event.shiftKey), dir: null });
     if (stroke.free || (pt[0] === from[0] && pt[1] === from[1])) return pt;
     const dirs = directions(kind, guide(), from);
