@@ -1,5 +1,5 @@
 // Shared by the stand-in servers under stubs/ (Licence, Updates, Telemetry, BugReports,
-// CloudStorage, CloudSigning): one ASP.NET Core app bound to 127.0.0.1 only, on the port given
+// CloudStorage, CloudSigning, Sync): one ASP.NET Core app bound to 127.0.0.1 only, on the port given
 // (0: a free one), with an optional second, https port under a certificate made at start.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
