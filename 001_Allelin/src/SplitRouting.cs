@@ -9,7 +9,7 @@ internal static class SplitRouting
     private static readonly HashSet<string> Both = new(StringComparer.Ordinal)
     {
         "setAuthor", "setSnap", "setInvert", "setWheelMode", "setTouchPlacing", "setToolOptions",
-        "setShowCollaborators", "setDefaultScale", "setVolumeDepth", "setStandards",
+        "setPresenceVisible", "setDefaultScale", "setVolumeDepth", "setStandards",
     };
 
     private static readonly HashSet<string> Focused = new(StringComparer.Ordinal)

@@ -39,7 +39,7 @@ internal static class SplitScripts
         + $"window.allelin.setInvert({Js.Arg(invert)}); "
         + $"window.allelin.setDefaultScale({scale}); "
         + $"window.allelin.setVolumeDepth({Js.Arg(volumeDepth)}, {Js.Arg(volumeDepthUnit)}); "
-        + $"window.allelin.setShowCollaborators({Js.Arg(collaborators)}); "
+        + $"window.allelin.setPresenceVisible({Js.Arg(collaborators)}); "
         + standards + "; "
         + SecondRole(readOnly, pro);
 
