@@ -159,10 +159,12 @@ public sealed partial class SyncServer
             {
                 ["seq"] = m.Value.Seq, ["client"] = m.Value.Client, ["name"] = m.Value.Name, ["op"] = m.Value.Op, ["id"] = m.Key,
             }).ToArray()),
-            ["presence"] = new JsonArray(people.Where(p => p.Client != client).Select(p => (JsonNode)new JsonObject
+            ["presence"] = new JsonArray(people.Where(p => p.Client != client).Select(p =>
             {
-                ["client"] = p.Client, ["name"] = p.Name, ["colour"] = p.Colour, ["idle"] = p.Idle, ["page"] = p.Page,
-                ["selection"] = p.Selection.DeepClone(),
+                var person = new JsonObject { ["client"] = p.Client, ["name"] = p.Name, ["colour"] = p.Colour, ["idle"] = p.Idle, ["selection"] = p.Selection.DeepClone() };
+                // A sheet not yet told is left out, not null.
+                if (p.Page is { } page) person["page"] = page;
+                return (JsonNode)person;
             }).ToArray()),
             ["writer"] = people.Count > 0 ? new JsonObject { ["client"] = people[0].Client, ["name"] = people[0].Name } : null,
             ["saved"] = doc.Saved is { } saved

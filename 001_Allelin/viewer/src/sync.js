@@ -50,7 +50,7 @@ class Session {
     this.stopped = false;
     this.sending = null;
     this.abort = new AbortController();
-    /** What was last told the program, to tell it only of a change. */
+    /** What was last told the program (as JSON), to tell it only of a change. */
     this.told = {};
     /** This computer's newest upload while it can be taken back: { docRev, label, sheets }. */
     this.issue = null;
@@ -75,8 +75,9 @@ class Session {
   }
 
   tell(key, message) {
-    if (same(this.told[key], message)) return;
-    this.told[key] = message;
+    const json = JSON.stringify(message);
+    if (this.told[key] === json) return;
+    this.told[key] = json;
     this.ctx.post(message);
   }
 
@@ -130,7 +131,7 @@ class Session {
       ops.push(...state.pending());
       state.seed(this.ctx.model.markups);
       if (this.docRev === null) this.docRev = answer.docRev;
-      this.told.saved = answer.saved;
+      this.told.saved = JSON.stringify(answer.saved);
       this.synced = true;
     }
     this.apply(ops);
@@ -141,8 +142,8 @@ class Session {
     this.people(people);
     this.writer = answer.writer || null;
     this.sayWriter();
-    if (answer.saved && !same(answer.saved, this.told.saved)) {
-      this.told.saved = answer.saved;
+    if (answer.saved && JSON.stringify(answer.saved) !== this.told.saved) {
+      this.told.saved = JSON.stringify(answer.saved);
       this.ctx.post({ type: "syncWritten", label: answer.saved.name, you: answer.saved.client === this.client });
     }
     this.newVersion(answer.docRev);
@@ -211,7 +212,7 @@ class Session {
     if (this.status === "live") this.present();
   }
 
-  /** Each second: a save since the last look (the model no longer unsaved), and going idle. */
+  /** Each second: a save since the last change (the model no longer unsaved), and going idle. */
   tick() {
     const dirty = this.ctx.model.dirty;
     if (this.wasDirty && !dirty) this.savedHere();
@@ -288,6 +289,7 @@ export function api(ctx) {
       s.say();
     }
     layer.draw();
+    if (s) s.wasDirty = model.dirty;
     if (!s || applying) return;
     s.touched();
     if (event.reason === "selection") return;

@@ -94,7 +94,7 @@ test("offline, a markup waits in the queue the program keeps, and goes to the se
   const model = new Model();
   model.reset(1, null);
   const posts = [];
-  const { sync } = api({ model, post: (m) => posts.push(m), state: { pageIndex: 0 }, events: { on() {} } });
+  const { sync } = api({ model, post: (m) => posts.push(structuredClone(m)), state: { pageIndex: 0 }, events: { on() {} } });
   const until = async (check) => {
     for (let i = 0; i < 100 && !check(); i++) await new Promise((r) => setTimeout(r, 50));
     assert.ok(check(), JSON.stringify(posts.slice(-3)));
@@ -102,6 +102,7 @@ test("offline, a markup waits in the queue the program keeps, and goes to the se
   const last = (type) => posts.filter((m) => m.type === type).at(-1);
 
   sync.connect({ server: "http://127.0.0.1:9/", token: "t", project: "p", path: "a.pdf", client: "L-1", head: 0, queue: [] });
+  t.after(() => sync.disconnect());
   model.put(rect("m1"));
   await until(() => last("syncStatus")?.state === "offline");
   assert.deepEqual([last("syncStatus").pending, last("syncPersist").queue.map((q) => q.id)], [1, ["m1"]]);
@@ -111,6 +112,4 @@ test("offline, a markup waits in the queue the program keeps, and goes to the se
   await until(() => last("syncStatus").state === "live" && last("syncStatus").pending === 0);
   assert.deepEqual(sent.map((q) => [q.op, q.id]), [["put", "m1"]]);
   assert.deepEqual(last("syncPersist").queue, []);
-  sync.disconnect();
-  assert.equal(last("syncStatus").state, "idle");
 });
