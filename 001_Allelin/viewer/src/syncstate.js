@@ -85,7 +85,8 @@ export class SyncState {
 
   /** Changes read from the server ({ head, changed: [{ seq, client, name, op, markup }],
    *  removed: [{ seq, client, name, op, id }] }): the model's ops for the ones it takes. A write of
-   *  ours coming back is taken; a markup with a write of ours still waiting keeps ours. */
+   *  ours coming back is taken off the queue (its markup goes to a model that lacks it, as one
+   *  read from the file does); a markup with a write of ours still waiting keeps ours. */
   received({ head, changed = [], removed = [] }) {
     const apply = [];
     const entries = [
@@ -96,11 +97,9 @@ export class SyncState {
       if (e.seq <= this.seqOf(e.id)) continue;
       this.learn(e.id, e.seq, e.markup);
       const mine = this.queue.findIndex((q) => q.opId === e.op);
-      if (mine >= 0) {
-        if (!this.sending.has(e.op)) this.queue.splice(mine, 1);
-        continue;
-      }
-      if (e.client !== this.client) this.latest = e.name || null;
+      if (mine >= 0 && this.sending.has(e.op)) continue;
+      if (mine >= 0) this.queue.splice(mine, 1);
+      else if (e.client !== this.client) this.latest = e.name || null;
       if (!this.waiting(e.id)) apply.push(this.opFor(e.id));
     }
     this.head = Math.max(this.head, Number(head) || 0);

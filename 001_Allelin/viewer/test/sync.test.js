@@ -22,7 +22,7 @@ test("a change made here waits in the queue, one write a markup, based on the he
   assert.deepEqual(s.take().map((q) => q.opId), [sent.opId, s.queue[1].opId]);
 });
 
-test("everyone else's changes go into the model, ours come back as taken, a markup we are writing keeps ours", () => {
+test("the server's changes go into the model, ours taken off the queue, but not on a markup we are still writing", () => {
   const s = new SyncState({ client: "A" });
   s.local("put", "m1", rect("m1", 1));
   s.local("put", "m3", rect("m3"));
@@ -33,7 +33,7 @@ test("everyone else's changes go into the model, ours come back as taken, a mark
       { seq: 3, client: "A", op: mine.opId, markup: rect("m3") }],
     removed: [{ seq: 4, client: "B", name: "Cy", op: "x4", id: "m4" }],
   });
-  assert.deepEqual(ops, [{ op: "put", markup: rect("m2") }, { op: "delete", id: "m4" }]);
+  assert.deepEqual(ops, [{ op: "put", markup: rect("m2") }, { op: "put", markup: rect("m3") }, { op: "delete", id: "m4" }]);
   assert.deepEqual([s.head, s.queue.map((q) => q.id), s.latest], [4, ["m1"], "Cy"]);
   // Read again from an older head, nothing is taken twice.
   assert.deepEqual(s.received({ head: 4, changed: [{ seq: 1, client: "B", op: "x1", markup: rect("m2") }] }), []);
