@@ -56,6 +56,8 @@ class Session {
     this.issue = null;
     this.offered = null;
     this.pulled = null;
+    /** An upload of this window's on its way. */
+    this.uploading = null;
     /** Changes came in since this computer last saved the file. */
     this.behind = false;
     this.writer = null;
@@ -161,6 +163,10 @@ class Session {
     if (this.issue && docRev > this.issue.docRev) {
       this.ctx.post({ type: "syncIssue", label: this.issue.label, sheets: 0, undo: false });
       this.issue = null;
+    }
+    if (this.uploading) {
+      this.uploading.then(() => this.newVersion(docRev));
+      return;
     }
     if (!(docRev > this.docRev) || docRev === this.offered) return;
     this.offered = docRev;
@@ -330,8 +336,11 @@ export function api(ctx) {
         if (!ctx.state.doc) throw new Error("No document is open.");
         const s = sessionFor(server, project, path);
         const bytes = await ctx.state.doc.getData();
-        const version = await ask(fetch, server, token, "POST", `/api/v1/projects/${enc(project)}/documents?path=${enc(path)}`
+        const sent = ask(fetch, server, token, "POST", `/api/v1/projects/${enc(project)}/documents?path=${enc(path)}`
           + (s ? "&client=" + enc(s.client) : ""), { body: bytes }, "upload");
+        // The room hears of the new version first: this window's own isn't offered to it.
+        if (s) s.uploading = sent.then(() => { s.uploading = null; }, () => { s.uploading = null; });
+        const version = await sent;
         if (s && session === s) {
           s.docRev = s.offered = version.docRev;
           s.issue = { docRev: version.docRev, label: String(path).split("/").pop(), sheets: ctx.state.pageCount };
