@@ -41,7 +41,8 @@ export class Model {
     }));
     this.markups = [];
     this.byId = new Map();
-    /** Markup layers: { id, name, visible, locked, folder? }; `layer` is the one new markups go on. */
+    /** Markup layers: { id, name, locked, folder? } (which are shown is the layers area's view
+     *  state); `layer` is the name of the one new markups go on, as a markup's `layer` names it. */
     this.layers = [];
     this.layer = "";
     /** The document's custom columns, as the program reads them under "columns". */
@@ -56,6 +57,15 @@ export class Model {
     this.done = [];
     this.undone = [];
     this.open = null;
+  }
+
+  /** Lays a saved document's markups, layers and columns into the model just reset for it: no
+   *  history, nothing unsaved, nobody told (the load's own message follows). */
+  load(markups, layers, columns) {
+    this.markups = markups;
+    this.byId = new Map(markups.map((m) => [m.id, m]));
+    this.layers = layers || [];
+    this.columns = columns || [];
   }
 
   /** Hears every change: fn({ reason, ids, rev }) after a change, fn({ reason: "selection" })
@@ -117,6 +127,23 @@ export class Model {
     this.undone = [];
     this.changed(reason, [...step.before.keys()]);
     return answer;
+  }
+
+  /** Writes through `fn` into the step just made, as part of it (undone with it): a change that
+   *  follows from another, such as a numbered box's text after its settings. */
+  amend(fn) {
+    const step = this.done[this.done.length - 1];
+    if (!step || this.open) return this.change("edit", fn);
+    this.open = step;
+    try {
+      fn();
+    } finally {
+      this.open = null;
+    }
+    const was = step.after;
+    step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
+    step.afterOrder = this.markups.map((m) => m.id);
+    this.changed(step.reason, [...step.after.keys()].filter((id) => JSON.stringify(step.after.get(id)) !== JSON.stringify(was.get(id))));
   }
 
   /** Notes what a change touched: revision, dirty, the program told. */

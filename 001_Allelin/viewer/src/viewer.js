@@ -7,9 +7,10 @@
 // functions it adds to window.allelin (a nested object for a dotted name), joined below.
 
 import * as pdfjs from "./vendor/pdfjs/build/pdf.mjs";
-import { PDFDocument } from "./vendor/pdf-lib/pdf-lib.esm.js";
+import * as pdflib from "./vendor/pdf-lib/pdf-lib.esm.js";
 import { poster } from "./bridge.js";
 import { Model } from "./marks.js";
+import { stripMarkups } from "./annots.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
@@ -33,9 +34,18 @@ import * as measure from "./measure.js";
 import * as review from "./review.js";
 import * as findings from "./findings.js";
 import * as panes from "./panes.js";
+import * as spaces from "./spaces.js";
+import * as forms from "./forms.js";
 
+const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
+/** What pdf.js needs beside a document's bytes to read and draw it: its fonts, maps and decoders. */
+const pdfOptions = {
+  cMapUrl: vendor("cmaps/"), cMapPacked: true,
+  standardFontDataUrl: vendor("standard_fonts/"),
+  wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+};
 
 const post = poster(window);
 const view = document.getElementById("view");
@@ -78,17 +88,27 @@ const events = {
 /** What the areas share: the model, the bridge, the view's state and its mapping, and the hooks
  *  one area fills for the others. */
 const ctx = {
-  model, post, state, events, pdfjs, PDFDocument, paper, canvas, view,
+  model, post, state, events, pdfjs, pdflib, PDFDocument, paper, canvas, view, pdfOptions,
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
   render: () => render(),
   replaceDocument: (...args) => replaceDocument(...args),
+  /** The open document loaded by pdf-lib for a change of its sheets, without what Save wrote for
+   *  the markups (the model keeps them, and Save writes them again), so the sheets that come back
+   *  draw none of them under the overlay. */
+  async editable() {
+    const pdf = await PDFDocument.load(await state.doc.getData(), { updateMetadata: false });
+    stripMarkups(pdf, model);
+    return pdf;
+  },
   /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
   toolStyles: new Map(),
   /** Pointer work of a tool another area owns: name → { down(pt, e), move(pt, e), up(pt, e), cancel() }. */
   toolHandlers: new Map(),
   /** Each drawn point passes these in order: fn(pt, { tool, start, last, event }) → pt (ortho, snap). */
   pointerFilters: [],
+  /** The drawing's own layers' visibility (a pdf.js OptionalContentConfig), set by the layers area. */
+  optionalContent: null,
   /** Whether a markup shows (its layer shown, markups shown); the layers area narrows it. */
   visible: () => true,
   /** Draws the markups again (the tools area sets it). */
@@ -137,9 +157,7 @@ async function open(url) {
     const source = await probe(fetch, url);
     doc = await pdfjs.getDocument({
       ...(source.whole ? { data: source.initial } : { range: new RangeTransport(url, source) }),
-      cMapUrl: vendor("cmaps/"), cMapPacked: true,
-      standardFontDataUrl: vendor("standard_fonts/"),
-      wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
+      ...pdfOptions,
       disableAutoFetch: true,
     }).promise;
     labels = await doc.getPageLabels().catch(() => null);
@@ -189,7 +207,11 @@ async function render() {
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
-  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport });
+  const task = renderTask = page.render({
+    canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE,
+    // The drawing's own layers as the Layers panel shows them (layers.js).
+    ...(ctx.optionalContent ? { optionalContentConfigPromise: Promise.resolve(ctx.optionalContent) } : {}),
+  });
   events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
@@ -241,10 +263,7 @@ function goTo(index) {
  */
 async function replaceDocument(bytes, order, reason, current = null) {
   const token = ++opened;
-  const doc = await pdfjs.getDocument({
-    data: bytes.slice(), cMapUrl: vendor("cmaps/"), cMapPacked: true,
-    standardFontDataUrl: vendor("standard_fonts/"), wasmUrl: vendor("wasm/"), iccUrl: vendor("iccs/"),
-  }).promise;
+  const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions }).promise;
   const labels = await doc.getPageLabels().catch(() => null);
   if (token !== opened) { doc.destroy(); return; }
   const previous = state.doc, was = state.pageIndex;
@@ -269,11 +288,16 @@ function setAutosave(seconds) {
   }
 }
 
+/** Zooms for a wheel event, about the pointer. */
+function wheelZoom(e) {
+  e.preventDefault();
+  return zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+}
+ctx.wheelZoom = wheelZoom;
+
 // A pinch, or the wheel with Ctrl, zooms about the pointer; the plain wheel scrolls.
 view.addEventListener("wheel", (e) => {
-  if (!e.ctrlKey || !state.page) return;
-  e.preventDefault();
-  zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+  if (e.ctrlKey && state.page) wheelZoom(e);
 }, { passive: false });
 
 // A view that follows a fit follows the window's size too.
@@ -286,7 +310,7 @@ new ResizeObserver(() => {
 // took pushed deltas, what changed since the last push; and of each change of the selection.
 model.on((event) => {
   if (event.reason === "selection") {
-    post({ type: "selection", ids: model.selection, ...(selectionSummary ? { summary: selectionSummary() } : {}) });
+    post({ type: "selection", ids: model.selection, ...(summaryParts.length ? { summary: selectionSummary() } : {}) });
     return;
   }
   const message = { type: "markups", reason: event.reason, dirty: model.dirty };
@@ -295,9 +319,11 @@ model.on((event) => {
   post(message);
 });
 
-/** The selection's summary the program reads (style, measure…); the tools area sets it. */
-let selectionSummary = null;
-ctx.setSelectionSummary = (fn) => { selectionSummary = fn; };
+/** The selection's summary the program reads: each area adds its part (the tools area the type
+ *  and style, measuring the measure…), fn() → an object of fields, the parts laid together. */
+const summaryParts = [];
+ctx.addSummary = (fn) => summaryParts.push(fn);
+const selectionSummary = () => Object.assign({}, ...summaryParts.map((fn) => fn()));
 
 /** Lays an area's functions into window.allelin, nested objects merged. */
 function join(target, source) {
@@ -340,6 +366,6 @@ window.allelin = {
   ...guide(post, domCard(document)),
 };
 for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes]) join(window.allelin, area.api(ctx));
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
