@@ -330,12 +330,13 @@ export function api(ctx) {
       /** The project's documents: [{ path, docRev, by, at }]. */
       documents: (server, token, project) => ask(fetch, server, token, "GET", `/api/v1/projects/${enc(project)}/documents`, {}, "documents"),
 
-      /** Uploads the open document to the project at `path`: a new version there. For the
-       *  document this window syncs, that is a new issue, which this computer can take back. */
+      /** Uploads the open document's sheets to the project at `path` (without what Save wrote
+       *  for the markups: they go by sync): a new version there. For the document this window
+       *  syncs, that is a new issue, which this computer can take back. */
       async upload(server, token, project, path) {
         if (!ctx.state.doc) throw new Error("No document is open.");
         const s = sessionFor(server, project, path);
-        const bytes = await ctx.state.doc.getData();
+        const bytes = await (await ctx.editable()).save();
         const sent = ask(fetch, server, token, "POST", `/api/v1/projects/${enc(project)}/documents?path=${enc(path)}`
           + (s ? "&client=" + enc(s.client) : ""), { body: bytes }, "upload");
         // The room hears of the new version first: this window's own isn't offered to it.
