@@ -212,8 +212,20 @@ export class Model {
     });
   }
 
-  /** The program's edits (applyEdits/applyOps): [{ op: "put", id?, markup } | { op: "delete", id }]. */
-  applyOps(ops) {
+  /** The program's edits (applyEdits/applyOps): [{ op: "put", id?, markup } | { op: "delete", id }];
+   *  without `history`, as others' changes come in, they are no undo step of this user's. */
+  applyOps(ops, { history = true } = {}) {
+    if (!history) {
+      const step = { before: new Map() };
+      this.open = step;
+      try {
+        this.applyOps(ops);
+      } finally {
+        this.open = null;
+      }
+      if (step.before.size) this.changed("edit", [...step.before.keys()]);
+      return;
+    }
     return this.change("edit", () => {
       for (const op of ops || []) {
         if (op.op === "put" && op.markup) this.put({ ...op.markup, id: op.markup.id || op.id }, false);

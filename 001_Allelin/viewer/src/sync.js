@@ -62,7 +62,6 @@ class Session {
     this.behind = false;
     this.writer = null;
     this.savedIds = new Set();
-    this.wasDirty = ctx.model.dirty;
     this.active = Date.now();
     this.idle = false;
     this.ticker = setInterval(() => this.tick(), 1000);
@@ -218,11 +217,8 @@ class Session {
     if (this.status === "live") this.present();
   }
 
-  /** Each second: a save since the last change (the model no longer unsaved), and going idle. */
+  /** Each second: going idle. */
   tick() {
-    const dirty = this.ctx.model.dirty;
-    if (this.wasDirty && !dirty) this.savedHere();
-    this.wasDirty = dirty;
     const idle = Date.now() - this.active > IDLE;
     if (idle !== this.idle) {
       this.idle = idle;
@@ -272,7 +268,7 @@ export function api(ctx) {
     if (!needed.length) return;
     applying = true;
     try {
-      model.applyOps(needed);
+      model.applyOps(needed, { history: false });
     } finally {
       applying = false;
     }
@@ -285,6 +281,8 @@ export function api(ctx) {
   const sessionFor = (server, project, path) => (session && session.server === String(server).replace(/\/+$/, "")
     && session.project === project && String(session.path).toLowerCase() === String(path).toLowerCase() ? session : null);
 
+  ctx.events.on("saved", () => { if (session) session.savedHere(); });
+
   // A change made here goes to the server; one that came from it doesn't go back.
   model.on((event) => {
     const s = session;
@@ -295,7 +293,6 @@ export function api(ctx) {
       s.say();
     }
     layer.draw();
-    if (s) s.wasDirty = model.dirty;
     if (!s || applying) return;
     s.touched();
     if (event.reason === "selection") return;
@@ -413,7 +410,6 @@ export function api(ctx) {
         const saveMissing = [...s.savedIds].some((id) => !inFile.has(id) && (s.state.known.get(id) || {}).markup);
         const imported = s.state.seed(model.markups);
         apply([...[...s.state.known.keys()].filter((id) => !s.state.waiting(id)).map((id) => s.state.opFor(id)), ...s.state.pending()]);
-        s.wasDirty = model.dirty;
         if (saveMissing) s.issue = null;
         ctx.post({ type: "syncFileRebased", imported, saveMissing });
         s.persist();

@@ -73,7 +73,7 @@ let pushDeltas = false; // the program took pushed model deltas (setShellCapabil
 let pushedRev = null;   // the revision the last push (or load) left the program at
 
 /** Named events between the areas: "open" (doc) once a document has loaded, before the program
- *  hears of it; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
+ *  hears of it; "saved" after a Save wrote the file; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
  *  mapping PDF space to the sheet's CSS pixels. */
 const events = {
   lists: new Map(),
@@ -387,7 +387,12 @@ window.allelin = {
   applyOps: (ops) => model.applyOps(ops),
   undo: () => model.undo(),
   redo: () => model.redo(),
-  save: () => (state.doc ? saving.save(io(), post) : Promise.reject(new Error("No document is open."))),
+  save: async () => {
+    if (!state.doc) throw new Error("No document is open.");
+    const ok = await saving.save(io(), post);
+    if (ok) await events.emit("saved");
+    return ok;
+  },
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
