@@ -41,7 +41,8 @@ export class Model {
     }));
     this.markups = [];
     this.byId = new Map();
-    /** Markup layers: { id, name, visible, locked, folder? }; `layer` is the one new markups go on. */
+    /** Markup layers: { id, name, locked, folder? } (which are shown is the layers area's view
+     *  state); `layer` is the name of the one new markups go on, as a markup's `layer` names it. */
     this.layers = [];
     this.layer = "";
     /** The document's custom columns, as the program reads them under "columns". */
@@ -128,6 +129,23 @@ export class Model {
     return answer;
   }
 
+  /** Writes through `fn` into the step just made, as part of it (undone with it): a change that
+   *  follows from another, such as a numbered box's text after its settings. */
+  amend(fn) {
+    const step = this.done[this.done.length - 1];
+    if (!step || this.open) return this.change("edit", fn);
+    this.open = step;
+    try {
+      fn();
+    } finally {
+      this.open = null;
+    }
+    const was = step.after;
+    step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
+    step.afterOrder = this.markups.map((m) => m.id);
+    this.changed(step.reason, [...step.after.keys()].filter((id) => JSON.stringify(step.after.get(id)) !== JSON.stringify(was.get(id))));
+  }
+
   /** Notes what a change touched: revision, dirty, the program told. */
   changed(reason, ids) {
     this.rev++;
@@ -194,8 +212,20 @@ export class Model {
     });
   }
 
-  /** The program's edits (applyEdits/applyOps): [{ op: "put", id?, markup } | { op: "delete", id }]. */
-  applyOps(ops) {
+  /** The program's edits (applyEdits/applyOps): [{ op: "put", id?, markup } | { op: "delete", id }];
+   *  without `history`, as others' changes come in, they are no undo step of this user's. */
+  applyOps(ops, { history = true } = {}) {
+    if (!history) {
+      const step = { before: new Map() };
+      this.open = step;
+      try {
+        this.applyOps(ops);
+      } finally {
+        this.open = null;
+      }
+      if (step.before.size) this.changed("edit", [...step.before.keys()]);
+      return;
+    }
     return this.change("edit", () => {
       for (const op of ops || []) {
         if (op.op === "put" && op.markup) this.put({ ...op.markup, id: op.markup.id || op.id }, false);
@@ -214,8 +244,17 @@ export class Model {
   canUndo() { return this.done.length > 0; }
   canRedo() { return this.undone.length > 0; }
 
-  undo() { return this.step(this.done, this.undone, "before", "order", "layers"); }
-  redo() { return this.step(this.undone, this.done, "after", "afterOrder", "afterLayers"); }
+  /** Undoes the last step; a change of the sheets goes through `sheetsBack(step, side)`, which
+   *  brings that side's document back (the page sets it). */
+  undo() {
+    const s = this.done[this.done.length - 1];
+    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers");
+  }
+
+  redo() {
+    const s = this.undone[this.undone.length - 1];
+    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers");
+  }
 
   step(from, to, side, order, layers) {
     const s = from.pop();
@@ -256,21 +295,56 @@ export class Model {
 
   /**
    * The document's sheets changed: `order` gives, for each new sheet, the old sheet it was (-1 for
-   * a new one). Each markup follows its sheet (to the first place it went), the markups of a
-   * removed sheet go with it, and the sheets take their new labels. The history is cleared, since
-   * its steps name sheets that have moved. From now on deltas carry the sheets.
+   * a new one). `adjust()` first writes what the change does to markups besides (as sheets
+   * resized); then each markup follows its sheet (to the first place it went), the markups of a
+   * removed sheet go with it, and each sheet keeps its fields (title, scales…) with the new
+   * label, a new sheet taking those `fields[i]` gives. One undo step: the sheets and markups
+   * before and after, to which `extra` (the documents' bytes) is added. From now on deltas carry
+   * the sheets.
    */
-  reorderPages(order, labels) {
-    const moved = [], gone = [];
-    for (const m of [...this.markups]) {
-      const to = order.indexOf(m.page);
-      if (to < 0) { this.markups.splice(this.markups.indexOf(m), 1); this.byId.delete(m.id); gone.push(m.id); }
-      else if (to !== m.page) { m.page = to; moved.push(m.id); }
+  reorderPages(order, labels, fields = [], adjust = null, extra = {}) {
+    const snapshot = () => ({ markups: clone(this.markups), pages: clone(this.pages) });
+    const step = { reason: "pages", before: new Map(), sheets: { order, before: { ...snapshot(), ...extra.before } } };
+    this.open = step;
+    try {
+      if (adjust) adjust();
+      for (const m of [...this.markups]) {
+        const to = order.indexOf(m.page);
+        if (to === m.page) continue;
+        this.touch(m.id);
+        if (to < 0) { this.markups.splice(this.markups.indexOf(m), 1); this.byId.delete(m.id); }
+        else m.page = to;
+      }
+    } finally {
+      this.open = null;
     }
-    this.pages = order.map((_, i) => ({ index: i, label: (labels && labels[i]) || "" }));
-    this.done = [];
+    const old = step.sheets.before.pages;
+    this.pages = order.map((from, i) => ({ ...(from >= 0 ? old[from] : {}), ...(fields[i] || {}), index: i, label: (labels && labels[i]) || "" }));
+    step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
+    step.sheets.after = { ...snapshot(), ...extra.after };
+    this.done.push(step);
     this.undone = [];
     this.pagesRev = this.rev + 1;
-    this.changed("pages", [...moved, ...gone]);
+    this.changed("pages", [...step.before.keys()]);
+  }
+
+  /** Brings a change of the sheets back (undo: "before") or again (redo: "after"); the page
+   *  replaces it to bring that side's document back first. */
+  sheetsBack(step, side) {
+    this.restoreSheets(step, side);
+    return true;
+  }
+
+  /** Undoes or redoes a change of the sheets (`side` "before" or "after"), once the document
+   *  of that side is back: the sheets and markups as they were then. */
+  restoreSheets(step, side) {
+    const snap = step.sheets[side];
+    this.markups = clone(snap.markups);
+    this.byId = new Map(this.markups.map((m) => [m.id, m]));
+    this.pages = clone(snap.pages);
+    (side === "before" ? this.done : this.undone).pop();
+    (side === "before" ? this.undone : this.done).push(step);
+    this.pagesRev = this.rev + 1;
+    this.changed(side === "before" ? "undo" : "redo", [...step.before.keys()]);
   }
 }

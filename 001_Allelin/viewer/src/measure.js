@@ -301,7 +301,9 @@ const SVG = "http://www.w3.org/2000/svg";
 
 export function api(ctx) {
   const { model, post, state } = ctx;
-  let defaultScale = DEFAULT_SCALE;
+  /** The scale sheets without their own measure in: the program's (ctx.defaultScale, which the
+   *  typed lengths read too, once setDefaultScale gave it), else its usual one. */
+  const defaultScale = () => ctx.defaultScale || DEFAULT_SCALE;
   let depth = { depth: 0, unit: "ft" };
   let sizes = { doc: null, list: [] };
   let picture = null;       // a picture being scaled: { id, page, points }
@@ -312,7 +314,7 @@ export function api(ctx) {
   /** The scale region a point of a sheet lies in (the latest drawn first), or null. */
   const regionAt = (page, p) => (p && [...((model.pages[page] || {}).viewports || [])].reverse().find((v) => within(p, v.rect))) || null;
   /** The scale a markup measures in: its own, its sheet's, else the default. */
-  const scaleOf = (m) => readScale(m.scale) || sheetScale(m.page) || defaultScale;
+  const scaleOf = (m) => readScale(m.scale) || sheetScale(m.page) || defaultScale();
 
   /** A measure markup with its value written in: a region's scale when it starts in one, a new
    *  volume's default depth, its text in contents and measureText. Other markups as they are. */
@@ -457,7 +459,7 @@ export function api(ctx) {
     picture = null;
     const m = model.get(id);
     if (!m) return;
-    const scale = sheetScale(m.page) || defaultScale;
+    const scale = sheetScale(m.page) || defaultScale();
     const wanted = (length * inches(unit)) / inches(scale.worldUnit) / perPoint(scale);
     const by = wanted / dist(points[0], points[1]);
     model.update(id, (c) => { c.geometry = scaleGeometry(c.geometry, by, by, points[0][0], points[0][1]); });
@@ -478,7 +480,7 @@ export function api(ctx) {
     return { measure: text };
   });
 
-  const rulerApi = ruler(ctx, { scale: () => sheetScale(state.pageIndex) || defaultScale, text: lengthText, perPoint });
+  const rulerApi = ruler(ctx, { scale: () => sheetScale(state.pageIndex) || defaultScale(), text: lengthText, perPoint });
   const setDepth = (value, unit) => { depth = { depth: Math.max(0, Number(value) || 0), unit: String(unit || "ft") }; };
 
   return {
@@ -486,9 +488,10 @@ export function api(ctx) {
     setScale: (page, scale) => setScales([Number(page)], readScale(scale)),
     /** The scale sheets without their own measure in (the program's default). */
     setDefaultScale: (scale) => {
-      const next = readScale(scale);
-      if (!next || same(next, defaultScale)) return;
-      defaultScale = next;
+      const next = readScale(scale), was = defaultScale();
+      if (!next) return;
+      ctx.defaultScale = next;
+      if (same(next, was)) return;
       remeasure("scale");
       post({ type: "measure" });
     },
@@ -507,8 +510,8 @@ export function api(ctx) {
       const i = Number(page), l = Number(length);
       if (!Array.isArray(points) || points.length < 2 || !(l > 0) || !model.pages[i]) return;
       if (picture && same(picture.points, points.slice(0, 2))) { scalePicture(l, String(unit)); return; }
-      const current = sheetScale(i) || defaultScale;
-      const basis = forUnit(String(unit), current.worldUnit === unit ? current : defaultScale);
+      const current = sheetScale(i) || defaultScale();
+      const basis = forUnit(String(unit), current.worldUnit === unit ? current : defaultScale());
       const scale = calibrate(dist(points[0], points[1]), l, String(unit), basis);
       const pages = scope === "all" ? model.pages.map((_, k) => k) : scope === "sameSize" ? sameSizeSheets(i) : [i];
       setScales(pages, scale, "calibrate");

@@ -119,12 +119,8 @@ export function ruler(ctx, { scale, text, perPoint }) {
   layer.addEventListener("pointercancel", drop);
 
   // A stroke begun on the edge runs along it; with Constrain on, strokes keep to the ruler's
-  // directions. A drag's last point comes without its start: the stroke's is kept for it.
-  let stroke = null;
-  ctx.pointerFilters.push((p, { tool, start, last, event }) => {
-    if (start) stroke = { start, last };
-    else if (stroke && event && event.type === "pointerup") ({ start, last } = stroke);
-    else stroke = null;
+  // directions.
+  ctx.pointerFilters.push((p, { tool, start, last }) => {
     if (!r.on || r.page !== state.pageIndex || !STROKES.has(tool) || !state.viewport) return p;
     const [dx, dy] = dir();
     const onEdge = (q) => Math.abs((q[0] - r.at[0]) * dy - (q[1] - r.at[1]) * dx) * state.viewport.scale <= REACH;

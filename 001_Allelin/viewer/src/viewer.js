@@ -36,6 +36,8 @@ import * as findings from "./findings.js";
 import * as panes from "./panes.js";
 import * as spaces from "./spaces.js";
 import * as forms from "./forms.js";
+import * as signing from "./signing.js";
+import * as sets from "./sets.js";
 
 const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
@@ -72,7 +74,7 @@ let pushDeltas = false; // the program took pushed model deltas (setShellCapabil
 let pushedRev = null;   // the revision the last push (or load) left the program at
 
 /** Named events between the areas: "open" (doc) once a document has loaded, before the program
- *  hears of it; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
+ *  hears of it; "saved" after a Save wrote the file; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
  *  mapping PDF space to the sheet's CSS pixels. */
 const events = {
   lists: new Map(),
@@ -107,6 +109,8 @@ const ctx = {
   toolHandlers: new Map(),
   /** Each drawn point passes these in order: fn(pt, { tool, start, last, event }) → pt (ortho, snap). */
   pointerFilters: [],
+  /** The drawing's own layers' visibility (a pdf.js OptionalContentConfig), set by the layers area. */
+  optionalContent: null,
   /** Whether a markup shows (its layer shown, markups shown); the layers area narrows it. */
   visible: () => true,
   /** Draws the markups again (the tools area sets it). */
@@ -205,7 +209,11 @@ async function render() {
   canvas.height = Math.floor(viewport.height);
   canvas.style.width = Math.floor(css.width) + "px";
   canvas.style.height = Math.floor(css.height) + "px";
-  const task = renderTask = page.render({ canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE });
+  const task = renderTask = page.render({
+    canvasContext: canvas.getContext("2d"), viewport, annotationMode: pdfjs.AnnotationMode.ENABLE_STORAGE,
+    // The drawing's own layers as the Layers panel shows them (layers.js).
+    ...(ctx.optionalContent ? { optionalContentConfigPromise: Promise.resolve(ctx.optionalContent) } : {}),
+  });
   events.emit("shown", { index: state.pageIndex, page, viewport: css });
   try {
     await task.promise;
@@ -251,24 +259,49 @@ function goTo(index) {
 
 /**
  * The document after a change of its sheets, as `bytes` written by pdf-lib: `order` gives, for
- * each new sheet, the old sheet it was (-1 for a new one). The markups follow their sheets, the
- * view shows `current` (else the sheet shown before, where it went), and the program hears
- * "pages" ({ count, current, reason, order }). Save then writes these bytes.
+ * each new sheet, the old sheet it was (-1 for a new one). `adjust()` writes what the change does
+ * to markups besides; the markups follow their sheets, new sheets take `fields[i]`, the view shows
+ * `current` (else the sheet shown before, where it went), and the program hears "pages"
+ * ({ count, current, reason, order }). One undo step, which brings the document before back. Save
+ * then writes these bytes.
  */
-async function replaceDocument(bytes, order, reason, current = null) {
+async function replaceDocument(bytes, order, reason, { current = null, fields = [], adjust = null } = {}) {
+  const before = await state.doc.getData();
+  const doc = await swapDocument(bytes);
+  if (!doc) return;
+  model.reorderPages(order, doc.labels, fields, adjust, { before: { bytes: before, current: state.pageIndex }, after: { bytes } });
+  await showAfter(order, reason, current ?? Math.max(0, order.indexOf(state.pageIndex)));
+}
+
+/** Loads a document's bytes in place of the open one's; null when another open came first. */
+async function swapDocument(bytes) {
   const token = ++opened;
   const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions }).promise;
-  const labels = await doc.getPageLabels().catch(() => null);
-  if (token !== opened) { doc.destroy(); return; }
-  const previous = state.doc, was = state.pageIndex;
+  doc.labels = await doc.getPageLabels().catch(() => null);
+  if (token !== opened) { doc.destroy(); return null; }
+  const previous = state.doc;
   state.doc = doc;
   state.pageCount = doc.numPages;
-  model.reorderPages(order, labels);
   if (previous) previous.destroy();
-  const at = current ?? Math.max(0, order.indexOf(was));
-  await show(sheetIndex(at, state.pageCount));
+  return doc;
+}
+
+async function showAfter(order, reason, current) {
+  await show(sheetIndex(current, state.pageCount));
   post({ type: "pages", count: state.pageCount, current: state.pageIndex, reason, order });
 }
+
+// Undo and redo of a change of the sheets: that side's document comes back, then its sheets and
+// markups; the program hears "pages" with the order from the other side's sheets.
+model.sheetsBack = async (step, side) => {
+  const { order, before, after } = step.sheets;
+  if (!(await swapDocument((side === "before" ? before : after).bytes))) return false;
+  const was = state.pageIndex;
+  model.restoreSheets(step, side);
+  const back = side === "before" ? before.pages.map((_, old) => order.indexOf(old)) : order;
+  await showAfter(back, side === "before" ? "undo" : "redo", side === "before" ? before.current : Math.max(0, order.indexOf(was)));
+  return true;
+};
 
 const io = () => ({ PDFDocument, fetch, url: state.url, original: () => state.doc.getData(), model });
 
@@ -355,11 +388,16 @@ window.allelin = {
   applyOps: (ops) => model.applyOps(ops),
   undo: () => model.undo(),
   redo: () => model.redo(),
-  save: () => (state.doc ? saving.save(io(), post) : Promise.reject(new Error("No document is open."))),
+  save: async () => {
+    if (!state.doc) throw new Error("No document is open.");
+    const ok = await saving.save(io(), post);
+    if (ok) await events.emit("saved");
+    return ok;
+  },
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
 for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms]) join(window.allelin, area.api(ctx));
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
