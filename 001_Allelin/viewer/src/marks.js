@@ -105,13 +105,14 @@ export class Model {
   }
 
   /**
-   * One undoable change: `fn` adds, writes and removes markups through put/remove/restack; what
-   * each touched markup was before is kept, so undo puts it back. Answers fn's answer. A change
+   * One undoable change: `fn` adds, writes and removes markups through put/remove/restack, and
+   * may change the layers and the sheets' fields (a scale); what each was before is kept, so undo
+   * puts it back. Answers fn's answer. A change
    * that touched nothing leaves no history and says nothing.
    */
   change(reason, fn) {
     if (this.open) return fn();
-    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers) };
+    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers), pages: clone(this.pages) };
     this.open = step;
     let answer;
     try {
@@ -119,12 +120,15 @@ export class Model {
     } finally {
       this.open = null;
     }
-    if (step.before.size === 0 && !step.restacked && JSON.stringify(step.layers) === JSON.stringify(this.layers)) return answer;
+    const sheets = JSON.stringify(step.pages) !== JSON.stringify(this.pages);
+    if (step.before.size === 0 && !step.restacked && !sheets && JSON.stringify(step.layers) === JSON.stringify(this.layers)) return answer;
     step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
     step.afterOrder = this.markups.map((m) => m.id);
     step.afterLayers = clone(this.layers);
+    step.afterPages = clone(this.pages);
     this.done.push(step);
     this.undone = [];
+    if (sheets) this.pagesRev = this.rev + 1;
     this.changed(reason, [...step.before.keys()]);
     return answer;
   }
@@ -163,10 +167,16 @@ export class Model {
     if (this.open && !this.open.before.has(id)) this.open.before.set(id, clone(this.get(id)));
   }
 
+  /** What a markup carries that follows from the rest of it, worked out at each write (a measure's
+   *  value: the measuring area sets it). */
+  derive(markup) {
+    return markup;
+  }
+
   /** Adds or replaces a markup (its place in the stack kept); stamps it modified unless told not. */
   put(markup, stamp = true) {
     return this.change("edit", () => {
-      const m = clone(markup);
+      const m = this.derive(clone(markup));
       if (!m.id) m.id = newId();
       if (stamp) m.modified = iso();
       this.touch(m.id);
@@ -248,15 +258,15 @@ export class Model {
    *  brings that side's document back (the page sets it). */
   undo() {
     const s = this.done[this.done.length - 1];
-    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers");
+    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers", "pages");
   }
 
   redo() {
     const s = this.undone[this.undone.length - 1];
-    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers");
+    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers", "afterPages");
   }
 
-  step(from, to, side, order, layers) {
+  step(from, to, side, order, layers, pages) {
     const s = from.pop();
     if (!s) return false;
     for (const [id, m] of s[side]) {
@@ -269,6 +279,10 @@ export class Model {
     this.markups = [...placed, ...rest, ...[...this.byId.keys()].filter((id) => !seen.has(id) && !rest.includes(id))]
       .map((id) => this.byId.get(id));
     this.layers = clone(s[layers]);
+    if (s[pages] && JSON.stringify(s[pages]) !== JSON.stringify(this.pages)) {
+      this.pages = clone(s[pages]);
+      this.pagesRev = this.rev + 1;
+    }
     to.push(s);
     this.changed(side === "before" ? "undo" : "redo", [...s.before.keys()]);
     return true;

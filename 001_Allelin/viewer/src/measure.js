@@ -334,8 +334,7 @@ export function api(ctx) {
   }
   ctx.measured = measured;
   // Every write of a markup goes through the model's put: a measure is written with its value.
-  const put = model.put.bind(model);
-  model.put = (markup, stamp) => put(MEASURES.has(markup.type) ? measured({ ...markup }) : markup, stamp);
+  model.derive = measured;
 
   /** Writes again, as one step, the measures (of these sheets, or all) whose value moved. */
   function remeasure(reason, pages = null) {
@@ -348,21 +347,20 @@ export function api(ctx) {
     });
   }
 
-  /** The sheets' scales changed: their measures measure again, the program hears of the sheets
-   *  (a model change whose deltas carry them) and of the measures. */
-  function sheetsChanged(reason, pages) {
-    const rev = model.rev;
-    model.pagesRev = rev + 1;
-    remeasure(reason, pages);
-    if (model.rev === rev) model.changed(reason, []);
+  /** The sheets' scales change through `write()`: with their measures measured again, one undo
+   *  step (whose deltas carry the sheets); the program hears of the measures. */
+  function sheetsChanged(reason, pages, write) {
+    model.change(reason, () => {
+      write();
+      remeasure(reason, pages);
+    });
     post({ type: "measure" });
   }
 
   function setScales(pages, scale, reason = "scale") {
     const list = pages.filter((i) => model.pages[i]);
     if (!scale || list.every((i) => same(sheetScale(i), scale))) return;
-    for (const i of list) model.pages[i].scales = [{ ...scale }];
-    sheetsChanged(reason, new Set(list));
+    sheetsChanged(reason, new Set(list), () => { for (const i of list) model.pages[i].scales = [{ ...scale }]; });
   }
 
   /** Each sheet's paper size, read once a document (or its new sheets) come; sameSizeSheets
@@ -521,18 +519,15 @@ export function api(ctx) {
     addViewport: (page, rect, scale) => {
       const sheet = model.pages[Number(page)], s = readScale(scale);
       if (!sheet || !s || !Array.isArray(rect) || rect.length !== 4 || !rect.every(Number.isFinite)) return;
-      sheet.viewports = [...(sheet.viewports || []), { rect: rect.map(Number), scale: s }];
-      sheetsChanged("scale", new Set([Number(page)]));
+      sheetsChanged("scale", new Set([Number(page)]), () => { sheet.viewports = [...(sheet.viewports || []), { rect: rect.map(Number), scale: s }]; });
     },
     /** Takes a sheet's regions off: its measures that started in one go back to its scale. */
     removeViewports: (page) => {
       const i = Number(page), sheet = model.pages[i];
       if (!sheet || !(sheet.viewports || []).length) return;
       const gone = sheet.viewports;
-      delete sheet.viewports;
-      const rev = model.rev;
-      model.pagesRev = rev + 1;
       model.change("scale", () => {
+        delete sheet.viewports;
         for (const m of model.onPage(i)) {
           if (MEASURES.has(m.type) && gone.some((v) => within(startOf(m) || [NaN, NaN], v.rect) && same(readScale(m.scale), v.scale))) {
             const { scale, ...rest } = m;
@@ -540,7 +535,6 @@ export function api(ctx) {
           }
         }
       });
-      if (model.rev === rev) model.changed("scale", []);
       post({ type: "measure" });
     },
     /** Starts giving a placed picture (the one given, else the one selected) a scale: two points

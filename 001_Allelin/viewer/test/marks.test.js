@@ -61,3 +61,15 @@ test("an amend joins the step just made: one undo takes both back", () => {
   model.undo();
   assert.deepEqual([model.get(a.id).sequence, model.get(a.id).contents], [undefined, ""]);
 });
+
+test("a sheet's fields change in a step with its markups, and deltas carry the sheets; undo puts both back", () => {
+  const { model, a } = drawn();
+  const since = model.rev;
+  model.change("scale", () => {
+    model.pages[0].scales = [{ name: "1:100" }];
+    model.update(a.id, (m) => { m.contents = "2 m"; });
+  });
+  assert.deepEqual(JSON.parse(model.delta(since)).pages[0].scales, [{ name: "1:100" }]);
+  model.undo();
+  assert.deepEqual([model.pages[0].scales, model.get(a.id).contents], [undefined, ""]);
+});
