@@ -96,7 +96,10 @@ internal sealed class DocumentStore
             {
                 PutKind.Autosave => (AutosaveStore.Shared.FallbackPath(e.Path), false),
                 PutKind.Print => (Exports.PrintCopyPath(e.Path), false),
-                PutKind.Export or PutKind.File => (e.Export ?? Exports.DefaultExportPath(e.Path), e.Raw || e.Convert),
+                PutKind.Export => (e.Export ?? Exports.DefaultExportPath(e.Path), e.Raw || e.Convert),
+                // Without an export target, a file the page made (a split's part, a sheet's picture)
+                // goes to the file registered, as sent.
+                PutKind.File => (e.Export ?? e.Path, e.Export is null || e.Raw || e.Convert),
                 _ => (e.Target ?? e.Path, false),
             };
         }
