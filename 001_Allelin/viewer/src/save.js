@@ -36,6 +36,7 @@ export async function save(io, post) {
   const result = await putPdf(io);
   if (result.ok) {
     io.model.dirty = false;
+    Object.assign(compaction, { updates: 0, overhead: 0 });
     post({ type: "saved", dirty: false, compacted: false, written: true });
   } else {
     post({ type: "saveFailed", status: result.status, message: result.message });
@@ -54,6 +55,10 @@ export async function autosave(io, post) {
   return result.ok;
 }
 
+/** The appended saves the open file holds (doctools.js reads them as it opens, Compact and Save
+ *  take them out): how many, and about how many bytes. */
+export const compaction = { updates: 0, overhead: 0 };
+
 /** What a Save would do, read before it (synchronously), as SavePlan reads it: nothing that
- *  needs the user's say, and nothing to compact (this page has no compact). */
-export const savePlan = () => ({ ok: false, updates: 0, overhead: 0, reasons: [], certified: 0, certifiedMessage: "" });
+ *  needs the user's say; it can be compacted while it holds appended saves. */
+export const savePlan = () => ({ ok: compaction.updates > 0, updates: compaction.updates, overhead: compaction.overhead, reasons: [], certified: 0, certifiedMessage: "" });
