@@ -106,13 +106,18 @@ export function imageNames(pages, document, labels, format) {
   return pages.map((page, i) => ({ page, name: names[i] }));
 }
 
-/** The macros a header or footer takes, and the sheet's field each reads. */
-const MACROS = { sheet: "sheet", title: "title", page: "page", pages: "pages", file: "file", date: "date", bates: "bates" };
+/** The macros a header or footer takes (<<word>> as the macro menu puts them, {word} as the
+ *  sheet's note writes them), and the sheet's field each reads. */
+const MACROS = { sheet: "sheet", label: "sheet", title: "title", page: "page", pages: "pages", file: "file", date: "date", bates: "bates" };
 
-/** A zone's text with the sheet's fields in place of its macros (<<sheet>>…); an unknown
- *  <<word>> stays as typed. */
-export const fillMacros = (text, fields) =>
-  String(text ?? "").replace(/<<(\w+)>>/g, (all, word) => (word in MACROS ? String(fields[MACROS[word]] ?? "") : all));
+/** A zone's text with the sheet's fields in place of its macros; {bates:000123} counts from 123
+ *  in six digits over the sheets the text goes on (`n` is the sheet's place among them). An
+ *  unknown macro stays as typed. */
+export const fillMacros = (text, fields) => String(text ?? "").replace(/<<(\w+)>>|\{(\w+)(?::(\d+))?\}/g, (all, angled, braced, digits) => {
+  if (braced === "bates" && digits) return String(Number(digits) + (fields.n || 0)).padStart(digits.length, "0");
+  const word = angled || braced;
+  return word in MACROS ? String(fields[MACROS[word]] ?? "") : all;
+});
 
 /**
  * What sheet `index` carries: six zones (header left, centre, right, footer left, centre,
@@ -130,6 +135,7 @@ export function headerTexts(spec, index, sheet, count, file, date) {
     file,
     date,
     bates: (spec.bates || [])[index - first] ?? "",
+    n: index - first,
   };
   return Array.from({ length: 6 }, (_, z) => fillMacros((spec.zones || [])[z], fields).trim());
 }

@@ -6,9 +6,11 @@
 //
 // Where the written file goes: to the address the program registered for it (a PUT on the
 // document scheme; "?file" for the files a split or an export makes, written as sent), or, for a
-// change of the open document's sheets (headers, rasterize in place), through
+// change of the open document's sheets (headers drawn in, rasterize in place), through
 // ctx.replaceDocument, so the markups stay markups and Save writes the new sheets. A file written
-// elsewhere is the document as Save writes it (its markups as annotations).
+// elsewhere is the document as Save writes it (its markups as annotations). Headers and footers
+// that can be taken off again are text markups (subject Header or Footer, `pagination` naming
+// which), made and removed through the model.
 // The rules and names: docplans.js; the writing with pdf-lib: docwrite.js; PDF/A: pdfa.js.
 
 import * as saving from "./save.js";
@@ -49,7 +51,24 @@ export function api(ctx) {
   };
   /** The document as Save writes it: its markups as annotations. */
   const asSaved = async () => saving.writePdf(ctx.PDFDocument, await current(), model);
-  const open = (bytes) => pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions }).promise;
+
+  /**
+   * Runs `fn(doc)` on another document opened with pdf.js, then closes it. pdf.js 5.4 bounds
+   * every document's getPage by the page count of the one it opened last (one pages mapper for
+   * all), so while the other is open the bound is the larger count, and the open document's
+   * comes back after.
+   */
+  async function withOther(bytes, fn) {
+    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions }).promise;
+    const mapper = pdfjs.PagesMapper.instance;
+    mapper.pagesNumber = Math.max(doc.numPages, state.doc ? state.doc.numPages : 0);
+    try {
+      return await fn(doc);
+    } finally {
+      doc.destroy();
+      if (state.doc) mapper.pagesNumber = state.doc.numPages;
+    }
+  }
 
   async function read(url) {
     const answer = await fetch(url);
@@ -135,22 +154,54 @@ export function api(ctx) {
 
   // ---- headers and footers ------------------------------------------------------------------
 
-  /** Draws the spec's headers and footers on `sheets` ([page, index] of `pdf`); answers how many
-   *  sheets took some. */
-  async function stampHeaders(pdf, sheets, spec) {
-    const font = await write.headerFont(pdf);
+  /** The spec's size and margin in points, and each sheet's six zone texts (null off its sheets). */
+  function headerParts(spec) {
     const date = new Date().toLocaleDateString();
-    const size = Number(spec.size) > 0 ? Number(spec.size) : 9;
-    const margin = Number.isFinite(Number(spec.margin)) ? Number(spec.margin) : 36;
+    return {
+      size: Number(spec.size) > 0 ? Number(spec.size) : 9,
+      margin: Number.isFinite(Number(spec.margin)) ? Number(spec.margin) : 36,
+      texts: (index) => plans.headerTexts(spec, index, model.pages[index] || {}, state.pageCount, state.name, date),
+    };
+  }
+
+  /** Draws the spec's headers and footers into `sheets` ([page, index] of `pdf`); answers how
+   *  many sheets took some. */
+  async function drawHeaders(pdf, sheets, spec) {
+    const font = await write.headerFont(pdf);
+    const { size, margin, texts } = headerParts(spec);
     let count = 0;
     for (const [page, index] of sheets) {
-      const texts = plans.headerTexts(spec, index, model.pages[index] || {}, state.pageCount, state.name, date);
+      const zones = texts(index);
       const { x, y, width, height } = page.getCropBox();
-      if (texts && write.drawHeaders(pdf, page, font, texts, {
-        size, margin, removable: !spec.intoContent, box: [x, y, x + width, y + height], rotation: page.getRotation().angle,
-      })) count++;
+      if (zones && write.drawHeaders(pdf, page, font, zones, { size, margin, box: [x, y, x + width, y + height], rotation: page.getRotation().angle })) count++;
     }
     return count;
+  }
+
+  /** The header and footer markups put on before, by sheet. */
+  const headerMarkups = () => model.markups.filter((m) => m.pagination);
+
+  /** Puts the spec's headers and footers on their sheets as text markups, in one step with taking
+   *  off those put on before; answers how many sheets took some. */
+  async function markHeaders(spec) {
+    const { size, margin, texts } = headerParts(spec);
+    const boxes = [];
+    for (let index = 0; index < state.pageCount; index++) {
+      const zones = texts(index);
+      if (!zones) continue;
+      const page = await state.doc.getPage(index + 1);
+      for (const zone of write.zoneBoxes(zones, page.view, page.rotate, size, margin, (line) => write.textWidth(line, size))) boxes.push({ index, zone });
+    }
+    model.change("headers", () => {
+      model.remove(headerMarkups().map((m) => m.id));
+      for (const { index, zone } of boxes) {
+        const footer = zone.zone >= 3;
+        model.put(model.make("text", index, { rect: zone.rect },
+          { font: "Helvetica", fontSize: size, color: "#000000", align: zone.align, valign: zone.valign, margin: 0, border: false },
+          { subject: footer ? "Footer" : "Header", contents: zone.text, pagination: footer ? "footer" : "header" }));
+      }
+    });
+    return new Set(boxes.map((b) => b.index)).size;
   }
 
   const headers = {
@@ -162,33 +213,30 @@ export function api(ctx) {
       const one = await ctx.PDFDocument.create();
       const [page] = await one.copyPages(source, [index]);
       one.addPage(page);
-      await stampHeaders(one, [[page, index]], spec);
-      const doc = await open(await one.save());
-      try {
+      await drawHeaders(one, [[page, index]], spec);
+      return withOther(await one.save(), async (doc) => {
         const shown = await doc.getPage(1);
         const canvas = await draw(shown, (Number(width) || 480) / shown.getViewport({ scale: 1 }).width);
         const url = canvas.toDataURL("image/png");
         canvas.width = canvas.height = 0;
         return url;
-      } finally {
-        doc.destroy();
-      }
+      });
     },
-    /** Puts the spec's headers and footers on its sheets (in place of those put on before). */
+    /** Puts the spec's headers and footers on its sheets, in place of the markups put on before:
+     *  as markups, or drawn into the sheets (`intoContent`). Answers { sheets }. */
     async apply(spec) {
+      if (!spec.intoContent) return { sheets: await markHeaders(spec) };
       const pdf = await write.loadPdf(await current());
-      const pages = pdf.getPages();
-      for (const page of pages) write.removeHeaders(pdf, page);
-      const sheets = await stampHeaders(pdf, pages.map((page, i) => [page, i]), spec);
+      const sheets = await drawHeaders(pdf, pdf.getPages().map((page, i) => [page, i]), spec);
       await replace(await write.savePdf(pdf), "headers");
+      model.remove(headerMarkups().map((m) => m.id));
       return { sheets };
     },
-    /** Takes off the headers and footers put on as removable; answers { removed: sheets }. */
+    /** Takes off the headers and footers put on as markups; answers { removed: sheets }. */
     async remove() {
-      const pdf = await write.loadPdf(await current());
-      const removed = pdf.getPages().filter((page) => write.removeHeaders(pdf, page)).length;
-      if (removed) await replace(await write.savePdf(pdf), "headers");
-      return { removed };
+      const gone = headerMarkups();
+      model.remove(gone.map((m) => m.id));
+      return { removed: new Set(gone.map((m) => m.page)).size };
     },
   };
 
@@ -285,8 +333,7 @@ export function api(ctx) {
       if (!planned.ok) throw new Error(planned.line);
       const bytes = o.replace ? await current() : await asSaved();
       const pdf = await write.loadPdf(bytes);
-      const doc = o.replace ? state.doc : await open(bytes);
-      try {
+      const raster = async (doc) => {
         for (const [i, index] of pages.entries()) {
           check(job);
           progress(i, pages.length);
@@ -296,9 +343,9 @@ export function api(ctx) {
             : await pdf.embedPng(await encode(canvas, "image/png"));
           write.rasterSheet(pdf, pdf.getPage(index), picture, page.view, o.region || null);
         }
-      } finally {
-        if (doc !== state.doc) doc.destroy();
-      }
+      };
+      if (o.replace) await raster(state.doc);
+      else await withOther(bytes, raster);
       check(job);
       write.dropUnused(pdf);
       const out = await write.savePdf(pdf);
@@ -322,13 +369,8 @@ export function api(ctx) {
 
   /** A picture of `pdf` drawn again at its new size, as JPEG bytes. */
   async function redrawPicture(pdf, picture, quality) {
-    const doc = await open(await write.pictureAlone(pdf, picture.ref, picture.width, picture.height));
-    try {
-      const canvas = await draw(await doc.getPage(1), picture.to[0] / picture.width);
-      return await encode(canvas, "image/jpeg", quality / 100);
-    } finally {
-      doc.destroy();
-    }
+    return withOther(await write.pictureAlone(pdf, picture.ref, picture.width, picture.height), async (doc) =>
+      encode(await draw(await doc.getPage(1), picture.to[0] / picture.width), "image/jpeg", quality / 100));
   }
 
   const optimize = {
@@ -442,17 +484,14 @@ export function api(ctx) {
         if (options.flatten) write.flattenAnnotations(source);
         const at = await write.appendSheets(out, source);
         if (options.labelsFromFiles || options.bookmarks) {
-          const doc = await open(bytes);
-          try {
+          await withOther(bytes, async (doc) => {
             const own = options.labelsFromFiles ? await doc.getPageLabels().catch(() => null) : null;
             for (let k = 0; k < doc.numPages; k++) sheetLabels[at + k] = own ? own[k] || null : null;
             if (options.bookmarks) {
               const shift = (items) => items.map((b) => ({ ...b, page: b.page < 0 ? -1 : b.page + at, items: shift(b.items) }));
               outline.push(...shift(await outlineOf(doc)));
             }
-          } finally {
-            doc.destroy();
-          }
+          });
         }
       }
       if (job.stopped) return { cancelled: true };
@@ -476,19 +515,17 @@ export function api(ctx) {
     async run(o) {
       const job = begin("sheetImages");
       const items = o.items || [];
-      const doc = o.markups ? await open(await asSaved()) : state.doc;
       const type = o.format === "png" ? "image/png" : "image/jpeg";
-      try {
+      const pictures = async (doc) => {
         for (const [i, item] of items.entries()) {
           if (job.stopped) return { cancelled: true, images: i };
           progress(i, items.length, item.name);
           const canvas = await draw(await doc.getPage(item.page + 1), (Number(o.dpi) || 150) / 72, { annotations: !!o.markups });
           await put(item.url, await encode(canvas, type, 0.92), "?file", type);
         }
-      } finally {
-        if (doc !== state.doc) doc.destroy();
-      }
-      return { images: items.length };
+        return { images: items.length };
+      };
+      return o.markups ? withOther(await asSaved(), pictures) : pictures(state.doc);
     },
     cancel: cancel("sheetImages"),
   };

@@ -1,26 +1,22 @@
 // The document tools' writing with pdf-lib (doctools.js runs it): sheets copied into new files
 // (split, combine) with their labels and bookmarks, annotations drawn into the sheets (flatten),
-// headers and footers drawn onto sheets and taken off again, a file made smaller (thumbnails,
+// headers and footers drawn onto sheets, a file made smaller (thumbnails,
 // other programs' private data, attachments, form fields, shared copies, unused objects,
 // pictures drawn finer than asked), and sheets replaced by a picture of themselves (rasterize).
 //
-// Headers and footers: each sheet gets a content stream of its own, marked as a pagination
-// artifact, its text in Helvetica. One that can be taken off again carries the key
-// /AllelinHeaders in its stream dictionary (so do the q and Q streams that keep the sheet's own
-// drawing apart from it); text drawn into the page carries none and stays.
+// Headers and footers drawn into a sheet (those that can be taken off again are markups:
+// doctools.js) go in a content stream of their own, marked as a pagination artifact, in Helvetica.
 
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const {
   PDFDocument, PDFName, PDFDict, PDFArray, PDFRef, PDFStream, PDFRawStream, PDFNumber, PDFHexString,
-  PDFObjectCopier, JpegEmbedder, StandardFonts, decodePDFRawStream,
+  PDFObjectCopier, JpegEmbedder, StandardFontEmbedder, StandardFonts, decodePDFRawStream,
 } = lib;
 
 const N = (key) => PDFName.of(key);
 const fmt = (n) => String(Math.round(n * 1000) / 1000);
 
-/** The key that marks a removable header or footer stream. */
-export const HEADERS_KEY = "AllelinHeaders";
 /** The embedded file that keeps the markups (annots.js): a tool that drops attachments keeps it. */
 export const MARKUPS_FILE = "allelin-markups.json";
 
@@ -104,17 +100,17 @@ export async function appendSheets(out, src) {
 
 // ---- drawing into a sheet ---------------------------------------------------------------------
 
-/** A new content stream at the end of the sheet's; `marked` streams carry the headers key. */
-function addStream(pdf, page, text, marked = false) {
-  const ref = pdf.context.register(pdf.context.flateStream(text, marked ? { [HEADERS_KEY]: true } : {}));
+/** A new content stream at the end of the sheet's. */
+function addStream(pdf, page, text) {
+  const ref = pdf.context.register(pdf.context.flateStream(text));
   page.node.addContentStream(ref);
   return ref;
 }
 
 /** Keeps the sheet's own drawing in q … Q, so what is drawn after it starts afresh. */
-function wrapSheet(pdf, page, marked = false) {
+function wrapSheet(pdf, page) {
   page.node.normalize();
-  const stream = (text) => pdf.context.register(pdf.context.flateStream(text, marked ? { [HEADERS_KEY]: true } : {}));
+  const stream = (text) => pdf.context.register(pdf.context.flateStream(text));
   page.node.wrapContentStreams(stream("q\n"), stream("\nQ\n"));
 }
 
@@ -235,23 +231,47 @@ export function layoutZones(zones, [w, h], size, margin, width) {
   return lines;
 }
 
+/**
+ * Each zone's text as a box on a sheet, in PDF space: [{ zone, text, rect, align, valign }], its
+ * lines measured by `width(line)`; headers hang from the top margin, footers stand on the bottom
+ * one, as the sheet (shown box `box`, turned `rotation`) is seen.
+ */
+export function zoneBoxes(zones, box, rotation, size, margin, width) {
+  const [w, h] = seenSize(box, rotation);
+  const out = [];
+  zones.forEach((text, z) => {
+    const rows = String(text || "").split(/\r?\n/).filter((r) => r.trim());
+    if (!rows.length) return;
+    const bw = Math.max(...rows.map(width)) * 1.1 + 2, bh = rows.length * size * 1.2;
+    const u = z % 3 === 0 ? margin : z % 3 === 1 ? (w - bw) / 2 : w - margin - bw;
+    const v = z < 3 ? h - margin - bh : margin;
+    const [ax, ay] = seenToPdf(box, rotation, u, v), [bx, by] = seenToPdf(box, rotation, u + bw, v + bh);
+    const rect = [Math.min(ax, bx), Math.min(ay, by), Math.max(ax, bx), Math.max(ay, by)].map((n) => Math.round(n * 100) / 100);
+    out.push({ zone: z, text: rows.join("\n"), rect, align: ["left", "center", "right"][z % 3], valign: z < 3 ? "top" : "bottom" });
+  });
+  return out;
+}
+
 /** Text Helvetica can write: what it has no glyph for becomes "?". */
 const writable = (font, text) => {
   const set = new Set(font.getCharacterSet());
   return [...text].map((ch) => (set.has(ch.codePointAt(0)) ? ch : "?")).join("");
 };
 
+/** The width of a line of Helvetica at `size` points. */
+export const textWidth = (text, size) => StandardFontEmbedder.for(StandardFonts.Helvetica).widthOfTextAtSize(text, size);
+
 /**
- * Draws a sheet's header and footer texts (six zones) at `size` points, `margin` points in from
- * the edges of the sheet as seen; `removable` keeps them in streams Remove finds. `box` is the
- * sheet's shown box, `font` Helvetica embedded in `pdf`.
+ * Draws a sheet's header and footer texts (six zones) into it at `size` points, `margin` points
+ * in from the edges of the sheet as seen. `box` is the sheet's shown box, `font` Helvetica
+ * embedded in `pdf`.
  */
-export function drawHeaders(pdf, page, font, zones, { size, margin, removable, box, rotation }) {
+export function drawHeaders(pdf, page, font, zones, { size, margin, box, rotation }) {
   const lines = layoutZones(zones.map((z) => writable(font, z || "")), seenSize(box, rotation), size, margin,
     (text) => font.widthOfTextAtSize(text, size));
   if (!lines.length) return false;
-  wrapSheet(pdf, page, removable);
-  const key = page.node.newFontDictionary(removable ? "AllelinHF" : "HF", font.ref);
+  wrapSheet(pdf, page);
+  const key = page.node.newFontDictionary("HF", font.ref);
   const a = (rotation * Math.PI) / 180, cos = Math.round(Math.cos(a)), sin = Math.round(Math.sin(a));
   const text = (footer) => lines.filter((l) => l.footer === footer).map((l) => {
     const [x, y] = seenToPdf(box, rotation, l.u, l.v);
@@ -261,26 +281,12 @@ export function drawHeaders(pdf, page, font, zones, { size, margin, removable, b
     const shown = text(footer);
     return shown.length ? `/Artifact <</Type /Pagination /Subtype /${footer ? "Footer" : "Header"}>> BDC\nBT ${key} ${fmt(size)} Tf 0 g\n${shown.join("\n")}\nET\nEMC` : "";
   };
-  addStream(pdf, page, ["q", part(false), part(true), "Q"].filter(Boolean).join("\n"), removable);
+  addStream(pdf, page, ["q", part(false), part(true), "Q"].filter(Boolean).join("\n"));
   return true;
 }
 
 /** Helvetica, embedded in `pdf`, for headers and footers. */
 export const headerFont = (pdf) => pdf.embedFont(StandardFonts.Helvetica);
-
-/** Takes off the removable headers and footers of one sheet; answers whether it had any. */
-export function removeHeaders(pdf, page) {
-  const contents = resolve(pdf, page.node.get(N("Contents")));
-  if (!(contents instanceof PDFArray)) return false;
-  const marked = (ref) => { const s = resolve(pdf, ref); return s instanceof PDFStream && s.dict.has(N(HEADERS_KEY)); };
-  const all = contents.asArray();
-  const kept = all.filter((ref) => !marked(ref));
-  if (kept.length === all.length) return false;
-  page.node.set(N("Contents"), pdf.context.obj(kept));
-  const fonts = resolve(pdf, resolve(pdf, page.node.get(N("Resources")))?.get(N("Font")));
-  if (fonts instanceof PDFDict) for (const key of fonts.keys()) if (key.decodeText().startsWith("AllelinHF")) fonts.delete(key);
-  return true;
-}
 
 // ---- what a content stream draws ----------------------------------------------------------
 

@@ -58,24 +58,24 @@ test("split files hold their sheets with their own labels; combined bookmarks po
   assert.equal(get(again, again.catalog, "Outlines", "Count").asNumber(), 2);
 });
 
-test("headers and footers: macros filled per sheet in range, upright on a turned sheet, and only removable ones come off", async () => {
-  const spec = { zones: ["<<file>> <<date>>", "", "<<title>>", "<<bates>> <<odd>>", "", "<<sheet>> (<<page>> of <<pages>>)"], first: 1, last: 2, bates: ["X001", "X002"] };
+test("headers and footers: macros filled per sheet in range, boxed or drawn upright on a turned sheet", async () => {
+  const spec = { zones: ["<<file>> <<date>>", "", "{title}", "<<bates>> {bates:0098} <<odd>>", "", "<<sheet>> ({page} of <<pages>>)"], first: 1, last: 2, bates: ["X001", "X002"] };
   assert.equal(plans.headerTexts(spec, 0, {}, 3, "a.pdf", "today"), null);
-  assert.deepEqual(plans.headerTexts(spec, 2, { label: "", title: "PLAN" }, 3, "a.pdf", "today"), ["a.pdf today", "", "PLAN", "X002 <<odd>>", "", "3 (3 of 3)"]);
+  assert.deepEqual(plans.headerTexts(spec, 2, { label: "", title: "PLAN" }, 3, "a.pdf", "today"), ["a.pdf today", "", "PLAN", "X002 0099 <<odd>>", "", "3 (3 of 3)"]);
 
+  // Seen turned a quarter clockwise, the sheet's top left is PDF's bottom left.
+  const width = (line) => line.length * 5;
+  assert.deepEqual(write.zoneBoxes(["Top left", "", "", "", "", "Two\nlines"], [0, 0, 1224, 792], 90, 10, 36, width), [
+    { zone: 0, text: "Top left", rect: [36, 36, 48, 82], align: "left", valign: "top" },
+    { zone: 5, text: "Two\nlines", rect: [1164, 726.5, 1188, 756], align: "right", valign: "bottom" },
+  ]);
   const pdf = await drawing(2, [0, 90]);
   const font = await write.headerFont(pdf);
-  const at = { size: 10, margin: 36, box: [0, 0, 1224, 792] };
-  write.drawHeaders(pdf, pdf.getPage(0), font, ["", "Kept", "", "", "", ""], { ...at, removable: false, rotation: 0 });
-  write.drawHeaders(pdf, pdf.getPage(1), font, ["Top left ☃", "", "", "", "", ""], { ...at, removable: true, rotation: 90 });
+  write.drawHeaders(pdf, pdf.getPage(1), font, ["Top left ☃", "", "", "", "", ""], { size: 10, margin: 36, box: [0, 0, 1224, 792], rotation: 90 });
   const again = await PDFDocument.load(await write.savePdf(pdf));
   const [[[a, b, c, d, x, y], shown]] = texts(again, again.getPage(1));
-  // Seen turned, the sheet's top left is PDF's bottom left: the line runs up the page.
-  assert.deepEqual([a, b, c, d, shown], [0, 1, -1, 0, "Top left ?"]);
-  assert.ok(x > 36 && x < 60 && y === 36, `${x}, ${y}`);
-  assert.deepEqual(again.getPages().map((p) => write.removeHeaders(again, p)), [false, true]);
-  assert.deepEqual(texts(again, again.getPage(1)), []);
-  assert.equal(texts(again, again.getPage(0))[0][1], "Kept");
+  assert.deepEqual([a, b, c, d, x, y, shown], [0, 1, -1, 0, 44, 36, "Top left ?"]);
+  assert.match(text(write.sheetContents(again, again.getPage(1))), /\/Artifact <<\/Type \/Pagination \/Subtype \/Header>> BDC/);
 });
 
 test("flatten draws markups with appearances into their sheets, keeps links and drops popups and hidden ones", async () => {

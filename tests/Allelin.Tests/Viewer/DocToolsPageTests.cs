@@ -43,24 +43,28 @@ public class DocToolsPageTests
     });
 
     [Fact]
-    public Task PutsHeadersAndFootersOnTheSheetsKeepsThemThroughSaveAndTakesThemOff() => Gui.Run(async () =>
+    public Task PutsHeadersAndFootersOnAsMarkupsThatComeOffOrDrawsThemIntoTheSheets() => Gui.Run(async () =>
     {
         using var s = await Session.OpenAsync(TestPdf.Drawing(4));
         var spec = new HeadersSpec { BatesPrefix = "AB", BatesDigits = "4", Range = true, From = "2", To = "4" };
         spec.Text[0] = "<<file>>";
         spec.Text[5] = "<<bates>> sheet <<page>> of <<pages>>";
         var png = DocToolsPage.PreviewPng(await s.CallAsync("return await window.allelin.headers.preview(spec, width);", DocToolsPage.PreviewArgs(spec.ToJson(4))));
-        Assert.Equal(480, (png![16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19]);
+        Assert.Equal(480, Be(png!, 16));
 
+        await s.CallAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
+        var model = DocumentModel.Parse((await s.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        Assert.Equal([("Header", "drawing.pdf"), ("Footer", "AB0002 sheet 3 of 4")],
+            model.OnPage(2).Select(m => (Markup.Subject(m), Markup.Text(m, "contents"))));
+        Assert.Equal(6, model.Markups.Count);
+        Assert.Equal(3, HeadersRemoved.Parse(await s.CallAsync("return await window.allelin.headers.remove();", new JsonObject())).Removed);
+
+        spec.IntoContent = true;
         await s.CallAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
         await s.Page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
         Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
         await s.ReopenAsync();
-        Assert.Equal("", await s.TextAsync(0));
-        Assert.Equal("drawing.pdf AB0002 sheet 3 of 4", await s.TextAsync(2));
-
-        Assert.Equal(3, HeadersRemoved.Parse(await s.CallAsync("return await window.allelin.headers.remove();", new JsonObject())).Removed);
-        Assert.Equal("", await s.TextAsync(2));
+        Assert.Equal(("", "drawing.pdf AB0002 sheet 3 of 4"), (await s.TextAsync(0), await s.TextAsync(2)));
         Assert.True(HeadersRemoved.Parse(await s.CallAsync("return await window.allelin.headers.remove();", new JsonObject())).None);
     });
 
@@ -81,7 +85,7 @@ public class DocToolsPageTests
     public Task MakesAPdfACopyWithItsFontsEmbeddedAndItsMetadata() => Gui.Run(async () =>
     {
         using var s = await Session.OpenAsync(TestPdf.Drawing(4));
-        var spec = new HeadersSpec();
+        var spec = new HeadersSpec { IntoContent = true };
         spec.Text[1] = "<<sheet>>";
         await s.CallAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
         var report = PdfAReport.Parse(await s.CallAsync("return await window.allelin.pdfa.run(options);", PdfAText.RunArgs(false)));
