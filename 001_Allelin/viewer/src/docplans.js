@@ -92,6 +92,17 @@ export function splitPlan(o, count, labels = [], bookmarks = []) {
   return groups.map((g, i) => ({ name: names[i], sheets: sheetsText(g.pages), pages: g.pages }));
 }
 
+/** The bookmarks ({ title, page, items }) that point at `pages`, pointing at their places among
+ *  them; one pointing elsewhere gives way to those under it. */
+export function bookmarksWithin(items, pages) {
+  const at = new Map(pages.map((p, i) => [p, i]));
+  const within = (list) => list.flatMap((b) => {
+    const kids = within(b.items || []);
+    return at.has(b.page) ? [{ title: b.title, page: at.get(b.page), items: kids }] : kids;
+  });
+  return within(items);
+}
+
 const range = (from, to) => Array.from({ length: Math.max(0, to - from) }, (_, i) => from + i);
 
 /** A document's name without its extension. */

@@ -384,7 +384,8 @@ export function api(ctx) {
       if (options.thumbnails) write.dropThumbnails(pdf);
       if (options.privateData) write.dropPrivateData(pdf);
       if (options.embedded) write.dropAttachments(pdf);
-      if (options.flatten) write.flattenFields(pdf);
+      // Markups drawn into the sheets are markups no more: their kept copy goes with them.
+      if (options.flatten && write.flattenAnnotations(pdf)) write.dropAttachments(pdf, (name) => name !== write.MARKUPS_FILE);
       let pictures = 0;
       if (Number(options.dpi) > 0) {
         const fine = write.finePictures(pdf, Number(options.dpi));
@@ -394,8 +395,10 @@ export function api(ctx) {
           if (await write.replacePicture(pdf, picture.ref, await redrawPicture(pdf, picture, Number(options.quality) || 75))) pictures++;
         }
       }
-      if (options.dedupe) write.mergeCopies(pdf);
-      write.dropUnused(pdf);
+      if (options.dedupe) {
+        write.mergeCopies(pdf);
+        write.dropUnused(pdf);
+      }
       write.compressStreams(pdf);
       check(job);
       const bytes = await write.savePdf(pdf);
@@ -456,13 +459,14 @@ export function api(ctx) {
     async run(files) {
       const job = begin("split");
       const source = await write.loadPdf(await asSaved());
+      const marks = await outlineOf(state.doc);
       let written = 0;
       for (const file of files) {
         if (job.stopped) return { cancelled: true, files: written };
         const pages = splitFiles.get(file.name);
         if (!pages) throw new Error(`“${file.name}” isn't one of the split's files.`);
         progress(written, files.length, file.name);
-        await put(file.url, await write.extractSheets(source, pages, labels()), "?file");
+        await put(file.url, await write.extractSheets(source, pages, labels(), plans.bookmarksWithin(marks, pages)), "?file");
         written++;
       }
       return { files: written };
@@ -471,7 +475,9 @@ export function api(ctx) {
   };
 
   const combine = {
-    /** Combines the files at `sources` into options.target; answers { pages } or { cancelled }. */
+    /** Combines the files at `sources` into options.target, with their sheets' labels (or
+     *  numbered through), their bookmarks, and, when asked, a bookmark per file with its sheets
+     *  under it; answers { pages } or { cancelled }. */
     async run(sources, options) {
       const job = begin("combine");
       const out = await ctx.PDFDocument.create();
@@ -483,21 +489,21 @@ export function api(ctx) {
         const source = await write.loadPdf(bytes, `File ${i + 1}`);
         if (options.flatten) write.flattenAnnotations(source);
         const at = await write.appendSheets(out, source);
-        if (options.labelsFromFiles || options.bookmarks) {
-          await withOther(bytes, async (doc) => {
-            const own = options.labelsFromFiles ? await doc.getPageLabels().catch(() => null) : null;
-            for (let k = 0; k < doc.numPages; k++) sheetLabels[at + k] = own ? own[k] || null : null;
-            if (options.bookmarks) {
-              const shift = (items) => items.map((b) => ({ ...b, page: b.page < 0 ? -1 : b.page + at, items: shift(b.items) }));
-              outline.push(...shift(await outlineOf(doc)));
-            }
-          });
-        }
+        await withOther(bytes, async (doc) => {
+          const own = await doc.getPageLabels().catch(() => null);
+          const shift = (items) => items.map((b) => ({ ...b, page: b.page < 0 ? -1 : b.page + at, items: shift(b.items) }));
+          const marks = shift(await outlineOf(doc));
+          for (let k = 0; k < doc.numPages; k++) sheetLabels[at + k] = options.labelsFromFiles && own ? own[k] || null : null;
+          if (!options.bookmarks) { outline.push(...marks); return; }
+          const sheets = Array.from({ length: doc.numPages }, (_, k) => ({ title: (own && own[k]) || `Sheet ${k + 1}`, page: at + k, items: [] }));
+          outline.push({ title: source.getTitle() || `File ${i + 1}`, page: at, items: [...sheets, ...marks] });
+        });
       }
       if (job.stopped) return { cancelled: true };
       progress(sources.length, sources.length, "", "Writing the combined file…");
       write.writeLabels(out, Array.from({ length: out.getPageCount() }, (_, i) => sheetLabels[i] || null));
       write.writeOutline(out, outline);
+      write.gatherFieldsAndLayers(out);
       await put(options.target, await write.savePdf(out));
       return { pages: out.getPageCount() };
     },

@@ -1,7 +1,7 @@
 // The document tools' writing with pdf-lib (doctools.js runs it): sheets copied into new files
 // (split, combine) with their labels and bookmarks, annotations drawn into the sheets (flatten),
 // headers and footers drawn onto sheets, a file made smaller (thumbnails,
-// other programs' private data, attachments, form fields, shared copies, unused objects,
+// other programs' private data, attachments, markups, shared copies, unused objects,
 // pictures drawn finer than asked), and sheets replaced by a picture of themselves (rasterize).
 //
 // Headers and footers drawn into a sheet (those that can be taken off again are markups:
@@ -83,12 +83,56 @@ export function writeOutline(pdf, items) {
   pdf.catalog.set(N("Outlines"), root);
 }
 
-/** The sheets `pages` of `src` as a new document, with their own labels. */
-export async function extractSheets(src, pages, labels) {
+/** The sheets `pages` of `src` as a new document, with their own labels, the bookmarks given
+ *  (pointing at the new sheets), and their form fields and layers. */
+export async function extractSheets(src, pages, labels, bookmarks = []) {
   const out = await PDFDocument.create({ updateMetadata: false });
   for (const page of await out.copyPages(src, pages)) out.addPage(page);
   writeLabels(out, pages.map((p) => ownLabel(labels[p], p)));
+  writeOutline(out, bookmarks);
+  gatherFieldsAndLayers(out);
   return savePdf(out);
+}
+
+/**
+ * Gives a document made of copied sheets the form fields and layers those sheets hold: the
+ * fields their widgets belong to (the top of each field's tree) in the form, and the optional
+ * content groups their drawing and annotations name in the layers, all on.
+ */
+export function gatherFieldsAndLayers(pdf) {
+  const fields = new Set(), layers = new Set(), seen = new Set();
+  const visit = (value, depth) => {
+    if (depth > 64) return;
+    if (value instanceof PDFRef) {
+      if (seen.has(value)) return;
+      seen.add(value);
+      const object = pdf.context.lookup(value);
+      const dict = object instanceof PDFStream ? object.dict : object;
+      if (dict instanceof PDFDict && nameOf(dict.get(N("Type"))) === "OCG") layers.add(value);
+      visit(object, depth + 1);
+    } else if (value instanceof PDFDict) {
+      for (const [key, v] of value.entries()) if (key.decodeText() !== "Parent" && key.decodeText() !== "P") visit(v, depth + 1);
+    } else if (value instanceof PDFArray) value.asArray().forEach((v) => visit(v, depth + 1));
+    else if (value instanceof PDFStream) visit(value.dict, depth + 1);
+  };
+  for (const page of pdf.getPages()) {
+    visit(page.node.get(N("Resources")), 0);
+    const annots = resolve(pdf, page.node.get(N("Annots")));
+    for (const ref of annots instanceof PDFArray ? annots.asArray() : []) {
+      visit(ref, 0);
+      let field = ref;
+      for (let up = 0; up < 32; up++) {
+        const dict = resolve(pdf, field);
+        const parent = dict instanceof PDFDict ? dict.get(N("Parent")) : null;
+        if (!(parent instanceof PDFRef)) break;
+        field = parent;
+      }
+      const top = resolve(pdf, field);
+      if (top instanceof PDFDict && (top.has(N("FT")) || nameOf(top.get(N("Subtype"))) === "Widget")) fields.add(field);
+    }
+  }
+  if (fields.size) pdf.catalog.set(N("AcroForm"), pdf.context.obj({ Fields: [...fields] }));
+  if (layers.size) pdf.catalog.set(N("OCProperties"), pdf.context.obj({ OCGs: [...layers], D: { Name: PDFHexString.fromText("Layers"), Order: [...layers], ON: [...layers] } }));
 }
 
 /** Appends every sheet of `src` to `out`; answers where they start. */
@@ -466,14 +510,6 @@ export function dropAttachments(pdf, keep = (name) => name === MARKUPS_FILE) {
     else pdf.catalog.delete(N("AF"));
   }
   return all.length - kept.length;
-}
-
-/** Turns form fields into drawing; answers how many there were. */
-export function flattenFields(pdf) {
-  const form = pdf.getForm();
-  const count = form.getFields().length;
-  if (count) form.flatten({ updateFieldAppearances: false });
-  return count;
 }
 
 /** Compresses the streams written plain (but the metadata, kept readable); answers how many

@@ -1,14 +1,14 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
 import { readFileSync } from "node:fs";
-import { PDFArray, PDFDocument, PDFName, PDFRawStream, StandardFonts, rgb } from "pdf-lib";
+import { PDFArray, PDFDocument, PDFHexString, PDFName, PDFRawStream, StandardFonts, rgb } from "pdf-lib";
 import * as plans from "../src/docplans.js";
 import * as write from "../src/docwrite.js";
 import { srgbProfile, toPdfA } from "../src/pdfa.js";
 
 const N = (key) => PDFName.of(key);
 const text = (bytes) => new TextDecoder("latin1").decode(bytes);
-const get = (pdf, dict, ...keys) => keys.reduce((at, key) => write.resolve(pdf, at?.get(N(key))), dict);
+const get = (pdf, dict, ...keys) => keys.reduce((at, key) => write.resolve(pdf, at?.get(N(key))), write.resolve(pdf, dict));
 
 async function drawing(count, rotations = []) {
   const pdf = await PDFDocument.create();
@@ -41,8 +41,21 @@ test("a split plans its files by ranges, every few sheets, top bookmarks or name
 
 test("split files hold their sheets with their own labels; combined bookmarks point at their sheets", async () => {
   const source = await drawing(4);
-  const part = await PDFDocument.load(await write.extractSheets(source, [1, 3], ["1", "A-102", "3", ""]));
+  const { context } = source;
+  const layer = context.register(context.obj({ Type: "OCG", Name: PDFHexString.fromText("Grid") }));
+  const field = context.register(context.obj({ FT: "Tx", T: PDFHexString.fromText("Checked by") }));
+  const widget = context.register(context.obj({ Type: "Annot", Subtype: "Widget", Rect: [0, 0, 10, 10], Parent: field }));
+  context.lookup(field).set(N("Kids"), context.obj([widget]));
+  source.getPage(3).node.set(N("Annots"), context.obj([widget]));
+  source.getPage(3).node.normalize();
+  get(source, source.getPage(3).node, "Resources").set(N("Properties"), context.obj({ MC0: layer }));
+  const marks = [{ title: "Arch", page: 0, items: [{ title: "Plan", page: 1, items: [] }] }, { title: "Struct", page: 2, items: [{ title: "Framing", page: 3, items: [] }] }];
+  assert.deepEqual(plans.bookmarksWithin(marks, [1, 3]), [{ title: "Plan", page: 0, items: [] }, { title: "Framing", page: 1, items: [] }]);
+  const part = await PDFDocument.load(await write.extractSheets(source, [1, 3], ["1", "A-102", "3", ""], plans.bookmarksWithin(marks, [1, 3])));
   assert.equal(part.getPageCount(), 2);
+  assert.equal(get(part, part.catalog, "Outlines", "Last", "Title").decodeText(), "Framing");
+  assert.equal(get(part, get(part, part.catalog, "AcroForm", "Fields").get(0), "T").decodeText(), "Checked by");
+  assert.equal(get(part, get(part, part.catalog, "OCProperties", "OCGs").get(0), "Name").decodeText(), "Grid");
   const nums = get(part, part.catalog, "PageLabels", "Nums").asArray();
   assert.equal(get(part, nums[1], "P").decodeText(), "A-102");
   assert.deepEqual([nums[2].asNumber(), get(part, nums[3], "St").asNumber()], [1, 2]);
