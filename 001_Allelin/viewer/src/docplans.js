@@ -197,5 +197,5 @@ export function rasterizePlan(o, sizes) {
   }
   const what = o.region ? "The area" : pages.length === 1 ? "1 sheet" : `${pages.length} sheets`;
   const kind = Number(o.quality) > 0 ? `JPEG ${o.quality}%` : "lossless";
-  return { line: `${what} becomes a picture of ${pages.length > 1 && !o.region ? "up to " : ""}${w} × ${h} pixels (${kind}); its text can no longer be searched.`, ok: true };
+  return { line: `${what} becomes a picture of ${pages.length > 1 && !o.region ? "up to " : ""}${w} × ${h} pixels (${kind}).`, ok: true };
 }

@@ -56,10 +56,11 @@ export function api(ctx) {
    * Runs `fn(doc)` on another document opened with pdf.js, then closes it. pdf.js 5.4 bounds
    * every document's getPage by the page count of the one it opened last (one pages mapper for
    * all), so while the other is open the bound is the larger count, and the open document's
-   * comes back after.
+   * comes back after. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a
+   * second document's shared bitmaps from memory other pictures took.
    */
   async function withOther(bytes, fn) {
-    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions }).promise;
+    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions, isOffscreenCanvasSupported: false }).promise;
     const mapper = pdfjs.PagesMapper.instance;
     mapper.pagesNumber = Math.max(doc.numPages, state.doc ? state.doc.numPages : 0);
     try {
@@ -324,8 +325,9 @@ export function api(ctx) {
       }
       return { pages: plans.heavySheets(stats) };
     },
-    /** Makes the chosen sheets (or the region of one) pictures: in the open document when
-     *  `o.replace`, else in a copy rasterize.write then writes. Answers { line }. */
+      /** Makes the chosen sheets (or the region of one) pictures, their text kept searchable: in
+     *  the open document when `o.replace`, else in a copy rasterize.write then writes. Answers
+     *  { line }. */
     async run(o) {
       const job = begin("rasterize");
       const pages = o.pages || [], dpi = Number(o.dpi) || 150, quality = Number(o.quality) || 0;
@@ -333,15 +335,17 @@ export function api(ctx) {
       if (!planned.ok) throw new Error(planned.line);
       const bytes = o.replace ? await current() : await asSaved();
       const pdf = await write.loadPdf(bytes);
+      const font = o.region ? null : await write.headerFont(pdf);
       const raster = async (doc) => {
         for (const [i, index] of pages.entries()) {
           check(job);
           progress(i, pages.length);
           const page = await doc.getPage(index + 1);
+          const texts = font ? (await page.getTextContent()).items : [];
           const canvas = await draw(page, dpi / 72, { rotation: 0, region: o.region || null });
           const picture = quality > 0 ? await pdf.embedJpg(await encode(canvas, "image/jpeg", quality / 100))
             : await pdf.embedPng(await encode(canvas, "image/png"));
-          write.rasterSheet(pdf, pdf.getPage(index), picture, page.view, o.region || null);
+          write.rasterSheet(pdf, pdf.getPage(index), picture, page.view, o.region || null, texts, font);
         }
       };
       if (o.replace) await raster(state.doc);

@@ -636,18 +636,23 @@ export async function replacePicture(pdf, ref, jpeg) {
 /**
  * Puts a picture (`image`, embedded in `pdf`) in place of a sheet's drawing: over its shown box
  * `box`, or over `region` ({ x, y, width, height }) only, the drawing elsewhere kept. The sheet's
- * annotations stay.
+ * annotations stay. A whole sheet keeps its text, invisible under the picture: `texts` as pdf.js
+ * reads them ({ str, transform, width }), written in `font` (Helvetica) stretched to their widths.
  */
-export function rasterSheet(pdf, page, image, box, region = null) {
+export function rasterSheet(pdf, page, image, box, region = null, texts = [], font = null) {
+  const [x0, y0, x1, y1] = box;
   if (!region) {
-    const [x0, y0, x1, y1] = box;
-    const resources = pdf.context.obj({ XObject: { Im: image.ref } });
-    page.node.set(N("Resources"), resources);
-    page.node.set(N("Contents"), pdf.context.register(pdf.context.flateStream(`q ${fmt(x1 - x0)} 0 0 ${fmt(y1 - y0)} ${fmt(x0)} ${fmt(y0)} cm /Im Do Q`)));
+    page.node.set(N("Resources"), pdf.context.obj({ XObject: { Im: image.ref }, Font: {}, ExtGState: {} }));
+    page.node.set(N("Contents"), pdf.context.obj([pdf.context.register(pdf.context.flateStream(
+      `q ${fmt(x1 - x0)} 0 0 ${fmt(y1 - y0)} ${fmt(x0)} ${fmt(y0)} cm /Im Do Q`))]));
+    const lines = font ? texts.filter((t) => t.str.trim() && t.transform).map((t) => {
+      const text = writable(font, t.str), drawn = font.widthOfTextAtSize(text, 1) * Math.hypot(t.transform[0], t.transform[1]);
+      return `${fmt(drawn > 0 && t.width > 0 ? (100 * t.width) / drawn : 100)} Tz ${t.transform.map(fmt).join(" ")} Tm ${font.encodeText(text)} Tj`;
+    }) : [];
+    if (lines.length) addStream(pdf, page, `BT 3 Tr ${page.node.newFontDictionary("Text", font.ref)} 1 Tf\n${lines.join("\n")}\nET`);
     return;
   }
   const { x, y, width, height } = region;
-  const [x0, y0, x1, y1] = box;
   page.node.normalize();
   const clip = pdf.context.register(pdf.context.flateStream(
     `q ${fmt(x0)} ${fmt(y0)} ${fmt(x1 - x0)} ${fmt(y1 - y0)} re ${fmt(x)} ${fmt(y)} ${fmt(width)} ${fmt(height)} re W* n\n`));

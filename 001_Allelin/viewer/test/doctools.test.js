@@ -154,7 +154,7 @@ test("appended saves are counted after the first version; a linearized file's fi
 test("rasterize plans refuse what can't be drawn, name the heaviest sheets first, and put a picture in place", async () => {
   const sizes = [[1224, 792], [3456, 2592]];
   assert.deepEqual(plans.rasterizePlan({ pages: [0], dpi: 150, quality: 90 }, sizes),
-    { line: "1 sheet becomes a picture of 2550 × 1650 pixels (JPEG 90%); its text can no longer be searched.", ok: true });
+    { line: "1 sheet becomes a picture of 2550 × 1650 pixels (JPEG 90%).", ok: true });
   assert.equal(plans.rasterizePlan({ pages: [0, 1], dpi: 600, quality: 0 }, sizes).line,
     "Sheet 2 would be 28800 × 21600 pixels, more than a picture can hold. Choose a lower resolution.");
   assert.match(plans.rasterizePlan({ pages: [1], dpi: 600, region: { x: 0, y: 0, width: 72, height: 36 } }, sizes).line, /^The area becomes a picture of 600 × 300 pixels \(lossless\)/);
@@ -163,9 +163,11 @@ test("rasterize plans refuse what can't be drawn, name the heaviest sheets first
 
   const pdf = await drawing(2);
   const png = await pdf.embedPng(Buffer.from("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==", "base64"));
-  write.rasterSheet(pdf, pdf.getPage(0), png, [0, 0, 1224, 792]);
+  write.rasterSheet(pdf, pdf.getPage(0), png, [0, 0, 1224, 792], null, [{ str: "A-101", transform: [20, 0, 0, 20, 1000, 60], width: 66.7 }, { str: " ", transform: [1, 0, 0, 1, 0, 0], width: 2 }], await write.headerFont(pdf));
   write.rasterSheet(pdf, pdf.getPage(1), png, [0, 0, 1224, 792], { x: 100, y: 200, width: 300, height: 150 });
-  assert.equal(text(write.sheetContents(pdf, pdf.getPage(0))), "q 1224 0 0 792 0 0 cm /Im Do Q\n");
+  assert.match(text(write.sheetContents(pdf, pdf.getPage(0))), /^q 1224 0 0 792 0 0 cm \/Im Do Q\nBT 3 Tr \/Text-\d+ 1 Tf\n(\d+\.?\d*) Tz 20 0 0 20 1000 60 Tm <412D313031> Tj\nET\n$/);
+  const tz = Number(/([\d.]+) Tz/.exec(text(write.sheetContents(pdf, pdf.getPage(0))))[1]);
+  assert.ok(Math.abs(tz * 20 * write.textWidth("A-101", 1) / 100 - 66.7) < 0.1, String(tz));
   const region = text(write.sheetContents(pdf, pdf.getPage(1)));
   assert.ok(region.startsWith("q 0 0 1224 792 re 100 200 300 150 re W* n\n") && region.includes("1152 720 l"), region);
   assert.match(region, /\nQ\n\nq 300 0 0 150 100 200 cm \/Raster-\d+ Do Q\n$/);
