@@ -8,10 +8,10 @@ const UNSAFE = /[/\\:*?"<>|\u0000-\u001f]/g;
 
 /** Text made fit for a file name: the unsafe characters gone, spaces closed up, no dot or space
  *  at the end. */
-export const safeName = (text) => String(text ?? "").replace(UNSAFE, " ").replace(/\s+/g, " ").trim().replace(/[. ]+$/, "");
+const safeName = (text) => String(text ?? "").replace(UNSAFE, " ").replace(/\s+/g, " ").trim().replace(/[. ]+$/, "");
 
 /** The names, each once: a name met before gets " (2)", " (3)"… before its extension. */
-export function uniqueNames(names) {
+function uniqueNames(names) {
   const seen = new Set();
   return names.map((name) => {
     const dot = name.lastIndexOf(".");
@@ -24,7 +24,7 @@ export function uniqueNames(names) {
 }
 
 /** Sheets (from 0) as the user reads them: "1-3, 5". */
-export function sheetsText(pages) {
+function sheetsText(pages) {
   const runs = [];
   for (const p of [...pages].sort((a, b) => a - b)) {
     const last = runs[runs.length - 1];
@@ -36,7 +36,7 @@ export function sheetsText(pages) {
 
 /** "1-3, 4-6, 7-" as groups of sheets, one a part; an Error in the split sheet's words when a
  *  part doesn't read or leaves sheets 1 to `count`. */
-export function parseRanges(text, count) {
+function parseRanges(text, count) {
   const parts = String(text ?? "").split(",").map((p) => p.trim()).filter(Boolean);
   if (parts.length === 0) throw new Error("Type the sheet ranges, such as 1-3, 4-6, 7-.");
   return parts.map((part) => {
@@ -50,7 +50,7 @@ export function parseRanges(text, count) {
 
 /** A sheet name's discipline prefix: its letters before the first digit, dash, dot or space
  *  ("A-101" → "A", "FP2.1" → "FP"); "" when it starts otherwise. */
-export const prefixOf = (label) => (/^\s*([A-Za-z]+)(?=[\d\s.\-_]|$)/.exec(String(label ?? "")) || [, ""])[1].toUpperCase();
+const prefixOf = (label) => (/^\s*([A-Za-z]+)(?=[\d\s.\-_]|$)/.exec(String(label ?? "")) || [, ""])[1].toUpperCase();
 
 /**
  * The files a split makes, in order: { name, sheets (the user's text), pages }.
@@ -106,7 +106,7 @@ export function bookmarksWithin(items, pages) {
 const range = (from, to) => Array.from({ length: Math.max(0, to - from) }, (_, i) => from + i);
 
 /** A document's name without its extension. */
-export const baseName = (name) => safeName(String(name ?? "").replace(/\.[^.]*$/, "")) || "Sheet";
+const baseName = (name) => safeName(String(name ?? "").replace(/\.[^.]*$/, "")) || "Sheet";
 
 /** The pictures of sheets `pages`: { page, name }, named by the document and each sheet's label
  *  (its number where it has none). */
@@ -124,7 +124,7 @@ const MACROS = { sheet: "sheet", label: "sheet", title: "title", page: "page", p
 /** A zone's text with the sheet's fields in place of its macros; {bates:000123} counts from 123
  *  in six digits over the sheets the text goes on (`n` is the sheet's place among them). An
  *  unknown macro stays as typed. */
-export const fillMacros = (text, fields) => String(text ?? "").replace(/<<(\w+)>>|\{(\w+)(?::(\d+))?\}/g, (all, angled, braced, digits) => {
+const fillMacros = (text, fields) => String(text ?? "").replace(/<<(\w+)>>|\{(\w+)(?::(\d+))?\}/g, (all, angled, braced, digits) => {
   if (braced === "bates" && digits) return String(Number(digits) + (fields.n || 0)).padStart(digits.length, "0");
   const word = angled || braced;
   return word in MACROS ? String(fields[MACROS[word]] ?? "") : all;
@@ -176,7 +176,7 @@ export const heavySheets = (stats, { ms = 1000, ops = 100000 } = {}) =>
 export const MAX_PIXELS = 16384 * 16384, MAX_SIDE = 32767;
 
 /** A picture's size in pixels for `points` [w, h] at `dpi`. */
-export const pixelsOf = ([w, h], dpi) => [Math.max(1, Math.ceil((w / 72) * dpi)), Math.max(1, Math.ceil((h / 72) * dpi))];
+const pixelsOf = ([w, h], dpi) => [Math.max(1, Math.ceil((w / 72) * dpi)), Math.max(1, Math.ceil((h / 72) * dpi))];
 
 /**
  * What rasterizing would make: { line, ok }. `o` is the rasterize choice ({ pages, dpi, quality,

@@ -226,6 +226,7 @@ export function api(ctx) {
     /** Puts the spec's headers and footers on its sheets, in place of the markups put on before:
      *  as markups, or drawn into the sheets (`intoContent`). Answers { sheets }. */
     async apply(spec) {
+      previewSource = null;
       if (!spec.intoContent) return { sheets: await markHeaders(spec) };
       const pdf = await write.loadPdf(await current());
       const sheets = await drawHeaders(pdf, pdf.getPages().map((page, i) => [page, i]), spec);

@@ -39,7 +39,7 @@ export const resolve = (pdf, value) => (value instanceof PDFRef ? pdf.context.lo
 export const nameOf = (value) => (value instanceof PDFName ? value.decodeText() : "");
 
 /** A stream's decoded bytes. */
-export function contentsOf(stream) {
+function contentsOf(stream) {
   if (stream instanceof PDFRawStream) return decodePDFRawStream(stream).decode();
   return stream.getUnencodedContents ? stream.getUnencodedContents() : stream.getContents();
 }
