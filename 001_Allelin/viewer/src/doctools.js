@@ -52,22 +52,15 @@ export function api(ctx) {
   /** The document as Save writes it: its markups as annotations. */
   const asSaved = async () => saving.writePdf(ctx.PDFDocument, await current(), model);
 
-  /**
-   * Runs `fn(doc)` on another document opened with pdf.js, then closes it. pdf.js 5.4 bounds
-   * every document's getPage by the page count of the one it opened last (one pages mapper for
-   * all), so while the other is open the bound is the larger count, and the open document's
-   * comes back after. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a
-   * second document's shared bitmaps from memory other pictures took.
-   */
+  /** Runs `fn(doc)` on another document opened with pdf.js, then closes it. Its pictures come to
+   *  the page as pixels, not as bitmaps: WebKit draws a second document's shared bitmaps from
+   *  memory other pictures took. */
   async function withOther(bytes, fn) {
     const doc = await pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions, isOffscreenCanvasSupported: false }).promise;
-    const mapper = pdfjs.PagesMapper.instance;
-    mapper.pagesNumber = Math.max(doc.numPages, state.doc ? state.doc.numPages : 0);
     try {
       return await fn(doc);
     } finally {
       doc.destroy();
-      if (state.doc) mapper.pagesNumber = state.doc.numPages;
     }
   }
 
@@ -118,13 +111,8 @@ export function api(ctx) {
     else fail(new Error("The picture couldn't be made."));
   }, type, quality));
 
-  /** The open document takes new bytes with the same sheets; the sheets keep the fields the
-   *  program gave them (a title). */
-  async function replace(bytes, reason) {
-    const before = model.pages.map((p) => ({ ...p }));
-    await ctx.replaceDocument(bytes, before.map((_, i) => i), reason, state.pageIndex);
-    model.pages.forEach((p, i) => { for (const [key, value] of Object.entries(before[i] || {})) if (!(key in p)) p[key] = value; });
-  }
+  /** The open document takes new bytes with the same sheets (one undo step). */
+  const replace = (bytes, reason) => ctx.replaceDocument(bytes, model.pages.map((_, i) => i), reason, { current: state.pageIndex });
 
   /** A bookmark's sheet (from 0), or -1. */
   async function pageOf(doc, dest) {
@@ -228,7 +216,7 @@ export function api(ctx) {
     async apply(spec) {
       previewSource = null;
       if (!spec.intoContent) return { sheets: await markHeaders(spec) };
-      const pdf = await write.loadPdf(await current());
+      const pdf = await ctx.editable();
       const sheets = await drawHeaders(pdf, pdf.getPages().map((page, i) => [page, i]), spec);
       await replace(await write.savePdf(pdf), "headers");
       model.remove(headerMarkups().map((m) => m.id));
@@ -334,8 +322,8 @@ export function api(ctx) {
       const pages = o.pages || [], dpi = Number(o.dpi) || 150, quality = Number(o.quality) || 0;
       const planned = plans.rasterizePlan(o, await sheetSizes(pages));
       if (!planned.ok) throw new Error(planned.line);
-      const bytes = o.replace ? await current() : await asSaved();
-      const pdf = await write.loadPdf(bytes);
+      const bytes = o.replace ? null : await asSaved();
+      const pdf = o.replace ? await ctx.editable() : await write.loadPdf(bytes);
       const font = o.region ? null : await write.headerFont(pdf);
       const raster = async (doc) => {
         for (const [i, index] of pages.entries()) {
