@@ -322,16 +322,19 @@ sealed partial class MainWindow
                 await OpenQuietlyAsync("openForRecovery", path, autosave, time);
                 return;
             }
-            // checkPath is sent only when the checker moved the file; an empty string becomes
-            // undefined through ||. A page without openForRecovery falls back to a plain open. The
-            // wait is up to 600 s.
+            // The page reads documents through the document scheme: the copy is served under the
+            // document's own save target. checkPath is sent only when the checker moved the file;
+            // an empty string becomes undefined through ||. A page without openForRecovery falls
+            // back to a plain open. The wait is up to 600 s.
+            if (_docUrl != null) DocumentScheme.Unregister(_docUrl);
+            _docUrl = DocumentScheme.RegisterRecovered(path, openPath);
             await PageAsync("const cb = window.allelin && "
                 + "typeof window.allelin.openForRecovery === 'function'\n"
                 + "  ? window.allelin.openForRecovery(path, title, "
                 + "checkPath || undefined, checksum)"
                 + ": window.allelin.open(path, title);\n"
                 + "return await Promise.resolve(cb);",
-                new JsonObject { ["path"] = openPath, ["title"] = time.ToString("F"),
+                new JsonObject { ["path"] = _docUrl, ["title"] = time.ToString("F"),
                       ["checkPath"] = openPath != autosave ? autosave : "", ["checksum"] = chk },
                 TimeSpan.FromSeconds(600));
             if (Program.Debug) Console.Error.WriteLine("[recovery] unsaved edits opened");
