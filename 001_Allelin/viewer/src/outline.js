@@ -31,6 +31,8 @@ export function api(ctx) {
   const texts = new WeakMap();
   /** The print copy being made: { done, total }. */
   let progress = null;
+  /** The other PDFs open beside the document. */
+  const others = new Set();
 
   events.on("open", async (doc) => {
     kept.set(model, { outline: null, labels: model.pages.map((p) => p.label || "") });
@@ -115,7 +117,8 @@ export function api(ctx) {
   async function reorder(order) {
     const pdf = await ctx.editable();
     const was = kept.get(model);
-    if (was && was.outline) writeOutline(pdf, moved(was.outline, order));
+    // Written before the sheets move: its items name their sheets, which take them along.
+    if (was && was.outline) writeOutline(pdf, was.outline);
     const pages = pdf.getPages();
     for (let i = pages.length - 1; i >= 0; i--) pdf.removePage(i);
     for (const i of order) pdf.addPage(pages[i]);
@@ -202,10 +205,31 @@ export function api(ctx) {
     }
   }
 
+  /**
+   * Another PDF (its bytes) opened beside the open document for `use(doc)`, then closed. pdf.js
+   * keeps one count of pages for all the documents it has open (PagesMapper), the last opened
+   * one's, and refuses any sheet past it: the count is held at the largest open document's while
+   * this one is open, and given back after.
+   */
+  async function beside(data, use) {
+    const doc = await pdfjs.getDocument({ data, ...pdfOptions }).promise;
+    const count = () => { pdfjs.PagesMapper.instance.pagesNumber = Math.max(state.doc ? state.doc.numPages : 0, ...[...others].map((d) => d.numPages)); };
+    others.add(doc);
+    count();
+    try {
+      return await use(doc);
+    } finally {
+      others.delete(doc);
+      doc.destroy();
+      count();
+    }
+  }
+
+  /** A PDF the document scheme serves, its bytes. */
   async function fetchPdf(url) {
     const answer = await fetch(url);
     if (!answer.ok) throw new Error(await answer.text() || "HTTP status " + answer.status);
-    return pdfjs.getDocument({ data: new Uint8Array(await answer.arrayBuffer()), ...pdfOptions }).promise;
+    return new Uint8Array(await answer.arrayBuffer());
   }
 
   /** Opens a document; the autosave's copy ({ recovered: true }) opens as unsaved changes. */
@@ -337,14 +361,11 @@ export function api(ctx) {
      *  (a JSON string { matches: [{ from, to, label }], source: [its sheets' numbers] }). */
     async matchSheets(url) {
       if (!state.doc) throw new Error("No document is open.");
-      const other = await fetchPdf(url);
-      try {
+      return beside(await fetchPdf(url), async (other) => {
         const source = await numbers(other, await other.getPageLabels().catch(() => null));
         const ours = await numbers(state.doc, model.pages.map((p) => p.label));
         return JSON.stringify({ matches: match(ours, source), source });
-      } finally {
-        other.destroy();
-      }
+      });
     },
 
     /** Makes the print copy and PUTs it where the program takes it (?print); the program hears
@@ -365,24 +386,14 @@ export function api(ctx) {
     async printPreview(options, maxPx) {
       const o = { ...(options || {}) };
       if (o.raster > 0) o.raster = Math.min(o.raster, 100);
-      const doc = await pdfjs.getDocument({ data: await printCopy(o, false), ...pdfOptions }).promise;
-      try {
-        return await picture(doc, 0, { px: Number(maxPx) || 600 });
-      } finally {
-        doc.destroy();
-      }
+      return beside(await printCopy(o, false), (doc) => picture(doc, 0, { px: Number(maxPx) || 600 }));
     },
     /** The print copy's progress while it is made ({ done, total }), else null. */
     printProgress: () => progress,
     /** A page of a PDF (its address; the open document's own sheets as shown) as a PNG. */
     async printPageImage(url, index, options) {
       if (url === state.url && state.doc) return picture(state.doc, index, options || {});
-      const doc = await fetchPdf(url);
-      try {
-        return await picture(doc, index, options || {});
-      } finally {
-        doc.destroy();
-      }
+      return beside(await fetchPdf(url), (doc) => picture(doc, index, options || {}));
     },
   };
 }

@@ -57,3 +57,4 @@ test("Save writes the edited outline, and the sheets' labels only once one was r
   assert.deepEqual(await doc.getPageLabels(), ["1", "A-101", "A-102"]);
   assert.deepEqual((await readOutline(doc)).map((i) => [i.title, i.page]), [["A-102", 2]]);
 });
+

@@ -73,6 +73,7 @@ public class OutlinePageTests
         Assert.Equal(0, detected.Page);
         Assert.Equal([[0], [2], [1]], detected.Rows.Select(r => r.Match));
 
+        await page.Web.EvaluateJavascriptAsync("window.allelin.setOutline([{ title: 'Plan', page: 2, children: [] }]); 0");
         var outcome = SheetIndexModel.Plan(detected.Rows, sheets, set: false);
         SheetIndexBatch.ReadApplied(await CallAsync(page, "return JSON.parse(await window.allelin.sheetIndex.apply(o));",
             SheetIndexBatch.ApplyArgs(detected.Rows, sheets, titles: true, reorder: true)), null, outcome);
@@ -81,6 +82,8 @@ public class OutlinePageTests
         var titles = SheetNaming.ParseLabels(await WaitForAsync(page, "sheetLabels"));
         Assert.Equal(["G-001", "A-101", "A-201"], titles.Labels.Values);
         Assert.Equal("GROUND FLOOR PLAN", titles.Titles![1]);
+        var outline = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
+        Assert.Equal(1, outline.Rows().Single().Page);
     });
 
     [Fact]
@@ -88,12 +91,12 @@ public class OutlinePageTests
     {
         var folder = Directory.CreateTempSubdirectory("allelin-newer-");
         var newer = Path.Combine(folder.FullName, "newer.pdf");
-        File.WriteAllBytes(newer, Pdf([("A-201", "ELEVATIONS"), ("A-999", "NEW"), ("A-101", "GROUND FLOOR PLAN")], []));
+        File.WriteAllBytes(newer, Pdf([("A-201", "ELEVATIONS"), ("A-101", "GROUND FLOOR PLAN")], []));
         var url = DocumentScheme.Register(newer);
         try
         {
             var match = SheetMatch.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.matchSheets(url));", SlipScripts.Args(url)));
-            Assert.Equal([(0, 2, "A-201"), (2, 1, "A-101")], match.Matches);
+            Assert.Equal([(0, 2, "A-201"), (1, 1, "A-101")], match.Matches);
             Assert.Equal(SlipKind.Matched, SlipPlan.For(match, "newer.pdf", 0, "", 3).Kind);
         }
         finally
@@ -114,6 +117,8 @@ public class OutlinePageTests
         {
             var preview = PrintPageImage.Parse(await CallAsync(page, "return await window.allelin.printPreview(options, maxPx);", PrintPreview.Args(print.PreviewOptions()!, 600)));
             Assert.Equal((612d, 792d), (preview!.PaperWidth, preview.PaperHeight));
+            // The copy opened beside the document leaves all its sheets to be shown.
+            Assert.Equal(2, (await CallAsync(page, "await window.allelin.goTo(2); return window.allelin.state.pageIndex;")).GetInt32());
             await CallAsync(page, "return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(print.PageOptions(print.Sheets()!)));
             Assert.Null(PrintText.ProgressText(await CallAsync(page, "return window.allelin.printProgress();")));
             var copyUrl = DocumentScheme.Register(copy!);
