@@ -18,17 +18,17 @@ const NUMBER_KEY = /^(?:(?:SHEET|SHT|DWG|DRAWING)\.?\s*(?:NO|NUMBER|NUM|#)\.?:?|
 const TITLE_KEY = /^(?:(?:SHEET|DRAWING|DWG\.?)\s+)?TITLE:?$/i;
 
 /** Whether a cell's words are a sheet number. */
-export const isNumber = (s) => {
+const isNumber = (s) => {
   const t = s.trim().toUpperCase();
   return NUMBER.test(t) && !NOT_NUMBER.test(t);
 };
 
 /** A sheet number as numbers are compared: no case, spaces, dashes, dots or underscores (as the
  *  program's SheetIndexModel.Key). */
-export const numberKey = (s) => String(s || "").replace(/[\s\-._]/g, "").toUpperCase();
+const numberKey = (s) => String(s || "").replace(/[\s\-._]/g, "").toUpperCase();
 
 /** Runs ({ s, x, y, w, size }, y down) as cells: lines by their baselines, cut at wide gaps. */
-export function cells(runs) {
+function cells(runs) {
   const sorted = runs.filter((r) => r.s && r.s.trim()).sort((a, b) => a.y - b.y || a.x - b.x);
   const lines = [];
   for (const run of sorted) {
@@ -123,7 +123,7 @@ function title(list, size) {
 
 /** The drawing index's rows on one sheet: each line's cells read as number, title and revision,
  *  a line holding several such rows side by side (as an index in columns). */
-export function indexRows(list) {
+function indexRows(list) {
   const rows = [];
   const byLine = new Map();
   for (const c of list) {

@@ -174,9 +174,11 @@ export function api(ctx) {
     return lines;
   }
 
-  /** The print copy's bytes. A document pdf-lib can't read (an encrypted one) prints its drawing
-   *  as pictures, under the markups written on blank sheets of its sizes. */
-  async function printCopy(o, track) {
+  /** The print copy's bytes; `track`: its progress kept for printProgress. Pictures are drawn at
+   *  `most` dpi at most. A document pdf-lib can't read (an encrypted one) prints its drawing as
+   *  pictures, under the markups written on blank sheets of its sizes. */
+  async function printCopy(options, track, most) {
+    const o = { ...options, raster: Math.min(Number(options.raster) || 0, most) };
     if (!state.doc) throw new Error("No document is open.");
     let pdf, dpi = 0;
     try {
@@ -191,7 +193,7 @@ export function api(ctx) {
         pdf.getPage(i).setRotation(ctx.pdflib.degrees(page.rotate));
       }
       writeMarkups(pdf, model);
-      dpi = Math.min(Number(o.raster) || 300, 300);
+      dpi = o.raster || Math.min(300, most);
     }
     if (track) progress = { done: 0, total: (o.sheets || model.pages).length };
     try {
@@ -372,7 +374,7 @@ export function api(ctx) {
      *  "printFailed" when it can't. */
     async exportForPrint(options) {
       try {
-        const bytes = await printCopy(options || {}, true);
+        const bytes = await printCopy(options || {}, true, 600);
         const answer = await fetch(state.url + "?print", { method: "PUT", headers: { "Content-Type": "application/pdf" }, body: bytes });
         if (answer.ok) return true;
         post({ type: "printFailed", status: answer.status, message: await answer.text() });
@@ -384,9 +386,7 @@ export function api(ctx) {
     /** The print copy's first paper as the dialog previews it, `maxPx` on its longer side
      *  ({ png, width, height, pages }); pictures drawn at 100 dpi at most. */
     async printPreview(options, maxPx) {
-      const o = { ...(options || {}) };
-      if (o.raster > 0) o.raster = Math.min(o.raster, 100);
-      return beside(await printCopy(o, false), (doc) => picture(doc, 0, { px: Number(maxPx) || 600 }));
+      return beside(await printCopy(options || {}, false, 100), (doc) => picture(doc, 0, { px: Number(maxPx) || 600 }));
     },
     /** The print copy's progress while it is made ({ done, total }), else null. */
     printProgress: () => progress,

@@ -9,10 +9,13 @@
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const {
   PDFArray, PDFDict, PDFName, PDFNumber, PDFRef, PDFStream, StandardFonts, clip, concatTransformationMatrix,
-  drawObject, endPath, fill, popGraphicsState, pushGraphicsState, rectangle, setFillingGrayscaleColor, setGraphicsState,
+  drawObject, endPath, fill, lineTo, moveTo, popGraphicsState, pushGraphicsState, rectangle, setFillingGrayscaleColor,
+  setGraphicsState, setLineWidth, stroke,
 } = lib;
 
 const name = (key) => PDFName.of(key);
+/** How far tiles overlap, in points (half an inch), and how long a crop mark is. */
+const OVERLAP = 36, MARK = 9;
 const num = (obj) => (obj instanceof PDFNumber ? obj.asNumber() : 0);
 
 /** The paper of a sheet: the paper asked for, else the printer's fallback paper, else the sheet's
@@ -28,7 +31,7 @@ export function paperOf(o, sheet) {
  * other way to the paper (autoRotate), the scale (fit: the most that fits inside the margins;
  * actual: 1; custom: percent), its size so, and for each paper printed the place of its bottom
  * left corner: centred on one paper, or (tile, not fitted, too big for one) cut over papers, row
- * by row from its top left.
+ * by row from its top left, each overlapping the one before by half an inch.
  */
 export function layout(sheet, paper, o = {}) {
   const m = paper.margin, aw = paper.width - 2 * m, ah = paper.height - 2 * m;
@@ -39,8 +42,10 @@ export function layout(sheet, paper, o = {}) {
   const width = w * scale, height = h * scale;
   const tiles = [];
   if (o.tile && !fitted && (width > aw + 0.01 || height > ah + 0.01)) {
-    const cols = Math.ceil(width / aw - 1e-6), rows = Math.ceil(height / ah - 1e-6);
-    for (let r = 0; r < rows; r++) for (let c = 0; c < cols; c++) tiles.push({ x: m - c * aw, y: paper.height - m + r * ah - height });
+    const cols = Math.ceil((width - OVERLAP) / (aw - OVERLAP) - 1e-6), rows = Math.ceil((height - OVERLAP) / (ah - OVERLAP) - 1e-6);
+    for (let r = 0; r < rows; r++) {
+      for (let c = 0; c < cols; c++) tiles.push({ x: m - c * (aw - OVERLAP), y: paper.height - m + r * (ah - OVERLAP) - height });
+    }
   } else {
     tiles.push({ x: m + (aw - width) / 2, y: m + (ah - height) / 2 });
   }
@@ -48,7 +53,7 @@ export function layout(sheet, paper, o = {}) {
 }
 
 /** A clockwise turn (0, 90, 180, 270) of a box w × h as a matrix, its bottom left kept at 0,0. */
-export function turned(angle, w, h) {
+function turned(angle, w, h) {
   switch (((angle % 360) + 360) % 360) {
     case 90: return [0, -1, 1, 0, 0, w];
     case 180: return [-1, 0, 0, -1, w, h];
@@ -59,7 +64,7 @@ export function turned(angle, w, h) {
 
 /** The matrix that lays an appearance (its box, as its own matrix turns it) on the annotation's
  *  rectangle, as a reader draws it. */
-export function fitAppearance(bbox, matrix, rect) {
+function fitAppearance(bbox, matrix, rect) {
   const [a, b, c, d, e, f] = matrix || [1, 0, 0, 1, 0, 0];
   const xs = [], ys = [];
   for (const [x, y] of [[bbox[0], bbox[1]], [bbox[2], bbox[1]], [bbox[0], bbox[3]], [bbox[2], bbox[3]]]) {
@@ -158,6 +163,7 @@ export async function compose(pdf, o, hooks) {
       ops.push(popGraphicsState());
       if (o.colour === "gray") grey();
       ops.push(popGraphicsState());
+      if (place.tiles.length > 1) ops.push(...cropMarks(paper));
       out.pushOperators(...ops);
     }
     if (hooks.progress) hooks.progress(n + 1, sheets.length);
@@ -166,6 +172,16 @@ export async function compose(pdf, o, hooks) {
   for (let i = pages.length - 1; i >= 0; i--) drop(pdf, i, own[i]);
   for (const key of ["Outlines", "PageLabels", "AcroForm", "Names", "Dests", "OpenAction", "PageMode", "StructTreeRoot"]) pdf.catalog.delete(name(key));
   return pdf.save();
+}
+
+// The printable part's corners marked in the margin, where a tile is cut to meet the next.
+function cropMarks({ width, height, margin: m }) {
+  const ops = [pushGraphicsState(), setLineWidth(0.5)];
+  for (const [x, y, dx, dy] of [[m, m, -1, -1], [width - m, m, 1, -1], [m, height - m, -1, 1], [width - m, height - m, 1, 1]]) {
+    ops.push(moveTo(x + dx * 2, y), lineTo(x + dx * (2 + MARK), y), moveTo(x, y + dy * 2), lineTo(x, y + dy * (2 + MARK)));
+  }
+  ops.push(stroke(), popGraphicsState());
+  return ops;
 }
 
 // A sheet printed: out of the copy, with its own content and annotations (the copy draws them

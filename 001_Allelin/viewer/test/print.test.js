@@ -12,13 +12,13 @@ const fonts = new URL("../node_modules/pdfjs-dist/standard_fonts/", import.meta.
 const letter = { width: 612, height: 792, margin: 18 };
 const sheet = { width: 1224, height: 792 };
 
-test("a sheet is fitted and turned to the paper, or printed at its size centred or tiled", () => {
+test("a sheet is fitted and turned to the paper, or printed at its size centred or tiled with overlaps", () => {
   const scale = 756 / 1224;
   assert.deepEqual(layout(sheet, letter), { turn: 90, scale, width: 792 * scale, height: 756, tiles: [{ x: 18 + (576 - 792 * scale) / 2, y: 18 }] });
   assert.deepEqual(layout(sheet, letter, { autoRotate: false, scale: "custom", percent: 25 }), { turn: 0, scale: 0.25, width: 306, height: 198, tiles: [{ x: 153, y: 297 }] });
   const tiled = layout(sheet, letter, { autoRotate: false, scale: "actual", tile: true });
   assert.deepEqual([tiled.scale, tiled.tiles.length], [1, 3 * 2]);
-  assert.deepEqual(tiled.tiles.slice(0, 4), [{ x: 18, y: -18 }, { x: -558, y: -18 }, { x: -1134, y: -18 }, { x: 18, y: 738 }]);
+  assert.deepEqual(tiled.tiles.slice(0, 4), [{ x: 18, y: -18 }, { x: -522, y: -18 }, { x: -1062, y: -18 }, { x: 18, y: 702 }]);
   assert.equal(layout(sheet, letter, { scale: "fit", tile: true }).tiles.length, 1);
   assert.deepEqual(paperOf({ paper: null, fallbackPaper: [595, 842] }, sheet), { width: 595, height: 842, margin: 18 });
   assert.deepEqual(paperOf({}, sheet), { ...sheet, margin: 0 });
