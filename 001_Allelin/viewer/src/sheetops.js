@@ -254,10 +254,6 @@ export const rotateSheets = (pdf, labels, sheets, by) => compose(pdf, labels, (p
   return kept(pages);
 });
 
-/** Gives one sheet a label of its own ("" takes it away). */
-export const labelSheet = (pdf, labels, sheet, label) => compose(pdf, labels, (pdf, pages) =>
-  kept(pages).map((s) => (s.from === sheet ? { ...s, label: String(label || "").trim() || null } : s)));
-
 /** Puts new sheets at a place: `make(pdf, pages)` answers them as { page, label }. */
 export const insertSheets = (pdf, labels, at, make) => compose(pdf, labels, async (pdf, pages) => {
   const fresh = (await make(pdf, pages)).map((s) => ({ ...s, from: -1, label: s.label || null }));

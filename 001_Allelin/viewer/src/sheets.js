@@ -369,10 +369,6 @@ export function api(ctx) {
       setTool("crop");
     },
 
-    /** Gives a sheet ({ index, id } or a number) a label of its own; "" takes it away. */
-    setPageLabel: (ref, label) => change("label", (pdf, labels) => ops.labelSheet(pdf, labels, ops.sheetOf(ref, count()), label))
-      .catch((error) => post({ type: "log", text: "label: " + ((error && error.message) || error) })),
-
     /** Writes some sheets (with their markups) as a PDF of their own to the document's export
      *  target. */
     extractPages: (indexes) => serial(async () => {
