@@ -12,7 +12,7 @@ internal static class Cutouts
     public const string ToolScript = "window.allelin.cutOut(); 0";
 
     /// <summary>The markups a cut-out applies to: areas (and volumes, which are areas with a depth).</summary>
-    public static bool Applies(string type) => type is "area" or "volume";
+    public static bool Applies(string type) => type is "measureArea" or "measureVolume";
 
     public static int Count(JsonObject area) => area["geometry"]?["holes"] is JsonArray holes ? holes.Count : 0;
 

@@ -25,7 +25,7 @@ internal static class Hatches
 
     /// <summary>The markup types a hatch fills.</summary>
     public static readonly IReadOnlySet<string> Types =
-        new HashSet<string>(StringComparer.Ordinal) { "rect", "ellipse", "polygon", "cloud", "area", "volume" };
+        new HashSet<string>(StringComparer.Ordinal) { "rect", "ellipse", "polygon", "cloud", "measureArea", "measureVolume" };
 
     public static bool Applies(string type) => Types.Contains(type);
 

@@ -46,7 +46,7 @@ internal static class Markup
         m["columns"] is JsonObject o ? o.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.Ordinal) : new Dictionary<string, JsonNode?>();
 
     /// <summary>A volume: a measured area with a depth.</summary>
-    public static bool IsVolume(JsonObject m) => Type(m) == "volume" || m["depth"] is JsonValue;
+    public static bool IsVolume(JsonObject m) => Type(m) == "measureVolume" || m["depth"] is JsonValue;
 
     /// <summary>A volume's depth; 0 when none is given.</summary>
     public static double Depth(JsonObject m) =>

@@ -65,7 +65,8 @@ internal static class Measure
 
     /// <summary>The markup types that measure.</summary>
     public static bool IsMeasureType(string type) =>
-        type is "length" or "area" or "perimeter" or "volume" or "count" or "angle" or "radius";
+        type is "measureLength" or "measurePolylength" or "measureArea" or "measurePerimeter" or "measureVolume"
+            or "measureCount" or "measureAngle" or "measureRadius";
 
     /// <summary>The units a calibration's real distance can be given in.</summary>
     public static readonly IReadOnlyList<string> LengthUnits = ["ft", "in", "m", "cm", "mm"];

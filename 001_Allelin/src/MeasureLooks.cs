@@ -22,7 +22,7 @@ internal static class MeasureLooks
 
     public static readonly IReadOnlyList<(string Name, string Key)> RadiusPicks = [("Centre and point", "center"), ("Three points", "threePoint")];
 
-    /// <summary>Which rows show: Style, Text and Offset for lengths (Text and Offset only as a dimension), Show and Pick for a radius, Arcs for a length that has some.</summary>
+    /// <summary>Which rows show: Style, Text and Offset for lengths (Text and Offset only as a dimension), Show and Pick for a radius, Arcs for a length or polylength that has some.</summary>
     public sealed record Rows(bool Style, bool Text, bool Offset, bool Show, bool Pick, bool Arcs)
     {
         public bool Any => Style || Text || Offset || Show || Pick || Arcs;
@@ -33,9 +33,10 @@ internal static class MeasureLooks
 
     public static Rows RowsFor(string type, bool dimension, int arcs, bool toolDefaults)
     {
-        bool length = type == "length";
-        bool radius = type == "radius";
-        return new Rows(length, length && dimension, length && dimension, radius, radius, length && !toolDefaults && arcs > 0);
+        bool length = type == "measureLength";
+        bool radius = type == "measureRadius";
+        bool run = length || type == "measurePolylength";
+        return new Rows(length, length && dimension, length && dimension, radius, radius, run && !toolDefaults && arcs > 0);
     }
 
     public static int StyleIndex(bool dimension) => dimension ? 1 : 0;

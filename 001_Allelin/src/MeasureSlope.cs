@@ -27,7 +27,7 @@ internal static partial class MeasureSlope
     }
 
     /// <summary>Whether a markup of this kind takes a slope: the runs that measure a length.</summary>
-    public static bool Applies(string type) => type is "length" or "perimeter";
+    public static bool Applies(string type) => type is "measureLength" or "measurePolylength" or "measurePerimeter";
 
     /// <summary>The whole-run slope or rise as typed; "" when flat or set per segment.</summary>
     public static string Text(JsonObject m) =>

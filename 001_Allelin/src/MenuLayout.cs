@@ -12,7 +12,7 @@ internal static class MenuLayout
         ("Shapes", ["line", "arrow", "polyline", "-", "rect", "ellipse", "polygon", "-", "cloud", "revcloud"]),
         ("Pen & Highlight", ["pen", "highlighter", "-", "eraser"]),
         ("Text", ["text", "callout", "note"]),
-        ("Stamps & Symbols", ["stamp", "+stamps", "-", "stencil", "+chooseStencil", "-", "count", "+sequence", "-", "+signatures"]),
+        ("Stamps & Symbols", ["stamp", "+stamps", "-", "stencil", "+chooseStencil", "-", "measureCount", "+sequence", "-", "+signatures"]),
         ("Measure", ["calibrate", "+setScale", "-", "measureLength", "measurePolylength", "measurePerimeter", "measureArea",
             "measureVolume", "measureAngle", "measureRadius", "measureCount", "-", "dimension", "-", "+removeScaleRegions"]),
     ];

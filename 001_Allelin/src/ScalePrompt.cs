@@ -13,7 +13,7 @@ internal sealed class ScalePrompt
 
     /// <summary>The measuring tools whose results depend on the scale.</summary>
     public static bool NeedsScale(string? tool) =>
-        tool is "length" or "area" or "perimeter" or "volume" or "radius";
+        tool is "measureLength" or "measurePolylength" or "measureArea" or "measurePerimeter" or "measureVolume" or "measureRadius";
 
     public bool ShouldAsk(string? tool, int page, DocumentModel? model, bool pro)
     {

@@ -26,8 +26,8 @@ internal static class Styles
         "highlight" or "highlighter" => new() { ["stroke"] = "#FFEB3B", ["color"] = "#FFEB3B", ["width"] = 12, ["opacity"] = 0.4 },
         "pen" => new() { ["stroke"] = Red, ["width"] = 2, ["opacity"] = 1 },
         "cloud" or "revcloud" => new() { ["stroke"] = Red, ["width"] = 2, ["opacity"] = 1, ["cloud"] = true },
-        "area" or "polygon" or "volume" => new() { ["stroke"] = Red, ["fill"] = "#FFCDD2", ["width"] = 2, ["opacity"] = 1 },
-        "count" => new() { ["stroke"] = Red, ["color"] = Red, ["width"] = 2, ["countShape"] = "circle" },
+        "measureArea" or "polygon" or "measureVolume" => new() { ["stroke"] = Red, ["fill"] = "#FFCDD2", ["width"] = 2, ["opacity"] = 1 },
+        "measureCount" => new() { ["stroke"] = Red, ["color"] = Red, ["width"] = 2, ["countShape"] = "circle" },
         "stamp" => new() { ["stroke"] = "#D32F2F", ["color"] = "#D32F2F", ["width"] = 2 },
         _ => new() { ["stroke"] = Red, ["width"] = 2, ["opacity"] = 1 },
     };

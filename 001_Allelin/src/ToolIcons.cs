@@ -42,9 +42,9 @@ internal static class ToolIcons
         ["polygon"] = [Stroke(20, M(128, 36), L(220, 104), L(184, 212), L(72, 212), L(36, 104), Z)],
         ["pen"] = [Stroke(20, M(36, 180), C(76, 60, 112, 60, 128, 128), C(144, 196, 180, 196, 220, 76))],
         ["text"] = [Stroke(24, M(56, 56), L(200, 56)), Stroke(24, M(128, 56), L(128, 212))],
-        ["length"] = [Stroke(16, M(40, 128), L(216, 128)), Stroke(16, M(40, 88), L(40, 168)), Stroke(16, M(216, 88), L(216, 168))],
-        ["area"] = [Fill(M(48, 72), L(200, 48), L(216, 200), L(64, 208), Z)],
-        ["count"] = [Fill(Ellipse(84, 88, 32, 32)), Fill(Ellipse(172, 88, 32, 32)), Fill(Ellipse(128, 176, 32, 32))],
+        ["measureLength"] = [Stroke(16, M(40, 128), L(216, 128)), Stroke(16, M(40, 88), L(40, 168)), Stroke(16, M(216, 88), L(216, 168))],
+        ["measureArea"] = [Fill(M(48, 72), L(200, 48), L(216, 200), L(64, 208), Z)],
+        ["measureCount"] = [Fill(Ellipse(84, 88, 32, 32)), Fill(Ellipse(172, 88, 32, 32)), Fill(Ellipse(128, 176, 32, 32))],
     };
 
     /// <summary>The tool's glyph, or null when it has none.</summary>

@@ -225,8 +225,9 @@ function keep(pdf, data) {
 // The annotation each way overlay.js draws a markup becomes (a line of more than two points is a
 // PolyLine), the intent a measure's annotation carries, and the kinds that are measures.
 const SUBTYPES = { ellipse: "Circle", text: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", paths: "Ink", box: "Square", closed: "Polygon", line: "Line" };
-const INTENTS = { arrow: "LineArrow", length: "LineDimension", perimeter: "PolygonDimension", area: "PolygonDimension", volume: "PolygonDimension" };
-const MEASURES = new Set(["length", "area", "perimeter", "volume", "angle", "radius"]);
+const INTENTS = { arrow: "LineArrow", measureLength: "LineDimension", measurePolylength: "PolyLineDimension",
+  measurePerimeter: "PolygonDimension", measureArea: "PolygonDimension", measureVolume: "PolygonDimension" };
+const MEASURES = new Set(["measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureAngle", "measureRadius"]);
 const ENDINGS = ["none", "openArrow", "closedArrow", "circle", "square", "slash", "butt"];
 const RED = "#E00000";
 

@@ -21,8 +21,8 @@ export const lookOf = (style) => Object.fromEntries(Object.entries(style || {}).
 
 /** The tools that make markups (Tools.CreatesMarkups): a markup of one of these kinds has a tool. */
 export const TOOLS = new Set(["text", "callout", "cloudCallout", "pen", "highlight", "line", "arrow", "polyline",
-  "rect", "ellipse", "polygon", "cloud", "revcloud", "stamp", "stencil", "redact", "length", "area", "perimeter",
-  "volume", "count", "angle", "radius"]);
+  "rect", "ellipse", "polygon", "cloud", "revcloud", "stamp", "stencil", "redact", "measureLength",
+  "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureCount", "measureAngle", "measureRadius"]);
 
 /** The kinds a warp reshapes: pen strokes and lines. */
 export const WARPED = new Set(["pen", "line", "arrow", "polyline"]);

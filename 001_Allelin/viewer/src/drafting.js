@@ -15,7 +15,7 @@ export const DEFAULTS = {
   protractor: { radius: 108, base: 0, arm: 45, at: null },
 };
 /** The tools whose strokes keep to an edge they start on. */
-const LINEAR = new Set(["pen", "line", "arrow", "polyline", "highlight", "length"]);
+const LINEAR = new Set(["pen", "line", "arrow", "polyline", "highlight", "measureLength", "measurePolylength"]);
 
 const unit = (deg) => [Math.cos((deg * Math.PI) / 180), Math.sin((deg * Math.PI) / 180)];
 const towards = (from, to) => (Math.atan2(to[1] - from[1], to[0] - from[0]) * 180) / Math.PI;

@@ -158,7 +158,7 @@ export function api(ctx) {
 
   /** Fills the closed space under `pt` (PDF space, the shown sheet) as a markup of `type`:
    *  { ok, id } or { ok: false, reason }, told to the program as "dynamicFill". */
-  ctx.dynamicFill = (pt, type = "area") => {
+  ctx.dynamicFill = (pt, type = "measureArea") => {
     const { canvas, state } = ctx;
     const w = canvas.width, h = canvas.height;
     const perCss = w / parseFloat(canvas.style.width);
@@ -248,7 +248,7 @@ export function api(ctx) {
     /** Arms the cut-out tool on the one selected area measurement, or says why it can't. */
     cutOut() {
       const selected = ctx.model.selected();
-      const area = selected.length === 1 && (selected[0].type === "area" || selected[0].type === "volume") ? selected[0] : null;
+      const area = selected.length === 1 && (selected[0].type === "measureArea" || selected[0].type === "measureVolume") ? selected[0] : null;
       if (!area) { refuse("none"); return; }
       if (area.locked) { refuse("locked"); return; }
       stop();

@@ -2,7 +2,7 @@
 // scale is in the model's sheets (pages[i].scales, its own first, as DocumentModel.ScaleFor reads
 // it; pages[i].viewports, regions of the sheet with a scale of their own), a markup may carry its
 // own (`scale`, Markup.ScaleOf), and a sheet without one measures in the default scale. A measure
-// markup (length, area, perimeter, volume, count, angle, radius: Measure.IsMeasureType) carries
+// markup (measureLength, measurePolylength, measureArea…: Measure.IsMeasureType) carries
 // its value as text in its contents (Markup.MeasureText) and measureText (the Markups table's
 // column), written again whenever it or its scale changes. Also here: Calibrate (the calibrate
 // tool's two points, then calibrateFrom), a picture's scale, scale regions, the totals the
@@ -16,7 +16,8 @@ const INCHES = { ft: 12, yd: 36, m: 1000 / 25.4, cm: 10 / 25.4, mm: 1 / 25.4, pt
 const inches = (unit) => INCHES[unit] ?? 1;
 
 /** The markup types that measure (Measure.IsMeasureType). */
-export const MEASURES = new Set(["length", "area", "perimeter", "volume", "count", "angle", "radius"]);
+export const MEASURES = new Set(["measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume",
+  "measureCount", "measureAngle", "measureRadius"]);
 
 /** The program's default scale until it sends its own (AppSettings.DefaultScaleValue). */
 export const DEFAULT_SCALE = { name: "1/4\" = 1'-0\"", paper: 0.25, paperUnit: "in", world: 1, worldUnit: "ft", precision: 16 };
@@ -122,8 +123,9 @@ function angleAt([a, v, b]) {
 }
 
 /**
- * What a measure markup measures in a scale: { kind, value, unit, text }, kind being its type;
- * null for a markup that doesn't measure or can't yet (too few points). A length or perimeter
+ * What a measure markup measures in a scale: { kind, value, unit, text }, kind being what it sums
+ * as (length, perimeter, area, volume, count, angle, radius; a polylength's is length); null for a
+ * markup that doesn't measure or can't yet (too few points). A length, polylength or perimeter
  * measures up its slope (slope or rise for the whole run, slopes one a segment) and adds its
  * segments ({ plan, length3d }) and whether it is sloped; its text is the plan length, then the
  * true one. A volume's depth is in its own unit (depth, depthUnit); an area leaves its holes out.
@@ -136,8 +138,8 @@ export function measureOf(m, scale) {
   const area = () => (polygonArea(points) - holes.reduce((s, h) => s + polygonArea(h), 0)) * k * k;
   const fixed = (n) => n.toFixed(IMPERIAL.has(unit) ? 2 : decimals(scale));
   switch (m.type) {
-    case "length": case "perimeter": {
-      const closed = m.type === "perimeter";
+    case "measureLength": case "measurePolylength": case "measurePerimeter": {
+      const closed = m.type === "measurePerimeter";
       if (points.length < (closed ? 3 : 2)) return null;
       const n = closed ? points.length : points.length - 1;
       const plans = Array.from({ length: n }, (_, i) => runLength([points[i], points[(i + 1) % points.length]], [(g.bulges || [])[i]]) * k);
@@ -147,24 +149,24 @@ export function measureOf(m, scale) {
       const value = segments.reduce((a, s) => a + s.length3d, 0);
       const sloped = segments.some((s) => s.length3d !== s.plan);
       const text = lengthText(plan, scale) + (sloped ? ` (3D ${lengthText(value, scale)})` : "");
-      return { kind: m.type, value, unit, text, segments, sloped };
+      return { kind: closed ? "perimeter" : "length", value, unit, text, segments, sloped };
     }
-    case "area": {
+    case "measureArea": {
       if (points.length < 3) return null;
       const value = area();
       return { kind: "area", value, unit: areaUnit(unit), text: `${fixed(value)} ${areaUnit(unit)}` };
     }
-    case "volume": {
+    case "measureVolume": {
       if (points.length < 3) return null;
       const depth = (Number(m.depth) || 0) * inches(m.depthUnit || unit) / inches(unit);
       const value = area() * depth;
       return { kind: "volume", value, unit: volumeUnit(unit), text: `${fixed(value)} ${volumeUnit(unit)}` };
     }
-    case "count": {
+    case "measureCount": {
       const value = points.length;
       return { kind: "count", value, unit: "", text: String(value) };
     }
-    case "angle": {
+    case "measureAngle": {
       if (points.length < 3) return null;
       const value = angleAt(points);
       return { kind: "angle", value, unit: "°", text: `${upTo1(value)}°` };
@@ -223,7 +225,7 @@ export function trueLength(text, plan, scale, run = plan) {
  *  points by style.dimOffset (points, negative: the other side); null otherwise. */
 export function dimensionLine(m) {
   const style = m.style || {}, p = (m.geometry || {}).points || [];
-  if (m.type !== "length" || style.dimension !== true || p.length !== 2) return null;
+  if (m.type !== "measureLength" || style.dimension !== true || p.length !== 2) return null;
   const l = dist(p[0], p[1]), off = Number(style.dimOffset) || 0;
   if (!l) return null;
   const n = [-(p[1][1] - p[0][1]) / l * off, (p[1][0] - p[0][0]) / l * off];
@@ -237,13 +239,13 @@ export function labelPoint(m) {
   const g = m.geometry || {}, points = dimensionLine(m) || g.points || [];
   if (!points.length) return null;
   let at;
-  if (m.type === "angle" && points.length > 1) at = points[1];
-  else if (m.type === "count") {
+  if (m.type === "measureAngle" && points.length > 1) at = points[1];
+  else if (m.type === "measureCount") {
     const style = m.style || {}, r = Number(style.countSize) || Math.max(4, 2 * (Number(style.width) || 2));
     at = [points[0][0], points[0][1] + r + 8];
   }
-  else if (m.type === "radius" && points.length === 3) at = (circleOf(m) || { centre: points[0] }).centre;
-  else if (["area", "perimeter", "volume"].includes(m.type) && points.length > 2) at = middleOf(points);
+  else if (m.type === "measureRadius" && points.length === 3) at = (circleOf(m) || { centre: points[0] }).centre;
+  else if (["measureArea", "measurePerimeter", "measureVolume"].includes(m.type) && points.length > 2) at = middleOf(points);
   else at = halfway(points);
   const off = (m.style || {}).labelOffset;
   return Array.isArray(off) && off.length === 2 ? [at[0] + Number(off[0] || 0), at[1] + Number(off[1] || 0)] : at;
@@ -322,7 +324,7 @@ export function api(ctx) {
     if (!MEASURES.has(m.type)) return m;
     const region = regionAt(m.page, startOf(m));
     if (region) m.scale = { ...region.scale };
-    if (m.type === "volume" && m.depth === undefined && depth.depth > 0) Object.assign(m, { depth: depth.depth, depthUnit: depth.unit });
+    if (m.type === "measureVolume" && m.depth === undefined && depth.depth > 0) Object.assign(m, { depth: depth.depth, depthUnit: depth.unit });
     const scale = scaleOf(m), value = measureOf(m, scale);
     m.contents = m.measureText = value ? value.text : "";
     // A run's segments and its true length up its slope (MeasureSlope reads them).

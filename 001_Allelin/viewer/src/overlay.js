@@ -17,7 +17,7 @@ import { TITLE_SIZE, stampLines } from "./stamps.js";
 const RED = "#E00000";
 
 /** Markup types whose points close into a shape. */
-const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSED = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
 /** Markup types that carry text in a box. */
 export const TEXT = new Set(["text", "callout"]);
 
@@ -40,7 +40,7 @@ export function shapeOf(m) {
   if (m.type === "ellipse") return "ellipse";
   if (TEXT.has(m.type)) return "text";
   if (m.type === "stamp") return "stamp";
-  if (m.type === "count") return "count";
+  if (m.type === "measureCount") return "count";
   if (m.type === "pen" || m.type === "highlight") return "ink";
   if (Array.isArray(g.paths)) return "paths";
   if (Array.isArray(g.rect) && !Array.isArray(g.points)) return "box";
@@ -322,7 +322,7 @@ export function markupSvg(m, view, options = {}) {
     }
     parts.push(`<path${attrs({ d: points.length ? "M" + points.map(pair).join("L") : "", fill: "none", ...line })}/>`);
     ends(points);
-    const circle = m.type === "radius" && circleOf(m);
+    const circle = m.type === "measureRadius" && circleOf(m);
     if (circle) parts.push(`<circle${attrs({ cx: fixed(circle.centre[0]), cy: fixed(circle.centre[1]), r: fixed(circle.r), fill: "none", ...line })}/>`);
   } else if (shape === "closed") {
     draw(closedPath(g.points || [], style, cloud), fill);
@@ -422,7 +422,7 @@ function measureSvg(m, view) {
   const style = m.style || {}, size = Math.max(10, num(style.fontSize, 10) * view.scale);
   const [x, y] = mapper(view.transform)(at);
   const colour = paint(style.color) !== "none" ? paint(style.color) : paint(style.stroke === undefined ? RED : style.stroke);
-  const above = style.labelPlace === "above" && m.type === "length" ? size * 0.8 : 0;
+  const above = style.labelPlace === "above" && m.type === "measureLength" ? size * 0.8 : 0;
   return `<text${attrs({ "data-label": m.id, style: "pointer-events:all;cursor:move", x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
     fill: colour === "none" ? "#000000" : colour, stroke: "#FFFFFF", "stroke-width": fixed(size / 4), "paint-order": "stroke",
     "text-anchor": "middle", "dominant-baseline": "middle" })}>${escape(m.contents)}</text>`;

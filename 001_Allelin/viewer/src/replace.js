@@ -4,8 +4,8 @@
 // and stamps keep their text (it is theirs, not written), and so do locked markups.
 
 /** The kinds whose text is their own: measures and stamps. */
-export const KEEP_TEXT = new Set(["stamp", "length", "area", "perimeter", "volume", "count", "angle", "radius",
-  "measureCount", "dimension"]);
+export const KEEP_TEXT = new Set(["stamp", "measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume",
+  "measureCount", "measureAngle", "measureRadius", "dimension"]);
 
 /** The pattern of a search: { regex, error }. */
 export function pattern(query, o = {}) {

@@ -7,8 +7,8 @@
 
 const SVG = "http://www.w3.org/2000/svg";
 /** The tools whose strokes the ruler holds; the point tools turn from their last point. */
-const STROKES = new Set(["pen", "highlight", "line", "arrow", "polyline", "length"]);
-const FROM_LAST = new Set(["polyline", "length"]);
+const STROKES = new Set(["pen", "highlight", "line", "arrow", "polyline", "measureLength", "measurePolylength"]);
+const FROM_LAST = new Set(["polyline", "measureLength", "measurePolylength"]);
 const REACH = 10;        // CSS px from the edge a stroke may start and still run along it
 const BAND = 34;         // the ruler's width in CSS px
 

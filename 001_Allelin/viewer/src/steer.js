@@ -6,13 +6,14 @@
 // as Measure.ParseLength reads them, then Enter: the next point lands at that length; the
 // "typedLength" message).
 
-const ORTHO_TOOLS = new Set(["pen", "line", "arrow", "polyline", "polygon", "length", "area", "perimeter"]);
+const ORTHO_TOOLS = new Set(["pen", "line", "arrow", "polyline", "polygon", "measureLength", "measurePolylength", "measureArea", "measurePerimeter"]);
 /** The tools a typed length sets the next segment of. */
-const LENGTH_TOOLS = new Set(["line", "arrow", "polyline", "polygon", "cloud", "revcloud", "length", "area", "perimeter", "volume"]);
+const LENGTH_TOOLS = new Set(["line", "arrow", "polyline", "polygon", "cloud", "revcloud", "measureLength", "measurePolylength", "measureArea",
+  "measurePerimeter", "measureVolume"]);
 /** Of those, the ones drawn by a drag from their first point (the rest point by point). */
 const DRAGGED = new Set(["pen", "line", "arrow"]);
 const FREEHAND = new Set(["pen", "highlight", "eraser"]);
-const CLOSED = new Set(["polygon", "area", "perimeter", "volume", "cloud", "revcloud"]);
+const CLOSED = new Set(["polygon", "measureArea", "measurePerimeter", "measureVolume", "cloud", "revcloud"]);
 const STEPS = [15, 30, 45, 90];
 const SNAP_PX = 10;
 const PICK_PX = 8;

@@ -224,7 +224,7 @@ export function handed(markup, on) {
   return lines.map((l, i) => l.map((p, j) => map(on ? [p[0] + wobble[i][j][0], p[1] + wobble[i][j][1]] : p)));
 }
 
-const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSED = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
 
 /** A markup's lines in PDF space: its drawn points, a rectangle's or ellipse's outline, a placed
  *  stencil's lines; none for text and pictures. */

@@ -14,7 +14,8 @@ const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
-  length: "Length", area: "Area", perimeter: "Perimeter", volume: "Volume", count: "Count", angle: "Angle", radius: "Radius",
+  measureLength: "Length", measurePolylength: "Polylength", measureArea: "Area", measurePerimeter: "Perimeter", measureVolume: "Volume",
+  measureCount: "Count", measureAngle: "Angle", measureRadius: "Radius",
 };
 
 /** How each tool is worked with the pointer. */
@@ -22,21 +23,24 @@ const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
-  length: "points", area: "points", perimeter: "points", volume: "points", count: "points", angle: "points", radius: "points",
+  measureLength: "points", measurePolylength: "points", measureArea: "points", measurePerimeter: "points", measureVolume: "points",
+  measureCount: "points", measureAngle: "points", measureRadius: "points",
   pen: "free", highlight: "free",
   callout: "callout", cloudCallout: "callout",
   eraser: "eraser",
 };
 
 /** Point tools whose points close into a shape. */
-const CLOSING = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSING = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
 
-/** The points a point tool ends at by itself: an angle's three, a radius's centre and point (or
- *  three on its arc: style.radiusPick "threePoint"); the others end with a double-click or Enter. */
-const ending = (tool, style = {}) => (tool === "angle" ? 3 : tool === "radius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
+/** The points a point tool ends at by itself: a length's two, an angle's three, a radius's centre
+ *  and point (or three on its arc: style.radiusPick "threePoint"); the others (a polylength's
+ *  run among them) end with a double-click or Enter. */
+const ending = (tool, style = {}) => (tool === "measureLength" ? 2 : tool === "measureAngle" ? 3
+  : tool === "measureRadius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
 
 /** The fewest points a point tool makes its markup from: a count's one, a closed shape's three. */
-const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "count" ? 1 : CLOSING.has(tool) ? 3 : 2);
+const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "measureCount" ? 1 : CLOSING.has(tool) ? 3 : 2);
 
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
@@ -49,8 +53,8 @@ export function toolBase(tool) {
     case "callout": return { stroke: red, color: "#000000", width: 1, fontSize: 12, align: "left", valign: "top", margin: 4 };
     case "highlight": return { stroke: "#FFEB3B", color: "#FFEB3B", width: 12, opacity: 0.4 };
     case "cloud": case "revcloud": return { stroke: red, width: 2, opacity: 1, cloud: true };
-    case "area": case "polygon": case "volume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
-    case "count": return { stroke: red, color: red, width: 2, countShape: "circle" };
+    case "measureArea": case "polygon": case "measureVolume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
+    case "measureCount": return { stroke: red, color: red, width: 2, countShape: "circle" };
     case "stamp": return { stroke: "#D32F2F", color: "#D32F2F", width: 2 };
     default: return { stroke: red, width: 2, opacity: 1 };
   }

@@ -36,9 +36,9 @@ function marked(pages = 1) {
   put("text", { rect: [650, 400, 850, 520] }, { color: "#000000", fontSize: 12 }, { contents: "Wraps over lines → here" });
   put("callout", { rect: [100, 150, 300, 250], leaders: [[[60, 100], [100, 200]]] }, { stroke: "#E00000", width: 1 }, { contents: "Callout" });
   put("stamp", { rect: [350, 150, 550, 230] }, { stroke: "#D32F2F", width: 2, rotation: 15 }, { stamp: { title: "APPROVED" }, locked: true });
-  put("length", { points: [[600, 200], [800, 200]] }, { stroke: "#E00000", width: 1 }, { contents: "12'-6\"" });
-  put("area", { points: [[850, 100], [1000, 100], [1000, 250]], holes: [[[900, 150], [950, 150], [950, 200]]] }, { stroke: "#E00000", fill: "#FFCDD2" }, { contents: "42.5 sf" });
-  put("count", { points: [[1050, 100], [1080, 130]] }, { stroke: "#E00000", width: 2 });
+  put("measureLength", { points: [[600, 200], [800, 200]] }, { stroke: "#E00000", width: 1 }, { contents: "12'-6\"" });
+  put("measureArea", { points: [[850, 100], [1000, 100], [1000, 250]], holes: [[[900, 150], [950, 150], [950, 200]]] }, { stroke: "#E00000", fill: "#FFCDD2" }, { contents: "42.5 sf" });
+  put("measureCount", { points: [[1050, 100], [1080, 130]] }, { stroke: "#E00000", width: 2 });
   return model;
 }
 

@@ -93,8 +93,8 @@ test("each kind of markup draws in its shape with its look", () => {
   const turned = svg({ type: "rect", style: { rotation: 30 }, geometry: { rect: [0, 0, 10, 10] } });
   assert.ok(turned.includes('rotate(30 5 5)'));
   assert.ok(svg({ type: "highlight", geometry: { points: [[0, 0], [5, 5], [10, 0]] } }).includes("mix-blend-mode:multiply"));
-  assert.equal(shapeOf({ type: "length", geometry: { points: [] } }), "line");
-  assert.equal(shapeOf({ type: "area", geometry: { points: [] } }), "closed");
+  assert.equal(shapeOf({ type: "measureLength", geometry: { points: [] } }), "line");
+  assert.equal(shapeOf({ type: "measureArea", geometry: { points: [] } }), "closed");
   assert.equal(words({ type: "stamp", stamp: { title: "APPROVED", subtitle: "J. Doe" } }), "APPROVED\nJ. Doe");
   assert.equal(words({ type: "redact", style: { overlayText: "X" } }), "X");
 });

@@ -18,7 +18,7 @@ test("replace matches as the search does: any case unless asked, whole words, a 
 });
 
 test("a measure's or a stamp's text and a numbered box's number stay, their subjects change; a bad pattern is refused", () => {
-  for (const extra of [{ type: "length" }, { type: "stamp" }, { type: "text", sequence: { key: "D" } }]) {
+  for (const extra of [{ type: "measureLength" }, { type: "stamp" }, { type: "text", sequence: { key: "D" } }]) {
     const r = run({ subject: "12 ft", contents: "12 ft", ...extra }, "ft", "m");
     assert.deepEqual([r.count, r.markup.subject, r.markup.contents], [1, "12 m", "12 ft"]);
   }

@@ -18,15 +18,15 @@ public class MeasureSlopeTests
             Assert.True(MeasureSlope.Valid(ok), ok);
         foreach (var bad in new[] { "steep", "1:", "%", "12 furlongs" })
             Assert.False(MeasureSlope.Valid(bad), bad);
-        Assert.True(MeasureSlope.Applies("length"));
-        Assert.False(MeasureSlope.Applies("area"));
+        Assert.True(MeasureSlope.Applies("measurePolylength"));
+        Assert.False(MeasureSlope.Applies("measureArea"));
     }
 
     [Fact]
     public void A_segmented_run_shows_a_table_and_patches_every_segment()
     {
         var run = M("""
-            {"type":"length","slopes":["1:12",""],"length3dText":"24'-1\"",
+            {"type":"measurePolylength","slopes":["1:12",""],"length3dText":"24'-1\"",
              "slopeSegments":[{"plan":"12'-0\"","length3d":"12'-1\""},{"plan":"12'-0\"","length3d":"12'-0\""}]}
             """);
         var segments = MeasureSlope.Segments(run);

@@ -25,8 +25,8 @@ public class PropertiesSectionsTests
     public void Following_reveals_a_section_only_when_the_kinds_change()
     {
         var follow = new PropertiesSections.Follow();
-        Assert.Equal("measurement", follow.Next(["length", "area"], [], false));
-        Assert.Null(follow.Next(["area", "length"], [], false)); // same make-up
+        Assert.Equal("measurement", follow.Next(["measureLength", "measureArea"], [], false));
+        Assert.Null(follow.Next(["measureArea", "measureLength"], [], false)); // same make-up
         Assert.Equal("text", follow.Next(["text"], [], false));
         Assert.Null(follow.Next(["rect"], ["style"], false));   // folded
         Assert.Null(follow.Next(["stamp"], [], true));          // typing in the pane

@@ -14,15 +14,15 @@ public class ScalePromptTests
     public void Asks_once_per_unscaled_sheet_for_measuring_tools_in_pro()
     {
         var prompt = new ScalePrompt();
-        Assert.False(prompt.ShouldAsk("length", 0, Model, pro: false));
-        Assert.False(prompt.ShouldAsk("count", 0, Model, true));
+        Assert.False(prompt.ShouldAsk("measureLength", 0, Model, pro: false));
+        Assert.False(prompt.ShouldAsk("measureCount", 0, Model, true));
         Assert.False(prompt.ShouldAsk("rect", 0, Model, true));
-        Assert.False(prompt.ShouldAsk("length", 1, Model, true)); // has its own scale
-        Assert.False(prompt.ShouldAsk("length", 7, Model, true)); // no such sheet
-        Assert.True(prompt.ShouldAsk("area", 0, Model, true));
-        Assert.False(prompt.ShouldAsk("length", 0, Model, true)); // asked already
+        Assert.False(prompt.ShouldAsk("measureLength", 1, Model, true)); // has its own scale
+        Assert.False(prompt.ShouldAsk("measureLength", 7, Model, true)); // no such sheet
+        Assert.True(prompt.ShouldAsk("measureArea", 0, Model, true));
+        Assert.False(prompt.ShouldAsk("measureLength", 0, Model, true)); // asked already
         prompt.Reset();
-        Assert.True(prompt.ShouldAsk("length", 0, Model, true));
+        Assert.True(prompt.ShouldAsk("measureLength", 0, Model, true));
     }
 
     [Fact]

@@ -144,7 +144,7 @@ public class LayersPenPageTests
     [Fact]
     public Task ACutOutDrawnInsideTheSelectedAreaBecomesItsHole() => WithSheet(async page =>
     {
-        var id = await Eval(page, "window.allelin.model.put(window.allelin.model.make('area', 0, { points: [[100, 100], [600, 100], [600, 500], [100, 500]] })).id");
+        var id = await Eval(page, "window.allelin.model.put(window.allelin.model.make('measureArea', 0, { points: [[100, 100], [600, 100], [600, 500], [100, 500]] })).id");
         await Eval(page, $"window.allelin.model.select([{Js.Arg(id)}]); {Cutouts.ToolScript}");
         Assert.Equal("cutout", PageMessage.Str(await Until(page, "tool", _ => true), "name"));
         await Eval(page, "[[200, 200], [300, 200], [300, 300], [200, 200]].forEach(click); 0");

@@ -27,16 +27,16 @@ public class MeasurePageTests
     [Fact]
     public Task ASetScaleMeasuresTheSheetsLengthsAndAreasAndTheirTotals() => WithDrawing(2, async page =>
     {
-        await Run(page, Js.Statement("setTool", "length") + "drag([0.2, 0.5], [0.5, 0.5]); enter(); 0");
-        await Run(page, Js.Statement("setTool", "area") + "drag([0.6, 0.2], [0.8, 0.6]); 0");
+        await Run(page, Js.Statement("setTool", "measureLength") + "drag([0.2, 0.5], [0.5, 0.5]); 0");
+        await Run(page, Js.Statement("setTool", "measureArea") + "drag([0.6, 0.2], [0.8, 0.6]); 0");
         Assert.Equal("2", await Text(page, ScaleScopes.SameSizeScript(0)));
         await Run(page, ScaleScopes.SetScale(ScaleScope.All, 0, Eighth) + " 0");
         await WaitForAsync(page, "measure");
 
         var model = await Model(page);
         Assert.Equal((false, Eighth.Name, Eighth.Name), (model.UsesDefaultScale(0), model.ScaleFor(0).Name, model.ScaleFor(1).Name));
-        var length = model.Markups.Single(m => Markup.Type(m) == "length");
-        var area = model.Markups.Single(m => Markup.Type(m) == "area");
+        var length = model.Markups.Single(m => Markup.Type(m) == "measureLength");
+        var area = model.Markups.Single(m => Markup.Type(m) == "measureArea");
         var unit = "";
         Assert.Equal(Span(length) / 9, Measure.ParseLength(Markup.MeasureText(length, model), ref unit)!.Value, 1.0 / 16);
         Assert.Equal("ft", unit);
@@ -66,7 +66,7 @@ public class MeasurePageTests
         var expected = Measure.Calibrate(request.PointsLength, 40, "ft", Measure.Presets[2].ToScale(16));
         Assert.Equal(expected.Name, (await Model(page)).ScaleFor(0).Name);
 
-        await Run(page, Js.Statement("setTool", "length") + "drag([0.1, 0.6], [0.6, 0.6]); enter(); 0");
+        await Run(page, Js.Statement("setTool", "measureLength") + "drag([0.1, 0.6], [0.6, 0.6]); 0");
         var unit = "ft";
         Assert.Equal(40, Measure.ParseLength(Markup.Contents(Assert.Single((await Model(page)).Markups)), ref unit)!.Value, 0.5);
     });
@@ -74,7 +74,7 @@ public class MeasurePageTests
     [Fact]
     public Task ARunMeasuresUpTheSlopeGivenItAndShowsItsSegments() => WithDrawing(1, async page =>
     {
-        await Run(page, Js.Statement("setTool", "length") + "drag([0.2, 0.5], [0.4, 0.5]); at('pointerdown', [0.4, 0.3]); at('pointerup', [0.4, 0.3]); enter(); 0");
+        await Run(page, Js.Statement("setTool", "measurePolylength") + "drag([0.2, 0.5], [0.4, 0.5]); at('pointerdown', [0.4, 0.3]); at('pointerup', [0.4, 0.3]); enter(); 0");
         var run = Assert.Single((await Model(page)).Markups);
         Assert.Equal(2, MeasureSlope.Segments(run).Count);
         Assert.Equal("", MeasureSlope.TotalLine(run));
@@ -93,7 +93,7 @@ public class MeasurePageTests
         var region = PageMessage.Viewport(await WaitForAsync(page, "viewport"));
         Assert.True(region.Valid);
         var tenFeet = Measure.FindPreset("1\" = 10'")!.ToScale(16);
-        await Run(page, ScaleRegions.Add(region, tenFeet) + Js.Statement("setTool", "radius") + "drag([0.2, 0.2], [0.3, 0.2]); 0");
+        await Run(page, ScaleRegions.Add(region, tenFeet) + Js.Statement("setTool", "measureRadius") + "drag([0.2, 0.2], [0.3, 0.2]); 0");
         var model = await Model(page);
         Assert.Equal(tenFeet.Name, Markup.ScaleOf(Assert.Single(model.Markups), model).Name);
         Assert.StartsWith("R ", Markup.Contents(model.Markups[0]));
@@ -124,7 +124,7 @@ public class MeasurePageTests
     [Fact]
     public Task AMeasuresValueIsDraggedFromItsPlaceAndKeepsWhereItLanded() => WithDrawing(1, async page =>
     {
-        await Run(page, Js.Statement("setTool", "perimeter") + "drag([0.2, 0.2], [0.5, 0.6]);" + """
+        await Run(page, Js.Statement("setTool", "measurePerimeter") + "drag([0.2, 0.2], [0.5, 0.6]);" + """
             const label = document.querySelector('#marks text[data-label]'), box = label.getBoundingClientRect();
             const init = (dx, buttons) => ({ clientX: box.left + box.width / 2 + dx, clientY: box.top + box.height / 2, pointerId: 1, button: 0, buttons, bubbles: true });
             label.dispatchEvent(new PointerEvent('pointerdown', init(0, 1)));
@@ -141,7 +141,7 @@ public class MeasurePageTests
     public Task AVolumeTakesTheDefaultDepthAndMeasuresSurviveSaveAndReopen() => WithDrawing(1, async page =>
     {
         await Run(page, $"window.allelin.setDefaultDepth(6, 'in'); " + Js.Statement("setScale", 0, Eighth.ToJson()) + " 0");
-        await Run(page, Js.Statement("setTool", "volume") + "drag([0.3, 0.3], [0.6, 0.6]); 0");
+        await Run(page, Js.Statement("setTool", "measureVolume") + "drag([0.3, 0.3], [0.6, 0.6]); 0");
         var before = await Model(page);
         var volume = Assert.Single(before.Markups);
         Assert.Equal((6, "in"), (Markup.Depth(volume), Markup.DepthUnit(volume)));

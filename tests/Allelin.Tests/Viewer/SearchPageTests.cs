@@ -106,7 +106,7 @@ public class SearchPageTests
             await CallAsync(page, "return window.allelin.visualSearch.placeCounts(h, null)", VisualSearch.HitsArgs(found.Hits));
             await CallAsync(page, "return window.allelin.visualSearch.markForRedaction(h, null)", VisualSearch.HitsArgs(found.Hits));
             var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
-            Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == "count").Select(m => Counts.TotalOf([m])));
+            Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == Counts.Type).Select(m => Counts.TotalOf([m])));
             var marks = Redaction.Marks(model.Markups);
             Assert.Equal((4, 2), (marks.Count, Redaction.SheetCount(marks)));
         }
