@@ -73,6 +73,7 @@ internal sealed partial class MainWindow
                 _inspScale.SetVisible(false);
                 _inspDepthRow.SetVisible(false);
                 _inspSlope.SetVisible(false);
+                _inspSlopeSegments.SetVisible(false);
                 if (tool.Name == "measureVolume")
                 {
                     _inspDepthRow.SetVisible(true);

@@ -450,7 +450,7 @@ sealed partial class MainWindow
             b.AddCssClass("rs-tool");
             if (ToolIconDraw.ButtonIcon(b, t.Name, 18) is { } toolDrawing)
                 b.SetChild(toolDrawing);
-            b.SetTooltipText(t.Title + " (" + t.Key + ")");
+            b.SetTooltipText(t.Key.Length > 0 ? t.Title + " (" + t.Key + ")" : t.Title);
             A11y.Role(b, AccessibleRole.Radio);
             // The first button becomes the radio group's anchor and every later one joins it, so
             // only one tool is active at a time.

@@ -8,7 +8,7 @@
 //     status?, columns?: { name: value }, style: { stroke, color, fill, width, opacity, dash,
 //     lineStart, lineEnd, cloud, hatch, hatchColor, font, fontSize, align, valign, margin, border,
 //     rotation, … }, geometry: { … } }
-// `type` is the tool's name (Tools.cs: "rect", "pen", "length"…), `page` counts from 0, times are
+// `type` is the tool's name (Tools.cs: "rect", "pen", "measureLength"…), `page` counts from 0, times are
 // ISO text in UTC to the millisecond, and the markups' order is their stacking order (last on top).
 // Geometry is in the sheet's PDF space (points, y up), so the annotations Save writes take it as it
 // is: `rect: [x0, y0, x1, y1]` for the boxed markups (text, rectangle, ellipse, stamp…),
