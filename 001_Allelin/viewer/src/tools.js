@@ -203,6 +203,7 @@ export function api(ctx) {
   let band = null, guide = null;
   let editor = null;          // { id, area, fresh, before, box }
   let leaderFor = null;       // the callout a new leader is being placed for
+  let adding = null;          // the count Add to Count puts the next points on
   let loupe = null;
   let switching = false;      // setTool is ending the drawing under way
 
@@ -403,6 +404,7 @@ export function api(ctx) {
     const m = topAt(p);
     if (m && !model.selection.includes(m.id)) model.select(withGroup(m));
     const message = { type: "context", x: e.clientX, y: e.clientY, ids: m ? [...model.selection] : [], text: String(window.getSelection() || "") };
+    if (m && m.type === "measureCount") message.count = { id: m.id, locked: locked(m) };
     if (m && m.type === "callout" && Array.isArray((m.geometry || {}).leaders)) {
       const leaders = m.geometry.leaders;
       const reach = 4 / shown.scale + (Number((m.style || {}).width) || 1) / 2;
@@ -563,10 +565,11 @@ export function api(ctx) {
   }
 
   function drawDown(e) {
-    const kind = GESTURES[tool.name];
+    // The tablet's eraser end rubs out, whichever ink tool is up.
+    const kind = GESTURES[tool.name] === "free" && ctx.pen && ctx.pen.erasing() ? "eraser" : GESTURES[tool.name];
     if (kind === "points") { pointsDown(e); return; }
     const p = pointOf(e);
-    gesture = { kind, start: p, last: p, points: [p] };
+    gesture = { kind, start: p, last: p, points: [p], widths: [] };
     if (kind === "eraser") eraseAlong(p);
     else showDraft();
   }
@@ -588,6 +591,7 @@ export function api(ctx) {
         if (streamline > 0) p = [g.last[0] + (p[0] - g.last[0]) * (1 - streamline), g.last[1] + (p[1] - g.last[1]) * (1 - streamline)];
         if (distance(p, g.last) * shown.scale < 0.5) continue;
         g.points.push(p);
+        if (tool.name === "pen" && ctx.pen) g.widths.push(ctx.pen.width(Number(look("pen").width) || 2, one));
       } else g.points = [g.start, p];
       g.last = p;
     }
@@ -599,7 +603,22 @@ export function api(ctx) {
     if (g.kind === "eraser") { eraseDone(g); return; }
     const p = g.kind === "free" ? g.last : pointOf(e, true, g);
     const points = g.kind === "free" ? g.points : [g.start, p];
-    finishDraw(points);
+    if (tool.name === "pen" && ctx.pen && points.length > 1) finishPen(points, g.widths);
+    else finishDraw(points);
+  }
+
+  /** A pen stroke as the pen's options make it (pen.js): straightened into a line, taken for a
+   *  box or an ellipse, or its ends nudged onto another stroke's; under pressure its width is
+   *  the stroke's mean. */
+  function finishPen(points, widths) {
+    drafts = [];
+    const ends = model.onPage(state.pageIndex).filter((m) => m.type === "pen" && ctx.visible(m))
+      .flatMap((m) => ((m.geometry || {}).points || []).filter((_, i, all) => i === 0 || i === all.length - 1));
+    const done = ctx.pen.finish(points, ends);
+    const style = look("pen");
+    if (widths.length) style.width = Math.round((widths.reduce((a, b) => a + b, 0) / widths.length) * 100) / 100;
+    const geometry = done.rect ? { rect: done.rect } : { points: done.points };
+    placed(model.make(done.type, state.pageIndex, geometry, style, { subject: TITLES[done.type] || done.type }));
   }
 
   /** The drawing under way as a draft markup (not yet in the model). */
@@ -629,6 +648,9 @@ export function api(ctx) {
     const geometry = geometryFor(name, points, style, CLICK / shown.scale);
     if (!geometry) { redraw(); return; }
     const m = withInk(make(name, geometry));
+    // A Sequence tool's box takes the sequence's next number (sequences.js).
+    const preset = (tool.options || {}).preset;
+    if (preset && preset.sequence && ctx.sequenceNext) Object.assign(m, ctx.sequenceNext(preset.sequence));
     if (TEXT.has(m.type)) { openEditor(m, true); return; }
     placed(m);
   }
@@ -681,6 +703,14 @@ export function api(ctx) {
     const g = gesture;
     if (!g || g.kind !== "points") return;
     gesture = null;
+    if (adding && tool.name === "measureCount" && model.get(adding)) {
+      // Add to Count: the points go to the count picked, which stays one markup.
+      const id = adding;
+      adding = null;
+      model.update(id, (m) => { m.geometry.points = [...(m.geometry.points || []), ...g.fixed]; });
+      redraw();
+      return;
+    }
     finishDraw(g.fixed);
   }
 
@@ -861,6 +891,7 @@ export function api(ctx) {
     closeEditor(true);
     switching = false;
     leaderFor = null;
+    adding = null;
     const draws = wanted !== "select" && wanted !== "pan";
     tool.name = readOnly && draws ? "select" : wanted;
     tool.sticky = !!(options && options.sticky) && tool.name === wanted;
@@ -938,6 +969,15 @@ export function api(ctx) {
 
   return {
     setTool,
+    count: {
+      /** Add to Count: the Count tool's next points go to this count. */
+      resume(id) {
+        const c = model.get(id);
+        if (!c || c.type !== "measureCount" || readOnly || locked(c)) return;
+        setTool("measureCount");
+        adding = c.id;
+      },
+    },
     setStyle,
     /** The tools' own preferences: whether a tool stays on after a markup (Tools Stay On). */
     setToolOptions: (options) => { stayOn = !!(options && options.stayOn); },

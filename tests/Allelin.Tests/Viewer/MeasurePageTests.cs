@@ -56,6 +56,24 @@ public class MeasurePageTests
     });
 
     [Fact]
+    public Task ARightClickedCountOffersItselfAndAddToCountPutsTheNextPointsOnIt() => WithDrawing(1, async page =>
+    {
+        await Run(page, Js.Statement("setTool", Counts.Type) + "drag([0.3, 0.3]); drag([0.4, 0.3]); enter(); 0");
+        var id = Markup.Id((await Model(page)).Markups.Single());
+        await Run(page, """
+            (() => {
+              const box = document.getElementById('sheet').getBoundingClientRect();
+              document.getElementById('marks').dispatchEvent(new MouseEvent('contextmenu',
+                { clientX: box.left + 0.3 * box.width, clientY: box.top + 0.3 * box.height, button: 2, bubbles: true, cancelable: true }));
+            })(); 0
+            """);
+        Assert.Equal(new CountContext(id, false), PageMessage.Context(await WaitForAsync(page, "context")).Count);
+        await Run(page, "window.allelin." + Counts.ResumeCall(id) + "; drag([0.5, 0.5]); enter(); 0");
+        var count = (await Model(page)).Markups.Single();
+        Assert.Equal((id, 3), (Markup.Id(count), Counts.TotalOf([count])));
+    });
+
+    [Fact]
     public Task CalibratingFromADrawnKnownLengthGivesTheSheetThatScale() => WithDrawing(1, async page =>
     {
         await Run(page, Js.Statement("setTool", "calibrate") + "drag([0.1, 0.3], [0.6, 0.3]); 0");
