@@ -1,9 +1,10 @@
 // Markups kept in the PDF. Save writes each markup as a standard annotation with an appearance
 // stream of its own (Square, Circle, Line, PolyLine, Polygon, Ink, FreeText, Stamp; a stamp's
 // picture as an image, a PDF stamp's page as a form, so it stays drawn in lines), so other PDF
-// readers show it, and keeps the markups whole, with the layers and custom columns, in one JSON
-// file embedded in the PDF. Opening the file reads that file back into the model, and keeps the
-// sheet's canvas from drawing those annotations under the markups the page draws itself.
+// readers show it, and keeps the markups whole, with the layers, custom columns and revision
+// schedule, in one JSON file embedded in the PDF. Opening the file reads that file back into the
+// model, and keeps the sheet's canvas from drawing those annotations under the markups the page
+// draws itself.
 //
 // Why an embedded file: pdf.js hands annotations over without their private keys, and reading the
 // annotation dictionaries with pdf-lib would need the whole document at each open, where a large
@@ -62,7 +63,7 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  if (!model.markups.length && !model.layers.length && !model.columns.length) return;
+  if (!model.markups.length && !model.layers.length && !model.columns.length && !model.revisions) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
@@ -76,7 +77,7 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots });
+  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined, annots });
 }
 
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept
