@@ -14,7 +14,7 @@ export const LAYER = "Compare";
 /** Sheets are compared at this many pixels an inch, a sheet's picture at most this many pixels. */
 const DPI = 100, MAX_PIXELS = 16e6;
 /** Changes closer than this (points) are one region; a cloud stands this far (points) off it. */
-const GAP = 12, PAD = 6;
+const GAP = 24, PAD = 6;
 const KINDS = { added: "Added", removed: "Removed", changed: "Changed" };
 const COLOURS = { added: "#2e7d32", removed: "#c62828", changed: "#ef6c00" };
 

@@ -18,7 +18,7 @@ import * as rev from "./revisions.js";
 
 const SVG = "http://www.w3.org/2000/svg";
 /** A revision tag's size on the sheet (points). */
-const TAG = 16;
+const TAG = 28;
 
 /** The outline of a tag's shape, centred on (0, 0), `r` across half. */
 function shapePath(shape, r) {
@@ -203,44 +203,17 @@ export function api(ctx) {
      *  [{ sheet, number, description, date }], schedule (the revisions held already) }. */
     async detectRevisions() {
       if (!state.doc) throw new Error("No document is open.");
-      const rows = [];
-      for (let i = 0; i < state.pageCount; i++) {
-        const text = await (await state.doc.getPage(i + 1)).getTextContent();
-        const items = text.items.filter((t) => t.str && Math.abs(t.transform[1]) < 1e-3 && Math.abs(t.transform[2]) < 1e-3)
-          .map((t) => ({ str: t.str, x: t.transform[4], y: t.transform[5], w: t.width, h: t.height || Math.abs(t.transform[3]) }));
-        for (const row of rev.tableRows(items)) rows.push({ sheet: i, ...row });
-      }
       return {
         sheets: model.pages.map((p, i) => p.label || String(i + 1)),
-        rows,
+        rows: await rev.revisionRows(state.doc),
         schedule: schedule().list.map(({ number, description, date }) => ({ number, description, date })),
       };
     },
-    /** Adds the revisions ticked ({ revisions: [{ number, description, date, sheets (indexes into
-     *  `sheets`), read? (the number as read, when edited) }], sheets }) to the schedule, or brings
-     *  those it holds up to date, each listing the sheets it was read on; clouds tagged with a
-     *  number as read take the number as edited. Answers how many were added. */
+    /** Adds the revisions ticked in Detect Revisions to the schedule (revisions.applyDetected);
+     *  clouds tagged with a number as read take the number as edited. Answers how many were added. */
     applyDetectedRevisions(o = {}) {
-      const s = schedule(), names = o.sheets || [];
-      let added = 0;
-      const renamed = [];
-      for (const r of o.revisions || []) {
-        const number = String(r.number || "").trim();
-        if (!number) continue;
-        let entry = s.list.find((e) => rev.sameNumber(e.number, number));
-        if (!entry) {
-          entry = { number, date: "", description: "" };
-          s.list.push(entry);
-          added++;
-        }
-        if (r.description) entry.description = String(r.description).trim();
-        if (r.date) entry.date = String(r.date).trim();
-        const sheets = (r.sheets || []).map((i) => names[i]).filter(Boolean);
-        entry.sheets = [...new Set([...(entry.sheets || []), ...sheets])];
-        if (r.read && !rev.sameNumber(r.read, number)) renamed.push([r.read, number]);
-      }
-      if (!s.list.length) return { added: 0 };
-      if (!s.list.some((e) => rev.sameNumber(e.number, s.current))) s.current = rev.ordered(s.list).at(-1).number;
+      const s = schedule();
+      const { added, renamed } = rev.applyDetected(s, o);
       if (renamed.length) model.change("revision", () => renamed.forEach(([from, to]) => retag(from, to)));
       keep(s);
       return { added };

@@ -3,7 +3,7 @@
 // and the current one, which new revision clouds are tagged with; a markup is tagged with a
 // revision by its `revision: { number, description, shape }`. The title blocks' tables are read
 // from a sheet's text: the header row (No. / Rev, Description, Date) and the rows under or above
-// it. Plain logic: the page keeps the schedule on the model (review.js).
+// it. The page keeps the schedule on the model (review.js).
 
 /** Revision numbers match without case or surrounding spaces ("a" is revision "A"). */
 export const sameNumber = (a, b) => String(a ?? "").trim().toUpperCase() === String(b ?? "").trim().toUpperCase();
@@ -88,6 +88,35 @@ export function removeRevision(schedule, number) {
   }
 }
 
+/**
+ * Adds the revisions Detect Revisions ticked ({ revisions: [{ number, description, date, sheets
+ * (indexes into `sheets`), read? (the number as read, when edited) }], sheets }) to the schedule, or
+ * brings those it holds up to date, each listing the sheets it was read on; with no current
+ * revision the highest becomes current. Answers how many were added and the tags to change
+ * ([as read, as edited]).
+ */
+export function applyDetected(schedule, o) {
+  const names = o.sheets || [], renamed = [];
+  let added = 0;
+  for (const r of o.revisions || []) {
+    const number = String(r.number || "").trim();
+    if (!number) continue;
+    let entry = schedule.list.find((e) => sameNumber(e.number, number));
+    if (!entry) {
+      entry = { number, date: "", description: "" };
+      schedule.list.push(entry);
+      added++;
+    }
+    if (r.description) entry.description = String(r.description).trim();
+    if (r.date) entry.date = String(r.date).trim();
+    entry.sheets = [...new Set([...(entry.sheets || []), ...(r.sheets || []).map((i) => names[i]).filter(Boolean)])];
+    if (r.read && !sameNumber(r.read, number)) renamed.push([String(r.read).trim(), number]);
+  }
+  if (schedule.list.length && !schedule.list.some((e) => sameNumber(e.number, schedule.current)))
+    schedule.current = ordered(schedule.list).at(-1).number;
+  return { added, renamed };
+}
+
 // ---- the title blocks' revision tables ------------------------------------------------------
 
 const NUMBER_HEAD = /^(REV(ISION)?\.?( ?(NO|#)\.?)?|NO\.?|#|MARK|ISSUE)$/;
@@ -158,4 +187,17 @@ export function tableRows(items) {
     }
   });
   return out;
+}
+
+/** The revisions each sheet's tables list in a pdf.js document: [{ sheet, number, description,
+ *  date }], from its upright text. */
+export async function revisionRows(doc) {
+  const rows = [];
+  for (let i = 0; i < doc.numPages; i++) {
+    const text = await (await doc.getPage(i + 1)).getTextContent();
+    const items = text.items.filter((t) => t.str && Math.abs(t.transform[1]) < 1e-3 && Math.abs(t.transform[2]) < 1e-3)
+      .map((t) => ({ str: t.str, x: t.transform[4], y: t.transform[5], w: t.width, h: t.height || Math.abs(t.transform[3]) }));
+    for (const row of tableRows(items)) rows.push({ sheet: i, ...row });
+  }
+  return rows;
 }

@@ -31,6 +31,20 @@ test("the schedule: next numbers, adding, renumbering, removing and the current 
   });
 });
 
+test("revisions read from the title blocks are added, or bring those held up to date", () => {
+  const s = { list: [{ number: "1", date: "", description: "Permit" }], current: "" };
+  const o = { sheets: ["A-101", "A-102"], revisions: [
+    { number: "1", description: "ISSUED FOR PERMIT", date: "2024-01-05", sheets: [0, 1] },
+    { number: "3", description: "BULLETIN 1", date: "", sheets: [1], read: "2" },
+    { number: " ", sheets: [0] },
+  ] };
+  assert.deepEqual(rev.applyDetected(s, o), { added: 1, renamed: [["2", "3"]] });
+  assert.deepEqual(s, { current: "3", list: [
+    { number: "1", date: "2024-01-05", description: "ISSUED FOR PERMIT", sheets: ["A-101", "A-102"] },
+    { number: "3", date: "", description: "BULLETIN 1", sheets: ["A-102"] },
+  ] });
+});
+
 /** Text items of a table: each row [y, [x, text]…] in 8 pt type. */
 const table = (...rows) => rows.flatMap(([y, ...cells]) => cells.map(([x, str]) => ({ str, x, y, w: str.length * 4.5, h: 8 })));
 
