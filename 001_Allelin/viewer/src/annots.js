@@ -1,9 +1,10 @@
 // Markups kept in the PDF. Save writes each markup as a standard annotation with an appearance
 // stream of its own (Square, Circle, Line, PolyLine, Polygon, Ink, FreeText, Stamp; a stamp's
 // picture as an image, a PDF stamp's page as a form, so it stays drawn in lines), so other PDF
-// readers show it, and keeps the markups whole, with the layers and custom columns, in one JSON
-// file embedded in the PDF. Opening the file reads that file back into the model, and keeps the
-// sheet's canvas from drawing those annotations under the markups the page draws itself.
+// readers show it, and keeps the markups whole, with the layers, custom columns and revision
+// schedule, in one JSON file embedded in the PDF. Opening the file reads that file back into the
+// model, and keeps the sheet's canvas from drawing those annotations under the markups the page
+// draws itself.
 //
 // Why an embedded file: pdf.js hands annotations over without their private keys, and reading the
 // annotation dictionaries with pdf-lib would need the whole document at each open, where a large
@@ -52,7 +53,7 @@ async function readKept(doc) {
 /** Lays the kept markups, layers and columns into a model just reset for the document, and tells
  *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
 function load(model, doc, kept) {
-  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns);
+  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns, kept.revisions);
   (kept.sheets || []).forEach((sheet, i) => { if (model.pages[i]) Object.assign(model.pages[i], sheet); });
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
 }
@@ -63,10 +64,11 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  // The sheets' scales and scale regions (measure.js) are kept with them.
+  // The sheets' scales and scale regions (measure.js) are kept with them, and the revision
+  // schedule (review.js).
   const sheets = model.pages.map(({ scales, viewports }) => ({ scales, viewports }));
   const scaled = sheets.some((s) => s.scales || s.viewports);
-  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled) return;
+  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !model.revisions) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
@@ -80,7 +82,7 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}) });
+  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined, annots, ...(scaled ? { sheets } : {}) });
 }
 
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept

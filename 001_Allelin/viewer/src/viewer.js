@@ -107,11 +107,13 @@ const ctx = {
     writeSheets(pdf, model);
     return pdf;
   },
-  /** Runs `fn(doc)` on another PDF (its bytes) opened with pdf.js beside the open one, then closes
-   *  it. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a second
-   *  document's shared bitmaps from memory other pictures took. */
+  /** Another PDF (its bytes) opened with pdf.js beside the open one; the caller destroys it. Its
+   *  pictures come to the page as pixels, not as bitmaps: WebKit draws a second document's shared
+   *  bitmaps from memory other pictures took. */
+  otherPdf: (bytes) => pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise,
+  /** Runs `fn(doc)` on another PDF (its bytes) opened beside the open one, then closes it. */
   async withPdf(bytes, fn) {
-    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise;
+    const doc = await ctx.otherPdf(bytes);
     try {
       return await fn(doc);
     } finally {
