@@ -728,7 +728,7 @@ internal sealed partial class MainForm : Form
         }
 
         var chest = Signatures.Saved(AppSettings.ToolChestEntries)
-            .Select(e => (e.Item2.Name, e.Item2.Preset is { } preset ? Markup.Text(preset, "image") : null))
+            .Select(e => (e.Item2.Name, e.Item2.Preset is { } preset ? Markup.Text(preset, "picture") : null))
             .ToList();
 
         SigningIdentity identity;

@@ -54,7 +54,7 @@ internal sealed partial class MainWindow
         }
 
         var saved = Signatures.Saved(AppSettings.ToolChestEntries)
-            .Select(e => (Name: e.Item2.Name, Image: e.Item2.Preset is { } preset ? Markup.Text(preset, "image") : null))
+            .Select(e => (Name: e.Item2.Name, Image: e.Item2.Preset is { } preset ? Markup.Text(preset, "picture") : null))
             .ToList();
         // True only when "signed" is a JSON boolean true; a missing or non-boolean value counts as
         // false.

@@ -19,8 +19,9 @@ export async function writePdf(PDFDocument, original, model) {
     // survive instanceof).
     throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: markups can't be written into it.") : error;
   }
+  const append = signed.update(pdf, original, model);
   await writeMarkups(pdf, model);
-  return await pdf.save();
+  return append ? await append() : await pdf.save();
 }
 
 /** Writes the document and PUTs it; answers { ok, status, message, bytes }. */
@@ -39,8 +40,15 @@ export async function putPdf({ PDFDocument, fetch, url, original, model }, query
   }
 }
 
-/** Save: the program hears "saved" or "saveFailed". */
-export async function save(io, post) {
+/** Save: the program hears "saved" or "saveFailed". A save that would break a signature or
+ *  a certification is held back until the program says "anyway" or "copy" (`options.signed`,
+ *  SignedSave): "saveFailed" then carries the plan as `signed`. */
+export async function save(io, post, options = {}) {
+  const plan = savePlan();
+  if (!options.signed && (plan.reasons.length || (plan.certified && plan.certifiedMessage))) {
+    post({ type: "saveFailed", status: 0, message: "The file is signed: saving over it breaks its signatures.", signed: plan });
+    return false;
+  }
   const result = await putPdf(io);
   if (result.ok) {
     io.model.dirty = false;
@@ -62,6 +70,12 @@ export async function autosave(io, post) {
   return result.ok;
 }
 
-/** What a Save would do, read before it (synchronously), as SavePlan reads it: nothing that
- *  needs the user's say, and nothing to compact (this page has no compact). */
-export const savePlan = () => ({ ok: false, updates: 0, overhead: 0, reasons: [], certified: 0, certifiedMessage: "" });
+/** A signed document's side of Save, which signing.js sets as a document opens: `plan()` its part
+ *  of the save plan (the signatures a rewrite breaks, the certification), `update(pdf, original,
+ *  model)` the writer of the Save as an update after the signed bytes (update.js), or null where
+ *  Save writes the file anew. */
+export const signed = { plan: () => ({}), update: () => null };
+
+/** What a Save would do, read before it (synchronously), as SavePlan reads it: nothing to compact
+ *  (this page has no compact), and for a signed document what needs the user's say. */
+export const savePlan = () => ({ ok: false, updates: 0, overhead: 0, reasons: [], certified: 0, certifiedMessage: "", ...signed.plan() });
