@@ -12,8 +12,9 @@ import { appender } from "./update.js";
 import { fillContents, placeRange, prepare, shown, signaturesOf } from "./signatures.js";
 import { TEMPLATES, inkBounds, resolveStatement, sealDate, sealLayout, sealSheets, verificationLines, wrap } from "./seals.js";
 
-/** A picture taken from a PDF is drawn this many pixels on its longer side. */
-const PICTURE = 600;
+/** A picture taken from a PDF is at most this many pixels on its longer side, cut from its page
+ *  drawn at up to 4 pixels a point and no more than DRAWN pixels on its longer side. */
+const PICTURE = 600, DRAWN = 4096;
 
 export function api(ctx) {
   const { model, state, post, PDFDocument } = ctx;
@@ -26,6 +27,7 @@ export function api(ctx) {
   ctx.events.on("open", async (doc) => {
     opened = doc;
     carried = { signatures: [], docMDP: null };
+    encrypted = false;
     try {
       const [{ info }, fields] = await Promise.all([doc.getMetadata(), doc.getFieldObjects()]);
       encrypted = !!info.EncryptFilterName;
@@ -182,7 +184,7 @@ export function api(ctx) {
     try {
       const page = await doc.getPage(1);
       const natural = page.getViewport({ scale: 1 });
-      const viewport = page.getViewport({ scale: PICTURE / Math.max(natural.width, natural.height) });
+      const viewport = page.getViewport({ scale: Math.min(4, DRAWN / Math.max(natural.width, natural.height)) });
       const canvas = document.createElement("canvas");
       canvas.width = Math.max(1, Math.round(viewport.width));
       canvas.height = Math.max(1, Math.round(viewport.height));
@@ -191,11 +193,12 @@ export function api(ctx) {
       const ink = inkBounds(context.getImageData(0, 0, canvas.width, canvas.height));
       if (!ink) return {};
       const [x0, y0, x1, y1] = ink;
+      const fit = Math.min(1, PICTURE / Math.max(x1 - x0, y1 - y0));
       const cut = document.createElement("canvas");
-      cut.width = x1 - x0;
-      cut.height = y1 - y0;
-      cut.getContext("2d").drawImage(canvas, -x0, -y0);
-      return { image: cut.toDataURL("image/png"), aspect: cut.width / cut.height };
+      cut.width = Math.max(1, Math.round((x1 - x0) * fit));
+      cut.height = Math.max(1, Math.round((y1 - y0) * fit));
+      cut.getContext("2d").drawImage(canvas, x0, y0, x1 - x0, y1 - y0, 0, 0, cut.width, cut.height);
+      return { image: cut.toDataURL("image/png"), aspect: (x1 - x0) / (y1 - y0) };
     } finally {
       doc.destroy();
       mapper.pagesNumber = state.pageCount;
