@@ -407,9 +407,10 @@ window.allelin = {
   applyOps: (ops) => model.applyOps(ops),
   undo: () => model.undo(),
   redo: () => model.redo(),
-  save: async () => {
+  /** Save; `options.signed` ("anyway", "copy") goes ahead over a signed document's signatures. */
+  save: async (options) => {
     if (!state.doc) throw new Error("No document is open.");
-    const ok = await saving.save(io(), post);
+    const ok = await saving.save(io(), post, options || {});
     if (ok) await events.emit("saved");
     return ok;
   },
