@@ -384,7 +384,7 @@ export function api(ctx) {
 
   ctx.events.on("open", (doc) => {
     // The kept measures are written again in this program's scales, as the document is read.
-    model.load(model.markups.map((m) => measured({ ...m })), model.layers, model.columns);
+    model.load(model.markups.map((m) => measured({ ...m })), model.layers, model.columns, model.revisions);
     picture = picked = null;
     readSizes(doc);
   });
