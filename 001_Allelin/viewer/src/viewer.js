@@ -39,6 +39,7 @@ import * as spaces from "./spaces.js";
 import * as forms from "./forms.js";
 import * as signing from "./signing.js";
 import * as sets from "./sets.js";
+import * as legends from "./legends.js";
 
 const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
@@ -418,6 +419,6 @@ window.allelin = {
   ...guide(post, domCard(document)),
 };
 for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets]) join(window.allelin, area.api(ctx));
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets, legends]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
