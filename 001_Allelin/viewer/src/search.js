@@ -304,6 +304,10 @@ export function api(ctx) {
     return sheets;
   }
 
+  /** The open document's hits of a query, found as the search finds them (the redaction marks
+   *  them). */
+  ctx.findText = async (q, o = {}) => findHits(await openSheets(), matcher(String(q ?? ""), o), o, measured);
+
   ctx.events.on("open", () => {
     if (endPick) endPick(null);
     textRun++;

@@ -131,6 +131,14 @@ export function api(ctx) {
    * `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the model's
    * sheet takes, as a pasted sheet's title). The sheets keep their own fields.
    */
+  /** Draws again the strip's thumbnails of sheets whose picture another area changed in place
+   *  (redaction). */
+  ctx.sheetsRedrawn = (indexes) => {
+    if (!stripSize) return;
+    queue.ask(indexes, stripSize);
+    drawThumbnails();
+  };
+
   function change(reason, write) {
     return serial(async () => {
       const result = await write(await ops.loaded(ctx.editable()), model.pages.map((p) => p.label));

@@ -70,8 +70,11 @@ export function api(ctx) {
     if (task) task.cancel();
     task = null;
     if (!contents.has(index)) contents.set(index, page.getTextContent());
-    const content = await contents.get(index);
+    const own = await contents.get(index);
     if (turn !== shownTurn) return;
+    // The words recognized on a scanned sheet are selected as its own text is (protect.js).
+    const ocr = ctx.ocrText ? ctx.ocrText(index, viewport) : null;
+    const content = ocr ? { ...own, items: own.items.concat(ocr.items), styles: { ...own.styles, ...ocr.styles } } : own;
     layer.replaceChildren();
     boxes = [];
     layer.style.setProperty("--total-scale-factor", viewport.scale);
