@@ -1,0 +1,229 @@
+using System.Globalization;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Allelin.Tests.WebKitTests;
+using Xunit;
+
+namespace Allelin.Tests.Viewer;
+
+/// <summary>Redaction and recognized text through the viewer page in the Linux program's web view:
+/// called with the window's own scripts and argument builders (Redaction, OcrScripts, OcrWords…),
+/// answered and told as the window reads it (RedactionReport, RedactionExtras, OcrCandidates…).</summary>
+public class ProtectPageTests
+{
+    private const string Detect = "JSON.stringify(['markText', 'count', 'apply', 'markSearch'].map(function (k) { return !!(window.allelin && window.allelin.redact && typeof window.allelin.redact[k] === 'function'); }))";
+    private const string MarkSearch = "return await window.allelin.redact.markSearch(q, o, s);";
+    private const string Candidates = "if (!window.allelin.ocr) throw new Error('This version of the drawing view has no OCR.'); return await window.allelin.ocr.candidates(s, i)";
+    private static readonly string[] Lines = ["SECRET PLAN", "CODE 1234", "ROOM 5", "KEEP THIS"];
+    private static JsonObject Look => new() { ["fill"] = "#000000", ["overlayText"] = "REDACTED" };
+
+    [Fact]
+    public Task MarksGoOverSelectedTextADraggedAreaAndEverySearchHit() => Gui.Run(async () =>
+    {
+        using var v = await Doc.OpenAsync(Text(Lines));
+        var raw = (await v.Page.Web.EvaluateJavascriptAsync(Detect)).ToString()!;
+        Assert.Equal((true, true, true, true), (Redaction.ParseDetect(raw).Text, Redaction.ParseDetect(raw).Count, Redaction.ParseDetect(raw).Apply, Redaction.ParseHasMarkSearch(raw)));
+
+        Assert.Equal(1, Redaction.MarkedCount((await v.CallAsync(MarkSearch, Redaction.MarkSearchArgs("secret", new SearchOptions(), Look))).Value));
+        Assert.Equal(0, Redaction.MarkedCount((await v.CallAsync(MarkSearch, Redaction.MarkSearchArgs("secret", new SearchOptions(), Look))).Value));
+        await v.CallAsync("""
+            while (!document.querySelector('.sheetText span')) await new Promise(r => setTimeout(r, 20));
+            const range = document.createRange();
+            range.selectNodeContents([...document.querySelectorAll('.sheetText span')].find(s => s.textContent === 'CODE 1234'));
+            getSelection().removeAllRanges(); getSelection().addRange(range);
+            """, new JsonObject());
+        await v.Run(Redaction.MarkTextScript(Look));
+        await v.Run(Redaction.MarkAreaScript(Look) + "; " + """
+            const box = document.getElementById('sheet').getBoundingClientRect();
+            const at = (type, x, y) => document.getElementById('marks').dispatchEvent(new PointerEvent(type, { bubbles: true, cancelable: true,
+              pointerId: 1, isPrimary: true, buttons: type === 'pointerup' ? 0 : 1, clientX: box.left + x * box.width, clientY: box.top + y * box.height }));
+            at('pointerdown', 0.05, 0.23); at('pointermove', 0.1, 0.26); at('pointerup', 0.16, 0.29); 0
+            """);
+        var marks = Redaction.Marks((await v.ModelAsync()).Markups);
+        Assert.Equal("3", (await v.Page.Web.EvaluateJavascriptAsync("window.allelin.redact.count()")).ToString());
+        // Over the first line's word, the second line, and the third (the lines 60 pt apart down from 700).
+        var middles = marks.Select(m => m["geometry"]!["rect"]!.AsArray().Select(n => n!.GetValue<double>()).ToArray()).Select(r => (r[1] + r[3]) / 2);
+        Assert.Equal([0, -1, -2], middles.Select(y => (int)Math.Round((y - 700) / 60)).Order().Reverse());
+        Assert.All(marks, m => Assert.Equal("REDACTED", PageTools.Str(Markup.Style(m)["overlayText"])));
+    });
+
+    [Fact]
+    public Task AppliedMarksTakeTheirWordsOutOfACopyAndThenOfTheDocument() => Gui.Run(async () =>
+    {
+        using var v = await Doc.OpenAsync(Text(Lines, attach: true));
+        await v.CallAsync(MarkSearch, Redaction.MarkSearchArgs("code 1234", new SearchOptions(), Look));
+        await v.CallAsync("while (window.allelin.redact.embeddedFiles() === '[]') await new Promise(r => setTimeout(r, 20));", new JsonObject());
+        var extras = RedactionExtras.Parse((await v.CallAsync("return JSON.stringify({ files: JSON.parse(window.allelin.redact.embeddedFiles()), " +
+            "searches: JSON.parse(window.allelin.redact.searches()) });", new JsonObject())).Value);
+        Assert.Equal("notes.txt (document)", extras.FilesTip);
+
+        var copy = Path.Combine(v.Folder.FullName, Redaction.CopyName(v.Path));
+        DocumentScheme.SetExportTarget(v.Url, copy, false);
+        var applied = await v.CallAsync("return await window.allelin.redact.apply(o);", Redaction.ApplyArgs(new RedactionChoice(false, true, true)));
+        DocumentScheme.SetExportTarget(v.Url, null, false);
+        Assert.Equal(new RedactionReport(1, 1, 1, 0, 0, true, 1), RedactionReport.Parse(applied.Value));
+
+        // In place: the document is saved without the words, and the mark has become its box.
+        await v.CallAsync(MarkSearch, Redaction.MarkSearchArgs("secret", new SearchOptions(), Look));
+        var replaced = await v.CallAsync("return await window.allelin.redact.apply(o);", Redaction.ApplyArgs(new RedactionChoice(true, false)));
+        Assert.Equal((2, 2), (RedactionReport.Parse(replaced.Value).Marks, RedactionReport.Parse(replaced.Value).Text));
+        Assert.Equal("saved", PageMessage.Type(await v.NextAsync("saved", "saveFailed")));
+        Assert.Empty(Redaction.Marks((await v.ModelAsync()).Markups));
+
+        await v.OpenAsync(v.Serve(copy));
+        Assert.Equal((0, 1), (await v.HitsAsync("1234"), await v.HitsAsync("secret")));
+        await v.OpenAsync(v.Url);
+        Assert.Equal((0, 0, 1), (await v.HitsAsync("1234"), await v.HitsAsync("secret"), await v.HitsAsync("plan")));
+    });
+
+    [Fact]
+    public Task AScannedSheetsWordsAreFoundSelectedKeptBesideItAndWrittenIn() => Gui.Run(async () =>
+    {
+        using var v = await Doc.OpenAsync(Scan(), OcrScripts.SetAuto(true));
+        Assert.Equal([1], OcrWanted.Parse(await v.NextAsync("ocrWanted")).Pages);
+        var sheet = Assert.Single(OcrCandidates.Parse((await v.CallAsync(Candidates, OcrScripts.CandidatesArgs(OcrScope.Untexted))).Value).Pages);
+        Assert.Equal((1, 1224.0, 792.0), (sheet.Index, sheet.Geometry.Width, sheet.Geometry.Height));
+        const double scale = 300 / 72.0;
+        var tile = OcrTiling.Tiles(sheet.Geometry.Area(scale, null), 4096, 384)[0];
+        var word = OcrWords.Map(new OcrPixelWord("A-101", 2000, 1500, 400, 120, 93), tile, sheet.Geometry, scale)!;
+        await v.CallAsync("return await window.allelin.ocr.setWords(s, w, o)", OcrScripts.SetWordsArgs(sheet, new JsonArray(word), "Tesseract", false, 300, true));
+        Assert.Equal(1, await v.HitsAsync("a-101"));
+
+        await v.Run(Js.Statement("goTo", 1) + OcrScripts.ShowOverlay(true));
+        await v.CallAsync("while (![...document.querySelectorAll('.sheetText span')].some(s => s.textContent === 'A-101') || !document.querySelector('svg title')) await new Promise(r => setTimeout(r, 20));", new JsonObject());
+        var side = Ocr.Text((await v.CallAsync("return window.allelin.ocr ? window.allelin.ocr.sidecar(n) : ''", new JsonObject { ["n"] = "scan.pdf" })).Value);
+        Assert.True(OcrSidecar.Write(v.Path, side));
+
+        var embedded = await v.CallAsync("return await window.allelin.ocr.embed(p)", new JsonObject { ["p"] = new JsonArray(1) });
+        Assert.True(embedded.Ok, embedded.Error);
+        await v.Run("window.allelin.save(); 0");
+        Assert.Equal("saved", PageMessage.Type(await v.NextAsync("saved", "saveFailed")));
+        await v.Run(OcrScripts.Preload(OcrSidecar.Read(v.Path)));
+        await v.OpenAsync(v.Url);
+        Assert.Empty(OcrCandidates.Parse((await v.CallAsync(Candidates, OcrScripts.CandidatesArgs(OcrScope.Untexted))).Value).Pages);
+        Assert.Equal(1, await v.HitsAsync("a-101"));
+    });
+
+    /// <summary>A drawing of 17 x 11 in sheets, each holding the content given; Helvetica is /F1, a grey
+    /// picture /Im1, and with <paramref name="attach"/> a file "notes.txt" is embedded.</summary>
+    private static byte[] Pdf(IReadOnlyList<string> sheets, bool attach = false)
+    {
+        var objects = new List<string> {
+            "<< /Type /Catalog /Pages 2 0 R" + (attach ? " /Names << /EmbeddedFiles << /Names [(notes.txt) 6 0 R] >> >>" : "") + " >>",
+            $"<< /Type /Pages /Kids [{string.Join(" ", sheets.Select((_, i) => $"{8 + 2 * i} 0 R"))}] /Count {sheets.Count} >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+            "<< /Type /XObject /Subtype /Image /Width 2 /Height 2 /ColorSpace /DeviceGray /BitsPerComponent 8 /Filter /ASCIIHexDecode /Length 9 >>\nstream\n40C0C040>\nendstream",
+            "<< /Length 5 >>\nstream\nnotes\nendstream",
+            "<< /Type /Filespec /F (notes.txt) /UF (notes.txt) /EF << /F 5 0 R >> >>",
+            "<< /Producer (Allelin tests) >>" };
+        foreach (var content in sheets)
+        {
+            objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Resources << /Font << /F1 3 0 R >> /XObject << /Im1 4 0 R >> >> /Contents {objects.Count + 2} 0 R >>");
+            objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
+        }
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        foreach (var (o, i) in objects.Select((o, i) => (o, i)))
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append(CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{o}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append(CultureInfo.InvariantCulture, $"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append(CultureInfo.InvariantCulture, $"{offset:D10} 00000 n \n");
+        pdf.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R /Info 7 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
+    /// <summary>One sheet with its lines of text, 60 pt apart from the top.</summary>
+    private static byte[] Text(string[] lines, bool attach = false)
+        => Pdf([string.Concat(lines.Select((l, k) => $"BT /F1 14 Tf 72 {700 - 60 * k} Td ({l}) Tj ET "))], attach);
+
+    /// <summary>A sheet with text, then a scanned one: a picture over the whole sheet.</summary>
+    private static byte[] Scan() => Pdf(["BT /F1 14 Tf 72 700 Td (INDEX) Tj ET", "q 1224 0 0 792 0 0 cm /Im1 Do Q"]);
+
+    /// <summary>The page with a document open, called as the window calls it.</summary>
+    private sealed class Doc : IDisposable
+    {
+        public readonly Page Page = new();
+        public readonly DirectoryInfo Folder = Directory.CreateTempSubdirectory("allelin-protect-");
+        public string Path = "", Url = "";
+        private readonly PageCalls _calls = new();
+        private readonly List<string> _served = [];
+        private readonly List<JsonElement> _backlog = [];
+
+        public static async Task<Doc> OpenAsync(byte[] pdf, string before = "")
+        {
+            var doc = new Doc();
+            doc.Path = System.IO.Path.Combine(doc.Folder.FullName, "scan.pdf");
+            File.WriteAllBytes(doc.Path, pdf);
+            doc.Url = doc.Serve(doc.Path);
+            doc.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
+            await doc.NextAsync("ready");
+            await doc.Run(before + "; 0");
+            await doc.OpenAsync(doc.Url);
+            return doc;
+        }
+
+        public async Task OpenAsync(string url)
+        {
+            _backlog.Clear();
+            await Run($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
+            await NextAsync("page");
+        }
+
+        public string Serve(string path)
+        {
+            _served.Add(DocumentScheme.Register(path));
+            return _served[^1];
+        }
+
+        public Task Run(string script) => Page.Web.EvaluateJavascriptAsync(script);
+
+        public async Task<DocumentModel> ModelAsync() => DocumentModel.Parse((await Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+
+        /// <summary>The next message of one of these types, those passed over kept for a later ask.</summary>
+        public async Task<JsonElement> NextAsync(params string[] types)
+        {
+            var kept = _backlog.FindIndex(m => types.Contains(PageMessage.Type(m)));
+            if (kept >= 0)
+            {
+                var message = _backlog[kept];
+                _backlog.RemoveAt(kept);
+                return message;
+            }
+            while (true)
+            {
+                var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
+                if (types.Contains(PageMessage.Type(message))) return message;
+                _backlog.Add(message);
+            }
+        }
+
+        /// <summary>A page call as PageAsync makes it, answered through PageCalls.</summary>
+        public async Task<PageCallResult> CallAsync(string body, JsonObject args)
+        {
+            var (id, answer) = _calls.Begin();
+            await Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, SyncScripts.WebKitPost));
+            while (!answer.IsCompleted) _calls.Complete(await NextAsync("shellAsync"));
+            var result = await answer;
+            Assert.True(result.Ok, result.Error);
+            return result;
+        }
+
+        /// <summary>How many text hits the search finds in the open document.</summary>
+        public async Task<int> HitsAsync(string query)
+        {
+            await Run(Js.Statement("search", query, new SearchOptions(Markups: false).ToJson(SearchMode.Text)) + " 0");
+            return PageMessage.SearchResults(await NextAsync("searchResults")).Hits.Count;
+        }
+
+        public void Dispose()
+        {
+            foreach (var url in _served) DocumentScheme.Unregister(url);
+            Page.Dispose();
+            Folder.Delete(true);
+        }
+    }
+}
