@@ -6,9 +6,12 @@
 // (scalloped edges; cloudIntensity for a cloud callout), hatch (+ hatchScale, hatchAngle,
 // hatchWidth, hatchColor), font, fontSize, bold, italic, underline, strike, align, valign, margin,
 // lineHeight, border, blend and rotation (degrees counter-clockwise, as PDF space turns, about the
-// box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
+// box's centre); for a measure, its value where measure.js places it (labelOffset, labelPlace),
+// a length as a dimension (dimension, dimOffset) and a radius's circle. Also here: where a markup
+// lies on the sheet and whether a point hits it.
 
 import { corners } from "./geometry.js";
+import { MEASURES, circleOf, dimensionLine, labelPoint } from "./measure.js";
 import { TITLE_SIZE, stampLines } from "./stamps.js";
 
 const RED = "#E00000";
@@ -307,9 +310,20 @@ export function markupSvg(m, view, options = {}) {
   } else if (shape === "paths") {
     parts.push(`<path${attrs({ d: g.paths.filter((run) => run.length).map((run) => "M" + run.map(pair).join("L")).join(""), fill: "none", ...line })}/>`);
   } else if (shape === "line") {
-    const points = g.points || [];
+    const dimension = dimensionLine(m);
+    const points = dimension || g.points || [];
+    if (dimension) {
+      // Extension lines from the measured points to 3 points past the dimension line.
+      const d = g.points.map((p, i) => {
+        const q = dimension[i], l = Math.hypot(q[0] - p[0], q[1] - p[1]) || 1;
+        return `M${pair(p)}L${pair([q[0] + ((q[0] - p[0]) * 3) / l, q[1] + ((q[1] - p[1]) * 3) / l])}`;
+      }).join("");
+      parts.push(`<path${attrs({ d, fill: "none", ...line, "stroke-width": fixed(Math.max(0.5, width / 2)) })}/>`);
+    }
     parts.push(`<path${attrs({ d: points.length ? "M" + points.map(pair).join("L") : "", fill: "none", ...line })}/>`);
     ends(points);
+    const circle = m.type === "radius" && circleOf(m);
+    if (circle) parts.push(`<circle${attrs({ cx: fixed(circle.centre[0]), cy: fixed(circle.centre[1]), r: fixed(circle.r), fill: "none", ...line })}/>`);
   } else if (shape === "closed") {
     draw(closedPath(g.points || [], style, cloud), fill);
   } else if (shape === "count") {
@@ -334,6 +348,7 @@ export function markupSvg(m, view, options = {}) {
     if (shape === "stamp") parts.push(stampSvg(m, line));
     if (options.text !== false) text = textSvg(m, view);
   }
+  if (MEASURES.has(m.type) && options.text !== false) text = measureSvg(m, view);
   const [cx, cy] = Array.isArray(g.rect) ? [(g.rect[0] + g.rect[2]) / 2, (g.rect[1] + g.rect[3]) / 2] : [0, 0];
   const body = `<g${attrs({ transform: rotation ? `rotate(${fixed(rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>${parts.join("")}</g>`;
   const blend = style.blend === "multiply" || m.type === "highlight" ? "mix-blend-mode:multiply" : undefined;
@@ -396,6 +411,21 @@ function textSvg(m, view) {
     + `font-weight:${r.bold ? "bold" : "normal"};line-height:${r.lineHeight}` })}>${escape(r.text)}</div>`).join("") : escape(text);
   return `<foreignObject${attrs({ x: fixed(b.x), y: fixed(b.y), width: fixed(b.width), height: fixed(b.height), transform: b.rotation ? `rotate(${fixed(b.rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>`
     + `<div xmlns="http://www.w3.org/1999/xhtml"${attrs({ style: textCss(style, view.scale) })}>${body}</div></foreignObject>`;
+}
+
+/** A measure's value, upright on the screen where labelPoint puts it (above a length's line when
+ *  style.labelPlace is "above"), in its colour over a white rim, never smaller than 10 CSS px so
+ *  it reads when zoomed out; Select drags it (tools.js). "" without one. */
+function measureSvg(m, view) {
+  const at = m.contents && labelPoint(m);
+  if (!at) return "";
+  const style = m.style || {}, size = Math.max(10, num(style.fontSize, 10) * view.scale);
+  const [x, y] = mapper(view.transform)(at);
+  const colour = paint(style.color) !== "none" ? paint(style.color) : paint(style.stroke === undefined ? RED : style.stroke);
+  const above = style.labelPlace === "above" && m.type === "length" ? size * 0.8 : 0;
+  return `<text${attrs({ "data-label": m.id, style: "pointer-events:all;cursor:move", x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
+    fill: colour === "none" ? "#000000" : colour, stroke: "#FFFFFF", "stroke-width": fixed(size / 4), "paint-order": "stroke",
+    "text-anchor": "middle", "dominant-baseline": "middle" })}>${escape(m.contents)}</text>`;
 }
 
 /** Handles round a view box: eight for resizing (named by compass point) and one for turning. */

@@ -14,6 +14,7 @@ const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
+  length: "Length", area: "Area", perimeter: "Perimeter", volume: "Volume", count: "Count", angle: "Angle", radius: "Radius",
 };
 
 /** How each tool is worked with the pointer. */
@@ -21,13 +22,21 @@ const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
+  length: "points", area: "points", perimeter: "points", volume: "points", count: "points", angle: "points", radius: "points",
   pen: "free", highlight: "free",
   callout: "callout", cloudCallout: "callout",
   eraser: "eraser",
 };
 
 /** Point tools whose points close into a shape. */
-const CLOSING = new Set(["polygon", "cloud", "revcloud"]);
+const CLOSING = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+
+/** The points a point tool ends at by itself: an angle's three, a radius's centre and point (or
+ *  three on its arc: style.radiusPick "threePoint"); the others end with a double-click or Enter. */
+const ending = (tool, style = {}) => (tool === "angle" ? 3 : tool === "radius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
+
+/** The fewest points a point tool makes its markup from: a count's one, a closed shape's three. */
+const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "count" ? 1 : CLOSING.has(tool) ? 3 : 2);
 
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
@@ -75,7 +84,7 @@ export function geometryFor(tool, points, style = {}, least = 2) {
   if (gesture === "free") return { points };
   if (gesture === "points") {
     const kept = points.filter((p, i) => i === 0 || distance(p, points[i - 1]) >= least);
-    return kept.length >= (CLOSING.has(tool) ? 3 : 2) ? { points: kept } : null;
+    return kept.length >= fewest(tool, style) ? { points: kept } : null;
   }
   if (gesture === "callout") {
     const [w, h] = clickBox(style);
@@ -353,7 +362,7 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "handler") { const p = pointOf(e); g.handler.move(p, e); g.last = p; }
     else if (g.kind === "pan") { view.scrollLeft = g.left - (e.clientX - g.x); view.scrollTop = g.top - (e.clientY - g.y); }
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dragSelection(e);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex" || g.kind === "label") dragSelection(e);
     else if (g.kind === "band") { band = [g.from[0], g.from[1], ...viewPoint(e)]; redraw(); }
     else drawMove(e);
   });
@@ -365,7 +374,7 @@ export function api(ctx) {
     if (g.kind === "points") { pointsUp(e); return; }
     gesture = null;
     if (g.kind === "handler") g.handler.up(pointOf(e, true, g), e);
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dropSelection(g.kind);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex" || g.kind === "label") dropSelection(g.kind);
     else if (g.kind === "band") bandUp(e, g);
     else if (g.kind !== "pan") drawUp(e, g);
   };
@@ -411,6 +420,13 @@ export function api(ctx) {
     const handle = e.target && e.target.getAttribute && e.target.getAttribute("data-handle");
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
+    // A measure's value is dragged on its own (style.labelOffset).
+    const label = e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"));
+    if (label && !handle) {
+      model.select([label.id]);
+      if (!readOnly && !locked(label)) gesture = { kind: "label", from: viewPoint(e), originals: [label] };
+      return;
+    }
     if (handle && handle[0] === "v") {
       const [m] = movable(), index = Number(handle.slice(1));
       const points = m.type === "callout" ? m.geometry.leaders.map((l) => l[1]).slice(index, index + 1) : m.geometry.points;
@@ -455,6 +471,11 @@ export function api(ctx) {
       points[g.index] = p;
       return [{ ...m, geometry: { ...m.geometry, points } }];
     }
+    if (g.kind === "label") {
+      const [m] = g.originals, a = toPdf(g.from), b = toPdf(at), [x, y] = (m.style || {}).labelOffset || [0, 0];
+      const labelOffset = [x + b[0] - a[0], y + b[1] - a[1]].map((n) => Math.round(n * 100) / 100);
+      return [{ ...m, style: { ...m.style, labelOffset } }];
+    }
     if (g.kind === "move") {
       const a = toPdf(g.from), b = toPdf(at);
       return g.originals.map((m) => ({ ...m, geometry: translate(m.geometry, b[0] - a[0], b[1] - a[1]) }));
@@ -497,7 +518,7 @@ export function api(ctx) {
     const g = gesture, at = viewPoint(e);
     if (!g.moved && Math.hypot(at[0] - g.from[0], at[1] - g.from[1]) < CLICK) return;
     g.moved = true;
-    preview = new Map(dragged(g, at, e).map((m) => [m.id, m]));
+    preview = new Map(dragged(g, at, e).map((m) => [m.id, ctx.measured ? ctx.measured(m) : m]));
     redraw();
   }
 
@@ -527,12 +548,14 @@ export function api(ctx) {
 
   // ---- drawing -------------------------------------------------------------------------
 
-  /** The markup a tool makes from a geometry, in the tool's look, by the model's author. */
+  /** The markup a tool makes from a geometry, in the tool's look, by the model's author; a
+   *  measure with its value (the measuring area's ctx.measured). */
   function make(name, geometry) {
     const options = tool.options || {};
     const extra = { subject: TITLES[name] || name };
     if (options.preset && typeof options.preset.contents === "string") extra.contents = options.preset.contents;
-    return model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
+    const m = model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
+    return ctx.measured ? ctx.measured(m) : m;
   }
 
   function drawDown(e) {
@@ -629,6 +652,7 @@ export function api(ctx) {
       gesture.last = p;
       gesture.pressed = true;
     }
+    if (gesture.fixed.length >= ending(tool.name, look(tool.name))) { finishPoints(); return; }
     showDraft();
   }
 
@@ -644,7 +668,8 @@ export function api(ctx) {
     } else {
       g.fixed.push(p);
       g.last = p;
-      showDraft();
+      if (g.fixed.length >= ending(tool.name, look(tool.name))) finishPoints();
+      else showDraft();
     }
   }
 
