@@ -52,18 +52,6 @@ export function api(ctx) {
   /** The document as Save writes it: its markups as annotations. */
   const asSaved = async () => saving.writePdf(ctx.PDFDocument, await current(), model);
 
-  /** Runs `fn(doc)` on another document opened with pdf.js, then closes it. Its pictures come to
-   *  the page as pixels, not as bitmaps: WebKit draws a second document's shared bitmaps from
-   *  memory other pictures took. */
-  async function withOther(bytes, fn) {
-    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...ctx.pdfOptions, isOffscreenCanvasSupported: false }).promise;
-    try {
-      return await fn(doc);
-    } finally {
-      doc.destroy();
-    }
-  }
-
   async function read(url) {
     const answer = await fetch(url);
     if (!answer.ok) throw new Error((await answer.text()) || `A file couldn't be read (HTTP ${answer.status}).`);
@@ -203,7 +191,7 @@ export function api(ctx) {
       const [page] = await one.copyPages(source, [index]);
       one.addPage(page);
       await drawHeaders(one, [[page, index]], spec);
-      return withOther(await one.save(), async (doc) => {
+      return ctx.withPdf(await one.save(), async (doc) => {
         const shown = await doc.getPage(1);
         const canvas = await draw(shown, (Number(width) || 480) / shown.getViewport({ scale: 1 }).width);
         const url = canvas.toDataURL("image/png");
@@ -338,7 +326,7 @@ export function api(ctx) {
         }
       };
       if (o.replace) await raster(state.doc);
-      else await withOther(bytes, raster);
+      else await ctx.withPdf(bytes, raster);
       check(job);
       write.dropUnused(pdf);
       const out = await write.savePdf(pdf);
@@ -362,7 +350,7 @@ export function api(ctx) {
 
   /** A picture of `pdf` drawn again at its new size, as JPEG bytes. */
   async function redrawPicture(pdf, picture, quality) {
-    return withOther(await write.pictureAlone(pdf, picture.ref, picture.width, picture.height), async (doc) =>
+    return ctx.withPdf(await write.pictureAlone(pdf, picture.ref, picture.width, picture.height), async (doc) =>
       encode(await draw(await doc.getPage(1), picture.to[0] / picture.width), "image/jpeg", quality / 100));
   }
 
@@ -482,7 +470,7 @@ export function api(ctx) {
         const source = await write.loadPdf(bytes, `File ${i + 1}`);
         if (options.flatten) write.flattenAnnotations(source);
         const at = await write.appendSheets(out, source);
-        await withOther(bytes, async (doc) => {
+        await ctx.withPdf(bytes, async (doc) => {
           const own = await doc.getPageLabels().catch(() => null);
           const shift = (items) => items.map((b) => ({ ...b, page: b.page < 0 ? -1 : b.page + at, items: shift(b.items) }));
           const marks = shift(await outlineOf(doc));
@@ -524,7 +512,7 @@ export function api(ctx) {
         }
         return { images: items.length };
       };
-      return o.markups ? withOther(await asSaved(), pictures) : pictures(state.doc);
+      return o.markups ? ctx.withPdf(await asSaved(), pictures) : pictures(state.doc);
     },
     cancel: cancel("sheetImages"),
   };

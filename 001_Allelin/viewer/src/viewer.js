@@ -11,6 +11,7 @@ import * as pdflib from "./vendor/pdf-lib/pdf-lib.esm.js";
 import { poster } from "./bridge.js";
 import { Model } from "./marks.js";
 import { stripMarkups } from "./annots.js";
+import { writeSheets } from "./bookmarks.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
@@ -74,7 +75,8 @@ let pushDeltas = false; // the program took pushed model deltas (setShellCapabil
 let pushedRev = null;   // the revision the last push (or load) left the program at
 
 /** Named events between the areas: "open" (doc) once a document has loaded, before the program
- *  hears of it; "saved" after a Save wrote the file; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
+ *  hears of it; "saved" after a Save wrote the file; "pages" ({ order, reason }) after a change of
+ *  the sheets (undone or redone too), before the sheet is shown; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
  *  mapping PDF space to the sheet's CSS pixels. */
 const events = {
   lists: new Map(),
@@ -93,6 +95,7 @@ const ctx = {
   model, post, state, events, pdfjs, pdflib, PDFDocument, paper, canvas, view, pdfOptions,
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
+  zoomTo: (zoom) => zoomTo(zoom),
   render: () => render(),
   replaceDocument: (...args) => replaceDocument(...args),
   /** The open document loaded by pdf-lib for a change of its sheets, without what Save wrote for
@@ -101,7 +104,19 @@ const ctx = {
   async editable() {
     const pdf = await PDFDocument.load(await state.doc.getData(), { updateMetadata: false });
     stripMarkups(pdf, model);
+    writeSheets(pdf, model);
     return pdf;
+  },
+  /** Runs `fn(doc)` on another PDF (its bytes) opened with pdf.js beside the open one, then closes
+   *  it. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a second
+   *  document's shared bitmaps from memory other pictures took. */
+  async withPdf(bytes, fn) {
+    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise;
+    try {
+      return await fn(doc);
+    } finally {
+      doc.destroy();
+    }
   },
   /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
   toolStyles: new Map(),
@@ -147,7 +162,7 @@ const sheetSize = (page) => {
   return { width: v.width, height: v.height };
 };
 
-async function open(url) {
+async function open(url, options = {}) {
   const token = ++opened;
   const previous = state.doc;
   Object.assign(state, { url, doc: null, page: null, pageIndex: 0, pageCount: 0, fitting: "page" });
@@ -173,10 +188,11 @@ async function open(url) {
   model.reset(doc.numPages, labels);
   await events.emit("open", doc);
   if (token !== opened) return;
-  model.dirty = false;
+  // The autosave's copy (recovery) opens as unsaved changes.
+  model.dirty = !!options.recovered;
   await show(0);
   pushedRev = model.rev;
-  post({ type: "markups", dirty: false, reason: "load", ...(pushDeltas ? { delta: JSON.parse(model.json()) } : {}) });
+  post({ type: "markups", dirty: model.dirty, reason: "load", ...(pushDeltas ? { delta: JSON.parse(model.json()) } : {}) });
 }
 
 /** Shows sheet `index`, fitted while the view follows a fit, and says so. */
@@ -287,6 +303,7 @@ async function swapDocument(bytes) {
 }
 
 async function showAfter(order, reason, current) {
+  await events.emit("pages", { order, reason });
   await show(sheetIndex(current, state.pageCount));
   post({ type: "pages", count: state.pageCount, current: state.pageIndex, reason, order });
 }

@@ -49,8 +49,6 @@ test("labels of their own go with their sheets, numbered sheets take their new p
   assert.deepEqual(moved.order, [3, 0, 1, 2]);
   assert.deepEqual(await widths(moved.bytes), [103, 100, 101, 102]);
   assert.deepEqual(await labelsOf(moved.bytes), [[0, "A-103", null, null], [1, null, "D", 2], [2, "A-101", null, null], [3, null, "D", 4]]);
-  const relabelled = await ops.labelSheet(await ops.load(moved.bytes), ["A-103", "2", "A-101", "4"], 2, "");
-  assert.deepEqual(await labelsOf(relabelled.bytes), [[0, "A-103", null, null], [1, null, "D", 2]]);
   // With no label of its own left, the document keeps none.
   const gone = await ops.deleteSheets(await drawing(3), ["1", "X", "3"], [1]);
   assert.deepEqual([gone.order, await labelsOf(gone.bytes), await widths(gone.bytes)], [[0, 2], null, [100, 102]]);

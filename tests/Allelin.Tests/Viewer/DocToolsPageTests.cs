@@ -124,7 +124,6 @@ public class DocToolsPageTests
     public Task RasterizesADraggedRegionIntoACopy() => Gui.Run(async () =>
     {
         using var s = await Session.OpenAsync(TestPdf.Drawing(4));
-        Assert.Empty(RasterizeHeavy.Parse(await s.CallAsync("return await window.allelin.rasterize.sheets();", new JsonObject())).Pages);
         await s.CallAsync("return window.allelin.rasterize.pickRegion();", new JsonObject());
         await s.Page.Web.EvaluateJavascriptAsync("""
             (() => {

@@ -99,7 +99,7 @@ public class SheetsPageTests
     {
         using var viewer = await Viewer.OpenAsync();
         await viewer.Page.Web.EvaluateJavascriptAsync($"window.allelin.setPageLabel({Js.Arg(PageOps.SheetRef(null, 1))}, \"A-102\"); 0");
-        Assert.Equal("label", PageOps.Parse(await viewer.NextAsync("pages")).Reason);
+        Assert.Equal("A-102", SheetNaming.ParseLabels(await viewer.NextAsync("sheetLabels")).Labels[1]);
         var file = SheetClipboard.NewFile(viewer.Folder.FullName);
         var export = DocumentScheme.RegisterExport(file);
         var copied = await viewer.CallAsync(SheetClipboard.CopyBody, SheetClipboard.CopyArgs(viewer.Refs(1, 2), export));
