@@ -28,7 +28,7 @@ const isMark = (m) => m.type === "redact" && m.geometry && Array.isArray(m.geome
 const holds = (a, b) => a && a[0] <= b[0] + 0.5 && a[1] <= b[1] + 0.5 && a[2] >= b[2] - 0.5 && a[3] >= b[3] - 0.5;
 
 export function api(ctx) {
-  const { model, post, state, events, pdfjs, pdflib, PDFDocument, paper, canvas, pdfOptions } = ctx;
+  const { model, post, state, events, pdflib, PDFDocument, paper, canvas } = ctx;
   /** Each document's sheets' own text, as read: doc → Map(index → Promise<string>), and the
    *  texts read so far: doc → Map(index → string). */
   const reading = new WeakMap(), read = new WeakMap();
@@ -173,8 +173,7 @@ export function api(ctx) {
     const page = mini.addPage([width, height]);
     const name = page.node.newXObject("Im", ref);
     page.node.addContentStream(mini.context.register(mini.context.stream(`q ${width} 0 0 ${height} 0 0 cm ${name.asString()} Do Q`)));
-    const doc = await pdfjs.getDocument({ data: await mini.save(), ...pdfOptions }).promise;
-    try {
+    return ctx.withPdf(await mini.save(), async (doc) => {
       const sheet = await doc.getPage(1);
       const c = document.createElement("canvas");
       c.width = width;
@@ -182,9 +181,7 @@ export function api(ctx) {
       const g = c.getContext("2d", { willReadFrequently: true });
       await sheet.render({ canvasContext: g, viewport: sheet.getViewport({ scale: 1 }), background: "rgba(0,0,0,0)" }).promise;
       return { width, height, data: g.getImageData(0, 0, width, height).data };
-    } finally {
-      doc.destroy();
-    }
+    });
   }
 
   /** The marks' look: the Redact tool's, what the program gives laid over it. */
@@ -276,7 +273,8 @@ export function api(ctx) {
         sweep(pdf);
         const bytes = await pdf.save();
         if (!o.replace) {
-          const copy = await writePdf(PDFDocument, bytes, { markups: model.markups.filter((m) => !isMark(m)), layers: model.layers, columns: model.columns });
+          // The copy keeps the other markups, as Save writes them.
+          const copy = await writePdf(PDFDocument, bytes, Object.assign(Object.create(model), { markups: model.markups.filter((m) => !isMark(m)) }));
           const answer = await fetch(state.url + "?export", { method: "PUT", headers: { "Content-Type": "application/pdf" }, body: copy });
           if (!answer.ok) throw new Error((await answer.text()) || `The copy couldn't be written (HTTP ${answer.status}).`);
           return report;
