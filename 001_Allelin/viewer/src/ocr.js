@@ -25,16 +25,23 @@ export function baseline(w, toPdf) {
   return { x: x0, y: y0, ux: (x1 - x0) / length, uy: (y1 - y0) / length, length, size: w.h };
 }
 
-/** The words as pdf.js text content ({ items, styles }), for the sheet's selectable text. */
+/** The words as pdf.js text content ({ items, styles }), for the sheet's selectable text: a
+ *  space between the words of a line, a line's end after its last, so copied text reads as they do. */
 export function textContent(words, toPdf) {
-  return {
-    items: words.map((w) => {
-      const b = baseline(w, toPdf);
-      return { str: w.text, dir: "ltr", width: b.length, height: b.size, hasEOL: false, fontName: "ocr",
-        transform: [b.size * b.ux, b.size * b.uy, -b.size * b.uy, b.size * b.ux, b.x, b.y] };
-    }),
-    styles: { ocr: { fontFamily: "sans-serif", ascent: 0.8, descent: -0.2, vertical: false } },
-  };
+  const items = [];
+  const item = (str, b) => ({ str, dir: "ltr", width: b.length, height: b.size, hasEOL: false, fontName: "ocr",
+    transform: [b.size * b.ux, b.size * b.uy, -b.size * b.uy, b.size * b.ux, b.x, b.y] });
+  words.forEach((w, k) => {
+    const b = baseline(w, toPdf);
+    items.push(item(w.text, b));
+    const next = words[k + 1];
+    if (!next) return;
+    const gap = next.x - (w.x + w.w);
+    if (Math.abs(next.y + next.h - w.y - w.h) < Math.min(w.h, next.h) / 2 && gap > -w.h / 2) {
+      items.push(item(" ", baseline({ ...w, x: w.x + w.w, w: Math.max(gap, 1e-3) }, toPdf)));
+    } else items[items.length - 1].hasEOL = true;
+  });
+  return { items, styles: { ocr: { fontFamily: "sans-serif", ascent: 0.8, descent: -0.2, vertical: false } } };
 }
 
 const n4 = (n) => String(Math.round(n * 10000) / 10000);
@@ -74,8 +81,8 @@ export function sidecarText(name, sheets) {
   return list.length ? JSON.stringify({ v: 1, file: String(name || ""), sheets: list }) : "";
 }
 
-/** The sheets a sidecar keeps (page → { words, engine, dpi, region, keep }); none from text it
- *  can't read. */
+/** The sheets a sidecar keeps (page → { words, engine, dpi, region, keep }), a title block read
+ *  to no words among them; none from text it can't read. */
 export function readSidecar(text) {
   const sheets = new Map();
   let o;
@@ -85,9 +92,8 @@ export function readSidecar(text) {
     return sheets;
   }
   for (const s of (o && o.v === 1 && Array.isArray(o.sheets) ? o.sheets : [])) {
-    const words = cleanWords(s && s.words);
-    if (Number.isInteger(s.page) && s.page >= 0 && words.length)
-      sheets.set(s.page, { words, engine: String(s.engine || ""), dpi: Number(s.dpi) || 0, region: !!s.region, keep: true });
+    if (s && Number.isInteger(s.page) && s.page >= 0 && Array.isArray(s.words))
+      sheets.set(s.page, { words: cleanWords(s.words), engine: String(s.engine || ""), dpi: Number(s.dpi) || 0, region: !!s.region, keep: true });
   }
   return sheets;
 }

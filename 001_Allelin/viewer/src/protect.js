@@ -20,9 +20,6 @@ import { attachments, finishImages, markOps, pageFont, paintOver, redactPage, re
 import { cleanWords, readSidecar, sidecarText, textContent, textLayer, titleRegion, wordsOutside } from "./ocr.js";
 
 const SVG = "http://www.w3.org/2000/svg";
-/** Where a sheet keeps its recognized words (on the model's sheet, so they follow it when the
- *  sheets change): { words, engine, dpi, region, keep }. */
-const WORDS = Symbol("ocr");
 
 const isMark = (m) => m.type === "redact" && m.geometry && Array.isArray(m.geometry.rect);
 const holds = (a, b) => a && a[0] <= b[0] + 0.5 && a[1] <= b[1] + 0.5 && a[2] >= b[2] - 0.5 && a[3] >= b[3] - 0.5;
@@ -31,24 +28,24 @@ export function api(ctx) {
   const { model, post, state, events, pdflib, PDFDocument, paper, canvas } = ctx;
   /** Each document's sheets' own text, as read: doc → Map(index → Promise<string>), and the
    *  texts read so far: doc → Map(index → string). */
-  const reading = new WeakMap(), read = new WeakMap();
+  const reading = new WeakMap(), texts = new WeakMap();
   /** What the document carries beside its sheets, read once a mark is made: { doc, files, searches }. */
   let extras = { doc: null, files: [], searches: [] };
   let pending = null, auto = false, overlayOn = false;
-  /** The sheets as they were at the last change, to carry their words over an undo or redo. */
-  let shadow = model.pages;
+  /** The recognized words of the sheets read: sheet → { words, engine, dpi, region, keep }. */
+  let read = new Map();
 
-  const entry = (i) => (model.pages[i] && model.pages[i][WORDS]) || null;
+  const entry = (i) => read.get(i) || null;
   const identity = () => Array.from({ length: state.pageCount }, (_, i) => i);
 
   /** A sheet's own text (its words as pdf.js reads them), read once a document. */
   function ownText(doc, i) {
-    if (!reading.has(doc)) { reading.set(doc, new Map()); read.set(doc, new Map()); }
+    if (!reading.has(doc)) { reading.set(doc, new Map()); texts.set(doc, new Map()); }
     const list = reading.get(doc);
     if (!list.has(i)) {
       list.set(i, doc.getPage(i + 1).then((p) => p.getTextContent()).then((t) => {
         const text = t.items.map((item) => item.str || "").join(" ");
-        read.get(doc).set(i, text);
+        texts.get(doc).set(i, text);
         return text;
       }));
     }
@@ -57,7 +54,7 @@ export function api(ctx) {
 
   /** Reads the own text of the sheets with recognized words, so the search knows at once which
    *  of them the PDF holds. */
-  const readWorded = (doc) => Promise.all(model.pages.map((p, i) => (p[WORDS] ? ownText(doc, i) : null)));
+  const readWorded = (doc) => Promise.all([...read.keys()].map((i) => ownText(doc, i)));
 
   /** Whether the sheet's own text already holds its recognized words (written in by embed). */
   const written = (text, words) => {
@@ -69,7 +66,7 @@ export function api(ctx) {
   ctx.ocrWords = (i) => {
     const sheet = entry(i);
     if (!sheet || !state.doc) return null;
-    const text = read.has(state.doc) ? read.get(state.doc).get(i) : undefined;
+    const text = texts.has(state.doc) ? texts.get(state.doc).get(i) : undefined;
     if (text === undefined) { ownText(state.doc, i); return sheet.words; }
     return written(text, sheet.words) ? null : sheet.words;
   };
@@ -135,31 +132,22 @@ export function api(ctx) {
   }
 
   events.on("open", async (doc) => {
-    shadow = model.pages;
     extras = { doc: null, files: [], searches: [] };
-    if (pending) {
-      for (const [i, sheet] of pending) if (i < doc.numPages) model.pages[i][WORDS] = sheet;
-      pending = null;
-      await readWorded(doc);
-    }
+    read = new Map([...(pending || [])].filter(([i]) => i < doc.numPages));
+    pending = null;
+    await readWorded(doc);
     if (model.markups.some(isMark)) readExtras();
     if (auto) askForReading();
   });
 
-  model.on((event) => {
-    const was = shadow;
-    shadow = model.pages;
-    if (event.reason === "undo" || event.reason === "redo") {
-      const step = event.reason === "undo" ? model.undone[model.undone.length - 1] : model.done[model.done.length - 1];
-      if (step && step.sheets && was !== model.pages) {
-        const { order } = step.sheets;
-        model.pages.forEach((p, i) => {
-          const from = was[event.reason === "undo" ? order.indexOf(i) : order[i]];
-          if (from && from[WORDS]) p[WORDS] = from[WORDS];
-        });
-        readWorded(state.doc);
-      }
-    }
+  // The words follow their sheets when the sheets change (and back on undo).
+  events.on("pages", ({ order }) => {
+    const was = read;
+    read = new Map(order.flatMap((from, i) => (was.has(from) ? [[i, was.get(from)]] : [])));
+    readWorded(state.doc);
+  });
+
+  model.on(() => {
     if (state.doc && extras.doc !== state.doc && model.markups.some(isMark)) readExtras();
   });
 
@@ -279,7 +267,7 @@ export function api(ctx) {
           if (!answer.ok) throw new Error((await answer.text()) || `The copy couldn't be written (HTTP ${answer.status}).`);
           return report;
         }
-        const kept = model.pages.map((p) => p[WORDS]);
+        const kept = new Map(read);
         await ctx.replaceDocument(bytes, identity(), "redact", { adjust: () => model.remove(marks.map((m) => m.id)) });
         if (ctx.sheetsRedrawn) ctx.sheetsRedrawn([...sheets.keys()]);
         let edited = false;
@@ -287,12 +275,12 @@ export function api(ctx) {
           const sheet = entry(index);
           if (!sheet) continue;
           const words = wordsOutside(sheet.words, list.map(bounds), await mapping(index));
-          if (words.length !== sheet.words.length) { model.pages[index][WORDS] = { ...sheet, words }; edited = true; }
+          if (words.length !== sheet.words.length) { read.set(index, { ...sheet, words }); edited = true; }
         }
         await readWorded(state.doc);
         if (!(await window.allelin.save())) {
           await model.undo();
-          model.pages.forEach((p, i) => { if (kept[i]) p[WORDS] = kept[i]; });
+          read = kept;
           throw new Error("The redacted document couldn't be written.");
         }
         if (edited) post({ type: "ocrEdited" });
@@ -303,14 +291,15 @@ export function api(ctx) {
     ocr: {
       /** The sheets to read ([{ index, name, width, height, region }], sizes in points as drawn,
        *  the title block's region from the top left): "untexted" those with no text of their
-       *  own and none recognized, "current" sheet i (else the one shown), "all" every one. */
+       *  own and no whole sheet recognized, "current" sheet i (else the one shown), "all" every one. */
       async candidates(s, i) {
         const doc = state.doc;
         if (!doc) throw new Error("No document is open.");
         const list = s === "current" ? [Number.isInteger(i) && i >= 0 && i < doc.numPages ? i : state.pageIndex] : Array.from({ length: doc.numPages }, (_, k) => k);
         const out = [];
         for (const index of list) {
-          if (s === "untexted" && (entry(index) || (await ownText(doc, index)).trim())) continue;
+          const sheet = entry(index);
+          if (s === "untexted" && ((sheet && !sheet.region) || (await ownText(doc, index)).trim())) continue;
           const v = (await doc.getPage(index + 1)).getViewport({ scale: 1 });
           out.push({ index, name: (model.pages[index] && model.pages[index].label) || "", width: v.width, height: v.height, region: titleRegion(v.width, v.height) });
         }
@@ -325,7 +314,7 @@ export function api(ctx) {
         const had = entry(index);
         const words = cleanWords(w);
         if (!(o.region && had && !had.region)) {
-          model.pages[index][WORDS] = { words, engine: String(o.engine || ""), dpi: Number(o.dpi) || 0, region: !!o.region, keep: o.keep !== false };
+          read.set(index, { words, engine: String(o.engine || ""), dpi: Number(o.dpi) || 0, region: !!o.region, keep: o.keep !== false });
           if (index === state.pageIndex) ctx.render();
         }
         return { words: words.length };
@@ -351,7 +340,7 @@ export function api(ctx) {
       },
 
       /** The sidecar's text for the document named n (the words kept), "" with none. */
-      sidecar: (n) => sidecarText(n, model.pages.map((p, i) => [i, p[WORDS]]).filter(([, sheet]) => sheet)),
+      sidecar: (n) => sidecarText(n, read),
 
       /** The sidecar kept beside the document about to open: its words go on its sheets. */
       preload(text) {

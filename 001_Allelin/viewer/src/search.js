@@ -53,11 +53,13 @@ async function readSheets(pdfjs, doc, labels, notes) {
   return sheets;
 }
 
-/** OCR words ({ text, x, y, w, h } in points from the sheet's top left) as runs in PDF space. */
+/** OCR words ({ text, x, y, w, h } in points from the sheet's top left) as runs in PDF space,
+ *  the baseline a fifth of the box up from its foot (as the OCR text layer lays it), so that a
+ *  hit's box covers the whole word. */
 function ocrRuns(words, viewport) {
   return (words || []).filter((w) => w && w.text).map((w) => {
-    const [x0, y0] = viewport.convertToPdfPoint(w.x, w.y + w.h);
-    const [x1, y1] = viewport.convertToPdfPoint(w.x + w.w, w.y + w.h);
+    const [x0, y0] = viewport.convertToPdfPoint(w.x, w.y + 0.8 * w.h);
+    const [x1, y1] = viewport.convertToPdfPoint(w.x + w.w, w.y + 0.8 * w.h);
     return { s: String(w.text), x: x0, y: y0, w: Math.hypot(x1 - x0, y1 - y0), h: w.h, a: Math.atan2(y1 - y0, x1 - x0) };
   });
 }

@@ -1,7 +1,7 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
 import { PDFDocument, StandardFonts, degrees } from "pdf-lib";
-import { cleanWords, readSidecar, sidecarText, textLayer, wordsOutside } from "../src/ocr.js";
+import { cleanWords, readSidecar, sidecarText, textContent, textLayer, wordsOutside } from "../src/ocr.js";
 import { pageFont, paintOver } from "../src/redact.js";
 
 globalThis.DOMMatrix ??= class DOMMatrix {};
@@ -38,6 +38,11 @@ test("recognized words become an invisible text layer read back where they were 
     const ops = await page.getOperatorList();
     assert.ok(ops.fnArray.some((fn, k) => fn === pdfjs.OPS.setTextRenderingMode && ops.argsArray[k][0] === 3), "the text shows");
   }
+  // As the sheet's selectable text: a space between the words of a line, the line's end after it.
+  const line = cleanWords([{ text: "ROOM", x: 10, y: 10, w: 40, h: 10 }, { text: "204", x: 56, y: 11, w: 30, h: 10 }, { text: "A-101", x: 10, y: 40, w: 50, h: 10 }]);
+  const { items } = textContent(line, ([x, y]) => [x, 400 - y]);
+  assert.deepEqual(items.map((i) => i.str + (i.hasEOL ? "\n" : "")).join(""), "ROOM 204\nA-101");
+  assert.deepEqual(items[1].transform.slice(4).concat(items[1].width), [50, 382, 6]);
 });
 
 test("the sidecar keeps the sheets read to keep, reads back, and holds nothing of text it can't read", () => {
