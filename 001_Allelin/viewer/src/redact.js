@@ -29,7 +29,22 @@ class Str {
 const WHITE = new Set([0, 9, 10, 12, 13, 32]);
 const DELIMS = new Set([...'()<>[]{}/%'].map((c) => c.charCodeAt(0)));
 const regular = (c) => c !== undefined && !WHITE.has(c) && !DELIMS.has(c);
-const latin1 = (bytes, from, to) => String.fromCharCode(...bytes.subarray(from, to));
+/** Bytes as text, a character a byte (in pieces: a long stream is more than a call takes). */
+function latin1(bytes, from = 0, to = bytes.length) {
+  let text = "";
+  for (let k = from; k < to; k += 8192) text += String.fromCharCode(...bytes.subarray(k, Math.min(to, k + 8192)));
+  return text;
+}
+const bytesOf = (text) => Uint8Array.from(text, (ch) => ch.charCodeAt(0));
+
+/** Streams' decoded bytes, one after another, a line's end after each. */
+function joined(streams) {
+  const parts = streams.map(streamBytes);
+  const out = new Uint8Array(parts.reduce((n, p) => n + p.length + 1, 0));
+  let at = 0;
+  for (const p of parts) { out.set(p, at); out[at + p.length] = 10; at += p.length + 1; }
+  return out;
+}
 
 function literal(bytes, i) {
   const out = [];
@@ -358,13 +373,9 @@ export function redactPage(pdf, page, areas) {
   const fonts = new Map();
   const contents = page.node.Contents();
   const streams = contents instanceof PDFArray ? contents.asArray().map((r) => context.lookup(r)) : contents ? [contents] : [];
-  const parts = streams.filter((s) => s instanceof PDFStream).map(streamBytes);
-  const joined = new Uint8Array(parts.reduce((n, p) => n + p.length + 1, 0));
-  let at = 0;
-  for (const p of parts) { joined.set(p, at); joined[at + p.length] = 10; at += p.length + 1; }
   const resources = ownResources(context, page.node.Resources() || context.obj({}));
   page.node.set(PDFName.of("Resources"), resources);
-  const result = rewrite(joined, resources, IDENTITY, 0, true);
+  const result = rewrite(joined(streams.filter((s) => s instanceof PDFStream)), resources, IDENTITY, 0, true);
   if (result.changed) {
     page.node.set(PDFName.of("Contents"), context.register(context.flateStream(result.bytes)));
     page.node.delete(PDFName.of("Thumb"));
@@ -610,11 +621,12 @@ export function redactPage(pdf, page, areas) {
     let from = 0;
     for (const e of edits.sort((p, q) => p.start - q.start)) {
       if (e.start < from) continue;
-      out.push(latin1(bytes, from, e.start), e.text);
+      out.push(bytes.subarray(from, e.start), bytesOf(e.text));
       from = e.end;
     }
-    out.push(latin1(bytes, from, bytes.length));
-    const written = Uint8Array.from(out.join(""), (ch) => ch.charCodeAt(0));
+    out.push(bytes.subarray(from));
+    const written = new Uint8Array(out.reduce((n, p) => n + p.length, 0));
+    out.reduce((at, p) => { written.set(p, at); return at + p.length; }, 0);
     const list = get(res, "XObject");
     if (own && replaced.size && list instanceof PDFDict) {
       const drawn = new Set(parseOps(written).filter((o) => o.op === "Do" && o.args[0] instanceof Name).map((o) => o.args[0].name));
@@ -785,8 +797,7 @@ export function paintOver(pdf, page, text) {
   const contents = page.node.Contents();
   const refs = contents instanceof PDFArray ? contents.asArray() : contents ? [page.node.get(PDFName.of("Contents"))] : [];
   let open = 0;
-  for (const o of parseOps(Uint8Array.from(refs.map((r) => context.lookup(r)).filter((s) => s instanceof PDFStream)
-    .flatMap((s) => [...streamBytes(s), 10])))) {
+  for (const o of parseOps(joined(refs.map((r) => context.lookup(r)).filter((s) => s instanceof PDFStream)))) {
     if (o.op === "q") open++;
     else if (o.op === "Q" && open > 0) open--;
   }

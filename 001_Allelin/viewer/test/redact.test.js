@@ -65,6 +65,7 @@ test("text under an area leaves its strings, and the text beside it stays where 
   assert.equal(at(after, "third").y, at(before, "third").y);
   assert.equal(at(after, "word").x, 115.4);
   assert.equal(done.text, 3);
+  assert.ok(!Buffer.from(bytes).includes("SECRET"), "the old content is still in the file");
 
   // Fonts: a CID font's widths by code, a Type 3 font's by its matrix, a standard font's own.
   const cid = fontInfo(pdf.context.obj({ Subtype: "Type0", DescendantFonts: [{ DW: 900, W: [1, [500, 600], 10, 12, 700] }] }));
