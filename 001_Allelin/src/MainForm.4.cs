@@ -862,7 +862,8 @@ sealed partial class MainForm : Form
             "JSON.stringify(['markText', 'count', 'apply', 'markSearch'].map(function (k) { return !!(window.allelin && window.allelin.redact && typeof window.allelin.redact[k] === 'function'); }))")) ?? "[]";
         var (text, count, apply) = Redaction.ParseDetect(raw);
         if (text) _pageFunctions.Add("redact.markText");
-        if (count) _pageFunctions.Add("redact.count");
+        // Mark Area goes by count, as the Linux window's does (the commands ask for "redact.markArea").
+        if (count) _pageFunctions.Add("redact.markArea");
         if (apply) _pageFunctions.Add("redact.apply");
         // Marking search results also needs text marking, so it is never on without it.
         _hasMarkSearch = text && Redaction.ParseHasMarkSearch(raw);
