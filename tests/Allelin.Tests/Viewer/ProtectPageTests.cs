@@ -75,6 +75,8 @@ public class ProtectPageTests
         Assert.Equal((0, 1), (await v.HitsAsync("1234"), await v.HitsAsync("secret")));
         await v.OpenAsync(v.Url);
         Assert.Equal((0, 0, 1), (await v.HitsAsync("1234"), await v.HitsAsync("secret"), await v.HitsAsync("plan")));
+        // Each mark painted with its overlay text.
+        Assert.Equal(2, await v.HitsAsync("redacted"));
     });
 
     [Fact]
