@@ -14,7 +14,8 @@ const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
-  length: "Length", area: "Area", perimeter: "Perimeter", volume: "Volume", count: "Count", angle: "Angle", radius: "Radius",
+  measureLength: "Length", measurePolylength: "Polylength", measureArea: "Area", measurePerimeter: "Perimeter", measureVolume: "Volume",
+  measureCount: "Count", measureAngle: "Angle", measureRadius: "Radius",
 };
 
 /** How each tool is worked with the pointer. */
@@ -22,21 +23,24 @@ const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
-  length: "points", area: "points", perimeter: "points", volume: "points", count: "points", angle: "points", radius: "points",
+  measureLength: "points", measurePolylength: "points", measureArea: "points", measurePerimeter: "points", measureVolume: "points",
+  measureCount: "points", measureAngle: "points", measureRadius: "points",
   pen: "free", highlight: "free",
   callout: "callout", cloudCallout: "callout",
   eraser: "eraser",
 };
 
 /** Point tools whose points close into a shape. */
-const CLOSING = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSING = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
 
-/** The points a point tool ends at by itself: an angle's three, a radius's centre and point (or
- *  three on its arc: style.radiusPick "threePoint"); the others end with a double-click or Enter. */
-const ending = (tool, style = {}) => (tool === "angle" ? 3 : tool === "radius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
+/** The points a point tool ends at by itself: a length's two, an angle's three, a radius's centre
+ *  and point (or three on its arc: style.radiusPick "threePoint"); the others (a polylength's
+ *  run among them) end with a double-click or Enter. */
+const ending = (tool, style = {}) => (tool === "measureLength" ? 2 : tool === "measureAngle" ? 3
+  : tool === "measureRadius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
 
 /** The fewest points a point tool makes its markup from: a count's one, a closed shape's three. */
-const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "count" ? 1 : CLOSING.has(tool) ? 3 : 2);
+const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "measureCount" ? 1 : CLOSING.has(tool) ? 3 : 2);
 
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
@@ -49,8 +53,8 @@ export function toolBase(tool) {
     case "callout": return { stroke: red, color: "#000000", width: 1, fontSize: 12, align: "left", valign: "top", margin: 4 };
     case "highlight": return { stroke: "#FFEB3B", color: "#FFEB3B", width: 12, opacity: 0.4 };
     case "cloud": case "revcloud": return { stroke: red, width: 2, opacity: 1, cloud: true };
-    case "area": case "polygon": case "volume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
-    case "count": return { stroke: red, color: red, width: 2, countShape: "circle" };
+    case "measureArea": case "polygon": case "measureVolume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
+    case "measureCount": return { stroke: red, color: red, width: 2, countShape: "circle" };
     case "stamp": return { stroke: "#D32F2F", color: "#D32F2F", width: 2 };
     default: return { stroke: red, width: 2, opacity: 1 };
   }
@@ -199,6 +203,7 @@ export function api(ctx) {
   let band = null, guide = null;
   let editor = null;          // { id, area, fresh, before, box }
   let leaderFor = null;       // the callout a new leader is being placed for
+  let adding = null;          // the count Add to Count puts the next points on
   let loupe = null;
   let switching = false;      // setTool is ending the drawing under way
 
@@ -399,6 +404,7 @@ export function api(ctx) {
     const m = topAt(p);
     if (m && !model.selection.includes(m.id)) model.select(withGroup(m));
     const message = { type: "context", x: e.clientX, y: e.clientY, ids: m ? [...model.selection] : [], text: String(window.getSelection() || "") };
+    if (m && m.type === "measureCount") message.count = { id: m.id, locked: locked(m) };
     if (m && m.type === "callout" && Array.isArray((m.geometry || {}).leaders)) {
       const leaders = m.geometry.leaders;
       const reach = 4 / shown.scale + (Number((m.style || {}).width) || 1) / 2;
@@ -559,10 +565,11 @@ export function api(ctx) {
   }
 
   function drawDown(e) {
-    const kind = GESTURES[tool.name];
+    // The tablet's eraser end rubs out, whichever ink tool is up.
+    const kind = GESTURES[tool.name] === "free" && ctx.pen && ctx.pen.erasing() ? "eraser" : GESTURES[tool.name];
     if (kind === "points") { pointsDown(e); return; }
     const p = pointOf(e);
-    gesture = { kind, start: p, last: p, points: [p] };
+    gesture = { kind, start: p, last: p, points: [p], widths: [] };
     if (kind === "eraser") eraseAlong(p);
     else showDraft();
   }
@@ -584,6 +591,7 @@ export function api(ctx) {
         if (streamline > 0) p = [g.last[0] + (p[0] - g.last[0]) * (1 - streamline), g.last[1] + (p[1] - g.last[1]) * (1 - streamline)];
         if (distance(p, g.last) * shown.scale < 0.5) continue;
         g.points.push(p);
+        if (tool.name === "pen" && ctx.pen) g.widths.push(ctx.pen.width(Number(look("pen").width) || 2, one));
       } else g.points = [g.start, p];
       g.last = p;
     }
@@ -595,7 +603,22 @@ export function api(ctx) {
     if (g.kind === "eraser") { eraseDone(g); return; }
     const p = g.kind === "free" ? g.last : pointOf(e, true, g);
     const points = g.kind === "free" ? g.points : [g.start, p];
-    finishDraw(points);
+    if (tool.name === "pen" && ctx.pen && points.length > 1) finishPen(points, g.widths);
+    else finishDraw(points);
+  }
+
+  /** A pen stroke as the pen's options make it (pen.js): straightened into a line, taken for a
+   *  box or an ellipse, or its ends nudged onto another stroke's; under pressure its width is
+   *  the stroke's mean. */
+  function finishPen(points, widths) {
+    drafts = [];
+    const ends = model.onPage(state.pageIndex).filter((m) => m.type === "pen" && ctx.visible(m))
+      .flatMap((m) => ((m.geometry || {}).points || []).filter((_, i, all) => i === 0 || i === all.length - 1));
+    const done = ctx.pen.finish(points, ends);
+    const style = look("pen");
+    if (widths.length) style.width = Math.round((widths.reduce((a, b) => a + b, 0) / widths.length) * 100) / 100;
+    const geometry = done.rect ? { rect: done.rect } : { points: done.points };
+    placed(model.make(done.type, state.pageIndex, geometry, style, { subject: TITLES[done.type] || done.type }));
   }
 
   /** The drawing under way as a draft markup (not yet in the model). */
@@ -625,6 +648,9 @@ export function api(ctx) {
     const geometry = geometryFor(name, points, style, CLICK / shown.scale);
     if (!geometry) { redraw(); return; }
     const m = withInk(make(name, geometry));
+    // A Sequence tool's box takes the sequence's next number (sequences.js).
+    const preset = (tool.options || {}).preset;
+    if (preset && preset.sequence && ctx.sequenceNext) Object.assign(m, ctx.sequenceNext(preset.sequence));
     if (TEXT.has(m.type)) { openEditor(m, true); return; }
     placed(m);
   }
@@ -677,6 +703,14 @@ export function api(ctx) {
     const g = gesture;
     if (!g || g.kind !== "points") return;
     gesture = null;
+    if (adding && tool.name === "measureCount" && model.get(adding)) {
+      // Add to Count: the points go to the count picked, which stays one markup.
+      const id = adding;
+      adding = null;
+      model.update(id, (m) => { m.geometry.points = [...(m.geometry.points || []), ...g.fixed]; });
+      redraw();
+      return;
+    }
     finishDraw(g.fixed);
   }
 
@@ -857,6 +891,7 @@ export function api(ctx) {
     closeEditor(true);
     switching = false;
     leaderFor = null;
+    adding = null;
     const draws = wanted !== "select" && wanted !== "pan";
     tool.name = readOnly && draws ? "select" : wanted;
     tool.sticky = !!(options && options.sticky) && tool.name === wanted;
@@ -934,6 +969,15 @@ export function api(ctx) {
 
   return {
     setTool,
+    count: {
+      /** Add to Count: the Count tool's next points go to this count. */
+      resume(id) {
+        const c = model.get(id);
+        if (!c || c.type !== "measureCount" || readOnly || locked(c)) return;
+        setTool("measureCount");
+        adding = c.id;
+      },
+    },
     setStyle,
     /** The tools' own preferences: whether a tool stays on after a markup (Tools Stay On). */
     setToolOptions: (options) => { stayOn = !!(options && options.stayOn); },

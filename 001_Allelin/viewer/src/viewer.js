@@ -107,11 +107,13 @@ const ctx = {
     writeSheets(pdf, model);
     return pdf;
   },
-  /** Runs `fn(doc)` on another PDF (its bytes) opened with pdf.js beside the open one, then closes
-   *  it. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a second
-   *  document's shared bitmaps from memory other pictures took. */
+  /** Another PDF (its bytes) opened with pdf.js beside the open one; the caller destroys it. Its
+   *  pictures come to the page as pixels, not as bitmaps: WebKit draws a second document's shared
+   *  bitmaps from memory other pictures took. */
+  otherPdf: (bytes) => pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise,
+  /** Runs `fn(doc)` on another PDF (its bytes) opened beside the open one, then closes it. */
   async withPdf(bytes, fn) {
-    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise;
+    const doc = await ctx.otherPdf(bytes);
     try {
       return await fn(doc);
     } finally {
@@ -405,9 +407,10 @@ window.allelin = {
   applyOps: (ops) => model.applyOps(ops),
   undo: () => model.undo(),
   redo: () => model.redo(),
-  save: async () => {
+  /** Save; `options.signed` ("anyway", "copy") goes ahead over a signed document's signatures. */
+  save: async (options) => {
     if (!state.doc) throw new Error("No document is open.");
-    const ok = await saving.save(io(), post);
+    const ok = await saving.save(io(), post, options || {});
     if (ok) await events.emit("saved");
     return ok;
   },
