@@ -168,7 +168,8 @@ namespace Allelin
         /// </summary>
         /// <summary>
         /// Commands only the context menu offers, by id: resetting a tool's default, fitting a
-        /// text box to its text, accepting or discarding an RFI draft, and reshaping (warping).
+        /// text box to its text, accepting or discarding an RFI draft, reshaping (warping), putting a
+        /// measurement's moved value back, and giving a placed picture a scale.
         /// </summary>
         public static readonly IReadOnlyList<EditCommand> Extras = new[]
         {
@@ -178,6 +179,8 @@ namespace Allelin
             C("discard-draft", "Markups", "", "Discard Draft", "discardDraft", null, EditNeeds.Draft),
             C("warp-perspective", "Markups", "", "Warp to Perspective", WarpFunction, "perspective", EditNeeds.Selection),
             C("warp-reset", "Markups", "", "Remove Warp", WarpFunction, "none", EditNeeds.Selection),
+            C("reset-label", "Markups", "", MeasureLabels.Title, MeasureLabels.ResetFunction, null, EditNeeds.MovedLabel),
+            C("set-picture-scale", "Markups", "", PictureScale.Title, PictureScale.Function, null, EditNeeds.Picture),
         };
 
         /// <summary>The reshaping commands, a section of their own in the context menu; the page answers with a "warp" message.</summary>

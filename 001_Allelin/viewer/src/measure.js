@@ -480,10 +480,23 @@ export function api(ctx) {
     return { measure: text };
   });
 
+  // The right-click over selected measures says how many values could be moved and how many have
+  // been (MeasureLabels.ParseContext): Reset Label Position puts the moved ones back.
+  const movable = (list) => list.filter((m) => MEASURES.has(m.type) && !m.locked);
+  ctx.labelContext = (list) => {
+    const own = movable(list);
+    return own.length ? { movable: own.length, moved: own.filter((m) => Array.isArray((m.style || {}).labelOffset)).length } : null;
+  };
+
   const rulerApi = ruler(ctx, { scale: () => sheetScale(state.pageIndex) || defaultScale(), text: lengthText, perPoint });
   const setDepth = (value, unit) => { depth = { depth: Math.max(0, Number(value) || 0), unit: String(unit || "ft") }; };
 
   return {
+    /** Puts the selected measures' moved values back in their usual place, as one step. */
+    resetLabelPosition: () => {
+      const moved = movable(model.selected()).filter((m) => Array.isArray((m.style || {}).labelOffset));
+      model.change("edit", () => moved.forEach((m) => model.update(m.id, (c) => { delete c.style.labelOffset; })));
+    },
     /** Puts a scale on a sheet (its own, first of its scales); its measures measure again. */
     setScale: (page, scale) => setScales([Number(page)], readScale(scale)),
     /** The scale sheets without their own measure in (the program's default). */

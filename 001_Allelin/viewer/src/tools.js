@@ -405,6 +405,8 @@ export function api(ctx) {
     if (m && !model.selection.includes(m.id)) model.select(withGroup(m));
     const message = { type: "context", x: e.clientX, y: e.clientY, ids: m ? [...model.selection] : [], text: String(window.getSelection() || "") };
     if (m && m.type === "measureCount") message.count = { id: m.id, locked: locked(m) };
+    const label = m && ctx.labelContext ? ctx.labelContext(model.selected()) : null;
+    if (label) message.label = label;
     if (m && m.type === "callout" && Array.isArray((m.geometry || {}).leaders)) {
       const leaders = m.geometry.leaders;
       const reach = 4 / shown.scale + (Number((m.style || {}).width) || 1) / 2;
@@ -846,6 +848,20 @@ export function api(ctx) {
     textStyleSay();
   }
 
+  /** The box a text markup's text takes at the shown zoom, laid out as the overlay lays it out. */
+  function fitted(m) {
+    const b = viewBox(m, shown), probe = document.createElement("div");
+    probe.style.cssText = textCss(m.style, shown.scale);
+    Object.assign(probe.style, { position: "absolute", visibility: "hidden", boxSizing: "border-box",
+      whiteSpace: "pre-wrap", width: "max-content", maxWidth: b.width + "px", height: "auto" });
+    probe.textContent = m.contents || " ";
+    paper.appendChild(probe);
+    const w = probe.offsetWidth + 2, h = probe.offsetHeight + 2;
+    probe.remove();
+    const [x0, , , y1] = m.geometry.rect;
+    return [x0, y1 - h / shown.scale, x0 + w / shown.scale, y1];
+  }
+
   // ---- keys, wheel ---------------------------------------------------------------------
 
   document.addEventListener("keydown", (e) => {
@@ -969,6 +985,13 @@ export function api(ctx) {
 
   return {
     setTool,
+    /** Fit Box to Text: each selected text box or callout takes the size of its text, its top left
+     *  kept, no wider than it was; one step. */
+    autosizeText() {
+      const list = model.selected().filter((m) => TEXT.has(m.type) && !locked(m) && (m.geometry || {}).rect);
+      if (!list.length || !shown) return;
+      model.change("edit", () => list.forEach((m) => model.update(m.id, (c) => { c.geometry.rect = fitted(c); })));
+    },
     count: {
       /** Add to Count: the Count tool's next points go to this count. */
       resume(id) {

@@ -83,6 +83,12 @@ public class DrawPageTests
         Assert.False(PageMessage.Editing(await WaitForAsync(page, "editing")).SuspendsToolKeys);
         var m = Assert.Single((await Model(page)).Markups);
         Assert.Equal(("text", "Text Box", "Fire door", editing.Id), (Markup.Type(m), Markup.Subject(m), Markup.Contents(m), Markup.Id(m)));
+
+        // Fit Box to Text: the box narrows to its one line, its top left kept.
+        await Run(page, Js.Statement("select", new JsonArray(Markup.Id(m))) + EditOps.Find("autosize-text")!.Script + "; 0");
+        var (before, after) = (Rect(m), Rect(Assert.Single((await Model(page)).Markups)));
+        Assert.True(after[2] - after[0] < before[2] - before[0], $"{before[2] - before[0]} → {after[2] - after[0]}");
+        Assert.Equal((before[0], before[3]), (after[0], after[3]));
     });
 
     [Fact]

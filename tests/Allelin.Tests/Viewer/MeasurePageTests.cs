@@ -153,6 +153,18 @@ public class MeasurePageTests
         var m = Assert.Single((await Model(page)).Markups);
         Assert.True(MeasureLabels.Moved(m));
         Assert.True(Markup.Style(m)["labelOffset"]![0]!.GetValue<double>() > 0);
+
+        // A right-click on it offers the value back; Reset Label Position puts it back.
+        await Run(page, """
+            (() => {
+              const box = document.querySelector('#marks text[data-label]').getBoundingClientRect();
+              document.getElementById('marks').dispatchEvent(new MouseEvent('contextmenu',
+                { clientX: box.left + box.width / 2, clientY: box.top + box.height / 2, button: 2, bubbles: true, cancelable: true }));
+            })(); 0
+            """);
+        Assert.Equal(new LabelContext(1, 1), PageMessage.Context(await WaitForAsync(page, "context")).Label);
+        await Run(page, EditOps.Find("reset-label")!.Script + "; 0");
+        Assert.False(MeasureLabels.Moved(Assert.Single((await Model(page)).Markups)));
     });
 
     [Fact]
