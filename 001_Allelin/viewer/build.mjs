@@ -11,6 +11,7 @@ cpSync(from("src/"), out(""), { recursive: true });
 for (const [source, target] of [
   ["node_modules/pdfjs-dist/legacy/build/pdf.mjs", "vendor/pdfjs/build/pdf.mjs"],
   ["node_modules/pdfjs-dist/legacy/build/pdf.worker.mjs", "vendor/pdfjs/build/pdf.worker.mjs"],
+  ["node_modules/pdfjs-dist/legacy/build/pdf.sandbox.mjs", "vendor/pdfjs/build/pdf.sandbox.mjs"],
   ["node_modules/pdfjs-dist/cmaps/", "vendor/pdfjs/cmaps/"],
   ["node_modules/pdfjs-dist/standard_fonts/", "vendor/pdfjs/standard_fonts/"],
   ["node_modules/pdfjs-dist/wasm/", "vendor/pdfjs/wasm/"],

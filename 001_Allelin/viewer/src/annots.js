@@ -16,8 +16,8 @@ import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, words } from "./o
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
-const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
-const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFString, StandardFontEmbedder } = lib;
+export const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
+const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFString, StandardFontEmbedder, decodeFromBase64DataUri } = lib;
 
 /** The embedded file that keeps the markups. */
 export const FILE = "allelin-markups.json";
@@ -125,6 +125,10 @@ function dropAnnots(pdf, ids) {
       const nm = annot instanceof PDFDict && annot.lookup(name("NM"));
       if (!(nm && nm.decodeText && ids.has(nm.decodeText()))) continue;
       const ap = annot.lookupMaybe(name("AP"), PDFDict);
+      const look = ap && context.lookup(ap.get(name("N")));
+      const resources = look && look.dict && look.dict.lookupMaybe(name("Resources"), PDFDict);
+      const images = resources && resources.lookupMaybe(name("XObject"), PDFDict);
+      for (const image of images ? images.values() : []) context.delete(image);
       if (ap) context.delete(ap.get(name("N")));
       context.delete(list.get(i));
       list.remove(i);
@@ -184,7 +188,7 @@ function date(iso) {
 
 /** One markup as an annotation dictionary, its appearance (drawn as overlay.js draws it)
  *  registered. */
-function annotation(context, markup, pageRef) {
+export function annotation(context, markup, pageRef) {
   const m = { ...markup, geometry: markup.geometry || {}, style: markup.style || {} };
   const g = m.geometry, style = m.style, shape = shapeOf(m);
   const points = Array.isArray(g.points) ? g.points : [];
@@ -259,6 +263,7 @@ const DRAW = {
   },
   box(sketch, m, dict) {
     const rect = m.geometry.rect;
+    if (m.type === "placed" && m.placed) sketch.picture(m.placed.picture, rect);
     if (cloudy(m)) sketch.cloud(corners(rect), m.style, dict);
     else sketch.poly(corners(rect), true).paint(false, m.type !== "redact" || !!m.style.stroke);
     sketch.write(words(m), rect, { color: "#FFFFFF", align: "center", valign: "middle", ...m.style });
@@ -316,6 +321,7 @@ class Sketch {
     this.box = [Infinity, Infinity, -Infinity, -Infinity];
     this.resources = {};
     this.matrix = null;
+    this.images = [];
   }
 
   /** Turns what is drawn by `degrees` about the box's centre, as overlay.js turns a box. */
@@ -427,6 +433,24 @@ class Sketch {
     return this;
   }
 
+  /** A placed picture over a box: an 8-bit RGB PNG (as place.js makes it) whose rows go into the
+   *  PDF as they are, PNG's row filters being PDF's PNG predictors. */
+  picture(url, [x0, y0, x1, y1]) {
+    const bytes = decodeFromBase64DataUri(url), view = new DataView(bytes.buffer, bytes.byteOffset, bytes.byteLength);
+    const head = {}, data = [];
+    for (let at = 8; at + 8 <= bytes.length; at += 12 + view.getUint32(at)) {
+      const type = String.fromCharCode(...bytes.subarray(at + 4, at + 8)), body = bytes.subarray(at + 8, at + 8 + view.getUint32(at));
+      if (type === "IHDR") Object.assign(head, { width: view.getUint32(at + 8), height: view.getUint32(at + 12), plain: body[8] === 8 && body[9] === 2 && body[12] === 0 });
+      if (type === "IDAT") data.push(body);
+    }
+    if (!head.plain) return this;
+    const rows = new Uint8Array(data.reduce((n, d) => n + d.length, 0));
+    data.reduce((at, d) => (rows.set(d, at), at + d.length), 0);
+    this.images.push({ width: head.width, height: head.height, rows });
+    for (const p of corners([x0, y0, x1, y1])) this.pt(p);
+    return this.add("q", `${num(x1 - x0)} 0 0 ${num(y1 - y0)} ${num(x0)} ${num(y0)} cm /Im${this.images.length} Do Q`);
+  }
+
   /** Strokes the path (a path with nothing to stroke with is dropped). */
   stroke() {
     return this.add(this.look.stroke ? "S" : "n");
@@ -489,6 +513,12 @@ class Sketch {
     const head = [...this.rgb(stroke, "RG"), ...this.rgb(fill, "rg"), num(width), "w 1 j", dash ? "0 J" : "1 J"];
     if (dash) head.push(`[${dash.map(num).join(" ")}] 0 d`);
     if (this.matrix) head.push(...this.matrix.map(num), "cm");
+    if (this.images.length) {
+      this.resources.XObject = Object.fromEntries(this.images.map(({ width, height, rows }, i) => ["Im" + (i + 1), context.register(context.stream(rows, {
+        Type: "XObject", Subtype: "Image", Width: width, Height: height, ColorSpace: "DeviceRGB", BitsPerComponent: 8,
+        Filter: "FlateDecode", DecodeParms: { Predictor: 15, Colors: 3, BitsPerComponent: 8, Columns: width },
+      }))]));
+    }
     if (opacity < 1 || multiply) {
       this.resources.ExtGState = { G: { CA: opacity, ca: opacity, BM: multiply ? "Multiply" : undefined } };
       head.push("/G gs");

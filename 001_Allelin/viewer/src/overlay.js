@@ -325,6 +325,7 @@ export function markupSvg(m, view, options = {}) {
     else if (shape === "ellipse") draw(ellipsePath(g.rect), fill, lined);
     else draw(`M${pair([x0, y0])}H${fixed(x1)}V${fixed(y1)}H${fixed(x0)}Z`, fill, lined);
     if (shape === "stamp") parts.push(stampSvg(m, line));
+    if (m.type === "placed" && m.placed) parts.push(`<image${attrs({ href: m.placed.picture, x: fixed(x0), y: fixed(y0), width: fixed(x1 - x0), height: fixed(y1 - y0), transform: `matrix(1 0 0 -1 0 ${fixed(y0 + y1)})`, preserveAspectRatio: "none" })}/>`);
     if (options.text !== false) text = textSvg(m, view);
   }
   const [cx, cy] = Array.isArray(g.rect) ? [(g.rect[0] + g.rect[2]) / 2, (g.rect[1] + g.rect[3]) / 2] : [0, 0];
