@@ -524,7 +524,8 @@ internal sealed partial class MainForm
         if (count == 0)
         { MessageBox.Show(this, "The document has every profile column already",
             Edition.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-        Call("setColumns", [new JsonArray(missing.Select(c => c as JsonNode).ToArray())]);
+        // setColumns takes the whole list: the document's own columns, then the profile's it lacks.
+        Call("setColumns", [new JsonArray(DocumentProfileColumns().Concat(missing).Select(c => c as JsonNode).ToArray())]);
     }
 
     private void ManageProfiles()

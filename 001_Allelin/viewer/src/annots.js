@@ -128,7 +128,11 @@ function dropAnnots(pdf, ids) {
       const look = ap && context.lookup(ap.get(name("N")));
       const resources = look && look.dict && look.dict.lookupMaybe(name("Resources"), PDFDict);
       const images = resources && resources.lookupMaybe(name("XObject"), PDFDict);
-      for (const image of images ? images.values() : []) context.delete(image);
+      for (const image of images ? images.values() : []) {
+        const mask = context.lookup(image) && context.lookup(image).dict.get(name("SMask"));
+        if (mask) context.delete(mask);
+        context.delete(image);
+      }
       if (ap) context.delete(ap.get(name("N")));
       context.delete(list.get(i));
       list.remove(i);
@@ -433,20 +437,20 @@ class Sketch {
     return this;
   }
 
-  /** A placed picture over a box: an 8-bit RGB PNG (as place.js makes it) whose rows go into the
-   *  PDF as they are, PNG's row filters being PDF's PNG predictors. */
+  /** A placed picture over a box: an 8-bit RGBA PNG whose rows are unfiltered, as place.js
+   *  makes it (its colours and its alpha go into the PDF as an image and its soft mask). */
   picture(url, [x0, y0, x1, y1]) {
     const bytes = decodeFromBase64DataUri(url), view = new DataView(bytes.buffer, bytes.byteOffset, bytes.byteLength);
     const head = {}, data = [];
     for (let at = 8; at + 8 <= bytes.length; at += 12 + view.getUint32(at)) {
       const type = String.fromCharCode(...bytes.subarray(at + 4, at + 8)), body = bytes.subarray(at + 8, at + 8 + view.getUint32(at));
-      if (type === "IHDR") Object.assign(head, { width: view.getUint32(at + 8), height: view.getUint32(at + 12), plain: body[8] === 8 && body[9] === 2 && body[12] === 0 });
+      if (type === "IHDR") Object.assign(head, { width: view.getUint32(at + 8), height: view.getUint32(at + 12), plain: body[8] === 8 && body[9] === 6 && body[12] === 0 });
       if (type === "IDAT") data.push(body);
     }
     if (!head.plain) return this;
-    const rows = new Uint8Array(data.reduce((n, d) => n + d.length, 0));
-    data.reduce((at, d) => (rows.set(d, at), at + d.length), 0);
-    this.images.push({ width: head.width, height: head.height, rows });
+    const packed = new Uint8Array(data.reduce((n, d) => n + d.length, 0));
+    data.reduce((at, d) => (packed.set(d, at), at + d.length), 0);
+    this.images.push({ width: head.width, height: head.height, packed });
     for (const p of corners([x0, y0, x1, y1])) this.pt(p);
     return this.add("q", `${num(x1 - x0)} 0 0 ${num(y1 - y0)} ${num(x0)} ${num(y0)} cm /Im${this.images.length} Do Q`);
   }
@@ -513,12 +517,21 @@ class Sketch {
     const head = [...this.rgb(stroke, "RG"), ...this.rgb(fill, "rg"), num(width), "w 1 j", dash ? "0 J" : "1 J"];
     if (dash) head.push(`[${dash.map(num).join(" ")}] 0 d`);
     if (this.matrix) head.push(...this.matrix.map(num), "cm");
-    if (this.images.length) {
-      this.resources.XObject = Object.fromEntries(this.images.map(({ width, height, rows }, i) => ["Im" + (i + 1), context.register(context.stream(rows, {
-        Type: "XObject", Subtype: "Image", Width: width, Height: height, ColorSpace: "DeviceRGB", BitsPerComponent: 8,
-        Filter: "FlateDecode", DecodeParms: { Predictor: 15, Colors: 3, BitsPerComponent: 8, Columns: width },
-      }))]));
-    }
+    this.images.forEach(({ width, height, packed }, i) => {
+      const rows = lib.decodePDFRawStream(PDFRawStream.of(context.obj({ Filter: "FlateDecode" }), packed)).decode();
+      const rgb = new Uint8Array(width * height * 3), alpha = new Uint8Array(width * height);
+      for (let y = 0; y < height; y++) {
+        const row = y * (1 + 4 * width);
+        if (rows[row] !== 0) return;
+        for (let x = 0; x < width; x++) {
+          rgb.set(rows.subarray(row + 1 + 4 * x, row + 4 + 4 * x), 3 * (y * width + x));
+          alpha[y * width + x] = rows[row + 4 + 4 * x];
+        }
+      }
+      const image = { Type: "XObject", Subtype: "Image", Width: width, Height: height, BitsPerComponent: 8 };
+      const mask = context.register(context.flateStream(alpha, { ...image, ColorSpace: "DeviceGray" }));
+      this.resources.XObject = { ...this.resources.XObject, ["Im" + (i + 1)]: context.register(context.flateStream(rgb, { ...image, ColorSpace: "DeviceRGB", SMask: mask })) };
+    });
     if (opacity < 1 || multiply) {
       this.resources.ExtGState = { G: { CA: opacity, ca: opacity, BM: multiply ? "Multiply" : undefined } };
       head.push("/G gs");

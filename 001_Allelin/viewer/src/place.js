@@ -1,7 +1,7 @@
 // Place PDF and Place Drawing (placed.*): a page of another PDF laid on the sheet as a picture
 // the user can move, scale, turn and fade (a markup of type "placed" whose `placed` keeps the
-// file's name, the page and the picture: an RGB PNG, drawn multiplied over the sheet so its white
-// lets the drawing show), and a DXF or SVG drawing laid on it as linework (polylines and polygons
+// file's name, the page and the picture: a PNG, clear where the page draws nothing, so the sheet
+// shows through), and a DXF or SVG drawing laid on it as linework (polylines and polygons
 // grouped as one, which snap and measure as any markup), at real size through the sheet's scale
 // where both have one. The file comes from the address the program serves it at.
 
@@ -16,16 +16,10 @@ const { PDFArray, PDFContext, PDFDict, PDFDocument, PDFName, PDFNumber } = lib;
 
 const METRES = (unit) => INCHES[unit] * 0.0254;
 
-/** An RGB PNG of pixels (`rgba`: 4 bytes a pixel, as a canvas gives them; alpha dropped). */
+/** An RGBA PNG of pixels (`rgba`: 4 bytes a pixel, as a canvas gives them), its rows unfiltered. */
 export function png(width, height, rgba) {
-  const raw = new Uint8Array(height * (1 + 3 * width));
-  for (let y = 0, at = 0; y < height; y++) {
-    raw[at++] = 0;
-    for (let x = 0; x < width; x++) {
-      const p = 4 * (y * width + x);
-      raw[at++] = rgba[p]; raw[at++] = rgba[p + 1]; raw[at++] = rgba[p + 2];
-    }
-  }
+  const raw = new Uint8Array(height * (1 + 4 * width));
+  for (let y = 0; y < height; y++) raw.set(rgba.subarray(4 * width * y, 4 * width * (y + 1)), y * (1 + 4 * width) + 1);
   const chunk = (type, data) => {
     const out = new Uint8Array(12 + data.length), view = new DataView(out.buffer);
     view.setUint32(0, data.length);
@@ -37,7 +31,7 @@ export function png(width, height, rgba) {
   const head = new Uint8Array(13), view = new DataView(head.buffer);
   view.setUint32(0, width);
   view.setUint32(4, height);
-  head.set([8, 2, 0, 0, 0], 8);
+  head.set([8, 6, 0, 0, 0], 8);
   const parts = [Uint8Array.of(137, 80, 78, 71, 13, 10, 26, 10), chunk("IHDR", head),
     chunk("IDAT", PDFContext.create().flateStream(raw).contents), chunk("IEND", new Uint8Array(0))];
   const out = new Uint8Array(parts.reduce((n, p) => n + p.length, 0));
@@ -193,7 +187,7 @@ export function api(ctx) {
           canvas.width = Math.ceil(viewport.width);
           canvas.height = Math.ceil(viewport.height);
           const paint = canvas.getContext("2d");
-          await source.render({ canvasContext: paint, viewport }).promise;
+          await source.render({ canvasContext: paint, viewport, background: "rgba(0, 0, 0, 0)" }).promise;
           const picture = png(canvas.width, canvas.height, paint.getImageData(0, 0, canvas.width, canvas.height).data);
           let k = 1;
           if (matchScale) {
@@ -203,7 +197,7 @@ export function api(ctx) {
             if (own.mpp > 0 && here.mpp > 0) k = own.mpp / here.mpp;
           }
           const [cx, cy] = centre(atClient), w = base.width * k, h = base.height * k;
-          const m = model.make("placed", state.pageIndex, { rect: [cx - w / 2, cy - h / 2, cx + w / 2, cy + h / 2] }, { stroke: "none", blend: "multiply" },
+          const m = model.make("placed", state.pageIndex, { rect: [cx - w / 2, cy - h / 2, cx + w / 2, cy + h / 2] }, { stroke: "none" },
             { subject: name || "Placed PDF", placed: { name, page, picture: "data:image/png;base64," + base64(picture) } });
           add([m]);
           return { id: m.id };

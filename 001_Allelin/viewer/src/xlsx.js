@@ -26,6 +26,7 @@ export function zip(files) {
     head.setUint32(0, 0x04034b50, true);
     head.setUint16(4, 20, true);
     head.setUint16(6, 0x0800, true);          // names in UTF-8
+    head.setUint16(12, 33, true);             // dated 1 January 1980, the first day zip can say
     head.setUint32(14, crc, true);
     head.setUint32(18, size, true);
     head.setUint32(22, size, true);
@@ -35,6 +36,7 @@ export function zip(files) {
     entry.setUint16(4, 20, true);
     entry.setUint16(6, 20, true);
     entry.setUint16(8, 0x0800, true);
+    entry.setUint16(14, 33, true);
     entry.setUint32(16, crc, true);
     entry.setUint32(20, size, true);
     entry.setUint32(24, size, true);

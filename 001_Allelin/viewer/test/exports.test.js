@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { PDFDocument } from "pdf-lib";
+import { PDFDocument, decodePDFRawStream } from "pdf-lib";
 import { readDxf, svgPath, writeDxf } from "../src/drawings.js";
 import { csv, shapesOf, takeoffTable, worldPerPoint } from "../src/exports.js";
 import { lengthMetres, png } from "../src/place.js";
@@ -87,17 +87,20 @@ test("a DXF's arcs, bulges and block inserts, and an SVG path's curves, come as 
 test("a placed PDF's picture is saved into the sheet, and a typed width reads in metres", async () => {
   const rgba = new Uint8Array(4 * 3 * 2).fill(255);
   rgba.set([255, 0, 0, 255], 0);
+  rgba[7] = 0;
   const picture = png(3, 2, rgba);
   assert.deepEqual([...picture.subarray(1, 4)].map((c) => String.fromCharCode(c)).join(""), "PNG");
   const model = new Model();
   model.reset(1, null);
-  model.put(model.make("placed", 0, { rect: [100, 100, 400, 300] }, { stroke: "none", blend: "multiply" },
+  model.put(model.make("placed", 0, { rect: [100, 100, 400, 300] }, { stroke: "none" },
     { placed: { name: "plan.pdf", page: 0, picture: "data:image/png;base64," + Buffer.from(picture).toString("base64") } }));
   const blank = await PDFDocument.create();
   blank.addPage([612, 792]);
   const saved = await PDFDocument.load(await writePdf(PDFDocument, await blank.save(), model));
   const images = saved.context.enumerateIndirectObjects().map(([, o]) => o).filter((o) => o.dict && String(o.dict.get(saved.context.obj("Subtype")) || "") === "/Image");
-  assert.equal(images.length, 1);
-  assert.equal(String(images[0].dict.lookup(saved.context.obj("Width"))), "3");
+  const colours = images.find((o) => o.dict.has(saved.context.obj("SMask")));
+  assert.equal(images.length, 2);
+  assert.equal(String(colours.dict.lookup(saved.context.obj("Width"))), "3");
+  assert.deepEqual([...decodePDFRawStream(colours).decode().subarray(0, 6)], [255, 0, 0, 255, 255, 255]);
   assert.deepEqual([lengthMetres("12 m"), lengthMetres("40'-6\""), lengthMetres("10", "ft"), lengthMetres("far")].map((v) => Math.round(v * 1e4) / 1e4), [12, 12.3444, 3.048, NaN]);
 });
