@@ -3,45 +3,62 @@
 // "number", "choice", "checkbox", "formula"), the check of a formula (checkFormula), and what each
 // markup shows in them (its `columnText`, derived when the program reads the model, never
 // stored): a formula's result, a number with its unit, "#ERR" where a formula can't be worked out.
-// A formula is arithmetic (+ - * / and brackets) on numbers and names in square brackets: the
-// markup's measures ([Length], [Area], [Volume], [Count], in its sheet's units, as the measuring
-// area totals them) and the document's other columns by name.
+// A formula (as the editor's tip has it: "length, area, volume, count; other columns as [Name];
+// + − * / ( ); round(x, n), if(cond, a, b), comparisons") works on numbers, the markup's measures
+// (length, area, volume, count, in its sheet's units, as the measuring area totals them; [Length]…
+// as Insert writes them) and the document's other columns by name; a comparison is 1 or 0.
 
 const TYPES = ["text", "number", "choice", "checkbox", "formula"];
 export const MEASURES = ["Length", "Area", "Volume", "Count"];
+/** The functions a formula may call, by their number of arguments. */
+const FUNCTIONS = { round: [1, 2], if: [3, 3] };
+const COMPARE = ["<", "<=", ">", ">=", "=", "==", "<>", "!="];
 
-/** A formula as its parts: numbers, names, operators and brackets. Throws on a stray character. */
+/** A formula as its parts: numbers, names ([in brackets] or a plain word), operators, brackets
+ *  and commas. Throws on a stray character. */
 function tokens(formula) {
   const out = [];
-  const re = /\s*(?:(\d+(?:\.\d*)?|\.\d+)|\[([^\]]*)\]|([-+*/()]))/y;
+  const re = /\s*(?:(\d+(?:\.\d*)?|\.\d+)|\[([^\]]*)\]|([A-Za-z_][A-Za-z0-9_]*)|(<=|>=|<>|!=|==|[-+*\/()<>=,\u2212\u00d7]))/y;
   let at = 0;
   const text = String(formula);
   while (at < text.length) {
     if (/^\s*$/.test(text.slice(at))) break;
     re.lastIndex = at;
     const m = re.exec(text);
-    if (!m) throw new Error(`“${text.slice(at).trim()[0]}” can't be read: use numbers, + - * / ( ) and names in [brackets].`);
-    out.push(m[1] !== undefined ? { number: Number(m[1]) } : m[2] !== undefined ? { name: m[2].trim() } : { op: m[3] });
+    if (!m) throw new Error(`“${text.slice(at).trim()[0]}” can't be read: use numbers, names, + − * / ( ), comparisons, round and if.`);
+    if (m[1] !== undefined) out.push({ number: Number(m[1]) });
+    else if (m[2] !== undefined) out.push({ name: m[2].trim(), bracketed: true });
+    else if (m[3] !== undefined) out.push({ name: m[3] });
+    else out.push({ op: { "\u2212": "-", "\u00d7": "*" }[m[4]] || m[4] });
     at = re.lastIndex;
   }
   return out;
 }
 
-/** A formula's tree: { number } | { name } | { op, left, right } | { op: "neg", of }. Throws with
- *  what is wrong in words. */
+/** A formula's tree: { number } | { name } | { op, left, right } | { op: "neg", of } |
+ *  { call, args }. Throws with what is wrong in words. */
 export function parse(formula) {
   const list = tokens(formula);
   let i = 0;
   const peek = () => list[i];
+  const is = (...ops) => peek() && ops.includes(peek().op);
   const expression = () => {
+    const left = sum();
+    return is(...COMPARE) ? { op: list[i++].op, left, right: sum() } : left;
+  };
+  const sum = () => {
     let left = term();
-    while (peek() && (peek().op === "+" || peek().op === "-")) left = { op: list[i++].op, left, right: term() };
+    while (is("+", "-")) left = { op: list[i++].op, left, right: term() };
     return left;
   };
   const term = () => {
     let left = factor();
-    while (peek() && (peek().op === "*" || peek().op === "/")) left = { op: list[i++].op, left, right: factor() };
+    while (is("*", "/")) left = { op: list[i++].op, left, right: factor() };
     return left;
+  };
+  const closing = () => {
+    if (!is(")")) throw new Error("A bracket “(” isn't closed.");
+    i++;
   };
   const factor = () => {
     const t = list[i++];
@@ -49,14 +66,23 @@ export function parse(formula) {
     if (t.op === "-") return { op: "neg", of: factor() };
     if (t.op === "+") return factor();
     if (t.number !== undefined) return { number: t.number };
+    if (t.name !== undefined && !t.bracketed && is("(")) {
+      const call = t.name.toLowerCase(), counts = FUNCTIONS[call];
+      if (!counts) throw new Error(`“${t.name}” isn't a function: round(x, n) and if(cond, a, b) are.`);
+      i++;
+      const args = [expression()];
+      while (is(",")) { i++; args.push(expression()); }
+      closing();
+      if (args.length < counts[0] || args.length > counts[1]) throw new Error(call === "if" ? "if takes three things: if(cond, a, b)." : "round takes a number and its decimals: round(x, n).");
+      return { call, args };
+    }
     if (t.name !== undefined) {
       if (!t.name) throw new Error("A name in [brackets] is empty.");
       return { name: t.name };
     }
     if (t.op === "(") {
       const inner = expression();
-      if (!peek() || peek().op !== ")") throw new Error("A bracket “(” isn't closed.");
-      i++;
+      closing();
       return inner;
     }
     throw new Error(`“${t.op}” stands where a number or a name was expected.`);
@@ -71,7 +97,7 @@ export function parse(formula) {
 function names(tree, out = []) {
   if (!tree) return out;
   if (tree.name !== undefined) out.push(tree.name);
-  for (const part of [tree.left, tree.right, tree.of]) names(part, out);
+  for (const part of [tree.left, tree.right, tree.of, ...(tree.args || [])]) names(part, out);
   return out;
 }
 
@@ -89,7 +115,7 @@ export function checkFormula(formula, columns, key) {
       for (const name of names(tree)) {
         if (MEASURES.some((m) => same(m, name))) continue;
         const column = columnNamed(list, name);
-        if (!column) throw new Error(`[${name}] is neither a measure (${MEASURES.map((m) => "[" + m + "]").join(", ")}) nor a column.`);
+        if (!column) throw new Error(`[${name}] is neither a measure (${MEASURES.join(", ").toLowerCase()}) nor a column.`);
         if (column.key === key || seen.has(column.key)) throw new Error(`The formula comes back to itself through [${column.name}].`);
         if (column.type !== "formula") continue;
         seen.add(column.key);
@@ -133,8 +159,24 @@ export function evaluate(column, markup, columns, measures, seen = new Set()) {
       return numberOf((markup.columns || {})[other.key]);
     }
     if (node.op === "neg") return -value(node.of);
+    if (node.call === "if") return value(node.args[0]) ? value(node.args[1]) : value(node.args[2]);
+    if (node.call === "round") {
+      const places = 10 ** (node.args[1] ? Math.round(value(node.args[1])) : 0);
+      return Math.round(value(node.args[0]) * places) / places;
+    }
     const [a, b] = [value(node.left), value(node.right)];
-    return node.op === "+" ? a + b : node.op === "-" ? a - b : node.op === "*" ? a * b : b === 0 ? NaN : a / b;
+    switch (node.op) {
+      case "+": return a + b;
+      case "-": return a - b;
+      case "*": return a * b;
+      case "/": return b === 0 ? NaN : a / b;
+      case "<": return +(a < b);
+      case "<=": return +(a <= b);
+      case ">": return +(a > b);
+      case ">=": return +(a >= b);
+      case "<>": case "!=": return +(a !== b);
+      default: return +(a === b);
+    }
   };
   return value(tree);
 }
@@ -204,16 +246,25 @@ export function api(ctx) {
     return out;
   };
 
-  // The model as the program reads it carries each markup's columnText (see the top).
+  // The model as the program reads it carries each markup's columnText (see the top), and a delta
+  // carries the columns when they changed since its base (the first delta read after a change
+  // notes the revision it came with).
   const plainJson = model.json.bind(model), plainDelta = model.delta.bind(model);
-  const derived = (text) => {
-    if (!model.columns.some((c) => c.type === "formula" || c.type === "number")) return text;
-    const data = JSON.parse(text);
-    for (const m of data.markups || data.changed || []) m.columnText = columnText(m, model.columns, measuresOf(m));
-    return JSON.stringify(data);
+  let columnsSeen = JSON.stringify(model.columns), columnsRev = -1;
+  const withText = (data) => {
+    if (model.columns.some((c) => c.type === "formula" || c.type === "number")) {
+      for (const m of data.markups || data.changed || []) m.columnText = columnText(m, model.columns, measuresOf(m));
+    }
+    return data;
   };
-  model.json = () => derived(plainJson());
-  model.delta = (since) => derived(plainDelta(since));
+  model.json = () => JSON.stringify(withText(JSON.parse(plainJson())));
+  model.delta = (since) => {
+    const data = JSON.parse(plainDelta(since));
+    const now = JSON.stringify(model.columns);
+    if (now !== columnsSeen) { columnsSeen = now; columnsRev = model.rev; }
+    if (Array.isArray(data.changed) && columnsRev > Number(since)) data.columns = model.columns;
+    return JSON.stringify(withText(data));
+  };
 
   return {
     /** The document's columns become this list; the values of a column no longer there go. */

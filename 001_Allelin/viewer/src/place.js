@@ -126,7 +126,8 @@ export function api(ctx) {
         for (const el of svg.querySelectorAll("path, line, polyline, polygon, rect, circle, ellipse")) {
           const m = toUser.multiply(el.getScreenCTM());
           const style = getComputedStyle(el);
-          const colour = [style.stroke, style.fill].map(hexOf).find(Boolean) || "#000000";
+          const colour = [style.stroke, style.fill].map(hexOf).find(Boolean);
+          if (!colour) continue;
           for (const p of svgPath(dataOf(el))) paths.push({ ...p, colour, points: p.points.map(([x, y]) => [m.a * x + m.c * y + m.e, -(m.b * x + m.d * y + m.f)]) });
         }
         const box = svg.viewBox.baseVal, width = svg.getAttribute("width") || "";

@@ -55,8 +55,10 @@ public class FormsPageTests
         Assert.True(CustomColumns.Check("[Price]", await Eval(page, CustomColumns.CheckScript("[Price]", defs, "c2"))).IsError);
         await Put(page, Rect("a", new JsonObject { ["c1"] = "1.5", ["gone"] = "x" }));
         await Eval(page, "window.allelin.setColumns(" + CustomColumns.ToJson([.. defs, new("gone", "Gone", "text", null, "", "", null)]).ToJsonString() + "); 0");
-        await Eval(page, "window.allelin.setColumns(" + CustomColumns.ToJson(defs).ToJsonString() + "); 0");
         var model = await Model(page);
+        await Eval(page, "window.allelin.setColumns(" + CustomColumns.ToJson(defs).ToJsonString() + "); 0");
+        // The window reads what changed since the revision it knows.
+        Assert.NotNull(model.ApplyDelta(await Eval(page, Js.Call("getModelDelta", model.Rev))));
         Assert.Equal(defs, model.Columns);
         var markup = model.Find("a")!;
         Assert.Equal(("1.50 $", "3.00 $", ""), (ColumnValues.Shown(markup, "c1"), ColumnValues.Shown(markup, "c2"), ColumnValues.Stored(markup, "gone")));
