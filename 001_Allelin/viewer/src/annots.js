@@ -18,7 +18,7 @@ import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, stampRuns, words 
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
-const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
+export const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFRef, PDFStream, PDFString, StandardFontEmbedder } = lib;
 
 /** The embedded file that keeps the markups. */
@@ -167,7 +167,8 @@ function dropTree(context, ref, seen = new Set()) {
 async function embedPictures(pdf, markups) {
   const made = new Map();
   for (const m of markups) {
-    const page = m.type === "stamp" && m.pdf && m.pdf.data, data = page || (m.type === "stamp" && m.picture);
+    const page = m.type === "stamp" && m.pdf && m.pdf.data;
+    const data = page || (m.type === "stamp" && m.picture) || (m.type === "placed" && m.placed && m.placed.picture);
     if (!data || made.has(data)) continue;
     if (page) made.set(data, await embedPage(pdf, page));
     else {
@@ -250,7 +251,7 @@ function date(iso) {
 
 /** One markup as an annotation dictionary, its appearance (drawn as overlay.js draws it)
  *  registered; `pictures` holds the stamps' pictures embedded (embedPictures). */
-function annotation(context, markup, pageRef, pictures) {
+export function annotation(context, markup, pageRef, pictures) {
   const m = { ...markup, geometry: markup.geometry || {}, style: markup.style || {} };
   const g = m.geometry, style = m.style, shape = shapeOf(m);
   const points = Array.isArray(g.points) ? g.points : [];
@@ -329,8 +330,9 @@ const DRAW = {
     for (const dot of dots) sketch.poly(dot, true);
     sketch.add("f Q");
   },
-  box(sketch, m, dict) {
+  box(sketch, m, dict, pictures) {
     const rect = m.geometry.rect;
+    if (m.type === "placed" && m.placed && pictures.get(m.placed.picture)) sketch.place(pictures.get(m.placed.picture), rect);
     if (cloudy(m)) sketch.cloud(corners(rect), m.style, dict);
     else sketch.poly(corners(rect), true).paint(false, m.type !== "redact" || !!m.style.stroke);
     sketch.write(words(m), rect, { color: "#FFFFFF", align: "center", valign: "middle", ...m.style });

@@ -56,6 +56,7 @@ export class Model {
     this.changedAt = new Map();
     this.removedAt = new Map();
     this.pagesRev = 0;
+    this.columnsRev = 0;
     this.done = [];
     this.undone = [];
     this.open = null;
@@ -109,13 +110,13 @@ export class Model {
 
   /**
    * One undoable change: `fn` adds, writes and removes markups through put/remove/restack, and
-   * may change the layers and the sheets' fields (a scale); what each was before is kept, so undo
-   * puts it back. Answers fn's answer. A change
+   * may change the layers, the sheets' fields (a scale) and the custom columns; what each was
+   * before is kept, so undo puts it back. Answers fn's answer. A change
    * that touched nothing leaves no history and says nothing.
    */
   change(reason, fn) {
     if (this.open) return fn();
-    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers), pages: clone(this.pages) };
+    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers), pages: clone(this.pages), columns: clone(this.columns) };
     this.open = step;
     let answer;
     try {
@@ -124,14 +125,17 @@ export class Model {
       this.open = null;
     }
     const sheets = JSON.stringify(step.pages) !== JSON.stringify(this.pages);
-    if (step.before.size === 0 && !step.restacked && !sheets && JSON.stringify(step.layers) === JSON.stringify(this.layers)) return answer;
+    const columns = JSON.stringify(step.columns) !== JSON.stringify(this.columns);
+    if (step.before.size === 0 && !step.restacked && !sheets && !columns && JSON.stringify(step.layers) === JSON.stringify(this.layers)) return answer;
     step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
     step.afterOrder = this.markups.map((m) => m.id);
     step.afterLayers = clone(this.layers);
     step.afterPages = clone(this.pages);
+    step.afterColumns = clone(this.columns);
     this.done.push(step);
     this.undone = [];
     if (sheets) this.pagesRev = this.rev + 1;
+    if (columns) this.columnsRev = this.rev + 1;
     this.changed(reason, [...step.before.keys()]);
     return answer;
   }
@@ -261,15 +265,15 @@ export class Model {
    *  brings that side's document back (the page sets it). */
   undo() {
     const s = this.done[this.done.length - 1];
-    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers", "pages");
+    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers", "pages", "columns");
   }
 
   redo() {
     const s = this.undone[this.undone.length - 1];
-    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers", "afterPages");
+    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers", "afterPages", "afterColumns");
   }
 
-  step(from, to, side, order, layers, pages) {
+  step(from, to, side, order, layers, pages, columns) {
     const s = from.pop();
     if (!s) return false;
     for (const [id, m] of s[side]) {
@@ -286,6 +290,10 @@ export class Model {
       this.pages = clone(s[pages]);
       this.pagesRev = this.rev + 1;
     }
+    if (s[columns] && JSON.stringify(s[columns]) !== JSON.stringify(this.columns)) {
+      this.columns = clone(s[columns]);
+      this.columnsRev = this.rev + 1;
+    }
     to.push(s);
     this.changed(side === "before" ? "undo" : "redo", [...s.before.keys()]);
     return true;
@@ -293,10 +301,16 @@ export class Model {
 
   /** The model as the program parses it (a JSON string). */
   json() {
-    return JSON.stringify({ rev: this.rev, dirty: this.dirty, pages: this.pages, markups: this.markups, columns: this.columns });
+    return JSON.stringify({ rev: this.rev, dirty: this.dirty, pages: this.pages, markups: this.markups.map((m) => this.forProgram(m)), columns: this.columns });
   }
 
-  /** What changed since revision `since` ({ rev, base, changed, removed, pages? }); the whole
+  /** A markup as the program reads it: the markup, with what an area works out for the program
+   *  alone at the read (the custom columns' formula values: columns.js sets it). */
+  forProgram(markup) {
+    return markup;
+  }
+
+  /** What changed since revision `since` ({ rev, base, changed, removed, pages?, columns? }); the whole
    *  model since -1 (the program then knows no revision); `{ whole: true }` for a revision this
    *  model never had. */
   delta(since) {
@@ -305,8 +319,9 @@ export class Model {
     if (!(Number.isInteger(base) && base >= 0 && base <= this.rev)) return JSON.stringify({ whole: true, rev: this.rev });
     const changed = this.markups.filter((m) => (this.changedAt.get(m.id) || 0) > base);
     const removed = [...this.removedAt].filter(([, rev]) => rev > base).map(([id]) => id);
-    const delta = { rev: this.rev, base, changed, removed };
+    const delta = { rev: this.rev, base, changed: changed.map((m) => this.forProgram(m)), removed };
     if (this.pagesRev > base) delta.pages = this.pages;
+    if (this.columnsRev > base) delta.columns = this.columns;
     return JSON.stringify(delta);
   }
 

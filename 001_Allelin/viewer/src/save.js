@@ -4,6 +4,7 @@
 
 import { writeMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
+import { writeFields } from "./forms.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
  *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
@@ -23,6 +24,7 @@ export async function writePdf(PDFDocument, original, model) {
   const append = signed.update(pdf, original, model);
   await writeMarkups(pdf, model);
   writeSheets(pdf, model);
+  writeFields(pdf);
   return append ? await append() : await pdf.save();
 }
 

@@ -418,7 +418,14 @@ window.allelin = {
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
-for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets, legends]) join(window.allelin, area.api(ctx));
+// An area that fails to join is told in the log; the others still join.
+for (const [name, area] of Object.entries({ tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets, legends })) {
+  try {
+    join(window.allelin, area.api(ctx));
+  } catch (error) {
+    post({ type: "log", text: name + ": " + ((error && error.stack) || error) });
+  }
+}
 
 post({ type: "ready" });
