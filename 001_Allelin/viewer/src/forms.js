@@ -305,7 +305,7 @@ export function api(ctx) {
     layer.style.height = viewport.height + "px";
     for (const f of form.fields) {
       for (const w of f.widgets) {
-        if (w.page !== index || w.hidden) continue;
+        if (w.page !== index || w.hidden || !w.rect) continue;   // an invisible signature has no box
         const box = document.createElement("div");
         box.className = "field" + (f.readOnly ? " readonly" : "") + (f === focused ? " focused" : "");
         Object.assign(box.style, boxOf(viewport, w.rect));
