@@ -3,6 +3,7 @@
 // The program answers 200 when the file is written, else a status with the reason as text.
 
 import { writeMarkups } from "./annots.js";
+import { writeSheets } from "./keep.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
  *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
@@ -20,6 +21,7 @@ export async function writePdf(PDFDocument, original, model) {
     throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: markups can't be written into it.") : error;
   }
   writeMarkups(pdf, model);
+  writeSheets(pdf, model);
   return await pdf.save();
 }
 

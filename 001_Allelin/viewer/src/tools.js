@@ -868,11 +868,13 @@ export function api(ctx) {
     model.select(Array.isArray(ids) ? ids : ids == null ? [] : [ids]);
   }
 
-  /** Removes the selected markups that are not locked, as one step; answers how many went. */
+  /** Removes the selected markups that are not locked, as one step, else the picked link (links.js);
+   *  answers how many went. */
   function deleteSelection() {
     if (readOnly) return 0;
     const ids = model.selected().filter((m) => !locked(m)).map((m) => m.id);
     if (ids.length) model.remove(ids);
+    else if (ctx.removeLink) return ctx.removeLink();
     return ids.length;
   }
 
