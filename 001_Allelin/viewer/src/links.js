@@ -208,11 +208,12 @@ export function area(ctx, layer) {
     remove();
   }, true);
 
+  let from = null;
   ctx.toolHandlers.set("link", {
-    down(p) { dragged = [...p, ...p]; draw(); },
-    move(p) { dragged = rectOf(dragged, p); draw(); },
+    down(p) { from = p; dragged = rectOf(p, p); draw(); },
+    move(p) { dragged = rectOf(from, p); draw(); },
     up(p) {
-      const rect = rectOf(dragged, p), least = 4 / state.viewport.scale;
+      const rect = rectOf(from, p), least = 4 / state.viewport.scale;
       dragged = null;
       draw();
       if (rect[2] - rect[0] < least || rect[3] - rect[1] < least) return;

@@ -9,13 +9,14 @@ import { segmentDistance } from "./overlay.js";
 
 const read = new WeakMap();
 
-/** A sheet's text as runs (hits.js), read from pdf.js once for each document. */
+/** A sheet's text as runs (hits.js), read from pdf.js once for each document; the white space
+ *  pdf.js puts for a gap is left out, so words far apart on a line read as lines of their own. */
 export function sheetRuns(doc, index) {
   if (!read.has(doc)) read.set(doc, new Map());
   const sheets = read.get(doc);
   if (!sheets.has(index)) {
     sheets.set(index, doc.getPage(index + 1).then((page) => page.getTextContent())
-      .then((content) => content.items.filter((item) => item.str).map((item) => runFromItem(item, content.styles))));
+      .then((content) => content.items.filter((item) => item.str && item.str.trim()).map((item) => runFromItem(item, content.styles))));
   }
   return sheets.get(index);
 }

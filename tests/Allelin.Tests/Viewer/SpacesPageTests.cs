@@ -33,6 +33,102 @@ public class SpacesPageTests
         Assert.Single(SpacesMessage.Parse(await s.Next("spaces")).Spaces);
     });
 
+    [Fact]
+    public Task RoomsBecomeSpacesThatCopyToTheOtherSheet() => Sheet.Run(async s =>
+    {
+        var found = await s.Async("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
+            new JsonObject { ["pages"] = new JsonArray(0) });
+        Assert.True(found.Ok, found.Error);
+        var rooms = RoomSpaces.Parse(found.Value);
+        // The rooms with their names; the title block's cells are none.
+        Assert.Equal(["OFFICE 101", "CONFERENCE", "STORAGE", "CORRIDOR"], rooms.Select(r => r.Name));
+        Assert.All(rooms, r => Assert.Equal(("A-101", true), (r.Label, r.Use)));
+        var made = await s.Async("return window.allelin.spaces.addMany(list).length;", RoomSpaces.CreateArgs(rooms));
+        Assert.Equal(4, made.Value.GetInt32());
+        // Found again, the rooms are spaces already.
+        Assert.All(RoomSpaces.Parse((await s.Async("return await window.allelin.spaces.fromRooms({ pages });", new JsonObject { ["pages"] = new JsonArray(0) })).Value),
+            r => Assert.Equal("Already a space", r.Skip));
+
+        var copied = await s.Async("return window.allelin.spaces.copyToAll(page);", Spaces.CopyArgs(0));
+        Assert.Equal(4, Spaces.CopiedCount(copied.Value));
+        Assert.Equal(0, Spaces.CopiedCount((await s.Async("return window.allelin.spaces.copyToAll(page);", Spaces.CopyArgs(0))).Value));
+        await s.Run(Js.Call("goTo", 1));
+        Assert.Equal(rooms.Select(r => r.Name), SpacesMessage.Parse(await s.Next("spaces")).Spaces.Select(x => x.Name));
+    });
+
+    [Fact]
+    public Task ALinkDrawnGoesToItsSheetOrAddressAndKeepsThroughSave() => Sheet.Run(async s =>
+    {
+        await s.Run(Js.Call("setTool", "link", new JsonObject()));
+        await s.Drag(0.3, 0.66, 0.4, 0.72);
+        var draft = LinkDraft.FromDrawn(LinkDrawnMessage.Parse(await s.Next("linkDrawn"))!, 0, 2, "thick", null);
+        draft.Sheet = 1;
+        await s.Run(Links.AddScript(draft.Spec()!));
+        var web = new LinkDraft { Page = 0, Rect = [100, 100, 200, 150], Kind = Links.Kind.Url, Url = "example.com/a-102" };
+        await s.Run(Links.AddScript(web.Spec()!));
+
+        // A click picks a link as the inspector shows it; Ctrl-click follows one.
+        await s.Click(0.35, 0.69);
+        var link = Links.SelectionOf(await s.Next("linkSelection"))!;
+        Assert.Equal(("Sheet 2", "thick", false), (Links.TargetOf(link), Links.BorderOf(link), Links.IsOther(link)));
+        await s.Click(0.12, 0.83, ", ctrlKey: true");
+        Assert.Equal("https://example.com/a-102", PageMessage.Link(await s.Next("openLink")).Href);
+        await s.Run(Links.FollowScript(Markup.Id(link)));
+        Assert.Equal(1, PageMessage.Page(await s.Next("page")).Index);
+
+        await s.Run("window.allelin.save()");
+        Assert.Equal("saved", PageMessage.Type(await s.Next("saved", "saveFailed")));
+        await s.Run(Js.Call("open", s.Url));
+        await s.Next("markups");
+        await s.Click(0.35, 0.69);
+        Assert.True(JsonNode.DeepEquals(link, Links.SelectionOf(await s.Next("linkSelection"))));
+        await s.Run(Links.RemoveScript());
+        Assert.Null(Links.SelectionOf(await s.Next("linkSelection")));
+    });
+
+    [Fact]
+    public Task SheetReferencesLinkToTheSheetsAndFilesTheyName() => Sheet.Run(async s =>
+    {
+        var args = AutoLink.Args(new Dictionary<string, string> { ["S-201"] = "S-201.pdf" });
+        const string body = "if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return JSON.parse(await window.allelin.autoLink({ external: external }));";
+        Assert.Equal(new AutoLinkResult(4, 2, 2), AutoLinkResult.Parse((await s.Async(body, args)).Value));
+        // Again, the links it made are made anew, not added to.
+        Assert.Equal(new AutoLinkResult(4, 2, 2), AutoLinkResult.Parse((await s.Async(body, args)).Value));
+        // "SEE A-102" on the first sheet names where it goes, and Ctrl-click goes there.
+        await s.Run("""
+            (() => { const c = document.getElementById('sheet').getBoundingClientRect();
+              document.getElementById('marks').dispatchEvent(new PointerEvent('pointermove', { clientX: c.left + c.width * 176 / 1224, clientY: c.top + c.height * (792 - 473) / 792, bubbles: true })); })()
+            """);
+        Assert.Equal("Link to A-102", Links.HoverText(PageMessage.Str(await s.Next("linkHover"), "text")));
+        await s.Click(176 / 1224.0, (792 - 473) / 792.0, ", ctrlKey: true");
+        Assert.Equal(1, PageMessage.Page(await s.Next("page")).Index);
+    });
+
+    [Fact]
+    public Task TheTitleBlockNamesTheSheetsAndMakesTheirBookmarks() => Sheet.Run(async s =>
+    {
+        var pick = s.Async("return await window.allelin.regionLabels.pick(o);", TitleBlockLabels.PickArgs(null));
+        // The sheet number's box, then the title's.
+        await s.Drag(0.73, 0.88, 0.95, 0.93);
+        await s.Drag(0.73, 0.82, 0.95, 0.87);
+        var regions = TitleBlockLabels.PickedRegions((await pick).Value)!;
+        var read = await s.Async("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return JSON.parse(await window.allelin.regionLabels.read(o));",
+            TitleBlockLabels.ReadArgs(regions, ""));
+        var block = TitleBlockLabels.ParseRead(read.Value);
+        Assert.Equal([new TitleBlockRow(0, "A-101", "FIRST FLOOR PLAN"), new TitleBlockRow(1, "A-102", "SECOND FLOOR PLAN")], block.Rows);
+        Assert.Equal((2, 0), (block.Count, block.Bookmarks));
+        var preview = TitleBlockLabels.ParsePreview((await s.Async("return JSON.parse(window.allelin.regionLabels.preview(o));",
+            TitleBlockLabels.PreviewArgs(block.Rows, LabelFormat.Title))).Value);
+        Assert.Equal(["FIRST FLOOR PLAN", "SECOND FLOOR PLAN"], preview.Rows.Select(r => r.Label));
+
+        var choice = new TitleBlockChoice(block.Rows, LabelFormat.NumberTitle, true, true, false, "");
+        var done = await s.Async("return JSON.parse(await window.allelin.regionLabels.apply(o));", TitleBlockLabels.ApplyArgs(choice));
+        Assert.Equal(new TitleBlockOutcome(2, 0, 0, 2, 0), TitleBlockLabels.ParseOutcome(done.Value));
+        Assert.Equal("A-102 SECOND FLOOR PLAN", (await s.Model()).LabelFor(1));
+        var outline = await s.Async("return (await window.allelin.state.doc.getOutline()).map((b) => b.title);", []);
+        Assert.Equal(["A-101 - FIRST FLOOR PLAN", "A-102 - SECOND FLOOR PLAN"], outline.Value.EnumerateArray().Select(t => t.GetString()));
+    });
+
     /// <summary>Two 17 x 11 in sheets labelled A-101 and A-102: three rooms and a corridor with
     /// their names, a reference to the other sheet in the office, and a title block.</summary>
     private static byte[] Rooms()
@@ -42,7 +138,8 @@ public class SpacesPageTests
             "4 w 100 420 900 280 re S 400 420 m 400 700 l S 700 420 m 700 700 l S 100 300 900 120 re S " +
             "1 w 880 50 290 100 re S 880 100 m 1170 100 l S " +
             Text(220, 570, 14, "OFFICE") + Text(238, 552, 12, "101") + Text(500, 570, 14, "CONFERENCE") + Text(810, 570, 14, "STORAGE") +
-            Text(500, 355, 14, "CORRIDOR") + Text(140, 470, 10, $"SEE {other} FOR FINISHES") + Text(960, 62, 20, number) + Text(960, 112, 14, title);
+            Text(500, 355, 14, "CORRIDOR") + Text(140, 470, 10, $"SEE {other} FOR FINISHES") + Text(760, 460, 10, "3/S-201") + Text(140, 440, 10, "SEE E-501") +
+            Text(960, 62, 20, number) + Text(960, 112, 14, title);
         var contents = new[] { Sheet("A-101", "FIRST FLOOR PLAN", "A-102"), Sheet("A-102", "SECOND FLOOR PLAN", "A-101") };
         var objects = new List<string>
         {
