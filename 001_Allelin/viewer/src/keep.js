@@ -80,11 +80,11 @@ export async function readKept(doc) {
   return file ? JSON.parse(new TextDecoder().decode(file.content)) : null;
 }
 
-/** Lays a kept file's spaces and links on the model's sheets (those past the last sheet left out). */
+/** Lays a kept file's spaces and links on the model's sheets just opened (those past the last
+ *  sheet left out). */
 export function loadKept(model, kept) {
-  for (const p of model.pages) Object.assign(p, { spaces: [], links: [], gone: [] });
-  for (const s of kept.spaces || []) if (model.pages[s.page]) model.pages[s.page].spaces.push(s);
-  for (const l of kept.links || []) if (model.pages[l.page]) model.pages[l.page].links.push(l);
+  for (const s of kept.spaces || []) if (model.pages[s.page]) (model.pages[s.page].spaces ||= []).push(s);
+  for (const l of kept.links || []) if (model.pages[l.page]) (model.pages[l.page].links ||= []).push(l);
 }
 
 // ---- Save ---------------------------------------------------------------------------------

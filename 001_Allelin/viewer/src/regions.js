@@ -222,10 +222,12 @@ export function api(ctx, layer) {
         const pdf = await ctx.editable();
         if (done.labels) writeLabels(pdf, labels);
         if (marks.length) done.bookmarks = writeBookmarks(pdf, marks, !!o.replace);
-        // The sheets keep what the model holds on them besides their labels (spaces, links…).
+        // The sheets keep what the model holds on them besides their labels (spaces, links…), shown
+        // again.
         const kept = model.pages.map(({ index, label, ...fields }) => fields);
         await ctx.replaceDocument(await pdf.save(), model.pages.map((_, i) => i), "labels", state.pageIndex);
         kept.forEach((fields, i) => Object.assign(model.pages[i], fields));
+        await ctx.render();
         return JSON.stringify(done);
       },
     },

@@ -284,7 +284,7 @@ export function api(ctx) {
     } catch (error) {
       post({ type: "log", text: "kept spaces and links: " + ((error && error.message) || error) });
     }
-    keep.loadKept(model, kept || {});
+    if (kept) keep.loadKept(model, kept);
     linkArea.opened(kept);
     rememberAll();
   });

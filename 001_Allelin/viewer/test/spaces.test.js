@@ -3,7 +3,7 @@ import assert from "node:assert/strict";
 import { PDFDocument } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { writePdf } from "../src/save.js";
-import { FILE, amend, change, loadKept, readKept, undone } from "../src/keep.js";
+import { FILE, amend, change, readKept, undone } from "../src/keep.js";
 import { areaText, covered, respace, spaceAt } from "../src/spaces.js";
 import { rooms } from "../src/rooms.js";
 import { pdfTarget } from "../src/links.js";
@@ -36,7 +36,6 @@ test("a room's area reads in the sheet's scale: square feet, square metres, noth
 test("spaces change as steps of the model's history, and a markup's space name joins the step that drew it", () => {
   const model = new Model();
   model.reset(2, null);
-  loadKept(model, {});
   change(model, "spaces", () => { model.pages[0].spaces = [{ id: "s1", page: 0, name: "Office", points: square(0, 0, 100) }]; });
   assert.equal(model.done.length, 1);
   model.put(model.make("rect", 0, { rect: [10, 10, 20, 20] }));
@@ -60,7 +59,6 @@ test("Save keeps the spaces and links, writes the links as PDF links, and a seco
   pdf.addPage([1224, 792]);
   const model = new Model();
   model.reset(2, null);
-  loadKept(model, {});
   model.pages[0].spaces = [{ id: "s1", page: 0, name: "Office", colour: "#1E88E5", points: square(0, 0, 100) }];
   model.pages[0].links = [
     { id: "k1", page: 0, rect: [10, 10, 60, 30], border: "thin", colour: "#1E64C8", target: { kind: "page", page: 1, fit: "page" } },
