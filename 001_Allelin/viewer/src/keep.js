@@ -3,7 +3,7 @@
 // model's history; and in the PDF: Save writes each link as a Link annotation (so other readers
 // follow it) and keeps the spaces and links whole in an embedded JSON file, which opening the
 // file reads back. A link the PDF brought (another program's) is read from its sheet when the
-// sheet is first shown; removing it takes its annotation out at the next Save (links.gone).
+// sheet is first shown; removing it takes its annotation out at the next Save (model.pages[i].gone).
 //
 // The model's history holds markups and layers only: a change of the spaces or links here is
 // still one step of it, the step carrying the sheets' spaces and links before and after
