@@ -150,7 +150,7 @@ function dropAnnots(pdf, refs, ids) {
 /** Writes the sheets' spaces and links into a document pdf-lib loaded (Save): what an earlier
  *  Save wrote for them goes, the links the user removed from the PDF's own go, each link becomes
  *  a Link annotation and the kept file is written anew (none when there is nothing to keep). */
-export function writeSheets(pdf, model) {
+export function writeSpaces(pdf, model) {
   const before = takeFile(pdf, FILE);
   const links = model.pages.flatMap((p) => (p.links || []).filter((l) => !l.other));
   const spaces = model.pages.flatMap((p) => p.spaces || []);

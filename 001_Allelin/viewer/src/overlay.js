@@ -6,14 +6,18 @@
 // (scalloped edges; cloudIntensity for a cloud callout), hatch (+ hatchScale, hatchAngle,
 // hatchWidth, hatchColor), font, fontSize, bold, italic, underline, strike, align, valign, margin,
 // lineHeight, border, blend and rotation (degrees counter-clockwise, as PDF space turns, about the
-// box's centre). Also here: where a markup lies on the sheet and whether a point hits it.
+// box's centre); for a measure, its value where measure.js places it (labelOffset, labelPlace),
+// a length as a dimension (dimension, dimOffset) and a radius's circle. Also here: where a markup
+// lies on the sheet and whether a point hits it.
 
 import { corners } from "./geometry.js";
+import { MEASURES, circleOf, dimensionLine, labelPoint } from "./measure.js";
+import { TITLE_SIZE, stampLines } from "./stamps.js";
 
 const RED = "#E00000";
 
 /** Markup types whose points close into a shape. */
-const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSED = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
 /** Markup types that carry text in a box. */
 export const TEXT = new Set(["text", "callout"]);
 
@@ -29,14 +33,16 @@ export function paint(value) {
   return typeof value === "string" && /^#([0-9a-f]{3}|[0-9a-f]{6})$/i.test(value.trim()) ? value.trim() : "none";
 }
 
-/** How a markup is drawn: "ellipse", "text", "stamp", "count", "ink", "box", "closed" or "line". */
+/** How a markup is drawn: "ellipse", "text", "stamp", "count", "ink", "paths" (a stencil's open
+ *  lines), "box", "closed" or "line". */
 export function shapeOf(m) {
   const g = m.geometry || {};
   if (m.type === "ellipse") return "ellipse";
   if (TEXT.has(m.type)) return "text";
   if (m.type === "stamp") return "stamp";
-  if (m.type === "count") return "count";
+  if (m.type === "measureCount") return "count";
   if (m.type === "pen" || m.type === "highlight") return "ink";
+  if (Array.isArray(g.paths)) return "paths";
   if (Array.isArray(g.rect) && !Array.isArray(g.points)) return "box";
   return CLOSED.has(m.type) ? "closed" : "line";
 }
@@ -204,13 +210,13 @@ export function around(points) {
 }
 
 /** Every point a markup covers in PDF space: a box's turned corners, a cloud callout's cloud, the
- *  points, the leaders. */
+ *  points, the leaders, a stencil's paths. */
 export function outlinePoints(m) {
   const g = m.geometry || {};
   const list = [];
   if (Array.isArray(g.rect)) list.push(...corners(g.rect, turn(m)));
   for (const key of ["points", "cloud"]) if (Array.isArray(g[key])) list.push(...g[key]);
-  if (Array.isArray(g.leaders)) for (const leader of g.leaders) list.push(...leader);
+  for (const key of ["leaders", "paths"]) if (Array.isArray(g[key])) for (const run of g[key]) list.push(...run);
   return list;
 }
 
@@ -238,13 +244,15 @@ const nearPath = (p, points, closed, reach) => points.some((a, i) => {
 
 /**
  * Whether the PDF point p hits the markup, `tolerance` points of slack: a box, an ellipse, a
- * text box or a closed shape anywhere inside; a line, ink or a leader near its path.
+ * text box or a closed shape anywhere inside; a line, ink, a leader or a stencil's line near its
+ * path.
  */
 export function hit(m, p, tolerance = 3) {
   const g = m.geometry || {}, style = m.style || {};
   const reach = tolerance + num(style.width, 2) / 2;
   const shape = shapeOf(m);
   if (Array.isArray(g.leaders) && g.leaders.some((leader) => nearPath(p, leader, false, reach))) return true;
+  if (shape === "paths") return g.paths.some((run) => nearPath(p, run, false, reach));
   if (Array.isArray(g.rect)) {
     const [x0, y0, x1, y1] = g.rect;
     const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
@@ -299,10 +307,23 @@ export function markupSvg(m, view, options = {}) {
   let text = "";
   if (shape === "ink") {
     parts.push(`<path${attrs({ d: inkPath(g.points || []), fill: "none", ...line, "stroke-linecap": "round" })}/>`);
+  } else if (shape === "paths") {
+    parts.push(`<path${attrs({ d: g.paths.filter((run) => run.length).map((run) => "M" + run.map(pair).join("L")).join(""), fill: "none", ...line })}/>`);
   } else if (shape === "line") {
-    const points = g.points || [];
+    const dimension = dimensionLine(m);
+    const points = dimension || g.points || [];
+    if (dimension) {
+      // Extension lines from the measured points to 3 points past the dimension line.
+      const d = g.points.map((p, i) => {
+        const q = dimension[i], l = Math.hypot(q[0] - p[0], q[1] - p[1]) || 1;
+        return `M${pair(p)}L${pair([q[0] + ((q[0] - p[0]) * 3) / l, q[1] + ((q[1] - p[1]) * 3) / l])}`;
+      }).join("");
+      parts.push(`<path${attrs({ d, fill: "none", ...line, "stroke-width": fixed(Math.max(0.5, width / 2)) })}/>`);
+    }
     parts.push(`<path${attrs({ d: points.length ? "M" + points.map(pair).join("L") : "", fill: "none", ...line })}/>`);
     ends(points);
+    const circle = m.type === "measureRadius" && circleOf(m);
+    if (circle) parts.push(`<circle${attrs({ cx: fixed(circle.centre[0]), cy: fixed(circle.centre[1]), r: fixed(circle.r), fill: "none", ...line })}/>`);
   } else if (shape === "closed") {
     draw(closedPath(g.points || [], style, cloud), fill);
   } else if (shape === "count") {
@@ -327,6 +348,7 @@ export function markupSvg(m, view, options = {}) {
     if (shape === "stamp") parts.push(stampSvg(m, line));
     if (options.text !== false) text = textSvg(m, view);
   }
+  if (MEASURES.has(m.type) && options.text !== false) text = measureSvg(m, view);
   const [cx, cy] = Array.isArray(g.rect) ? [(g.rect[0] + g.rect[2]) / 2, (g.rect[1] + g.rect[3]) / 2] : [0, 0];
   const body = `<g${attrs({ transform: rotation ? `rotate(${fixed(rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>${parts.join("")}</g>`;
   const blend = style.blend === "multiply" || m.type === "highlight" ? "mix-blend-mode:multiply" : undefined;
@@ -335,11 +357,12 @@ export function markupSvg(m, view, options = {}) {
     + `<g transform="matrix(${view.transform.map(fixed).join(" ")})">${body}</g>${text}</g>`;
 }
 
-/** A stamp's border in its shape ("box", "rounded", "double", "oval", "none"), in PDF space. */
+/** A stamp's border in its shape ("box", "rounded", "double", "oval", "none"), or its picture (a
+ *  PDF stamp's too), in PDF space. */
 function stampSvg(m, line) {
   const [x0, y0, x1, y1] = m.geometry.rect;
   const stamp = m.stamp || {};
-  if (stamp.picture) return `<image${attrs({ href: stamp.picture, x: fixed(x0), y: fixed(y0), width: fixed(x1 - x0), height: fixed(y1 - y0), transform: `matrix(1 0 0 -1 0 ${fixed(y0 + y1)})`, preserveAspectRatio: "xMidYMid meet" })}/>`;
+  if (m.picture) return `<image${attrs({ href: m.picture, x: fixed(x0), y: fixed(y0), width: fixed(x1 - x0), height: fixed(y1 - y0), transform: `matrix(1 0 0 -1 0 ${fixed(y0 + y1)})`, preserveAspectRatio: "xMidYMid meet" })}/>`;
   const shape = stamp.shape || "rounded";
   if (shape === "none") return "";
   const w = x1 - x0, h = y1 - y0, box = { fill: "none", ...line, "stroke-dasharray": undefined };
@@ -349,13 +372,21 @@ function stampSvg(m, line) {
   return shape === "double" ? rect(0) + rect(Math.min(w, h) / 12) : rect(0);
 }
 
-/** The words a markup shows in its box: a text box's or callout's contents, a stamp's title and
- *  subtitle, a redaction's overlay text. */
+/** A text stamp's lines as they are drawn: { text, fontSize, bold, lineHeight }, the title bold
+ *  at the stamp's size, the subtitle and the fields (filled in) at half of it, 7 points at least. */
+export function stampRuns(m) {
+  const style = m.style || {}, size = num(style.fontSize, TITLE_SIZE);
+  return stampLines(m.stamp || {}).map((text, i) => (i
+    ? { text, fontSize: Math.max(7, size / 2), bold: false, lineHeight: 1.25 }
+    : { text, fontSize: size, bold: style.bold !== false, lineHeight: 1.2 }));
+}
+
+/** The words a markup shows in its box: a text box's or callout's contents, a text stamp's
+ *  lines, a redaction's overlay text. */
 export function words(m) {
   if (m.type === "stamp") {
-    const stamp = m.stamp || {};
-    if (stamp.picture) return "";
-    return [stamp.title, stamp.subtitle, ...(Array.isArray(stamp.lines) ? stamp.lines : [])].filter(Boolean).join("\n") || m.contents || "";
+    if (m.picture) return "";
+    return m.stamp ? stampLines(m.stamp).join("\n") : m.contents || "";
   }
   if (m.type === "redact") return (m.style || {}).overlayText || "";
   return TEXT.has(m.type) ? m.contents || "" : "";
@@ -376,8 +407,25 @@ function textSvg(m, view) {
     : m.type === "redact" ? { color: "#FFFFFF", align: "center", valign: "middle", ...m.style } : m.style || {};
   const b = viewBox(m, view);
   const cx = b.x + b.width / 2, cy = b.y + b.height / 2;
+  const body = m.type === "stamp" && m.stamp ? stampRuns(m).map((r) => `<div${attrs({ style: `font-size:${fixed(r.fontSize * view.scale)}px;`
+    + `font-weight:${r.bold ? "bold" : "normal"};line-height:${r.lineHeight}` })}>${escape(r.text)}</div>`).join("") : escape(text);
   return `<foreignObject${attrs({ x: fixed(b.x), y: fixed(b.y), width: fixed(b.width), height: fixed(b.height), transform: b.rotation ? `rotate(${fixed(b.rotation)} ${fixed(cx)} ${fixed(cy)})` : undefined })}>`
-    + `<div xmlns="http://www.w3.org/1999/xhtml"${attrs({ style: textCss(style, view.scale) })}>${escape(text)}</div></foreignObject>`;
+    + `<div xmlns="http://www.w3.org/1999/xhtml"${attrs({ style: textCss(style, view.scale) })}>${body}</div></foreignObject>`;
+}
+
+/** A measure's value, upright on the screen where labelPoint puts it (above a length's line when
+ *  style.labelPlace is "above"), in its colour over a white rim, never smaller than 10 CSS px so
+ *  it reads when zoomed out; Select drags it (tools.js). "" without one. */
+function measureSvg(m, view) {
+  const at = m.contents && labelPoint(m);
+  if (!at) return "";
+  const style = m.style || {}, size = Math.max(10, num(style.fontSize, 10) * view.scale);
+  const [x, y] = mapper(view.transform)(at);
+  const colour = paint(style.color) !== "none" ? paint(style.color) : paint(style.stroke === undefined ? RED : style.stroke);
+  const above = style.labelPlace === "above" && m.type === "measureLength" ? size * 0.8 : 0;
+  return `<text${attrs({ "data-label": m.id, style: "pointer-events:all;cursor:move", x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
+    fill: colour === "none" ? "#000000" : colour, stroke: "#FFFFFF", "stroke-width": fixed(size / 4), "paint-order": "stroke",
+    "text-anchor": "middle", "dominant-baseline": "middle" })}>${escape(m.contents)}</text>`;
 }
 
 /** Handles round a view box: eight for resizing (named by compass point) and one for turning. */

@@ -3,7 +3,8 @@
 // The program answers 200 when the file is written, else a status with the reason as text.
 
 import { writeMarkups } from "./annots.js";
-import { writeSheets } from "./keep.js";
+import { writeSheets } from "./bookmarks.js";
+import { writeSpaces } from "./keep.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
  *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
@@ -20,8 +21,9 @@ export async function writePdf(PDFDocument, original, model) {
     // survive instanceof).
     throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: markups can't be written into it.") : error;
   }
-  writeMarkups(pdf, model);
+  await writeMarkups(pdf, model);
   writeSheets(pdf, model);
+  writeSpaces(pdf, model);
   return await pdf.save();
 }
 
@@ -46,6 +48,7 @@ export async function save(io, post) {
   const result = await putPdf(io);
   if (result.ok) {
     io.model.dirty = false;
+    Object.assign(compaction, { updates: 0, overhead: 0 });
     post({ type: "saved", dirty: false, compacted: false, written: true });
   } else {
     post({ type: "saveFailed", status: result.status, message: result.message });
@@ -64,6 +67,10 @@ export async function autosave(io, post) {
   return result.ok;
 }
 
+/** The appended saves the open file holds (doctools.js reads them as it opens, Compact and Save
+ *  take them out): how many, and about how many bytes. */
+export const compaction = { updates: 0, overhead: 0 };
+
 /** What a Save would do, read before it (synchronously), as SavePlan reads it: nothing that
- *  needs the user's say, and nothing to compact (this page has no compact). */
-export const savePlan = () => ({ ok: false, updates: 0, overhead: 0, reasons: [], certified: 0, certifiedMessage: "" });
+ *  needs the user's say; it can be compacted while it holds appended saves. */
+export const savePlan = () => ({ ok: compaction.updates > 0, updates: compaction.updates, overhead: compaction.overhead, reasons: [], certified: 0, certifiedMessage: "" });

@@ -14,6 +14,8 @@ const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",
+  measureLength: "Length", measurePolylength: "Polylength", measureArea: "Area", measurePerimeter: "Perimeter", measureVolume: "Volume",
+  measureCount: "Count", measureAngle: "Angle", measureRadius: "Radius",
 };
 
 /** How each tool is worked with the pointer. */
@@ -21,13 +23,24 @@ const GESTURES = {
   text: "box", rect: "box", ellipse: "box", redact: "box",
   line: "line", arrow: "line",
   polyline: "points", polygon: "points", cloud: "points", revcloud: "points",
+  measureLength: "points", measurePolylength: "points", measureArea: "points", measurePerimeter: "points", measureVolume: "points",
+  measureCount: "points", measureAngle: "points", measureRadius: "points",
   pen: "free", highlight: "free",
   callout: "callout", cloudCallout: "callout",
   eraser: "eraser",
 };
 
 /** Point tools whose points close into a shape. */
-const CLOSING = new Set(["polygon", "cloud", "revcloud"]);
+const CLOSING = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
+
+/** The points a point tool ends at by itself: a length's two, an angle's three, a radius's centre
+ *  and point (or three on its arc: style.radiusPick "threePoint"); the others (a polylength's
+ *  run among them) end with a double-click or Enter. */
+const ending = (tool, style = {}) => (tool === "measureLength" ? 2 : tool === "measureAngle" ? 3
+  : tool === "measureRadius" ? (style.radiusPick === "threePoint" ? 3 : 2) : Infinity);
+
+/** The fewest points a point tool makes its markup from: a count's one, a closed shape's three. */
+const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(tool, style) : tool === "measureCount" ? 1 : CLOSING.has(tool) ? 3 : 2);
 
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
@@ -40,8 +53,8 @@ export function toolBase(tool) {
     case "callout": return { stroke: red, color: "#000000", width: 1, fontSize: 12, align: "left", valign: "top", margin: 4 };
     case "highlight": return { stroke: "#FFEB3B", color: "#FFEB3B", width: 12, opacity: 0.4 };
     case "cloud": case "revcloud": return { stroke: red, width: 2, opacity: 1, cloud: true };
-    case "area": case "polygon": case "volume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
-    case "count": return { stroke: red, color: red, width: 2, countShape: "circle" };
+    case "measureArea": case "polygon": case "measureVolume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
+    case "measureCount": return { stroke: red, color: red, width: 2, countShape: "circle" };
     case "stamp": return { stroke: "#D32F2F", color: "#D32F2F", width: 2 };
     default: return { stroke: red, width: 2, opacity: 1 };
   }
@@ -75,7 +88,7 @@ export function geometryFor(tool, points, style = {}, least = 2) {
   if (gesture === "free") return { points };
   if (gesture === "points") {
     const kept = points.filter((p, i) => i === 0 || distance(p, points[i - 1]) >= least);
-    return kept.length >= (CLOSING.has(tool) ? 3 : 2) ? { points: kept } : null;
+    return kept.length >= fewest(tool, style) ? { points: kept } : null;
   }
   if (gesture === "callout") {
     const [w, h] = clickBox(style);
@@ -275,12 +288,13 @@ export function api(ctx) {
   // ---- the pointer ----------------------------------------------------------------------
 
   /** A pointer event's point in PDF space: lifted above a finger when placing is offset, then
-   *  through the areas' filters (ortho, snap) when it is a drawn point. */
-  function pointOf(e, drawn = true) {
+   *  through the areas' filters (ortho, snap) when it is a drawn point of gesture `g` (the one
+   *  under way unless told: the one just ended, on pointerup). */
+  function pointOf(e, drawn = true, g = gesture) {
     const lift = e.pointerType === "touch" && touch.mode === "offset" ? TOUCH_OFFSET : 0;
     let p = ctx.toPdf({ clientX: e.clientX, clientY: e.clientY - lift });
     if (!drawn) return p;
-    const start = gesture && gesture.start, last = gesture && gesture.last;
+    const start = g && g.start, last = g && g.last;
     for (const filter of ctx.pointerFilters) p = filter(p, { tool: tool.name, start, last, event: e }) || p;
     return p;
   }
@@ -352,7 +366,7 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "handler") { const p = pointOf(e); g.handler.move(p, e); g.last = p; }
     else if (g.kind === "pan") { view.scrollLeft = g.left - (e.clientX - g.x); view.scrollTop = g.top - (e.clientY - g.y); }
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dragSelection(e);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex" || g.kind === "label") dragSelection(e);
     else if (g.kind === "band") { band = [g.from[0], g.from[1], ...viewPoint(e)]; redraw(); }
     else drawMove(e);
   });
@@ -363,8 +377,8 @@ export function api(ctx) {
     const g = gesture;
     if (g.kind === "points") { pointsUp(e); return; }
     gesture = null;
-    if (g.kind === "handler") g.handler.up(pointOf(e), e);
-    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex") dropSelection(g.kind);
+    if (g.kind === "handler") g.handler.up(pointOf(e, true, g), e);
+    else if (g.kind === "move" || g.kind === "resize" || g.kind === "turn" || g.kind === "vertex" || g.kind === "label") dropSelection(g.kind);
     else if (g.kind === "band") bandUp(e, g);
     else if (g.kind !== "pan") drawUp(e, g);
   };
@@ -410,6 +424,13 @@ export function api(ctx) {
     const handle = e.target && e.target.getAttribute && e.target.getAttribute("data-handle");
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
+    // A measure's value is dragged on its own (style.labelOffset).
+    const label = e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"));
+    if (label && !handle) {
+      model.select([label.id]);
+      if (!readOnly && !locked(label)) gesture = { kind: "label", from: viewPoint(e), originals: [label] };
+      return;
+    }
     if (handle && handle[0] === "v") {
       const [m] = movable(), index = Number(handle.slice(1));
       const points = m.type === "callout" ? m.geometry.leaders.map((l) => l[1]).slice(index, index + 1) : m.geometry.points;
@@ -454,6 +475,11 @@ export function api(ctx) {
       points[g.index] = p;
       return [{ ...m, geometry: { ...m.geometry, points } }];
     }
+    if (g.kind === "label") {
+      const [m] = g.originals, a = toPdf(g.from), b = toPdf(at), [x, y] = (m.style || {}).labelOffset || [0, 0];
+      const labelOffset = [x + b[0] - a[0], y + b[1] - a[1]].map((n) => Math.round(n * 100) / 100);
+      return [{ ...m, style: { ...m.style, labelOffset } }];
+    }
     if (g.kind === "move") {
       const a = toPdf(g.from), b = toPdf(at);
       return g.originals.map((m) => ({ ...m, geometry: translate(m.geometry, b[0] - a[0], b[1] - a[1]) }));
@@ -496,7 +522,7 @@ export function api(ctx) {
     const g = gesture, at = viewPoint(e);
     if (!g.moved && Math.hypot(at[0] - g.from[0], at[1] - g.from[1]) < CLICK) return;
     g.moved = true;
-    preview = new Map(dragged(g, at, e).map((m) => [m.id, m]));
+    preview = new Map(dragged(g, at, e).map((m) => [m.id, ctx.measured ? ctx.measured(m) : m]));
     redraw();
   }
 
@@ -526,12 +552,14 @@ export function api(ctx) {
 
   // ---- drawing -------------------------------------------------------------------------
 
-  /** The markup a tool makes from a geometry, in the tool's look, by the model's author. */
+  /** The markup a tool makes from a geometry, in the tool's look, by the model's author; a
+   *  measure with its value (the measuring area's ctx.measured). */
   function make(name, geometry) {
     const options = tool.options || {};
     const extra = { subject: TITLES[name] || name };
     if (options.preset && typeof options.preset.contents === "string") extra.contents = options.preset.contents;
-    return model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
+    const m = model.make(typeOf(name), state.pageIndex, geometry, look(name), extra);
+    return ctx.measured ? ctx.measured(m) : m;
   }
 
   function drawDown(e) {
@@ -569,7 +597,7 @@ export function api(ctx) {
 
   function drawUp(e, g) {
     if (g.kind === "eraser") { eraseDone(g); return; }
-    const p = g.kind === "free" ? g.last : pointOf(e);
+    const p = g.kind === "free" ? g.last : pointOf(e, true, g);
     const points = g.kind === "free" ? g.points : [g.start, p];
     finishDraw(points);
   }
@@ -628,6 +656,7 @@ export function api(ctx) {
       gesture.last = p;
       gesture.pressed = true;
     }
+    if (gesture.fixed.length >= ending(tool.name, look(tool.name))) { finishPoints(); return; }
     showDraft();
   }
 
@@ -643,7 +672,8 @@ export function api(ctx) {
     } else {
       g.fixed.push(p);
       g.last = p;
-      showDraft();
+      if (g.fixed.length >= ending(tool.name, look(tool.name))) finishPoints();
+      else showDraft();
     }
   }
 

@@ -11,6 +11,7 @@ import * as pdflib from "./vendor/pdf-lib/pdf-lib.esm.js";
 import { poster } from "./bridge.js";
 import { Model } from "./marks.js";
 import { stripMarkups } from "./annots.js";
+import { writeSheets } from "./bookmarks.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
@@ -36,6 +37,8 @@ import * as findings from "./findings.js";
 import * as panes from "./panes.js";
 import * as spaces from "./spaces.js";
 import * as forms from "./forms.js";
+import * as signing from "./signing.js";
+import * as sets from "./sets.js";
 
 const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
@@ -72,7 +75,8 @@ let pushDeltas = false; // the program took pushed model deltas (setShellCapabil
 let pushedRev = null;   // the revision the last push (or load) left the program at
 
 /** Named events between the areas: "open" (doc) once a document has loaded, before the program
- *  hears of it; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
+ *  hears of it; "saved" after a Save wrote the file; "pages" ({ order, reason }) after a change of
+ *  the sheets (undone or redone too), before the sheet is shown; "shown" ({ index, page, viewport }) after each render of the sheet, the viewport
  *  mapping PDF space to the sheet's CSS pixels. */
 const events = {
   lists: new Map(),
@@ -91,6 +95,7 @@ const ctx = {
   model, post, state, events, pdfjs, pdflib, PDFDocument, paper, canvas, view, pdfOptions,
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
+  zoomTo: (zoom) => zoomTo(zoom),
   render: () => render(),
   replaceDocument: (...args) => replaceDocument(...args),
   /** The open document loaded by pdf-lib for a change of its sheets, without what Save wrote for
@@ -99,7 +104,19 @@ const ctx = {
   async editable() {
     const pdf = await PDFDocument.load(await state.doc.getData(), { updateMetadata: false });
     stripMarkups(pdf, model);
+    writeSheets(pdf, model);
     return pdf;
+  },
+  /** Runs `fn(doc)` on another PDF (its bytes) opened with pdf.js beside the open one, then closes
+   *  it. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a second
+   *  document's shared bitmaps from memory other pictures took. */
+  async withPdf(bytes, fn) {
+    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise;
+    try {
+      return await fn(doc);
+    } finally {
+      doc.destroy();
+    }
   },
   /** The tools' looks by tool name (setStyle, toolStyleFrom, resetToolStyle). */
   toolStyles: new Map(),
@@ -145,7 +162,7 @@ const sheetSize = (page) => {
   return { width: v.width, height: v.height };
 };
 
-async function open(url) {
+async function open(url, options = {}) {
   const token = ++opened;
   const previous = state.doc;
   Object.assign(state, { url, doc: null, page: null, pageIndex: 0, pageCount: 0, fitting: "page" });
@@ -171,10 +188,11 @@ async function open(url) {
   model.reset(doc.numPages, labels);
   await events.emit("open", doc);
   if (token !== opened) return;
-  model.dirty = false;
+  // The autosave's copy (recovery) opens as unsaved changes.
+  model.dirty = !!options.recovered;
   await show(0);
   pushedRev = model.rev;
-  post({ type: "markups", dirty: false, reason: "load", ...(pushDeltas ? { delta: JSON.parse(model.json()) } : {}) });
+  post({ type: "markups", dirty: model.dirty, reason: "load", ...(pushDeltas ? { delta: JSON.parse(model.json()) } : {}) });
 }
 
 /** Shows sheet `index`, fitted while the view follows a fit, and says so. */
@@ -257,24 +275,50 @@ function goTo(index) {
 
 /**
  * The document after a change of its sheets, as `bytes` written by pdf-lib: `order` gives, for
- * each new sheet, the old sheet it was (-1 for a new one). The markups follow their sheets, the
- * view shows `current` (else the sheet shown before, where it went), and the program hears
- * "pages" ({ count, current, reason, order }). Save then writes these bytes.
+ * each new sheet, the old sheet it was (-1 for a new one). `adjust()` writes what the change does
+ * to markups besides; the markups follow their sheets, new sheets take `fields[i]`, the view shows
+ * `current` (else the sheet shown before, where it went), and the program hears "pages"
+ * ({ count, current, reason, order }). One undo step, which brings the document before back. Save
+ * then writes these bytes.
  */
-async function replaceDocument(bytes, order, reason, current = null) {
+async function replaceDocument(bytes, order, reason, { current = null, fields = [], adjust = null } = {}) {
+  const before = await state.doc.getData();
+  const doc = await swapDocument(bytes);
+  if (!doc) return;
+  model.reorderPages(order, doc.labels, fields, adjust, { before: { bytes: before, current: state.pageIndex }, after: { bytes } });
+  await showAfter(order, reason, current ?? Math.max(0, order.indexOf(state.pageIndex)));
+}
+
+/** Loads a document's bytes in place of the open one's; null when another open came first. */
+async function swapDocument(bytes) {
   const token = ++opened;
   const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions }).promise;
-  const labels = await doc.getPageLabels().catch(() => null);
-  if (token !== opened) { doc.destroy(); return; }
-  const previous = state.doc, was = state.pageIndex;
+  doc.labels = await doc.getPageLabels().catch(() => null);
+  if (token !== opened) { doc.destroy(); return null; }
+  const previous = state.doc;
   state.doc = doc;
   state.pageCount = doc.numPages;
-  model.reorderPages(order, labels);
   if (previous) previous.destroy();
-  const at = current ?? Math.max(0, order.indexOf(was));
-  await show(sheetIndex(at, state.pageCount));
+  return doc;
+}
+
+async function showAfter(order, reason, current) {
+  await events.emit("pages", { order, reason });
+  await show(sheetIndex(current, state.pageCount));
   post({ type: "pages", count: state.pageCount, current: state.pageIndex, reason, order });
 }
+
+// Undo and redo of a change of the sheets: that side's document comes back, then its sheets and
+// markups; the program hears "pages" with the order from the other side's sheets.
+model.sheetsBack = async (step, side) => {
+  const { order, before, after } = step.sheets;
+  if (!(await swapDocument((side === "before" ? before : after).bytes))) return false;
+  const was = state.pageIndex;
+  model.restoreSheets(step, side);
+  const back = side === "before" ? before.pages.map((_, old) => order.indexOf(old)) : order;
+  await showAfter(back, side === "before" ? "undo" : "redo", side === "before" ? before.current : Math.max(0, order.indexOf(was)));
+  return true;
+};
 
 const io = () => ({ PDFDocument, fetch, url: state.url, original: () => state.doc.getData(), model });
 
@@ -361,11 +405,16 @@ window.allelin = {
   applyOps: (ops) => model.applyOps(ops),
   undo: () => model.undo(),
   redo: () => model.redo(),
-  save: () => (state.doc ? saving.save(io(), post) : Promise.reject(new Error("No document is open."))),
+  save: async () => {
+    if (!state.doc) throw new Error("No document is open.");
+    const ok = await saving.save(io(), post);
+    if (ok) await events.emit("saved");
+    return ok;
+  },
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
 for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms]) join(window.allelin, area.api(ctx));
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets]) join(window.allelin, area.api(ctx));
 
 post({ type: "ready" });
