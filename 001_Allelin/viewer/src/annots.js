@@ -80,28 +80,29 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}) });
+  embedJson(pdf, FILE, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}) },
+    "The markups, kept so that Allelin PDF opens them as markups again");
 }
 
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept
  *  file, and the annotations of its markups and of the model's. */
 export function stripMarkups(pdf, model) {
-  const before = takeKept(pdf);
+  const before = takeJson(pdf, FILE);
   dropAnnots(pdf, new Set([...Object.keys(before ? before.annots : {}), ...model.markups.map((m) => m.id)]));
 }
 
-/** Takes the kept file out of the document's embedded files; answers its JSON, null if none. */
-function takeKept(pdf) {
+/** Takes a file (its name) out of the document's embedded files; answers its JSON, null if none. */
+export function takeJson(pdf, file) {
   const names = pdf.catalog.lookupMaybe(name("Names"), PDFDict);
   const tree = names && names.lookupMaybe(name("EmbeddedFiles"), PDFDict);
-  return tree ? take(pdf.context, tree) : null;
+  return tree ? take(pdf.context, tree, file) : null;
 }
 
 // One node of the name tree: its own names, then its kids (a kid left empty goes too).
-function take(context, node) {
+function take(context, node, file) {
   const names = node.lookupMaybe(name("Names"), PDFArray);
   for (let i = 0; names && i < names.size(); i += 2) {
-    if (names.lookup(i).decodeText() !== FILE) continue;
+    if (names.lookup(i).decodeText() !== file) continue;
     const spec = names.get(i + 1);
     const stream = context.lookup(spec, PDFDict).lookup(name("EF"), PDFDict).get(name("F"));
     const bytes = lib.decodePDFRawStream(context.lookup(stream, PDFRawStream)).decode();
@@ -114,7 +115,7 @@ function take(context, node) {
   const kids = node.lookupMaybe(name("Kids"), PDFArray);
   for (let i = 0; kids && i < kids.size(); i++) {
     const kid = kids.lookup(i, PDFDict);
-    const found = take(context, kid);
+    const found = take(context, kid, file);
     if (!found) continue;
     if (!kid.has(name("Kids")) && kid.lookup(name("Names"), PDFArray).size() === 0) {
       context.delete(kids.get(i));
@@ -195,21 +196,20 @@ async function embedPage(pdf, data) {
   return { ref: pdf.context.register(form), size: [width, height], unit: false };
 }
 
-/** Embeds the kept file, in the root of the embedded files' name tree (a kid of its own when the
- *  root has kids, as readers then look only there). */
-function keep(pdf, data) {
+/** Embeds data as a JSON file (its name, and what it holds in words), in the root of the embedded
+ *  files' name tree (a kid of its own when the root has kids, as readers then look only there). */
+export function embedJson(pdf, file, data, description) {
   const { context, catalog } = pdf;
   const stream = context.register(context.flateStream(new TextEncoder().encode(JSON.stringify(data)),
     { Type: "EmbeddedFile", Subtype: "application/json" }));
   const spec = context.register(context.obj({
-    Type: "Filespec", F: PDFString.of(FILE), UF: text(FILE), EF: { F: stream },
-    Desc: text("The markups, kept so that Allelin PDF opens them as markups again"),
+    Type: "Filespec", F: PDFString.of(file), UF: text(file), EF: { F: stream }, Desc: text(description),
   }));
   if (!catalog.has(name("Names"))) catalog.set(name("Names"), context.obj({}));
   const names = catalog.lookup(name("Names"), PDFDict);
   if (!names.has(name("EmbeddedFiles"))) names.set(name("EmbeddedFiles"), context.obj({ Names: [] }));
   const tree = names.lookup(name("EmbeddedFiles"), PDFDict);
-  const key = text(FILE);
+  const key = text(file);
   if (tree.has(name("Kids"))) {
     tree.lookup(name("Kids"), PDFArray).push(context.register(context.obj({ Names: [key, spec], Limits: [key, key] })));
     return;
@@ -217,7 +217,7 @@ function keep(pdf, data) {
   if (!tree.has(name("Names"))) tree.set(name("Names"), context.obj([]));
   const list = tree.lookup(name("Names"), PDFArray);
   let at = 0;
-  while (at < list.size() && list.lookup(at).decodeText() < FILE) at += 2;
+  while (at < list.size() && list.lookup(at).decodeText() < file) at += 2;
   list.insert(at, spec);
   list.insert(at, key);
 }
