@@ -1,7 +1,8 @@
 // Links on the sheets (window.allelin.links), as Links.cs reads them: { id, page, rect, markup?,
 // border, colour, auto?, other?, target }, the target { kind: "page" | "view" | "url" | "file",
-// page?, fit?, region?, view?, href?, file?, filePage? }. Kept on the model's sheets (keep.js)
-// with the links the PDF itself brought (other: removable, not ours to edit). The Link tool drags
+// page?, fit?, region?, view?, href?, file?, filePage? }. Kept on the model's sheets (keep.js),
+// shown with the links the PDF itself brings (other: removable, not ours to edit), which are read
+// from the open document and stay out of the model until the user makes one theirs. The Link tool drags
 // a box ("linkDrawn"); with Select, a click on a link picks it ("linkSelection"), a double-click
 // asks to edit it ("linkEdit"), Ctrl-click follows it, and the link under the pointer is named
 // ("linkHover"). Following goes to a sheet or a view of this document, or asks the program to
@@ -14,7 +15,6 @@ import { newId } from "./marks.js";
 import { hit } from "./overlay.js";
 import { pageText, rectsFor } from "./hits.js";
 import { CSS_UNITS } from "./view.js";
-import * as keep from "./keep.js";
 import { ask, rectOf } from "./pick.js";
 import { sheetRuns } from "./rooms.js";
 
@@ -60,6 +60,14 @@ export function references(runs, sheets, files, self) {
   return { links, unmatched };
 }
 
+/** Links after a change of the sheets (`order`: for each new sheet, the old one it was): a link to
+ *  a sheet of this document follows that sheet; one to a sheet taken out goes. */
+export function retarget(links, order) {
+  const inside = (l) => l.target && (l.target.kind === "page" || l.target.kind === "view");
+  const to = (l) => order.indexOf(Number(l.target.page) || 0);
+  return links.filter((l) => !inside(l) || to(l) >= 0).map((l) => (inside(l) ? { ...l, target: { ...l.target, page: to(l) } } : l));
+}
+
 /** The share of box b that box a covers. */
 const covers = (a, b) => {
   const w = Math.min(a[2], b[2]) - Math.max(a[0], b[0]), h = Math.min(a[3], b[3]) - Math.max(a[1], b[1]);
@@ -91,16 +99,23 @@ export function area(ctx, layer) {
   const marks = document.getElementById("marks");
   let visible = true, selected = null, hovered = null, dragged = null;
   const ours = new Set();             // pdf.js ids ("12R") of the annotations an earlier Save wrote
-  const read = new WeakMap();         // document → sheets whose own links were read
+  const read = new WeakMap();         // document → sheet → the links the PDF brings there
 
-  const sheet = (i) => (model.pages[i] && model.pages[i].links) || [];
-  const find = (id) => model.pages.flatMap((p) => p.links || []).find((l) => l.id === id) || null;
+  /** A sheet's links: the PDF's own (those not gone), then the model's. */
+  const mine = (i) => (model.pages[i] && model.pages[i].links) || [];
+  const theirs = (i) => {
+    const gone = new Set((model.pages[i] && model.pages[i].gone) || []);
+    return ((read.get(state.doc) || new Map()).get(i) || []).filter((l) => !gone.has(l.ref));
+  };
+  const sheet = (i) => [...theirs(i), ...mine(i)];
+  const find = (id) => model.pages.flatMap((_, i) => sheet(i)).find((l) => l.id === id) || null;
   const labelOf = (i) => (model.pages[i] && model.pages[i].label) || "Sheet " + (i + 1);
   const setSheet = (i, list) => { model.pages[i].links = list; };
+  const gone = (link) => { model.pages[link.page].gone = [...(model.pages[link.page].gone || []), link.ref]; };
 
-  /** One step of the links (keep.js); the program hears the document changed. */
+  /** One step of the links (the model's); the program hears the document changed. */
   function edit(reason, fn) {
-    const answer = keep.change(model, reason, fn);
+    const answer = model.change(reason, fn);
     post({ type: "links", dirty: true });
     if (selected) post({ type: "linkSelection", link: find(selected) });
     draw();
@@ -138,25 +153,21 @@ export function area(ctx, layer) {
   // ---- the sheet's own links --------------------------------------------------------------
 
   /** Reads the links the PDF brings on a sheet, once a document: those an earlier Save wrote are
-   *  ours (the kept file has them); the others are kept as `other`. */
+   *  ours (the kept file has them); the others are the PDF's own (`other`). */
   async function readOwn(index) {
     const doc = state.doc;
-    if (!read.has(doc)) read.set(doc, new Set());
+    if (!read.has(doc)) read.set(doc, new Map());
     if (read.get(doc).has(index)) return;
-    read.get(doc).add(index);
+    read.get(doc).set(index, []);
     const annots = await (await doc.getPage(index + 1)).getAnnotations();
-    if (state.doc !== doc || !model.pages[index]) return;
-    const known = new Set([...sheet(index).map((l) => l.ref), ...(model.pages[index].gone || [])]);
     const own = [];
     for (const a of annots) {
-      if (a.subtype !== "Link" || ours.has(a.id) || known.has(a.id)) continue;
+      if (a.subtype !== "Link" || ours.has(a.id)) continue;
       const colour = a.color ? "#" + [...a.color].map((c) => c.toString(16).padStart(2, "0")).join("").toUpperCase() : "#1E64C8";
       own.push({ id: "pdf" + a.id, page: index, rect: a.rect, border: a.borderStyle && a.borderStyle.width ? "thin" : "none", colour, other: true, ref: a.id, target: await pdfTarget(doc, a) });
     }
-    if (own.length) {
-      setSheet(index, [...sheet(index), ...own]);
-      draw();
-    }
+    read.get(doc).set(index, own);
+    if (own.length && state.doc === doc) draw();
   }
 
   // ---- the pointer ------------------------------------------------------------------------
@@ -237,6 +248,15 @@ export function area(ctx, layer) {
     draw();
   });
 
+  // The links go with their sheets; a link to a sheet of this document follows that sheet (one to
+  // a sheet taken out goes). An undo brings the sheets back with their links as they were; a
+  // change of the sheets, or its redo, brings them as it left them, their targets still to follow.
+  ctx.events.on("pages", ({ order, reason }) => model.pages.forEach((p, i) => {
+    if (!p.links) return;
+    if (reason !== "undo") p.links = retarget(p.links, order);
+    for (const l of p.links) l.page = i;
+  }));
+
   ctx.events.on("shown", ({ index }) => {
     hovered = null;
     if (selected && !sheet(index).some((l) => l.id === selected)) choose(null);
@@ -279,8 +299,8 @@ export function area(ctx, layer) {
     if (!link) return 0;
     choose(null);
     edit("link", () => {
-      setSheet(link.page, sheet(link.page).filter((l) => l.id !== link.id));
-      if (link.other) model.pages[link.page].gone = [...(model.pages[link.page].gone || []), link.ref];
+      if (link.other) gone(link);
+      else setSheet(link.page, mine(link.page).filter((l) => l.id !== link.id));
     });
     return 1;
   }
@@ -304,8 +324,8 @@ export function area(ctx, layer) {
     }
     let made = 0, outside = 0;
     edit("autoLink", () => found.forEach((list, i) => {
-      const kept = sheet(i).filter((l) => !l.auto);
-      const fresh = list.filter((f) => !kept.some((l) => covers(l.rect, f.rect) > 0.5)).map((f) => ({
+      const kept = mine(i).filter((l) => !l.auto);
+      const fresh = list.filter((f) => ![...theirs(i), ...kept].some((l) => covers(l.rect, f.rect) > 0.5)).map((f) => ({
         id: newId(), page: i, rect: f.rect, border: "thin", colour: "#1E64C8", auto: true, target: f.target,
       }));
       made += fresh.length;
@@ -329,7 +349,7 @@ export function area(ctx, layer) {
         /** Adds a link from the link dialog's spec; the page draws it. */
         add: (spec) => edit("link", () => {
           const link = { id: newId(), page: state.pageIndex, border: "thin", colour: "#1E64C8", ...fields(spec || {}) };
-          setSheet(link.page, [...sheet(link.page), link]);
+          setSheet(link.page, [...mine(link.page), link]);
           return link.id;
         }),
         /** Changes a link (the dialog's spec, or the inspector's border and colour): it is then
@@ -343,10 +363,10 @@ export function area(ctx, layer) {
             if (link.other) {
               delete next.other;
               delete next.ref;
-              model.pages[link.page].gone = [...(model.pages[link.page].gone || []), link.ref];
+              gone(link);
             }
-            setSheet(link.page, sheet(link.page).filter((l) => l.id !== id));
-            setSheet(next.page, [...sheet(next.page), next]);
+            setSheet(link.page, mine(link.page).filter((l) => l.id !== id));
+            setSheet(next.page, [...mine(next.page), next]);
           });
         },
         /** Starts a link over a markup: the program hears linkDrawn with the markup's box. */

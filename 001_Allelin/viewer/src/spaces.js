@@ -1,12 +1,12 @@
 // Spaces (window.allelin.spaces): named rooms or zones drawn on a sheet, each a closed outline in
 // the sheet's PDF space with a colour ({ id, page, name, colour, points }), kept on the model's
-// sheets (keep.js). A markup lying in a space carries its name (markup.space), filled in as it is
-// drawn and moved and when the spaces change, unless one was chosen for it; so the Markups list
-// groups by space and the measures add up by space. The Space tool: click the corners, then
-// double-click or press Return (Backspace takes the last corner back, Escape gives up). The
-// program hears "spaces" (the shown sheet's) and "spaceAdded" (a drawn one, with the name the
-// page gives it: the words inside it that can name a room, else "Space n"). This module also joins the links
-// (links.js) and the title block's labels (regions.js).
+// sheets (keep.js) and changed in the model's steps. A markup lying in a space carries its name
+// (markup.space), filled in as it is drawn and moved and when the spaces change, unless one was
+// chosen for it; so the Markups list groups by space and the measures add up by space. The Space
+// tool: click the corners, then double-click or press Return (Backspace takes the last corner back,
+// Escape gives up). The program hears "spaces" (the shown sheet's) and "spaceAdded" (a drawn one,
+// with the name the page gives it: the words inside it that can name a room, else "Space n"). This
+// module also joins the links (links.js) and the title block's labels (regions.js).
 
 import { bounds } from "./geometry.js";
 import { newId } from "./marks.js";
@@ -147,7 +147,7 @@ export function api(ctx) {
   const rememberAll = () => { seen.clear(); model.markups.forEach(remember); };
 
   /** A markup drawn or moved takes the space it lies in, one whose space was cleared too; one
-   *  whose space was chosen keeps it. The name joins the step that drew or moved it. */
+   *  whose space was chosen keeps it. The name joins the step that drew or moved it (amend). */
   function follow(ids) {
     const writes = [];
     for (const id of ids) {
@@ -160,11 +160,15 @@ export function api(ctx) {
       else if (!was || was.page !== m.page || was.key !== JSON.stringify(m.geometry)) {
         if (!was || !was.space || !was.at || was.space === spaceAt(sheet(was.page), was.at)) next = spaceAt(here, at);
       }
-      if (next !== null && next !== space) writes.push([id, { space: next }]);
+      if (next !== null && next !== space) writes.push([id, next]);
     }
     if (writes.length) {
       busy = true;
-      try { keep.amend(model, writes); } finally { busy = false; }
+      try {
+        model.amend(() => writes.forEach(([id, name]) => model.update(id, (m) => { m.space = name; })));
+      } finally {
+        busy = false;
+      }
     }
     ids.forEach((id) => model.get(id) && remember(model.get(id)));
   }
@@ -172,7 +176,6 @@ export function api(ctx) {
   model.on((event) => {
     if (busy || event.reason === "selection") return;
     if (event.reason === "undo" || event.reason === "redo" || event.reason === "pages") {
-      keep.undone(model, event);
       rememberAll();
       say();
       draw();
@@ -187,7 +190,7 @@ export function api(ctx) {
     const before = pages.map((i) => sheet(i));
     busy = true;
     try {
-      return keep.change(model, reason, () => {
+      return model.change(reason, () => {
         const answer = fn();
         pages.forEach((i, k) => {
           for (const [id, name] of respace(model.onPage(i), before[k], sheet(i))) model.put({ ...model.get(id), space: name }, false);
@@ -288,6 +291,8 @@ export function api(ctx) {
     linkArea.opened(kept);
     rememberAll();
   });
+  // The spaces go with their sheets.
+  ctx.events.on("pages", () => model.pages.forEach((p, i) => (p.spaces || []).forEach((s) => { s.page = i; })));
   ctx.events.on("shown", ({ index }) => {
     if (drawing && drawing.page !== index) drawing = null;
     say();

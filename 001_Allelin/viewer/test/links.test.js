@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { norm, references, targetWords } from "../src/links.js";
+import { norm, references, retarget, targetWords } from "../src/links.js";
 
 // A run of text on a baseline, 10 points high, 6 points a character.
 const run = (s, x, y) => ({ s, x, y, w: 6 * s.length, h: 10, a: 0 });
@@ -19,4 +19,12 @@ test("sheet references link to the sheets and the set's files they name; the she
   assert.equal(targetWords(links[0].target, () => "A-102"), "A-102");
   assert.equal(targetWords({ kind: "file", file: "S-201.pdf", filePage: 3 }, null), "S-201.pdf, page 3");
   assert.equal(targetWords({ kind: "view", page: 1 }, (i) => "Sheet " + (i + 1)), "a view of Sheet 2");
+});
+
+test("after a change of the sheets, links to this document's sheets follow them, those to a sheet taken out go", () => {
+  const link = (id, target) => ({ id, target });
+  const links = [link("a", { kind: "page", page: 0, fit: "page" }), link("b", { kind: "view", page: 2, view: { zoom: 1 } }),
+    link("c", { kind: "page", page: 1 }), link("d", { kind: "url", href: "https://example.com/" })];
+  // The third sheet moved to the front, the second taken out.
+  assert.deepEqual(retarget(links, [2, 0]).map((l) => [l.id, l.target.page]), [["a", 1], ["b", 0], ["d", undefined]]);
 });

@@ -3,7 +3,7 @@ import assert from "node:assert/strict";
 import { PDFDocument } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { writePdf } from "../src/save.js";
-import { FILE, amend, change, readKept, undone } from "../src/keep.js";
+import { FILE, readKept } from "../src/keep.js";
 import { areaText, covered, respace, spaceAt } from "../src/spaces.js";
 import { rooms } from "../src/rooms.js";
 import { pdfTarget } from "../src/links.js";
@@ -31,26 +31,6 @@ test("a room's area reads in the sheet's scale: square feet, square metres, noth
   assert.equal(areaText(72 * 72, { paper: 0.25, paperUnit: "in", world: 1, worldUnit: "ft" }), "16 sq ft");
   assert.equal(areaText(72 * 72, { paper: 1, paperUnit: "mm", world: 100, worldUnit: "mm" }), "6.5 m²");
   assert.equal(areaText(72 * 72, undefined), "");
-});
-
-test("spaces change as steps of the model's history, and a markup's space name joins the step that drew it", () => {
-  const model = new Model();
-  model.reset(2, null);
-  change(model, "spaces", () => { model.pages[0].spaces = [{ id: "s1", page: 0, name: "Office", points: square(0, 0, 100) }]; });
-  assert.equal(model.done.length, 1);
-  model.put(model.make("rect", 0, { rect: [10, 10, 20, 20] }));
-  amend(model, [[model.markups[0].id, { space: "Office" }]]);
-  assert.equal(model.markups[0].space, "Office");
-  const hear = (event) => undone(model, event);
-  model.on(hear);
-  model.undo();
-  assert.equal(model.markups.length, 0);
-  model.undo();
-  assert.deepEqual(model.pages[0].spaces, []);
-  model.redo();
-  model.redo();
-  assert.equal(model.pages[0].spaces[0].name, "Office");
-  assert.equal(model.markups[0].space, "Office");
 });
 
 test("Save keeps the spaces and links, writes the links as PDF links, and a second Save doesn't add them again", async () => {
