@@ -73,6 +73,9 @@ export function api(ctx) {
     if (model.rev !== rev) tellLabels();
   }
 
+  // The title block's labels (regions.js) rename sheets through it too.
+  ctx.relabel = relabel;
+
   /** The program hears the sheets' labels and titles. */
   function tellLabels() {
     post({ type: "sheetLabels", labels: model.pages.map((p) => p.label || null), titles: model.pages.map((p) => p.title || "") });

@@ -2,19 +2,15 @@
 // drags a box round the sheet number in the title block, then one round its title; the boxes are
 // kept as shares of the sheet as seen ({ number, title }: [x0, y0, x1, y1] from the top left), so
 // they fall in the same place on sheets of another size. Reading takes each sheet's text whose
-// middle lies in a box; the labels are the number, the title or both; applying writes them as the
-// PDF's page labels (and bookmarks named "Number - Title") through the document's sheets change
-// (ctx.replaceDocument), so they are in the file that Save writes.
+// middle lies in a box; the labels are the number, the title or both; applying names the sheets
+// with them through the outline area (ctx.relabel: one undo step) and adds bookmarks named
+// "Number - Title" to its outline (setOutline), both of which Save writes into the PDF.
 
 import { pageText } from "./hits.js";
 import { ask } from "./pick.js";
 import { sheetRuns } from "./rooms.js";
 
-const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
-const { PDFArray, PDFDict, PDFHexString, PDFName, PDFNull, PDFNumber } = lib;
-
 const SVG = "http://www.w3.org/2000/svg";
-const name = (key) => PDFName.of(key);
 
 /** The sheets a range names ("1-3, 5"; "" for every one), counted from 0, in order, each once. */
 export function sheetsIn(range, count) {
@@ -49,83 +45,34 @@ export function labelFor(row, format) {
   return [number, title].filter(Boolean).join(" ");
 }
 
-/** A sheet's label as it travels: its own text, or null for one numbered by its place. */
-const ownLabel = (label, index) => (label && label !== String(index + 1) ? String(label) : null);
+const kids = (item) => item.children || item.items || [];
 
-/** The /PageLabels ranges for the sheets' labels (text or null): [start, text or null (numbered
- *  from start + 1)]. */
-export function labelRanges(labels) {
-  const out = [];
-  labels.forEach((text, i) => {
-    if (text) out.push([i, text]);
-    else if (i === 0 || labels[i - 1]) out.push([i, null]);
-  });
-  return out;
-}
-
-function writeLabels(pdf, labels) {
-  const own = labels.map(ownLabel);
-  if (!own.some(Boolean)) { pdf.catalog.delete(name("PageLabels")); return; }
-  const nums = labelRanges(own).flatMap(([at, text]) => [at, pdf.context.obj(text ? { P: PDFHexString.fromText(text) } : { S: "D", St: at + 1 })]);
-  pdf.catalog.set(name("PageLabels"), pdf.context.obj({ Nums: nums }));
-}
-
-/** Names bookmarks for sheets ([[index, title]]): with `rename`, a bookmark that goes to a whole
- *  sheet takes the name in place; the other sheets get a new bookmark at the end. Answers how many
- *  were named or made. */
-function writeBookmarks(pdf, marks, rename) {
-  const { context, catalog } = pdf;
-  const pages = pdf.getPages();
-  if (!catalog.has(name("Outlines"))) catalog.set(name("Outlines"), context.register(context.obj({ Type: "Outlines", Count: 0 })));
-  const rootRef = catalog.get(name("Outlines")), root = context.lookup(rootRef, PDFDict);
+/** Names bookmarks for sheets ([[index, title]]) in an outline's items (the sidebar's, changed in
+ *  place): with `rename`, a bookmark that goes to a whole sheet takes the name in place; the other
+ *  sheets get a new bookmark at the end. Answers how many were named or made. */
+export function nameBookmarks(items, marks, rename) {
   const wanted = new Map(marks);
-  const items = [];
-  const walk = (ref) => {
-    for (let at = ref; at; ) {
-      const item = context.lookup(at, PDFDict);
-      items.push(item);
-      walk(item.get(name("First")));
-      at = item.get(name("Next"));
-    }
-  };
-  walk(root.get(name("First")));
   let done = 0;
-  if (rename) {
-    for (const item of items) {
-      const action = item.lookupMaybe(name("A"), PDFDict);
-      const dest = item.lookupMaybe(name("Dest"), PDFArray) || (action && action.lookupMaybe(name("D"), PDFArray));
-      if (!dest) continue;
-      const index = pages.findIndex((p) => p.ref === dest.get(0));
-      const fit = dest.lookup(1);
-      const whole = fit === name("Fit") || fit === name("FitB") || (fit === name("XYZ") && [2, 3].every((k) => !dest.get(k) || dest.get(k) === PDFNull));
-      if (!whole || !wanted.has(index)) continue;
-      item.set(name("Title"), PDFHexString.fromText(wanted.get(index)));
-      wanted.delete(index);
+  const walk = (list) => list.forEach((item) => {
+    const [fit, left, top] = Array.isArray(item.dest) ? item.dest : ["Fit"];
+    const whole = fit === "Fit" || fit === "FitB" || (fit === "XYZ" && left == null && top == null);
+    if (rename && whole && wanted.has(item.page)) {
+      item.title = wanted.get(item.page);
+      wanted.delete(item.page);
       done++;
     }
-  }
-  let last = root.get(name("Last"));
-  for (const [index, title] of wanted) {
-    const ref = context.register(context.obj({ Title: PDFHexString.fromText(title), Parent: rootRef, Dest: [pages[index].ref, name("Fit")] }));
-    if (last) {
-      context.lookup(last, PDFDict).set(name("Next"), ref);
-      context.lookup(ref, PDFDict).set(name("Prev"), last);
-    } else root.set(name("First"), ref);
-    last = ref;
-    done++;
-  }
-  if (last) root.set(name("Last"), last);
-  let top = 0;
-  for (let at = root.get(name("First")); at; at = context.lookup(at, PDFDict).get(name("Next"))) top++;
-  root.set(name("Count"), PDFNumber.of(top));
-  return done;
+    walk(kids(item));
+  });
+  walk(items);
+  for (const [page, title] of wanted) items.push({ title, page, dest: ["Fit"], open: false, children: [] });
+  return done + wanted.size;
 }
 
-/** How many bookmarks an outline (pdf.js's) holds, at every depth. */
-const countOutline = (items) => (items || []).reduce((n, item) => n + 1 + countOutline(item.items), 0);
+/** How many bookmarks an outline's items hold, at every depth. */
+const countOutline = (items) => items.reduce((n, item) => n + 1 + countOutline(kids(item)), 0);
 
 export function api(ctx, layer) {
-  const { model, state } = ctx;
+  const { model, state, post } = ctx;
   let shown = [];   // boxes drawn while picking: [x0, y0, x1, y1] shares of the sheet
 
   function draw() {
@@ -198,36 +145,32 @@ export function api(ctx, layer) {
           const runs = await sheetRuns(doc, index);
           rows.push({ index, number: boxText(runs, boxes.number, at), title: boxText(runs, boxes.title, at) });
         }
-        return JSON.stringify({ rows, count: state.pageCount, bookmarks: countOutline(await doc.getOutline()) });
+        return JSON.stringify({ rows, count: state.pageCount, bookmarks: countOutline(JSON.parse(await window.allelin.outline())) });
       },
       /** The labels the rows make in a format ({ rows, format }): { rows: [{ index, label }] }. */
       preview: (o = {}) => JSON.stringify({ rows: (o.rows || []).map((row) => ({ index: row.index, label: labelFor(row, o.format) })) }),
-      /** Writes the labels (and bookmarks) the rows make ({ rows, format, labels, bookmarks,
+      /** Names the sheets (and bookmarks them) as the rows say ({ rows, format, labels, bookmarks,
        *  replace }): { labels, kept, blank, bookmarks, failed } as JSON. */
       apply: async (o = {}) => {
-        const labels = model.pages.map((p) => p.label || "");
         const done = { labels: 0, kept: 0, blank: 0, bookmarks: 0, failed: 0 };
-        const marks = [];
+        const labels = [], marks = [];
         for (const row of o.rows || []) {
-          const label = labelFor(row, o.format);
-          if (!(row.index >= 0 && row.index < labels.length)) done.failed++;
+          const label = labelFor(row, o.format), page = Number.isInteger(row.index) && model.pages[row.index];
+          if (!page) done.failed++;
           else if (!label) done.blank++;
           else {
-            if (o.labels && labels[row.index] === label) done.kept++;
-            else if (o.labels) { labels[row.index] = label; done.labels++; }
+            if (o.labels && (page.label || "") === label) done.kept++;
+            else if (o.labels) { labels.push([row.index, { label }]); done.labels++; }
             if (o.bookmarks) marks.push([row.index, [row.number, row.title].map((t) => String(t || "").trim()).filter(Boolean).join(" - ")]);
           }
         }
-        if (!done.labels && !marks.length) return JSON.stringify(done);
-        const pdf = await ctx.editable();
-        if (done.labels) writeLabels(pdf, labels);
-        if (marks.length) done.bookmarks = writeBookmarks(pdf, marks, !!o.replace);
-        // The sheets keep what the model holds on them besides their labels (spaces, links…), shown
-        // again.
-        const kept = model.pages.map(({ index, label, ...fields }) => fields);
-        await ctx.replaceDocument(await pdf.save(), model.pages.map((_, i) => i), "labels", state.pageIndex);
-        kept.forEach((fields, i) => Object.assign(model.pages[i], fields));
-        await ctx.render();
+        if (labels.length) ctx.relabel(labels);
+        if (marks.length) {
+          const items = JSON.parse(await window.allelin.outline());
+          done.bookmarks = nameBookmarks(items, marks, !!o.replace);
+          window.allelin.setOutline(items);
+          post({ type: "outline" });
+        }
         return JSON.stringify(done);
       },
     },

@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { boxText, labelFor, labelRanges, sheetsIn } from "../src/regions.js";
+import { boxText, labelFor, nameBookmarks, sheetsIn } from "../src/regions.js";
 
 test("a title block's box reads the text whose middle lies in it, and the rows make labels in each format", () => {
   const runs = [{ s: "A-101", x: 1100, y: 60, w: 40, h: 12, a: 0 }, { s: "GROUND FLOOR", x: 900, y: 100, w: 90, h: 10, a: 0 },
@@ -15,9 +15,21 @@ test("a title block's box reads the text whose middle lies in it, and the rows m
   assert.equal(labelFor({ number: "", title: "PLAN" }, "numberTitle"), "PLAN");
 });
 
-test("a range names sheets from 1, each once, within the document; the labels' ranges number the sheets without one", () => {
+test("a range names sheets from 1, each once, within the document", () => {
   assert.deepEqual(sheetsIn("", 3), [0, 1, 2]);
   assert.deepEqual(sheetsIn("3, 1-2, 2, 9, x", 4), [0, 1, 2]);
   assert.deepEqual(sheetsIn("4-2", 5), [1, 2, 3]);
-  assert.deepEqual(labelRanges([null, null, "A-101", null]), [[0, null], [2, "A-101"], [3, null]]);
+});
+
+test("bookmarks to whole sheets take the sheets' names in place when asked; the other sheets get new ones at the end", () => {
+  const outline = () => [{ title: "Plans", children: [{ title: "one", page: 0, dest: ["Fit"] }, { title: "detail", page: 1, dest: ["XYZ", 10, 20, null] }] },
+    { title: "two", page: 1, dest: ["XYZ", null, null, 0] }];
+  const marks = [[0, "A-101 - PLAN"], [1, "A-102 - ROOF"], [2, "A-103 - ELEVATIONS"]];
+  const renamed = outline();
+  assert.equal(nameBookmarks(renamed, marks, true), 3);
+  assert.deepEqual([renamed[0].children.map((i) => i.title), renamed[1].title, renamed.length], [["A-101 - PLAN", "detail"], "A-102 - ROOF", 3]);
+  assert.deepEqual(renamed[2], { title: "A-103 - ELEVATIONS", page: 2, dest: ["Fit"], open: false, children: [] });
+  const added = outline();
+  assert.equal(nameBookmarks(added, marks, false), 3);
+  assert.deepEqual(added.map((i) => i.title), ["Plans", "two", "A-101 - PLAN", "A-102 - ROOF", "A-103 - ELEVATIONS"]);
 });

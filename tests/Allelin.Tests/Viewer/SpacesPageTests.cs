@@ -125,7 +125,7 @@ public class SpacesPageTests
         var done = await s.Async("return JSON.parse(await window.allelin.regionLabels.apply(o));", TitleBlockLabels.ApplyArgs(choice));
         Assert.Equal(new TitleBlockOutcome(2, 0, 0, 2, 0), TitleBlockLabels.ParseOutcome(done.Value));
         Assert.Equal("A-102 SECOND FLOOR PLAN", (await s.Model()).LabelFor(1));
-        var outline = await s.Async("return (await window.allelin.state.doc.getOutline()).map((b) => b.title);", []);
+        var outline = await s.Async("return JSON.parse(await window.allelin.outline()).map((b) => b.title);", []);
         Assert.Equal(["A-101 - FIRST FLOOR PLAN", "A-102 - SECOND FLOOR PLAN"], outline.Value.EnumerateArray().Select(t => t.GetString()));
     });
 
