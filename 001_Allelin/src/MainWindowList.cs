@@ -103,6 +103,8 @@ internal sealed partial class MainWindow
 				rows[id] = SetListing.Listed(obj) ? MarkupTable.Row(obj, _model) : null;
 			}
 			if (_list.Patch(rows, Culture) is not { } patch) { return false; }
+			// The file's rows take the patched ones too, so a later regrouping lists them as they are.
+			foreach (var (id, row) in rows) { var at = _rows.FindIndex(r => r.Id == id); if (at >= 0) _rows[at] = row!; }
 			_listSyncing = true;
 			try
 			{
