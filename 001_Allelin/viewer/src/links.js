@@ -2,19 +2,18 @@
 // border, colour, auto?, other?, target }, the target { kind: "page" | "view" | "url" | "file",
 // page?, fit?, region?, view?, href?, file?, filePage? }. Kept on the model's sheets (keep.js),
 // shown with the links the PDF itself brings (other: removable, not ours to edit), which are read
-// from the open document and stay out of the model until the user makes one theirs. The Link tool drags
-// a box ("linkDrawn"); with Select, a click on a link picks it ("linkSelection"), a double-click
-// asks to edit it ("linkEdit"), Ctrl-click follows it, and the link under the pointer is named
-// ("linkHover"). Following goes to a sheet or a view of this document, or asks the program to
-// open an address or another file ("openLink"). Link Sheet References (autoLink) finds references
-// such as "A-102" or "3/A-201" in the sheets' text and links them to the sheets (or the set's
-// other files) they name.
+// from the open document and stay out of the model until the user makes one theirs. The Link
+// tool drags a box ("linkDrawn"); with Select, a click on a link picks it ("linkSelection"), a
+// double-click asks to edit it ("linkEdit"), Ctrl-click follows it, and the link under the
+// pointer is named ("linkHover"). Following goes to a sheet or a view of this document, or asks
+// the program to open an address or another file ("openLink"). Link Sheet References (autoLink)
+// finds references such as "A-102" or "3/A-201" in the sheets' text and links them to the sheets
+// (or the set's other files) they name.
 
 import { bounds, union } from "./geometry.js";
 import { newId } from "./marks.js";
 import { hit } from "./overlay.js";
 import { pageText, rectsFor } from "./hits.js";
-import { CSS_UNITS } from "./view.js";
 import { ask, rectOf } from "./pick.js";
 import { sheetRuns } from "./rooms.js";
 
@@ -104,8 +103,8 @@ export function area(ctx, layer) {
   /** A sheet's links: the PDF's own (those not gone), then the model's. */
   const mine = (i) => (model.pages[i] && model.pages[i].links) || [];
   const theirs = (i) => {
-    const gone = new Set((model.pages[i] && model.pages[i].gone) || []);
-    return ((read.get(state.doc) || new Map()).get(i) || []).filter((l) => !gone.has(l.ref));
+    const out = new Set((model.pages[i] && model.pages[i].gone) || []);
+    return ((read.get(state.doc) || new Map()).get(i) || []).filter((l) => !out.has(l.ref));
   };
   const sheet = (i) => [...theirs(i), ...mine(i)];
   const find = (id) => model.pages.flatMap((_, i) => sheet(i)).find((l) => l.id === id) || null;
