@@ -47,6 +47,8 @@ export class Model {
     this.layer = "";
     /** The document's custom columns, as the program reads them under "columns". */
     this.columns = [];
+    /** The revision schedule ({ list, current }; null while empty), kept by the review area. */
+    this.revisions = null;
     this.selection = [];
     this.dirty = false;
     /** The revision: it moves on with every change; `changedAt` keeps when each id last changed. */
@@ -59,13 +61,14 @@ export class Model {
     this.open = null;
   }
 
-  /** Lays a saved document's markups, layers and columns into the model just reset for it: no
+  /** Lays a saved document's markups, layers, columns and revision schedule into the model just reset for it: no
    *  history, nothing unsaved, nobody told (the load's own message follows). */
-  load(markups, layers, columns) {
+  load(markups, layers, columns, revisions) {
     this.markups = markups;
     this.byId = new Map(markups.map((m) => [m.id, m]));
     this.layers = layers || [];
     this.columns = columns || [];
+    this.revisions = revisions && Array.isArray(revisions.list) ? revisions : null;
   }
 
   /** Hears every change: fn({ reason, ids, rev }) after a change, fn({ reason: "selection" })
