@@ -154,6 +154,7 @@ export class Model {
     const was = step.after;
     step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
     step.afterOrder = this.markups.map((m) => m.id);
+    if (!step.sheets) Object.assign(step, { afterLayers: clone(this.layers), afterPages: clone(this.pages), afterColumns: clone(this.columns) });
     this.changed(step.reason, [...step.after.keys()].filter((id) => JSON.stringify(step.after.get(id)) !== JSON.stringify(was.get(id))));
   }
 

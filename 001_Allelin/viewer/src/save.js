@@ -5,9 +5,11 @@
 import { writeMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
 import { writeFields } from "./forms.js";
+import { writeSpaces } from "./keep.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
- *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
+ *  model's markups as annotations (annots.js), the sheets' labels and outline (bookmarks.js), the
+ *  form's values (forms.js) and the spaces and links (keep.js). A document pdf-lib can't load (or find the
  *  sheets of), such as an encrypted one, is written back unchanged while it has no markups, and
  *  can't take any. */
 export async function writePdf(PDFDocument, original, model) {
@@ -25,6 +27,7 @@ export async function writePdf(PDFDocument, original, model) {
   await writeMarkups(pdf, model);
   writeSheets(pdf, model);
   writeFields(pdf);
+  writeSpaces(pdf, model);
   return append ? await append() : await pdf.save();
 }
 
