@@ -3,8 +3,8 @@ namespace Allelin;
 /// <summary>
 /// How a page message is taken while Split View is open: what it means for the split, and
 /// whether the window's own handling must not see it. Pane 2's messages are the split's alone,
-/// but for its edits and its view, which are relayed, and — while it has the focus and shows this
-/// document — what it says of its selection and tools.
+/// but for its edits and its view, which are relayed, its answers to the window's calls, and —
+/// while it has the focus and shows this document — what it says of its selection and tools.
 /// </summary>
 internal static class SplitMessages
 {
@@ -27,6 +27,7 @@ internal static class SplitMessages
                 "ready" => new(SplitAction.SecondReady, true),
                 "log" or "error" => new(SplitAction.LogSecond, true),
                 "acted" => new(SplitAction.SecondActed, true),
+                "shellAsync" => new(SplitAction.None, false),
                 "view" => new(SplitAction.RelayView, !(split.FocusedSecond && split.OtherFile is null)),
                 _ => new(SplitAction.None, !(split.FocusedSecond && split.OtherFile is null && SecondShares.Contains(type))),
             };
