@@ -139,7 +139,9 @@ internal sealed class App
         if (Edition.IsPro) ProfileLaunch.Run();
         _updater = new Updater();
         _trialTimer.Start();
-        McpApp.Start();
+        // Once the main loop runs: the assistants' host takes its context for the UI thread, which
+        // a background launch's early Register (Run) starts up without.
+        GLib.Functions.IdleAdd(0, () => { McpApp.Start(); return false; });
         MainWindow.StartCloud();
         // A background supervisor stays silent: no event, no maintenance sync —
         // what it publishes would count the launch as a launch.
