@@ -334,6 +334,8 @@ export function api(ctx) {
      *  (a JSON string { matches: [{ from, to, label }], source: [its sheets' numbers] }). */
     async matchSheets(url) {
       if (!state.doc) throw new Error("No document is open.");
+      // The newer issue Update Sheets slips in (review.js's slipSheet) is the one matched last.
+      if (ctx.newerIssue) ctx.newerIssue(url);
       return ctx.withPdf(await fetchPdf(url), async (other) => {
         const source = await numbers(other, await other.getPageLabels().catch(() => null));
         const ours = await numbers(state.doc, model.pages.map((p) => p.label));

@@ -4,6 +4,7 @@
 
 import { writeMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
+import { writeFields } from "./forms.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
  *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
@@ -20,9 +21,11 @@ export async function writePdf(PDFDocument, original, model) {
     // survive instanceof).
     throw /is encrypted/.test(error.message) ? new Error("The PDF is encrypted: markups can't be written into it.") : error;
   }
+  const append = signed.update(pdf, original, model);
   await writeMarkups(pdf, model);
   writeSheets(pdf, model);
-  return await pdf.save();
+  writeFields(pdf);
+  return append ? await append() : await pdf.save();
 }
 
 /** Writes the document and PUTs it; answers { ok, status, message, bytes }. */
@@ -41,8 +44,15 @@ export async function putPdf({ PDFDocument, fetch, url, original, model }, query
   }
 }
 
-/** Save: the program hears "saved" or "saveFailed". */
-export async function save(io, post) {
+/** Save: the program hears "saved" or "saveFailed". A save that would break a signature or
+ *  a certification is held back until the program says "anyway" or "copy" (`options.signed`,
+ *  SignedSave): "saveFailed" then carries the plan as `signed`. */
+export async function save(io, post, options = {}) {
+  const plan = savePlan();
+  if (!options.signed && (plan.reasons.length || (plan.certified && plan.certifiedMessage))) {
+    post({ type: "saveFailed", status: 0, message: "The file is signed: saving over it breaks its signatures.", signed: plan });
+    return false;
+  }
   const result = await putPdf(io);
   if (result.ok) {
     io.model.dirty = false;
@@ -69,6 +79,16 @@ export async function autosave(io, post) {
  *  take them out): how many, and about how many bytes. */
 export const compaction = { updates: 0, overhead: 0 };
 
-/** What a Save would do, read before it (synchronously), as SavePlan reads it: nothing that
- *  needs the user's say; it can be compacted while it holds appended saves. */
-export const savePlan = () => ({ ok: compaction.updates > 0, updates: compaction.updates, overhead: compaction.overhead, reasons: [], certified: 0, certifiedMessage: "" });
+/** A signed document's side of Save, which signing.js sets as a document opens: `plan()` its part
+ *  of the save plan (the signatures a rewrite breaks, the certification), `update(pdf, original,
+ *  model)` the writer of the Save as an update after the signed bytes (update.js), or null where
+ *  Save writes the file anew. */
+export const signed = { plan: () => ({}), update: () => null };
+
+/** What a Save would do, read before it (synchronously), as SavePlan reads it: it can be compacted
+ *  while it holds appended saves, and for a signed document what needs the user's say (last, so a
+ *  signed file is never offered Compact). */
+export const savePlan = () => ({
+  ok: compaction.updates > 0, updates: compaction.updates, overhead: compaction.overhead, reasons: [], certified: 0, certifiedMessage: "",
+  ...signed.plan(),
+});
