@@ -25,12 +25,13 @@ export const opsFor = (model, ids) => ids.map((id) => {
 });
 
 /** What the model holds besides its markups (their stacking order, the layers, the sheets' fields,
- *  the columns), as JSON text each, to tell which of them a change moved. */
+ *  the columns, the revision schedule), as JSON text each, to tell which of them a change moved. */
 export const extras = (model) => ({
   order: JSON.stringify(model.markups.map((m) => m.id)),
   layers: JSON.stringify(model.layers),
   pages: JSON.stringify(model.pages),
   columns: JSON.stringify(model.columns),
+  revisions: JSON.stringify(model.revisions),
 });
 
 /** Those of `now` that differ from `before`, parsed; null when none does. */
@@ -39,8 +40,8 @@ export function moved(before, now) {
   return changed.length ? Object.fromEntries(changed.map((key) => [key, JSON.parse(now[key])])) : null;
 }
 
-/** Lays another copy's order, layers, sheets' fields and columns (`meta`) into the model, with no
- *  history, as its markups came; the areas hear one change. */
+/** Lays another copy's order, layers, sheets' fields, columns and revision schedule (`meta`) into
+ *  the model, with no history, as its markups came; the areas hear one change. */
 export function layMeta(model, meta) {
   const ids = [];
   if (meta.order) {
@@ -50,7 +51,8 @@ export function layMeta(model, meta) {
     ids.push(...model.markups.filter((m) => at.has(m.id)).map((m) => m.id));
   }
   if (meta.layers) model.layers = meta.layers;
-  if (meta.columns) model.columns = meta.columns;
+  if (meta.columns) [model.columns, model.columnsRev] = [meta.columns, model.rev + 1];
+  if ("revisions" in meta) model.revisions = meta.revisions;
   if (meta.pages && meta.pages.length === model.pages.length) {
     model.pages = meta.pages;
     model.pagesRev = model.rev + 1;
@@ -181,7 +183,7 @@ export function api(ctx) {
         remember();
         return JSON.stringify({
           from: origin, seq, layout: layoutNow(), pageCount: state.pageCount, dirty: model.dirty,
-          markups: model.markups, layers: model.layers, layer: model.layer, columns: model.columns, pages: model.pages,
+          markups: model.markups, layers: model.layers, layer: model.layer, columns: model.columns, pages: model.pages, revisions: model.revisions,
         });
       },
 
@@ -196,11 +198,11 @@ export function api(ctx) {
         const ids = new Set(model.markups.map((m) => m.id));
         receiving = true;
         try {
-          model.load(clone(d.markups || []), clone(d.layers || []), clone(d.columns || []));
+          model.load(clone(d.markups || []), clone(d.layers || []), clone(d.columns || []), clone(d.revisions ?? null));
           if (Array.isArray(d.pages) && d.pages.length === model.pages.length) model.pages = clone(d.pages);
           model.layer = d.layer || "";
           for (const m of model.markups) ids.add(m.id);
-          model.pagesRev = model.rev + 1;
+          model.pagesRev = model.columnsRev = model.rev + 1;
           model.changed("load", [...ids]);
           model.dirty = !!d.dirty;
         } finally {
