@@ -44,7 +44,7 @@ export function api(ctx) {
 }
 
 /** The kept file of a pdf.js document, parsed; null when it has none. */
-async function readKept(doc) {
+export async function readKept(doc) {
   const files = await doc.getAttachments();
   const file = files && files[FILE];
   return file ? JSON.parse(new TextDecoder().decode(file.content)) : null;

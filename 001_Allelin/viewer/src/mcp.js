@@ -12,7 +12,7 @@ import { bounds } from "./geometry.js";
 import { toolBase, typeOf } from "./tools.js";
 import { LIBRARY, fieldValues, stampLines } from "./stamps.js";
 import { newId } from "./marks.js";
-import { FILE } from "./annots.js";
+import { readKept } from "./annots.js";
 
 /** The layer an assistant's markups go on when the person takes them as drafts. */
 export const DRAFT = "Draft";
@@ -90,9 +90,7 @@ export function proposed(model, item, n, { styles = {}, presets = [], author = "
 
 /** The markups a saved document keeps (annots.js's embedded file); none when it keeps none. */
 async function keptOf(doc) {
-  const files = await doc.getAttachments();
-  const file = files && files[FILE];
-  const kept = file ? JSON.parse(new TextDecoder().decode(file.content)) : { markups: [] };
+  const kept = (await readKept(doc)) || { markups: [] };
   return kept.markups.filter((m) => m.page < doc.numPages);
 }
 
