@@ -4,6 +4,7 @@
 
 import { writeMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
+import { writePhotos } from "./photos.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
  *  model's markups as annotations (annots.js). A document pdf-lib can't load (or find the
@@ -22,6 +23,8 @@ export async function writePdf(PDFDocument, original, model) {
   }
   await writeMarkups(pdf, model);
   writeSheets(pdf, model);
+  // The photos on markups, as files embedded in it (photos.js).
+  writePhotos(pdf, model);
   return await pdf.save();
 }
 
