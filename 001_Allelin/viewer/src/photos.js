@@ -51,7 +51,9 @@ export async function readPhotos(doc) {
   const out = new Map();
   for (const [key, file] of Object.entries(files)) {
     const ref = refOf(key);
-    if (ref && file && file.content) out.set(ref, file.content);
+    // A copy of its own: pdf.js hands a view of the file's bytes, and pdf-lib reads a JPEG from
+    // the start of the buffer under the view it is given.
+    if (ref && file && file.content) out.set(ref, new Uint8Array(file.content));
   }
   return out;
 }

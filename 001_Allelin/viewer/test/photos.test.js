@@ -8,9 +8,18 @@ import { fileName, listOf, moved, readPhotos, sizeFor, store } from "../src/phot
 globalThis.DOMMatrix ??= class DOMMatrix {};
 const pdfjs = await import("pdfjs-dist/legacy/build/pdf.mjs");
 
+// A 2 × 2 JPEG.
+const JPEG = Uint8Array.from(atob("/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDAAYEBQYFBAYGBQYHBwYIChAKCgkJChQODwwQFxQYGBcUFhYaHSUfGhsjHBYWICwgIyYnKSopGR8tMC0oMCUoKSj/2wBDAQcHBwoIChMKChMoGhYaKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCj/wAARCAACAAIDASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAb/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAABgf/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCXAUUYf//Z"), (c) => c.charCodeAt(0));
+
+/** The photos a PDF keeps, by ref with their sizes; each read back embeds as the JPEG it is. */
 const kept = async (bytes) => {
   const doc = await pdfjs.getDocument({ data: bytes.slice(), isEvalSupported: false }).promise;
-  try { return [...(await readPhotos(doc))].map(([ref, b]) => [ref, b.length]).sort(); } finally { doc.destroy(); }
+  try {
+    const read = [...(await readPhotos(doc))];
+    const pdf = await PDFDocument.create();
+    for (const [, b] of read) if (b[0] === 0xff) await pdf.embedJpg(b);
+    return read.map(([ref, b]) => [ref, b.length]).sort();
+  } finally { doc.destroy(); }
 };
 
 test("Save keeps the photos the markups show as files in the PDF, once each, and lets go of those no markup shows", async () => {
@@ -20,14 +29,14 @@ test("Save keeps the photos the markups show as files in the PDF, once each, and
   model.reset(1, null);
   store.clear();
   store.set("aa", { bytes: new Uint8Array(10).fill(1) });
-  store.set("bb", { bytes: new Uint8Array(20).fill(2) });
+  store.set("bb", { bytes: JPEG });
   store.set("cc", { bytes: new Uint8Array(5) });
   const box = model.put(model.make("rect", 0, { rect: [10, 10, 50, 50] }, {}, { photos: [{ ref: "aa" }, { ref: "bb" }, { ref: "lost" }] }));
   const once = await writePdf(PDFDocument, await blank.save(), model);
-  assert.deepEqual(await kept(once), [["aa", 10], ["bb", 20]]);
+  assert.deepEqual(await kept(once), [["aa", 10], ["bb", JPEG.length]]);
   model.update(box.id, (m) => { m.photos = [{ ref: "bb" }, { ref: "cc" }]; });
   const twice = await writePdf(PDFDocument, once, model);
-  assert.deepEqual(await kept(twice), [["bb", 20], ["cc", 5]]);
+  assert.deepEqual(await kept(twice), [["bb", JPEG.length], ["cc", 5]]);
   const tree = (await PDFDocument.load(twice)).catalog.lookup(PDFName.of("Names")).lookup(PDFName.of("EmbeddedFiles")).lookup(PDFName.of("Names"));
   assert.deepEqual(tree.asArray().filter((_, i) => i % 2 === 0).map((n) => n.decodeText()), ["allelin-markups.json", "allelin-photo-bb.jpg", "allelin-photo-cc.jpg"]);
   assert.deepEqual(listOf(model.get(box.id)).map((p) => [p.index, p.ref, p.missing]), [[0, "bb", false], [1, "cc", false]]);
