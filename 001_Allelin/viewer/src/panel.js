@@ -1,5 +1,7 @@
 // The page's own panels beside the sheet (the Site Visits panel, the area program): a box on the
 // right with a title, a close button and a body the area fills; presentation mode hides them.
+// While one of their fields has the keyboard the program hears "editing", so that typing there
+// picks no tools.
 
 const STYLE = `
 .findings-panel { position: fixed; top: 0; right: 0; bottom: 0; width: 360px; overflow: auto; box-sizing: border-box;
@@ -19,9 +21,9 @@ const STYLE = `
 
 let styled = false;
 
-/** A panel (hidden until shown): { root, body, open, show(), hide() }; `closed()` runs when the
- *  user closes it. */
-export function panel(title, closed = () => {}) {
+/** A panel (hidden until shown): { root, body, open, show(), hide() }; `post` tells the program,
+ *  `closed()` runs when the user closes it. */
+export function panel(title, post, closed = () => {}) {
   if (!styled) {
     const style = document.createElement("style");
     style.textContent = STYLE;
@@ -38,6 +40,9 @@ export function panel(title, closed = () => {}) {
   head.appendChild(close);
   const body = document.createElement("div");
   root.append(head, body);
+  const field = (e) => /^(INPUT|TEXTAREA|SELECT)$/.test(e.target.tagName);
+  root.addEventListener("focusin", (e) => { if (field(e)) post({ type: "editing", id: "", active: true, typing: true }); });
+  root.addEventListener("focusout", (e) => { if (field(e)) post({ type: "editing", id: "", active: false, typing: false }); });
   document.body.appendChild(root);
   const p = {
     root, body,

@@ -185,7 +185,7 @@ export function api(ctx) {
   const summary = () => summarize(brief.rows, spacesOf(model.pages, table().unit, ctx.defaultScale || DEFAULT_SCALE), table(), settings);
   const docName = () => (state.name || "Drawing").replace(/\.pdf$/i, "");
 
-  const view = panel("Area Program");
+  const view = panel("Area Program", post);
 
   /** The code summary as a file of a format: base64. */
   async function summaryFile(format) {

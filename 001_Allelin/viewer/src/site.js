@@ -148,7 +148,7 @@ export function api(ctx) {
 
   // ---- the Site Visits panel -----------------------------------------------------------
 
-  const visits = panel("Site Visits");
+  const visits = panel("Site Visits", post);
   let editing = false;
 
   function render() {
