@@ -76,8 +76,12 @@ export function made(m, kind, markups) {
   if (was && was.kind === k) return m;
   const number = nextNumber(markups, k);
   const question = was ? was.question : questionOf(m.contents);
+  // A box taking its heading line grows down by one line for it.
+  const rect = m.geometry && m.geometry.rect;
+  const st = m.style || {}, line = (Number(st.fontSize) || 12) * (Number(st.lineHeight) || 1.2);
+  const geometry = rect && !was && questionOf(m.contents) === String(m.contents || "").trim() ? { ...m.geometry, rect: [rect[0], rect[1] - line, rect[2], rect[3]] } : m.geometry;
   return {
-    ...m, status: m.status || "Open", contents: textOf(k, number, question),
+    ...m, geometry, status: m.status || "Open", contents: textOf(k, number, question),
     rfi: { kind: k, number, question, assignedTo: was ? was.assignedTo : "", due: was ? was.due : "", location: was ? was.location : "" },
   };
 }
@@ -174,7 +178,7 @@ export async function logPdf(lib, rows, o, name, day) {
     r.text("Responses", { size: 13, bold: true });
     for (const x of threads) {
       r.rule();
-      r.text(heading(x.kind, x.number) + (x.sheet ? " · " + x.sheet : ""), { size: 10, bold: true });
+      r.text(heading(x.kind, x.number) + " · Sheet " + x.sheet, { size: 10, bold: true });
       if (x.question) r.text(x.question, { size: 9.5 });
       for (const reply of x.replies) {
         r.text([str(reply.author), str(reply.created).slice(0, 10)].filter(Boolean).join(" · "), { size: 8.5, bold: true, indent: 14, after: 0 });

@@ -14,6 +14,8 @@ test("a markup made an RFI takes the next number of its kind and shows it over i
   const one = made(others[2], "rfi", others);
   assert.deepEqual([one.rfi.number, one.rfi.question, one.contents, one.status], ["10", "Which beam?", "RFI 10\nWhich beam?", "Open"]);
   assert.equal(made(one, "rfi", others), one);
+  // A box without the heading line grows a line down to hold it.
+  assert.deepEqual(made(callout("d", { contents: "Q", geometry: { rect: [0, 100, 50, 120] }, style: { fontSize: 10 } }), "rfi", []).geometry.rect, [0, 88, 50, 120]);
   const turned = made(one, "submittal", [...others, one]);
   assert.deepEqual([turned.rfi.kind, turned.rfi.number, turned.rfi.question], ["submittal", "5", "Which beam?"]);
 
