@@ -6,7 +6,8 @@
 // which asks for the note, status and photos and makes the item (create) or drops it (cancel).
 // The Site Visits panel lists the visits with their items, edits them, asks the program for
 // photos ("siteVisitPhotos") and for a visit's field report ("fieldReportExport"). The site
-// report is a PDF of its own: its heading, then the items grouped, each with its photos.
+// report is a PDF of its own: a cover, a block per item (its place on the sheet, its photos), and
+// a summary.
 
 import { Report, putExport, today } from "./report.js";
 import { label as sequenceLabel, define } from "./sequences.js";
@@ -50,35 +51,55 @@ export function groups(items, by, pages) {
 /** Photos a row the report lays out for a photo size. */
 export const perRow = (size) => ({ small: 3, large: 1 }[size] || 2);
 
-/** The site report as a PDF: { bytes, items, photos, pages }. */
-export async function reportPdf(lib, markups, pages, o, name, day, selection = []) {
+/** Where a site item points: its leader's tip, else the middle of its box. */
+export function spotOf(m) {
+  const g = m.geometry || {};
+  if (Array.isArray(g.leaders) && g.leaders[0]) return g.leaders[0][0];
+  const r = g.rect || [0, 0, 0, 0];
+  return [(r[0] + r[2]) / 2, (r[1] + r[3]) / 2];
+}
+
+/**
+ * The site report as a PDF: a cover (title, project, day, who, weather, attendees, notes, counts),
+ * then a block per item in its group (its number, status, sheet, note, who is responsible, its
+ * place on the sheet as `locate(m)` draws it (JPEG bytes, or null), its photos), then a summary
+ * table. Answers { bytes, items, photos, pages }.
+ */
+export async function reportPdf(lib, markups, pages, o, name, day, selection = [], locate = async () => null) {
   const items = reportItems(markups, o, selection);
   const pdf = await lib.PDFDocument.create();
   const title = o.title || "Site Report";
   pdf.setTitle(title);
   if (o.author) pdf.setAuthor(o.author);
   const r = await new Report(lib, pdf, { paper: o.pageSize, footer: [title, o.project || name].filter(Boolean).join(" · ") }).start();
-  r.text(title, { size: 18, bold: true });
-  r.text([o.project || name, day, o.author && "By " + o.author, o.firm].filter(Boolean).join(" · "), { size: 9, color: [0.3, 0.3, 0.3], after: 8 });
-  for (const [head, value] of [["Weather", o.weather], ["Attendees", o.attendees], ["Notes", o.notes]]) {
-    if (value) { r.text(head, { size: 9.5, bold: true, after: 0 }); r.text(value, { size: 9.5 }); }
-  }
+  const sheetOf = (m) => (pages[m.page] || {}).label || String(m.page + 1);
+  const photoCount = items.reduce((n, m) => n + (Array.isArray(m.photos) ? m.photos.filter((p) => store.has(p.ref)).length : 0), 0);
   const open = items.filter((m) => isOpen(m.status)).length;
-  r.text(`${items.length} ${items.length === 1 ? "item" : "items"}: ${open} open, ${items.length - open} resolved.`, { size: 9.5, after: 6 });
+
+  r.gap(r.size[1] / 5);
+  r.text(title, { size: 28, bold: true, after: 10 });
+  r.text(o.project || name, { size: 16, after: 6 });
+  r.text([day, o.author && "By " + o.author, o.firm].filter(Boolean).join(" · "), { size: 11, color: [0.3, 0.3, 0.3], after: 18 });
+  for (const [head, value] of [["Weather", o.weather], ["Attendees", o.attendees], ["Notes", o.notes]]) {
+    if (value) { r.text(head, { size: 10, bold: true, after: 0 }); r.text(value, { size: 10, after: 8 }); }
+  }
+  r.text(`${items.length} ${items.length === 1 ? "item" : "items"} (${open} open, ${items.length - open} resolved), ${photoCount} ${photoCount === 1 ? "photo" : "photos"}.`, { size: 10 });
+
   const embedded = new Map();
   let photos = 0;
+  if (items.length) r.addPage();
   for (const group of groups(items, o.groupBy, pages)) {
     if (group.title) { r.gap(6); r.text(group.title, { size: 13, bold: true }); }
     for (const m of group.items) {
       r.rule();
-      const sheet = (pages[m.page] || {}).label || String(m.page + 1);
-      r.text([`Item ${sequenceLabel(m.sequence)}`, m.status || "Open", "Sheet " + sheet].join(" · "), { size: 10.5, bold: true });
+      r.text([`Item ${sequenceLabel(m.sequence)}`, m.status || "Open", "Sheet " + sheetOf(m)].join(" · "), { size: 10.5, bold: true });
       if (m.label) r.text(m.label, { size: 10 });
       const by = [m.responsible && "Responsible: " + m.responsible, m.visit && "Visit " + m.visit, m.author && "By " + m.author].filter(Boolean).join(" · ");
       if (by) r.text(by, { size: 8.5, color: [0.35, 0.35, 0.35] });
-      const list = Array.isArray(m.photos) ? m.photos : [];
+      const where = await locate(m);
+      if (where) r.pictures([{ image: await pdf.embedJpg(where), caption: "Where it is on sheet " + sheetOf(m) }], 2);
       const shown = [];
-      for (const p of list) {
+      for (const p of Array.isArray(m.photos) ? m.photos : []) {
         const kept = store.get(p.ref);
         if (kept && !embedded.has(p.ref)) embedded.set(p.ref, await pdf.embedJpg(kept.bytes));
         if (kept) photos++;
@@ -87,7 +108,13 @@ export async function reportPdf(lib, markups, pages, o, name, day, selection = [
       if (shown.length) r.pictures(shown, perRow(o.photoSize));
     }
   }
-  if (!items.length) r.text("No site items to report.");
+
+  if (items.length) {
+    r.gap(10);
+    r.text("Summary", { size: 13, bold: true });
+    r.table([{ title: "Item", share: 0.6 }, { title: "Sheet", share: 0.8 }, { title: "Status", share: 0.9 }, { title: "Note", share: 3 }, { title: "Responsible", share: 1.4 }, { title: "Photos", share: 0.6 }],
+      items.map((m) => [sequenceLabel(m.sequence), sheetOf(m), m.status || "Open", m.label || "", m.responsible || "", String(Array.isArray(m.photos) ? m.photos.length : 0)]));
+  } else r.text("No site items to report.");
   const count = r.end();
   return { bytes: await pdf.save(), items: items.length, photos, pages: count };
 }
@@ -144,6 +171,29 @@ export function api(ctx) {
       subject: SUBJECT, contents, sequence, label: String(o.note || ""), status: String(o.status || "Open"),
       visit: today(), photos: Array.isArray(o.photos) ? o.photos.filter((p) => p && store.has(p.ref)).map((p) => ({ ref: p.ref, name: p.name || "", caption: p.caption || "" })) : [],
     });
+  }
+
+  /** A site item's place on its sheet: the part of the sheet round its spot, drawn by pdf.js with
+   *  a ring at the spot, as JPEG bytes. */
+  async function locate(m) {
+    const page = await state.doc.getPage(m.page + 1);
+    const scale = 2, w = 360 * scale, h = 240 * scale;
+    const [cx, cy] = page.getViewport({ scale }).convertToViewportPoint(...spotOf(m));
+    const canvas = document.createElement("canvas");
+    canvas.width = w;
+    canvas.height = h;
+    const g = canvas.getContext("2d");
+    g.fillStyle = "#fff";
+    g.fillRect(0, 0, w, h);
+    await page.render({ canvasContext: g, viewport: page.getViewport({ scale, offsetX: w / 2 - cx, offsetY: h / 2 - cy }) }).promise;
+    g.strokeStyle = "#e00000";
+    g.lineWidth = 4;
+    g.beginPath();
+    g.arc(w / 2, h / 2, 18, 0, 2 * Math.PI);
+    g.stroke();
+    g.strokeRect(1, 1, w - 2, h - 2);
+    const blob = await new Promise((resolve) => canvas.toBlob(resolve, "image/jpeg", 0.85));
+    return blob ? new Uint8Array(await blob.arrayBuffer()) : null;
   }
 
   // ---- the Site Visits panel -----------------------------------------------------------
@@ -246,7 +296,7 @@ export function api(ctx) {
       async export(options) {
         if (!state.url) throw new Error("No document is open.");
         const o = options || {};
-        const made = await reportPdf(ctx.pdflib, model.markups, model.pages, o, (state.name || "").replace(/\.pdf$/i, ""), today(), model.selection);
+        const made = await reportPdf(ctx.pdflib, model.markups, model.pages, o, (state.name || "").replace(/\.pdf$/i, ""), today(), model.selection, locate);
         const sent = await putExport(state.url, made.bytes);
         post(sent.ok ? { type: "exported", kind: "siteReport", items: made.items, photos: made.photos, pages: made.pages, bytes: made.bytes.length }
           : { type: "saveFailed", status: sent.status, message: "siteReport" });

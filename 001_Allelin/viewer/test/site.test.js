@@ -28,11 +28,13 @@ test("a report covers the items of its scope, resolved ones as asked, by number,
   assert.deepEqual(titles("none"), [["", ["a", "b", "c"]]]);
 });
 
-test("the report is a PDF of its heading and items with the photos this copy holds", async () => {
+test("the report is a PDF: a cover, each item with its place on the sheet and the photos this copy holds, a summary", async () => {
   store.set("p1", { bytes: JPEG });
   const withPhotos = markups.map((m) => (m.id === "a" ? { ...m, label: "Crack in slab", photos: [{ ref: "p1", caption: "North" }, { ref: "gone", caption: "" }] } : m));
-  const made = await reportPdf(lib, withPhotos, pages, { scope: "all", groupBy: "sheet", pageSize: "a4", photoSize: "small", title: "Walk", weather: "Rain", author: "Ann" }, "Tower", "2024-05-02");
-  assert.deepEqual([made.items, made.photos, made.pages], [3, 1, 1]);
+  const located = [];
+  const locate = async (m) => { located.push(m.id); return JPEG; };
+  const made = await reportPdf(lib, withPhotos, pages, { scope: "all", groupBy: "sheet", pageSize: "a4", photoSize: "small", title: "Walk", weather: "Rain", author: "Ann" }, "Tower", "2024-05-02", [], locate);
+  assert.deepEqual([made.items, made.photos, made.pages, located], [3, 1, 3, ["a", "b", "c"]]);
   const pdf = await lib.PDFDocument.load(made.bytes);
   assert.deepEqual([pdf.getTitle(), Math.round(pdf.getPage(0).getWidth())], ["Walk", 595]);
   store.clear();

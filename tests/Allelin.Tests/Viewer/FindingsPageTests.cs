@@ -84,7 +84,7 @@ public class FindingsPageTests
         JsonElement exported = default;
         await CallAsync(page, SitePhotos.ExportBody, new JsonObject { ["options"] = defaults.ToJson([], "Ann", "Firm") }, m => { if (PageMessage.Type(m) == "exported") exported = m.Clone(); });
         Assert.True(SitePhotos.IsReportExport(exported));
-        Assert.Equal((1, 1, 1), SitePhotos.Report(exported));
+        Assert.Equal((1, 1, 2), SitePhotos.Report(exported));
         Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(target), 0, 5));
 
         // Saved and opened again, the item keeps its photo.
