@@ -76,6 +76,17 @@ public class FindingsPageTests
         var thumb = (await CallAsync(page, SitePhotos.ThumbBody, new JsonObject { ["ref"] = photo.Ref, ["px"] = SitePhotos.ThumbPixels })).Value;
         Assert.Equal(0xFF, SitePhotos.DataUrlBytes(thumb.GetString())![0]);
         await CallAsync(page, SitePhotos.CaptionBody, new JsonObject { ["id"] = id, ["index"] = photo.Index, ["text"] = "North wall" });
+        // A picture dropped on the window goes to the selected item once the program takes it.
+        await page.Web.EvaluateJavascriptAsync($$"""
+            (() => {
+              const data = new DataTransfer();
+              data.items.add(new File([Uint8Array.from(atob('{{Convert.ToBase64String(Jpeg)}}'), (c) => c.charCodeAt(0))], 'drop.jpg', { type: 'image/jpeg' }));
+              document.getElementById('marks').dispatchEvent(new DragEvent('drop', { bubbles: true, cancelable: true, dataTransfer: data, clientX: 5, clientY: 5 }));
+            })(); 0
+            """);
+        var dropped = PhotosDropped.Parse(await WaitForAsync(page, "photosDropped"));
+        var added = PhotoAddResult.Parse((await CallAsync(page, SitePhotos.TakeDroppedBody, new JsonObject { ["token"] = dropped.Token, ["options"] = PhotoSizes.Options("full") })).Value);
+        Assert.Equal((true, 1), (added.Ok, added.Count));
 
         var defaults = SiteReportOptions.FromDefaults((await CallAsync(page, SitePhotos.DefaultsBody, new JsonObject { ["ids"] = new JsonArray() })).Value);
         Assert.Equal(("selection", 1), (defaults.Scope, defaults.Listed));
@@ -84,7 +95,7 @@ public class FindingsPageTests
         JsonElement exported = default;
         await CallAsync(page, SitePhotos.ExportBody, new JsonObject { ["options"] = defaults.ToJson([], "Ann", "Firm") }, m => { if (PageMessage.Type(m) == "exported") exported = m.Clone(); });
         Assert.True(SitePhotos.IsReportExport(exported));
-        Assert.Equal((1, 1, 2), SitePhotos.Report(exported));
+        Assert.Equal((1, 2, 2), SitePhotos.Report(exported));
         Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(target), 0, 5));
 
         // Saved and opened again, the item keeps its photo.
@@ -92,8 +103,8 @@ public class FindingsPageTests
         Assert.Equal("saved", PageMessage.Type(await WaitForAsync(page, "saved", "saveFailed")));
         await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
         await WaitForAsync(page, "page");
-        var again = PhotoList.Parse((await CallAsync(page, SitePhotos.ListBody, new JsonObject { ["id"] = id })).Value).Photos.Single();
-        Assert.Equal(("North wall", false), (again.Caption, again.Missing));
+        var again = PhotoList.Parse((await CallAsync(page, SitePhotos.ListBody, new JsonObject { ["id"] = id })).Value).Photos;
+        Assert.Equal([("North wall", false), ("", false)], again.Select(p => (p.Caption, p.Missing)));
     });
 
     [Fact]
