@@ -119,7 +119,7 @@ export function row(m, pages, day) {
   const f = fieldsOf(m), page = pages[m.page] || {};
   return {
     id: m.id, ...f, status: m.status || "Open", overdue: isOverdue(m.status, f.due, day), page: m.page,
-    sheet: page.label || String(m.page + 1), locked: !!m.locked, space: m.space || "",
+    sheet: page.label || String(m.page + 1), locked: !!m.locked,
     replies: Array.isArray(m.replies) ? m.replies : [],
   };
 }
@@ -146,8 +146,9 @@ export function counts(markups, pages, day = today()) {
 /** The log's title for the kinds it holds (RfiText.LogTitle). */
 export const logTitle = (kind) => (kind === "submittal" ? "Submittal Log" : kind === "all" ? "RFI and Submittal Log" : "RFI Log");
 
-/** Where an RFI is: the location given, else the space it lies in (RfiRules.Location). */
-const where = (r) => (r.location.trim() ? r.location : r.space);
+/** Where an RFI is: the location given, else the space it lies in (RfiRules.Location); the
+ *  exports' rows carry the space. */
+const where = (r) => (r.location.trim() ? r.location : r.space || "");
 
 /** The log's columns, and each row's cells, as both exports write them. */
 export function table(rows, kind) {
@@ -223,6 +224,8 @@ export function api(ctx) {
   });
 
   const docName = () => (state.name || "").replace(/\.pdf$/i, "");
+  /** The log's rows for an export, each with the space its markup lies in. */
+  const placed = (o) => log(model.markups, model.pages, o).map((r) => ({ ...r, space: (model.get(r.id) || {}).space || "" }));
 
   return {
     rfi: {
@@ -269,7 +272,7 @@ export function api(ctx) {
       async exportPdf(options) {
         if (!state.url) throw new Error("No document is open.");
         const o = { kind: "rfi", includeClosed: true, pageSize: "letter", thread: true, ...(options || {}) };
-        const { bytes, pages } = await logPdf(ctx.pdflib, log(model.markups, model.pages, o), o, docName(), today());
+        const { bytes, pages } = await logPdf(ctx.pdflib, placed(o), o, docName(), today());
         const sent = await putExport(state.url, bytes);
         post(sent.ok ? { type: "exported", kind: "rfiLog", bytes: bytes.length } : { type: "saveFailed", status: sent.status, message: "rfiLog" });
         return { ok: sent.ok, pages, bytes: bytes.length };
@@ -278,7 +281,7 @@ export function api(ctx) {
       exportXlsx(options) {
         const o = { kind: "rfi", includeClosed: true, ...(options || {}) };
         try {
-          return JSON.stringify({ data: logXlsx(log(model.markups, model.pages, o), o) });
+          return JSON.stringify({ data: logXlsx(placed(o), o) });
         } catch (error) {
           return JSON.stringify({ error: String((error && error.message) || error) });
         }

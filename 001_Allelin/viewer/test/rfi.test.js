@@ -46,11 +46,12 @@ test("the log holds the RFIs by kind and number, closed and the assistant's draf
 test("the log exports as a PDF of its own with its replies after the table, and as a workbook of one row an RFI", async () => {
   const markups = [rfi("a", "rfi", "1", { rfi: { kind: "rfi", number: "1", question: "Door width?", due: "2020-01-01" }, replies: [{ author: "Bo", created: "2024-01-02T00:00:00Z", contents: "900 mm" }] }),
     rfi("b", "submittal", "1", { status: "Closed" })];
-  const rows = log(markups, pages, { kind: "all" }, "2024-06-01");
+  // The exports' rows carry their markups' spaces, a location's stand-in.
+  const rows = log(markups, pages, { kind: "all" }, "2024-06-01").map((r) => ({ ...r, space: r.id === "b" ? "Lobby" : "" }));
   const { bytes, pages: count } = await logPdf(lib, rows, { kind: "all", pageSize: "a4", thread: true, author: "Ann" }, "Tower", "2024-06-01");
   const pdf = await lib.PDFDocument.load(bytes);
   assert.deepEqual([count, pdf.getTitle(), pdf.getAuthor(), Math.round(pdf.getPage(0).getWidth())], [1, "RFI and Submittal Log", "Ann", 842]);
   const sheet = await readWorkbook(unbase64(logXlsx(rows, { kind: "all", author: "Ann" })));
   assert.deepEqual(sheet[0].slice(0, 5), ["No.", "Type", "Sheet", "Location", "Question"]);
-  assert.deepEqual(sheet.slice(1).map((r) => [r[0], r[1], r[4], r[6], r[8]]), [["1", "RFI", "Door width?", "2020-01-01 (overdue)", 1], ["1", "Submittal", "Q1", "", 0]]);
+  assert.deepEqual(sheet.slice(1).map((r) => [r[0], r[1], r[3], r[4], r[6], r[8]]), [["1", "RFI", "", "Door width?", "2020-01-01 (overdue)", 1], ["1", "Submittal", "Lobby", "Q1", "", 0]]);
 });
