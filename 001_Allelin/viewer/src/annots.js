@@ -1,9 +1,10 @@
 // Markups kept in the PDF. Save writes each markup as a standard annotation with an appearance
 // stream of its own (Square, Circle, Line, PolyLine, Polygon, Ink, FreeText, Stamp; a stamp's
 // picture as an image, a PDF stamp's page as a form, so it stays drawn in lines), so other PDF
-// readers show it, and keeps the markups whole, with the layers and custom columns, in one JSON
-// file embedded in the PDF. Opening the file reads that file back into the model, and keeps the
-// sheet's canvas from drawing those annotations under the markups the page draws itself.
+// readers show it, and keeps the markups whole, with the layers, custom columns and revision
+// schedule, in one JSON file embedded in the PDF. Opening the file reads that file back into the
+// model, and keeps the sheet's canvas from drawing those annotations under the markups the page
+// draws itself.
 //
 // Why an embedded file: pdf.js hands annotations over without their private keys, and reading the
 // annotation dictionaries with pdf-lib would need the whole document at each open, where a large
@@ -17,7 +18,7 @@ import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, stampRuns, words 
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
-const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
+export const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const { PDFArray, PDFDict, PDFHexString, PDFName, PDFRawStream, PDFRef, PDFStream, PDFString, StandardFontEmbedder } = lib;
 
 /** The embedded file that keeps the markups. */
@@ -52,7 +53,7 @@ async function readKept(doc) {
 /** Lays the kept markups, layers and columns into a model just reset for the document, and tells
  *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
 function load(model, doc, kept) {
-  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns);
+  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns, kept.revisions);
   (kept.sheets || []).forEach((sheet, i) => { if (model.pages[i]) Object.assign(model.pages[i], sheet); });
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
 }
@@ -63,10 +64,11 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  // The sheets' scales and scale regions (measure.js) are kept with them.
+  // The sheets' scales and scale regions (measure.js) are kept with them, and the revision
+  // schedule (review.js).
   const sheets = model.pages.map(({ scales, viewports }) => ({ scales, viewports }));
   const scaled = sheets.some((s) => s.scales || s.viewports);
-  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled) return;
+  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !model.revisions) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
@@ -80,7 +82,7 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}) });
+  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined, annots, ...(scaled ? { sheets } : {}) });
 }
 
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept
@@ -165,7 +167,8 @@ function dropTree(context, ref, seen = new Set()) {
 async function embedPictures(pdf, markups) {
   const made = new Map();
   for (const m of markups) {
-    const page = m.type === "stamp" && m.pdf && m.pdf.data, data = page || (m.type === "stamp" && m.picture);
+    const page = m.type === "stamp" && m.pdf && m.pdf.data;
+    const data = page || (m.type === "stamp" && m.picture) || (m.type === "placed" && m.placed && m.placed.picture);
     if (!data || made.has(data)) continue;
     if (page) made.set(data, await embedPage(pdf, page));
     else {
@@ -225,8 +228,9 @@ function keep(pdf, data) {
 // The annotation each way overlay.js draws a markup becomes (a line of more than two points is a
 // PolyLine), the intent a measure's annotation carries, and the kinds that are measures.
 const SUBTYPES = { ellipse: "Circle", text: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", paths: "Ink", box: "Square", closed: "Polygon", line: "Line" };
-const INTENTS = { arrow: "LineArrow", length: "LineDimension", perimeter: "PolygonDimension", area: "PolygonDimension", volume: "PolygonDimension" };
-const MEASURES = new Set(["length", "area", "perimeter", "volume", "angle", "radius"]);
+const INTENTS = { arrow: "LineArrow", measureLength: "LineDimension", measurePolylength: "PolyLineDimension",
+  measurePerimeter: "PolygonDimension", measureArea: "PolygonDimension", measureVolume: "PolygonDimension" };
+const MEASURES = new Set(["measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureAngle", "measureRadius"]);
 const ENDINGS = ["none", "openArrow", "closedArrow", "circle", "square", "slash", "butt"];
 const RED = "#E00000";
 
@@ -247,7 +251,7 @@ function date(iso) {
 
 /** One markup as an annotation dictionary, its appearance (drawn as overlay.js draws it)
  *  registered; `pictures` holds the stamps' pictures embedded (embedPictures). */
-function annotation(context, markup, pageRef, pictures) {
+export function annotation(context, markup, pageRef, pictures) {
   const m = { ...markup, geometry: markup.geometry || {}, style: markup.style || {} };
   const g = m.geometry, style = m.style, shape = shapeOf(m);
   const points = Array.isArray(g.points) ? g.points : [];
@@ -326,8 +330,9 @@ const DRAW = {
     for (const dot of dots) sketch.poly(dot, true);
     sketch.add("f Q");
   },
-  box(sketch, m, dict) {
+  box(sketch, m, dict, pictures) {
     const rect = m.geometry.rect;
+    if (m.type === "placed" && m.placed && pictures.get(m.placed.picture)) sketch.place(pictures.get(m.placed.picture), rect);
     if (cloudy(m)) sketch.cloud(corners(rect), m.style, dict);
     else sketch.poly(corners(rect), true).paint(false, m.type !== "redact" || !!m.style.stroke);
     sketch.write(words(m), rect, { color: "#FFFFFF", align: "center", valign: "middle", ...m.style });

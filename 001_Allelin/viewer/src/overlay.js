@@ -17,7 +17,7 @@ import { TITLE_SIZE, stampLines } from "./stamps.js";
 const RED = "#E00000";
 
 /** Markup types whose points close into a shape. */
-const CLOSED = new Set(["polygon", "cloud", "revcloud", "area", "perimeter", "volume"]);
+const CLOSED = new Set(["polygon", "cloud", "revcloud", "measureArea", "measurePerimeter", "measureVolume"]);
 /** Markup types that carry text in a box. */
 export const TEXT = new Set(["text", "callout"]);
 
@@ -40,7 +40,7 @@ export function shapeOf(m) {
   if (m.type === "ellipse") return "ellipse";
   if (TEXT.has(m.type)) return "text";
   if (m.type === "stamp") return "stamp";
-  if (m.type === "count") return "count";
+  if (m.type === "measureCount") return "count";
   if (m.type === "pen" || m.type === "highlight") return "ink";
   if (Array.isArray(g.paths)) return "paths";
   if (Array.isArray(g.rect) && !Array.isArray(g.points)) return "box";
@@ -322,7 +322,7 @@ export function markupSvg(m, view, options = {}) {
     }
     parts.push(`<path${attrs({ d: points.length ? "M" + points.map(pair).join("L") : "", fill: "none", ...line })}/>`);
     ends(points);
-    const circle = m.type === "radius" && circleOf(m);
+    const circle = m.type === "measureRadius" && circleOf(m);
     if (circle) parts.push(`<circle${attrs({ cx: fixed(circle.centre[0]), cy: fixed(circle.centre[1]), r: fixed(circle.r), fill: "none", ...line })}/>`);
   } else if (shape === "closed") {
     draw(closedPath(g.points || [], style, cloud), fill);
@@ -346,6 +346,7 @@ export function markupSvg(m, view, options = {}) {
     else if (shape === "ellipse") draw(ellipsePath(g.rect), fill, lined);
     else draw(`M${pair([x0, y0])}H${fixed(x1)}V${fixed(y1)}H${fixed(x0)}Z`, fill, lined);
     if (shape === "stamp") parts.push(stampSvg(m, line));
+    if (m.type === "placed" && m.placed) parts.push(`<image${attrs({ href: m.placed.picture, x: fixed(x0), y: fixed(y0), width: fixed(x1 - x0), height: fixed(y1 - y0), transform: `matrix(1 0 0 -1 0 ${fixed(y0 + y1)})`, preserveAspectRatio: "none" })}/>`);
     if (options.text !== false) text = textSvg(m, view);
   }
   if (MEASURES.has(m.type) && options.text !== false) text = measureSvg(m, view);
@@ -422,7 +423,7 @@ function measureSvg(m, view) {
   const style = m.style || {}, size = Math.max(10, num(style.fontSize, 10) * view.scale);
   const [x, y] = mapper(view.transform)(at);
   const colour = paint(style.color) !== "none" ? paint(style.color) : paint(style.stroke === undefined ? RED : style.stroke);
-  const above = style.labelPlace === "above" && m.type === "length" ? size * 0.8 : 0;
+  const above = style.labelPlace === "above" && m.type === "measureLength" ? size * 0.8 : 0;
   return `<text${attrs({ "data-label": m.id, style: "pointer-events:all;cursor:move", x: fixed(x), y: fixed(y - above), "font-size": fixed(size), "font-family": "Helvetica, Arial, sans-serif",
     fill: colour === "none" ? "#000000" : colour, stroke: "#FFFFFF", "stroke-width": fixed(size / 4), "paint-order": "stroke",
     "text-anchor": "middle", "dominant-baseline": "middle" })}>${escape(m.contents)}</text>`;

@@ -10,7 +10,8 @@
 
 import { readScale, forUnit, perPoint, DEFAULT_SCALE } from "./measure.js";
 import { Report, base64, unbase64, today } from "./report.js";
-import { workbook, readWorkbook } from "./xlsx.js";
+import { workbook } from "./xlsx.js";
+import { readWorkbook } from "./readxlsx.js";
 import { panel, button, el } from "./panel.js";
 
 /** Area per occupant (sq ft) by use, as the IBC's Table 1004.5 gives it. */
@@ -190,7 +191,7 @@ export function api(ctx) {
   /** The code summary as a file of a format: base64. */
   async function summaryFile(format) {
     const tables = summaryTables(summary());
-    if (format === "xlsx") return base64(workbook(tables.map((t) => ({ name: t.title, rows: t.rows })), { creator: model.author }));
+    if (format === "xlsx") return base64(workbook(tables.map((t) => ({ name: t.title, rows: t.rows }))));
     if (format === "csv") {
       const text = tables.map((t) => [[t.title], ...t.rows].map((r) => r.map((v) => (/[",\n]/.test(String(v)) ? `"${String(v).replace(/"/g, '""')}"` : String(v))).join(",")).join("\r\n")).join("\r\n\r\n");
       return base64(new TextEncoder().encode("\uFEFF" + text + "\r\n"));

@@ -194,7 +194,7 @@ export async function logPdf(lib, rows, o, name, day) {
 /** The log as a workbook: one row an RFI, base64 in { data }. */
 export function logXlsx(rows, o) {
   const { columns, cells } = table(rows, o.kind || "all");
-  return base64(workbook([{ name: logTitle(o.kind), rows: [columns.map((c) => c.title), ...cells.map((c, i) => c.map((v, k) => (columns[k].title === "Replies" ? rows[i].replies.length : v)))] }], { creator: o.author || "" }));
+  return base64(workbook([{ name: logTitle(o.kind), rows: [columns.map((c) => c.title), ...cells.map((c, i) => c.map((v, k) => (columns[k].title === "Replies" ? rows[i].replies.length : v)))] }]));
 }
 
 export function api(ctx) {

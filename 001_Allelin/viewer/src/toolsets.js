@@ -7,7 +7,7 @@
 // set the file names. A profile (.bpx) is read for the tool sets it holds: a zip of .btx files, or
 // XML holding tool sets.
 
-import { unzip } from "./xlsx.js";
+import { unzip } from "./readxlsx.js";
 import { base64, unbase64 } from "./report.js";
 import { newId } from "./marks.js";
 

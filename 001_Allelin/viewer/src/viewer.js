@@ -39,6 +39,7 @@ import * as spaces from "./spaces.js";
 import * as forms from "./forms.js";
 import * as signing from "./signing.js";
 import * as sets from "./sets.js";
+import * as legends from "./legends.js";
 
 const { PDFDocument } = pdflib;
 pdfjs.GlobalWorkerOptions.workerSrc = new URL("vendor/pdfjs/build/pdf.worker.mjs", import.meta.url).href;
@@ -107,11 +108,13 @@ const ctx = {
     writeSheets(pdf, model);
     return pdf;
   },
-  /** Runs `fn(doc)` on another PDF (its bytes) opened with pdf.js beside the open one, then closes
-   *  it. Its pictures come to the page as pixels, not as bitmaps: WebKit draws a second
-   *  document's shared bitmaps from memory other pictures took. */
+  /** Another PDF (its bytes) opened with pdf.js beside the open one; the caller destroys it. Its
+   *  pictures come to the page as pixels, not as bitmaps: WebKit draws a second document's shared
+   *  bitmaps from memory other pictures took. */
+  otherPdf: (bytes) => pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise,
+  /** Runs `fn(doc)` on another PDF (its bytes) opened beside the open one, then closes it. */
   async withPdf(bytes, fn) {
-    const doc = await pdfjs.getDocument({ data: bytes.slice(), ...pdfOptions, isOffscreenCanvasSupported: false }).promise;
+    const doc = await ctx.otherPdf(bytes);
     try {
       return await fn(doc);
     } finally {
@@ -405,16 +408,24 @@ window.allelin = {
   applyOps: (ops) => model.applyOps(ops),
   undo: () => model.undo(),
   redo: () => model.redo(),
-  save: async () => {
+  /** Save; `options.signed` ("anyway", "copy") goes ahead over a signed document's signatures. */
+  save: async (options) => {
     if (!state.doc) throw new Error("No document is open.");
-    const ok = await saving.save(io(), post);
+    const ok = await saving.save(io(), post, options || {});
     if (ok) await events.emit("saved");
     return ok;
   },
   savePlan: saving.savePlan,
   ...guide(post, domCard(document)),
 };
-for (const area of [tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
-  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets]) join(window.allelin, area.api(ctx));
+// An area that fails to join is told in the log; the others still join.
+for (const [name, area] of Object.entries({ tools, edits, layers, pen, stencils, stamps, drafting, guides, annots, search, sync,
+  sheets, doctools, outline, protect, measure, review, findings, panes, spaces, forms, signing, sets, legends })) {
+  try {
+    join(window.allelin, area.api(ctx));
+  } catch (error) {
+    post({ type: "log", text: name + ": " + ((error && error.stack) || error) });
+  }
+}
 
 post({ type: "ready" });

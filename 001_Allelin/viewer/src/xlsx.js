@@ -1,95 +1,74 @@
-// Workbooks (XLSX) and the zips they are: one written at once from rows (its parts stored, not
-// compressed, so an export answers synchronously: RFI log, code summary), and any workbook read
-// back into rows (its parts stored or deflated: the area program's brief and code table).
+// An Excel workbook (.xlsx) written plainly: a zip (stored, no compression) of the OOXML parts a
+// spreadsheet needs: the content types, the workbook and its relationships, a worksheet per
+// sheet (text inline, numbers as numbers, the first row bold and frozen) and the styles.
 
-const CRC_TABLE = Array.from({ length: 256 }, (_, n) => {
+const CRC = Array.from({ length: 256 }, (_, n) => {
   let c = n;
   for (let k = 0; k < 8; k++) c = c & 1 ? 0xedb88320 ^ (c >>> 1) : c >>> 1;
   return c >>> 0;
 });
 
-/** The CRC-32 a zip keeps of each file. */
+/** The CRC-32 of bytes, as zip keeps it. */
 export function crc32(bytes) {
   let c = 0xffffffff;
-  for (const b of bytes) c = CRC_TABLE[(c ^ b) & 0xff] ^ (c >>> 8);
+  for (const b of bytes) c = CRC[(c ^ b) & 0xff] ^ (c >>> 8);
   return (c ^ 0xffffffff) >>> 0;
 }
 
-const utf8 = (text) => new TextEncoder().encode(text);
-
-/** A zip of files ([{ name, data: bytes or text }]), each stored. */
+/** A zip of files ({ name, data: Uint8Array }), each stored as it is. */
 export function zip(files) {
+  const utf8 = new TextEncoder();
   const parts = [], central = [];
   let offset = 0;
   for (const file of files) {
-    const name = utf8(file.name), data = typeof file.data === "string" ? utf8(file.data) : file.data;
-    const crc = crc32(data);
-    const local = new DataView(new ArrayBuffer(30));
-    local.setUint32(0, 0x04034b50, true);
-    local.setUint16(4, 20, true);
-    local.setUint16(6, 0x0800, true);
-    local.setUint32(14, crc, true);
-    local.setUint32(18, data.length, true);
-    local.setUint32(22, data.length, true);
-    local.setUint16(26, name.length, true);
+    const name = utf8.encode(file.name), crc = crc32(file.data), size = file.data.length;
+    const head = new DataView(new ArrayBuffer(30));
+    head.setUint32(0, 0x04034b50, true);
+    head.setUint16(4, 20, true);
+    head.setUint16(6, 0x0800, true);          // names in UTF-8
+    head.setUint16(12, 33, true);             // dated 1 January 1980, the first day zip can say
+    head.setUint32(14, crc, true);
+    head.setUint32(18, size, true);
+    head.setUint32(22, size, true);
+    head.setUint16(26, name.length, true);
     const entry = new DataView(new ArrayBuffer(46));
     entry.setUint32(0, 0x02014b50, true);
     entry.setUint16(4, 20, true);
     entry.setUint16(6, 20, true);
     entry.setUint16(8, 0x0800, true);
+    entry.setUint16(14, 33, true);
     entry.setUint32(16, crc, true);
-    entry.setUint32(20, data.length, true);
-    entry.setUint32(24, data.length, true);
+    entry.setUint32(20, size, true);
+    entry.setUint32(24, size, true);
     entry.setUint16(28, name.length, true);
     entry.setUint32(42, offset, true);
-    parts.push(new Uint8Array(local.buffer), name, data);
+    parts.push(new Uint8Array(head.buffer), name, file.data);
     central.push(new Uint8Array(entry.buffer), name);
-    offset += 30 + name.length + data.length;
+    offset += 30 + name.length + size;
   }
-  const size = central.reduce((s, p) => s + p.length, 0);
+  const centralSize = central.reduce((n, p) => n + p.length, 0);
   const end = new DataView(new ArrayBuffer(22));
   end.setUint32(0, 0x06054b50, true);
   end.setUint16(8, files.length, true);
   end.setUint16(10, files.length, true);
-  end.setUint32(12, size, true);
+  end.setUint32(12, centralSize, true);
   end.setUint32(16, offset, true);
   const all = [...parts, ...central, new Uint8Array(end.buffer)];
-  const out = new Uint8Array(all.reduce((s, p) => s + p.length, 0));
+  const out = new Uint8Array(all.reduce((n, p) => n + p.length, 0));
   let at = 0;
   for (const p of all) { out.set(p, at); at += p.length; }
   return out;
 }
 
-async function inflate(bytes) {
-  const stream = new Blob([bytes]).stream().pipeThrough(new DecompressionStream("deflate-raw"));
-  return new Uint8Array(await new Response(stream).arrayBuffer());
+/** Bytes as base64. */
+export function base64(bytes) {
+  let s = "";
+  for (let i = 0; i < bytes.length; i += 0x8000) s += String.fromCharCode(...bytes.subarray(i, i + 0x8000));
+  return btoa(s);
 }
 
-/** The files of a zip by name (stored or deflated ones); a file that isn't a zip throws. */
-export async function unzip(bytes) {
-  const view = new DataView(bytes.buffer, bytes.byteOffset, bytes.byteLength);
-  let end = bytes.length - 22;
-  while (end >= 0 && view.getUint32(end, true) !== 0x06054b50) end--;
-  if (end < 0) throw new Error("The file isn't a workbook or a zip.");
-  const files = new Map();
-  let at = view.getUint32(end + 16, true);
-  for (let n = view.getUint16(end + 10, true); n > 0; n--) {
-    const method = view.getUint16(at + 10, true), size = view.getUint32(at + 20, true);
-    const nameLength = view.getUint16(at + 28, true), extra = view.getUint16(at + 30, true), comment = view.getUint16(at + 32, true);
-    const local = view.getUint32(at + 42, true);
-    const name = new TextDecoder().decode(bytes.subarray(at + 46, at + 46 + nameLength));
-    const start = local + 30 + view.getUint16(local + 26, true) + view.getUint16(local + 28, true);
-    const data = bytes.subarray(start, start + size);
-    if (method === 0) files.set(name, data);
-    else if (method === 8) files.set(name, await inflate(data));
-    at += 46 + nameLength + extra + comment;
-  }
-  return files;
-}
-
-const escape = (text) => String(text).replace(/[&<>"]/g, (c) => ({ "&": "&amp;", "<": "&lt;", ">": "&gt;", '"': "&quot;" })[c])
-  // Characters XML 1.0 can't hold.
-  .replace(/[\u0000-\u0008\u000b\u000c\u000e-\u001f]/g, "");
+const escape = (s) => String(s).replace(/[\u0000-\u0008\u000b\u000c\u000e-\u001f]/g, "")
+  .replace(/[&<>"]/g, (c) => ({ "&": "&amp;", "<": "&lt;", ">": "&gt;", '"': "&quot;" })[c]);
 
 /** A column's letters: 0 → A, 26 → AA. */
 export function column(i) {
@@ -98,68 +77,70 @@ export function column(i) {
   return s;
 }
 
+/** A sheet name Excel takes: no []:*?/\, at most 31 characters, not used before. */
+export function sheetName(name, used) {
+  const base = (String(name || "").replace(/[[\]:*?/\\]/g, "-").trim() || "Sheet").slice(0, 31);
+  let out = base;
+  for (let n = 2; used.has(out.toLowerCase()); n++) out = base.slice(0, 31 - String(n).length - 1) + " " + n;
+  used.add(out.toLowerCase());
+  return out;
+}
+
+/** One worksheet's XML: rows of cells (null, text, a number, or { value, bold }); the first row
+ *  bold and kept in view; each column as wide as its longest text. */
 function sheetXml(rows) {
-  const body = rows.map((row, r) => `<row r="${r + 1}">` + row.map((value, c) => {
-    const ref = column(c) + (r + 1), style = r === 0 ? ' s="1"' : "";
-    if (typeof value === "number" && Number.isFinite(value)) return `<c r="${ref}"${style}><v>${value}</v></c>`;
-    return `<c r="${ref}"${style} t="inlineStr"><is><t xml:space="preserve">${escape(value ?? "")}</t></is></c>`;
-  }).join("") + "</row>").join("");
-  return `<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n<worksheet xmlns="http://schemas.openxmlformats.org/spreadsheetml/2006/main"><sheetData>${body}</sheetData></worksheet>`;
+  const widths = [];
+  const body = rows.map((row, r) => {
+    const cells = row.map((cell, c) => {
+      if (cell === null || cell === undefined || cell === "") return "";
+      const value = typeof cell === "object" ? cell.value : cell;
+      const bold = r === 0 || (typeof cell === "object" && cell.bold);
+      widths[c] = Math.max(widths[c] || 8, Math.min(60, String(value).length + 2));
+      const ref = column(c) + (r + 1), style = bold ? ' s="1"' : "";
+      return typeof value === "number" && Number.isFinite(value)
+        ? `<c r="${ref}"${style}><v>${value}</v></c>`
+        : `<c r="${ref}"${style} t="inlineStr"><is><t xml:space="preserve">${escape(value)}</t></is></c>`;
+    }).join("");
+    return `<row r="${r + 1}">${cells}</row>`;
+  }).join("");
+  const cols = widths.length ? `<cols>${widths.map((w, i) => `<col min="${i + 1}" max="${i + 1}" width="${w || 8}" customWidth="1"/>`).join("")}</cols>` : "";
+  return '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
+    + '<worksheet xmlns="http://schemas.openxmlformats.org/spreadsheetml/2006/main">'
+    + '<sheetViews><sheetView workbookViewId="0"><pane ySplit="1" topLeftCell="A2" activePane="bottomLeft" state="frozen"/></sheetView></sheetViews>'
+    + `${cols}<sheetData>${body}</sheetData></worksheet>`;
 }
 
-/** A workbook of sheets ([{ name, rows }], each row's first one its heading, in bold): numbers
- *  as numbers, the rest as text. `creator` is written as its author. */
-export function workbook(sheets, { creator = "" } = {}) {
-  const ns = "http://schemas.openxmlformats.org/";
+const STYLES = '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
+  + '<styleSheet xmlns="http://schemas.openxmlformats.org/spreadsheetml/2006/main">'
+  + '<fonts count="2"><font><sz val="11"/><name val="Calibri"/></font><font><b/><sz val="11"/><name val="Calibri"/></font></fonts>'
+  + '<fills count="2"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill></fills>'
+  + '<borders count="1"><border><left/><right/><top/><bottom/><diagonal/></border></borders>'
+  + '<cellStyleXfs count="1"><xf numFmtId="0" fontId="0" fillId="0" borderId="0"/></cellStyleXfs>'
+  + '<cellXfs count="2"><xf numFmtId="0" fontId="0" fillId="0" borderId="0" xfId="0"/><xf numFmtId="0" fontId="1" fillId="0" borderId="0" xfId="0" applyFont="1"/></cellXfs>'
+  + "</styleSheet>";
+
+/** A workbook of sheets ({ name, rows }) as the bytes of an .xlsx file. */
+export function workbook(sheets) {
+  const utf8 = new TextEncoder();
+  const used = new Set();
+  const named = sheets.map((s) => ({ ...s, name: sheetName(s.name, used) }));
   const head = '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n';
-  const names = sheets.map((s, i) => escape(String(s.name || `Sheet${i + 1}`).replace(/[\\/?*[\]:]/g, " ").slice(0, 31)));
-  return zip([
-    { name: "[Content_Types].xml", data: head + `<Types xmlns="${ns}package/2006/content-types"><Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="xml" ContentType="application/xml"/><Override PartName="/xl/workbook.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"/><Override PartName="/xl/styles.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"/>${sheets.map((_, i) => `<Override PartName="/xl/worksheets/sheet${i + 1}.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"/>`).join("")}<Override PartName="/docProps/core.xml" ContentType="application/vnd.openxmlformats-package.core-properties+xml"/></Types>` },
-    { name: "_rels/.rels", data: head + `<Relationships xmlns="${ns}package/2006/relationships"><Relationship Id="rId1" Type="${ns}officeDocument/2006/relationships/officeDocument" Target="xl/workbook.xml"/><Relationship Id="rId2" Type="${ns}package/2006/relationships/metadata/core-properties" Target="docProps/core.xml"/></Relationships>` },
-    { name: "docProps/core.xml", data: head + `<cp:coreProperties xmlns:cp="${ns}package/2006/metadata/core-properties" xmlns:dc="http://purl.org/dc/elements/1.1/"><dc:creator>${escape(creator)}</dc:creator></cp:coreProperties>` },
-    { name: "xl/workbook.xml", data: head + `<workbook xmlns="${ns}spreadsheetml/2006/main" xmlns:r="${ns}officeDocument/2006/relationships"><sheets>${names.map((n, i) => `<sheet name="${n}" sheetId="${i + 1}" r:id="rId${i + 1}"/>`).join("")}</sheets></workbook>` },
-    { name: "xl/_rels/workbook.xml.rels", data: head + `<Relationships xmlns="${ns}package/2006/relationships">${sheets.map((_, i) => `<Relationship Id="rId${i + 1}" Type="${ns}officeDocument/2006/relationships/worksheet" Target="worksheets/sheet${i + 1}.xml"/>`).join("")}<Relationship Id="rId${sheets.length + 1}" Type="${ns}officeDocument/2006/relationships/styles" Target="styles.xml"/></Relationships>` },
-    { name: "xl/styles.xml", data: head + `<styleSheet xmlns="${ns}spreadsheetml/2006/main"><fonts count="2"><font><sz val="11"/><name val="Calibri"/></font><font><b/><sz val="11"/><name val="Calibri"/></font></fonts><fills count="2"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill></fills><borders count="1"><border/></borders><cellStyleXfs count="1"><xf/></cellStyleXfs><cellXfs count="2"><xf/><xf fontId="1" applyFont="1"/></cellXfs></styleSheet>` },
-    ...sheets.map((s, i) => ({ name: `xl/worksheets/sheet${i + 1}.xml`, data: sheetXml(s.rows) })),
-  ]);
-}
-
-const unescape = (text) => text.replace(/&(lt|gt|quot|apos|amp|#x[0-9a-f]+|#\d+);/gi, (_, e) =>
-  ({ lt: "<", gt: ">", quot: '"', apos: "'", amp: "&" })[e.toLowerCase()] ?? String.fromCodePoint(e[1] === "x" || e[1] === "X" ? parseInt(e.slice(2), 16) : Number(e.slice(1))));
-
-/** The text of every <t> inside a piece of XML, joined (a rich text's runs). */
-const texts = (xml) => [...xml.matchAll(/<t(?:\s[^>]*)?>([\s\S]*?)<\/t>/g)].map((m) => unescape(m[1])).join("");
-
-/** The first sheet of a workbook as rows of cells (text, or numbers where the cell holds one);
- *  empty cells between are "". */
-export async function readWorkbook(bytes) {
-  const files = await unzip(bytes);
-  const read = (name) => (files.has(name) ? new TextDecoder().decode(files.get(name)) : "");
-  const shared = [...read("xl/sharedStrings.xml").matchAll(/<si>([\s\S]*?)<\/si>/g)].map((m) => texts(m[1]));
-  const first = read("xl/workbook.xml").match(/<sheet\b[^>]*\br:id="([^"]+)"/);
-  const target = first && read("xl/_rels/workbook.xml.rels").match(new RegExp(`<Relationship\\b[^>]*Id="${first[1]}"[^>]*Target="([^"]+)"`))
-    || (first && read("xl/_rels/workbook.xml.rels").match(new RegExp(`<Relationship\\b[^>]*Target="([^"]+)"[^>]*Id="${first[1]}"`)));
-  const path = target ? (target[1].startsWith("/") ? target[1].slice(1) : "xl/" + target[1]) : "xl/worksheets/sheet1.xml";
-  const sheet = read(path);
-  if (!sheet) throw new Error("The workbook has no sheet.");
-  const rows = [];
-  for (const row of sheet.matchAll(/<row\b[^>]*>([\s\S]*?)<\/row>/g)) {
-    const cells = [];
-    for (const cell of row[1].matchAll(/<c\b([^>]*?)(?:\/>|>([\s\S]*?)<\/c>)/g)) {
-      const attrs = cell[1], inner = cell[2] || "";
-      const ref = (attrs.match(/\br="([A-Z]+)\d+"/) || [])[1];
-      const at = ref ? [...ref].reduce((n, ch) => n * 26 + ch.charCodeAt(0) - 64, 0) - 1 : cells.length;
-      const type = (attrs.match(/\bt="(\w+)"/) || [])[1];
-      const v = (inner.match(/<v>([\s\S]*?)<\/v>/) || [])[1];
-      let value = "";
-      if (type === "s") value = shared[Number(v)] ?? "";
-      else if (type === "inlineStr") value = texts(inner);
-      else if (type === "str" || type === "b" || type === "e") value = unescape(v ?? "");
-      else if (v !== undefined && v !== "" && Number.isFinite(Number(v))) value = Number(v);
-      while (cells.length < at) cells.push("");
-      cells[at] = value;
-    }
-    rows.push(cells);
-  }
-  return rows;
+  const files = [
+    ["[Content_Types].xml", head + '<Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types">'
+      + '<Default Extension="rels" ContentType="application/vnd.openxmlformats-package.relationships+xml"/><Default Extension="xml" ContentType="application/xml"/>'
+      + '<Override PartName="/xl/workbook.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml"/>'
+      + '<Override PartName="/xl/styles.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml"/>'
+      + named.map((_, i) => `<Override PartName="/xl/worksheets/sheet${i + 1}.xml" ContentType="application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"/>`).join("")
+      + "</Types>"],
+    ["_rels/.rels", head + '<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships">'
+      + '<Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument" Target="xl/workbook.xml"/></Relationships>'],
+    ["xl/workbook.xml", head + '<workbook xmlns="http://schemas.openxmlformats.org/spreadsheetml/2006/main" xmlns:r="http://schemas.openxmlformats.org/officeDocument/2006/relationships"><sheets>'
+      + named.map((s, i) => `<sheet name="${escape(s.name)}" sheetId="${i + 1}" r:id="rId${i + 1}"/>`).join("") + "</sheets></workbook>"],
+    ["xl/_rels/workbook.xml.rels", head + '<Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships">'
+      + named.map((_, i) => `<Relationship Id="rId${i + 1}" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet" Target="worksheets/sheet${i + 1}.xml"/>`).join("")
+      + `<Relationship Id="rId${named.length + 1}" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles" Target="styles.xml"/></Relationships>`],
+    ["xl/styles.xml", STYLES],
+    ...named.map((s, i) => [`xl/worksheets/sheet${i + 1}.xml`, sheetXml(s.rows)]),
+  ];
+  return zip(files.map(([name, text]) => ({ name, data: utf8.encode(text) })));
 }

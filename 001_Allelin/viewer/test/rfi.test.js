@@ -2,7 +2,7 @@ import { test } from "node:test";
 import assert from "node:assert/strict";
 import * as lib from "pdf-lib";
 import { counts, isOverdue, log, logPdf, logXlsx, made, natural, withFields } from "../src/rfi.js";
-import { readWorkbook } from "../src/xlsx.js";
+import { readWorkbook } from "../src/readxlsx.js";
 import { unbase64 } from "../src/report.js";
 
 const pages = [{ label: "A-101" }, { label: "" }];

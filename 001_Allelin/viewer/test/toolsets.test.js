@@ -44,6 +44,7 @@ test("a tool set of another's hand reads: plain or compressed fields, tools with
   assert.deepEqual(read.skipped.map((s) => s.name), ["Voice", "d"]);
   await assert.rejects(importToolSet("<x/>", "y.btx"), /no tool set/);
   const titled = set.replace("<Title>Survey</Title>", `<Title>${await pack(new TextEncoder().encode("Bäume"))}</Title>`);
-  const profile = await readProfile(zip([{ name: "ToolSets/trees.btx", data: titled }, { name: "readme.txt", data: "-" }]), "Firm.bpx");
+  const bytes = (text) => new TextEncoder().encode(text);
+  const profile = await readProfile(zip([{ name: "ToolSets/trees.btx", data: bytes(titled) }, { name: "readme.txt", data: bytes("-") }]), "Firm.bpx");
   assert.deepEqual([profile.toolSets.map((t) => t.set), profile.stamps], [["Bäume", "Bäume"], []]);
 });

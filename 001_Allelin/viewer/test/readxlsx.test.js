@@ -1,12 +1,13 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
 import { deflateRawSync } from "node:zlib";
-import { crc32, readWorkbook, unzip, workbook, zip } from "../src/xlsx.js";
+import { crc32, workbook, zip } from "../src/xlsx.js";
+import { readWorkbook, unzip } from "../src/readxlsx.js";
 
 test("a workbook written reads back: text, numbers, escapes and columns past Z", async () => {
   const wide = Array.from({ length: 28 }, (_, i) => i);
   const rows = [["Room", "Area"], ["Lobby & <Hall>", 1250.5], ["Café \"2\"", 80], wide];
-  assert.deepEqual(await readWorkbook(workbook([{ name: "Program/1", rows }], { creator: "Ann" })), rows);
+  assert.deepEqual(await readWorkbook(workbook([{ name: "Program/1", rows }])), rows);
 });
 
 test("a zip's deflated parts are read as well as stored ones, and a workbook's shared strings and gaps", async () => {
@@ -19,7 +20,7 @@ test("a zip's deflated parts are read as well as stored ones, and a workbook's s
     "xl/sharedStrings.xml": strings, "xl/worksheets/data.xml": sheet,
   };
   // A zip as spreadsheet programs write it: its parts deflated.
-  const stored = zip(Object.entries(parts).map(([name, data]) => ({ name, data })));
+  const stored = zip(Object.entries(parts).map(([name, data]) => ({ name, data: new TextEncoder().encode(data) })));
   const files = await unzip(stored);
   assert.equal(new TextDecoder().decode(files.get("xl/sharedStrings.xml")), strings);
   const deflated = deflate(parts);
