@@ -493,8 +493,9 @@ export function attachments(pdf) {
   return out;
 }
 
-/** Keeps only the attachments `keep(name)` takes; answers how many went. */
-export function dropAttachments(pdf, keep = (name) => name === MARKUPS_FILE) {
+/** Keeps only the attachments `keep(name)` takes (by default the page's own: the kept markups,
+ *  spaces and links, and the markups' photos, all named "allelin-…"); answers how many went. */
+export function dropAttachments(pdf, keep = (name) => name.startsWith("allelin-")) {
   const all = attachments(pdf);
   const kept = all.filter(([name]) => keep(name));
   if (kept.length === all.length) return 0;

@@ -6,12 +6,14 @@ import { writeMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
 import { writeFields } from "./forms.js";
 import { writeSpaces } from "./keep.js";
+import { writePhotos } from "./photos.js";
 
 /** The bytes to write: the original document loaded and written again by pdf-lib, with the
  *  model's markups as annotations (annots.js), the sheets' labels and outline (bookmarks.js), the
- *  form's values (forms.js) and the spaces and links (keep.js). A document pdf-lib can't load (or find the
- *  sheets of), such as an encrypted one, is written back unchanged while it has no markups, and
- *  can't take any. */
+ *  form's values (forms.js), the spaces and links (keep.js) and the markups' photos as embedded
+ *  files (photos.js); a signed one as an update after its signed bytes (signing.js). A document
+ *  pdf-lib can't load (or find the sheets of), such as an encrypted one, is written back
+ *  unchanged while it has no markups, and can't take any. */
 export async function writePdf(PDFDocument, original, model) {
   let pdf;
   try {
@@ -28,6 +30,7 @@ export async function writePdf(PDFDocument, original, model) {
   writeSheets(pdf, model);
   writeFields(pdf);
   writeSpaces(pdf, model);
+  writePhotos(pdf, model);
   return append ? await append() : await pdf.save();
 }
 
