@@ -15,6 +15,7 @@
 
 import { corners } from "./geometry.js";
 import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, stampRuns, words } from "./overlay.js";
+import { tableOf } from "./legendtable.js";
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
@@ -85,6 +86,13 @@ export async function writeMarkups(pdf, model) {
   keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined, annots, ...(scaled ? { sheets } : {}) });
 }
 
+/** Each markup's appearance as Save draws it, registered in a document pdf-lib loaded: [{ markup,
+ *  ref (a form in its sheet's space) }], for flattening (flatten.js). */
+export async function appearances(pdf, markups) {
+  const pages = pdf.getPages(), pictures = await embedPictures(pdf, markups);
+  return markups.map((markup) => ({ markup, ref: annotation(pdf.context, markup, pages[markup.page].ref, pictures).lookup(name("AP"), PDFDict).get(name("N")) }));
+}
+
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept
  *  file, and the annotations of its markups and of the model's. */
 export function stripMarkups(pdf, model) {
@@ -147,7 +155,7 @@ function dropAnnots(pdf, ids) {
 
 /** Deletes an object and every object it leads to: an appearance Save wrote, whose objects were
  *  all written for it alone. */
-function dropTree(context, ref, seen = new Set()) {
+export function dropTree(context, ref, seen = new Set()) {
   if (!(ref instanceof PDFRef) || seen.has(ref)) return;
   seen.add(ref);
   const walk = (object) => {
@@ -226,7 +234,7 @@ function keep(pdf, data) {
 
 // The annotation each way overlay.js draws a markup becomes (a line of more than two points is a
 // PolyLine), the intent a measure's annotation carries, and the kinds that are measures.
-const SUBTYPES = { ellipse: "Circle", text: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", paths: "Ink", box: "Square", closed: "Polygon", line: "Line" };
+const SUBTYPES = { ellipse: "Circle", text: "FreeText", legend: "FreeText", stamp: "Stamp", count: "Ink", ink: "Ink", paths: "Ink", box: "Square", closed: "Polygon", line: "Line" };
 const INTENTS = { arrow: "LineArrow", measureLength: "LineDimension", measurePolylength: "PolyLineDimension",
   measurePerimeter: "PolygonDimension", measureArea: "PolygonDimension", measureVolume: "PolygonDimension" };
 const MEASURES = new Set(["measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureAngle", "measureRadius"]);
@@ -354,6 +362,26 @@ const DRAW = {
     else if (cloudy(m)) sketch.cloud(corners(g.rect), style, dict);
     else sketch.poly(corners(g.rect), true).paint(false, style.border !== false && (callout || style.border === true));
     sketch.write(words(m), g.rect, style);
+  },
+  legend(sketch, m, dict) {
+    const t = tableOf(m), [x0, , , top] = m.geometry.rect;
+    dict.DA = PDFString.of("/Helv 9 Tf 0 g");
+    sketch.poly(corners([x0, top - t.height, x0 + t.width, top]), true).paint();
+    sketch.add("q", num(sketch.look.width / 2), "w");
+    for (const [a, b, c, d] of t.lines) sketch.poly([[a, b], [c, d]]);
+    sketch.stroke().add("Q");
+    for (const s of t.swatches) {
+      const [fill, stroke] = [colour(s.fill), colour(s.stroke)];
+      sketch.add("q", num(t.size / 6), "w", ...sketch.rgb(stroke, "RG"), ...sketch.rgb(fill, "rg"));
+      sketch.poly(corners(s.rect), true).add(fill && stroke ? "B" : fill ? "f" : stroke ? "S" : "n", "Q");
+    }
+    sketch.add("BT", ...sketch.rgb(colour(m.style.color) || [0, 0, 0], "rg"));
+    for (const c of t.cells) {
+      const font = c.bold ? "Helvetica-Bold" : "Helvetica";
+      sketch.pt([c.x, c.y]);
+      sketch.add(`/${sketch.font(font)} ${num(c.size)} Tf`, `1 0 0 1 ${num(c.x)} ${num(c.y)} Tm`, StandardFontEmbedder.for(font).encodeText(c.text).toString(), "Tj");
+    }
+    sketch.add("ET");
   },
   stamp(sketch, m, dict, pictures) {
     const picture = pictures.get((m.pdf && m.pdf.data) || m.picture);

@@ -13,6 +13,7 @@
 import { corners } from "./geometry.js";
 import { MEASURES, circleOf, dimensionLine, labelPoint } from "./measure.js";
 import { TITLE_SIZE, stampLines } from "./stamps.js";
+import { legendSvg } from "./legendtable.js";
 
 const RED = "#E00000";
 
@@ -34,9 +35,10 @@ export function paint(value) {
 }
 
 /** How a markup is drawn: "ellipse", "text", "stamp", "count", "ink", "paths" (a stencil's open
- *  lines), "box", "closed" or "line". */
+ *  lines), "legend" (legendtable.js), "box", "closed" or "line". */
 export function shapeOf(m) {
   const g = m.geometry || {};
+  if (m.type === "legend") return "legend";
   if (m.type === "ellipse") return "ellipse";
   if (TEXT.has(m.type)) return "text";
   if (m.type === "stamp") return "stamp";
@@ -305,7 +307,9 @@ export function markupSvg(m, view, options = {}) {
   };
   const rotation = turn(m);
   let text = "";
-  if (shape === "ink") {
+  if (shape === "legend") {
+    parts.push(legendSvg(m));
+  } else if (shape === "ink") {
     parts.push(`<path${attrs({ d: inkPath(g.points || []), fill: "none", ...line, "stroke-linecap": "round" })}/>`);
   } else if (shape === "paths") {
     parts.push(`<path${attrs({ d: g.paths.filter((run) => run.length).map((run) => "M" + run.map(pair).join("L")).join(""), fill: "none", ...line })}/>`);
