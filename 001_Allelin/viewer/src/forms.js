@@ -6,8 +6,7 @@
 // app.alert reaches the program as "formAlert", a calculated field takes its value.
 // The program hears "form" ({ event: "parsed" | "changed", fields }), "formField" (the field with
 // the focus: { name, kind, value, options, flags, page }; no name when none has it) and
-// "editing" ({ id: "form:<name>" }) while a field is typed into. Flattening the markups
-// (Markups ▸ Flatten, Unflatten) is here too: they lock as part of the drawing, and come back.
+// "editing" ({ id: "form:<name>" }) while a field is typed into.
 //
 // The measuring area's other parts are modules of their own, joined here: custom columns'
 // formulas (columns.js), the markups' exchange (exchange.js), the list's and drawings' exports
@@ -461,25 +460,6 @@ export function api(ctx) {
       await ctx.replaceDocument(await pdf.save(), Array.from({ length: state.pageCount }, (_, i) => i), "flattenForm");
       await reading;
       return true;
-    },
-    /** Markups ▸ Flatten: the markups (these ids, or every one) become part of the drawing and
-     *  lock, as one step; Unflatten brings them back. */
-    flatten(ids) {
-      const wanted = ids ? new Set(ids) : null;
-      ctx.model.change("flatten", () => {
-        for (const m of ctx.model.markups) {
-          if ((wanted ? !wanted.has(m.id) : !m.type || m.type === "usage" || m.unlisted) || m.flattened) continue;
-          ctx.model.update(m.id, (copy) => Object.assign(copy, { flattened: true, locked: true }));
-        }
-      });
-    },
-    /** Markups ▸ Unflatten: every flattened markup is a markup again, unlocked. */
-    unflatten() {
-      ctx.model.change("unflatten", () => {
-        for (const m of ctx.model.markups.filter((o) => o.flattened)) {
-          ctx.model.update(m.id, (copy) => { delete copy.flattened; copy.locked = false; });
-        }
-      });
     },
   };
 

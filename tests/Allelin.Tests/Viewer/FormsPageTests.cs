@@ -137,19 +137,6 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task FlattenLocksMarkupsIntoTheDrawingAndUnflattenBringsThemBack() => WithDocument(TestPdf.Drawing(1), async (page, _, _) =>
-    {
-        await Put(page, Rect("a", null), Line("b"));
-        await Eval(page, Js.Statement("flatten", new JsonArray("a")) + " 0");
-        var model = await Model(page);
-        Assert.Equal((true, false), (Markup.Locked(model.Find("a")!), Markup.Locked(model.Find("b")!)));
-        await Eval(page, Js.Statement("flatten") + " 0");
-        Assert.All((await Model(page)).Markups, m => Assert.True(Markup.Locked(m)));
-        await Eval(page, Js.Statement("unflatten") + " 0");
-        Assert.All((await Model(page)).Markups, m => Assert.False(Markup.Locked(m)));
-    });
-
-    [Fact]
     public Task APlacedPdfPageIsAMarkupThatStaysThroughSave() => WithDocument(TestPdf.Drawing(1), async (page, url, path) =>
     {
         var other = Path.Combine(Path.GetDirectoryName(path)!, "other.pdf");
