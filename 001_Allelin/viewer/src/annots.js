@@ -30,6 +30,7 @@ const num = (n) => String(Math.round(n * 1000) / 1000);
 /** Brings a saved document's markups back into the model as it opens, without history. */
 export function api(ctx) {
   ctx.events.on("open", async (doc) => {
+    extra.delete(ctx.model);
     let kept;
     try {
       kept = await readKept(doc);
@@ -42,8 +43,12 @@ export function api(ctx) {
   return {};
 }
 
+/** What other areas keep in the file beside the markups, by model: an object of JSON values by
+ *  name (the set check's ignored findings, the issue record), read back as the file opens. */
+export const extra = new WeakMap();
+
 /** The kept file of a pdf.js document, parsed; null when it has none. */
-async function readKept(doc) {
+export async function readKept(doc) {
   const files = await doc.getAttachments();
   const file = files && files[FILE];
   return file ? JSON.parse(new TextDecoder().decode(file.content)) : null;
@@ -51,8 +56,9 @@ async function readKept(doc) {
 
 /** Lays the kept markups, layers and columns into a model just reset for the document, and tells
  *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
-function load(model, doc, kept) {
+export function load(model, doc, kept) {
   model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns);
+  if (kept.extra) extra.set(model, kept.extra);
   (kept.sheets || []).forEach((sheet, i) => { if (model.pages[i]) Object.assign(model.pages[i], sheet); });
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
 }
@@ -63,10 +69,11 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  // The sheets' scales and scale regions (measure.js) are kept with them.
-  const sheets = model.pages.map(({ scales, viewports }) => ({ scales, viewports }));
-  const scaled = sheets.some((s) => s.scales || s.viewports);
-  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled) return;
+  // The sheets' scales and scale regions (measure.js), titles and revisions are kept with them.
+  const sheets = model.pages.map(({ scales, viewports, title, rev }) => ({ scales, viewports, title, rev }));
+  const scaled = sheets.some((s) => s.scales || s.viewports || s.title || s.rev);
+  const more = extra.get(model) || {}, extras = Object.keys(more).length > 0;
+  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !extras) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
@@ -80,7 +87,7 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}) });
+  keep(pdf, { markups: model.markups, layers: model.layers, columns: model.columns, annots, ...(scaled ? { sheets } : {}), ...(extras ? { extra: more } : {}) });
 }
 
 /** Takes out of a document pdf-lib loaded what an earlier Save wrote for the markups: the kept
