@@ -11,7 +11,7 @@
 // alone keeps it in the PDF (annots.js's extra, with the findings ignored), as Save writes it.
 
 import { addReport, csv, reportPdf, xlsx, base64 } from "./report.js";
-import { checkSheets, openRfi, sheetKey, sheetName, unresolved } from "./setcheck.js";
+import { checkSheets, openRfi, sheetKey, unresolved } from "./setcheck.js";
 import { SetFiles } from "./setfiles.js";
 import { extra } from "./annots.js";
 import { readSheet, titleBlock, named } from "./labels.js";
@@ -43,7 +43,7 @@ export function afterCheck(issue, sheets, findings, at) {
     const unclouded = mine.some((f) => f.check === "unclouded"), unsigned = mine.some((f) => f.check === "unsigned");
     const errors = mine.filter((f) => f.severity === "error").length, checks = mine.length - errors;
     return {
-      key, file: s.file || "", fileKey: s.fileKey || "", page: s.page, sheet: s.number || "", sheetName: sheetName(s), title: s.title || "",
+      key, file: s.file || "", fileKey: s.fileKey || "", page: s.page, sheet: s.number || "", sheetName: s.number || "", title: s.title || "",
       open, rfis, unclouded, signed: !!s.signed, unsigned, errors, checks,
       ready: errors === 0 && open === 0 && rfis === 0 && !unclouded && !unsigned,
     };

@@ -22,11 +22,11 @@ const SVG = "http://www.w3.org/2000/svg";
 /** The round handle that turns a sheet being adjusted: how far above the sheet, how big (pixels). */
 const HANDLE = 24, GRIP = 7;
 
-/** A name not among `names`: `base`, else "base 2", "base 3"… */
+/** A name not among `names`: `base`, else "base (2)", "base (3)"… */
 export function unique(base, names) {
   const taken = new Set(names);
   if (!taken.has(base)) return base;
-  for (let n = 2; ; n++) if (!taken.has(`${base} ${n}`)) return `${base} ${n}`;
+  for (let n = 2; ; n++) if (!taken.has(`${base} (${n})`)) return `${base} (${n})`;
 }
 
 /** A markup moved by (dx, dy), then turned by `degrees` about `about`: a box keeps its shape and
