@@ -18,23 +18,23 @@ const writable = (font, text) => {
   return [...String(text ?? "")].map((ch) => (known.has(ch.codePointAt(0)) ? ch : ch === "\t" ? " " : "?")).join("");
 };
 
-/** Lines of `text` no wider than `width` at `size`, broken at spaces (a word too long for a line
- *  broken where it fills it) and at new lines. */
+/** Lines of `text` no wider than `width` (as `measure` measures), broken at spaces and new lines;
+ *  a word too long for a line starts a line of its own and is broken where it fills it. */
 export function wrap(text, width, measure) {
   const lines = [];
   for (const paragraph of String(text ?? "").split(/\r?\n/)) {
     let line = "";
     for (let word of paragraph.split(" ")) {
+      const next = line ? line + " " + word : word;
+      if (measure(next) <= width) { line = next; continue; }
+      if (line) lines.push(line);
       while (measure(word) > width && word.length > 1) {
         let cut = word.length - 1;
-        while (cut > 1 && measure((line ? line + " " : "") + word.slice(0, cut)) > width) cut--;
-        if (line && measure(line + " " + word.slice(0, cut)) > width) { lines.push(line); line = ""; continue; }
-        lines.push((line ? line + " " : "") + word.slice(0, cut));
-        line = "";
+        while (cut > 1 && measure(word.slice(0, cut)) > width) cut--;
+        lines.push(word.slice(0, cut));
         word = word.slice(cut);
       }
-      const next = line ? line + " " + word : word;
-      if (line && measure(next) > width) { lines.push(line); line = word; } else line = next;
+      line = word;
     }
     lines.push(line);
   }

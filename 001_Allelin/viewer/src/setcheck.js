@@ -18,8 +18,9 @@ const SEE = /\b(?:SEE|REFER\s+TO|REF\.?|ON)\s+(?:SHEET\s+|DWG\.?\s+)?([A-Z]{1,3}
 const SCALE_NOTE = /(\bSCALE\b|\d+\s*\/\s*\d+\s*"?\s*=\s*\d+\s*'|\b1\s*:\s*\d{1,5}\b|\bN\.?T\.?S\.?\b|\d+\s*"\s*=\s*\d+\s*'?)/i;
 /** Statuses that close a markup; any other (none) leaves it to be resolved. */
 const CLOSED = new Set(["accepted", "rejected", "cancelled", "completed"]);
-/** Markups that aren't comments to resolve: measures, counts and what stands on the sheet. */
-const NOT_COMMENTS = new Set(["length", "area", "perimeter", "volume", "count", "angle", "radius", "calibrate", "stamp", "stencil", "link", "space", "redact"]);
+/** Markups that aren't comments to resolve: measures, counts, revision clouds and what stands on
+ *  the sheet. */
+const NOT_COMMENTS = new Set(["length", "area", "perimeter", "volume", "count", "angle", "radius", "calibrate", "revcloud", "stamp", "stencil", "link", "space", "redact"]);
 
 /** Whether words are a sheet number. */
 export const isNumber = (s) => {
@@ -34,7 +35,7 @@ export const numberKey = (s) => String(s || "").replace(/[\s\-._]/g, "").toUpper
 const discipline = (s) => (numberKey(s).match(/^[A-Z]+/) || [""])[0];
 
 /** Whether a markup is a comment still to be resolved. */
-export const unresolved = (m) => !NOT_COMMENTS.has(m.type) && !m.trace && !CLOSED.has(String(m.status || "").toLowerCase());
+export const unresolved = (m) => !NOT_COMMENTS.has(m.type) && !CLOSED.has(String(m.status || "").toLowerCase());
 
 /** Whether a markup is an RFI or submittal still open. */
 export const openRfi = (m) => !!(m.rfi && typeof m.rfi === "object") && !CLOSED.has(String(m.status || "").toLowerCase());
