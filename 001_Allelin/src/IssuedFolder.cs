@@ -33,11 +33,12 @@ internal static class IssuedFolder
     }
 
     /// <summary>After the dialog, cancelled (null) or not: the folder made for it goes again when
-    /// nothing was saved into it.</summary>
+    /// nothing is to be saved into it.</summary>
     public static void AfterSave(string setFolder, string? target)
     {
         if (s_made is not { } made) return;
         s_made = null;
+        if (target != null && AppSettings.SamePath(Path.GetDirectoryName(Path.GetFullPath(target)) ?? "", made)) return;
         try
         {
             if (Directory.Exists(made) && !Directory.EnumerateFileSystemEntries(made).Any()) Directory.Delete(made);

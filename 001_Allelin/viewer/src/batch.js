@@ -142,9 +142,14 @@ export function batchApi(ctx, files, runner) {
     return Array.from({ length: Math.min(older.numPages, newer.numPages) }, (_, i) => ({ from: i, to: i, label: b[i] || String(i + 1) }));
   }
 
+  /** Comparing needs the review area's compare of two sheets. */
+  function canCompare() {
+    if (typeof ctx.compareSheets !== "function") throw new Error("Comparing sheets isn't available in this page.");
+  }
+
   /** The differences between two sheets (the review area's compare), as rectangles on `newer`. */
   async function differences(older, newer, options) {
-    if (typeof ctx.compareSheets !== "function") throw new Error("Comparing sheets isn't available in this page.");
+    canCompare();
     return (await ctx.compareSheets(older, newer, options)) || [];
   }
 
@@ -166,13 +171,13 @@ export function batchApi(ctx, files, runner) {
   }
 
   /** Clouds on layer Compare round each region, in a file's model copy. */
-  function cloud(model, changed, style = {}) {
+  function cloud(model, changed) {
     if (!model.layers.some((l) => l.name === "Compare")) model.layers.push({ id: newId(), name: "Compare", locked: false });
     let n = 0;
     for (const { page, regions } of changed) {
       for (const r of regions) {
         const rect = r.rect || r;
-        model.markups.push(model.make("cloud", page, { rect: [rect[0], rect[1], rect[2], rect[3]] }, { stroke: style.stroke || "#E00000", width: style.width || 2 }, { layer: "Compare", subject: "Compare" }));
+        model.markups.push(model.make("cloud", page, { rect: [rect[0], rect[1], rect[2], rect[3]] }, { stroke: "#E00000", width: 2 }, { layer: "Compare", subject: "Compare" }));
         n++;
       }
     }
@@ -396,9 +401,10 @@ export function batchApi(ctx, files, runner) {
       return { bytes: bytes.length, files: sealed.length };
     },
     /** Compare Sets: each file with its counterpart among the previous issue's (`previous`, paired
-     *  by name), sheet by sheet; the changes clouded in this set's files (`cloud`), the open file's
-     *  regions handed back to cloud there (`openKey`), a report written (`report`). */
+     *  by name), sheet by sheet; the open file's changes handed back for the program to cloud
+     *  (`cloud`, `openKey`), a report written (`report`). */
     async compareSets(list, previous = [], args = {}) {
+      canCompare();
       const byName = (name) => String(name || "").replace(/\.pdf$/i, "").replace(/[\s_-]*(rev|r)[\s_-]*[a-z0-9]+$/i, "").toLowerCase();
       const others = new Map(previous.map((p) => [byName(p.name), p]));
       let paired = 0, changedSheets = 0;
@@ -410,9 +416,8 @@ export function batchApi(ctx, files, runner) {
         paired += found.paired;
         changedSheets += found.changed.length;
         for (const c of found.changed) lines.push([file.name, c.label, String(c.regions.length)]);
-        if (file.key === args.openKey) for (const c of found.changed) for (const r of c.regions) openRegions.push({ page: c.page, rect: r.rect || r });
-        if (!args.cloud || file.key === args.openKey || !found.changed.length) return { value: { paired: found.paired, changed: found.changed.length } };
-        return changing(file, { save: "changed" }, (m) => ({ value: { paired: found.paired, changed: found.changed.length }, changed: cloud(m, found.changed, { stroke: args.stroke }) > 0 }));
+        if (args.cloud && file.key === args.openKey) for (const c of found.changed) for (const r of c.regions) openRegions.push({ page: c.page, rect: r.rect || r });
+        return { value: { paired: found.paired, changed: found.changed.length } };
       });
       const cancelled = results.some((r) => r.cancelled);
       if (args.report && !cancelled) await put(args.report, await reportPdf({
@@ -425,6 +430,7 @@ export function batchApi(ctx, files, runner) {
      *  comment (typed, or read from a marked-up PDF) answered with the sheet it names and its
      *  changes; a PDF to `report`, an Excel workbook to `xlsx` when asked. */
     async resubmittalReport(list, previous = [], args = {}) {
+      canCompare();
       const byName = (name) => String(name || "").replace(/\.pdf$/i, "").toLowerCase();
       const others = previous.length === 1 && list.length === 1 ? [[byName(list[0].name), previous[0]]] : previous.map((p) => [byName(p.name), p]);
       const prior = new Map(others);

@@ -100,7 +100,7 @@ export function checkSheets(sheets, { index = null, ignored = [], baseline = nul
       const k = numberKey(number);
       if (k === own || byNumber.has(k) || seen.has(check + k)) return;
       seen.add(check + k);
-      if (!disciplines.has(discipline(number))) add(s, "discipline", "check", k, `${text} is on a sheet of another discipline that isn't here (${number}).`);
+      if (!disciplines.has(discipline(number))) add(s, "discipline", "check", k, `${text}, a sheet of another discipline that isn't in the set.`);
       else add(s, check, "error", k, `${text}: there is no sheet ${number}.`);
     };
     for (const c of s.cells) {

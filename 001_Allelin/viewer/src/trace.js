@@ -87,8 +87,10 @@ export function traceApi(ctx) {
   /** The sheets' boxes ([x0, y0, x1, y1], PDF points), read after each open. */
   let views = [];
 
-  const layer = document.createElementNS(SVG, "svg");
-  layer.setAttribute("style", "position:absolute;left:16px;top:16px;overflow:visible;pointer-events:none");
+  // The papers between the drawing and the markups: one picture a sheet, so that each blends
+  // with what lies under it (multiplied, or laid over it when it dims the drawing).
+  const layer = document.createElement("div");
+  layer.setAttribute("style", "position:absolute;left:16px;top:16px;pointer-events:none");
   paper.insertBefore(layer, paper.querySelector("#marks"));
 
   const all = () => model.layers.filter((l) => l.trace);
@@ -128,48 +130,45 @@ export function traceApi(ctx) {
     layer.replaceChildren();
     const v = state.viewport;
     if (!v) return;
-    layer.setAttribute("width", String(Math.floor(v.width)));
-    layer.setAttribute("height", String(Math.floor(v.height)));
+    const picture = (blend) => {
+      const svg = document.createElementNS(SVG, "svg");
+      svg.setAttribute("width", String(Math.floor(v.width)));
+      svg.setAttribute("height", String(Math.floor(v.height)));
+      svg.setAttribute("style", `position:absolute;left:0;top:0;overflow:visible;mix-blend-mode:${blend}`);
+      layer.append(svg);
+      return svg;
+    };
+    const shape = (tag, attributes) => {
+      const el = document.createElementNS(SVG, tag);
+      for (const [k, val] of Object.entries(attributes)) el.setAttribute(k, String(val));
+      return el;
+    };
     const toView = (p) => ctx.toView(p).map((n) => n.toFixed(1)).join(",");
+    const marks = picture("normal");
     for (const s of stack().filter(shows)) {
       const live = gesture && gesture.id === s.id ? gesture : { dx: 0, dy: 0, turn: 0 };
       const [x0, y0, x1, y1] = boxOf(s.trace.page), c = centre(s);
       const place = (p) => moved({ geometry: { points: [p] } }, live.dx, live.dy, live.turn, [c[0] + live.dx, c[1] + live.dy]).geometry.points[0];
       const corners = moved({ geometry: { points: [[x0, y0], [x1, y0], [x1, y1], [x0, y1]] } }, s.trace.shift[0], s.trace.shift[1], s.trace.turn, c).geometry.points.map(place);
-      const g = document.createElementNS(SVG, "g");
-      g.setAttribute("style", `mix-blend-mode:${s.trace.dim ? "normal" : "multiply"}`);
-      const sheet = document.createElementNS(SVG, "polygon");
-      sheet.setAttribute("points", corners.map(toView).join(" "));
-      sheet.setAttribute("fill", s.trace.colour);
-      sheet.setAttribute("fill-opacity", String(s.trace.opacity));
+      const svg = picture(s.trace.dim ? "normal" : "multiply");
+      const sheet = shape("polygon", { points: corners.map(toView).join(" "), fill: s.trace.colour, "fill-opacity": s.trace.opacity });
       if (s.trace.clip) {
-        const id = "trace-clip-" + s.id;
-        const clip = document.createElementNS(SVG, "clipPath");
-        clip.id = id;
-        const shape = document.createElementNS(SVG, "polygon");
-        shape.setAttribute("points", s.trace.clip.points.map(place).map(toView).join(" "));
-        clip.append(shape);
-        g.append(clip);
-        sheet.setAttribute("clip-path", `url(#${id})`);
+        const clip = shape("clipPath", { id: "trace-clip-" + s.id });
+        clip.append(shape("polygon", { points: s.trace.clip.points.map(place).map(toView).join(" ") }));
+        svg.append(clip);
+        sheet.setAttribute("clip-path", `url(#trace-clip-${s.id})`);
       }
-      g.append(sheet);
+      svg.append(sheet);
       if (mode === "adjust" && modeId === s.id) {
-        const edge = document.createElementNS(SVG, "polygon");
-        edge.setAttribute("points", corners.map(toView).join(" "));
-        edge.setAttribute("style", "fill:none;stroke:#1a73e8;stroke-width:1.5;stroke-dasharray:6 4");
         const [hx, hy] = handleAt(s, live);
-        const grip = document.createElementNS(SVG, "circle");
-        Object.entries({ cx: hx, cy: hy, r: GRIP, fill: "#fff", stroke: "#1a73e8", "stroke-width": 1.5 }).forEach(([k, val]) => grip.setAttribute(k, String(val)));
-        g.append(edge, grip);
+        marks.append(shape("polygon", { points: corners.map(toView).join(" "), style: "fill:none;stroke:#1a73e8;stroke-width:1.5;stroke-dasharray:6 4" }),
+          shape("circle", { cx: hx, cy: hy, r: GRIP, fill: "#fff", stroke: "#1a73e8", "stroke-width": 1.5 }));
       }
-      layer.append(g);
     }
     if (draft && draft.points.length) {
-      const line = document.createElementNS(SVG, "polygon");
-      line.setAttribute("points", draft.points.map(toView).join(" "));
-      line.setAttribute("style", "fill:rgba(26,115,232,0.1);stroke:#1a73e8;stroke-width:1;stroke-dasharray:4 3");
-      layer.append(line);
+      marks.append(shape("polygon", { points: draft.points.map(toView).join(" "), style: "fill:rgba(26,115,232,0.1);stroke:#1a73e8;stroke-width:1;stroke-dasharray:4 3" }));
     }
+    layer.append(marks);
   }
 
   /** Where the turning handle of a sheet being adjusted is, in view pixels: above its top edge. */
