@@ -15,13 +15,13 @@ import { loadPdf, ownLabel, writeLabels } from "./docwrite.js";
 export const modelJson = (model) => JSON.parse(model.json());
 
 /** A short print of what a sheet draws (its operators and their numbers, its annotations left
- *  out): equal prints, the same drawing. */
+ *  out; not the names pdf.js gives its fonts and pictures, which change with each load): equal
+ *  prints, the same drawing. */
 export function printOf({ fnArray, argsArray }) {
   let h = 0x811c9dc5;
   const mix = (n) => { h ^= n & 0xff; h = Math.imul(h, 0x01000193) >>> 0; h ^= (n >>> 8) & 0xff; h = Math.imul(h, 0x01000193) >>> 0; };
   const walk = (v, depth) => {
     if (typeof v === "number") mix(Math.round(v * 100));
-    else if (typeof v === "string") for (let i = 0; i < v.length; i++) mix(v.charCodeAt(i));
     else if (v && depth < 4 && (Array.isArray(v) || ArrayBuffer.isView(v))) for (const x of v) walk(x, depth + 1);
   };
   fnArray.forEach((fn, i) => { mix(fn); walk(argsArray[i], 0); });
@@ -105,13 +105,15 @@ export class SetFiles {
    *  document's, which the view draws). */
   static async sheets(doc, model, file, pdfjs, cleanup = true) {
     const out = [];
+    const traced = new Set(model.layers.filter((l) => l.trace).map((l) => l.name));
     for (let i = 0; i < doc.numPages; i++) {
       const page = await doc.getPage(i + 1);
       const { cells, size } = await readSheet(page);
       const block = titleBlock(cells, size);
       const fields = model.pages[i] || {};
       const annots = await page.getAnnotations().catch(() => []);
-      const markups = model.onPage(i);
+      // A trace sheet's sketch is no comment on the drawing, nor a change of it.
+      const markups = model.onPage(i).filter((m) => !traced.has(m.layer));
       const ops = await page.getOperatorList({ annotationMode: pdfjs.AnnotationMode.DISABLE });
       out.push({
         file: file.name, fileKey: file.key, page: i,

@@ -7,6 +7,7 @@ import { commentsOf, sheetsFor } from "../src/batch.js";
 import { forClient } from "../src/clientcopy.js";
 import { mergePlan, moved, realScale, unique } from "../src/trace.js";
 import { csv, reportPdf, wrap, xlsx } from "../src/report.js";
+import { printOf } from "../src/setfiles.js";
 
 /** A sheet as the set's reader hands it over, words given as cells. */
 const sheet = (number, page, words = [], more = {}) => ({
@@ -51,6 +52,12 @@ test("Check Set holds the sheets against the index, the last issue, their markup
   ]);
   assert.deepEqual(report.findings.find((f) => f.check === "open").markups, ["n"]);
   assert.match(report.index, /3 rows\): 1 sheet not in it, 1 row with no sheet/);
+});
+
+test("a sheet's print follows what it draws, not the names a load gives its fonts", () => {
+  const ops = (font, x) => ({ fnArray: [31, 37, 44], argsArray: [null, [font, 12], [new Float32Array([x, 20.004])]] });
+  assert.equal(printOf(ops("g_d1_f1", 10)), printOf(ops("g_d7_f1", 10)));
+  assert.notEqual(printOf(ops("g_d1_f1", 10)), printOf(ops("g_d1_f1", 11)));
 });
 
 test("an issue record takes each check's sheets, their sign-offs, and an issue recorded as the next baseline", () => {
