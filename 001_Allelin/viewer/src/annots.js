@@ -32,6 +32,7 @@ const num = (n) => String(Math.round(n * 1000) / 1000);
 /** Brings a saved document's markups back into the model as it opens, without history. */
 export function api(ctx) {
   ctx.events.on("open", async (doc) => {
+    extra.delete(ctx.model);
     let kept;
     try {
       kept = await readKept(doc);
@@ -44,6 +45,10 @@ export function api(ctx) {
   return {};
 }
 
+/** What other areas keep in the file beside the markups, by model: an object of JSON values by
+ *  name (the set check's ignored findings, the issue record), read back as the file opens. */
+export const extra = new WeakMap();
+
 /** The kept file of a pdf.js document, parsed; null when it has none. */
 export async function readKept(doc) {
   const files = await doc.getAttachments();
@@ -53,8 +58,9 @@ export async function readKept(doc) {
 
 /** Lays the kept markups, layers and columns into a model just reset for the document, and tells
  *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
-function load(model, doc, kept) {
+export function load(model, doc, kept) {
   model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns, kept.revisions);
+  if (kept.extra) extra.set(model, kept.extra);
   (kept.sheets || []).forEach((sheet, i) => { if (model.pages[i]) Object.assign(model.pages[i], sheet); });
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
 }
@@ -65,11 +71,12 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  // The sheets' scales and scale regions (measure.js) are kept with them, and the revision
-  // schedule (review.js).
-  const sheets = model.pages.map(({ scales, viewports }) => ({ scales, viewports }));
-  const scaled = sheets.some((s) => s.scales || s.viewports);
-  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !model.revisions) return;
+  // The sheets' scales and scale regions (measure.js), titles and revisions are kept with them,
+  // and the revision schedule (review.js) and what the set's work keeps of the document (sets.js).
+  const sheets = model.pages.map(({ scales, viewports, title, rev }) => ({ scales, viewports, title, rev }));
+  const scaled = sheets.some((s) => s.scales || s.viewports || s.title || s.rev);
+  const more = extra.get(model) || {}, extras = Object.keys(more).length > 0;
+  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !model.revisions && !extras) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
@@ -83,7 +90,8 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  embedJson(pdf, FILE, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined, annots, ...(scaled ? { sheets } : {}) },
+  embedJson(pdf, FILE, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined,
+    annots, ...(scaled ? { sheets } : {}), ...(extras ? { extra: more } : {}) },
     "The markups, kept so that Allelin PDF opens them as markups again");
 }
 

@@ -88,6 +88,8 @@ export function api(ctx) {
      * Answers { ok, n, skipped, sheets } or { ok: false, reason }.
      */
     pasteMarkups(text, how = {}) {
+      // A copied trace sheet pastes as one, with its tint, clip and place (trace.js).
+      if (/"traceSheet"/.test(String(text)) && window.allelin.trace) return JSON.parse(window.allelin.trace.pasteSheet(text, { pages: [state.pageIndex] }));
       const set = readClip(text);
       if (!set) return { ok: false, reason: "the clipboard holds no markups" };
       if (!state.doc) return { ok: false, reason: "no drawing is open" };

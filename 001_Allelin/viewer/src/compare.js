@@ -117,6 +117,11 @@ export function compareApi(ctx) {
     }));
   }
 
+  /** Two sheets (pdf.js pages) compared for the set's work (batch.js): the changes on `newer`,
+   *  [{ rect, kind }] in its PDF space, at the sensitivity's level. */
+  ctx.compareSheets = (older, newer, { sensitivity, dpi } = {}) =>
+    compareSheets(pdfjs, newer, older, { level: SENSITIVITY[sensitivity] || SENSITIVITY.medium, ...(dpi ? { dpi } : {}) });
+
   /** Another document, read whole. */
   const openOther = async (url) => ctx.otherPdf(await fetchBytes(url));
 

@@ -107,7 +107,7 @@ export class Layers {
       const by = this.hiddenBy(l), visible = !this.hidden.has(l.id), f = this.folderOf(l);
       return {
         id: l.id, name: l.name, visible, kind: "markup", depth: f ? 1 : 0, count: this.count(l.name),
-        locked: !!l.locked, current: l.name === current, folder: f ? f.id : null, hiddenBy: by, shown: visible && !by,
+        locked: !!l.locked, current: l.name === current, trace: !!l.trace, folder: f ? f.id : null, hiddenBy: by, shown: visible && !by,
       };
     });
     return [...this.pdf.map((p) => ({ id: p.id, name: p.name, visible: p.visible, kind: "pdf", depth: p.depth })), ...markup];
