@@ -13,7 +13,7 @@
 // canvas leaves out. A later Save takes out the annotations whose /NM is a markup's id, whatever
 // their numbers became, and writes the markups again; other programs' annotations stay as they are.
 
-import { corners } from "./geometry.js";
+import { arcCentre, corners } from "./geometry.js";
 import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, stampRuns, words } from "./overlay.js";
 import { tableOf } from "./legendtable.js";
 
@@ -510,25 +510,12 @@ class Sketch {
     return this.add(this.pt(c1), this.pt(c2), this.pt(to), "c");
   }
 
-  /** An SVG elliptical arc from `from` to `to` as cubic curves, a quarter turn at most each
-   *  (the centre found as the SVG specification's appendix on arcs does). */
+  /** An SVG elliptical arc from `from` to `to` as cubic curves, a quarter turn at most each. */
   arc(from, to, rx, ry, turn, large, sweep) {
-    rx = Math.abs(rx); ry = Math.abs(ry);
-    if (!rx || !ry) return this.add(this.pt(to), "l");
-    const phi = (turn * Math.PI) / 180, cos = Math.cos(phi), sin = Math.sin(phi);
-    const dx = (from[0] - to[0]) / 2, dy = (from[1] - to[1]) / 2;
-    const x1 = cos * dx + sin * dy, y1 = -sin * dx + cos * dy;
-    const grow = Math.sqrt(Math.max(1, (x1 * x1) / (rx * rx) + (y1 * y1) / (ry * ry)));
-    rx *= grow; ry *= grow;
-    const spare = rx * rx * ry * ry - rx * rx * y1 * y1 - ry * ry * x1 * x1;
-    const k = (large === sweep ? -1 : 1) * Math.sqrt(Math.max(0, spare / (rx * rx * y1 * y1 + ry * ry * x1 * x1)));
-    const cx1 = (k * rx * y1) / ry, cy1 = (-k * ry * x1) / rx;
-    const cx = cos * cx1 - sin * cy1 + (from[0] + to[0]) / 2, cy = sin * cx1 + cos * cy1 + (from[1] + to[1]) / 2;
-    const angle = (ux, uy, vx, vy) => Math.atan2(ux * vy - uy * vx, ux * vx + uy * vy);
-    const a0 = angle(1, 0, (x1 - cx1) / rx, (y1 - cy1) / ry);
-    let span = angle((x1 - cx1) / rx, (y1 - cy1) / ry, (-x1 - cx1) / rx, (-y1 - cy1) / ry);
-    if (!sweep && span > 0) span -= 2 * Math.PI;
-    if (sweep && span < 0) span += 2 * Math.PI;
+    const c = arcCentre(from, to, rx, ry, turn, large, sweep);
+    if (!c) return this.add(this.pt(to), "l");
+    const { cx, cy, cos, sin, a0, span } = c;
+    rx = c.rx; ry = c.ry;
     const n = Math.ceil(Math.abs(span) / (Math.PI / 2) - 1e-9) || 1, step = span / n, t = (4 / 3) * Math.tan(step / 4);
     const point = (a) => [cx + rx * Math.cos(a) * cos - ry * Math.sin(a) * sin, cy + rx * Math.cos(a) * sin + ry * Math.sin(a) * cos];
     const slope = (a) => [-rx * Math.sin(a) * cos - ry * Math.cos(a) * sin, -rx * Math.sin(a) * sin + ry * Math.cos(a) * cos];

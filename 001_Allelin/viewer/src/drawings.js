@@ -4,6 +4,8 @@
 // of bulges followed), circles, arcs, ellipses, splines and block inserts, in its drawing units;
 // an SVG path's commands, curves and arcs followed by short straight steps.
 
+import { arcCentre } from "./geometry.js";
+
 /** Inches in one of each length unit. */
 export const INCHES = { in: 1, ft: 12, yd: 36, mi: 63360, mm: 1 / 25.4, cm: 1 / 2.54, m: 1 / 0.0254, km: 1000 / 0.0254, pt: 1 / 72 };
 /** DXF's $INSUNITS codes. */
@@ -266,22 +268,10 @@ export function svgPath(d) {
     }
   };
   const arc = (rx, ry, turn, large, sweep, to) => {
-    rx = Math.abs(rx); ry = Math.abs(ry);
-    if (!rx || !ry) { line(to); return; }
-    const phi = (turn * Math.PI) / 180, cos = Math.cos(phi), sin = Math.sin(phi);
-    const dx = (at[0] - to[0]) / 2, dy = (at[1] - to[1]) / 2;
-    const x1 = cos * dx + sin * dy, y1 = -sin * dx + cos * dy;
-    const grow = Math.sqrt(Math.max(1, (x1 * x1) / (rx * rx) + (y1 * y1) / (ry * ry)));
-    rx *= grow; ry *= grow;
-    const spare = rx * rx * ry * ry - rx * rx * y1 * y1 - ry * ry * x1 * x1;
-    const k = (large === sweep ? -1 : 1) * Math.sqrt(Math.max(0, spare / (rx * rx * y1 * y1 + ry * ry * x1 * x1)));
-    const cx1 = (k * rx * y1) / ry, cy1 = (-k * ry * x1) / rx;
-    const cx = cos * cx1 - sin * cy1 + (at[0] + to[0]) / 2, cy = sin * cx1 + cos * cy1 + (at[1] + to[1]) / 2;
-    const angle = (ux, uy, vx, vy) => Math.atan2(ux * vy - uy * vx, ux * vx + uy * vy);
-    const a0 = angle(1, 0, (x1 - cx1) / rx, (y1 - cy1) / ry);
-    let span = angle((x1 - cx1) / rx, (y1 - cy1) / ry, (-x1 - cx1) / rx, (-y1 - cy1) / ry);
-    if (!sweep && span > 0) span -= 2 * Math.PI;
-    if (sweep && span < 0) span += 2 * Math.PI;
+    const c = arcCentre(at, to, rx, ry, turn, large, sweep);
+    if (!c) { line(to); return; }
+    const { cx, cy, cos, sin, a0, span } = c;
+    rx = c.rx; ry = c.ry;
     const steps = Math.max(2, Math.ceil(Math.abs(span) / (Math.PI / 36)));
     for (let s = 1; s <= steps; s++) {
       const a = a0 + (span * s) / steps;

@@ -77,3 +77,27 @@ export function rotate(geometry, degrees, ox, oy) {
   const a = (degrees * Math.PI) / 180, c = Math.cos(a), s = Math.sin(a);
   return mapGeometry(geometry, ([x, y]) => [ox + (x - ox) * c - (y - oy) * s, oy + (x - ox) * s + (y - oy) * c]);
 }
+
+/** An SVG elliptical arc from `from` to `to` (radii, x-axis turn in degrees, large-arc and sweep
+ *  flags) in centre form, as the SVG specification's appendix on arcs finds it: the centre, the
+ *  radii grown to reach, the turn's cos and sin, the start angle and the span; null for a radius
+ *  of 0 (a straight line). */
+export function arcCentre(from, to, rx, ry, turn, large, sweep) {
+  rx = Math.abs(rx); ry = Math.abs(ry);
+  if (!rx || !ry) return null;
+  const phi = (turn * Math.PI) / 180, cos = Math.cos(phi), sin = Math.sin(phi);
+  const dx = (from[0] - to[0]) / 2, dy = (from[1] - to[1]) / 2;
+  const x1 = cos * dx + sin * dy, y1 = -sin * dx + cos * dy;
+  const grow = Math.sqrt(Math.max(1, (x1 * x1) / (rx * rx) + (y1 * y1) / (ry * ry)));
+  rx *= grow; ry *= grow;
+  const spare = rx * rx * ry * ry - rx * rx * y1 * y1 - ry * ry * x1 * x1;
+  const k = (large === sweep ? -1 : 1) * Math.sqrt(Math.max(0, spare / (rx * rx * y1 * y1 + ry * ry * x1 * x1)));
+  const cx1 = (k * rx * y1) / ry, cy1 = (-k * ry * x1) / rx;
+  const cx = cos * cx1 - sin * cy1 + (from[0] + to[0]) / 2, cy = sin * cx1 + cos * cy1 + (from[1] + to[1]) / 2;
+  const angle = (ux, uy, vx, vy) => Math.atan2(ux * vy - uy * vx, ux * vx + uy * vy);
+  const a0 = angle(1, 0, (x1 - cx1) / rx, (y1 - cy1) / ry);
+  let span = angle((x1 - cx1) / rx, (y1 - cy1) / ry, (-x1 - cx1) / rx, (-y1 - cy1) / ry);
+  if (!sweep && span > 0) span -= 2 * Math.PI;
+  if (sweep && span < 0) span += 2 * Math.PI;
+  return { cx, cy, rx, ry, cos, sin, a0, span };
+}
