@@ -9,6 +9,9 @@ namespace Allelin.Tests.Start;
 /// a folder: the host answers over the bridge's socket, and reads a drawing of that folder through
 /// its hidden page.
 /// </summary>
+// Its background launch opens the hidden page's window on the display ProgramStartTests checks for
+// windows: the two classes run one after the other.
+[Collection(nameof(ProgramStartTests))]
 public class McpBridgeTests
 {
     [Fact]

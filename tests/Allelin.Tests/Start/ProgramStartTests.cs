@@ -11,6 +11,7 @@ namespace Allelin.Tests.Start;
 /// run, no licence) and a D-Bus session of its own (so no two runs share the application id), on
 /// the test run's display.
 /// </summary>
+[Collection(nameof(ProgramStartTests))]
 public partial class ProgramStartTests
 {
     [Fact]
