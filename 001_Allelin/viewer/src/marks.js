@@ -158,14 +158,14 @@ export class Model {
     this.changed(step.reason, [...step.after.keys()].filter((id) => JSON.stringify(step.after.get(id)) !== JSON.stringify(was.get(id))));
   }
 
-  /** Notes what a change touched: revision, dirty, the program told. */
-  changed(reason, ids) {
+  /** Notes what a change touched: revision, unsaved (unless it isn't this user's), the program told. */
+  changed(reason, ids, unsaved = true) {
     this.rev++;
     for (const id of ids) {
       if (this.byId.has(id)) { this.changedAt.set(id, this.rev); this.removedAt.delete(id); }
       else { this.removedAt.set(id, this.rev); this.changedAt.delete(id); }
     }
-    this.dirty = true;
+    if (unsaved) this.dirty = true;
     const gone = new Set(ids.filter((id) => !this.byId.has(id)));
     if (gone.size && this.selection.some((id) => gone.has(id))) this.select(this.selection.filter((id) => !gone.has(id)));
     this.emit({ reason, ids, rev: this.rev });
@@ -231,7 +231,8 @@ export class Model {
   }
 
   /** The program's edits (applyEdits/applyOps): [{ op: "put", id?, markup } | { op: "delete", id }];
-   *  without `history`, as others' changes come in, they are no undo step of this user's. */
+   *  without `history`, as others' changes come in, they are no undo step of this user's and
+   *  leave the document as saved or unsaved as it was. */
   applyOps(ops, { history = true } = {}) {
     if (!history) {
       const step = { before: new Map() };
@@ -241,7 +242,7 @@ export class Model {
       } finally {
         this.open = null;
       }
-      if (step.before.size) this.changed("edit", [...step.before.keys()]);
+      if (step.before.size) this.changed("edit", [...step.before.keys()], false);
       return;
     }
     return this.change("edit", () => {

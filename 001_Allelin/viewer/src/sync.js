@@ -153,7 +153,7 @@ class Session {
   sayWriter() {
     const w = this.writer;
     const you = !!w && w.client === this.client;
-    this.tell("writer", w ? { type: "syncWriter", you, name: w.name, client: w.client, behind: you && this.behind && this.ctx.model.dirty } : { type: "syncWriter", you: false });
+    this.tell("writer", w ? { type: "syncWriter", you, name: w.name, client: w.client, behind: you && this.behind } : { type: "syncWriter", you: false });
   }
 
   /** A version newer than the shown one: offered to the program, once; an issue of this

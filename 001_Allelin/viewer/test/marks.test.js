@@ -73,3 +73,11 @@ test("a sheet's fields change in a step with its markups, and deltas carry the s
   model.undo();
   assert.deepEqual([model.pages[0].scales, model.get(a.id).contents], [undefined, ""]);
 });
+
+test("others' changes come in as no undo step of this user's and leave the document as saved as it was", () => {
+  const { model, a } = drawn();
+  model.dirty = false;
+  const steps = model.done.length;
+  model.applyOps([{ op: "put", markup: { ...model.get(a.id), contents: "theirs" } }], { history: false });
+  assert.deepEqual([model.get(a.id).contents, model.done.length, model.dirty], ["theirs", steps, false]);
+});
