@@ -45,7 +45,8 @@ const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(t
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
 
-/** The look a tool starts from before the program's defaults or a preset (Styles.ToolBase). */
+/** The look a tool starts from before the program's defaults or a preset (Styles.ToolBase), an
+ *  arrow's head named as it is drawn, so that Properties shows it. */
 export function toolBase(tool) {
   const red = "#E00000";
   switch (tool) {
@@ -56,6 +57,7 @@ export function toolBase(tool) {
     case "measureArea": case "polygon": case "measureVolume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
     case "measureCount": return { stroke: red, color: red, width: 2, countShape: "circle" };
     case "stamp": return { stroke: "#D32F2F", color: "#D32F2F", width: 2 };
+    case "arrow": return { stroke: red, width: 2, opacity: 1, lineEnd: "openArrow" };
     default: return { stroke: red, width: 2, opacity: 1 };
   }
 }

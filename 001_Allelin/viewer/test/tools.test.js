@@ -23,6 +23,7 @@ test("each gesture gives its tool's geometry, and a click makes only a text box"
   assert.equal(typeOf("cloudCallout"), "callout");
   assert.deepEqual(toolBase("polygon"), { stroke: "#E00000", fill: "#FFCDD2", width: 2, opacity: 1 });
   assert.equal(toolBase("text").border, false);
+  assert.equal(toolBase("arrow").lineEnd, "openArrow", "an arrow's head is in its look, as Properties reads it");
   assert.deepEqual(kneeFor([0, 0, 100, 20], [50, 200]), [50, 20]);
 });
 
