@@ -53,6 +53,7 @@ public class DrawPageTests
         Assert.Equal([Markup.Id(drawn)], PageMessage.Selection(await WaitForAsync(page, "selection")).Ids);
         var (before, after) = (Rect(drawn), Rect(Assert.Single((await Model(page)).Markups)));
         Assert.True(after[0] > before[0] + 10 && Math.Abs(after[1] - before[1]) < 0.01, $"{before[0]} → {after[0]}");
+        Assert.Equal([Markup.Id(drawn)], PageMessage.Selection(await WaitForAsync(page, "selection")).Ids);  // told again, moved
         await Run(page, "drag([0.9, 0.9]); 0");
         Assert.Empty(PageMessage.Selection(await WaitForAsync(page, "selection")).Ids);
         await Run(page, "drag([0.05, 0.05], [0.95, 0.95]); 0");
@@ -60,6 +61,7 @@ public class DrawPageTests
 
         await Run(page, $"window.allelin.setStyle({new JsonObject { ["stroke"] = "#00AA00" }.ToJsonString()}, {OptionsBarRules.EditOptions().ToJsonString()}); 0");
         Assert.Equal("#00AA00", Styles.Colour(Markup.Style(Assert.Single((await Model(page)).Markups))["stroke"]));
+        Assert.Equal("#00AA00", Styles.Colour(SelectionSummary.Parse((await WaitForAsync(page, "selection")).GetProperty("summary"))!.Style!["stroke"]));
         await Run(page, "window.allelin.deleteSelection(); 0");
         Assert.Empty((await Model(page)).Markups);
         await Run(page, "window.allelin.undo(); 0");
