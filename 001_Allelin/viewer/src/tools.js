@@ -400,7 +400,10 @@ export function api(ctx) {
     openEditor(m, false);
   });
 
-  svg.addEventListener("contextmenu", (e) => {
+  // On the sheet, its markups or its selected text (the text layer over the sheet takes the
+  // pointer over the drawing's words).
+  paper.addEventListener("contextmenu", (e) => {
+    if (editor && e.target === editor.area) return;
     e.preventDefault();
     if (!shown || !state.page) return;
     if (gesture && gesture.kind === "points") { finishPoints(); return; }

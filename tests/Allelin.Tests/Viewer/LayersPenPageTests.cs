@@ -89,6 +89,8 @@ public class LayersPenPageTests
             })(); 0
             """);
         Assert.Equal("Ground floor", PageMessage.TextSelection(await Until(page, "textSelection", m => PageMessage.TextSelection(m).Length > 0)));
+        await Eval(page, "document.querySelector('.sheetText span').dispatchEvent(new MouseEvent('contextmenu', { bubbles: true, cancelable: true })); 0");
+        Assert.Equal("Ground floor", PageMessage.Context(await Until(page, "context", _ => true)).Text);
         await Eval(page, "document.dispatchEvent(new ClipboardEvent('copy')); 0");
         Assert.Equal("Ground floor", DraftingAids.ParseCopyText(await Until(page, "copyText", _ => true)));
 
