@@ -680,13 +680,18 @@ export function api(ctx) {
 
   function pointsDown(e) {
     if (readOnly) return;
+    const at = viewPoint(e);
+    // A double-click's second press, where the first one was, places no point of its own (held
+    // by Ortho or a guide from the first, it would leave a stray piece).
+    if (gesture && gesture.at && distance(at, gesture.at) < CLICK) { gesture.pressed = true; return; }
     const p = pointOf(e);
     if (!gesture) {
-      gesture = { kind: "points", start: p, last: p, fixed: [p], hover: p, pressed: true, from: viewPoint(e) };
+      gesture = { kind: "points", start: p, last: p, fixed: [p], hover: p, pressed: true, from: at, at };
     } else {
       gesture.fixed.push(p);
       gesture.last = p;
       gesture.pressed = true;
+      gesture.at = at;
     }
     if (gesture.fixed.length >= ending(tool.name, look(tool.name))) { finishPoints(); return; }
     showDraft();

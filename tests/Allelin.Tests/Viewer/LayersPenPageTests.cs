@@ -121,6 +121,9 @@ public class LayersPenPageTests
         await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); at('pointermove', [617, 348]); click([617, 348]); type('\\n'); 0");
         var points = Points((await Model(page)).Markups.Single());
         Assert.InRange(Math.Atan2(points[1].Y - points[0].Y, points[1].X - points[0].X) * 180 / Math.PI, angle - 0.01, angle + 0.01);
+        // A double-click ends the next one where its first press put the point.
+        await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); click([600, 300]); click([600, 300]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true })); 0");
+        Assert.Equal(2, Points((await Model(page)).Markups[1]).Count);
     });
 
     [Fact]
