@@ -156,9 +156,10 @@ const SVG = "http://www.w3.org/2000/svg";
 export function api(ctx) {
   let gap = 4;
 
-  /** Fills the closed space under `pt` (PDF space, the shown sheet) as a markup of `type`:
-   *  { ok, id } or { ok: false, reason }, told to the program as "dynamicFill". */
-  ctx.dynamicFill = (pt, type = "measureArea") => {
+  /** Fills the closed space under `pt` (PDF space, the shown sheet) as a markup of `type` (with
+   *  the markup fields `extra`, its subject): { ok, id } or { ok: false, reason }, told to the
+   *  program as "dynamicFill". */
+  ctx.dynamicFill = (pt, type = "measureArea", extra = {}) => {
     const { canvas, state } = ctx;
     const w = canvas.width, h = canvas.height;
     const perCss = w / parseFloat(canvas.style.width);
@@ -179,7 +180,7 @@ export function api(ctx) {
       else {
         const points = simplify(outline(found.region, w, h), 1)
           .map(([x, y]) => state.viewport.convertToPdfPoint(x / perCss, y / perCss));
-        const made = ctx.model.put(ctx.model.make(type, state.pageIndex, { points }, ctx.toolLook(type)));
+        const made = ctx.model.put(ctx.model.make(type, state.pageIndex, { points }, ctx.toolLook(type), extra));
         answer = { ok: true, id: made.id };
       }
     }

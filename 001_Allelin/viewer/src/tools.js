@@ -726,6 +726,14 @@ export function api(ctx) {
       redraw();
       return;
     }
+    // A double-click on one spot with a tool that outlines a space fills the room there (Dynamic
+    // Fill, fill.js).
+    if (g.fixed.length === 1 && CLOSING.has(tool.name) && ctx.dynamicFill) {
+      const answer = ctx.dynamicFill(g.fixed[0], tool.name, { subject: TITLES[tool.name] });
+      if (answer.ok && !tool.sticky && !stayOn) { setTool("select"); model.select([answer.id]); }
+      redraw();
+      return;
+    }
     finishDraw(g.fixed);
   }
 

@@ -156,6 +156,12 @@ public class LayersPenPageTests
         Assert.True(Cutouts.Parse(await Until(page, "cutout", _ => true)).Ok);
         var area = (await Model(page)).Find(id)!;
         Assert.Equal((1, "1 cut-out"), (Cutouts.Count(area), Cutouts.CountText(Cutouts.Count(area))));
+
+        // Dynamic Fill: a double-click on one spot inside the drawing's border fills it as an area.
+        await Eval(page, "window.allelin.setTool('measureArea'); click([1000, 200]); click([1000, 200]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true })); 0");
+        var fill = DynamicFillRules.Parse(await Until(page, "dynamicFill", _ => true));
+        Assert.True(fill.Ok, fill.Reason);
+        Assert.Equal("Area", Markup.Subject((await Model(page)).Find(fill.Id!)!));
     });
 
     [Fact]
