@@ -292,9 +292,9 @@ export function markupSvg(m, view, options = {}) {
   const hatchId = "hatch-" + id;
   const hatch = hatchPattern(hatchId, style);
   const parts = [];
-  const draw = (d, filled, lined = true) => {
-    parts.push(`<path${attrs({ d, fill: filled, ...(lined ? line : { stroke: "none" }) })}/>`);
-    if (hatch) parts.push(`<path${attrs({ d, fill: `url(#${hatchId})`, stroke: "none" })}/>`);
+  const draw = (d, filled, lined = true, rule = undefined) => {
+    parts.push(`<path${attrs({ d, fill: filled, "fill-rule": rule, ...(lined ? line : { stroke: "none" }) })}/>`);
+    if (hatch) parts.push(`<path${attrs({ d, fill: `url(#${hatchId})`, "fill-rule": rule, stroke: "none" })}/>`);
   };
   const ends = (points) => {
     if (points.length < 2) return;
@@ -325,7 +325,9 @@ export function markupSvg(m, view, options = {}) {
     const circle = m.type === "measureRadius" && circleOf(m);
     if (circle) parts.push(`<circle${attrs({ cx: fixed(circle.centre[0]), cy: fixed(circle.centre[1]), r: fixed(circle.r), fill: "none", ...line })}/>`);
   } else if (shape === "closed") {
-    draw(closedPath(g.points || [], style, cloud), fill);
+    // An area's cut-outs are holes in it: outlined, left unfilled.
+    const holes = (g.holes || []).map((h) => "M" + h.map(pair).join("L") + "Z").join("");
+    draw(closedPath(g.points || [], style, cloud) + holes, fill, true, holes ? "evenodd" : undefined);
   } else if (shape === "count") {
     const r = num(style.countSize, Math.max(4, width * 2));
     for (const p of g.points || []) parts.push(`<circle${attrs({ cx: fixed(p[0]), cy: fixed(p[1]), r: fixed(r), fill: paint(style.color || style.stroke), stroke: "none" })}/>`);

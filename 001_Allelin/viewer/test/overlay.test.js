@@ -84,6 +84,8 @@ test("each kind of markup draws in its shape with its look", () => {
   const cloud = svg({ type: "cloud", style: { stroke: "#00ff00", opacity: 0.5, fill: "#ffcdd2", hatch: "diagonal" }, geometry: { points: [[0, 0], [50, 0], [50, 50]] } });
   assert.ok(cloud.includes('opacity="0.5"') && /d="M0 0A/.test(cloud) && cloud.includes('fill="url(#hatch-m)"') && cloud.includes("<pattern"));
   assert.ok(svg({ type: "polygon", style: { cloud: false }, geometry: { points: [[0, 0], [50, 0], [50, 50]] } }).includes('d="M0 0L50 0L50 50Z"'));
+  const cut = svg({ type: "measureArea", geometry: { points: [[0, 0], [50, 0], [50, 50]], holes: [[[30, 5], [40, 5], [40, 15]]] } });
+  assert.ok(cut.includes('d="M0 0L50 0L50 50ZM30 5L40 5L40 15Z"') && cut.includes('fill-rule="evenodd"'), "a cut-out is a hole");
   const arrow = svg({ type: "arrow", geometry: { points: [[0, 0], [100, 0]] } });
   assert.equal((arrow.match(/<path/g) || []).length, 2, "the line and its arrowhead");
   assert.ok(svg({ type: "ellipse", geometry: { rect: [0, 0, 10, 20] } }).includes("A5 10 0 1 0"));
