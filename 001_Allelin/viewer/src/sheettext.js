@@ -9,6 +9,8 @@ import { bounds } from "./geometry.js";
 import { newId } from "./marks.js";
 
 const TYPES = new Set(["highlight", "underline", "strikeout"]);
+/** The subject each kind of text markup takes, as the Markups list names it. */
+const SUBJECTS = { highlight: "Highlight", underline: "Underline", strikeout: "Strikeout" };
 
 const STYLE = `
 .sheetText { position: absolute; overflow: clip; line-height: 1; text-align: initial; z-index: 1; pointer-events: none;
@@ -152,7 +154,7 @@ export function api(ctx) {
         if (type === "highlight") { y = (r.top + r.bottom) / 2; inset = Math.min((r.bottom - r.top) / 2, (r.right - r.left) / 2); style.width = high; }
         else if (type === "strikeout") y = (r.top + r.bottom) / 2;
         const points = [at(r.left + inset, y), at(r.right - inset, y)];
-        return ctx.model.put({ ...ctx.model.make(type, ctx.state.pageIndex, { points }, style), group });
+        return ctx.model.put({ ...ctx.model.make(type, ctx.state.pageIndex, { points }, style, { subject: SUBJECTS[type] }), group });
       }));
       s.removeAllRanges();
       return made.map((m) => m.id);
