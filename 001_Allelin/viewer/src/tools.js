@@ -45,7 +45,8 @@ const fewest = (tool, style) => (Number.isFinite(ending(tool, style)) ? ending(t
 /** The markup type a tool makes: its own name, but a cloud callout is a callout with a cloud. */
 export const typeOf = (tool) => (tool === "cloudCallout" ? "callout" : tool);
 
-/** The look a tool starts from before the program's defaults or a preset (Styles.ToolBase). */
+/** The look a tool starts from before the program's defaults or a preset (Styles.ToolBase), an
+ *  arrow's head named as it is drawn, so that Properties shows it. */
 export function toolBase(tool) {
   const red = "#E00000";
   switch (tool) {
@@ -56,6 +57,7 @@ export function toolBase(tool) {
     case "measureArea": case "polygon": case "measureVolume": return { stroke: red, fill: "#FFCDD2", width: 2, opacity: 1 };
     case "measureCount": return { stroke: red, color: red, width: 2, countShape: "circle" };
     case "stamp": return { stroke: "#D32F2F", color: "#D32F2F", width: 2 };
+    case "arrow": return { stroke: red, width: 2, opacity: 1, lineEnd: "openArrow" };
     default: return { stroke: red, width: 2, opacity: 1 };
   }
 }
@@ -270,6 +272,9 @@ export function api(ctx) {
   model.on((event) => {
     redraw();
     if (event.reason === "selection") textStyleSay();
+    // A selected markup changed (from the table, an undo…): the program hears the selection
+    // again, so that Properties and the options row show it as it now is.
+    else if ((event.ids || []).some((id) => model.selection.includes(id))) model.emit({ reason: "selection", ids: model.selection });
   });
   ctx.events.on("open", () => {
     cancel();
@@ -395,7 +400,10 @@ export function api(ctx) {
     openEditor(m, false);
   });
 
-  svg.addEventListener("contextmenu", (e) => {
+  // On the sheet, its markups or its selected text (the text layer over the sheet takes the
+  // pointer over the drawing's words).
+  paper.addEventListener("contextmenu", (e) => {
+    if (editor && e.target === editor.area) return;
     e.preventDefault();
     if (!shown || !state.page) return;
     if (gesture && gesture.kind === "points") { finishPoints(); return; }
@@ -672,13 +680,18 @@ export function api(ctx) {
 
   function pointsDown(e) {
     if (readOnly) return;
+    const at = viewPoint(e);
+    // A double-click's second press, where the first one was, places no point of its own (held
+    // by Ortho or a guide from the first, it would leave a stray piece).
+    if (gesture && gesture.at && distance(at, gesture.at) < CLICK) { gesture.pressed = true; return; }
     const p = pointOf(e);
     if (!gesture) {
-      gesture = { kind: "points", start: p, last: p, fixed: [p], hover: p, pressed: true, from: viewPoint(e) };
+      gesture = { kind: "points", start: p, last: p, fixed: [p], hover: p, pressed: true, from: at, at };
     } else {
       gesture.fixed.push(p);
       gesture.last = p;
       gesture.pressed = true;
+      gesture.at = at;
     }
     if (gesture.fixed.length >= ending(tool.name, look(tool.name))) { finishPoints(); return; }
     showDraft();
@@ -710,6 +723,14 @@ export function api(ctx) {
       const id = adding;
       adding = null;
       model.update(id, (m) => { m.geometry.points = [...(m.geometry.points || []), ...g.fixed]; });
+      redraw();
+      return;
+    }
+    // A double-click on one spot with a tool that outlines a space fills the room there (Dynamic
+    // Fill, fill.js).
+    if (g.fixed.length === 1 && CLOSING.has(tool.name) && ctx.dynamicFill) {
+      const answer = ctx.dynamicFill(g.fixed[0], tool.name, { subject: TITLES[tool.name] });
+      if (answer.ok && !tool.sticky && !stayOn) { setTool("select"); model.select([answer.id]); }
       redraw();
       return;
     }

@@ -89,6 +89,8 @@ public class LayersPenPageTests
             })(); 0
             """);
         Assert.Equal("Ground floor", PageMessage.TextSelection(await Until(page, "textSelection", m => PageMessage.TextSelection(m).Length > 0)));
+        await Eval(page, "document.querySelector('.sheetText span').dispatchEvent(new MouseEvent('contextmenu', { bubbles: true, cancelable: true })); 0");
+        Assert.Equal("Ground floor", PageMessage.Context(await Until(page, "context", _ => true)).Text);
         await Eval(page, "document.dispatchEvent(new ClipboardEvent('copy')); 0");
         Assert.Equal("Ground floor", DraftingAids.ParseCopyText(await Until(page, "copyText", _ => true)));
 
@@ -119,6 +121,9 @@ public class LayersPenPageTests
         await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); at('pointermove', [617, 348]); click([617, 348]); type('\\n'); 0");
         var points = Points((await Model(page)).Markups.Single());
         Assert.InRange(Math.Atan2(points[1].Y - points[0].Y, points[1].X - points[0].X) * 180 / Math.PI, angle - 0.01, angle + 0.01);
+        // A double-click ends the next one where its first press put the point.
+        await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); click([600, 300]); click([600, 300]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true })); 0");
+        Assert.Equal(2, Points((await Model(page)).Markups[1]).Count);
     });
 
     [Fact]
@@ -151,6 +156,12 @@ public class LayersPenPageTests
         Assert.True(Cutouts.Parse(await Until(page, "cutout", _ => true)).Ok);
         var area = (await Model(page)).Find(id)!;
         Assert.Equal((1, "1 cut-out"), (Cutouts.Count(area), Cutouts.CountText(Cutouts.Count(area))));
+
+        // Dynamic Fill: a double-click on one spot inside the drawing's border fills it as an area.
+        await Eval(page, "window.allelin.setTool('measureArea'); click([1000, 200]); click([1000, 200]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true })); 0");
+        var fill = DynamicFillRules.Parse(await Until(page, "dynamicFill", _ => true));
+        Assert.True(fill.Ok, fill.Reason);
+        Assert.Equal("Area", Markup.Subject((await Model(page)).Find(fill.Id!)!));
     });
 
     [Fact]
