@@ -93,7 +93,7 @@ internal sealed partial class MainWindow
         if (!_bandTerse) foreach (var (b, _) in _bandWords) if (b.GetVisible()) _bandWordWidth[b] = Natural(b);
         var reserve = BandRules.HideOrder.Select(BandMeasure).ToArray();
         var place = reserve[BandRules.HideIndex("undo")] + reserve[BandRules.HideIndex("palette")];
-        var words = _bandWords.Sum(w => _bandWordWidth[w.Item1]);
+        var words = _bandWords.Sum(w => _bandWordWidth.GetValueOrDefault(w.Item1));
         var whole = Natural(_bandGroup) + (_bandTerse ? words : 0);
         var translate = whole - Natural(_bandZoomOut) - Natural(_bandZoomIn) - 6;
         var columns = translate - words; // the words' own columns at their natural padding

@@ -18,18 +18,19 @@ internal static class Styles
 
     private const string Red = "#E00000";
 
-    /// <summary>The look a tool starts from before any default or preset is laid over it.</summary>
+    /// <summary>The look a tool starts from before any default or preset is laid over it (numbers
+    /// as doubles, as the options row and the inspector read them).</summary>
     public static JsonObject ToolBase(string tool) => tool switch
     {
-        "text" or "textbox" => new() { ["color"] = "#000000", ["fontSize"] = 12, ["align"] = "left", ["valign"] = "top", ["margin"] = 4, ["border"] = false },
-        "callout" => new() { ["stroke"] = Red, ["color"] = "#000000", ["width"] = 1, ["fontSize"] = 12, ["align"] = "left", ["valign"] = "top", ["margin"] = 4 },
-        "highlight" or "highlighter" => new() { ["stroke"] = "#FFEB3B", ["color"] = "#FFEB3B", ["width"] = 12, ["opacity"] = 0.4 },
-        "pen" => new() { ["stroke"] = Red, ["width"] = 2, ["opacity"] = 1 },
-        "cloud" or "revcloud" => new() { ["stroke"] = Red, ["width"] = 2, ["opacity"] = 1, ["cloud"] = true },
-        "measureArea" or "polygon" or "measureVolume" => new() { ["stroke"] = Red, ["fill"] = "#FFCDD2", ["width"] = 2, ["opacity"] = 1 },
-        "measureCount" => new() { ["stroke"] = Red, ["color"] = Red, ["width"] = 2, ["countShape"] = "circle" },
-        "stamp" => new() { ["stroke"] = "#D32F2F", ["color"] = "#D32F2F", ["width"] = 2 },
-        _ => new() { ["stroke"] = Red, ["width"] = 2, ["opacity"] = 1 },
+        "text" or "textbox" => new() { ["color"] = "#000000", ["fontSize"] = 12d, ["align"] = "left", ["valign"] = "top", ["margin"] = 4d, ["border"] = false },
+        "callout" => new() { ["stroke"] = Red, ["color"] = "#000000", ["width"] = 1d, ["fontSize"] = 12d, ["align"] = "left", ["valign"] = "top", ["margin"] = 4d },
+        "highlight" or "highlighter" => new() { ["stroke"] = "#FFEB3B", ["color"] = "#FFEB3B", ["width"] = 12d, ["opacity"] = 0.4 },
+        "pen" => new() { ["stroke"] = Red, ["width"] = 2d, ["opacity"] = 1d },
+        "cloud" or "revcloud" => new() { ["stroke"] = Red, ["width"] = 2d, ["opacity"] = 1d, ["cloud"] = true },
+        "measureArea" or "polygon" or "measureVolume" => new() { ["stroke"] = Red, ["fill"] = "#FFCDD2", ["width"] = 2d, ["opacity"] = 1d },
+        "measureCount" => new() { ["stroke"] = Red, ["color"] = Red, ["width"] = 2d, ["countShape"] = "circle" },
+        "stamp" => new() { ["stroke"] = "#D32F2F", ["color"] = "#D32F2F", ["width"] = 2d },
+        _ => new() { ["stroke"] = Red, ["width"] = 2d, ["opacity"] = 1d },
     };
 
     /// <summary>The layers laid over one another, later ones winning key by key; missing layers are skipped.</summary>

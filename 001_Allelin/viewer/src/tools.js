@@ -272,9 +272,6 @@ export function api(ctx) {
   model.on((event) => {
     redraw();
     if (event.reason === "selection") textStyleSay();
-    // A selected markup changed (from the table, an undo…): the program hears the selection
-    // again, so that Properties and the options row show it as it now is.
-    else if ((event.ids || []).some((id) => model.selection.includes(id))) model.emit({ reason: "selection", ids: model.selection });
   });
   ctx.events.on("open", () => {
     cancel();

@@ -354,16 +354,21 @@ new ResizeObserver(() => {
 }).observe(view);
 
 // The program hears of each change of the model: the reason, whether it is unsaved, and, when it
-// took pushed deltas, what changed since the last push; and of each change of the selection.
+// took pushed deltas, what changed since the last push; and of each change of the selection, or
+// of a selected markup.
+const postSelection = () => post({ type: "selection", ids: model.selection, ...(summaryParts.length ? { summary: selectionSummary() } : {}) });
 model.on((event) => {
   if (event.reason === "selection") {
-    post({ type: "selection", ids: model.selection, ...(summaryParts.length ? { summary: selectionSummary() } : {}) });
+    postSelection();
     return;
   }
   const message = { type: "markups", reason: event.reason, dirty: model.dirty };
   if (pushDeltas && pushedRev !== null) message.delta = JSON.parse(model.delta(pushedRev));
   pushedRev = model.rev;
   post(message);
+  // A selected markup changed (from the table, an undo, a move, its sheet's scale…): the program
+  // hears the selection again, so Properties and the options row show it as it now is.
+  if ((event.ids || []).some((id) => model.selection.includes(id))) postSelection();
 });
 
 /** The selection's summary the program reads: each area adds its part (the tools area the type
