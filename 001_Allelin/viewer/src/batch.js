@@ -80,8 +80,9 @@ export class Runner {
 }
 
 export function batchApi(ctx, files, runner) {
-  /** The summary's files and the print's copies, gathered by their runs. */
-  let summary = [], prints = [];
+  /** The summary's files and the print's copies, gathered by their runs; the last seal run's
+   *  signing, which its verification page takes too. */
+  let summary = [], prints = [], sealSign = null;
 
   async function put(url, bytes, query = "?export", type = "application/pdf") {
     const answer = await fetch(url + query, { method: "PUT", headers: { "Content-Type": type }, body: bytes });
@@ -259,23 +260,23 @@ export function batchApi(ctx, files, runner) {
       });
       return done;
     },
-    /** Seals the file's sheets (the signing area's seal, `spec`), signed when asked (`sign`). */
+    /** Seals the file's sheets (the signing area's seal, `spec`), signed when asked (`sign`): the
+     *  file written back, or its sealed copy to `output` (the file itself left as it is). */
     async seal(file, op, how) {
       if (typeof ctx.sealModel !== "function") throw new Error("Sealing a set's files isn't available in this page.");
-      let answer = null;
-      const done = await changing(file, { save: "never" }, (m) => {
-        answer = ctx.sealModel(m, op.spec);
-        return { value: answer, changed: answer.sealed > 0 };
-      });
-      if (!answer || answer.sealed === 0 || how.save === "never") return done;
       const model = SetFiles.copy(await files.model(file));
-      ctx.sealModel(model, op.spec);
+      const { picture, ...answer } = await files.open(file, (doc) => ctx.sealModel(model, op.spec, doc, file.name));
+      if (answer.sealed === 0 || how.save === "never") return { value: answer };
+      // Signed over the seal's picture, the signature shows it in its place, as Sign Digitally does.
+      const over = op.sign && op.sign.appearance === "picture" && picture;
+      if (over) model.load(model.markups.filter((m) => m.id !== over.id), model.layers, model.columns, model.revisions);
       let bytes = await SetFiles.written(await files.bytes(file), model, file.name);
       if (op.sign) {
         if (typeof ctx.signBytes !== "function") throw new Error("Signing a set's files isn't available in this page.");
-        bytes = await ctx.signBytes(bytes, op.sign);
+        bytes = await ctx.signBytes(bytes, op.sign, picture);
       }
-      await put(file.url, bytes, "");
+      await put(file.output || file.url, bytes, "");
+      if (file.output) return { value: { ...answer, signed: !!op.sign } };
       files.cache.set(file.key, { key: file.key, name: file.name, url: file.url, model });
       return { value: { ...answer, signed: !!op.sign }, saved: true };
     },
@@ -286,6 +287,7 @@ export function batchApi(ctx, files, runner) {
     async runAll(list, op, args = {}, how = {}) {
       const run = ops[op];
       if (!run) throw new Error(`There is no batch operation “${op}”.`);
+      if (op === "seal") sealSign = (args && args.sign) || null;
       const results = await runner.each(list || [], (file) => run(file, args || {}, how || {}));
       // Print's scripts read a file's answer as `result`.
       if (op === "print") for (const r of results) if (r.ok) r.result = r.value;
@@ -388,7 +390,8 @@ export function batchApi(ctx, files, runner) {
       await put(url, bytes);
       return bytes.length;
     },
-    /** The seal verification page ({ url, info, results }): who sealed what, written to `url`. */
+    /** The seal verification page ({ url, info, results }): who sealed what, written to `url`,
+     *  signed as the seal run signed its files. */
     async sealVerification({ url, info = {}, results = [] }) {
       const sealed = results.filter((r) => r.ok && r.value);
       const bytes = await reportPdf({
@@ -397,8 +400,9 @@ export function batchApi(ctx, files, runner) {
         blocks: [{ table: { columns: [{ head: "File", width: 3 }, { head: "Sheets sealed", width: 4 }, { head: "Signed", width: 0.8 }],
           rows: sealed.map((r) => [r.file, (r.value.sheets || []).join(", ") || String(r.value.sealed || 0), r.value.signed ? "Yes" : "–"]) } }],
       });
-      await put(url, bytes, "");
-      return { bytes: bytes.length, files: sealed.length };
+      const signed = sealSign ? await ctx.signBytes(bytes, sealSign) : bytes;
+      await put(url, signed, "");
+      return { bytes: signed.length, files: sealed.length };
     },
     /** Compare Sets: each file with its counterpart among the previous issue's (`previous`, paired
      *  by name), sheet by sheet; the open file's changes handed back for the program to cloud

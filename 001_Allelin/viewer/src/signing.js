@@ -121,15 +121,17 @@ export function api(ctx) {
     return measurer.measureText(text).width;
   };
 
-  /** Puts the seal (SealPreset.Resolve, with the sheets) on its sheets as markups, one step:
-   *  { sealed: the markups put down, sheets: the labels of the sheets sealed }. */
-  async function apply(spec) {
+  /** The seal (SealPreset.Resolve, with the sheets) laid on `target`'s sheets, `doc` (pdf.js) giving
+   *  their sizes and `name` the file's: { made: the markups (not yet in the model), sheets: the
+   *  labels of the sheets sealed, picture: the one a signature can go over }. */
+  async function lay(target, spec, doc, name) {
     const made = [], sheets = [], at = new Date();
     const size = Number(spec.fontSize) || 7, width = Number(spec.width) || 108;
-    for (const index of sealSheets(model.pages, spec.sheets)) {
-      const page = await state.doc.getPage(index + 1);
+    const label = (index) => (target.pages[index] && target.pages[index].label) || String(index + 1);
+    for (const index of sealSheets(target.pages, spec.sheets)) {
+      const page = await doc.getPage(index + 1);
       const sheet = shown(page.view, page.rotate);
-      const statement = resolveStatement(spec.statement, { ...spec.fields, file: (spec.fields || {}).file ?? state.name },
+      const statement = resolveStatement(spec.statement, { ...spec.fields, file: (spec.fields || {}).file ?? name },
         { date: sealDate(at), sheet: label(index) }).trim();
       const lines = statement ? wrap(statement, width, (t) => measure(t, size)).length : 0;
       const style = sheet.turn ? { rotation: sheet.turn } : {};
@@ -138,18 +140,50 @@ export function api(ctx) {
         const [hw, hh] = [(box[2] - box[0]) / 2, (box[3] - box[1]) / 2];
         const rect = [cx - hw, cy - hh, cx + hw, cy + hh];
         made.push(part === "statement"
-          ? model.make("text", index, { rect }, { color: "#000000", fontSize: size, align: "left", valign: "top", margin: 0, border: false, ...style },
+          ? target.make("text", index, { rect }, { color: "#000000", fontSize: size, align: "left", valign: "top", margin: 0, border: false, ...style },
             { subject: "Seal statement", contents: statement })
-          : model.make("stamp", index, { rect }, { opacity: 1, ...style },
+          : target.make("stamp", index, { rect }, { opacity: 1, ...style },
             { subject: part === "seal" ? "Seal" : "Signature", picture: spec[part].picture }));
       }
       sheets.push(label(index));
     }
-    model.change("add", () => made.forEach((m) => model.put(m)));
     const picture = made.find((m) => m.subject === "Signature") || made.find((m) => m.subject === "Seal");
+    return { made, sheets, picture };
+  }
+
+  /** Puts the seal on the open document's sheets as markups, one step: { sealed: the markups put
+   *  down, sheets: the labels of the sheets sealed }. */
+  async function apply(spec) {
+    const { made, sheets, picture } = await lay(model, spec, state.doc, state.name);
+    model.change("add", () => made.forEach((m) => model.put(m)));
     sealPicture = picture ? picture.id : null;
     return { sealed: made.length, sheets };
   }
+
+  /** A set file's seal (batch's seal): laid on its model `target` (a copy the set writes back, by
+   *  this user), `doc` its file opened; { sealed, sheets, picture: where its signature can go }. */
+  ctx.sealModel = async (target, spec, doc, name) => {
+    target.author = model.author;
+    const { made, sheets, picture } = await lay(target, spec, doc, name);
+    target.load([...target.markups, ...made], target.layers, target.columns, target.revisions);
+    return { sealed: made.length, sheets, picture: picture ? { id: picture.id, page: picture.page, rect: picture.geometry.rect, picture: picture.picture } : null };
+  };
+
+  /** A set file's bytes signed (SignOptions, its `url` the address the program signs through),
+   *  over `over` (a picture's { page, rect, picture }) when asked: the signature added as an
+   *  update, its bytes signed by the program with ?sign. Answers the signed bytes. */
+  ctx.signBytes = async (bytes, options, over = null) => {
+    const pdf = await PDFDocument.load(bytes, { updateMetadata: false });
+    const write = appender(pdf, bytes);
+    const place = options.appearance === "picture" ? over : null;
+    await prepare(pdf, options, { at: new Date(), page: over ? over.page : 0, over: place, box: !place && options.appearance !== "invisible",
+      first: !signaturesOf(pdf).signatures.length });
+    const signed = await write();
+    const { hole, signed: covered } = placeRange(signed, bytes.length);
+    const answer = await fetch(options.url + (options.url.includes("?") ? "&" : "?") + "sign", { method: "PUT", body: covered });
+    if (!answer.ok) throw new Error((await answer.text()) || `The signature wasn't made (HTTP ${answer.status}).`);
+    return fillContents(signed, hole, new Uint8Array(await answer.arrayBuffer()));
+  };
 
   /** Adds the verification page (SealPreset.VerificationInfo, the file and the sheets sealed) as the
    *  document's last sheet. */

@@ -83,6 +83,34 @@ public class SigningPageTests
         Assert.Equal(5, DocumentModel.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!).PageCount);
     });
 
+    [Fact]
+    public Task ASetFileIsSealedAndSignedAsSealSetRunsItWithItsVerificationPageSigned() => Gui.Run(async () =>
+    {
+        using var viewer = await Viewer.OpenAsync();
+        using var certificate = Certificate();
+        var preset = new SealPreset { LicenseeName = "Ada Architect", Statement = "Sealed, sheet {sheet}", Reason = "Approved" };
+        var verification = DocumentScheme.Register(Path.Combine(Path.GetDirectoryName(viewer.FilePath)!, "Seal Verification.pdf"));
+        var args = SealPage.SetArgs(preset.Resolve([]), new SealSheets("list", "2", false), preset.SignOptions("Ada Architect", viewer.DocUrl),
+            verification, preset.VerificationInfo("Ada Architect"));
+        DocumentScheme.SetSigner(viewer.DocUrl, data => DigitalSign.CreateCms(data, certificate));
+        var run = await viewer.CallAsync("""
+            const results = JSON.parse(await window.allelin.batch.runAll(files, 'seal', args.op, { save: 'changed' }));
+            const verification = await window.allelin.batch.sealVerification(Object.assign({}, args.verification, { results: results }));
+            return JSON.stringify({ results: results, verification: verification });
+            """, new JsonObject { ["files"] = SetBatch.FilesArg([SetBatch.FileArg(viewer.DocUrl, viewer.FilePath)]), ["args"] = args });
+        DocumentScheme.SetSigner(viewer.DocUrl, null);
+        DocumentScheme.Unregister(verification);
+        var results = BatchResult.Parse(run.Value, out var extra);
+        Assert.Equal("Sealed 1 file", SealPage.SetReport(results, extra, "Ada Architect", "the set").Title);
+
+        await viewer.ReopenAsync();
+        var model = DocumentModel.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        Assert.Equal("Sealed, sheet 2", PageTools.Str(model.OnPage(1).Single()["contents"]));
+        var row = Assert.Single((await viewer.VerifyAsync())["signatures"]!.AsArray())!;
+        Assert.Equal((true, "Approved"), ((bool)row["valid"]!, (string?)row["reason"]));
+        Assert.Contains("/Sig", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(viewer.FilePath)!, "Seal Verification.pdf"))));
+    });
+
     static X509Certificate2 Certificate()
     {
         using var key = RSA.Create(2048);
@@ -97,6 +125,8 @@ public class SigningPageTests
         public readonly Page Page = new();
         private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("allelin-signing-");
         private string _path = "", _url = "";
+        public string FilePath => _path;
+        public string DocUrl => _url;
         private readonly PageCalls _calls = new();
 
         public static async Task<Viewer> OpenAsync()
@@ -111,7 +141,7 @@ public class SigningPageTests
             return viewer;
         }
 
-        private async Task ReopenAsync()
+        public async Task ReopenAsync()
         {
             await Page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(_url)}); 0");
             await NextAsync("markups");
