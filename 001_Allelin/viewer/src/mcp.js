@@ -79,7 +79,7 @@ export function proposed(model, item, n, { styles = {}, presets = [], author = "
   const geometry = SHAPES[TOOLS[tool]](a, b);
   if (tool === "cloudCallout") geometry.cloud = corners([geometry.rect[0], geometry.rect[1]], [geometry.rect[2], geometry.rect[3]]);
   const style = { ...toolBase(tool), ...(styles[tool] || {}), ...((preset && preset.style) || {}) };
-  const extra = { author, contents: String(item.text || ""), ...(preset ? { subject: preset.name } : {}), ...(draft ? { layer: DRAFT } : {}) };
+  const extra = { author, contents: String(item.text || ""), ...(preset ? { subject: preset.name } : {}), ...(draft ? { layer: DRAFT, draft: { layer: model.layer } } : {}) };
   const p = (preset && preset.preset) || {};
   if (p.stamp) {
     const stamp = { ...p.stamp, values: fieldValues(new Date(), { author, file, sheet: label, page: sheet }) };
@@ -178,7 +178,24 @@ export function mcpApi(ctx) {
         if (draft && !model.layers.some((l) => l.name === DRAFT)) model.layers.push({ id: newId(), name: DRAFT, locked: false });
         for (const m of made) model.put(m);
       });
+      // The drafts to review: the program lists the Draft layer's markups.
+      if (draft && made.length) ctx.post({ type: "draftReview", layer: DRAFT });
       return { added: made.map((m) => m.id) };
     },
+  };
+}
+
+/** Accept Draft and Discard Draft (EditOps) on the selected drafts: accepted, a draft goes on the
+ *  layer it would have gone on and is a draft no more; discarded, it is removed. The Draft layer
+ *  goes once no markup is left on it. One undo step. */
+export function draftApi({ model }) {
+  const drafts = () => model.selected().filter((m) => m.draft && typeof m.draft === "object");
+  const settle = (fn) => model.change("edit", () => {
+    fn(drafts());
+    if (!model.markups.some((m) => m.layer === DRAFT)) model.layers = model.layers.filter((l) => l.name !== DRAFT);
+  });
+  return {
+    acceptDraft: () => settle((list) => list.forEach((m) => model.update(m.id, (c) => { c.layer = c.draft.layer || ""; delete c.draft; }))),
+    discardDraft: () => settle((list) => model.remove(list.map((m) => m.id))),
   };
 }

@@ -9,7 +9,7 @@
 // The assistants' tools (window.allelin.mcp) are mcp.js's, joined here.
 
 import { writePdf } from "./save.js";
-import { mcpApi } from "./mcp.js";
+import { draftApi, mcpApi } from "./mcp.js";
 
 /** This page's edit origin: a number of its own, under the ids the program relays pane 2's
  *  origins under (MirrorBook.SecondOrigin). */
@@ -271,5 +271,6 @@ export function api(ctx) {
     },
 
     mcp: mcpApi(ctx),
+    ...draftApi(ctx),
   };
 }
