@@ -123,6 +123,8 @@ export function api(ctx) {
       adjust: moved.length ? () => moved.forEach(([page, dx, dy]) => model.onPage(page)
         .forEach((m) => model.put({ ...m, geometry: translate(m.geometry, dx, dy) }))) : null,
     });
+    // The sheets keep their places, so the strip draws their new pictures again.
+    if (ctx.sheetsRedrawn) ctx.sheetsRedrawn(list.map((m) => m.to));
     post({ type: "slipSheet", count: list.length });
     return list.length;
   }

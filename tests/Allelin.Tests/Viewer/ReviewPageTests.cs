@@ -108,9 +108,14 @@ public class ReviewPageTests
             SlipScripts.Args(newer));
         var plan = SlipPlan.For(SheetMatch.Parse(matched.Value), "newer.pdf", 0, "", 1);
         Assert.Equal(SlipKind.CurrentSheet, plan.Kind);
+        await viewer.Page.Web.EvaluateJavascriptAsync($"window.allelin.requestThumbnails([0], 159, {ThumbnailSizes.OptionsJson(72, 1)}); 0");
+        var before = PageMessage.Str(await viewer.NextAsync("thumbnail"), "image");
         var slipped = await viewer.CallAsync("return await window.allelin.slipSheet(mapping);", new JsonObject { ["mapping"] = plan.Mapping });
         Assert.Equal(1, slipped.Value.GetInt32());
         Assert.Equal(1, PageMessage.Int(viewer.Seen("slipSheet").Single(), "count"));
+        // The strip draws the slipped sheet again.
+        var redrawn = viewer.Seen("thumbnail").Any() ? viewer.Seen("thumbnail").Last() : await viewer.NextAsync("thumbnail");
+        Assert.NotEqual(before, PageMessage.Str(redrawn, "image"));
 
         var model = await viewer.ReopenAsync();
         Assert.Equal("[100,100,200,150]", model.OnPage(0).Single()["geometry"]!["rect"]!.ToJsonString());
