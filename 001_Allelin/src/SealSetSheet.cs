@@ -187,12 +187,16 @@ internal sealed class SealSetSheet
 		SheetsText.SetPlaceholderText(SealSheets.Placeholder(mode));
 		SheetsText.SetTooltipText(SealSheets.Tip(mode));
 
-		// The write list's wording follows the scope; its position stays.
-		int kept = Index(Write);
-		Write.SetModel(StringList.New(
-		[IsSet ? "In place (the set's own files)" : "In place (this document)",
-			IsSet ? "Copies in a folder…" : "A copy…"]));
-		Write.SetSelected((uint)Math.Max(0, kept));
+		// The write list's wording follows the scope; its position stays. The list is replaced only
+		// when the wording changes: a new list raises "selected" again after this call.
+		string[] wording = [IsSet ? "In place (the set's own files)" : "In place (this document)",
+			IsSet ? "Copies in a folder…" : "A copy…"];
+		if (Write.GetModel() is not StringList shown || shown.GetString(0) != wording[0])
+		{
+			int kept = Index(Write);
+			Write.SetModel(StringList.New(wording));
+			Write.SetSelected((uint)Math.Max(0, kept));
+		}
 
 		SealPreset? preset = Preset;
 		bool signOn = preset?.SignOn == true;
