@@ -60,6 +60,8 @@ export function ruler(ctx, { scale, text, perPoint }) {
     layer.style.left = ctx.canvas.offsetLeft + "px";
     layer.style.top = ctx.canvas.offsetTop + "px";
     if (!r.on || !state.viewport || r.page !== state.pageIndex) { layer.innerHTML = ""; return; }
+    layer.setAttribute("width", String(Math.floor(state.viewport.width)));
+    layer.setAttribute("height", String(Math.floor(state.viewport.height)));
     const s = scale();
     const a = ctx.toView(r.at), b = ctx.toView(pointAt(paperLength()));
     const span = Math.hypot(b[0] - a[0], b[1] - a[1]) || 1;
