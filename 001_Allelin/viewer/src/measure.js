@@ -480,6 +480,16 @@ export function api(ctx) {
     return { measure: text };
   });
 
+  // A change of a selected measure (its depth, its sheet's scale) tells the program the selection
+  // again, after the change itself: the inspector's Value reads the summary's measure.
+  model.on((event) => {
+    if (event.reason === "selection" || !model.selection.length) return;
+    const chosen = new Set(model.selection);
+    if ((event.ids || []).some((id) => chosen.has(id) && MEASURES.has((model.get(id) || {}).type))) {
+      queueMicrotask(() => model.emit({ reason: "selection", ids: model.selection }));
+    }
+  });
+
   // The right-click over selected measures says how many values could be moved and how many have
   // been (MeasureLabels.ParseContext): Reset Label Position puts the moved ones back.
   const movable = (list) => list.filter((m) => MEASURES.has(m.type) && !m.locked);

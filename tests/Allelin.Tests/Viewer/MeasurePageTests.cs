@@ -53,6 +53,10 @@ public class MeasurePageTests
         var totals = MeasureTotals.ParseBatch(await Text(page, MeasureTotals.BatchScript(sets)), 1)!.Single();
         Assert.Equal(["length", "area"], totals.Select(t => t.Kind));
         Assert.Equal(("sq ft", sqft), (totals[1].Unit, Math.Round(totals[1].Value, 9)));
+
+        await Run(page, ScaleScopes.SetScale(ScaleScope.Sheet, 0, Measure.FindPreset("1\" = 10'")!.ToScale(16)) + " 0");
+        summary = SelectionSummary.Parse((await WaitForAsync(page, "selection")).GetProperty("summary"))!;
+        Assert.Equal(Markup.Contents((await Model(page)).Find(Markup.Id(length))!), summary.Measure);
     });
 
     [Fact]
