@@ -268,9 +268,12 @@ export function api(ctx) {
     const s = snap.sources;
     const segments = [...(s.markups !== false ? markupLines() : []), ...(s.drawing !== false ? known.get(ctx.state.pageIndex) || [] : [])];
     const to = snapPoint(pt, segments, { endpoints: s.endpoints !== false, midpoints: s.midpoints !== false, intersections: s.intersections !== false }, SNAP_PX / perPoint());
-    mark(to === pt ? null : to);
+    mark(to === pt || (event && event.type === "pointerup") ? null : to);
     return to;
   });
+  // The mark shows only where the point being drawn snapped: a placed point or any other move of
+  // the pointer takes it away (a move that draws shows it again).
+  ctx.paper.addEventListener("pointermove", () => mark(null), true);
 
   // A typed length: the point held at that length from the one before, along the pointer,
   // until a point is placed there.

@@ -139,6 +139,9 @@ public class LayersPenPageTests
         Assert.Equal((36d, 36d), points[0]);
         Assert.InRange(points[1].X - points[0].X, 719.99, 720.01);
         Assert.InRange(points[1].Y, 35.99, 36.01);
+
+        await Eval(page, "window.allelin.setTool('line'); at('pointerdown', [300, 300]); at('pointermove', [40, 40]); at('pointerup', [40, 40]); 0");
+        Assert.Equal("0", await Eval(page, "[...document.querySelectorAll('#paper > div')].filter(d => d.style.borderColor === 'rgb(10, 132, 255)').length"));
     });
 
     [Fact]
