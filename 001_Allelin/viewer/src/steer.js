@@ -219,6 +219,7 @@ export function api(ctx) {
 
   ctx.events.on("open", () => { drawing.clear(); known.clear(); held = null; typed = ""; });
   ctx.events.on("shown", ({ index }) => {
+    mark(null);
     if (snap.on && snap.sources.drawing !== false) lines(index);
   });
   // A markup made or changed ends the shape being drawn, and what was typed for it.
@@ -273,7 +274,7 @@ export function api(ctx) {
   });
   // The mark shows only where the point being drawn snapped: a placed point or any other move of
   // the pointer takes it away (a move that draws shows it again).
-  ctx.paper.addEventListener("pointermove", () => mark(null), true);
+  ctx.view.addEventListener("pointermove", () => mark(null), true);
 
   // A typed length: the point held at that length from the one before, along the pointer,
   // until a point is placed there.
