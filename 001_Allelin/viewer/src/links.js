@@ -34,6 +34,17 @@ export function targetWords(target, labelOf) {
 // A token shaped as a sheet number (A-102, E1.01, S201), with a detail's number before it (3/A-201).
 const TOKEN = /(?<![A-Za-z0-9.\-/])(\d{1,3}\s*\/\s*)?([A-Za-z]{1,3}[-.]?\d{1,4}(?:\.\d{1,3})?[A-Za-z]?)(?![A-Za-z0-9])/g;
 
+/** The sheets references name, by norm(label) → index: each sheet by its label and by the sheet
+ *  number the label begins with ("A-101 First Floor Plan" is "A-101" too); the first one keeps a name. */
+export function sheetNames(labels) {
+  const sheets = new Map();
+  labels.forEach((label, i) => {
+    const number = /^\s*([A-Za-z]{1,3}[-.]?\d{1,4}(?:\.\d{1,3})?[A-Za-z]?)(?![A-Za-z0-9])/.exec(label || "");
+    for (const key of [label && norm(label), number && norm(number[1])]) if (key && !sheets.has(key)) sheets.set(key, i);
+  });
+  return sheets;
+}
+
 /**
  * The references a sheet's runs make to sheets: to this document's sheets (`sheets`: norm(label)
  * → index; the sheet's own number, `self`, is no reference) and to the set's other files
@@ -312,8 +323,7 @@ export function area(ctx, layer) {
    *  name (one step), those made before by it replaced unless they were edited since. Answers
    *  { links, external, unmatched } as JSON. */
   async function autoLink({ external } = {}) {
-    const sheets = new Map(), files = new Map(Object.entries(external || {}).map(([label, file]) => [norm(label), String(file)]));
-    model.pages.forEach((p, i) => { if (p.label && !sheets.has(norm(p.label))) sheets.set(norm(p.label), i); });
+    const sheets = sheetNames(model.pages.map((p) => p.label)), files = new Map(Object.entries(external || {}).map(([label, file]) => [norm(label), String(file)]));
     const found = [];
     let unmatched = 0;
     for (let i = 0; i < model.pages.length; i++) {

@@ -1,12 +1,12 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { norm, references, retarget, targetWords } from "../src/links.js";
+import { norm, references, retarget, sheetNames, targetWords } from "../src/links.js";
 
 // A run of text on a baseline, 10 points high, 6 points a character.
 const run = (s, x, y) => ({ s, x, y, w: 6 * s.length, h: 10, a: 0 });
 
-test("sheet references link to the sheets and the set's files they name; the sheet's own number and unknown ones don't", () => {
-  const sheets = new Map([[norm("A-101"), 0], [norm("A-102"), 1]]);
+test("sheet references link to the sheets (by label or the number it begins with) and the set's files they name; the sheet's own number and unknown ones don't", () => {
+  const sheets = sheetNames(["A-101", "A-102 Second Floor Plan", ""]);
   const files = new Map([[norm("S-201"), "S-201.pdf"]]);
   const runs = [run("SEE a102 FOR DOORS", 100, 500), run("3/S-201", 100, 400), run("A-101", 1000, 50), run("SEE A-999", 100, 300), run("R-19 BATTS", 100, 200)];
   const { links, unmatched } = references(runs, sheets, files, 0);
