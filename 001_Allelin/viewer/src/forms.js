@@ -149,6 +149,20 @@ export function readFormData(text) {
   return values;
 }
 
+/** Flattens a pdf-lib document's form: each field drawn into its page and taken out, its widgets
+ *  out of their pages' annotations too (pdf-lib's flatten takes them out of the file but leaves
+ *  them listed there, pointing at nothing). */
+export function flattenFields(pdf) {
+  pdf.getForm().flatten();
+  for (const page of pdf.getPages()) {
+    const annots = page.node.Annots();
+    for (let i = annots ? annots.size() - 1 : -1; i >= 0; i--) {
+      const ref = annots.get(i);
+      if (!pdf.context.lookup(ref)) annots.remove(i);
+    }
+  }
+}
+
 /** Writes the values given to the form's fields into a document pdf-lib loaded (Save, Flatten):
  *  each field's value and its appearance (a value the standard font can't show leaves the
  *  appearances to the reader: NeedAppearances). */
@@ -453,7 +467,7 @@ export function api(ctx) {
       const pdf = await ctx.editable();
       writeFields(pdf);
       try {
-        pdf.getForm().flatten();
+        flattenFields(pdf);
       } catch (error) {
         throw new Error("A field has no appearance to flatten: " + error.message);
       }

@@ -1,7 +1,7 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
 import { PDFDocument } from "pdf-lib";
-import { coerce, fieldsOf, formFdf, formJson, readFormData, writeFields } from "../src/forms.js";
+import { coerce, fieldsOf, flattenFields, formFdf, formJson, readFormData, writeFields } from "../src/forms.js";
 
 globalThis.DOMMatrix ??= class DOMMatrix {};
 const pdfjs = await import("pdfjs-dist/legacy/build/pdf.mjs");
@@ -36,6 +36,18 @@ test("the fields read as the program names them, and the values given are in the
   writeFields(pdf, new Map([["name", "Ann Ö"], ["approved", true], ["grade", fields[2].widgets[1].on], ["trade", "Plumbing"], ["site.address", "1 Main St"]]));
   const again = await fieldsOfPdf(await pdf.save());
   assert.deepEqual(again.map((f) => f.value), ["Ann Ö", true, fields[2].widgets[1].on, "Plumbing", "1 Main St"]);
+});
+
+test("a flattened form keeps its values on the page and lists no widget it took out", async () => {
+  const pdf = await PDFDocument.load(await formPdf());
+  writeFields(pdf, new Map([["name", "Ann"]]));
+  flattenFields(pdf);
+  const again = await PDFDocument.load(await pdf.save());
+  assert.deepEqual(again.getForm().getFields(), []);
+  const annots = again.getPage(0).node.Annots();
+  assert.ok(!annots || annots.asArray().every((ref) => again.context.lookup(ref)));
+  const page = await (await pdfjs.getDocument({ data: await again.save() }).promise).getPage(1);
+  assert.ok((await page.getTextContent()).items.some((item) => item.str === "Ann"));
 });
 
 test("form data goes out as JSON and FDF and comes back to the same values", async () => {
