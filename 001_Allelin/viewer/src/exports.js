@@ -151,7 +151,8 @@ export function api(ctx) {
       const cells = row.cells || {};
       const m = open(row) ? model.get(row.id) : null;
       switch (by) {
-        case "space": return cells.space ?? (m && m.space) ?? "";
+        // The list's rows carry an empty Space cell (MarkupRow.Text has no "space"): the markup's own.
+        case "space": return cells.space || (m && m.space) || "";
         case "layer": return cells.layer ?? (m && m.layer) ?? "";
         case "status": return cells.status ?? (m && m.status) ?? "";
         case "sheet": return cells.sheet ?? ((model.pages[row.page] || {}).label || String(row.page + 1));

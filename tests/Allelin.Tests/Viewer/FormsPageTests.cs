@@ -102,7 +102,9 @@ public class FormsPageTests
     [Fact]
     public Task TheListGoesToAWorkbookAndTheTakeoffSumsTheMeasures() => WithDocument(TestPdf.Drawing(1), async (page, _, _) =>
     {
-        await Put(page, Rect("a", null), Line("b"));
+        var box = Rect("a", null);
+        box["space"] = "Office";
+        await Put(page, box, Line("b"));
         // The measuring area's totals, as it answers them.
         await Eval(page, "window.allelin.totals = ids => ids.map(id => ({ kind: 'length', value: id === 'a' ? 2 : 3, unit: 'ft' })); 0");
         var model = await Model(page);
@@ -118,6 +120,8 @@ public class FormsPageTests
         var takeoff = await Call(page, "return window.allelin.exportTakeoff(o)", new JsonObject { ["o"] = ExcelExport.TakeoffRequest(rows, "page", columns, "drawing", "sheet", null) });
         var csv = Encoding.UTF8.GetString(ExcelExport.TakeoffBytes(takeoff.Value, true, out _)!);
         Assert.Contains("Box,Length,ft,5,5", csv);
+        takeoff = await Call(page, "return window.allelin.exportTakeoff(o)", new JsonObject { ["o"] = ExcelExport.TakeoffRequest(rows, "page", columns, "drawing", "space", null) });
+        Assert.Contains("Space: Office,Space: (none),Total", Encoding.UTF8.GetString(ExcelExport.TakeoffBytes(takeoff.Value, true, out _)!));
     });
 
     [Fact]
