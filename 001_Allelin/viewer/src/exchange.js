@@ -15,6 +15,8 @@ import { newId } from "./marks.js";
 const { PDFArray, PDFContext, PDFDict, PDFHexString, PDFName, PDFNumber, PDFObjectParser, PDFRawStream } = lib;
 
 const FORMAT = "Allelin PDF markups";
+/** No pictures embedded: a .bax's dictionary keeps no appearance (a placed picture's included). */
+const NO_PICTURES = new Map();
 const KEEP = "AllelinMarkup";
 
 /** Markups an export of all of them holds (as the program counts them: SetListing.Listed). */
@@ -44,7 +46,7 @@ const baxTime = (iso) => (iso ? new Date(iso).toISOString().replace(/\.(\d{3})Z$
  *  with the markup whole under /AllelinMarkup. */
 function rawOf(markup) {
   const context = PDFContext.create();
-  const dict = annotation(context, markup, null);
+  const dict = annotation(context, markup, null, NO_PICTURES);
   dict.delete(PDFName.of("AP"));
   dict.delete(PDFName.of("P"));
   dict.set(PDFName.of(KEEP), PDFHexString.fromText(JSON.stringify(markup)));
@@ -61,7 +63,7 @@ export function toBax(markups, sheets) {
     out.push(`<Page Index="${sheet.index}">`, `<Label>${xml(sheet.label)}</Label>`, `<Width>${sheet.width}</Width>`, `<Height>${sheet.height}</Height>`);
     list.forEach((m, i) => {
       const context = PDFContext.create();
-      const subtype = annotation(context, m, null).get(PDFName.of("Subtype")).decodeText();
+      const subtype = annotation(context, m, null, NO_PICTURES).get(PDFName.of("Subtype")).decodeText();
       const colour = m.style && (m.style.stroke || m.style.color);
       out.push("<Annotation>", `<Page>${sheet.index + 1}</Page>`, m.contents ? `<Contents>${xml(m.contents)}</Contents>` : "<Contents />",
         `<ModDate>${baxTime(m.modified)}</ModDate>`, colour ? `<Color>${xml(String(colour).toUpperCase())}</Color>` : "",

@@ -14,6 +14,7 @@ function markups() {
   put("arrow", 0, { points: [[500, 600], [650, 700]] }, { stroke: "#0000FF", width: 3 });
   put("callout", 1, { rect: [100, 150, 300, 250], leaders: [[[60, 100], [100, 200]]] }, { stroke: "#E00000", width: 1, color: "#000000", fontSize: 10 }, { contents: "Callout" });
   put("measureArea", 1, { points: [[850, 100], [1000, 100], [1000, 250]] }, { stroke: "#E00000" }, { contents: "42.5 sf" });
+  put("placed", 1, { rect: [400, 400, 700, 600] }, { stroke: "none" }, { subject: "Placed PDF", placed: { name: "detail.pdf", page: 0, picture: "data:image/png;base64,iVBORw0KGgo=" } });
   return model;
 }
 
@@ -36,7 +37,7 @@ test("another program's annotations become markups of their kinds", () => {
   const model = markups();
   const context = PDFContext.create();
   const foreign = (m) => {
-    const dict = annotation(context, m, null);
+    const dict = annotation(context, m, null, new Map());
     dict.delete(PDFName.of("AP"));
     // The box inside the rectangle, as such a program says it (/RD).
     if (m.type === "rect") dict.set(PDFName.of("RD"), context.obj([2, 2, 2, 2]));
