@@ -15,6 +15,7 @@
 
 import { corners } from "./geometry.js";
 import { boxed, cloudPath, inkPath, lineEnd, scallop, shapeOf, stampRuns, words } from "./overlay.js";
+import { MEASURES as VALUED, circleOf, dimensionLine, labelPoint } from "./measure.js";
 
 // pdf-lib's low-level classes: the page's vendored copy (the one viewer.js loads); the npm package
 // where there is no page (node's tests).
@@ -275,9 +276,11 @@ export function annotation(context, markup, pageRef, pictures) {
   const sketch = new Sketch(look);
   if (boxed(m)) sketch.turn(number(style.rotation, 0), g.rect);
   DRAW[shape](sketch, m, dict, pictures);
-  if (MEASURES.has(m.type) && m.contents && points.length) {
-    // The measure's text over a line's middle, else in the middle of its points.
-    const [x, y] = [0, 1].map((k) => points.reduce((s, p) => s + p[k], 0) / points.length);
+  const at = VALUED.has(m.type) && m.contents && labelPoint(m);
+  if (at) {
+    // The measure's text where overlay.js puts it (labelPoint: moved where it was dragged), over
+    // a line.
+    const [x, y] = at;
     const over = subtype === "Line" ? width + 2 : 0;
     sketch.write(m.contents, [x, y + over, x, y + over], {
       align: "center", valign: over ? "bottom" : "middle", margin: 0, fontSize: number(style.fontSize, 10), color: style.stroke,
@@ -294,14 +297,27 @@ const cloudy = (m) => (m.style.cloud === undefined ? m.type === "cloud" || m.typ
 // Each of overlay.js's shapes: its annotation's own keys, and its drawing.
 const DRAW = {
   line(sketch, m, dict) {
-    const points = m.geometry.points || [];
+    const measured = m.geometry.points || [];
     const [start, end] = [m.style.lineStart, m.style.lineEnd === undefined && m.type === "arrow" ? "openArrow" : m.style.lineEnd];
-    if (dict.Subtype === "Line") dict.L = points.flat();
-    else dict.Vertices = points.flat();
+    if (dict.Subtype === "Line") dict.L = measured.flat();
+    else dict.Vertices = measured.flat();
     dict.LE = [pdfEnding(start), pdfEnding(end)];
     dict.Cap = MEASURES.has(m.type) || undefined;
+    // As overlay.js draws them: a dimension's line off the measured points with its extension
+    // lines, a radius's circle.
+    const dimension = dimensionLine(m), points = dimension || measured;
+    if (dimension) {
+      sketch.add("q", num(Math.max(0.5, sketch.look.width / 2)), "w");
+      measured.forEach((p, i) => {
+        const q = dimension[i], l = Math.hypot(q[0] - p[0], q[1] - p[1]) || 1;
+        sketch.poly([p, [q[0] + ((q[0] - p[0]) * 3) / l, q[1] + ((q[1] - p[1]) * 3) / l]]);
+      });
+      sketch.stroke().add("Q");
+    }
     sketch.poly(points).stroke();
     if (points.length > 1) sketch.ending(start, points[0], points[1]).ending(end, points.at(-1), points.at(-2));
+    const circle = m.type === "measureRadius" && circleOf(m);
+    if (circle) sketch.ellipse([circle.centre[0] - circle.r, circle.centre[1] - circle.r, circle.centre[0] + circle.r, circle.centre[1] + circle.r]).stroke();
   },
   closed(sketch, m, dict) {
     const points = m.geometry.points || [];

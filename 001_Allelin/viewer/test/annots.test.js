@@ -39,6 +39,7 @@ function marked(pages = 1) {
   put("measureLength", { points: [[600, 200], [800, 200]] }, { stroke: "#E00000", width: 1 }, { contents: "12'-6\"" });
   put("measureArea", { points: [[850, 100], [1000, 100], [1000, 250]], holes: [[[900, 150], [950, 150], [950, 200]]] }, { stroke: "#E00000", fill: "#FFCDD2" }, { contents: "42.5 sf" });
   put("measureCount", { points: [[1050, 100], [1080, 130]] }, { stroke: "#E00000", width: 2 });
+  put("measureRadius", { points: [[600, 300], [650, 300]] }, { stroke: "#E00000", width: 1 }, { contents: "R 4'-2\"" });
   return model;
 }
 
@@ -67,13 +68,15 @@ test("each markup becomes a standard annotation other readers draw, and opens ag
   const { doc, model: back } = await reopen(bytes);
   const annots = await (await doc.getPage(1)).getAnnotations();
   assert.deepEqual(annots.map((a) => a.subtype), ["Square", "Circle", "Line", "PolyLine", "Polygon", "Ink", "Ink",
-    "FreeText", "FreeText", "Stamp", "Line", "Polygon", "Ink"]);
+    "FreeText", "FreeText", "Stamp", "Line", "Polygon", "Ink", "Line"]);
   assert.ok(annots.every((a) => a.hasAppearance));
   const [rect, , arrow] = annots;
   assert.deepEqual([rect.titleObj.str, rect.contentsObj.str, rect.borderStyle.width, rect.borderStyle.dashArray, [...rect.color]],
     ["Ann", "see", 2, [6, 3], [224, 0, 0]]);
   assert.deepEqual(arrow.lineEndings, ["Circle", "OpenArrow"]);
   assert.equal(annots[10].contentsObj.str, "12'-6\"");
+  // A radius's appearance holds its circle, as the overlay draws it.
+  assert.ok(annots[13].rect[0] < 551 && annots[13].rect[1] < 251);
   assert.deepEqual(back.markups, model.markups);
   assert.deepEqual(back.layers, model.layers);
   assert.deepEqual([back.dirty, back.rev, back.canUndo()], [false, 0, false]);
