@@ -219,6 +219,7 @@ export function api(ctx) {
 
   ctx.events.on("open", () => { drawing.clear(); known.clear(); held = null; typed = ""; });
   ctx.events.on("shown", ({ index }) => {
+    mark(null);
     if (snap.on && snap.sources.drawing !== false) lines(index);
   });
   // A markup made or changed ends the shape being drawn, and what was typed for it.
@@ -268,9 +269,12 @@ export function api(ctx) {
     const s = snap.sources;
     const segments = [...(s.markups !== false ? markupLines() : []), ...(s.drawing !== false ? known.get(ctx.state.pageIndex) || [] : [])];
     const to = snapPoint(pt, segments, { endpoints: s.endpoints !== false, midpoints: s.midpoints !== false, intersections: s.intersections !== false }, SNAP_PX / perPoint());
-    mark(to === pt ? null : to);
+    mark(to === pt || (event && event.type === "pointerup") ? null : to);
     return to;
   });
+  // The mark shows only where the point being drawn snapped: a placed point or any other move of
+  // the pointer takes it away (a move that draws shows it again).
+  ctx.view.addEventListener("pointermove", () => mark(null), true);
 
   // A typed length: the point held at that length from the one before, along the pointer,
   // until a point is placed there.
