@@ -5,7 +5,8 @@
 // name and an email) makes a member and answers its token; with the token as a bearer a member
 // lists its projects and their documents, uploads a document (each upload is a new version, the
 // latest read at /api/v1/version, where a member also takes back its own newest issue), downloads
-// one, and in a document sends markup changes and reads everyone else's (SyncRooms.cs), and makes,
+// one, and in a document sends markup changes and reads everyone else's (SyncRooms.cs), shares
+// tools with the whole project and removes them (Tool Chest ▸ Project Tools), and makes,
 // lists and turns off share links, whose address serves the document until it is turned off or
 // expires. Everything is kept in its folder: sync.json and the uploaded PDFs under files/. Every
 // answer allows any origin (CORS): the page calls it from its own scheme.
@@ -51,6 +52,7 @@ public sealed partial class SyncServer
             MapMembers(app);
             MapDocuments(app);
             MapRooms(app);
+            MapTools(app);
             MapLinks(app);
         });
     }
@@ -199,6 +201,57 @@ public sealed partial class SyncServer
             }
         });
     }
+
+    // Project Tools: Tool Chest entries shared with every member of a project. A shared tool
+    // replaces the one of the same name and set; Remove All names the count its menu showed and is
+    // refused when tools were shared meanwhile. Each answer is the project's tools.
+    void MapTools(WebApplication app)
+    {
+        const string tools = "/api/v1/projects/{id}/tools";
+        static string Key(JsonNode? tool) => (Str(tool, "name").Trim() + "|" + Str(tool, "set").Trim()).ToLowerInvariant();
+        app.MapGet(tools, (HttpRequest r, string id) =>
+        {
+            lock (_gate)
+                return Access(r, id, out _, out var project) is { } refused ? refused : Results.Json(ToolsJson(project));
+        });
+        app.MapPost(tools, async (HttpRequest r, string id) =>
+        {
+            var shared = (await Body(r))["tools"] as JsonArray ?? [];
+            if (shared.Count == 0 || shared.Any(t => t is not JsonObject || Str(t, "type").Length == 0))
+                return Error(400, "Each shared tool needs its type.");
+            lock (_gate)
+            {
+                if (Access(r, id, out _, out var project) is { } refused) return refused;
+                foreach (var tool in shared.OfType<JsonObject>())
+                {
+                    var at = project.Tools.FindIndex(t => Key(t) == Key(tool));
+                    if (at >= 0) project.Tools[at] = (JsonObject)tool.DeepClone();
+                    else project.Tools.Add((JsonObject)tool.DeepClone());
+                }
+                Save();
+                return Results.Json(ToolsJson(project));
+            }
+        });
+        app.MapDelete(tools, (HttpRequest r, string id) =>
+        {
+            lock (_gate)
+            {
+                if (Access(r, id, out _, out var project) is { } refused) return refused;
+                if (r.Query["all"] == "true")
+                {
+                    if (!int.TryParse(r.Query["count"], out var count) || count != project.Tools.Count)
+                        return Error(409, $"The project shares {project.Tools.Count} tools now, not {r.Query["count"]}: look at them again before removing them all.");
+                    project.Tools.Clear();
+                }
+                else if (project.Tools.RemoveAll(t => Key(t) == Key(new JsonObject { ["name"] = r.Query["name"].ToString(), ["set"] = r.Query["set"].ToString() })) == 0)
+                    return Error(404, "The project shares no such tool.");
+                Save();
+                return Results.Json(ToolsJson(project));
+            }
+        });
+    }
+
+    static JsonArray ToolsJson(Project project) => new(project.Tools.Select(t => (JsonNode)t.DeepClone()).ToArray());
 
     static JsonObject VersionJson(Version v) => new() { ["docRev"] = v.DocRev, ["by"] = v.By, ["at"] = Time(v.At) };
 
@@ -358,6 +411,7 @@ public sealed partial class SyncServer
         public string Id { get; set; } = "";
         public string Name { get; set; } = "";
         public List<Doc> Documents { get; set; } = [];
+        public List<JsonObject> Tools { get; set; } = [];
     }
 
     sealed class Version

@@ -5,7 +5,8 @@
 // offline it keeps what waits in a queue the program stores (syncPersist) and sends it when the
 // server answers again; it tells the program who else is in the document (presence; their
 // selections framed on the sheet: presence.js), who writes the file and when it was written, and
-// of new versions, and it shares links to the document (share.js). It posts syncStatus,
+// of new versions, and it shares links to the document (share.js). It tells the other areas of
+// the connection (ctx.syncSession, the "sync" event: the project's tools). It posts syncStatus,
 // syncPersist, syncVersion, syncNotice, syncWriter, syncWritten, syncSaved, syncIssue,
 // syncIssueUndone, syncFileRebased and presence.
 
@@ -109,6 +110,7 @@ class Session {
         if (this.status !== "live") {
           Object.assign(this, { status: "live", error: "" });
           this.present(true);
+          this.ctx.events.emit("sync", { state: "live" });
         }
         this.say();
         this.send();
@@ -318,6 +320,13 @@ export function api(ctx) {
     return s.leave();
   };
 
+  /** The connection's server and project, and a question to that server with its token (null
+   *  when the document isn't synced): the project's tools are kept there. */
+  ctx.syncSession = () => {
+    const s = session;
+    return s && { server: s.server, project: s.project, ask: (method, path, options, what) => s.ask(method, path, options, what) };
+  };
+
   return {
     sync: {
       /** Redeems an invite code: { token, project: { id, name } }, no token when `existing` is already a member's. */
@@ -370,6 +379,7 @@ export function api(ctx) {
       connect(options) {
         if (session) leave(session);
         const s = session = new Session(ctx, options, { apply, people: (list) => layer.show(list) });
+        ctx.events.emit("sync", { state: "connect", tools: options && options.projectTools });
         s.run();
       },
 
@@ -378,6 +388,7 @@ export function api(ctx) {
         const s = session;
         if (!s) return;
         leave(s);
+        ctx.events.emit("sync", { state: "left" });
         ctx.post({ type: "syncStatus", state: "idle", head: s.state.head, pending: s.state.queue.length, error: "" });
       },
 

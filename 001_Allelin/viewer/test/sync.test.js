@@ -94,7 +94,7 @@ test("offline, a markup waits in the queue the program keeps, and goes to the se
   const model = new Model();
   model.reset(1, null);
   const posts = [];
-  const { sync } = api({ model, post: (m) => posts.push(structuredClone(m)), state: { pageIndex: 0 }, events: { on() {} } });
+  const { sync } = api({ model, post: (m) => posts.push(structuredClone(m)), state: { pageIndex: 0 }, events: { on() {}, emit() {} } });
   const until = async (check) => {
     for (let i = 0; i < 100 && !check(); i++) await new Promise((r) => setTimeout(r, 50));
     assert.ok(check(), JSON.stringify(posts.slice(-3)));

@@ -65,6 +65,27 @@ public class SyncPageTests
         folder.Delete(true);
     });
 
+    [Fact]
+    public Task ToolsSharedWithTheProjectReachItsOtherMembersAndAreRemoved() => Gui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("allelin-tools-");
+        var server = new SyncServer(Path.Combine(folder.FullName, "server"));
+        await using var app = server.App;
+        using var ana = await Window.JoinAsync(server, folder, "Ana Ruiz", "L-ANA", "uploaded");
+        var door = new JsonObject { ["name"] = "Fire door", ["type"] = "rect", ["set"] = "Life Safety", ["style"] = new JsonObject { ["stroke"] = "#FF0000" } };
+        await ana.CallAsync("return await window.allelin.projectTools.share(arg)", ProjectTools.ShareArgs([door]));
+        var shared = ProjectTools.Parse(await ana.WaitAsync(m => PageMessage.Type(m) == "projectTools" && ProjectTools.Parse(m).Shown));
+        Assert.Equal((server.Url.TrimEnd('/'), "Fire door (Life Safety)"), (shared.Server, ProjectTools.Label(shared.Tools.Single())));
+
+        // Bo's window hears the project's tools when it connects, and removing one leaves none.
+        using var bo = await Window.JoinAsync(server, folder, "Bo Lind", "L-BO", "exists");
+        var seen = ProjectTools.Parse(await bo.WaitAsync(m => PageMessage.Type(m) == "projectTools" && ProjectTools.Parse(m).Shown));
+        Assert.Equal("#FF0000", seen.Tools.Single().Style!["stroke"]!.GetValue<string>());
+        await bo.CallAsync("return await window.allelin.projectTools.remove(arg)", ProjectTools.RemoveArgs(seen.Tools[0]));
+        Assert.Empty(ProjectTools.Parse(await bo.WaitAsync(m => PageMessage.Type(m) == "projectTools" && PageMessage.Str(m, "server").Length > 0)).Tools);
+        folder.Delete(true);
+    });
+
     /// <summary>A window of the program: a web view with a drawing open, joined to the stand-in and
     /// connected to the project's document as the Sync menu does it.</summary>
     private sealed class Window : IDisposable
