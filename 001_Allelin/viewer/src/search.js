@@ -355,7 +355,8 @@ export function api(ctx) {
 
     /** Looks for the query in each file of the set ({ url, key, name, stamp, index? }), in order:
      *  the open one (key openKey) as it is now, the others through their text index; tells each
-     *  file's hits and how far it has got, and at the end whether it finished or was cancelled. */
+     *  file's hits and how far it has got, and that it finished. A run cancelled says no more: the
+     *  program that cancelled it has moved on, maybe to a search of the same words. */
     async searchSet(files, q, o = {}, openKey = null) {
       const run = ++setRun, query = String(q ?? ""), re = matcher(query, o);
       const list = Array.from(files || []), started = Date.now();
@@ -376,7 +377,7 @@ export function api(ctx) {
         post({ type: "searchResults", query, key: file.key || "", file: file.name || "", hits, ...(error ? { error } : {}) });
         done++;
       }
-      progress({ done, finished: run === setRun, cancelled: run !== setRun });
+      if (run === setRun) progress({ done, finished: true, cancelled: false });
     },
 
     /** Forgets the text index held for a file (it changed). */

@@ -41,11 +41,11 @@ public class SearchPageTests
             var cache = Path.Combine(folder.FullName, "cache");
             var urls = new Dictionary<string, string> { [open] = openUrl, [other] = otherUrl };
             var memory = new TextIndexMemory();
-            async Task<(List<SearchBatch>, SearchIndexMessage?, SearchProgressMessage?)> SetAsync()
+            async Task<(List<SearchBatch>, SearchIndexMessage?, SearchProgressMessage?)> SetAsync(string body = "return await window.allelin.searchSet(files, q, o, openKey)")
             {
                 var (files, _, _) = TextIndexCache.Files(set, folder.FullName, open, f => urls[f.Path], memory, _ => "v1", cache);
                 var (batches, index, progress) = (new List<SearchBatch>(), (SearchIndexMessage?)null, (SearchProgressMessage?)null);
-                await CallAsync(page, "return await window.allelin.searchSet(files, q, o, openKey)",
+                await CallAsync(page, body,
                     SearchScripts.SetArgs(files, "door", options, open, SearchMode.Text), m =>
                     {
                         if (PageMessage.Type(m) == "searchIndex") index = SearchIndexMessage.Parse(m);
@@ -66,6 +66,10 @@ public class SearchPageTests
             var (again, none, _) = await SetAsync();
             Assert.Equal(["DOOR 12"], again[1].Hits.Select(h => h.Text));
             Assert.Null(none);
+
+            // A run cancelled tells no end: the program's next search of the same words isn't stopped by it.
+            var (_, _, last) = await SetAsync("const run = window.allelin.searchSet(files, q, o, openKey); window.allelin.cancelSearch(); return await run");
+            Assert.False(last!.Cancelled || last.Finished);
         }
         finally
         {
