@@ -421,7 +421,7 @@ export function api(ctx) {
        *  in the count tool's look (or the one given); one undoable step. */
       placeCounts(hits, style) {
         const sheets = bySheet(hits);
-        const look = style || ctx.toolStyles.get("measureCount") || {};
+        const look = style || ctx.toolLook("measureCount");
         model.change("add", () => {
           for (const [page, rects] of sheets)
             model.put(model.make("measureCount", page, { points: rects.map(([x, y, w, h]) => [r2(x + w / 2), r2(y + h / 2)]) }, look));

@@ -111,6 +111,8 @@ public class SearchPageTests
             await CallAsync(page, "return window.allelin.visualSearch.markForRedaction(h, null)", VisualSearch.HitsArgs(found.Hits));
             var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
             Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == Counts.Type).Select(m => Counts.TotalOf([m])));
+            // In the Count tool's look: its dots have a colour to be drawn in.
+            Assert.All(model.Markups.Where(m => Markup.Type(m) == Counts.Type), m => Assert.NotNull(Markup.Style(m)["color"]));
             var marks = Redaction.Marks(model.Markups);
             Assert.Equal((4, 2), (marks.Count, Redaction.SheetCount(marks)));
         }
