@@ -49,7 +49,10 @@ public class FindingsPageTests
         Assert.True(RfiPage.IsLogExport(exported));
         Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(target), 0, 5));
 
-        await CallAsync(page, RfiPage.UnmakeBody, new JsonObject());
+        // The selection is told again: its summary offers Make RFI once more.
+        JsonElement summary = default;
+        await CallAsync(page, RfiPage.UnmakeBody, new JsonObject(), m => { if (PageMessage.Type(m) == "selection") summary = m.GetProperty("summary").Clone(); });
+        Assert.True(summary.ValueKind == JsonValueKind.Object && RfiSummary.Makeable(summary));
         Assert.False(RfiCounts.Parse((await CallAsync(page, RfiPage.CountsBody, new JsonObject())).Value).Any);
     });
 
