@@ -240,7 +240,7 @@ public sealed partial class SyncServer
                 if (r.Query["all"] == "true")
                 {
                     if (!int.TryParse(r.Query["count"], out var count) || count != project.Tools.Count)
-                        return Error(409, $"The project shares {project.Tools.Count} tools now, not {r.Query["count"]}: look at them again before removing them all.");
+                        return Error(409, "Tools were shared or removed meanwhile: look at the project's tools again before removing them all.");
                     project.Tools.Clear();
                 }
                 else if (project.Tools.RemoveAll(t => Key(t) == Key(new JsonObject { ["name"] = r.Query["name"].ToString(), ["set"] = r.Query["set"].ToString() })) == 0)
