@@ -215,13 +215,6 @@ export function api(ctx) {
     }
   });
 
-  // A selected markup made, unmade or changed as an RFI (or undone so) tells the program the
-  // selection again: its summary decides what the RFI menus offer.
-  model.on((event) => {
-    if (["rfi", "undo", "redo"].includes(event.reason) && (event.ids || []).some((id) => model.selection.includes(id)))
-      model.emit({ reason: "selection", ids: model.selection });
-  });
-
   ctx.addSummary(() => {
     const list = model.selected();
     if (list.length !== 1) return {};

@@ -12,6 +12,7 @@ import { poster } from "./bridge.js";
 import { Model } from "./marks.js";
 import { stripMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
+import { picturePage } from "./sheetops.js";
 import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
@@ -174,13 +175,13 @@ async function open(url, options = {}) {
   if (previous) previous.destroy();
   let doc, labels;
   try {
-    const source = await probe(fetch, url);
+    const source = options.picture ? await pictureSource(url, options.dpi) : await probe(fetch, url);
     doc = await pdfjs.getDocument({
       ...(source.whole ? { data: source.initial } : { range: new RangeTransport(url, source) }),
       ...pdfOptions,
       disableAutoFetch: true,
     }).promise;
-    labels = await doc.getPageLabels().catch(() => null);
+    labels = options.picture ? [String(options.name || "")] : await doc.getPageLabels().catch(() => null);
   } catch (error) {
     if (token === opened) post({ type: "openFailed", message: String((error && error.message) || error) });
     return;
@@ -196,6 +197,16 @@ async function open(url, options = {}) {
   await show(0);
   pushedRev = model.rev;
   post({ type: "markups", dirty: model.dirty, reason: "load", ...(pushDeltas ? { delta: JSON.parse(model.json()) } : {}) });
+}
+
+/** A picture the program opens as a document ({ picture: true, name, dpi }): one sheet holding it
+ *  at its own resolution, else `dpi`, as Insert Image Pages makes one (sheetops.js). */
+async function pictureSource(url, dpi) {
+  const answer = await fetch(url);
+  if (!answer.ok) throw new Error((await answer.text()) || `The picture couldn't be read (HTTP ${answer.status}).`);
+  const pdf = await PDFDocument.create();
+  pdf.addPage(await picturePage(pdf, new Uint8Array(await answer.arrayBuffer()), Number(dpi) || 150, () => null));
+  return { whole: true, initial: await pdf.save() };
 }
 
 /** Shows sheet `index`, fitted while the view follows a fit, and says so. */

@@ -53,6 +53,29 @@ public class ViewerPageTests
         }
     });
 
+    [Fact]
+    public Task APictureOpensAsADocumentOfOneSheetNamedAfterIt() => Gui.Run(async () =>
+    {
+        var folder = Directory.CreateTempSubdirectory("allelin-picture-");
+        var path = Path.Combine(folder.FullName, "site photo.png");
+        // A pixel, as PNG.
+        File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        var url = DocumentScheme.Register(path);
+        try
+        {
+            using var page = new Page();
+            page.Web.LoadUri(ResourceScheme.ViewerUrl);
+            await WaitForAsync(page, "ready");
+            await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}, {PictureDocs.OpenOptions(path, null, 72).ToJsonString()}); 0");
+            Assert.Equal(new PageShown(0, 1, "site photo"), PageMessage.Page(await WaitForAsync(page, "page", "openFailed")));
+        }
+        finally
+        {
+            DocumentScheme.Unregister(url);
+            folder.Delete(true);
+        }
+    });
+
     /// <summary>The next message of one of these types; the others on the way are passed over.</summary>
     private static async Task<JsonElement> WaitForAsync(Page page, params string[] types)
     {
