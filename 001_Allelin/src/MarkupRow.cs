@@ -46,6 +46,7 @@ internal sealed record MarkupRow
             case "author": return Author;
             case "status": return Status;
             case "comments": return Comments;
+            case "space": return Space;
             case "page": return (Page + 1).ToString(culture);
         }
         if (!Values.TryGetValue(key, out JsonNode? node) || node is not JsonValue value) return "";

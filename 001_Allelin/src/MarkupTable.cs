@@ -56,6 +56,9 @@ internal static partial class MarkupTable
         };
         foreach (var (name, value) in Markup.Columns(m))
             values["col:" + name] = value?.DeepClone();
+        // A formula column has no stored value: the page's result stands in for it.
+        if (m["columnText"] is JsonObject shown)
+            foreach (var (name, value) in shown) values.TryAdd("col:" + name, value?.DeepClone());
         string id = Markup.Id(m);
         return new MarkupRow
         {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -23,6 +24,14 @@ public class ColumnValuesTests
         Assert.Equal("#ERR", ColumnValues.Shown(m, "total"));
         Assert.Equal("Elec", ColumnValues.Shown(m, "trade"));
         Assert.Equal(["cost", "trade", "done"], Markup.Columns(m).Keys);
+    }
+
+    [Fact]
+    public void The_list_row_shows_a_formula_result_and_the_space_the_markup_lies_in()
+    {
+        var model = DocumentModel.Parse("""{"pages":[{"index":0}],"markups":[]}""");
+        var row = MarkupTable.Row(M("""{"id":"a","type":"rect","page":0,"space":"OFFICE","columns":{"cost":"5"},"columnText":{"cost":"$5.00","total":"42"}}"""), model);
+        Assert.Equal(("OFFICE", "5", "42"), (row.Text("space", CultureInfo.InvariantCulture), row.StoredText("cost"), row.Text("col:total", CultureInfo.InvariantCulture)));
     }
 
     [Fact]
