@@ -99,7 +99,8 @@ export function api(ctx) {
       const canvas = document.createElement("canvas");
       canvas.width = Math.ceil(viewport.width);
       canvas.height = Math.ceil(viewport.height);
-      await page.render({ canvasContext: canvas.getContext("2d"), viewport }).promise;
+      // As the sheet is drawn: the annotations of markups (which the overlay draws) left out.
+      await page.render({ canvasContext: canvas.getContext("2d"), viewport, annotationMode: ctx.pdfjs.AnnotationMode.ENABLE_STORAGE }).promise;
       if (doc !== state.doc) return;
       post({ type: "thumbnail", index, image: shrink(canvas, pixels).toDataURL("image/png") });
     } catch (error) {
@@ -139,13 +140,29 @@ export function api(ctx) {
     drawThumbnails();
   };
 
+  // A change that keeps every sheet in its place may have changed what they show (turned,
+  // cropped, headers, rasterized, or the undo or redo of one): the program keeps the strip's
+  // pictures of sheets that stay, so they are drawn again here; a sheet command of this module
+  // names the sheets it changed itself.
+  let naming = false;
+  events.on("pages", ({ order }) => {
+    if (naming || !stripSize || order.length !== state.pageCount || order.some((from, i) => from !== i)) return;
+    queue.ask(order, stripSize);
+    drawThumbnails();
+  });
+
   function change(reason, write) {
     return serial(async () => {
       const result = await write(await ops.loaded(ctx.editable()), model.pages.map((p) => p.label));
-      await ctx.replaceDocument(result.bytes, result.order, reason, {
-        current: result.current ?? null, fields: result.fields || [],
-        adjust: result.moved ? () => moveMarkups(result.moved) : null,
-      });
+      naming = !!result.changed;
+      try {
+        await ctx.replaceDocument(result.bytes, result.order, reason, {
+          current: result.current ?? null, fields: result.fields || [],
+          adjust: result.moved ? () => moveMarkups(result.moved) : null,
+        });
+      } finally {
+        naming = false;
+      }
       if (result.changed && stripSize) {
         queue.ask(result.changed, stripSize);
         drawThumbnails();

@@ -30,6 +30,12 @@ public class SheetsPageTests
         var again = PageMessage.Thumbnail(await viewer.NextAsync("thumbnail"));
         picture = ThumbnailTextures.Decode(again.Image!);
         Assert.Equal((1, 47, 72), (again.Index, picture.GetWidth(), picture.GetHeight()));
+
+        // Edit > Undo turns it back: the strip keeps the sheets that stay, so the page draws it again.
+        await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.undo(); 0");
+        do again = PageMessage.Thumbnail(await viewer.NextAsync("thumbnail")); while (again.Index != 1);
+        picture = ThumbnailTextures.Decode(again.Image!);
+        Assert.Equal((111, 72), (picture.GetWidth(), picture.GetHeight()));
     });
 
     [Fact]
