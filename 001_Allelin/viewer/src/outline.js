@@ -31,14 +31,32 @@ export function api(ctx) {
   /** The print copy being made: { done, total }. */
   let progress = null;
 
+  // The bookmarks as the sidebar had edited them (unsaved) when each change of the sheets was
+  // made, and when each was undone: the document an undo or redo brings back holds the outline
+  // it had when it was written, not those edits.
+  let edited = [], undone = [];
   events.on("open", async (doc) => {
     kept.set(model, { outline: null, labels: model.pages.map((p) => p.label || "") });
+    edited = [];
+    undone = [];
     if (await doc.getPermissions().catch(() => null)) post({ type: "protected", message: PROTECTED });
   });
   // Another document's sheets (page operations, a reordered index): its labels are the ones read,
   // and its outline, read again, is the program's.
-  events.on("pages", () => {
-    kept.set(model, { outline: null, labels: model.pages.map((p) => p.label || "") });
+  events.on("pages", ({ reason }) => {
+    const was = (kept.get(model) || {}).outline || null;
+    let outline = null;
+    if (reason === "undo") {
+      undone.push(was);
+      outline = edited.pop() || null;
+    } else if (reason === "redo") {
+      edited.push(was);
+      outline = undone.pop() || null;
+    } else {
+      edited.push(was);
+      undone = [];
+    }
+    kept.set(model, { outline, labels: model.pages.map((p) => p.label || "") });
     post({ type: "outline" });
   });
 

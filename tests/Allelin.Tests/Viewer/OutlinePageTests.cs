@@ -84,6 +84,12 @@ public class OutlinePageTests
         Assert.Equal("GROUND FLOOR PLAN", titles.Titles![1]);
         var outline = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
         Assert.Equal(1, outline.Rows().Single().Page);
+
+        // Edit > Undo puts the sheets back, and the bookmark as edited before with them.
+        await page.Web.EvaluateJavascriptAsync("window.allelin.undo(); 0");
+        Assert.Equal("undo", PageOps.Parse(await WaitForAsync(page, "pages")).Reason);
+        outline = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
+        Assert.Equal(("Plan", (int?)2), outline.Rows().Select(r => (r.Title, r.Page)).Single());
     });
 
     [Fact]
