@@ -64,10 +64,10 @@ function load(model, doc, kept) {
  *  when the model has nothing to keep). */
 export async function writeMarkups(pdf, model) {
   stripMarkups(pdf, model);
-  // The sheets' scales and scale regions (measure.js) are kept with them, and the revision
-  // schedule (review.js).
-  const sheets = model.pages.map(({ scales, viewports }) => ({ scales, viewports }));
-  const scaled = sheets.some((s) => s.scales || s.viewports);
+  // The sheets' scales and scale regions (measure.js) and titles (outline.js) are kept with them,
+  // and the revision schedule (review.js).
+  const sheets = model.pages.map(({ scales, viewports, title }) => ({ scales, viewports, title }));
+  const scaled = sheets.some((s) => s.scales || s.viewports || s.title);
   if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !model.revisions) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);

@@ -63,7 +63,7 @@ public class OutlinePageTests
 
     [Fact]
     public Task TheDrawingIndexIsReadAndAppliedRenumberingRetitlingAndReorderingTheSheets() =>
-        WithDocument(Pdf([("G-001", "COVER"), ("A-201", "ELEVATIONS"), ("A-101", "PLAN")], [("G-001", "COVER SHEET"), ("A-101", "GROUND FLOOR PLAN"), ("A-201", "ELEVATIONS")]), async (page, _) =>
+        WithDocument(Pdf([("G-001", "COVER"), ("A-201", "ELEVATIONS"), ("A-101", "PLAN")], [("G-001", "COVER SHEET"), ("A-101", "GROUND FLOOR PLAN"), ("A-201", "ELEVATIONS")]), async (page, url) =>
     {
         await CallAsync(page, "return JSON.parse(await window.allelin.detectSheetNumbers());");
         var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
@@ -90,6 +90,12 @@ public class OutlinePageTests
         Assert.Equal("undo", PageOps.Parse(await WaitForAsync(page, "pages")).Reason);
         outline = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
         Assert.Equal(("Plan", (int?)2), outline.Rows().Select(r => (r.Title, r.Page)).Single());
+        // The titles the index gave are kept in the file.
+        await page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
+        Assert.Equal("saved", PageMessage.Type(await WaitForAsync(page, "saved", "saveFailed")));
+        await OpenAsync(page, url);
+        model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        Assert.Equal("GROUND FLOOR PLAN", model.TitleFor(2));
     });
 
     [Fact]
