@@ -19,13 +19,14 @@ const PICTURE = 600, DRAWN = 4096;
 export function api(ctx) {
   const { model, state, post, PDFDocument } = ctx;
   const { StandardFonts } = ctx.pdflib;
-  /** The document as it opened, and the signatures it carried. */
-  let opened = null, carried = { signatures: [], docMDP: null }, encrypted = false;
+  /** The document as it opened (and its bytes, when signed), and the signatures it carried. */
+  let opened = null, signedBytes = null, carried = { signatures: [], docMDP: null }, encrypted = false;
   /** The picture the last seal put down that its signature goes over. */
   let sealPicture = null;
 
   ctx.events.on("open", async (doc) => {
     opened = doc;
+    signedBytes = null;
     carried = { signatures: [], docMDP: null };
     encrypted = false;
     try {
@@ -33,11 +34,19 @@ export function api(ctx) {
       encrypted = !!info.EncryptFilterName;
       const signable = fields && Object.values(fields).some((list) => list.some((f) => f.type === "signature"));
       if (!signable || encrypted) return;
-      const read = signaturesOf(await PDFDocument.load(await doc.getData(), { updateMetadata: false }));
-      if (opened === doc) carried = read;
+      const bytes = await doc.getData();
+      const read = signaturesOf(await PDFDocument.load(bytes, { updateMetadata: false }));
+      if (opened === doc) [carried, signedBytes] = [read, bytes];
     } catch (error) {
       post({ type: "log", text: "signatures: " + ((error && error.message) || error) });
     }
+  });
+  // A change of the sheets undone back to the signed bytes: Save appends to them again.
+  ctx.events.on("pages", async () => {
+    const doc = state.doc;
+    if (!signedBytes || doc === opened) return;
+    const bytes = await doc.getData();
+    if (doc === state.doc && bytes.length === signedBytes.length && bytes.every((b, i) => b === signedBytes[i])) opened = doc;
   });
 
   const rewritten = () => state.doc !== opened;

@@ -50,6 +50,11 @@ public class SigningPageTests
             SealPage.VerificationArgs(new JsonObject { ["preset"] = "Seal" }, "drawing.pdf", ["1"]))).Ok);
         var plan = await viewer.PlanAsync();
         Assert.Equal(["Ada Architect's signature"], plan!.Reasons);
+        // Edit > Undo brings the signed sheets back, and Save appends again; Redo changes them again.
+        await viewer.CallAsync("await window.allelin.undo(); return 0;", new JsonObject());
+        Assert.False(SignedSave.NeedsAsk(await viewer.PlanAsync()));
+        await viewer.CallAsync("await window.allelin.redo(); return 0;", new JsonObject());
+        plan = await viewer.PlanAsync();
         var held = await viewer.SaveAsync("window.allelin.save(); 0", "saveFailed");
         Assert.Equal(plan.Reasons, SignedSave.FromFailure(held)!.Reasons);
         await viewer.SaveAsync(SignedSave.SaveAnywayLinux, "saved");
