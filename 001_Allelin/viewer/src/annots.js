@@ -74,7 +74,7 @@ export async function writeMarkups(pdf, model) {
   const annots = {};
   for (const markup of model.markups) {
     const page = pages[markup.page];
-    const ref = pdf.context.register(annotation(pdf.context, markup, page.ref, pictures));
+    const ref = pdf.context.register(annotation(pdf.context, markup, page.ref, pictures, page.getRotation().angle));
     // Added to the list as it is: pdf-lib's addAnnot would wrap the sheet's content in one more
     // q … Q at each Save.
     const list = page.node.Annots();
@@ -250,8 +250,9 @@ function date(iso) {
 }
 
 /** One markup as an annotation dictionary, its appearance (drawn as overlay.js draws it)
- *  registered; `pictures` holds the stamps' pictures embedded (embedPictures). */
-export function annotation(context, markup, pageRef, pictures) {
+ *  registered; `pictures` holds the stamps' pictures embedded (embedPictures); `turned`, the
+ *  sheet's turn (its /Rotate), which its words are written upright against. */
+export function annotation(context, markup, pageRef, pictures, turned = 0) {
   const m = { ...markup, geometry: markup.geometry || {}, style: markup.style || {} };
   const g = m.geometry, style = m.style, shape = shapeOf(m);
   const points = Array.isArray(g.points) ? g.points : [];
@@ -272,7 +273,7 @@ export function annotation(context, markup, pageRef, pictures) {
     C: look.stroke || undefined, IC: look.fill || undefined, CA: look.opacity < 1 ? look.opacity : undefined,
     BS: { Type: "Border", W: width, S: dash ? "D" : "S", D: dash }, IT: INTENTS[m.type],
   };
-  const sketch = new Sketch(look);
+  const sketch = new Sketch(look, turned);
   if (boxed(m)) sketch.turn(number(style.rotation, 0), g.rect);
   DRAW[shape](sketch, m, dict, pictures);
   if (MEASURES.has(m.type) && m.contents && points.length) {
@@ -386,8 +387,9 @@ function fontOf(style) {
 
 /** An appearance stream's content, in the page's space, and the box round all it draws. */
 class Sketch {
-  constructor(look) {
+  constructor(look, turned = 0) {
     this.look = look;
+    this.turned = ((Math.round(Number(turned) / 90) * 90) % 360 + 360) % 360 || 0;
     this.ops = [];
     this.box = [Infinity, Infinity, -Infinity, -Infinity];
     this.resources = {};
@@ -529,9 +531,16 @@ class Sketch {
    *  (margin, line height, alignment), wrapped at spaces; a box of no width (a point) keeps the
    *  lines as they are. `words` is text, or runs of it each with its own look over the style's
    *  ({ text, fontSize, bold, lineHeight }: a stamp's lines). */
-  write(words, [x0, y0, x1, y1], style) {
+  write(words, rect, style) {
     const runs = typeof words === "string" ? [{ text: words }] : words;
     if (!runs.some((run) => run.text)) return this;
+    // On a turned sheet the words read upright as the sheet is shown, as overlay.js lays them out
+    // on the screen: in the box as seen, turned with the sheet.
+    const cx = (rect[0] + rect[2]) / 2, cy = (rect[1] + rect[3]) / 2, turn = this.turned;
+    const [hw, hh] = turn % 180 ? [(rect[3] - rect[1]) / 2, (rect[2] - rect[0]) / 2] : [(rect[2] - rect[0]) / 2, (rect[3] - rect[1]) / 2];
+    const [x0, y0, x1, y1] = [cx - hw, cy - hh, cx + hw, cy + hh];
+    const a = (turn * Math.PI) / 180, cos = Math.round(Math.cos(a)), sin = Math.round(Math.sin(a));
+    const seen = ([x, y]) => [cx + cos * (x - cx) - sin * (y - cy), cy + sin * (x - cx) + cos * (y - cy)];
     const margin = number(style.margin, 4);
     const lines = runs.flatMap((run) => {
       const look = { ...style, ...run }, font = fontOf(look), face = StandardFontEmbedder.for(font), key = this.font(font);
@@ -545,6 +554,7 @@ class Sketch {
       : style.valign === "middle" ? (y0 + y1) / 2 + height / 2
         : y1 - margin;
     this.add("q");
+    if (turn) this.add(cos, sin, -sin, cos, num(cx - cos * cx + sin * cy), num(cy - sin * cx - cos * cy), "cm");
     if (x1 > x0) this.add(`${num(x0)} ${num(y0)} ${num(x1 - x0)} ${num(y1 - y0)} re W n`);
     this.add("BT", ...this.rgb(colour(style.color) || [0, 0, 0], "rg"));
     let above = 0;
@@ -552,8 +562,8 @@ class Sketch {
       const w = face.widthOfTextAtSize(line, size), y = top - above - ascent;
       const x = style.align === "center" ? (x0 + x1 - w) / 2 : style.align === "right" ? x1 - margin - w : x0 + margin;
       above += lead;
-      this.pt([x, y - descent]);
-      this.pt([x + w, y + ascent]);
+      this.pt(seen([x, y - descent]));
+      this.pt(seen([x + w, y + ascent]));
       this.add(`/${key} ${num(size)} Tf`, `1 0 0 1 ${num(x)} ${num(y)} Tm`, face.encodeText(line).toString(), "Tj");
     }
     return this.add("ET", "Q");

@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { PDFDocument, PDFHexString, PDFName, PDFString, decodePDFRawStream } from "pdf-lib";
+import { PDFDocument, PDFHexString, PDFName, PDFString, decodePDFRawStream, degrees } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { writePdf } from "../src/save.js";
 import { FILE, api } from "../src/annots.js";
@@ -161,6 +161,19 @@ test("stamps draw their lines, picture or page, a stencil its lines as ink; they
   assert.match(appearance(2)[0], /^q 1 0 0 1 600 600 cm \/P1 Do Q$/m, "the page drawn at its size");
   const count = async (bytes) => (await PDFDocument.load(bytes)).context.enumerateIndirectObjects().length;
   assert.equal(await count(await writePdf(PDFDocument, first, model)), await count(first));
+});
+
+test("on a turned sheet a markup's words are written upright as the sheet is shown, in the box as seen", async () => {
+  const model = new Model();
+  model.reset(1, null);
+  model.put(model.make("text", 0, { rect: [100, 100, 140, 400] }, { fontSize: 12 }, { contents: "Reads across" }));
+  const sheet = await drawing();
+  sheet.getPage(0).setRotation(degrees(90));
+  const pdf = await PDFDocument.load(await writePdf(PDFDocument, await sheet.save(), model));
+  const ap = pdf.context.lookup(pdf.getPage(0).node.Annots().get(0)).lookup(PDFName.of("AP")).lookup(PDFName.of("N"));
+  const drawn = new TextDecoder().decode(decodePDFRawStream(ap).decode());
+  assert.match(drawn, /^0 1 -1 0 370 130 cm$/m, "turned a quarter about the box's middle");
+  assert.equal(drawn.match(/ Tj/g).length, 1, "one line across the box as seen");
 });
 
 test("an encrypted document is written back as it was without markups, and refuses them with a reason", async () => {
