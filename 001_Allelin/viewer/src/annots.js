@@ -57,10 +57,11 @@ export async function readKept(doc) {
   return file ? JSON.parse(new TextDecoder().decode(file.content)) : null;
 }
 
-/** Lays the kept markups, layers and columns into a model just reset for the document, and tells
- *  pdf.js not to draw their annotations (rendered with AnnotationMode.ENABLE_STORAGE). */
+/** Lays the kept markups, layers (with their folders) and columns into a model just reset for the
+ *  document, and tells pdf.js not to draw their annotations (rendered with
+ *  AnnotationMode.ENABLE_STORAGE). */
 export function load(model, doc, kept) {
-  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns, kept.revisions);
+  model.load(kept.markups.filter((m) => m.page < doc.numPages), kept.layers, kept.columns, kept.revisions, kept.folders);
   if (kept.extra) extra.set(model, kept.extra);
   (kept.sheets || []).forEach((sheet, i) => { if (model.pages[i]) Object.assign(model.pages[i], sheet); });
   for (const id of Object.values(kept.annots)) doc.annotationStorage.setValue(id, { noView: true });
@@ -77,7 +78,7 @@ export async function writeMarkups(pdf, model) {
   const sheets = model.pages.map(({ scales, viewports, title, rev }) => ({ scales, viewports, title, rev }));
   const scaled = sheets.some((s) => s.scales || s.viewports || s.title || s.rev);
   const more = extra.get(model) || {}, extras = Object.keys(more).length > 0;
-  if (!model.markups.length && !model.layers.length && !model.columns.length && !scaled && !model.revisions && !extras) return;
+  if (!model.markups.length && !model.layers.length && !model.folders.list.length && !model.columns.length && !scaled && !model.revisions && !extras) return;
   const pages = pdf.getPages();
   const pictures = await embedPictures(pdf, model.markups);
   const annots = {};
@@ -91,7 +92,7 @@ export async function writeMarkups(pdf, model) {
     else page.node.set(name("Annots"), pdf.context.obj([ref]));
     annots[markup.id] = ref.objectNumber + "R";
   }
-  embedJson(pdf, FILE, { markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions || undefined,
+  embedJson(pdf, FILE, { markups: model.markups, layers: model.layers, folders: model.folders, columns: model.columns, revisions: model.revisions || undefined,
     annots, ...(scaled ? { sheets } : {}), ...(extras ? { extra: more } : {}) },
     "The markups, kept so that Allelin PDF opens them as markups again");
 }

@@ -1,11 +1,12 @@
 // Markup layers, their folders and the drawing's own (PDF) layers, as the Layers panel, the
 // View ▸ Layers menu and Move to Layer use them (MarkupLayers.cs, LayerFolders.cs,
 // LayerFolderState.cs, PageMessage.Layers). A markup names its layer in `layer` (the layer's
-// name; "" for none). The model keeps the layers in `model.layers` ({ id, name, locked, folder? },
-// undone with the markups) and the one new markups go on in `model.layer` (a name). What shows
-// (a layer's eye, a folder's eye and solo, Show Markups) is the view's, kept here, undone by
-// nothing and saved with nothing. The program hears a "layers" message whenever what it shows
-// of them changes.
+// name; "" for none). The model keeps the layers in `model.layers` ({ id, name, locked, folder? }),
+// their folders and the top level's order in `model.folders` (both undone with the markups and
+// saved with them) and the one new markups go on in `model.layer` (a name). What shows (a layer's
+// eye, a folder's eye and solo, Show Markups) and which folders are collapsed is the view's, kept
+// here, undone by nothing and saved with nothing. The program hears a "layers" message whenever
+// what it shows of them changes.
 
 import { newId } from "./marks.js";
 
@@ -43,11 +44,11 @@ export class Layers {
     this.reset();
   }
 
-  /** A new document: every layer shown, no folders, no PDF layers yet. */
+  /** A new document: every layer and folder shown and open, no PDF layers yet. */
   reset() {
     this.hidden = new Set();      // ids of markup layers whose eye is shut
-    this.folders = [];            // { id, name, visible, locked, collapsed }
-    this.order = [];              // the top level's order: "f:" + folder id, "l:" + layer name
+    this.shut = new Set();        // ids of folders whose eye is shut
+    this.collapsed = new Set();   // ids of collapsed folders
     this.solo = null;             // the folder shown alone
     this.markupsShown = true;
     this.pdf = [];                // { id, name, depth, visible } of the drawing's own layers
@@ -70,8 +71,18 @@ export class Layers {
     return this.all().find((l) => l.name === name) || null;
   }
 
+  /** The model's folders ({ id, name, locked }). */
+  get folders() {
+    return this.model.folders.list;
+  }
+
   folder(id) {
     return this.folders.find((f) => f.id === id) || null;
+  }
+
+  /** The folder shown alone, when it still stands. */
+  soloed() {
+    return this.folder(this.solo) ? this.solo : null;
   }
 
   /** The folder a layer is filed in, when it still stands. */
@@ -81,9 +92,9 @@ export class Layers {
 
   /** The folder that hides a layer: its own, shut, or a folder shown alone that isn't its own. */
   hiddenBy(layer) {
-    const f = this.folderOf(layer);
-    if (f && !f.visible) return f.id;
-    if (this.solo && (!f || f.id !== this.solo)) return this.solo;
+    const f = this.folderOf(layer), solo = this.soloed();
+    if (f && this.shut.has(f.id)) return f.id;
+    if (solo && (!f || f.id !== solo)) return solo;
     return null;
   }
 
@@ -91,7 +102,7 @@ export class Layers {
   shows(markup) {
     if (!this.markupsShown) return false;
     const layer = markup.layer ? this.find(markup.layer) : null;
-    if (!layer) return !this.solo;
+    if (!layer) return !this.soloed();
     return !this.hidden.has(layer.id) && !this.hiddenBy(layer);
   }
 
@@ -113,14 +124,14 @@ export class Layers {
     return [...this.pdf.map((p) => ({ id: p.id, name: p.name, visible: p.visible, kind: "pdf", depth: p.depth })), ...markup];
   }
 
-  /** The top level in order: folders and the layers filed in none, those it lacks last. */
+  /** The top level in order: folders and the layers filed in none, those the model's order
+   *  lacks last. */
   tops() {
     const layers = this.all();
     const loose = new Set(layers.filter((l) => !this.folderOf(l)).map((l) => "l:" + l.name));
     const folders = new Set(this.folders.map((f) => "f:" + f.id));
-    const keys = [...this.order, ...layers.map((l) => "l:" + l.name), ...folders];
-    this.order = [...new Set(keys)].filter((k) => loose.has(k) || folders.has(k));
-    return this.order;
+    const keys = [...this.model.folders.order, ...layers.map((l) => "l:" + l.name), ...folders];
+    return [...new Set(keys)].filter((k) => loose.has(k) || folders.has(k));
   }
 
   /** The folders and the tree of rows as LayerFolderState reads them. */
@@ -133,15 +144,16 @@ export class Layers {
       tree.push({ type: "folder", id });
       for (const l of layers) if (l.folder === id) tree.push({ type: "layer", name: l.name, depth: 1, folder: id });
     }
+    const solo = this.soloed();
     const folders = this.folders.map((f) => {
-      const inside = layers.filter((l) => l.folder === f.id);
+      const inside = layers.filter((l) => l.folder === f.id), visible = !this.shut.has(f.id);
       return {
-        id: f.id, name: f.name, visible: f.visible, shown: f.visible && (!this.solo || this.solo === f.id),
-        locked: f.locked, solo: this.solo === f.id, collapsed: f.collapsed,
+        id: f.id, name: f.name, visible, shown: visible && (!solo || solo === f.id),
+        locked: !!f.locked, solo: solo === f.id, collapsed: this.collapsed.has(f.id),
         layers: inside.length, markups: inside.reduce((n, l) => n + this.count(l.name), 0),
       };
     });
-    return { folders, tree, soloFolder: this.solo || "" };
+    return { folders, tree, soloFolder: solo || "" };
   }
 
   /** The "layers" message's fields. */
@@ -174,8 +186,8 @@ export class Layers {
       this.model.layers.find((l) => l.id === layer.id).name = chosen;
       for (const m of this.model.markups.filter((m) => m.layer === from)) this.model.update(m.id, (c) => { c.layer = chosen; });
       if (this.model.layer === from) this.model.layer = chosen;
+      this.model.folders.order = this.model.folders.order.map((k) => (k === "l:" + from ? "l:" + chosen : k));
     });
-    this.order = this.order.map((k) => (k === "l:" + from ? "l:" + chosen : k));
     return { ok: true, name: chosen };
   }
 
@@ -256,8 +268,10 @@ export class Layers {
     if (kind !== "markup") return failed("Only markup layers go in folders here.", "kind");
     const chosen = unique(clean(name) || this.suggest(), this.folders.map((f) => f.name));
     const id = newId();
-    this.order = [...this.tops(), "f:" + id];
-    this.folders.push({ id, name: chosen, visible: true, locked: false, collapsed: false });
+    this.model.change("layers", () => {
+      this.model.folders.order = [...this.tops(), "f:" + id];
+      this.folders.push({ id, name: chosen, locked: false });
+    });
     return { ok: true, name: chosen, id };
   }
 
@@ -266,7 +280,7 @@ export class Layers {
     if (!f) return failed("That folder is gone.", "missing");
     const chosen = clean(name);
     if (!chosen) return failed("A folder needs a name.", "blank");
-    f.name = unique(chosen, this.folders.filter((x) => x !== f).map((x) => x.name));
+    this.model.change("layers", () => { f.name = unique(chosen, this.folders.filter((x) => x !== f).map((x) => x.name)); });
     return { ok: true, name: f.name };
   }
 
@@ -275,12 +289,11 @@ export class Layers {
     const f = this.folder(id);
     if (!f) return failed("That folder is gone.", "missing");
     const inside = this.all().filter((l) => l.folder === id).map((l) => "l:" + l.name);
-    this.order = this.tops().flatMap((k) => (k === "f:" + id ? inside : [k]));
     this.model.change("layers", () => {
+      this.model.folders.order = this.tops().flatMap((k) => (k === "f:" + id ? inside : [k]));
       for (const l of this.model.layers) if (l.folder === id) delete l.folder;
+      this.folders.splice(this.folders.indexOf(f), 1);
     });
-    this.folders.splice(this.folders.indexOf(f), 1);
-    if (this.solo === id) this.solo = null;
     return { ok: true, name: f.name };
   }
 
@@ -289,7 +302,9 @@ export class Layers {
     const f = this.folder(id);
     if (!f) return failed("That folder is gone.", "missing");
     if (key === "solo") this.solo = on ? id : this.solo === id ? null : this.solo;
-    else f[key] = !!on;
+    else if (key === "visible") { if (on) this.shut.delete(id); else this.shut.add(id); }
+    else if (on) this.collapsed.add(id);
+    else this.collapsed.delete(id);
     return { ok: true, name: f.name };
   }
 
@@ -297,8 +312,11 @@ export class Layers {
   lockFolder(id, locked) {
     const f = this.folder(id);
     if (!f) return failed("That folder is gone.", "missing");
-    f.locked = !!locked;
-    return { ok: true, name: f.name, changed: this.lock(this.all().filter((l) => l.folder === id), !!locked) };
+    const changed = this.model.change("layers", () => {
+      f.locked = !!locked;
+      return this.lock(this.all().filter((l) => l.folder === id), !!locked);
+    });
+    return { ok: true, name: f.name, changed };
   }
 
   /** Files a layer in a folder or puts it (or a folder) at the top level, at `index` among
@@ -309,12 +327,12 @@ export class Layers {
     const place = (key) => {
       const tops = this.tops().filter((k) => k !== key);
       tops.splice(Math.min(at, tops.length), 0, key);
-      this.order = tops;
+      this.model.folders.order = tops;
     };
     if (item.type === "folder") {
       if (!this.folder(item.id)) return failed("That folder is gone.", "missing");
       if (folder) return failed("Folders don't go inside folders.", "cycle");
-      place("f:" + item.id);
+      this.model.change("layers", () => place("f:" + item.id));
       return { ok: true, name: this.folder(item.id).name };
     }
     const layer = this.find(item.name);
@@ -322,15 +340,14 @@ export class Layers {
     if (folder && !this.folder(folder)) return failed("That folder is gone.", "missing");
     this.model.change("layers", () => {
       const list = this.model.layers, own = list.find((l) => l.id === layer.id);
-      if (!folder) { delete own.folder; return; }
+      if (!folder) { delete own.folder; place("l:" + layer.name); return; }
       own.folder = folder;
       list.splice(list.indexOf(own), 1);
       const inside = list.filter((l) => l.folder === folder);
       const before = inside[at];
       list.splice(before ? list.indexOf(before) : inside.length ? list.indexOf(inside[inside.length - 1]) + 1 : list.length, 0, own);
+      this.model.folders.order = this.model.folders.order.filter((k) => k !== "l:" + layer.name);
     });
-    if (folder) this.order = this.order.filter((k) => k !== "l:" + layer.name);
-    else place("l:" + layer.name);
     return { ok: true, name: layer.name };
   }
 }

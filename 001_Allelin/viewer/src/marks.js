@@ -45,6 +45,9 @@ export class Model {
      *  state); `layer` is the name of the one new markups go on, as a markup's `layer` names it. */
     this.layers = [];
     this.layer = "";
+    /** The layers' folders ({ id, name, locked }) and the Layers panel's top level in order
+     *  ("f:" + a folder's id, "l:" + a loose layer's name), kept by the layers area. */
+    this.folders = { list: [], order: [] };
     /** The document's custom columns, as the program reads them under "columns". */
     this.columns = [];
     /** The revision schedule ({ list, current }; null while empty), kept by the review area. */
@@ -62,14 +65,16 @@ export class Model {
     this.open = null;
   }
 
-  /** Lays a saved document's markups, layers, columns and revision schedule into the model just reset for it: no
-   *  history, nothing unsaved, nobody told (the load's own message follows). */
-  load(markups, layers, columns, revisions) {
+  /** Lays a saved document's markups, layers, columns, revision schedule and layer folders (kept as
+   *  they are when not given) into the model just reset for it: no history, nothing unsaved,
+   *  nobody told (the load's own message follows). */
+  load(markups, layers, columns, revisions, folders) {
     this.markups = markups;
     this.byId = new Map(markups.map((m) => [m.id, m]));
     this.layers = layers || [];
     this.columns = columns || [];
     this.revisions = revisions && Array.isArray(revisions.list) ? revisions : null;
+    if (folders) this.folders = folders;
   }
 
   /** Hears every change: fn({ reason, ids, rev }) after a change, fn({ reason: "selection" })
@@ -110,13 +115,13 @@ export class Model {
 
   /**
    * One undoable change: `fn` adds, writes and removes markups through put/remove/restack, and
-   * may change the layers, the sheets' fields (a scale) and the custom columns; what each was
+   * may change the layers and their folders, the sheets' fields (a scale) and the custom columns; what each was
    * before is kept, so undo puts it back. Answers fn's answer. A change
    * that touched nothing leaves no history and says nothing.
    */
   change(reason, fn) {
     if (this.open) return fn();
-    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers), pages: clone(this.pages), columns: clone(this.columns) };
+    const step = { reason, before: new Map(), order: this.markups.map((m) => m.id), layers: clone(this.layers), folders: clone(this.folders), pages: clone(this.pages), columns: clone(this.columns) };
     this.open = step;
     let answer;
     try {
@@ -126,10 +131,11 @@ export class Model {
     }
     const sheets = JSON.stringify(step.pages) !== JSON.stringify(this.pages);
     const columns = JSON.stringify(step.columns) !== JSON.stringify(this.columns);
-    if (step.before.size === 0 && !step.restacked && !sheets && !columns && JSON.stringify(step.layers) === JSON.stringify(this.layers)) return answer;
+    if (step.before.size === 0 && !step.restacked && !sheets && !columns && JSON.stringify([step.layers, step.folders]) === JSON.stringify([this.layers, this.folders])) return answer;
     step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
     step.afterOrder = this.markups.map((m) => m.id);
     step.afterLayers = clone(this.layers);
+    step.afterFolders = clone(this.folders);
     step.afterPages = clone(this.pages);
     step.afterColumns = clone(this.columns);
     this.done.push(step);
@@ -154,7 +160,7 @@ export class Model {
     const was = step.after;
     step.after = new Map([...step.before.keys()].map((id) => [id, clone(this.get(id))]));
     step.afterOrder = this.markups.map((m) => m.id);
-    if (!step.sheets) Object.assign(step, { afterLayers: clone(this.layers), afterPages: clone(this.pages), afterColumns: clone(this.columns) });
+    if (!step.sheets) Object.assign(step, { afterLayers: clone(this.layers), afterFolders: clone(this.folders), afterPages: clone(this.pages), afterColumns: clone(this.columns) });
     this.changed(step.reason, [...step.after.keys()].filter((id) => JSON.stringify(step.after.get(id)) !== JSON.stringify(was.get(id))));
   }
 
@@ -267,15 +273,15 @@ export class Model {
    *  brings that side's document back (the page sets it). */
   undo() {
     const s = this.done[this.done.length - 1];
-    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers", "pages", "columns");
+    return s && s.sheets ? this.sheetsBack(s, "before") : this.step(this.done, this.undone, "before", "order", "layers", "folders", "pages", "columns");
   }
 
   redo() {
     const s = this.undone[this.undone.length - 1];
-    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers", "afterPages", "afterColumns");
+    return s && s.sheets ? this.sheetsBack(s, "after") : this.step(this.undone, this.done, "after", "afterOrder", "afterLayers", "afterFolders", "afterPages", "afterColumns");
   }
 
-  step(from, to, side, order, layers, pages, columns) {
+  step(from, to, side, order, layers, folders, pages, columns) {
     const s = from.pop();
     if (!s) return false;
     for (const [id, m] of s[side]) {
@@ -288,6 +294,7 @@ export class Model {
     this.markups = [...placed, ...rest, ...[...this.byId.keys()].filter((id) => !seen.has(id) && !rest.includes(id))]
       .map((id) => this.byId.get(id));
     this.layers = clone(s[layers]);
+    this.folders = clone(s[folders]);
     if (s[pages] && JSON.stringify(s[pages]) !== JSON.stringify(this.pages)) {
       this.pages = clone(s[pages]);
       this.pagesRev = this.rev + 1;

@@ -24,11 +24,12 @@ export const opsFor = (model, ids) => ids.map((id) => {
   return m ? { op: "put", markup: clone(m) } : { op: "delete", id };
 });
 
-/** What the model holds besides its markups (their stacking order, the layers, the sheets' fields,
+/** What the model holds besides its markups (their stacking order, the layers and their folders, the sheets' fields,
  *  the columns, the revision schedule), as JSON text each, to tell which of them a change moved. */
 export const extras = (model) => ({
   order: JSON.stringify(model.markups.map((m) => m.id)),
   layers: JSON.stringify(model.layers),
+  folders: JSON.stringify(model.folders),
   pages: JSON.stringify(model.pages),
   columns: JSON.stringify(model.columns),
   revisions: JSON.stringify(model.revisions),
@@ -40,7 +41,7 @@ export function moved(before, now) {
   return changed.length ? Object.fromEntries(changed.map((key) => [key, JSON.parse(now[key])])) : null;
 }
 
-/** Lays another copy's order, layers, sheets' fields, columns and revision schedule (`meta`) into
+/** Lays another copy's order, layers (and folders), sheets' fields, columns and revision schedule (`meta`) into
  *  the model, with no history, as its markups came; the areas hear one change. */
 export function layMeta(model, meta) {
   const ids = [];
@@ -51,6 +52,7 @@ export function layMeta(model, meta) {
     ids.push(...model.markups.filter((m) => at.has(m.id)).map((m) => m.id));
   }
   if (meta.layers) model.layers = meta.layers;
+  if (meta.folders) model.folders = meta.folders;
   if (meta.columns) [model.columns, model.columnsRev] = [meta.columns, model.rev + 1];
   if ("revisions" in meta) model.revisions = meta.revisions;
   if (meta.pages && meta.pages.length === model.pages.length) {
@@ -183,7 +185,7 @@ export function api(ctx) {
         remember();
         return JSON.stringify({
           from: origin, seq, layout: layoutNow(), pageCount: state.pageCount, dirty: model.dirty,
-          markups: model.markups, layers: model.layers, layer: model.layer, columns: model.columns, pages: model.pages, revisions: model.revisions,
+          markups: model.markups, layers: model.layers, folders: model.folders, layer: model.layer, columns: model.columns, pages: model.pages, revisions: model.revisions,
         });
       },
 
@@ -198,7 +200,7 @@ export function api(ctx) {
         const ids = new Set(model.markups.map((m) => m.id));
         receiving = true;
         try {
-          model.load(clone(d.markups || []), clone(d.layers || []), clone(d.columns || []), clone(d.revisions ?? null));
+          model.load(clone(d.markups || []), clone(d.layers || []), clone(d.columns || []), clone(d.revisions ?? null), clone(d.folders || { list: [], order: [] }));
           if (Array.isArray(d.pages) && d.pages.length === model.pages.length) model.pages = clone(d.pages);
           model.layer = d.layer || "";
           for (const m of model.markups) ids.add(m.id);

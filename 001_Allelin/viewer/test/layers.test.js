@@ -1,7 +1,12 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
+import { PDFDocument } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { Layers, clean, nextName, pdfLayers, unique } from "../src/layers.js";
+import { load, readKept, writeMarkups } from "../src/annots.js";
+
+globalThis.DOMMatrix ??= class DOMMatrix {};
+const pdfjs = await import("pdfjs-dist/legacy/build/pdf.mjs");
 
 /** A model with markups on the named layers ("" for none). */
 function drawn(...names) {
@@ -81,8 +86,8 @@ test("a markup shows through its layer, its folder, the folder shown alone and S
   assert.equal(layers.shows(a), false);
 });
 
-test("folders hold layers in order, go in no folder, and leave their layers at the top when deleted", () => {
-  const { layers } = drawn("A", "B", "C");
+test("folders hold layers in order, go in no folder, leave their layers at the top when deleted, come back with undo and are saved", async () => {
+  const { model, layers } = drawn("A", "B", "C");
   const f = layers.addFolder("markup", "Site").id;
   assert.equal(layers.suggest(), "Folder 1");
   assert.equal(layers.addFolder("trace", "x").ok, false);
@@ -102,6 +107,18 @@ test("folders hold layers in order, go in no folder, and leave their layers at t
   assert.equal(layers.list().find((l) => l.name === "A").locked, true);
   layers.removeFolder(f);
   assert.deepEqual(layers.state().tree.map((r) => r.name), ["C", "A", "B"]);
+
+  model.undo();
+  const pdf = await PDFDocument.create();
+  pdf.addPage();
+  await writeMarkups(pdf, model);
+  const doc = await pdfjs.getDocument({ data: await pdf.save() }).promise;
+  const reopened = new Model();
+  reopened.reset(1, null);
+  load(reopened, doc, await readKept(doc));
+  const state = new Layers(reopened).state();
+  assert.deepEqual(state.tree.map((r) => r.name || r.id), ["C", f, "A", "B"]);
+  assert.deepEqual([state.folders[0].name, state.folders[0].locked], ["Site", true]);
 });
 
 test("the drawing's own layers come in the PDF's order, nested ones one deeper, labels left out", () => {
