@@ -4,6 +4,7 @@ import { PDFDocument } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { Layers, clean, nextName, pdfLayers, unique } from "../src/layers.js";
 import { load, readKept, writeMarkups } from "../src/annots.js";
+import { SetFiles } from "../src/setfiles.js";
 
 globalThis.DOMMatrix ??= class DOMMatrix {};
 const pdfjs = await import("pdfjs-dist/legacy/build/pdf.mjs");
@@ -86,7 +87,7 @@ test("a markup shows through its layer, its folder, the folder shown alone and S
   assert.equal(layers.shows(a), false);
 });
 
-test("folders hold layers in order, go in no folder, leave their layers at the top when deleted, come back with undo and are saved", async () => {
+test("folders hold layers in order, go in no folder, leave their layers at the top when deleted, come back with undo and are saved (a set file's copy too)", async () => {
   const { model, layers } = drawn("A", "B", "C");
   const f = layers.addFolder("markup", "Site").id;
   assert.equal(layers.suggest(), "Folder 1");
@@ -111,7 +112,7 @@ test("folders hold layers in order, go in no folder, leave their layers at the t
   model.undo();
   const pdf = await PDFDocument.create();
   pdf.addPage();
-  await writeMarkups(pdf, model);
+  await writeMarkups(pdf, SetFiles.copy(model));
   const doc = await pdfjs.getDocument({ data: await pdf.save() }).promise;
   const reopened = new Model();
   reopened.reset(1, null);
