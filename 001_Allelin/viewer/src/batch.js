@@ -182,7 +182,7 @@ export function batchApi(ctx, files, runner) {
         n++;
       }
     }
-    model.load(model.markups, model.layers, model.columns);
+    model.load(model.markups, model.layers, model.columns, model.revisions);
     return n;
   }
 

@@ -74,9 +74,9 @@ export class SetFiles {
   static copy(model) {
     const copy = new Model();
     copy.reset(0, null);
-    const was = JSON.parse(JSON.stringify({ pages: model.pages, markups: model.markups, layers: model.layers, columns: model.columns, folders: model.folders }));
+    const was = JSON.parse(JSON.stringify({ pages: model.pages, markups: model.markups, layers: model.layers, columns: model.columns, revisions: model.revisions, folders: model.folders }));
     copy.pages = was.pages;
-    copy.load(was.markups, was.layers, was.columns, null, was.folders);
+    copy.load(was.markups, was.layers, was.columns, was.revisions, was.folders);
     if (extra.has(model)) extra.set(copy, JSON.parse(JSON.stringify(extra.get(model))));
     return copy;
   }

@@ -110,6 +110,7 @@ test("folders hold layers in order, go in no folder, leave their layers at the t
   assert.deepEqual(layers.state().tree.map((r) => r.name), ["C", "A", "B"]);
 
   model.undo();
+  model.revisions = { list: [{ number: "1" }], current: "1" };
   const pdf = await PDFDocument.create();
   pdf.addPage();
   await writeMarkups(pdf, SetFiles.copy(model));
@@ -119,7 +120,7 @@ test("folders hold layers in order, go in no folder, leave their layers at the t
   load(reopened, doc, await readKept(doc));
   const state = new Layers(reopened).state();
   assert.deepEqual(state.tree.map((r) => r.name || r.id), ["C", f, "A", "B"]);
-  assert.deepEqual([state.folders[0].name, state.folders[0].locked], ["Site", true]);
+  assert.deepEqual([state.folders[0].name, state.folders[0].locked, reopened.revisions.current], ["Site", true, "1"]);
 });
 
 test("the drawing's own layers come in the PDF's order, nested ones one deeper, labels left out", () => {
