@@ -4,6 +4,7 @@ import { PDFDocument } from "pdf-lib";
 import { Model } from "../src/marks.js";
 import { Layers, clean, nextName, pdfLayers, unique } from "../src/layers.js";
 import { load, readKept, writeMarkups } from "../src/annots.js";
+import { SetFiles } from "../src/setfiles.js";
 
 globalThis.DOMMatrix ??= class DOMMatrix {};
 const pdfjs = await import("pdfjs-dist/legacy/build/pdf.mjs");
@@ -86,7 +87,7 @@ test("a markup shows through its layer, its folder, the folder shown alone and S
   assert.equal(layers.shows(a), false);
 });
 
-test("folders hold layers in order, go in no folder, leave their layers at the top when deleted, come back with undo and are saved", async () => {
+test("folders hold layers in order, go in no folder, leave their layers at the top when deleted, come back with undo and are saved (a set file's copy too)", async () => {
   const { model, layers } = drawn("A", "B", "C");
   const f = layers.addFolder("markup", "Site").id;
   assert.equal(layers.suggest(), "Folder 1");
@@ -109,16 +110,17 @@ test("folders hold layers in order, go in no folder, leave their layers at the t
   assert.deepEqual(layers.state().tree.map((r) => r.name), ["C", "A", "B"]);
 
   model.undo();
+  model.revisions = { list: [{ number: "1" }], current: "1" };
   const pdf = await PDFDocument.create();
   pdf.addPage();
-  await writeMarkups(pdf, model);
+  await writeMarkups(pdf, SetFiles.copy(model));
   const doc = await pdfjs.getDocument({ data: await pdf.save() }).promise;
   const reopened = new Model();
   reopened.reset(1, null);
   load(reopened, doc, await readKept(doc));
   const state = new Layers(reopened).state();
   assert.deepEqual(state.tree.map((r) => r.name || r.id), ["C", f, "A", "B"]);
-  assert.deepEqual([state.folders[0].name, state.folders[0].locked], ["Site", true]);
+  assert.deepEqual([state.folders[0].name, state.folders[0].locked, reopened.revisions.current], ["Site", true, "1"]);
 });
 
 test("the drawing's own layers come in the PDF's order, nested ones one deeper, labels left out", () => {
