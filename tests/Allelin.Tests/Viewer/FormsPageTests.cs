@@ -12,72 +12,72 @@ namespace Allelin.Tests.Viewer;
 public class FormsPageTests
 {
     [Fact]
-    public Task AFieldFilledOnTheSheetRunsItsScriptAndIsInTheSavedFile() => WithDocument(FormPdf(), async (page, url, _) =>
+    public Task AFieldFilledOnTheSheetRunsItsScriptAndIsInTheSavedFile() => WithDocument(FormPdf(), async (doc, url, _) =>
     {
-        var (_, pressed) = await Call(page, "while (!document.querySelector('#fields .field')) await new Promise(r => setTimeout(r, 20));"
+        var (_, pressed) = await Call(doc, "while (!document.querySelector('#fields .field')) await new Promise(r => setTimeout(r, 20));"
             + " document.querySelector('#fields .field').dispatchEvent(new PointerEvent('pointerdown', { bubbles: true }));", FormScripts.NoArgs(), "formField");
         var focus = FormFieldMessage.Parse(pressed!.Value);
         Assert.Equal(("name", "Text field"), (focus.Name, focus.KindText));
-        await Eval(page, "const i = document.querySelector('#fields input'); i.value = 'Ann'; i.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter' })); 0");
-        Assert.True(FormMessage.Parse(await WaitFor(page, "form")).Changed);
-        Assert.Equal(new FormAlertMessage("Form", "Checked: Ann"), FormAlertMessage.Parse(await WaitFor(page, "formAlert")));
-        await Eval(page, "window.allelin.save(); 0");
-        Assert.Equal("saved", PageMessage.Type(await WaitFor(page, "saved", "saveFailed")));
+        await doc.Text("const i = document.querySelector('#fields input'); i.value = 'Ann'; i.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter' })); 0");
+        Assert.True(FormMessage.Parse(await doc.WaitForAsync("form")).Changed);
+        Assert.Equal(new FormAlertMessage("Form", "Checked: Ann"), FormAlertMessage.Parse(await doc.WaitForAsync("formAlert")));
+        await doc.Text("window.allelin.save(); 0");
+        Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
 
-        await Eval(page, Js.Statement("open", url) + " 0");
-        Assert.Equal(new FormMessage("parsed", 2), FormMessage.Parse(await WaitFor(page, "form")));
-        var data = await Call(page, "return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Json));
+        await doc.Text(Js.Statement("open", url) + " 0");
+        Assert.Equal(new FormMessage("parsed", 2), FormMessage.Parse(await doc.WaitForAsync("form")));
+        var data = await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Json));
         Assert.Equal("Ann", JsonNode.Parse(FormText.ExportedText(data.Value)!)!["name"]!.GetValue<string>());
     });
 
     [Fact]
-    public Task FormDataGoesOutAndComesBackAndTheFormFlattens() => WithDocument(FormPdf(), async (page, _, _) =>
+    public Task FormDataGoesOutAndComesBackAndTheFormFlattens() => WithDocument(FormPdf(), async (doc, _, _) =>
     {
-        var fdf = FormText.ExportedText((await Call(page, "return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Fdf))).Value)!;
+        var fdf = FormText.ExportedText((await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Fdf))).Value)!;
         Assert.StartsWith("%FDF-1.2", fdf);
         var json = "{ \"name\": \"Bo\", \"approved\": true, \"other\": 1 }";
-        var imported = await Call(page, "return window.allelin.importFormData(text);", FormScripts.ImportArgs(json));
+        var imported = await doc.PageAsync("return window.allelin.importFormData(text);", FormScripts.ImportArgs(json));
         Assert.Equal(2, FormText.ImportedCount(imported.Value));
-        var back = FormText.ExportedText((await Call(page, "return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Json))).Value)!;
+        var back = FormText.ExportedText((await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Json))).Value)!;
         Assert.Equal(("Bo", true), (JsonNode.Parse(back)!["name"]!.GetValue<string>(), JsonNode.Parse(back)!["approved"]!.GetValue<bool>()));
-        Assert.Equal(0, FormText.ImportedCount((await Call(page, "return window.allelin.importFormData(text);", FormScripts.ImportArgs(fdf.Replace("(name)", "(nobody)").Replace("(approved)", "(none)")))).Value));
+        Assert.Equal(0, FormText.ImportedCount((await doc.PageAsync("return window.allelin.importFormData(text);", FormScripts.ImportArgs(fdf.Replace("(name)", "(nobody)").Replace("(approved)", "(none)")))).Value));
 
-        var (flattened, form) = await Call(page, "return await window.allelin.flattenForm();", FormScripts.NoArgs(), "form");
+        var (flattened, form) = await Call(doc, "return await window.allelin.flattenForm();", FormScripts.NoArgs(), "form");
         Assert.True(flattened.Ok);
         Assert.Equal(new FormMessage("parsed", 0), FormMessage.Parse(form!.Value));
     });
 
     [Fact]
-    public Task CustomColumnsCheckTheirFormulasAndShowWhatTheyWorkOut() => WithDocument(TestPdf.Drawing(1), async (page, _, _) =>
+    public Task CustomColumnsCheckTheirFormulasAndShowWhatTheyWorkOut() => WithDocument(TestPdf.Drawing(1), async (doc, _, _) =>
     {
         ColumnDef[] defs = [new("c1", "Rate", "number", null, "", "$", 2), new("c2", "Double", "formula", null, "[Rate] * 2", "$", 2)];
-        Assert.Equal(("The formula reads.", false), CustomColumns.Check("[Rate] * 2", await Eval(page, CustomColumns.CheckScript("[Rate] * 2", defs, "c2"))));
-        Assert.True(CustomColumns.Check("[Price]", await Eval(page, CustomColumns.CheckScript("[Price]", defs, "c2"))).IsError);
-        await Put(page, Rect("a", new JsonObject { ["c1"] = "1.5", ["gone"] = "x" }));
-        await Eval(page, "window.allelin.setColumns(" + CustomColumns.ToJson([.. defs, new("gone", "Gone", "text", null, "", "", null)]).ToJsonString() + "); 0");
-        var model = await Model(page);
-        await Eval(page, "window.allelin.setColumns(" + CustomColumns.ToJson(defs).ToJsonString() + "); 0");
+        Assert.Equal(("The formula reads.", false), CustomColumns.Check("[Rate] * 2", await doc.Text(CustomColumns.CheckScript("[Rate] * 2", defs, "c2"))));
+        Assert.True(CustomColumns.Check("[Price]", await doc.Text(CustomColumns.CheckScript("[Price]", defs, "c2"))).IsError);
+        await Put(doc, Rect("a", new JsonObject { ["c1"] = "1.5", ["gone"] = "x" }));
+        await doc.Text("window.allelin.setColumns(" + CustomColumns.ToJson([.. defs, new("gone", "Gone", "text", null, "", "", null)]).ToJsonString() + "); 0");
+        var model = await doc.ModelAsync();
+        await doc.Text("window.allelin.setColumns(" + CustomColumns.ToJson(defs).ToJsonString() + "); 0");
         // The window reads what changed since the revision it knows.
-        Assert.NotNull(model.ApplyDelta(await Eval(page, Js.Call("getModelDelta", model.Rev))));
+        Assert.NotNull(model.ApplyDelta(await doc.Text(Js.Call("getModelDelta", model.Rev))));
         Assert.Equal(defs, model.Columns);
         var markup = model.Find("a")!;
         Assert.Equal(("1.50 $", "3.00 $", ""), (ColumnValues.Shown(markup, "c1"), ColumnValues.Shown(markup, "c2"), ColumnValues.Stored(markup, "gone")));
     });
 
     [Fact]
-    public Task MarkupsExportedToAFileImportIntoAnotherDrawingAsTheSameMarkups() => WithDocument(TestPdf.Drawing(2), async (page, url, path) =>
+    public Task MarkupsExportedToAFileImportIntoAnotherDrawingAsTheSameMarkups() => WithDocument(TestPdf.Drawing(2), async (doc, url, path) =>
     {
-        await Put(page, Rect("a", null), Line("b"));
+        await Put(doc, Rect("a", null), Line("b"));
         foreach (var format in new[] { MarkupFormat.Bax, MarkupFormat.Json })
         {
             var file = Path.Combine(Path.GetDirectoryName(path)!, "out" + (format == MarkupFormat.Bax ? ".bax" : ".json"));
             DocumentScheme.SetExportTarget(url, file, true);
-            var (answer, exported) = await Call(page, "return await window.allelin.exportMarkups(ids, { format });", MarkupExchange.ExportArgs(null, format), "exported");
+            var (answer, exported) = await Call(doc, "return await window.allelin.exportMarkups(ids, { format });", MarkupExchange.ExportArgs(null, format), "exported");
             DocumentScheme.SetExportTarget(url, null!, false);
             Assert.Null(MarkupExchange.ExportError(answer, DocumentScheme.LastError(url)));
             Assert.Equal(new FileInfo(file).Length, PageMessage.Int(exported!.Value, "bytes"));
         }
-        var before = (await Model(page)).Markups.Select(m => m.ToJsonString()).ToList();
+        var before = (await doc.ModelAsync()).Markups.Select(m => m.ToJsonString()).ToList();
         var other = Path.Combine(Path.GetDirectoryName(path)!, "other.pdf");
         File.WriteAllBytes(other, TestPdf.Drawing(2));
         var otherUrl = DocumentScheme.Register(other);
@@ -85,12 +85,12 @@ public class FormsPageTests
         {
             foreach (var file in new[] { "out.bax", "out.json" })
             {
-                await Eval(page, Js.Statement("open", otherUrl) + " 0");
-                await WaitFor(page, "markups");
+                await doc.Text(Js.Statement("open", otherUrl) + " 0");
+                await doc.WaitForAsync("markups");
                 var (text, _) = MarkupExchange.ReadImportFile(Path.Combine(Path.GetDirectoryName(path)!, file));
-                var report = ImportReport.FromAnswer(await Call(page, "return await window.allelin.importMarkups(text, options);", MarkupExchange.ImportArgs(text!)), file);
+                var report = ImportReport.FromAnswer(await doc.PageAsync("return await window.allelin.importMarkups(text, options);", MarkupExchange.ImportArgs(text!)), file);
                 Assert.Equal(2, report.Added);
-                Assert.Equal(before, (await Model(page)).Markups.Select(m => m.ToJsonString()));
+                Assert.Equal(before, (await doc.ModelAsync()).Markups.Select(m => m.ToJsonString()));
             }
         }
         finally
@@ -100,40 +100,40 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task TheListGoesToAWorkbookAndTheTakeoffSumsTheMeasures() => WithDocument(TestPdf.Drawing(1), async (page, _, _) =>
+    public Task TheListGoesToAWorkbookAndTheTakeoffSumsTheMeasures() => WithDocument(TestPdf.Drawing(1), async (doc, _, _) =>
     {
         var box = Rect("a", null);
         box["space"] = "Office";
-        await Put(page, box, Line("b"));
+        await Put(doc, box, Line("b"));
         // The measuring area's totals, as it answers them.
-        await Eval(page, "window.allelin.totals = ids => ids.map(id => ({ kind: 'length', value: id === 'a' ? 2 : 3, unit: 'ft' })); 0");
-        var model = await Model(page);
+        await doc.Text("window.allelin.totals = ids => ids.map(id => ({ kind: 'length', value: id === 'a' ? 2 : 3, unit: 'ft' })); 0");
+        var model = await doc.ModelAsync();
         var rows = MarkupTable.Rows(model);
         var columns = MarkupTable.Columns(rows, (IEnumerable<MarkupColumn>?)null, false);
-        var xlsx = await Call(page, "return window.allelin.exportXlsx(o)", new JsonObject { ["o"] = ExcelExport.Request(rows, [], "page", columns, false, "drawing", null, "sheet") });
+        var xlsx = await doc.PageAsync("return window.allelin.exportXlsx(o)", new JsonObject { ["o"] = ExcelExport.Request(rows, [], "page", columns, false, "drawing", null, "sheet") });
         var workbook = ExcelExport.Parse(xlsx.Value, out var kind);
         Assert.True(workbook is not null, kind);
         using var zip = new ZipArchive(new MemoryStream(workbook.Bytes));
         Assert.Contains("xl/worksheets/sheet2.xml", zip.Entries.Select(e => e.FullName));
         using var sheet = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open());
         Assert.Contains(">Box<", sheet.ReadToEnd());
-        var takeoff = await Call(page, "return window.allelin.exportTakeoff(o)", new JsonObject { ["o"] = ExcelExport.TakeoffRequest(rows, "page", columns, "drawing", "sheet", null) });
+        var takeoff = await doc.PageAsync("return window.allelin.exportTakeoff(o)", new JsonObject { ["o"] = ExcelExport.TakeoffRequest(rows, "page", columns, "drawing", "sheet", null) });
         var csv = Encoding.UTF8.GetString(ExcelExport.TakeoffBytes(takeoff.Value, true, out _)!);
         Assert.Contains("Box,Length,ft,5,5", csv);
-        takeoff = await Call(page, "return window.allelin.exportTakeoff(o)", new JsonObject { ["o"] = ExcelExport.TakeoffRequest(rows, "page", columns, "drawing", "space", null) });
+        takeoff = await doc.PageAsync("return window.allelin.exportTakeoff(o)", new JsonObject { ["o"] = ExcelExport.TakeoffRequest(rows, "page", columns, "drawing", "space", null) });
         Assert.Contains("Space: Office,Space: (none),Total", Encoding.UTF8.GetString(ExcelExport.TakeoffBytes(takeoff.Value, true, out _)!));
     });
 
     [Fact]
-    public Task MarkupsGoToDxfAndSvgDrawings() => WithDocument(TestPdf.Drawing(2), async (page, _, _) =>
+    public Task MarkupsGoToDxfAndSvgDrawings() => WithDocument(TestPdf.Drawing(2), async (doc, _, _) =>
     {
-        await Put(page, Rect("a", null), Line("b"));
-        var model = await Model(page);
-        var files = DxfExport.Parse(await Call(page, DxfExport.Body, DxfExport.Args(true, true, DxfExport.SheetNames(model))), out var error);
+        await Put(doc, Rect("a", null), Line("b"));
+        var model = await doc.ModelAsync();
+        var files = DxfExport.Parse(await doc.PageAsync(DxfExport.Body, DxfExport.Args(true, true, DxfExport.SheetNames(model))), out var error);
         Assert.True(files is { Count: 1 }, error);
         Assert.Equal(("pt", true), (files[0].Units, files[0].Text.Contains("\nPOLYLINE\n8\nBox\n")));
         Assert.Equal("Nothing to export", DxfExport.Report(files.Take(0).ToList(), [], true)?.Title);
-        var svg = SvgExport.Parse(await Call(page, SvgExport.Body, SvgExport.Args(false, 2, DxfExport.SheetNames(model))), out var note, out error);
+        var svg = SvgExport.Parse(await doc.PageAsync(SvgExport.Body, SvgExport.Args(false, 2, DxfExport.SheetNames(model))), out var note, out error);
         Assert.True(svg is not null, error);
         Assert.Contains("<path d=\"M", svg);
         Assert.Contains("data-id=\"a\"", svg);
@@ -141,21 +141,21 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task APlacedPdfPageIsAMarkupThatStaysThroughSave() => WithDocument(TestPdf.Drawing(1), async (page, url, path) =>
+    public Task APlacedPdfPageIsAMarkupThatStaysThroughSave() => WithDocument(TestPdf.Drawing(1), async (doc, url, path) =>
     {
         var other = Path.Combine(Path.GetDirectoryName(path)!, "other.pdf");
         File.WriteAllBytes(other, TestPdf.Drawing(2));
         var otherUrl = DocumentScheme.Register(other);
         try
         {
-            var probe = PlacePdf.ParseProbe((await Call(page, PlacePdf.ProbeBody, PlacePdf.ProbeArgs(otherUrl))).Value);
+            var probe = PlacePdf.ParseProbe((await doc.PageAsync(PlacePdf.ProbeBody, PlacePdf.ProbeArgs(otherUrl))).Value);
             Assert.Equal((2, 1224.0, false), (probe!.Pages.Count, probe.Pages[1].W, probe.Calibrated));
-            Assert.True((await Call(page, PlacePdf.PlaceBody, PlacePdf.PlaceArgs(otherUrl, 1, false, "other.pdf"))).Ok);
-            await Eval(page, "window.allelin.save(); 0");
-            Assert.Equal("saved", PageMessage.Type(await WaitFor(page, "saved", "saveFailed")));
-            await Eval(page, Js.Statement("open", url) + " 0");
-            await WaitFor(page, "markups");
-            var placed = (await Model(page)).Markups.Single();
+            Assert.True((await doc.PageAsync(PlacePdf.PlaceBody, PlacePdf.PlaceArgs(otherUrl, 1, false, "other.pdf"))).Ok);
+            await doc.Text("window.allelin.save(); 0");
+            Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
+            await doc.Text(Js.Statement("open", url) + " 0");
+            await doc.WaitForAsync("markups");
+            var placed = (await doc.ModelAsync()).Markups.Single();
             Assert.True(PictureScale.Scalable([placed]));
             Assert.StartsWith("data:image/png;base64,", placed["placed"]!["picture"]!.GetValue<string>());
         }
@@ -166,7 +166,7 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task APlacedDxfIsGroupedLineworkFittedToASheetWithoutAScale() => WithDocument(TestPdf.Drawing(1), async (page, _, path) =>
+    public Task APlacedDxfIsGroupedLineworkFittedToASheetWithoutAScale() => WithDocument(TestPdf.Drawing(1), async (doc, _, path) =>
     {
         var dxf = Path.Combine(Path.GetDirectoryName(path)!, "plan.dxf");
         File.WriteAllText(dxf, string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$INSUNITS", "70", "6", "0", "ENDSEC", "0", "SECTION", "2", "ENTITIES",
@@ -175,11 +175,11 @@ public class FormsPageTests
         var dxfUrl = DocumentScheme.Register(dxf);
         try
         {
-            var probe = PlaceDrawing.ParseProbe((await Call(page, PlaceDrawing.ProbeBody, PlaceDrawing.ProbeArgs(dxfUrl, "plan.dxf"))).Value);
+            var probe = PlaceDrawing.ParseProbe((await doc.PageAsync(PlaceDrawing.ProbeBody, PlaceDrawing.ProbeArgs(dxfUrl, "plan.dxf"))).Value);
             Assert.Equal(new PlaceDrawing.Probe("10 × 5 m", false), probe);
-            var placed = await Call(page, PlaceDrawing.PlaceBody, PlaceDrawing.PlaceArgs(dxfUrl, "plan.dxf", null));
+            var placed = await doc.PageAsync(PlaceDrawing.PlaceBody, PlaceDrawing.PlaceArgs(dxfUrl, "plan.dxf", null));
             Assert.StartsWith("Fitted to the sheet", PlaceDrawing.PlacedNote(placed.Value));
-            var markups = (await Model(page)).Markups;
+            var markups = (await doc.ModelAsync()).Markups;
             Assert.Equal(["polyline", "polygon"], markups.Select(Markup.Type));
             Assert.Single(markups.Select(Markup.Group).Distinct());
         }
@@ -232,67 +232,18 @@ public class FormsPageTests
 
     private static JsonObject Line(string id) => Made(id, "line", new() { ["points"] = new JsonArray(new JsonArray(400, 100), new JsonArray(600, 300)) }, null);
 
-    private static Task Put(Page page, params JsonObject[] markups) =>
-        Eval(page, Js.Statement("applyEdits", new JsonArray(markups.Select(m => (JsonNode)Markup.Put(m, DateTimeOffset.UtcNow)).ToArray())) + " 0");
+    private static Task Put(ViewerDoc doc, params JsonObject[] markups) =>
+        doc.Run(Js.Statement("applyEdits", new JsonArray(markups.Select(m => (JsonNode)Markup.Put(m, DateTimeOffset.UtcNow)).ToArray())) + " 0");
 
-    private static async Task<DocumentModel> Model(Page page) => DocumentModel.Parse(await Eval(page, "window.allelin.getModel()"));
-
-    /// <summary>A script's answer as the window's ScriptStringAsync reads it: a string, else "".</summary>
-    private static async Task<string> Eval(Page page, string script)
+    /// <summary>A call as the window's PageAsync makes it, and the first message of a type the page posts before or soon after its answer.</summary>
+    private static async Task<(PageCallResult Result, JsonElement? Seen)> Call(ViewerDoc doc, string body, JsonObject args, string type)
     {
-        var value = await page.Web.EvaluateJavascriptAsync(script);
-        return value.IsString() ? value.ToString() ?? "" : "";
-    }
-
-    /// <summary>A call as the window's PageAsync makes it, answered through PageCalls.</summary>
-    private static async Task<PageCallResult> Call(Page page, string body, JsonObject args) => (await Call(page, body, args, "shellAsync")).Result;
-
-    /// <summary>A call, and the first message of a type the page posts before or soon after its answer.</summary>
-    private static async Task<(PageCallResult Result, JsonElement? Seen)> Call(Page page, string body, JsonObject args, string type)
-    {
-        var calls = new PageCalls();
-        var (id, answer) = calls.Begin();
-        await page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, "window.webkit.messageHandlers.allelin.postMessage"));
         JsonElement? seen = null;
-        while (!answer.IsCompleted || seen is null)
-        {
-            var message = await WaitFor(page, "shellAsync", type);
-            if (PageMessage.Type(message) == "shellAsync") calls.Complete(message);
-            if (PageMessage.Type(message) == type) seen = message;
-        }
-        return (await answer, seen);
+        var result = await doc.PageAsync(body, args, m => seen ??= PageMessage.Type(m) == type ? m : null);
+        return (result, seen ?? await doc.WaitForAsync(type));
     }
 
     /// <summary>Runs work on a page showing a document of its own, in a folder of its own.</summary>
-    private static Task WithDocument(byte[] pdf, Func<Page, string, string, Task> work) => Gui.Run(async () =>
-    {
-        var folder = Directory.CreateTempSubdirectory("allelin-forms-");
-        var path = Path.Combine(folder.FullName, "drawing.pdf");
-        File.WriteAllBytes(path, pdf);
-        var url = DocumentScheme.Register(path);
-        try
-        {
-            using var page = new Page();
-            page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await WaitFor(page, "ready");
-            await page.Web.EvaluateJavascriptAsync(Js.Statement("open", url) + " 0");
-            await WaitFor(page, "markups");
-            await work(page, url, path);
-        }
-        finally
-        {
-            DocumentScheme.Unregister(url);
-            folder.Delete(true);
-        }
-    });
-
-    private static async Task<JsonElement> WaitFor(Page page, params string[] types)
-    {
-        while (true)
-        {
-            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
-            if (message.TryGetProperty("type", out var t) && types.Contains(t.GetString()))
-                return message;
-        }
-    }
+    private static Task WithDocument(byte[] pdf, Func<ViewerDoc, string, string, Task> work) =>
+        ViewerDoc.With(pdf, doc => work(doc, doc.Url, doc.Path), "markups");
 }
