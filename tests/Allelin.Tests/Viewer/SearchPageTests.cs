@@ -11,150 +11,92 @@ namespace Allelin.Tests.Viewer;
 /// open file and across a set, and a symbol boxed on a sheet found again, counted and marked.</summary>
 public class SearchPageTests
 {
-    private const string Post = "window.webkit.messageHandlers.allelin.postMessage";
-
     [Fact]
     public Task FindsTextInTheFileAndAcrossTheSetAndKeepsTheOtherFilesIndex() => Gui.Run(async () =>
     {
-        var folder = Directory.CreateTempSubdirectory("allelin-search-");
-        var open = Path.Combine(folder.FullName, "a.pdf");
-        var other = Path.Combine(folder.FullName, "b.pdf");
-        File.WriteAllBytes(open, Pdf([["DOOR HARDWARE", "EXIT"], ["SEE DOOR SCHEDULE", "INDOOR UNIT"]]));
-        File.WriteAllBytes(other, Pdf([["DOOR 12"]]));
-        string openUrl = DocumentScheme.Register(open), otherUrl = DocumentScheme.Register(other);
-        try
+        using var doc = await ViewerDoc.OpenAsync(Pdf([["DOOR HARDWARE", "EXIT"], ["SEE DOOR SCHEDULE", "INDOOR UNIT"]]), "a.pdf");
+        var (folder, open, openUrl) = (doc.Folder, doc.Path, doc.Url);
+        var other = doc.Write("b.pdf", Pdf([["DOOR 12"]]));
+        var otherUrl = doc.Serve(other);
+        var options = new SearchOptions(WholeWord: true);
+        await doc.Page.Web.EvaluateJavascriptAsync(Js.Statement("search", "door", options.ToJson(SearchMode.Text)) + " 0");
+        var search = new SearchState();
+        search.Begin("door", options, SearchScope.File);
+        Assert.True(search.Accept(PageMessage.SearchResults(await doc.WaitForAsync("searchResults")), open, "a.pdf"));
+        Assert.Equal([0, 1], search.Hits.Select(h => h.Page));
+        Assert.Equal(("SEE ", "DOOR", " SCHEDULE"), SearchText.Split(search.Hits[1]));
+
+        await doc.Page.Web.EvaluateJavascriptAsync(Js.Call("goToHit", search.Hits[1].ToJson()) + "; 0");
+        Assert.Equal(1, PageMessage.Page(await doc.WaitForAsync("page")).Index);
+
+        // The whole set: the other file is read, its index handed to the program to keep.
+        var set = new[] { new SetFile(open, "a", folder.FullName), new SetFile(other, "b", folder.FullName) };
+        var cache = Path.Combine(folder.FullName, "cache");
+        var urls = new Dictionary<string, string> { [open] = openUrl, [other] = otherUrl };
+        var memory = new TextIndexMemory();
+        async Task<(List<SearchBatch>, SearchIndexMessage?, SearchProgressMessage?)> SetAsync(string body = "return await window.allelin.searchSet(files, q, o, openKey)")
         {
-            using var page = await OpenAsync(openUrl);
-            var options = new SearchOptions(WholeWord: true);
-            await page.Web.EvaluateJavascriptAsync(Js.Statement("search", "door", options.ToJson(SearchMode.Text)) + " 0");
-            var search = new SearchState();
-            search.Begin("door", options, SearchScope.File);
-            Assert.True(search.Accept(PageMessage.SearchResults(await WaitForAsync(page, "searchResults")), open, "a.pdf"));
-            Assert.Equal([0, 1], search.Hits.Select(h => h.Page));
-            Assert.Equal(("SEE ", "DOOR", " SCHEDULE"), SearchText.Split(search.Hits[1]));
-
-            await page.Web.EvaluateJavascriptAsync(Js.Call("goToHit", search.Hits[1].ToJson()) + "; 0");
-            Assert.Equal(1, PageMessage.Page(await WaitForAsync(page, "page")).Index);
-
-            // The whole set: the other file is read, its index handed to the program to keep.
-            var set = new[] { new SetFile(open, "a", folder.FullName), new SetFile(other, "b", folder.FullName) };
-            var cache = Path.Combine(folder.FullName, "cache");
-            var urls = new Dictionary<string, string> { [open] = openUrl, [other] = otherUrl };
-            var memory = new TextIndexMemory();
-            async Task<(List<SearchBatch>, SearchIndexMessage?, SearchProgressMessage?)> SetAsync(string body = "return await window.allelin.searchSet(files, q, o, openKey)")
-            {
-                var (files, _, _) = TextIndexCache.Files(set, folder.FullName, open, f => urls[f.Path], memory, _ => "v1", cache);
-                var (batches, index, progress) = (new List<SearchBatch>(), (SearchIndexMessage?)null, (SearchProgressMessage?)null);
-                await CallAsync(page, body,
-                    SearchScripts.SetArgs(files, "door", options, open, SearchMode.Text), m =>
-                    {
-                        if (PageMessage.Type(m) == "searchIndex") index = SearchIndexMessage.Parse(m);
-                        else if (PageMessage.Type(m) == "searchResults") batches.Add(PageMessage.SearchResults(m));
-                        else if (PageMessage.Type(m) == "searchProgress") progress = SearchProgressMessage.Parse(m);
-                    });
-                return (batches, index, progress);
-            }
-            var (first, kept, done) = await SetAsync();
-            Assert.Equal([(open, 2), (other, 1)], first.Select(b => (b.Key, b.Hits.Count)));
-            Assert.True(kept is { Valid: true, Stamp: "v1" } && kept.Key == other);
-            Assert.Equal((2, 2, true), (done!.Done, done.Total, done.Finished));
-
-            // Forgotten by the page and gone from its address, the file is searched in the index kept.
-            TextIndexCache.Write(kept!.Key, kept.Stamp, kept.Index, cache);
-            await page.Web.EvaluateJavascriptAsync(SearchScripts.ForgetScript(other));
-            DocumentScheme.Unregister(otherUrl);
-            var (again, none, _) = await SetAsync();
-            Assert.Equal(["DOOR 12"], again[1].Hits.Select(h => h.Text));
-            Assert.Null(none);
-
-            // A run cancelled tells no end: the program's next search of the same words isn't stopped by it.
-            var (_, _, last) = await SetAsync("const run = window.allelin.searchSet(files, q, o, openKey); window.allelin.cancelSearch(); return await run");
-            Assert.False(last!.Cancelled || last.Finished);
+            var (files, _, _) = TextIndexCache.Files(set, folder.FullName, open, f => urls[f.Path], memory, _ => "v1", cache);
+            var (batches, index, progress) = (new List<SearchBatch>(), (SearchIndexMessage?)null, (SearchProgressMessage?)null);
+            await doc.ValueAsync( body,
+                SearchScripts.SetArgs(files, "door", options, open, SearchMode.Text), m =>
+                {
+                    if (PageMessage.Type(m) == "searchIndex") index = SearchIndexMessage.Parse(m);
+                    else if (PageMessage.Type(m) == "searchResults") batches.Add(PageMessage.SearchResults(m));
+                    else if (PageMessage.Type(m) == "searchProgress") progress = SearchProgressMessage.Parse(m);
+                });
+            return (batches, index, progress);
         }
-        finally
-        {
-            DocumentScheme.Unregister(openUrl);
-            folder.Delete(true);
-        }
+        var (first, kept, done) = await SetAsync();
+        Assert.Equal([(open, 2), (other, 1)], first.Select(b => (b.Key, b.Hits.Count)));
+        Assert.True(kept is { Valid: true, Stamp: "v1" } && kept.Key == other);
+        Assert.Equal((2, 2, true), (done!.Done, done.Total, done.Finished));
+
+        // Forgotten by the page and gone from its address, the file is searched in the index kept.
+        TextIndexCache.Write(kept!.Key, kept.Stamp, kept.Index, cache);
+        await doc.Page.Web.EvaluateJavascriptAsync(SearchScripts.ForgetScript(other));
+        DocumentScheme.Unregister(otherUrl);
+        var (again, none, _) = await SetAsync();
+        Assert.Equal(["DOOR 12"], again[1].Hits.Select(h => h.Text));
+        Assert.Null(none);
+
+        // A run cancelled tells no end: the program's next search of the same words isn't stopped by it.
+        var (_, _, last) = await SetAsync("const run = window.allelin.searchSet(files, q, o, openKey); window.allelin.cancelSearch(); return await run");
+        Assert.False(last!.Cancelled || last.Finished);
     });
 
     [Fact]
     public Task FindsABoxedSymbolOnEverySheetAndCountsAndMarksIt() => Gui.Run(async () =>
     {
-        var folder = Directory.CreateTempSubdirectory("allelin-visual-");
-        var path = Path.Combine(folder.FullName, "valves.pdf");
-        File.WriteAllBytes(path, Pdf([], [[(200, 400), (600, 400), (900, 200)], [(500, 500)]]));
-        var url = DocumentScheme.Register(path);
-        try
-        {
-            using var page = await OpenAsync(url);
-            var options = new VisualSearchOptions(0.8, false, false, true);
-            JsonElement? picked = null;
-            var pick = CallAsync(page, "return await window.allelin.visualSearch.pick(o)", VisualSearch.PickArgs(options), m => { if (PageMessage.Type(m) == "visualSearchPicked") picked = m.Clone(); });
-            // The user drags a box round the first symbol, as the pointer would.
-            await page.Web.EvaluateJavascriptAsync("""
-                (() => {
-                  const v = window.allelin.state.viewport, c = document.getElementById('sheet').getBoundingClientRect();
-                  const [x0, y0] = v.convertToViewportPoint(185, 445), [x1, y1] = v.convertToViewportPoint(235, 385);
-                  const fire = (type, x, y) => document.elementFromPoint(c.left + x0 + 1, c.top + y0 + 1)
-                    .dispatchEvent(new PointerEvent(type, { bubbles: true, clientX: c.left + x, clientY: c.top + y, pointerId: 1 }));
-                  fire('pointerdown', x0, y0); fire('pointermove', x1, y1); fire('pointerup', x1, y1);
-                })(); 0
-                """);
-            var found = VisualSearch.Result(await pick);
-            Assert.Equal("visualSearchPicked", PageMessage.Type(picked!.Value));
-            Assert.Equal([0, 0, 0, 1], found!.Hits.Select(h => h.Page));
-            Assert.True(found.Hits.All(h => h.IsVisual && h.Raw!["score"]!.GetValue<double>() >= 0.8));
-            Assert.Equal(0, VisualSearch.Source(await CallAsync(page, "return window.allelin.visualSearch.last()", new JsonObject()))!.Value.Item1);
+        using var doc = await ViewerDoc.OpenAsync(Pdf([], [[(200, 400), (600, 400), (900, 200)], [(500, 500)]]), "valves.pdf");
+        var options = new VisualSearchOptions(0.8, false, false, true);
+        JsonElement? picked = null;
+        var pick = doc.ValueAsync( "return await window.allelin.visualSearch.pick(o)", VisualSearch.PickArgs(options), m => { if (PageMessage.Type(m) == "visualSearchPicked") picked = m.Clone(); });
+        // The user drags a box round the first symbol, as the pointer would.
+        await doc.Page.Web.EvaluateJavascriptAsync("""
+            (() => {
+              const v = window.allelin.state.viewport, c = document.getElementById('sheet').getBoundingClientRect();
+              const [x0, y0] = v.convertToViewportPoint(185, 445), [x1, y1] = v.convertToViewportPoint(235, 385);
+              const fire = (type, x, y) => document.elementFromPoint(c.left + x0 + 1, c.top + y0 + 1)
+                .dispatchEvent(new PointerEvent(type, { bubbles: true, clientX: c.left + x, clientY: c.top + y, pointerId: 1 }));
+              fire('pointerdown', x0, y0); fire('pointermove', x1, y1); fire('pointerup', x1, y1);
+            })(); 0
+            """);
+        var found = VisualSearch.Result(await pick);
+        Assert.Equal("visualSearchPicked", PageMessage.Type(picked!.Value));
+        Assert.Equal([0, 0, 0, 1], found!.Hits.Select(h => h.Page));
+        Assert.True(found.Hits.All(h => h.IsVisual && h.Raw!["score"]!.GetValue<double>() >= 0.8));
+        Assert.Equal(0, VisualSearch.Source(await doc.ValueAsync( "return window.allelin.visualSearch.last()", new JsonObject()))!.Value.Item1);
 
-            await CallAsync(page, "return window.allelin.visualSearch.placeCounts(h, null)", VisualSearch.HitsArgs(found.Hits));
-            await CallAsync(page, "return window.allelin.visualSearch.markForRedaction(h, null)", VisualSearch.HitsArgs(found.Hits));
-            var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
-            Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == Counts.Type).Select(m => Counts.TotalOf([m])));
-            // In the Count tool's look: its dots have a colour to be drawn in.
-            Assert.All(model.Markups.Where(m => Markup.Type(m) == Counts.Type), m => Assert.NotNull(Markup.Style(m)["color"]));
-            var marks = Redaction.Marks(model.Markups);
-            Assert.Equal((4, 2), (marks.Count, Redaction.SheetCount(marks)));
-        }
-        finally
-        {
-            DocumentScheme.Unregister(url);
-            folder.Delete(true);
-        }
+        await doc.ValueAsync( "return window.allelin.visualSearch.placeCounts(h, null)", VisualSearch.HitsArgs(found.Hits));
+        await doc.ValueAsync( "return window.allelin.visualSearch.markForRedaction(h, null)", VisualSearch.HitsArgs(found.Hits));
+        var model = DocumentModel.Parse((await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == Counts.Type).Select(m => Counts.TotalOf([m])));
+        // In the Count tool's look: its dots have a colour to be drawn in.
+        Assert.All(model.Markups.Where(m => Markup.Type(m) == Counts.Type), m => Assert.NotNull(Markup.Style(m)["color"]));
+        var marks = Redaction.Marks(model.Markups);
+        Assert.Equal((4, 2), (marks.Count, Redaction.SheetCount(marks)));
     });
-
-    private static async Task<Page> OpenAsync(string url)
-    {
-        var page = new Page();
-        page.Web.LoadUri(ResourceScheme.ViewerUrl);
-        await WaitForAsync(page, "ready");
-        await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
-        await WaitForAsync(page, "page");
-        return page;
-    }
-
-    /// <summary>A page call as the program's PageAsync makes it (SyncScripts.Async), its answer read by
-    /// PageCalls; the messages on the way handed to <paramref name="seen"/>.</summary>
-    private static async Task<JsonElement> CallAsync(Page page, string body, JsonObject args, Action<JsonElement>? seen = null)
-    {
-        var calls = new PageCalls();
-        var (id, answer) = calls.Begin();
-        await page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, Post));
-        for (var m = await WaitForAsync(page); !(PageMessage.Type(m) == "shellAsync" && calls.Complete(m)); m = await WaitForAsync(page))
-            seen?.Invoke(m);
-        var result = await answer;
-        Assert.True(result.Ok, result.Error);
-        return result.Value;
-    }
-
-    private static async Task<JsonElement> WaitForAsync(Page page, params string[] types)
-    {
-        while (true)
-        {
-            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
-            if (types.Length == 0 || types.Contains(PageMessage.Type(message))) return message;
-        }
-    }
 
     /// <summary>A drawing of 17 x 11 in sheets, each with its lines of text (Helvetica) down its top left,
     /// and a valve symbol (a bow tie with a stem) at each point given for it.</summary>
