@@ -11,57 +11,57 @@ namespace Allelin.Tests.Viewer;
 public class SpacesPageTests
 {
     [Fact]
-    public Task ASpaceDrawnNamesTheMarkupsInsideAndUndoTakesItOff() => Sheet.Run(async s =>
+    public Task ASpaceDrawnNamesTheMarkupsInsideAndUndoTakesItOff() => WithRooms(async s =>
     {
         await s.Run(Js.Call("setTool", "space", new JsonObject()));
         // The office's corners, then Return.
         foreach (var (x, y) in new[] { (0.09, 0.12), (0.32, 0.12), (0.32, 0.46), (0.09, 0.46) }) await s.Click(x, y);
         await s.Run("document.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter', bubbles: true }))");
-        var added = SpaceAddedMessage.Parse(await s.Next("spaceAdded"))!;
+        var added = SpaceAddedMessage.Parse(await s.WaitForAsync("spaceAdded"))!;
         Assert.Equal("OFFICE 101", added.Name);
         await s.Run(Spaces.RenameScript(added.Id, "Office"));
-        Assert.Equal(["Office"], SpacesMessage.Parse(await s.Next("spaces")).Spaces.Select(x => x.Name));
+        Assert.Equal(["Office"], SpacesMessage.Parse(await s.WaitForAsync("spaces")).Spaces.Select(x => x.Name));
 
         var box = JsonNode.Parse("""{ "id": "r1", "type": "rect", "page": 0, "geometry": { "rect": [150, 600, 200, 650] } }""")!.AsObject();
         await s.Run(Js.Call("applyEdits", new JsonArray(Markup.Put(box, DateTimeOffset.Now))));
-        Assert.Equal("Office", Markup.Space((await s.Model()).Markups.Single()));
+        Assert.Equal("Office", Markup.Space((await s.ModelAsync()).Markups.Single()));
         await s.Run(Spaces.RemoveScript(added.Id));
-        Assert.Empty(SpacesMessage.Parse(await s.Next("spaces")).Spaces);
-        Assert.Equal("", Markup.Space((await s.Model()).Markups.Single()));
+        Assert.Empty(SpacesMessage.Parse(await s.WaitForAsync("spaces")).Spaces);
+        Assert.Equal("", Markup.Space((await s.ModelAsync()).Markups.Single()));
         await s.Run("window.allelin.undo()");
-        Assert.Equal("Office", Markup.Space((await s.Model()).Markups.Single()));
-        Assert.Single(SpacesMessage.Parse(await s.Next("spaces")).Spaces);
+        Assert.Equal("Office", Markup.Space((await s.ModelAsync()).Markups.Single()));
+        Assert.Single(SpacesMessage.Parse(await s.WaitForAsync("spaces")).Spaces);
     });
 
     [Fact]
-    public Task RoomsBecomeSpacesThatCopyToTheOtherSheet() => Sheet.Run(async s =>
+    public Task RoomsBecomeSpacesThatCopyToTheOtherSheet() => WithRooms(async s =>
     {
-        var found = await s.Async("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
+        var found = await s.PageAsync("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
             new JsonObject { ["pages"] = new JsonArray(0) });
         Assert.True(found.Ok, found.Error);
         var rooms = RoomSpaces.Parse(found.Value);
         // The rooms with their names; the title block's cells are none.
         Assert.Equal(["OFFICE 101", "CONFERENCE", "STORAGE", "CORRIDOR"], rooms.Select(r => r.Name));
         Assert.All(rooms, r => Assert.Equal(("A-101", true), (r.Label, r.Use)));
-        var made = await s.Async("return window.allelin.spaces.addMany(list).length;", RoomSpaces.CreateArgs(rooms));
+        var made = await s.PageAsync("return window.allelin.spaces.addMany(list).length;", RoomSpaces.CreateArgs(rooms));
         Assert.Equal(4, made.Value.GetInt32());
         // Found again, the rooms are spaces already.
-        Assert.All(RoomSpaces.Parse((await s.Async("return await window.allelin.spaces.fromRooms({ pages });", new JsonObject { ["pages"] = new JsonArray(0) })).Value),
+        Assert.All(RoomSpaces.Parse((await s.PageAsync("return await window.allelin.spaces.fromRooms({ pages });", new JsonObject { ["pages"] = new JsonArray(0) })).Value),
             r => Assert.Equal("Already a space", r.Skip));
 
-        var copied = await s.Async("return window.allelin.spaces.copyToAll(page);", Spaces.CopyArgs(0));
+        var copied = await s.PageAsync("return window.allelin.spaces.copyToAll(page);", Spaces.CopyArgs(0));
         Assert.Equal(4, Spaces.CopiedCount(copied.Value));
-        Assert.Equal(0, Spaces.CopiedCount((await s.Async("return window.allelin.spaces.copyToAll(page);", Spaces.CopyArgs(0))).Value));
+        Assert.Equal(0, Spaces.CopiedCount((await s.PageAsync("return window.allelin.spaces.copyToAll(page);", Spaces.CopyArgs(0))).Value));
         await s.Run(Js.Call("goTo", 1));
-        Assert.Equal(rooms.Select(r => r.Name), SpacesMessage.Parse(await s.Next("spaces")).Spaces.Select(x => x.Name));
+        Assert.Equal(rooms.Select(r => r.Name), SpacesMessage.Parse(await s.WaitForAsync("spaces")).Spaces.Select(x => x.Name));
     });
 
     [Fact]
-    public Task ALinkDrawnGoesToItsSheetOrAddressAndKeepsThroughSave() => Sheet.Run(async s =>
+    public Task ALinkDrawnGoesToItsSheetOrAddressAndKeepsThroughSave() => WithRooms(async s =>
     {
         await s.Run(Js.Call("setTool", "link", new JsonObject()));
         await s.Drag(0.3, 0.66, 0.4, 0.72);
-        var draft = LinkDraft.FromDrawn(LinkDrawnMessage.Parse(await s.Next("linkDrawn"))!, 0, 2, "thick", null);
+        var draft = LinkDraft.FromDrawn(LinkDrawnMessage.Parse(await s.WaitForAsync("linkDrawn"))!, 0, 2, "thick", null);
         draft.Sheet = 1;
         await s.Run(Links.AddScript(draft.Spec()!));
         var web = new LinkDraft { Page = 0, Rect = [100, 100, 200, 150], Kind = Links.Kind.Url, Url = "example.com/a-102" };
@@ -69,63 +69,63 @@ public class SpacesPageTests
 
         // A click picks a link as the inspector shows it; Ctrl-click follows one.
         await s.Click(0.35, 0.69);
-        var link = Links.SelectionOf(await s.Next("linkSelection"))!;
+        var link = Links.SelectionOf(await s.WaitForAsync("linkSelection"))!;
         Assert.Equal(("Sheet 2", "thick", false), (Links.TargetOf(link), Links.BorderOf(link), Links.IsOther(link)));
         await s.Click(0.12, 0.83, ", ctrlKey: true");
-        Assert.Equal("https://example.com/a-102", PageMessage.Link(await s.Next("openLink")).Href);
+        Assert.Equal("https://example.com/a-102", PageMessage.Link(await s.WaitForAsync("openLink")).Href);
         await s.Run(Links.FollowScript(Markup.Id(link)));
-        Assert.Equal(1, PageMessage.Page(await s.Next("page")).Index);
+        Assert.Equal(1, PageMessage.Page(await s.WaitForAsync("page")).Index);
 
         await s.Run("window.allelin.save()");
-        Assert.Equal("saved", PageMessage.Type(await s.Next("saved", "saveFailed")));
+        Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
         await s.Run(Js.Call("open", s.Url));
-        await s.Next("markups");
+        await s.WaitForAsync("markups");
         await s.Click(0.35, 0.69);
-        Assert.True(JsonNode.DeepEquals(link, Links.SelectionOf(await s.Next("linkSelection"))));
+        Assert.True(JsonNode.DeepEquals(link, Links.SelectionOf(await s.WaitForAsync("linkSelection"))));
         await s.Run(Links.RemoveScript());
-        Assert.Null(Links.SelectionOf(await s.Next("linkSelection")));
+        Assert.Null(Links.SelectionOf(await s.WaitForAsync("linkSelection")));
     });
 
     [Fact]
-    public Task SheetReferencesLinkToTheSheetsAndFilesTheyName() => Sheet.Run(async s =>
+    public Task SheetReferencesLinkToTheSheetsAndFilesTheyName() => WithRooms(async s =>
     {
         var args = AutoLink.Args(new Dictionary<string, string> { ["S-201"] = "S-201.pdf" });
         const string body = "if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return JSON.parse(await window.allelin.autoLink({ external: external }));";
-        Assert.Equal(new AutoLinkResult(4, 2, 2), AutoLinkResult.Parse((await s.Async(body, args)).Value));
+        Assert.Equal(new AutoLinkResult(4, 2, 2), AutoLinkResult.Parse((await s.PageAsync(body, args)).Value));
         // Again, the links it made are made anew, not added to.
-        Assert.Equal(new AutoLinkResult(4, 2, 2), AutoLinkResult.Parse((await s.Async(body, args)).Value));
+        Assert.Equal(new AutoLinkResult(4, 2, 2), AutoLinkResult.Parse((await s.PageAsync(body, args)).Value));
         // "SEE A-102" on the first sheet names where it goes, and Ctrl-click goes there.
         await s.Run("""
             (() => { const c = document.getElementById('sheet').getBoundingClientRect();
               document.getElementById('marks').dispatchEvent(new PointerEvent('pointermove', { clientX: c.left + c.width * 176 / 1224, clientY: c.top + c.height * (792 - 473) / 792, bubbles: true })); })()
             """);
-        Assert.Equal("Link to A-102", Links.HoverText(PageMessage.Str(await s.Next("linkHover"), "text")));
+        Assert.Equal("Link to A-102", Links.HoverText(PageMessage.Str(await s.WaitForAsync("linkHover"), "text")));
         await s.Click(176 / 1224.0, (792 - 473) / 792.0, ", ctrlKey: true");
-        Assert.Equal(1, PageMessage.Page(await s.Next("page")).Index);
+        Assert.Equal(1, PageMessage.Page(await s.WaitForAsync("page")).Index);
     });
 
     [Fact]
-    public Task TheTitleBlockNamesTheSheetsAndMakesTheirBookmarks() => Sheet.Run(async s =>
+    public Task TheTitleBlockNamesTheSheetsAndMakesTheirBookmarks() => WithRooms(async s =>
     {
-        var pick = s.Async("return await window.allelin.regionLabels.pick(o);", TitleBlockLabels.PickArgs(null));
+        var pick = s.PageAsync("return await window.allelin.regionLabels.pick(o);", TitleBlockLabels.PickArgs(null));
         // The sheet number's box, then the title's.
         await s.Drag(0.73, 0.88, 0.95, 0.93);
         await s.Drag(0.73, 0.82, 0.95, 0.87);
         var regions = TitleBlockLabels.PickedRegions((await pick).Value)!;
-        var read = await s.Async("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return JSON.parse(await window.allelin.regionLabels.read(o));",
+        var read = await s.PageAsync("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return JSON.parse(await window.allelin.regionLabels.read(o));",
             TitleBlockLabels.ReadArgs(regions, ""));
         var block = TitleBlockLabels.ParseRead(read.Value);
         Assert.Equal([new TitleBlockRow(0, "A-101", "FIRST FLOOR PLAN"), new TitleBlockRow(1, "A-102", "SECOND FLOOR PLAN")], block.Rows);
         Assert.Equal((2, 0), (block.Count, block.Bookmarks));
-        var preview = TitleBlockLabels.ParsePreview((await s.Async("return JSON.parse(window.allelin.regionLabels.preview(o));",
+        var preview = TitleBlockLabels.ParsePreview((await s.PageAsync("return JSON.parse(window.allelin.regionLabels.preview(o));",
             TitleBlockLabels.PreviewArgs(block.Rows, LabelFormat.Title))).Value);
         Assert.Equal(["FIRST FLOOR PLAN", "SECOND FLOOR PLAN"], preview.Rows.Select(r => r.Label));
 
         var choice = new TitleBlockChoice(block.Rows, LabelFormat.NumberTitle, true, true, false, "");
-        var done = await s.Async("return JSON.parse(await window.allelin.regionLabels.apply(o));", TitleBlockLabels.ApplyArgs(choice));
+        var done = await s.PageAsync("return JSON.parse(await window.allelin.regionLabels.apply(o));", TitleBlockLabels.ApplyArgs(choice));
         Assert.Equal(new TitleBlockOutcome(2, 0, 0, 2, 0), TitleBlockLabels.ParseOutcome(done.Value));
-        Assert.Equal("A-102 SECOND FLOOR PLAN", (await s.Model()).LabelFor(1));
-        var outline = await s.Async("return JSON.parse(await window.allelin.outline()).map((b) => b.title);", []);
+        Assert.Equal("A-102 SECOND FLOOR PLAN", (await s.ModelAsync()).LabelFor(1));
+        var outline = await s.PageAsync("return JSON.parse(await window.allelin.outline()).map((b) => b.title);", []);
         Assert.Equal(["A-101 - FIRST FLOOR PLAN", "A-102 - SECOND FLOOR PLAN"], outline.Value.EnumerateArray().Select(t => t.GetString()));
     });
 
@@ -166,76 +166,5 @@ public class SpacesPageTests
     }
 
     /// <summary>The page with the rooms' drawing open, in a folder of its own.</summary>
-    private sealed class Sheet(Page page, string folder, string url)
-    {
-        public string Folder => folder;
-        public string Url => url;
-
-        public static Task Run(Func<Sheet, Task> work) => Gui.Run(async () =>
-        {
-            var folder = Directory.CreateTempSubdirectory("allelin-spaces-");
-            var path = Path.Combine(folder.FullName, "rooms.pdf");
-            File.WriteAllBytes(path, Rooms());
-            var url = DocumentScheme.Register(path);
-            try
-            {
-                using var page = new Page();
-                page.Web.SetSizeRequest(1200, 800);
-                page.Web.LoadUri(ResourceScheme.ViewerUrl);
-                var sheet = new Sheet(page, folder.FullName, url);
-                await sheet.Next("ready");
-                await sheet.Run(Js.Call("open", url));
-                await sheet.Next("markups");
-                await work(sheet);
-            }
-            finally
-            {
-                DocumentScheme.Unregister(url);
-                folder.Delete(true);
-            }
-        });
-
-        public async Task Run(string script) => await page.Web.EvaluateJavascriptAsync(script + "; 0");
-
-        /// <summary>A script's answer as ScriptStringAsync reads it: a string, else "".</summary>
-        public async Task<string> Text(string script)
-        {
-            var value = await page.Web.EvaluateJavascriptAsync(script);
-            return value.IsString() ? value.ToString()! : "";
-        }
-
-        /// <summary>A click on the sheet at a fraction of its width and height from its top left.</summary>
-        public Task Click(double x, double y, string keys = "") => Drag(x, y, x, y, keys);
-
-        /// <summary>A drag across the sheet, from and to fractions of its width and height.</summary>
-        public Task Drag(double x0, double y0, double x1, double y1, string keys = "") => Run($$"""
-            (() => { const c = document.getElementById('sheet').getBoundingClientRect(), at = (x, y) => [c.left + c.width * x, c.top + c.height * y];
-              const target = document.elementFromPoint(...at({{x0}}, {{y0}}));
-              for (const [type, [x, y]] of [['pointerdown', at({{x0}}, {{y0}})], ['pointermove', at({{x1}}, {{y1}})], ['pointerup', at({{x1}}, {{y1}})]])
-                target.dispatchEvent(new PointerEvent(type, { clientX: x, clientY: y, bubbles: true, pointerId: 1, pointerType: 'mouse', button: 0, isPrimary: true{{keys}} })); })()
-            """);
-
-        public async Task<DocumentModel> Model() => DocumentModel.Parse(await Text("window.allelin.getModel()"));
-
-        /// <summary>A PageAsync call, answered as the window's PageCalls reads it.</summary>
-        public async Task<PageCallResult> Async(string body, JsonObject args)
-        {
-            var calls = new PageCalls();
-            var (id, answer) = calls.Begin();
-            await Run(SyncScripts.Async(id, body, args, "window.webkit.messageHandlers.allelin.postMessage"));
-            calls.Complete(await Next("shellAsync"));
-            return await answer;
-        }
-
-        /// <summary>The next message of one of these types; the others on the way are passed over.</summary>
-        public async Task<JsonElement> Next(params string[] types)
-        {
-            while (true)
-            {
-                var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
-                if (message.TryGetProperty("type", out var type) && types.Contains(type.GetString()))
-                    return message;
-            }
-        }
-    }
+    private static Task WithRooms(Func<ViewerDoc, Task> work) => ViewerDoc.With(Rooms(), work, "markups", "rooms.pdf", large: true);
 }
