@@ -21,7 +21,7 @@ public class ProtectPageTests
     [Fact]
     public Task MarksGoOverSelectedTextADraggedAreaAndEverySearchHit() => Gui.Run(async () =>
     {
-        using var v = await Doc.OpenAsync(Text(Lines));
+        using var v = await ViewerDoc.OpenAsync(Text(Lines), "scan.pdf");
         var raw = (await v.Page.Web.EvaluateJavascriptAsync(Detect)).ToString()!;
         Assert.Equal((true, true, true, true), (Redaction.ParseDetect(raw).Text, Redaction.ParseDetect(raw).Count, Redaction.ParseDetect(raw).Apply, Redaction.ParseHasMarkSearch(raw)));
 
@@ -51,7 +51,7 @@ public class ProtectPageTests
     [Fact]
     public Task AppliedMarksTakeTheirWordsOutOfACopyAndThenOfTheDocument() => Gui.Run(async () =>
     {
-        using var v = await Doc.OpenAsync(Text(Lines, attach: true));
+        using var v = await ViewerDoc.OpenAsync(Text(Lines, attach: true), "scan.pdf");
         await v.CallAsync(MarkSearch, Redaction.MarkSearchArgs("code 1234", new SearchOptions(), Look));
         await v.CallAsync("while (window.allelin.redact.embeddedFiles() === '[]') await new Promise(r => setTimeout(r, 20));", new JsonObject());
         var extras = RedactionExtras.Parse((await v.CallAsync("return JSON.stringify({ files: JSON.parse(window.allelin.redact.embeddedFiles()), " +
@@ -72,17 +72,17 @@ public class ProtectPageTests
         Assert.Empty(Redaction.Marks((await v.ModelAsync()).Markups));
 
         await v.OpenAsync(v.Serve(copy));
-        Assert.Equal((0, 1), (await v.HitsAsync("1234"), await v.HitsAsync("secret")));
+        Assert.Equal((0, 1), (await HitsAsync(v, "1234"), await HitsAsync(v, "secret")));
         await v.OpenAsync(v.Url);
-        Assert.Equal((0, 0, 1), (await v.HitsAsync("1234"), await v.HitsAsync("secret"), await v.HitsAsync("plan")));
+        Assert.Equal((0, 0, 1), (await HitsAsync(v, "1234"), await HitsAsync(v, "secret"), await HitsAsync(v, "plan")));
         // Each mark painted with its overlay text.
-        Assert.Equal(2, await v.HitsAsync("redacted"));
+        Assert.Equal(2, await HitsAsync(v, "redacted"));
     });
 
     [Fact]
     public Task AScannedSheetsWordsAreFoundSelectedKeptBesideItAndWrittenIn() => Gui.Run(async () =>
     {
-        using var v = await Doc.OpenAsync(Scan(), OcrScripts.SetAuto(true));
+        using var v = await ViewerDoc.OpenAsync(Scan(), "scan.pdf", before: OcrScripts.SetAuto(true));
         Assert.Equal([1], OcrWanted.Parse(await v.NextAsync("ocrWanted")).Pages);
         var sheet = Assert.Single(OcrCandidates.Parse((await v.CallAsync(Candidates, OcrScripts.CandidatesArgs(OcrScope.Untexted))).Value).Pages);
         Assert.Equal((1, 1224.0, 792.0), (sheet.Index, sheet.Geometry.Width, sheet.Geometry.Height));
@@ -90,7 +90,7 @@ public class ProtectPageTests
         var tile = OcrTiling.Tiles(sheet.Geometry.Area(scale, null), 4096, 384)[0];
         var word = OcrWords.Map(new OcrPixelWord("A-101", 2000, 1500, 400, 120, 93), tile, sheet.Geometry, scale)!;
         await v.CallAsync("return await window.allelin.ocr.setWords(s, w, o)", OcrScripts.SetWordsArgs(sheet, new JsonArray(word), "Tesseract", false, 300, true));
-        Assert.Equal(1, await v.HitsAsync("a-101"));
+        Assert.Equal(1, await HitsAsync(v, "a-101"));
 
         await v.Run(Js.Statement("goTo", 1) + OcrScripts.ShowOverlay(true));
         await v.CallAsync("while (![...document.querySelectorAll('.sheetText span')].some(s => s.textContent === 'A-101') || !document.querySelector('svg title')) await new Promise(r => setTimeout(r, 20));", new JsonObject());
@@ -104,7 +104,7 @@ public class ProtectPageTests
         await v.Run(OcrScripts.Preload(OcrSidecar.Read(v.Path)));
         await v.OpenAsync(v.Url);
         Assert.Empty(OcrCandidates.Parse((await v.CallAsync(Candidates, OcrScripts.CandidatesArgs(OcrScope.Untexted))).Value).Pages);
-        Assert.Equal(1, await v.HitsAsync("a-101"));
+        Assert.Equal(1, await HitsAsync(v, "a-101"));
     });
 
     /// <summary>A drawing of 17 x 11 in sheets, each holding the content given; Helvetica is /F1, a grey
@@ -124,18 +124,7 @@ public class ProtectPageTests
             objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] /Resources << /Font << /F1 3 0 R >> /XObject << /Im1 4 0 R >> >> /Contents {objects.Count + 2} 0 R >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
         }
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        foreach (var (o, i) in objects.Select((o, i) => (o, i)))
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append(CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{o}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append(CultureInfo.InvariantCulture, $"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append(CultureInfo.InvariantCulture, $"{offset:D10} 00000 n \n");
-        pdf.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R /Info 7 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
+        return TestPdf.Write(objects, " /Info 7 0 R");
     }
 
     /// <summary>One sheet with its lines of text, 60 pt apart from the top.</summary>
@@ -145,87 +134,10 @@ public class ProtectPageTests
     /// <summary>A sheet with text, then a scanned one: a picture over the whole sheet.</summary>
     private static byte[] Scan() => Pdf(["BT /F1 14 Tf 72 700 Td (INDEX) Tj ET", "q 1224 0 0 792 0 0 cm /Im1 Do Q"]);
 
-    /// <summary>The page with a document open, called as the window calls it.</summary>
-    private sealed class Doc : IDisposable
+    /// <summary>How many text hits the search finds in the open document.</summary>
+    private static async Task<int> HitsAsync(ViewerDoc v, string query)
     {
-        public readonly Page Page = new();
-        public readonly DirectoryInfo Folder = Directory.CreateTempSubdirectory("allelin-protect-");
-        public string Path = "", Url = "";
-        private readonly PageCalls _calls = new();
-        private readonly List<string> _served = [];
-        private readonly List<JsonElement> _backlog = [];
-
-        public static async Task<Doc> OpenAsync(byte[] pdf, string before = "")
-        {
-            var doc = new Doc();
-            doc.Path = System.IO.Path.Combine(doc.Folder.FullName, "scan.pdf");
-            File.WriteAllBytes(doc.Path, pdf);
-            doc.Url = doc.Serve(doc.Path);
-            doc.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await doc.NextAsync("ready");
-            await doc.Run(before + "; 0");
-            await doc.OpenAsync(doc.Url);
-            return doc;
-        }
-
-        public async Task OpenAsync(string url)
-        {
-            _backlog.Clear();
-            await Run($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
-            await NextAsync("page");
-        }
-
-        public string Serve(string path)
-        {
-            _served.Add(DocumentScheme.Register(path));
-            return _served[^1];
-        }
-
-        public Task Run(string script) => Page.Web.EvaluateJavascriptAsync(script);
-
-        public async Task<DocumentModel> ModelAsync() => DocumentModel.Parse((await Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
-
-        /// <summary>The next message of one of these types, those passed over kept for a later ask.</summary>
-        public async Task<JsonElement> NextAsync(params string[] types)
-        {
-            var kept = _backlog.FindIndex(m => types.Contains(PageMessage.Type(m)));
-            if (kept >= 0)
-            {
-                var message = _backlog[kept];
-                _backlog.RemoveAt(kept);
-                return message;
-            }
-            while (true)
-            {
-                var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
-                if (types.Contains(PageMessage.Type(message))) return message;
-                _backlog.Add(message);
-            }
-        }
-
-        /// <summary>A page call as PageAsync makes it, answered through PageCalls.</summary>
-        public async Task<PageCallResult> CallAsync(string body, JsonObject args)
-        {
-            var (id, answer) = _calls.Begin();
-            await Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, SyncScripts.WebKitPost));
-            while (!answer.IsCompleted) _calls.Complete(await NextAsync("shellAsync"));
-            var result = await answer;
-            Assert.True(result.Ok, result.Error);
-            return result;
-        }
-
-        /// <summary>How many text hits the search finds in the open document.</summary>
-        public async Task<int> HitsAsync(string query)
-        {
-            await Run(Js.Statement("search", query, new SearchOptions(Markups: false).ToJson(SearchMode.Text)) + " 0");
-            return PageMessage.SearchResults(await NextAsync("searchResults")).Hits.Count;
-        }
-
-        public void Dispose()
-        {
-            foreach (var url in _served) DocumentScheme.Unregister(url);
-            Page.Dispose();
-            Folder.Delete(true);
-        }
+        await v.Run(Js.Statement("search", query, new SearchOptions(Markups: false).ToJson(SearchMode.Text)) + " 0");
+        return PageMessage.SearchResults(await v.NextAsync("searchResults")).Hits.Count;
     }
 }

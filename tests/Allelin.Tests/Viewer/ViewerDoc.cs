@@ -60,12 +60,13 @@ internal sealed class ViewerDoc : IDisposable
         await work(doc);
     });
 
-    /// <summary>Opens a document's address as the window does, once the page has posted <paramref name="until"/>.</summary>
+    /// <summary>Opens a document's address as the window does, once the page has posted <paramref name="until"/>
+    /// (the messages before it kept for NextAsync).</summary>
     public async Task OpenAsync(string url, string until = "page")
     {
         _backlog.Clear();
         await Run(Js.Statement("open", url));
-        await WaitForAsync(until);
+        await NextAsync(until);
     }
 
     /// <summary>Writes a file into the folder; answers its path.</summary>
