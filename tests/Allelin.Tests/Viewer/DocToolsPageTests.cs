@@ -10,93 +10,91 @@ namespace Allelin.Tests.Viewer;
 /// program's own arguments and read with its own parsers; each written file opened again.</summary>
 public class DocToolsPageTests
 {
-    private const string Post = "window.webkit.messageHandlers.allelin.postMessage";
-
     [Fact]
     public Task SplitsIntoFilesThatOpenWithTheirSheets() => Gui.Run(async () =>
     {
-        using var s = await Session.OpenAsync(TestPdf.Drawing(4));
+        using var s = await OpenAsync(TestPdf.Drawing(4));
         var options = new SplitOptions { Mode = SplitMode.Every, Every = 3, Base = "drawing" };
-        var plan = SplitPlan.Parse(await s.CallAsync("return await window.allelin.split.plan(o);", PageToolsPage.Options(options.ToPage())));
+        var plan = SplitPlan.Parse(await s.ValueAsync("return await window.allelin.split.plan(o);", PageToolsPage.Options(options.ToPage())));
         Assert.Equal([("drawing 1-3.pdf", "1-3"), ("drawing 4.pdf", "4")], plan.Files.Select(f => (f.Name, f.SheetsText)));
-        var done = SplitResult.Parse(await s.CallAsync("return await window.allelin.split.run(files);", PageToolsPage.Files(plan.RunFiles(s.Folder, s.Register))));
+        var done = SplitResult.Parse(await s.ValueAsync("return await window.allelin.split.run(files);", PageToolsPage.Files(plan.RunFiles(s.Folder.FullName, s.Serve))));
         Assert.Equal((false, 2), (done.Cancelled, done.Files));
-        Assert.Equal([3, 1], await s.SheetCountsAsync(plan.Paths(s.Folder)));
+        Assert.Equal([3, 1], await SheetCountsAsync(s, plan.Paths(s.Folder.FullName)));
     });
 
     [Fact]
     public Task CombinesFilesIntoOneThatOpensWithAllTheirSheets() => Gui.Run(async () =>
     {
-        using var s = await Session.OpenAsync(TestPdf.Drawing(4));
-        var other = Path.Combine(s.Folder, "other.pdf");
+        using var s = await OpenAsync(TestPdf.Drawing(4));
+        var other = Path.Combine(s.Folder.FullName, "other.pdf");
         File.WriteAllBytes(other, TestPdf.Drawing(2));
-        var target = Path.Combine(s.Folder, "combined.pdf");
+        var target = Path.Combine(s.Folder.FullName, "combined.pdf");
         var progress = new List<DocToolsProgressMessage>();
-        var args = DocToolsPage.CombineArgs([s.Path, other], s.Register, new CombineOptions().ForPage(s.Register(target)));
-        var done = CombineResult.Parse(await s.CallAsync("return await window.allelin.combine.run(sources, options);", args,
+        var args = DocToolsPage.CombineArgs([s.Path, other], s.Serve, new CombineOptions().ForPage(s.Serve(target)));
+        var done = CombineResult.Parse(await s.ValueAsync("return await window.allelin.combine.run(sources, options);", args,
             m => { if (PageMessage.Type(m) == "docToolsProgress") progress.Add(DocToolsProgressMessage.Parse(m)); }));
         Assert.Equal((false, 6), (done.Cancelled, done.Pages));
         var model = new DocToolsProgressModel("Combining");
         model.Apply(PageToolsProgress.Adapt(progress[1]));
         Assert.Equal(("File 2 of 2", 0.5), (model.Label, model.Fraction));
-        Assert.Equal([6], await s.SheetCountsAsync([target]));
+        Assert.Equal([6], await SheetCountsAsync(s, [target]));
     });
 
     [Fact]
     public Task PutsHeadersAndFootersOnAsMarkupsThatComeOffOrDrawsThemIntoTheSheets() => Gui.Run(async () =>
     {
-        using var s = await Session.OpenAsync(TestPdf.Drawing(4));
+        using var s = await OpenAsync(TestPdf.Drawing(4));
         var spec = new HeadersSpec { BatesPrefix = "AB", BatesDigits = "4", Range = true, From = "2", To = "4" };
         spec.Text[0] = "<<file>>";
         spec.Text[5] = "<<bates>> sheet <<page>> of <<pages>>";
-        var png = DocToolsPage.PreviewPng(await s.CallAsync("return await window.allelin.headers.preview(spec, width);", DocToolsPage.PreviewArgs(spec.ToJson(4))));
+        var png = DocToolsPage.PreviewPng(await s.ValueAsync("return await window.allelin.headers.preview(spec, width);", DocToolsPage.PreviewArgs(spec.ToJson(4))));
         Assert.Equal(480, Be(png!, 16));
 
-        await s.CallAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
+        await s.ValueAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
         var model = DocumentModel.Parse((await s.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
         Assert.Equal([("Header", "drawing.pdf"), ("Footer", "AB0002 sheet 3 of 4")],
             model.OnPage(2).Select(m => (Markup.Subject(m), Markup.Text(m, "contents"))));
         Assert.Equal(6, model.Markups.Count);
-        Assert.Equal(3, HeadersRemoved.Parse(await s.CallAsync("return await window.allelin.headers.remove();", new JsonObject())).Removed);
+        Assert.Equal(3, HeadersRemoved.Parse(await s.ValueAsync("return await window.allelin.headers.remove();", new JsonObject())).Removed);
 
         spec.IntoContent = true;
-        await s.CallAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
+        await s.ValueAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
         await s.Page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
         Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
-        await s.ReopenAsync();
-        Assert.Equal(("", "drawing.pdf AB0002 sheet 3 of 4"), (await s.TextAsync(0), await s.TextAsync(2)));
-        Assert.True(HeadersRemoved.Parse(await s.CallAsync("return await window.allelin.headers.remove();", new JsonObject())).None);
+        await s.OpenFileAsync(s.Path);
+        Assert.Equal(("", "drawing.pdf AB0002 sheet 3 of 4"), (await TextAsync(s, 0), await TextAsync(s, 2)));
+        Assert.True(HeadersRemoved.Parse(await s.ValueAsync("return await window.allelin.headers.remove();", new JsonObject())).None);
     });
 
     [Fact]
     public Task ReducesTheFileAndWritesTheSmallerCopy() => Gui.Run(async () =>
     {
         var original = TestPdf.Drawing(4, padding: 40000);
-        using var s = await Session.OpenAsync(original);
-        var report = ReduceReport.Parse(await s.CallAsync("return await window.allelin.optimize.run(options);", DocToolsPage.ReduceRunArgs(new ReduceOptions().ForPage())));
+        using var s = await OpenAsync(original);
+        var report = ReduceReport.Parse(await s.ValueAsync("return await window.allelin.optimize.run(options);", DocToolsPage.ReduceRunArgs(new ReduceOptions().ForPage())));
         Assert.InRange(report.Size, 1, original.Length / 10);
-        var target = Path.Combine(s.Folder, ReducePlan.SaveAsName(s.Path));
-        await s.CallAsync("return await window.allelin.optimize.write(url);", DocToolsPage.ReduceWriteArgs(s.Register(target)));
+        var target = Path.Combine(s.Folder.FullName, ReducePlan.SaveAsName(s.Path));
+        await s.ValueAsync("return await window.allelin.optimize.write(url);", DocToolsPage.ReduceWriteArgs(s.Serve(target)));
         Assert.Equal(report.Size, new FileInfo(target).Length);
-        Assert.Equal([4], await s.SheetCountsAsync([target]));
+        Assert.Equal([4], await SheetCountsAsync(s, [target]));
     });
 
     [Fact]
     public Task MakesAPdfACopyWithItsFontsEmbeddedAndItsMetadata() => Gui.Run(async () =>
     {
-        using var s = await Session.OpenAsync(TestPdf.Drawing(4));
+        using var s = await OpenAsync(TestPdf.Drawing(4));
         var spec = new HeadersSpec { IntoContent = true };
         spec.Text[1] = "<<sheet>>";
-        await s.CallAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
-        var report = PdfAReport.Parse(await s.CallAsync("return await window.allelin.pdfa.run(options);", PdfAText.RunArgs(false)));
+        await s.ValueAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
+        var report = PdfAReport.Parse(await s.ValueAsync("return await window.allelin.pdfa.run(options);", PdfAText.RunArgs(false)));
         Assert.True(report.CanWrite, report.Body);
         Assert.Equal("2b", report.Level);
         Assert.Contains("Helvetica (as LiberationSans)", report.Body);
-        var target = Path.Combine(s.Folder, PdfAText.SaveAsName(s.Path));
-        await s.CallAsync("return await window.allelin.pdfa.write(url);", PdfAText.WriteArgs(s.Register(target)));
+        var target = Path.Combine(s.Folder.FullName, PdfAText.SaveAsName(s.Path));
+        await s.ValueAsync("return await window.allelin.pdfa.write(url);", PdfAText.WriteArgs(s.Serve(target)));
         Assert.Contains("<pdfaid:part>2</pdfaid:part><pdfaid:conformance>B</pdfaid:conformance>", Encoding.Latin1.GetString(File.ReadAllBytes(target)));
-        Assert.Equal([4], await s.SheetCountsAsync([target]));
-        Assert.Equal("2", await s.TextAsync(1));
+        Assert.Equal([4], await SheetCountsAsync(s, [target]));
+        Assert.Equal("2", await TextAsync(s, 1));
     });
 
     [Fact]
@@ -108,23 +106,23 @@ public class DocToolsPageTests
         var update = "1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n";
         var xref = at + update.Length;
         update += $"xref\n0 1\n0000000000 65535 f \n1 1\n{at:D10} 00000 n \ntrailer\n<< /Size 11 /Root 1 0 R /Prev {prev} >>\nstartxref\n{xref}\n%%EOF\n";
-        using var s = await Session.OpenAsync(Encoding.Latin1.GetBytes(first + update));
+        using var s = await OpenAsync(Encoding.Latin1.GetBytes(first + update));
         const string plan = "return window.allelin.savePlan ? JSON.stringify(window.allelin.savePlan()) : null;";
-        var before = Compaction.ParsePlan(await s.CallAsync(plan, new JsonObject()));
+        var before = Compaction.ParsePlan(await s.ValueAsync(plan, new JsonObject()));
         Assert.Equal((true, 1, (long)update.Length), (before!.Ok, before.Updates, before.Overhead));
 
-        await s.Page.Web.EvaluateJavascriptAsync(Compaction.CompactScript(Post, "{ type: 'saveFailed', status: 0, message: String(e) }"));
+        await s.Page.Web.EvaluateJavascriptAsync(Compaction.CompactScript(SyncScripts.WebKitPost, "{ type: 'saveFailed', status: 0, message: String(e) }"));
         var saved = await s.WaitForAsync("saved", "saveFailed");
         Assert.Equal(new SaveMessages.SavedMessage(false, true, true), SaveMessages.Saved(saved));
         Assert.Single(Encoding.Latin1.GetString(File.ReadAllBytes(s.Path)).Split("%%EOF")[1..]);
-        Assert.Equal("There is nothing to compact.", Compaction.DisabledReason(Compaction.ParsePlan(await s.CallAsync(plan, new JsonObject()))));
+        Assert.Equal("There is nothing to compact.", Compaction.DisabledReason(Compaction.ParsePlan(await s.ValueAsync(plan, new JsonObject()))));
     });
 
     [Fact]
     public Task RasterizesADraggedRegionIntoACopy() => Gui.Run(async () =>
     {
-        using var s = await Session.OpenAsync(TestPdf.Drawing(4));
-        await s.CallAsync("return window.allelin.rasterize.pickRegion();", new JsonObject());
+        using var s = await OpenAsync(TestPdf.Drawing(4));
+        await s.ValueAsync("return window.allelin.rasterize.pickRegion();", new JsonObject());
         await s.Page.Web.EvaluateJavascriptAsync("""
             (() => {
               const v = window.allelin.state.viewport, c = document.getElementById('sheet').getBoundingClientRect();
@@ -138,106 +136,46 @@ public class DocToolsPageTests
         Assert.Equal((false, 0), (region.Cancelled, region.Page));
         var model = new RasterizeModel(0, 4, [], new RasterizeModel.Stored(100, 90, false), "");
         model.SetRegion(region.Page, region.Rect, "sheet 1");
-        Assert.True(RasterizePlan.Parse(await s.CallAsync("return window.allelin.rasterize.plan(o);", RasterizePage.Options(model.ToPage(out _)!))).Ok);
-        var report = RasterizeReport.Parse(await s.CallAsync("return await window.allelin.rasterize.run(o);", RasterizePage.Options(model.ToPage(out _)!)));
+        Assert.True(RasterizePlan.Parse(await s.ValueAsync("return window.allelin.rasterize.plan(o);", RasterizePage.Options(model.ToPage(out _)!))).Ok);
+        var report = RasterizeReport.Parse(await s.ValueAsync("return await window.allelin.rasterize.run(o);", RasterizePage.Options(model.ToPage(out _)!)));
         Assert.Equal("The area on sheet 1 is a picture now (100 dpi).", report.Line);
-        var target = Path.Combine(s.Folder, RasterizeText.SaveAsName(s.Path));
-        await s.CallAsync("return await window.allelin.rasterize.write(url);", RasterizePage.WriteArgs(s.Register(target)));
-        Assert.Equal([4], await s.SheetCountsAsync([target]));
+        var target = Path.Combine(s.Folder.FullName, RasterizeText.SaveAsName(s.Path));
+        await s.ValueAsync("return await window.allelin.rasterize.write(url);", RasterizePage.WriteArgs(s.Serve(target)));
+        Assert.Equal([4], await SheetCountsAsync(s, [target]));
     });
 
     [Fact]
     public Task WritesSheetPicturesAtTheirResolution() => Gui.Run(async () =>
     {
-        using var s = await Session.OpenAsync(TestPdf.Drawing(4));
+        using var s = await OpenAsync(TestPdf.Drawing(4));
         var options = new ImagesOptions { Jpeg = false, Dpi = 72 };
-        var plan = ImagesPlan.Parse(await s.CallAsync("return await window.allelin.sheetImages.plan(o);", PageToolsPage.Options(options.ToPage([0, 2]))));
+        var plan = ImagesPlan.Parse(await s.ValueAsync("return await window.allelin.sheetImages.plan(o);", PageToolsPage.Options(options.ToPage([0, 2]))));
         Assert.Equal(["drawing 1.png", "drawing 3.png"], plan.Items.Select(i => i.Name));
-        var done = PageTools.Node(await s.CallAsync("return await window.allelin.sheetImages.run(o);", PageToolsPage.Options(options.ToPage(plan.RunPages(s.Folder, s.Register))))) as JsonObject;
+        var done = PageTools.Node(await s.ValueAsync("return await window.allelin.sheetImages.run(o);", PageToolsPage.Options(options.ToPage(plan.RunPages(s.Folder.FullName, s.Serve))))) as JsonObject;
         Assert.False(DocToolsPage.Flag(done, "cancelled"));
-        foreach (var png in plan.Paths(s.Folder).Select(File.ReadAllBytes))
+        foreach (var png in plan.Paths(s.Folder.FullName).Select(File.ReadAllBytes))
             Assert.Equal((unchecked((int)0x89504E47), 1224, 792), (Be(png, 0), Be(png, 16), Be(png, 20)));
     });
 
     private static int Be(byte[] b, int at) => (b[at] << 24) | (b[at + 1] << 16) | (b[at + 2] << 8) | b[at + 3];
 
     /// <summary>A drawing in a folder of its own, open in the page as the program opens it.</summary>
-    private sealed class Session : IDisposable
+    private static async Task<ViewerDoc> OpenAsync(byte[] pdf)
     {
-        private readonly List<string> _urls = [];
-        public readonly string Folder = Directory.CreateTempSubdirectory("allelin-doctools-").FullName;
-        public string Path => System.IO.Path.Combine(Folder, "drawing.pdf");
-        public readonly Page Page = new();
-
-        public static async Task<Session> OpenAsync(byte[] pdf)
-        {
-            var s = new Session();
-            File.WriteAllBytes(s.Path, pdf);
-            s.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await s.WaitForAsync("ready");
-            await s.ReopenAsync();
-            return s;
-        }
-
-        public string Register(string file)
-        {
-            var url = DocumentScheme.Register(file);
-            _urls.Add(url);
-            return url;
-        }
-
-        /// <summary>Opens a file in the page; answers its sheet count.</summary>
-        public async Task<int> OpenFileAsync(string file)
-        {
-            var name = JsonSerializer.Serialize(System.IO.Path.GetFileName(file));
-            await Page.Web.EvaluateJavascriptAsync($"window.allelin.setDocumentName({name}); window.allelin.open({JsonSerializer.Serialize(Register(file))}); 0");
-            var shown = await WaitForAsync("page", "openFailed");
-            Assert.Equal("page", PageMessage.Type(shown));
-            return PageMessage.Page(shown).Count;
-        }
-
-        public Task<int> ReopenAsync() => OpenFileAsync(Path);
-
-        public async Task<List<int>> SheetCountsAsync(IEnumerable<string> files)
-        {
-            var counts = new List<int>();
-            foreach (var file in files) counts.Add(await OpenFileAsync(file));
-            return counts;
-        }
-
-        /// <summary>The text on a sheet of the open document, as pdf.js reads it.</summary>
-        public async Task<string> TextAsync(int sheet) => (await CallAsync(
-            "const page = await window.allelin.state.doc.getPage(i + 1); return (await page.getTextContent()).items.map(t => t.str).filter(t => t.trim()).join(' ');",
-            new JsonObject { ["i"] = sheet })).GetString()!;
-
-        /// <summary>A page call as the program's PageAsync makes it, its answer read by PageCalls;
-        /// the messages on the way handed to <paramref name="seen"/>.</summary>
-        public async Task<JsonElement> CallAsync(string body, JsonObject args, Action<JsonElement>? seen = null)
-        {
-            var calls = new PageCalls();
-            var (id, answer) = calls.Begin();
-            await Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, Post));
-            for (var m = await WaitForAsync(); !(PageMessage.Type(m) == "shellAsync" && calls.Complete(m)); m = await WaitForAsync())
-                seen?.Invoke(m);
-            var result = await answer;
-            Assert.True(result.Ok, result.Error);
-            return result.Value;
-        }
-
-        public async Task<JsonElement> WaitForAsync(params string[] types)
-        {
-            while (true)
-            {
-                var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
-                if (types.Length == 0 || types.Contains(PageMessage.Type(message))) return message;
-            }
-        }
-
-        public void Dispose()
-        {
-            Page.Dispose();
-            foreach (var url in _urls) DocumentScheme.Unregister(url);
-            Directory.Delete(Folder, true);
-        }
+        var s = await ViewerDoc.LoadAsync(pdf);
+        await s.OpenFileAsync(s.Path);
+        return s;
     }
+
+    private static async Task<List<int>> SheetCountsAsync(ViewerDoc s, IEnumerable<string> files)
+    {
+        var counts = new List<int>();
+        foreach (var file in files) counts.Add(await s.OpenFileAsync(file));
+        return counts;
+    }
+
+    /// <summary>The text on a sheet of the open document, as pdf.js reads it.</summary>
+    private static async Task<string> TextAsync(ViewerDoc s, int sheet) => (await s.ValueAsync(
+        "const page = await window.allelin.state.doc.getPage(i + 1); return (await page.getTextContent()).items.map(t => t.str).filter(t => t.trim()).join(' ');",
+        new JsonObject { ["i"] = sheet })).GetString()!;
 }

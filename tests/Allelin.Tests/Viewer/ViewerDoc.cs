@@ -69,6 +69,16 @@ internal sealed class ViewerDoc : IDisposable
         await NextAsync(until);
     }
 
+    /// <summary>Opens a file as the program opens it (its name given first); answers its sheet count.</summary>
+    public async Task<int> OpenFileAsync(string file)
+    {
+        Url = Serve(file);
+        await Run($"window.allelin.setDocumentName({JsonSerializer.Serialize(System.IO.Path.GetFileName(file))}); window.allelin.open({JsonSerializer.Serialize(Url)}); 0");
+        var shown = await WaitForAsync("page", "openFailed");
+        Assert.Equal("page", PageMessage.Type(shown));
+        return PageMessage.Page(shown).Count;
+    }
+
     /// <summary>Writes a file into the folder; answers its path.</summary>
     public string Write(string name, byte[] bytes)
     {
