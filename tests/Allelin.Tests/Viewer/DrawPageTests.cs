@@ -57,17 +57,18 @@ public class DrawPageTests
     [Fact]
     public Task ATextBoxIsTypedIntoWhileThePageSaysItIsEditing() => WithDrawing(async doc =>
     {
-        await doc.Run(Js.Statement("setTool", "text", new JsonObject { ["sticky"] = false }) + "drag([0.3, 0.3], [0.3, 0.3]); 0");
-        var editing = PageMessage.Editing(await doc.WaitForAsync("editing"));
-        Assert.True(editing.SuspendsToolKeys);
-        Assert.Empty((await doc.ModelAsync()).Markups);
-
-        await doc.Run("""
-            const area = document.querySelector('textarea.editor');
+        // Typed in the same turn as the box opens: another test's window taking the focus would
+        // end the typing (a blur) before a later script reached the box.
+        var typing = await doc.Text(Js.Statement("setTool", "text", new JsonObject { ["sticky"] = false }) + """
+            drag([0.3, 0.3], [0.3, 0.3]);
+            const area = document.querySelector('textarea.editor'), model = window.allelin.getModel();
             area.value = 'Fire door';
             area.dispatchEvent(new KeyboardEvent('keydown', { key: 'Escape', bubbles: true }));
-            0
+            model
             """);
+        var editing = PageMessage.Editing(await doc.WaitForAsync("editing"));
+        Assert.True(editing.SuspendsToolKeys);
+        Assert.Empty(DocumentModel.Parse(typing).Markups);
         Assert.False(PageMessage.Editing(await doc.WaitForAsync("editing")).SuspendsToolKeys);
         var m = Assert.Single((await doc.ModelAsync()).Markups);
         Assert.Equal(("text", "Text Box", "Fire door", editing.Id), (Markup.Type(m), Markup.Subject(m), Markup.Contents(m), Markup.Id(m)));
