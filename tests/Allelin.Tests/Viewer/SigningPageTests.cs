@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
@@ -14,58 +13,55 @@ namespace Allelin.Tests.Viewer;
 public class SigningPageTests
 {
     [Fact]
-    public Task ADrawingSignedWithALocalIdChecksOutAgainstTheFile() => Gui.Run(async () =>
+    public Task ADrawingSignedWithALocalIdChecksOutAgainstTheFile() => WithDrawing(async viewer =>
     {
-        using var viewer = await Viewer.OpenAsync();
         using var certificate = Certificate();
-        var (reply, picture) = DigitalSignPage.ParsePrepare((await viewer.CallAsync(
+        var (reply, picture) = DigitalSignPage.ParsePrepare((await viewer.PageAsync(
             "const d = window.allelin.digitalSignatures; return [d.canSign(), d.selectedPicture(ids)];", DigitalSignPage.PrepareArgs([]))).Value);
         Assert.True(DigitalSignPage.Ok(reply), DigitalSignPage.Reason(reply, ""));
         Assert.Null(picture);
 
-        var (signed, why) = await viewer.SignAsync(certificate, new SignOptions("Approved", "Seattle", "", true, "box", 1, null, null));
+        var (signed, why) = await SignAsync(viewer, certificate, new SignOptions("Approved", "Seattle", "", true, "box", 1, null, null));
         Assert.True(signed, why);
-        var rows = await viewer.VerifyAsync();
+        var rows = await VerifyAsync(viewer);
         var row = Assert.Single(rows["signatures"]!.AsArray())!;
         Assert.Equal((true, "Ada Architect", "Approved", 0), ((bool)row["valid"]!, (string?)row["who"], (string?)row["reason"], (int)row["later"]!));
         Assert.Equal(1, (int)rows["docMDP"]!);
     });
 
     [Fact]
-    public Task SavingASignedDrawingAppendsAndKeepsItsSignatureUntilItsSheetsChange() => Gui.Run(async () =>
+    public Task SavingASignedDrawingAppendsAndKeepsItsSignatureUntilItsSheetsChange() => WithDrawing(async viewer =>
     {
-        using var viewer = await Viewer.OpenAsync();
         using var certificate = Certificate();
-        Assert.True((await viewer.SignAsync(certificate, new SignOptions("", "", "", false, "invisible", 0, null, null))).Signed);
+        Assert.True((await SignAsync(viewer, certificate, new SignOptions("", "", "", false, "invisible", 0, null, null))).Signed);
 
-        await viewer.CallAsync("const m = window.allelin.model; m.change('add', () => m.put(m.make('rect', 0, { rect: [100, 100, 300, 200] })));", new JsonObject());
-        Assert.False(SignedSave.NeedsAsk(await viewer.PlanAsync()));
-        await viewer.SaveAsync("window.allelin.save(); 0", "saved");
-        var row = (await viewer.VerifyAsync())["signatures"]![0]!;
+        await viewer.PageAsync("const m = window.allelin.model; m.change('add', () => m.put(m.make('rect', 0, { rect: [100, 100, 300, 200] })));", new JsonObject());
+        Assert.False(SignedSave.NeedsAsk(await PlanAsync(viewer)));
+        await SaveAsync(viewer, "window.allelin.save(); 0", "saved");
+        var row = (await VerifyAsync(viewer))["signatures"]![0]!;
         Assert.Equal((true, 1), ((bool)row["valid"]!, (int)row["later"]!));
 
         // A new sheet rewrites the file: the program is asked first, and a save it didn't ask for
         // is held back with the plan.
-        Assert.True((await viewer.CallAsync("return await window.allelin.seal.appendVerification(info);",
+        Assert.True((await viewer.PageAsync("return await window.allelin.seal.appendVerification(info);",
             SealPage.VerificationArgs(new JsonObject { ["preset"] = "Seal" }, "drawing.pdf", ["1"]))).Ok);
-        var plan = await viewer.PlanAsync();
+        var plan = await PlanAsync(viewer);
         Assert.Equal(["Ada Architect's signature"], plan!.Reasons);
         // Edit > Undo brings the signed sheets back, and Save appends again; Redo changes them again.
-        await viewer.CallAsync("await window.allelin.undo(); return 0;", new JsonObject());
-        Assert.False(SignedSave.NeedsAsk(await viewer.PlanAsync()));
-        await viewer.CallAsync("await window.allelin.redo(); return 0;", new JsonObject());
-        plan = await viewer.PlanAsync();
-        var held = await viewer.SaveAsync("window.allelin.save(); 0", "saveFailed");
+        await viewer.PageAsync("await window.allelin.undo(); return 0;", new JsonObject());
+        Assert.False(SignedSave.NeedsAsk(await PlanAsync(viewer)));
+        await viewer.PageAsync("await window.allelin.redo(); return 0;", new JsonObject());
+        plan = await PlanAsync(viewer);
+        var held = await SaveAsync(viewer, "window.allelin.save(); 0", "saveFailed");
         Assert.Equal(plan.Reasons, SignedSave.FromFailure(held)!.Reasons);
-        await viewer.SaveAsync(SignedSave.SaveAnywayLinux, "saved");
-        Assert.False((bool)(await viewer.VerifyAsync())["signatures"]![0]!["valid"]!);
+        await SaveAsync(viewer, SignedSave.SaveAnywayLinux, "saved");
+        Assert.False((bool)(await VerifyAsync(viewer))["signatures"]![0]!["valid"]!);
     });
 
     [Fact]
-    public Task ASealGoesOnTheChosenSheetsWithItsStatementAndAVerificationPage() => Gui.Run(async () =>
+    public Task ASealGoesOnTheChosenSheetsWithItsStatementAndAVerificationPage() => WithDrawing(async viewer =>
     {
-        using var viewer = await Viewer.OpenAsync();
-        var (image, aspect) = SealPage.ParsePicture((await viewer.CallAsync("return await window.allelin.seal.pictureFromPdf(b64);",
+        var (image, aspect) = SealPage.ParsePicture((await viewer.PageAsync("return await window.allelin.seal.pictureFromPdf(b64);",
             new JsonObject { ["b64"] = Convert.ToBase64String(TestPdf.Drawing(1)) })).Value);
         Assert.InRange(aspect, 1.55, 1.65);
         var png = Convert.FromBase64String(image![(image.IndexOf(',') + 1)..]);
@@ -73,47 +69,46 @@ public class SigningPageTests
             Signatures.Entry("Ada", png, aspect, "draw", false, "Black").ToJsonString() };
         var preset = new SealPreset { SealName = "Ada seal", SignatureName = "Ada", LicenseeName = "Ada Architect", License = "12345", Statement = "Sealed by {name}, No. {license}, sheet {sheet}" };
 
-        var statement = await viewer.CallAsync("return window.allelin.seal.resolveStatement(text, fields);", SealPage.ResolveArgs(preset.Statement, preset, "drawing.pdf"));
+        var statement = await viewer.PageAsync("return window.allelin.seal.resolveStatement(text, fields);", SealPage.ResolveArgs(preset.Statement, preset, "drawing.pdf"));
         Assert.Equal("Sealed by Ada Architect, No. 12345, sheet 1", statement.Value.GetString());
-        var applied = await viewer.CallAsync("return await window.allelin.seal.apply(spec);",
+        var applied = await viewer.PageAsync("return await window.allelin.seal.apply(spec);",
             SealPage.ApplyArgs(preset.Resolve(chest), new SealSheets("list", "2 4", false)));
         Assert.True(applied.Ok, applied.Error);
         var (count, sheets) = SealPage.ParseApply(applied.Value);
         Assert.Equal((6, "2,4"), (count, string.Join(",", sheets)));
-        var model = DocumentModel.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        var model = await viewer.ModelAsync();
         Assert.Equal("Sealed by Ada Architect, No. 12345, sheet 4", PageTools.Str(model.OnPage(3).Single(m => Markup.Type(m) == "text")["contents"]));
 
-        await viewer.CallAsync("return await window.allelin.seal.appendVerification(info);",
+        await viewer.PageAsync("return await window.allelin.seal.appendVerification(info);",
             SealPage.VerificationArgs(preset.VerificationInfo(null), "drawing.pdf", ["2", "4"]));
-        Assert.Equal(5, DocumentModel.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!).PageCount);
+        Assert.Equal(5, (await viewer.ModelAsync()).PageCount);
     });
 
     [Fact]
-    public Task ASetFileIsSealedAndSignedAsSealSetRunsItWithItsVerificationPageSigned() => Gui.Run(async () =>
+    public Task ASetFileIsSealedAndSignedAsSealSetRunsItWithItsVerificationPageSigned() => WithDrawing(async viewer =>
     {
-        using var viewer = await Viewer.OpenAsync();
         using var certificate = Certificate();
         var preset = new SealPreset { LicenseeName = "Ada Architect", Statement = "Sealed, sheet {sheet}", Reason = "Approved" };
-        var verification = DocumentScheme.Register(Path.Combine(Path.GetDirectoryName(viewer.FilePath)!, "Seal Verification.pdf"));
-        var args = SealPage.SetArgs(preset.Resolve([]), new SealSheets("list", "2", false), preset.SignOptions("Ada Architect", viewer.DocUrl),
+        var verification = DocumentScheme.Register(Path.Combine(viewer.Folder.FullName, "Seal Verification.pdf"));
+        var args = SealPage.SetArgs(preset.Resolve([]), new SealSheets("list", "2", false), preset.SignOptions("Ada Architect", viewer.Url),
             verification, preset.VerificationInfo("Ada Architect"));
-        DocumentScheme.SetSigner(viewer.DocUrl, data => DigitalSign.CreateCms(data, certificate));
-        var run = await viewer.CallAsync("""
+        DocumentScheme.SetSigner(viewer.Url, data => DigitalSign.CreateCms(data, certificate));
+        var run = await viewer.PageAsync("""
             const results = JSON.parse(await window.allelin.batch.runAll(files, 'seal', args.op, { save: 'changed' }));
             const verification = await window.allelin.batch.sealVerification(Object.assign({}, args.verification, { results: results }));
             return JSON.stringify({ results: results, verification: verification });
-            """, new JsonObject { ["files"] = SetBatch.FilesArg([SetBatch.FileArg(viewer.DocUrl, viewer.FilePath)]), ["args"] = args });
-        DocumentScheme.SetSigner(viewer.DocUrl, null);
+            """, new JsonObject { ["files"] = SetBatch.FilesArg([SetBatch.FileArg(viewer.Url, viewer.Path)]), ["args"] = args });
+        DocumentScheme.SetSigner(viewer.Url, null);
         DocumentScheme.Unregister(verification);
         var results = BatchResult.Parse(run.Value, out var extra);
         Assert.Equal("Sealed 1 file", SealPage.SetReport(results, extra, "Ada Architect", "the set").Title);
 
-        await viewer.ReopenAsync();
-        var model = DocumentModel.Parse((await viewer.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        await viewer.OpenAsync(viewer.Url, "markups");
+        var model = await viewer.ModelAsync();
         Assert.Equal("Sealed, sheet 2", PageTools.Str(model.OnPage(1).Single()["contents"]));
-        var row = Assert.Single((await viewer.VerifyAsync())["signatures"]!.AsArray())!;
+        var row = Assert.Single((await VerifyAsync(viewer))["signatures"]!.AsArray())!;
         Assert.Equal((true, "Approved"), ((bool)row["valid"]!, (string?)row["reason"]));
-        Assert.Contains("/Sig", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(viewer.FilePath)!, "Seal Verification.pdf"))));
+        Assert.Contains("/Sig", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(viewer.Folder.FullName, "Seal Verification.pdf"))));
     });
 
     static X509Certificate2 Certificate()
@@ -124,91 +119,39 @@ public class SigningPageTests
         return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
     }
 
-    /// <summary>The page with a four-sheet drawing open, called as the window calls it.</summary>
-    private sealed class Viewer : IDisposable
+    /// <summary>Sign Digitally as the window runs it: the signer set on the document's address for
+    /// the length of sign(), then the signed file opened again.</summary>
+    private static async Task<(bool Signed, string Message)> SignAsync(ViewerDoc viewer, X509Certificate2 certificate, SignOptions options)
     {
-        public readonly Page Page = new();
-        private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("allelin-signing-");
-        private string _path = "", _url = "";
-        public string FilePath => _path;
-        public string DocUrl => _url;
-        private readonly PageCalls _calls = new();
-
-        public static async Task<Viewer> OpenAsync()
+        DocumentScheme.SetSigner(viewer.Url, data => DigitalSign.CreateCms(data, certificate));
+        try
         {
-            var viewer = new Viewer();
-            viewer._path = Path.Combine(viewer._folder.FullName, "drawing.pdf");
-            File.WriteAllBytes(viewer._path, TestPdf.Drawing(4));
-            viewer._url = DocumentScheme.Register(viewer._path);
-            viewer.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await viewer.NextAsync("ready");
-            await viewer.ReopenAsync();
-            return viewer;
+            var outcome = DigitalSignPage.ParseSign(await viewer.PageAsync("return await window.allelin.digitalSignatures.sign(options);",
+                DigitalSignPage.SignArgs(options, "Ada Architect")));
+            if (outcome.Signed) await viewer.OpenAsync(viewer.Url, "markups");
+            return outcome;
         }
-
-        public async Task ReopenAsync()
+        finally
         {
-            await Page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(_url)}); 0");
-            await NextAsync("markups");
-        }
-
-        /// <summary>The next message of one of these types.</summary>
-        private async Task<JsonElement> NextAsync(params string[] types)
-        {
-            while (true)
-            {
-                var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
-                if (types.Contains(PageMessage.Type(message))) return message;
-            }
-        }
-
-        /// <summary>A page call as PageAsync makes it, answered through PageCalls.</summary>
-        public async Task<PageCallResult> CallAsync(string body, JsonObject args)
-        {
-            var (id, answer) = _calls.Begin();
-            await Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, SyncScripts.WebKitPost));
-            while (!answer.IsCompleted) _calls.Complete(await NextAsync("shellAsync"));
-            return await answer;
-        }
-
-        /// <summary>Sign Digitally as the window runs it: the signer set on the document's address for
-        /// the length of sign(), then the signed file opened again.</summary>
-        public async Task<(bool Signed, string Message)> SignAsync(X509Certificate2 certificate, SignOptions options)
-        {
-            DocumentScheme.SetSigner(_url, data => DigitalSign.CreateCms(data, certificate));
-            try
-            {
-                var outcome = DigitalSignPage.ParseSign(await CallAsync("return await window.allelin.digitalSignatures.sign(options);",
-                    DigitalSignPage.SignArgs(options, "Ada Architect")));
-                if (outcome.Signed) await ReopenAsync();
-                return outcome;
-            }
-            finally
-            {
-                DocumentScheme.SetSigner(_url, null);
-            }
-        }
-
-        public async Task<SavePlan?> PlanAsync() => SignedSave.ParsePlan((await CallAsync(
-            "return window.allelin.savePlan ? JSON.stringify(window.allelin.savePlan()) : null;", new JsonObject())).Value);
-
-        public async Task<JsonElement> SaveAsync(string script, string expected)
-        {
-            await Page.Web.EvaluateJavascriptAsync(script);
-            var answer = await NextAsync("saved", "saveFailed");
-            Assert.True(PageMessage.Type(answer) == expected, answer.ToString());
-            return answer;
-        }
-
-        /// <summary>Signatures… as the window shows it: the page's list checked against the file on disk.</summary>
-        public async Task<JsonObject> VerifyAsync() => DigitalSign.VerifyAll(File.ReadAllBytes(_path), DigitalSign.Parse((await CallAsync(
-            "const d = window.allelin.digitalSignatures; return d ? d.list() : JSON.stringify({ signatures: [], docMDP: null });", new JsonObject())).Value));
-
-        public void Dispose()
-        {
-            DocumentScheme.Unregister(_url);
-            Page.Dispose();
-            _folder.Delete(true);
+            DocumentScheme.SetSigner(viewer.Url, null);
         }
     }
+
+    private static async Task<SavePlan?> PlanAsync(ViewerDoc viewer) => SignedSave.ParsePlan((await viewer.PageAsync(
+        "return window.allelin.savePlan ? JSON.stringify(window.allelin.savePlan()) : null;", new JsonObject())).Value);
+
+    private static async Task<JsonElement> SaveAsync(ViewerDoc viewer, string script, string expected)
+    {
+        await viewer.Run(script);
+        var answer = await viewer.WaitForAsync("saved", "saveFailed");
+        Assert.True(PageMessage.Type(answer) == expected, answer.ToString());
+        return answer;
+    }
+
+    /// <summary>Signatures… as the window shows it: the page's list checked against the file on disk.</summary>
+    private static async Task<JsonObject> VerifyAsync(ViewerDoc viewer) => DigitalSign.VerifyAll(File.ReadAllBytes(viewer.Path), DigitalSign.Parse((await viewer.PageAsync(
+        "const d = window.allelin.digitalSignatures; return d ? d.list() : JSON.stringify({ signatures: [], docMDP: null });", new JsonObject())).Value));
+
+    /// <summary>The page with a four-sheet drawing open, in a folder of its own.</summary>
+    private static Task WithDrawing(Func<ViewerDoc, Task> work) => ViewerDoc.With(TestPdf.Drawing(4), work, "markups");
 }
