@@ -1,7 +1,5 @@
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
@@ -13,61 +11,61 @@ public class LayersPenPageTests
     [Fact]
     public Task ANewLayerTakesWhatIsDrawnItsMarkupsFollowARenameAndUndoBringsADeletedOneBack() => WithSheet(async page =>
     {
-        var added = LayerResult.Parse(await Eval(page, MarkupLayers.AddScript("  Site   notes ")));
+        var added = LayerResult.Parse(await page.Text(MarkupLayers.AddScript("  Site   notes ")));
         Assert.Equal((true, "Site notes"), (added.Ok, added.Name));
         var layers = PageMessage.Layers(await Until(page, "layers", m => PageMessage.Layers(m).Any(l => l.Name == "Site notes")));
         Assert.Equal("Site notes", MarkupLayers.CurrentName(layers));
 
-        await Eval(page, "window.allelin.model.put(window.allelin.model.make('rect', 0, { rect: [300, 300, 400, 400] })).id");
-        Assert.Equal("Site notes", Markup.Layer((await Model(page)).Markups[0]));
-        Assert.Equal("Notes", LayerResult.Parse(await Eval(page, MarkupLayers.RenameScript("Site notes", "Notes"))).Name);
-        Assert.Equal("Notes", Markup.Layer((await Model(page)).Markups[0]));
+        await page.Run("window.allelin.model.put(window.allelin.model.make('rect', 0, { rect: [300, 300, 400, 400] })).id");
+        Assert.Equal("Site notes", Markup.Layer((await page.ModelAsync()).Markups[0]));
+        Assert.Equal("Notes", LayerResult.Parse(await page.Text(MarkupLayers.RenameScript("Site notes", "Notes"))).Name);
+        Assert.Equal("Notes", Markup.Layer((await page.ModelAsync()).Markups[0]));
 
-        Assert.Equal(1, LayerResult.Parse(await Eval(page, MarkupLayers.RemoveScript("Notes", true))).Deleted);
-        Assert.Empty((await Model(page)).Markups);
-        await Eval(page, "window.allelin.undo(); 0");
-        Assert.Equal("Notes", Markup.Layer((await Model(page)).Markups[0]));
-        Assert.Equal(1, PageMessage.ParseLayers(await Eval(page, "window.allelin.getLayers()")).Single(l => l.Name == "Notes").Count);
+        Assert.Equal(1, LayerResult.Parse(await page.Text(MarkupLayers.RemoveScript("Notes", true))).Deleted);
+        Assert.Empty((await page.ModelAsync()).Markups);
+        await page.Run("window.allelin.undo()");
+        Assert.Equal("Notes", Markup.Layer((await page.ModelAsync()).Markups[0]));
+        Assert.Equal(1, PageMessage.ParseLayers(await page.Text("window.allelin.getLayers()")).Single(l => l.Name == "Notes").Count);
     });
 
     [Fact]
     public Task SelectedMarkupsMoveToALayerAndTheLayersMenuShowsAndHidesTheDrawingsOwnAndTheMarkups() => WithSheet(async page =>
     {
-        var id = await Eval(page, "window.allelin.model.put(window.allelin.model.make('rect', 0, { rect: [300, 300, 400, 400] })).id");
-        await Eval(page, MarkupLayers.AddScript("Site"));
-        await Eval(page, $"window.allelin.model.select([{Js.Arg(id)}]); 0");
-        var moved = LayerResult.Parse(await Eval(page, MarkupLayers.MoveSelectionScript("Site")));
+        var id = await page.Text("window.allelin.model.put(window.allelin.model.make('rect', 0, { rect: [300, 300, 400, 400] })).id");
+        await page.Run(MarkupLayers.AddScript("Site"));
+        await page.Run($"window.allelin.model.select([{Js.Arg(id)}])");
+        var moved = LayerResult.Parse(await page.Text(MarkupLayers.MoveSelectionScript("Site")));
         Assert.Equal((1, 1), (moved.Moved, moved.Selected));
         Assert.Equal("Moved 1 markup to “Site”.", MarkupLayers.MoveNote("Site", moved));
 
-        var drawn = $"document.querySelector('#marks [data-id=\"{id}\"]') !== null";
-        Assert.Equal("true", await Eval(page, drawn));
-        await Eval(page, MarkupLayers.SetVisibleScript("Site", false));
-        Assert.Equal("false", await Eval(page, drawn));
-        Assert.Equal("[]", await Eval(page, "JSON.stringify(window.allelin.model.selection)"));
+        var drawn = $"String(document.querySelector('#marks [data-id=\"{id}\"]') !== null)";
+        Assert.Equal("true", await page.Text(drawn));
+        await page.Run(MarkupLayers.SetVisibleScript("Site", false));
+        Assert.Equal("false", await page.Text(drawn));
+        Assert.Equal("[]", await page.Text("JSON.stringify(window.allelin.model.selection)"));
         var hidden = PageMessage.Layers(await Until(page, "layers", m => PageMessage.Layers(m).Any(l => l.Name == "Site" && !l.Visible)));
         Assert.Equal("Site, 1 markup, hidden, new markups go here", MarkupLayers.RowName(MarkupLayers.Rows(hidden).Single()));
 
-        var all = PageMessage.ParseLayers(await Eval(page, "window.allelin.getLayers()"));
+        var all = PageMessage.ParseLayers(await page.Text("window.allelin.getLayers()"));
         var walls = Layers.Ordered(all)[0];
         Assert.Equal((true, "Walls", true), (walls.IsPdf, walls.Name, walls.Visible));
-        await Eval(page, $"window.allelin.setLayerVisible({Js.Arg(walls.Id)}, false); window.allelin.setLayerVisible({Js.Arg(all.Single(l => l.Name == "Site").Id)}, true); 0");
-        all = PageMessage.ParseLayers(await Eval(page, "window.allelin.getLayers()"));
+        await page.Run($"window.allelin.setLayerVisible({Js.Arg(walls.Id)}, false); window.allelin.setLayerVisible({Js.Arg(all.Single(l => l.Name == "Site").Id)}, true)");
+        all = PageMessage.ParseLayers(await page.Text("window.allelin.getLayers()"));
         Assert.Equal((false, true), (all.Single(l => l.IsPdf).Visible, all.Single(l => l.Name == "Site").Visible));
     });
 
     [Fact]
     public Task AFolderHoldsALayerAndHidesIt() => WithSheet(async page =>
     {
-        await Eval(page, MarkupLayers.AddScript("Site"));
-        Assert.Equal("Folder 1", LayerFolders.Suggested(await Eval(page, LayerFolders.SuggestScript("markup"))));
-        var folder = LayerResult.Parse(await Eval(page, LayerFolders.AddScript("markup", "Phase 1")));
+        await page.Run(MarkupLayers.AddScript("Site"));
+        Assert.Equal("Folder 1", LayerFolders.Suggested(await page.Text(LayerFolders.SuggestScript("markup"))));
+        var folder = LayerResult.Parse(await page.Text(LayerFolders.AddScript("markup", "Phase 1")));
         var state = LayerFolderState.Parse(await Until(page, "layers", m => LayerFolderState.Parse(m, "markup").Folders.Count == 1), "markup");
         var id = state.Folders[0].Id;
         Assert.Equal(folder.Name, state.Folders[0].Name);
 
-        await Eval(page, LayerFolders.MoveScript("markup", new FolderRow("layer", "Site", 0, null!), new FolderDrop(id, null)));
-        await Eval(page, LayerFolders.SetVisibleScript(id, false));
+        await page.Run(LayerFolders.MoveScript("markup", new FolderRow("layer", "Site", 0, null!), new FolderDrop(id, null)));
+        await page.Run(LayerFolders.SetVisibleScript(id, false));
         var message = await Until(page, "layers", m => LayerFolderState.Parse(m, "markup").Folders.Any(f => !f.Visible));
         var layers = PageMessage.Layers(message);
         var rows = LayerFolders.MarkupRows(MarkupLayers.Rows(layers), LayerFolderState.Parse(message, "markup"));
@@ -80,7 +78,7 @@ public class LayersPenPageTests
     [Fact]
     public Task SelectedDrawingTextIsToldCopiedAndHighlighted() => WithSheet(async page =>
     {
-        await Eval(page, """
+        await page.Run("""
             (async () => {
               while (!document.querySelector('.sheetText span')) await new Promise(r => setTimeout(r, 50));
               const range = document.createRange();
@@ -89,13 +87,13 @@ public class LayersPenPageTests
             })(); 0
             """);
         Assert.Equal("Ground floor", PageMessage.TextSelection(await Until(page, "textSelection", m => PageMessage.TextSelection(m).Length > 0)));
-        await Eval(page, "document.querySelector('.sheetText span').dispatchEvent(new MouseEvent('contextmenu', { bubbles: true, cancelable: true })); 0");
-        Assert.Equal("Ground floor", PageMessage.Context(await Until(page, "context", _ => true)).Text);
-        await Eval(page, "document.dispatchEvent(new ClipboardEvent('copy')); 0");
-        Assert.Equal("Ground floor", DraftingAids.ParseCopyText(await Until(page, "copyText", _ => true)));
+        await page.Run("document.querySelector('.sheetText span').dispatchEvent(new MouseEvent('contextmenu', { bubbles: true, cancelable: true }))");
+        Assert.Equal("Ground floor", PageMessage.Context(await page.WaitForAsync("context")).Text);
+        await page.Run("document.dispatchEvent(new ClipboardEvent('copy'))");
+        Assert.Equal("Ground floor", DraftingAids.ParseCopyText(await page.WaitForAsync("copyText")));
 
-        await Eval(page, TextSelection.MarkupScript("highlight", new JsonObject { ["color"] = "#FFEB3B" })!);
-        var mark = (await Model(page)).Markups.Single();
+        await page.Run(TextSelection.MarkupScript("highlight", new JsonObject { ["color"] = "#FFEB3B" })!);
+        var mark = (await page.ModelAsync()).Markups.Single();
         Assert.Equal(("highlight", "#FFEB3B"), (Markup.Text(mark, "type"), mark["style"]!["color"]!.GetValue<string>()));
         // A stroke along the text's line (from x 200, between its foot under the baseline at y 600
         // and its top), as wide as the line is high, its round ends inside it.
@@ -104,77 +102,77 @@ public class LayersPenPageTests
         Assert.InRange(points[0].X, 215, 235);
         Assert.InRange(points[0].Y, 600, 625);
         Assert.InRange(mark["style"]!["width"]!.GetValue<double>(), 40, 56);
-        Assert.Equal("", PageMessage.TextSelection(await Until(page, "textSelection", _ => true)));
+        Assert.Equal("", PageMessage.TextSelection(await page.WaitForAsync("textSelection")));
     });
 
     [Fact]
     public Task OrthoTakesItsAngleFromALineOfTheDrawingAndHoldsADrawnLineToIt() => WithSheet(async page =>
     {
-        await Eval(page, string.Join(" ", PenRules.OrthoScript(true), PenRules.OrthoStepScript(45), PenRules.OrthoPickScript()).Replace("; 0 ", "; "));
-        Assert.Equal("orthopick", PageMessage.Str(await Until(page, "tool", _ => true), "name"));
+        await page.Run(string.Join(" ", PenRules.OrthoScript(true), PenRules.OrthoStepScript(45), PenRules.OrthoPickScript()).Replace("; 0 ", "; "));
+        Assert.Equal("orthopick", PageMessage.Str(await page.WaitForAsync("tool"), "name"));
         // The middle of the sheet is on its diagonal, from (100, 100) to (1124, 692).
-        await Eval(page, "click([612, 396]); 0");
-        var (angle, picked) = PenRules.OrthoAngleFrom(await Until(page, "orthoAngle", _ => true))!.Value;
+        await page.Run("click([612, 396])");
+        var (angle, picked) = PenRules.OrthoAngleFrom(await page.WaitForAsync("orthoAngle"))!.Value;
         Assert.True(picked);
         Assert.InRange(angle, 30, 30.1);
 
-        await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); at('pointermove', [617, 348]); click([617, 348]); type('\\n'); 0");
-        var points = Points((await Model(page)).Markups.Single());
+        await page.Run("window.allelin.setTool('polyline'); click([250, 150]); at('pointermove', [617, 348]); click([617, 348]); type('\\n')");
+        var points = Points((await page.ModelAsync()).Markups.Single());
         Assert.InRange(Math.Atan2(points[1].Y - points[0].Y, points[1].X - points[0].X) * 180 / Math.PI, angle - 0.01, angle + 0.01);
         // A double-click ends the next one where its first press put the point.
-        await Eval(page, "window.allelin.setTool('polyline'); click([250, 150]); click([600, 300]); click([600, 300]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true })); 0");
-        Assert.Equal(2, Points((await Model(page)).Markups[1]).Count);
+        await page.Run("window.allelin.setTool('polyline'); click([250, 150]); click([600, 300]); click([600, 300]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true }))");
+        Assert.Equal(2, Points((await page.ModelAsync()).Markups[1]).Count);
     });
 
     [Fact]
     public Task SnapTakesTheDrawingsCornerAndATypedLengthTheLinesLength() => WithSheet(async page =>
     {
-        await Eval(page, SnapModel.Script(true, SnapModel.Normalize(null)));
+        await page.Run(SnapModel.Script(true, SnapModel.Normalize(null)));
         await Task.Delay(500);
-        await Eval(page, "window.allelin.setTool('polyline'); click([40, 40]); at('pointermove', [600, 45]); 0");
-        await Eval(page, "type('1//2\\n'); 0");
+        await page.Run("window.allelin.setTool('polyline'); click([40, 40]); at('pointermove', [600, 45])");
+        await page.Run("type('1//2\\n')");
         Assert.True(PageMessage.TypedLength(await Until(page, "typedLength", m => m.TryGetProperty("ok", out _))).ShouldBeep);
-        await Eval(page, "type('10 in\\n'); 0");
+        await page.Run("type('10 in\\n')");
         var typed = PageMessage.TypedLength(await Until(page, "typedLength", m => m.TryGetProperty("ok", out _)));
         Assert.Equal((true, "10 in"), (typed.Ok, typed.Text));
         Assert.InRange(typed.Metres!.Value, 0.2539, 0.2541);
 
-        await Eval(page, "click([600, 45]); type('\\n'); 0");
-        var points = Points((await Model(page)).Markups.Single());
+        await page.Run("click([600, 45]); type('\\n')");
+        var points = Points((await page.ModelAsync()).Markups.Single());
         Assert.Equal((36d, 36d), points[0]);
         Assert.InRange(points[1].X - points[0].X, 719.99, 720.01);
         Assert.InRange(points[1].Y, 35.99, 36.01);
 
-        await Eval(page, "window.allelin.setTool('line'); at('pointerdown', [300, 300]); at('pointermove', [40, 40]); at('pointerup', [40, 40]); 0");
-        Assert.Equal("0", await Eval(page, "[...document.querySelectorAll('#paper > div')].filter(d => d.style.borderColor === 'rgb(10, 132, 255)').length"));
+        await page.Run("window.allelin.setTool('line'); at('pointerdown', [300, 300]); at('pointermove', [40, 40]); at('pointerup', [40, 40])");
+        Assert.Equal("0", await page.Text("String([...document.querySelectorAll('#paper > div')].filter(d => d.style.borderColor === 'rgb(10, 132, 255)').length)"));
     });
 
     [Fact]
     public Task ACutOutDrawnInsideTheSelectedAreaBecomesItsHole() => WithSheet(async page =>
     {
-        var id = await Eval(page, "window.allelin.model.put(window.allelin.model.make('measureArea', 0, { points: [[100, 100], [600, 100], [600, 500], [100, 500]] })).id");
-        await Eval(page, $"window.allelin.model.select([{Js.Arg(id)}]); {Cutouts.ToolScript}");
-        Assert.Equal("cutout", PageMessage.Str(await Until(page, "tool", _ => true), "name"));
-        await Eval(page, "[[200, 200], [300, 200], [300, 300], [200, 200]].forEach(click); 0");
-        Assert.True(Cutouts.Parse(await Until(page, "cutout", _ => true)).Ok);
-        var area = (await Model(page)).Find(id)!;
+        var id = await page.Text("window.allelin.model.put(window.allelin.model.make('measureArea', 0, { points: [[100, 100], [600, 100], [600, 500], [100, 500]] })).id");
+        await page.Run($"window.allelin.model.select([{Js.Arg(id)}]); {Cutouts.ToolScript}");
+        Assert.Equal("cutout", PageMessage.Str(await page.WaitForAsync("tool"), "name"));
+        await page.Run("[[200, 200], [300, 200], [300, 300], [200, 200]].forEach(click)");
+        Assert.True(Cutouts.Parse(await page.WaitForAsync("cutout")).Ok);
+        var area = (await page.ModelAsync()).Find(id)!;
         Assert.Equal((1, "1 cut-out"), (Cutouts.Count(area), Cutouts.CountText(Cutouts.Count(area))));
 
         // Dynamic Fill: a double-click on one spot inside the drawing's border fills it as an area.
-        await Eval(page, "window.allelin.setTool('measureArea'); click([1000, 200]); click([1000, 200]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true })); 0");
-        var fill = DynamicFillRules.Parse(await Until(page, "dynamicFill", _ => true));
+        await page.Run("window.allelin.setTool('measureArea'); click([1000, 200]); click([1000, 200]); document.getElementById('marks').dispatchEvent(new MouseEvent('dblclick', { bubbles: true }))");
+        var fill = DynamicFillRules.Parse(await page.WaitForAsync("dynamicFill"));
         Assert.True(fill.Ok, fill.Reason);
-        Assert.Equal("Area", Markup.Subject((await Model(page)).Find(fill.Id!)!));
+        Assert.Equal("Area", Markup.Subject((await page.ModelAsync()).Find(fill.Id!)!));
     });
 
     [Fact]
     public Task OrthosAngleIsSaidBackAndACutOutWantsOneArea() => WithSheet(async page =>
     {
-        await Eval(page, PenRules.OrthoAngleScript(200));
-        Assert.Equal<(double, bool)?>((20d, false), PenRules.OrthoAngleFrom(await Until(page, "orthoAngle", _ => true)));
+        await page.Run(PenRules.OrthoAngleScript(200));
+        Assert.Equal<(double, bool)?>((20d, false), PenRules.OrthoAngleFrom(await page.WaitForAsync("orthoAngle")));
 
-        await Eval(page, Cutouts.ToolScript);
-        var refused = Cutouts.Parse(await Until(page, "cutout", _ => true));
+        await page.Run(Cutouts.ToolScript);
+        var refused = Cutouts.Parse(await page.WaitForAsync("cutout"));
         Assert.Equal("Select one area measurement first.", Cutouts.RefusedText(refused.Reason));
     });
 
@@ -208,56 +206,21 @@ public class LayersPenPageTests
             "<< /Type /OCG /Name (Walls) >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
         ];
-        var pdf = new StringBuilder("%PDF-1.5\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
+        return TestPdf.Write(objects);
     }
 
-    /// <summary>The page with the sheet open in it, for the body.</summary>
-    private static Task WithSheet(Func<Page, Task> body) => Gui.Run(async () =>
+    /// <summary>The page with the sheet open in it and the pointer helpers, for the body.</summary>
+    private static Task WithSheet(Func<ViewerDoc, Task> body) => ViewerDoc.With(Sheet(), async page =>
     {
-        var folder = Directory.CreateTempSubdirectory("allelin-layers-");
-        var path = Path.Combine(folder.FullName, "sheet.pdf");
-        File.WriteAllBytes(path, Sheet());
-        var url = DocumentScheme.Register(path);
-        try
-        {
-            using var page = new Page();
-            page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await Until(page, "ready", _ => true);
-            await Eval(page, $"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
-            await Until(page, "markups", _ => true);
-            await Eval(page, Pointer);
-            await body(page);
-        }
-        finally
-        {
-            DocumentScheme.Unregister(url);
-            folder.Delete(true);
-        }
-    });
-
-    private static async Task<string> Eval(Page page, string script) =>
-        (await page.Web.EvaluateJavascriptAsync(script)).ToString() ?? "";
-
-    private static async Task<DocumentModel> Model(Page page) => DocumentModel.Parse(await Eval(page, "window.allelin.getModel()"));
+        await page.Run(Pointer);
+        await body(page);
+    }, "markups", "sheet.pdf");
 
     /// <summary>The next message of a type that passes the test; the others on the way are passed over.</summary>
-    private static async Task<JsonElement> Until(Page page, string type, Func<JsonElement, bool> test)
+    private static async Task<JsonElement> Until(ViewerDoc page, string type, Func<JsonElement, bool> test)
     {
-        while (true)
-        {
-            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
-            if (PageMessage.Type(message) == type && test(message)) return message;
-        }
+        var message = await page.WaitForAsync(type);
+        while (!test(message)) message = await page.WaitForAsync(type);
+        return message;
     }
 }
