@@ -17,8 +17,8 @@ public class SyncPageTests
         var folder = Directory.CreateTempSubdirectory("allelin-sync-");
         var server = new SyncServer(Path.Combine(folder.FullName, "server"));
         await using var app = server.App;
-        using var ana = await Window.JoinAsync(server, folder, "Ana Ruiz", "L-ANA", "uploaded");
-        using var bo = await Window.JoinAsync(server, folder, "Bo Lind", "L-BO", "exists");
+        using var ana = await JoinAsync(server, "Ana Ruiz", "L-ANA", "uploaded");
+        using var bo = await JoinAsync(server, "Bo Lind", "L-BO", "exists");
 
         var markup = new JsonObject
         {
@@ -26,14 +26,14 @@ public class SyncPageTests
             ["style"] = new JsonObject { ["color"] = "#ff0000", ["width"] = 2 },
             ["geometry"] = new JsonObject { ["rect"] = new JsonArray(100, 100, 300, 200) },
         };
-        await ana.Page.Web.EvaluateJavascriptAsync(Js.Statement("applyEdits", new JsonArray(new JsonObject { ["op"] = "put", ["markup"] = markup })));
-        await ana.Page.Web.EvaluateJavascriptAsync(Js.Statement("model.select", new JsonArray("5a1e0000000000000000000000000001")));
+        await ana.Run(Js.Statement("applyEdits", new JsonArray(new JsonObject { ["op"] = "put", ["markup"] = markup })));
+        await ana.Run(Js.Statement("model.select", new JsonArray("5a1e0000000000000000000000000001")));
 
         // Bo's model takes Ana's markup, and Bo sees Ana in the document with it selected.
-        await bo.WaitAsync(m => PageMessage.Type(m) == "markups" && PageMessage.Str(m, "reason") == "edit");
-        var model = DocumentModel.Parse((await bo.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        await bo.NextAsync(m => PageMessage.Type(m) == "markups" && PageMessage.Str(m, "reason") == "edit");
+        var model = await bo.ModelAsync();
         Assert.Equal("#ff0000", Markup.Style(model.Find("5a1e0000000000000000000000000001")!)["color"]!.GetValue<string>());
-        var seen = await bo.WaitAsync(m => PageMessage.Type(m) == "presence" && Presence.Dots(Presence.Parse(m)).Count == 1);
+        var seen = await bo.NextAsync(m => PageMessage.Type(m) == "presence" && Presence.Dots(Presence.Parse(m)).Count == 1);
         var people = Presence.Parse(seen);
         Assert.Equal(("L-ANA", "Ana Ruiz", 0), (people[0].Client, people[0].Name, people[0].Page));
         Assert.Contains("5a1e0000000000000000000000000001", Presence.Dots(people).Keys);
@@ -46,7 +46,7 @@ public class SyncPageTests
         var folder = Directory.CreateTempSubdirectory("allelin-share-");
         var server = new SyncServer(Path.Combine(folder.FullName, "server"));
         await using var app = server.App;
-        using var ana = await Window.JoinAsync(server, folder, "Ana Ruiz", "L-ANA", "uploaded");
+        using var ana = await JoinAsync(server, "Ana Ruiz", "L-ANA", "uploaded");
         using var http = new HttpClient();
 
         var status = ShareStatus.Parse((await ana.CallAsync(ShareLinkPage.StatusBody, new JsonObject())).Value);
@@ -71,87 +71,34 @@ public class SyncPageTests
         var folder = Directory.CreateTempSubdirectory("allelin-tools-");
         var server = new SyncServer(Path.Combine(folder.FullName, "server"));
         await using var app = server.App;
-        using var ana = await Window.JoinAsync(server, folder, "Ana Ruiz", "L-ANA", "uploaded");
+        using var ana = await JoinAsync(server, "Ana Ruiz", "L-ANA", "uploaded");
         var door = new JsonObject { ["name"] = "Fire door", ["type"] = "rect", ["set"] = "Life Safety", ["style"] = new JsonObject { ["stroke"] = "#FF0000" } };
         await ana.CallAsync("return await window.allelin.projectTools.share(arg)", ProjectTools.ShareArgs([door]));
-        var shared = ProjectTools.Parse(await ana.WaitAsync(m => PageMessage.Type(m) == "projectTools" && ProjectTools.Parse(m).Shown));
+        var shared = ProjectTools.Parse(await ana.NextAsync(m => PageMessage.Type(m) == "projectTools" && ProjectTools.Parse(m).Shown));
         Assert.Equal((server.Url.TrimEnd('/'), "Fire door (Life Safety)"), (shared.Server, ProjectTools.Label(shared.Tools.Single())));
 
         // Bo's window hears the project's tools when it connects, and removing one leaves none.
-        using var bo = await Window.JoinAsync(server, folder, "Bo Lind", "L-BO", "exists");
-        var seen = ProjectTools.Parse(await bo.WaitAsync(m => PageMessage.Type(m) == "projectTools" && ProjectTools.Parse(m).Shown));
+        using var bo = await JoinAsync(server, "Bo Lind", "L-BO", "exists");
+        var seen = ProjectTools.Parse(await bo.NextAsync(m => PageMessage.Type(m) == "projectTools" && ProjectTools.Parse(m).Shown));
         Assert.Equal("#FF0000", seen.Tools.Single().Style!["stroke"]!.GetValue<string>());
         await bo.CallAsync("return await window.allelin.projectTools.remove(arg)", ProjectTools.RemoveArgs(seen.Tools[0]));
-        Assert.Empty(ProjectTools.Parse(await bo.WaitAsync(m => PageMessage.Type(m) == "projectTools" && PageMessage.Str(m, "server").Length > 0)).Tools);
+        Assert.Empty(ProjectTools.Parse(await bo.NextAsync(m => PageMessage.Type(m) == "projectTools" && PageMessage.Str(m, "server").Length > 0)).Tools);
         folder.Delete(true);
     });
 
-    /// <summary>A window of the program: a web view with a drawing open, joined to the stand-in and
+    /// <summary>A window of the program: the page with a drawing open, joined to the stand-in and
     /// connected to the project's document as the Sync menu does it.</summary>
-    private sealed class Window : IDisposable
+    private static async Task<ViewerDoc> JoinAsync(SyncServer server, string name, string client, string ensured)
     {
-        public readonly Page Page = new();
-        private readonly PageCalls _calls = new();
-        private readonly List<JsonElement> _heard = [];
-        private string _url = "";
-
-        public static async Task<Window> JoinAsync(SyncServer server, DirectoryInfo folder, string name, string client, string ensured)
-        {
-            var window = new Window();
-            var path = Path.Combine(folder.CreateSubdirectory(client).FullName, "A-101.pdf");
-            File.WriteAllBytes(path, TestPdf.Drawing(2));
-            window._url = DocumentScheme.Register(path);
-            window.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await window.WaitAsync(m => PageMessage.Type(m) == "ready");
-            await window.Page.Web.EvaluateJavascriptAsync(Js.Statement("open", window._url) + " 0");
-            await window.WaitAsync(m => PageMessage.Type(m) == "page");
-
-            var redeemed = await window.CallAsync(SyncScripts.RedeemBody, SyncScripts.RedeemArgs(server.Url, server.InviteCode, name, "", null));
-            var (token, _) = SyncMessages.Redeemed(redeemed.Value);
-            var projects = SyncMessages.Projects((await window.CallAsync(SyncScripts.ProjectsBody, SyncScripts.ProjectsArgs(server.Url, token))).Value);
-            var link = new SyncLink { Server = server.Url, Project = projects.Single().Id, Path = "Level 1/A-101.pdf" };
-            var ensure = await window.CallAsync(SyncScripts.EnsureDocumentBody, SyncScripts.EnsureDocumentArgs(server.Url, token, link.Project, link.Path));
-            Assert.Equal(ensured, ensure.Value.GetString());
-            await window.Page.Web.EvaluateJavascriptAsync(SyncScripts.Connect(link, token!, client));
-            await window.WaitAsync(m => PageMessage.Type(m) == "syncStatus" && SyncMessages.Status(m).State == "live");
-            return window;
-        }
-
-        /// <summary>A call as PageAsync makes it, answered through the program's PageCalls.</summary>
-        public async Task<PageCallResult> CallAsync(string body, JsonObject args)
-        {
-            var (id, answer) = _calls.Begin();
-            await Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, SyncScripts.WebKitPost));
-            await WaitAsync(m => PageMessage.Type(m) == "shellAsync" && PageMessage.Int(m, "id") == id);
-            var result = await answer;
-            Assert.True(result.Ok, result.Error);
-            return result;
-        }
-
-        /// <summary>The first message heard that matches, waiting for it when none has come yet.</summary>
-        public async Task<JsonElement> WaitAsync(Func<JsonElement, bool> match)
-        {
-            for (var i = 0; ; i++)
-            {
-                if (i == _heard.Count)
-                {
-                    var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
-                    if (PageMessage.Type(message) == "shellAsync") _calls.Complete(message);
-                    _heard.Add(message);
-                }
-                if (match(_heard[i]))
-                {
-                    var found = _heard[i];
-                    _heard.RemoveAt(i);
-                    return found;
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            DocumentScheme.Unregister(_url);
-            Page.Dispose();
-        }
+        var window = await ViewerDoc.OpenAsync(TestPdf.Drawing(2), "A-101.pdf");
+        var redeemed = await window.CallAsync(SyncScripts.RedeemBody, SyncScripts.RedeemArgs(server.Url, server.InviteCode, name, "", null));
+        var (token, _) = SyncMessages.Redeemed(redeemed.Value);
+        var projects = SyncMessages.Projects((await window.CallAsync(SyncScripts.ProjectsBody, SyncScripts.ProjectsArgs(server.Url, token))).Value);
+        var link = new SyncLink { Server = server.Url, Project = projects.Single().Id, Path = "Level 1/A-101.pdf" };
+        var ensure = await window.CallAsync(SyncScripts.EnsureDocumentBody, SyncScripts.EnsureDocumentArgs(server.Url, token, link.Project, link.Path));
+        Assert.Equal(ensured, ensure.Value.GetString());
+        await window.Run(SyncScripts.Connect(link, token!, client));
+        await window.NextAsync(m => PageMessage.Type(m) == "syncStatus" && SyncMessages.Status(m).State == "live");
+        return window;
     }
 }

@@ -179,4 +179,22 @@ internal sealed class ViewerDoc : IDisposable
         foreach (var url in _served) DocumentScheme.Unregister(url);
         Folder.Delete(true);
     }
+
+    /// <summary>The first message, kept or to come, that matches; those passed over kept for a later ask.</summary>
+    public async Task<JsonElement> NextAsync(Func<JsonElement, bool> match)
+    {
+        var kept = _backlog.FindIndex(m => match(m));
+        if (kept >= 0)
+        {
+            var message = _backlog[kept];
+            _backlog.RemoveAt(kept);
+            return message;
+        }
+        while (true)
+        {
+            var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
+            if (match(message)) return message;
+            _backlog.Add(message);
+        }
+    }
 }
