@@ -15,46 +15,42 @@ public class PanesPageTests
     [Fact]
     public Task TwoPanesOfADrawingShowEachOthersMarkupsAndFollowEachOthersView() => Gui.Run(async () =>
     {
-        var folder = Directory.CreateTempSubdirectory("allelin-panes-");
-        var path = Path.Combine(folder.FullName, "drawing.pdf");
-        File.WriteAllBytes(path, TestPdf.Drawing(3));
         var split = new SplitState();
         split.Open(SplitOrientation.Vertical);
         var calls = new PageCalls();
-        using var one = await Pane.OpenAsync(path, split, calls, second: false);
-        using var two = await Pane.OpenAsync(path, split, calls, second: true);
+        using var one = await Pane.OpenAsync(split, calls);
+        using var two = await Pane.OpenAsync(split, calls, one);
         (one.Other, two.Other) = (two, one);
 
-        await two.Page.Web.EvaluateJavascriptAsync(SplitScripts.SecondReady(false, true, "Ana Ruiz", true, new JsonObject(), false,
+        await two.Doc.Run(SplitScripts.SecondReady(false, true, "Ana Ruiz", true, new JsonObject(), false,
             Js.Arg(Measure.Presets[2].ToScale(16).ToJson()), 0, "ft", false, Standards.PageCall()));
-        await one.Page.Web.EvaluateJavascriptAsync(Js.Statement("applyEdits", new JsonArray(Put("a1", 100))) + " 0");
+        await one.Doc.Run(Js.Statement("applyEdits", new JsonArray(Put("a1", 100))));
         var data = (await one.CallAsync("window.allelin.viewsync.setRole({ pane: 1, role: 'primary', mirror: true }); return window.allelin.viewsync.seedData()", new JsonObject())).GetString()!;
         Assert.Equal(0L, SplitScripts.SeedCoverage(data)!.Value.Item2);
         Assert.Equal(1, (await two.CallAsync("return window.allelin.viewsync.seed(data)", SplitScripts.SeedArgs(data))).GetInt32());
         (split.SecondReady, split.Seeded) = (true, true);
 
         // A markup drawn in one pane shows in the other, and pane 2's change of it comes back.
-        await one.Page.Web.EvaluateJavascriptAsync(Js.Statement("applyEdits", new JsonArray(Put("b2", 300))) + " 0");
-        await two.WaitAsync(async () => (await two.ModelAsync()).Find("b2") != null);
-        await two.Page.Web.EvaluateJavascriptAsync(Js.Statement("model.remove", "a1") + " 0");
-        await one.WaitAsync(async () => (await one.ModelAsync()).Find("a1") == null);
-        Assert.Equal(["b2"], (await one.ModelAsync()).Markups.Select(Markup.Id));
+        await one.Doc.Run(Js.Statement("applyEdits", new JsonArray(Put("b2", 300))));
+        await two.WaitAsync(async () => (await two.Doc.ModelAsync()).Find("b2") != null);
+        await two.Doc.Run(Js.Statement("model.remove", "a1"));
+        await one.WaitAsync(async () => (await one.Doc.ModelAsync()).Find("a1") == null);
+        Assert.Equal(["b2"], (await one.Doc.ModelAsync()).Markups.Select(Markup.Id));
 
         // With the views synced, pane 2 keeps pane 1's zoom and place, the nudge apart.
         split.Nudge(20, 0, 1);
-        foreach (var pane in new[] { one, two }) await pane.Page.Web.EvaluateJavascriptAsync(SplitScripts.SetViewSync(split.Sync, split.SyncSheets));
-        await one.Page.Web.EvaluateJavascriptAsync("window.allelin.zoomTo(2); document.getElementById('view').scrollTo(300, 200); 0");
+        foreach (var pane in new[] { one, two }) await pane.Doc.Run(SplitScripts.SetViewSync(split.Sync, split.SyncSheets));
+        await one.Doc.Run("window.allelin.zoomTo(2); document.getElementById('view').scrollTo(300, 200)");
         await two.WaitAsync(async () => await two.ViewAsync() is { } v && v["zoom"]!.GetValue<double>() == 2
             && Math.Abs(v["x"]!.GetValue<double>() - (await one.ViewAsync())!["x"]!.GetValue<double>() - split.OffsetX) < 0.5);
 
         // A view carried to another pane puts it on that sheet, at that zoom and place.
-        foreach (var pane in new[] { one, two }) await pane.Page.Web.EvaluateJavascriptAsync(SplitScripts.SetViewSync(false, false));
-        await two.Page.Web.EvaluateJavascriptAsync(SplitScripts.GoTo(2));
+        foreach (var pane in new[] { one, two }) await pane.Doc.Run(SplitScripts.SetViewSync(false, false));
+        await two.Doc.Run(SplitScripts.GoTo(2));
         await two.WaitAsync(async () => (await two.ViewAsync())?["page"]?.GetValue<int>() == 2);
         var carried = (await two.ViewAsync())!.ToJsonString();
-        await one.Page.Web.EvaluateJavascriptAsync(PaneScripts.ShowView(carried));
+        await one.Doc.Run(PaneScripts.ShowView(carried));
         await one.WaitAsync(async () => (await one.ViewAsync())!.ToJsonString() == carried);
-        folder.Delete(true);
     });
 
     private static JsonObject Put(string id, int x) => new()
@@ -72,26 +68,27 @@ public class PanesPageTests
     /// completed).</summary>
     private sealed class Pane : IDisposable
     {
-        public readonly Page Page = new();
+        public readonly ViewerDoc Doc = new();
         public Pane? Other;
         private readonly SplitState _split;
         private readonly PageCalls _calls;
         private readonly bool _second;
-        private readonly string _url;
         private bool _ready, _shown, _gone;
 
-        private Pane(string path, SplitState split, PageCalls calls, bool second)
+        private Pane(SplitState split, PageCalls calls, bool second)
         {
-            (_split, _calls, _second, _url) = (split, calls, second, DocumentScheme.Register(path));
+            (_split, _calls, _second) = (split, calls, second);
             Pump();
         }
 
-        public static async Task<Pane> OpenAsync(string path, SplitState split, PageCalls calls, bool second)
+        /// <summary>A pane with a three-sheet drawing open; the second pane opens the first's.</summary>
+        public static async Task<Pane> OpenAsync(SplitState split, PageCalls calls, Pane? first = null)
         {
-            var pane = new Pane(path, split, calls, second);
-            pane.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
+            var pane = new Pane(split, calls, first != null);
+            pane.Doc.Path = first?.Doc.Path ?? pane.Doc.Write("drawing.pdf", TestPdf.Drawing(3));
+            pane.Doc.Page.Web.LoadUri(ResourceScheme.ViewerUrl);
             await pane.WaitAsync(() => Task.FromResult(pane._ready));
-            await pane.Page.Web.EvaluateJavascriptAsync(Js.Statement("open", pane._url) + " 0");
+            await pane.Doc.Run(Js.Statement("open", pane.Doc.Serve(pane.Doc.Path)));
             await pane.WaitAsync(() => Task.FromResult(pane._shown));
             return pane;
         }
@@ -100,7 +97,7 @@ public class PanesPageTests
         {
             while (!_gone)
             {
-                try { Take(JsonDocument.Parse(await Page.NextAsync()).RootElement); }
+                try { Take(JsonDocument.Parse(await Doc.Page.NextAsync()).RootElement); }
                 catch (OperationCanceledException) { }
             }
         }
@@ -115,11 +112,11 @@ public class PanesPageTests
                 var (from, seq) = (PageMessage.Int(m, "from"), (long)PageMessage.Int(m, "seq"));
                 if (!_split.Book.Accept(from, seq)) return;
                 var meta = m.TryGetProperty("meta", out var me) ? me.GetRawText() : null;
-                _ = Other!.Page.Web.EvaluateJavascriptAsync(SplitScripts.Receive(m.GetProperty("ops").GetRawText(),
+                _ = Other!.Doc.Run(SplitScripts.Receive(m.GetProperty("ops").GetRawText(),
                     _second ? _split.Book.RelayFrom(from) : from, seq, meta, m.GetProperty("layout").GetInt64()));
             }
             else if (route.Action == SplitAction.RelayView && _split.Sync && _split.Seeded)
-                _ = Other!.Page.Web.EvaluateJavascriptAsync(SplitScripts.Follow(SplitScripts.ViewOf(JsonNode.Parse(m.GetRawText())!.AsObject()),
+                _ = Other!.Doc.Run(SplitScripts.Follow(SplitScripts.ViewOf(JsonNode.Parse(m.GetRawText())!.AsObject()),
                     _split.OffsetX, _split.OffsetY, _second));
             else if (!route.Swallow && type == "shellAsync") _calls.Complete(m);
         }
@@ -128,16 +125,14 @@ public class PanesPageTests
         public async Task<JsonElement> CallAsync(string body, JsonObject args)
         {
             var (id, answer) = _calls.Begin();
-            await Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, SyncScripts.WebKitPost));
+            await Doc.Page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, SyncScripts.WebKitPost));
             await WaitAsync(() => Task.FromResult(answer.IsCompleted));
             var result = await answer;
             Assert.True(result.Ok, result.Error);
             return result.Value;
         }
 
-        public async Task<DocumentModel> ModelAsync() => DocumentModel.Parse((await Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
-
-        public async Task<JsonNode?> ViewAsync() => JsonNode.Parse((await Page.Web.EvaluateJavascriptAsync("JSON.stringify(window.allelin.viewsync.current())")).ToString()!);
+        public async Task<JsonNode?> ViewAsync() => JsonNode.Parse(await Doc.Text("JSON.stringify(window.allelin.viewsync.current())"));
 
         /// <summary>Until the condition holds; ten seconds at most.</summary>
         public async Task WaitAsync(Func<Task<bool>> condition)
@@ -152,8 +147,7 @@ public class PanesPageTests
         public void Dispose()
         {
             _gone = true;
-            DocumentScheme.Unregister(_url);
-            Page.Dispose();
+            Doc.Dispose();
         }
     }
 }
