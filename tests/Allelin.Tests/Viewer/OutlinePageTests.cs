@@ -1,5 +1,3 @@
-using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -13,134 +11,123 @@ namespace Allelin.Tests.Viewer;
 /// view, called as the window calls them and read by its own readers.</summary>
 public class OutlinePageTests
 {
-    private const string Post = "window.webkit.messageHandlers.allelin.postMessage";
     private static readonly (string, string)[] Sheets = [("G-001", "COVER SHEET"), ("A-101", "GROUND FLOOR PLAN"), ("A-201", "ELEVATIONS")];
 
     [Fact]
-    public Task BookmarksComeFromTheOutlineAreAddedAndSavedIntoTheFile() => WithDocument(Pdf(Sheets), async (page, url) =>
+    public Task BookmarksComeFromTheOutlineAreAddedAndSavedIntoTheFile() => WithDocument(Pdf(Sheets), async s =>
     {
-        var tree = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
+        var tree = OutlineTree.Parse(await s.ValueAsync("return JSON.parse(await window.allelin.outlineTree());"));
         Assert.Equal([("Elevations", (int?)2)], tree.Rows().Select(r => (r.Title, r.Page)));
 
-        var here = BookmarkText.ItemFrom(await PageAsync(page, "return JSON.parse(window.allelin.bookmarkHere());", []));
-        await page.Web.EvaluateJavascriptAsync("window.allelin.applyOps([{ op: 'put', markup: { id: 'm1', type: 'rect', page: 1, contents: 'Check the door', geometry: { rect: [100, 600, 300, 700] } } }]); 0");
-        await WaitForAsync(page, "markups");
-        var mark = BookmarkText.ItemFrom(await PageAsync(page, "return JSON.parse(window.allelin.bookmarkForMarkup(id));", BookmarkText.MarkupArgs("m1")));
-        var labelled = BookmarkText.ItemsFrom(await PageAsync(page, "return JSON.parse(window.allelin.sheetBookmarks());", []));
+        var here = BookmarkText.ItemFrom(await s.PageAsync("return JSON.parse(window.allelin.bookmarkHere());", []));
+        await s.Run("window.allelin.applyOps([{ op: 'put', markup: { id: 'm1', type: 'rect', page: 1, contents: 'Check the door', geometry: { rect: [100, 600, 300, 700] } } }])");
+        await s.WaitForAsync("markups");
+        var mark = BookmarkText.ItemFrom(await s.PageAsync("return JSON.parse(window.allelin.bookmarkForMarkup(id));", BookmarkText.MarkupArgs("m1")));
+        var labelled = BookmarkText.ItemsFrom(await s.PageAsync("return JSON.parse(window.allelin.sheetBookmarks());", []));
         Assert.Equal((0, "Check the door", 1), (PageTools.Int(here!["page"], -1), PageTools.Str(mark!["title"]), PageTools.Int(mark["page"], -1)));
         Assert.Equal(["Page 1", "Page 2", "Page 3"], labelled.Select(i => PageTools.Str(i["title"])));
         tree.Insert(here, tree.Roots[0], child: true);
         tree.Insert(mark, null, child: false);
-        await page.Web.EvaluateJavascriptAsync($"window.allelin.setOutline({tree.ToJson().ToJsonString()}); 0");
-        Assert.Equal(("outline", true), PageMessage.Markups(await WaitForAsync(page, "markups")) is var edit ? (edit.Reason, edit.Dirty) : default);
+        await s.Run($"window.allelin.setOutline({tree.ToJson().ToJsonString()})");
+        Assert.Equal(("outline", true), PageMessage.Markups(await s.WaitForAsync("markups")) is var edit ? (edit.Reason, edit.Dirty) : default);
 
-        await page.Web.EvaluateJavascriptAsync($"window.allelin.goToOutline({mark.ToJsonString()}); 0");
-        Assert.Equal(1, PageMessage.Page(await WaitForAsync(page, "page")).Index);
-        await page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
-        Assert.Equal("saved", PageMessage.Type(await WaitForAsync(page, "saved", "saveFailed")));
-        await OpenAsync(page, url);
-        var saved = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
+        await s.Run($"window.allelin.goToOutline({mark.ToJsonString()})");
+        Assert.Equal(1, PageMessage.Page(await s.WaitForAsync("page")).Index);
+        await s.Run("window.allelin.save()");
+        Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
+        await s.OpenAsync(s.Url, "markups");
+        var saved = OutlineTree.Parse(await s.ValueAsync("return JSON.parse(await window.allelin.outlineTree());"));
         Assert.Equal([("Elevations", 0), ("Page 1", 1), ("Check the door", 0)], saved.All().Select(n => (n.Title, n.Depth)));
     });
 
     [Fact]
-    public Task SheetNumbersAndTitlesAreReadFromTheTitleBlocksAndSavedAsPageLabels() => WithDocument(Pdf(Sheets), async (page, url) =>
+    public Task SheetNumbersAndTitlesAreReadFromTheTitleBlocksAndSavedAsPageLabels() => WithDocument(Pdf(Sheets), async s =>
     {
-        var detect = DetectResult.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.detectSheetNumbers());"));
+        var detect = DetectResult.Parse(await s.ValueAsync("return JSON.parse(await window.allelin.detectSheetNumbers());"));
         Assert.Equal(new DetectResult(3, 0, 0), detect);
-        Assert.Equal(["G-001", "A-101", "A-201"], SheetNaming.ParseLabels(await WaitForAsync(page, "sheetLabels")).Labels.Values);
-        await CallAsync(page, "await window.allelin.detectSheetLabels(); return 0;");
-        Assert.Equal("ELEVATIONS", SheetNaming.ParseLabels(await WaitForAsync(page, "sheetLabels")).Titles![2]);
+        Assert.Equal(["G-001", "A-101", "A-201"], SheetNaming.ParseLabels(await s.NextAsync("sheetLabels")).Labels.Values);
+        await s.ValueAsync("await window.allelin.detectSheetLabels(); return 0;");
+        Assert.Equal("ELEVATIONS", SheetNaming.ParseLabels(await s.NextAsync("sheetLabels")).Titles![2]);
 
-        await page.Web.EvaluateJavascriptAsync($"window.allelin.setPageLabel({PageOps.SheetRef(null, 2).ToJsonString()}, 'A-202'); 0");
-        Assert.Equal("A-202", SheetNaming.ParseLabels(await WaitForAsync(page, "sheetLabels")).Labels[2]);
-        await page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
-        Assert.Equal("saved", PageMessage.Type(await WaitForAsync(page, "saved", "saveFailed")));
-        await OpenAsync(page, url);
-        var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        await s.Run($"window.allelin.setPageLabel({PageOps.SheetRef(null, 2).ToJsonString()}, 'A-202')");
+        Assert.Equal("A-202", SheetNaming.ParseLabels(await s.NextAsync("sheetLabels")).Labels[2]);
+        await s.Run("window.allelin.save()");
+        Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
+        await s.OpenAsync(s.Url, "markups");
+        var model = await s.ModelAsync();
         Assert.Equal(["G-001", "A-101", "A-202"], Enumerable.Range(0, 3).Select(model.LabelFor));
     });
 
     [Fact]
     public Task TheDrawingIndexIsReadAndAppliedRenumberingRetitlingAndReorderingTheSheets() =>
-        WithDocument(Pdf([("G-001", "COVER"), ("A-201", "ELEVATIONS"), ("A-101", "PLAN")], [("G-001", "COVER SHEET"), ("A-101", "GROUND FLOOR PLAN"), ("A-201", "ELEVATIONS")]), async (page, url) =>
+        WithDocument(Pdf([("G-001", "COVER"), ("A-201", "ELEVATIONS"), ("A-101", "PLAN")], [("G-001", "COVER SHEET"), ("A-101", "GROUND FLOOR PLAN"), ("A-201", "ELEVATIONS")]), async s =>
     {
-        await CallAsync(page, "return JSON.parse(await window.allelin.detectSheetNumbers());");
-        var model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        await s.ValueAsync("return JSON.parse(await window.allelin.detectSheetNumbers());");
+        var model = await s.ModelAsync();
         var sheets = SheetIndexBatch.DocumentSheets(model, "set.pdf", 3).ToList();
-        var detected = SheetIndexModel.ParseDetected(await CallAsync(page,
+        var detected = SheetIndexModel.ParseDetected(await s.ValueAsync(
             "return JSON.parse(await window.allelin.sheetIndex.detect({ sheets }));", SheetIndexBatch.DetectArgs(sheets)), sheets);
         Assert.Equal(0, detected.Page);
         Assert.Equal([[0], [2], [1]], detected.Rows.Select(r => r.Match));
 
-        await page.Web.EvaluateJavascriptAsync("window.allelin.setOutline([{ title: 'Plan', page: 2, children: [] }]); 0");
+        await s.Run("window.allelin.setOutline([{ title: 'Plan', page: 2, children: [] }])");
         var outcome = SheetIndexModel.Plan(detected.Rows, sheets, set: false);
-        SheetIndexBatch.ReadApplied(await CallAsync(page, "return JSON.parse(await window.allelin.sheetIndex.apply(o));",
-            SheetIndexBatch.ApplyArgs(detected.Rows, sheets, titles: true, reorder: true)), null, outcome);
+        var seen = new List<JsonElement>();
+        SheetIndexBatch.ReadApplied(await s.ValueAsync("return JSON.parse(await window.allelin.sheetIndex.apply(o));",
+            SheetIndexBatch.ApplyArgs(detected.Rows, sheets, titles: true, reorder: true), seen.Add), null, outcome);
         Assert.Equal((0, 3), (outcome.Renumbered, outcome.Retitled));
-        Assert.Equal([0, 2, 1], PageOps.Parse(await WaitForAsync(page, "pages")).Order);
-        var titles = SheetNaming.ParseLabels(await WaitForAsync(page, "sheetLabels"));
+        Assert.Equal([0, 2, 1], PageOps.Parse(Last(seen, "pages")).Order);
+        var titles = SheetNaming.ParseLabels(Last(seen, "sheetLabels"));
         Assert.Equal(["G-001", "A-101", "A-201"], titles.Labels.Values);
         Assert.Equal("GROUND FLOOR PLAN", titles.Titles![1]);
-        var outline = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
+        var outline = OutlineTree.Parse(await s.ValueAsync("return JSON.parse(await window.allelin.outlineTree());"));
         Assert.Equal(1, outline.Rows().Single().Page);
 
         // Edit > Undo puts the sheets back, and the bookmark as edited before with them.
-        await page.Web.EvaluateJavascriptAsync("window.allelin.undo(); 0");
-        Assert.Equal("undo", PageOps.Parse(await WaitForAsync(page, "pages")).Reason);
-        outline = OutlineTree.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.outlineTree());"));
+        await s.Run("window.allelin.undo()");
+        Assert.Equal("undo", PageOps.Parse(await s.WaitForAsync("pages")).Reason);
+        outline = OutlineTree.Parse(await s.ValueAsync("return JSON.parse(await window.allelin.outlineTree());"));
         Assert.Equal(("Plan", (int?)2), outline.Rows().Select(r => (r.Title, r.Page)).Single());
         // The titles the index gave are kept in the file.
-        await page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
-        Assert.Equal("saved", PageMessage.Type(await WaitForAsync(page, "saved", "saveFailed")));
-        await OpenAsync(page, url);
-        model = DocumentModel.Parse((await page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        await s.Run("window.allelin.save()");
+        Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
+        await s.OpenAsync(s.Url, "markups");
+        model = await s.ModelAsync();
         Assert.Equal("GROUND FLOOR PLAN", model.TitleFor(2));
     });
 
     [Fact]
-    public Task TheNewerIssuesSheetsAreMatchedByTheirNumbers() => WithDocument(Pdf(Sheets), async (page, _) =>
+    public Task TheNewerIssuesSheetsAreMatchedByTheirNumbers() => WithDocument(Pdf(Sheets), async s =>
     {
-        var folder = Directory.CreateTempSubdirectory("allelin-newer-");
-        var newer = Path.Combine(folder.FullName, "newer.pdf");
-        File.WriteAllBytes(newer, Pdf([("A-201", "ELEVATIONS"), ("A-101", "GROUND FLOOR PLAN")], []));
-        var url = DocumentScheme.Register(newer);
-        try
-        {
-            var match = SheetMatch.Parse(await CallAsync(page, "return JSON.parse(await window.allelin.matchSheets(url));", SlipScripts.Args(url)));
-            Assert.Equal([(0, 2, "A-201"), (1, 1, "A-101")], match.Matches);
-            Assert.Equal(SlipKind.Matched, SlipPlan.For(match, "newer.pdf", 0, "", 3).Kind);
-        }
-        finally
-        {
-            DocumentScheme.Unregister(url);
-            folder.Delete(true);
-        }
+        var url = s.Serve(s.Write("newer.pdf", Pdf([("A-201", "ELEVATIONS"), ("A-101", "GROUND FLOOR PLAN")], [])));
+        var match = SheetMatch.Parse(await s.ValueAsync("return JSON.parse(await window.allelin.matchSheets(url));", SlipScripts.Args(url)));
+        Assert.Equal([(0, 2, "A-201"), (1, 1, "A-101")], match.Matches);
+        Assert.Equal(SlipKind.Matched, SlipPlan.For(match, "newer.pdf", 0, "", 3).Kind);
     });
 
     [Fact]
-    public Task PrintsACopyThroughTheDocumentSchemeWithItsPreviewAndPagePictures() => WithDocument(Pdf(Sheets), async (page, url) =>
+    public Task PrintsACopyThroughTheDocumentSchemeWithItsPreviewAndPagePictures() => WithDocument(Pdf(Sheets), async s =>
     {
         var print = new PrintModel(new PrintContext { SheetCount = 3 }, _ => new PrintChoices { Sheets = PrintSheets.All, Paper = "letter" }, null, null);
         string? copy = null;
-        void Written(string from, PutKind kind, string path) { if (from == url && kind == PutKind.Print) copy = PrintComposer.MoveAside(path); }
+        void Written(string from, PutKind kind, string path) { if (from == s.Url && kind == PutKind.Print) copy = PrintComposer.MoveAside(path); }
         DocumentScheme.CopyWritten += Written;
         try
         {
-            var preview = PrintPageImage.Parse(await CallAsync(page, "return await window.allelin.printPreview(options, maxPx);", PrintPreview.Args(print.PreviewOptions()!, 600)));
+            var preview = PrintPageImage.Parse(await s.ValueAsync("return await window.allelin.printPreview(options, maxPx);", PrintPreview.Args(print.PreviewOptions()!, 600)));
             Assert.Equal((612d, 792d), (preview!.PaperWidth, preview.PaperHeight));
             // The copy opened beside the document leaves all its sheets to be shown.
-            Assert.Equal(2, (await CallAsync(page, "await window.allelin.goTo(2); return window.allelin.state.pageIndex;")).GetInt32());
-            await CallAsync(page, "return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(print.PageOptions(print.Sheets()!)));
-            Assert.Null(PrintText.ProgressText(await CallAsync(page, "return window.allelin.printProgress();")));
+            Assert.Equal(2, (await s.ValueAsync("await window.allelin.goTo(2); return window.allelin.state.pageIndex;")).GetInt32());
+            await s.ValueAsync("return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(print.PageOptions(print.Sheets()!)));
+            Assert.Null(PrintText.ProgressText(await s.ValueAsync("return window.allelin.printProgress();")));
             var copyUrl = DocumentScheme.Register(copy!);
-            var tile = OcrImage.Parse(await CallAsync(page, "return await window.allelin.printPageImage(url, index, options)", OcrScripts.RenderArgs(copyUrl, 2, new OcrTile(300, 400, 120, 50), 72)));
+            var tile = OcrImage.Parse(await s.ValueAsync("return await window.allelin.printPageImage(url, index, options)", OcrScripts.RenderArgs(copyUrl, 2, new OcrTile(300, 400, 120, 50), 72)));
             DocumentScheme.Unregister(copyUrl);
             Assert.Equal((3, 120 * 50), (tile!.Pages, Png(tile.Png)));
 
-            DocumentScheme.Unregister(url);
-            await CallAsync(page, "return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(print.PageOptions([0])));
-            Assert.Equal(404, PageMessage.Int(await WaitForAsync(page, "printFailed"), "status"));
+            DocumentScheme.Unregister(s.Url);
+            await s.ValueAsync("return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(print.PageOptions([0])));
+            Assert.Equal(404, PageMessage.Int(await s.NextAsync("printFailed"), "status"));
         }
         finally
         {
@@ -150,41 +137,39 @@ public class OutlinePageTests
     });
 
     [Fact]
-    public Task TheAutosavedCopyOpensAsUnsavedChangesWhenItIsTheOneOffered() => WithDocument(Pdf(Sheets), async (page, _) =>
+    public Task TheAutosavedCopyOpensAsUnsavedChangesWhenItIsTheOneOffered() => WithDocument(Pdf(Sheets), async s =>
     {
-        var folder = Directory.CreateTempSubdirectory("allelin-recover-");
-        var copy = Path.Combine(folder.FullName, "draft.pdf");
-        File.WriteAllBytes(copy, Pdf(Sheets.Take(2).ToArray()));
-        var url = DocumentScheme.RegisterRecovered(Path.Combine(folder.FullName, "drawing.pdf"), copy);
+        var copy = s.Write("draft.pdf", Pdf(Sheets.Take(2).ToArray()));
+        var url = DocumentScheme.RegisterRecovered(Path.Combine(s.Folder.FullName, "drawing.pdf"), copy);
         try
         {
-            await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}, {{ recovered: true }}); 0");
-            var load = PageMessage.Markups(await WaitForAsync(page, "markups"));
+            await s.Run($"window.allelin.open({JsonSerializer.Serialize(url)}, {{ recovered: true }})");
+            var load = PageMessage.Markups(await s.WaitForAsync("markups"));
             Assert.Equal(("load", true), (load.Reason, load.Dirty));
             const string recover = "return await window.allelin.openForRecovery(path, title, checkPath || undefined, checksum);";
             JsonObject Args(string code) => new() { ["path"] = url, ["title"] = "", ["checkPath"] = "", ["checksum"] = code };
-            Assert.True((await PageAsync(page, recover, Args(RecoveryCheckCode.Of(copy)))).Ok);
-            Assert.Equal(2, PageMessage.Page(await WaitForAsync(page, "page")).Count);
-            Assert.False((await PageAsync(page, recover, Args(new string('0', 64)))).Ok);
+            var seen = new List<JsonElement>();
+            Assert.True((await s.PageAsync(recover, Args(RecoveryCheckCode.Of(copy)), seen.Add)).Ok);
+            Assert.Equal(2, PageMessage.Page(Last(seen, "page")).Count);
+            Assert.False((await s.PageAsync(recover, Args(new string('0', 64)))).Ok);
         }
         finally
         {
             DocumentScheme.Unregister(url);
-            folder.Delete(true);
         }
     });
 
     [Fact]
-    public Task AnEncryptedPdfOpensSaysItIsProtectedAndStillPrints() => WithDocument(Encrypted(), async (page, url) =>
+    public Task AnEncryptedPdfOpensSaysItIsProtectedAndStillPrints() => WithDocument(Encrypted(), async s =>
     {
-        await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
-        Assert.Contains("encrypted", SaveMessages.Protected(await WaitForAsync(page, "protected")));
+        await s.Run($"window.allelin.open({JsonSerializer.Serialize(s.Url)})");
+        Assert.Contains("encrypted", SaveMessages.Protected(await s.WaitForAsync("protected")));
         string? copy = null;
-        void Written(string from, PutKind kind, string path) { if (from == url && kind == PutKind.Print) copy = path; }
+        void Written(string from, PutKind kind, string path) { if (from == s.Url && kind == PutKind.Print) copy = path; }
         DocumentScheme.CopyWritten += Written;
         try
         {
-            await CallAsync(page, "return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(new JsonObject { ["raster"] = 72 }));
+            await s.ValueAsync("return await window.allelin.exportForPrint(options);", PrintText.ComposeArgs(new JsonObject { ["raster"] = 72 }));
             Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(copy!), 0, 5));
         }
         finally
@@ -194,79 +179,14 @@ public class OutlinePageTests
         }
     });
 
-    /// <summary>The page with a document of these bytes open (its first messages read), in a folder of
-    /// its own.</summary>
-    private static Task WithDocument(byte[] pdf, Func<Page, string, Task> test) => Gui.Run(async () =>
-    {
-        var folder = Directory.CreateTempSubdirectory("allelin-outline-");
-        var path = Path.Combine(folder.FullName, "set.pdf");
-        File.WriteAllBytes(path, pdf);
-        var url = DocumentScheme.Register(path);
-        try
-        {
-            using var page = new Page();
-            page.Web.LoadUri(ResourceScheme.ViewerUrl);
-            await WaitForAsync(page, "ready");
-            await OpenAsync(page, url);
-            await test(page, url);
-        }
-        finally
-        {
-            DocumentScheme.Unregister(url);
-            folder.Delete(true);
-        }
-    });
-
-    private static async Task OpenAsync(Page page, string url)
-    {
-        await page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
-        await WaitForAsync(page, "markups");
-    }
-
     /// <summary>The pixels of a PNG (its header's width times height).</summary>
     private static int Png(byte[] png) => ((png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19]) * ((png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23]);
 
-    private static async Task<JsonElement> CallAsync(Page page, string body, JsonObject? args = null)
-    {
-        var result = await PageAsync(page, body, args ?? []);
-        Assert.True(result.Ok, result.Error);
-        return result.Value;
-    }
+    /// <summary>The last message of a type the page posted during a call.</summary>
+    private static JsonElement Last(List<JsonElement> seen, string type) => seen.Last(m => PageMessage.Type(m) == type);
 
-    /// <summary>A page call as the program's PageAsync makes it (SyncScripts.Async), read by PageCalls; the
-    /// messages on the way held for WaitForAsync.</summary>
-    private static async Task<PageCallResult> PageAsync(Page page, string body, JsonObject args)
-    {
-        var calls = new PageCalls();
-        var (id, answer) = calls.Begin();
-        await page.Web.EvaluateJavascriptAsync(SyncScripts.Async(id, body, args, Post));
-        for (var m = JsonDocument.Parse(await page.NextAsync()).RootElement; !(PageMessage.Type(m) == "shellAsync" && calls.Complete(m));
-             m = JsonDocument.Parse(await page.NextAsync()).RootElement)
-            Held.GetOrCreateValue(page).Add(m);
-        return await answer;
-    }
-
-    /// <summary>The messages a page posted during a call, not yet waited for.</summary>
-    private static readonly ConditionalWeakTable<Page, List<JsonElement>> Held = new();
-
-    /// <summary>The next message of one of these types (those held first); the others on the way are passed over.</summary>
-    private static async Task<JsonElement> WaitForAsync(Page page, params string[] types)
-    {
-        var held = Held.GetOrCreateValue(page);
-        var at = held.FindIndex(m => types.Contains(PageMessage.Type(m)));
-        if (at >= 0)
-        {
-            var found = held[at];
-            held.RemoveRange(0, at + 1);
-            return found;
-        }
-        held.Clear();
-        while (true)
-        {
-            var message = JsonDocument.Parse(await page.NextAsync()).RootElement;
-            if (types.Contains(PageMessage.Type(message))) return message;
-        }
-    }
+    /// <summary>The page with a document of these bytes open as set.pdf (its first messages read).</summary>
+    private static Task WithDocument(byte[] pdf, Func<ViewerDoc, Task> test) => ViewerDoc.With(pdf, test, "markups", "set.pdf");
 
     /// <summary>A set of 36 x 24 in sheets, each with its title block at the bottom right (its title and number
     /// under their labels); the first lists the index's rows (the sheets, unless given); an outline with one
@@ -288,7 +208,7 @@ public class OutlinePageTests
             objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 2592 1728] /Resources << /Font << /F1 5 0 R >> >> /Contents {7 + 2 * i} 0 R >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
         }
-        return Write(objects, "");
+        return TestPdf.Write(objects);
     }
 
     /// <summary>A one-sheet PDF encrypted (RC4, 40 bits) with no password to open it; nothing in it is a string
@@ -301,24 +221,8 @@ public class OutlinePageTests
         for (int i = 0, j = 0; i < 256; i++) { j = (j + s[i] + key[i % 5]) & 255; (s[i], s[j]) = (s[j], s[i]); }
         var u = new byte[32];
         for (int k = 0, i = 0, j = 0; k < 32; k++) { i = (i + 1) & 255; j = (j + s[i]) & 255; (s[i], s[j]) = (s[j], s[i]); u[k] = (byte)(pad[k] ^ s[(s[i] + s[j]) & 255]); }
-        return Write(["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] >>",
+        return TestPdf.Write(["<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 1224 792] >>",
             $"<< /Filter /Standard /V 1 /R 2 /O <{Convert.ToHexString(pad)}> /U <{Convert.ToHexString(u)}> /P -4 >>"],
             $" /Encrypt 4 0 R /ID [<{Convert.ToHexString(id)}> <{Convert.ToHexString(id)}>]");
-    }
-
-    private static byte[] Write(List<string> objects, string trailer)
-    {
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        foreach (var (o, i) in objects.Select((o, i) => (o, i)))
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append(CultureInfo.InvariantCulture, $"{i + 1} 0 obj\n{o}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append(CultureInfo.InvariantCulture, $"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append(CultureInfo.InvariantCulture, $"{offset:D10} 00000 n \n");
-        pdf.Append(CultureInfo.InvariantCulture, $"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R{trailer} >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 }
