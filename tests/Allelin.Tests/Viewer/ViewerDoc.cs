@@ -117,22 +117,7 @@ internal sealed class ViewerDoc : IDisposable
     }
 
     /// <summary>The next message of one of these types, those passed over (here or during a call) kept for a later ask.</summary>
-    public async Task<JsonElement> NextAsync(params string[] types)
-    {
-        var kept = _backlog.FindIndex(m => types.Contains(PageMessage.Type(m)));
-        if (kept >= 0)
-        {
-            var message = _backlog[kept];
-            _backlog.RemoveAt(kept);
-            return message;
-        }
-        while (true)
-        {
-            var message = JsonDocument.Parse(await Page.NextAsync()).RootElement;
-            if (types.Contains(PageMessage.Type(message))) return message;
-            _backlog.Add(message);
-        }
-    }
+    public Task<JsonElement> NextAsync(params string[] types) => NextAsync(m => types.Contains(PageMessage.Type(m)));
 
     /// <summary>A page call as the program's PageAsync makes it (SyncScripts.Async), its answer read by
     /// PageCalls; the messages on the way handed to <paramref name="seen"/> and kept for NextAsync.</summary>
