@@ -6,7 +6,7 @@
 // in hand. A file an operation changes is written back (save "changed"). Beside the runs: a
 // file's model as read (entry), forgetting what was read (forget), the summary and the print put
 // together after their runs (finishSummary, finishPrint), the transmittal, the seal verification
-// page, Compare Sets and the resubmittal report.
+// page, Compare Sets, the resubmittal report, and Detect Revisions over the set's files.
 
 import { SetFiles, modelJson } from "./setfiles.js";
 import { addReport, reportPdf, xlsx } from "./setreport.js";
@@ -15,6 +15,7 @@ import { compose } from "./print.js";
 import { dropAttachments, flattenAnnotations, loadPdf, MARKUPS_FILE } from "./docwrite.js";
 import { named, readSheet, titleBlock, matchSheets } from "./labels.js";
 import { numberKey } from "./setcheck.js";
+import { applyDetected, revisionRows, sameNumber } from "./revisions.js";
 
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
@@ -26,6 +27,9 @@ const TOOLS = {
   revcloud: "Revision Cloud", stamp: "Stamp", stencil: "Stencil", link: "Link", space: "Space", redact: "Redact",
   length: "Length", area: "Area", perimeter: "Perimeter", volume: "Volume", count: "Count", angle: "Angle", radius: "Radius",
 };
+
+/** A file's sheets by name, as Detect Revisions names them: the label, else the number. */
+const sheetNames = (model) => model.pages.map((p, i) => p.label || String(i + 1));
 
 /** A markup's subject as lists show it: its own, else its tool's name. */
 export const subjectOf = (m) => m.subject || TOOLS[m.type] || m.type;
@@ -302,6 +306,48 @@ export function batchApi(ctx, files, runner) {
     forget: (keys) => files.forget(keys),
     /** Stops the run in hand after its file. */
     cancel: () => runner.cancel(),
+    /** Detect Revisions over the set: the revisions the title blocks' tables list on each file's
+     *  sheets ({ sheets (named by file and sheet), rows: [{ sheet, number, description, date }],
+     *  schedule: each revision read that every file it was read on holds already }), as the
+     *  page's detectRevisions answers. */
+    async detectRevisions(list = []) {
+      const sheets = [], rows = [], read = [];
+      for (const file of list) {
+        await files.open(file, async (doc, entry) => {
+          const mine = await revisionRows(doc);
+          for (const r of mine) rows.push({ ...r, sheet: sheets.length + r.sheet });
+          sheets.push(...sheetNames(entry.model).map((name) => `${file.name} · ${name}`));
+          read.push({ numbers: mine.map((r) => r.number), held: (entry.model.revisions || { list: [] }).list });
+        });
+      }
+      const schedule = [];
+      for (const { number } of rows) {
+        if (schedule.some((r) => sameNumber(r.number, number))) continue;
+        const holds = read.filter((f) => f.numbers.some((n) => sameNumber(n, number))).map((f) => f.held.find((r) => sameNumber(r.number, number)));
+        if (holds.every(Boolean)) schedule.push({ number: holds[0].number, description: holds[0].description, date: holds[0].date });
+      }
+      return { sheets, rows, schedule };
+    },
+    /** Adds the revisions Detect Revisions ticked over the set (`o` as the page's
+     *  applyDetectedRevisions takes it, its sheets those detectRevisions named) to the schedule of
+     *  each file they were read on, written back; the files' results, as JSON text. */
+    async applyDetectedRevisions(o = {}, list = []) {
+      const firsts = [];
+      for (let i = 0, at = 0; i < list.length; i++) { firsts.push(at); at += (await files.model(list[i])).pages.length; }
+      const results = await runner.each(list, (file, i) => changing(file, {}, (m) => {
+        const local = (s) => s - firsts[i];
+        const revisions = (o.revisions || []).map((r) => ({ ...r, sheets: (r.sheets || []).map(local).filter((s) => s >= 0 && s < m.pages.length) }))
+          .filter((r) => r.sheets.length);
+        const s = m.revisions || { list: [], current: "" }, before = JSON.stringify(s);
+        const { added, renamed } = applyDetected(s, { revisions, sheets: sheetNames(m) });
+        for (const [from, to] of renamed) {
+          for (const markup of m.markups) if (markup.revision && sameNumber(markup.revision.number, from)) markup.revision.number = to;
+        }
+        m.revisions = s.list.length ? s : null;
+        return { value: { added }, changed: JSON.stringify(s) !== before || renamed.length > 0 };
+      }));
+      return JSON.stringify(results);
+    },
     /** A new summary: the files the next summary run reads go into it. */
     beginSummary() {
       summary = [];

@@ -3,7 +3,8 @@ import assert from "node:assert/strict";
 import { PDFDocument } from "pdf-lib";
 import { checkSheets } from "../src/setcheck.js";
 import { afterCheck, bulletinRevision, candidates, change, envelope, record, revOrder, signOff } from "../src/issue.js";
-import { commentsOf, sheetsFor } from "../src/batch.js";
+import { Runner, batchApi, commentsOf, sheetsFor } from "../src/batch.js";
+import { Model } from "../src/marks.js";
 import { forClient } from "../src/clientcopy.js";
 import { mergePlan, moved, realScale, unique } from "../src/trace.js";
 import { csv, reportPdf, xlsx } from "../src/setreport.js";
@@ -114,6 +115,36 @@ test("a client copy leaves out the statuses, layers and subjects chosen, and wha
   ]);
   assert.equal(markups[2].contents, "why");
   assert.deepEqual(forClient(markups, { authors: false }).kept[2].replies, [{ author: "", at: "t", text: "ok" }]);
+});
+
+test("Detect Revisions over a set reads each file's title blocks and adds the ticked revisions to the files they were read on", async () => {
+  const text = (rows) => ({ items: [["REV", 900], ["DESCRIPTION", 940], ["DATE", 1100]].map(([str, x]) => [str, x, 200])
+    .concat(rows.flatMap(([n, d, t], i) => [[n, 900, 186 - 14 * i], [d, 940, 186 - 14 * i], [t, 1100, 186 - 14 * i]]))
+    .map(([str, x, y]) => ({ str, width: str.length * 5, height: 10, transform: [10, 0, 0, 10, x, y] })) });
+  const model = (pages, revisions) => { const m = new Model(); m.reset(pages, null); m.revisions = revisions; return m; };
+  const set = [
+    { file: { key: "a", name: "a.pdf" }, model: model(2, { list: [{ number: "1", description: "PERMIT", date: "" }], current: "1" }), pages: [[["1", "PERMIT", "2026-01-10"], ["2", "ADDENDUM", "2026-03-02"]], []] },
+    { file: { key: "b", name: "b.pdf" }, model: model(1, null), pages: [[["2", "ADDENDUM", "2026-03-02"]]] },
+    { file: { key: "c", name: "c.pdf" }, model: model(1, { list: [{ number: "1", description: "PERMIT", date: "" }], current: "1" }), pages: [[["1", "PERMIT", ""]]] },
+  ];
+  const at = (key) => set.find((s) => s.file.key === key);
+  const files = {
+    open: (f, fn) => fn({ numPages: at(f.key).pages.length, getPage: async (i) => ({ getTextContent: async () => text(at(f.key).pages[i - 1]) }) }, at(f.key)),
+    model: async (f) => at(f.key).model, bytes: async () => new Uint8Array(), write: async (f, bytes, m) => { at(f.key).model = m; },
+  };
+  const { batch } = batchApi({}, files, new Runner(() => {}));
+  const list = set.map((s) => s.file);
+  const found = await batch.detectRevisions(list);
+  assert.deepEqual(found.sheets, ["a.pdf · 1", "a.pdf · 2", "b.pdf · 1", "c.pdf · 1"]);
+  assert.deepEqual(found.rows.map((r) => [r.sheet, r.number]), [[0, "1"], [0, "2"], [2, "2"], [3, "1"]]);
+  // Revision 1 is held by both files it was read on; 2 by neither.
+  assert.deepEqual(found.schedule.map((r) => r.number), ["1"]);
+
+  const results = JSON.parse(await batch.applyDetectedRevisions({ sheets: found.sheets, revisions: [
+    { number: "2", description: "ADDENDUM", date: "2026-03-02", sheets: [0, 2] }] }, list));
+  assert.deepEqual(results.map((r) => [r.key, r.saved, r.value.added]), [["a", true, 1], ["b", true, 1], ["c", false, 0]]);
+  assert.deepEqual(at("a").model.revisions.list.map((r) => [r.number, r.sheets || []]), [["1", []], ["2", ["1"]]]);
+  assert.deepEqual([at("b").model.revisions.list.map((r) => r.number), at("b").model.revisions.current], [["2"], "2"]);
 });
 
 test("trace sheets merge down, the shown ones or onto the drawing, and move and turn with their markups", () => {
