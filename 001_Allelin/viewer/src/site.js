@@ -309,7 +309,12 @@ export function api(ctx) {
       togglePanel(o) {
         options = { ...options, ...(o || {}) };
         if (visits.open) visits.hide();
-        else { visits.show(); render(); }
+        else {
+          // The page's panels take one place: the area program's gives way.
+          for (const other of document.querySelectorAll(".findings-panel")) other.hidden = true;
+          visits.show();
+          render();
+        }
         return visits.open;
       },
     },

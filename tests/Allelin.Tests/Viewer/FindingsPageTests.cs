@@ -137,6 +137,9 @@ public class FindingsPageTests
         Assert.Contains("Office 1,Business,400,100,4", text);
         await doc.Page.Web.EvaluateJavascriptAsync("[...document.querySelectorAll('.findings-panel button')].find((b) => b.textContent === 'Use as the Firm\\'s Table').click(); 0");
         Assert.StartsWith("Use,Area per occupant (sq ft)", AreaProgramText.ParseFirmTable(await doc.WaitForAsync("programFirmTable")));
+        // Site Visits opened over it is the panel shown.
+        await doc.CallAsync(SiteVisitsText.ToggleBody, new JsonObject { ["o"] = SiteVisitsText.ShellOptions(["Closed"], "Ann", "") });
+        Assert.StartsWith("Site Visits", await doc.Text("document.elementFromPoint(innerWidth - 30, 15).closest('.findings-panel').textContent"));
     });
 
     [Fact]
