@@ -165,6 +165,8 @@ class Session {
       this.ctx.post({ type: "syncIssue", label: this.issue.label, sheets: 0, undo: false });
       this.issue = null;
     }
+    // The offered issue was taken back: the next, under the same number, is offered again.
+    if (docRev < this.offered) this.offered = null;
     if (this.uploading) {
       this.uploading.then(() => this.newVersion(docRev));
       return;

@@ -113,3 +113,24 @@ test("offline, a markup waits in the queue the program keeps, and goes to the se
   assert.deepEqual(sent.map((q) => [q.op, q.id]), [["put", "m1"]]);
   assert.deepEqual(last("syncPersist").queue, []);
 });
+
+test("an issue offered, taken back, and uploaded again under the same number is offered again", async (t) => {
+  const revs = [1, 2, 1, 2];
+  let polls = 0;
+  const reply = (value) => new Response(JSON.stringify(value), { status: 200, headers: { "Content-Type": "application/json" } });
+  t.mock.method(globalThis, "fetch", async (url, { signal }) => {
+    const u = new URL(url);
+    if (u.pathname === "/api/v1/version") return reply({ docRev: 2, by: "Ana", at: "2026-12-13T10:00:00Z" });
+    if (!u.pathname.endsWith("/changes")) return new Response(null, { status: 204 });
+    if (polls === revs.length) await new Promise((_, reject) => signal.addEventListener("abort", () => reject(new Error("aborted"))));
+    return reply({ head: 0, stamp: polls, docRev: revs[polls++], changed: [], removed: [], presence: [], writer: null, saved: null });
+  });
+  const model = new Model();
+  model.reset(1, null);
+  const posts = [];
+  const { sync } = api({ model, post: (m) => posts.push(m), state: { pageIndex: 0 }, events: { on() {}, emit() {} } });
+  sync.connect({ server: "http://127.0.0.1:9", token: "t", project: "p", path: "a.pdf", client: "L-1", head: 0, queue: [] });
+  t.after(() => sync.disconnect());
+  for (let i = 0; i < 100 && posts.filter((m) => m.type === "syncVersion").length < 2; i++) await new Promise((r) => setTimeout(r, 20));
+  assert.deepEqual(posts.filter((m) => m.type === "syncVersion").map((m) => m.docRev), [2, 2]);
+});
