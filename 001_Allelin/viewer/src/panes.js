@@ -132,8 +132,7 @@ export function api(ctx) {
   ctx.events.on("shown", tell);
   view.addEventListener("pointerdown", () => post({ type: "acted" }), true);
 
-  /** Puts the view where `v` says, moved by `offset`; its sheet too when `sheets`. A view without
-   *  a place (a zoom alone) sets the zoom. */
+  /** Puts the view where `v` says, moved by `offset`; its sheet too when `sheets`. */
   async function place(v, offset, sheets) {
     following = true;
     try {
@@ -148,9 +147,11 @@ export function api(ctx) {
     }
   }
 
-  /** Follows the views as they come, the newest winning over those still waiting. */
+  /** Follows the views as they come, the newest winning over those still waiting. A zoom alone
+   *  (what a page says as it zooms, following too) is left: each zoom is told with its place once
+   *  drawn, and following the other's would answer it, two zooms crossing swapping for ever. */
   function follow(v, offset) {
-    if (!v) return undefined;
+    if (!v || !Number.isFinite(v.x) || !Number.isFinite(v.y)) return undefined;
     queued = { v, offset: offset || {} };
     draining = draining || (async () => {
       while (queued) {

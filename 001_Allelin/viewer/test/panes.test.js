@@ -80,8 +80,9 @@ test("synced views tell where they are as they move and follow the other's, with
 
   await two.viewsync.follow({ page: 2, zoom: 2, x: 10, y: 10 }, {});
   assert.deepEqual([two.state.pageIndex, two.state.zoom, two.viewsync.current().x], [0, 2, 10]);
+  // A zoom alone (as a pane says it zooming to follow) isn't followed: it would answer it.
   await two.viewsync.follow({ type: "view", zoom: 3 }, {});
-  assert.deepEqual([two.state.zoom, two.viewsync.current().x], [3, 10 * 2 / 3]);
+  assert.deepEqual([two.state.zoom, two.viewsync.current().x], [2, 10]);
   two.setViewSync({ on: true, sheets: true });
   await two.viewsync.follow({ page: 2, zoom: 3, x: 0, y: 0 }, {});
   assert.deepEqual([two.state.pageIndex, two.take("view")], [2, []]);
