@@ -165,10 +165,11 @@ export function resizeLayout(box, rotation, paper, keep, topLeft) {
   return { media, matrix: [s, 0, 0, s, ox - s * box[0], oy - s * box[1]] };
 }
 
-/** Where Apply Stamp to Every Sheet puts a stamp of PDF size [w, h] on a sheet (its shown `box`
- *  and turn): a corner or the centre, `margin` points in from the edges as seen. */
+/** Where Apply Stamp to Every Sheet puts a stamp of size [w, h] as seen (the page lays a stamp's
+ *  words upright in its box as seen) on a sheet (its shown `box` and turn): a corner or the
+ *  centre, `margin` points in from the edges as seen. */
 export function stampRect(box, rotation, size, position, margin) {
-  const [sw, sh] = turn(rotation) % 180 ? [size[1], size[0]] : size;
+  const [sw, sh] = size;
   const [bw, bh] = seenSize(box, rotation);
   const x = /Left/.test(position) ? margin : /Right/.test(position) ? bw - margin - sw : (bw - sw) / 2;
   const y = /^top/.test(position) ? margin : /^bottom/.test(position) ? bh - margin - sh : (bh - sh) / 2;

@@ -421,13 +421,16 @@ export function api(ctx) {
       const preset = source.markup && source.markup.preset;
       if (!original && !preset) throw new Error("No stamp was chosen.");
       const made = [];
+      // The selected stamp's size as seen on its own sheet, which each copy keeps as seen on its.
+      const from = original ? ops.turn((await state.doc.getPage(original.page + 1)).rotate) % 180 : 0;
       for (const i of ops.sheetsOf(options.pages, count())) {
         if (original && i === original.page) continue;
         const page = await state.doc.getPage(i + 1);
         const m = original ? copyFor(original, i) : await stampFor(preset, i);
         if (!(original && options.position === "same")) {
           const [x0, y0, x1, y1] = m.geometry.rect;
-          m.geometry = { rect: ops.stampRect(page.view, page.rotate, [x1 - x0, y1 - y0], options.position, Number(options.margin) || 0) };
+          const size = from ? [y1 - y0, x1 - x0] : [x1 - x0, y1 - y0];
+          m.geometry = { rect: ops.stampRect(page.view, page.rotate, size, options.position, Number(options.margin) || 0) };
         }
         made.push(m);
       }

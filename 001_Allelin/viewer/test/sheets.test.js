@@ -70,7 +70,8 @@ test("margins, crops, corners and a new paper follow the sheet as it is seen, ho
   assert.throws(() => ops.cropBox(box, box, { how: "margins", left: 150, right: 60 }, 0, 2), /nothing of sheet 3/);
   assert.deepEqual([0, 90, 180, 270].map((r) => ops.seenAt(box, r, 0, 0)), [[0, 100], [0, 0], [200, 0], [200, 100]]);
   assert.deepEqual(ops.stampRect(box, 0, [20, 10], "bottomRight", 5), [175, 5, 195, 15]);
-  assert.deepEqual(ops.stampRect(box, 90, [20, 10], "topLeft", 5), [5, 5, 25, 15]);
+  // A stamp's size is as seen: on a turned sheet it stands 20 wide and 10 high on the screen.
+  assert.deepEqual(ops.stampRect(box, 90, [20, 10], "topLeft", 5), [5, 5, 15, 25]);
   // Scaled to fit a paper twice as big, centred; kept at its size in the top left corner as seen.
   assert.deepEqual(ops.resizeLayout([10, 0, 210, 100], 0, [400, 400], false, false), { media: [0, 0, 400, 400], matrix: [2, 0, 0, 2, -20, 100] });
   assert.deepEqual(ops.resizeLayout(box, 0, [400, 300], true, true).matrix, [1, 0, 0, 1, 0, 200]);
