@@ -245,10 +245,12 @@ export function api(ctx) {
     }
   }
 
-  /** The fields changed by the user (or a data file, or Clear): drawn again, the program told. */
+  /** The fields changed by the user (or a data file, or Clear): drawn again, the program told
+   *  (the field with the focus again too, with its value now). */
   function changed() {
     ctx.render();
     post({ type: "form", event: "changed", fields: count() });
+    if (focused) sayFocus(focused);
   }
 
   /** Reads the document's form: its fields, the values given before (kept where the names still
@@ -348,7 +350,6 @@ export function api(ctx) {
       give(f, value);
       dispatch({ id: w.id, name: "Validate", value: f.kind === "checkbox" ? value : true });
       changed();
-      sayFocus(f);
     } else if (f.kind === "text" || f.kind === "combo" || f.kind === "list") openEditor(f, w);
   }
 

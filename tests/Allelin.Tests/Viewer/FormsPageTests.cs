@@ -35,9 +35,15 @@ public class FormsPageTests
     {
         var fdf = FormText.ExportedText((await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Fdf))).Value)!;
         Assert.StartsWith("%FDF-1.2", fdf);
+        // The name field has the focus (its input opened and closed) when the data comes in.
+        await doc.Text("document.querySelector('#fields .field').dispatchEvent(new PointerEvent('pointerdown', { bubbles: true }));"
+            + " document.querySelector('#fields input').dispatchEvent(new KeyboardEvent('keydown', { key: 'Escape' })); 0");
+        await doc.WaitForAsync("formField");
+        await doc.WaitForAsync("formField");
         var json = "{ \"name\": \"Bo\", \"approved\": true, \"other\": 1 }";
-        var imported = await doc.PageAsync("return window.allelin.importFormData(text);", FormScripts.ImportArgs(json));
+        var (imported, focus) = await Call(doc, "return window.allelin.importFormData(text);", FormScripts.ImportArgs(json), "formField");
         Assert.Equal(2, FormText.ImportedCount(imported.Value));
+        Assert.Equal(("name", "Bo"), (FormFieldMessage.Parse(focus!.Value).Name, FormFieldMessage.Parse(focus.Value).Value));
         var back = FormText.ExportedText((await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Json))).Value)!;
         Assert.Equal(("Bo", true), (JsonNode.Parse(back)!["name"]!.GetValue<string>(), JsonNode.Parse(back)!["approved"]!.GetValue<bool>()));
         Assert.Equal(0, FormText.ImportedCount((await doc.PageAsync("return window.allelin.importFormData(text);", FormScripts.ImportArgs(fdf.Replace("(name)", "(nobody)").Replace("(approved)", "(none)")))).Value));
