@@ -85,8 +85,10 @@ export function totalsOf(rows, quantitiesOf) {
   return [...sums.values()];
 }
 
-/** A cell's text as a number where the column holds numbers and the text reads as one. */
+/** A cell's text as a number where the column holds numbers and the text reads as one, as a
+ *  date in a column of dates. */
 function cell(text, type) {
+  if (type === "date" && text) return { date: text };
   if ((type === "number" || type === "formula") && /^-?\d+(?:[.,]\d+)?$/.test(String(text ?? "").trim())) return Number(String(text).trim().replace(",", "."));
   return text ?? "";
 }

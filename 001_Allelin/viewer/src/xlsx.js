@@ -86,17 +86,26 @@ export function sheetName(name, used) {
   return out;
 }
 
-/** One worksheet's XML: rows of cells (null, text, a number, or { value, bold }); the first row
- *  bold and kept in view; each column as wide as its longest text. */
+/** An ISO time as a spreadsheet's date: days since 30 December 1899, in local time; null when
+ *  it isn't one. */
+function serial(iso) {
+  const ms = Date.parse(iso);
+  return Number.isFinite(ms) ? (ms - new Date(ms).getTimezoneOffset() * 60000) / 86400000 + 25569 : null;
+}
+
+/** One worksheet's XML: rows of cells (null, text, a number, { value, bold }, or { date } an ISO
+ *  time shown as a date); the first row bold and kept in view; each column as wide as its
+ *  longest text. */
 function sheetXml(rows) {
   const widths = [];
   const body = rows.map((row, r) => {
     const cells = row.map((cell, c) => {
       if (cell === null || cell === undefined || cell === "") return "";
-      const value = typeof cell === "object" ? cell.value : cell;
+      const date = typeof cell === "object" && "date" in cell ? serial(cell.date) : null;
+      const value = date ?? (typeof cell === "object" ? cell.value ?? cell.date : cell);
       const bold = r === 0 || (typeof cell === "object" && cell.bold);
-      widths[c] = Math.max(widths[c] || 8, Math.min(60, String(value).length + 2));
-      const ref = column(c) + (r + 1), style = bold ? ' s="1"' : "";
+      widths[c] = Math.max(widths[c] || 8, date === null ? Math.min(60, String(value).length + 2) : 18);
+      const ref = column(c) + (r + 1), style = bold ? ' s="1"' : date === null ? "" : ' s="2"';
       return typeof value === "number" && Number.isFinite(value)
         ? `<c r="${ref}"${style}><v>${value}</v></c>`
         : `<c r="${ref}"${style} t="inlineStr"><is><t xml:space="preserve">${escape(value)}</t></is></c>`;
@@ -116,7 +125,8 @@ const STYLES = '<?xml version="1.0" encoding="UTF-8" standalone="yes"?>\n'
   + '<fills count="2"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill></fills>'
   + '<borders count="1"><border><left/><right/><top/><bottom/><diagonal/></border></borders>'
   + '<cellStyleXfs count="1"><xf numFmtId="0" fontId="0" fillId="0" borderId="0"/></cellStyleXfs>'
-  + '<cellXfs count="2"><xf numFmtId="0" fontId="0" fillId="0" borderId="0" xfId="0"/><xf numFmtId="0" fontId="1" fillId="0" borderId="0" xfId="0" applyFont="1"/></cellXfs>'
+  + '<cellXfs count="3"><xf numFmtId="0" fontId="0" fillId="0" borderId="0" xfId="0"/><xf numFmtId="0" fontId="1" fillId="0" borderId="0" xfId="0" applyFont="1"/>'
+  + '<xf numFmtId="22" fontId="0" fillId="0" borderId="0" xfId="0" applyNumberFormat="1"/></cellXfs>'
   + "</styleSheet>";
 
 /** A workbook of sheets ({ name, rows }) as the bytes of an .xlsx file. */

@@ -25,11 +25,14 @@ function unzip(bytes) {
   return files;
 }
 
-test("a workbook is a zip of the parts a spreadsheet reads, its cells text and numbers", () => {
-  const files = unzip(workbook([{ name: "Markups", rows: [["Subject", "Cost"], ["Box <1>", 12.5]] }, { name: "Markups", rows: [["x"]] }]));
+test("a workbook is a zip of the parts a spreadsheet reads, its cells text, numbers and dates", () => {
+  const at = "2024-01-01T12:00:00.000Z", day = 45292.5 - new Date(at).getTimezoneOffset() / 1440;
+  const files = unzip(workbook([{ name: "Markups", rows: [["Subject", "Cost", "Date"], ["Box <1>", 12.5, { date: at }]] }, { name: "Markups", rows: [["x"]] }]));
   assert.deepEqual([...files.keys()], ["[Content_Types].xml", "_rels/.rels", "xl/workbook.xml", "xl/_rels/workbook.xml.rels", "xl/styles.xml", "xl/worksheets/sheet1.xml", "xl/worksheets/sheet2.xml"]);
   assert.match(files.get("xl/workbook.xml"), /<sheet name="Markups" sheetId="1" r:id="rId1"\/><sheet name="Markups 2"/);
   assert.match(files.get("xl/worksheets/sheet1.xml"), /<c r="A2" t="inlineStr"><is><t xml:space="preserve">Box &lt;1&gt;<\/t><\/is><\/c><c r="B2"><v>12.5<\/v><\/c>/);
+  assert.ok(files.get("xl/worksheets/sheet1.xml").includes(`<c r="C2" s="2"><v>${day}</v></c>`));
+  assert.match(files.get("xl/styles.xml"), /<cellXfs count="3">.*<xf numFmtId="22"/);
 });
 
 test("the takeoff sums each subject's measures by the grouping, with the totals", () => {
