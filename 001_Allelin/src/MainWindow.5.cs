@@ -288,6 +288,7 @@ internal sealed partial class MainWindow
         }
 
         RefreshSheets();
+        SyncFilmstrip();
         RequestThumbnailsOnce();
         if (!inPlace)
         {
