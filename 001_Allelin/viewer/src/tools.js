@@ -406,7 +406,8 @@ export function api(ctx) {
     if (gesture && gesture.kind === "points") { finishPoints(); return; }
     cancel();
     const p = pointOf(e, false);
-    const m = topAt(p);
+    // A measure's value dragged away from its markup answers for it (overlay.js marks it data-label).
+    const m = (e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"))) || topAt(p);
     if (m && !model.selection.includes(m.id)) model.select(withGroup(m));
     const message = { type: "context", x: e.clientX, y: e.clientY, ids: m ? [...model.selection] : [], text: String(window.getSelection() || "") };
     if (m && m.type === "measureCount") message.count = { id: m.id, locked: locked(m) };

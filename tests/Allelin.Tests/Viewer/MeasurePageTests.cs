@@ -132,9 +132,9 @@ public class MeasurePageTests
     [Fact]
     public Task AMeasuresValueIsDraggedFromItsPlaceAndKeepsWhereItLanded() => WithDrawing(1, async doc =>
     {
-        await doc.Run(Js.Statement("setTool", "measurePerimeter") + "drag([0.2, 0.2], [0.5, 0.6]);" + """
+        await doc.Run(Js.Statement("setTool", "measureLength") + "drag([0.2, 0.5], [0.5, 0.5]);" + """
             const label = document.querySelector('#marks text[data-label]'), box = label.getBoundingClientRect();
-            const init = (dx, buttons) => ({ clientX: box.left + box.width / 2 + dx, clientY: box.top + box.height / 2, pointerId: 1, button: 0, buttons, bubbles: true });
+            const init = (dx, buttons) => ({ clientX: box.left + box.width / 2 + dx, clientY: box.top + box.height / 2 + dx, pointerId: 1, button: 0, buttons, bubbles: true });
             label.dispatchEvent(new PointerEvent('pointerdown', init(0, 1)));
             document.getElementById('marks').dispatchEvent(new PointerEvent('pointermove', init(40, 1)));
             document.getElementById('marks').dispatchEvent(new PointerEvent('pointerup', init(40, 0)));
@@ -144,11 +144,11 @@ public class MeasurePageTests
         Assert.True(MeasureLabels.Moved(m));
         Assert.True(Markup.Style(m)["labelOffset"]![0]!.GetValue<double>() > 0);
 
-        // A right-click on it offers the value back; Reset Label Position puts it back.
+        // A right-click on it, away from its line, offers the value back; Reset Label Position puts it back.
         await doc.Run("""
             (() => {
-              const box = document.querySelector('#marks text[data-label]').getBoundingClientRect();
-              document.getElementById('marks').dispatchEvent(new MouseEvent('contextmenu',
+              const label = document.querySelector('#marks text[data-label]'), box = label.getBoundingClientRect();
+              label.dispatchEvent(new MouseEvent('contextmenu',
                 { clientX: box.left + box.width / 2, clientY: box.top + box.height / 2, button: 2, bubbles: true, cancelable: true }));
             })(); 0
             """);
