@@ -10,6 +10,8 @@
 // `stamp` = its template and the `values` its fields were filled with when placed (restamp fills
 // them again); for a picture, `picture` (and `pdf` for a PDF page). Its contents are its lines.
 
+import { turn } from "./sheetops.js";
+
 const vendor = (path) => new URL("vendor/pdfjs/" + path, import.meta.url).href;
 
 /** The fields a stamp can carry, as Stamps.Fields names them. */
@@ -61,14 +63,15 @@ export function stampBox(lines, size, measure) {
 }
 
 /** [x0, y0, x1, y1] of a box: the dragged one (its shape kept to `aspect` when given), else
- *  `size` centred on the click. */
-export function placeRect(from, to, size, aspect) {
-  const [w, h] = size;
+ *  `size` centred on the click; size and aspect as seen on a sheet turned `rotation` degrees. */
+export function placeRect(from, to, size, aspect, rotation = 0) {
+  const turned = turn(rotation) % 180;
+  const [w, h] = turned ? [size[1], size[0]] : size;
   if (Math.abs(to[0] - from[0]) < 4 && Math.abs(to[1] - from[1]) < 4)
     return [from[0] - w / 2, from[1] - h / 2, from[0] + w / 2, from[1] + h / 2];
   const x0 = Math.min(from[0], to[0]), x1 = Math.max(from[0], to[0]);
   let y0 = Math.min(from[1], to[1]), y1 = Math.max(from[1], to[1]);
-  if (aspect) y0 = y1 - (x1 - x0) / aspect;
+  if (aspect) y0 = y1 - (x1 - x0) / (turned ? 1 / aspect : aspect);
   return [x0, y0, x1, y1];
 }
 
@@ -93,12 +96,12 @@ export function api(ctx) {
       const colour = p.stamp.colour || look.stroke || "#D32F2F";
       const stamp = { ...p.stamp, values: values(page) };
       const lines = stampLines(stamp), size = look.fontSize || TITLE_SIZE;
-      const rect = placeRect(from, to, stampBox(lines, size, measure));
+      const rect = placeRect(from, to, stampBox(lines, size, measure), 0, state.page.rotate);
       return [model.make("stamp", page, { rect }, { stroke: colour, color: colour, width: 2, opacity, fontSize: size },
         { subject: stamp.title, contents: lines.join("\n"), stamp })];
     }
     const aspect = Number(p.aspect) || 1;
-    const rect = placeRect(from, to, [PICTURE_WIDTH, PICTURE_WIDTH / aspect], aspect);
+    const rect = placeRect(from, to, [PICTURE_WIDTH, PICTURE_WIDTH / aspect], aspect, state.page.rotate);
     const extra = { subject: p.signature ? "Signature" : "Stamp", picture: p.picture, ...(p.pdf ? { pdf: p.pdf } : {}) };
     const out = [model.make("stamp", page, { rect }, { opacity }, extra)];
     if (p.date) {

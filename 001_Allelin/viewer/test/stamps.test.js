@@ -18,4 +18,7 @@ test("a stamp's box: round its lines; centred on a click, else the dragged box, 
   assert.deepEqual(placeRect([100, 100], [101, 99], [40, 20]), [80, 90, 120, 110]);
   assert.deepEqual(placeRect([100, 100], [50, 200], [40, 20]), [50, 100, 100, 200]);
   assert.deepEqual(placeRect([100, 100], [50, 200], [40, 20], 2), [50, 175, 100, 200]);
+  // On a sheet turned a quarter, the size and shape are as seen: the box lies across PDF space.
+  assert.deepEqual(placeRect([100, 100], [101, 99], [40, 20], 0, 90), [90, 80, 110, 120]);
+  assert.deepEqual(placeRect([100, 100], [50, 300], [40, 20], 2, 270), [50, 200, 100, 300]);
 });
