@@ -369,6 +369,7 @@ sealed partial class MainWindow
 			ShowLinkInspector();
 			SyncSections();
 			FollowSelectionSection([]);
+			UpdateOptions();
 			return;
 		}
 		// Keep the selection as it was when this call began, so the script asks for those ids even
