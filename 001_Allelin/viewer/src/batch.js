@@ -16,6 +16,7 @@ import { dropAttachments, flattenAnnotations, loadPdf, MARKUPS_FILE } from "./do
 import { named, readSheet, titleBlock, matchSheets } from "./labels.js";
 import { numberKey } from "./setcheck.js";
 import { applyDetected, revisionRows, sameNumber } from "./revisions.js";
+import { LAYER } from "./compare.js";
 
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
@@ -147,17 +148,6 @@ export function batchApi(ctx, files, runner) {
     return Array.from({ length: Math.min(older.numPages, newer.numPages) }, (_, i) => ({ from: i, to: i, label: b[i] || String(i + 1) }));
   }
 
-  /** Comparing needs the review area's compare of two sheets. */
-  function canCompare() {
-    if (typeof ctx.compareSheets !== "function") throw new Error("Comparing sheets isn't available in this page.");
-  }
-
-  /** The differences between two sheets (the review area's compare), as rectangles on `newer`. */
-  async function differences(older, newer, options) {
-    canCompare();
-    return (await ctx.compareSheets(older, newer, options)) || [];
-  }
-
   /** One file against its counterpart ({ url, name }): its sheets paired and compared; answers
    *  [{ page, label, regions }] for the pairs that differ, and how many were paired. */
   async function compareFile(file, other, options) {
@@ -168,7 +158,7 @@ export function batchApi(ctx, files, runner) {
       const paired = await pairs(odoc, doc, otherModel, mine);
       const changed = [];
       for (const p of paired) {
-        const regions = await differences(await odoc.getPage(p.from + 1), await doc.getPage(p.to + 1), options);
+        const regions = await ctx.compareSheets(await odoc.getPage(p.from + 1), await doc.getPage(p.to + 1), options);
         if (regions.length) changed.push({ page: p.to, label: p.label, regions });
       }
       return { paired: paired.length, changed };
@@ -177,12 +167,12 @@ export function batchApi(ctx, files, runner) {
 
   /** Clouds on layer Compare round each region, in a file's model copy. */
   function cloud(model, changed) {
-    if (!model.layers.some((l) => l.name === "Compare")) model.layers.push({ id: newId(), name: "Compare", locked: false });
+    if (!model.layers.some((l) => l.name === LAYER)) model.layers.push({ id: newId(), name: LAYER, locked: false });
     let n = 0;
     for (const { page, regions } of changed) {
       for (const r of regions) {
         const rect = r.rect || r;
-        model.markups.push(model.make("cloud", page, { rect: [rect[0], rect[1], rect[2], rect[3]] }, { stroke: "#E00000", width: 2 }, { layer: "Compare", subject: "Compare" }));
+        model.markups.push(model.make("cloud", page, { rect: [rect[0], rect[1], rect[2], rect[3]] }, { stroke: "#E00000", width: 2 }, { layer: LAYER, subject: "Compare" }));
         n++;
       }
     }
@@ -258,11 +248,10 @@ export function batchApi(ctx, files, runner) {
      *  on layer Compare ({ newer, sensitivity }). */
     async compare(file, args, how) {
       const { paired, changed } = await compareFile(file, file.other, { sensitivity: args.sensitivity });
-      const done = await changing(file, how, (m) => {
+      return changing(file, how, (m) => {
         const n = cloud(m, changed);
         return { value: { paired, changed: changed.length, clouds: n }, changed: n > 0 };
       });
-      return done;
     },
     /** Seals the file's sheets (the signing area's seal, `spec`), signed when asked (`sign`): the
      *  file written back, or its sealed copy to `output` (the file itself left as it is). */
@@ -454,7 +443,6 @@ export function batchApi(ctx, files, runner) {
      *  by name), sheet by sheet; the open file's changes handed back for the program to cloud
      *  (`cloud`, `openKey`), a report written (`report`). */
     async compareSets(list, previous = [], args = {}) {
-      canCompare();
       const byName = (name) => String(name || "").replace(/\.pdf$/i, "").replace(/[\s_-]*(rev|r)[\s_-]*[a-z0-9]+$/i, "").toLowerCase();
       const others = new Map(previous.map((p) => [byName(p.name), p]));
       let paired = 0, changedSheets = 0;
@@ -480,7 +468,6 @@ export function batchApi(ctx, files, runner) {
      *  comment (typed, or read from a marked-up PDF) answered with the sheet it names and its
      *  changes; a PDF to `report`, an Excel workbook to `xlsx` when asked. */
     async resubmittalReport(list, previous = [], args = {}) {
-      canCompare();
       const byName = (name) => String(name || "").replace(/\.pdf$/i, "").toLowerCase();
       const others = previous.length === 1 && list.length === 1 ? [[byName(list[0].name), previous[0]]] : previous.map((p) => [byName(p.name), p]);
       const prior = new Map(others);
