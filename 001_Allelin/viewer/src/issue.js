@@ -219,19 +219,12 @@ export function issueApi(ctx, files, runner) {
     return clouds.map((c) => change(c, names.get(c.page), file));
   }
 
-  /** The open document's revision schedule (the revisions area's), as numbers. */
-  function schedule() {
-    const call = window.allelin.revisions;
-    if (typeof call !== "function") return [];
-    let answer = call();
-    if (typeof answer === "string") answer = JSON.parse(answer);
-    return ((answer && answer.revisions) || []).map((r) => String(r.number || "")).filter(Boolean);
-  }
+  /** The open document's revision schedule (the review area's), as numbers. */
+  const schedule = () => window.allelin.revisions().revisions.map((r) => r.number);
 
-  // The revisions area adds a revision to the open document's schedule, where it has one.
+  /** Adds a revision to the open document's schedule, unless it has it already. */
   function addToSchedule(revision, date, description) {
-    if (typeof window.allelin.addRevision !== "function" || schedule().some((n) => revOrder(n, revision) === 0)) return;
-    window.allelin.addRevision({ number: revision, date, description });
+    if (!schedule().some((n) => revOrder(n, revision) === 0)) window.allelin.addRevision({ number: revision, date, description });
   }
 
   /** The bulletin's summary as the program reads it (BulletinResult). */
