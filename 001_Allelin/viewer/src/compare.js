@@ -55,7 +55,7 @@ function pixels({ canvas }, width, height) {
 }
 
 /** The scale a sheet is compared at: `dpi`, less for a sheet whose picture would be too large. */
-export function compareScale(page, dpi) {
+function compareScale(page, dpi) {
   const { width, height } = page.getViewport({ scale: 1 });
   return Math.min(dpi / 72, Math.sqrt(MAX_PIXELS / (width * height)));
 }
@@ -65,7 +65,7 @@ export function compareScale(page, dpi) {
  * { rect: [x0, y0, x1, y1], kind } (kindOf). `level`: a SENSITIVITY; `minSize`: the smallest change
  * that counts (points); `thisNewer`: the first is the newer issue.
  */
-export async function compareSheets(pdfjs, mine, theirs, { level, minSize = 0, thisNewer = true, dpi = DPI }) {
+async function compareSheets(pdfjs, mine, theirs, { level, minSize = 0, thisNewer = true, dpi = DPI }) {
   const scale = compareScale(mine, dpi);
   const a = await drawSheet(pdfjs, mine, scale), b = await drawSheet(pdfjs, theirs, scale);
   const { width, height } = a.canvas;
@@ -84,7 +84,7 @@ function pdfRect(viewport, [x0, y0, x1, y1]) {
 }
 
 /** The four corners of a region's cloud, PAD points round it. */
-export const cloudPoints = ([x0, y0, x1, y1]) =>
+const cloudPoints = ([x0, y0, x1, y1]) =>
   [[x0 - PAD, y0 - PAD], [x1 + PAD, y0 - PAD], [x1 + PAD, y1 + PAD], [x0 - PAD, y1 + PAD]];
 
 export function compareApi(ctx) {

@@ -91,7 +91,7 @@ export const revOrder = (a, b) => {
 };
 
 /** A markup that is a revision cloud: drawn with that tool, or tagged with a revision. */
-export const isCloud = (m) => m.type === "revcloud" || !!(m.revision && typeof m.revision === "object");
+const isCloud = (m) => m.type === "revcloud" || !!(m.revision && typeof m.revision === "object");
 
 /** One cloud as a bulletin's change ({ id, page, sheet, sheetName, title, number, description,
  *  file, fileKey }); in a set its id carries its file's key. */

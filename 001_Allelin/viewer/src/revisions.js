@@ -129,7 +129,7 @@ const REVISION_NUMBER = /^[A-Z]{0,2}\d{0,3}(\.\d{1,2})?[A-Z]?$/i;
  * The sheet's text items ({ str, x, y, w, h }, PDF space, y up) as lines of cells, top first: items
  * on one baseline, side by side closer than a letter's height, are one cell.
  */
-export function linesOf(items) {
+function linesOf(items) {
   const lines = [];
   for (const item of [...items].filter((i) => i.str.trim()).sort((a, b) => b.y - a.y || a.x - b.x)) {
     const line = lines.find((l) => Math.abs(l.y - item.y) < Math.max(l.h, item.h) * 0.4);

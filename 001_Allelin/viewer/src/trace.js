@@ -17,7 +17,7 @@ import { flattenAnnotations, loadPdf, dropAttachments, MARKUPS_FILE } from "./do
 import { writeMarkups } from "./annots.js";
 
 /** The tints a sheet comes in, and their colours. */
-export const TINTS = { yellow: "#FFF3B0", white: "#FFFFFF" };
+const TINTS = { yellow: "#FFF3B0", white: "#FFFFFF" };
 const SVG = "http://www.w3.org/2000/svg";
 /** The round handle that turns a sheet being adjusted: how far above the sheet, how big (pixels). */
 const HANDLE = 24, GRIP = 7;
