@@ -41,7 +41,7 @@ function fields(pdf) {
 }
 
 /** "D:20261213160739+01'00'" as "2026-12-13 16:07:39 +01:00"; "" when it isn't a date. */
-export function signedAt(date) {
+function signedAt(date) {
   const m = /^D:(\d{4})(\d{2})?(\d{2})?(\d{2})?(\d{2})?(\d{2})?([Z+-])?(\d{2})?'?(\d{2})?/.exec(date || "");
   if (!m) return "";
   const [, y, mo = "01", d = "01", h, mi = "00", s] = m;
@@ -111,7 +111,7 @@ export function shown([x0, y0, x1, y1], rotate) {
 }
 
 /** The PDF box [x0, y0, x1, y1] of a box [u0, v0, u1, v1] of the upright sheet. */
-export function pdfBox(sheet, [u0, v0, u1, v1]) {
+function pdfBox(sheet, [u0, v0, u1, v1]) {
   const [a, b] = [sheet.point([u0, v0]), sheet.point([u1, v1])];
   return [Math.min(a[0], b[0]), Math.min(a[1], b[1]), Math.max(a[0], b[0]), Math.max(a[1], b[1])];
 }
@@ -120,7 +120,7 @@ export function pdfBox(sheet, [u0, v0, u1, v1]) {
 const turned = (turn) => ({ 0: [1, 0, 0, 1, 0, 0], 90: [0, 1, -1, 0, 0, 0], 180: [-1, 0, 0, -1, 0, 0], 270: [0, -1, 1, 0, 0, 0] }[turn]);
 
 /** The box appearance's size, and its margin from the sheet's bottom right, in points. */
-export const BOX = { width: 216, height: 72, margin: 36 };
+const BOX = { width: 216, height: 72, margin: 36 };
 
 /**
  * Adds a signature, not yet signed, to a document pdf-lib loaded (options as the program's sign()

@@ -11,7 +11,7 @@ const latin = (bytes) => Array.from(bytes, (b) => String.fromCharCode(b)).join("
 
 /** The file's last cross-reference section: where it starts, whether it is a stream, and how many
  *  object numbers (/Size) it counts. */
-export function lastSection(bytes) {
+function lastSection(bytes) {
   const tail = latin(bytes.subarray(Math.max(0, bytes.length - 1024)));
   const at = tail.lastIndexOf("startxref");
   if (at < 0) throw new Error("The PDF has no cross-reference section to append to.");
