@@ -11,6 +11,7 @@
 // and the annotations over the areas taken off. The marks are then painted in their places.
 
 import { FILE } from "./annots.js";
+import { corners } from "./geometry.js";
 
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const { PDFArray, PDFDict, PDFName, PDFNumber, PDFRawStream, PDFRef, PDFStream, StandardFontEmbedder, decodePDFRawStream } = lib;
@@ -773,8 +774,7 @@ export function markOps(marks, font, key) {
     const [x0, y0, x1, y1] = m.geometry.rect;
     const cx = (x0 + x1) / 2, cy = (y0 + y1) / 2;
     const a = (turn * Math.PI) / 180, cos = Math.cos(a), sin = Math.sin(a);
-    const turned = [[x0, y0], [x1, y0], [x1, y1], [x0, y1]].map(([x, y]) => [cx + (x - cx) * cos - (y - cy) * sin, cy + (x - cx) * sin + (y - cy) * cos]);
-    out.push("q", rgbOf(style.fill) + " rg", pathText(turned), "h f");
+    out.push("q", rgbOf(style.fill) + " rg", pathText(corners(m.geometry.rect, turn)), "h f");
     const words = String(style.overlayText || "").trim();
     const text = [...words].filter((ch) => { try { font.encodeText(ch); return true; } catch { return false; } }).join("");
     if (text) {
