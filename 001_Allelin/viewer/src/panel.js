@@ -21,9 +21,8 @@ const STYLE = `
 
 let styled = false;
 
-/** A panel (hidden until shown): { root, body, open, show(), hide() }; `post` tells the program,
- *  `closed()` runs when the user closes it. */
-export function panel(title, post, closed = () => {}) {
+/** A panel (hidden until shown): { body, open, show(), hide() }; `post` tells the program. */
+export function panel(title, post) {
   if (!styled) {
     const style = document.createElement("style");
     style.textContent = STYLE;
@@ -35,7 +34,7 @@ export function panel(title, post, closed = () => {}) {
   root.hidden = true;
   const head = document.createElement("h2");
   head.textContent = title;
-  const close = button("×", () => { p.hide(); closed(); });
+  const close = button("×", () => p.hide());
   close.title = "Close";
   head.appendChild(close);
   const body = document.createElement("div");
@@ -45,7 +44,7 @@ export function panel(title, post, closed = () => {}) {
   root.addEventListener("focusout", (e) => { if (field(e)) post({ type: "editing", id: "", active: false, typing: false }); });
   document.body.appendChild(root);
   const p = {
-    root, body,
+    body,
     get open() { return !root.hidden; },
     show() { root.hidden = false; },
     hide() { root.hidden = true; },
