@@ -196,7 +196,7 @@ export function placement(rect, bbox, matrix = [1, 0, 0, 1, 0, 0]) {
 }
 
 /** Which annotations a flatten draws: the markups; links and form fields stay, popups go. */
-export const markupsOnly = (subtype) => (subtype === "Link" || subtype === "Widget" ? "keep" : subtype === "Popup" ? "drop" : "draw");
+const markupsOnly = (subtype) => (subtype === "Link" || subtype === "Widget" ? "keep" : subtype === "Popup" ? "drop" : "draw");
 
 /**
  * Draws annotations into their sheets and takes them off: `take(subtype)` says "draw", "drop" or
@@ -243,7 +243,7 @@ export function flattenAnnotations(pdf, take = markupsOnly) {
 
 /** Maps a point of the sheet as seen (from its seen bottom left, y up) into PDF space, for the
  *  shown box [x0, y0, x1, y1] turned by `rotation` (clockwise as seen). */
-export function seenToPdf([x0, y0, x1, y1], rotation, u, v) {
+function seenToPdf([x0, y0, x1, y1], rotation, u, v) {
   switch (((rotation % 360) + 360) % 360) {
     case 90: return [x1 - v, y0 + u];
     case 180: return [x1 - u, y1 - v];
@@ -261,7 +261,7 @@ export const seenSize = ([x0, y0, x1, y1], rotation) =>
  * start), `width(text)` measuring a line at `size`. Headers hang from the top margin, footers
  * stand on the bottom one.
  */
-export function layoutZones(zones, [w, h], size, margin, width) {
+function layoutZones(zones, [w, h], size, margin, width) {
   const lines = [];
   zones.forEach((text, z) => {
     const rows = String(text || "").split(/\r?\n/).filter((r) => r.trim());

@@ -60,7 +60,7 @@ const isoDate = (d) => d.toISOString().replace(/\.\d+Z$/, "Z");
 
 /** The XMP packet of a PDF/A copy: its part and conformance, and the document's information as
  *  the Info dictionary holds it. */
-export function xmpPacket({ part, title, author, subject, keywords, creator, producer, created, modified }) {
+function xmpPacket({ part, title, author, subject, keywords, creator, producer, created, modified }) {
   const alt = (tag, text) => (text ? `<${tag}><rdf:Alt><rdf:li xml:lang="x-default">${xml(text)}</rdf:li></rdf:Alt></${tag}>` : "");
   const plain = (tag, text) => (text ? `<${tag}>${xml(text)}</${tag}>` : "");
   return `<?xpacket begin="\uFEFF" id="W5M0MpCehiHzreSzNTczkc9d"?>
@@ -89,7 +89,7 @@ const KINDS = {
 };
 
 /** The copy that stands for a font by its name ({ kind, file, metrics, italic }), or null. */
-export function substituteFor(baseFont) {
+function substituteFor(baseFont) {
   const name = String(baseFont).replace(/^[A-Z]{6}\+/, "").toLowerCase();
   const kind = /zapf|dingbat/.test(name) ? "dingbats" : /symbol/.test(name) ? "symbol" : /courier/.test(name) ? "mono"
     : /times/.test(name) ? "serif" : /helvetica|arial/.test(name) ? "sans" : null;
@@ -139,7 +139,7 @@ function glyphNames(pdf, encoding, kind, embedder) {
 }
 
 /** A CFF font's name (its Name INDEX's first entry). */
-export function cffName(bytes) {
+function cffName(bytes) {
   const at = bytes[2], size = bytes[at + 2];
   const offset = (i) => { let n = 0; for (let k = 0; k < size; k++) n = n * 256 + bytes[at + 3 + i * size + k]; return n; };
   const data = at + 3 + 2 * size - 1;
