@@ -4,7 +4,7 @@
 // pdf-lib as /Outlines; the sheets' labels written as /PageLabels. Save writes what changed here
 // (writeSheets, beside the markups' annotations).
 
-import { labelRanges } from "./labels.js";
+import { writeLabels } from "./sheetops.js";
 
 // pdf-lib's low-level classes: the page's vendored copy; the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
@@ -97,15 +97,6 @@ function dropItems(context, ref, seen) {
   if (!(dict instanceof PDFDict)) return;
   dropItems(context, dict.get(name("First")), seen);
   dropItems(context, dict.get(name("Next")), seen);
-}
-
-/** Writes the sheets' labels (text, "" for a sheet named by its number) as the page labels. */
-export function writeLabels(pdf, labels) {
-  const ranges = labelRanges(labels);
-  if (!ranges.length) { pdf.catalog.delete(name("PageLabels")); return; }
-  pdf.catalog.set(name("PageLabels"), pdf.context.obj({
-    Nums: ranges.flatMap(([i, r]) => [i, r.P != null ? { P: PDFHexString.fromText(r.P) } : { S: "D", St: r.St }]),
-  }));
 }
 
 /** Writes what changed in the model's document since it was read: the edited outline, and the

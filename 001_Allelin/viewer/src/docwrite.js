@@ -7,6 +7,11 @@
 // Headers and footers drawn into a sheet (those that can be taken off again are markups:
 // doctools.js) go in a content stream of their own, marked as a pagination artifact, in Helvetica.
 
+import { ownLabel, seenSize, writeLabels } from "./sheetops.js";
+
+// The sheets' labels as they travel and as /PageLabels are the sheet tools' (setfiles.js takes them here).
+export { ownLabel, writeLabels };
+
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const {
@@ -42,21 +47,6 @@ export const nameOf = (value) => (value instanceof PDFName ? value.decodeText() 
 function contentsOf(stream) {
   if (stream instanceof PDFRawStream) return decodePDFRawStream(stream).decode();
   return stream.getUnencodedContents ? stream.getUnencodedContents() : stream.getContents();
-}
-
-/** A label is a sheet's own unless it is its number (or none). */
-export const ownLabel = (label, index) => (label && label !== String(index + 1) ? label : null);
-
-/** Writes the sheets' own labels (text or null: numbered by place) as /PageLabels; none when no
- *  sheet has a label of its own. */
-export function writeLabels(pdf, labels) {
-  if (!labels.some(Boolean)) { pdf.catalog.delete(N("PageLabels")); return; }
-  const nums = [];
-  labels.forEach((text, i) => {
-    if (text) nums.push(i, pdf.context.obj({ P: PDFHexString.fromText(text) }));
-    else if (i === 0 || labels[i - 1]) nums.push(i, pdf.context.obj({ S: "D", St: i + 1 }));
-  });
-  pdf.catalog.set(N("PageLabels"), pdf.context.obj({ Nums: nums }));
 }
 
 /** Writes bookmarks ({ title, page (from 0, -1 for none), items }) as the document's outline. */
@@ -251,10 +241,6 @@ function seenToPdf([x0, y0, x1, y1], rotation, u, v) {
     default: return [x0 + u, y0 + v];
   }
 }
-
-/** The sheet's size as seen. */
-export const seenSize = ([x0, y0, x1, y1], rotation) =>
-  (rotation % 180 === 0 ? [x1 - x0, y1 - y0] : [y1 - y0, x1 - x0]);
 
 /**
  * Where each line of six zones' texts goes on a sheet as seen: { text, u, v } (the baseline's

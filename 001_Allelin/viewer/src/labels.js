@@ -1,6 +1,6 @@
 // Sheet names read from the drawings: each sheet's number and title in its title block, the
-// drawing index (a table of sheet numbers and titles, as on a cover sheet), the sheets of two
-// issues matched by number, and the names written into the PDF as its page labels.
+// drawing index (a table of sheet numbers and titles, as on a cover sheet), and the sheets of two
+// issues matched by number.
 //
 // A sheet's text comes as cells: { s, x0, x1, y, size }, a stretch of words on one line in the
 // sheet's view space (points from its top left as it is shown, y down to the baseline), cut where
@@ -178,20 +178,4 @@ export function matchSheets(to, from) {
     ours.delete(key);
   });
   return matches;
-}
-
-/**
- * The page labels' number tree (/PageLabels Nums) for the sheets' labels (text, or "" for a sheet
- * named by its number): a named sheet's label as its prefix alone, and each run of unnamed ones
- * numbered on from its place. Answers [[index, { P } | { S: "D", St }], …]; none when no sheet
- * has a label.
- */
-export function labelRanges(list) {
-  if (!list.some(Boolean)) return [];
-  const ranges = [];
-  list.forEach((label, i) => {
-    if (label) ranges.push([i, { P: label }]);
-    else if (i === 0 || list[i - 1]) ranges.push([i, { S: "D", St: i + 1 }]);
-  });
-  return ranges;
 }

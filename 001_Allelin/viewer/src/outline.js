@@ -14,7 +14,8 @@
 //   openForRecovery), and the "protected" message for a PDF whose encryption keeps changes out.
 
 import { findIndex, matchSheets as match, named, readSheet, titleBlock } from "./labels.js";
-import { kept, readOutline, writeLabels, writeOutline } from "./bookmarks.js";
+import { kept, readOutline, writeOutline } from "./bookmarks.js";
+import { writeLabels } from "./sheetops.js";
 import { compose } from "./print.js";
 import { writePdf } from "./save.js";
 import { writeMarkups } from "./annots.js";

@@ -218,7 +218,7 @@ function arrange(pdf, pages) {
 }
 
 /** Writes the sheets' labels (text or null) as the document's /PageLabels. */
-function writeLabels(pdf, labels) {
+export function writeLabels(pdf, labels) {
   const key = PDFName.of("PageLabels");
   if (!labels.some(Boolean)) { pdf.catalog.delete(key); return; }
   const nums = labelRanges(labels).flatMap(([at, text]) =>

@@ -1,7 +1,7 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
 import { PDFDocument, StandardFonts } from "pdf-lib";
-import { findIndex, labelRanges, matchSheets, readSheet, titleBlock } from "../src/labels.js";
+import { findIndex, matchSheets, readSheet, titleBlock } from "../src/labels.js";
 
 globalThis.DOMMatrix ??= class DOMMatrix {};
 const pdfjs = await import("pdfjs-dist/legacy/build/pdf.mjs");
@@ -58,11 +58,4 @@ test("sheets match by number across issues, each once; unnamed sheets and page n
     { from: 0, to: 1, label: "a101" },
     { from: 2, to: 3, label: "A 102" },
   ]);
-});
-
-test("page labels name the named sheets and number the others on from their place", () => {
-  assert.deepEqual(labelRanges(["", "", "A-101", "A-102", "", ""]), [
-    [0, { S: "D", St: 1 }], [2, { P: "A-101" }], [3, { P: "A-102" }], [4, { S: "D", St: 5 }],
-  ]);
-  assert.deepEqual(labelRanges(["", ""]), []);
 });
