@@ -125,13 +125,6 @@ export function api(ctx) {
     return run;
   }
 
-  /**
-   * One change of the sheets: `write(pdf, labels)` answers, from the document as pdf-lib loaded
-   * it without Save's annotations (ctx.editable), the new document ({ bytes, order }) and what
-   * else comes of it: `current` (the sheet to show), `changed` (sheets drawn anew in place),
-   * `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the model's
-   * sheet takes, as a pasted sheet's title). The sheets keep their own fields.
-   */
   /** Draws again the strip's thumbnails of sheets whose picture another area changed in place
    *  (redaction). */
   ctx.sheetsRedrawn = (indexes) => {
@@ -151,6 +144,13 @@ export function api(ctx) {
     drawThumbnails();
   });
 
+  /**
+   * One change of the sheets: `write(pdf, labels)` answers, from the document as pdf-lib loaded
+   * it without Save's annotations (ctx.editable), the new document ({ bytes, order }) and what
+   * else comes of it: `current` (the sheet to show), `changed` (sheets drawn anew in place),
+   * `moved` (sheet → the matrix its content took), `fields` (per new sheet, fields the model's
+   * sheet takes, as a pasted sheet's title). The sheets keep their own fields.
+   */
   function change(reason, write) {
     return serial(async () => {
       const result = await write(await ops.loaded(ctx.editable()), model.pages.map((p) => p.label));
