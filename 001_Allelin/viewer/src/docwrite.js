@@ -7,6 +7,11 @@
 // Headers and footers drawn into a sheet (those that can be taken off again are markups:
 // doctools.js) go in a content stream of their own, marked as a pagination artifact, in Helvetica.
 
+import { ownLabel, seenSize, writeLabels } from "./sheetops.js";
+
+// The sheets' labels as they travel and as /PageLabels are the sheet tools' (setfiles.js takes them here).
+export { ownLabel, writeLabels };
+
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const {
@@ -42,21 +47,6 @@ export const nameOf = (value) => (value instanceof PDFName ? value.decodeText() 
 function contentsOf(stream) {
   if (stream instanceof PDFRawStream) return decodePDFRawStream(stream).decode();
   return stream.getUnencodedContents ? stream.getUnencodedContents() : stream.getContents();
-}
-
-/** A label is a sheet's own unless it is its number (or none). */
-export const ownLabel = (label, index) => (label && label !== String(index + 1) ? label : null);
-
-/** Writes the sheets' own labels (text or null: numbered by place) as /PageLabels; none when no
- *  sheet has a label of its own. */
-export function writeLabels(pdf, labels) {
-  if (!labels.some(Boolean)) { pdf.catalog.delete(N("PageLabels")); return; }
-  const nums = [];
-  labels.forEach((text, i) => {
-    if (text) nums.push(i, pdf.context.obj({ P: PDFHexString.fromText(text) }));
-    else if (i === 0 || labels[i - 1]) nums.push(i, pdf.context.obj({ S: "D", St: i + 1 }));
-  });
-  pdf.catalog.set(N("PageLabels"), pdf.context.obj({ Nums: nums }));
 }
 
 /** Writes bookmarks ({ title, page (from 0, -1 for none), items }) as the document's outline. */
@@ -196,7 +186,7 @@ export function placement(rect, bbox, matrix = [1, 0, 0, 1, 0, 0]) {
 }
 
 /** Which annotations a flatten draws: the markups; links and form fields stay, popups go. */
-export const markupsOnly = (subtype) => (subtype === "Link" || subtype === "Widget" ? "keep" : subtype === "Popup" ? "drop" : "draw");
+const markupsOnly = (subtype) => (subtype === "Link" || subtype === "Widget" ? "keep" : subtype === "Popup" ? "drop" : "draw");
 
 /**
  * Draws annotations into their sheets and takes them off: `take(subtype)` says "draw", "drop" or
@@ -243,7 +233,7 @@ export function flattenAnnotations(pdf, take = markupsOnly) {
 
 /** Maps a point of the sheet as seen (from its seen bottom left, y up) into PDF space, for the
  *  shown box [x0, y0, x1, y1] turned by `rotation` (clockwise as seen). */
-export function seenToPdf([x0, y0, x1, y1], rotation, u, v) {
+function seenToPdf([x0, y0, x1, y1], rotation, u, v) {
   switch (((rotation % 360) + 360) % 360) {
     case 90: return [x1 - v, y0 + u];
     case 180: return [x1 - u, y1 - v];
@@ -252,16 +242,12 @@ export function seenToPdf([x0, y0, x1, y1], rotation, u, v) {
   }
 }
 
-/** The sheet's size as seen. */
-export const seenSize = ([x0, y0, x1, y1], rotation) =>
-  (rotation % 180 === 0 ? [x1 - x0, y1 - y0] : [y1 - y0, x1 - x0]);
-
 /**
  * Where each line of six zones' texts goes on a sheet as seen: { text, u, v } (the baseline's
  * start), `width(text)` measuring a line at `size`. Headers hang from the top margin, footers
  * stand on the bottom one.
  */
-export function layoutZones(zones, [w, h], size, margin, width) {
+function layoutZones(zones, [w, h], size, margin, width) {
   const lines = [];
   zones.forEach((text, z) => {
     const rows = String(text || "").split(/\r?\n/).filter((r) => r.trim());
