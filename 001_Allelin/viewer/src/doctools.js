@@ -16,6 +16,7 @@
 import * as saving from "./save.js";
 import * as plans from "./docplans.js";
 import * as write from "./docwrite.js";
+import { writeLabels } from "./sheetops.js";
 import { toPdfA } from "./pdfa.js";
 
 /** A run stopped by its cancel. */
@@ -482,7 +483,7 @@ export function api(ctx) {
       }
       if (job.stopped) return { cancelled: true };
       progress(sources.length, sources.length, "", "Writing the combined file…");
-      write.writeLabels(out, Array.from({ length: out.getPageCount() }, (_, i) => sheetLabels[i] || null));
+      writeLabels(out, Array.from({ length: out.getPageCount() }, (_, i) => sheetLabels[i] || null));
       write.writeOutline(out, outline);
       write.gatherFieldsAndLayers(out);
       await put(options.target, await write.savePdf(out));

@@ -9,9 +9,6 @@
 
 import { ownLabel, seenSize, writeLabels } from "./sheetops.js";
 
-// The sheets' labels as they travel and as /PageLabels are the sheet tools' (setfiles.js takes them here).
-export { ownLabel, writeLabels };
-
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 const {

@@ -9,7 +9,8 @@
 import { Model } from "./marks.js";
 import { extra, load, readKept, writeMarkups } from "./annots.js";
 import { findIndex, named, readSheet, titleBlock } from "./labels.js";
-import { loadPdf, ownLabel, writeLabels } from "./docwrite.js";
+import { loadPdf } from "./docwrite.js";
+import { ownLabel, writeLabels } from "./sheetops.js";
 
 /** A set file's model as the program reads it (getModel's JSON, parsed). */
 export const modelJson = (model) => JSON.parse(model.json());
