@@ -13,8 +13,7 @@ import { addReport, reportPdf, xlsx } from "./setreport.js";
 import { newId } from "./marks.js";
 import { compose } from "./print.js";
 import { dropAttachments, flattenAnnotations, loadPdf, MARKUPS_FILE } from "./docwrite.js";
-import { named, readSheet, titleBlock, matchSheets } from "./labels.js";
-import { numberKey } from "./setcheck.js";
+import { named, readSheet, titleBlock, matchSheets, numberKey } from "./labels.js";
 import { applyDetected, revisionRows, sameNumber } from "./revisions.js";
 import { LAYER } from "./compare.js";
 
@@ -26,7 +25,8 @@ const TOOLS = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight", line: "Line",
   arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon", cloud: "Cloud",
   revcloud: "Revision Cloud", stamp: "Stamp", stencil: "Stencil", link: "Link", space: "Space", redact: "Redact",
-  length: "Length", area: "Area", perimeter: "Perimeter", volume: "Volume", count: "Count", angle: "Angle", radius: "Radius",
+  measureLength: "Length", measurePolylength: "Polylength", measureArea: "Area", measurePerimeter: "Perimeter", measureVolume: "Volume",
+  measureCount: "Count", measureAngle: "Angle", measureRadius: "Radius",
 };
 
 /** A file's sheets by name, as Detect Revisions names them: the label, else the number. */

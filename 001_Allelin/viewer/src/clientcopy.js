@@ -11,7 +11,7 @@ import { dropAttachments, flattenAnnotations, loadPdf, MARKUPS_FILE } from "./do
 import { subjectOf } from "./batch.js";
 
 /** The markups whose own words stay whatever is chosen: the text boxes' and the measures'. */
-const OWN_WORDS = new Set(["text", "callout", "cloudCallout", "length", "area", "perimeter", "volume", "count", "angle", "radius"]);
+const OWN_WORDS = new Set(["text", "callout", "cloudCallout", "measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureCount", "measureAngle", "measureRadius"]);
 
 /**
  * The markups a client copy sends (ClientCopyOptions.ToJson's options): those whose status, layer

@@ -17,15 +17,15 @@ const NUMBER_KEY = /^(?:(?:SHEET|SHT|DWG|DRAWING)\.?\s*(?:NO|NUMBER|NUM|#)\.?:?|
 /** The title block's label over or before the sheet's title. */
 const TITLE_KEY = /^(?:(?:SHEET|DRAWING|DWG\.?)\s+)?TITLE:?$/i;
 
-/** Whether a cell's words are a sheet number. */
-const isNumber = (s) => {
-  const t = s.trim().toUpperCase();
+/** Whether words are a sheet number. */
+export const isNumber = (s) => {
+  const t = String(s || "").trim().toUpperCase();
   return NUMBER.test(t) && !NOT_NUMBER.test(t);
 };
 
 /** A sheet number as numbers are compared: no case, spaces, dashes, dots or underscores (as the
  *  program's SheetIndexModel.Key). */
-const numberKey = (s) => String(s || "").replace(/[\s\-._]/g, "").toUpperCase();
+export const numberKey = (s) => String(s || "").replace(/[\s\-._]/g, "").toUpperCase();
 
 /** Runs ({ s, x, y, w, size }, y down) as cells: lines by their baselines, cut at wide gaps. */
 function cells(runs) {

@@ -6,10 +6,8 @@
 // (labels.js), its markups, whether it holds the drawing index, whether it is sealed or signed,
 // and a print of its drawing.
 
-/** A sheet number: a discipline's letters and a number, "A-101", "A1.01", "S201". */
-const NUMBER = /^[A-Z]{1,3}[-.]?\d{1,4}(?:[.-]\d{1,3}){0,2}[A-Z]?$/;
-/** Words that look like sheet numbers and aren't ("NO.5", "REV 2"…). */
-const NOT_NUMBER = /^(NO|NR|REV|DWG|SHT|PG|FIG|DET|SEC|ITEM|QTY|JOB|PROJ)\b/;
+import { isNumber, numberKey } from "./labels.js";
+
 /** A detail's reference: its number over the sheet it is drawn on, "3/A-501". */
 const DETAIL = /\b(\d{1,3})\s*\/\s*([A-Z]{1,3}[-.]?\d{1,4}(?:[.-]\d{1,3}){0,2})\b/g;
 /** Words that send the reader to another sheet: "SEE A-501", "REFER TO S-201". */
@@ -20,16 +18,7 @@ const SCALE_NOTE = /(\bSCALE\b|\d+\s*\/\s*\d+\s*"?\s*=\s*\d+\s*'|\b1\s*:\s*\d{1,
 const CLOSED = new Set(["accepted", "rejected", "cancelled", "completed"]);
 /** Markups that aren't comments to resolve: measures, counts, revision clouds and what stands on
  *  the sheet. */
-const NOT_COMMENTS = new Set(["length", "area", "perimeter", "volume", "count", "angle", "radius", "calibrate", "revcloud", "stamp", "stencil", "link", "space", "redact"]);
-
-/** Whether words are a sheet number. */
-export const isNumber = (s) => {
-  const t = String(s || "").trim().toUpperCase();
-  return NUMBER.test(t) && !NOT_NUMBER.test(t);
-};
-
-/** A sheet number as numbers are compared: no case, spaces, dashes, dots or underscores. */
-export const numberKey = (s) => String(s || "").replace(/[\s\-._]/g, "").toUpperCase();
+const NOT_COMMENTS = new Set(["measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureCount", "measureAngle", "measureRadius", "calibrate", "revcloud", "stamp", "stencil", "link", "space", "redact"]);
 
 /** A sheet number's discipline: its leading letters. */
 const discipline = (s) => (numberKey(s).match(/^[A-Z]+/) || [""])[0];

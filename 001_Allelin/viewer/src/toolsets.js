@@ -174,11 +174,11 @@ export function toolOf(d) {
     case "FreeText": return it === "FreeTextCallout" || Array.isArray(d.CL) ? (cloud ? "cloudCallout" : "callout") : "text";
     case "Ink": return "pen";
     case "Highlight": return "highlight";
-    case "Line": return it === "LineDimension" ? "length" : arrow ? "arrow" : "line";
-    case "PolyLine": return it === "PolyLineDimension" ? "perimeter" : "polyline";
+    case "Line": return it === "LineDimension" ? "measureLength" : arrow ? "arrow" : "line";
+    case "PolyLine": return it === "PolyLineDimension" ? "measurePerimeter" : "polyline";
     case "Square": return cloud ? "cloud" : "rect";
     case "Circle": return "ellipse";
-    case "Polygon": return it === "PolygonDimension" ? "area" : cloud ? "cloud" : "polygon";
+    case "Polygon": return it === "PolygonDimension" ? "measureArea" : cloud ? "cloud" : "polygon";
     default: return null;
   }
 }

@@ -105,7 +105,7 @@ test("a client copy leaves out the statuses, layers and subjects chosen, and wha
     { id: "b", type: "rect", status: "Rejected", contents: "no" },
     { id: "c", type: "rect", subject: "Note", contents: "why", status: "Accepted", author: "Bo", created: "t", columns: { cost: 3 }, replies: [{ author: "Cy", at: "t", text: "ok" }] },
     { id: "d", type: "text", contents: "Label", author: "Bo", created: "t" },
-    { id: "e", type: "area", contents: "12 sf" },
+    { id: "e", type: "measureArea", contents: "12 sf" },
   ];
   const { kept, left } = forClient(markups, { excludeLayers: ["Internal"], excludeStatuses: ["Rejected"], excludeSubjects: ["Area"], comments: false, status: false, authors: false, dates: false });
   assert.equal(left, 3);

@@ -40,7 +40,7 @@ test("a tool set of another's hand reads: plain or compressed fields, tools with
     <ToolChestItem Version="1"><Name>c</Name><Raw>${raw("<</Subtype/Sound/Subj(Voice)>>")}</Raw></ToolChestItem>
     <ToolChestItem Version="1"><Name>d</Name><Raw>zz</Raw></ToolChestItem></BluebeamRevuToolSet>`;
   const read = await importToolSet(set, "x.btx");
-  assert.deepEqual(read.tools.map((t) => [t.name, t.type, t.style.stroke, t.style.width]), [["Tree", "ellipse", "#0000FF", 3], ["Floor", "area", undefined, undefined]]);
+  assert.deepEqual(read.tools.map((t) => [t.name, t.type, t.style.stroke, t.style.width]), [["Tree", "ellipse", "#0000FF", 3], ["Floor", "measureArea", undefined, undefined]]);
   assert.deepEqual(read.skipped.map((s) => s.name), ["Voice", "d"]);
   await assert.rejects(importToolSet("<x/>", "y.btx"), /no tool set/);
   const titled = set.replace("<Title>Survey</Title>", `<Title>${await pack(new TextEncoder().encode("Bäume"))}</Title>`);
