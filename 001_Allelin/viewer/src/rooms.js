@@ -5,7 +5,7 @@
 // what was filled and thinned to its corners.
 
 import { pageText, rectsFor, runFromItem } from "./hits.js";
-import { segmentDistance } from "./overlay.js";
+import { simplify } from "./fill.js";
 
 const read = new WeakMap();
 
@@ -92,27 +92,6 @@ export function trace(owner, w, h, id) {
     if (p !== start) out.push(p);
   }
   return out.map(([x, y]) => [x + 0.5, y + 0.5]);
-}
-
-function thin(points, tolerance) {
-  if (points.length < 3) return points;
-  let far = 0, best = -1;
-  const a = points[0], b = points[points.length - 1];
-  for (let i = 1; i < points.length - 1; i++) {
-    const d = segmentDistance(points[i], a, b);
-    if (d > best) { best = d; far = i; }
-  }
-  if (best <= tolerance) return [a, b];
-  return [...thin(points.slice(0, far + 1), tolerance).slice(0, -1), ...thin(points.slice(far), tolerance)];
-}
-
-/** A closed outline thinned to the points that turn it by more than `tolerance`. */
-export function simplify(points, tolerance) {
-  if (points.length < 4) return points;
-  let far = 0;
-  points.forEach((p, i) => { if (Math.hypot(p[0] - points[0][0], p[1] - points[0][1]) > Math.hypot(points[far][0] - points[0][0], points[far][1] - points[0][1])) far = i; });
-  const there = thin(points.slice(0, far + 1), tolerance), back = thin([...points.slice(far), points[0]], tolerance);
-  return [...there.slice(0, -1), ...back.slice(0, -1)];
 }
 
 /**
