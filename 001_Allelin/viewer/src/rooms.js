@@ -5,6 +5,7 @@
 // what was filled and thinned to its corners.
 
 import { pageText, rectsFor, runFromItem } from "./hits.js";
+import { drawSheet } from "./compare.js";
 import { simplify } from "./fill.js";
 
 const read = new WeakMap();
@@ -134,14 +135,9 @@ export function rooms(mask, w, h, labels, { most = 0.4, least = 8, across = 5 } 
 export async function findRooms(ctx, index) {
   const page = await ctx.state.doc.getPage(index + 1);
   const base = page.getViewport({ scale: 1 });
-  const view = page.getViewport({ scale: Math.min(2, 1600 / Math.max(base.width, base.height)) });
-  const w = Math.ceil(view.width), h = Math.ceil(view.height);
-  const canvas = Object.assign(document.createElement("canvas"), { width: w, height: h });
-  const g = canvas.getContext("2d", { willReadFrequently: true });
-  g.fillStyle = "#fff";
-  g.fillRect(0, 0, w, h);
-  await page.render({ canvasContext: g, viewport: view, annotationMode: ctx.pdfjs.AnnotationMode.DISABLE }).promise;
-  const pixels = g.getImageData(0, 0, w, h).data;
+  const { canvas, viewport: view } = await drawSheet(ctx.pdfjs, page, Math.min(2, 1600 / Math.max(base.width, base.height)));
+  const w = canvas.width, h = canvas.height;
+  const pixels = canvas.getContext("2d").getImageData(0, 0, w, h).data;
   const mask = new Uint8Array(w * h);
   for (let i = 0; i < mask.length; i++) mask[i] = pixels[4 * i] + pixels[4 * i + 1] + pixels[4 * i + 2] < 480 ? 1 : 0;
   const labels = textLines(await sheetRuns(ctx.state.doc, index)).filter((l) => namesRoom(l.text)).map((l) => {
