@@ -8,6 +8,7 @@
 // tool's two points, then calibrateFrom), a picture's scale, scale regions, the totals the
 // Markups List shows, the selection's measure and the scale ruler (ruler.js).
 
+import { polygonArea } from "./fill.js";
 import { scale as scaleGeometry } from "./geometry.js";
 import { ruler } from "./ruler.js";
 
@@ -92,16 +93,6 @@ function runLength(points, bulges = [], closed = false) {
   return total;
 }
 
-/** The area a closed point list holds (points²). */
-function polygonArea(points) {
-  let sum = 0;
-  points.forEach(([x, y], i) => {
-    const [u, v] = points[(i + 1) % points.length];
-    sum += x * v - u * y;
-  });
-  return Math.abs(sum) / 2;
-}
-
 /** The circle a radius measure stands for: its centre and a point on it, or three points on it. */
 export function circleOf(m) {
   const p = (m.geometry || {}).points || [];
@@ -135,7 +126,7 @@ export function measureOf(m, scale) {
   const g = m.geometry || {}, points = Array.isArray(g.points) ? g.points : [];
   const k = perPoint(scale), unit = scale.worldUnit;
   const holes = Array.isArray(g.holes) ? g.holes : [];
-  const area = () => (polygonArea(points) - holes.reduce((s, h) => s + polygonArea(h), 0)) * k * k;
+  const area = () => (Math.abs(polygonArea(points)) - holes.reduce((s, h) => s + Math.abs(polygonArea(h)), 0)) * k * k;
   const fixed = (n) => n.toFixed(IMPERIAL.has(unit) ? 2 : decimals(scale));
   switch (m.type) {
     case "measureLength": case "measurePolylength": case "measurePerimeter": {

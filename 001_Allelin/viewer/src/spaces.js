@@ -8,6 +8,7 @@
 // with the name the page gives it: the words inside it that can name a room, else "Space n"). This
 // module also joins the links (links.js) and the title block's labels (regions.js).
 
+import { polygonArea } from "./fill.js";
 import { bounds } from "./geometry.js";
 import { newId } from "./marks.js";
 import { inside } from "./overlay.js";
@@ -21,15 +22,8 @@ export const COLOURS = ["#1E88E5", "#43A047", "#FB8C00", "#8E24AA", "#E53935", "
 
 const SVG = "http://www.w3.org/2000/svg";
 
-/** The area of a closed point list (the shoelace's, unsigned). */
-export function area(points) {
-  let twice = 0;
-  points.forEach(([x, y], i) => {
-    const [u, v] = points[(i + 1) % points.length];
-    twice += x * v - u * y;
-  });
-  return Math.abs(twice) / 2;
-}
+/** The area of a closed point list (unsigned). */
+const area = (points) => Math.abs(polygonArea(points));
 
 /** The name of the space a point lies in: the smallest of those round it; "" for none. */
 export function spaceAt(spaces, p) {
