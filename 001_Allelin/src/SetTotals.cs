@@ -19,7 +19,7 @@ internal static class SetTotals
     {
         var list = files.Select(f => new { key = f.Path, ids = f.Ids.ToList() }).ToList();
         return "JSON.stringify(" + JsonSerializer.Serialize(list)
-               + ".map(function (f) { const B = window.allelin.batch; return B && B.totals ? (B.totals([f.ids], [f.key], null)[0] || []) : []; }))";
+               + ".map(function (f) { const B = window.allelin.batch; return B && B.totals ? (B.totals(f.ids.map(function (id) { return f.key + \"|\" + id; }), [f.key], null) || []) : []; }))";
     }
 
     /// <summary>Each file's totals, in order; a missing or unreadable answer gives none for every file.</summary>

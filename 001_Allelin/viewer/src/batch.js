@@ -16,6 +16,7 @@ import { dropAttachments, flattenAnnotations, loadPdf, MARKUPS_FILE } from "./do
 import { named, readSheet, titleBlock, matchSheets, numberKey } from "./labels.js";
 import { applyDetected, revisionRows, sameNumber } from "./revisions.js";
 import { LAYER } from "./compare.js";
+import { DEFAULT_SCALE, measureOf, readScale, totalsOf } from "./measure.js";
 
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
@@ -293,6 +294,21 @@ export function batchApi(ctx, files, runner) {
     },
     /** Forgets what was read of the files (keys; all without). */
     forget: (keys) => files.forget(keys),
+    /** The sums of the measures among a set's listed markups (SetTotals, the list's workbook):
+     *  `keys` "file|id", or an id alone of the file `open`, each read from its file's model as the
+     *  set's list read it (the open file's from the page's own); [{ kind, value, unit }]. The set's
+     *  files (the second argument) aren't needed: each key names its own. */
+    totals(keys = [], _files = [], open = null) {
+      const measures = [];
+      for (const key of keys) {
+        const at = String(key).lastIndexOf("|"), file = at < 0 ? open : key.slice(0, at);
+        const model = file === open ? ctx.model : (files.cache.get(file) || {}).model;
+        const m = model && model.get(String(key).slice(at + 1));
+        const sheet = m && readScale(((model.pages[m.page] || {}).scales || [])[0]);
+        if (m) measures.push(measureOf(m, readScale(m.scale) || sheet || ctx.defaultScale || DEFAULT_SCALE));
+      }
+      return totalsOf(measures);
+    },
     /** Stops the run in hand after its file. */
     cancel: () => runner.cancel(),
     /** Detect Revisions over the set: the revisions the title blocks' tables list on each file's

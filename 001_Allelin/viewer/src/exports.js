@@ -140,7 +140,7 @@ export function api(ctx) {
     const quantitiesOf = (row) => {
       const a = allelin();
       if (open(row)) return typeof a.totals === "function" ? a.totals([row.id]) || [] : null;
-      if (a.batch && typeof a.batch.totals === "function") return (a.batch.totals([[row.key]], files, set.openKey) || [])[0] || [];
+      if (a.batch && typeof a.batch.totals === "function") return a.batch.totals([row.key], files, set.openKey) || [];
       missing.add(nameOf(row.file));
       return null;
     };

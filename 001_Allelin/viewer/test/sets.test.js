@@ -178,3 +178,19 @@ test("reports wrap their words, write CSV and Excel as those programs read them,
   const pdf = await PDFDocument.load(await reportPdf({ title: "Transmittal", lines: ["Tower"], blocks: [{ table: { columns: [{ head: "No." }, { head: "Title" }], rows } }] }));
   assert.ok(pdf.getPageCount() >= 3);
 });
+
+test("a set's totals read each key's markup from its own file, the open file's from the page, in its sheet's scale", () => {
+  const drawn = (scales) => {
+    const model = new Model();
+    model.reset(1, null);
+    if (scales) model.pages[0].scales = scales;
+    model.load([{ id: "m", type: "measureLength", page: 0, geometry: { points: [[0, 0], [72, 0]] }, style: {} }], []);
+    return model;
+  };
+  const eighth = { paper: 0.125, paperUnit: "in", world: 1, worldUnit: "ft" };
+  const files = { cache: new Map([["/set/b.pdf", { model: drawn([eighth]) }]]) };
+  const { batch } = batchApi({ model: drawn(null) }, files, new Runner(() => {}));
+  // 1 in of sheet: 4 ft at the default 1/4" = 1'-0", 8 ft at b.pdf's own 1/8".
+  assert.deepEqual(batch.totals(["/set/a.pdf|m", "/set/b.pdf|m", "/set/c.pdf|m"], [], "/set/a.pdf"), [{ kind: "length", value: 12, unit: "ft" }]);
+  assert.deepEqual(batch.totals(["m"], [], null), [{ kind: "length", value: 4, unit: "ft" }]);
+});
