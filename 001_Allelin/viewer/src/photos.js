@@ -113,22 +113,29 @@ export function writePhotos(pdf, model) {
   }
 }
 
-/** A picture's bytes decoded, drawn at a size and written as JPEG: { bytes, width, height }. */
-async function encode(bytes, maxSide, quality) {
-  const picture = await createImageBitmap(new Blob([bytes]));
-  const [width, height] = sizeFor(picture.width, picture.height, maxSide);
+/** What draw(g) (which may await) draws on a white canvas of width × height, as JPEG bytes;
+ *  null when the canvas couldn't be written. */
+export async function jpeg(width, height, draw, quality) {
   const canvas = document.createElement("canvas");
   canvas.width = width;
   canvas.height = height;
   const g = canvas.getContext("2d");
-  // A picture's see-through parts on white, as JPEG has none.
+  // See-through parts on white, as JPEG has none.
   g.fillStyle = "#fff";
   g.fillRect(0, 0, width, height);
-  g.drawImage(picture, 0, 0, width, height);
-  picture.close();
+  await draw(g);
   const blob = await new Promise((resolve) => canvas.toBlob(resolve, "image/jpeg", quality));
-  if (!blob) throw new Error("the picture couldn't be written");
-  return { bytes: new Uint8Array(await blob.arrayBuffer()), width, height };
+  return blob ? new Uint8Array(await blob.arrayBuffer()) : null;
+}
+
+/** A picture's bytes decoded, drawn at a size and written as JPEG: { bytes, width, height }. */
+async function encode(bytes, maxSide, quality) {
+  const picture = await createImageBitmap(new Blob([bytes]));
+  const [width, height] = sizeFor(picture.width, picture.height, maxSide);
+  const out = await jpeg(width, height, (g) => g.drawImage(picture, 0, 0, width, height), quality);
+  picture.close();
+  if (!out) throw new Error("the picture couldn't be written");
+  return { bytes: out, width, height };
 }
 
 /** Prepares pictures ([{ name, bytes }]) as photos the store holds: { photos: [{ ref, name }],

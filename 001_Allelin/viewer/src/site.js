@@ -11,7 +11,7 @@
 
 import { Report, putExport, today } from "./report.js";
 import { label as sequenceLabel, define } from "./sequences.js";
-import { store } from "./photos.js";
+import { store, jpeg } from "./photos.js";
 import { isOpen } from "./rfi.js";
 import { panel, button, el } from "./panel.js";
 
@@ -179,21 +179,15 @@ export function api(ctx) {
     const page = await state.doc.getPage(m.page + 1);
     const scale = 2, w = 360 * scale, h = 240 * scale;
     const [cx, cy] = page.getViewport({ scale }).convertToViewportPoint(...spotOf(m));
-    const canvas = document.createElement("canvas");
-    canvas.width = w;
-    canvas.height = h;
-    const g = canvas.getContext("2d");
-    g.fillStyle = "#fff";
-    g.fillRect(0, 0, w, h);
-    await page.render({ canvasContext: g, viewport: page.getViewport({ scale, offsetX: w / 2 - cx, offsetY: h / 2 - cy }) }).promise;
-    g.strokeStyle = "#e00000";
-    g.lineWidth = 4;
-    g.beginPath();
-    g.arc(w / 2, h / 2, 18, 0, 2 * Math.PI);
-    g.stroke();
-    g.strokeRect(1, 1, w - 2, h - 2);
-    const blob = await new Promise((resolve) => canvas.toBlob(resolve, "image/jpeg", 0.85));
-    return blob ? new Uint8Array(await blob.arrayBuffer()) : null;
+    return jpeg(w, h, async (g) => {
+      await page.render({ canvasContext: g, viewport: page.getViewport({ scale, offsetX: w / 2 - cx, offsetY: h / 2 - cy }) }).promise;
+      g.strokeStyle = "#e00000";
+      g.lineWidth = 4;
+      g.beginPath();
+      g.arc(w / 2, h / 2, 18, 0, 2 * Math.PI);
+      g.stroke();
+      g.strokeRect(1, 1, w - 2, h - 2);
+    }, 0.85);
   }
 
   // ---- the Site Visits panel -----------------------------------------------------------
