@@ -183,12 +183,8 @@ export function today(at = new Date()) {
   return `${at.getFullYear()}-${two(at.getMonth() + 1)}-${two(at.getDate())}`;
 }
 
-/** Base64 of bytes. */
-export function base64(bytes) {
-  let text = "";
-  for (let i = 0; i < bytes.length; i += 0x8000) text += String.fromCharCode(...bytes.subarray(i, i + 0x8000));
-  return btoa(text);
-}
+/** Base64 of bytes (the workbook writer's). */
+export { base64 } from "./xlsx.js";
 
 /** Bytes of base64. */
 export function unbase64(text) {
