@@ -9,6 +9,7 @@
 // The assistants' tools (window.allelin.mcp) are mcp.js's, joined here.
 
 import { writePdf } from "./save.js";
+import { base64 } from "./xlsx.js";
 import { draftApi, mcpApi } from "./mcp.js";
 
 /** This page's edit origin: a number of its own, under the ids the program relays pane 2's
@@ -235,10 +236,7 @@ export function api(ctx) {
        *  base64, for another pane to open. */
       async snapshot() {
         if (!state.doc) throw new Error("No document is open.");
-        const bytes = await writePdf(ctx.PDFDocument, await state.doc.getData(), model);
-        let text = "";
-        for (let i = 0; i < bytes.length; i += 0x8000) text += String.fromCharCode.apply(null, bytes.subarray(i, i + 0x8000));
-        return btoa(text);
+        return base64(await writePdf(ctx.PDFDocument, await state.doc.getData(), model));
       },
 
       /** Where the view is (null with no sheet shown). */
