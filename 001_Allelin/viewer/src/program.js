@@ -13,6 +13,7 @@ import { Report, base64, unbase64, today } from "./report.js";
 import { workbook } from "./xlsx.js";
 import { readWorkbook } from "./readxlsx.js";
 import { panel, button, el } from "./panel.js";
+import { area as outlineArea } from "./spaces.js";
 
 /** Area per occupant (sq ft) by use, as the IBC's Table 1004.5 gives it. */
 export const BUILT_IN = {
@@ -100,13 +101,6 @@ export function readCodeTable(rows, name = "") {
 /** A code table as CSV, as the firm's table is kept and the table exports. */
 export const tableCsv = (table) => [[`Use`, `Area per occupant (${table.unit === "m" ? "m²" : "sq ft"})`, "Basis"], ...table.rows.map((r) => [r.use, r.factor, r.basis])]
   .map((r) => r.map((v) => (/[",\n]/.test(String(v)) ? `"${String(v).replace(/"/g, '""')}"` : String(v))).join(",")).join("\r\n") + "\r\n";
-
-/** The area of a closed outline (points), in square points. */
-export function outlineArea(points) {
-  let twice = 0;
-  points.forEach(([x, y], i) => { const [u, v] = points[(i + 1) % points.length]; twice += x * v - u * y; });
-  return Math.abs(twice) / 2;
-}
 
 /** The sheets' spaces with their areas in square `unit` ("ft" or "m"): [{ name, page, area }]. */
 export function spacesOf(pages, unit, fallback = DEFAULT_SCALE) {
