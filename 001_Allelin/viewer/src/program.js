@@ -14,6 +14,7 @@ import { workbook } from "./xlsx.js";
 import { readWorkbook } from "./readxlsx.js";
 import { panel, button, el } from "./panel.js";
 import { area as outlineArea } from "./spaces.js";
+import { csv } from "./exports.js";
 
 /** Area per occupant (sq ft) by use, as the IBC's Table 1004.5 gives it. */
 export const BUILT_IN = {
@@ -99,8 +100,7 @@ export function readCodeTable(rows, name = "") {
 }
 
 /** A code table as CSV, as the firm's table is kept and the table exports. */
-export const tableCsv = (table) => [[`Use`, `Area per occupant (${table.unit === "m" ? "m²" : "sq ft"})`, "Basis"], ...table.rows.map((r) => [r.use, r.factor, r.basis])]
-  .map((r) => r.map((v) => (/[",\n]/.test(String(v)) ? `"${String(v).replace(/"/g, '""')}"` : String(v))).join(",")).join("\r\n") + "\r\n";
+export const tableCsv = (table) => csv([[`Use`, `Area per occupant (${table.unit === "m" ? "m²" : "sq ft"})`, "Basis"], ...table.rows.map((r) => [r.use, r.factor, r.basis])]);
 
 /** The sheets' spaces with their areas in square `unit` ("ft" or "m"): [{ name, page, area }]. */
 export function spacesOf(pages, unit, fallback = DEFAULT_SCALE) {
@@ -187,8 +187,8 @@ export function api(ctx) {
     const tables = summaryTables(summary());
     if (format === "xlsx") return base64(workbook(tables.map((t) => ({ name: t.title, rows: t.rows }))));
     if (format === "csv") {
-      const text = tables.map((t) => [[t.title], ...t.rows].map((r) => r.map((v) => (/[",\n]/.test(String(v)) ? `"${String(v).replace(/"/g, '""')}"` : String(v))).join(",")).join("\r\n")).join("\r\n\r\n");
-      return base64(new TextEncoder().encode("\uFEFF" + text + "\r\n"));
+      const text = tables.map((t) => csv([[t.title], ...t.rows])).join("\r\n");
+      return base64(new TextEncoder().encode("\uFEFF" + text));
     }
     const lib = ctx.pdflib, pdf = await lib.PDFDocument.create();
     pdf.setTitle("Code Summary");
