@@ -19,8 +19,8 @@ export function linkRow(link) {
 }
 
 /** share.status/create/list/revoke over the connection `session()` answers (null when the
- *  document isn't synced); `call(session, method, path, options, what)` asks its server. */
-export function shareApi(ctx, session, call) {
+ *  document isn't synced), asking its server. */
+export function shareApi(ctx, session) {
   const connected = () => {
     const s = session();
     if (!s) throw new Error("This document isn't synced with a project.");
@@ -34,7 +34,7 @@ export function shareApi(ctx, session, call) {
     /** Makes a link with the sheet's options ({ scope, comments, requireEmail, expires in days}); answers its url. */
     async create(opts) {
       const s = connected(), o = opts || {};
-      const link = await call(s, "POST", links(s), {
+      const link = await s.ask("POST", links(s), {
         json: { path: s.path, scope: o.scope, sheet: o.scope === "sheet" ? sheet() : undefined, comments: !!o.comments, requireEmail: !!o.requireEmail, expires: Number(o.expires) || 0 },
       }, "share");
       return linkRow(link);
@@ -42,13 +42,13 @@ export function shareApi(ctx, session, call) {
     /** The document's links, oldest first. */
     async list() {
       const s = connected();
-      const all = await call(s, "GET", links(s) + "?path=" + encodeURIComponent(s.path), {}, "links");
+      const all = await s.ask("GET", links(s) + "?path=" + encodeURIComponent(s.path), {}, "links");
       return { links: all.map(linkRow) };
     },
     /** Turns a link off: its address stops working. */
     async revoke(id) {
       const s = connected();
-      return linkRow(await call(s, "DELETE", links(s) + "/" + encodeURIComponent(id), {}, "revoke"));
+      return linkRow(await s.ask("DELETE", links(s) + "/" + encodeURIComponent(id), {}, "revoke"));
     },
   };
 }

@@ -447,7 +447,7 @@ export function api(ctx) {
       },
     },
 
-    share: shareApi(ctx, () => session, (s, method, path, options, what) => s.ask(method, path, options, what)),
+    share: shareApi(ctx, () => session),
 
     /** Shows or hides the collaborators' frames on the sheet. */
     setPresenceVisible: (on) => layer.setVisible(on),
