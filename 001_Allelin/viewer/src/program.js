@@ -13,7 +13,7 @@ import { Report, base64, unbase64, today } from "./report.js";
 import { workbook } from "./xlsx.js";
 import { readWorkbook } from "./readxlsx.js";
 import { panel, button, el } from "./panel.js";
-import { area as outlineArea } from "./spaces.js";
+import { polygonArea } from "./fill.js";
 import { csv } from "./exports.js";
 
 /** Area per occupant (sq ft) by use, as the IBC's Table 1004.5 gives it. */
@@ -108,7 +108,7 @@ export function spacesOf(pages, unit, fallback = DEFAULT_SCALE) {
   pages.forEach((p, page) => {
     const scale = forUnit(unit, readScale((p.scales || [])[0]) || fallback);
     const k = perPoint(scale);
-    for (const s of p.spaces || []) if (Array.isArray(s.points) && s.points.length > 2) out.push({ name: String(s.name || ""), page, area: outlineArea(s.points) * k * k });
+    for (const s of p.spaces || []) if (Array.isArray(s.points) && s.points.length > 2) out.push({ name: String(s.name || ""), page, area: Math.abs(polygonArea(s.points)) * k * k });
   });
   return out;
 }
