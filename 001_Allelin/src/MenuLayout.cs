@@ -10,15 +10,15 @@ internal static class MenuLayout
     public static readonly IReadOnlyList<(string Category, IReadOnlyList<string> Items)> ToolMenus =
     [
         ("Shapes", ["line", "arrow", "polyline", "-", "rect", "ellipse", "polygon", "-", "cloud", "revcloud"]),
-        ("Pen & Highlight", ["pen", "highlighter", "-", "eraser"]),
-        ("Text", ["text", "callout", "note"]),
+        ("Pen & Highlight", ["pen", "highlight", "-", "eraser"]),
+        ("Text", ["text", "callout"]),
         ("Stamps & Symbols", ["stamp", "+stamps", "-", "stencil", "+chooseStencil", "-", "measureCount", "+sequence", "-", "+signatures"]),
         ("Measure", ["calibrate", "+setScale", "-", "measureLength", "measurePolylength", "measurePerimeter", "measureArea",
-            "measureVolume", "measureAngle", "measureRadius", "measureCount", "-", "dimension", "-", "+removeScaleRegions"]),
+            "measureVolume", "measureAngle", "measureRadius", "measureCount", "-", "+removeScaleRegions"]),
     ];
 
     /// <summary>The tools listed straight in the Tools menu.</summary>
-    public static readonly IReadOnlyList<string> ToolMenuLoose = ["link", "space", "redact", "crop"];
+    public static readonly IReadOnlyList<string> ToolMenuLoose = ["link", "space", "redact"];
 
     /// <summary>The Layout menu's words for an overlay choice.</summary>
     public static string OverlayTitle(string choice) => choice switch
