@@ -367,7 +367,9 @@ internal sealed partial class MainWindow
                 foreach (var (index, preset) in presets)
                     folder.AppendItem(Item(Text(preset.Name),
                         "chest-remove::" + index.ToString(CultureInfo.InvariantCulture)));
-                remove.AppendSubmenu(Text(set), folder);
+                // GTK names a submenu's page by its label; the mnemonic mark keeps this page apart
+                // from the set's own submenu above, which shows the same words.
+                remove.AppendSubmenu("_" + Text(set), folder);
             }
             var section = Menu.New();
             section.AppendSubmenu("Remove", remove);
