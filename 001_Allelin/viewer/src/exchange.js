@@ -22,8 +22,8 @@ const KEEP = "AllelinMarkup";
 /** Markups an export of all of them holds (as the program counts them: SetListing.Listed). */
 export const listed = (m) => !!m.type && m.type !== "usage" && !m.unlisted;
 
-/** Allelin PDF's markups file: the markups with the sheets they are on (index, label, size) and
- *  the layers and columns of the document. */
+/** Allelin PDF's markups file: the markups with the sheets they are on (index, label, size, scale)
+ *  and the layers and columns of the document. */
 export function toJson(markups, sheets, layers, columns) {
   const used = new Set(markups.map((m) => m.page));
   return JSON.stringify({
@@ -179,7 +179,7 @@ export function readMarkups(source) {
     let data;
     try { data = JSON.parse(body); } catch (error) { throw new Error("The markups file doesn't read: " + error.message); }
     if (data.format !== FORMAT || !Array.isArray(data.markups)) throw new Error("This JSON file isn't markups exported from Allelin PDF.");
-    return { markups: data.markups, layers: data.layers || [], columns: data.columns || [] };
+    return { markups: data.markups, layers: data.layers || [], columns: data.columns || [], sheets: data.sheets || [] };
   }
   if (/^<\?xml|^<Document/.test(body) && /<Annotation>/.test(body)) return { markups: fromBax(body), layers: [], columns: [] };
   if (/^<\?xml|^<Document/.test(body)) return { markups: [], layers: [], columns: [] };
@@ -189,25 +189,27 @@ export function readMarkups(source) {
 export function api(ctx) {
   const { model, post, state } = ctx;
 
-  /** The document's sheets: index, label, size in points. */
+  /** The document's sheets: index, label, size in points, its own scale (measure.js). */
   async function sheets() {
     const out = [];
     for (let i = 0; i < state.pageCount; i++) {
       const [x0, y0, x1, y1] = (await state.doc.getPage(i + 1)).view;
-      out.push({ index: i, label: model.pages[i].label || String(i + 1), width: x1 - x0, height: y1 - y0 });
+      out.push({ index: i, label: model.pages[i].label || String(i + 1), width: x1 - x0, height: y1 - y0, scale: (model.pages[i].scales || [])[0] });
     }
     return out;
   }
 
   /** Adds a file's markups to the sheets this document has (as one step), with the layers and
-   *  columns they use that it lacks; a markup whose id is taken gets a new one. Answers how many. */
-  function take({ markups, layers, columns }) {
+   *  columns they use that it lacks and their sheets' scales where a sheet has none; a markup
+   *  whose id is taken gets a new one. Answers how many. */
+  function take({ markups, layers, columns, sheets = [] }) {
     const fitting = markups.filter((m) => m && m.type && Number.isInteger(m.page) && m.page >= 0 && m.page < state.pageCount);
     if (!fitting.length) return 0;
     const extra = columns.filter((c) => c && c.key && !model.columns.some((o) => o.key === c.key));
     if (extra.length) model.columns = [...model.columns, ...extra];
     model.change("import", () => {
       for (const l of layers) if (l && l.name && !model.layers.some((o) => o.name === l.name)) model.layers.push({ ...l });
+      for (const s of sheets) if (!((model.pages[s.index] || {}).scales || []).length) window.allelin.setScale(s.index, s.scale);
       for (const m of fitting) model.put({ ...m, id: m.id && !model.get(m.id) ? m.id : newId() }, false);
     });
     return fitting.length;

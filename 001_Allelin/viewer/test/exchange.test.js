@@ -2,8 +2,9 @@ import { test } from "node:test";
 import assert from "node:assert/strict";
 import { PDFContext, PDFName } from "pdf-lib";
 import { annotation } from "../src/annots.js";
-import { markupOf, readMarkups, toBax, toJson } from "../src/exchange.js";
+import { api as exchange, markupOf, readMarkups, toBax, toJson } from "../src/exchange.js";
 import { Model } from "../src/marks.js";
+import { api as measure } from "../src/measure.js";
 
 function markups() {
   const model = new Model();
@@ -49,4 +50,29 @@ test("another program's annotations become markups of their kinds", () => {
   assert.deepEqual([callout.type, callout.geometry.leaders, callout.style.color, callout.style.fontSize], ["callout", [[[60, 100], [100, 200]]], "#000000", 10]);
   assert.deepEqual([area.type, area.page, area.geometry.points.length], ["measureArea", 1, 3]);
   assert.equal(markupOf(context.obj({ Type: "Annot", Subtype: "Widget", Rect: [0, 0, 1, 1] }), 0), null);
+});
+
+test("the Allelin file keeps a sheet's scale; importing it gives the scale back to a sheet without one, in the import's step", async () => {
+  const el = () => ({ style: {}, setAttribute() {}, appendChild() {}, addEventListener() {} });
+  globalThis.document = { createElementNS: el, addEventListener() {} };
+  const page = () => {
+    const model = new Model();
+    model.reset(2, null);
+    const state = { pageCount: 2, url: "doc", doc: { getPage: async () => ({ view: [0, 0, 1224, 792] }) } };
+    const ctx = { model, state, post() {}, view: el(), paper: el(), canvas: {}, events: { on() {} }, toolHandlers: new Map(), addSummary() {}, pointerFilters: [] };
+    globalThis.window = { allelin: { ...measure(ctx), ...exchange(ctx) } };
+    return { model, ...window.allelin };
+  };
+  const eighth = { name: "1/8\" = 1'-0\"", paper: 0.125, paperUnit: "in", world: 1, worldUnit: "ft", precision: 16 };
+  const from = page();
+  from.setScale(1, eighth);
+  from.model.put(from.model.make("measureLength", 1, { points: [[0, 0], [144, 0]] }));
+  let text;
+  globalThis.fetch = async (_, { body }) => { text = new TextDecoder().decode(body); return { ok: true }; };
+  await from.exportMarkups(null, { format: "json" });
+  const to = page();
+  assert.equal(to.importMarkups(text), 1);
+  assert.deepEqual([to.model.pages[1].scales, to.model.markups[0].contents], [[eighth], "16'-0\""]);
+  to.model.undo();
+  assert.deepEqual([to.model.pages[1].scales, to.model.markups.length], [undefined, 0]);
 });
