@@ -6,9 +6,9 @@ namespace Allelin;
 /// batch run ends with.</summary>
 internal static class SetText
 {
-    /// <summary>"1 file", "3 files".</summary>
+    /// <summary>"1 file", "3 files", "10 matches".</summary>
     public static string Plural(int n, string word)
-        => n.ToString(CultureInfo.InvariantCulture) + " " + (n == 1 ? word : word + "s");
+        => n.ToString(CultureInfo.InvariantCulture) + " " + (n == 1 ? word : word + (System.Text.RegularExpressions.Regex.IsMatch(word, "(s|x|z|ch|sh)$") ? "es" : "s"));
 
     /// <summary>The progress sheet's title for an operation.</summary>
     public static string Title(SetOp op) => op switch

@@ -62,7 +62,7 @@ internal static class ToolChest
 
     /// <summary>The question asked for a new entry's name.</summary>
     public static string AddPrompt(ToolPreset preset) =>
-        $"Name this {preset.ToolName} tool. It keeps the markup's look and shows under Tools ▸ Tool Chest.";
+        $"Name this {Tools.Find(preset.ToolName)?.Title ?? preset.ToolName} tool. It keeps the markup's look and shows under Tools ▸ Tool Chest.";
 
     /// <summary>The arguments of importToolSet(text, name).</summary>
     public static JsonObject ImportArgs(string text, string name) => new() { ["text"] = text, ["name"] = name };

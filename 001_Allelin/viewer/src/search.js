@@ -10,6 +10,7 @@
 import { bounds } from "./geometry.js";
 import { findHits, markupFields, matcher, makeIndex, readIndex, runFromItem } from "./hits.js";
 import { crop, findAll, ink, variants } from "./visual.js";
+import { TITLES } from "./tools.js";
 
 const SVG = "http://www.w3.org/2000/svg";
 /** How wide a symbol is looked at, in pixels: the sheets are rendered to give it this. */
@@ -424,7 +425,7 @@ export function api(ctx) {
         const look = style || ctx.toolLook("measureCount");
         model.change("add", () => {
           for (const [page, rects] of sheets)
-            model.put(model.make("measureCount", page, { points: rects.map(([x, y, w, h]) => [r2(x + w / 2), r2(y + h / 2)]) }, look));
+            model.put(model.make("measureCount", page, { points: rects.map(([x, y, w, h]) => [r2(x + w / 2), r2(y + h / 2)]) }, look, { subject: TITLES.measureCount }));
         });
         return { placed: [...sheets.values()].reduce((n, r) => n + r.length, 0) };
       },

@@ -10,7 +10,7 @@ import { Overlay, TEXT, around, boxed, hit, mapper, outlinePoints, segmentDistan
 import { mapGeometry, translate } from "./geometry.js";
 
 /** Each drawing tool's title (Tools.cs): the subject of the markups it makes. */
-const TITLES = {
+export const TITLES = {
   text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight",
   line: "Line", arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon",
   cloud: "Cloud", revcloud: "Revision Cloud", redact: "Redact",

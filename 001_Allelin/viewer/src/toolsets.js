@@ -10,6 +10,7 @@
 import { unzip } from "./readxlsx.js";
 import { base64, unbase64 } from "./report.js";
 import { newId } from "./marks.js";
+import { TITLES } from "./tools.js";
 
 const PREFIX = "Bluebeam.PDF.Annotations.Annotation";
 
@@ -138,7 +139,7 @@ const SHAPES = {
 export function leftOut(entry) {
   if (!entry || typeof entry !== "object" || !entry.type) return "it names no tool";
   if (entry.signature || (entry.preset && entry.preset.signature)) return "signatures stay in Allelin PDF";
-  if (!SHAPES[entry.type]) return `a tool set has no ${entry.type} tools`;
+  if (!SHAPES[entry.type]) return `a tool set has no ${TITLES[entry.type] || entry.type} tools`;
   return "";
 }
 
