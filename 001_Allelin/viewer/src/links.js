@@ -205,7 +205,7 @@ export function area(ctx, layer) {
     const link = linkAt(e);
     if (link && (e.ctrlKey || e.metaKey)) {
       e.stopPropagation();
-      follow(link.id);
+      ctx.moved(() => follow(link.id));
     } else if (link && !markupAt(e)) {
       e.stopPropagation();
       choose(link);
@@ -396,7 +396,7 @@ export function area(ctx, layer) {
           const [x, y] = ctx.toPdf({ clientX: host.left, clientY: host.top });
           post({ type: "linkTarget", what: "view", page: state.pageIndex, ...(answer ? { view: { zoom: state.zoom, x, y } } : {}) });
         },
-        follow,
+        follow: (id) => ctx.moved(() => follow(id)),
         remove,
         /** Shows or hides the links' frames on the sheet (the links still follow). */
         setVisible: (on) => { visible = !!on; draw(); },

@@ -1,4 +1,5 @@
-// The view's arithmetic: zoom limits, the two fits, and which sheet a request lands on.
+// The view's arithmetic: zoom limits, the two fits, which sheet a request lands on, and the views
+// gone through.
 // A zoom of 1 is actual size: a PDF point (1/72 in) drawn as 96/72 CSS pixels.
 
 export const CSS_UNITS = 96 / 72;
@@ -33,4 +34,27 @@ export function canvasScale(sheet, cssScale, ratio, maxPixels = 1 << 24) {
   const wanted = cssScale * ratio;
   const pixels = sheet.width * sheet.height * wanted * wanted;
   return pixels > maxPixels ? Math.sqrt(maxPixels / (sheet.width * sheet.height)) : wanted;
+}
+
+/** The views gone through (Previous View, Next View), as a browser's history: a move keeps the
+ *  view it left and drops the views on from there; a step back or on keeps the view it leaves in
+ *  its place and gives the one to show (null at either end). */
+export class Views {
+  constructor() {
+    this.list = [];
+    this.at = 0;
+  }
+
+  leave(view) {
+    this.list.splice(this.at, Infinity, view);
+    this.at = this.list.length;
+  }
+
+  step(by, view) {
+    const to = this.at + by;
+    if (to < 0 || to >= this.list.length) return null;
+    this.list[this.at] = view;
+    this.at = to;
+    return this.list[to];
+  }
 }

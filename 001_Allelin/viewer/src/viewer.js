@@ -13,7 +13,7 @@ import { Model } from "./marks.js";
 import { stripMarkups } from "./annots.js";
 import { writeSheets } from "./bookmarks.js";
 import { picturePage } from "./sheetops.js";
-import { CSS_UNITS, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
+import { CSS_UNITS, Views, canvasScale, clampZoom, fitWidthZoom, fitZoom, sheetIndex } from "./view.js";
 import * as saving from "./save.js";
 import { probe, readRange } from "./range.js";
 import { domCard, guide } from "./tour.js";
@@ -75,6 +75,10 @@ let renderTask = null;
 let autosaveTimer = 0;
 let pushDeltas = false; // the program took pushed model deltas (setShellCapabilities)
 let pushedRev = null;   // the revision the last push (or load) left the program at
+let views = new Views(); // the views gone through (previousView, nextView)
+let moving = 0;         // moves under way: those that overlap (a link's sheet and fit) are one
+let from = null;        // the view they left
+let wheeled = null;     // the view the wheel's last zoom left shown: the wheel's zooms in a row are one
 
 /** Named events between the areas: "open" (doc) once a document has loaded, before the program
  *  hears of it; "saved" after a Save wrote the file; "pages" ({ order, reason }) after a change of
@@ -98,6 +102,8 @@ const ctx = {
   /** Shows a sheet; draws the shown one again; takes the document after a change of its sheets. */
   goTo: (index) => goTo(index),
   zoomTo: (zoom) => zoomTo(zoom),
+  /** Runs a move of the view (fn) as one view gone through (a link followed). */
+  moved: (fn) => moved(fn),
   render: () => render(),
   replaceDocument: (...args) => replaceDocument(...args),
   /** The open document loaded by pdf-lib for a change of its sheets, without what Save wrote for
@@ -171,6 +177,7 @@ async function open(url, options = {}) {
   const previous = state.doc;
   Object.assign(state, { url, doc: null, page: null, pageIndex: 0, pageCount: 0, fitting: "page" });
   model.reset(0, null);
+  views = new Views();
   paper.hidden = true;
   if (previous) previous.destroy();
   let doc, labels;
@@ -284,8 +291,45 @@ function fitWidth() {
 
 function goTo(index) {
   const i = sheetIndex(index, state.pageCount);
-  return i < 0 ? undefined : show(i);
+  return i < 0 ? undefined : moved(() => show(i));
 }
+
+/** The view shown: its sheet, zoom (or the fit it follows) and scroll place. */
+const here = () => ({ index: state.pageIndex, zoom: state.zoom, fitting: state.fitting, left: view.scrollLeft, top: view.scrollTop });
+
+const same = (a, b) => !!a && !!b && ["index", "zoom", "left", "top"].every((key) => a[key] === b[key]);
+
+/** Runs a move of the view; once the moves under way end, the view they left is kept when it
+ *  changed (unless the wheel's zoom goes on from the wheel's last). */
+async function moved(fn, wheel = false) {
+  if (moving++ === 0) from = state.page && here();
+  try {
+    return await fn();
+  } finally {
+    if (--moving === 0) {
+      const after = here();
+      if (from && !same(from, after) && !(wheel && same(from, wheeled))) views.leave(from);
+      wheeled = wheel ? after : null;
+    }
+  }
+}
+
+/** Steps the views back (a negative step) or on, adding none. */
+async function stepView(by) {
+  const v = state.page && views.step(by, here());
+  if (!v) return;
+  Object.assign(state, { fitting: null, zoom: v.zoom });
+  await show(sheetIndex(v.index, state.pageCount));
+  state.fitting = v.fitting;
+  view.scrollTo(v.left, v.top);
+}
+
+// Alt+Left and Alt+Right reach the page while the view has the focus (the program leaves them).
+window.addEventListener("keydown", (e) => {
+  if (!e.altKey || e.ctrlKey || e.metaKey || e.shiftKey || !["ArrowLeft", "ArrowRight"].includes(e.key) || /^(INPUT|TEXTAREA|SELECT)$/.test(e.target.tagName || "")) return;
+  e.preventDefault();
+  stepView(e.key === "ArrowLeft" ? -1 : 1);
+});
 
 /**
  * The document after a change of its sheets, as `bytes` written by pdf-lib: `order` gives, for
@@ -349,7 +393,7 @@ function setAutosave(seconds) {
 /** Zooms for a wheel event, about the pointer. */
 function wheelZoom(e) {
   e.preventDefault();
-  return zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY });
+  return moved(() => zoomTo(state.zoom * Math.exp(-e.deltaY / 300), null, { x: e.clientX, y: e.clientY }), true);
 }
 ctx.wheelZoom = wheelZoom;
 
@@ -402,12 +446,14 @@ window.allelin = {
   model,
   open,
   goTo,
-  fit,
-  fitWidth,
+  fit: () => moved(fit),
+  fitWidth: () => moved(fitWidth),
   /** Fits again when the view follows the fit, as after a panel opened beside it. */
   keepFit: () => (state.fitting === "page" ? fit() : undefined),
-  zoomTo: (zoom) => zoomTo(zoom),
-  zoomBy: (factor) => zoomTo(state.zoom * factor),
+  zoomTo: (zoom) => moved(() => zoomTo(zoom)),
+  zoomBy: (factor) => moved(() => zoomTo(state.zoom * factor)),
+  previousView: () => stepView(-1),
+  nextView: () => stepView(1),
   setDocumentName: (name) => { state.name = String(name); document.title = state.name; },
   setAuthor: (name) => { model.author = String(name); },
   setAutosave,

@@ -1,6 +1,6 @@
 import { test } from "node:test";
 import assert from "node:assert/strict";
-import { CSS_UNITS, MARGIN, MAX_ZOOM, MIN_ZOOM, canvasScale, fitWidthZoom, fitZoom, sheetIndex } from "../src/view.js";
+import { CSS_UNITS, MARGIN, MAX_ZOOM, MIN_ZOOM, Views, canvasScale, fitWidthZoom, fitZoom, sheetIndex } from "../src/view.js";
 
 const sheet = { width: 1224, height: 792 };   // 17 x 11 in, landscape
 
@@ -21,4 +21,20 @@ test("the canvas follows the device's pixels until the sheet would pass the pixe
   assert.equal(canvasScale(sheet, 1, 2), 2);
   const capped = canvasScale(sheet, 20, 2, 1 << 24);
   assert.ok(Math.abs(sheet.width * sheet.height * capped * capped - (1 << 24)) < 1);
+});
+
+test("the views step back and on without adding any, and a new view drops the ones on", () => {
+  const views = new Views();
+  views.leave("A");                        // a link to sheet 3 from A
+  views.leave("B");                        // a zoom there, to C
+  assert.equal(views.step(-1, "C"), "B");
+  assert.equal(views.step(-1, "B"), "A");
+  assert.equal(views.step(-1, "A"), null);
+  assert.equal(views.step(1, "A"), "B");
+  assert.equal(views.step(1, "B"), "C");
+  assert.equal(views.step(1, "C"), null);
+  assert.equal(views.step(-1, "C"), "B");
+  views.leave("B2");                       // a new view from B drops C
+  assert.equal(views.step(1, "D"), null);
+  assert.equal(views.step(-1, "D"), "B2");
 });

@@ -45,4 +45,17 @@ public class ViewerPageTests
         await doc.Page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(doc.Url)}, {PictureDocs.OpenOptions(doc.Path, null, 72).ToJsonString()}); 0");
         Assert.Equal(new PageShown(0, 1, "site photo"), PageMessage.Page(await doc.WaitForAsync("page", "openFailed")));
     });
+
+    [Fact]
+    public Task PreviousAndNextViewStepThroughTheSheetsAndZoomsGoneThrough() => ViewerDoc.With(TestPdf.Drawing(3), async doc =>
+    {
+        var seen = (await doc.ValueAsync("""
+            const v = window.allelin, seen = [], at = () => seen.push(v.state.pageIndex + " at " + v.state.zoom);
+            at(); await v.goTo(2); at(); await v.zoomBy(2); at();
+            for (const step of [v.previousView, v.previousView, v.previousView, v.nextView, v.nextView, v.nextView]) { await step(); at(); }
+            return seen;
+            """)).EnumerateArray().Select(v => v.GetString()).ToArray();
+        Assert.Equal([seen[1], seen[0], seen[0], seen[1], seen[2], seen[2]], seen[3..]);
+        Assert.NotEqual(seen[1], seen[2]);
+    });
 }
