@@ -11,7 +11,9 @@
 //   can't be made), its preview (printPreview), its progress (printProgress), a page of a PDF as a
 //   picture (printPageImage, for a printer driven with pictures and for OCR);
 // - recovery: the autosave's copy opened as unsaved changes (open with { recovered }, and
-//   openForRecovery), and the "protected" message for a PDF whose encryption keeps changes out.
+//   openForRecovery), a copy that couldn't be read told as an open that failed
+//   (openEditedCheckFailed), and the "protected" message for a PDF whose encryption keeps changes
+//   out.
 
 import { findIndex, matchSheets as match, named, readSheet, titleBlock } from "./labels.js";
 import { kept, readOutline, writeOutline } from "./bookmarks.js";
@@ -246,6 +248,8 @@ export function api(ctx) {
       }
       await window.allelin.open(url, { recovered: true });
     },
+    /** The program's message when recovery couldn't read the unsaved copy, as open tells a failure. */
+    openEditedCheckFailed: (message) => post({ type: "openFailed", message: String(message) }),
 
     /** The document's bookmarks as the sidebar's items (a JSON string). */
     outline: outlineJson,

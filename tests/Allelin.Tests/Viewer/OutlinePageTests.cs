@@ -152,6 +152,9 @@ public class OutlinePageTests
             Assert.True((await s.PageAsync(recover, Args(RecoveryCheckCode.Of(copy)), seen.Add)).Ok);
             Assert.Equal(2, PageMessage.Page(Last(seen, "page")).Count);
             Assert.False((await s.PageAsync(recover, Args(new string('0', 64)))).Ok);
+            // The program's catch then tells the page, which shows it as an open that failed.
+            await s.Run("window.allelin.openEditedCheckFailed('Allelin could not read the unsaved copy')");
+            Assert.Equal("Allelin could not read the unsaved copy", PageMessage.OpenFailed(await s.NextAsync("openFailed")));
         }
         finally
         {
