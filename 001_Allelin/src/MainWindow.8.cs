@@ -587,9 +587,10 @@ namespace Allelin
                 // the document is the file that was actually written.
                 var savedPath = DocumentScheme.PathOf(_docUrl);
                 // A Save As or a picture's first save leaves the document pointing at the written
-                // file, and it is no longer a picture.
+                // file, and it is no longer a picture; the old file's draft goes with it.
                 if (savedPath != null && _path != savedPath)
                 {
+                    AutosaveStore.Shared.Remove(_path);
                     _path = savedPath;
                     _picturePath = null;
                     _pictureOpen = null;
