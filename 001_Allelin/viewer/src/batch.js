@@ -461,9 +461,10 @@ export function batchApi(ctx, files, runner) {
     async compareSets(list, previous = [], args = {}) {
       const byName = (name) => String(name || "").replace(/\.pdf$/i, "").replace(/[\s_-]*(rev|r)[\s_-]*[a-z0-9]+$/i, "").toLowerCase();
       const others = new Map(previous.map((p) => [byName(p.name), p]));
-      let paired = 0, changedSheets = 0;
+      let paired = 0, changedSheets = 0, sheets = 0;
       const openRegions = [], lines = [];
       const results = await runner.each(list, async (file) => {
+        sheets += (await files.model(file)).pages.length;
         const other = others.get(byName(file.name));
         if (!other) return { value: { paired: 0 } };
         const found = await compareFile(file, other, { sensitivity: args.sensitivity, dpi: args.dpi });
@@ -478,7 +479,7 @@ export function batchApi(ctx, files, runner) {
         title: "Compare report", lines: [`${args.currentName} against ${args.previousName}`, `${paired} sheets paired, ${changedSheets} changed`],
         blocks: [{ table: { columns: [{ head: "File", width: 3 }, { head: "Sheet", width: 1.5 }, { head: "Changes", width: 1 }], rows: lines } }],
       }));
-      return JSON.stringify({ results, paired, changed: changedSheets, openRegions, cancelled });
+      return JSON.stringify({ results, sheets, paired, changed: changedSheets, openRegions, cancelled });
     },
     /** The resubmittal report: each current sheet against the previous submission, each reviewer
      *  comment (typed, or read from a marked-up PDF) answered with the sheet it names and its

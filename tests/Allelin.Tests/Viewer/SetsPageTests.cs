@@ -86,6 +86,16 @@ public class SetsPageTests
     });
 
     [Fact]
+    public Task ComparesTheSetsAndCountsTheSheetsCompared() => Gui.Run(async () =>
+    {
+        using var s = await OpenAsync(("a.pdf", [("A-101", "FLOOR PLAN", ""), ("A-102", "ROOF PLAN", "SEE A-301")]), ("a rev1.pdf", [("A-101", "FLOOR PLAN", ""), ("A-102", "ROOF PLAN", "")]));
+        var args = BatchCompareSettings.Default.ToArgs(SetBatch.FilesArg(Files(s, "a rev1.pdf")), null, null, "a", "a rev1");
+        var run = await s.ValueAsync("return await window.allelin.batch.compareSets(files, args.previous, args)", Run(Files(s, "a.pdf"), args));
+        var result = BatchCompareResult.From(BatchResult.Parse(run, out var extra), extra);
+        Assert.Equal((2, 2, 1), (result.Sheets, result.Paired, result.Changed));
+    });
+
+    [Fact]
     public Task IssuesABulletinOfTheCloudsWithTheRevisionOnTheSheets() => Gui.Run(async () =>
     {
         using var s = await OpenAsync(("a.pdf", [("A-101", "FLOOR PLAN", ""), ("A-102", "ROOF PLAN", "")]));
