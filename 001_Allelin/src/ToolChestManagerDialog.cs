@@ -448,7 +448,7 @@ internal sealed class ToolChestManagerDialog
                 _name.SetPlaceholderText("Tool name");
                 _subject.SetText(tool.Subject);
                 _comment.GetBuffer().SetText(tool.Comment, -1);
-                _type.SetLabel(tool.TypeName);
+                _type.SetLabel(Tools.Find(tool.TypeName)?.Title ?? tool.TypeName);
                 _setLabel.SetLabel(set?.Title ?? "");
                 SetShapes(ToolPreview.Layout(tool.Entry, _preview.GetContentWidth(), _preview.GetContentHeight()));
             }

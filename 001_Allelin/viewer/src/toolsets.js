@@ -132,7 +132,7 @@ const SHAPES = {
   pen: { subtype: "Ink" }, highlight: { subtype: "Ink" }, line: { subtype: "Line" }, arrow: { subtype: "Line", arrow: true },
   polyline: { subtype: "PolyLine" }, rect: { subtype: "Square" }, ellipse: { subtype: "Circle" }, polygon: { subtype: "Polygon" },
   cloud: { subtype: "Polygon", cloud: true }, revcloud: { subtype: "Polygon", cloud: true },
-  length: { subtype: "Line", IT: "LineDimension" }, perimeter: { subtype: "PolyLine", IT: "PolyLineDimension" }, area: { subtype: "Polygon", IT: "PolygonDimension" },
+  measureLength: { subtype: "Line", IT: "LineDimension" }, measurePerimeter: { subtype: "PolyLine", IT: "PolyLineDimension" }, measureArea: { subtype: "Polygon", IT: "PolygonDimension" },
 };
 
 /** Why a tool can't go into a tool set, or "" when it can. */

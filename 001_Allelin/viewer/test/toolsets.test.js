@@ -48,3 +48,10 @@ test("a tool set of another's hand reads: plain or compressed fields, tools with
   const profile = await readProfile(zip([{ name: "ToolSets/trees.btx", data: bytes(titled) }, { name: "readme.txt", data: bytes("-") }]), "Firm.bpx");
   assert.deepEqual([profile.toolSets.map((t) => t.set), profile.stamps], [["Bäume", "Bäume"], []]);
 });
+
+test("measure tools go out in a tool set and come back as the same measures", async () => {
+  const entries = [{ name: "Len", type: "measureLength", style: {} }, { name: "Run", type: "measurePerimeter", style: {} }, { name: "Floor", type: "measureArea", style: {} }];
+  const out = await exportToolSet(entries, { title: "Takeoff" });
+  const back = await importToolSet(new TextDecoder().decode(unbase64(out.data)), "takeoff.btx");
+  assert.deepEqual(back.tools.map((t) => [t.name, t.type]), [["Len", "measureLength"], ["Run", "measurePerimeter"], ["Floor", "measureArea"]]);
+});
