@@ -20,13 +20,15 @@ test("a set of tools goes out as a tool set and comes back the same; what a tool
     { name: "Cloud", type: "cloud", style: { stroke: "#E00000", width: 1 } },
     { name: "Arrow", type: "arrow", style: { stroke: "#000000", width: 1, lineStart: "circle" } },
     { name: "OK", type: "stamp", style: {} }, { name: "Sign", type: "pen", style: {}, signature: true },
+    { name: "Len", type: "measureLength", style: {} }, { name: "Run", type: "measurePerimeter", style: {} }, { name: "Floor", type: "measureArea", style: {} },
   ];
   const out = await exportToolSet(entries, { title: "Site Tools" });
-  assert.deepEqual([out.tools, out.skipped.map((s) => s.name)], [4, ["OK", "Sign"]]);
+  assert.deepEqual([out.tools, out.skipped.map((s) => s.name)], [7, ["OK", "Sign"]]);
   const text = new TextDecoder().decode(unbase64(out.data));
   assert.match(text, /<Type>Bluebeam\.PDF\.Annotations\.AnnotationSquare<\/Type>/);
   const back = await importToolSet(text, "site.btx");
-  assert.deepEqual(back.tools.map((t) => [t.name, t.type, t.set]), [["Red Box", "rect", "Site Tools"], ["Note", "callout", "Site Tools"], ["Cloud", "cloud", "Site Tools"], ["Arrow", "arrow", "Site Tools"]]);
+  assert.deepEqual(back.tools.map((t) => [t.name, t.type, t.set]), [["Red Box", "rect", "Site Tools"], ["Note", "callout", "Site Tools"], ["Cloud", "cloud", "Site Tools"], ["Arrow", "arrow", "Site Tools"],
+    ["Len", "measureLength", "Site Tools"], ["Run", "measurePerimeter", "Site Tools"], ["Floor", "measureArea", "Site Tools"]]);
   assert.deepEqual(back.tools[0].style, { stroke: "#E00000", fill: "#FFCDD2", opacity: 0.5, width: 2, dash: [6, 3] });
   assert.deepEqual([back.tools[1].style.color, back.tools[1].style.fontSize, back.tools[1].style.align, back.tools[1].preset.contents], ["#112233", 14, "center", "Check"]);
   assert.deepEqual([back.tools[3].style.lineStart, back.tools[3].style.lineEnd], ["circle", "openArrow"]);
@@ -47,11 +49,4 @@ test("a tool set of another's hand reads: plain or compressed fields, tools with
   const bytes = (text) => new TextEncoder().encode(text);
   const profile = await readProfile(zip([{ name: "ToolSets/trees.btx", data: bytes(titled) }, { name: "readme.txt", data: bytes("-") }]), "Firm.bpx");
   assert.deepEqual([profile.toolSets.map((t) => t.set), profile.stamps], [["Bäume", "Bäume"], []]);
-});
-
-test("measure tools go out in a tool set and come back as the same measures", async () => {
-  const entries = [{ name: "Len", type: "measureLength", style: {} }, { name: "Run", type: "measurePerimeter", style: {} }, { name: "Floor", type: "measureArea", style: {} }];
-  const out = await exportToolSet(entries, { title: "Takeoff" });
-  const back = await importToolSet(new TextDecoder().decode(unbase64(out.data)), "takeoff.btx");
-  assert.deepEqual(back.tools.map((t) => [t.name, t.type]), [["Len", "measureLength"], ["Run", "measurePerimeter"], ["Floor", "measureArea"]]);
 });
