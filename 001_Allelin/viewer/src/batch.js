@@ -17,18 +17,13 @@ import { named, readSheet, titleBlock, matchSheets, numberKey } from "./labels.j
 import { applyDetected, revisionRows, sameNumber } from "./revisions.js";
 import { LAYER } from "./compare.js";
 import { DEFAULT_SCALE, measureOf, readScale, totalsOf } from "./measure.js";
+import { TITLES } from "./tools.js";
 
 // pdf-lib: the page's vendored copy (the one viewer.js loads); the npm package in node's tests.
 const lib = await import(globalThis.window ? "./vendor/pdf-lib/pdf-lib.esm.js" : "pdf-lib");
 
 /** The tools' names as the summary shows a markup with no subject (Tools.cs). */
-const TOOLS = {
-  text: "Text Box", callout: "Callout", cloudCallout: "Cloud Callout", pen: "Pen", highlight: "Highlight", line: "Line",
-  arrow: "Arrow", polyline: "Polyline", rect: "Rectangle", ellipse: "Ellipse", polygon: "Polygon", cloud: "Cloud",
-  revcloud: "Revision Cloud", stamp: "Stamp", stencil: "Stencil", link: "Link", space: "Space", redact: "Redact",
-  measureLength: "Length", measurePolylength: "Polylength", measureArea: "Area", measurePerimeter: "Perimeter", measureVolume: "Volume",
-  measureCount: "Count", measureAngle: "Angle", measureRadius: "Radius",
-};
+const TOOLS = { ...TITLES, stamp: "Stamp", stencil: "Stencil", link: "Link", space: "Space" };
 
 /** A file's sheets by name, as Detect Revisions names them: the label, else the number. */
 const sheetNames = (model) => model.pages.map((p, i) => p.label || String(i + 1));
