@@ -9,9 +9,10 @@ import { Model } from "./marks.js";
 import { writePdf } from "./save.js";
 import { dropAttachments, flattenAnnotations, loadPdf, MARKUPS_FILE } from "./docwrite.js";
 import { subjectOf } from "./batch.js";
+import { MEASURES } from "./measure.js";
 
 /** The markups whose own words stay whatever is chosen: the text boxes' and the measures'. */
-const OWN_WORDS = new Set(["text", "callout", "cloudCallout", "measureLength", "measurePolylength", "measureArea", "measurePerimeter", "measureVolume", "measureCount", "measureAngle", "measureRadius"]);
+const OWN_WORDS = new Set(["text", "callout", "cloudCallout", ...MEASURES]);
 
 /**
  * The markups a client copy sends (ClientCopyOptions.ToJson's options): those whose status, layer
