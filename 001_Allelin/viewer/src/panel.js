@@ -46,7 +46,8 @@ export function panel(title, post) {
   const p = {
     body,
     get open() { return !root.hidden; },
-    show() { root.hidden = false; },
+    // The page's panels take one place: the one shown, the others give way.
+    show() { for (const other of document.querySelectorAll(".findings-panel")) other.hidden = other !== root; },
     hide() { root.hidden = true; },
   };
   return p;

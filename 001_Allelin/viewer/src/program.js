@@ -268,13 +268,7 @@ export function api(ctx) {
     program: {
       /** Shows or hides the panel. */
       toggle() {
-        if (view.open) view.hide();
-        else {
-          // The page's panels take one place: the Site Visits panel gives way.
-          for (const other of document.querySelectorAll(".findings-panel")) other.hidden = true;
-          view.show();
-          render();
-        }
+        if (view.open) view.hide(); else { view.show(); render(); }
         return view.open;
       },
       /** A file the program opened for "programOpen" ({ name, data } base64; null: none chosen),

@@ -302,13 +302,7 @@ export function api(ctx) {
        *  author, firm }); answers whether it is shown. */
       togglePanel(o) {
         options = { ...options, ...(o || {}) };
-        if (visits.open) visits.hide();
-        else {
-          // The page's panels take one place: the area program's gives way.
-          for (const other of document.querySelectorAll(".findings-panel")) other.hidden = true;
-          visits.show();
-          render();
-        }
+        if (visits.open) visits.hide(); else { visits.show(); render(); }
         return visits.open;
       },
     },
