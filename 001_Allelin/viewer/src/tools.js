@@ -310,6 +310,9 @@ export function api(ctx) {
     return null;
   }
 
+  /** The markup whose measure value (overlay.js's data-label) is under the pointer, if any. */
+  const labelAt = (e) => e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"));
+
   /** A markup with the rest of its group. */
   const withGroup = (m) => (m.group ? pageMarkups().filter((o) => o.group === m.group).map((o) => o.id) : [m.id]);
 
@@ -407,7 +410,7 @@ export function api(ctx) {
     cancel();
     const p = pointOf(e, false);
     // A measure's value dragged away from its markup answers for it (overlay.js marks it data-label).
-    const m = (e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"))) || topAt(p);
+    const m = labelAt(e) || topAt(p);
     if (m && !model.selection.includes(m.id)) model.select(withGroup(m));
     const message = { type: "context", x: e.clientX, y: e.clientY, ids: m ? [...model.selection] : [], text: String(window.getSelection() || "") };
     if (m && m.type === "measureCount") message.count = { id: m.id, locked: locked(m) };
@@ -435,7 +438,7 @@ export function api(ctx) {
     const p = pointOf(e, false);
     const movable = () => model.selected().filter((m) => m.page === state.pageIndex && !locked(m));
     // A measure's value is dragged on its own (style.labelOffset).
-    const label = e.target && e.target.getAttribute && model.get(e.target.getAttribute("data-label"));
+    const label = labelAt(e);
     if (label && !handle) {
       model.select([label.id]);
       if (!readOnly && !locked(label)) gesture = { kind: "label", from: viewPoint(e), originals: [label] };
