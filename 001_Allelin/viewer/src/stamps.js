@@ -71,7 +71,7 @@ export function placeRect(from, to, size, aspect, rotation = 0) {
     return [from[0] - w / 2, from[1] - h / 2, from[0] + w / 2, from[1] + h / 2];
   const x0 = Math.min(from[0], to[0]), x1 = Math.max(from[0], to[0]);
   let y0 = Math.min(from[1], to[1]), y1 = Math.max(from[1], to[1]);
-  if (aspect) y0 = y1 - (x1 - x0) / (turned ? 1 / aspect : aspect);
+  if (aspect) y0 = y1 - (x1 - x0) * (turned ? aspect : 1 / aspect);
   return [x0, y0, x1, y1];
 }
 
