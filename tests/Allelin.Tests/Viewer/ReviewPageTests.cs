@@ -18,7 +18,7 @@ public class ReviewPageTests
         var older = viewer.Serve(viewer.Write("older.pdf", Sheet(OldWall)));
         // Compare Documents, as RunCompareAsync runs it.
         var seen = new List<JsonElement>();
-        var run = await viewer.PageAsync("""
+        var run = await viewer.CallAsync("""
             const R = window.allelin;
             const regions = await R.compare.diff(url, map, options);
             const ids = cloud ? R.compare.cloud(regions, style) : [];
@@ -28,7 +28,6 @@ public class ReviewPageTests
             regions.forEach(function (r) { if (!seen[r.page]) { seen[r.page] = true; pages.push(r.page); } });
             return { pages: pages, report: R.compare.report(regions), clouds: ids.length, pairs: last.pairs, ms: last.ms };
             """, CompareSettings.Default.ToArgs(older, "older.pdf"), seen.Add);
-        Assert.True(run.Ok, run.Error);
         var result = CompareResult.Parse(run.Value);
         Assert.Equal(("0", "3 changes on 1 sheet: 2 added, 1 removed.", 3, 1), (string.Join(",", result.Pages), result.Report, result.Clouds, result.Pairs));
         Assert.Equal(new CompareProgressMessage(1, 1, 3, false), CompareProgressMessage.Parse(Of(seen, "compareProgress").Last()));
@@ -38,7 +37,7 @@ public class ReviewPageTests
 
         // Compare With: the older issue laid over the sheet, then left.
         seen.Clear();
-        Assert.True((await viewer.PageAsync("await window.allelin.compare.open(url, page); return true;", new JsonObject { ["url"] = older, ["page"] = 0 }, seen.Add)).Ok);
+        await viewer.CallAsync("await window.allelin.compare.open(url, page); return true;", new JsonObject { ["url"] = older, ["page"] = 0 }, seen.Add);
         Assert.Equal(new CompareState(true, older, 0, 1), CompareState.Parse(Of(seen, "compare").Last()));
         await viewer.Run("window.allelin.compare.close()");
         Assert.False(CompareState.Parse(await viewer.WaitForAsync("compare")).Active);
@@ -59,8 +58,7 @@ public class ReviewPageTests
         Assert.Equal(("Overlay of 1 and 1", "Aligned by the drawings' extents."), (preview.Label, preview.Note));
         Assert.NotNull(preview.Png);
         var seen = new List<JsonElement>();
-        var run = await viewer.PageAsync(OverlayPages.RenderBody, OverlayPages.RunArgs(overlay.ToRunSpec(viewer.Serve, null)), seen.Add);
-        Assert.True(run.Ok, run.Error);
+        await viewer.CallAsync(OverlayPages.RenderBody, OverlayPages.RunArgs(overlay.ToRunSpec(viewer.Serve, null)), seen.Add);
         var inserted = PageOps.Parse(Of(seen, "pages").Last());
         Assert.Equal(("overlay", "0,-1", 1), (inserted.Reason, string.Join(",", inserted.Order), inserted.Current));
     });
@@ -88,7 +86,7 @@ public class ReviewPageTests
         var found = DetectRevisions.Parse((await viewer.PageAsync("return await window.allelin.detectRevisions({});", new JsonObject())).Value);
         Assert.Equal(new[] { (false, "1"), (true, "2") }, found.Rows.Select(r => (r.Use, r.Number)));
         var rows = found.Rows.Select(r => r.Number == "2" ? DetectRevisions.Edited(r, DetectRevisions.NumberField, "3") : r).ToList();
-        Assert.True((await viewer.PageAsync("return window.allelin.applyDetectedRevisions(o);", DetectRevisions.ApplyArgs(rows, found.Sheets, found.Rows))).Ok);
+        await viewer.CallAsync("return window.allelin.applyDetectedRevisions(o);", DetectRevisions.ApplyArgs(rows, found.Sheets, found.Rows));
 
         var model = await ReopenAsync(viewer);
         Assert.Equal(new[] { ("1", 0), ("2", 0), ("3", 1) }, (await Schedule()).Rows.Select(r => (r.Number, r.Clouds)));
