@@ -94,8 +94,7 @@ public class SheetsPageTests
         using var viewer = await OpenAsync();
         var target = Path.Combine(viewer.Folder.FullName, "drawing 2–3.pdf");
         DocumentScheme.SetExportTarget(viewer.Url, target, false);
-        var answer = await viewer.PageAsync("return await window.allelin.extractPages(indexes);", PageOps.RefArgs(Refs(1, 2)));
-        Assert.True(answer.Ok, answer.Error);
+        await viewer.CallAsync("return await window.allelin.extractPages(indexes);", PageOps.RefArgs(Refs(1, 2)));
         await viewer.Run(Js.Statement("open", viewer.Serve(target)));
         Assert.Equal(2, PageMessage.Page(await viewer.WaitForAsync("page")).Count);
     });
@@ -232,8 +231,7 @@ public class SheetsPageTests
     private static async Task<PagesChanged> ChangeAsync(ViewerDoc viewer, string body, JsonObject args)
     {
         var told = new List<JsonElement>();
-        var result = await viewer.PageAsync(body, args, m => { if (PageMessage.Type(m) == "pages") told.Add(m); });
-        Assert.True(result.Ok, result.Error);
+        await viewer.CallAsync(body, args, m => { if (PageMessage.Type(m) == "pages") told.Add(m); });
         return PageOps.Parse(told.Last());
     }
 

@@ -43,8 +43,8 @@ public class SigningPageTests
 
         // A new sheet rewrites the file: the program is asked first, and a save it didn't ask for
         // is held back with the plan.
-        Assert.True((await viewer.PageAsync("return await window.allelin.seal.appendVerification(info);",
-            SealPage.VerificationArgs(new JsonObject { ["preset"] = "Seal" }, "drawing.pdf", ["1"]))).Ok);
+        await viewer.CallAsync("return await window.allelin.seal.appendVerification(info);",
+            SealPage.VerificationArgs(new JsonObject { ["preset"] = "Seal" }, "drawing.pdf", ["1"]));
         var plan = await PlanAsync(viewer);
         Assert.Equal(["Ada Architect's signature"], plan!.Reasons);
         // Edit > Undo brings the signed sheets back, and Save appends again; Redo changes them again.
@@ -71,9 +71,8 @@ public class SigningPageTests
 
         var statement = await viewer.PageAsync("return window.allelin.seal.resolveStatement(text, fields);", SealPage.ResolveArgs(preset.Statement, preset, "drawing.pdf"));
         Assert.Equal("Sealed by Ada Architect, No. 12345, sheet 1", statement.Value.GetString());
-        var applied = await viewer.PageAsync("return await window.allelin.seal.apply(spec);",
+        var applied = await viewer.CallAsync("return await window.allelin.seal.apply(spec);",
             SealPage.ApplyArgs(preset.Resolve(chest), new SealSheets("list", "2 4", false)));
-        Assert.True(applied.Ok, applied.Error);
         var (count, sheets) = SealPage.ParseApply(applied.Value);
         Assert.Equal((6, "2,4"), (count, string.Join(",", sheets)));
         var model = await viewer.ModelAsync();

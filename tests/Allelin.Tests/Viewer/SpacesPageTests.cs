@@ -33,9 +33,8 @@ public class SpacesPageTests
     [Fact]
     public Task RoomsBecomeSpacesThatCopyToTheOtherSheet() => WithRooms(async s =>
     {
-        var found = await s.PageAsync("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
+        var found = await s.CallAsync("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
             new JsonObject { ["pages"] = new JsonArray(0) });
-        Assert.True(found.Ok, found.Error);
         var rooms = RoomSpaces.Parse(found.Value);
         // The rooms with their names; the title block's cells are none.
         Assert.Equal(["OFFICE 101", "CONFERENCE", "STORAGE", "CORRIDOR"], rooms.Select(r => r.Name));

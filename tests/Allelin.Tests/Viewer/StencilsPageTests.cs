@@ -45,8 +45,7 @@ public class StencilsPageTests
         var url = DocumentScheme.Register(path);
         try
         {
-            var answer = await s.PageAsync("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 2, "Details"));
-            Assert.True(answer.Ok, answer.Error);
+            var answer = await s.CallAsync("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 2, "Details"));
             var made = Stamps.ParsePdfStamp(answer.Value)!;
             Assert.Equal((2, 2, "Details"), (made.Page, made.PageCount, made.Entry.Name));
             Assert.True(Stamps.IsPdf(made.Entry) && Stamps.IsPicture(made.Entry));
