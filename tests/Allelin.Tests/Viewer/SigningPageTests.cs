@@ -88,7 +88,7 @@ public class SigningPageTests
     {
         using var certificate = Certificate();
         var preset = new SealPreset { LicenseeName = "Ada Architect", Statement = "Sealed, sheet {sheet}", Reason = "Approved" };
-        var verification = DocumentScheme.Register(Path.Combine(viewer.Folder.FullName, "Seal Verification.pdf"));
+        var verification = viewer.Serve(Path.Combine(viewer.Folder.FullName, "Seal Verification.pdf"));
         var args = SealPage.SetArgs(preset.Resolve([]), new SealSheets("list", "2", false), preset.SignOptions("Ada Architect", viewer.Url),
             verification, preset.VerificationInfo("Ada Architect"));
         DocumentScheme.SetSigner(viewer.Url, data => DigitalSign.CreateCms(data, certificate));
@@ -98,7 +98,6 @@ public class SigningPageTests
             return JSON.stringify({ results: results, verification: verification });
             """, new JsonObject { ["files"] = SetBatch.FilesArg([SetBatch.FileArg(viewer.Url, viewer.Path)]), ["args"] = args });
         DocumentScheme.SetSigner(viewer.Url, null);
-        DocumentScheme.Unregister(verification);
         var results = BatchResult.Parse(run.Value, out var extra);
         Assert.Equal("Sealed 1 file", SealPage.SetReport(results, extra, "Ada Architect", "the set").Title);
 

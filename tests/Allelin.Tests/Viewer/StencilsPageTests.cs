@@ -40,45 +40,33 @@ public class StencilsPageTests
     [Fact]
     public Task APageOfAPdfBecomesAStamp() => WithDrawing(async s =>
     {
-        var path = Path.Combine(s.Folder.FullName, "details.pdf");
-        File.WriteAllBytes(path, TestPdf.Drawing(2));
-        var url = DocumentScheme.Register(path);
-        try
-        {
-            var answer = await s.CallAsync("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 2, "Details"));
-            var made = Stamps.ParsePdfStamp(answer.Value)!;
-            Assert.Equal((2, 2, "Details"), (made.Page, made.PageCount, made.Entry.Name));
-            Assert.True(Stamps.IsPdf(made.Entry) && Stamps.IsPicture(made.Entry));
-            Assert.Equal(0x89, made.Picture![0]);
-        }
-        finally { DocumentScheme.Unregister(url); }
+        var url = s.Serve(s.Write("details.pdf", TestPdf.Drawing(2)));
+        var answer = await s.CallAsync("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 2, "Details"));
+        var made = Stamps.ParsePdfStamp(answer.Value)!;
+        Assert.Equal((2, 2, "Details"), (made.Page, made.PageCount, made.Entry.Name));
+        Assert.True(Stamps.IsPdf(made.Entry) && Stamps.IsPicture(made.Entry));
+        Assert.Equal(0x89, made.Picture![0]);
     });
 
     [Fact]
     public Task PlacedPictureAndPdfStampsAndAStencilAreSavedAsAnnotationsAndOpenAgain() => WithDrawing(async s =>
     {
-        var path = Path.Combine(s.Folder.FullName, "details.pdf");
-        File.WriteAllBytes(path, TestPdf.Drawing(1));
-        var url = DocumentScheme.Register(path);
-        try
+        var url = s.Serve(s.Write("details.pdf", TestPdf.Drawing(1)));
+        var made = Stamps.ParsePdfStamp((await s.PageAsync("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 1, "Details"))).Value)!;
+        var post = ToolPreset.Parse("""{ "type": "stencil", "name": "Post", "preset": { "art": "M0 0 H100 V100 H0 Z", "size": [100, 100] } }""")!;
+        foreach (var (entry, x) in new[] { (Stamps.PictureEntry("Logo", made.Picture!, 1.5)!, 0.25), (made.Entry, 0.5), (post, 0.75) })
         {
-            var made = Stamps.ParsePdfStamp((await s.PageAsync("return await window.allelin.pdfStampEntry(url, options)", Stamps.PdfArgs(url, 1, "Details"))).Value)!;
-            var post = ToolPreset.Parse("""{ "type": "stencil", "name": "Post", "preset": { "art": "M0 0 H100 V100 H0 Z", "size": [100, 100] } }""")!;
-            foreach (var (entry, x) in new[] { (Stamps.PictureEntry("Logo", made.Picture!, 1.5)!, 0.25), (made.Entry, 0.5), (post, 0.75) })
-            {
-                await s.Run(entry.ApplyScript());
-                await s.Click(x, 0.5);
-            }
-            var placed = (await s.ModelAsync()).Markups;
-            await s.Run("window.allelin.save()");
-            Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
-            await s.Run("window.allelin.open(window.allelin.state.url)");
-            await s.WaitForAsync("markups");
-            Assert.Equal(placed.Select(m => m.ToJsonString()), (await s.ModelAsync()).Markups.Select(m => m.ToJsonString()));
-            var annots = await s.PageAsync("return (await (await window.allelin.state.doc.getPage(1)).getAnnotations()).map(a => a.subtype).join()", new JsonObject());
-            Assert.Equal("Stamp,Stamp,Ink", annots.Value.GetString());
+            await s.Run(entry.ApplyScript());
+            await s.Click(x, 0.5);
         }
-        finally { DocumentScheme.Unregister(url); }
+        var placed = (await s.ModelAsync()).Markups;
+        await s.Run("window.allelin.save()");
+        Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
+        await s.Run("window.allelin.open(window.allelin.state.url)");
+        await s.WaitForAsync("markups");
+        Assert.Equal(placed.Select(m => m.ToJsonString()), (await s.ModelAsync()).Markups.Select(m => m.ToJsonString()));
+        var annots = await s.PageAsync("return (await (await window.allelin.state.doc.getPage(1)).getAnnotations()).map(a => a.subtype).join()", new JsonObject());
+        Assert.Equal("Stamp,Stamp,Ink", annots.Value.GetString());
     });
 
     [Fact]
