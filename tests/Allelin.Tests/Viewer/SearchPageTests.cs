@@ -19,14 +19,14 @@ public class SearchPageTests
         var other = doc.Write("b.pdf", Pdf([["DOOR 12"]]));
         var otherUrl = doc.Serve(other);
         var options = new SearchOptions(WholeWord: true);
-        await doc.Page.Web.EvaluateJavascriptAsync(Js.Statement("search", "door", options.ToJson(SearchMode.Text)) + " 0");
+        await doc.Run(Js.Statement("search", "door", options.ToJson(SearchMode.Text)));
         var search = new SearchState();
         search.Begin("door", options, SearchScope.File);
         Assert.True(search.Accept(PageMessage.SearchResults(await doc.WaitForAsync("searchResults")), open, "a.pdf"));
         Assert.Equal([0, 1], search.Hits.Select(h => h.Page));
         Assert.Equal(("SEE ", "DOOR", " SCHEDULE"), SearchText.Split(search.Hits[1]));
 
-        await doc.Page.Web.EvaluateJavascriptAsync(Js.Call("goToHit", search.Hits[1].ToJson()) + "; 0");
+        await doc.Run(Js.Call("goToHit", search.Hits[1].ToJson()));
         Assert.Equal(1, PageMessage.Page(await doc.WaitForAsync("page")).Index);
 
         // The whole set: the other file is read, its index handed to the program to keep.
@@ -54,7 +54,7 @@ public class SearchPageTests
 
         // Forgotten by the page and gone from its address, the file is searched in the index kept.
         TextIndexCache.Write(kept!.Key, kept.Stamp, kept.Index, cache);
-        await doc.Page.Web.EvaluateJavascriptAsync(SearchScripts.ForgetScript(other));
+        await doc.Run(SearchScripts.ForgetScript(other));
         DocumentScheme.Unregister(otherUrl);
         var (again, none, _) = await SetAsync();
         Assert.Equal(["DOOR 12"], again[1].Hits.Select(h => h.Text));
@@ -90,7 +90,7 @@ public class SearchPageTests
 
         await doc.ValueAsync( "return window.allelin.visualSearch.placeCounts(h, null)", VisualSearch.HitsArgs(found.Hits));
         await doc.ValueAsync( "return window.allelin.visualSearch.markForRedaction(h, null)", VisualSearch.HitsArgs(found.Hits));
-        var model = DocumentModel.Parse((await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        var model = await doc.ModelAsync();
         Assert.Equal([3, 1], model.Markups.Where(m => Markup.Type(m) == Counts.Type).Select(m => Counts.TotalOf([m])));
         // In the Count tool's look: its dots have a colour to be drawn in.
         Assert.All(model.Markups.Where(m => Markup.Type(m) == Counts.Type), m => Assert.NotNull(Markup.Style(m)["color"]));
