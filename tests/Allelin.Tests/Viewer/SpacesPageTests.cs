@@ -74,8 +74,7 @@ public class SpacesPageTests
 
         await s.Run("window.allelin.save()");
         Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
-        await s.Run(Js.Call("open", s.Url));
-        await s.WaitForAsync("markups");
+        await s.OpenAsync(s.Url, "markups");
         await s.Click(0.35, 0.69);
         Assert.True(JsonNode.DeepEquals(link, Links.SelectionOf(await s.WaitForAsync("linkSelection"))));
         await s.Run(Links.RemoveScript());
