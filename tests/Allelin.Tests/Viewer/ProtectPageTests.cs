@@ -96,7 +96,7 @@ public class ProtectPageTests
 
         var embedded = await v.CallAsync("return await window.allelin.ocr.embed(p)", new JsonObject { ["p"] = new JsonArray(1) });
         Assert.True(embedded.Ok, embedded.Error);
-        await v.Run("window.allelin.save(); 0");
+        await v.Run("window.allelin.save()");
         Assert.Equal("saved", PageMessage.Type(await v.NextAsync("saved", "saveFailed")));
         await v.Run(OcrScripts.Preload(OcrSidecar.Read(v.Path)));
         await v.OpenAsync(v.Url);
@@ -134,7 +134,7 @@ public class ProtectPageTests
     /// <summary>How many text hits the search finds in the open document.</summary>
     private static async Task<int> HitsAsync(ViewerDoc v, string query)
     {
-        await v.Run(Js.Statement("search", query, new SearchOptions(Markups: false).ToJson(SearchMode.Text)) + " 0");
+        await v.Run(Js.Statement("search", query, new SearchOptions(Markups: false).ToJson(SearchMode.Text)));
         return PageMessage.SearchResults(await v.NextAsync("searchResults")).Hits.Count;
     }
 }

@@ -37,7 +37,7 @@ public class SigningPageTests
 
         await viewer.PageAsync("const m = window.allelin.model; m.change('add', () => m.put(m.make('rect', 0, { rect: [100, 100, 300, 200] })));", new JsonObject());
         Assert.False(SignedSave.NeedsAsk(await PlanAsync(viewer)));
-        await SaveAsync(viewer, "window.allelin.save(); 0", "saved");
+        await SaveAsync(viewer, "window.allelin.save()", "saved");
         var row = (await VerifyAsync(viewer))["signatures"]![0]!;
         Assert.Equal((true, 1), ((bool)row["valid"]!, (int)row["later"]!));
 
@@ -52,7 +52,7 @@ public class SigningPageTests
         Assert.False(SignedSave.NeedsAsk(await PlanAsync(viewer)));
         await viewer.PageAsync("await window.allelin.redo(); return 0;", new JsonObject());
         plan = await PlanAsync(viewer);
-        var held = await SaveAsync(viewer, "window.allelin.save(); 0", "saveFailed");
+        var held = await SaveAsync(viewer, "window.allelin.save()", "saveFailed");
         Assert.Equal(plan.Reasons, SignedSave.FromFailure(held)!.Reasons);
         await SaveAsync(viewer, SignedSave.SaveAnywayLinux, "saved");
         Assert.False((bool)(await VerifyAsync(viewer))["signatures"]![0]!["valid"]!);
