@@ -224,8 +224,7 @@ public class SetsPageTests
             var markup = new JsonObject
             {
                 ["id"] = m.Id, ["type"] = m.Type, ["page"] = m.Sheet, ["author"] = "Ann", ["contents"] = m.Words,
-                ["geometry"] = m.Type == "pen" ? new JsonObject { ["points"] = new JsonArray(new JsonArray(200, 300), new JsonArray(400, 500)) }
-                    : new JsonObject { ["rect"] = new JsonArray(300, 300, 500, 400) },
+                ["geometry"] = new JsonObject { ["rect"] = new JsonArray(300, 300, 500, 400) },
             };
             if (m.Type == "revcloud") markup["revision"] = new JsonObject { ["number"] = "2", ["description"] = "Doors" };
             return (JsonNode)Markup.Put(markup, at);
