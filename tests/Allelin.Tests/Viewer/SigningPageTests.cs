@@ -37,14 +37,14 @@ public class SigningPageTests
 
         await viewer.PageAsync("const m = window.allelin.model; m.change('add', () => m.put(m.make('rect', 0, { rect: [100, 100, 300, 200] })));", new JsonObject());
         Assert.False(SignedSave.NeedsAsk(await PlanAsync(viewer)));
-        await SaveAsync(viewer, "window.allelin.save(); 0", "saved");
+        await SaveAsync(viewer, "window.allelin.save()", "saved");
         var row = (await VerifyAsync(viewer))["signatures"]![0]!;
         Assert.Equal((true, 1), ((bool)row["valid"]!, (int)row["later"]!));
 
         // A new sheet rewrites the file: the program is asked first, and a save it didn't ask for
         // is held back with the plan.
-        Assert.True((await viewer.PageAsync("return await window.allelin.seal.appendVerification(info);",
-            SealPage.VerificationArgs(new JsonObject { ["preset"] = "Seal" }, "drawing.pdf", ["1"]))).Ok);
+        await viewer.CallAsync("return await window.allelin.seal.appendVerification(info);",
+            SealPage.VerificationArgs(new JsonObject { ["preset"] = "Seal" }, "drawing.pdf", ["1"]));
         var plan = await PlanAsync(viewer);
         Assert.Equal(["Ada Architect's signature"], plan!.Reasons);
         // Edit > Undo brings the signed sheets back, and Save appends again; Redo changes them again.
@@ -52,7 +52,7 @@ public class SigningPageTests
         Assert.False(SignedSave.NeedsAsk(await PlanAsync(viewer)));
         await viewer.PageAsync("await window.allelin.redo(); return 0;", new JsonObject());
         plan = await PlanAsync(viewer);
-        var held = await SaveAsync(viewer, "window.allelin.save(); 0", "saveFailed");
+        var held = await SaveAsync(viewer, "window.allelin.save()", "saveFailed");
         Assert.Equal(plan.Reasons, SignedSave.FromFailure(held)!.Reasons);
         await SaveAsync(viewer, SignedSave.SaveAnywayLinux, "saved");
         Assert.False((bool)(await VerifyAsync(viewer))["signatures"]![0]!["valid"]!);
@@ -71,9 +71,8 @@ public class SigningPageTests
 
         var statement = await viewer.PageAsync("return window.allelin.seal.resolveStatement(text, fields);", SealPage.ResolveArgs(preset.Statement, preset, "drawing.pdf"));
         Assert.Equal("Sealed by Ada Architect, No. 12345, sheet 1", statement.Value.GetString());
-        var applied = await viewer.PageAsync("return await window.allelin.seal.apply(spec);",
+        var applied = await viewer.CallAsync("return await window.allelin.seal.apply(spec);",
             SealPage.ApplyArgs(preset.Resolve(chest), new SealSheets("list", "2 4", false)));
-        Assert.True(applied.Ok, applied.Error);
         var (count, sheets) = SealPage.ParseApply(applied.Value);
         Assert.Equal((6, "2,4"), (count, string.Join(",", sheets)));
         var model = await viewer.ModelAsync();
@@ -89,7 +88,7 @@ public class SigningPageTests
     {
         using var certificate = Certificate();
         var preset = new SealPreset { LicenseeName = "Ada Architect", Statement = "Sealed, sheet {sheet}", Reason = "Approved" };
-        var verification = DocumentScheme.Register(Path.Combine(viewer.Folder.FullName, "Seal Verification.pdf"));
+        var verification = viewer.Serve(Path.Combine(viewer.Folder.FullName, "Seal Verification.pdf"));
         var args = SealPage.SetArgs(preset.Resolve([]), new SealSheets("list", "2", false), preset.SignOptions("Ada Architect", viewer.Url),
             verification, preset.VerificationInfo("Ada Architect"));
         DocumentScheme.SetSigner(viewer.Url, data => DigitalSign.CreateCms(data, certificate));
@@ -99,7 +98,6 @@ public class SigningPageTests
             return JSON.stringify({ results: results, verification: verification });
             """, new JsonObject { ["files"] = SetBatch.FilesArg([SetBatch.FileArg(viewer.Url, viewer.Path)]), ["args"] = args });
         DocumentScheme.SetSigner(viewer.Url, null);
-        DocumentScheme.Unregister(verification);
         var results = BatchResult.Parse(run.Value, out var extra);
         Assert.Equal("Sealed 1 file", SealPage.SetReport(results, extra, "Ada Architect", "the set").Title);
 

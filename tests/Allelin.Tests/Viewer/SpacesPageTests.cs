@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
@@ -34,9 +33,8 @@ public class SpacesPageTests
     [Fact]
     public Task RoomsBecomeSpacesThatCopyToTheOtherSheet() => WithRooms(async s =>
     {
-        var found = await s.PageAsync("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
+        var found = await s.CallAsync("if (window.allelin.ensureLabels) await window.allelin.ensureLabels(); return await window.allelin.spaces.fromRooms({ pages });",
             new JsonObject { ["pages"] = new JsonArray(0) });
-        Assert.True(found.Ok, found.Error);
         var rooms = RoomSpaces.Parse(found.Value);
         // The rooms with their names; the title block's cells are none.
         Assert.Equal(["OFFICE 101", "CONFERENCE", "STORAGE", "CORRIDOR"], rooms.Select(r => r.Name));
@@ -76,8 +74,7 @@ public class SpacesPageTests
 
         await s.Run("window.allelin.save()");
         Assert.Equal("saved", PageMessage.Type(await s.WaitForAsync("saved", "saveFailed")));
-        await s.Run(Js.Call("open", s.Url));
-        await s.WaitForAsync("markups");
+        await s.OpenAsync(s.Url, "markups");
         await s.Click(0.35, 0.69);
         Assert.True(JsonNode.DeepEquals(link, Links.SelectionOf(await s.WaitForAsync("linkSelection"))));
         await s.Run(Links.RemoveScript());
