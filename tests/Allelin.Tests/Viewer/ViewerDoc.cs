@@ -22,7 +22,6 @@ internal sealed class ViewerDoc : IDisposable
         };
         window.drag = (...points) => { at('pointerdown', points[0]); points.slice(1).forEach(p => at('pointermove', p)); at('pointerup', points[points.length - 1]); };
         window.enter = () => document.body.dispatchEvent(new KeyboardEvent('keydown', { key: 'Enter', bubbles: true }));
-        0
         """;
 
     public readonly Page Page = new();
@@ -73,7 +72,7 @@ internal sealed class ViewerDoc : IDisposable
     public async Task<int> OpenFileAsync(string file)
     {
         Url = Serve(file);
-        await Run($"window.allelin.setDocumentName({JsonSerializer.Serialize(System.IO.Path.GetFileName(file))}); window.allelin.open({JsonSerializer.Serialize(Url)}); 0");
+        await Run($"window.allelin.setDocumentName({JsonSerializer.Serialize(System.IO.Path.GetFileName(file))}); window.allelin.open({JsonSerializer.Serialize(Url)})");
         var shown = await WaitForAsync("page", "openFailed");
         Assert.Equal("page", PageMessage.Type(shown));
         return PageMessage.Page(shown).Count;
