@@ -15,25 +15,25 @@ public class ViewerPageTests
         // A folder of its own: Save leaves the backup beside the file.
         // Each sheet padded past the page's first 64 KiB read, so the document is read in ranges.
         using var doc = await ViewerDoc.LoadAsync(TestPdf.Drawing(3, padding: 40000));
-        var open = $"window.allelin.open({JsonSerializer.Serialize(doc.Url)}); 0";
-        await doc.Page.Web.EvaluateJavascriptAsync(open);
+        var open = $"window.allelin.open({JsonSerializer.Serialize(doc.Url)})";
+        await doc.Run(open);
         // Each answer is read by the window's own readers, as OnPageMessage reads it.
         var shown = await doc.WaitForAsync("page", "openFailed");
         Assert.Equal("page", PageMessage.Type(shown));
         Assert.Equal(new PageShown(0, 3, "1"), PageMessage.Page(shown));
-        var model = DocumentModel.Parse((await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        var model = await doc.ModelAsync();
         Assert.Equal((3, 0L, "2"), (model.PageCount, model.Rev, model.LabelFor(1)));
         var plan = SavePlan.Parse(JsonDocument.Parse(
             (await doc.Page.Web.EvaluateJavascriptAsync("JSON.stringify(window.allelin.savePlan())")).ToString()!).RootElement);
         Assert.False(SignedSave.NeedsAsk(plan));
 
-        await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
+        await doc.Run("window.allelin.save()");
         var saved = await doc.WaitForAsync("saved", "saveFailed");
         Assert.True(PageMessage.Type(saved) == "saved", saved.ToString());
         Assert.Equal(new SaveMessages.SavedMessage(false, false, true), SaveMessages.Saved(saved));
         Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(doc.Path), 0, 5));
 
-        await doc.Page.Web.EvaluateJavascriptAsync(open);
+        await doc.Run(open);
         Assert.Equal(3, PageMessage.Page(await doc.WaitForAsync("page", "openFailed")).Count);
     });
 
@@ -42,7 +42,7 @@ public class ViewerPageTests
     {
         // A pixel, as PNG.
         using var doc = await ViewerDoc.LoadAsync(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="), "site photo.png");
-        await doc.Page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(doc.Url)}, {PictureDocs.OpenOptions(doc.Path, null, 72).ToJsonString()}); 0");
+        await doc.Run($"window.allelin.open({JsonSerializer.Serialize(doc.Url)}, {PictureDocs.OpenOptions(doc.Path, null, 72).ToJsonString()})");
         Assert.Equal(new PageShown(0, 1, "site photo"), PageMessage.Page(await doc.WaitForAsync("page", "openFailed")));
     });
 
