@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
@@ -17,12 +16,12 @@ public class FindingsPageTests
     private static readonly byte[] Jpeg = Convert.FromBase64String("/9j/4AAQSkZJRgABAQAAAQABAAD/2wBDAAYEBQYFBAYGBQYHBwYIChAKCgkJChQODwwQFxQYGBcUFhYaHSUfGhsjHBYWICwgIyYnKSopGR8tMC0oMCUoKSj/2wBDAQcHBwoIChMKChMoGhYaKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCgoKCj/wAARCAACAAIDASIAAhEBAxEB/8QAFQABAQAAAAAAAAAAAAAAAAAAAAb/xAAUEAEAAAAAAAAAAAAAAAAAAAAA/8QAFQEBAQAAAAAAAAAAAAAAAAAABgf/xAAUEQEAAAAAAAAAAAAAAAAAAAAA/9oADAMBAAIRAxEAPwCXAUUYf//Z");
 
     [Fact]
-    public Task MakesAnRfiOfACalloutFillsItAndExportsTheLog() => WithDrawing(async (doc, url, folder) =>
+    public Task MakesAnRfiOfACalloutFillsItAndExportsTheLog() => ViewerDoc.With(TestPdf.Drawing(2), async doc =>
     {
-        await doc.Page.Web.EvaluateJavascriptAsync("""
+        await doc.Run("""
             (() => { const m = window.allelin.model;
               const c = m.put(m.make('callout', 0, { rect: [300, 500, 450, 530], leaders: [[[250, 450], [300, 515]]] }, {}, { contents: 'Which beam size?' }));
-              m.select([c.id]); })(); 0
+              m.select([c.id]); })();
             """);
         Assert.True(RfiSummary.Makeable((await doc.WaitForAsync("selection")).GetProperty("summary")));
         var (ok, id, _) = RfiPage.MakeResult((await doc.CallAsync(RfiPage.MakeBody, new JsonObject { ["kind"] = "rfi" })).Value);
@@ -34,15 +33,15 @@ public class FindingsPageTests
         Assert.Null(RfiPage.SetRefusal((await doc.CallAsync(RfiPage.SetBody, new JsonObject { ["id"] = id, ["fields"] = edit.ToJson(row) })).Value));
         var counts = RfiCounts.Parse((await doc.CallAsync(RfiPage.CountsBody, new JsonObject())).Value);
         Assert.Equal(new RfiCounts(1, 0, 1, 1), counts);
-        var model = DocumentModel.Parse((await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        var model = await doc.ModelAsync();
         Assert.Equal(("Structural", "RFI 1\nWhich beam size?"), (MarkupTable.Row(model.Markups[0], model).Rfi!.AssignedTo, Markup.Text(model.Markups[0], "contents")));
 
         var options = RfiExportOptions.Defaults(counts);
         var workbook = RfiPage.WorkbookBytes((await doc.CallAsync(RfiPage.ExportXlsxBody, new JsonObject { ["options"] = options.ExcelJson("Ann") })).Value, out var error);
         using (var zip = new ZipArchive(new MemoryStream(workbook!)))
             Assert.Contains("Which beam size?", new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd());
-        var target = Path.Combine(folder, "RFI Log.pdf");
-        DocumentScheme.SetExportTarget(url, target, false);
+        var target = Path.Combine(doc.Folder.FullName, "RFI Log.pdf");
+        DocumentScheme.SetExportTarget(doc.Url, target, false);
         JsonElement exported = default;
         await doc.CallAsync(RfiPage.ExportPdfBody, new JsonObject { ["options"] = options.PdfJson("Ann", "Firm") }, m => { if (PageMessage.Type(m) == "exported") exported = m.Clone(); });
         Assert.True(RfiPage.IsLogExport(exported));
@@ -56,18 +55,18 @@ public class FindingsPageTests
     });
 
     [Fact]
-    public Task PlacesASiteItemWithAPhotoAndExportsTheSiteReport() => WithDrawing(async (doc, url, folder) =>
+    public Task PlacesASiteItemWithAPhotoAndExportsTheSiteReport() => ViewerDoc.With(TestPdf.Drawing(2), async doc =>
     {
         await doc.CallAsync(SiteVisitsText.ToggleBody, new JsonObject { ["o"] = SiteVisitsText.ShellOptions(["Closed"], "Ann", "") });
         // The panel's Place Site Item, then a click on the sheet.
-        await doc.Page.Web.EvaluateJavascriptAsync("""
+        await doc.Run("""
             (() => {
               [...document.querySelectorAll('.findings-panel button')].find((b) => b.textContent === 'Place Site Item').click();
               const v = window.allelin.state.viewport, c = document.getElementById('sheet').getBoundingClientRect();
               const [x, y] = v.convertToViewportPoint(400, 300);
               const fire = (type) => document.getElementById('marks').dispatchEvent(new PointerEvent(type, { bubbles: true, clientX: c.left + x, clientY: c.top + y, pointerId: 1 }));
               fire('pointerdown'); fire('pointerup');
-            })(); 0
+            })();
             """);
         var at = SiteItemAt.Parse(await doc.WaitForAsync("siteItemAt"));
         Assert.Equal((0, "1", "1", 400), (at.Page, at.Label, at.Sheet, (int)Math.Round(at.X)));
@@ -79,12 +78,12 @@ public class FindingsPageTests
         Assert.Equal(0xFF, SitePhotos.DataUrlBytes(thumb.GetString())![0]);
         await doc.CallAsync(SitePhotos.CaptionBody, new JsonObject { ["id"] = id, ["index"] = photo.Index, ["text"] = "North wall" });
         // A picture dropped on the window goes to the selected item once the program takes it.
-        await doc.Page.Web.EvaluateJavascriptAsync($$"""
+        await doc.Run($$"""
             (() => {
               const data = new DataTransfer();
               data.items.add(new File([Uint8Array.from(atob('{{Convert.ToBase64String(Jpeg)}}'), (c) => c.charCodeAt(0))], 'drop.jpg', { type: 'image/jpeg' }));
               document.getElementById('marks').dispatchEvent(new DragEvent('drop', { bubbles: true, cancelable: true, dataTransfer: data, clientX: 5, clientY: 5 }));
-            })(); 0
+            })();
             """);
         var dropped = PhotosDropped.Parse(await doc.WaitForAsync("photosDropped"));
         var added = PhotoAddResult.Parse((await doc.CallAsync(SitePhotos.TakeDroppedBody, new JsonObject { ["token"] = dropped.Token, ["options"] = PhotoSizes.Options("full") })).Value);
@@ -92,8 +91,8 @@ public class FindingsPageTests
 
         var defaults = SiteReportOptions.FromDefaults((await doc.CallAsync(SitePhotos.DefaultsBody, new JsonObject { ["ids"] = new JsonArray() })).Value);
         Assert.Equal(("selection", 1), (defaults.Scope, defaults.Listed));
-        var target = Path.Combine(folder, "Site report.pdf");
-        DocumentScheme.SetExportTarget(url, target, false);
+        var target = Path.Combine(doc.Folder.FullName, "Site report.pdf");
+        DocumentScheme.SetExportTarget(doc.Url, target, false);
         JsonElement exported = default;
         await doc.CallAsync(SitePhotos.ExportBody, new JsonObject { ["options"] = defaults.ToJson([], "Ann", "Firm") }, m => { if (PageMessage.Type(m) == "exported") exported = m.Clone(); });
         Assert.True(SitePhotos.IsReportExport(exported));
@@ -101,41 +100,40 @@ public class FindingsPageTests
         Assert.StartsWith("%PDF-", Encoding.ASCII.GetString(File.ReadAllBytes(target), 0, 5));
 
         // Saved and opened again, the item keeps its photo.
-        await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.save(); 0");
+        await doc.Run("window.allelin.save()");
         Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
-        await doc.Page.Web.EvaluateJavascriptAsync($"window.allelin.open({JsonSerializer.Serialize(url)}); 0");
-        await doc.WaitForAsync("page");
+        await doc.OpenAsync(doc.Url);
         var again = PhotoList.Parse((await doc.CallAsync(SitePhotos.ListBody, new JsonObject { ["id"] = id })).Value).Photos;
         Assert.Equal([("North wall", false), ("", false)], again.Select(p => (p.Caption, p.Missing)));
     });
 
     [Fact]
-    public Task PresentsTheSheetsUntilEscape() => WithDrawing(async (doc, _, _) =>
+    public Task PresentsTheSheetsUntilEscape() => ViewerDoc.With(TestPdf.Drawing(2), async doc =>
     {
         await doc.Page.Web.EvaluateJavascriptAsync(PresentationText.Start);
-        await doc.Page.Web.EvaluateJavascriptAsync("document.body.dispatchEvent(new KeyboardEvent('keydown', { key: 'ArrowRight', bubbles: true })); 0");
+        await doc.Run("document.body.dispatchEvent(new KeyboardEvent('keydown', { key: 'ArrowRight', bubbles: true }))");
         Assert.Equal(1, PageMessage.Page(await doc.WaitForAsync("page")).Index);
         Assert.Equal("true", (await doc.Page.Web.EvaluateJavascriptAsync("document.body.classList.contains('presenting')")).ToString());
-        await doc.Page.Web.EvaluateJavascriptAsync("document.body.dispatchEvent(new KeyboardEvent('keydown', { key: 'Escape', bubbles: true })); 0");
+        await doc.Run("document.body.dispatchEvent(new KeyboardEvent('keydown', { key: 'Escape', bubbles: true }))");
         Assert.False(PresentationText.Active(await doc.WaitForAsync("presentation")));
         Assert.Equal("false", (await doc.Page.Web.EvaluateJavascriptAsync("document.body.classList.contains('presenting')")).ToString());
     });
 
     [Fact]
-    public Task SetsTheBriefAgainstTheSpacesAndExportsTheCodeSummary() => WithDrawing(async (doc, _, _) =>
+    public Task SetsTheBriefAgainstTheSpacesAndExportsTheCodeSummary() => ViewerDoc.With(TestPdf.Drawing(2), async doc =>
     {
         // A 5 in square space at the default 1/4" = 1'-0": 400 sq ft.
-        await doc.Page.Web.EvaluateJavascriptAsync("window.allelin.model.pages[0].spaces = [{ id: 's', page: 0, name: 'Office 1', points: [[100, 100], [460, 100], [460, 460], [100, 460]] }]; 0");
+        await doc.Run("window.allelin.model.pages[0].spaces = [{ id: 's', page: 0, name: 'Office 1', points: [[100, 100], [460, 100], [460, 460], [100, 460]] }]");
         await doc.Page.Web.EvaluateJavascriptAsync(AreaProgramText.FirmTableScript("Use,Area per occupant (sq ft)\nBusiness,100\n"));
         await doc.Page.Web.EvaluateJavascriptAsync(AreaProgramText.ToggleScript);
         await doc.CallAsync(AreaProgramText.OpenedBody, AreaProgramText.OpenedArgs("brief", "brief.csv", Encoding.UTF8.GetBytes("Room,Area\nOffice,1500\n")));
-        await doc.Page.Web.EvaluateJavascriptAsync("[...document.querySelectorAll('.findings-panel button')].find((b) => b.textContent === 'CSV…').click(); 0");
+        await doc.Run("[...document.querySelectorAll('.findings-panel button')].find((b) => b.textContent === 'CSV…').click()");
         var save = AreaProgramText.ParseSave(await doc.WaitForAsync("programSave"));
         var text = Encoding.UTF8.GetString(save.Bytes);
         Assert.Equal(("summary", "csv"), (save.Kind, save.Format));
         Assert.Contains("Office,1500,400,-1100", text);
         Assert.Contains("Office 1,Business,400,100,4", text);
-        await doc.Page.Web.EvaluateJavascriptAsync("[...document.querySelectorAll('.findings-panel button')].find((b) => b.textContent === 'Use as the Firm\\'s Table').click(); 0");
+        await doc.Run("[...document.querySelectorAll('.findings-panel button')].find((b) => b.textContent === 'Use as the Firm\\'s Table').click()");
         Assert.StartsWith("Use,Area per occupant (sq ft)", AreaProgramText.ParseFirmTable(await doc.WaitForAsync("programFirmTable")));
         // Site Visits opened over it is the panel shown.
         await doc.CallAsync(SiteVisitsText.ToggleBody, new JsonObject { ["o"] = SiteVisitsText.ShellOptions(["Closed"], "Ann", "") });
@@ -143,7 +141,7 @@ public class FindingsPageTests
     });
 
     [Fact]
-    public Task ExportsAToolSetAndImportsItAndAProfileHoldingIt() => WithDrawing(async (doc, _, _) =>
+    public Task ExportsAToolSetAndImportsItAndAProfileHoldingIt() => ViewerDoc.With(TestPdf.Drawing(2), async doc =>
     {
         JsonObject[] entries =
         [
@@ -165,8 +163,4 @@ public class FindingsPageTests
         var profile = RevuProfile.FromAnswer(await doc.CallAsync("return await window.allelin.importRevuProfile(data, name);", RevuProfile.PageArgs(bpx.ToArray(), "Firm.bpx")), "Firm.bpx");
         Assert.Equal(2, profile["toolSets"]!.AsArray().Count);
     });
-
-    /// <summary>A two-sheet drawing of its own folder, opened in the page.</summary>
-    private static Task WithDrawing(Func<ViewerDoc, string, string, Task> body) =>
-        ViewerDoc.With(TestPdf.Drawing(2), doc => body(doc, doc.Url, doc.Folder.FullName));
 }
