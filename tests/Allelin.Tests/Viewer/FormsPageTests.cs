@@ -2,7 +2,6 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
@@ -12,7 +11,7 @@ namespace Allelin.Tests.Viewer;
 public class FormsPageTests
 {
     [Fact]
-    public Task AFieldFilledOnTheSheetRunsItsScriptAndIsInTheSavedFile() => WithDocument(FormPdf(), async (doc, url, _) =>
+    public Task AFieldFilledOnTheSheetRunsItsScriptAndIsInTheSavedFile() => WithDocument(FormPdf(), async doc =>
     {
         var (_, pressed) = await Call(doc, "while (!document.querySelector('#fields .field')) await new Promise(r => setTimeout(r, 20));"
             + " document.querySelector('#fields .field').dispatchEvent(new PointerEvent('pointerdown', { bubbles: true }));", FormScripts.NoArgs(), "formField");
@@ -24,14 +23,14 @@ public class FormsPageTests
         await doc.Text("window.allelin.save(); 0");
         Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
 
-        await doc.Text(Js.Statement("open", url) + " 0");
+        await doc.Text(Js.Statement("open", doc.Url) + " 0");
         Assert.Equal(new FormMessage("parsed", 2), FormMessage.Parse(await doc.WaitForAsync("form")));
         var data = await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Json));
         Assert.Equal("Ann", JsonNode.Parse(FormText.ExportedText(data.Value)!)!["name"]!.GetValue<string>());
     });
 
     [Fact]
-    public Task FormDataGoesOutAndComesBackAndTheFormFlattens() => WithDocument(FormPdf(), async (doc, _, _) =>
+    public Task FormDataGoesOutAndComesBackAndTheFormFlattens() => WithDocument(FormPdf(), async doc =>
     {
         var fdf = FormText.ExportedText((await doc.PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(FormFiles.Fdf))).Value)!;
         Assert.StartsWith("%FDF-1.2", fdf);
@@ -54,7 +53,7 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task CustomColumnsCheckTheirFormulasAndShowWhatTheyWorkOut() => WithDocument(TestPdf.Drawing(1), async (doc, _, _) =>
+    public Task CustomColumnsCheckTheirFormulasAndShowWhatTheyWorkOut() => WithDocument(TestPdf.Drawing(1), async doc =>
     {
         ColumnDef[] defs = [new("c1", "Rate", "number", null, "", "$", 2), new("c2", "Double", "formula", null, "[Rate] * 2", "$", 2)];
         Assert.Equal(("The formula reads.", false), CustomColumns.Check("[Rate] * 2", await doc.Text(CustomColumns.CheckScript("[Rate] * 2", defs, "c2"))));
@@ -71,42 +70,32 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task MarkupsExportedToAFileImportIntoAnotherDrawingAsTheSameMarkups() => WithDocument(TestPdf.Drawing(2), async (doc, url, path) =>
+    public Task MarkupsExportedToAFileImportIntoAnotherDrawingAsTheSameMarkups() => WithDocument(TestPdf.Drawing(2), async doc =>
     {
         await Put(doc, Rect("a", null), Line("b"));
         foreach (var format in new[] { MarkupFormat.Bax, MarkupFormat.Json })
         {
-            var file = Path.Combine(Path.GetDirectoryName(path)!, "out" + (format == MarkupFormat.Bax ? ".bax" : ".json"));
-            DocumentScheme.SetExportTarget(url, file, true);
+            var file = Path.Combine(doc.Folder.FullName, "out" + (format == MarkupFormat.Bax ? ".bax" : ".json"));
+            DocumentScheme.SetExportTarget(doc.Url, file, true);
             var (answer, exported) = await Call(doc, "return await window.allelin.exportMarkups(ids, { format });", MarkupExchange.ExportArgs(null, format), "exported");
-            DocumentScheme.SetExportTarget(url, null!, false);
-            Assert.Null(MarkupExchange.ExportError(answer, DocumentScheme.LastError(url)));
+            DocumentScheme.SetExportTarget(doc.Url, null!, false);
+            Assert.Null(MarkupExchange.ExportError(answer, DocumentScheme.LastError(doc.Url)));
             Assert.Equal(new FileInfo(file).Length, PageMessage.Int(exported!.Value, "bytes"));
         }
         var before = (await doc.ModelAsync()).Markups.Select(m => m.ToJsonString()).ToList();
-        var other = Path.Combine(Path.GetDirectoryName(path)!, "other.pdf");
-        File.WriteAllBytes(other, TestPdf.Drawing(2));
-        var otherUrl = DocumentScheme.Register(other);
-        try
+        var otherUrl = doc.Serve(doc.Write("other.pdf", TestPdf.Drawing(2)));
+        foreach (var file in new[] { "out.bax", "out.json" })
         {
-            foreach (var file in new[] { "out.bax", "out.json" })
-            {
-                await doc.Text(Js.Statement("open", otherUrl) + " 0");
-                await doc.WaitForAsync("markups");
-                var (text, _) = MarkupExchange.ReadImportFile(Path.Combine(Path.GetDirectoryName(path)!, file));
-                var report = ImportReport.FromAnswer(await doc.PageAsync("return await window.allelin.importMarkups(text, options);", MarkupExchange.ImportArgs(text!)), file);
-                Assert.Equal(2, report.Added);
-                Assert.Equal(before, (await doc.ModelAsync()).Markups.Select(m => m.ToJsonString()));
-            }
-        }
-        finally
-        {
-            DocumentScheme.Unregister(otherUrl);
+            await doc.OpenAsync(otherUrl, "markups");
+            var (text, _) = MarkupExchange.ReadImportFile(Path.Combine(doc.Folder.FullName, file));
+            var report = ImportReport.FromAnswer(await doc.PageAsync("return await window.allelin.importMarkups(text, options);", MarkupExchange.ImportArgs(text!)), file);
+            Assert.Equal(2, report.Added);
+            Assert.Equal(before, (await doc.ModelAsync()).Markups.Select(m => m.ToJsonString()));
         }
     });
 
     [Fact]
-    public Task TheListGoesToAWorkbookAndTheTakeoffSumsTheMeasures() => WithDocument(TestPdf.Drawing(1), async (doc, _, _) =>
+    public Task TheListGoesToAWorkbookAndTheTakeoffSumsTheMeasures() => WithDocument(TestPdf.Drawing(1), async doc =>
     {
         var box = Rect("a", null);
         box["space"] = "Office";
@@ -131,7 +120,7 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task MarkupsGoToDxfAndSvgDrawings() => WithDocument(TestPdf.Drawing(2), async (doc, _, _) =>
+    public Task MarkupsGoToDxfAndSvgDrawings() => WithDocument(TestPdf.Drawing(2), async doc =>
     {
         await Put(doc, Rect("a", null), Line("b"));
         var model = await doc.ModelAsync();
@@ -147,52 +136,33 @@ public class FormsPageTests
     });
 
     [Fact]
-    public Task APlacedPdfPageIsAMarkupThatStaysThroughSave() => WithDocument(TestPdf.Drawing(1), async (doc, url, path) =>
+    public Task APlacedPdfPageIsAMarkupThatStaysThroughSave() => WithDocument(TestPdf.Drawing(1), async doc =>
     {
-        var other = Path.Combine(Path.GetDirectoryName(path)!, "other.pdf");
-        File.WriteAllBytes(other, TestPdf.Drawing(2));
-        var otherUrl = DocumentScheme.Register(other);
-        try
-        {
-            var probe = PlacePdf.ParseProbe((await doc.PageAsync(PlacePdf.ProbeBody, PlacePdf.ProbeArgs(otherUrl))).Value);
-            Assert.Equal((2, 1224.0, false), (probe!.Pages.Count, probe.Pages[1].W, probe.Calibrated));
-            Assert.True((await doc.PageAsync(PlacePdf.PlaceBody, PlacePdf.PlaceArgs(otherUrl, 1, false, "other.pdf"))).Ok);
-            await doc.Text("window.allelin.save(); 0");
-            Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
-            await doc.Text(Js.Statement("open", url) + " 0");
-            await doc.WaitForAsync("markups");
-            var placed = (await doc.ModelAsync()).Markups.Single();
-            Assert.True(PictureScale.Scalable([placed]));
-            Assert.StartsWith("data:image/png;base64,", placed["placed"]!["picture"]!.GetValue<string>());
-        }
-        finally
-        {
-            DocumentScheme.Unregister(otherUrl);
-        }
+        var otherUrl = doc.Serve(doc.Write("other.pdf", TestPdf.Drawing(2)));
+        var probe = PlacePdf.ParseProbe((await doc.PageAsync(PlacePdf.ProbeBody, PlacePdf.ProbeArgs(otherUrl))).Value);
+        Assert.Equal((2, 1224.0, false), (probe!.Pages.Count, probe.Pages[1].W, probe.Calibrated));
+        Assert.True((await doc.PageAsync(PlacePdf.PlaceBody, PlacePdf.PlaceArgs(otherUrl, 1, false, "other.pdf"))).Ok);
+        await doc.Text("window.allelin.save(); 0");
+        Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
+        await doc.OpenAsync(doc.Url, "markups");
+        var placed = (await doc.ModelAsync()).Markups.Single();
+        Assert.True(PictureScale.Scalable([placed]));
+        Assert.StartsWith("data:image/png;base64,", placed["placed"]!["picture"]!.GetValue<string>());
     });
 
     [Fact]
-    public Task APlacedDxfIsGroupedLineworkFittedToASheetWithoutAScale() => WithDocument(TestPdf.Drawing(1), async (doc, _, path) =>
+    public Task APlacedDxfIsGroupedLineworkFittedToASheetWithoutAScale() => WithDocument(TestPdf.Drawing(1), async doc =>
     {
-        var dxf = Path.Combine(Path.GetDirectoryName(path)!, "plan.dxf");
-        File.WriteAllText(dxf, string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$INSUNITS", "70", "6", "0", "ENDSEC", "0", "SECTION", "2", "ENTITIES",
+        var dxfUrl = doc.Serve(doc.Write("plan.dxf", Encoding.UTF8.GetBytes(string.Join("\n", "0", "SECTION", "2", "HEADER", "9", "$INSUNITS", "70", "6", "0", "ENDSEC", "0", "SECTION", "2", "ENTITIES",
             "0", "LINE", "8", "0", "10", "0", "20", "0", "11", "10", "21", "0",
-            "0", "LWPOLYLINE", "8", "0", "90", "3", "70", "1", "10", "0", "20", "0", "10", "10", "20", "0", "10", "10", "20", "5", "0", "ENDSEC", "0", "EOF"));
-        var dxfUrl = DocumentScheme.Register(dxf);
-        try
-        {
-            var probe = PlaceDrawing.ParseProbe((await doc.PageAsync(PlaceDrawing.ProbeBody, PlaceDrawing.ProbeArgs(dxfUrl, "plan.dxf"))).Value);
-            Assert.Equal(new PlaceDrawing.Probe("10 × 5 m", false), probe);
-            var placed = await doc.PageAsync(PlaceDrawing.PlaceBody, PlaceDrawing.PlaceArgs(dxfUrl, "plan.dxf", null));
-            Assert.StartsWith("Fitted to the sheet", PlaceDrawing.PlacedNote(placed.Value));
-            var markups = (await doc.ModelAsync()).Markups;
-            Assert.Equal(["polyline", "polygon"], markups.Select(Markup.Type));
-            Assert.Single(markups.Select(Markup.Group).Distinct());
-        }
-        finally
-        {
-            DocumentScheme.Unregister(dxfUrl);
-        }
+            "0", "LWPOLYLINE", "8", "0", "90", "3", "70", "1", "10", "0", "20", "0", "10", "10", "20", "0", "10", "10", "20", "5", "0", "ENDSEC", "0", "EOF"))));
+        var probe = PlaceDrawing.ParseProbe((await doc.PageAsync(PlaceDrawing.ProbeBody, PlaceDrawing.ProbeArgs(dxfUrl, "plan.dxf"))).Value);
+        Assert.Equal(new PlaceDrawing.Probe("10 × 5 m", false), probe);
+        var placed = await doc.PageAsync(PlaceDrawing.PlaceBody, PlaceDrawing.PlaceArgs(dxfUrl, "plan.dxf", null));
+        Assert.StartsWith("Fitted to the sheet", PlaceDrawing.PlacedNote(placed.Value));
+        var markups = (await doc.ModelAsync()).Markups;
+        Assert.Equal(["polyline", "polygon"], markups.Select(Markup.Type));
+        Assert.Single(markups.Select(Markup.Group).Distinct());
     });
 
     /// <summary>A form of one page: a text field "name" whose script alerts what was typed, and a
@@ -239,6 +209,5 @@ public class FormsPageTests
     }
 
     /// <summary>Runs work on a page showing a document of its own, in a folder of its own.</summary>
-    private static Task WithDocument(byte[] pdf, Func<ViewerDoc, string, string, Task> work) =>
-        ViewerDoc.With(pdf, doc => work(doc, doc.Url, doc.Path), "markups");
+    private static Task WithDocument(byte[] pdf, Func<ViewerDoc, Task> work) => ViewerDoc.With(pdf, work, "markups");
 }
