@@ -25,8 +25,7 @@ public class DocToolsPageTests
     public Task CombinesFilesIntoOneThatOpensWithAllTheirSheets() => Gui.Run(async () =>
     {
         using var s = await OpenAsync(TestPdf.Drawing(4));
-        var other = Path.Combine(s.Folder.FullName, "other.pdf");
-        File.WriteAllBytes(other, TestPdf.Drawing(2));
+        var other = s.Write("other.pdf", TestPdf.Drawing(2));
         var target = Path.Combine(s.Folder.FullName, "combined.pdf");
         var progress = new List<DocToolsProgressMessage>();
         var args = DocToolsPage.CombineArgs([s.Path, other], s.Serve, new CombineOptions().ForPage(s.Serve(target)));
@@ -50,7 +49,7 @@ public class DocToolsPageTests
         Assert.Equal(480, Be(png!, 16));
 
         await s.ValueAsync("return await window.allelin.headers.apply(spec);", DocToolsPage.HeadersArgs(spec.ToJson(4)));
-        var model = DocumentModel.Parse((await s.Page.Web.EvaluateJavascriptAsync("window.allelin.getModel()")).ToString()!);
+        var model = await s.ModelAsync();
         Assert.Equal([("Header", "drawing.pdf"), ("Footer", "AB0002 sheet 3 of 4")],
             model.OnPage(2).Select(m => (Markup.Subject(m), Markup.Text(m, "contents"))));
         Assert.Equal(6, model.Markups.Count);
