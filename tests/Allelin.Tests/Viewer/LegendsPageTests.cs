@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
