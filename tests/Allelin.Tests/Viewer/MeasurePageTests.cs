@@ -170,8 +170,7 @@ public class MeasurePageTests
         await doc.Run("window.allelin.save(); 0");
         Assert.Equal("saved", PageMessage.Type(await doc.WaitForAsync("saved", "saveFailed")));
         await Drain(doc);
-        await doc.Run("window.allelin.open(window.allelin.state.url); 0");
-        await doc.WaitForAsync("page");
+        await doc.OpenAsync(doc.Url);
         var after = await doc.ModelAsync();
         Assert.Equal(Eighth.Name, after.ScaleFor(0).Name);
         Assert.Equal(Markup.Contents(volume), Markup.Contents(Assert.Single(after.Markups)));
