@@ -216,11 +216,7 @@ public class LayersPenPageTests
         await body(page);
     }, "markups", "sheet.pdf");
 
-    /// <summary>The next message of a type that passes the test; the others on the way are passed over.</summary>
-    private static async Task<JsonElement> Until(ViewerDoc page, string type, Func<JsonElement, bool> test)
-    {
-        var message = await page.WaitForAsync(type);
-        while (!test(message)) message = await page.WaitForAsync(type);
-        return message;
-    }
+    /// <summary>The next message of a type that passes the test; the others on the way are kept for a later ask.</summary>
+    private static Task<JsonElement> Until(ViewerDoc page, string type, Func<JsonElement, bool> test) =>
+        page.NextAsync(m => PageMessage.Type(m) == type && test(m));
 }
