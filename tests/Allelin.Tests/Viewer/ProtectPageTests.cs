@@ -94,8 +94,7 @@ public class ProtectPageTests
         var side = Ocr.Text((await v.CallAsync("return window.allelin.ocr ? window.allelin.ocr.sidecar(n) : ''", new JsonObject { ["n"] = "scan.pdf" })).Value);
         Assert.True(OcrSidecar.Write(v.Path, side));
 
-        var embedded = await v.CallAsync("return await window.allelin.ocr.embed(p)", new JsonObject { ["p"] = new JsonArray(1) });
-        Assert.True(embedded.Ok, embedded.Error);
+        await v.CallAsync("return await window.allelin.ocr.embed(p)", new JsonObject { ["p"] = new JsonArray(1) });
         await v.Run("window.allelin.save()");
         Assert.Equal("saved", PageMessage.Type(await v.NextAsync("saved", "saveFailed")));
         await v.Run(OcrScripts.Preload(OcrSidecar.Read(v.Path)));

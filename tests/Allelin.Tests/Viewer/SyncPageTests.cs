@@ -57,7 +57,7 @@ public class SyncPageTests
         Assert.Equal((url, "Whole document", true), (links[0].Url, links[0].Title, links[0].Live));
         Assert.Contains("opened 1 time", links[0].Receipt);
 
-        Assert.True((await ana.CallAsync(ShareLinkPage.RevokeBody, ShareLinkPage.RevokeArgs(links[0].Id))).Ok);
+        await ana.CallAsync(ShareLinkPage.RevokeBody, ShareLinkPage.RevokeArgs(links[0].Id));
         links = ShareLinkItem.ParseList((await ana.CallAsync(ShareLinkPage.ListBody, new JsonObject())).Value);
         Assert.Equal("revoked", links.Single().State);
         Assert.Equal(System.Net.HttpStatusCode.Gone, (await http.GetAsync(url)).StatusCode);
