@@ -42,14 +42,14 @@ internal static class A11y
     {
         // Recorded before the native call, so HasName and the audit see the name even when Update
         // leaves the property unset.
-        Names[Ptr(w)] = label;
+        Remember(w, label);
         Update(w, Gtk.AccessibleProperty.Label, label);
         if (description != null) Update(w, Gtk.AccessibleProperty.Description, description);
         if (w is Gtk.MenuButton or Gtk.DropDown or Gtk.ColorDialogButton
             && InnerButton(w) is { } inner)
         {
             // These nest their face: it needs the words too.
-            Names[Ptr(inner)] = label;
+            Remember(inner, label);
             Update(inner, Gtk.AccessibleProperty.Label, label);
             if (description != null) Update(inner, Gtk.AccessibleProperty.Description, description);
         }
@@ -95,8 +95,20 @@ internal static class A11y
         }
     }
 
+    private static void Remember(Gtk.Widget w, string label)
+    {
+        // The mark goes with the native widget, so a later widget at the same address starts unnamed.
+        w.SetData(NamedMark, 1);
+        Names[Ptr(w)] = label;
+    }
+
+    /// <summary>The name given through <see cref="Label"/>, or null; an entry left by a freed
+    /// widget at the same address lacks the mark.</summary>
+    private static string? Given(Gtk.Widget w) =>
+        w.GetData(NamedMark) != 0 && Names.TryGetValue(Ptr(w), out var n) ? n : null;
+
     /// <summary>True if a name has been given through <see cref="Label"/>.</summary>
-    public static bool HasName(Gtk.Widget w) => Names.ContainsKey(Ptr(w));
+    public static bool HasName(Gtk.Widget w) => Given(w) != null;
 
     /// <summary>
     /// Drops a name given above, for a widget that is reused for a different field.
@@ -271,12 +283,17 @@ internal static class A11y
         var seen = new HashSet<nint>();
         Walk(window, r, 1, "", seen);
         // Popovers are their own trees, walked afterwards.
+        var walked = new HashSet<nint>();
         foreach (var (name, p) in extra)
         {
-            // A popover listed more than once in extra is walked only once.
-            if (seen.Contains(Ptr(p))) continue;
+            // A popover listed more than once in extra is walked only once; one the window walk
+            // met was marked there but not entered.
+            if (!walked.Add(Ptr(p)) || seen.Contains(Ptr(p)) && p is not Gtk.Popover) continue;
             r.Lines.Add($"also: {name}");
+            seen.Remove(Ptr(p));
             Walk(p, r, 1, name, seen);
+            // Walk does not enter a popover, so its contents are walked here.
+            if (p is Gtk.Popover) foreach (var c in Children(p)) Walk(c, r, 1, name, seen);
         }
         return r;
     }
@@ -291,7 +308,7 @@ internal static class A11y
         {
             r.Elements++;
             // A name given through Label wins over the widget's own text.
-            var name = Names.TryGetValue(Ptr(w), out var n) ? n : Own(w);
+            var name = Given(w) ?? Own(w);
             var line = new string(' ', 2 * depth) + kind + " " + w.GetType().Name;
             if (name.Length > 0) line += $" name=\"{name}\"";
             var help = w.GetTooltipText();
@@ -321,4 +338,5 @@ internal static class A11y
 
     // Names given through Label, keyed by the widget's native pointer.
     private static readonly Dictionary<nint, string> Names = [];
+    private const string NamedMark = "allelin-a11y-named";
 }
