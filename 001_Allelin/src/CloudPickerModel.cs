@@ -212,6 +212,7 @@ internal sealed class CloudPickerModel
 		if (refresh) _listings.Remove(key);
 		if (_listings.ContainsKey(key))
 		{
+			_generation++;
 			Loading = false;
 			AfterShow();
 			Raise();
