@@ -477,7 +477,7 @@ internal sealed class Filmstrip
             // Textures are rebuilt only for tiles that exist; every other tile's picture is
             // cleared.
             if (_scaled.Get(t.Place.Index) is { } pixels) _textures[t.Place.Index] = Texture.NewForPixbuf(pixels);
-            t.Thumb.SetPaintable(_textures.GetValueOrDefault(t.Place.Index));
+            t.Thumb.SetPaintable(_namesOnly ? null : _textures.GetValueOrDefault(t.Place.Index));
         }
     }
 
