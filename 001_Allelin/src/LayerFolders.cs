@@ -179,9 +179,9 @@ internal static class LayerFolders
         var row = rows[target];
         // Onto None, a folder gets index 0 among the top level and a thing gets no index.
         if (row.IsNone) return new FolderDrop(null, dragged.IsFolder ? 0 : null);
-        // A loose or filed thing's row takes no drop, and neither does a folder's own row when
-        // that folder is the one dragged.
-        if (!row.IsFolder || Same(row, dragged)) return null;
+        // A loose or filed thing's row takes no drop, and a folder's row takes no dragged folder,
+        // its own included.
+        if (!row.IsFolder || dragged.IsFolder || Same(row, dragged)) return null;
         return new FolderDrop(row.Key, null);
     }
 
