@@ -460,12 +460,13 @@ internal sealed class LayersPanel
         string rowsKey = string.Join("\n", rows.Select(r => $"{r.Type}\t{r.Key}\t{r.Depth}"))
             + "\n" + string.Join("\n", _layers.Select(l => $"{l.Name}\t{l.Visible}\t{l.Locked}\t{l.Current}\t{l.Count}\t{l.HiddenBy}"))
             + "\n" + string.Join("\n", _folders.Folders.Select(fo => $"{fo.Id}\t{fo.Name}\t{fo.Visible}\t{fo.Shown}\t{fo.Locked}\t{fo.Solo}\t{fo.Layers}"))
-            + "\n" + _chosen + "\n" + _allowed();
+            + "\n" + _allowed();
         if (rowsKey == _rowsKey)
         {
             // The key is unchanged, so the rows stay as they are and only the folders' open or
-            // closed state is brought in line with the drawing.
+            // closed state and the chosen row's selection are brought in line.
             SyncCollapsed();
+            SyncSelection();
             return;
         }
         _rowsKey = rowsKey;
@@ -507,6 +508,14 @@ internal sealed class LayersPanel
         // The chosen layer's row is selected again after the rebuild.
         if (preview is not null) _list.SelectRow(preview);
         SyncCollapsed();
+    }
+
+    /// <summary>The chosen layer's row is selected on the kept rows; nothing chosen, nothing selected.</summary>
+    private void SyncSelection()
+    {
+        var want = _rowNames.FirstOrDefault(p => p.Value == _chosen).Key;
+        if (want is null) _list.UnselectAll();
+        else _list.SelectRow(want);
     }
 
     /// <summary>Folders whose collapsed state in the drawing differs from the view's are brought in line.</summary>
@@ -709,9 +718,9 @@ internal sealed class LayersPanel
             var items = RowMenu(layer, item);
             double mx = e.X, my = e.Y;
             if (row.TranslateCoordinates(Root, e.X, e.Y, out double mx2, out double my2)) { mx = mx2; my = my2; }
-            // Where the menu pops up is worked out before Render, because _chosen is part of the
-            // rows key. Choosing a different row makes Render rebuild the list, which removes this
-            // row, so translating its coordinates afterwards would have no row to translate from.
+            // Where the menu pops up is worked out before Render, because Render may rebuild the
+            // list, which removes this row, so translating its coordinates afterwards would have
+            // no row to translate from.
             _chosen = key;
             Render();
             FolderGtk.Popup(Root, items, mx, my);
