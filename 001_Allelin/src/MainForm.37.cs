@@ -495,14 +495,14 @@ internal sealed partial class MainForm : Form
                 _moreChest = false;
                 return;
             }
-            // ItemWidth counts every item, including unavailable ones and the right-aligned buy
+            // ToolbarDemand counts every available item, including the right-aligned buy
             // button. Whether that matches the planner's idea of the total is the planner's
             // business.
-            int total = _toolbar.Items.Cast<ToolStripItem>().Sum(ItemWidth);
+            int total = _toolbar.Items.Cast<ToolStripItem>().Sum(ToolbarDemand);
             Dictionary<string, ToolStripItem[]> byKey = hideable.ToDictionary(g => g.key, g => g.items, StringComparer.Ordinal);
             int separatorWidth = SeparatorWidth;
             IReadOnlyList<string> hidden = ToolbarOverflow.Fit(ToolbarOverflow.GiveWayOrder,
-                key => byKey.TryGetValue(key, out ToolStripItem[] items) ? items.Sum(ItemWidth) : 0,
+                key => byKey.TryGetValue(key, out ToolStripItem[] items) ? items.Sum(ToolbarDemand) : 0,
                 total, width, ItemWidth(_moreButton) + separatorWidth);
             foreach (string key in hidden)
             {
