@@ -389,9 +389,9 @@ sealed partial class MainWindow
             var toggle = CheckButton.NewWithLabel("Match the sheet's scale");
             var note = SheetRows.Note(PlacePdf.ScaleNote(probe, 0), 48);
             note.SetMarginTop(2);
-            // Matching is offered only with more than one page and only when the selected page can
+            // Matching is offered only when the selected page can
             // match.
-            void refreshNote(int i) { note.SetText(PlacePdf.ScaleNote(probe, i)); toggle.SetSensitive(probe.Pages.Count > 1 && probe.CanMatch(i)); }
+            void refreshNote(int i) { note.SetText(PlacePdf.ScaleNote(probe, i)); toggle.SetSensitive(probe.CanMatch(i)); }
             picker.OnNotify += (_, a) => { if (a.Pspec.GetName() == "selected") refreshNote((int)picker.GetSelected()); };
             refreshNote(0);
             var extra = Box.New(Orientation.Vertical, 0);
