@@ -45,7 +45,7 @@ internal sealed partial class MainWindow
         // The window may close during any await; every await below is followed by this check.
         if (_closed) return;
         var choice = await AskRedactionChoiceAsync(marks.Count, Redaction.SheetCount(marks), plan, extras);
-        if (choice is null || _closed) return;
+        if (choice is null || _closed || _docUrl != url) return;
 
         string copy = null;
         if (!choice.Replace) {
@@ -55,7 +55,9 @@ internal sealed partial class MainWindow
             // would then run against a different URL, so nothing is changed and no export target
             // is set.
             if (copy is null || _closed || _docUrl != url) return;
+            var typed = copy;
             copy = Redaction.WithPdfExtension(copy);
+            if (copy != typed && !await Dialogs.ReplaceAddedAsync(Window, copy) || _closed || _docUrl != url) return;
             // The copy may not be the document itself or any document open in a window, compared
             // by SamePath rather than by string, so the redacted bytes never land on a file being
             // shown.
@@ -406,8 +408,10 @@ internal sealed partial class MainWindow
         if (report is null || _closed)
             return;
         // The picked file is the one export target the bridge may write.
-        if (!report.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(report))
+        if (!report.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(report)) {
             report += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, report) || _closed) return;
+        }
         var reportUrl = DocumentScheme.Register(report);
         DocumentScheme.SetExportTarget(reportUrl, report, false);
         // The Excel copy beside the PDF; a stale one goes first.
