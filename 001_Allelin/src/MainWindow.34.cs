@@ -251,8 +251,8 @@ internal sealed partial class MainWindow
         var create = Gtk.Button.NewWithLabel("Start");
         create.AddCssClass("suggested-action");
         var cancel = Gtk.Button.NewWithLabel("Cancel");
-        cancel.OnClicked += (_, _) => reply.TrySetResult("cancel");
-        create.OnClicked += (_, _) => reply.TrySetResult("start");
+        cancel.OnClicked += (_, _) => { reply.TrySetResult("cancel"); dialog.Close(); };
+        create.OnClicked += (_, _) => { reply.TrySetResult("start"); dialog.Close(); };
         dialog.SetTitle("Sequence");
         dialog.AddCssClass(style.CssClass);
         dialog.SetChild(FormGrid.SheetContent([
