@@ -59,6 +59,11 @@ internal static class Dialogs
         => await ChooseAsync(parent, heading, body, new[] { (Cancel, "Cancel"), ("ok", okLabel) },
             suggested: destructive ? null : "ok", destructive: destructive ? "ok" : null) == "ok";
 
+    /// <summary>True when no file has the name the save dialog's answer became (its extension added), or the reader chose Replace</summary>
+    public static async Task<bool> ReplaceAddedAsync(Widget parent, string path)
+        => !System.IO.File.Exists(path) || await ConfirmAsync(parent, $"Replace \"{System.IO.Path.GetFileName(path)}\"?",
+            "A file with that name already exists. Replacing it overwrites its contents.", "Replace", destructive: true);
+
     /// <summary>A named file type, with its patterns</summary>
     public static FileFilter Filter(string name, params string[] patterns)
     {

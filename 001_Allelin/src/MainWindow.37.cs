@@ -548,7 +548,11 @@ internal sealed partial class MainWindow
         // ".pdf" is added only when the name lacks it and no file of that exact name exists. An
         // existing file without the extension keeps its name.
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target)) return;
+            if (_closed) return;
+        }
         // This window is included in the check, so the current document cannot be overwritten
         // either.
         if (_app.Windows.Any(w => w.DocumentPath is { } p && AppSettings.SamePath(p, target)))
