@@ -717,7 +717,7 @@ internal sealed partial class MainWindow
             foreach (Gtk.Widget row in pictureRows) row.SetVisible(picture);
             // The page row shows only for a PDF of two or more pages, and never while its list is
             // being refilled.
-            pageRow2.First().SetVisible(picture && pdf is { PageCount: > 1 } && !fillingPages);
+            foreach (Gtk.Widget row in pageRow2) row.SetVisible(picture && pdf is { PageCount: > 1 } && !fillingPages);
             foreach (Gtk.Widget row in paperRow) row.SetVisible(picture);
             foreach (Gtk.Widget row in noteRow) row.SetVisible(picture && pdf != null);
         }
@@ -727,14 +727,14 @@ internal sealed partial class MainWindow
         name.OnChanged += (_, _) => create.SetSensitive(
             kind.GetSelected() switch
             {
-                _ when kind.GetSelected() == PictureStampKind => pdfPath != null && pdf != null && name.GetText().Length > 0,
+                _ when kind.GetSelected() == PictureStampKind => (pdfPath != null && pdf != null || source != null) && name.GetText().Length > 0,
                 _ => title.GetText().Length > 0
             });
         // This is the same rule again, so editing either field re-evaluates it.
         title.OnChanged += (_, _) => create.SetSensitive(
             kind.GetSelected() switch
             {
-                _ when kind.GetSelected() == PictureStampKind => pdfPath != null && pdf != null && name.GetText().Length > 0,
+                _ when kind.GetSelected() == PictureStampKind => (pdfPath != null && pdf != null || source != null) && name.GetText().Length > 0,
                 _ => title.GetText().Length > 0
             });
         pageList.OnNotify += (_, e) =>
@@ -795,6 +795,7 @@ internal sealed partial class MainWindow
                 }
                 choose.SetLabel(isPdf ? "Making…" : Path.GetFileName(path));
                 chosen = path;
+                if (!isPdf) { pdfPath = null; pdf = null; ShowStampKind(); }
                 if (isPdf)
                 {
                     (Stamps.PdfStamp? made, string? no) = await MakePdfStampAsync(path, Stamps.DefaultPdfPage);
@@ -803,14 +804,15 @@ internal sealed partial class MainWindow
                         choose.SetLabel(no);
                         pdfPath = null;
                         pdf = null;
-                        file.SetVisible(false);
+                        file.SetVisible(true);
+                        choose.SetSensitive(true);
                         return;
                     }
                     pdfPath = path;
                     pdf = made;
                     file.SetVisible(true);
                     choose.SetSensitive(true);
-                    pageRow2.First().SetVisible(made.PageCount > 1);
+                    foreach (Gtk.Widget row in pageRow2) row.SetVisible(made.PageCount > 1);
                     RefillPages(made);
                     // The file name fills the stamp's name only when the user has not typed one.
                     if (name.GetText().Length == 0) name.SetText(StampNameText(Path.GetFileNameWithoutExtension(path)));
@@ -825,6 +827,7 @@ internal sealed partial class MainWindow
             if (chosen == null) return;
             choose.SetLabel(Path.GetFileName(chosen));
             SourceAccepted(chosen);
+            create.SetSensitive(name.GetText().Length > 0);
         };
         // Text is the kind at opening, so all picture, page, paper and note rows are hidden after
         // ShowStampKind.
