@@ -301,7 +301,7 @@ sealed partial class MainWindow
                 AppSettings.RememberTitleBlockRegions(path, regions);
 
                 var (block, error) = await ReadTitleBlocksAsync(regions, range);
-                if (_closed) return;
+                if (_closed || !string.Equals(_path, path, StringComparison.Ordinal)) return;
                 if (block == null)
                 {
                     await Dialogs.InfoAsync(Window, "Couldn't read the sheets", error ?? "");
@@ -325,7 +325,8 @@ sealed partial class MainWindow
                 var choice = await TitleBlockLabelsDialog.AskAsync(Window, block, range,
                     (rows, format) => TitleBlockPreviewAsync(rows, format),
                     r => ReadTitleBlocksAsync(boxes, r));
-                if (choice == null || _closed) return;
+                if (choice == null || _closed
+                    || !string.Equals(_path, path, StringComparison.Ordinal)) return;
                 range = choice.Range;
                 // Goes back to drawing boxes, keeping the chosen range.
                 if (choice.PickAgain) continue; // back to the box drawing, same preview settings
@@ -333,7 +334,7 @@ sealed partial class MainWindow
                 var result = await PageAsync(
                     "return JSON.parse(await window.allelin.regionLabels.apply(o));",
                     TitleBlockLabels.ApplyArgs(choice), TimeSpan.FromMinutes(2));
-                if (_closed) return;
+                if (_closed || !string.Equals(_path, path, StringComparison.Ordinal)) return;
                 // A failed apply reports an all-zero outcome together with the page's error.
                 var done = result.Ok ? TitleBlockLabels.ParseOutcome(result.Value)
                     : new TitleBlockOutcome(0, 0, 0, 0, 0); // the apply itself failed
