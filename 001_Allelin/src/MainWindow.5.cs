@@ -758,6 +758,10 @@ internal sealed partial class MainWindow
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
         {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed || _path != path || _docUrl is null)
+            {
+                return;
+            }
         }
         // The copy must not overwrite the source or a document open in another window.
         if (AppSettings.SamePath(target, path) || _app.Windows.Any(w => w.DocumentPath is { } other && AppSettings.SamePath(other, target)))
