@@ -183,7 +183,7 @@ namespace Allelin
                 {
                     // reopen keeps this window and the current page and zoom; recovery is still
                     // offered, so an autosave written before the crash can come back.
-                    OpenDocument(_path, reopen: true);
+                    OpenDocument(_picturePath ?? _path, reopen: true);
                 }
             };
 
@@ -554,6 +554,10 @@ namespace Allelin
             if (!newPath.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(newPath))
             {
                 newPath += ".pdf";
+                if (!await Dialogs.ReplaceAddedAsync(Window, newPath))
+                {
+                    return false;
+                }
             }
             // The target must be set before saving so the write goes to the new file; on failure
             // it is cleared so a later plain Save writes the original again.
