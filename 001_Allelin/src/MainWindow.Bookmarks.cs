@@ -449,7 +449,10 @@ internal sealed partial class MainWindow
         {
             foreach (var node in list)
             {
-                for (var owner = node.Parent; owner is not null; owner = owner.Parent)
+                // Outermost ancestor first, so each opened row reveals the next one down.
+                var chain = new List<OutlineNode>();
+                for (var up = node.Parent; up is not null; up = up.Parent) chain.Insert(0, up);
+                foreach (var owner in chain)
                 {
                     var at = PositionOf(owner);
                     if (at >= 0 && _bookmarkTreeModel!.GetRow((uint)at) is { } r && !r.GetExpanded())
