@@ -59,7 +59,7 @@ internal sealed partial class MainWindow
                 : async () =>
                 {
                     var result = await PageAsync("return await window.allelin.detectRevisions({});", new JsonObject(),
-                        TimeSpan.FromMinutes(ChevronInkHeight));
+                        TimeSpan.FromMinutes(10));
 
                     return result.Ok
                         ? (DetectRevisions.Parse(result.Value), null)
