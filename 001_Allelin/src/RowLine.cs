@@ -164,7 +164,7 @@ sealed class RowLine
     public static void CentreOnCentredLine(Widget glyph, Widget field, int height)
     {
         var layout = field.CreatePangoLayout("H");
-        layout.GetPixelExtents(out _, out var ink);
+        layout.GetPixelExtents(out var ink, out _);
         var baseline = layout.GetBaseline() / (double)PangoScale;
         // Ink top centred in the line, less ink.Y gives the layout top, plus the baseline, less
         // half the cap: for height 30, ink 9 at y 4, baseline 13, cap 9: 10 - 4 + 13 - 4.5 = 14.5.
