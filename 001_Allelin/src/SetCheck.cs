@@ -254,7 +254,7 @@ internal static class SetCheck
         // With no findings, the sheet count is the one the page reported. Otherwise it is only the
         // sheets that have a finding.
         if (r.Findings.Count == 0)
-            return "No findings on " + SetText.Plural(r.Sheets, "sheet") + (r.Files > 1 ? " in " + SetText.Plural(r.Files, "file") : "") + ".";
+            return "No findings on " + SetText.Plural(r.Sheets, "sheet") + (r.Files > 1 ? " in " + SetText.Plural(r.Files, "file") : "") + "." + (r.Cancelled ? " " + CancelledNote : "");
         var shown = r.Findings.Where(f => !f.Ignored).ToList();
         var errors = shown.Count(f => f.IsError);
         var checks = shown.Count - errors;
