@@ -90,7 +90,7 @@ internal static class ShortcutBindings
         return ActionIds.TryGetValue(action, out var id) ? id : null;
     }
 
-    public static bool IsCatalogTitle(string label) => _byTitle!.ContainsKey(TitleKey(label));
+    public static bool IsCatalogTitle(string label) => TitleKey(label) is var title && _byTitle!.ContainsKey(title);
 
     /// <summary>The GTK accelerator for a control: its command's key when the map has one,
     /// else the accelerator passed in. Records the control's action and label.</summary>
