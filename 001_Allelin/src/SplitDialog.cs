@@ -112,6 +112,9 @@ internal sealed class SplitDialog : PageToolDialog
     /// </summary>
     private void Replan()
     {
+        // Split waits for the plan that matches the current options; a plan still running is dropped.
+        _split.Enabled = false;
+        _generation++;
         _debounce.Stop();
         _debounce.Start();
     }
