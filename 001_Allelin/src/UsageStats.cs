@@ -37,7 +37,7 @@ internal static class UsageStats
         var operation = PageMessage.Str(m, "operation");
         if (string.IsNullOrEmpty(operation)) return null;
         var reason = PageMessage.Str(m, "reason");
-        reason = string.IsNullOrEmpty(reason) ? "unknown" : reason;
+        reason = IsReasonWord(reason) ? reason! : "unknown";
         // Cancels produce no event at all, and Properties refuses them too.
         if (reason == "cancelled") return null;
         // The OS code passes only as a code word; otherwise it is left out and the event is still
