@@ -908,7 +908,7 @@ internal sealed class WelcomeWindow
         Telemetry.Count("recent", "opened");
         if (item.IsSet)
         {
-            _ = OpenSetAsync(item.Path, _window);
+            _ = OpenSetAsync(item.Path, _window, TabHostNow);
         }
         else
         {
@@ -1017,7 +1017,7 @@ internal sealed class WelcomeWindow
     {
         Act("open_set");
         var folder = await Dialogs.SelectFolderAsync(_window, "Open Folder as Set");
-        if (folder != null) await OpenSetAsync(folder, _window);
+        if (folder != null) await OpenSetAsync(folder, _window, TabHostNow);
     }
 
     private async Task RevealAsync(RecentItem item)
