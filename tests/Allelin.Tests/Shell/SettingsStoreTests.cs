@@ -54,4 +54,18 @@ public class SettingsStoreTests
             Assert.Equal("Ctrl+Shift+Alt+S", KeyCatalog.Shared.Effective(KeyCatalog.Shared.Command("file.save")!, AppSettings.ShortcutOverrides)!.Display);
         });
     }
+
+    [Fact]
+    public void Restore_defaults_keeps_the_saved_digital_ids_and_seal_presets()
+    {
+        SettingsFolder.Use(_ =>
+        {
+            AppSettings.SavedDigitalIds = """[{"id":"a"}]""";
+            AppSettings.SealPresetsJson = """[{"name":"PE"}]""";
+
+            AppSettings.RestoreDefaults(true);
+            Assert.Equal("""[{"id":"a"}]""", AppSettings.SavedDigitalIds);
+            Assert.Equal("""[{"name":"PE"}]""", AppSettings.SealPresetsJson);
+        });
+    }
 }
