@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Allelin.Tests.WebKitTests;
 using Xunit;
 
 namespace Allelin.Tests.Viewer;
@@ -73,6 +74,22 @@ public class LayersPenPageTests
         Assert.Equal((id, 1), (rows[2].Folder, rows[2].Depth));
         Assert.Equal(id, layers.Single(l => l.Name == "Site").HiddenBy);
         Assert.Equal("Folder Phase 1, 1 layer, hidden", LayerFolders.RowName("markup", LayerFolderState.Parse(message, "markup").Folders[0]));
+    });
+
+    [Fact]
+    public Task ChoosingALayerKeepsItsRowAndItsDoubleClick() => Gui.Run(() =>
+    {
+        // The panel's rows are libadwaita's, set up on the GTK thread as the program does.
+        Adw.Module.Initialize();
+        var panel = new LayersPanel(() => null!, _ => Task.FromResult("null"), () => { }, () => true);
+        panel.Apply([new LayerInfo("1", "Site", true, "markup", 0, 2), new LayerInfo("2", "Notes", true, "markup", 0, 1)], false);
+        var list = Descendants(panel.Root).OfType<Gtk.ListBox>().Single();
+        var row = list.GetRowAtIndex(1)!;
+        // The first click of a double-click chooses the row; the row, and its double-click, stay.
+        list.SelectRow(row);
+        Assert.Equal(list.Handle.DangerousGetHandle(), row.GetParent()?.Handle.DangerousGetHandle());
+        Assert.True(row.IsSelected());
+        return Task.CompletedTask;
     });
 
     [Fact]
@@ -188,6 +205,12 @@ public class LayersPenPageTests
         window.type = (keys) => [...keys].forEach(k => document.dispatchEvent(new KeyboardEvent('keydown', { key: k === '\n' ? 'Enter' : k, bubbles: true, cancelable: true })));
         0
         """;
+
+    private static IEnumerable<Gtk.Widget> Descendants(Gtk.Widget w)
+    {
+        for (var c = w.GetFirstChild(); c is not null; c = c.GetNextSibling())
+            foreach (var d in Descendants(c).Prepend(c)) yield return d;
+    }
 
     private static List<(double X, double Y)> Points(JsonObject markup) =>
         markup["geometry"]!["points"]!.AsArray().Select(p => (p![0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToList();
