@@ -35,4 +35,21 @@ public class ToolPaletteTests
         Assert.False(palette.Visible);
         Assert.Empty(Close(window));
     }
+
+    [Fact]
+    public void With_the_palette_out_the_tools_left_on_the_bar_fit_without_the_More_menu()
+    {
+        using var context = new MultiWindowContext();
+        var window = new MainForm(context, null);
+        window.Show();
+        var items = All<ToolStrip>(window).Single(s => s.Items.Cast<ToolStripItem>().Any(i => i.AccessibleName == "More tools")).Items.Cast<ToolStripItem>().ToList();
+
+        ToolPalette.Toggle(window);
+        bool more = items.Single(i => i.AccessibleName == "More tools").Available, chest = items.Single(i => i.Text == "Tool Chest").Available;
+        ToolPalette.Toggle(window);
+
+        Assert.False(more);
+        Assert.True(chest);
+        Assert.Empty(Close(window));
+    }
 }
