@@ -457,7 +457,7 @@ namespace Allelin
             page.Buttons.Add(TaskDialogButton.Cancel);
             page.DefaultButton = copyButton;
             var answer = TaskDialog.ShowDialog(this, page);
-            if ((answer != copyButton && answer != replaceButton) || IsDisposed) return;
+            if ((answer != copyButton && answer != replaceButton) || IsDisposed || _docId != docId) return;
             var choice = new RedactionChoice(answer == replaceButton, page.Verification.Checked);
 
             string? copy = null;
