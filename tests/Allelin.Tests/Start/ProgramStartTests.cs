@@ -82,6 +82,20 @@ public partial class ProgramStartTests
         await run.WaitForAsync(() => run.Err.Contains("place \"Sheet 1 of 2\""));
     }
 
+    [Fact]
+    public async Task APictureOpensAgainAfterTheDrawingViewStops()
+    {
+        var picture = Path.Combine(Directory.CreateTempSubdirectory("allelin-start-picture-").FullName, "site photo.png");
+        File.WriteAllBytes(picture, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
+        using var run = new Run(picture);
+        await run.WaitForAsync(() => run.Err.Contains("place \"Sheet 1 of 1\""));
+        int at = run.Err.Length;
+        run.KillWebProcess();
+        // The restarted view opens the picture again, not its untitled PDF path.
+        await run.WaitForAsync(() => run.Err[at..] is var e && e.Contains("terminated") && (e.Contains("place \"Sheet 1 of 1\"") || e.Contains("Couldn't open")));
+        Assert.DoesNotContain("Couldn't open", run.Err[at..]);
+    }
+
     /// <summary>A drawing of this many sheets, in a folder of its own.</summary>
     internal static string Drawing(int sheets)
     {
@@ -144,6 +158,19 @@ public partial class ProgramStartTests
         {
             _process.StandardInput.WriteLine(line);
             _process.StandardInput.Flush();
+        }
+
+        /// <summary>Kills the run's WebKit web process, as a crash of the drawing view does.</summary>
+        public void KillWebProcess()
+        {
+            static int Parent(int pid)
+            {
+                try { var stat = File.ReadAllText($"/proc/{pid}/stat"); return int.Parse(stat[(stat.LastIndexOf(')') + 2)..].Split(' ')[1]); }
+                catch (IOException) { return 0; }
+            }
+            bool ours(int pid) { while (pid > 1 && pid != _process.Id) pid = Parent(pid); return pid == _process.Id; }
+            foreach (var web in Process.GetProcesses().Where(p => p.ProcessName.StartsWith("WebKitWebProces") && ours(p.Id)))
+                web.Kill();
         }
 
         public async Task<int> ExitAsync()
