@@ -186,6 +186,9 @@ internal sealed class SplitSheet : PageToolSheet<SplitSheet.Answer>
     {
         // Each change restarts the 150 ms wait. Typing "12" quickly therefore asks the engine
         // once, with "12".
+        // Split waits for the plan that matches the current options; a plan still running is dropped.
+        _split.SetSensitive(false);
+        _generation++;
         if (_timer != 0)
         {
             GLib.Functions.SourceRemove(_timer);
