@@ -76,6 +76,7 @@ public class SetCheckTests
         Assert.Equal("3 findings on 3 sheets in 3 files: all ignored · 3 ignored " + SetCheck.CancelledNote, SetCheck.Summary(all));
 
         Assert.Equal("No findings on 12 sheets in 3 files.", SetCheck.Summary(r with { Findings = [] }));
+        Assert.Equal("No findings on 12 sheets in 3 files. " + SetCheck.CancelledNote, SetCheck.Summary(r with { Findings = [], Cancelled = true }));
         Assert.Equal(SetCheck.UnignoreButton, SetCheck.IgnoreTitle(SetCheck.Shown(r, CheckFilter.Ignored)));
     }
 
