@@ -54,5 +54,9 @@ public class SplitDialogTests
         Pump(ms: 100);
         Assert.True(((Button)dialog.AcceptButton).Enabled);
         Assert.Equal(SplitMode.Ranges, dialog.Options.Mode);
+
+        // An edit takes Split away until the plan for it arrives.
+        Named<TextBox>(dialog, "Sheet ranges").Text = "1-4";
+        Assert.False(((Button)dialog.AcceptButton).Enabled);
     }
 }
