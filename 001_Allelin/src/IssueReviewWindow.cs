@@ -163,7 +163,7 @@ sealed class IssueReviewWindow
     static int NoteTop(DropDown field, Label note)
     {
         Pango.Layout layout = field.CreatePangoLayout(IssueReview.FilterTitles[0]);
-        layout.GetPixelExtents(out _, out Pango.Rectangle ink);
+        layout.GetPixelExtents(out Pango.Rectangle ink, out _);
         // Pango reports the baseline in Pango units, 1024 to a pixel. The ink box is centred in
         // the field's height, and its top offset is taken off to find where the glyphs' baseline
         // lands.
