@@ -397,6 +397,7 @@ internal sealed class CombineSheet {
                 _list.SuggestedName, [Dialogs.PdfFilter()]);
             if (picked == null || _closed) return; // cancelled: back to the sheet, still open
             var target = CombineList.WithPdfExtension(picked); // a typed name arrives extensionless
+            if (target != picked && !await Dialogs.ReplaceAddedAsync(_parent, target) || _closed) return;
             if (_list.NameProblem(target) is { } problem) {
                 await Dialogs.InfoAsync(_parent, "Choose another name", problem);
                 return;

@@ -128,6 +128,8 @@ internal sealed partial class MainWindow
 			return;
 
 		var (exportFormat, file) = MarkupExchange.Resolve(target, format.Format);
+		if (file != target && !await Dialogs.ReplaceAddedAsync(Window, file) || _closed || _docUrl != url)
+			return;
 		// Writing over a file that this or another window has open is refused.
 		if (AppSettings.SamePath(file, path)
 			|| _app.Windows.Any(w => w.DocumentPath is { } p && AppSettings.SamePath(p, file)))
@@ -404,6 +406,8 @@ internal sealed partial class MainWindow
 		// dialog is kept as chosen.
 		if (!chosen.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(chosen))
 			chosen += ".pdf";
+		if (chosen != target && !await Dialogs.ReplaceAddedAsync(Window, chosen) || _closed || _path != path || _docUrl == null)
+			return;
 
 		// A document that is open would be written over rather than copied.
 		if (AppSettings.SamePath(chosen, path) || _app.Windows.Any(w =>
@@ -771,6 +775,8 @@ internal sealed partial class MainWindow
 
 		// The format's extension is made sure of here, whatever name was typed.
 		var target = FormFiles.WithExtension(chosen, format);
+		if (target != chosen && !await Dialogs.ReplaceAddedAsync(Window, target) || _closed)
+			return;
 		var res = await PageAsync("return window.allelin.exportFormData(format);", FormScripts.ExportArgs(format));
 		if (_closed)
 			return;

@@ -118,6 +118,7 @@ internal sealed partial class MainWindow
         // ".pdf" is added only when it wasn't typed and no file already has that exact name. So
         // "plan" becomes "plan.pdf", while "plan.PDF" and an existing "plan" keep their names.
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target)) { target += ".pdf"; }
+        if (target != chosen && !await Dialogs.ReplaceAddedAsync(Window, target) || _closed || _docUrl == null) { return; }
         // Writing over a file shown in any window, or over a file of the set being read, is
         // refused.
         bool writingTheOpenDocument = (_path != null && AppSettings.SamePath(target, _path))
@@ -292,6 +293,7 @@ internal sealed partial class MainWindow
         if (set && _setFolder != null) { IssuedFolder.AfterSave(_setFolder, target); }
         if (target == null || _closed || _docUrl == null) { return; }
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target)) { target += ".pdf"; }
+        if (target != chosen && !await Dialogs.ReplaceAddedAsync(owner, target) || _closed || _docUrl == null) { return; }
         if ((_path != null && AppSettings.SamePath(target, _path))
             || _app.Windows.Any(x => x.DocumentPath is { } here && AppSettings.SamePath(here, target)))
         {

@@ -38,7 +38,11 @@ internal sealed partial class MainWindow
         // Adds ".pdf" only when the name lacks it and no file of that exact name exists, so an
         // existing extensionless file the user chose is kept as named.
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed)
+                return null;
+        }
         // Refuses a target that is this document or one open in any window, so the overlay never
         // writes over an open document.
         if ((current != null && AppSettings.SamePath(target, current))

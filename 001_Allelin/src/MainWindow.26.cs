@@ -121,7 +121,11 @@ internal sealed partial class MainWindow
         // kept as is.
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) &&
             !File.Exists(target))
+        {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed ||
+                _path != sourcePath || _docUrl == null) return;
+        }
         // Never write over a document that is open, this one included.
         if (AppSettings.SamePath(target, sourcePath) ||
             _app.Windows.Any(w =>

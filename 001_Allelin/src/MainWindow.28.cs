@@ -628,7 +628,11 @@ sealed partial class MainWindow
 		if (target is null || _closed) return;
 		// Only names not ending in .json get the extension. For example, "office" becomes
 		// "office.allelin-profile.json" and "office.json" stays as it is.
-		if (!target.EndsWith(".json", StringComparison.OrdinalIgnoreCase)) target += ".allelin-profile.json";
+		if (!target.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+		{
+			target += ".allelin-profile.json";
+			if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed) return;
+		}
 		try { ProfileFile.Write(target, profile); }
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
 		{

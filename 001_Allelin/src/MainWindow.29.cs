@@ -385,7 +385,12 @@ internal sealed partial class MainWindow
         }
         // The extension is added before the comparisons below, so "plan" and "plan.pdf" are caught
         // as the same name.
+        var typed = target;
         target = CombineList.WithPdfExtension(target);
+        if (target != typed && !await Dialogs.ReplaceAddedAsync(Window, target) || _closed)
+        {
+            return;
+        }
         if (ReducePlan.For(path, false).IsDocument(target))
         {
             await Dialogs.InfoAsync(Window, "Choose another name",

@@ -365,7 +365,11 @@ internal sealed partial class MainWindow
         var ext = excel ? ".xlsx" : ".pdf";
         // The extension is added only when missing and no file of the typed name exists. "log"
         // becomes "log.pdf"; "log.PDF" is kept as typed.
-        if (!file.EndsWith(ext, StringComparison.OrdinalIgnoreCase) && !File.Exists(file)) file += ext;
+        if (!file.EndsWith(ext, StringComparison.OrdinalIgnoreCase) && !File.Exists(file))
+        {
+            file += ext;
+            if (!await Dialogs.ReplaceAddedAsync(Window, file) || _closed || _path != path || _docUrl == null) return;
+        }
         if (excel) await ExportRfiLogExcelAsync(file, options); else await ExportRfiLogPdfAsync(path, file, options);
     }
 

@@ -101,7 +101,10 @@ sealed partial class MainWindow
         // written as chosen.
         if (!target.EndsWith("." + format, StringComparison.OrdinalIgnoreCase)
             && !System.IO.File.Exists(target))
+        {
             target += "." + format;
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed || _docUrl == null) return;
+        }
         var (file, folder) = SetCheck.ExportTitles(
             SetCheckIsSet ? _setFolder : null, _path);
         // This check runs after the extension is added, so it compares the final path.

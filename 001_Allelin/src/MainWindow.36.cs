@@ -140,8 +140,10 @@ internal sealed partial class MainWindow {
         if (target == null || _closed) return;
         // A typed name without .pdf gets the extension. An existing file picked as it is keeps its
         // name.
-        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target)) {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed) return;
+        }
         // The summary may not overwrite one of the files the batch reads.
         if (_setFiles.Any(f => AppSettings.SamePath(f.Path, target))) {
             await Dialogs.InfoAsync(Window, $"\"{System.IO.Path.GetFileName(target)}\" is a file of the set",

@@ -126,7 +126,11 @@ internal sealed partial class MainWindow
         if (target == null || _closed) return;
         // An existing file chosen without the extension keeps its name. A new name such as "log"
         // becomes "log.pdf".
-        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target)) target += ".pdf";
+        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
+            target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed) return;
+        }
 
         // Writing over a file of the set would destroy one of its inputs.
         if (_setFiles.Any(f => AppSettings.SamePath(f.Path, target)))

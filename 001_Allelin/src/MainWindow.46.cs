@@ -409,7 +409,11 @@ internal sealed partial class MainWindow
         if (target is null || _closed || _docUrl is null) return;
         // Adds ".pdf" unless the name already ends with it. A chosen existing file without that
         // extension is kept as named. For example, "plan" becomes "plan.pdf".
-        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target)) target += ".pdf";
+        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
+            target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed || _docUrl is null) return;
+        }
         // Writing into an open drawing pulls the file out from under its viewer, however the name was
         // reached (typed over the suggestion, or taken from a second window of the same drawing).
         if (AppSettings.SamePath(target, path) || _app.Windows.Any(w => w.DocumentPath is { } open && AppSettings.SamePath(open, target)))

@@ -316,6 +316,7 @@ internal sealed partial class MainWindow
         // Picking the open document's own file runs the replace flow, with its confirmation,
         // instead of writing a copy over it.
         if (plan.IsDocument(target)) return await ReduceReplaceAsync();
+        if (target != chosen && !await Dialogs.ReplaceAddedAsync(Window, target) || _closed) return false;
         // Refuses a name that is open in any window, as judged by CopyNameProblem.
         var copyProblem = Redaction.CopyNameProblem(target, path,
             p => _app.Windows.Any(w => w.DocumentPath is { } wp && AppSettings.SamePath(wp, p)));

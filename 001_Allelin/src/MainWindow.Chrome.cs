@@ -224,7 +224,10 @@ internal sealed partial class MainWindow
             // ".pdf" is added only when the name lacks it and nothing exists at the typed path, so
             // an existing file picked in the dialog keeps its name.
             if (!report.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(report))
+            {
                 report += ".pdf";
+                if (!await Dialogs.ReplaceAddedAsync(Window, report) || _closed) return;
+            }
             reportUrl = DocumentScheme.Register(report);
             DocumentScheme.SetExportTarget(reportUrl, report, false);
         }

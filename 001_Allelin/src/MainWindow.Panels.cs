@@ -666,6 +666,7 @@ internal sealed partial class MainWindow
         // The extension is applied before the comparisons, so a name typed without it still
         // matches the open file.
         string target = CombineList.WithPdfExtension(chosen);
+        if (target != chosen && !await Dialogs.ReplaceAddedAsync(Window, target) || _closed) return;
         // The copy may not replace this document or any document open in another window.
         if ((AppSettings.SamePath(Path.GetFullPath(target), Path.GetFullPath(path))
                 || _app.Windows.Any(w => { string p = w.DocumentPath; return p != null && AppSettings.SamePath(p, target); })))

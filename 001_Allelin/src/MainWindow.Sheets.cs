@@ -520,6 +520,10 @@ internal sealed partial class MainWindow
                 if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
                 {
                     target += ".pdf";
+                    if (copyPath == null && !await Dialogs.ReplaceAddedAsync(Window, target) || _docUrl == null || _closed)
+                    {
+                        return (false, false);
+                    }
                 }
                 DocumentScheme.SetSaveTarget(_docUrl, target);
                 return (true, true);

@@ -164,7 +164,10 @@ internal sealed partial class MainWindow
         // exists, so "Report" becomes "Report.pdf", while "Report.PDF" and an existing
         // extensionless file are kept as typed.
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed || _path != path || _docUrl == null) return;
+        }
         // Refuses to write over the current document or over a document open in any window.
         if (AppSettings.SamePath(target, path)
             || _app.Windows.Any(w => w.DocumentPath is { } p && AppSettings.SamePath(p, target)))
@@ -506,7 +509,10 @@ internal sealed partial class MainWindow
             Path.GetDirectoryName(path), r.Name, Dialogs.PdfFilter());
         if (target == null || _closed || _path != path || _docUrl == null) return;
         if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
             target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(Window, target) || _closed || _path != path || _docUrl == null) return;
+        }
         if (AppSettings.SamePath(target, path)
             || _app.Windows.Any(w => w.DocumentPath is { } p && AppSettings.SamePath(p, target)))
         {

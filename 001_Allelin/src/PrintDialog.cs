@@ -721,7 +721,11 @@ internal sealed class PrintDialog
             if (chosen == null || _closed) return;
             // ".pdf" is added only when the name lacks it and no file has that exact name. An
             // existing file chosen without the extension keeps its name.
-            if (!chosen.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(chosen)) chosen += ".pdf";
+            if (!chosen.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(chosen))
+            {
+                chosen += ".pdf";
+                if (!await Dialogs.ReplaceAddedAsync(_window, chosen) || _closed) return;
+            }
             // Checked after the extension is added, so the name compared is the one written.
             if (_isOpenDocument(chosen))
             {
@@ -736,7 +740,11 @@ internal sealed class PrintDialog
         var target = await Dialogs.SaveFileAsync(_window, "Print as PDF",
             Path.GetDirectoryName(_documentPath), PrintText.PdfName(_documentPath), Dialogs.PdfFilter());
         if (target == null || _closed) return;
-        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target)) target += ".pdf";
+        if (!target.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase) && !File.Exists(target))
+        {
+            target += ".pdf";
+            if (!await Dialogs.ReplaceAddedAsync(_window, target) || _closed) return;
+        }
         if (_isOpenDocument(target))
         {
             await Dialogs.InfoAsync(_window, "Couldn't print",

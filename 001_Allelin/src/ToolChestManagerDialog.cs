@@ -799,7 +799,11 @@ internal sealed class ToolChestManagerDialog
             Dialogs.Filter("Revu tool sets (.btx)", "*.btx", "*.BTX"));
         if (path is null || _closed) return;
         // A name without an extension gets ".btx".
-        if (Path.GetExtension(path).Length == 0) path += ".btx";
+        if (Path.GetExtension(path).Length == 0)
+        {
+            path += ".btx";
+            if (!await Dialogs.ReplaceAddedAsync(_owner, path) || _closed) return;
+        }
         var (tools, skipped, error) = await WriteBtxAsync(set, path);
         if (_closed) return;
         await Report(ToolSetExport.ReportTitle(tools, $"“{Path.GetFileName(path)}”"), ToolSetExport.ReportBody(tools, skipped, error));
