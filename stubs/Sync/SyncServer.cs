@@ -1,6 +1,6 @@
 // Stand-in for the sync server the viewer page's sync client calls (001_Allelin/viewer/src/sync.js
-// and share.js, asked by SyncScripts, MainWindow.Sync.cs, MainWindow.43.cs, Sync-Folders.cs and
-// MainForm.36.cs) at the address a user joins with Sync > Join Server…. At its first start it makes
+// and share.js, asked by SyncScripts, MainWindow.Sync.cs, MainWindow.SyncFolders.cs, Sync-Folders.cs and
+// MainForm.SyncConnection.cs) at the address a user joins with Sync > Join Server…. At its first start it makes
 // a project and an invite code, and it prints the code at every start. Redeeming the code (with a
 // name and an email) makes a member and answers its token; with the token as a bearer a member
 // lists its projects and their documents, uploads a document (each upload is a new version, the

@@ -1,5 +1,6 @@
-// Split View's side of the page (window.allelin.viewsync, setViewSync), as MainWindow.39–41,
-// MainWindow.51, MainForm.34–35 and SplitScripts call it: two panes, each a page of its own, kept
+// Split View's side of the page (window.allelin.viewsync, setViewSync), as MainWindow's SplitPanes,
+// SplitView, Stamps and Prompts pieces, MainForm's SplitView and StampsAndStandards pieces and
+// SplitScripts call it: two panes, each a page of its own, kept
 // in step by the program, which carries what one says to the other. A pane showing the same
 // document is seeded with the primary's model (seedData, seed) or opens its snapshot (snapshot);
 // from then on each pane tells its changes ("mirror": ops with its origin and sequence) and takes

@@ -1,4 +1,4 @@
-// Presentation mode (window.allelin.presentation, PresentationText.cs, MainWindow.28.cs): the
+// Presentation mode (window.allelin.presentation, PresentationText.cs, MainWindow.Printing.cs): the
 // program takes its chrome away and goes full screen; the page takes its own away (panels, cards,
 // the grey desk, the selection and handles) and shows one sheet at a time fitted on black. A
 // click, Space, Return, → or Page Down goes on a sheet; ←, Backspace or Page Up back; Home and End

@@ -1,4 +1,4 @@
-// The area program (window.allelin.program, AllelinAreaProgramText.cs, MainWindow.2.cs): a panel
+// The area program (window.allelin.program, AllelinAreaProgramText.cs, MainWindow.BandGroup.cs): a panel
 // that sets the brief (rooms and the areas asked for, from a workbook or CSV the program opens on
 // "programOpen") against the Spaces drawn on the sheets (model.pages[i].spaces, measured in their
 // sheet's scale), works out the occupant load of each space from a code table (area per

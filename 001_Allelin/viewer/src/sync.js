@@ -1,5 +1,5 @@
 // Sync (window.allelin.sync): the page's client of a project's sync server, asked by SyncScripts,
-// MainWindow.Sync.cs, MainWindow.43.cs, Sync-Folders.cs and MainForm.36.cs. It joins a server with
+// MainWindow.Sync.cs, MainWindow.SyncFolders.cs, Sync-Folders.cs and MainForm.SyncConnection.cs. It joins a server with
 // an invite code, lists and uploads a project's documents and pulls the newest version. Connected
 // to one document it sends the markups changed here and takes everyone else's (syncstate.js);
 // offline it keeps what waits in a queue the program stores (syncPersist) and sends it when the
