@@ -4,7 +4,7 @@
 # Service) and under Xvfb (a display for GTK and WebKitGTK).
 set -euo pipefail
 cd "$(dirname "$0")"
-(cd 001_Allelin/viewer && npm ci --omit=optional --no-audit --no-fund --loglevel=error && node build.mjs && node --test)
+(cd Allelin/viewer && npm ci --omit=optional --no-audit --no-fund --loglevel=error && node build.mjs && node --test)
 dotnet build tests/Allelin.Tests -nologo -v:q -clp:"NoSummary;ErrorsOnly"
 dotnet build tests/Allelin.Windows.Tests -nologo -v:q -clp:"NoSummary;ErrorsOnly"
 xvfb-run -a -s "-screen 0 1600x1000x24" dotnet test tests/Allelin.Windows.Tests --no-build -nologo

@@ -1,4 +1,4 @@
-// Stand-in for the sync server the viewer page's sync client calls (001_Allelin/viewer/src/sync.js
+// Stand-in for the sync server the viewer page's sync client calls (Allelin/viewer/src/sync.js
 // and share.js, asked by SyncScripts, MainWindow.Sync.cs, MainWindow.SyncFolders.cs, Sync-Folders.cs and
 // MainForm.SyncConnection.cs) at the address a user joins with Sync > Join Server…. At its first start it makes
 // a project and an invite code, and it prints the code at every start. Redeeming the code (with a

@@ -110,11 +110,11 @@ public partial class ProgramStartTests
         /// <summary>The program's own build output (the copy beside the tests runs on the tests'
         /// frameworks, which lend it assemblies the program alone doesn't have): bin/Allelin/debug
         /// beside bin/Allelin.Tests/debug under an artifacts path, else
-        /// 001_Allelin/linux/bin/Debug/net10.0 for tests/Allelin.Tests/bin/Debug/net10.0.</summary>
+        /// Allelin/linux/bin/Debug/net10.0 for tests/Allelin.Tests/bin/Debug/net10.0.</summary>
         private static readonly string Program = new[]
         {
             Path.Combine(AppContext.BaseDirectory, "..", "..", "Allelin", Path.GetFileName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory))),
-            Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "001_Allelin", "linux", "bin",
+            Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "Allelin", "linux", "bin",
                 Path.GetFileName(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)))!, "net10.0"),
         }.Select(d => Path.GetFullPath(Path.Combine(d, "Allelin.dll"))).First(File.Exists);
 
