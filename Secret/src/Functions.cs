@@ -18,8 +18,7 @@ namespace Secret {
 			// Any native error turns into a GException before the result is read, so a caller
 			// never sees false paired with an error.
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			bool ret = raw_ret;
-			return ret;
+			return raw_ret;
 		}
 
 		[VersionAttribute("0.19.0")]
@@ -31,28 +30,23 @@ namespace Secret {
 			// The error is checked before raw_ret is wrapped, so a failed finish never produces a
 			// Backend wrapper.
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			Secret.Backend ret = (Secret.Backend) GObject.Internal.InstanceWrapper.WrapHandle<Secret.BackendHelper>(raw_ret, true);
-			return ret;
+			return (Secret.Backend) GObject.Internal.InstanceWrapper.WrapHandle<Secret.BackendHelper>(raw_ret, true);
 		}
 
 		public static GLib.Quark ErrorGetQuark() {
-			GLib.Quark raw_ret = (GLib.Quark) Secret.Internal.Functions.ErrorGetQuark();
-			GLib.Quark ret = raw_ret;
-			return ret;
+			return (GLib.Quark) Secret.Internal.Functions.ErrorGetQuark();
 		}
 
 		[VersionAttribute("0.18.6")]
 		public static Secret.Schema GetSchema(Secret.SchemaType type) {
-			Secret.Schema ret = new Secret.Schema(Secret.Internal.Functions.GetSchema(type).OwnedCopy());
-			return ret;
+			return new Secret.Schema(Secret.Internal.Functions.GetSchema(type).OwnedCopy());
 		}
 
 		public static bool PasswordClearFinish(Gio.AsyncResult result) {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			bool raw_ret = Secret.Internal.Functions.PasswordClearFinish(((GObject.Object) result).Handle.DangerousGetHandle(), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			bool ret = raw_ret;
-			return ret;
+			return raw_ret;
 		}
 
 		/// <summary>
@@ -64,8 +58,7 @@ namespace Secret {
 			// The error is checked after the call and takes precedence over the returned bool.
 			bool raw_ret = Secret.Internal.Functions.PasswordClearSync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			bool ret = raw_ret;
-			return ret;
+			return raw_ret;
 		}
 
 		public static void PasswordFree(string password) {
@@ -81,8 +74,7 @@ namespace Secret {
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
 			// The Value wrapper is built only after the error check, from the handle returned by
 			// the finish call.
-			Secret.Value ret = new Secret.Value(raw_ret);
-			return ret;
+			return new Secret.Value(raw_ret);
 		}
 
 		public static string PasswordLookupFinish(Gio.AsyncResult result) {
@@ -90,16 +82,14 @@ namespace Secret {
 			GLib.Internal.NonNullableUtf8StringOwnedHandle raw_ret = Secret.Internal.Functions.PasswordLookupFinish(((GObject.Object) result).Handle.DangerousGetHandle(), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
 			// The handle is converted to a managed string only after the error check has passed.
-			string ret = raw_ret.ConvertToString();
-			return ret;
+			return raw_ret.ConvertToString();
 		}
 
 		public static string PasswordLookupNonpageableFinish(Gio.AsyncResult result) {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			GLib.Internal.NonNullableUtf8StringOwnedHandle raw_ret = Secret.Internal.Functions.PasswordLookupNonpageableFinish(((GObject.Object) result).Handle.DangerousGetHandle(), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			string ret = raw_ret.ConvertToString();
-			return ret;
+			return raw_ret.ConvertToString();
 		}
 
 		[VersionAttribute("0.19.0")]
@@ -107,24 +97,21 @@ namespace Secret {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			Secret.Internal.ValueOwnedHandle raw_ret = Secret.Internal.Functions.PasswordLookupvBinarySync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			Secret.Value ret = new Secret.Value(raw_ret);
-			return ret;
+			return new Secret.Value(raw_ret);
 		}
 
 		public static string PasswordLookupvNonpageableSync(Secret.Schema schema, GLib.HashTable attributes, Gio.Cancellable cancellable) {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			GLib.Internal.NonNullableUtf8StringOwnedHandle raw_ret = Secret.Internal.Functions.PasswordLookupvNonpageableSync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			string ret = raw_ret.ConvertToString();
-			return ret;
+			return raw_ret.ConvertToString();
 		}
 
 		public static string PasswordLookupSync(Secret.Schema schema, GLib.HashTable attributes, Gio.Cancellable cancellable) {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			GLib.Internal.NonNullableUtf8StringOwnedHandle raw_ret = Secret.Internal.Functions.PasswordLookupSync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			string ret = raw_ret.ConvertToString();
-			return ret;
+			return raw_ret.ConvertToString();
 		}
 
 		[VersionAttribute("0.19.0")]
@@ -133,8 +120,7 @@ namespace Secret {
 			GLib.Internal.ListOwnedHandle raw_ret = Secret.Internal.Functions.PasswordSearchFinish(((GObject.Object) result).Handle.DangerousGetHandle(), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
 			// The returned list handle is wrapped only when no error was raised.
-			GLib.List ret = new GLib.List(raw_ret);
-			return ret;
+			return new GLib.List(raw_ret);
 		}
 
 		[VersionAttribute("0.19.0")]
@@ -142,16 +128,14 @@ namespace Secret {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			GLib.Internal.ListOwnedHandle raw_ret = Secret.Internal.Functions.PasswordSearchSync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, flags, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			GLib.List ret = new GLib.List(raw_ret);
-			return ret;
+			return new GLib.List(raw_ret);
 		}
 
 		public static bool PasswordStoreFinish(Gio.AsyncResult result) {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			bool raw_ret = Secret.Internal.Functions.PasswordStoreFinish(((GObject.Object) result).Handle.DangerousGetHandle(), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			bool ret = raw_ret;
-			return ret;
+			return raw_ret;
 		}
 
 		[VersionAttribute("0.19.0")]
@@ -165,8 +149,7 @@ namespace Secret {
 			// returns, even when the error check then throws.
 			bool raw_ret = Secret.Internal.Functions.PasswordStoreBinarySync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, collection_argument_handle, label_argument_handle, value.Handle, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			bool ret = raw_ret;
-			return ret;
+			return raw_ret;
 		}
 
 		public static bool PasswordStoreSync(Secret.Schema schema, GLib.HashTable attributes, string collection, string label, string password, Gio.Cancellable cancellable) {
@@ -178,8 +161,7 @@ namespace Secret {
 			GLib.Internal.ErrorOwnedHandle native_error;
 			bool raw_ret = Secret.Internal.Functions.PasswordStoreSync((schema?.Handle ?? Secret.Internal.SchemaUnownedHandle.NullHandle), attributes.Handle, collection_argument_handle, label_argument_handle, password_argument_handle, (cancellable == null ? IntPtr.Zero : ((GObject.Object) cancellable).Handle.DangerousGetHandle()), out native_error);
 			if (!native_error.IsInvalid) { throw new GLib.GException(native_error); }
-			bool ret = raw_ret;
-			return ret;
+			return raw_ret;
 		}
 
 		public static void PasswordWipe(string password) {
