@@ -233,7 +233,7 @@ sealed partial class MainWindow
         if (_closed || _docUrl == null || !_pageReady) return;
 
         // A page without savePlan answers null rather than failing.
-        var plan = await PageAsync("return window.allelin.savePlan ? JSON.stringify(window.allelin.savePlan()) : null;", new JsonObject(), TimeSpan.FromSeconds(ChevronInkHeight));
+        var plan = await PageAsync("return window.allelin.savePlan ? JSON.stringify(window.allelin.savePlan()) : null;", new JsonObject(), TimeSpan.FromSeconds(10));
         // The window may have closed during the await.
         if (_closed) return;
 

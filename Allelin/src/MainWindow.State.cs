@@ -559,8 +559,7 @@ internal sealed partial class MainWindow
     private (int, double[])? _visualSource;
 
     // Sizes and keys the parts share.
-    /// <summary>The split glyph's frame height, and the step (in pixels, or seconds for a plan) of a
-    /// short wait.</summary>
+    /// <summary>The split glyph's frame height.</summary>
     private const double ChevronInkHeight = 10;
     /// <summary>How far past an edge a drag goes before it tears off or scrolls.</summary>
     private const double TearOffDistance = 28;
