@@ -577,7 +577,7 @@ internal sealed partial class MainWindow
     }
 
     /// <summary>
-    /// Scrolls by TearOffDistance on each motion event while the pointer is within 28 px of the top
+    /// Scrolls by 28 px on each motion event while the pointer is within 28 px of the top
     /// or bottom of the view. y is in list coordinates, so the scroll value is subtracted. The new
     /// value is clamped to lower and to upper minus the page size.
     /// </summary>
@@ -586,7 +586,7 @@ internal sealed partial class MainWindow
         Gtk.Adjustment adjustment = _sheetScroll.GetVadjustment();
         double inView = y - adjustment.GetValue();
         double edge = 28;
-        double step = TearOffDistance;
+        double step = 28;
         if (inView < edge)
         {
             adjustment.SetValue(Math.Max(adjustment.GetLower(), adjustment.GetValue() - step));
