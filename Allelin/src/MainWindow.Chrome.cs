@@ -252,7 +252,7 @@ internal sealed partial class MainWindow
         if (result.OpenRegions.Count > 0)
             await PageAsync("return window.allelin.compare.cloud(regions, style).length",
                 new JsonObject { ["regions"] = result.OpenRegions.DeepClone(),
-                    ["style"] = new JsonObject { ["stroke"] = settings.Stroke, ["width"] = ChevronStroke } });
+                    ["style"] = new JsonObject { ["stroke"] = settings.Stroke, ["width"] = 1.5 } });
         await ShowSetReportAsync(BatchCompare.ResultTitle(result),
             BatchCompare.ResultBody(result, previousName, report == null ? null : Path.GetFileName(report)));
         if (_setFolder != null) await ReloadSetListAsync();

@@ -126,7 +126,7 @@ internal sealed partial class MainWindow
                 d is JsonValue v && v.TryGetValue<double>(out var n) ? n : 0).ToArray();
             var picked = StyleView.From(style);
             FillStyle(type, S(style, "stroke") is { Length: > 0 } stroke ? stroke : "#E00000",
-                S(style, "fill") is { Length: > 0 } fill ? fill : null, D(style, "width", ChevronStroke), D(style, "opacity", 1),
+                S(style, "fill") is { Length: > 0 } fill ? fill : null, D(style, "width", 1.5), D(style, "opacity", 1),
                 dash, S(style, "lineStart"), S(style, "lineEnd"), B(style, "cloud"), D(style, "fontSize", 12),
                 picked.Align, picked.Valign, picked.Margin, picked.Border,
                 cloudCallout: single && CloudCallouts.Has(m), cloudIntensity: picked.CloudIntensity);
@@ -322,9 +322,9 @@ internal sealed partial class MainWindow
         _inspOpacity.SetValue(Math.Round(opacity * 100));
         _inspWidth.SetValue(width);
         _inspDash.SetVisible(type != "highlight");
-        // The dash index is 0 for no dash and 2 for a first dash no longer than ChevronStroke. Any
+        // The dash index is 0 for no dash and 2 for a first dash no longer than 1.5. Any
         // other dash, including an empty array, gives 1.
-        _inspDash.SetSelected((uint)(dash is null ? 0 : dash.Length > 0 && dash[0] <= ChevronStroke ? 2 : 1));
+        _inspDash.SetSelected((uint)(dash is null ? 0 : dash.Length > 0 && dash[0] <= 1.5 ? 2 : 1));
         var line = LineTypes.Contains(type);
         _inspStart.SetVisible(line);
         _inspEnd.SetVisible(line);

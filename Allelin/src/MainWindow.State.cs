@@ -564,7 +564,7 @@ internal sealed partial class MainWindow
     /// <summary>How far past an edge a drag goes before it tears off or scrolls.</summary>
     private const double TearOffDistance = 28;
     internal const int BandGlyphGap = 8;
-    /// <summary>The glyphs' stroke, and a new markup's line width.</summary>
+    /// <summary>The glyphs' stroke.</summary>
     private const double ChevronStroke = 1.5;
     private const int RightColumnMaxWidth = RightColumnRules.MaxWidth;
     private const uint KeyLeft = (uint)Gdk.Constants.KEY_Left, KeyRight = (uint)Gdk.Constants.KEY_Right,
