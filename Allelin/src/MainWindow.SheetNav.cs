@@ -176,15 +176,15 @@ internal sealed partial class MainWindow
 
     private void SpaceBandGlyphs()
     {
-        ddj(_trialButton, BandGlyphGap);
-        ddj(_splitSyncButton, 8);
-        ddj(_snapButton, BandGlyphGap);
-        ddj(_moonButton, BandGlyphGap);
-        ddj(_bandHelp, BandGlyphGap);
+        SetGlyphGap(_trialButton, BandGlyphGap);
+        SetGlyphGap(_splitSyncButton, 8);
+        SetGlyphGap(_snapButton, BandGlyphGap);
+        SetGlyphGap(_moonButton, BandGlyphGap);
+        SetGlyphGap(_bandHelp, BandGlyphGap);
     }
 
     // A glyph's gap from the item before it, set only when it changes.
-    private static void ddj(Widget glyph, int gap)
+    private static void SetGlyphGap(Widget glyph, int gap)
     {
         if (glyph.GetMarginStart() != gap) glyph.SetMarginStart(gap);
     }
