@@ -177,7 +177,7 @@ internal sealed partial class MainWindow
     private void SpaceBandGlyphs()
     {
         SetGlyphGap(_trialButton, BandGlyphGap);
-        SetGlyphGap(_splitSyncButton, 8);
+        SetGlyphGap(_splitSyncButton, BandGlyphGap);
         SetGlyphGap(_snapButton, BandGlyphGap);
         SetGlyphGap(_moonButton, BandGlyphGap);
         SetGlyphGap(_bandHelp, BandGlyphGap);
