@@ -505,7 +505,7 @@ sealed partial class MainWindow
         var header = Box.New(Orientation.Horizontal, 4);
         header.AddCssClass("rs-group-header");
         var chevron = Image.NewFromIconName("pan-down-symbolic");
-        chevron.SetPixelSize(MainWindow.BandGlyphGap);
+        chevron.SetPixelSize(8);
         chevron.AddCssClass("rs-group-chevron");
         var headerTitle = Label.New("");
         headerTitle.AddCssClass("rs-group-title");
