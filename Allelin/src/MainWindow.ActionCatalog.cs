@@ -82,7 +82,7 @@ internal sealed partial class MainWindow
     /// it last had, held at what fits the frame beside the editor's floor.</summary>
     private double LaidStripWidth()
         => DockLayout.Laid(AppSettings.FilmstripWidth,
-            ((Widget)_centre).GetWidth(), ToolbarAtSide);
+            _centre.GetWidth(), ToolbarAtSide);
 
     /// <summary>Keep the side column at its fitting width through the centre panel's
     /// resizes, so the table's share is what moves.</summary>

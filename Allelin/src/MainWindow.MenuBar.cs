@@ -46,7 +46,7 @@ internal sealed partial class MainWindow
 
                 // Previous/next view go to the page itself while the view holds the focus.
                 if (!toolWindow && name is "previous-view" or "next-view"
-                    && ((Gtk.Window)Window).GetFocus() == _web)
+                    && Window.GetFocus() == _web)
                     return false;
 
                 // In the front window, copy/paste act on sheets first when the sheet list has the focus.
@@ -74,7 +74,7 @@ internal sealed partial class MainWindow
     /// <summary>Whether the focus in the front window is on a text field.</summary>
     private bool FocusIsText()
     {
-        var f = ((Gtk.Window)Window).GetFocus();
+        var f = Window.GetFocus();
         // Only Gtk.Text and Gtk.TextView count as text; other focusable widgets do not hold back
         // document keys.
         return f is Gtk.Text or Gtk.TextView;

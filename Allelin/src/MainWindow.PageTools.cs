@@ -402,7 +402,7 @@ internal sealed partial class MainWindow
         // The plan is asked for again with the final options and pages. Both the replace check and
         // the run take their file names from this reply.
         var planned = await PageAsync("return await window.allelin.sheetImages.plan(o);",
-            PageToolsPage.Options(answer.Options.ToPage((IEnumerable<int>)answer.Pages)));
+            PageToolsPage.Options(answer.Options.ToPage(answer.Pages)));
         if (_closed) return;
         if (!planned.Ok)
         {

@@ -69,7 +69,7 @@ internal sealed partial class MainWindow
             // Compares the native handles. An unparented panel (null root) counts as docked, and
             // any root other than the main window means the list lives in its own window.
             return root is not null
-                && ((GObject.NativeObject)root).Handle.DangerousGetHandle() != Window.Handle.DangerousGetHandle();
+                && root.Handle.DangerousGetHandle() != Window.Handle.DangerousGetHandle();
         }
     }
 

@@ -407,7 +407,7 @@ internal sealed partial class MainWindow
     {
         // Focus inside a menu is ignored, so opening a menu does not make the window forget that
         // the strip had the keyboard.
-        if (_closed || ((Window)Window).GetFocus() is not { } f || InMenu(f)) return;
+        if (_closed || Window.GetFocus() is not { } f || InMenu(f)) return;
         bool now = FocusInSheets();
         // Action states are refreshed only when the answer changes.
         if (now == _sheetsHadKeyboard) return;
@@ -424,7 +424,7 @@ internal sealed partial class MainWindow
     /// nothing, the menu bar or a popover.
     /// </summary>
     bool SheetsKeyboard
-        => FocusInSheets() || _sheetsHadKeyboard && (((Window)Window).GetFocus() is not { } f || InMenu(f));
+        => FocusInSheets() || _sheetsHadKeyboard && (Window.GetFocus() is not { } f || InMenu(f));
 
     /// <summary>
     /// Copies or pastes the thumbnail sheets when ⌘C / ⌘V belongs to them;
