@@ -383,15 +383,15 @@ internal sealed partial class MainWindow
     {
         // Built once, on first use.
         if (_layersPanel is { } made) { return made; }
-        var made2 = new LayersPanel(() => Window, ScriptStringAsync,
+        var panel = new LayersPanel(() => Window, ScriptStringAsync,
             () => { _web.GrabFocus(); }, () => Edition.IsPro && _loaded);
-        _layersPanel = made2;
-        AddLayersPopOut(made2.Header);
+        _layersPanel = panel;
+        AddLayersPopOut(panel.Header);
         // The panel stops when the window closes.
-        Closed += made2.Stop;
-        made2.SetVisible(_layersOn);
-        made2.Apply(_layers, _selection.Length != 0, _layerFolders);
-        return made2;
+        Closed += panel.Stop;
+        panel.SetVisible(_layersOn);
+        panel.Apply(_layers, _selection.Length != 0, _layerFolders);
+        return panel;
     }
     private void ToggleLayersPanel()
     {
