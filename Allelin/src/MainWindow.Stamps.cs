@@ -606,7 +606,7 @@ internal sealed partial class MainWindow
             grid.Row("Name:", name, FormWidth.Full), name,
             grid.Row("File:", file, FormWidth.Natural, null, true), file
         ];
-        List<Gtk.Widget> pageRow2 = [grid.Row("Page:", pageList, FormWidth.Natural), pageList];
+        List<Gtk.Widget> pageRow = [grid.Row("Page:", pageList, FormWidth.Natural), pageList];
         List<Gtk.Widget> paperRow = [grid.Row("Paper:", paper, FormWidth.Natural, null, true), paper];
         List<Gtk.Widget> noteRow = [grid.Row("", pdfNote, FormWidth.Full), pdfNote];
 
@@ -717,7 +717,7 @@ internal sealed partial class MainWindow
             foreach (Gtk.Widget row in pictureRows) row.SetVisible(picture);
             // The page row shows only for a PDF of two or more pages, and never while its list is
             // being refilled.
-            foreach (Gtk.Widget row in pageRow2) row.SetVisible(picture && pdf is { PageCount: > 1 } && !fillingPages);
+            foreach (Gtk.Widget row in pageRow) row.SetVisible(picture && pdf is { PageCount: > 1 } && !fillingPages);
             foreach (Gtk.Widget row in paperRow) row.SetVisible(picture);
             foreach (Gtk.Widget row in noteRow) row.SetVisible(picture && pdf != null);
         }
@@ -812,7 +812,7 @@ internal sealed partial class MainWindow
                     pdf = made;
                     file.SetVisible(true);
                     choose.SetSensitive(true);
-                    foreach (Gtk.Widget row in pageRow2) row.SetVisible(made.PageCount > 1);
+                    foreach (Gtk.Widget row in pageRow) row.SetVisible(made.PageCount > 1);
                     RefillPages(made);
                     // The file name fills the stamp's name only when the user has not typed one.
                     if (name.GetText().Length == 0) name.SetText(StampNameText(Path.GetFileNameWithoutExtension(path)));
@@ -832,16 +832,16 @@ internal sealed partial class MainWindow
         // Text is the kind at opening, so all picture, page, paper and note rows are hidden after
         // ShowStampKind.
         ShowStampKind();
-        foreach (Gtk.Widget row in pictureRows.Concat(pageRow2).Concat(paperRow).Concat(noteRow))
+        foreach (Gtk.Widget row in pictureRows.Concat(pageRow).Concat(paperRow).Concat(noteRow))
             row.SetVisible(false);
         A11y.Present(dialog, Window);
         title.GrabFocus();
         // The window may have closed while the dialog was open.
         if (!await created || _closed) return;
         // A made PDF takes precedence over a picture source when the picture kind is chosen.
-        if (MainWindow.PictureStamping(kind.GetSelected()) && pdf is { } made2)
+        if (MainWindow.PictureStamping(kind.GetSelected()) && pdf is { } madePdf)
         {
-            if (Stamps.Renamed(made2.Entry, name.GetText()) is not { } pr) return;
+            if (Stamps.Renamed(madePdf.Entry, name.GetText()) is not { } pr) return;
             AppSettings.AddToolChestEntry(pr.Json);
             await UsePresetAsync(pr, sticky: true);
         }
