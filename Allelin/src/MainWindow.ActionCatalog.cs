@@ -390,7 +390,7 @@ internal sealed partial class MainWindow
         if (AppSettings.NamesOnlyStrip) return "stopPreviewRefresh()";
         // The scale is floored at 1.
         int scale = Math.Max(1, Window.GetScaleFactor());
-        double lr = SheetsAtBottom ? _filmstrip.Paper
+        double boxHeight = SheetsAtBottom ? _filmstrip.Paper
             : ListThumbnails.Well(AppSettings.SheetsListThumbnails).Item2;
         int cardWidth = SheetsAtBottom ? ThumbnailSizes.BoxWidth(_filmstrip.Paper) : ListThumbnails.Well(AppSettings.SheetsListThumbnails).Item1;
         // A side column's box overrides both the paper and the card width worked out above.
@@ -398,10 +398,10 @@ internal sealed partial class MainWindow
         {
             // Side columns ask for the column's own box.
             var box = DockLayout.RequestBox((int)_filmstrip.ColumnPaper);
-            lr = box.Item2;
+            boxHeight = box.Item2;
             cardWidth = box.Item1;
         }
-        string options = ThumbnailSizes.OptionsJson(lr, scale);
+        string options = ThumbnailSizes.OptionsJson(boxHeight, scale);
         return $"requestThumbnails({Js(indices.ToArray())}, {cardWidth}, {options})";
     }
 
