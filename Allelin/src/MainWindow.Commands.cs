@@ -69,8 +69,8 @@ internal sealed partial class MainWindow
                 cell.SetWidthChars(8); cell.SetPlaceholderText("flat");
                 cell.SetTooltipText("This segment's slope (1:12, 8 %, 4.5°) or rise (3'-6\"); blank is flat");
                 Allelin.A11y.Label(cell, "Segment " + (i + 1) + " slope", null);
-                var l3 = global::Gtk.Label.New(""); l3.SetXalign(0);
-                l3.AddCssClass("rs-dim");
+                var length3D = global::Gtk.Label.New(""); length3D.SetXalign(0);
+                length3D.AddCssClass("rs-dim");
                 cell.OnActivate += (_, _) => CommitSlopeSegments(idx, cell.GetText());
                 var focus = global::Gtk.EventControllerFocus.New();
                 focus.OnLeave += (_, _) =>
@@ -84,11 +84,11 @@ internal sealed partial class MainWindow
                         CommitSlopeSegments(idx, cell.GetText());
                 };
                 cell.AddController(focus);
-                foreach (var w in new global::Gtk.Widget[] { plan, cell, l3 }) w.SetValign(global::Gtk.Align.BaselineFill);
+                foreach (var w in new global::Gtk.Widget[] { plan, cell, length3D }) w.SetValign(global::Gtk.Align.BaselineFill);
                 _slopeGrid.Attach(plan, 0, i, 1, 1);
                 _slopeGrid.Attach(cell, 1, i, 1, 1);
-                _slopeGrid.Attach(l3, 2, i, 1, 1);
-                _slopeCells.Add((plan, cell, l3));
+                _slopeGrid.Attach(length3D, 2, i, 1, 1);
+                _slopeCells.Add((plan, cell, length3D));
             }
             // The apply-to-all controls take the row after the last segment, and the total spans
             // all three columns in the row after that.
@@ -98,13 +98,13 @@ internal sealed partial class MainWindow
         }
         for (int i = 0; i < segs.Count; i++)
         {
-            var (plan, cell, l3) = _slopeCells[i];
+            var (plan, cell, length3D) = _slopeCells[i];
             plan.SetLabel(i + 1 + ".  " + segs[i].Plan);
             // Leaves the focused cell alone, so a refresh arriving mid-edit does not wipe what the
             // user is typing.
             if (!cell.HasFocus) cell.SetText(segs[i].Slope);
             // The 3D length is shown only for a segment that has a slope or rise.
-            l3.SetLabel(segs[i].Slope.Length > 0 ? "3D " + segs[i].Length3D : "");
+            length3D.SetLabel(segs[i].Slope.Length > 0 ? "3D " + segs[i].Length3D : "");
             cell.SetEditable(editable);
         }
         _slopeAllEntry.SetEditable(editable);
