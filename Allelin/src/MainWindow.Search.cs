@@ -516,16 +516,16 @@ sealed partial class MainWindow
             detail.SetMaxWidthChars(1);
             box.Append(detail);
         }
-        var row2 = Box.New(Orientation.Horizontal, 6);
-        row2.AddCssClass("rs-sheet-row");
-        row2.AddCssClass("rs-search-hit-row");
+        var hitRow = Box.New(Orientation.Horizontal, 6);
+        hitRow.AddCssClass("rs-sheet-row");
+        hitRow.AddCssClass("rs-search-hit-row");
         if (hit.IsMarkup)
         {
             var note = Image.NewFromIconName("chat-bubble-text-symbolic");
             note.AddCssClass("rs-dim");
             note.SetValign(Align.Start);
             note.SetMarginTop(2);
-            row2.Append(note);
+            hitRow.Append(note);
         }
         else if (hit.IsVisual)
         {
@@ -533,10 +533,10 @@ sealed partial class MainWindow
             shape.AddCssClass("rs-dim");
             shape.SetValign(Align.Start);
             shape.SetMarginTop(2);
-            row2.Append(shape);
+            hitRow.Append(shape);
         }
-        row2.Append(box);
-        return row2;
+        hitRow.Append(box);
+        return hitRow;
     }
 
     static string Escape(string s)
