@@ -382,7 +382,7 @@ sealed partial class MainWindow
 
     /// <summary>
     /// Home-row arrangement (<see cref="Behaviors.PanelHome"/>): the list head takes its
-    /// slot in MARKUPS, under the tabs, with the same chrome height (Allelin#100).
+    /// slot in MARKUPS, under the tabs, with the same chrome height.
     /// </summary>
     void LendListHead(Box slot)
     {
@@ -404,7 +404,7 @@ sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The list head, back in the markups panel (Allelin#63).
+    /// The list head, back in the markups panel.
     /// </summary>
     void TakeListHeadBack()
     {
