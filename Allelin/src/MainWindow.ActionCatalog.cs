@@ -68,7 +68,7 @@ internal sealed partial class MainWindow
             _filmstrip.Show(false, false);
             // The first argument is the idle priority, not a delay. At 200 it runs after GTK's
             // pending resize and redraw, so the strip reappears in its new place.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 // The window may close, or the strip be hidden, before the idle runs. Returning
                 // false runs it once.
@@ -246,7 +246,7 @@ internal sealed partial class MainWindow
         UpdateShades();
         if (glide)
         {
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 // The reveal can have been cancelled while this slide settles
                 // (window closed, panel moved again); do not open it then.
@@ -259,7 +259,7 @@ internal sealed partial class MainWindow
             });
         }
         else if (!floats && shown)
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 if (!_closed) ApplyPanelSizes();   // the slot the panel settled into
                 return false;

@@ -822,7 +822,7 @@ internal sealed partial class MainWindow
         CloudSigningAccounts.Configure(new LinuxCloudTokenStore());
         CloudCache.Configure(LinuxCloudTokenStore.CacheRoot);
         // Runs once at GLib's default idle priority (200), after CloudPruneDelayMs.
-        GLib.Functions.TimeoutAdd(200, CloudPruneDelayMs, () =>
+        GLib.Functions.TimeoutAdd(IdlePriority, CloudPruneDelayMs, () =>
         {
             // The open paths are read on the main thread before pruning moves to a worker thread.
             // A document opened afterwards is not spared.

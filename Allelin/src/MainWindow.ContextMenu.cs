@@ -570,7 +570,7 @@ internal sealed partial class MainWindow
             // The first argument is the idle priority, not a delay. The open flag clears only once
             // pending events have run, so input handled while the popover closes still sees the
             // menu as open. Returning false runs the callback once.
-            _contextMenu.OnClosed += (_, _) => GLib.Functions.IdleAdd(200, () =>
+            _contextMenu.OnClosed += (_, _) => GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 _contextMenuOpen = false;
                 return false;

@@ -305,7 +305,7 @@ internal sealed partial class MainWindow
 			{
 				// The opening is deferred until the drop signal has returned. The window is
 				// checked again for each file, since it may close in between.
-				GLib.Functions.IdleAdd(200, () =>
+				GLib.Functions.IdleAdd(IdlePriority, () =>
 				{
 					foreach (var path in opening)
 						if (!_closed)
@@ -324,7 +324,7 @@ internal sealed partial class MainWindow
 			if (files.Count == 0)
 				return false;
 
-			GLib.Functions.IdleAdd(200, () =>
+			GLib.Functions.IdleAdd(IdlePriority, () =>
 			{
 				_ = ImportDroppedAsync(files);
 				return false;

@@ -310,7 +310,7 @@ internal sealed partial class MainWindow
             {
                 // Cleared on idle rather than at once, so an action picked from the menu that
                 // fires after the popover closes still acts on the sheets the menu was opened for.
-                Functions.IdleAdd(200, () =>
+                Functions.IdleAdd(IdlePriority, () =>
                 {
                     _stripMenuSheets = null;
                     UpdateSheetsMenus();

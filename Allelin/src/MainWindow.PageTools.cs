@@ -496,7 +496,7 @@ internal sealed partial class MainWindow
             var files = ImagePagesFiles.Dropped(WelcomeWindow.FileListPaths(e.Value.GetBoxed()));
             if (files.Count == 0) return false;
             // Opened once the drop has finished, not inside it.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 _ = InsertImagePagesAsync(files);
                 // Returning false means the idle callback runs once.

@@ -337,7 +337,7 @@ internal sealed partial class MainWindow
         pop.SetPointingTo(new Gdk.Rectangle { X = (int)x, Y = (int)y, Width = 1, Height = 1 });
         // Unparenting waits for idle rather than running inside the closed signal, so a chosen
         // item can still activate first.
-        pop.OnClosed += (_, _) => GLib.Functions.IdleAdd(200, () => { pop.Unparent(); return false; });
+        pop.OnClosed += (_, _) => GLib.Functions.IdleAdd(IdlePriority, () => { pop.Unparent(); return false; });
         pop.Popup();
     }
 

@@ -753,7 +753,7 @@ sealed partial class MainWindow
         _sectionsQueued = true;
         // Priority 200 is GLib's default idle priority. Returning false makes this a one-shot
         // source.
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(IdlePriority, () =>
         {
             // The flag is reset first, so an edit arriving after this run can queue the next sync.
             _sectionsQueued = false;

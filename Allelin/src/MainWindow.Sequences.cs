@@ -117,7 +117,7 @@ internal sealed partial class MainWindow
         if (id == null) return;
         // The 200 ms delay lets the layout from the new selection settle first. Returning false
         // makes it run once, and the window may have closed in the meantime.
-        IdleAdd(200, () => { if (!_closed) RevealSection(id, Chrome.AnimationsEnabled); return false; });
+        IdleAdd(IdlePriority, () => { if (!_closed) RevealSection(id, Chrome.AnimationsEnabled); return false; });
     }
 
     /// <summary>True when keyboard focus is in a field of the pane itself.</summary>

@@ -54,7 +54,7 @@ internal sealed partial class MainWindow
             if (_sheetEnding) return;
             // 200 is the idle priority, so the check runs once focus has settled; returning false
             // runs it only once.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 // Focus that came back to the field, or landed inside it, keeps the field open.
                 if (!_closed && !_sheetField.HasFocus

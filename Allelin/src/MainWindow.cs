@@ -309,7 +309,7 @@ internal sealed partial class MainWindow
 
         // After the first layout, so the role names are reported.
         if (Program.AxDump)
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 BeginAxDump();
                 return false;
@@ -482,7 +482,7 @@ internal sealed partial class MainWindow
             return;
         _ringsQueued = true;
 
-        GLib.Functions.IdleAdd(200, () =>
+        GLib.Functions.IdleAdd(IdlePriority, () =>
         {
             // The flag is cleared before the update, so a request made during the update queues
             // one more pass instead of being dropped.
