@@ -16,7 +16,7 @@ namespace Allelin;
 /// </summary>
 sealed partial class MainWindow
 {
-    private const uint KeyDelete = 0xFFFF;   // GDK_KEY_Delete
+    private const uint KeyDelete = (uint)Gdk.Constants.KEY_Delete;
     private Box _listHead;
     private Box? _listHeadSlot;
     private Label _listCaption;

@@ -368,7 +368,7 @@ internal sealed partial class MainWindow
         key.OnKeyPressed += (_, e) =>
         {
             // Return, keypad Enter or F2
-            if (e.Keyval is not (0xff0d or 0xff8d or KeyF2) || _renamingSheet >= 0 || !Allowed(Command.RenameSheet))
+            if (e.Keyval is not (Gdk.Constants.KEY_Return or Gdk.Constants.KEY_KP_Enter or KeyF2) || _renamingSheet >= 0 || !Allowed(Command.RenameSheet))
                 return false;
             var row = FocusedSheetRow();
             if (row < 0) return false;
