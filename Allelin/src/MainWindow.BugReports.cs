@@ -528,11 +528,11 @@ internal sealed partial class MainWindow
         if (BugReportConfig.Enabled)
         {
             // The temporary zip is deleted in finally, whether the upload succeeds or not.
-            string tmp = Path.Combine(Path.GetTempPath(), "allelin-report-" + w.Id + ".zip");
+            string uploadZip = Path.Combine(Path.GetTempPath(), "allelin-report-" + w.Id + ".zip");
             try
             {
-                BugReportBundle.Zip(w, tmp);
-                string refId = await BugReportBundle.UploadAsync(w, tmp,
+                BugReportBundle.Zip(w, uploadZip);
+                string refId = await BugReportBundle.UploadAsync(w, uploadZip,
                     $"Allelin/{app.Version} ({app.Os}; {app.AppName})");
                 // A null reference means the upload did not deliver, and the mailto path follows.
                 // An empty reference means the report was sent with no reference to show.
@@ -549,7 +549,7 @@ internal sealed partial class MainWindow
             }
             finally
             {
-                try { File.Delete(tmp); } catch (IOException) { }
+                try { File.Delete(uploadZip); } catch (IOException) { }
             }
         }
 
