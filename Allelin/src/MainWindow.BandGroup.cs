@@ -315,7 +315,7 @@ sealed partial class MainWindow
             var viaEdited = path == autosave;
             // Without a check code for that time, the autosave is opened directly with an empty
             // checksum.
-            var (openPath, chk) = viaEdited && RecoveryCheckCode.Has(time)
+            var (openPath, checksum) = viaEdited && RecoveryCheckCode.Has(time)
                 ? await AcquireRecoveryCheckerAsync(autosave) : (autosave, "");
             if (!viaEdited)
             {
@@ -335,7 +335,7 @@ sealed partial class MainWindow
                 + ": window.allelin.open(path, title);\n"
                 + "return await Promise.resolve(cb);",
                 new JsonObject { ["path"] = _docUrl, ["title"] = time.ToString("F"),
-                      ["checkPath"] = openPath != autosave ? autosave : "", ["checksum"] = chk },
+                      ["checkPath"] = openPath != autosave ? autosave : "", ["checksum"] = checksum },
                 TimeSpan.FromSeconds(600));
             if (Program.Debug) Console.Error.WriteLine("[recovery] unsaved edits opened");
         }
