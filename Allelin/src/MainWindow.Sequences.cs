@@ -169,12 +169,12 @@ internal sealed partial class MainWindow
     {
         // The script returns seven booleans: the six sequence and count functions in the listed
         // order, then renumber. A missing window.allelin makes every entry false.
-        var (feature, counts, renumber) = Sequences.ParseDetect(await ScriptStringAsync(
+        var (sequences, counts, renumber) = Sequences.ParseDetect(await ScriptStringAsync(
             "JSON.stringify([['sequence', 'attach'], ['sequence', 'detach'], ['sequence', 'list'], " +
             "['sequence', 'set'], ['sequence', 'members'], ['count', 'selectAll']].map(function (p) { " +
             "return !!(window.allelin && window.allelin[p[0]] && typeof window.allelin[p[0]][p[1]] === 'function'); " +
             "}).concat([!!(window.allelin && typeof window.allelin.renumber === 'function')]))"));
-        _hasSequences = feature;
+        _hasSequences = sequences;
         _hasCountSelectAll = counts;
         _hasRenumber = renumber;
         // The action states depend on these flags, so they are synced as soon as the flags change.
