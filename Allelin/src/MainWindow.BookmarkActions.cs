@@ -12,7 +12,6 @@ using Gio;
 using Gtk;
 using WebKit;
 using Action = System.Action;
-using FilePath = System.IO.Path;
 using Menu = Gio.Menu;
 using Task = System.Threading.Tasks.Task;
 using Array = System.Array;

@@ -10,7 +10,6 @@ using Gtk;
 using Pango;
 using PangoCairo;
 using WebKit;
-using Pd = Gtk.PrintDialog;
 using GFile = Gio.File;
 using GLibList = GLib.List;
 using Object = GObject.Object;

@@ -13,9 +13,6 @@ using GLib;
 using Gtk;
 using Soup;
 using GtkWindow = Gtk.Window;
-using HorizontalAlignment = Gtk.Align;
-using HorizontalAlign = Gtk.Align;
-using VerticalAlign = Gtk.Align;
 
 
 namespace Allelin;

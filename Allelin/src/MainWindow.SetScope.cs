@@ -12,7 +12,6 @@ using System.Text.Json.Nodes;
 using WebKit;
 using Pango;
 using Task = System.Threading.Tasks.Task;
-using Env = System.Environment;
 using Array = System.Array;
 
 namespace Allelin;

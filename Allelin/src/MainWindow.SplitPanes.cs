@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Adw;
 using WebKit;
-using GuiPath = System.IO.Path;
 using Gtk;
 using Process = System.Diagnostics.Process;
 using static Allelin.PageCalls;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Gtk;
-using Microsoft.Win32;
 using WebKit;
 
 namespace Allelin;
