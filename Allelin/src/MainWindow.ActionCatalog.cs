@@ -68,7 +68,7 @@ internal sealed partial class MainWindow
             _filmstrip.Show(false, false);
             // The first argument is the idle priority, not a delay. At 200 it runs after GTK's
             // pending resize and redraw, so the strip reappears in its new place.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 // The window may close, or the strip be hidden, before the idle runs. Returning
                 // false runs it once.
@@ -82,7 +82,7 @@ internal sealed partial class MainWindow
     /// it last had, held at what fits the frame beside the editor's floor.</summary>
     private double LaidStripWidth()
         => DockLayout.Laid(AppSettings.FilmstripWidth,
-            ((Widget)_centre).GetWidth(), ToolbarAtSide);
+            _centre.GetWidth(), ToolbarAtSide);
 
     /// <summary>Keep the side column at its fitting width through the centre panel's
     /// resizes, so the table's share is what moves.</summary>
@@ -246,7 +246,7 @@ internal sealed partial class MainWindow
         UpdateShades();
         if (glide)
         {
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 // The reveal can have been cancelled while this slide settles
                 // (window closed, panel moved again); do not open it then.
@@ -259,7 +259,7 @@ internal sealed partial class MainWindow
             });
         }
         else if (!floats && shown)
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 if (!_closed) ApplyPanelSizes();   // the slot the panel settled into
                 return false;
@@ -390,7 +390,7 @@ internal sealed partial class MainWindow
         if (AppSettings.NamesOnlyStrip) return "stopPreviewRefresh()";
         // The scale is floored at 1.
         int scale = Math.Max(1, Window.GetScaleFactor());
-        double lr = SheetsAtBottom ? _filmstrip.Paper
+        double boxHeight = SheetsAtBottom ? _filmstrip.Paper
             : ListThumbnails.Well(AppSettings.SheetsListThumbnails).Item2;
         int cardWidth = SheetsAtBottom ? ThumbnailSizes.BoxWidth(_filmstrip.Paper) : ListThumbnails.Well(AppSettings.SheetsListThumbnails).Item1;
         // A side column's box overrides both the paper and the card width worked out above.
@@ -398,10 +398,10 @@ internal sealed partial class MainWindow
         {
             // Side columns ask for the column's own box.
             var box = DockLayout.RequestBox((int)_filmstrip.ColumnPaper);
-            lr = box.Item2;
+            boxHeight = box.Item2;
             cardWidth = box.Item1;
         }
-        string options = ThumbnailSizes.OptionsJson(lr, scale);
+        string options = ThumbnailSizes.OptionsJson(boxHeight, scale);
         return $"requestThumbnails({Js(indices.ToArray())}, {cardWidth}, {options})";
     }
 

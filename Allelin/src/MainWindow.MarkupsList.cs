@@ -16,7 +16,7 @@ namespace Allelin;
 /// </summary>
 sealed partial class MainWindow
 {
-    private const uint KeyDelete = 0xFFFF;   // GDK_KEY_Delete
+    private const uint KeyDelete = (uint)Gdk.Constants.KEY_Delete;
     private Box _listHead;
     private Box? _listHeadSlot;
     private Label _listCaption;
@@ -382,7 +382,7 @@ sealed partial class MainWindow
 
     /// <summary>
     /// Home-row arrangement (<see cref="Behaviors.PanelHome"/>): the list head takes its
-    /// slot in MARKUPS, under the tabs, with the same chrome height (Allelin#100).
+    /// slot in MARKUPS, under the tabs, with the same chrome height.
     /// </summary>
     void LendListHead(Box slot)
     {
@@ -404,7 +404,7 @@ sealed partial class MainWindow
     }
 
     /// <summary>
-    /// The list head, back in the markups panel (Allelin#63).
+    /// The list head, back in the markups panel.
     /// </summary>
     void TakeListHeadBack()
     {
@@ -505,7 +505,7 @@ sealed partial class MainWindow
         var header = Box.New(Orientation.Horizontal, 4);
         header.AddCssClass("rs-group-header");
         var chevron = Image.NewFromIconName("pan-down-symbolic");
-        chevron.SetPixelSize(MainWindow.BandGlyphGap);
+        chevron.SetPixelSize(8);
         chevron.AddCssClass("rs-group-chevron");
         var headerTitle = Label.New("");
         headerTitle.AddCssClass("rs-group-title");

@@ -54,7 +54,7 @@ internal sealed partial class MainWindow
             if (_sheetEnding) return;
             // 200 is the idle priority, so the check runs once focus has settled; returning false
             // runs it only once.
-            GLib.Functions.IdleAdd(200, () =>
+            GLib.Functions.IdleAdd(IdlePriority, () =>
             {
                 // Focus that came back to the field, or landed inside it, keeps the field open.
                 if (!_closed && !_sheetField.HasFocus
@@ -176,15 +176,15 @@ internal sealed partial class MainWindow
 
     private void SpaceBandGlyphs()
     {
-        ddj(_trialButton, BandGlyphGap);
-        ddj(_splitSyncButton, 8);
-        ddj(_snapButton, BandGlyphGap);
-        ddj(_moonButton, BandGlyphGap);
-        ddj(_bandHelp, BandGlyphGap);
+        SetGlyphGap(_trialButton, BandGlyphGap);
+        SetGlyphGap(_splitSyncButton, BandGlyphGap);
+        SetGlyphGap(_snapButton, BandGlyphGap);
+        SetGlyphGap(_moonButton, BandGlyphGap);
+        SetGlyphGap(_bandHelp, BandGlyphGap);
     }
 
     // A glyph's gap from the item before it, set only when it changes.
-    private static void ddj(Widget glyph, int gap)
+    private static void SetGlyphGap(Widget glyph, int gap)
     {
         if (glyph.GetMarginStart() != gap) glyph.SetMarginStart(gap);
     }

@@ -559,13 +559,12 @@ internal sealed partial class MainWindow
     private (int, double[])? _visualSource;
 
     // Sizes and keys the parts share.
-    /// <summary>The split glyph's frame height, and the step (in pixels, or seconds for a plan) of a
-    /// short wait.</summary>
+    /// <summary>The split glyph's frame height.</summary>
     private const double ChevronInkHeight = 10;
-    /// <summary>How far past an edge a drag goes before it tears off or scrolls.</summary>
+    /// <summary>How far past an edge a drag goes before it tears off.</summary>
     private const double TearOffDistance = 28;
     internal const int BandGlyphGap = 8;
-    /// <summary>The glyphs' stroke, and a new markup's line width.</summary>
+    /// <summary>The glyphs' stroke.</summary>
     private const double ChevronStroke = 1.5;
     private const int RightColumnMaxWidth = RightColumnRules.MaxWidth;
     private const uint KeyLeft = (uint)Gdk.Constants.KEY_Left, KeyRight = (uint)Gdk.Constants.KEY_Right,
