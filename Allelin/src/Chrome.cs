@@ -879,7 +879,7 @@ button.rs-popout-hint-close:hover { background-color: alpha(@rs_border, 0.75); }
 .rs-layers .rs-layer-count { font-size: 11px; font-feature-settings: ""tnum""; }
 .rs-layers .rs-solo-tag { font-size: 10px; }
 .rs-layers button.rs-pane-button { min-height: 20px; min-width: 0; padding: 0 8px; margin: 0; font-size: 11px; font-weight: 400; }
-/* The caption row fits the default column whole (FEATURES-TODO ▸ 1.5.4 row 1): ""LAYERS"", New Folder, New Layer and the
+/* The caption row fits the default column whole: ""LAYERS"", New Folder, New Layer and the
    pop-out needed about 10 px more than the column's ~282, so the caption read ""LA…"". The buttons' sides are 9 (the
    Mac's 12: this font is wider) and the caption gives up its 4 px end margin (the row's 6 px spacing stays): 16 px back. */
 .rs-layers .rs-list-head .rs-caption { margin-right: 0; }

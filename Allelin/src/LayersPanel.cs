@@ -7,17 +7,17 @@ using Task = System.Threading.Tasks.Task;
 namespace Allelin;
 
 /// <summary>The Layers Options Panel (SHELL-UI.md ▸ The Layers Options Panel): the markup layers, drawn by
-/// <c>MarkupLayersView</c> (LAYERS-TODO ▸ 4.3): one row per layer, in the order the drawing has them, top first (not
+/// <c>MarkupLayersView</c>: one row per layer, in the order the drawing has them, top first (not
 /// alphabetically), each with a visible checkbox, the name with its marked-up element count, and a lock that freezes the layer against the palette and the
 /// eraser. The row the programme is currently drawing on wears the same pen the Mac's row wears (The Current Marker). The selected row drives Rename / Delete / Draw
 /// on This Layer / Move Selected Here; the whole list is MarkupLayers.js, run here (the markup's half of the ADR-016
 /// render carve-up).</summary>
 internal sealed class LayersPanel
 {
-    /// <summary>The panel's own CSS: rows and checkboxes one 26 px line (LAYERS-TODO ▸ 4.3: the title, with New Layer,
+    /// <summary>The panel's own CSS: rows and checkboxes one 26 px line (the title, with New Layer,
     /// above the list, the buttons below it), caption+value with its choice's sentence underneath:
     /// notes and counts at 11 px, dimmed (the Mac's Type ▸ SwiftUI font roles).
-    /// PANEL-PARITY ▸ Pass 6b row 2: the row label is one register in every panel smaller than the window shell's
+    /// The row label is one register in every panel smaller than the window shell's
     /// 16 (the Mac's UI.Font.rowLabel mono 11 there): .rs-layer-name here, the Sheets and Grid panels' likewise.</summary>
     public const string Css = """
         .rs-layers list.rs-layer-list > row { min-height: 26px; padding: 0; margin: 0; border-radius: $SM; }
@@ -30,7 +30,7 @@ internal sealed class LayersPanel
         .rs-layers .rs-layer-count { font-size: 11px; font-feature-settings: "tnum"; }
         .rs-layers .rs-solo-tag { font-size: 10px; }
         .rs-layers button.rs-pane-button { min-height: 20px; min-width: 0; padding: 0 8px; margin: 0; font-size: 11px; font-weight: 400; }
-        /* The caption row fits the default column whole (FEATURES-TODO ▸ 1.5.4 row 1): "LAYERS", New Folder, New Layer and the
+        /* The caption row fits the default column whole: "LAYERS", New Folder, New Layer and the
            pop-out needed about 10 px more than the column's ~282, so the caption read "LA…". The buttons' sides are 9 (the
            Mac's 12: this font is wider) and the caption gives up its 4 px end margin (the row's 6 px spacing stays): 16 px back. */
         .rs-layers .rs-list-head .rs-caption { margin-right: 0; }
@@ -60,11 +60,11 @@ internal sealed class LayersPanel
         """;
     /// <summary>The row pitch, as the panel's full measure puts it: the least height the column asks for.</summary>
     private const int RowPitch = 26;
-    /// <summary>PANEL-PARITY ▸ markup layers row 2: the least rows the Sheets-Grid Convention's
+    /// <summary>The least rows the Sheets-Grid Convention's
     /// least-three-row rule leaves the list, so a third layer always shows half (2.0 px; Sheets' constant).</summary>
     private const int LeastRows = 3;
     private bool _fitQueued, _stopped;
-    /// <summary>The row slide's settle, deferred with the other panel's (PANEL-PARITY ▸ SW ▸ Appkit pass 9):
+    /// <summary>The row slide's settle, deferred with the other panel's:
     /// the fit waits for the body's own settle, 180 ms, about a frame past its 150 ms reveal (the Mac times
     /// its regroup to land at the slide's end, 0.15s).</summary>
     private UiTimer? _slideFit;
@@ -100,12 +100,12 @@ internal sealed class LayersPanel
     private readonly Func<bool> _allowed;
     /// <summary>The markup's measured least height (row-pitch law).</summary>
     private int _leastHeight = 120;
-    /// <summary>PANEL-PARITY ▸ SW ▸ Appkit pass 9: mounted under the overlay, the column takes the send-splits
+    /// <summary>Mounted under the overlay, the column takes the send-splits
     /// minimum instead (the dock rule).</summary>
     private bool _relaxed;
     private readonly Dictionary<ListBoxRow, string> _rowNames = [];
     private IReadOnlyList<LayerInfo> _layers = [];
-    /// <summary>The group state riding in LAYERED (LAYERS-TODO ▸ 8).</summary>
+    /// <summary>The group state riding in LAYERED.</summary>
     private LayerFolderState _folders = LayerFolderState.None;
     private string _rowsKey = "";
     /// <summary>The rebuilt rows and their folder rows: the drag reads the latter, the widget the former.</summary>
@@ -118,8 +118,7 @@ internal sealed class LayersPanel
     private readonly Dictionary<string, bool> _collapsed = [];
     private readonly FolderGtk.DragState _drag = new();
     private readonly UiTimer _noteTimer;
-    /// <summary>The palette's shape: the panel's every action region (LAYERS-TODO ▸ folders
-    /// slice 8): a collapsed folder is an Editing Boundary too (RuleLab.md ▸ Reveal Is a Seam), so reaching a
+    /// <summary>The palette's shape: the panel's every action region: a collapsed folder is an Editing Boundary too (RuleLab.md ▸ Reveal Is a Seam), so reaching a
     /// layer inside one means opening the folder first.</summary>
     public LayersPanel(Func<Window> parent, Func<string, Task<string>> exec, Action refocus, Func<bool> allowed)
     {
@@ -134,12 +133,12 @@ internal sealed class LayersPanel
         // PANEL-PARITY ▸ Column widths: the column's Builder min-width="282" (the shell's own floor), the least
         // width Window.GetPreferredWidth stacks down to (Gtk.Window's content can't honour a request past its own least).
         Root.SetSizeRequest(-1, 120);
-        // LAYERS-TODO ▸ 4.3 ("Layers" above "New Layer"): the title and buttons LEAD, above the scrolled list: the caption with New Layer at
+        // "Layers" above "New Layer": the title and buttons LEAD, above the scrolled list: the caption with New Layer at
         // its end, the panel's own header row, stretching with the column (marginStart 8 Layers"; the title there while expanded, the dock's Caption).
         Header.AddCssClass("rs-list-head");
         // The caption's width (the Mac's smooth Group-2 min-width: label+8+list-btn+4+new-btn, here):
         // it holds its own width under Window.applyColumnWidth's measured least-width rule (PANEL-PARITY ▸ Word-Free Panel Least Widths /
-        // the dock rule (PANEL-PARITY ▸ Pass 6b ▸ Fit): +4 +28+4 beside), SW ▸ Motion).
+        // the dock rule: +4 +28+4 beside), SW ▸ Motion).
         Label cap = _caption = Chrome.Caption("Layers");
         cap.SetHexpand(true);
         cap.SetEllipsize(EllipsizeMode.End);
@@ -212,8 +211,8 @@ internal sealed class LayersPanel
             _chosen = n;
             Render(); // the actions' sensitivity
         };
-        // Overlaid scrolled list with the fixed-position row floor and the adaptive collapsed band (PANEL-PARITY ▸
-        // SW ▸ Appkit pass 9). SW ▸ Motion: the system's overlay scrollbars only.
+        // Overlaid scrolled list with the fixed-position row floor and the adaptive collapsed band.
+        // SW ▸ Motion: the system's overlay scrollbars only.
         _scroll.SetChild(_list);
         _scroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);
         _scroll.SetValign(Align.Start);
@@ -274,10 +273,9 @@ internal sealed class LayersPanel
     }
 
     /// <summary>The two rows of buttons the panel's every action region necks into (SW ▸ Motion): buttons packed to their
-    /// widths (Gtk.FlowBox (SW ▸ Motion ▸ Pass 9: the line shrinks by dropping boundaries, a
-    /// SPACING-TIGHT ▸ Pane Lines Keep the Gutter 2026-07-08). Its column keeps padding-4 gutters (its markup's own
-    /// +8/-8 insets), so the rows keep their left rail: start-anchored, buttons their widths (a stretching row left uneven gaps,
-    /// LAYERS-TODO ▸ 4.3). Runs before wiring: no cell is visited.</summary>
+    /// widths (Gtk.FlowBox: the line shrinks by dropping boundaries). Its column keeps padding-4 gutters (its markup's own
+    /// +8/-8 insets), so the rows keep their left rail: start-anchored, buttons their widths (a stretching row left uneven gaps).
+    /// Runs before wiring: no cell is visited.</summary>
     private static Gtk.FlowBox ButtonRow(params Button[] buttons)
     {
         var flow = Gtk.FlowBox.New();
@@ -332,7 +330,7 @@ internal sealed class LayersPanel
     /// <summary>PANEL-PARITY ▸ Overlay-List Fit V2 / markup layers: base fit + the few gate: 2 rows when they fit, 3 when they don't (least-three-row rule).</summary>
     private void FitList()
     {
-        // PANEL-PARITY ▸ markup layers row 1: the indent read live from the row (21 on the Mac); the panel owns the inset.
+        // The indent read live from the row (21 on the Mac); the panel owns the inset.
         for (var w = _list.GetFirstChild(); w is not null; w = w.GetNextSibling())
         {
             if (!w.GetVisible() || w.GetHeight() <= 0) continue;
@@ -385,7 +383,7 @@ internal sealed class LayersPanel
         ApplyLeastHeight();
     }
 
-    /// <summary>The dock's answer when content sits mounted under the overlay (PANEL-PARITY ▸ SW ▸ Appkit pass 9): yield the
+    /// <summary>The dock's answer when content sits mounted under the overlay: yield the
     /// least width so the column takes the send-splits minimum.</summary>
     public void RelaxMinimum(bool relax)
     {
@@ -414,7 +412,7 @@ internal sealed class LayersPanel
         Render();
     }
 
-    /// <summary>The left checkbox: whether the layer shows in the drawing (LAYERS-TODO ▸ 4.3), drawn: a checkbutton per markup layer in
+    /// <summary>The left checkbox: whether the layer shows in the drawing, drawn: a checkbutton per markup layer in
     /// the current order, its value taken from the drawing and a toggle re-draws it; the buttons then
     /// the selected row's name, count, pencil on the new-markup layer, the note beneath.</summary>
     private void Render()
@@ -529,7 +527,7 @@ internal sealed class LayersPanel
     }
 
     /// <summary>One group, shown: the cleared panel's shape: chevron, slide, one settle
-    /// after (SW ▸ Motion ▸ Appkit pass 9).</summary>
+    /// after.</summary>
     private void SetCollapsedView(string id, bool collapsed)
     {
         _collapsed[id] = collapsed;
@@ -543,7 +541,7 @@ internal sealed class LayersPanel
         _slideFit.Start();
     }
 
-    /// <summary>One folder row: the layer row's shape (chevron after the grip), the folder's two flip cells (LAYERS-TODO ▸ 8).</summary>
+    /// <summary>One folder row: the layer row's shape (chevron after the grip), the folder's two flip cells.</summary>
     private ListBoxRow FolderRowFor(LayerFolder f, FolderRow item)
     {
         // The menu callback needs the row, which does not exist until FolderRow returns. The
@@ -645,7 +643,7 @@ internal sealed class LayersPanel
                 if (!_syncing) _ = RunAsync(MarkupLayers.SetVisibleScript(layer.Name, visible.GetActive()));
             };
             hbox.Append(visible);
-            // LAYERS-TODO ▸ 4.3 (like the sheets panel's lock-pinch, with the screen's own padlock symbols): the glyph names the value and a
+            // Like the sheets panel's lock-pinch, with the screen's own padlock symbols: the glyph names the value and a
             // click changes it; a fresh, empty layer carries no lock (the reducer: ghosting an empty layer is a no-op).
             var lockBtn = ToggleButton.New();
             lockBtn.SetIconName(layer.Locked ? "changes-prevent-symbolic" : "changes-allow-symbolic");
@@ -709,7 +707,7 @@ internal sealed class LayersPanel
         dbl.OnPressed += (gesture, e) => { if (e.NPress == 2 && layer is not null) _ = RenameAsync(layer.Name); };
         row.AddController(dbl);
         // a row menu = the Draw on This Layer / Move Selected Here / Hide / Lock / Rename / Delete actions, each the button does
-        // (a pane popover). (SW ▸ Motion ▸ Pass 9: contextual popovers do NOT select the row.)
+        // (a pane popover). (Contextual popovers do NOT select the row.)
         var menu = GestureClick.New();
         menu.SetButton(3);
         menu.OnPressed += (_, e) =>
@@ -764,7 +762,7 @@ internal sealed class LayersPanel
         // A null from Clean means the ask was cancelled, and nothing runs.
         if (name is null) return;
         // A blank name: the runtime fills in the first free "Layer N" (the default above);
-        // the default name is what the confirmation reports (LAYERS-TODO ▸ 4.3).
+        // the default name is what the confirmation reports.
         var result = await RunAsync(MarkupLayers.AddScript(name));
         if (result is not null)
         {
@@ -815,13 +813,13 @@ internal sealed class LayersPanel
             _chosen = null;
             // The removal note appears only when there were markups to keep or delete. Otherwise a
             // plain Render drops the row.
-            if (count > 0) Note(MarkupLayers.DeleteNote(result)); // "Markups Removed by Deleting" six seconds (LAYERS-TODO ▸ 8 row 32; TextReader's role text)
+            if (count > 0) Note(MarkupLayers.DeleteNote(result)); // "Markups Removed by Deleting" six seconds (TextReader's role text)
             else Render();
         }
         _refocus(); // palette focus returns to the drawing after a panel action (the Panel Special Cases)
     }
 
-    /// <summary>Lock or unlock one layer (LAYERS-TODO ▸ 4.3): ghosting, the reducer's gate (no visible locked+empty layer).</summary>
+    /// <summary>Lock or unlock one layer: ghosting, the reducer's gate (no visible locked+empty layer).</summary>
     private async Task SetLockedAsync(string name, bool locked)
     {
         if (!_allowed()) return; // mid-flight (ADR-002): a dropped lock-pinch tap passes, as the markup's gate does
@@ -837,7 +835,7 @@ internal sealed class LayersPanel
         _refocus(); // the palette returns focus to the drawing after a panel action (SW ▸ Win ▸ GTK: a listbox keeps focus, PALETTE ▸ fallback)
     }
 
-    /// <summary>Put the drawing's selected markups on a layer (LAYERS-TODO ▸ 4.3, SketchDocument.js's moveSelection): placement, not
+    /// <summary>Put the drawing's selected markups on a layer (SketchDocument.js's moveSelection): placement, not
     /// draw mode (SW ▸ Win ▸ GTK ▸ After Color: the canvas's when the drawing is empty).</summary>
     private async Task MoveSelectedAsync(string name)
     {
@@ -854,7 +852,7 @@ internal sealed class LayersPanel
         _refocus(); // the palette returns focus to the drawing after a panel action (the Panel Special Cases), as SetCurrentAsync does
     }
 
-    // LAYERS-TODO slice 8: the group actions: the scripts in LayerFolders (RuleLab.md ▸ Storage).
+    // The group actions: the scripts in LayerFolders (RuleLab.md ▸ Storage).
     public async Task AskNewFolderAsync()
     {
         if (!_allowed() || !_folders.Supported) return;
@@ -878,7 +876,7 @@ internal sealed class LayersPanel
         await RunAsync(LayerFolders.RenameScript(f.Id, to));
     }
 
-    /// <summary>Delete a folder: its layers go to No Folder, no Remove ask, as the spec names it (LAYERS-TODO ▸ 8 row 21),
+    /// <summary>Delete a folder: its layers go to No Folder, no Remove ask, as the spec names it,
     /// with the fading confirmation it names.</summary>
     private async Task DeleteFolderAsync(LayerFolder f)
     {
@@ -905,7 +903,7 @@ internal sealed class LayersPanel
         // A layer dropped into the folder it is already in runs no script.
         bool noop = item.Type == "layer" && item.Folder == to.Folder; // the order drop inside the folder the layer's in
         if (noop) return;
-        // the layer (the folder) the move answer names (revealMoveNotes, LAYERS-TODO ▸ 8 row 32)
+        // the layer (the folder) the move answer names (revealMoveNotes)
         string name = item.IsFolder ? _folders.Folder(item.Key)?.Name ?? "" : item.Key;
         await MoveAsync(item, name, to);
     }
