@@ -5,8 +5,7 @@ namespace Allelin;
 
 /// <summary>
 /// The viewer-side half — copy markups into a new PDF in the user's own
-/// session, where no Allelin key exists (<c>docs/markups/export.md</c>,
-/// milestone 10).
+/// session, where no Allelin key exists (<c>docs/markups/export.md</c>).
 /// </summary>
 /// <remarks>
 /// Pure: the entry point the running page exposes, the call made into it, and
@@ -25,14 +24,14 @@ internal static class ClientCopyPage
 
     /// <summary>
     /// Every function the page exposes, namespace by namespace.
-    /// Failure-reporting (#49): on a miss the caller reports what IS there
+    /// Failure-reporting: on a miss the caller reports what IS there
     /// instead of a dead end. Only the function NAMES are read — the same
     /// nothing-leaves-the-device rule the markup capture keeps.
     /// </summary>
     /// <remarks>
     /// The namespaces, not just <see cref="Function"/>: a harness that still
     /// clicks Present when presentation didn't exist let a Start() that was
-    /// never called read as a green run (#74). Two namespaces now, so widening
+    /// never called read as a green run. Two namespaces now, so widening
     /// it is how the next export announces itself. Quoting <c>typeof o[f]</c>
     /// in the task — a runtime-bridged .NET object doesn't enumerate.
     /// </remarks>
