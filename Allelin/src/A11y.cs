@@ -16,7 +16,7 @@ internal static class A11y
     private static extern void gtk_accessible_update_property_value(nint self, int n,
         [In] Gtk.AccessibleProperty[] properties, nint values);
 
-    private static nint Ptr(Gtk.Widget w) => ((GObject.Object)w).Handle.DangerousGetHandle();
+    private static nint Ptr(Gtk.Widget w) => w.Handle.DangerousGetHandle();
 
     private static void Update(Gtk.Widget w, Gtk.AccessibleProperty property, string value)
     {

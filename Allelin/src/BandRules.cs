@@ -105,7 +105,7 @@ internal static class BandRules
         // Widths are clamped at zero so the comparisons below stay the finite ones.
         var forms = i.GroupForms.Count > 0
             ? i.GroupForms.Select(w => Math.Max(0, w)).ToArray()
-            : [(double)0];
+            : [0];
         // Every hideable width is charged up front and given back only in the last loop, so a
         // strip that fits keeps all of them.
         var hideable = i.Hideable.Select(w => Math.Max(0, w)).ToArray();

@@ -26,7 +26,7 @@ internal static class ChestFile
         {
             ["format"] = Format,
             ["version"] = 1,
-            ["tools"] = new JsonArray(entries.Select(e => (JsonNode)e.DeepClone()).ToArray()),
+            ["tools"] = new JsonArray(entries.Select(e => e.DeepClone()).ToArray()),
         };
         File.WriteAllText(path, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }), new UTF8Encoding(false));
     }

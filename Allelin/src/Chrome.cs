@@ -1055,7 +1055,7 @@ button.rs-popout-hint-close:hover { background-color: alpha(@rs_border, 0.75); }
             // Capture phase, so this gesture sees the press before the button's own handling. The
             // Alt state is read on press, while Clicked fires later, on release.
             press.SetPropagationPhase(Gtk.PropagationPhase.Capture);
-            press.OnPressed += (g, _) => fill = ((Gdk.ModifierType)((Gtk.Gesture)g).GetCurrentEventState()).HasFlag(Gdk.ModifierType.AltMask);
+            press.OnPressed += (g, _) => fill = g.GetCurrentEventState().HasFlag(Gdk.ModifierType.AltMask);
             b.AddController(press);
             // Reset after each use, so a click that comes without a press through this gesture,
             // such as keyboard activation, picks the stroke.

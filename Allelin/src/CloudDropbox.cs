@@ -141,7 +141,7 @@ internal sealed class CloudDropbox : ICloudClient
                 ? p
                 : folder.Id.TrimEnd('/') + "/" + name,
             ["mode"] = replacing?.VersionId is { Length: > 0 } rev
-                ? (JsonNode)new JsonObject { [".tag"] = "update", ["update"] = rev }
+                ? new JsonObject { [".tag"] = "update", ["update"] = rev }
                 : "add",
             ["autorename"] = false,
             ["mute"] = true,

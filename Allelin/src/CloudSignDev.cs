@@ -69,7 +69,7 @@ internal static class CloudSignDev
 
             // Only an explicit false turns receipts off. A non-empty string replaces the default
             // authority, and anything else uses the default.
-            var tsa = spec["tsa"] is JsonValue { } value && value.TryGetValue<bool>(out var on) && !on ? (string?)null
+            var tsa = spec["tsa"] is JsonValue { } value && value.TryGetValue<bool>(out var on) && !on ? null
                 : S("tsa").Length > 0 ? S("tsa") : CloudConfig.Env("ALLELIN_TIMESTAMP_HOST") ?? "http://ts.ssl.com";
 
             var session = new CloudSigningSession(cloud, csc, Ask, timestamp: tsa is null ? null : si => Rfc3161.Fetch(http!, tsa, si));

@@ -711,7 +711,7 @@ internal sealed class Filmstrip
             }
             // Tiles stack down the panel; the panel scrolls, not the tiles.
             _scroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);
-            _scroll.SetSizeRequest((int)colWidth, -1);
+            _scroll.SetSizeRequest(colWidth, -1);
             _grip.SetSizeRequest(7, -1);
             _grip.SetValign(Align.Fill);
             // The grip sits on the panel's inner edge, next to the window content.

@@ -121,7 +121,7 @@ sealed class IssueReviewWindow
         EventControllerKey keys = EventControllerKey.New();
         keys.OnKeyPressed += (_, e) =>
         {
-            if (e.Keyval != (uint)Gdk.Constants.KEY_Escape) return false;
+            if (e.Keyval != Gdk.Constants.KEY_Escape) return false;
             _window.Close();
             return true;
         };
