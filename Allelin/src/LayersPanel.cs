@@ -334,7 +334,7 @@ internal sealed class LayersPanel
         for (var w = _list.GetFirstChild(); w is not null; w = w.GetNextSibling())
         {
             if (!w.GetVisible() || w.GetHeight() <= 0) continue;
-            if (w.TranslateCoordinates(_list, 0, 0, out double vx, out double vy) && vy >= 0 && vy < RowPitch)
+            if (w.TranslateCoordinates(_list, 0, 0, out _, out double vy) && vy >= 0 && vy < RowPitch)
                 _listInset = (int)Math.Round(vy);
             break;
         }
