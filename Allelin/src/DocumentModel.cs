@@ -121,9 +121,8 @@ internal sealed class DocumentModel
     public static DocumentModel Parse(string json)
     {
         var root = ParseObject(json);
-        var model = new DocumentModel(Long(root["rev"]), LoadingOf(root), Text(root["loadingText"]),
+        return new DocumentModel(Long(root["rev"]), LoadingOf(root), Text(root["loadingText"]),
             Objects(root["pages"]), Objects(root["markups"])) { Columns = CustomColumns.FromJson(root["columns"]) };
-        return model;
     }
 
     /// <summary>Moves this model forward by a delta read against its revision. Null when the
