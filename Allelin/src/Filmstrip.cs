@@ -82,10 +82,10 @@ internal sealed class Filmstrip
         else { x = 8; y = along; }
         if (_column && _lanes > 1 && !_namesOnly)
         {
-            var (center, new1, new2) = DockLayout.GridDropMarker(_tiles, slot, ColumnLaneLeft(0), _colPaper);
+            var (center, from, to) = DockLayout.GridDropMarker(_tiles, slot, ColumnLaneLeft(0), _colPaper);
             x = center - 1;
-            y = new1;
-            _dropMark.SetSizeRequest(2, (int)Math.Max(2, new2 - new1));
+            y = from;
+            _dropMark.SetSizeRequest(2, (int)Math.Max(2, to - from));
         }
         else if (_column) _dropMark.SetSizeRequest((int)(ColumnContentWidth - 16), 2);
         else _dropMark.SetSizeRequest(2, (int)(RowHeight - 16));

@@ -715,7 +715,7 @@ internal sealed class LayersPanel
             // The panel's shape exactly: the right-clicked row becomes the chosen row, whatever was selected before.
             var items = RowMenu(layer, item);
             double mx = e.X, my = e.Y;
-            if (row.TranslateCoordinates(Root, e.X, e.Y, out double mx2, out double my2)) { mx = mx2; my = my2; }
+            if (row.TranslateCoordinates(Root, e.X, e.Y, out double rootX, out double rootY)) { mx = rootX; my = rootY; }
             // Where the menu pops up is worked out before Render, because Render may rebuild the
             // list, which removes this row, so translating its coordinates afterwards would have
             // no row to translate from.
