@@ -716,9 +716,9 @@ sealed class CloudPickerDialog
 			return;
 		// In Save mode a pick carrying a File means an existing file would be replaced, so this
 		// asks first.
-		var walking = _model.Mode == CloudPickerMode.Save ? pick.File : null;
-		if (walking is not null && !await Dialogs.ConfirmAsync(_dialog,
-			CloudWords.ReplaceQuestion(walking.Name),
+		var replaced = _model.Mode == CloudPickerMode.Save ? pick.File : null;
+		if (replaced is not null && !await Dialogs.ConfirmAsync(_dialog,
+			CloudWords.ReplaceQuestion(replaced.Name),
 			"Replace uploads your copy as a new version of that file; the earlier versions stay in the service's history.",
 			"Replace", destructive: true))
 			return;

@@ -187,8 +187,8 @@ internal sealed class ColumnsEditor
         void Row(string key, string label, Widget control)
         {
             // An empty label stays empty rather than becoming a lone colon.
-            var stripped = label.Length > 0 ? label + ":" : label;
-            var cell = form.Row(stripped, control,
+            var caption = label.Length > 0 ? label + ":" : label;
+            var cell = form.Row(caption, control,
                 control.GetHexpand() ? FormWidth.Full : FormWidth.Natural);
             _rows[key] = new List<Widget> { cell, control };
         }

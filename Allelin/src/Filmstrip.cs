@@ -689,7 +689,7 @@ internal sealed class Filmstrip
         // also reconsiders its side and geometry.
         if (column == _column && (!column || (left == _columnLeft && colPaper == _colPaper
             && lanes == _lanes && colWidth == _colWidth))) return;
-        var fromBottom = column != _column || (column && left != _columnLeft);
+        var placeChanged = column != _column || (column && left != _columnLeft);
         _column = column;
         _columnLeft = left;
         _colPaper = colPaper;
@@ -738,7 +738,7 @@ internal sealed class Filmstrip
         _tiles = LayTiles();
         // A bottom to side switch changes every tile's size: rebuild rather
         // than relayout. A resize as you drag keeps the tiles.
-        if (fromBottom || _tileWidgets.Count != _tiles.Count) Rebuild();
+        if (placeChanged || _tileWidgets.Count != _tiles.Count) Rebuild();
         else Relayout();
         UpdateClasses();
         QueueScroll();
