@@ -222,7 +222,7 @@ internal sealed class Filmstrip
         _grip.SetHalign(Align.Fill);
         _grip.SetCursorFromName("ns-resize");
         A11y.Role(_grip, AccessibleRole.Separator);
-        A11y.Label(_grip, "Sheets strip height", "Drag to make the thumbnails bigger or smaller; double-click for the default");
+        A11y.Label(_grip, DockLayout.HeightGripName, "Drag to make the thumbnails bigger or smaller; double-click for the default");
         var dragging = false;
         var motion = EventControllerMotion.New();
         motion.OnEnter += (_, _) => _grip.AddCssClass("rs-hot");
@@ -281,8 +281,8 @@ internal sealed class Filmstrip
             if (e.NPress != 2) return;
             // Claimed, so the second press is taken as the reset rather than passed on.
             g.SetState(EventSequenceState.Claimed);
-            if (_column) WidthDragged?.Invoke(160, true);
-            else HeightDragged?.Invoke(104, true);
+            if (_column) WidthDragged?.Invoke(DockLayout.DefaultStripWidth, true);
+            else HeightDragged?.Invoke(ThumbnailSizes.DefaultStrip, true);
         };
         _grip.AddController(double_);
         _overlay.AddOverlay(_grip);
@@ -717,7 +717,7 @@ internal sealed class Filmstrip
             // The grip sits on the panel's inner edge, next to the window content.
             _grip.SetHalign(left ? Align.End : Align.Start);
             _grip.SetCursorFromName("ew-resize");
-            A11y.Label(_grip, "Sheets strip width", "Drag to make the thumbnails bigger or smaller; double-click for the default");
+            A11y.Label(_grip, DockLayout.WidthGripName, "Drag to make the thumbnails bigger or smaller; double-click for the default");
             _revealer.SetTransitionType(left ? RevealerTransitionType.SlideRight : RevealerTransitionType.SlideLeft);
         }
         else
@@ -728,7 +728,7 @@ internal sealed class Filmstrip
             _grip.SetValign(Align.Start);
             _grip.SetHalign(Align.Fill);
             _grip.SetCursorFromName("ns-resize");
-            A11y.Label(_grip, "Sheets strip height", "Drag to make the thumbnails bigger or smaller; double-click for the default");
+            A11y.Label(_grip, DockLayout.HeightGripName, "Drag to make the thumbnails bigger or smaller; double-click for the default");
             _revealer.SetTransitionType(RevealerTransitionType.SlideUp);
         }
         A11y.Label(_fixed, "Sheets strip", DockLayout.StripHelp(column));
