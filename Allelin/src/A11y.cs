@@ -22,10 +22,10 @@ internal static class A11y
     {
         try
         {
-            var value0 = new GObject.Value(value);
+            var gvalue = new GObject.Value(value);
             // One property, one GValue; the GValue is freed whether or not the call throws.
-            try { gtk_accessible_update_property_value(Ptr(w), 1, [property], value0.Handle.DangerousGetHandle()); }
-            finally { value0.Dispose(); }
+            try { gtk_accessible_update_property_value(Ptr(w), 1, [property], gvalue.Handle.DangerousGetHandle()); }
+            finally { gvalue.Dispose(); }
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         {

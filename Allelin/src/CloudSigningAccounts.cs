@@ -62,8 +62,8 @@ internal sealed record CloudCredential(
         var chain = new List<byte[]>();
         // Non-string chain items are skipped, but a single item that is not valid base64 rejects
         // the whole credential.
-        foreach (var node2 in o["chain"] as JsonArray ?? [])
-            if (node2 is JsonValue v && v.TryGetValue<string>(out var text)) {
+        foreach (var item in o["chain"] as JsonArray ?? [])
+            if (item is JsonValue v && v.TryGetValue<string>(out var text)) {
                 try {
                     chain.Add(Convert.FromBase64String(text));
                 } catch (FormatException) {

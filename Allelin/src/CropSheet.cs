@@ -27,8 +27,8 @@ internal sealed class CropSheet : PageToolSheet<CropSheet.Answer>
     private readonly Label _marginsLabel;
     private readonly Label _blankLabel;
     private readonly Label _sizeLabel;
-    private readonly Box _margins1;
-    private readonly Box _margins2;
+    private readonly Box _topBottom;
+    private readonly Box _leftRight;
     private readonly Box _sizeLine;
     private readonly Button _crop = Button.NewWithLabel("Crop");
     private readonly Button _draw = Button.NewWithLabel("Draw on Sheet");
@@ -57,14 +57,14 @@ internal sealed class CropSheet : PageToolSheet<CropSheet.Answer>
         var valueColumns = SizeGroup.New(SizeGroupMode.Horizontal);
         for (int i = 0; i < labels.Length; i++)
             (i % 2 == 0 ? columns : valueColumns).AddWidget(labels[i]);
-        _margins1 = Pairs(labels[0], _top, labels[1], _bottom);
-        _margins2 = Pairs(labels[2], _left, labels[3], _right);
+        _topBottom = Pairs(labels[0], _top, labels[1], _bottom);
+        _leftRight = Pairs(labels[2], _left, labels[3], _right);
         _sizeLine = Pairs(labels[4], _width, labels[5], _height);
-        _marginsLabel = Form.Row("Margins:", _margins1, FormWidth.Natural);
-        Section(_marginsLabel, _margins1);
+        _marginsLabel = Form.Row("Margins:", _topBottom, FormWidth.Natural);
+        Section(_marginsLabel, _topBottom);
         // The empty label lets the left/right pair sit under the Margins row as part of the same
         // block.
-        _blankLabel = Form.Row("", _margins2, FormWidth.Natural);
+        _blankLabel = Form.Row("", _leftRight, FormWidth.Natural);
         _sizeLabel = Form.Row("Size:", _sizeLine, FormWidth.Natural);
         Section(_sizeLabel, _sizeLine);
         Form.Row("Units:", _units, FormWidth.Natural);
@@ -129,7 +129,7 @@ internal sealed class CropSheet : PageToolSheet<CropSheet.Answer>
     {
         CropHow how = (CropHow)Index(_how);
         // The left/right row hides along with the top/bottom row.
-        foreach (Widget w in new Widget[] { _marginsLabel, _blankLabel, _margins1, _margins2 })
+        foreach (Widget w in new Widget[] { _marginsLabel, _blankLabel, _topBottom, _leftRight })
             w.SetVisible(how == CropHow.Margins);
         _sizeLabel.SetVisible(how == CropHow.Size);
         _sizeLine.SetVisible(how == CropHow.Size);

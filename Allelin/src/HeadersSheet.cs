@@ -181,12 +181,12 @@ internal sealed class HeadersSheet
 
 		var sub = new string[] { "start", "digits", "prefix", "suffix" }.Select(FormGrid.SubLabel).ToArray();
 		// Start lines up with prefix, and digits with suffix, across the two Bates rows.
-		var line1 = Gtk.SizeGroup.New(Gtk.SizeGroupMode.Horizontal);
-		var line2 = Gtk.SizeGroup.New(Gtk.SizeGroupMode.Horizontal);
-		line1.AddWidget(sub[0]);
-		line1.AddWidget(sub[2]);
-		line2.AddWidget(sub[1]);
-		line2.AddWidget(sub[3]);
+		var firstColumn = Gtk.SizeGroup.New(Gtk.SizeGroupMode.Horizontal);
+		var secondColumn = Gtk.SizeGroup.New(Gtk.SizeGroupMode.Horizontal);
+		firstColumn.AddWidget(sub[0]);
+		firstColumn.AddWidget(sub[2]);
+		secondColumn.AddWidget(sub[1]);
+		secondColumn.AddWidget(sub[3]);
 		Gtk.Box Pair(Gtk.Widget label, Gtk.Widget entry) =>
 			FormGrid.Line(st.SubGap, label, entry);
 		var bates = FormGrid.Line(st.PairGap, Pair(sub[0], _batesStart), Pair(sub[1], _batesDigits));
