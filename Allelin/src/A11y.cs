@@ -16,16 +16,16 @@ internal static class A11y
     private static extern void gtk_accessible_update_property_value(nint self, int n,
         [In] Gtk.AccessibleProperty[] properties, nint values);
 
-    private static nint Ptr(Gtk.Widget w) => ((GObject.Object)w).Handle.DangerousGetHandle();
+    private static nint Ptr(Gtk.Widget w) => w.Handle.DangerousGetHandle();
 
     private static void Update(Gtk.Widget w, Gtk.AccessibleProperty property, string value)
     {
         try
         {
-            var value0 = new GObject.Value(value);
+            var gvalue = new GObject.Value(value);
             // One property, one GValue; the GValue is freed whether or not the call throws.
-            try { gtk_accessible_update_property_value(Ptr(w), 1, [property], value0.Handle.DangerousGetHandle()); }
-            finally { value0.Dispose(); }
+            try { gtk_accessible_update_property_value(Ptr(w), 1, [property], gvalue.Handle.DangerousGetHandle()); }
+            finally { gvalue.Dispose(); }
         }
         catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException)
         {

@@ -790,7 +790,7 @@ paned.rs-split.vertical > separator:hover, paned.rs-split.vertical > separator:a
 .rs-options dropdown.rs-options-popup, .rs-options-column dropdown.rs-options-popup { font-size: 11px; }
 .rs-options entry.rs-options-size, .rs-options-column entry.rs-options-size { min-height: 22px; padding: 0 6px; font-size: 11px; font-feature-settings: ""tnum""; }
 /* The entry's text node and the list button (below) keep Adwaita's own minimums otherwise, which held the pill and its field
-   24 high, not 22 (the after3 sweep). */
+   24 high, not 22. */
 .rs-options entry.rs-options-size > text, .rs-options-column entry.rs-options-size > text { min-height: 0; }
 .rs-options .linked menubutton > button, .rs-options-column .linked menubutton > button { min-height: 22px; min-width: 18px; padding: 0 2px; }
 /* The font Size box, a pill 56 wide (Mac PillComboBox, 2026-10-17): the capsule on the surface with a border_strong ring (the accent
@@ -879,7 +879,7 @@ button.rs-popout-hint-close:hover { background-color: alpha(@rs_border, 0.75); }
 .rs-layers .rs-layer-count { font-size: 11px; font-feature-settings: ""tnum""; }
 .rs-layers .rs-solo-tag { font-size: 10px; }
 .rs-layers button.rs-pane-button { min-height: 20px; min-width: 0; padding: 0 8px; margin: 0; font-size: 11px; font-weight: 400; }
-/* The caption row fits the default column whole (FEATURES-TODO ▸ 1.5.4 row 1): ""LAYERS"", New Folder, New Layer and the
+/* The caption row fits the default column whole: ""LAYERS"", New Folder, New Layer and the
    pop-out needed about 10 px more than the column's ~282, so the caption read ""LA…"". The buttons' sides are 9 (the
    Mac's 12: this font is wider) and the caption gives up its 4 px end margin (the row's 6 px spacing stays): 16 px back. */
 .rs-layers .rs-list-head .rs-caption { margin-right: 0; }
@@ -1055,7 +1055,7 @@ button.rs-popout-hint-close:hover { background-color: alpha(@rs_border, 0.75); }
             // Capture phase, so this gesture sees the press before the button's own handling. The
             // Alt state is read on press, while Clicked fires later, on release.
             press.SetPropagationPhase(Gtk.PropagationPhase.Capture);
-            press.OnPressed += (g, _) => fill = ((Gdk.ModifierType)((Gtk.Gesture)g).GetCurrentEventState()).HasFlag(Gdk.ModifierType.AltMask);
+            press.OnPressed += (g, _) => fill = g.GetCurrentEventState().HasFlag(Gdk.ModifierType.AltMask);
             b.AddController(press);
             // Reset after each use, so a click that comes without a press through this gesture,
             // such as keyboard activation, picks the stroke.

@@ -82,10 +82,10 @@ internal sealed class Filmstrip
         else { x = 8; y = along; }
         if (_column && _lanes > 1 && !_namesOnly)
         {
-            var (center, new1, new2) = DockLayout.GridDropMarker(_tiles, slot, ColumnLaneLeft(0), _colPaper);
+            var (center, from, to) = DockLayout.GridDropMarker(_tiles, slot, ColumnLaneLeft(0), _colPaper);
             x = center - 1;
-            y = new1;
-            _dropMark.SetSizeRequest(2, (int)Math.Max(2, new2 - new1));
+            y = from;
+            _dropMark.SetSizeRequest(2, (int)Math.Max(2, to - from));
         }
         else if (_column) _dropMark.SetSizeRequest((int)(ColumnContentWidth - 16), 2);
         else _dropMark.SetSizeRequest(2, (int)(RowHeight - 16));
@@ -222,7 +222,7 @@ internal sealed class Filmstrip
         _grip.SetHalign(Align.Fill);
         _grip.SetCursorFromName("ns-resize");
         A11y.Role(_grip, AccessibleRole.Separator);
-        A11y.Label(_grip, "Sheets strip height", "Drag to make the thumbnails bigger or smaller; double-click for the default");
+        A11y.Label(_grip, DockLayout.HeightGripName, "Drag to make the thumbnails bigger or smaller; double-click for the default");
         var dragging = false;
         var motion = EventControllerMotion.New();
         motion.OnEnter += (_, _) => _grip.AddCssClass("rs-hot");
@@ -281,8 +281,8 @@ internal sealed class Filmstrip
             if (e.NPress != 2) return;
             // Claimed, so the second press is taken as the reset rather than passed on.
             g.SetState(EventSequenceState.Claimed);
-            if (_column) WidthDragged?.Invoke(160, true);
-            else HeightDragged?.Invoke(104, true);
+            if (_column) WidthDragged?.Invoke(DockLayout.DefaultStripWidth, true);
+            else HeightDragged?.Invoke(ThumbnailSizes.DefaultStrip, true);
         };
         _grip.AddController(double_);
         _overlay.AddOverlay(_grip);
@@ -689,7 +689,7 @@ internal sealed class Filmstrip
         // also reconsiders its side and geometry.
         if (column == _column && (!column || (left == _columnLeft && colPaper == _colPaper
             && lanes == _lanes && colWidth == _colWidth))) return;
-        var fromBottom = column != _column || (column && left != _columnLeft);
+        var placeChanged = column != _column || (column && left != _columnLeft);
         _column = column;
         _columnLeft = left;
         _colPaper = colPaper;
@@ -711,13 +711,13 @@ internal sealed class Filmstrip
             }
             // Tiles stack down the panel; the panel scrolls, not the tiles.
             _scroll.SetPolicy(PolicyType.Never, PolicyType.Automatic);
-            _scroll.SetSizeRequest((int)colWidth, -1);
+            _scroll.SetSizeRequest(colWidth, -1);
             _grip.SetSizeRequest(7, -1);
             _grip.SetValign(Align.Fill);
             // The grip sits on the panel's inner edge, next to the window content.
             _grip.SetHalign(left ? Align.End : Align.Start);
             _grip.SetCursorFromName("ew-resize");
-            A11y.Label(_grip, "Sheets strip width", "Drag to make the thumbnails bigger or smaller; double-click for the default");
+            A11y.Label(_grip, DockLayout.WidthGripName, "Drag to make the thumbnails bigger or smaller; double-click for the default");
             _revealer.SetTransitionType(left ? RevealerTransitionType.SlideRight : RevealerTransitionType.SlideLeft);
         }
         else
@@ -728,7 +728,7 @@ internal sealed class Filmstrip
             _grip.SetValign(Align.Start);
             _grip.SetHalign(Align.Fill);
             _grip.SetCursorFromName("ns-resize");
-            A11y.Label(_grip, "Sheets strip height", "Drag to make the thumbnails bigger or smaller; double-click for the default");
+            A11y.Label(_grip, DockLayout.HeightGripName, "Drag to make the thumbnails bigger or smaller; double-click for the default");
             _revealer.SetTransitionType(RevealerTransitionType.SlideUp);
         }
         A11y.Label(_fixed, "Sheets strip", DockLayout.StripHelp(column));
@@ -738,7 +738,7 @@ internal sealed class Filmstrip
         _tiles = LayTiles();
         // A bottom to side switch changes every tile's size: rebuild rather
         // than relayout. A resize as you drag keeps the tiles.
-        if (fromBottom || _tileWidgets.Count != _tiles.Count) Rebuild();
+        if (placeChanged || _tileWidgets.Count != _tiles.Count) Rebuild();
         else Relayout();
         UpdateClasses();
         QueueScroll();
