@@ -228,13 +228,13 @@ internal sealed partial class MainForm : Form {
     }
 
     async Task DetectSequenceFeaturesAsync() {
-        (bool attach, bool detach, bool available) = Sequences.ParseDetect(Js.DecodeString(await ExecAsync(
+        (bool sequences, bool countSelectAll, bool renumber) = Sequences.ParseDetect(Js.DecodeString(await ExecAsync(
             "JSON.stringify([['sequence', 'attach'], ['sequence', 'detach'], ['sequence', 'list'], ['sequence', 'set'], ['sequence', 'members'], ['count', 'selectAll']]" +
             ".map(function (p) { return !!(window.allelin && window.allelin[p[0]] && typeof window.allelin[p[0]][p[1]] === 'function'); })" +
             ".concat([!!(window.allelin && typeof window.allelin.renumber === 'function')]))"))!);
-        if (attach) _pageFunctions.Add("sequence.attach");
-        if (detach) _pageFunctions.Add("count.selectAll");
-        if (available) _pageFunctions.Add("renumber");
+        if (sequences) _pageFunctions.Add("sequence.attach");
+        if (countSelectAll) _pageFunctions.Add("count.selectAll");
+        if (renumber) _pageFunctions.Add("renumber");
         UpdateCommands();
     }
 
