@@ -552,7 +552,7 @@ sealed partial class MainForm : Form
     void RevealBookmarks()
     {
         RevealSidebar();
-        SelectSidebarTab(3);
+        SelectSidebarTab(BookmarksTab);
     }
 
     /// Refreshes the rows from the outline and commits it to the page.

@@ -537,7 +537,7 @@ namespace Allelin
             _tabButtons[2].Visible = true;
             FillSetList();
             SetOpened();
-            SelectSidebarTab(2);
+            SelectSidebarTab(SetTab);
             RevealSidebarForSearch();
             UpdateCommands();
             // The open file is kept when it belongs to the set; otherwise the set's first file is

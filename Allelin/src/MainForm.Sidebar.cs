@@ -152,8 +152,8 @@ internal sealed partial class MainForm : Form
     private int EffectiveTab(int tab)
     {
         var available = SidebarModes.Available(_setFolder is not null, BookmarksTabAvailable);
-        if (tab == 2 && !available.Contains(SidebarMode.Set)) tab = 0;
-        if (tab == 3 && !available.Contains(SidebarMode.Bookmarks)) tab = 0;
+        if (tab == SetTab && !available.Contains(SidebarMode.Set)) tab = 0;
+        if (tab == BookmarksTab && !available.Contains(SidebarMode.Bookmarks)) tab = 0;
         return tab;
     }
 
@@ -169,9 +169,9 @@ internal sealed partial class MainForm : Form
         _sidebarCaption!.Text = Theme.Caption(SidebarTabNames[tab]);
         _sheetList.Visible = tab == 0;
         _searchPage.Visible = tab == 1;
-        _setList.Visible = tab == 2;
-        _bookmarkPage.Visible = tab == 3;
-        if (tab == 2) ShowCurrentSetFile();
+        _setList.Visible = tab == SetTab;
+        _bookmarkPage.Visible = tab == BookmarksTab;
+        if (tab == SetTab) ShowCurrentSetFile();
         if (tab == 1) _searchBox.Focus();
     }
 
