@@ -103,7 +103,7 @@ internal sealed partial class MainForm : Form
         var host = new OverlayHost(new OverlayContext(DisplayName, openPath,
             OverlayPages.ThisSheetTitles(SheetCount, i => _model.LabelFor(i), SheetNameOf), OverlayFiles,
             OverlaySheetCounts), urlFor, file => CountOverlaySheetsAsync(file, urlFor),
-            args => PageAsync(OverlayPages.SourceImageBody, OverlayPages.SourceImageArgs(args, WmClose),
+            args => PageAsync(OverlayPages.SourceImageBody, OverlayPages.SourceImageArgs(args, 16),
                 OverlayPages.PreviewTimeout),
             args => PageAsync(OverlayPages.RenderBody, OverlayPages.RunArgs(args), OverlayPages.PreviewTimeout),
             AskOverlaySavePath, () => ShowOverlayNoOverlap());
@@ -146,7 +146,7 @@ internal sealed partial class MainForm : Form
             ["url"] = urlFor(file),
             ["file"] = Path.GetFileName(file)
         };
-        var result = await PageAsync(OverlayPages.SourceImageBody, OverlayPages.SourceImageArgs(source, WmClose),
+        var result = await PageAsync(OverlayPages.SourceImageBody, OverlayPages.SourceImageArgs(source, 16),
             OverlayPages.PreviewTimeout);
         return result.Ok ? (OverlaySourcePicture.Parse(result.Value).PageCount, null) : (0, result.Error);
     }

@@ -63,7 +63,7 @@ sealed partial class MainForm : Form
     {
         // The glyph bitmap is square and sized in device pixels, so it must be regenerated when
         // DPI changes.
-        var size = LogicalToDeviceUnits(WmClose);
+        var size = LogicalToDeviceUnits(16);
         var image = new Bitmap(size, size);
         using var graphics = Graphics.FromImage(image);
         // Point size is converted to pixels at the current DPI; at 144 DPI a 9 pt glyph becomes 18
