@@ -291,9 +291,8 @@ internal sealed partial class MainForm : Form
             AutoCheck = false,
             ThreeState = true,
         };
-        // The prefix and suffix length limits reuse ToolbarHeight as their value.
-        _seqPrefixBox = new TextBox { PlaceholderText = "e.g. D-", MaxLength = ToolbarHeight };
-        _seqSuffixBox = new TextBox { PlaceholderText = "none", MaxLength = ToolbarHeight };
+        _seqPrefixBox = new TextBox { PlaceholderText = "e.g. D-", MaxLength = 40 };
+        _seqSuffixBox = new TextBox { PlaceholderText = "none", MaxLength = 40 };
         _seqFormatBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         _seqNextBox = new TextBox();
         _seqStepBox = new TextBox { MaxLength = 8 };
