@@ -223,7 +223,7 @@ internal sealed partial class MainForm : Form
         {
             ("Sheets sidebar", (Control)_sidebar),
             ("Sheets strip", _filmstrip),
-            ("Properties", (Control)_inspector),
+            ("Properties", _inspector),
             ("Markups List", _listPanel),
         }.Where(p => !p.Item2.Visible);
 
@@ -255,8 +255,8 @@ internal sealed partial class MainForm : Form
 
             // Counts focus inside the drawing's hosted control, not only on the control itself.
             bool toolPool = FocusedControl() is { } f &&
-                (f == (Control)_webView || ((Control)_webView).Contains(f));
-            bool toolPoolExpected = host == (Control)_webView;
+                (f == _webView || _webView.Contains(f));
+            bool toolPoolExpected = host == _webView;
             if (focused && toolPool != toolPoolExpected) wronglyCaptured++;
             lines.Add($"[keys] R with {name} focused{(focused ? "" : " (could not focus)")}: {(toolPool ? "chose a tool" : "went to the field")}"
                 + (focused && toolPool != toolPoolExpected ? "   <-- WRONG" : ""));

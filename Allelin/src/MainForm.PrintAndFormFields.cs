@@ -323,7 +323,7 @@ internal sealed partial class MainForm : Form
         menu.DropDownItems.Add(new ToolStripSeparator());
         AddItem(FormItem.Export, "&Export Form Data…", () => _ = ExportFormDataAsync());
         AddItem(FormItem.Import, "&Import Form Data…", () => _ = ImportFormDataAsync());
-        ((ToolStripDropDown)menu.DropDown).ShowItemToolTips = true;
+        menu.DropDown.ShowItemToolTips = true;
         return menu;
 
         void AddItem(FormItem item, string text, Action click)

@@ -152,7 +152,7 @@ internal sealed partial class MainForm : WinForms.Form
         // Select All appears only for a single count markup; SelectEveryPointOfCount needs exactly
         // one selected.
         _countSelectAllButton.Visible = count.Total && (hit?.Count ?? 0) == 1;
-        var pool = hit ?? (IReadOnlyList<JsonObject>)[];
+        var pool = hit ?? [];
         // When the Numbered row is hidden the view is built from nothing, which clears every
         // sequence box.
         var view = SequenceView.From(text.Numbered ? pool : []);
@@ -180,7 +180,7 @@ internal sealed partial class MainForm : WinForms.Form
                     ? Sequences.NextText(seq) : "";
         // hit is non-null here, because count.Total is only true when Counts.Rows ran on a
         // non-null hit.
-        var drawn = count.Total ? hit! : (IReadOnlyList<JsonObject>)[];
+        var drawn = count.Total ? hit! : [];
         _countHasDrawing = drawn.Any(m => m["symbol"] is JsonObject);
         _countTotalLabel.Text = Counts.ValueText(Counts.TotalOf(drawn));
         _countTip.SetToolTip(_countTotalLabel,
