@@ -66,7 +66,7 @@ internal static class ToolPalette
             return;
         }
         if (_form is not { IsDisposed: false }) _form = new PaletteForm();
-        if (!_form.Visible) _form.Show((IWin32Window)window);
+        if (!_form.Visible) _form.Show(window);
         _form.Owner = window;
         _form.ShowState(window);
     }

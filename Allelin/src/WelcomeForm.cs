@@ -52,7 +52,7 @@ internal sealed class WelcomeForm : Form
         catch { /* icon is garnish */ }
         // Fonts are sized for the DPI of the monitor the window is created on. OnDpiChanged
         // replaces them when that changes.
-        _fonts = new WelcomeFonts((int)DeviceDpi);
+        _fonts = new WelcomeFonts(DeviceDpi);
 
         _openPdf.Click += (_, _) => OpenPdf();
         _openFolder.Click += (_, _) => OpenFolder();
