@@ -196,10 +196,10 @@ internal sealed partial class MainForm : Form
         // This is the pointer's fraction of the row height. For example, 6 px into an 18 px row
         // gives 0.333. Math.Max keeps a zero-height row from dividing by zero.
         var zone = OutlineTree.ZoneAt((pointer.Y - at.Bounds.Y) / (double)Math.Max(1, at.Bounds.Height));
-        var (parent, at_) = _outline.Place(over, zone);
+        var (parent, index) = _outline.Place(over, zone);
         // A row can't be dropped onto itself, and OutlineTree.CanMove decides whether the new
         // parent may take the rows.
-        return (over, zone, parent, at_, OutlineTree.CanMove(moving, parent) && !(zone == DropZone.Onto && moving.Contains(over)));
+        return (over, zone, parent, index, OutlineTree.CanMove(moving, parent) && !(zone == DropZone.Onto && moving.Contains(over)));
     }
 
     private void OnBookmarkDragOver(object sender, DragEventArgs e)
