@@ -164,24 +164,24 @@ internal sealed partial class MainForm : Form {
         pre = pre.ReplaceLineEndings(" ");
         mid = mid.ReplaceLineEndings(" ");
         post = post.ReplaceLineEndings(" ");
-        Rectangle row2 = new(x, lineY, Math.Max(0, right - x), hitH);
+        Rectangle hitLine = new(x, lineY, Math.Max(0, right - x), hitH);
         // The clip is saved and restored so that the intersection with the hit line doesn't cut
         // off the detail line drawn afterwards.
         Region? previous = g.Clip;
-        g.SetClip(row2, CombineMode.Intersect);
+        g.SetClip(hitLine, CombineMode.Intersect);
         Color dim = selected ? Chrome.Accent : Chrome.TextMuted;
         Color bright = selected ? Chrome.Accent : Chrome.Text;
-        int cx = row2.X;
+        int cx = hitLine.X;
         // The text before the match and the match itself are drawn at their measured widths, one
         // after another. Only the remainder gets an ellipsis, so the match stays visible.
         foreach ((string text, Font font, Color colour) in new (string, Font, Color)[] { (pre, _searchResults.Font, dim), (mid, _searchBold!, bright) }) {
             if (text.Length == 0) continue;
             Size textSize = TextRenderer.MeasureText(g, text, font, Size.Empty, noPad);
-            TextRenderer.DrawText(g, text, font, new Rectangle(cx, row2.Y, textSize.Width, row2.Height), colour, noPad);
+            TextRenderer.DrawText(g, text, font, new Rectangle(cx, hitLine.Y, textSize.Width, hitLine.Height), colour, noPad);
             cx += textSize.Width;
         }
         // The trailing text is drawn only if some width is left after the match.
-        if (post.Length > 0 && cx < row2.Right) TextRenderer.DrawText(g, post, _searchResults.Font, new Rectangle(cx, row2.Y, row2.Right - cx, row2.Height), dim, endEllipsis);
+        if (post.Length > 0 && cx < hitLine.Right) TextRenderer.DrawText(g, post, _searchResults.Font, new Rectangle(cx, hitLine.Y, hitLine.Right - cx, hitLine.Height), dim, endEllipsis);
         g.Clip = previous;
         if (markup) {
             string detail = SearchText.Detail(hit);
