@@ -446,13 +446,13 @@ sealed partial class MainForm : Form
         // its own list, and the current sheet is passed only for the Current scope.
         if (choice.Scope != OcrScope.Untexted)
         {
-            PageCallResult found2 = await PageAsync("if (!window.allelin.ocr) throw new Error(" +
+            PageCallResult scoped = await PageAsync("if (!window.allelin.ocr) throw new Error(" +
                 "'This version of the drawing view has no OCR.'); " +
                 "return await window.allelin.ocr.candidates(s, i)",
                 OcrScripts.CandidatesArgs(choice.Scope, choice.Scope == OcrScope.Current ? now : null));
             // A failed second query gives an empty list, which RunOcrAsync handles as nothing to
             // read.
-            pages = found2.Ok ? OcrCandidates.Parse(found2.Value).Pages : [];
+            pages = scoped.Ok ? OcrCandidates.Parse(scoped.Value).Pages : [];
         }
         await RunOcrAsync(pages, choice.Embed, region: false, quiet: false, keep: choice.Keep);
     }
