@@ -11,7 +11,7 @@ internal sealed partial class MainForm
     {
         // An out-of-range group draws nothing.
         if (group < 0 || group >= _list.Groups.Count) return;
-        var g0 = _list.Groups[group];
+        var listGroup = _list.Groups[group];
         if (hairline)
             using (var rule = new Pen(Chrome.Border)) g.DrawLine(rule, b.X + ListEdge + Px(8), b.Y, b.Right - ListEdge - Px(8), b.Y);
         var (collapser, title, count, latest) = HeaderLayout(g, b, group);
@@ -34,8 +34,8 @@ internal sealed partial class MainForm
                 : new PointF[] { new(cx - u * 0.7f, cy - u * 1.4f), new(cx + u * 0.7f, cy), new(cx - u * 0.7f, cy + u * 1.4f) });
         }
         g.SmoothingMode = mode;
-        Chrome.DrawCaption(g, g0.Title, Chrome.CaptionFont, title, Chrome.TextMuted, true, DeviceDpi, ContentAlignment.MiddleLeft);
-        Chrome.DrawCaption(g, MarkupList.CountText(g0, System.Globalization.CultureInfo.CurrentCulture), Chrome.CaptionFont, count, Chrome.TextFaint, false, DeviceDpi, ContentAlignment.MiddleLeft);
+        Chrome.DrawCaption(g, listGroup.Title, Chrome.CaptionFont, title, Chrome.TextMuted, true, DeviceDpi, ContentAlignment.MiddleLeft);
+        Chrome.DrawCaption(g, MarkupList.CountText(listGroup, System.Globalization.CultureInfo.CurrentCulture), Chrome.CaptionFont, count, Chrome.TextFaint, false, DeviceDpi, ContentAlignment.MiddleLeft);
         var text = MeasureTotals.Line(_list.GroupTotals(group));         // measurement groups total; the rest show nothing here
         // Totals are drawn only when there is text and the totals area is wider than 16 logical
         // pixels.
@@ -60,16 +60,16 @@ internal sealed partial class MainForm
                         ?? (row.Author.Length > 0 ? row.Author : null);
                 else
                 {
-                    var g0 = _list.Groups[_list.Items[i].Group];
+                    var listGroup = _list.Groups[_list.Items[i].Group];
                     // HeaderLayout runs with no Graphics here to get the same areas the header
                     // paints, so each tip matches what is under the pointer.
                     var (_, _, headAmount, headLatest) = HeaderLayout(null, _markupList.GetItemRectangle(i), _list.Items[i].Group);
                     var total = MeasureTotals.Line(_list.GroupTotals(_list.Items[i].Group));
                     // The count area wins first. The totals area gives a tip only when the group
                     // has a total; anywhere else on the header gets the header tip.
-                    tip = headAmount.Contains(at) ? MarkupList.CountTip(g0)
+                    tip = headAmount.Contains(at) ? MarkupList.CountTip(listGroup)
                         : headLatest.Contains(at) && total.Length > 0 ? total
-                        : MarkupList.HeaderTip(g0, _list.IsOpen(_list.Items[i].Group));
+                        : MarkupList.HeaderTip(listGroup, _list.IsOpen(_list.Items[i].Group));
                 }
         }
         if (tip == _listTip) return;                    // the base class calls this on every move
