@@ -290,13 +290,13 @@ internal sealed partial class MainForm
     // A key name that Keys doesn't know is treated as unbound.
     private static Keys ToKeys(KeySpec spec)
     {
-        var spec0 = spec.Base;
+        var baseSpec = spec.Base;
         // Modifiers are still added to None, so Ctrl with an unknown name gives bare Control,
         // which SetMenuKey's catch turns into display text.
-        var keys = Enum.TryParse<Keys>(spec0.WinFormsKeyName, out var code) ? code : Keys.None;
-        if (spec0.Ctrl) keys |= Keys.Control;
-        if (spec0.Shift) keys |= Keys.Shift;
-        if (spec0.Alt) keys |= Keys.Alt;
+        var keys = Enum.TryParse<Keys>(baseSpec.WinFormsKeyName, out var code) ? code : Keys.None;
+        if (baseSpec.Ctrl) keys |= Keys.Control;
+        if (baseSpec.Shift) keys |= Keys.Shift;
+        if (baseSpec.Alt) keys |= Keys.Alt;
         return keys;
     }
 
