@@ -502,11 +502,11 @@ sealed partial class MainForm : Form
     /// <summary>The model read a refresh sends: the delta form needs a page that owns it; without a revision, a page that takes pushed deltas is asked for the whole model in delta form (since -1).</summary>
     string ModelRead(long? rev)
     {
-        var page = HasPageFunction("getModelDelta");
-        if (page && rev.HasValue) return Js.Value("getModelDelta", rev);
+        var hasModelDelta = HasPageFunction("getModelDelta");
+        if (hasModelDelta && rev.HasValue) return Js.Value("getModelDelta", rev);
         // With no revision yet, a delta-capable page that agreed to pushes is asked for everything
         // since -1, so the answer comes back in delta form.
-        return page && _pushedDeltas ? Js.Value("getModelDelta", -1L) : Js.Value("getModel");
+        return hasModelDelta && _pushedDeltas ? Js.Value("getModelDelta", -1L) : Js.Value("getModel");
     }
 
     /// <summary>
