@@ -330,11 +330,11 @@ partial class MainForm
             // 1.5, and the rules see 800.
             var scale = _statusBar.DeviceDpi / 96.0;
             var hasSync = !string.IsNullOrEmpty(_syncStatusLabel.Text);
-            var hasHits = !string.IsNullOrEmpty(_selectionStatus.Text);
+            var hasSelection = !string.IsNullOrEmpty(_selectionStatus.Text);
             var presence = _presenceAvatars.HasPeople ? BandWidth(_presenceAvatars) : 0;
             var rightText = (hasSync ? BandWidth(_syncStatusLabel) : 0)
-                + (hasHits ? BandWidth(_selectionStatus) : 0)
-                + ((hasSync || _trialButton.Visible) && hasHits ? BandWidth(_selectionDot) : 0);
+                + (hasSelection ? BandWidth(_selectionStatus) : 0)
+                + ((hasSync || _trialButton.Visible) && hasSelection ? BandWidth(_selectionDot) : 0);
             var sheetItems = SheetTextItems;
             var sheetText = sheetItems.Select(i => (double)i.Width).ToArray();
             var plan = BandRules.Fit(new BandRules.Inputs(
@@ -345,7 +345,7 @@ partial class MainForm
             if (_presenceAvatars.HasPeople && _presenceAvatars.Visible != plan.Presence)
                 _presenceAvatars.Visible = plan.Presence;
             if (hasSync && _syncStatusLabel.Visible != plan.Selection) _syncStatusLabel.Visible = plan.Selection;
-            if (hasHits && _selectionStatus.Visible != plan.Selection) _selectionStatus.Visible = plan.Selection;
+            if (hasSelection && _selectionStatus.Visible != plan.Selection) _selectionStatus.Visible = plan.Selection;
             // The shares come back in device pixels, in the same order as sheetItems.
             var shares = BandRules.ShareSheetText(sheetText, plan.SheetText * scale);
             for (var i = 0; i < sheetItems.Length; i++)
