@@ -4,7 +4,7 @@ namespace Allelin;
 
 /// <summary>
 /// The markup menu's presentation entry, and the page's activity report
-/// (<c>docs/markups/presentation.md</c>, milestone 10, #8).
+/// (<c>docs/markups/presentation.md</c>).
 /// </summary>
 /// <remarks>
 /// Pure for the same reason as <see cref="ShareLinkWords"/>: what the row

@@ -4,7 +4,7 @@ namespace Allelin;
 
 /// <summary>
 /// The Share Link dialog's choices, as the page's exporter options object
-/// (<c>docs/markups/links.md</c>, milestone 11).
+/// (<c>docs/markups/links.md</c>).
 /// </summary>
 internal sealed record ShareLinkOptions(bool Sheet, bool Comments, bool RequireEmail, int ExpiryIndex)
 {

@@ -5,7 +5,7 @@ namespace Allelin;
 
 /// <summary>
 /// The viewer-side half of share links — the page's <c>allelin.share</c>
-/// exporter (<c>docs/markups/links.md</c>, milestone 11, #10).
+/// exporter (<c>docs/markups/links.md</c>).
 /// </summary>
 /// <remarks>
 /// Pure, for the same reason as <see cref="ClientCopyPage"/>: the scripts, the

@@ -4,7 +4,7 @@ namespace Allelin;
 
 /// <summary>
 /// Strings and parsing for Share Link — the page exporter's status reply and
-/// the native table's row (<c>docs/markups/links.md</c>, milestone 11, #10).
+/// the native table's row (<c>docs/markups/links.md</c>).
 /// </summary>
 /// <remarks>
 /// Pure, for the reason <c>SyncWords</c> is: every word the UI reads — and a
@@ -56,7 +56,7 @@ internal static class ShareLinkWords
     /// <summary>The expiry days behind each choice; 0 is never.</summary>
     public static readonly IReadOnlyList<int> ExpiryDays = [0, 7, 30];
 
-    /// <summary>Defaults to 30 days — lighter than a permanent default share (#10).</summary>
+    /// <summary>Defaults to 30 days — lighter than a permanent default share.</summary>
     public const int DefaultExpiryIndex = 2;
 
     public const string CreateButton = "Create Link";

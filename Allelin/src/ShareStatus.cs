@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Allelin;
 
 /// <summary>
-/// The page's verdict on Share Link for the open document (#11).
+/// The page's verdict on Share Link for the open document.
 /// </summary>
 /// <remarks>
 /// The page holds the capability gate (<c>cloud/src/share/gate.ts</c>); the

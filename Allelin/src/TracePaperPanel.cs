@@ -12,7 +12,7 @@ using TSP = System.TimeSpan;
 using D = System.Action;
 using C = Cairo.Context;
 
-/// <summary>The Trace Paper panel: pinned sheets it lays over the page (Stage 15).
+/// <summary>The Trace Paper panel: pinned sheets it lays over the page.
 /// Its own window in the right column like Preflight and Batch Redaction, with the
 /// tool's slim titlebar.
 ///
@@ -90,7 +90,7 @@ internal sealed class TracePaperPanel
     // Every control the sheet commands use, in one list, so they all grey out together when
     // there is no sheet to aim them at.
     private readonly List<Widget> _sheetControls = new();
-    // The lists of layers, the way the Layers panel's lists are built (Stage 15.4): one
+    // The lists of layers, the way the Layers panel's lists are built: one
     // ListBoxRow per sheet in bottom-first order and, under them, the drawing itself at the
     // bottom; the row for a sheet is the sheet's id, the drawing's row is null.
     private readonly ListBox _list = ListBox.New();
@@ -512,7 +512,7 @@ internal sealed class TracePaperPanel
             if (s.folder == id) FolderGtk.Slide(s.row, s.body, !collapsed);
     }
 
-    /// <summary>One row of a folder, built from its saved record (Stage 15.6). A folder
+    /// <summary>One row of a folder, built from its saved record. A folder
     /// row turns its children off and on.</summary>
     private ListBoxRow FolderRowFor(LayerFolder f, FolderRow item)
     {
