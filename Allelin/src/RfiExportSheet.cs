@@ -65,14 +65,13 @@ sealed class RfiExportSheet
         get
         {
             // The rest of the options are the caller's and survive as they were.
-            var options = _start with
+            return _start with
             {
                 Kind = _include.GetSelected() is var i && i < (uint)RfiText.Includes.Count ? RfiText.Includes[(int)i].Kind : "rfi",
                 IncludeClosed = _closed.GetActive(),
                 PageSize = _pdf && _page.GetSelected() is var p && p < (uint)RfiText.PageSizes.Count ? RfiText.PageSizes[(int)p].Size : _start.PageSize,
                 Thread = _pdf ? _thread.GetActive() : _start.Thread,
             };
-            return options;
         }
     }
 
