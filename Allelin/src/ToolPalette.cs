@@ -331,7 +331,6 @@ internal sealed class ToolPalette
             // Every button, across both grids, joins the first one's group, so exactly one tool
             // shows active at a time.
             if (_tools.Count > 0) button.SetGroup(_tools.Values.First());
-            var info = tool;
             // A shift-press or a press of at least two clicks marks the press as
             // sticky; it is classified in the capture phase, before the toggle fires.
             var press = GestureClick.New();
@@ -344,8 +343,8 @@ internal sealed class ToolPalette
                 // A sticky press on the active tool latches it: the toggle stays
                 // inert, so this press is what turns it sticky.
                 if (button.GetActive() && _stickyPress
-                    && _target is { } target && target.PaletteTool == info.Name && !target.PaletteSticky)
-                    target.PaletteChooseTool(info.Name, true);
+                    && _target is { } target && target.PaletteTool == tool.Name && !target.PaletteSticky)
+                    target.PaletteChooseTool(tool.Name, true);
             };
             button.AddController(press);
             button.OnToggled += (_, _) =>
@@ -353,7 +352,7 @@ internal sealed class ToolPalette
                 // Only the newly active button acts; the previous one's deactivation toggle is
                 // ignored.
                 if (_syncing || !button.GetActive()) return;
-                _target?.PaletteChooseTool(info.Name, _stickyPress);
+                _target?.PaletteChooseTool(tool.Name, _stickyPress);
                 // Reset so the next toggle starts non-sticky.
                 _stickyPress = false;
             };
