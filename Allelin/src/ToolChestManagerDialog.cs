@@ -599,10 +599,9 @@ internal sealed class ToolChestManagerDialog
         _projectBox.Append(heading);
         foreach (var preset in context.Shared)
         {
-            var p = preset;
-            _projectBox.Append(PopoverButton(ProjectTools.Label(p),
+            _projectBox.Append(PopoverButton(ProjectTools.Label(preset),
                 () => _ = SendProjectAsync("return await window.allelin.projectTools.remove(arg)",
-                    ProjectTools.RemoveArgs(p), "Project Tools weren't changed"), _projectPopover));
+                    ProjectTools.RemoveArgs(preset), "Project Tools weren't changed"), _projectPopover));
         }
         // The count is taken when the menu is filled and sent with Remove All.
         int count = context.Shared.Count;
