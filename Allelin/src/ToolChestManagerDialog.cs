@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Application = Gtk.Application;
 using File = System.IO.File;
-using HorizontalAlignment = Gtk.Align;
 using Path = System.IO.Path;
 
 namespace Allelin;
@@ -177,7 +176,7 @@ internal sealed class ToolChestManagerDialog
         // The selected tool's shape, drawn on a white frame.
         _preview.SetContentWidth(160);
         _preview.SetContentHeight(96);
-        _preview.SetHalign(HorizontalAlignment.Start);
+        _preview.SetHalign(Align.Start);
         _preview.AddCssClass("card");
         _preview.SetOverflow(Overflow.Hidden);
         _preview.SetDrawFunc((_, cr, w, h) => DrawPreview(cr, w, h));
@@ -228,7 +227,7 @@ internal sealed class ToolChestManagerDialog
         Row("Set:", _setLabel, true);
         _toolRows.Add(_preview);   // the drawing is the tool's shape, not a set's
 
-        _exportSet.SetHalign(HorizontalAlignment.Start);
+        _exportSet.SetHalign(Align.Start);
         _exportSet.OnClicked += (_, _) => _ = ExportSetAsync();
 
         var detail = Box.New(Orientation.Vertical, 12);
