@@ -8,9 +8,6 @@ using Cairo;
 using Gdk;
 using Gtk;
 using Pango;
-using TSP = System.TimeSpan;
-using D = System.Action;
-using C = Cairo.Context;
 
 /// <summary>The Trace Paper panel: pinned sheets it lays over the page.
 /// Its own window in the right column like Preflight and Batch Redaction, with the
@@ -31,7 +28,7 @@ internal sealed class TracePaperPanel
     private readonly Window _parent;
     private TraceState _state = TraceState.Empty;
     private readonly System.Action<string> _run;
-    private readonly D _refocus;
+    private readonly System.Action _refocus;
 
     /// <summary>Whether the window is up. The tool button reads it, so the two cannot
     /// disagree.</summary>
@@ -127,19 +124,19 @@ internal sealed class TracePaperPanel
     private readonly UiTimer _noteTimer;
     private readonly UiTimer _opacityTimer;
 
-    public TracePaperPanel(Window parent, System.Action<string> run, D refocus)
+    public TracePaperPanel(Window parent, System.Action<string> run, System.Action refocus)
     {
         _parent = parent;
         _run = run;
         _refocus = refocus;
         // A folder note stays up for six seconds. The panel is then reapplied so the hint falls
         // back to the locked text or nothing.
-        _noteTimer = new UiTimer(TSP.FromSeconds(6), () => { _note = null; Apply(_state); });
+        _noteTimer = new UiTimer(TimeSpan.FromSeconds(6), () => { _note = null; Apply(_state); });
         // The slider fires its notify on each tick while it is moved (set_value with the
         // sheet, and every drag tick), so the message going out is waited on, the way an
         // entry's edits are: the page shows each change as it lands without compiling one
         // per tick.
-        _opacityTimer = new UiTimer(TSP.FromMilliseconds(300), SendOpacity);
+        _opacityTimer = new UiTimer(TimeSpan.FromMilliseconds(300), SendOpacity);
         _window.SetTitle("Trace Paper");
         _window.SetIconName("com.eldenor.Allelin");
         _window.SetResizable(false);
