@@ -2,7 +2,6 @@ using System.Globalization;
 using Gdk;
 using Gio;
 using Gtk;
-using Alignment = Gtk.Align;
 using Application = Gtk.Application;
 using Button = Gtk.Button;
 using ColorChooserDialog = Gtk.ColorChooserDialog;
