@@ -12,15 +12,15 @@ static class ProfileLaunch
     {
         try
         {
-            var placed = ProfileService.Default.LaunchCheck("auto");
+            var result = ProfileService.Default.LaunchCheck("auto");
             // Outcomes other than Unreadable and Applied log nothing.
-            if (placed.Outcome == FirmOutcome.Unreadable)
+            if (result.Outcome == FirmOutcome.Unreadable)
             {
-                System.Console.Error.WriteLine("[profile] Couldn't read the firm profile: " + placed.Text);
+                System.Console.Error.WriteLine("[profile] Couldn't read the firm profile: " + result.Text);
             }
-            else if (placed.Outcome == FirmOutcome.Applied)
+            else if (result.Outcome == FirmOutcome.Applied)
             {
-                System.Console.Error.WriteLine("[profile] firm profile applied: " + placed.Text);
+                System.Console.Error.WriteLine("[profile] firm profile applied: " + result.Text);
             }
         }
         catch (System.Exception e) when (e is IOException or System.UnauthorizedAccessException
