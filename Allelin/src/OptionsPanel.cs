@@ -39,7 +39,7 @@ internal sealed class OptionsPanel
         .rs-options dropdown.rs-options-popup, .rs-options-column dropdown.rs-options-popup { font-size: 11px; }
         .rs-options entry.rs-options-size, .rs-options-column entry.rs-options-size { min-height: 22px; padding: 0 6px; font-size: 11px; font-feature-settings: "tnum"; }
         /* The entry's text node and the list button (below) keep Adwaita's own minimums otherwise, which held the pill and its field
-           24 high, not 22 (the after3 sweep). */
+           24 high, not 22. */
         .rs-options entry.rs-options-size > text, .rs-options-column entry.rs-options-size > text { min-height: 0; }
         .rs-options .linked menubutton > button, .rs-options-column .linked menubutton > button { min-height: 22px; min-width: 18px; padding: 0 2px; }
         /* The font Size box, a pill 56 wide (Mac PillComboBox, 2026-10-17): the capsule on the surface with a border_strong ring (the accent
