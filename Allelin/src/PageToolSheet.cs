@@ -184,21 +184,21 @@ internal abstract class PageToolSheet<T> where T : class
             Form.Grid,
         ];
 
-        var below2 = (below ?? []).ToList();
+        var belowWidgets = (below ?? []).ToList();
         // With noteUnder, the last two widgets below the form are stacked in one vertical box.
         // With fewer than two, the list is used as it is.
-        if (noteUnder && below2.Count >= 2)
+        if (noteUnder && belowWidgets.Count >= 2)
         {
             var pair = Gtk.Box.New(Gtk.Orientation.Vertical, FormStyle.Sheet.RowSpacing);
-            foreach (var widget in below2.Skip(below2.Count - 2))
+            foreach (var widget in belowWidgets.Skip(belowWidgets.Count - 2))
             {
                 pair.Append(widget);
             }
 
-            below2 = [.. below2.Take(below2.Count - 2), pair];
+            belowWidgets = [.. belowWidgets.Take(belowWidgets.Count - 2), pair];
         }
 
-        widgets.AddRange(below2);
+        widgets.AddRange(belowWidgets);
         widgets.Add(
             FormGrid.ButtonRow(FormStyle.Sheet, leading ?? [], [CancelButton, primary]));
 
