@@ -95,11 +95,11 @@ internal static class TelemetryModel
     public static (string key, string name)? Firm(string? email, string? licensee)
     {
         var name = (licensee ?? "").Trim();
-        var email2 = (email ?? "").Trim();
-        int at = email2.LastIndexOf('@');
-        if (at > 0 && at < email2.Length - 1)
+        var address = (email ?? "").Trim();
+        int at = address.LastIndexOf('@');
+        if (at > 0 && at < address.Length - 1)
         {
-            var domain = email2[(at + 1)..].ToLowerInvariant();
+            var domain = address[(at + 1)..].ToLowerInvariant();
             if (!PersonalDomains.Contains(domain))
                 return (domain, name.Length > 0 && !name.Contains('@') ? name : domain);
         }
