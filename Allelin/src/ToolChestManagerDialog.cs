@@ -212,7 +212,7 @@ internal sealed class ToolChestManagerDialog
         // One row per field. Comment is taller than the other rows, so its label sits at the top instead
         // of the middle.
         var form = new FormGrid(FormStyle.Sheet);
-        var form1 = form.Grid;
+        var grid = form.Grid;
         Label Row(string label, Widget control, bool toolOnly, FormWidth width = FormWidth.Natural, bool tall = false)
         {
             var caption = form.Row(label, control, width, tall: tall);
@@ -234,7 +234,7 @@ internal sealed class ToolChestManagerDialog
         detail.SetHexpand(true);
         detail.Append(_detailTitle);
         detail.Append(_preview);
-        detail.Append(form1);
+        detail.Append(grid);
         detail.Append(_exportSet);
 
         // -- Import…, Export All Sets… and Export Tool Chest…, under the form, with Project Tools ▸ last --
