@@ -7,8 +7,6 @@ namespace Allelin;
 /// them.</summary>
 sealed class RowLine
 {
-    const int PangoScale = 1024;       // Pango units per pixel
-
     /// <summary>
     /// -1 until the row is realized and Apply has run.
     /// </summary>
@@ -112,7 +110,7 @@ sealed class RowLine
     static double InkMiddle(Label label)
     {
         label.GetLayout().GetExtents(out var ink, out _);
-        return Inset(label) + (ink.Y + ink.Height / 2.0) / PangoScale;
+        return Inset(label) + (ink.Y + ink.Height / 2.0) / Pango.Constants.SCALE;
     }
 
     /// <summary>How far the label's measured baseline lies below its layout's own ascent, past its top margin; 0 while it
@@ -121,7 +119,7 @@ sealed class RowLine
     {
         label.Measure(Orientation.Vertical, -1, out _, out _, out _, out var baseline);
         if (baseline < 0) return 0;
-        const int scale = PangoScale;
+        const int scale = Pango.Constants.SCALE;
         // Adding scale - 1 before dividing rounds the layout ascent up: 11571 units is 12 pixels.
         return Math.Max(0, baseline - label.GetMarginTop()
                         - (label.GetLayout().GetBaseline() + scale - 1) / scale);
@@ -147,7 +145,7 @@ sealed class RowLine
         text is not null && text.Any(ch => !char.IsWhiteSpace(ch)) && !text.Any(char.IsLetterOrDigit);
 
     /// <summary>A label's layout baseline, in pixels.</summary>
-    public static double Ascent(Label label) => label.GetLayout().GetBaseline() / (double)PangoScale;
+    public static double Ascent(Label label) => label.GetLayout().GetBaseline() / (double)Pango.Constants.SCALE;
 
     /// <summary>
     /// The height of an "H" above the baseline in the widget's font, in pixels, never below 0.
@@ -156,7 +154,7 @@ sealed class RowLine
     {
         var layout = w.CreatePangoLayout("H");
         layout.GetExtents(out var ink, out _);
-        var cap = (layout.GetBaseline() - ink.Y) / (double)PangoScale;
+        var cap = (layout.GetBaseline() - ink.Y) / (double)Pango.Constants.SCALE;
         return cap > 0 ? cap : 0;
     }
 
@@ -165,7 +163,7 @@ sealed class RowLine
     {
         var layout = field.CreatePangoLayout("H");
         layout.GetPixelExtents(out var ink, out _);
-        var baseline = layout.GetBaseline() / (double)PangoScale;
+        var baseline = layout.GetBaseline() / (double)Pango.Constants.SCALE;
         // Ink top centred in the line, less ink.Y gives the layout top, plus the baseline, less
         // half the cap: for height 30, ink 9 at y 4, baseline 13, cap 9: 10 - 4 + 13 - 4.5 = 14.5.
         var drawnAt = Math.Floor((height - ink.Height) / 2.0) - ink.Y + baseline - Cap(field) / 2;
