@@ -86,7 +86,7 @@ internal sealed class OverlayPickWindow
         key.OnKeyPressed += (_, e) =>
         {
             // Only this one key cancels. Returning false lets every other key reach the window.
-            if (e.Keyval != 0xff1b) return false;
+            if (e.Keyval != Gdk.Constants.KEY_Escape) return false;
             Finish(null);
             return true;
         };

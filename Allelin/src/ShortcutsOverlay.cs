@@ -143,15 +143,15 @@ internal sealed class ShortcutsOverlay
         keys.OnKeyPressed += (_, e) =>
         {
             bool mod = (e.State & ModifierType.ControlMask) != 0;
-            if (e.Keyval == 0xFF1B)   // xk_Escape
+            if (e.Keyval == Gdk.Constants.KEY_Escape)
             {
                 // The first Escape only clears a non-empty filter; a second Escape closes.
                 if (_filter.GetText().Length > 0) _filter.SetText("");
                 else Close();
                 return true;
             }
-            if (mod && e.Keyval is 0x2F or 0x3F) { Close(); return true; } // / and ? close too
-            if (mod && e.Keyval is 0xFE20 or 0xFF09) return true;          // Ctrl+Tab stays in the overlay
+            if (mod && e.Keyval is Gdk.Constants.KEY_slash or Gdk.Constants.KEY_question) { Close(); return true; } // / and ? close too
+            if (mod && e.Keyval is Gdk.Constants.KEY_ISO_Left_Tab or Gdk.Constants.KEY_Tab) return true;          // Ctrl+Tab stays in the overlay
             return false;
         };
         _layer.AddController(keys);
