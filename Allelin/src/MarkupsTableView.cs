@@ -92,9 +92,8 @@ internal sealed class MarkupsTableView
         Gtk.EventControllerKey key = Gtk.EventControllerKey.New();
         key.OnKeyPressed += (_, e) =>
         {
-            const uint DeleteKey = 0xffff;
             // Other keys propagate, and so does Delete when nothing is selected.
-            if (e.Keyval != DeleteKey)
+            if (e.Keyval != Gdk.Constants.KEY_Delete)
                 return false;
             IReadOnlyList<MarkupRow> chosen = SelectedRows;
             if (chosen.Count == 0)
@@ -596,8 +595,7 @@ internal sealed class MarkupsTableView
         keys.SetPropagationPhase(Gtk.PropagationPhase.Capture);
         keys.OnKeyPressed += (_, e) =>
         {
-            const uint EscapeKey = 0xff1b;
-            if (e.Keyval != EscapeKey)
+            if (e.Keyval != Gdk.Constants.KEY_Escape)
                 return false;
             cancelled = true;
             popover.Popdown();

@@ -429,18 +429,16 @@ internal sealed class WelcomeWindow
             if (index >= 0 && index < _items.Count) OpenRecent(_items[index]);
         };
         // Tab and Shift+Tab step from card to card.
-        const uint tab = 0xff09;
-        const uint leftTab = 0xfe20;
         var arrows = Gtk.EventControllerKey.New();
         // The capture phase runs this before the flow box's own key navigation.
         arrows.SetPropagationPhase(Gtk.PropagationPhase.Capture);
         arrows.OnKeyPressed += (_, e) =>
         {
-            var backwards = e.Keyval == leftTab
-                || (e.Keyval == tab
+            var backwards = e.Keyval == Gdk.Constants.KEY_ISO_Left_Tab
+                || (e.Keyval == Gdk.Constants.KEY_Tab
                     && (e.State & Gdk.ModifierType.ShiftMask) != 0);
             // Any other key, or Tab with Control or Alt, passes through unhandled.
-            if ((e.Keyval != tab && e.Keyval != leftTab)
+            if ((e.Keyval != Gdk.Constants.KEY_Tab && e.Keyval != Gdk.Constants.KEY_ISO_Left_Tab)
                 || (e.State & (Gdk.ModifierType.ControlMask | Gdk.ModifierType.AltMask)) != 0) return false;
             var focus = _window.GetFocus();
             if (focus == null) return false;
