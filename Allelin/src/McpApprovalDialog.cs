@@ -42,7 +42,7 @@ internal static class McpApprovalDialog
         // There is no default response at first; a second later Allow becomes the default.
         GLib.Functions.TimeoutAdd(0, 1000, () =>
         {
-            try { dialog.SetDefaultResponse(Allow); ((Gtk.Widget)dialog).GrabFocus(); }
+            try { dialog.SetDefaultResponse(Allow); dialog.GrabFocus(); }
             catch (GLib.GException) { } // disposed between the tick and here
             return false;
         });
@@ -66,10 +66,10 @@ internal static class McpApprovalDialog
         foreach (var (label, text) in view.Rows)
         {
             var row = Gtk.Box.New(Gtk.Orientation.Horizontal, 12);
-            ((Gtk.Widget)row).SetSizeRequest(-1, FormStyle.Sheet.TableRowHeight);
+            row.SetSizeRequest(-1, FormStyle.Sheet.TableRowHeight);
             row.SetBaselinePosition(Gtk.BaselinePosition.Center);
-            ((Gtk.Widget)row).SetMarginStart(8);
-            ((Gtk.Widget)row).SetMarginEnd(8);
+            row.SetMarginStart(8);
+            row.SetMarginEnd(8);
             // The sheet label sits in a fixed ten-character column beside its text, on a
             // shared baseline.
             var sheet = Gtk.Label.New(label);
@@ -77,19 +77,19 @@ internal static class McpApprovalDialog
             sheet.SetWidthChars(10);
             sheet.SetMaxWidthChars(10);
             sheet.SetEllipsize(Pango.EllipsizeMode.End);
-            ((Gtk.Widget)sheet).AddCssClass("rs-dim");
-            ((Gtk.Widget)sheet).SetValign(Gtk.Align.BaselineFill);
+            sheet.AddCssClass("rs-dim");
+            sheet.SetValign(Gtk.Align.BaselineFill);
             var detail = Gtk.Label.New(text);
-            ((Gtk.Widget)detail).SetValign(Gtk.Align.BaselineFill);
+            detail.SetValign(Gtk.Align.BaselineFill);
             detail.SetXalign(0);
             // The counter advances with each row, so RowDeletes needs at least as many entries as
             // Rows. Rows flagged as deletions take the error style.
-            if (view.RowDeletes[deleting++]) ((Gtk.Widget)detail).AddCssClass("error");
-            ((Gtk.Widget)detail).SetHexpand(true);
+            if (view.RowDeletes[deleting++]) detail.AddCssClass("error");
+            detail.SetHexpand(true);
             detail.SetEllipsize(Pango.EllipsizeMode.Middle);
             row.Append(sheet);
             row.Append(detail);
-            ((Gtk.Widget)row).SetTooltipText(text);
+            row.SetTooltipText(text);
             A11y.Label(row, (label.Length > 0 ? $"Sheet {label}, " : "") + text);
             listBox.Append(row);
         }
@@ -103,7 +103,7 @@ internal static class McpApprovalDialog
         // Lets the card grow with its rows up to the maximum instead of staying at the minimum.
         scroll.SetPropagateNaturalHeight(true);
         scroll.SetMinContentWidth(440);
-        ((Gtk.Widget)scroll).AddCssClass("card");
+        scroll.AddCssClass("card");
         scroll.SetChild(listBox);
         box.Append(scroll);
 
@@ -111,9 +111,9 @@ internal static class McpApprovalDialog
         {
             var extra = Gtk.Label.New(more);
             extra.SetXalign(0);
-            ((Gtk.Widget)extra).AddCssClass("rs-dim");
+            extra.AddCssClass("rs-dim");
             // Announced under its own name, apart from the rows.
-            ((Gtk.Widget)extra).SetMarginTop(2);
+            extra.SetMarginTop(2);
             A11y.Label(extra, view.MoreAccessibleName);
             box.Append(extra);
         }
@@ -121,8 +121,8 @@ internal static class McpApprovalDialog
         undo.SetXalign(0);
         undo.SetWrap(true);
         undo.SetMaxWidthChars(60);
-        ((Gtk.Widget)undo).AddCssClass("rs-dim");
-        ((Gtk.Widget)undo).SetMarginTop(2);
+        undo.AddCssClass("rs-dim");
+        undo.SetMarginTop(2);
         box.Append(undo);
 
         // Offered only when the view has a draft box; its tick goes back as
@@ -132,9 +132,9 @@ internal static class McpApprovalDialog
         {
             draft = Gtk.CheckButton.NewWithLabel(caption);
             draft.SetActive(view.DraftTicked);
-            ((Gtk.Widget)draft).SetTooltipText("Its markups go on a Draft layer. Nothing more is asked until you Accept All or Discard from the band on the window.");
+            draft.SetTooltipText("Its markups go on a Draft layer. Nothing more is asked until you Accept All or Discard from the band on the window.");
             A11y.Label(draft, caption);
-            ((Gtk.Widget)draft).SetMarginTop(FormStyle.Sheet.SectionSpacing);
+            draft.SetMarginTop(FormStyle.Sheet.SectionSpacing);
             box.Append(draft);
         }
         return box;
