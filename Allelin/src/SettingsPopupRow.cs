@@ -33,7 +33,7 @@ internal sealed class SettingsPopupRow
         // Centred vertically and kept to its own width rather than stretching across the
         // suffix area.
         Drop.SetValign(Align.Center);
-        ((Widget)Drop).AddCssClass("rs-popup");
+        Drop.AddCssClass("rs-popup");
         Drop.SetHexpand(false);
 
         // Read before SetFactory below; reading it afterwards would return the custom factory and
@@ -93,7 +93,7 @@ internal sealed class SettingsPopupRow
     public void SetSelected(uint index) => Drop.SetSelected(index);
 
     public void SetSubtitle(string? subtitle) => Row.SetSubtitle(GLib.Markup.EscapeText(subtitle ?? ""));
-    public void SetSensitive(bool sensitive) => ((Widget)Row).SetSensitive(sensitive);
-    public bool GetSensitive() => ((Widget)Row).GetSensitive();
-    public void SetTooltipText(string text) => ((Widget)Row).SetTooltipText(text);
+    public void SetSensitive(bool sensitive) => Row.SetSensitive(sensitive);
+    public bool GetSensitive() => Row.GetSensitive();
+    public void SetTooltipText(string text) => Row.SetTooltipText(text);
 }
