@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Application = Gtk.Application;
 using File = System.IO.File;
-using HorizontalAlignment = Gtk.Align;
 using Path = System.IO.Path;
 
 namespace Allelin;
@@ -177,7 +176,7 @@ internal sealed class ToolChestManagerDialog
         // The selected tool's shape, drawn on a white frame.
         _preview.SetContentWidth(160);
         _preview.SetContentHeight(96);
-        _preview.SetHalign(HorizontalAlignment.Start);
+        _preview.SetHalign(Align.Start);
         _preview.AddCssClass("card");
         _preview.SetOverflow(Overflow.Hidden);
         _preview.SetDrawFunc((_, cr, w, h) => DrawPreview(cr, w, h));
@@ -213,7 +212,7 @@ internal sealed class ToolChestManagerDialog
         // One row per field. Comment is taller than the other rows, so its label sits at the top instead
         // of the middle.
         var form = new FormGrid(FormStyle.Sheet);
-        var form1 = form.Grid;
+        var grid = form.Grid;
         Label Row(string label, Widget control, bool toolOnly, FormWidth width = FormWidth.Natural, bool tall = false)
         {
             var caption = form.Row(label, control, width, tall: tall);
@@ -228,14 +227,14 @@ internal sealed class ToolChestManagerDialog
         Row("Set:", _setLabel, true);
         _toolRows.Add(_preview);   // the drawing is the tool's shape, not a set's
 
-        _exportSet.SetHalign(HorizontalAlignment.Start);
+        _exportSet.SetHalign(Align.Start);
         _exportSet.OnClicked += (_, _) => _ = ExportSetAsync();
 
         var detail = Box.New(Orientation.Vertical, 12);
         detail.SetHexpand(true);
         detail.Append(_detailTitle);
         detail.Append(_preview);
-        detail.Append(form1);
+        detail.Append(grid);
         detail.Append(_exportSet);
 
         // -- Import…, Export All Sets… and Export Tool Chest…, under the form, with Project Tools ▸ last --
@@ -599,10 +598,9 @@ internal sealed class ToolChestManagerDialog
         _projectBox.Append(heading);
         foreach (var preset in context.Shared)
         {
-            var p = preset;
-            _projectBox.Append(PopoverButton(ProjectTools.Label(p),
+            _projectBox.Append(PopoverButton(ProjectTools.Label(preset),
                 () => _ = SendProjectAsync("return await window.allelin.projectTools.remove(arg)",
-                    ProjectTools.RemoveArgs(p), "Project Tools weren't changed"), _projectPopover));
+                    ProjectTools.RemoveArgs(preset), "Project Tools weren't changed"), _projectPopover));
         }
         // The count is taken when the menu is filled and sent with Remove All.
         int count = context.Shared.Count;

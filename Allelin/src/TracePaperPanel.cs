@@ -8,11 +8,8 @@ using Cairo;
 using Gdk;
 using Gtk;
 using Pango;
-using TSP = System.TimeSpan;
-using D = System.Action;
-using C = Cairo.Context;
 
-/// <summary>The Trace Paper panel: pinned sheets it lays over the page (Stage 15).
+/// <summary>The Trace Paper panel: pinned sheets it lays over the page.
 /// Its own window in the right column like Preflight and Batch Redaction, with the
 /// tool's slim titlebar.
 ///
@@ -31,7 +28,7 @@ internal sealed class TracePaperPanel
     private readonly Window _parent;
     private TraceState _state = TraceState.Empty;
     private readonly System.Action<string> _run;
-    private readonly D _refocus;
+    private readonly System.Action _refocus;
 
     /// <summary>Whether the window is up. The tool button reads it, so the two cannot
     /// disagree.</summary>
@@ -90,7 +87,7 @@ internal sealed class TracePaperPanel
     // Every control the sheet commands use, in one list, so they all grey out together when
     // there is no sheet to aim them at.
     private readonly List<Widget> _sheetControls = new();
-    // The lists of layers, the way the Layers panel's lists are built (Stage 15.4): one
+    // The lists of layers, the way the Layers panel's lists are built: one
     // ListBoxRow per sheet in bottom-first order and, under them, the drawing itself at the
     // bottom; the row for a sheet is the sheet's id, the drawing's row is null.
     private readonly ListBox _list = ListBox.New();
@@ -127,19 +124,19 @@ internal sealed class TracePaperPanel
     private readonly UiTimer _noteTimer;
     private readonly UiTimer _opacityTimer;
 
-    public TracePaperPanel(Window parent, System.Action<string> run, D refocus)
+    public TracePaperPanel(Window parent, System.Action<string> run, System.Action refocus)
     {
         _parent = parent;
         _run = run;
         _refocus = refocus;
         // A folder note stays up for six seconds. The panel is then reapplied so the hint falls
         // back to the locked text or nothing.
-        _noteTimer = new UiTimer(TSP.FromSeconds(6), () => { _note = null; Apply(_state); });
+        _noteTimer = new UiTimer(TimeSpan.FromSeconds(6), () => { _note = null; Apply(_state); });
         // The slider fires its notify on each tick while it is moved (set_value with the
         // sheet, and every drag tick), so the message going out is waited on, the way an
         // entry's edits are: the page shows each change as it lands without compiling one
         // per tick.
-        _opacityTimer = new UiTimer(TSP.FromMilliseconds(300), SendOpacity);
+        _opacityTimer = new UiTimer(TimeSpan.FromMilliseconds(300), SendOpacity);
         _window.SetTitle("Trace Paper");
         _window.SetIconName("com.eldenor.Allelin");
         _window.SetResizable(false);
@@ -512,7 +509,7 @@ internal sealed class TracePaperPanel
             if (s.folder == id) FolderGtk.Slide(s.row, s.body, !collapsed);
     }
 
-    /// <summary>One row of a folder, built from its saved record (Stage 15.6). A folder
+    /// <summary>One row of a folder, built from its saved record. A folder
     /// row turns its children off and on.</summary>
     private ListBoxRow FolderRowFor(LayerFolder f, FolderRow item)
     {
