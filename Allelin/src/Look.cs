@@ -47,7 +47,7 @@ internal static class Look
     public const double BadgeFontSize = 10, BadgeEdgeAlpha = 0.85;
 
     /// <summary>
-    /// BandGradient's bottom stop is Bar moved 14% of the way toward BarMuted; the top stop is
+    /// BandGradient's top stop is Bar moved 14% of the way toward BarMuted; the bottom stop is
     /// plain Bar.
     /// </summary>
     public const double BandHeight = 32, BandLiftFraction = 0.14;
@@ -180,7 +180,7 @@ internal static class Look
     public static LookRect Ring(LookRect box) => box.Inflate(RingGap, RingGap);
 
     /// The band's gradient stops: Bar toward BarMuted at 14%, then Bar.
-    public static (string Bottom, string Top) BandGradient(ThemePalette p)
+    public static (string Top, string Bottom) BandGradient(ThemePalette p)
         => (Blend(p.Bar, p.BarMuted, BandLiftFraction), p.Bar);
 
     /// The band's left run: position, label, scale, comparison. Pro says
