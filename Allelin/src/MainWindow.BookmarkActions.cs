@@ -436,7 +436,7 @@ internal sealed partial class MainWindow
         if (!w.Expander.TranslateCoordinates(_bookmarkScroll, 0, y, out _, out var lv))
             return;
         var adjustment = _bookmarkScroll.GetVadjustment();
-        const double zone = 28, step = 10;
+        const double zone = TearOffDistance, step = 10;
         var viewport = _bookmarkScroll.GetHeight();
         // Scrolls one fixed step per call while the pointer is within the edge band;
         // Gtk.Adjustment clamps the value to its range.

@@ -585,7 +585,7 @@ internal sealed partial class MainWindow
     {
         Gtk.Adjustment adjustment = _sheetScroll.GetVadjustment();
         double inView = y - adjustment.GetValue();
-        double edge = 28;
+        double edge = TearOffDistance;
         double step = 28;
         if (inView < edge)
         {

@@ -561,7 +561,7 @@ internal sealed partial class MainWindow
     // Sizes and keys the parts share.
     /// <summary>The split glyph's frame height.</summary>
     private const double ChevronInkHeight = 10;
-    /// <summary>How far past an edge a drag goes before it tears off.</summary>
+    /// <summary>How far past an edge a drag goes before it tears off or scrolls.</summary>
     private const double TearOffDistance = 28;
     internal const int BandGlyphGap = 8;
     /// <summary>The glyphs' stroke.</summary>
