@@ -539,10 +539,9 @@ internal sealed partial class MainForm : Form
             int at = list.SelectedIndex;
             if (at < 0 || at >= views.Count) return;
             var view = views[at];
-            var before = views;
             if (RenameListView(view.Name))
             {
-                var renamed = ListViews.Stored.FirstOrDefault(v => !before.Any(b => b.Name == v.Name)) ?? view;
+                var renamed = ListViews.Stored.FirstOrDefault(v => !views.Any(b => b.Name == v.Name)) ?? view;
                 Fill(renamed.Name);
                 // The dialog closes only when the user asks to see the renamed view now.
                 if (MessageBox.Show(this, $"Show the renamed view, \u201c{renamed.Name}\u201d, now?",
