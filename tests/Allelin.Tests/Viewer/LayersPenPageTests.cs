@@ -83,7 +83,7 @@ public class LayersPenPageTests
         Adw.Module.Initialize();
         var panel = new LayersPanel(() => null!, _ => Task.FromResult("null"), () => { }, () => true);
         panel.Apply([new LayerInfo("1", "Site", true, "markup", 0, 2), new LayerInfo("2", "Notes", true, "markup", 0, 1)], false);
-        var list = Descendants(panel.Root).OfType<Gtk.ListBox>().Single();
+        var list = A11y.Descendants(panel.Root).OfType<Gtk.ListBox>().Single();
         var row = list.GetRowAtIndex(1)!;
         // The first click of a double-click chooses the row; the row, and its double-click, stay.
         list.SelectRow(row);
@@ -205,12 +205,6 @@ public class LayersPenPageTests
         window.type = (keys) => [...keys].forEach(k => document.dispatchEvent(new KeyboardEvent('keydown', { key: k === '\n' ? 'Enter' : k, bubbles: true, cancelable: true })));
         0
         """;
-
-    private static IEnumerable<Gtk.Widget> Descendants(Gtk.Widget w)
-    {
-        for (var c = w.GetFirstChild(); c is not null; c = c.GetNextSibling())
-            foreach (var d in Descendants(c).Prepend(c)) yield return d;
-    }
 
     private static List<(double X, double Y)> Points(JsonObject markup) =>
         markup["geometry"]!["points"]!.AsArray().Select(p => (p![0]!.GetValue<double>(), p[1]!.GetValue<double>())).ToList();
